@@ -1,0 +1,207 @@
+using System;
+using System.Collections.Generic;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Avalonia.Controls.Primitives;
+
+namespace WelriNex;
+
+public partial class MainWindow
+{
+    private sealed partial class AppointmentCommands
+    {
+        private async Task OnStatusPickedAsync()
+        {
+            // A selection made in code under statusLock must not be saved back as a user pick.
+            if (statusLock)
+            {
+                return;
+            }
+
+            if (((SelectingItemsControl)statusBox).SelectedItem is string { Length: > 0 } selectedItem)
+            {
+                await SetStatusAsync(selectedItem);
+            }
+        }
+
+        private async Task ToggleTurnoverAsync()
+        {
+            if (!turnLive || id < 1)
+            {
+                return;
+            }
+
+            bool value = ((ToggleButton)(turn.Item2)).IsChecked == true;
+            try
+            {
+                await Owner._api.Call("appt_flag", new Dictionary<string, object?>
+                {
+                    ["id"] = id,
+                    ["turnover"] = value
+                });
+            }
+            catch (Exception ex)
+            {
+                // Clearing turnLive stops the reverted check state from re-entering this handler
+                // and sending a second flag call; it is set back right after.
+                turnLive = false;
+                ((ToggleButton)(turn.Item2)).IsChecked = !value;
+                turnLive = true;
+                error.Text = ex.Message;
+                ((Avalonia.Visual)error).IsVisible = true;
+            }
+        }
+
+        private async Task CancelAsync()
+        {
+            await TryCloseAsync(false);
+        }
+
+        private async Task OpenWorkOrderAsync()
+        {
+            Owner.AimWorkOrder(job);
+            Owner.ArmWorkBack("screen", 0);
+            Owner.ClosePop();
+            await Owner.Guard(Owner.RenderWorkOrderDesk);
+        }
+
+        private async Task OpenBillingAsync()
+        {
+            if (await TryCloseAsync(true))
+            {
+                // The delegate is created once and reused on later opens. "done_only" shows the
+                // visit as Completed locally without another save.
+                await Owner.OpenBillFlow(job, id, clientId, (first.Text + " " + last.Text).Trim(), status, price.Text ?? "", email, JsonFields.S(job, "phone"), PickCallback ?? (PickCallback = delegate(string next)
+                {
+                    if (next == "done_only")
+                    {
+                        status = "Completed";
+                        // With statusLock set, OnStatusPickedAsync ignores this selection change,
+                        // so the server is not asked to set the status again.
+                        statusLock = true;
+                        ((SelectingItemsControl)statusBox).SelectedItem = "Completed";
+                        statusLock = false;
+                        RebuildStatusButtons();
+                    }
+                }));
+            }
+        }
+
+        private async Task OpenClientAsync()
+        {
+            ClientEditorOpener2 opener = new ClientEditorOpener2();
+            opener.owner = this;
+            // A non-numeric, zero or negative client id leaves the editor open and does nothing.
+            if (!int.TryParse(clientId, out opener.ClientId) || opener.ClientId <= 0)
+            {
+                return;
+            }
+
+            Owner.ClosePop();
+            await Owner.Guard(opener.OpenEditor4);
+        }
+
+        private async Task SendConfirmationGuardedAsync()
+        {
+            // A missing customer in either the editor or the job prompts for a customer instead of
+            // sending.
+            if (clientId == "0" || JsonFields.I(job, "client_id") == 0)
+            {
+                UI.ShowNoCustomerDialog(Owner, async delegate
+                {
+                    await PickEditCustomer();
+                });
+                return;
+            }
+
+            Owner.ClosePop();
+            await Owner.Guard(LoadTask ?? (LoadTask = SendConfirmationAsync));
+        }
+
+        private async Task OpenCustomerMediaAsync()
+        {
+            if (string.IsNullOrWhiteSpace(clientId) || clientId == "0")
+            {
+                Owner.Toast("This appointment has no customer yet.");
+                return;
+            }
+
+            string name = (first.Text + " " + last.Text).Trim();
+            using JsonDocument doc = JsonDocument.Parse("{\"client_id\":" + JsonSerializer.Serialize(clientId) + ",\"name\":" + JsonSerializer.Serialize(name) + "}");
+            Owner.OpenCustomerMedia(doc.RootElement.Clone());
+        }
+
+        private async Task ConfirmAppointmentAsync()
+        {
+            if (await TryCloseAsync(true))
+            {
+                await Owner.OpenBillFlow(job, id, clientId, (first.Text + " " + last.Text).Trim(), status, price.Text ?? "", email, JsonFields.S(job, "phone"), NoteCallback ?? (NoteCallback = delegate(string next)
+                {
+                    if (next == "done_only")
+                    {
+                        status = "Completed";
+                        statusLock = true;
+                        ((SelectingItemsControl)statusBox).SelectedItem = "Completed";
+                        statusLock = false;
+                        RebuildStatusButtons();
+                    }
+                }));
+            }
+        }
+
+        private async Task OpenRecurringVisitsAsync()
+        {
+            if (id < 1)
+            {
+                error.Text = "Save the appointment first.";
+                ((Avalonia.Visual)error).IsVisible = true;
+            }
+            else
+            {
+                await Owner.OpenRecurringVisits(id, ErrorCallback ?? (ErrorCallback = delegate(string ymdNew)
+                {
+                    // An empty date means the visit date did not change.
+                    if (ymdNew.Length > 0)
+                    {
+                        date.Text = ymdNew;
+                    }
+                }));
+            }
+        }
+
+        private async Task DeleteAppointmentAsync()
+        {
+            // An unsaved appointment has nothing on the server to delete, so the editor just
+            // closes.
+            if (id <= 0)
+            {
+                Owner.ClosePop();
+                return;
+            }
+
+            try
+            {
+                await Owner._api.Call("appt_delete", new Dictionary<string, object?> { ["id"] = id });
+                Owner.ClosePop();
+                if (Owner._screen == "dashboard")
+                {
+                    await Owner.ShowDashboard(Owner._dashDate);
+                }
+                else
+                {
+                    await Owner.RenderWeek();
+                }
+            }
+            catch (Exception ex)
+            {
+                error.Text = ex.Message;
+                ((Avalonia.Visual)error).IsVisible = true;
+            }
+        }
+
+        private async Task DismissAsync()
+        {
+            await TryCloseAsync(false);
+        }
+    }
+}

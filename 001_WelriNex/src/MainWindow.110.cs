@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Generic;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+
+namespace WelriNex
+{
+    public partial class MainWindow : Window
+    {
+        private sealed partial class ClientFormScope
+        {
+            /// <summary>
+            /// Fires from the Save button. Builds the delegate on the first click and reuses the
+            /// cached one on later clicks.
+            /// </summary>
+            internal async void OnSaveClientClick(object? sender, RoutedEventArgs e)
+            {
+                await Host2.Guard(SaveTask ?? (SaveTask = SaveClient));
+            }
+
+            /// <summary>
+            /// Saves the portal login email, not a delete. A null text box is sent as an empty
+            /// string.
+            /// </summary>
+            internal async Task DeleteClient()
+            {
+                await Host2._api.Call("portal", new Dictionary<string, object>
+                {
+                    ["op"] = "email",
+                    ["id"] = id,
+                    ["email"] = email.Text ?? ""
+                });
+                Host2.Toast("Portal email saved.");
+                // Refreshes the client rows only after the server accepts the change.
+                await Host2.FillClientRows();
+            }
+
+            internal async Task ActivateClient()
+            {
+                JsonElement result = await Host2._api.Call("portal", new Dictionary<string, object>
+                {
+                    ["op"] = "open",
+                    ["id"] = id
+                });
+                string url = JsonFields.S(result, "url");
+                // An empty url means no portal link came back, so this stops before the browser is
+                // opened.
+                if (url.Length == 0)
+                {
+                    throw new InvalidOperationException("Could not open that portal login.");
+                }
+                OpenBrowser(url);
+            }
+
+            internal async Task CancelForm()
+            {
+                // Both checks run before any call, so nothing is sent for a short or mismatched
+                // password. A null box counts as length 0 and fails the length check.
+                if ((pass.Text ?? "").Length < 8)
+                {
+                    throw new InvalidOperationException("Password must be at least 8 characters.");
+                }
+                if (pass.Text != pass2.Text)
+                {
+                    throw new InvalidOperationException("Passwords do not match.");
+                }
+                await Host2._api.Call("portal", new Dictionary<string, object>
+                {
+                    ["op"] = "password",
+                    ["id"] = id,
+                    ["password"] = (pass.Text ?? "")
+                });
+                // The boxes are cleared only after the call returns, so a failed call leaves what
+                // was typed in place.
+                pass.Text = "";
+                pass2.Text = "";
+                Host2.Toast("Portal password saved.");
+            }
+
+            internal async Task RetryLoad()
+            {
+                JsonElement result = await Host2._api.Call("portal", new Dictionary<string, object>
+                {
+                    ["op"] = "reset",
+                    ["id"] = id
+                });
+                string text = JsonFields.S(result, "link");
+                string text2 = JsonFields.S(result, "email");
+                // Mails the address returned with the reset link, not the text in the email box.
+                await Host2._api.Call("mail_send", new Dictionary<string, object>
+                {
+                    ["to"] = text2,
+                    ["subject"] = "Reset your customer portal password",
+                    ["body"] = "Hello,\n\nUse this link to reset your portal password. It is valid for 24 hours:\n\n" + text + "\n\nIf you did not request this, ignore this email.\n"
+                });
+                Host2.Toast("Reset email sent.");
+            }
+
+            internal async Task ConfirmClient()
+            {
+                // Flips the state first, so the new value is sent and then drives the button label
+                // and the toast.
+                activeNow = !activeNow;
+                await Host2._api.Call("portal", new Dictionary<string, object>
+                {
+                    ["op"] = "active",
+                    ["id"] = id,
+                    ["active"] = activeNow
+                });
+                toggle.Content = new TextBlock
+                {
+                    Text = (activeNow ? "Deactivate" : "Activate"),
+                    Foreground = Brushes.White,
+                    FontWeight = FontWeight.SemiBold,
+                    FontSize = 11.0,
+                    TextAlignment = TextAlignment.Center
+                };
+                Host2.Toast(activeNow ? "Portal login activated." : "Portal login deactivated.");
+                await Host2.FillClientRows();
+            }
+
+            internal async Task DeletePortalLogin()
+            {
+                // The typed confirmation text goes to the server with the delete request.
+                await Host2._api.Call("portal", new Dictionary<string, object>
+                {
+                    ["op"] = "delete",
+                    ["id"] = id,
+                    ["confirm"] = (confirm.Text ?? "")
+                });
+                // The popup closes only after the delete call returns.
+                Host2.ClosePop();
+                Host2.Toast("Portal login deleted. The customer record is unchanged.");
+                await Host2.FillClientRows();
+            }
+
+            internal async void OnDeleteClientClick(object? sender, RoutedEventArgs e)
+            {
+                await Host2.Guard(DeleteTask ?? (DeleteTask = DeleteClient));
+            }
+
+            internal async void OnLinkClientClick(object? sender, RoutedEventArgs e)
+            {
+                var opener = new ClientEditorOpener();
+                opener.Owner = this;
+                // A non-number, or an id below 1, keeps the popup open so an id can be entered.
+                if (!int.TryParse(clientId.Text, out opener.ClientId) || opener.ClientId < 1)
+                {
+                    Host2.Toast("Link a client id first.");
+                    return;
+                }
+                Host2.ClosePop();
+                await Host2.Guard(opener.OpenClientEditor2);
+            }
+
+            internal async void OnActivateClientClick(object? sender, RoutedEventArgs e)
+            {
+                await Host2.Guard(ResetTask ?? (ResetTask = ActivateClient));
+            }
+
+            internal async void OnCancelFormClick(object? sender, RoutedEventArgs e)
+            {
+                await Host2.Guard(ActivateTask ?? (ActivateTask = CancelForm));
+            }
+
+            internal async void OnRetryLoadClick(object? sender, RoutedEventArgs e)
+            {
+                await Host2.Guard(CancelTask ?? (CancelTask = RetryLoad));
+            }
+
+            internal async void OnConfirmClientClick(object? sender, RoutedEventArgs e)
+            {
+                await Host2.Guard(RetryTask ?? (RetryTask = ConfirmClient));
+            }
+
+            internal async void OnDeletePortalLoginClick(object? sender, RoutedEventArgs e)
+            {
+                await Host2.Guard(ConfirmTask ?? (ConfirmTask = DeletePortalLogin));
+            }
+        }
+    }
+}

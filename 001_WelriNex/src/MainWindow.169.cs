@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace WelriNex;
+
+public partial class MainWindow : Window
+{
+}

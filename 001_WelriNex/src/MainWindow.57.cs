@@ -1,0 +1,326 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+
+namespace WelriNex;
+
+public partial class MainWindow : Window
+{
+    private void RenderDispatch(JsonElement data)
+    {
+        if (_host == null) return;
+        Mark("dispatch");
+        var jobs = JsonFields.List(data, "jobs");
+        // Jobs with an empty provider all fall into one "Unassigned" group. A cleaner whose
+        // provider text is literally "Unassigned" would merge into that same group.
+        var groups = jobs.GroupBy(j => { var t = JsonFields.S(j, "provider"); return t.Length > 0 ? t : "Unassigned"; })
+                         .OrderBy(g => g.Key == "Unassigned" ? "zzz" : g.Key).ToList(); // unassigned to the end
+        var list = new StackPanel { Spacing = 8 };
+        foreach (var g in groups)
+        {
+            var block = new StackPanel { Spacing = 4 };
+            block.Children.Add(new TextBlock { Text = g.Key + "    ·    " + g.Count() + (g.Count() == 1 ? " stop" : " stops"), FontWeight = FontWeight.Bold, FontSize = 14 });
+            foreach (var j in g)
+            {
+                // Clone gives the row a copy of the job that stays usable after the source JSON
+                // document is gone, because the click handler reads it later.
+                var snap = j.Clone();
+                var row = new Border
+                {
+                    Background = BrushOf("#F8FAFC"), CornerRadius = new CornerRadius(8),
+                    Padding = new Thickness(8, 6),
+                    Cursor = new Cursor(StandardCursorType.Hand),
+                };
+                row.Child = new TextBlock { Text = JsonFields.S(j, "time") + "    " + JsonFields.S(j, "name") + "    " + JsonFields.S(j, "service") + "    " + JsonFields.S(j, "city"), FontSize = 13, TextWrapping = TextWrapping.Wrap };
+                row.PointerPressed += (_, _) => { _detailSnapshot = snap; ShowPage("recur-edit"); PaintRecurEdit(snap, "from-schedule"); };
+                block.Children.Add(row);
+            }
+            list.Children.Add(DeskCard(new Border { Padding = new Thickness(10), Child = block }));
+        }
+        if (!jobs.Any())
+            list.Children.Add(new TextBlock { Text = "No jobs on this day.", Foreground = BrushOf("#64748B") });
+        var day = JsonFields.S(data, "date");                                    // an empty day still has a date to walk from
+        // When the payload has no date, stepping starts from _listDate instead, so the arrows
+        // still move one day either way.
+        var prev = DeskGhost("‹", async () => await ChangeCalendarDate(day.Length > 0 ? day : _listDate, -1, "list"));
+        var next = DeskGhost("›", async () => await ChangeCalendarDate(day.Length > 0 ? day : _listDate, 1, "list"));
+        var tools = ToolRow(
+            prev,
+            new TextBlock { Text = Pretty(day.Length > 0 ? day : _listDate), VerticalAlignment = VerticalAlignment.Center, FontWeight = FontWeight.Bold, MinWidth = 140 },
+            next,
+            DeskBtn("Build routes", "#6D28D9", () => { EnterWorker(_workerPending ? "schedule" : "build"); return Task.CompletedTask; }),
+            DeskGhost("Print", () => Print(jobs, "list")),
+            DeskGhost("Email route", () => EmailShare(jobs, "list")),
+            DeskGhost("Full schedule", () => { EnterWorker("schedule"); return Task.CompletedTask; }));
+        _host.Children.Clear();
+        _host.Children.Add(DeskShell("Dispatch", Pretty(day), tools, new ScrollViewer { Content = list }));
+    }
+
+    private async Task RenderSysmonLive()
+    {
+        if (_host == null) return;
+        // Ownership is claimed and live status is checked only on the first render. Later
+        // refreshes skip both steps.
+        if (!_boardOwned)
+        {
+            // _mine is set only when the server accepts the claim, and is null otherwise.
+            _mine = (await Api.Act("board.matters.on", JsonOf(("page", "sysmon.live"), ("owner", _client), ("scope", "private")))) ? "sysmon.live" : null;
+            var block = LiveStatus.Blocked(await LiveStatus.FetchAll(App.ApiBase));
+            if (block != null)
+            { _host.Children.Clear(); _host.Children.Add(ReportView(block)); return; }
+        }
+        _boardOwned = true;
+        // A tab of -1 means the report is popped out. The page key is passed only in that case.
+        var popped = _reportTab == -1;
+        _host.Children.Clear();
+        _host.Children.Add(ReportView(Document.SystemMonitorLive(), FmtTime(DateTime.Now), _reportTab, popped ? -1 : _reportTab, popped ? "sysmon.live" : ""));
+    }
+
+    /// <summary>
+    /// The Monday that starts the week <paramref name="shift"/> whole weeks away
+    /// from today.
+    /// </summary>
+    private static string BudgetMonday(int shift)
+    {
+        var d = DateTime.Today.AddDays(shift * 7);
+        // Example: a Sunday gives (0+6)%7 = 6 days back, and a Wednesday gives (3+6)%7 = 2, both
+        // landing on that week's Monday.
+        var back = ((int)d.DayOfWeek + 6) % 7;                       // Monday=0 … Sunday=6
+        return d.AddDays(-back).ToString("yyyy-MM-dd");
+    }
+
+    private async Task RenderWeeklyBudget()
+    {
+        if (_host == null) return;
+        string iso; int shift;
+        // Period 0 uses the week the user picked. Any other period uses last week's Monday and
+        // goes back to the first tab.
+        if (_reportPeriod == 0) { iso = _budgetWeek; shift = -1; }
+        else                    { iso = BudgetMonday(-1); shift = -1; _reportTab = 0; }
+        var data = await Api.Data("report.weekly-budget", JsonOf(("week_start", iso)));
+        var dataTabs = JsonFields.List(data, "tabs");
+        var plans = new JsonElement?[dataTabs.Count];
+        // Plans are fetched one at a time, in tab order, so plans[i] always belongs to tabs[i].
+        for (int planIdx = 0; planIdx < dataTabs.Count; planIdx++)
+            plans[planIdx] = await Api.Data("report.weekly-budget", JsonOf(("week_start", JsonFields.S(dataTabs[planIdx], "week_start"))));
+        var popped = _reportTab == -1;
+        _host.Children.Clear();
+        _host.Children.Add(ReportView(this, data, BudgetWeekLabel(_budgetWeek), _reportTab, popped ? -1 : _reportTab,
+            popped ? "weekly-budget" : "",
+            plans,
+            onWeek: async w => { _budgetWeek = w; await RenderWeeklyBudget(); },
+            list: CalendarList.Bind(this, "weekly-budget")));
+    }
+
+    private static string BudgetWeekLabel(string iso)
+    {
+        // The end of the label is the start plus 6 days, so a Monday start runs to the Sunday.
+        // Text that does not parse, including empty text, is shown as given.
+        return DateTime.TryParse(iso, out var d)
+            ? "Week of " + d.ToString("MMM d") + " – " + d.AddDays(6).ToString("MMM d, yyyy")
+            : "Week of " + iso;
+    }
+
+    private static bool IsRecurReport(string slug)
+    {
+        // A null slug counts as empty. Matching ignores case and surrounding spaces.
+        var s = (slug ?? "").Trim().ToLowerInvariant();
+        return s == "recurring-vs-onetime" || s == "recurring" || s == "recutting" || s.Contains("recut");
+    }
+
+    private async Task OpenRecurDesk()
+    {
+        Work.SeriesPurpose = "";
+        await RunRecurClients();
+    }
+
+    /// <summary>
+    /// Paints the finder.
+    /// </summary>
+    private void PaintRecurClients(JsonElement data)
+    {
+        if (_host == null) return;
+        var items = JsonFields.List(data, "clients");
+        var col = new StackPanel { Spacing = 12, Margin = new Thickness(4, 2, 4, 18) };
+
+        var back = ReportLink("‹  All reports", "#6D28D9");
+        back.Click += async (_, _) =>
+        {
+            // The office list starts empty before the report runs again.
+            _office = new List<JsonElement>();
+            await RunOfficeReport(_officeTarget);
+        };
+        col.Children.Add(back);
+        col.Children.Add(new TextBlock { Text = "Recurring jobs", FontSize = 22, FontWeight = FontWeight.Bold, Foreground = BrushOf("#111827") });
+        col.Children.Add(new TextBlock
+        {
+            Text = "Find a recurring client, open the schedule, then cancel, change, or delete the visits you select. Use this when a season changes and several dates have to move together.",
+            FontSize = 13, Foreground = BrushOf("#6B7280"), TextWrapping = TextWrapping.Wrap,
+        });
+        var count = new TextBlock
+        {
+            Text = items.Count + (items.Count == 1 ? " recurring client" : " recurring clients"),
+            FontSize = 12, FontWeight = FontWeight.Bold, Foreground = BrushOf("#5B21B6"),
+        };
+        var find = new TextBox { Watermark = "Find a client, phone, or city", Height = CalSlot, FontSize = 14 };
+        col.Children.Add(find);
+        col.Children.Add(count);
+        var list = new StackPanel { Spacing = 8 };
+        if (items.Count == 0)
+            list.Children.Add(new TextBlock { Text = "No upcoming recurring visits.", FontSize = 14, Foreground = BrushOf("#6B7280"), Margin = new Thickness(0, 12, 0, 0) });
+        foreach (var c in items)
+        {
+            var id = JsonFields.S(c, "client_id");
+            var nm = JsonFields.S(c, "name"); if (nm.Length == 0) nm = "Client " + id;
+            // When FreqLabel returns its placeholder, the row says "Recurring" instead.
+            var fl = FreqLabel(JsonFields.S(c, "frequency")); if (fl == "Select frequency") fl = "Recurring";
+            var also = JsonFields.S(c, "also");
+            var flLine = also.Length > 0 ? fl + "  ·  also " + also : fl;
+            var next = JsonFields.S(c, "next"); var upc = JsonFields.I(c, "upcoming");
+            var service = JsonFields.S(c, "service");
+            var where = string.Join("  ·  ", new[] { JsonFields.S(c, "city"), JsonFields.S(c, "phone") }.Where(s => s.Length > 0));
+            // The search text is built once per client, in lower case, and kept in Tag. Fields are
+            // joined by spaces, so a query can match across two fields.
+            var hay = (nm + " " + JsonFields.S(c, "phone") + " " + JsonFields.S(c, "city") + " " + service + " " + flLine).ToLowerInvariant();
+            var row = new Button
+            {
+                Classes = { "flat" },
+                Background = Brushes.White, BorderBrush = BrushOf("#E9D5FF"), BorderThickness = new Thickness(1.5),
+                CornerRadius = new CornerRadius(16), Padding = new Thickness(14, 12),
+                HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                Cursor = new Cursor(StandardCursorType.Hand), Tag = hay,
+            };
+            var stack = new StackPanel { Spacing = 2 };
+            stack.Children.Add(new TextBlock { Text = nm, FontSize = 15, FontWeight = FontWeight.Bold, Foreground = BrushOf("#111827") });
+            stack.Children.Add(new TextBlock { Text = flLine, FontSize = 13, FontWeight = FontWeight.SemiBold, Foreground = BrushOf("#6D28D9") });
+            stack.Children.Add(new TextBlock
+            {
+                Text = upc + " upcoming" + (next.Length > 0 ? "  ·  next " + Pretty(next) : "") + (service.Length > 0 ? "  ·  " + service : ""),
+                FontSize = 12, Foreground = BrushOf("#374151"), TextWrapping = TextWrapping.Wrap,
+            });
+            stack.Children.Add(new TextBlock { Text = where, FontSize = 12, Foreground = BrushOf("#6B7280"), IsVisible = where.Length > 0 });
+            row.Content = stack;
+            row.Click += async (_, _) => await OpenRecurClient(id);
+            list.Children.Add(row);
+        }
+        find.TextChanged += (_, _) =>
+        {
+            var q = (find.Text ?? "").Trim().ToLowerInvariant();
+            var shown = 0;
+            // Only client buttons are filtered. The empty-list message is a TextBlock and stays as
+            // it is.
+            foreach (var child in list.Children.OfType<Button>())
+            {
+                // An empty query shows every row.
+                var hit = q.Length == 0 || (child.Tag as string ?? "").Contains(q);
+                child.IsVisible = hit;
+                if (hit) shown++;
+            }
+            // Say so when the list has been narrowed to nothing — otherwise a
+            // bad search and a broken list look exactly the same.
+            count.Text = q.Length == 0 ? items.Count + (items.Count == 1 ? " recurring client" : " recurring clients")
+                       : string.Format("{0} of {1} match \"{2}\"", shown, items.Count, find.Text.Trim());
+        };
+        col.Children.Add(list);
+        ShowRecurPage(col);
+    }
+
+    /// <summary>
+    /// Opens one client's upcoming visits with checkboxes.
+    /// </summary>
+    private async Task OpenRecurClient(string clientId)
+    {
+        _recurLastId = clientId;
+        var loading = new StackPanel { Spacing = 8 };
+        loading.Children.Add(new TextBlock { Text = "Loading", FontSize = 20, FontWeight = FontWeight.Bold, Foreground = BrushOf("#111827") });
+        loading.Children.Add(new TextBlock { Text = "Opening this client's recurring schedule.", FontSize = 14, Foreground = BrushOf("#6B7280") });
+        // The loading page stays up until the schedule request returns.
+        ShowRecurPage(new Border { Padding = new Thickness(4, 8), Child = loading });
+        // The request sends the normalized id, while _recurLastId keeps the id exactly as it was
+        // passed in.
+        var data = await Api.Data("report.recur-client", JsonOf(("client_id", Work.NormalizeId(clientId))));
+        PaintRecurSchedule(data);
+    }
+
+    private void PaintRecurSchedule(JsonElement data)
+    {
+        if (_host == null) return;
+        // The client id comes from the response, not from the argument.
+        _recurClientId = JsonFields.S(data, "client_id");
+        var name = JsonFields.S(data, "name"); if (name.Length == 0) name = "This client";
+        var fl = FreqLabel(JsonFields.S(data, "frequency")); if (fl == "Select frequency") fl = "Recurring";
+        var items = JsonFields.List(data, "items");
+        // Selection state starts empty on every paint, so picks from a previous client never carry
+        // over.
+        _recurPicked = new HashSet<string>();
+        _recurBoxes = new List<CheckBox>();
+        var p = new StackPanel { Spacing = 12, Margin = new Thickness(4, 2, 4, 18) };
+
+        var back = ReportLink("‹  Recurring clients", "#6D28D9");
+        back.Click += async (_, _) => await OpenRecurDesk();
+        p.Children.Add(back);
+
+        p.Children.Add(new TextBlock { Text = name, FontSize = 22, FontWeight = FontWeight.Bold, Foreground = BrushOf("#111827"), TextWrapping = TextWrapping.Wrap });
+        // The upcoming count always appears. Empty frequency, phone or city parts are dropped
+        // along with their separators.
+        var meta = string.Join("  ·  ", new[] { fl, JsonFields.S(data, "phone"), JsonFields.S(data, "city"), items.Count + " upcoming" }.Where(s => s.Length > 0));
+        p.Children.Add(new TextBlock { Text = meta, FontSize = 13, Foreground = BrushOf("#6B7280"), TextWrapping = TextWrapping.Wrap });
+        p.Children.Add(new TextBlock { Text = "Check the visits to change. Cancel keeps them on the calendar as Cancelled. Delete removes them. Edit can shift the dates, change the time, or set a price on every checked visit.", FontSize = 13, Foreground = BrushOf("#374151"), TextWrapping = TextWrapping.Wrap });
+        var all = new CheckBox { Content = "Select all upcoming", Foreground = BrushOf("#111827"), FontWeight = FontWeight.SemiBold };
+        // Select-all sets only the boxes that differ. Each box's own handler then updates
+        // _recurPicked, so the set stays in step with the boxes. Unchecking one box leaves "Select
+        // all" checked.
+        all.IsCheckedChanged += (_, _) => { foreach (var b in _recurBoxes) if (b.IsChecked != all.IsChecked) b.IsChecked = all.IsChecked; };
+        p.Children.Add(all);
+        // The note is created hidden and is placed below the action buttons.
+        _recurNote = new TextBlock { Foreground = BrushOf("#9F1239"), TextWrapping = TextWrapping.Wrap, IsVisible = false };
+
+        _recurTools = new WrapPanel { Orientation = Orientation.Horizontal };
+        MakeActionButton("Cancel selected", "#DC2626", "#FFFFFF", CancelVisitsAsync);
+        MakeActionButton("Edit selected", "#7C3AED", "#FFFFFF", EditVisitsAsync);
+        // Delete is offered only to office admins. Cancel and Edit are always shown.
+        if (OfficeAdmin())
+            MakeActionButton("Delete selected", "#FFFFFF", "#BE123C", DeleteVisitsAsync);
+        p.Children.Add(_recurTools);
+        p.Children.Add(_recurNote);
+
+        if (items.Count == 0)
+            p.Children.Add(new TextBlock { Text = "No upcoming visits for this client.", FontSize = 14, Foreground = BrushOf("#6B7280") });
+
+        foreach (var c in items)
+        {
+            var rid = JsonFields.S(c, "id");
+            var dayt = Pretty(JsonFields.S(c, "date"));
+            var st = JsonFields.S(c, "start");
+            // The end time is appended only when present, giving "start–end".
+            var et = JsonFields.S(c, "end"); if (et.Length > 0) st += "–" + et;
+            var price = JsonFields.D(c, "price");
+            // Prices of zero or below are left out, along with any empty parts.
+            var info = string.Join("   ", new[] { st, JsonFields.S(c, "service"), price > 0 ? Money(price) : "", JsonFields.S(c, "status") }.Where(s => s.Length > 0));
+            var box = new CheckBox();
+            box.Content = new StackPanel
+            {
+                Spacing = 1,
+                Children =
+                {
+                    new TextBlock { Text = dayt, FontWeight = FontWeight.Bold, Foreground = BrushOf("#111827") },
+                    new TextBlock { Text = info, FontSize = 12, Foreground = BrushOf("#4B5563"), TextWrapping = TextWrapping.Wrap },
+                },
+            };
+            box.Foreground = BrushOf("#111827");
+            // Because picks are a set, two visits with the same id count once, and unchecking
+            // either one removes that id.
+            box.IsCheckedChanged += (_, _) => { if (box.IsChecked == true) _recurPicked.Add(rid); else _recurPicked.Remove(rid); };
+            _recurBoxes.Add(box);
+            p.Children.Add(new Border { Background = Brushes.White, BorderBrush = BrushOf("#E5E7EB"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(10, 8), Child = box });
+        }
+        ShowRecurPage(p);
+    }
+}

@@ -1,0 +1,585 @@
+using System;
+using System.Collections.Generic;
+using System.Text.Json;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media;
+using MaidCore;
+
+namespace WelriNex;
+
+public partial class MainWindow
+{
+    /// <summary>
+    /// Builds the service list with a Deactivate button per row, followed by a form that adds a
+    /// service. The defaults are 60 minutes and a price of 0.
+    /// </summary>
+    private Control ServiceSettings(JsonElement data)
+    {
+        TextBox serviceName = null;
+        TextBox description = null;
+        TextBox duration = null;
+        TextBox price = null;
+        StackPanel stackPanel = new StackPanel
+        {
+            Spacing = 6.0
+        };
+        foreach (JsonElement item in JsonFields.List(data, "rows"))
+        {
+            // Each loop iteration gets its own copy of the id, so every Deactivate button acts on
+            // its own row.
+            int value = JsonFields.I(item, "id");
+            StackPanel row = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 8.0
+            };
+            row.Children.Add(new TextBlock
+            {
+                Text = JsonFields.S(item, "name") + "   ·   " + JsonFields.I(item, "duration") + " min   ·   " + Money(JsonFields.D(item, "price")),
+                VerticalAlignment = VerticalAlignment.Center,
+                TextWrapping = TextWrapping.Wrap
+            });
+            row.Children.Add(DeskGhost("Deactivate", async delegate
+            {
+                await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.DeactivateService, value.ToString()));
+            }));
+            stackPanel.Children.Add(row);
+            // The description line is added only when it is non-empty, so rows without one take no
+            // extra space.
+            if (JsonFields.S(item, "description").Length > 0)
+            {
+                stackPanel.Children.Add(new TextBlock
+                {
+                    Text = JsonFields.S(item, "description"),
+                    FontSize = 11.0,
+                    Foreground = BrushOf("#64748B")
+                });
+            }
+        }
+
+        serviceName = SetBox("");
+        description = SetBox("");
+        duration = SetBox("60");
+        price = SetBox("0");
+        stackPanel.Children.Add(new TextBlock
+        {
+            Text = "Add a service",
+            FontWeight = FontWeight.Bold,
+            Margin = new Thickness(0.0, 8.0, 0.0, 0.0)
+        });
+        stackPanel.Children.Add(SetLabeled("Name", serviceName));
+        stackPanel.Children.Add(SetLabeled("Description", description));
+        stackPanel.Children.Add(SetLabeled("Default minutes", duration));
+        stackPanel.Children.Add(SetLabeled("Default price", price));
+        stackPanel.Children.Add(DeskBtn("Add service", "#6D28D9", async delegate
+        {
+            await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.AddService, Field(serviceName), Field(description), Field(duration), "0", Field(price)));
+        }));
+        return stackPanel;
+    }
+
+    /// <summary>
+    /// One screen serves both suppliers and team members. The page value picks which add and remove
+    /// actions are sent.
+    /// </summary>
+    private Control NameSettings(JsonElement data, string page)
+    {
+        TextBox box = null;
+        StackPanel stackPanel = new StackPanel
+        {
+            Spacing = 6.0
+        };
+        foreach (JsonElement item in JsonFields.List(data, "rows"))
+        {
+            int value = JsonFields.I(item, "id");
+            StackPanel row = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 8.0
+            };
+            row.Children.Add(new TextBlock
+            {
+                Text = JsonFields.S(item, "name"),
+                VerticalAlignment = VerticalAlignment.Center
+            });
+            row.Children.Add(DeskGhost("Remove", async delegate
+            {
+                // Only the "providers" page uses supplier actions. Any other page value manages
+                // team members.
+                await Host.Save(Guid.NewGuid().ToString(), page == "providers" ? new ClientAction(ClientActionKind.RemoveSupplier, value.ToString()) : new ClientAction(ClientActionKind.RemoveTeamMember, value.ToString()));
+            }));
+            stackPanel.Children.Add(row);
+        }
+
+        box = SetBox("");
+        stackPanel.Children.Add(SetLabeled("New name", box));
+        stackPanel.Children.Add(DeskBtn("Add", "#6D28D9", async delegate
+        {
+            await Host.Save(Guid.NewGuid().ToString(), page == "providers" ? new ClientAction(ClientActionKind.AddSupplier, Field(box)) : new ClientAction(ClientActionKind.AddTeamMember, Field(box), "device", "2", "0"));
+        }));
+        return stackPanel;
+    }
+
+    /// <summary>
+    /// Builds one card per notification item, grouped under the group label and hint. Each card has
+    /// separate email and text switches that save as soon as they change.
+    /// </summary>
+    private Control CommsSettings(JsonElement data)
+    {
+        StackPanel stackPanel = new StackPanel
+        {
+            Spacing = 10.0
+        };
+        foreach (JsonElement item in JsonFields.List(data, "groups"))
+        {
+            stackPanel.Children.Add(new TextBlock
+            {
+                Text = JsonFields.S(item, "label"),
+                FontWeight = FontWeight.Black,
+                Foreground = BrushOf("#4C1D95")
+            });
+            stackPanel.Children.Add(new TextBlock
+            {
+                Text = JsonFields.S(item, "hint"),
+                FontSize = 11.0,
+                Foreground = BrushOf("#64748B"),
+                TextWrapping = TextWrapping.Wrap
+            });
+            foreach (JsonElement i in JsonFields.List(item, "items"))
+            {
+                // The slug is captured per item, so each switch saves against its own
+                // notification.
+                string slug = JsonFields.S(i, "slug");
+                CheckBox emailBox = new CheckBox
+                {
+                    Content = "Email · " + JsonFields.S(i, "email_freq"),
+                    IsChecked = JsonFields.B(i, "email_on")
+                };
+                CheckBox smsBox = new CheckBox
+                {
+                    Content = "Text · " + JsonFields.S(i, "sms_freq"),
+                    IsChecked = JsonFields.B(i, "sms_on")
+                };
+                // Handlers are attached after IsChecked is set in the initializer, so the initial
+                // state does not trigger a save. Only later toggles do.
+                emailBox.IsCheckedChanged += async delegate
+                {
+                    // A null (indeterminate) check state is sent as "off".
+                    await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.SetNotification, slug, "email", emailBox.IsChecked.GetValueOrDefault() ? "on" : "off"));
+                };
+                smsBox.IsCheckedChanged += async delegate
+                {
+                    await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.SetNotification, slug, "sms", smsBox.IsChecked.GetValueOrDefault() ? "on" : "off"));
+                };
+                stackPanel.Children.Add(new Border
+                {
+                    BorderBrush = BrushOf("#E9D5FF"),
+                    BorderThickness = new Thickness(1.0),
+                    Padding = new Thickness(8.0),
+                    CornerRadius = new CornerRadius(8.0),
+                    Child = new StackPanel
+                    {
+                        Spacing = 2.0,
+                        Children =
+                        {
+                            new TextBlock
+                            {
+                                Text = JsonFields.S(i, "title"),
+                                FontWeight = FontWeight.Bold
+                            },
+                            new TextBlock
+                            {
+                                Text = JsonFields.S(i, "blurb"),
+                                FontSize = 11.0,
+                                Foreground = BrushOf("#475569"),
+                                TextWrapping = TextWrapping.Wrap
+                            },
+                            emailBox,
+                            smsBox
+                        }
+                    }
+                });
+            }
+        }
+
+        return stackPanel;
+    }
+
+    /// <summary>
+    /// Builds the saved-message list and an editor. Save, New and Delete all act on whichever row
+    /// was loaded last.
+    /// </summary>
+    private Control MessageSettings(JsonElement data, string page, string slug)
+    {
+        TextBox title = null;
+        TextBox subject = null;
+        TextBox body = null;
+        TextBox slugBox = null;
+        TextBox category = null;
+        CheckBox active = null;
+        int idBox = 0;
+        // True for every channel except "sms", and only then is the Subject field shown. The name
+        // reads the other way round from its value, so check the value before reusing it.
+        bool sms = JsonFields.S(data, "channel") != "sms";
+        StackPanel stackPanel = new StackPanel
+        {
+            Spacing = 8.0
+        };
+        idBox = 0;
+        title = SetBox("");
+        subject = SetBox("");
+        body = SetBox("", multi: true);
+        // A requested slug pre-fills the editor, so a new message starts with it.
+        slugBox = SetBox(slug);
+        category = SetBox("sales");
+        active = new CheckBox
+        {
+            Content = "Active",
+            IsChecked = true
+        };
+
+        // This copies a saved row into the editor. Setting idBox makes the next Save send an
+        // update for that id instead of a new message.
+        void LoadRow(JsonElement row)
+        {
+            idBox = JsonFields.I(row, "id");
+            title.Text = JsonFields.S(row, "title");
+            subject.Text = JsonFields.S(row, "subject");
+            body.Text = JsonFields.S(row, "body");
+            slugBox.Text = JsonFields.S(row, "slug");
+            category.Text = JsonFields.S(row, "category");
+            active.IsChecked = JsonFields.B(row, "active");
+        }
+
+        StackPanel savedList = new StackPanel
+        {
+            Spacing = 4.0
+        };
+        foreach (JsonElement snap in JsonFields.List(data, "rows"))
+        {
+            Button button = new Button
+            {
+                Content = JsonFields.S(snap, "title") + (JsonFields.B(snap, "active") ? "" : " (off)"),
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                Background = JsonFields.B(snap, "focus") ? BrushOf("#EDE9FE") : Brushes.White,
+                BorderBrush = BrushOf("#CBD5E1"),
+                BorderThickness = new Thickness(1.0),
+                HorizontalContentAlignment = HorizontalAlignment.Left
+            };
+            button.Click += delegate
+            {
+                LoadRow(snap);
+            };
+            savedList.Children.Add(button);
+            // A row flagged "focus" always loads. A slug match loads only while nothing is loaded
+            // yet, so the first matching row wins, and a later focus row still overwrites it. An
+            // empty slug never matches.
+            if (JsonFields.B(snap, "focus") || (slug.Length > 0 && string.Equals(JsonFields.S(snap, "slug"), slug, StringComparison.OrdinalIgnoreCase) && idBox == 0))
+            {
+                LoadRow(snap);
+            }
+        }
+
+        stackPanel.Children.Add(new TextBlock
+        {
+            Text = "Saved messages",
+            FontWeight = FontWeight.Bold
+        });
+        stackPanel.Children.Add(savedList);
+        stackPanel.Children.Add(new TextBlock
+        {
+            Text = "Editor",
+            FontWeight = FontWeight.Bold,
+            Margin = new Thickness(0.0, 6.0, 0.0, 0.0)
+        });
+        stackPanel.Children.Add(SetLabeled("Title", title));
+        stackPanel.Children.Add(SetLabeled("Slug", slugBox));
+        stackPanel.Children.Add(SetLabeled("Category", category));
+        if (sms)
+        {
+            stackPanel.Children.Add(SetLabeled("Subject", subject));
+        }
+
+        stackPanel.Children.Add(SetLabeled("Body", body));
+        stackPanel.Children.Add(active);
+        StackPanel buttons = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8.0
+        };
+        buttons.Children.Add(DeskBtn("Save", "#059669", async delegate
+        {
+            // The value is 5 when the page is "sms" and 2 for any other page. It is sent unchanged
+            // in both the save and the update action.
+            int num = ((!(page == "sms")) ? 2 : 5);
+            ClientAction value = new ClientAction(ClientActionKind.SaveMessage, title.Text ?? "", subject.Text ?? "", body.Text ?? "", num.ToString(), active.IsChecked.GetValueOrDefault() ? "true" : "false", "");
+            if (idBox > 0)
+            {
+                // The edit action carries the full SaveMessage action as its last argument. The
+                // body travels only inside that nested action, not as a separate field.
+                await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.UpdateMessage, idBox.ToString(), title.Text ?? "", subject.Text ?? "", num.ToString(), active.IsChecked.GetValueOrDefault() ? "true" : "false", value));
+            }
+            else
+            {
+                // The new-message path passes a null key, where every other action gets a fresh
+                // Guid.
+                await Host.Save(null, value);
+            }
+        }));
+        buttons.Children.Add(DeskGhost("New", async delegate
+        {
+            // New sends ClearMessage and leaves idBox as it is in this closure.
+            await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.ClearMessage));
+        }));
+        buttons.Children.Add(DeskGhost("Delete", async delegate
+        {
+            // With nothing loaded, idBox is 0 and "0" is sent.
+            await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.DeleteMessage, idBox.ToString()));
+        }));
+        stackPanel.Children.Add(buttons);
+        return stackPanel;
+    }
+
+    /// <summary>
+    /// Builds the account list and an editor. Clicking a listed account loads it into the fields.
+    /// </summary>
+    private Control UserSettings(JsonElement data)
+    {
+        TextBox name = null;
+        TextBox email = null;
+        TextBox user = null;
+        TextBox pass = null;
+        ComboBox role = null;
+        CheckBox active = null;
+        List<string> roles = JsonFields.Strings(data, "roles");
+        // With an empty role list, SelectedIndex = 0 below would select nothing, so two roles are
+        // supplied instead.
+        if (roles.Count == 0)
+        {
+            roles = new List<string> { "user", "admin" };
+        }
+
+        StackPanel panel = new StackPanel
+        {
+            Spacing = 6.0
+        };
+        int id = 0;
+        name = SetBox("");
+        email = SetBox("");
+        user = SetBox("");
+        pass = SetBox("");
+        pass.PasswordChar = '•';
+        role = new ComboBox
+        {
+            ItemsSource = roles,
+            SelectedIndex = 0
+        };
+        active = new CheckBox
+        {
+            Content = "Active",
+            IsChecked = true
+        };
+        foreach (JsonElement snap in JsonFields.List(data, "rows"))
+        {
+            Button button = new Button
+            {
+                Content = ((JsonFields.S(snap, "name").Length > 0) ? JsonFields.S(snap, "name") : JsonFields.S(snap, "username")) + "  ·  " + JsonFields.S(snap, "role") + (JsonFields.B(snap, "active") ? "" : "  ·  off"),
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                Background = Brushes.White,
+                BorderBrush = BrushOf("#CBD5E1"),
+                HorizontalContentAlignment = HorizontalAlignment.Left
+            };
+            button.Click += delegate
+            {
+                // The id is shared by the Save and Remove closures below, so both act on the last
+                // row clicked. Before any click it is 0, so Save sends "new" and Remove sends "0".
+                id = JsonFields.I(snap, "id");
+                name.Text = JsonFields.S(snap, "name");
+                // Picking a row leaves the password box as it is, so text already typed there goes
+                // with the next save.
+                email.Text = JsonFields.S(snap, "email");
+                user.Text = JsonFields.S(snap, "username");
+                role.SelectedIndex = AdvertStudio.Find(roles, JsonFields.S(snap, "role"));
+                active.IsChecked = JsonFields.B(snap, "active");
+            };
+            panel.Children.Add(button);
+        }
+
+        panel.Children.Add(SetLabeled("Name", name));
+        panel.Children.Add(SetLabeled("Email", email));
+        panel.Children.Add(SetLabeled("Username", user));
+        panel.Children.Add(SetLabeled("Role", role));
+        panel.Children.Add(SetLabeled("Password (blank keeps the current one)", pass));
+        panel.Children.Add(active);
+        StackPanel stackPanel = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8.0
+        };
+        stackPanel.Children.Add(DeskBtn("Save user", "#059669", async delegate
+        {
+            // bool.ToString gives "True" or "False", and ToLower turns that into "true" or "false"
+            // to match the other actions.
+            ClientAction item = new ClientAction(ClientActionKind.SaveAccount, name.Text ?? "", email.Text ?? "", role.SelectedItem as string ?? "", user.Text ?? "", pass.Text ?? "", active.IsChecked.GetValueOrDefault().ToString().ToLower(), (id > 0) ? id.ToString() : "new");
+            await Host.Save(Guid.NewGuid().ToString(), item);
+        }));
+        stackPanel.Children.Add(DeskGhost("New", async delegate
+        {
+            // Ticks are 100 ns units, so the remainder runs from 0 to 999999 and its cycle repeats
+            // every 0.1 s. For example, 638000000001234567 gives the key "acct:234567".
+            await Host.Save($"acct:{DateTime.UtcNow.Ticks % 1000000}", new ClientAction(ClientActionKind.ClearAccount));
+        }));
+        stackPanel.Children.Add(DeskGhost("Remove", async delegate
+        {
+            await Host.Save($"accx:{DateTime.UtcNow.Ticks % 1000000}", new ClientAction(ClientActionKind.RemoveAccount, id.ToString()));
+        }));
+        panel.Children.Add(stackPanel);
+        return panel;
+    }
+
+    /// <summary>
+    /// Builds one editable card per review link, followed by a form that adds a site.
+    /// </summary>
+    private Control LinkSettings(JsonElement data)
+    {
+        StackPanel stackPanel = new StackPanel
+        {
+            Spacing = 6.0
+        };
+        foreach (JsonElement item in JsonFields.List(data, "rows"))
+        {
+            int id = JsonFields.I(item, "id");
+            TextBox nameBox = SetBox(JsonFields.S(item, "name"));
+            TextBox urlBox = SetBox(JsonFields.S(item, "url"));
+            TextBox icon = SetBox(JsonFields.S(item, "icon_key"));
+            StackPanel card = new StackPanel
+            {
+                Spacing = 4.0
+            };
+            card.Children.Add(new TextBlock
+            {
+                Text = (JsonFields.B(item, "active") ? "On" : "Off") + "  ·  " + JsonFields.S(item, "name"),
+                FontWeight = FontWeight.Bold
+            });
+            card.Children.Add(nameBox);
+            card.Children.Add(urlBox);
+            card.Children.Add(icon);
+            StackPanel buttons = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 6.0
+            };
+            buttons.Children.Add(DeskBtn("Save", "#059669", async delegate
+            {
+                await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.UpdateLink, id.ToString(), nameBox.Text ?? "", urlBox.Text ?? "", icon.Text ?? ""));
+            }));
+            buttons.Children.Add(DeskGhost(JsonFields.B(item, "active") ? "Hide" : "Show", async delegate
+            {
+                // The new visibility is flipped from the "active" value read when this card was
+                // built, not from the current state. Repeated clicks send the same value until the
+                // screen is rebuilt with fresh data.
+                await Host.Save($"visible:{DateTime.UtcNow.Ticks % 1000000}", new ClientAction(ClientActionKind.SetLink, id.ToString(), JsonFields.B(item, "active") ? "false" : "true"));
+            }));
+            buttons.Children.Add(DeskGhost("Delete", async delegate
+            {
+                await Host.Save($"del:{DateTime.UtcNow.Ticks % 1000000}", new ClientAction(ClientActionKind.RemoveLink, id.ToString()));
+            }));
+            card.Children.Add(buttons);
+            stackPanel.Children.Add(new Border
+            {
+                BorderBrush = BrushOf("#E9D5FF"),
+                BorderThickness = new Thickness(1.0),
+                Padding = new Thickness(8.0),
+                CornerRadius = new CornerRadius(8.0),
+                Child = card
+            });
+        }
+
+        TextBox n = SetBox("");
+        TextBox u = SetBox("");
+        stackPanel.Children.Add(new TextBlock
+        {
+            Text = "Add a site",
+            FontWeight = FontWeight.Bold,
+            Margin = new Thickness(0.0, 8.0, 0.0, 0.0)
+        });
+        stackPanel.Children.Add(SetLabeled("Name", n));
+        stackPanel.Children.Add(SetLabeled("URL", u));
+        stackPanel.Children.Add(DeskBtn("Add", "#6D28D9", async delegate
+        {
+            await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.AddLink, Field(n), Field(u), "a,b,c", "pen.svg"));
+        }));
+        return stackPanel;
+    }
+
+    /// <summary>
+    /// A customer lookup, one checkbox per review site (all ticked at first), and a button that
+    /// sends the ticked sites with the customer id.
+    /// </summary>
+    private Control ReviewAskSettings(JsonElement data)
+    {
+        // When "person" is absent this is default(JsonElement), of Undefined kind. The name check
+        // below then decides whether the contact card appears.
+        JsonElement person = (data.TryGetProperty("person", out var value) ? value : default(JsonElement));
+        TextBox client = SetBox("");
+        StackPanel stackPanel = new StackPanel
+        {
+            Spacing = 6.0
+        };
+        stackPanel.Children.Add(SetLabeled("Customer id", client));
+        stackPanel.Children.Add(DeskGhost("Look up", async delegate
+        {
+            await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.FindClient, Field(client)));
+        }));
+        // The contact card shows only when the lookup returned a non-empty name.
+        if (JsonFields.S(person, "name").Length > 0)
+        {
+            stackPanel.Children.Add(new TextBlock
+            {
+                Text = JsonFields.S(person, "name") + "\n" + JsonFields.S(person, "email") + "\n" + JsonFields.S(person, "phone"),
+                TextWrapping = TextWrapping.Wrap
+            });
+        }
+
+        List<(CheckBox, string, string)> picks = new List<(CheckBox, string, string)>();
+        foreach (JsonElement site in JsonFields.List(data, "sites"))
+        {
+            CheckBox checkBox = new CheckBox
+            {
+                Content = JsonFields.S(site, "name"),
+                IsChecked = true
+            };
+            // The name and URL are copied out here, so the payload does not depend on the checkbox
+            // Content.
+            picks.Add((checkBox, JsonFields.S(site, "name"), JsonFields.S(site, "url")));
+            stackPanel.Children.Add(checkBox);
+        }
+
+        stackPanel.Children.Add(DeskBtn("Write the review email", "#6D28D9", async delegate
+        {
+            // The array is sized for every site, but only the ticked ones are written, packed to
+            // the front in list order.
+            string[][] array = new string[picks.Count][];
+            int num = 0;
+            foreach (var (box, siteName, siteUrl) in picks)
+            {
+                if (box.IsChecked == true)
+                {
+                    array[num] = new string[2] { siteName, siteUrl };
+                    num++;
+                }
+            }
+
+            // The slice drops the unwritten tail, so no null entries are serialized. For example,
+            // with three sites and the second unticked, num is 2 and the payload is
+            // {"sites":[["A","urlA"],["C","urlC"]]}. With none ticked it is {"sites":[]}.
+            await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.AskReview, Field(client), JsonSerializer.Serialize(new
+            {
+                sites = array[..num]
+            })));
+        }));
+        return stackPanel;
+    }
+}

@@ -1,0 +1,426 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+
+namespace WelriNex;
+
+public partial class MainWindow : Window
+{
+    // Today header card: greeting + company name, with the overview line under it.
+    Control DashHello(JsonElement data)
+    {
+        var now = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, Zone());
+        // Hours in Zone() local time: before 12 is morning, 12 through 16 is afternoon, and 17
+        // onward is evening.
+        string greeting = now.Hour < 12 ? "Good morning" : (now.Hour < 17 ? "Good afternoon" : "Good evening");
+        string dateLabel = JsonFields.S(data, "date_label");
+        // The local _dashDate is used only when the server sends no label. If both are missing,
+        // the overview line ends with "for ".
+        if (dateLabel.Length == 0 && DateTime.TryParse(_dashDate, out var d))
+            dateLabel = d.ToString("ddd, MMM d, yyyy");
+        var stack = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
+        stack.Children.Add(new TextBlock
+        {
+            Text = greeting + ", ", FontSize = 14, FontWeight = FontWeight.Bold, Foreground = BrushOf("#1F2937")
+        });
+        stack.Children.Add(new TextBlock
+        {
+            Text = _companyName, FontSize = 14, FontWeight = FontWeight.Bold, Foreground = BrushOf("#6D28D9"),
+            TextTrimming = TextTrimming.CharacterEllipsis
+        });
+        _hello = new Border
+        {
+            Background = BrushOf("#F8FAFC"), BorderBrush = BrushOf("#CBD5E1"),
+            BorderThickness = new Thickness(1), Padding = new Thickness(14, 7), CornerRadius = new CornerRadius(16),
+            Margin = new Thickness(0, 2, 0, 0), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
+            Child = new StackPanel
+            {
+                Spacing = 0,
+                Children =
+                {
+                    stack,
+                    new TextBlock
+                    {
+                        Text = "Your executive overview for " + dateLabel, FontSize = 12, FontWeight = FontWeight.SemiBold,
+                        Foreground = BrushOf("#334155")
+                    }
+                }
+            }
+        };
+        // Re-park the minis whenever the header's width changes.
+        _hello.SizeChanged += (_, _) => ParkMinis();
+        return _hello;
+    }
+
+    // ---- the weather host ---------------------------------------------------------------------
+    async Task LoadWeather()
+    {
+        // Elapsed time is truncated to whole milliseconds before it is compared with the
+        // suppression window.
+        if ((long)(DateTime.UtcNow - _wxHelpT).TotalMilliseconds < WxHelpSuppressMs)
+            return;   // the help menu owns the dashboard host
+        JsonElement data;
+        try
+        {
+            var resp = await Http.GetAsync(MvUrl("/weather"));
+            // A 401 sends the user to login and stops here, with no retry and no repaint.
+            if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized) { ToLogin(); return; }
+            data = JsonDocument.Parse(await resp.Content.ReadAsStringAsync()).RootElement;
+            _wxFailures = 0;
+            LastWeatherData = data;
+            Remember("weather", data);
+        }
+        catch
+        {
+            _wxFailures++;
+            // Only when no good reply has been kept. Otherwise the last strip stays on screen
+            // while retries continue.
+            if (LastWeatherData.ValueKind == JsonValueKind.Undefined)
+            {
+                // No good paint yet: collapse to a quiet line (never a card) until a reply lands.
+                Paint(() =>
+                {
+                    if (_wxHost != null)
+                    {
+                        _wxHost.Child = new TextBlock
+                        {
+                            Text = "Weather is unavailable right now.", FontSize = 12,
+                            Foreground = BrushOf("#92400E"), Margin = new Thickness(4, 2, 4, 6)
+                        };
+                        _wxHost.IsVisible = true;
+                    }
+                });
+            }
+            // Backoff after failures: 5 s after the first, 15 s after the second, then 30 s for
+            // every later one. The counter resets only on a good reply. The retry is not awaited,
+            // so this call returns at once.
+            await Task.Delay(_wxFailures switch { 1 => 5000, 2 => 15000, _ => 30000 });
+            _ = LoadWeather();
+            return;
+        }
+        Paint(() =>
+        {
+            var child = WeatherStrip(data);
+            // First paint only: fade the strip in. Refetches swap silently.
+            bool first = _wxHost is { IsVisible: false };
+            child.Opacity = first ? 0 : 1;
+            if (first) child.Transitions = new Avalonia.Animation.Transitions
+                { new Avalonia.Animation.DoubleTransition { Property = Visual.OpacityProperty,
+                    Duration = TimeSpan.FromMilliseconds(WxFadeInMs) } };
+            _wxHost!.Child = child;
+            _wxHost.IsVisible = true;
+            (child as Border)?.Classes.Add("wxcard");
+            if (first)
+            { var c2 = child; Dispatcher.UIThread.Post(() => c2.Opacity = 1, DispatcherPriority.Render); }
+        });
+    }
+
+    async Task ShiftWeather(int delta)
+    {
+        try
+        {
+            var resp = await Http.PostAsync(MvUrl("/weather/shift"),
+                new StringContent(JsonSerializer.Serialize(new { delta }), System.Text.Encoding.UTF8, "application/json"));
+            if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized) { ToLogin(); return; }
+            var data = JsonDocument.Parse(await resp.Content.ReadAsStringAsync()).RootElement;
+            LastWeatherData = data;      // the shifted week becomes the remembered default
+            Remember("weather", data);
+            // A plain swap with no fade. The fade-in belongs only to the first paint in
+            // LoadWeather.
+            Paint(() => PaintWeather(data));
+        }
+        catch { /* the shift chevrons are best-effort; the strip stays as it was */ }
+    }
+
+    void PaintWeather(JsonElement data)
+    {
+        if (_wxHost == null) return;
+        _wxHost.Child = WeatherStrip(data);
+        _wxHost.IsVisible = true;
+    }
+
+    // Up to 7 forecast days, starting at the server's today tile (clamped so a full week shows).
+    List<JsonElement> WeekDays(JsonElement data)
+    {
+        var all = JsonFields.List(data, "days");
+        // Seven days or fewer are returned whole, and today_index is ignored.
+        if (all.Count <= 7) return all;
+        int today = JsonFields.I(data, "today_index");       // the server's tile — never a guess
+        // An index outside the list falls back to the first day, not the nearest one.
+        if (today < 0) today = 0;
+        if (today > all.Count - 1) today = 0;
+        // Start at today's tile but pull back so seven tiles always fill. With 10 days and
+        // today_index 5, 5+7 exceeds 10, so the strip starts at 3 and shows days 3 to 9, with
+        // today as the third tile.
+        int first = today + 7 > all.Count ? Math.Max(0, all.Count - 7) : today;
+        return all.Skip(first).Take(7).ToList();
+    }
+
+    Control WeatherStrip(JsonElement data)
+    {
+        var days = WeekDays(data);
+        string today = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, Zone()).ToString("yyyy-MM-dd");
+
+        // ROW 1 — TODAY (left), WEEK + shift chevrons, the place, the monthly forecast button.
+        var row1 = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*,Auto") };
+        row1.Children.Add(Halo("TODAY", 12, "#0F172A", FontWeight.Black, center: false));
+        var weekRow = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 4,
+            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+        var weekPrev = DashChevron(false, false);
+        weekPrev.Click += async (_, _) =>
+        {
+            // Disabled so repeated clicks can't queue several shifts. It comes back only when a
+            // repaint builds fresh chevrons, so a failed shift leaves it disabled.
+            weekPrev.IsEnabled = false;
+            await Task.Delay(120);
+            await ShiftWeather(-1);
+        };
+        var weekNext = DashChevron(true, false);
+        weekNext.Click += async (_, _) =>
+        {
+            weekNext.IsEnabled = false;
+            await Task.Delay(120);
+            await ShiftWeather(1);
+        };
+        weekRow.Children.Add(weekPrev);
+        weekRow.Children.Add(Halo(WeekLabel(days), 12, "#0F172A", FontWeight.Black));
+        weekRow.Children.Add(weekNext);
+        Grid.SetColumn(weekRow, 1);
+        row1.Children.Add(weekRow);
+        var place = Halo(JsonFields.S(data, "place"), 12, "#0F172A", FontWeight.Bold, center: false);
+        place.Margin = new Thickness(8, 0, 8, 0);
+        Grid.SetColumn(place, 2);
+        row1.Children.Add(place);
+        // MONTHLY FORECAST button — opens/closes the month card.
+        var mdBtn = new Button { Classes = { "solid" }, Content = "Monthly forecast", FontSize = 11, Padding = new Thickness(8, 3) };
+        mdBtn.Click += async (_, _) =>
+        {
+            if (_mdLayer != null) { CloseMonthDetail(); return; }               // toggle off
+            var box = new Border { Background = Brushes.Transparent, Padding = new Thickness(8, 0) };
+            box.Opacity = _mdLayer == null && _wxHost != null ? 0 : 1;
+            if (box.Opacity == 0)
+                box.Transitions = new Avalonia.Animation.Transitions
+                { new Avalonia.Animation.DoubleTransition { Property = Visual.OpacityProperty, Duration = TimeSpan.FromMilliseconds(WxFadeInMs) } };
+            box.Child = MonthCard();
+            _mdBack = BuildMinis(default, "weather", ToggleMonthDetail);
+            var lyr = new Grid { ZIndex = 3400 };
+            lyr.Children.Add(_mdBack);
+            lyr.Children.Add(box);
+            OpenOverlay(lyr);
+            void PinTop() => lyr.Margin = new Thickness(0,
+                Math.Max(8, _mdCardTop - mdBtn.Bounds.Height / 2 - 30), 0, 0);
+            void MeasureTop()
+            {
+                // This makes the later PinTop land on its floor. With a 24-pixel button,
+                // _mdCardTop is 42, and 42 - 12 - 30 = 0 is raised to 8.
+                if (box.Bounds.Width > 0) _mdCardTop = mdBtn.Bounds.Height / 2 + 30;
+                PinTop();
+                _mdDimFrame += 1;
+            }
+            PinTop();
+            Dispatcher.UIThread.Post(MeasureTop, DispatcherPriority.Render);
+            _mdSel = E(data, "md_i");
+            await FetchMonthDetail();
+            // Fade in only if the overlay is still open once the fetch returns. If it was closed
+            // meanwhile, the box stays hidden.
+            if (_mdLayer != null && box.Opacity == 0) box.Opacity = 1;
+            Dispatcher.UIThread.Post(MeasureTop, DispatcherPriority.Render);  // post-content settle
+            RepaintMonthSel();
+        };
+        Grid.SetColumn(mdBtn, 3);
+        row1.Children.Add(mdBtn);
+
+        // ROWS 2-3 — the day tiles, spanning the full width, then the radar tile
+        var rows = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,*,*,*,*,*,*") };
+        rows.Margin = new Thickness(0, 8, 0, 0);
+        // At most seven day tiles. Column 7 of the eight is kept for the radar tile.
+        for (int i = 0; i < days.Count && i < 7; i++)
+        {
+            var dj = days[i];
+            string date = JsonFields.S(dj, "date");
+            // Today is matched as a yyyy-MM-dd string in Zone(), so a tile's date must use that
+            // exact form to get the violet frame.
+            bool isToday = date == today;
+            // True for the second, fourth and sixth tiles (odd indexes). It only alternates the
+            // tile shading.
+            bool even = i % 2 == 1;
+            // If the date doesn't parse, dt stays default, and DayTile then leaves the weekday and
+            // date labels blank.
+            DateTime.TryParse(date, out var dt);
+            var tile = DayTile(dj, dt, isToday, even);
+            var snap = date;
+            tile.PointerPressed += (_, ev) =>
+            {
+                PlayClick("tick.png", 2, sfxName: "MonthTick");
+                // Same tile again closes the open detail.
+                if (snap == _wxSelected && _wxPopupCard != null) { CloseWxPopup(); }
+                else { OpenWxPopup(dj, snap); WxRepaint(); }
+                // Marked handled so the press doesn't also reach the controls underneath.
+                ev.Handled = true;
+            };
+            Grid.SetColumn(tile, i);
+            rows.Children.Add(tile);
+        }
+        var radarCol = RadarTile(data);
+        Grid.SetColumn(radarCol, 7);
+        rows.Children.Add(radarCol);
+
+        var head = new StackPanel { Margin = new Thickness(8, 6, 8, 6) };
+        head.Children.Add(row1);
+        head.Children.Add(rows);
+        // The message shows only when the reply is not ok and carries no days. A not-ok reply that
+        // still has days shows just the tiles.
+        if (!JsonFields.B(data, "ok") && days.Count == 0)
+        {
+            string fertxt = JsonFields.S(data, "error_text");
+            if (fertxt.Length == 0) fertxt = "Weather is unavailable right now.";
+            head.Children.Add(new TextBlock
+            {
+                Text = fertxt, FontSize = 12, Foreground = BrushOf("#92400E"),
+                Margin = new Thickness(0, 6, 0, 0), TextWrapping = TextWrapping.Wrap
+            });
+        }
+        // The card's surface: a plain fill, or the seasonal artwork when there is one.
+        var cardart = new Grid { Background = BrushOf("#E8EEF6") };
+        var season = WxSeason(days);
+        if (season != null)
+            cardart.Background = new ImageBrush
+            {
+                Source = season, Stretch = Stretch.UniformToFill,
+                AlignmentX = AlignmentX.Center, AlignmentY = AlignmentY.Center
+            };
+        cardart.Children.Add(head);
+        var wxBorder = new Border
+            { Background = Brushes.Transparent, BorderBrush = BrushOf("#1E293B"),
+              BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(12),
+              Padding = new Thickness(0), ClipToBounds = true,   // corners INSIDE the chrome
+              Child = cardart, Classes = { "wxcard" } };
+        return wxBorder;
+    }
+
+    // SEASONAL BACKGROUND — Assets/wx/MMa.jpg (days 1-14) or MMb.jpg (from the 15th), keyed by the
+    // middle forecast day's date (falling back to today), decoded once per key and cached.
+    Bitmap? WxSeason(List<JsonElement> days)
+    {
+        var dayT = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, Zone()).DateTime;
+        // The middle tile decides the season. With seven days that is index 3. If its date doesn't
+        // parse, today in Zone() is used.
+        if (days.Count > 0 && DateTime.TryParse(JsonFields.S(days[days.Count / 2], "date"), out var mid))
+            dayT = mid;
+        // Key is the two-digit month plus a or b. For example, March 20 gives "03b" and March 3
+        // gives "03a".
+        string key = dayT.Month.ToString("00") + (dayT.Day >= 15 ? "b" : "a");
+        // A null result is cached too, so a month half with no artwork is looked up only once.
+        if (_wxArt.TryGetValue(key, out var cached)) return cached;
+        Bitmap? art = null;
+        try
+        {
+            var uri = new Uri("avares://WelriNex/Assets/wx/" + key + ".jpg");
+            using var s = Avalonia.Platform.AssetLoader.Open(uri);
+            // Copied into a memory stream rewound to 0 before decoding.
+            var ms = new MemoryStream();
+            s.CopyTo(ms);
+            ms.Position = 0;
+            art = new Bitmap(ms);
+        }
+        catch { art = null; /* no seasonal art for this month/part — the card keeps its plain bg */ }
+        _wxArt[key] = art;
+        return art;
+    }
+
+    // One day tile: weekday (in its own ink) + date at the top, the sky glyph with
+    // high/low + rain % beside it. Today gets the violet frame.
+    Border DayTile(JsonElement d, DateTime dt, bool isToday, bool even)
+    {
+        string dow = DowInk(dt);
+        // Eight-digit colours carry alpha first, so every tile fill is partly transparent over the
+        // card background.
+        IBrush tile = isToday ? Grad("#73F5F3FF", "#66DDD6FE") : Grad(even ? "#66FFFFFF" : "#59F8FAFC", even ? "#55EEF2FF" : "#66FFFFFF");
+        string border = isToday ? "#6D28D9" : "#334155";
+        var house = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+        house.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Stretch;
+        house.Children.Add(new WxGlyph { Kind = SkyKind(d), Width = 70, Height = 70,
+            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center });
+        var tstack = new StackPanel { Spacing = 0, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
+            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new Thickness(2, 0, 2, 0) };
+        tstack.Children.Add(Halo(JsonFields.I(d, "hi") + "°", 15, "#0F172A", FontWeight.Black));
+        tstack.Children.Add(Halo(JsonFields.I(d, "lo") + "°", 12, "#334155", FontWeight.Bold));
+        var rainH = Halo(JsonFields.I(d, "rain") + "%", 11, "#1D4ED8", FontWeight.Black);
+        rainH.Margin = new Thickness(0, -4, 0, 6);
+        tstack.Children.Add(rainH);
+        Grid.SetColumn(tstack, 1);
+        house.Children.Add(tstack);
+
+        string wk = dt == default ? "" : dt.ToString("ddd").ToUpperInvariant();
+        string num = dt == default ? "" : dt.ToString("M/d");
+        var day = Halo(wk, 13, dow, FontWeight.Black);
+        var datecol = new StackPanel { Spacing = 0, Margin = new Thickness(0, 0, 0, 2) };
+        datecol.Children.Add(day);
+        datecol.Children.Add(Halo(num, 10, "#334155", FontWeight.Bold));
+        DockPanel.SetDock(datecol, Dock.Top);
+        var border_d = new Border
+        {
+            Height = 108, Margin = new Thickness(2, 0),
+            Background = tile, BorderBrush = BrushOf(border), BorderThickness = new Thickness(isToday ? 2 : 1.5),
+            CornerRadius = new CornerRadius(12), Padding = new Thickness(3, 1, 3, 2),
+            ClipToBounds = true, Cursor = new Cursor(StandardCursorType.Hand)
+        };
+        var dock = new DockPanel { LastChildFill = true };
+        dock.Children.Add(datecol);
+        dock.Children.Add(house);
+        border_d.Child = dock;
+        // The tooltip prefers the narrative, falls back to the label, and is left off when both
+        // are empty.
+        var tip = JsonFields.S(d, "narrative");
+        if (tip.Length == 0) tip = JsonFields.S(d, "label");
+        if (tip.Length > 0) ToolTip.SetTip(border_d, tip);
+        return border_d;
+    }
+
+    // Long names shorten to the first name plus the last name's initial.
+    static string StaffChip(string name)
+    {
+        var n = name.Trim();
+        // Trimmed names of 8 characters or fewer are kept as they are. A single long word is kept
+        // whole too.
+        if (n.Length <= 8) return n;
+        var parts = n.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length < 2) return n;
+        // "Firstname Lastname" becomes "Firstname L.". Only spaces split the words.
+        return parts[0] + " " + char.ToUpperInvariant(parts[^1][0]) + ".";
+    }
+
+    /// <summary>
+    /// Centred by default. Passing center: false left-aligns the text.
+    /// </summary>
+    static HaloText Halo(string text, double size, string ink, FontWeight weight, bool center = true) =>
+        new HaloText
+        {
+            Text = text, Size = size, Ink = BrushOf(ink), Weight = weight,
+            HorizontalAlignment = center ? Avalonia.Layout.HorizontalAlignment.Center : Avalonia.Layout.HorizontalAlignment.Left,
+            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
+        };
+
+    // Each weekday gets its own ink.
+    static string DowInk(DateTime dt) => dt.DayOfWeek switch
+    {
+        DayOfWeek.Sunday => "#C2410C",
+        DayOfWeek.Monday => "#6D28D9",
+        DayOfWeek.Tuesday => "#0369A1",
+        DayOfWeek.Wednesday => "#047857",
+        DayOfWeek.Thursday => "#BE185D",
+        DayOfWeek.Friday => "#5B21B6",
+        DayOfWeek.Saturday => "#0F766E",
+        _ => "#1E1B4B"
+    };
+}
