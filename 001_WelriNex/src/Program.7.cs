@@ -24,6 +24,8 @@ internal static partial class Program
     // Wake line from a second launch, and a latch so the window is only raised once MainWindow
     // is published — never a handle seen mid-construction.
     static System.Threading.EventWaitHandle? _wake;
+    // Held for the life of the process: one window per user (ClaimThisUser).
+    static Mutex? _one;
     static volatile bool _leave;
     static bool _uiReady, _pendingRaise;
     static readonly object WakeGate = new();

@@ -123,6 +123,16 @@ internal class Program
                 catch
                 {
                 }
+                var work = string.IsNullOrEmpty(dir)
+                    ? Environment.CurrentDirectory
+                    : dir;
+                if (!OperatingSystem.IsWindows())
+                {
+                    // Named events are Windows-only: elsewhere the new
+                    // program is started and left to open by itself.
+                    Launch(dest, work);
+                    return 0;
+                }
                 // Open the new one and stay until its window is actually up.
                 var ready = new EventWaitHandle(
                     false,
@@ -135,9 +145,6 @@ internal class Program
                 catch
                 {
                 }
-                var work = string.IsNullOrEmpty(dir)
-                    ? Environment.CurrentDirectory
-                    : dir;
                 Watch(Launch(dest, work), ready, dest, work);
                 return 0;
             }
