@@ -23,6 +23,9 @@ using Microsoft.Win32;
 
 namespace WelriNex
 {
+    /// <summary>A numbered stop on the dispatch map; Time, when set, widens the pin to show it.</summary>
+    sealed record DispatchPin(double Lat, double Lng, string Num, string Time, string Color);
+
     /// <summary>
     /// Pan-and-zoom street map: a square grid of 256px tiles on a Canvas, shifted by one
     /// TranslateTransform, with route lines, arrows and stop pins drawn on the same Canvas so they
@@ -68,7 +71,7 @@ namespace WelriNex
                 if (_awaitFit || (!_pinned && _fitPts.Count > 0)) Fit(_fitPts);
                 else Reload();
             };
-            var plus = ZoomBtn("+", 1), minus = ZoomBtn("−", -1);
+            var plus = ZoomBtn("+", 1); var minus = ZoomBtn("−", -1);
             var zoom = new StackPanel { Orientation = Orientation.Vertical,
                 HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(0, 10, 10, 0), Spacing = 0, Children = { plus, minus } };

@@ -10,6 +10,20 @@ public partial class MainWindow
 {
     private sealed partial class AppointmentCommands
     {
+        // Delegates built on first use and reused on later clicks.
+        public Action<string>? PickCallback;
+        public Action<string>? ErrorCallback;
+        public Func<Task>? LoadTask;
+
+        // Closes the editor. With save, the visit is stored first and the editor stays open when
+        // that fails, so the caller only goes on after a good save.
+        private async Task<bool> TryCloseAsync(bool save)
+        {
+            if (save && !await SaveAppt(true)) return false;
+            Owner.ClosePop();
+            return true;
+        }
+
         private async Task OnStatusPickedAsync()
         {
             // A selection made in code under statusLock must not be saved back as a user pick.
@@ -20,7 +34,7 @@ public partial class MainWindow
 
             if (((SelectingItemsControl)statusBox).SelectedItem is string { Length: > 0 } selectedItem)
             {
-                await SetStatusAsync(selectedItem);
+                await ChangeStatusAsync(selectedItem);
             }
         }
 
@@ -65,7 +79,7 @@ public partial class MainWindow
             await Owner.Guard(Owner.RenderWorkOrderDesk);
         }
 
-        private async Task OpenBillingAsync()
+        internal async Task OpenBillingAsync()
         {
             if (await TryCloseAsync(true))
             {
@@ -101,7 +115,7 @@ public partial class MainWindow
             await Owner.Guard(opener.OpenEditor4);
         }
 
-        private async Task SendConfirmationGuardedAsync()
+        internal async Task SendConfirmationGuardedAsync()
         {
             // A missing customer in either the editor or the job prompts for a customer instead of
             // sending.
@@ -118,7 +132,7 @@ public partial class MainWindow
             await Owner.Guard(LoadTask ?? (LoadTask = SendConfirmationAsync));
         }
 
-        private async Task OpenCustomerMediaAsync()
+        internal async Task OpenCustomerMediaAsync()
         {
             if (string.IsNullOrWhiteSpace(clientId) || clientId == "0")
             {
@@ -131,25 +145,7 @@ public partial class MainWindow
             Owner.OpenCustomerMedia(doc.RootElement.Clone());
         }
 
-        private async Task ConfirmAppointmentAsync()
-        {
-            if (await TryCloseAsync(true))
-            {
-                await Owner.OpenBillFlow(job, id, clientId, (first.Text + " " + last.Text).Trim(), status, price.Text ?? "", email, JsonFields.S(job, "phone"), NoteCallback ?? (NoteCallback = delegate(string next)
-                {
-                    if (next == "done_only")
-                    {
-                        status = "Completed";
-                        statusLock = true;
-                        ((SelectingItemsControl)statusBox).SelectedItem = "Completed";
-                        statusLock = false;
-                        RebuildStatusButtons();
-                    }
-                }));
-            }
-        }
-
-        private async Task OpenRecurringVisitsAsync()
+        internal async Task OpenRecurringVisitsAsync()
         {
             if (id < 1)
             {
@@ -169,7 +165,7 @@ public partial class MainWindow
             }
         }
 
-        private async Task DeleteAppointmentAsync()
+        internal async Task DeleteAppointmentAsync()
         {
             // An unsaved appointment has nothing on the server to delete, so the editor just
             // closes.
@@ -203,5 +199,26 @@ public partial class MainWindow
         {
             await TryCloseAsync(false);
         }
+
+        // Puts the caret in the open editor's customer search, so a customer can be picked.
+        private Task PickEditCustomer()
+        {
+            customerBox.Focus();
+            return Task.CompletedTask;
+        }
+    }
+
+    // Small shared dialogs and parts of the appointment screens.
+    private static class UI
+    {
+        // Sending needs a customer: offers to pick one, and runs pick when the user agrees.
+        internal static async void ShowNoCustomerDialog(MainWindow owner, Func<Task> pick)
+        {
+            if (await owner.CcConfirm("No customer yet", "This appointment has no customer, so there is no one to send the confirmation to. Pick the customer first.", "Pick customer", "#6D28D9"))
+                await owner.Guard(pick);
+        }
+
+        // An empty screen host (the main area's Grid).
+        internal static Avalonia.Controls.Grid Panel() => new();
     }
 }

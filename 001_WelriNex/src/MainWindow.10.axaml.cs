@@ -13,7 +13,7 @@ public partial class MainWindow : Window
 {
     private async Task ShowNotesRead()
     {
-        await Guard(MarkNotificationsReadThenNotes);
+        await Guard(MarkNotificationsReadThenNotesAsync);
     }
 
     private async Task ShowAccRefund()

@@ -171,7 +171,7 @@ public partial class MainWindow
     {
         rel = (rel ?? "").Trim();
         if (rel.Length == 0) return "";
-        return rel.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? rel : "https://app.example/" + rel.TrimStart('/');
+        return rel.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? rel : MvApi.Base + rel.TrimStart('/');
     }
     /// Round white × close button (top-right, column 1). Click invokes the supplied delegate.
     private static Button CloseMark(Action close)

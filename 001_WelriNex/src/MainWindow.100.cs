@@ -162,5 +162,8 @@ public partial class MainWindow : Window
 		public Border wrap;
 		public MainWindow Owner;
 		public Func<Task> Action;
+
+		// Redraws the week behind the opened editor, on the hit's day.
+		internal Task RunWrapped() => Owner.RenderWeek(0);
 	}
 }

@@ -164,18 +164,18 @@ namespace WelriNex
 
             internal Task MarkCompleted()
             {
-                return Owner.SetApptStatus(AppointmentId, "Completed");
+                return Owner.SetAppointmentStatus(AppointmentId, "Completed");
             }
 
             internal Task MarkCancelled()
             {
-                return Owner.SetApptStatus(AppointmentId, "Cancelled");
+                return Owner.SetAppointmentStatus(AppointmentId, "Cancelled");
             }
 
             internal Task MarkOnHold()
             {
                 // The status sent for on hold is "Hold".
-                return Owner.SetApptStatus(AppointmentId, "Hold");
+                return Owner.SetAppointmentStatus(AppointmentId, "Hold");
             }
 
             internal async Task OpenEditorAsync()
@@ -303,7 +303,7 @@ namespace WelriNex
                 if (saving) return;
                 saving = true;
                 yes.IsEnabled = false;
-                SaveAsync();
+                _ = Reschedule();
             }
         }
     }

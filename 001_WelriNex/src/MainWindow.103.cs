@@ -59,8 +59,8 @@ namespace WelriNex
                     }
                     // The notice offer only comes after the save and the redraw have both
                     // succeeded. If either throws, no notice is offered.
-                    await Owner.OfferNotify(job, AppointmentId, name, oldWhen,
-                        Pretty(date) + " " + start, providerId);
+                    await Owner.AskNotifyForChange(AppointmentId, providerId, name, oldWhen,
+                        Pretty(date) + " " + start, job);
                 }
                 catch (Exception ex)
                 {
@@ -276,10 +276,10 @@ namespace WelriNex
                     commands.AddLink("Edit", "#6D28D9", commands.Edit);
                     commands.AddLink("Print", "#334155", commands.Print);
                     commands.AddLink("PDF", "#B91C1C", commands.ExportPdf);
-                    commands.AddLink("Duplicate", "#075985", commands.Duplicate);
+                    commands.AddLink("Duplicate", "#075985", commands.DuplicateChecklist);
                     if (custom)
                     {
-                        commands.AddLink("Archive", "#BE123C", commands.Archive);
+                        commands.AddLink("Archive", "#BE123C", commands.ArchiveChecklist);
                     }
                     // The info column takes the remaining width and the links column sizes to its
                     // buttons.
@@ -384,12 +384,12 @@ namespace WelriNex
             internal Task Print()
             {
                 // The last argument picks the output: false prints, true produces the PDF.
-                return Filter.Owner.Owner.PrintChecklist(Id5, name, false);
+                return Filter.Owner.Owner.PrintChecklist(Id5, false);
             }
 
             internal Task ExportPdf()
             {
-                return Filter.Owner.Owner.PrintChecklist(Id5, name, true);
+                return Filter.Owner.Owner.PrintChecklist(Id5, true);
             }
         }
     }

@@ -110,7 +110,7 @@ public partial class MainWindow
                 Grid.SetColumn(d.add, 1); row.Children.Add(d.add);
                 card.Child = row;
                 // The whole card takes pointer presses, not only its Add button.
-                card.PointerPressed += d.OnPointerPressed;
+                card.PointerPressed += d.OnItemPointerPressed;
                 libBox.Children.Add(card);
             }
         }
@@ -180,9 +180,9 @@ public partial class MainWindow
         /// </summary>
         internal void OnLibraryFilterChanged(object? sender, TextChangedEventArgs e) => RenderLibrary();
 
-        internal Task PrintChecklistPlain() => host2.PrintChecklist(id, name, false);
+        internal Task PrintChecklistPlain() => host2.PrintChecklist(id, false);
 
-        internal Task PrintChecklistDetailed() => host2.PrintChecklist(id, name, true);
+        internal Task PrintChecklistDetailed() => host2.PrintChecklist(id, true);
 
         internal void OnCloseClicked(object? sender, RoutedEventArgs e) => host2.ClosePop();
     }

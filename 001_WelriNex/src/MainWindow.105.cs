@@ -84,7 +84,7 @@ public partial class MainWindow : Window
             }
 
             string section = newSec.Text?.Trim() ?? "";
-            await AddLibraryItem(section.Length == 0 ? "General" : section, text);
+            await AddItemToSection(text, section.Length == 0 ? "General" : section);
             newItem.Text = "";
         }
 
@@ -95,7 +95,7 @@ public partial class MainWindow : Window
 
         internal async void AddLibraryClick(object sender, RoutedEventArgs e)
         {
-            await host2.Guard(ArchiveAction ??= new Func<Task>(PrintAll));
+            await host2.Guard(ArchiveAction ??= new Func<Task>(PrintChecklistPlain));
         }
 
         internal async Task AddItemToSection(string text, string section)

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
             var section = Filter.Owner.newSec.Text?.Trim() ?? "";
             // An empty section box falls back to the library item's own section.
             if (section.Length == 0) section = sec;
-            await Filter.Owner.AddLibraryItem(section, text);
+            await Filter.Owner.AddItemToSection(text, section);
         }
     }
 
@@ -74,7 +74,7 @@ public partial class MainWindow : Window
             e.Handled = true;
             try
             {
-                await Service2.AddLibraryItem(Group.Title, itemText);
+                await Service2.AddItemToSection(itemText, Group.Title);
             }
             catch (Exception ex)
             {
@@ -212,6 +212,13 @@ public partial class MainWindow : Window
             // The clamp keeps out-of-range input in bounds: 150 fills the whole bar, and -5 leaves
             // it empty.
             barIn.Width = Math.Max(0d, width * Math.Clamp(pct, 0d, 100d) / 100d);
+        }
+
+        // Repaints the tiles. A newer repaint makes this one stale, so it stops drawing.
+        internal async Task RefreshDocuments()
+        {
+            int gen = ++paintGen;
+            await Owner.RenderClientDocs(clientId, msg, grid, () => gen == paintGen);
         }
 
         // Uploads each picked file in turn; a failed file is reported and the rest go on.

@@ -15,6 +15,23 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    // The documents the viewer pages through; the viewer shows the appointment-sourced ones.
+    private List<JsonElement> _docsItems = new();
+    // Secondary text on the viewer's dark backdrop.
+    private const string MutedHex = "#94A3B8";
+
+    // A hex colour at the given opacity (0–1).
+    private static SolidColorBrush BrushRgba(string hex, double alpha) => new(Color.Parse(hex), alpha);
+
+    // Opens the whole file in the system's own viewer, from a fresh temp copy.
+    private async Task OpenWholeDoc(int rowId, string source, string name)
+    {
+        var bytes = DocBytes(await FetchDoc(rowId, source, false));
+        var tmp = Path.Combine(Path.GetTempPath(), "mv-doc-" + Guid.NewGuid().ToString("N") + Path.GetExtension(name));
+        await File.WriteAllBytesAsync(tmp, bytes);
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(tmp) { UseShellExecute = true });
+    }
+
     private void OpenDocsViewer(int apptId)
     {
         ClosePop();
@@ -169,6 +186,6 @@ public partial class MainWindow : Window
 
     private async Task OpenApptGallery(string clientId, int apptId)
     {
-        await OpenClientGallery(clientId, apptId, 0, true, null);
+        await GalleryOpenAsync(apptId, clientId, null, true, 0);
     }
 }

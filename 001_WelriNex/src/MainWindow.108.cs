@@ -7,6 +7,79 @@ namespace WelriNex;
 
 public partial class MainWindow
 {
+    // The glass popups' panel: the child inside padding left, top, right, bottom on a tint; a
+    // shade darker than the #EFEDF2 card it sits on.
+    static readonly IBrush GlassDark = BrushOf("#E4E0EA");
+
+    static Border Glass(double left, double top, double right, double bottom, IBrush tint, Control child, double radius = 22) => new()
+    {
+        Padding = new Thickness(left, top, right, bottom), Background = tint, CornerRadius = new CornerRadius(radius),
+        ClipToBounds = true, Child = child,
+    };
+
+    // Text and shadow of the glass popups.
+    static readonly IBrush GlassInk = BrushOf("#1E1B2E");
+    static readonly IBrush GlassMute = BrushOf("#6B6578");
+    static readonly IEffect GlassShadow = new DropShadowEffect { OffsetX = 0, OffsetY = 12, BlurRadius = 36, Color = Color.FromArgb(70, 0, 0, 0) };
+
+    // The glass popup layer over the whole window, made on first use: a backdrop (PopBg) under a
+    // centred card slot (PopCard). ClosePop hides it.
+    Grid? _glassPop;
+    Grid Popup
+    {
+        get
+        {
+            if (_glassPop != null) return _glassPop;
+            _glassPop = new Grid { IsVisible = false, ZIndex = 500 };
+            _glassPop.Children.Add(new Grid());
+            _glassPop.Children.Add(new Grid { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center });
+            Root.Children.Add(_glassPop);
+            return _glassPop;
+        }
+    }
+    Grid PopBg => (Grid)Popup.Children[0];
+    Grid PopCard => (Grid)Popup.Children[1];
+
+    static TextBlock Lbl(string text, double size, bool bold, IBrush ink) => new()
+    {
+        Text = text, FontSize = size, FontWeight = bold ? FontWeight.Bold : FontWeight.Normal, Foreground = ink,
+    };
+
+    // A secondary (light) glass button.
+    static Button Sec(string text) => new()
+    {
+        Content = text, Background = BrushOf("#F7F5FA"), Foreground = GlassInk, BorderBrush = BrushOf("#D4CEDB"),
+        BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(18, 8),
+        FontWeight = FontWeight.SemiBold,
+    };
+
+    // A titled column: the heading, then the given controls top to bottom.
+    static StackPanel Col(string title, params Control[] items)
+    {
+        var col = new StackPanel { Spacing = 4 };
+        col.Children.Add(Lbl(title, 17, true, GlassInk));
+        foreach (var c in items) col.Children.Add(c);
+        return col;
+    }
+
+    // A small vertical gap between lines.
+    static Control Newline() => new Border { Height = 6 };
+
+    // Controls side by side, centred; their own margins space them.
+    static StackPanel Row(params Control[] items)
+    {
+        var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
+        foreach (var c in items) row.Children.Add(c);
+        return row;
+    }
+
+    // A filled area over the whole layer, its top and bottom corners rounded like the window's.
+    static Border Box(double top, double bottom, IBrush fill) => new()
+    {
+        Background = fill, CornerRadius = new CornerRadius(top, bottom),
+        HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch,
+    };
+
     /// <summary>
     /// Shows the popup and waits until Yes or No is clicked. The returned task completes only
     /// through those two buttons.

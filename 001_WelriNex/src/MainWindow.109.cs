@@ -15,6 +15,9 @@ namespace WelriNex
     {
         private sealed partial class BoardReloadScope
         {
+            public Action act;
+            public FilterBar ChipFilters;
+
             internal async Task ReloadBoard()
             {
                 // The change runs first so that the reset page and the render both see it.
@@ -24,6 +27,12 @@ namespace WelriNex
                 ChipFilters.FilterOwner._clientPage = 1;
                 await ChipFilters.FilterOwner.RenderClientsBoard();
             }
+        }
+
+        // The client board's filter chips share their window through this.
+        private sealed class FilterBar
+        {
+            public MainWindow FilterOwner;
         }
 
         private sealed class StaffChip2
@@ -239,7 +248,7 @@ namespace WelriNex
 
             internal Task OpenMap()
             {
-                return Scope.Window.OpenClientMap(title, Scope.mapQuery);
+                return Scope.Window.OpenAddressAsync(Scope.mapQuery, title);
             }
         }
 

@@ -212,7 +212,9 @@ public partial class MainWindow
 
         var send = new Button { Content = "Send to printer", Classes = { "solid" }, HorizontalAlignment = HorizontalAlignment.Left };
         var statusLine = new TextBlock { FontSize = 12, Foreground = BrushOf("#475569"), TextWrapping = TextWrapping.Wrap };
-        ArmPress(send, OnSendClicked);
+        // PrintContext (94.cs) is this sheet's send handler: workorder_pdf, then print.
+        var print = new PrintContext { window = this, wo = wo, send = send, statusLine = statusLine };
+        ArmPress(send, () => _ = print.OnPrintWorkOrder());
 
         var preview = new StackPanel { Spacing = 0 };
         preview.Children.Add(sheet);
@@ -225,6 +227,6 @@ public partial class MainWindow
         bar.Children.Add(send);
         bar.Children.Add(statusLine);
 
-        ShowSheet(bar, 820, applyModal: true);
+        ShowSheet(bar, 820, chrome: true);
     }
 }

@@ -12,13 +12,16 @@ namespace WelriNex
     {
         private sealed partial class ClientFormScope
         {
+            // Cached click delegates, built on the first click.
+            public Func<Task>? SaveTask, DeleteTask, ResetTask, ActivateTask, CancelTask, RetryTask, ConfirmTask;
+
             /// <summary>
             /// Fires from the Save button. Builds the delegate on the first click and reuses the
             /// cached one on later clicks.
             /// </summary>
             internal async void OnSaveClientClick(object? sender, RoutedEventArgs e)
             {
-                await Host2.Guard(SaveTask ?? (SaveTask = SaveClient));
+                await Host2.Guard(SaveTask ?? (SaveTask = SavePortalProfile));
             }
 
             /// <summary>

@@ -57,14 +57,14 @@ public partial class MainWindow : Window
                 ["last_name"] = last.Text ?? "",
                 ["email"] = email.Text ?? "",
                 ["phone"] = phone.Text ?? "",
-                ["phone_type"] = Selected(phoneType),
+                ["phone_type"] = SelectedTextOrDefault(phoneType, ""),
                 ["address"] = address.Text ?? "",
                 ["city"] = city.Text ?? "",
                 ["state"] = state.Text ?? "",
                 ["zip"] = zip.Text ?? "",
                 ["company"] = company.Text ?? "",
-                ["type"] = Selected(type),
-                ["marketing_source"] = Selected(source),
+                ["type"] = SelectedTextOrDefault(type, ""),
+                ["marketing_source"] = SelectedTextOrDefault(source, ""),
                 ["notes"] = notes.Text ?? "",
                 ["access"] = access.Text ?? "",
                 ["marketing_notes"] = marketNotes.Text ?? "",
@@ -88,7 +88,7 @@ public partial class MainWindow : Window
                 Owner.Toast("No email on file.");
                 return;
             }
-            Owner.ClientCompose(JsonFields.S(Client, "email"), "", "Hi " + JsonFields.S(Client, "first") + ",\n\n");
+            Owner.OpenCompose(JsonFields.S(Client, "email"), "", "Hi " + JsonFields.S(Client, "first") + ",\n\n");
         }
 
         internal async void OnComposeClicked(object sender, RoutedEventArgs e)
@@ -118,7 +118,7 @@ public partial class MainWindow : Window
 
         internal Task OpenMap()
         {
-            return Owner.Owner.OpenClientMap(JsonFields.S(Owner.Client, "name"), Address);
+            return Owner.Owner.OpenAddressAsync(Address, JsonFields.S(Owner.Client, "name"));
         }
     }
 
@@ -143,8 +143,8 @@ public partial class MainWindow : Window
             // of this call.
             await Owner.SaveClientFields(Client, ClientId, new Dictionary<string, object>
             {
-                ["type"] = Selected(type),
-                ["marketing_source"] = Selected(source),
+                ["type"] = SelectedTextOrDefault(type, ""),
+                ["marketing_source"] = SelectedTextOrDefault(source, ""),
                 ["marketing_notes"] = notes.Text ?? "",
             });
             Owner.Toast("Marketing saved.");

@@ -156,6 +156,7 @@ public partial class MainWindow : Window
             j = MainWindow.MakeButton("Email reset link", "#FFFFFF", "#6D28D9", "#C4B5FD", false);
             j.Click += OnResetLinkClicked;
             c.toggle = MainWindow.MakeButton(e ? "Deactivate" : "Reactivate", "#FFFFFF", "#111827", "#E5E7EB", false);
+            c.active = e;
             c.toggle.Click += c.OnToggleActiveClicked;
             k = MainWindow.MakeButton("Remove portal login", "#FFFFFF", "#E11D48", "#FECACA", false);
             k.Click += delegate
@@ -419,6 +420,130 @@ public partial class MainWindow : Window
             i.Add(j);
             e.Content = f;
             Owner.Pop(a.win);
+        }
+    }
+
+    // "Account created" view: the welcome button.
+    private sealed class WelcomeContext
+    {
+        public PortalPanel Portal;
+        public Button welcome;
+
+        internal async void OnSendWelcomeClicked(object a, Avalonia.Interactivity.RoutedEventArgs b)
+        {
+            await Portal.RunButtonActionAsync(welcome, "Send welcome email");
+        }
+    }
+
+    // Details view of an existing portal login.
+    private sealed class DetailsContext
+    {
+        public PortalPanel Portal;
+        public string issued;
+        public TextBox shown;
+        public Button showBtn;
+        public TextBox change;
+        public string url;
+        public Button welcome;
+        public Button toggle;
+        public bool active;
+
+        internal void OnShowPasswordClicked(object a, Avalonia.Interactivity.RoutedEventArgs b)
+        {
+            bool hidden = shown.PasswordChar != '\0';
+            shown.PasswordChar = hidden ? '\0' : '•';
+            showBtn.Content = new TextBlock { Text = hidden ? "Hide password" : "Show password", Foreground = MainWindow.BrushOf("#6D28D9"), FontWeight = FontWeight.ExtraBold, FontSize = 12 };
+        }
+
+        internal async void OnCopyPasswordClicked(object a, Avalonia.Interactivity.RoutedEventArgs b)
+        {
+            if (issued.Length == 0) { Portal.ShowMessage("No password on file to copy.", false); return; }
+            var clip = TopLevel.GetTopLevel(Portal.Owner)?.Clipboard;
+            if (clip != null) await clip.SetTextAsync(issued);
+            Portal.ShowMessage("Password copied.", true);
+        }
+
+        internal void OnOpenPortalClicked(object a, Avalonia.Interactivity.RoutedEventArgs b)
+        {
+            if (url.Length == 0) { Portal.ShowMessage("No portal link on file.", false); return; }
+            MainWindow.OpenBrowser(url);
+        }
+
+        internal async void OnSendWelcomeClicked(object a, Avalonia.Interactivity.RoutedEventArgs b)
+        {
+            // The welcome email carries the saved password, so the one on file is used when none
+            // was typed in this session.
+            if (Portal.Owner._cePortalPass.Length < 8 && issued.Length >= 8) Portal.Owner._cePortalPass = issued;
+            await Portal.RunButtonActionAsync(welcome, "Send welcome email");
+        }
+
+        internal async void OnToggleActiveClicked(object a, Avalonia.Interactivity.RoutedEventArgs b)
+        {
+            try
+            {
+                await Portal.CallApiAsync("set_active", new Dictionary<string, object> { ["email"] = Portal.ResolveEmail(), ["active"] = !active });
+                active = !active;
+                toggle.Content = new TextBlock { Text = active ? "Deactivate" : "Reactivate", Foreground = MainWindow.BrushOf("#111827"), FontWeight = FontWeight.ExtraBold, FontSize = 12 };
+                Portal.ShowMessage(active ? "Portal login reactivated." : "Portal login deactivated.", true);
+            }
+            catch (Exception ex)
+            {
+                Portal.ShowMessage(ex.Message.Length > 0 ? ex.Message : "Could not change the portal login.", false);
+            }
+        }
+
+        internal void OnGenerateClicked(object a, Avalonia.Interactivity.RoutedEventArgs b)
+        {
+            change.Text = MainWindow.GenPw();
+        }
+
+        internal async void OnSavePasswordClicked(object a, Avalonia.Interactivity.RoutedEventArgs b)
+        {
+            string pw = (change.Text ?? "").Trim();
+            if (pw.Length < 8) { Portal.ShowMessage("Password must be at least 8 characters.", false); return; }
+            try
+            {
+                await Portal.CallApiAsync("set_password", new Dictionary<string, object> { ["email"] = Portal.ResolveEmail(), ["password"] = pw });
+                // The saved password is the one the welcome email sends.
+                issued = pw; shown.Text = pw; change.Text = "";
+                Portal.Owner._cePortalPass = pw;
+                Portal.ShowMessage("Password saved.", true);
+            }
+            catch (Exception ex)
+            {
+                Portal.ShowMessage(ex.Message.Length > 0 ? ex.Message : "Could not save the password.", false);
+            }
+        }
+    }
+
+    // The separate "Remove portal login" window.
+    private sealed class RemoveDialogContext
+    {
+        public PortalPanel Portal;
+        public Window win;
+        public Button go;
+
+        internal void OnCancelClicked(object a, Avalonia.Interactivity.RoutedEventArgs b)
+        {
+            win.Close();
+        }
+
+        internal async void OnConfirmRemoveClicked(object a, Avalonia.Interactivity.RoutedEventArgs b)
+        {
+            go.IsEnabled = false;
+            try
+            {
+                await Portal.CallApiAsync("delete", new Dictionary<string, object> { ["email"] = Portal.ResolveEmail() });
+                win.Close();
+                Portal.Owner._cePortalStep = 0;
+                Portal.Owner._cePortalPass = "";
+                await Portal.RefreshAsync();
+            }
+            catch (Exception ex)
+            {
+                go.IsEnabled = true;
+                Portal.ShowMessage(ex.Message.Length > 0 ? ex.Message : "Could not remove the portal login.", false);
+            }
         }
     }
 }

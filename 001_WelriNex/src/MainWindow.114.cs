@@ -174,6 +174,8 @@ public partial class MainWindow : Window
         public StackPanel host;
         public MainWindow Owner;
         public int clientId;
+        // The main property's address, city, state, zip and access, for "Copy from main property".
+        public Func<(string, string, string, string, string)> main;
 
         internal void RenderProperties(List<JsonElement> list)
         {

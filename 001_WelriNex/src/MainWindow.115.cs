@@ -10,6 +10,29 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    // Palette of these dialogs, as hex for BrushOf.
+    private const string Text = "#0F172A", Primary = "#6D28D9", White = "#FFFFFF", Panel2 = "#F8FAFC",
+        Border0 = "#CBD5E1", CardBg = "#FFFFFF", MutedInk = "#64748B";
+
+    // A caption above its input.
+    private static StackPanel Field(string label, Control input) => new()
+    {
+        Spacing = 4,
+        Children = { new TextBlock { Text = label, FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = BrushOf(MutedInk) }, input }
+    };
+
+    // Places a control in a grid column, for inline Children lists.
+    private static Control Wrap(Control c, int col) { Grid.SetColumn(c, col); return c; }
+
+    // A plain dialog button in the palette above; the click handler is optional.
+    private static Button Btn(string text, string bg, string fg, EventHandler<Avalonia.Interactivity.RoutedEventArgs>? click = null)
+    {
+        var b = new Button { Content = text, Background = BrushOf(bg), Foreground = BrushOf(fg), BorderBrush = BrushOf(Border0),
+                             BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 6) };
+        if (click != null) b.Click += click;
+        return b;
+    }
+
     // client property editor (address / access details)
     private void OpenPropDialog(int clientId, int pid, string accessText, string addressText, string cityText,
                                 string stateText, string zipText, string labelText,
@@ -18,14 +41,14 @@ public partial class MainWindow : Window
         // A pid of zero or below means a new property. property_id is only sent when pid is
         // positive (see below), so the server is never given an id it could overwrite.
         bool editing = pid > 0;
-        var address  = new TextBox { Text = addressText, Watermark = "Address *", Background = BrushOf(Card) };
-        var city     = new TextBox { Text = cityText, Watermark = "City", Background = BrushOf(Card) };
-        var state    = new TextBox { Text = stateText, Watermark = "State", Background = BrushOf(Card) };
-        var zip      = new TextBox { Text = zipText, Watermark = "ZIP", Background = BrushOf(Card) };
-        var access   = new TextBox { Text = accessText, Watermark = "Access details - gate code, parking, pet, alarm", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 70, Background = BrushOf(Card) };
+        var address  = new TextBox { Text = addressText, Watermark = "Address *", Background = BrushOf(CardBg) };
+        var city     = new TextBox { Text = cityText, Watermark = "City", Background = BrushOf(CardBg) };
+        var state    = new TextBox { Text = stateText, Watermark = "State", Background = BrushOf(CardBg) };
+        var zip      = new TextBox { Text = zipText, Watermark = "ZIP", Background = BrushOf(CardBg) };
+        var access   = new TextBox { Text = accessText, Watermark = "Access details - gate code, parking, pet, alarm", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 70, Background = BrushOf(CardBg) };
         // A blank incoming label starts as "Primary". The label therefore only goes blank later if
         // the user clears it.
-        var label    = new TextBox { Text = string.IsNullOrWhiteSpace(labelText) ? "Primary" : labelText, Background = BrushOf(Card) };
+        var label    = new TextBox { Text = string.IsNullOrWhiteSpace(labelText) ? "Primary" : labelText, Background = BrushOf(CardBg) };
         var usePrior = new Button { Content = "Use last service address", Foreground = BrushOf("#7C3AED"), HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(8, 3) };
         // With no main callback, this button does nothing. The callback returns address, city,
         // state, zip and access, in that order.
@@ -62,7 +85,7 @@ public partial class MainWindow : Window
             paint(JsonFields.List(r, "properties"));
             Toast(editing ? "Property updated." : "Property added.");
         });
-        var close = new Button { Content = "\u2715", Foreground = BrushOf(Muted), Background = Brushes.Transparent, HorizontalAlignment = HorizontalAlignment.Right, Padding = new Thickness(6, 2) };
+        var close = new Button { Content = "\u2715", Foreground = BrushOf(MutedInk), Background = Brushes.Transparent, HorizontalAlignment = HorizontalAlignment.Right, Padding = new Thickness(6, 2) };
         close.Click += (_, _) => ClosePropDialog();
         var card = new Border { CornerRadius = new CornerRadius(12), Padding = new Thickness(22),
                                 Background = BrushOf(Panel2), BorderBrush = BrushOf(Border0), BorderThickness = new Thickness(1), Width = 560,
@@ -76,24 +99,23 @@ public partial class MainWindow : Window
                                     Field("Access details (gate / alarm / parking / pet)", access),
                                     usePrior,
                                     new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right,
-                                                     Children = { Btn("Cancel", Card, Text, (_, _) => ClosePropDialog()), save } } } } };
-        // This dialog is held in _propDialog, not _pop, so opening it does not replace a popup
-        // held in _pop.
-        _propDialog = new Grid { Background = new SolidColorBrush(Colors.Black, 0.62), Children = { card } };
-        Root.Children.Add(_propDialog);
+                                                     Children = { Btn("Cancel", CardBg, Text, (_, _) => ClosePropDialog()), save } } } } };
+        // This dialog goes on the property-dialog layer, not _pop, so opening it does not replace
+        // a popup held in _pop.
+        ShowPropDialog(card);
     }
 
     // add or remove phone numbers
     private void OpenPhoneDialog(int clientId, IEnumerable<JsonElement> phones)
     {
-        var phone = new TextBox { Watermark = "Phone number", Background = BrushOf(Card) };
+        var phone = new TextBox { Watermark = "Phone number", Background = BrushOf(CardBg) };
         var type = new ComboBox { ItemsSource = PhoneTypes, SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch };
         var save = Btn("Save", Primary, White);
         save.Click += async (_, _) => await Guard(async () => {
             // After a save or delete, the popup closes and the client editor reopens. This
             // dialog's list is built from the phones passed in and is never updated in place.
             await _api.Call("client_phone", new() { ["op"] = "save", ["client_id"] = clientId,
-                ["phone"] = phone.Text ?? "", ["phone_type"] = Selected(type) });
+                ["phone"] = phone.Text ?? "", ["phone_type"] = SelectedTextOrDefault(type, "") });
             Toast("Phone added.");
             ClosePop();
             await OpenClientEditor(clientId, "");
@@ -103,7 +125,7 @@ public partial class MainWindow : Window
         {
             // pid is declared inside the loop, so each Delete button keeps its own phone's id.
             int pid = JsonFields.I(p, "id");
-            var del = Btn("Delete", Card, Text);
+            var del = Btn("Delete", CardBg, Text);
             del.Click += async (_, _) => await Guard(async () => {
                 // client_id is sent with phone_id so the server is given both ids for the removal.
                 await _api.Call("client_phone", new() { ["op"] = "delete", ["client_id"] = clientId, ["phone_id"] = pid });
@@ -122,9 +144,8 @@ public partial class MainWindow : Window
                                     list,
                                     phone, type,
                                     new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right,
-                                                     Children = { Btn("Cancel", Card, Text, (_, _) => ClosePop()), save } } } } };
-        _pop = new Grid { Background = new SolidColorBrush(Colors.Black, 0.55), Children = { card } };
-        Root.Children.Add(_pop);
+                                                     Children = { Btn("Cancel", CardBg, Text, (_, _) => ClosePop()), save } } } } };
+        ShowSheet(card, card.Width, false);
     }
 
     // review request: open, copy or e-mail the review link
@@ -137,7 +158,7 @@ public partial class MainWindow : Window
                    + (JsonFields.S(client,"first_big") == "1" ? "an initial clean and recurring work" : "mostly recurring service");
         var openSnap = new Button { Content = "Open review page", Foreground = BrushOf(Primary), HorizontalAlignment = HorizontalAlignment.Left };
         openSnap.Click += (_, _) => OpenBrowser(snap);
-        var copy = Btn("Copy summary", Card, Primary);
+        var copy = Btn("Copy summary", CardBg, Primary);
         copy.Click += async (_, _) => {
             // There may be no top level or clipboard, in which case nothing is set.
             var clip = TopLevel.GetTopLevel(this)?.Clipboard;
@@ -149,7 +170,7 @@ public partial class MainWindow : Window
             // The only test is for an '@'. A blank or missing address stops here with a toast.
             if (!JsonFields.S(client,"email").Contains('@')) { Toast("No email on file."); return; }
             // The same summary text goes into the e-mail body, signed with the company name.
-            ClientCompose(JsonFields.S(client,"email"), "A quick favor?", $"Hi {JsonFields.S(client,"first")},\n\nIf you have a moment, a short review would mean a lot:\n{snap}\n\nThank you,\n{_companyName}");
+            OpenCompose(JsonFields.S(client,"email"), "A quick favor?", $"Hi {JsonFields.S(client,"first")},\n\nIf you have a moment, a short review would mean a lot:\n{snap}\n\nThank you,\n{_companyName}");
         };
         var card = new Border { CornerRadius = new CornerRadius(12), Padding = new Thickness(22),
                                 Background = BrushOf(Panel2), BorderBrush = BrushOf(Border0), BorderThickness = new Thickness(1), Width = 540,
@@ -157,27 +178,26 @@ public partial class MainWindow : Window
                                     new TextBlock { Text = "Request a review", FontSize = 16, FontWeight = FontWeight.SemiBold, Foreground = BrushOf(Text) },
                                     openSnap, copy, email,
                                     new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
-                                                     Children = { Btn("Cancel", Card, Text, (_, _) => ClosePop()) } } } } };
-        _pop = new Grid { Background = new SolidColorBrush(Colors.Black, 0.55), Children = { card } };
-        Root.Children.Add(_pop);
+                                                     Children = { Btn("Cancel", CardBg, Text, (_, _) => ClosePop()) } } } } };
+        ShowSheet(card, card.Width, false);
     }
 
     // new customer
     private void OpenNewCustomerDialog()
     {
-        var first = new TextBox { Watermark = "First name", Background = BrushOf(Card) };
-        var last = new TextBox { Watermark = "Last name", Background = BrushOf(Card) };
-        var email = new TextBox { Watermark = "Email", Background = BrushOf(Card) };
-        var phone = new TextBox { Watermark = "Phone", Background = BrushOf(Card) };
+        var first = new TextBox { Watermark = "First name", Background = BrushOf(CardBg) };
+        var last = new TextBox { Watermark = "Last name", Background = BrushOf(CardBg) };
+        var email = new TextBox { Watermark = "Email", Background = BrushOf(CardBg) };
+        var phone = new TextBox { Watermark = "Phone", Background = BrushOf(CardBg) };
         var phoneType = new ComboBox { ItemsSource = PhoneTypes, SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch };
-        var address = new TextBox { Watermark = "Service address", Background = BrushOf(Card) };
-        var city = new TextBox { Watermark = "City", Background = BrushOf(Card) };
-        var state = new TextBox { Watermark = "State", Background = BrushOf(Card) };
-        var zip = new TextBox { Watermark = "ZIP", Background = BrushOf(Card) };
+        var address = new TextBox { Watermark = "Service address", Background = BrushOf(CardBg) };
+        var city = new TextBox { Watermark = "City", Background = BrushOf(CardBg) };
+        var state = new TextBox { Watermark = "State", Background = BrushOf(CardBg) };
+        var zip = new TextBox { Watermark = "ZIP", Background = BrushOf(CardBg) };
         // Client type defaults to the second entry of ClientTypes. The other lists default to
         // their first entry.
-        var type = new ComboBox { ItemsSource = ClientTypes, SelectedIndex = 1, HorizontalAlignment = HorizontalAlignment.Stretch };
-        var source = new ComboBox { ItemsSource = SourceList, SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch };
+        var type = new ComboBox { ItemsSource = _clientTypes, SelectedIndex = 1, HorizontalAlignment = HorizontalAlignment.Stretch };
+        var source = new ComboBox { ItemsSource = _clientSources, SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch };
         // optional per-customer key procedure - overrides the company default on this customer's
         // cleanings (blank = use the default)
         var pickup = new CheckBox { Content = "Keys: will pick up this visit", Foreground = BrushOf(Text) };
@@ -190,9 +210,9 @@ public partial class MainWindow : Window
             // call.
             var r = await _api.Call("client_save", new() {
                 ["first_name"] = first.Text ?? "", ["last_name"] = last.Text ?? "", ["email"] = email.Text ?? "",
-                ["phone"] = phone.Text ?? "", ["phone_type"] = Selected(phoneType),
+                ["phone"] = phone.Text ?? "", ["phone_type"] = SelectedTextOrDefault(phoneType, ""),
                 ["address"] = address.Text ?? "", ["city"] = city.Text ?? "", ["state"] = state.Text ?? "", ["zip"] = zip.Text ?? "",
-                ["type"] = Selected(type), ["marketing_source"] = Selected(source),
+                ["type"] = SelectedTextOrDefault(type, ""), ["marketing_source"] = SelectedTextOrDefault(source, ""),
                 ["pickup_keys"] = pickup.IsChecked == true, ["return_keys"] = ret.IsChecked == true, ["bring_keys"] = bring.IsChecked == true,
                 ["notify_email"] = true, ["notify_sms"] = true });
             // The popup closes before the list refresh, so the new row shows with no overlay on
@@ -212,13 +232,12 @@ public partial class MainWindow : Window
                                     Field("Email", email), Field("Phone", phone), Field("Phone type", phoneType), Field("Service address", address),
                                     new Grid { ColumnDefinitions = new ColumnDefinitions("2*,1*,1*"), ColumnSpacing = 8,
                                                Children = { Wrap(city,0), Wrap(state,1), Wrap(zip,2) } },
-                                    new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 10, Children = { Field("Type", type), Field("Source", source) } },
-                                    new TextBlock { Text = "Key procedure for this customer (optional - overrides the company default)", FontSize = 12, Foreground = BrushOf(Muted) },
+                                    new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 10, Children = { Field("Type", type), Wrap(Field("Source", source), 1) } },
+                                    new TextBlock { Text = "Key procedure for this customer (optional - overrides the company default)", FontSize = 12, Foreground = BrushOf(MutedInk) },
                                     pickup, ret, bring,
                                     new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right,
-                                                     Children = { Btn("Cancel", Card, Text, (_, _) => ClosePop()), save } } } } };
-        _pop = new Grid { Background = new SolidColorBrush(Colors.Black, 0.55), Children = { card } };
-        Root.Children.Add(_pop);
+                                                     Children = { Btn("Cancel", CardBg, Text, (_, _) => ClosePop()), save } } } } };
+        ShowSheet(card, card.Width, false);
     }
 
     // record table: purple header cells, then one grid line per record

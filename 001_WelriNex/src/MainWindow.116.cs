@@ -15,8 +15,19 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    // The customer whose invoice rows are built, shared by every row.
+    private sealed class ClientInvoicesScope
+    {
+        public MainWindow Owner;
+        public int clientId;
+    }
+
     private sealed partial class CellRowBuilder
     {
+        public ClientInvoicesScope HeaderBuilder;
+        // The invoice this row opens.
+        public int openId;
+
         internal async void HandleInvoiceBackPressed(object sender, PointerPressedEventArgs e)
         {
             // A press that starts on a nested Button is left unhandled so that button still gets

@@ -18,6 +18,13 @@ public partial class MainWindow : Window
 {
 private sealed partial class AvailabilitySaver
 {
+public MainWindow Owner = null!;
+public int id;
+public string name = "";
+public HashSet<string> picked = new();
+public Dictionary<string, string> off = new();
+public ComboBox reason = null!;
+public TextBox note = null!;
 internal async Task MarkOffAsync()
 {
 // An empty selection is rejected before any call is made.
@@ -34,6 +41,33 @@ await Owner._api.Call("staff", new Dictionary<string, object?> { ["op"] = "avail
 Owner.ClosePop();
 await Owner.OpenStaffAvailability(id, name);
 }
+}
+// Five weeks from today as day buttons: red days are already off, green are free. Picked days
+// are marked off (with a reason) or free again in one call.
+private async Task OpenStaffAvailability(int id, string name)
+{
+var from = DateTime.Today;
+var data = await _api.Call("staff", new Dictionary<string, object?> { ["op"] = "schedule", ["id"] = id, ["from"] = from.ToString("yyyy-MM-dd"), ["to"] = from.AddDays(34).ToString("yyyy-MM-dd") });
+var saver = new AvailabilitySaver { Owner = this, id = id, name = name };
+foreach (var o in JsonFields.List(data, "time_off"))
+if (DateTime.TryParse(JsonFields.S(o, "date"), out var d)) saver.off[d.ToString("yyyy-MM-dd")] = JsonFields.S(o, "reason_type");
+var days = new Avalonia.Controls.Primitives.UniformGrid { Columns = 7 };
+for (int i = 0; i < 35; i++)
+{
+var d = from.AddDays(i);
+var cell = new DayCell { Owner = saver, day = d.ToString("yyyy-MM-dd") };
+cell.dayButton = new Button { Content = d.ToString("ddd d MMM"), FontSize = 11, Margin = new Thickness(2), HorizontalAlignment = HorizontalAlignment.Stretch, BorderThickness = new Thickness(2), Background = BrushOf(saver.off.ContainsKey(cell.day) ? "#FEE2E2" : "#ECFDF5"), BorderBrush = BrushOf(saver.off.ContainsKey(cell.day) ? "#FCA5A5" : "#6EE7B7") };
+cell.dayButton.Click += cell.OnDayClicked;
+days.Children.Add(cell.dayButton);
+}
+saver.reason = new ComboBox { ItemsSource = new[] { "personal", "vacation", "sick", "other" }, SelectedIndex = 0, Width = 160 };
+saver.note = new TextBox { Watermark = "Note (optional)", Width = 260 };
+var body = new StackPanel { Spacing = 10 };
+body.Children.Add(new TextBlock { Text = "Click the days, then mark them off or available.", FontSize = 13, Foreground = BrushOf("#475569"), TextWrapping = TextWrapping.Wrap });
+body.Children.Add(days);
+body.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { saver.reason, saver.note } });
+body.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { DeskBtn("Mark off", "#BE123C", saver.MarkOffAsync), DeskBtn("Mark available", "#047857", saver.MarkFreeAsync) } });
+ShowCard("Availability — " + name, body, 640);
 }
 private sealed class DayCell
 {
@@ -186,7 +220,7 @@ await Owner.Guard(OpenLeadAsync);
 }
 internal Task OpenLeadAsync()
 {
-return Owner.OpenColdLead(id);
+return Owner.OpenColdCall(id);
 }
 }
 private sealed class ColdLeadOpenSwallowHandler
@@ -201,7 +235,7 @@ await Owner.Guard(OpenLeadAsync);
 }
 internal Task OpenLeadAsync()
 {
-return Owner.OpenColdLead(id);
+return Owner.OpenColdCall(id);
 }
 }
 private sealed class CcSessionReleaseHandler
@@ -223,7 +257,7 @@ Owner._ccOpen = null;
 }
 if (session.Live)
 {
-Owner.ReleaseCold(session.Id);
+_ = Owner.ReleaseColdCall(session.Id);
 }
 }
 }
@@ -248,7 +282,7 @@ await Owner.Guard(SaveColdNoteAsync);
 }
 internal Task SaveColdNoteAsync()
 {
-return Owner.SaveColdNote();
+return Owner.SaveColdCallNote();
 }
 internal void OnArmChanged(object? sender, SelectionChangedEventArgs e)
 {

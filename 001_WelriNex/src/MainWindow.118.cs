@@ -20,6 +20,30 @@ public partial class MainWindow : Window
 {
     private sealed partial class BoardState
     {
+        public MainWindow Owner;
+        public int token;
+        public string day;
+        public List<JsonElement> jobs;
+        public List<JsonElement> cleaners;
+        public Border prog;
+        public Border progFill;
+        public TextBlock progLbl;
+        public WrapPanel chips;
+        public StackPanel jobsHost;
+        public StackPanel legs;
+        public DispatchMap map;
+        public ComboBox depart;
+        public WrapPanel bar;
+        public CalendarDatePicker picked;
+        public bool dateLock;
+
+        // The strip is 280 wide (set by the builder), so 40 percent fills 112.
+        internal void SetProgress(bool on, int pct, string label)
+        {
+            prog.IsVisible = on; progLbl.IsVisible = on; progLbl.Text = label;
+            progFill.Width = Math.Max(0, prog.Width * Math.Clamp(pct, 0, 100) / 100.0);
+        }
+
         // Depart change — rebuild an open map with the new clock, like clicking Map again.
         internal async void OnDepartChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -35,14 +59,14 @@ public partial class MainWindow : Window
             bar.Children.Add(c);
         }
 
-        internal async Task ShiftDayBackAsync() { Owner._listDate = Shift(day, -1); await Owner.RenderDispatchBoard(); }
+        internal async Task ShiftDayBackAsync() { Owner._listDate = Shift(day, -1); await Owner.RenderDispatch(); }
 
         // Walk the board from the displayed day.
         internal async void OnDatePicked(object sender, SelectionChangedEventArgs e) { if (!dateLock && picked.SelectedDate is DateTime d) { string ds = d.ToString("yyyy-MM-dd"); if (ds != day) { dateLock = true; Owner._listDate = ds; await Owner.Guard(RenderBoard); } } }
 
-        internal Task RenderBoard() => Owner.RenderDispatchBoard();
+        internal Task RenderBoard() => Owner.RenderDispatch();
 
-        internal async Task ShiftDayForwardAsync() { Owner._listDate = Shift(day, 1); await Owner.RenderDispatchBoard(); }
+        internal async Task ShiftDayForwardAsync() { Owner._listDate = Shift(day, 1); await Owner.RenderDispatch(); }
 
         internal Task PrintRoute()
         {
@@ -67,7 +91,7 @@ public partial class MainWindow : Window
                 // An empty hash never triggers a rebuild. The token is checked again because the
                 // board may have been left while the call was awaiting.
                 if (h.Length > 0 && h != Owner._dspHash && Owner._dspWatchToken == Owner._navToken)
-                    await Owner.RenderDispatchBoard();
+                    await Owner.RenderDispatch();
             }
             catch { /* quiet, retry next beat */ }
         }
@@ -99,7 +123,7 @@ public partial class MainWindow : Window
                 if (ordered.Count >= 2)
                 {
                     SetProgress(true, 40, "Routing 1 of 1…");
-                    var shortest = await DspOsrm(ordered);
+                    var shortest = await Owner.FetchDspOsrm(ordered);
                     path = shortest.Path; miles = shortest.Miles; driveMin = shortest.DriveMin;
                     leg = shortest.Legs; navSteps = shortest.Steps;
                     // An empty path is treated like a routing failure, so the catch below draws

@@ -156,7 +156,6 @@ namespace WelriNex
                 statusHost.Children.Clear();
                 for (int k = 0; k < statuses.Length; k++)
                 {
-                    var handler = new KeyedActionHandler { owner = this };
                     var (key, label, detail, onBrush) = statuses[k];
                     // Status keys match case-insensitively, so "Done" and "done" light the same
                     // segment.
@@ -178,8 +177,7 @@ namespace WelriNex
                             HorizontalAlignment = HorizontalAlignment.Center },
                     };
                     ToolTip.SetTip(seg, detail);
-                    handler.key = key;
-                    seg.Click += handler.OnActionClicked;
+                    seg.Click += StatusClick(key);
                     // Each segment goes in column k, so statusHost is expected to have one column
                     // per status.
                     Grid.SetColumn(seg, k);

@@ -164,7 +164,7 @@ public partial class MainWindow : Window
             // catalog is loaded only while it is empty.
             locked = "";
             if (owner.Owner._serviceCatalog.Count == 0)
-                await owner.Owner.WarmServices();
+                await owner.Owner.LoadServiceCatalog();
             RebuildSuggestions();
         }
 

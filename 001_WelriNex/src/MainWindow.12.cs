@@ -17,31 +17,6 @@ public partial class MainWindow : Window
     private string _booksRegister = "bank";  // bank | card
     private string _booksFlash = "";    // last result note
 
-    private sealed partial class BankPageState
-    {
-        public MainWindow Owner = null!;
-        public List<JsonElement> accounts = new();
-        public WrapPanel tools = null!;
-        public TextBox fromBox = null!;
-        public TextBox toBox = null!;
-        public TextBox q = null!;
-        public int pageNo;
-        public TextBox date = null!;
-        public TextBox descBox = null!;
-        public TextBox amtBox = null!;
-        public ComboBox addCat = null!;
-        public ComboBox addCls = null!;
-    }
-
-    private sealed partial class BookRowState
-    {
-        public BankPageState Owner = null!;
-        public JsonElement snap;
-        public string payee = "";
-        public ComboBox cat = null!;
-        public ComboBox cls = null!;
-    }
-
     private void PaintBank(StackPanel page, JsonElement data,
         List<JsonElement> accounts, List<JsonElement> classes)
     {
@@ -279,7 +254,7 @@ public partial class MainWindow : Window
             row.cls = BookClass(classes, JsonFields.I(row.snap, "class_id"));
             Grid.SetColumn(row.cls, 4);
             line.Children.Add(row.cls);
-            Button save = BooksBarBtn("Save", "s", row.RunSplitAsync);
+            Button save = BooksBarBtn("Save", "s", row.CategorizeAsync);
             Grid.SetColumn(save, 5);
             line.Children.Add(save);
             page.Children.Add(new Border { Background = BrushOf(alt ? "#E5F5DF" : "#FFFFFF"),

@@ -209,7 +209,6 @@ public partial class MainWindow
 
         internal void AddTaskMenuItem(string label, Func<Task> act)
         {
-            TaskMenuItemHandler handler = new() { owner = this, act = act };
             Button button = new()
             {
                 Background = Brushes.Transparent,
@@ -219,8 +218,14 @@ public partial class MainWindow
                 Content = new TextBlock { Text = label, FontSize = 12, Foreground = BrushOf("#111827") },
                 Cursor = new Cursor(StandardCursorType.Hand),
             };
-            button.Click += handler.OnRunClicked;
+            button.Click += TaskClick(act);
             ((StackPanel)(taskMenu.Child ??= new StackPanel())).Children.Add(button);
+        }
+
+        // Saves the visit; with print it stays open and prints the work order of the saved visit.
+        internal async Task SubmitAsync(bool print)
+        {
+            if (await SaveAppt(print) && print) await PrintAppt(true);
         }
 
         internal Task SaveAndPrintAsync()
@@ -319,13 +324,11 @@ public partial class MainWindow
             freqWrap.Children.Clear();
             foreach ((string key, string label) in new[] { ("weekly", "Every Week"), ("every2weeks", "Every 2 Weeks"), ("every4weeks", "Every 4 Weeks"), ("monthly", "Every Month") })
             {
-                FrequencyChipHandler handler = new() { owner = this };
                 // Only the chip whose key equals freq is shown as selected. An unknown freq
                 // selects none.
                 bool selected = freq == key;
                 Button chip = Chip(label, selected);
-                handler.Frequency = key;
-                chip.Click += handler.OnFrequencyClicked;
+                chip.Click += FrequencyClick(key);
                 freqWrap.Children.Add(chip);
             }
         }
@@ -412,7 +415,7 @@ public partial class MainWindow
                 Owner.Toast("Pick or add the customer first, then add a service address.");
                 return;
             }
-            await LoadCustomerAsync(customerId);
+            await AddAddressAsync(customerId);
         }
     }
 }

@@ -98,7 +98,7 @@ public partial class MainWindow : Window
         }
 
         // Loads the client's properties and applies them on the UI thread.
-        async Task LoadPropertiesAsync(string cid)
+        internal async Task LoadPropertiesAsync(string cid)
         {
             try
             {
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         }
 
         // Loads the service catalog and, for an existing appointment, its full record.
-        async Task LoadMetaAsync()
+        internal async Task LoadMetaAsync()
         {
             try
             {

@@ -124,12 +124,12 @@ public partial class MainWindow : Window
             {
                 error.IsVisible = false;
                 // Notes are passed only when printing; sending passes null.
-                await Owner.PrintApptPdf(id, print, print ? (notes.Text ?? "") : null);
+                await Owner.PrintApptPdf(id, print ? (notes.Text ?? "") : null, print);
             }
             catch (Exception e) { error.Text = e.Message; error.IsVisible = true; }
         }
 
-        EventHandler<RoutedEventArgs> StatusClick(string key) => async (_, _) => await SetStatusAsync(key);
+        EventHandler<RoutedEventArgs> StatusClick(string key) => async (_, _) => await ChangeStatusAsync(key);
 
         EventHandler<RoutedEventArgs> TaskClick(Func<Task> act) => async (_, _) =>
         {
@@ -211,7 +211,7 @@ public partial class MainWindow : Window
                 hits.Children.Clear();
                 hitScroll.IsVisible = false;
                 error.IsVisible = false;
-                if (clientId.Length > 0) DeleteAddressAsync(clientId);
+                if (clientId.Length > 0) _ = LoadPropertiesAsync(clientId);
             }
 
             var nfNew = entry(Lang.Say("First name"), out _);
@@ -292,5 +292,60 @@ public partial class MainWindow : Window
             };
             return fieldRow(Lang.Say("Find client"), find, col(btnAdd, hitScroll, addPanel));
         }
+
+        // A small caption with its input below; the box comes back through out as well.
+        static (TextBlock, TextBox) entry(string label, out TextBox box)
+        {
+            box = new TextBox { Classes = { "input" } };
+            return (new TextBlock { Text = label, FontSize = 11, FontWeight = FontWeight.SemiBold, Foreground = BrushOf("#64748B") }, box);
+        }
+
+        // Two captioned inputs side by side.
+        static Grid row((TextBlock, TextBox) a, (TextBlock, TextBox) b)
+        {
+            var g = new Grid { ColumnDefinitions = new ColumnDefinitions("*,8,*") };
+            var left = new StackPanel { Spacing = 2, Children = { a.Item1, a.Item2 } };
+            var right = new StackPanel { Spacing = 2, Children = { b.Item1, b.Item2 } };
+            Grid.SetColumn(right, 2);
+            g.Children.Add(left); g.Children.Add(right);
+            return g;
+        }
+
+        static StackPanel col(params Control[] items)
+        {
+            var s = new StackPanel { Spacing = 4 };
+            foreach (var c in items) s.Children.Add(c);
+            return s;
+        }
+
+        // A labelled form row: caption, the main input, then what goes under it.
+        static Border fieldRow(string label, Control input, Control below) => new()
+        {
+            Padding = new Thickness(10, 8), CornerRadius = new CornerRadius(10),
+            BorderBrush = BrushOf("#CBD5E1"), BorderThickness = new Thickness(1), Background = Brushes.White,
+            Child = new StackPanel { Spacing = 4, Children =
+            {
+                new TextBlock { Text = label, FontSize = 11, FontWeight = FontWeight.Bold, Foreground = BrushOf("#64748B") },
+                input, below,
+            } },
+        };
     }
+}
+
+// Words shown to the user. The app ships in English only, so a phrase is shown as written.
+internal static class Lang
+{
+    public static string Say(string text) => text;
+
+    // Search text in one form: compatibility-normalised, with runs of spaces made one.
+    public static string Norm(string text) =>
+        System.Text.RegularExpressions.Regex.Replace(text.Normalize(System.Text.NormalizationForm.FormKC), @"\s+", " ");
+}
+
+// Address conventions of this machine's region.
+internal static class UiStore
+{
+    // Australia and New Zealand name the suburb where the US uses the zip code.
+    public static bool CountryFirst =>
+        System.Globalization.RegionInfo.CurrentRegion.TwoLetterISORegionName is "AU" or "NZ";
 }

@@ -19,6 +19,84 @@ public partial class MainWindow : Window
     // ---------- native quick-create: customer search + hits ----------
     private sealed partial class ClientLookupPanel
     {
+        public AppointmentCommands owner;
+        public TextBox find;
+        public StackPanel hits;
+        public ScrollViewer hitScroll;
+        public StackPanel addPanel;
+        public TextBox FirstNameBox;
+        public TextBox LastNameBox;
+        public TextBox PhoneBox;
+        public TextBox EmailBox;
+        public TextBox CityBox;
+        public TextBox ZipBox;
+        public int findGen;
+        public bool fillingFind;
+
+        internal void ToggleAddPanel(object? sender, RoutedEventArgs e) => addPanel.IsVisible = !addPanel.IsVisible;
+
+        internal async void OnFindTextChanged(object? sender, TextChangedEventArgs e) => await PickFindContact();
+
+        // Saves the typed client and fills the form with what the server sends back.
+        internal async void OnSaveClientClicked(object? sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var c = await owner.Owner._api.Call("client_quick", new Dictionary<string, object?>
+                {
+                    ["first_name"] = FirstNameBox.Text?.Trim() ?? "", ["last_name"] = LastNameBox.Text?.Trim() ?? "",
+                    ["phone"] = PhoneBox.Text?.Trim() ?? "", ["email"] = EmailBox.Text?.Trim() ?? "",
+                    ["city"] = CityBox.Text?.Trim() ?? "", ["zip"] = ZipBox.Text?.Trim() ?? ""
+                });
+                ApplyClient(c);
+                addPanel.IsVisible = false;
+                owner.Owner.Toast("Client saved.");
+            }
+            catch (Exception ex) { owner.error.Text = ex.Message; owner.error.IsVisible = true; }
+        }
+
+        // Puts a picked or new client into the appointment form, as BuildClientFinder's fill does.
+        internal void ApplyClient(JsonElement c)
+        {
+            var cid = JsonFields.S(c, "id");
+            if (cid.Length == 0) cid = JsonFields.S(c, "client_id");
+            if (cid.Length > 0) owner.clientId = cid;
+            var full = JsonFields.S(c, "name");
+            if (full.Length == 0) full = $"{JsonFields.S(c, "first")} {JsonFields.S(c, "last")}".Trim();
+            if (JsonFields.S(c, "first").Length > 0 || JsonFields.S(c, "first_name").Length > 0)
+            {
+                owner.first.Text = JsonFields.S(c, "first").Length > 0 ? JsonFields.S(c, "first") : JsonFields.S(c, "first_name");
+                owner.last.Text = JsonFields.S(c, "last").Length > 0 ? JsonFields.S(c, "last") : JsonFields.S(c, "last_name");
+            }
+            else
+            {
+                owner.first.Text = FirstOf(full);
+                owner.last.Text = LastOf(full);
+            }
+            var ph = JsonFields.S(c, "phone");
+            if (ph.Length > 0) { owner.phone = ph; owner.phoneText.Text = ph; }
+            var em = JsonFields.S(c, "email");
+            if (em.Length > 0) { owner.email = em; owner.emailText.Text = em; owner.emailText.TextDecorations = TextDecorations.Underline; }
+            var locality = string.Join(", ", new[] { JsonFields.S(c, "city"), JsonFields.S(c, "state"), JsonFields.S(c, "zip") }.Where(s => s.Length > 0));
+            var whole = string.Join(" · ", new[] { JsonFields.S(c, "address"), locality }.Where(s => s.Length > 0));
+            if (whole.Length == 0) whole = JsonFields.S(c, "detail");
+            if (whole.Length > 0) owner.addrText.Text = whole;
+            SetNumericInput(owner.beds, JsonFields.S(c, "bedrooms"));
+            SetNumericInput(owner.baths, JsonFields.S(c, "bathrooms"));
+            SetNumericInput(owner.make, JsonFields.S(c, "beds"));
+            SetNumericInput(owner.sqft, JsonFields.S(c, "sqft"));
+            var ac = RealAccess(JsonFields.S(c, "access"));
+            if (ac.Length > 0) owner.access.Text = ac;
+            // Raised so the name written into the box does not start another search.
+            fillingFind = true;
+            find.Text = full;
+            fillingFind = false;
+            hits.Children.Clear();
+            hitScroll.IsVisible = false;
+            owner.error.IsVisible = false;
+            if (owner.clientId.Length > 0) _ = owner.LoadPropertiesAsync(owner.clientId);
+        }
+
         internal async Task PickFindContact()
         {
             // While fillingFind is set, text changes don't start a search, so the box can be
@@ -186,7 +264,7 @@ public partial class MainWindow : Window
             string line = (owner.addrText.Text ?? "").Trim();
             // "—" counts as no address, so no thumbnails are loaded for it.
             if (line.Length > 1 && line != "—") owner.Owner.LoadThumbs(line, owner.street.Item2, owner.map.Item2, owner.thumbNote);
-            if (owner.id < 1 && owner.clientId.Length > 0) owner.DeleteAddressAsync(owner.clientId);
+            if (owner.id < 1 && owner.clientId.Length > 0) _ = owner.LoadPropertiesAsync(owner.clientId);
         }
     }
 

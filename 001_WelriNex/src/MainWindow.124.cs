@@ -18,6 +18,12 @@ namespace WelriNex
     {
         private sealed partial class MediaPanelContext
         {
+            public MainWindow Window;
+            public int id;
+            public StackPanel host;
+            public string email;
+            public TextBox to;
+
             internal async Task AddMediaAsync()
             {
                 var files = await Window.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
@@ -66,6 +72,18 @@ namespace WelriNex
                 });
                 Window.Toast("Emailed " + JsonFields.I(r, "count").ToString() + " file(s) to " + JsonFields.S(r, "to") + ".");
             }
+        }
+
+        // The appointment's photos and videos in a card, with a button to add one.
+        private void OpenApptMedia(JsonElement snap, string date)
+        {
+            int id = JsonFields.I(snap, "id");
+            if (id < 1) { Toast("Save the appointment first."); return; }
+            var panel = new MediaPanelContext { Window = this, id = id, email = JsonFields.S(snap, "email"), host = new StackPanel { Spacing = 8 } };
+            var add = DeskBtn("Add photo or video", "#6D28D9", panel.AddMediaAsync);
+            ShowCard("Photos and videos" + (JsonFields.S(snap, "name").Length > 0 ? " · " + JsonFields.S(snap, "name") : ""),
+                new StackPanel { Spacing = 10, Children = { add, panel.host } }, 560);
+            _ = Guard(() => PaintApptMedia(panel.host, id, panel.email));
         }
 
         private sealed class ApptMediaActions
@@ -191,6 +209,22 @@ namespace WelriNex
             public TextBlock note;
         }
 
+        // Street and map pictures of an address into two images; the note tells when there are
+        // none or the load failed.
+        private async void LoadThumbs(string address, Avalonia.Controls.Image street, Avalonia.Controls.Image map, TextBlock note)
+        {
+            var views = new PhotoViews { street = street, map = map, note = note };
+            try
+            {
+                var updater = new PicsUpdater { Views = views, pics = await PlaceThumb(address) };
+                updater.ApplyPics();
+            }
+            catch (Exception ex)
+            {
+                new ErrorNoteUpdater { ex = ex, Views = views }.ShowError();
+            }
+        }
+
         private sealed class PicsUpdater
         {
             public (Bitmap, Bitmap) pics;
@@ -227,6 +261,7 @@ namespace WelriNex
         private sealed partial class ChoiceDialog
         {
             public Window win;
+            public TaskCompletionSource<string?> picked = new();
 
             internal void OnWindowClosing(object? sender, WindowClosingEventArgs e)
             {
@@ -319,6 +354,7 @@ namespace WelriNex
             public Dictionary<TextBox, string> boxIds;
             public bool killedOpen;
             public Button save;
+            public TaskCompletionSource<bool> sheetDone;
 
             internal void RecordChange(string vid, string from, string to)
             {

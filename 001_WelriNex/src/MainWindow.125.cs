@@ -48,14 +48,14 @@ public partial class MainWindow : Window
             {
                 var ed = new RecurLineEditor();
                 ed.Editor = this;
-                ri++; ed.AppointmentId = JsonFields.S(it, "id"); var date = JsonFields.S(it, "date");
+                ri++; ed.vid = JsonFields.S(it, "id"); var date = JsonFields.S(it, "date");
                 // A row is marked current either by the server flag or by matching apptId.
                 // Invariant culture keeps the id text comparable to the string ids.
-                bool cur = JsonFields.B(it, "current") || ed.AppointmentId == apptId.ToString(CultureInfo.InvariantCulture);
+                bool cur = JsonFields.B(it, "current") || ed.vid == apptId.ToString(CultureInfo.InvariantCulture);
 
                 ed.dateBox = new TextBox { Text = date, Tag = date, Watermark = "YYYY-MM-DD", Width = 120, MinHeight = 30 };
                 // Maps the date box back to the appointment it belongs to.
-                boxIds[ed.dateBox] = ed.AppointmentId;
+                boxIds[ed.dateBox] = ed.vid;
                 ed.msg = new TextBlock { FontSize = 10, Foreground = MainWindow.BrushOf("#64748B"), TextWrapping = TextWrapping.Wrap };
                 ed.dateBox.LostFocus += ed.OnSaveClicked;
 
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
                 // The delete confirmation sits in the second grid row across all four columns. It
                 // stays hidden until the × is pressed.
                 Grid.SetColumnSpan(ed.ask, 4); ed.AddToGrid(ed.ask, 0, 1);
-                ed.line = new RecurLine { Id = ed.AppointmentId, Service = service, Current = cur, Row = ed.row, Date = ed.dateBox, When = when2, Visit = visit, DateFace = dateFace, StartMin = s1m, EndMin = e1m, ProvName = ed.provName, ProvId = JsonFields.S(it, "provider_id") };
+                ed.line = new RecurLine { Id = ed.vid, Service = service, Current = cur, Row = ed.row, Date = ed.dateBox, When = when2, Visit = visit, DateFace = dateFace, StartMin = s1m, EndMin = e1m, ProvName = ed.provName, ProvId = JsonFields.S(it, "provider_id") };
                 lines.Add(ed.line);
                 nbox.Click += ed.RemoveLine;
                 chip.Click += ed.ShowAsk;
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
 
                     // Lines are saved one at a time. If one throws, the rest are skipped and the
                     // message is toasted, but lines already sent stay saved.
-                    await Owner.SaveRecurLine(line, team);
+                    await Owner.MoveRecurLine(line, team);
                 }
 
                 // The rows are reloaded from the server after saving, so they show the stored

@@ -217,7 +217,7 @@ public partial class MainWindow : Window
             try
             {
                 string dayStr = pickedDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
-                // The line's fields are set before the call because SaveRecurLine reads the picked
+                // The line's fields are set before the call because MoveRecurLine reads the picked
                 // values from the line.
                 line.Date.Text = dayStr;
                 line.Date.Tag = dayStr;
@@ -225,7 +225,7 @@ public partial class MainWindow : Window
                 line.EndMin = endMin;
                 line.ProvName = provName;
                 line.ProvId = provId;
-                await Editor.Owner.SaveRecurLine(line, Editor.team);
+                await Editor.Owner.MoveRecurLine(line, Editor.team);
                 // Only the open appointment's own line reports its new date back through
                 // onThisDate.
                 if (line.Id == Editor.apptId.ToString(System.Globalization.CultureInfo.InvariantCulture)) Editor.onThisDate(dayStr);

@@ -235,7 +235,7 @@ public partial class MainWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Left
             };
             handler.yes.Classes.Add("solid");
-            handler.yes.Click += handler.OnYesClicked;
+            handler.yes.Click += handler.OnPurgeStuckClick;
             var body = new StackPanel { Spacing = 8 };
             body.Children.Add(handler.yes);
             Owner.ShowCard("Remove Exim messages that have been undeliverable for 24 hours or more?", body, 460, false);

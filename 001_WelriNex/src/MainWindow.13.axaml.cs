@@ -38,6 +38,144 @@ namespace WelriNex
             };
         }
 
+        // ---- The feature-desk kit these pages draw with ----
+        // The desk area the pages and their modal cards go into.
+        private Panel featurePanel => _host;
+
+        // The desk palette.
+        private static class app
+        {
+            public static readonly IBrush Rule = BrushOf("#E2E8F0"), BG2 = BrushOf("#F8FAFC"), Green = BrushOf("#047857");
+        }
+
+        // A modal card: its title over the stack the fields and buttons go in.
+        private sealed class DeskModal : StackPanel
+        {
+            public readonly TextBlock Title = new() { FontSize = 18, FontWeight = FontWeight.Bold, Foreground = BrushOf("#0F172A") };
+            public readonly StackPanel Stack = new() { Spacing = 10 };
+
+            public DeskModal()
+            {
+                Spacing = 12;
+                Children.Add(Title);
+                Children.Add(Stack);
+            }
+        }
+
+        // The modal card being filled; the page adds it to featurePanel when it is complete.
+        private DeskModal won = null!;
+
+        private void ModalShell(double width) => won = new DeskModal { Width = width };
+
+        // A read-only line on the card: its caption over the text.
+        private void AddField(string label, string text) => won.Stack.Children.Add(new StackPanel
+        {
+            Spacing = 2,
+            Children =
+            {
+                new TextBlock { Text = label, FontWeight = FontWeight.SemiBold },
+                new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Foreground = BrushOf("#475569") },
+            },
+        });
+
+        // After a refund change: the card closes and the change is confirmed.
+        private void BuildRefundPage(JsonElement result, string message)
+        {
+            if (won.Parent is Border card && card.Parent is Panel host) host.Children.Remove(card);
+            Toast(JsonFields.S(result, "message").Length > 0 ? JsonFields.S(result, "message") : message);
+        }
+
+        // The sale being rung up on the desk: its payment method list, the amount, and the
+        // desk's loaded data with the clients.
+        private readonly ListBox PaymentsList = new();
+        private readonly TextBox AmountBox = new();
+        private JsonElement? _data;
+        private int _ticketClient;
+
+        private int TicketClient() => _ticketClient;
+
+        // An amount as typed; text that does not read as a number counts as 0.
+        private static double PayDouble(string? text) =>
+            double.TryParse((text ?? "").Trim().TrimStart('$'), NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0;
+
+        // A page heading: the title in the accent colour over its text (the text may hold
+        // <LineBreak/> breaks). icon is the heading's Font Awesome class name.
+        private static Control Hero(string icon, IBrush accent, string title, string text) => new Border
+        {
+            BorderBrush = accent, BorderThickness = new Thickness(4, 0, 0, 0), Padding = new Thickness(12, 6),
+            Child = new StackPanel
+            {
+                Spacing = 4,
+                Children =
+                {
+                    new TextBlock { Text = title, FontSize = 20, FontWeight = FontWeight.Bold, Foreground = accent },
+                    new TextBlock { Text = text.Replace("<LineBreak/>", "\n"), TextWrapping = TextWrapping.Wrap, Foreground = BrushOf("#334155") },
+                },
+            },
+        };
+
+        // A titled, scrolling list of rows on the page; a click on a row picks it (_deskPick).
+        private StackPanel FeatureGrid(Panel page, double height, string title)
+        {
+            var rows = new StackPanel();
+            page.Children.Add(new TextBlock { Text = title, FontWeight = FontWeight.Bold });
+            page.Children.Add(new Border { BorderBrush = app.Rule, BorderThickness = new Thickness(1), Height = height, Child = new ScrollViewer { Content = rows } });
+            _deskPick = -1;
+            return rows;
+        }
+
+        // One row of the grid: its fields in order, with a header of their names above the first.
+        private void AddGridRow(StackPanel grid, JsonElement row)
+        {
+            var fields = row.ValueKind == JsonValueKind.Object ? row.EnumerateObject().ToList() : new List<JsonProperty>();
+            Grid Line(IEnumerable<string> cells, bool head)
+            {
+                var line = new Grid();
+                int col = 0;
+                foreach (var cell in cells)
+                {
+                    line.ColumnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star));
+                    var tb = new TextBlock { Text = cell, FontSize = 12, FontWeight = head ? FontWeight.Bold : FontWeight.Normal, Margin = new Thickness(6, 3), TextTrimming = TextTrimming.CharacterEllipsis };
+                    Grid.SetColumn(tb, col++);
+                    line.Children.Add(tb);
+                }
+                return line;
+            }
+            if (grid.Children.Count == 0) grid.Children.Add(Line(fields.Select(f => f.Name), true));
+            int index = grid.Children.Count - 1;
+            var pick = new Button { Content = Line(fields.Select(f => f.Value.ValueKind == JsonValueKind.String ? f.Value.GetString() ?? "" : f.Value.GetRawText()), false),
+                Background = Brushes.White, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch, Padding = new Thickness(0) };
+            pick.Click += (_, _) =>
+            {
+                _deskPick = index;
+                foreach (var c in grid.Children.OfType<Button>()) c.Background = Brushes.White;
+                pick.Background = BrushOf("#EDE9FE");
+            };
+            grid.Children.Add(pick);
+        }
+
+        // Takes a payment on one invoice in the pay wizard.
+        private void OpenPayment(int id, string label, double total, string clientLast, double credit)
+        {
+            OpenPayWizard(JsonSerializer.SerializeToElement(new Dictionary<string, object?>
+            {
+                ["id"] = id, ["number"] = label, ["total"] = total, ["client_last"] = clientLast, ["credit"] = credit,
+            }));
+        }
+
+        /// <summary>
+        /// A labelled pick list on the open modal (won): one entry per {code, text} pair, the code
+        /// in the item's Tag; the first entry starts selected.
+        /// </summary>
+        private ComboBox Combo(string label, string[][] pairs)
+        {
+            var box = new ComboBox { MinHeight = 32, MinWidth = 260 };
+            foreach (var p in pairs) box.Items.Add(new ComboBoxItem { Content = p[1], Tag = p[0] });
+            if (box.Items.Count > 0) box.SelectedIndex = 0;
+            won.Stack.Children.Add(new StackPanel { Spacing = 4, Children = { new TextBlock { Text = label, FontWeight = FontWeight.SemiBold }, box } });
+            return box;
+        }
+
         private async Task EditRefund(JsonElement sum, int invoiceId, StackPanel page, int epoch, string clientEmail, TextBlock status)
         {
             var root = await _api.Call("invoice_adjust",
@@ -135,7 +273,7 @@ namespace WelriNex
             // If several clients match, the last one wins. Without _data or a match, the email and
             // name stay empty and the greeting is "Hello,".
             if (_data != null)
-                foreach (var c in JsonFields.A(_data, "clients"))
+                foreach (var c in JsonFields.A(_data.Value, "clients"))
                     if (JsonFields.I(c, "id") == TicketClient()) { to.Text = JsonFields.S(c, "email"); clientM = JsonFields.S(c, "name"); }
             var subj = Field("Subject", string.Concat("Your ", sentLabel, " receipt from ", _companyName));
             string greet = clientM.Length > 0 ? "Hi " + clientM + "," : "Hello,";
@@ -182,29 +320,8 @@ namespace WelriNex
             await ShowScreen("checklists");
         }
 
-        private void OpenChecklistEdit(int id, string currentName)
-        {
-            ModalShell();
-            won.Title.Text = "Edit Checklist";
-            var box = new TextBox { Text = currentName, FontSize = 14, Width = 430,
-                HorizontalAlignment = HorizontalAlignment.Left };
-            won.Stack.Children.Add(new Border
-            {
-                BorderBrush = app.Rule, BorderThickness = new Thickness(1), Padding = new Thickness(16),
-                Background = app.BG2, CornerRadius = new CornerRadius(4),
-                HorizontalAlignment = HorizontalAlignment.Left, Child = box
-            });
-            Btn(won.Stack, "Save", async () =>
-            {
-                await _api.Call("checklist_save", new Dictionary<string, object>
-                {
-                    { "op", "rename" }, { "id", id }, { "name", box.Text ?? "" }
-                });
-                // The modal is closed before the list is rebuilt.
-                ClosePop();
-                await ShowScreen("checklists");
-            });
-        }
+        // A desk action button added to the page; the work runs through Guard (DeskBtn).
+        private void Btn(Panel page, string text, Func<Task> work) => page.Children.Add(DeskBtn(text, "#6D28D9", work));
 
         // --- Desk: Collections ---
         private async Task CollectionsPage(JsonElement data)
@@ -268,7 +385,9 @@ namespace WelriNex
                 ActivateDeskRow(_deskPick);
                 return Task.CompletedTask;
             });
-            Btn(page, "Archive", Guard(async () =>
+            // Deferred with () =>: a bare Guard(...) here would run the archive while the page is
+            // being built.
+            Btn(page, "Archive", () => Guard(async () =>
             {
                 int id = JsonFields.I(DeskAt(data, _deskPick), "id");
                 // An id below 1 means no usable invoice, so nothing is sent.

@@ -215,7 +215,7 @@ public partial class MainWindow
             body.Children.Add(cls);
             var acts = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
             acts.Children.Add(BooksBarBtn("Split", "s", line.RunSplit));
-            var save = BooksBarBtn("Save", "v", line.SplitAsync);
+            var save = BooksBarBtn("Save", "v", line.CategorizeAsync);
             save.HorizontalAlignment = HorizontalAlignment.Right;
             Grid.SetColumn(save, 1);
             acts.Children.Add(save);

@@ -245,7 +245,7 @@ public partial class MainWindow
 
         internal async void OnGuardedClick(object sender, RoutedEventArgs e)
         {
-            await Owner.Guard(RunGuardedAsync);
+            await Owner.Guard(DesktopEstimateNoteAsync);
         }
 
         internal void OnRecentClick(object sender, RoutedEventArgs e)
@@ -253,9 +253,9 @@ public partial class MainWindow
             Owner.OpenRecentQuotes();
         }
 
-        internal Task PrintAsync() => PrintOrSaveAsync(true);
+        internal Task PrintAsync() => PrintEstimateFlow(true);
 
-        internal Task SaveAsync() => PrintOrSaveAsync(false);
+        internal Task SaveAsync() => PrintEstimateFlow(false);
 
         internal void OnAddLineClick(object sender, RoutedEventArgs e)
         {

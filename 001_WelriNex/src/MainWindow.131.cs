@@ -10,7 +10,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using WelriNex.Models;
 
 namespace WelriNex
 {
@@ -18,7 +17,7 @@ namespace WelriNex
     {
         private sealed partial class EstimateEditorState
         {
-            private async Task DesktopEstimateDeleteAsync()
+            internal async Task DesktopEstimateDeleteAsync()
             {
                 string q = number.Text ?? "this estimate";
                 var pick = await Owner.AskChoice("Delete estimate", "Delete " + q + "? This cannot be undone.",
@@ -31,11 +30,11 @@ namespace WelriNex
                 Owner._estId = 0; Owner._estEditing = false;
                 await Owner.RenderEstimateDesk();
             }
-            private async Task DesktopEstimateSaveAsync()
+            internal async Task DesktopEstimateSaveAsync()
             {
                 await PromptAsync(true);
             }
-            private async Task DesktopEstimateFreshAsync()
+            internal async Task DesktopEstimateFreshAsync()
             {
                 var pick = await Owner.AskChoice("Start fresh",
                     "Clear this estimate and start a new one? Customer info and selected fields will be removed.",
@@ -43,7 +42,7 @@ namespace WelriNex
                 if (pick != "yes") return;
                 await Owner.Guard(() => Owner.OpenFreshEstimate());
             }
-            private async Task DesktopEstimateNoteAsync()
+            internal async Task DesktopEstimateNoteAsync()
             {
                 // Leaves without saving; edits since the last save are not sent.
                 Owner._estEditing = false; Owner._estId = 0;
@@ -56,17 +55,17 @@ namespace WelriNex
                 {
                     // A failed parse leaves 0, so an unreadable quantity or price is saved as 0.
                     // NumberStyles.Any allows thousands separators, so "1,5" reads as 15, not 1.5.
-                    double.TryParse(line.qty.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double qtyVal);
-                    double.TryParse(line.price.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double priceVal);
+                    double.TryParse(line.Qty.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double qtyVal);
+                    double.TryParse(line.Price.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double priceVal);
                     // Lines with a blank description are dropped even if they have a quantity or
                     // price.
-                    if (!string.IsNullOrWhiteSpace(line.desc.Text))
+                    if (!string.IsNullOrWhiteSpace(line.Desc.Text))
                     {
                         // A line with no linked service is sent with an empty service_id.
-                        svcOf.TryGetValue(line.desc, out string? svc);
+                        svcOf.TryGetValue(line.Desc, out string? svc);
                         lineItems.Add(new Dictionary<string, object?>
                         {
-                            ["description"] = line.desc.Text ?? "",
+                            ["description"] = line.Desc.Text ?? "",
                             ["quantity"] = qtyVal,
                             ["unit_price"] = priceVal,
                             ["service_id"] = svc ?? ""
@@ -129,7 +128,7 @@ namespace WelriNex
                 if (tell) await Owner.Notice("Estimate saved", (number.Text is string n && n.Length > 0 ? n + " is saved." : "Your estimate is saved."));
                 return id;
             }
-            private async Task SendEstimateAsync()
+            internal async Task SendEstimateAsync()
             {
                 // Save first, without a notice, so the server sends what is on screen and a new
                 // estimate gets an id. If saving throws, such as when there are no lines, the

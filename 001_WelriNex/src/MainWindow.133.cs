@@ -97,6 +97,7 @@ public partial class MainWindow : Window
     private sealed partial class CloseWaiter
     {
         public Window win;
+        public TaskCompletionSource<bool> done = new();
 
         public CloseWaiter()
         {

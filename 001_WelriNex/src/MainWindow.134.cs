@@ -117,6 +117,20 @@ public partial class MainWindow : Window
         }
     }
 
+    // Asks for the reason, then declines the booking from its notification.
+    private void DeclineBooking(int bookingId, int noteId)
+    {
+        var d = new DeclineContext { Owner = this, bookingId = bookingId, noteId = noteId };
+        d.reason = new TextBox { Watermark = "Reason for declining", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 70 };
+        d.err = new TextBlock { Foreground = BrushOf("#9F1239"), TextWrapping = TextWrapping.Wrap, IsVisible = false };
+        var cancel = new Button { Content = "Cancel" };
+        cancel.Click += d.OnCancelClicked;
+        d.SubmitButton = new Button { Content = "Decline", Background = BrushOf("#BE123C"), Foreground = Brushes.White };
+        d.SubmitButton.Click += d.OnSubmitClicked;
+        ShowCard("Decline booking", new StackPanel { Spacing = 8, Children = { d.reason, d.err,
+            new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { cancel, d.SubmitButton } } } }, 440);
+    }
+
     // The decline-booking popup: a reason is required before the booking is declined.
     private sealed class DeclineContext
     {

@@ -43,6 +43,50 @@ namespace WelriNex
             }
         }
 
+        // The messages pop-out: a floating window with the conversations on the left and the open
+        // one on the right. anchor is the button it opens from, or null.
+        internal void OpenMessages(Control? anchor)
+        {
+            var messages = new MessagesContext { Owner = this };
+            messages.win = EnsureWin("messages", "Messages", "#1E3A8A", "#BFDBFE", 780, 560, 0, messages.AddSmsButton);
+            Reveal(messages.win, anchor);
+            messages.win.BodyHost.Child = new TextBlock { Text = "Loading…", Margin = new Thickness(12), Foreground = BrushOf("#111827") };
+            _ = Guard(messages.LoadThreadsAsync);
+        }
+
+        // The conversation list beside the open conversation; selected picks the one to open
+        // (0 opens the first).
+        private Control MessagesBody(JsonElement data, int selected, Button? smsButton)
+        {
+            var list = new ThreadListContext { Owner = this, selected = selected, list = new StackPanel { Spacing = 2 }, chatHost = new Border(), threads = JsonFields.List(data, "threads") };
+            if (list.threads.Count == 0)
+                return new TextBlock { Text = "No conversations yet. Use Send text to start one.", Margin = new Thickness(12), Foreground = BrushOf("#64748B"), TextWrapping = TextWrapping.Wrap };
+            foreach (var t in list.threads)
+            {
+                var item = new ThreadItemContext { ThreadId = JsonFields.I(t, "id"), ThreadList = list };
+                string name = JsonFields.S(t, "customer_name");
+                if (name.Length == 0) name = JsonFields.S(t, "sms_phone");
+                var del = new Button { Content = "✕", FontSize = 11, Padding = new Thickness(6, 2), Background = Brushes.Transparent, Foreground = BrushOf("#9F1239"), VerticalAlignment = VerticalAlignment.Center };
+                ToolTip.SetTip(del, "Delete this conversation");
+                del.Click += item.OnDeleteClick;
+                var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+                row.Children.Add(new StackPanel { Children =
+                {
+                    new TextBlock { Text = name.Length > 0 ? name : "Conversation", FontWeight = FontWeight.Bold, Foreground = BrushOf("#0F172A"), TextTrimming = TextTrimming.CharacterEllipsis },
+                    new TextBlock { Text = JsonFields.S(t, "channel") == "sms" ? "Text · " + JsonFields.S(t, "sms_phone") : "Portal", FontSize = 11, Foreground = BrushOf("#64748B") },
+                } });
+                Grid.SetColumn(del, 1); row.Children.Add(del);
+                var rowBox = new Border { Tag = item.ThreadId, Background = Brushes.White, Padding = new Thickness(8, 6), CornerRadius = new CornerRadius(8), Cursor = new Cursor(StandardCursorType.Hand), Child = row };
+                rowBox.PointerPressed += item.OnThreadPressed;
+                list.list.Children.Add(rowBox);
+            }
+            var body = new Grid { ColumnDefinitions = new ColumnDefinitions("240,*") };
+            body.Children.Add(new ScrollViewer { Content = list.list, Margin = new Thickness(6) });
+            Grid.SetColumn(list.chatHost, 1); body.Children.Add(list.chatHost);
+            list.RefreshSelection();
+            return body;
+        }
+
         private sealed class ThreadListContext
         {
             public int selected;
@@ -59,7 +103,7 @@ namespace WelriNex
                     if (child is Border b && b.Tag is int tid)
                         b.Background = tid == id ? MainWindow.BrushOf("#DBEAFE") : Brushes.White;
                 }
-                if (chatHost != null) Owner.LoadThread(chatHost, id);
+                if (chatHost != null) _ = Owner.ShowExchangeThread(chatHost, id);
             }
 
             internal void RefreshSelection()
@@ -113,7 +157,7 @@ namespace WelriNex
                     // retry.
                     box.Text = "";
                     await Owner.RefreshChrome();
-                    await Owner.LoadThread(host, ThreadId);
+                    await Owner.ShowExchangeThread(host, ThreadId);
                 }
                 catch (Exception e)
                 {
@@ -133,8 +177,24 @@ namespace WelriNex
                 // it.
                 e.Handled = true;
                 try { await Owner.Owner.OpenSmsPhoto(threadId, mid); }
-                catch (Exception ex) { Owner.Owner.ShowSmsPhotoError(ex); }
+                catch (Exception ex) { Owner.Owner.Toast(ex.Message.Length > 0 ? ex.Message : "This photo could not be shown."); }
             }
+        }
+
+        // The new-text popup run by SearchClosure. A given phone is the number the text goes to
+        // until a customer is picked from the search.
+        internal void OpenSmsComposer(string phone, string text = "")
+        {
+            var c = new SearchClosure { Owner = this, contactId = "", phone = phone ?? "" };
+            c.SearchBox = new TextBox { Text = c.phone, Watermark = "Customer name or phone" };
+            c.results = new StackPanel();
+            c.chosen = new TextBlock { Text = c.phone, FontWeight = FontWeight.Bold, Foreground = BrushOf("#0F172A") };
+            c.body = new TextBox { Text = text, Watermark = "Text message…", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 90 };
+            c.status = new TextBlock { IsVisible = false, FontSize = 12, TextWrapping = TextWrapping.Wrap };
+            c.send = new Button { Content = "Send text", Classes = { "solid" } };
+            c.SearchBox.KeyUp += c.OnPopupKeyDown;
+            c.send.Click += c.OnSendSmsClick;
+            ShowCard("New text", new StackPanel { Spacing = 8, Children = { c.SearchBox, c.results, c.chosen, c.body, c.status, c.send } });
         }
 
         private sealed partial class SearchClosure
@@ -153,7 +213,7 @@ namespace WelriNex
                 // Any key in the search box drops the previously chosen customer, so the edited
                 // search never sends to the old choice.
                 contactId = ""; phone = ""; chosen.Text = "";
-                try { await ResetPopupAsync(); }
+                try { await Search(); }
                 catch { }
             }
 

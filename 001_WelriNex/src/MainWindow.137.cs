@@ -251,7 +251,7 @@ namespace WelriNex
                 if (!JsonFields.S(result, "state").Equals("paid", StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("The invoice was not marked paid.");
                 Owner.Toast("Marked paid. " + amountText + " is now paid.");
-                await Owner.RenderCollectionsBoard();
+                await Owner.RenderCollectionsAsync();
             }
 
             internal async Task Archive()

@@ -92,6 +92,13 @@ public partial class MainWindow : Window {
         Builder.SetStateMachine(stateMachine);
       }
     }
+
+    // Starts the save machine above: lead_save, then the sales screen.
+    internal Task SaveLeadAsync() {
+      var machine = new LeadSaveStateMachine { Owner = this, State = -1, Builder = AsyncTaskMethodBuilder.Create() };
+      machine.Builder.Start(ref machine);
+      return machine.Builder.Task;
+    }
   }
   sealed class NoteEditContext {
     public MainWindow Owner;
@@ -178,7 +185,7 @@ public partial class MainWindow : Window {
       if (token != Owner._searchToken) {
         return;
       }
-      await Owner.FillApptSearch(query, hits, hitWrap, token);
+      await Owner.SearchAsync(hitWrap, hits, query, token);
     }
 
     internal void OnClearSearchClick(object? _, Avalonia.Interactivity.RoutedEventArgs ev) {

@@ -229,5 +229,13 @@ public partial class MainWindow : Window
     {
         public int id;
         public DeskContext Host43;
+
+        // Same call and refresh as the gift desk's Revoke (RevokeSelectedGiftAsync above).
+        internal async Task RevokeGiftCardAsync()
+        {
+            await Host43.Host42._api.Call("gift_revoke", new Dictionary<string, object> { ["id"] = id });
+            Host43.Host42.Toast("Gift card revoked.");
+            await Host43.Host42.ShowScreen("giftcards");
+        }
     }
 }

@@ -13,6 +13,31 @@ public partial class MainWindow : Window
     // Remembered across refreshes within a session.
     private int _booksAcct;
 
+    // The books setup calls of the ledger and bills tabs (books_save).
+    private BooksSetupCalls SetupAPI => new() { Owner = this };
+
+    private sealed class BooksSetupCalls
+    {
+        public MainWindow Owner;
+
+        // A payee rule; the result says whether it was saved and, if not, why.
+        internal async Task<(object? ok, object? error)> BookRuleAdd(string phrase, int accountId)
+        {
+            try
+            {
+                await Owner._api.Call("books_save", new Dictionary<string, object?> { ["op"] = "add_rule", ["match_text"] = phrase, ["account_id"] = accountId });
+                return (true, null);
+            }
+            catch (Exception e) { return (false, e.Message.Length > 0 ? e.Message : null); }
+        }
+
+        // Pays the bill from checking today.
+        internal Task BookPayBill(int id) => Owner._api.Call("books_save", new Dictionary<string, object?>
+        {
+            ["op"] = "pay_bill", ["id"] = id, ["date"] = DateTime.Today.ToString("yyyy-MM-dd"),
+        });
+    }
+
     /// <summary>The journal, filtered by account, then the chart of accounts and
     /// the forms that add an account or a payee rule. The picker holds the account
     /// rowids its items' Tags carry.</summary>
@@ -39,7 +64,7 @@ public partial class MainWindow : Window
         // "All accounts" carries Tag 0, and a Tag that is not an int also falls back to 0, so 0
         // always means no account filter.
         filter.SelectionChanged += async (_, _) =>
-        { if (!busy) { _booksAcct = (filter.SelectedItem as ComboBoxItem)?.Tag is int a ? a : 0; await LoadBooks(); } };
+        { if (!busy) { _booksAcct = (filter.SelectedItem as ComboBoxItem)?.Tag is int a ? a : 0; await RenderBooks(); } };
         // Phone: the label wraps above the full-width picker, and the journal's
         // rows become cards so the memo stays visible.
         if (BooksPhone())
@@ -130,13 +155,7 @@ public partial class MainWindow : Window
         foreach (var k in new[] { "expense", "income", "asset", "liability", "equity" }) kind.Items.Add(k);
         kind.SelectedIndex = 0;
         // The code, name and kind are read when the button is clicked, not when the form is built.
-        var addAcct = DeskBtn("Add account", "#4C1D95", async () =>
-        {
-            var c = code.Text?.Trim() ?? ""; var nm = name.Text?.Trim() ?? "";
-            // Items are the plain strings added above, so this is null only when nothing is
-            // selected.
-            await BookAddAccount(c, nm, kind?.SelectedItem as string);
-        });
+        var addAcct = DeskBtn("Add account", "#4C1D95", new BooksView { Owner = this, code = code, name = name, kind = kind }.AddAccountAsync);
         // The phone stacks the fields vertically. The desktop lays them out in a wrapping row.
         Panel form = BooksPhone() ? new StackPanel { Spacing = 8, Margin = new Thickness(0, 8, 0, 0) } : new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
         void AddFormRow(Control c) => form.Children.Add(c);
@@ -154,14 +173,14 @@ public partial class MainWindow : Window
         var saveRule = DeskBtn("Save rule", "#4C1D95", async () =>
         {
             // Expects the picker items to be ComboBoxItems whose Tag carries the account id.
-            if (ruleAcct?.SelectedItem is not ComboBoxItem ca) { SetMessage("Pick an account.", false); return; }
+            if (ruleAcct?.SelectedItem is not ComboBoxItem ca) { Toast("Pick an account.", true); return; }
             var ph = phrase.Text?.Trim() ?? "";
             // A non-int Tag is sent as account 0. An empty phrase is sent as is.
             var r = await SetupAPI.BookRuleAdd(ph, ca.Tag is int aid ? aid : 0);
             // On success the phrase is cleared and the page reloads. Otherwise the server's error
             // is shown, or a generic hint if there is none.
-            if ((bool)r.ok!) { phrase.Text = ""; await LoadWeb(); }
-            else SetMessage((string?)r.error ?? "Could not save (something empty?).", false);
+            if ((bool)r.ok!) { phrase.Text = ""; await RenderBooks(); }
+            else Toast((string?)r.error ?? "Could not save (something empty?).", true);
         });
         Panel rule = BooksPhone() ? new StackPanel { Spacing = 8 } : new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
         void AddRuleRow(Control c) => rule.Children.Add(c);
@@ -178,8 +197,8 @@ public partial class MainWindow : Window
     private void PaintBills(StackPanel page, JsonElement data, List<JsonElement> accounts, Func<int, bool, int, string, ComboBox> categoryBox)
     {
         var actions = new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
-        actions.Children.Add(DeskBtn("Add vendor", "#0F172A", async () => { await AddQuick("vendor", data, accounts); }));
-        var addBill = DeskBtn("Add bill", "#4C1D95", async () => { await AddQuick("bill", data, accounts); });
+        actions.Children.Add(DeskBtn("Add vendor", "#0F172A", async () => { await AddVendor(); }));
+        var addBill = DeskBtn("Add bill", "#4C1D95", async () => { await AddBill(data, accounts); });
         // Left margin spaces it from "Add vendor". Bottom margin spaces the row from what follows.
         addBill.Margin = new Thickness(6, 0, 0, 6);
         actions.Children.Add(addBill);
@@ -216,7 +235,7 @@ public partial class MainWindow : Window
                 {
                     // The id is read from snap when Pay is clicked, long after painting, which is
                     // why the row is cloned above.
-                    var pay = DeskBtn("Pay", "#047857", async () => await Work(() => SetupAPI.BookPayBill(JsonFields.I(snap, "id")), () => { SetMessage("Paid."); }));
+                    var pay = DeskBtn("Pay", "#047857", async () => await Work(() => SetupAPI.BookPayBill(JsonFields.I(snap, "id")), () => { Toast("Paid."); }));
                     pay.HorizontalAlignment = HorizontalAlignment.Left;
                     card.Children.Add(pay);
                 }
@@ -247,12 +266,22 @@ public partial class MainWindow : Window
                 {
                     await Work(
                     () => SetupAPI.BookPayBill(JsonFields.I(snap, "id")),
-                    () => { SetMessage("Paid."); });
+                    () => { Toast("Paid."); });
                 });
                 Grid.SetColumn(pay, 4);
                 g.Children.Add(pay);
             }
             page.Children.Add(new Border { Background = Brushes.White, BorderBrush = BrushOf("#E2E8F0"), BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(0, 2), Child = g });
+        }
+
+        // Runs one bill action; once it goes through, repaints the books, as the other books
+        // actions do, then says so (after the repaint, so the message is not painted over). A
+        // failure propagates to the button's handler.
+        async Task Work(Func<Task> call, Action done)
+        {
+            await call();
+            await RenderBooks();
+            done();
         }
     }
 }

@@ -31,7 +31,7 @@ namespace WelriNex
                 var h = new Grid { ColumnDefinitions = new ColumnDefinitions("22,8,*") };
                 h.HorizontalAlignment = HorizontalAlignment.Stretch;
                 var b = h;
-                b.Children.Add(new Border { Width = 22, Height = 22, CornerRadius = new CornerRadius(8), Background = new SolidColorBrush(Avalonia.Media.Color.FromArgb(56, 255, 255, 255), 1), Child = new TextBlock { Text = ZmIco(icon), FontFamily = IconFont, FontSize = 13, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } });
+                b.Children.Add(new Border { Width = 22, Height = 22, CornerRadius = new CornerRadius(8), Background = new SolidColorBrush(Avalonia.Media.Color.FromArgb(56, 255, 255, 255), 1), Child = new TextBlock { Text = Ico(icon), FontFamily = IconFont, FontSize = 13, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } });
                 var m = new TextBlock { Text = label, FontSize = 12, FontWeight = FontWeight.ExtraBold, Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
                 var c = m;
                 Grid.SetColumn(c, 2);
@@ -75,9 +75,9 @@ namespace WelriNex
 
             internal void StartPayment() => Host32.Guard(OpenPayment);
 
-            internal Task OpenPayment() => Host32.OpenApptPay(snap, paid);
+            internal Task OpenPayment() => Host32.OpenBillingInvoice(snap, paid);
 
-            internal void OpenMove2() => Host32.OpenMove(snap);
+            internal void OpenMove2() => Host32.OpenMovePhone(snap, DateKey, JsonFieldReader.S(snap, "time"), JsonFieldReader.S(snap, "end"));
 
             internal void ScheduleRecurring()
             {
@@ -129,13 +129,13 @@ namespace WelriNex
 
             internal void EstimateAppointment() => Host32.Guard(OpenEstimate);
 
-            internal Task OpenEstimate() => Host32.OpenApptEstimate(snap);
+            internal Task OpenEstimate() => Host32.OpenEstimateForJob(snap);
 
             internal void StartDayWorkOrders() => Host32.Guard(DayWorkOrdersTask);
 
             internal Task DayWorkOrdersTask() => Host32.OpenDayWorkOrders(DateKey);
 
-            internal void OpenWorkOrder2() => Host32.OpenApptWorkOrder(snap);
+            internal void OpenWorkOrder2() => Host32.OpenWorkOrder(snap);
 
             internal void MarkDayDone() => Host32.ConfirmApptMenu(
                 "Mark every job done",
@@ -179,6 +179,37 @@ namespace WelriNex
                 await Host32._api.Call("appt_delete", new Dictionary<string, object> { ["id"] = JsonFieldReader.I(snap, "id") });
                 await Host32.RefreshOpenAppts();
             }
+        }
+
+        // The appointment's action menu: the customer and time on top, then a two-column grid of
+        // action tiles. Each tile closes the menu before its action runs.
+        private void OpenApptMenu(JsonElement snap, string date)
+        {
+            var menu = new AppointmentMenu
+            {
+                Host32 = this, snap = snap.Clone(), DateKey = date,
+                name = JsonFieldReader.S(snap, "name"), phone = JsonFieldReader.S(snap, "phone"),
+                addr = JsonFieldReader.S(snap, "address"), paid = JsonFieldReader.B(snap, "paid"),
+                stack = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*") },
+            };
+            menu.AddActionTile("Assign staff", 0xE716, "#6D28D9", menu.AssignStaff);
+            menu.AddActionTile("Photos and videos", 0xE722, "#0F766E", menu.OpenMedia);
+            menu.AddActionTile(menu.paid ? "View invoice" : "Take payment", 0xE8C7, "#047857", menu.StartPayment);
+            menu.AddActionTile("Move", 0xE8AB, "#2563EB", menu.OpenMove2);
+            menu.AddActionTile("Repeat visits", 0xE8EE, "#7C3AED", menu.ScheduleRecurring);
+            menu.AddActionTile("Call", 0xE717, "#0369A1", menu.CallClient);
+            menu.AddActionTile("Directions", 0xE707, "#0E7490", menu.OpenDirections);
+            menu.AddActionTile("Estimate", 0xE8EF, "#B45309", menu.EstimateAppointment);
+            menu.AddActionTile("Work order", 0xE8A5, "#334155", menu.OpenWorkOrder2);
+            menu.AddActionTile("Day's work orders", 0xE8A5, "#475569", menu.StartDayWorkOrders);
+            menu.AddActionTile("Mark the day done", 0xE73E, "#15803D", menu.MarkDayDone, true);
+            menu.AddActionTile("Cancel", 0xE711, "#BE123C", menu.ConfirmCancel);
+            menu.AddActionTile("Archive", 0xE7B8, "#64748B", menu.ConfirmArchive);
+            string service = JsonFieldReader.S(snap, "service");
+            var head = new StackPanel { Spacing = 2, Margin = new Thickness(3, 0, 3, 8) };
+            head.Children.Add(new TextBlock { Text = menu.name.Length > 0 ? menu.name : "Appointment", FontSize = 16, FontWeight = FontWeight.Black, Foreground = BrushOf("#0F172A"), TextWrapping = TextWrapping.Wrap });
+            head.Children.Add(new TextBlock { Text = Pretty(date) + "  " + JsonFieldReader.S(snap, "time") + (service.Length > 0 ? "  ·  " + service : ""), FontSize = 12, Foreground = BrushOf("#64748B"), TextWrapping = TextWrapping.Wrap });
+            ShowApptMenu(new StackPanel { Children = { head, menu.stack } });
         }
 
         sealed class MenuItemClickHandler
@@ -238,7 +269,7 @@ namespace WelriNex
 
             internal void OpenGallery() => Host33.Guard(OpenGalleryTask);
 
-            internal Task OpenGalleryTask() => Host33.OpenClientGallery(JsonFieldReader.S(snap, "client_id"), apptId, 0, true);
+            internal Task OpenGalleryTask() => Host33.GalleryOpenAsync(apptId, JsonFieldReader.S(snap, "client_id"), null, true, 0);
 
             internal void OpenEmail() => Host33.OpenApptEmail(snap);
 

@@ -176,7 +176,7 @@ public partial class MainWindow
             sub.Text = "Marking jobs and work orders completed…";
             var res = await Owner._api.Call("wo_day", new() { ["op"] = "complete", ["date"] = date });
             sub.Text = JsonFields.I(res, "jobs") + " appointments and " + JsonFields.I(res, "work_orders") + " work orders marked completed.";
-            await Owner.FillDayWorkOrders(date, list, sub);
+            await Owner.FillDayWorkOrders(date, list, sub, false);
             done.IsEnabled = true;
         }
     }
@@ -201,17 +201,6 @@ public partial class MainWindow
         internal async void OnOpenWorkOrder(object? sender, RoutedEventArgs e)
         {
             await Owner.Guard(RenderDeskDelegate ??= RunOpenWorkOrderAsync);
-        }
-
-        internal Task RunOpenWorkOrderAsync()
-        {
-            // Despite its name, this only closes the menu and repaints whichever screen is
-            // current.
-            Owner.CloseApptMenu();
-            if (Owner._screen == "dashboard")
-                return Owner.ShowDashboard(Owner._dashDate);
-            else
-                return Owner.RenderWeek(0);
         }
     }
 }

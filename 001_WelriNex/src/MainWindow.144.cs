@@ -18,8 +18,21 @@ namespace WelriNex
     {
         private sealed partial class AppointmentsScope
         {
+            // Starts the machine below: the list goes back to today and the screen is shown again.
+            internal Task RefreshAsync()
+            {
+                var machine = new RefreshMachine { Owner = this, State = -1, Builder = AsyncTaskMethodBuilder.Create() };
+                machine.Builder.Start(ref machine);
+                return machine.Builder.Task;
+            }
+
             internal partial struct RefreshMachine : IAsyncStateMachine
             {
+                public int State;
+                public AsyncTaskMethodBuilder Builder;
+                public AppointmentsScope Owner;
+                private TaskAwaiter Awaiter;
+
                 void IAsyncStateMachine.MoveNext()
                 {
                     // State is -1 on a fresh run, 0 while suspended on the screen task, and -2
@@ -99,7 +112,7 @@ namespace WelriNex
 
             internal void OnCellClick(object sender, RoutedEventArgs e)
             {
-                WindowOwner.OpenMove(snap);
+                WindowOwner.OpenMovePhone(snap, JsonFields.S(snap, "date"), JsonFields.S(snap, "time"), JsonFields.S(snap, "end"));
             }
         }
 
@@ -317,37 +330,17 @@ namespace WelriNex
             public JsonElement snap;
             public TicketListState WindowClosure; public Func<Task> OpenCardHandler;
 
-            [AsyncStateMachine(typeof(CardClickStateMachine))]
-            internal void OnOpenClick(object sender, RoutedEventArgs e)
+            internal async void OnOpenClick(object sender, RoutedEventArgs e)
             {
-                CardClickStateMachine machine = default;
-                machine.Builder = AsyncVoidMethodBuilder.Create();
-                machine.CardOwner = this;
-                // State -1 makes the first MoveNext take the starting branch.
-                machine.State = -1;
-                machine.Builder.Start(ref machine);
+                // The delegate is created on the first click and reused for every later click.
+                await WindowClosure.WindowOwner.Guard(OpenCardHandler ??= OpenCard);
             }
 
-            [AsyncStateMachine(typeof(CardLoadStateMachine))]
-            internal Task OpenCard()
+            internal async Task OpenCard()
             {
-                CardLoadStateMachine machine = default;
-                machine.Builder = AsyncTaskMethodBuilder.Create();
-                machine.Context = this;
-                machine.State = -1;
-                machine.Builder.Start(ref machine);
-                // Callers get the builder's task, which completes or faults when the machine
-                // finishes.
-                return machine.Builder.Task;
-            }
-
-            [StructLayout(LayoutKind.Auto)]
-            internal partial struct CardClickStateMachine : IAsyncStateMachine
-            {
-                public int State;
-                public AsyncVoidMethodBuilder Builder;
-                public CardOpenClosure CardOwner;
-                private TaskAwaiter Awaiter;
+                // Each click fetches the thread again rather than using the list row's data.
+                JsonElement data = await WindowClosure.WindowOwner._api.Call("helpdesk", new Dictionary<string, object> { ["op"] = "thread", ["id"] = JsonFields.I(snap, "id") });
+                WindowClosure.WindowOwner.OpenTicketThread(data, WindowClosure.win);
             }
         }
     }

@@ -12,6 +12,59 @@ namespace WelriNex;
 /// and the message list above a draggable splitter.</summary>
 public partial class MainWindow
 {
+    // The mail_list reply the workspace draws, the list panel and the toolbar's Delete button.
+    private JsonElement _mailData;
+    private StackPanel _mailList;
+    private Button _mailDelete;
+
+    // Colours of the mail workspace, as hex for BrushOf.
+    private static class C
+    {
+        public const string Ink = "#0F172A", Sub = "#64748B", Rule = "#E2E8F0", Blue = "#2563EB",
+            PanelAlt = "#F8FAFC", Page = "#FFFFFF";
+    }
+
+    // Toolbar buttons: plain, filled (Accent), red outline (Danger), quiet (Ghost) and a coloured
+    // one (Frost).
+    private static Button BTN(string text) => new()
+    {
+        Content = text, FontSize = 12, Height = 32, Padding = new Thickness(10, 0), VerticalContentAlignment = VerticalAlignment.Center,
+        Background = Brushes.White, Foreground = BrushOf(C.Ink), BorderBrush = BrushOf("#CBD5E1"), BorderThickness = new Thickness(1),
+        CornerRadius = new CornerRadius(8), Cursor = new Cursor(StandardCursorType.Hand),
+    };
+
+    private static Button Accent(string text)
+    {
+        var b = BTN(text);
+        b.Background = BrushOf("#6D28D9"); b.Foreground = Brushes.White; b.BorderThickness = new Thickness(0); b.FontWeight = FontWeight.Bold;
+        return b;
+    }
+
+    private static Button Danger(string text)
+    {
+        var b = BTN(text);
+        b.Foreground = BrushOf("#B91C1C"); b.BorderBrush = BrushOf("#FCA5A5");
+        return b;
+    }
+
+    private static Button Ghost(string text)
+    {
+        var b = BTN(text);
+        b.Background = Brushes.Transparent; b.BorderThickness = new Thickness(0); b.Foreground = BrushOf(C.Sub);
+        return b;
+    }
+
+    private static Button Frost(string text, string bg, string fg)
+    {
+        var b = BTN(text);
+        b.Background = BrushOf(bg); b.Foreground = BrushOf(fg); b.BorderThickness = new Thickness(0);
+        return b;
+    }
+
+    // A brush from the app's theme resources, or null when the theme has none by that key.
+    private static IBrush? Resource(string key) =>
+        Avalonia.Application.Current?.TryFindResource(key, out var v) == true ? v as IBrush : null;
+
     private Control BuildMail()
     {
         var data = _mailData;
@@ -48,7 +101,7 @@ public partial class MainWindow
         compose.Click += (_, _) => OpenCompose("", "", "", 0);
         var folders = BTN("Folders");
         folders.Margin = new Thickness(4, 0, 0, 0);
-        folders.Click += (_, _) => AskFolder();
+        folders.Click += (_, _) => _ = PickFolder();
         var emptyBin = BTN("Empty bin")!;
         emptyBin.BorderBrush = new SolidColorBrush(Color.FromRgb(0xE6, 0x39, 0x39));
         emptyBin.Foreground = new SolidColorBrush(Color.FromRgb(0xE6, 0x39, 0x39));

@@ -18,6 +18,13 @@ public partial class MainWindow : Window
 {
     private sealed partial class ReplyFlow
     {
+        public MainWindow Main;
+        public JsonElement ticket;
+        public TextBox reply;
+        public Window win;
+        public Window listWin;
+        public TextBlock note;
+
         /// <summary>
         /// The thread is fetched before this window closes, so the reopened view already includes
         /// the reply just saved.
@@ -110,7 +117,7 @@ public partial class MainWindow : Window
 
         internal Button CreateFormatButton(string label, string open, string close)
         {
-            var format = new FormatClosure { Owner = this, open = open, close = close };
+            var format = new FormatClosure { Compose = this, open = open, close = close };
             var button = new Button { Content = label, Width = CalSlot, Height = 30, Background = Brushes.White, BorderBrush = BrushOf("#334155"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(6), FontWeight = FontWeight.Bold };
             button.Click += format.OnClick;
             return button;
@@ -231,12 +238,12 @@ public partial class MainWindow : Window
 
         internal void GuardedSend()
         {
-            Owner.Guard(SendAsync);
+            Owner.Guard(SendDraftAsync);
         }
 
         internal void ShowSignatureEditor()
         {
-            var signature = new SignatureClosure { Owner = this };
+            var signature = new SignatureClosure { Compose = this };
             signature.box = new TextBox { Text = savedSig, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 140, BorderBrush = BrushOf("#334155"), BorderThickness = new Thickness(1.5), Padding = new Thickness(8) };
             var save = new Button { Content = "Save signature", HorizontalAlignment = HorizontalAlignment.Left };
             save.Classes.Add("solid");

@@ -17,16 +17,16 @@ public partial class MainWindow : Window
     {
         internal async Task SaveSignatureAsync()
         {
-            var s = await lsu.Owner._api.Call("mail_signature", new Dictionary<string, object?> { ["op"] = "save", ["plain"] = box.Text ?? "" });
-            lsu.savedSig = JsonFields.S(s, "plain");
+            var s = await Compose.Owner._api.Call("mail_signature", new Dictionary<string, object?> { ["op"] = "save", ["plain"] = box.Text ?? "" });
+            Compose.savedSig = JsonFields.S(s, "plain");
             // An empty "plain" in the reply falls back to the typed text, so the cached signature
             // is not blanked when the server echoes nothing back.
-            if (lsu.savedSig.Length == 0) lsu.savedSig = box.Text ?? "";
-            lsu.Owner.ClosePop();
-            lsu.Owner.Toast("Signature saved.");
+            if (Compose.savedSig.Length == 0) Compose.savedSig = box.Text ?? "";
+            Compose.Owner.ClosePop();
+            Compose.Owner.Toast("Signature saved.");
             // Close the popup first, then reopen compose with the recipient, subject, body and
             // draft id captured before the popup, so nothing typed there is lost.
-            lsu.Owner.OpenCompose(lsu.toBox.Text ?? "", lsu.subBox.Text ?? "", lsu.bodyBox.Text ?? "", lsu.draftId);
+            Compose.Owner.OpenCompose(Compose.toBox.Text ?? "", Compose.subBox.Text ?? "", Compose.bodyBox.Text ?? "", Compose.draftId);
         }
     }
 

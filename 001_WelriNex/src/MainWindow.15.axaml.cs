@@ -168,6 +168,33 @@ public partial class MainWindow : Window
             return Owner.SendCurrentReview(Queue, ToBox, subject, body, errLine, done, doneTitle, doneN);
         }
 
+        // Keeps the queue where it is, for Send selected to resume later.
+        internal async Task SaveReviewAsync()
+        {
+            Owner.RevQueueSave(Queue);
+            Owner.ClosePop();
+            if (Owner._revMsg != null) { Owner._revMsg.Text = (Queue.Ids.Count - Queue.I) + " review emails paused — click Send selected to resume."; Owner._revMsg.Foreground = BrushOf("#64748B"); }
+            await Owner.ReloadReviews();
+        }
+
+        // Ends the queue; nobody else in it is asked.
+        internal async Task CancelReviewAsync()
+        {
+            Owner.RevQueueClear();
+            Owner._revQ = null;
+            Owner.ClosePop();
+            await Owner.ReloadReviews();
+        }
+
+        // Hides the current customer from review asks and goes on to the next one.
+        internal async Task DeleteReviewAsync()
+        {
+            await Owner._api.Call("review", new Dictionary<string, object?> { ["op"] = "hide", ["client_id"] = Queue.Ids[Queue.I] });
+            Queue.I++;
+            Owner.RevQueueSave(Queue);
+            await Owner.OpenCurrentReview();
+        }
+
         internal void SaveClick()
         {
             Owner.Guard(SaveCallback ??= new Func<Task>(SaveReviewAsync));

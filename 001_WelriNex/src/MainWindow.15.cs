@@ -4,6 +4,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform;
+using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using SkiaSharp;
@@ -64,6 +65,8 @@ public partial class MainWindow
     }
     void PaintReports(StackPanel page, JsonElement data)
     {
+        // The year of the range shown (set from this reply before the tab is painted).
+        string? year = _booksShownFrom.Length >= 4 ? _booksShownFrom[..4] : null;
         page.Children.Add(new TextBlock { Text = "Income " + Money(JsonFields.D(data, "income")) + "    Expenses " + Money(JsonFields.D(data, "expense")) + "    Profit " + Money(JsonFields.D(data, "profit")), FontWeight = FontWeight.Bold, FontSize = 14, TextWrapping = TextWrapping.Wrap });
         var tools = new WrapPanel { Orientation = Orientation.Horizontal };
         tools.Children.Add(DeskBtn("PDF for accountant", "#4C1D95", async () =>
@@ -97,14 +100,8 @@ public partial class MainWindow
         email.HorizontalAlignment = BooksPhone() ? HorizontalAlignment.Stretch : HorizontalAlignment.Left;
         if (BooksPhone())
         {
-            var sendNow = DeskBtn("Email the pack", "#0F172A", async () =>
-            {
-                // Sharing needs a file on disk, so the spreadsheet is saved first. Cancelling the
-                // save stops the share.
-                string path = await SaveAsync("books-" + (year ?? "year") + ".csv", "Save spreadsheet");
-                if (path.Length == 0) return;
-                ScreenError(await ShareStatement("books-" + (year ?? "year") + ".csv", path));
-            });
+            // The server emails the shown period to the accountant in the boxes above.
+            var sendNow = DeskBtn("Email the pack", "#0F172A", () => BooksEmail(name.Text?.Trim() ?? "", email.Text?.Trim() ?? ""));
             sendNow.HorizontalAlignment = HorizontalAlignment.Stretch;
             page.Children.Add(name);
             page.Children.Add(email);
@@ -115,12 +112,7 @@ public partial class MainWindow
             // On a desktop the fields join the export buttons in the same wrapping row.
             tools.Children.Add(name);
             tools.Children.Add(email);
-            tools.Children.Add(DeskBtn("Email the pack", "#0F172A", async () =>
-            {
-                string path = await SaveAsync("books-" + (year ?? "year") + ".csv", "Save spreadsheet");
-                if (path.Length == 0) return;
-                ScreenError(await ShareStatement("books-" + (year ?? "year") + ".csv", path));
-            }));
+            tools.Children.Add(DeskBtn("Email the pack", "#0F172A", () => BooksEmail(name.Text?.Trim() ?? "", email.Text?.Trim() ?? "")));
         }
         page.Children.Add(new TextBlock { Text = "Income", FontWeight = FontWeight.Black, Margin = new Thickness(0, 4, 0, 0) });
         page.Children.Add(CategoryBars(JsonFields.List(data, "lines"), "income"));
@@ -167,6 +159,58 @@ public partial class MainWindow
         table.Children.Add(net);
         page.Children.Add(table);
     }
+    // Saves the books export of the shown range; the file name's extension (csv or iif) picks the
+    // format, as ExportBooks does. Returns the saved path, or "" when the dialog was cancelled.
+    async Task<string> SaveAsync(string fileName, string title)
+    {
+        string fmt = Path.GetExtension(fileName).TrimStart('.');
+        JsonElement r = await _api.Call("books", new() { ["op"] = "export", ["fmt"] = fmt, ["from"] = _booksShownFrom, ["to"] = _booksShownTo });
+        var f = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions { Title = title, SuggestedFileName = fileName, DefaultExtension = fmt });
+        if (f is null) return "";
+        await using (var s = await f.OpenWriteAsync())
+        await using (var w = new StreamWriter(s))
+            await w.WriteAsync(JsonFields.S(r, fmt));
+        return f.TryGetLocalPath() ?? f.Name;
+    }
+
+    // Saves the accountant PDF of the shown range. Returns the saved path, or "" when the dialog
+    // was cancelled.
+    async Task<string> SavePdfAsync(string fileName)
+    {
+        JsonElement r = await _api.Call("books", new() { ["op"] = "export", ["fmt"] = "pdf", ["from"] = _booksShownFrom, ["to"] = _booksShownTo });
+        var f = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions { Title = "Save PDF", SuggestedFileName = fileName, DefaultExtension = "pdf" });
+        if (f is null) return "";
+        await using (var s = await f.OpenWriteAsync())
+            await s.WriteAsync(Convert.FromBase64String(JsonFields.S(r, "pdf_base64")));
+        return f.TryGetLocalPath() ?? f.Name;
+    }
+
+    // A notice with what to do next.
+    void ToastHint(string message, string hint) => Toast(message + " — " + hint);
+
+    // Shows a refused entry's reason; nothing when there is none.
+    void ScreenError(string? message)
+    {
+        if (!string.IsNullOrEmpty(message)) Toast(message, true);
+    }
+
+    // The account a category picker points at (its items carry the account id as Tag).
+    static JsonElement CategoryOf(List<JsonElement> accounts, ComboBox pick)
+    {
+        int id = pick.SelectedItem is ComboBoxItem it && it.Tag is int n ? n : 0;
+        return accounts.FirstOrDefault(a => JsonFields.I(a, "id") == id);
+    }
+
+    // An amount as the box shows it: two decimals with a dot.
+    static string SaneMile(double amount) => amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+
+    // Reloads the books on the given tab; "books" keeps the tab shown.
+    Task Load(string tab)
+    {
+        if (tab != "books") _booksTab = tab;
+        return RenderBooks();
+    }
+
     void PaintSetup(StackPanel page, JsonElement data)
     {
         page.Children.Add(new TextBlock { Text = JsonFields.B(data, "connected") ? "The bank link is on." : "The bank is not connected yet.", FontWeight = FontWeight.Bold });
@@ -175,7 +219,7 @@ public partial class MainWindow
         page.Children.Add(new TextBlock { Text = "Connecting the bank uses Stripe in the browser. The desktop does not ask for the bank login and it does not keep a Stripe secret.", TextWrapping = TextWrapping.Wrap, Foreground = BrushOf("#44403C") });
         string url = JsonFields.S(data, "setup_url");
         // The link is read once when the screen is painted. A changed link needs a repaint.
-        page.Children.Add(DeskBtn("Open bank setup on the web", "#4C1D95", () => Opens(url)));
+        page.Children.Add(DeskBtn("Open bank setup on the web", "#4C1D95", () => { OpenBrowser(url); return Task.CompletedTask; }));
         // Each field takes its own line.
         var name = new TextBox { Watermark = "Accountant name", Text = JsonFields.S(data, "accountant_name") };
         var email = new TextBox { Watermark = "Accountant email", Text = JsonFields.S(data, "accountant_email") };
@@ -190,10 +234,10 @@ public partial class MainWindow
         {
             // The month is checked to be 1 to 12 before anything is sent.
             if (!int.TryParse(fiscal.Text.Trim(), out int month) || month < 1 || month > 12) { ScreenError("Fiscal month has to be 1 to 12."); return; }
-            ScreenError(await SaveEta(new { op = "set_company", accountant_name = name.Text.Trim(), accountant_email = email.Text.Trim(), bank = bank.Text.Trim(), fiscal_month = month }));
+            await _api.Call("books_save", new Dictionary<string, object?> { ["op"] = "save_settings", ["accountant_name"] = name.Text.Trim(), ["accountant_email"] = email.Text.Trim(), ["bank_name"] = bank.Text.Trim(), ["fiscal_month"] = month });
             // The setup screen is reloaded without waiting, so the saved values come back from the
             // server.
-            toast = "Saved"; _ = Load("setup");
+            _booksFlash = "Saved"; _ = Load("setup");
         }));
         if (!JsonFields.B(data, "stripe_ready")) page.Children.Add(new TextBlock { Text = "Stripe is not ready on this company, so a new bank link has to be finished on the web.", TextWrapping = TextWrapping.Wrap, Foreground = BrushOf("#9F1239") });
     }
@@ -216,8 +260,8 @@ public partial class MainWindow
             JsonElement row = CategoryOf(accounts, acct);
             // The sign comes from the form, not from what was typed: income is sent positive and
             // an expense negative.
-            ScreenError(await SaveEta(new { op = "add_transaction", date = date.Text.Trim(), payee = payee.Text.Trim(), description = memo.Text.Trim(), amount = income ? Math.Abs(value) : -Math.Abs(value), account_id = JsonFields.I(row, "id") }));
-            toast = "Saved"; _ = Load("books");
+            await _api.Call("books_save", new Dictionary<string, object?> { ["op"] = "add_txn", ["date"] = date.Text.Trim(), ["payee"] = payee.Text.Trim(), ["description"] = memo.Text.Trim(), ["amount"] = income ? Math.Abs(value) : -Math.Abs(value), ["account_id"] = JsonFields.I(row, "id") });
+            _booksFlash = "Saved"; _ = Load("books");
         });
         var page = new StackPanel { Spacing = 6 };
         page.Children.Add(date);
@@ -265,7 +309,7 @@ public partial class MainWindow
                 // This relies on the order AddLine builds each row in: the category pick at index
                 // 0 and the amount box at index 1. Swapping them breaks this cast and the one on
                 // the next line. A row with nothing picked is left as default.
-                JsonElement picked = row.Children[0] is ComboBox combo && combo.SelectedItem is Pick pick ? pick.row : default;
+                JsonElement picked = row.Children[0] is ComboBox combo ? CategoryOf(accounts, combo) : default;
                 // Amounts are read with the invariant culture only, so "12.50" reads the same on
                 // any machine. Text that does not parse counts as zero and is dropped by the check
                 // below.
@@ -273,14 +317,14 @@ public partial class MainWindow
                 // A line with no category or an amount of zero or less is dropped here rather than
                 // reported. It then counts neither toward the line count nor toward the sum.
                 if (JsonFields.I(picked, "id") <= 0 || amt <= 0) continue;
-                splits.Add(new { account_id = JsonFields.I(picked, "id"), amount = amt, note = "" });
+                splits.Add(new Dictionary<string, object?> { ["account_id"] = JsonFields.I(picked, "id"), ["amount"] = amt });
                 sum += amt;
             }
             // Amounts are doubles, so the sum is compared within 0.001 rather than exactly. At
             // least two lines have to survive the filter above, or there is nothing to split.
             if (splits.Count < 2 || Math.Abs(sum - total) > 0.001) { ScreenError("Every line needs a number and they have to total " + Money(total) + "."); return; }
-            ScreenError(await SaveEta(new { op = "split_transaction", entry_id = JsonFields.I(snap, "entry_id"), splits }));
-            toast = "Split saved"; _ = Load("books");
+            await _api.Call("books_save", new Dictionary<string, object?> { ["op"] = "split", ["id"] = JsonFields.I(snap, "id"), ["parts"] = splits });
+            _booksFlash = "Split saved"; _ = Load("books");
         }));
         ShowCard("Split", page, 520, false);
         return Task.CompletedTask;

@@ -4,7 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Layout;
+using Avalonia.Media;
 using Avalonia.Threading;
 
 namespace WelriNex;
@@ -69,10 +73,10 @@ public partial class MainWindow : Window
   _clock.Tick += (_, _) => UpdateClock();
   _clock.Start();
   _poll = new DispatcherTimer { Interval = TimeSpan.FromSeconds(45) };
-  _poll.Tick += async (_, _) => await Tick();
+  _poll.Tick += (_, _) => RefreshChromeQuietly();
   _poll.Start();
   _hear = new DispatcherTimer { Interval = TimeSpan.FromSeconds(12) };
-  _hear.Tick += async (_, _) => await HearTick();
+  _hear.Tick += (_, _) => HearNotesQuietly();
   _hear.Start();
   StartLiveWatch();
   UpdateClock();
@@ -80,6 +84,138 @@ public partial class MainWindow : Window
   _updateTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(5) };
   _updateTimer.Tick += (_, _) => ProbeUpdate();
   _updateTimer.Start();
+ }
+ // Pulls the server's live revision on a timer. A changed revision arrives through
+ // _api.LiveSeen (OnApiLive), which refreshes the open screen.
+ private void StartLiveWatch()
+ {
+  _liveTimer?.Stop();
+  _liveTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
+  _liveTimer.Tick += async (_, _) => await PullLive();
+  _liveTimer.Start();
+ }
+ // The signed-in office, in place of the sign-in view: the top bar across the window, the rail down
+ // the left, the screen host beside it and the foot strip under both; over them the scrim and sheet
+ // layers and the shared popups that sheets, cards and menus open in.
+ private void BuildShell()
+ {
+  HideFloats();
+  Root.Children.Clear();
+  // These are filled by key as the pieces are built; a new sign-in starts them afresh, with no
+  // screen open yet, so the first screen marks its rail button and tab on the new shell.
+  _screen = "";
+  _railBtns.Clear();
+  _railLabels.Clear();
+  _tabBtns.Clear();
+  _footLog.Clear();
+  Title = "WelriNex — " + _companyName + "   " + VersionTag();
+  var handlers = new FooterHandlers { owner = this };
+  var top = BuildTop();
+  top.Height = BarH;
+  Grid.SetColumnSpan(top, 2);
+  // Rail: the office mark and name, then one button per area. The keys are the ones Mark lights.
+  _brandInitials = new TextBlock { Text = Initials(_companyName.Length > 0 ? _companyName : "MV"), FontSize = 14, FontWeight = FontWeight.Bold, Foreground = BrushOf("#5B21B6"),
+   HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, IsVisible = _tenantLogo == null };
+  _brandLogo = new Image { Source = _tenantLogo, Stretch = Stretch.Uniform, IsVisible = _tenantLogo != null };
+  _brandMark = new Border { Width = 40, Height = 40, Background = Brushes.White, CornerRadius = new CornerRadius(10), Padding = new Thickness(2),
+   HorizontalAlignment = HorizontalAlignment.Center, Child = new Grid { Children = { _brandInitials, _brandLogo } } };
+  _companyText = new TextBlock { Text = Short(_companyName, 18), FontSize = 10, FontWeight = FontWeight.SemiBold, Foreground = BrushOf("#E5E7EB"),
+   MaxWidth = 68, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
+  var head = new StackPanel { Spacing = 4, Margin = new Thickness(0, 10, 0, 8), Children = { _brandMark, _companyText } };
+  var buttons = new StackPanel { Spacing = 4, HorizontalAlignment = HorizontalAlignment.Center };
+  void RailButton(string key, int icon, string label, string screen)
+  {
+   var text = new TextBlock { Text = label, FontSize = 10, FontWeight = FontWeight.SemiBold, Foreground = BrushOf("#E5E7EB"), HorizontalAlignment = HorizontalAlignment.Center };
+   var b = new Button
+   {
+    Classes = { "flat", "rail" }, Width = 66, MinHeight = 36, Padding = new Thickness(2, 5), Background = Brushes.Transparent,
+    HorizontalContentAlignment = HorizontalAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center,
+    Content = new StackPanel { Spacing = 2, Children = { new TextBlock { Text = Ico(icon), FontFamily = IconFont, FontSize = 18, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center }, text } },
+   };
+   ToolTip.SetTip(b, label);
+   // Extras opens its own menu beside the rail; every other button opens its screen.
+   if (key == "extras") { _extrasBtn = b; b.Click += handlers.HandleExtrasClick; }
+   else b.Click += new RailButtonScope { owner = this, screen = screen }.HandleClick;
+   _railBtns[key] = b;
+   _railLabels.Add(text);
+   buttons.Children.Add(b);
+  }
+  RailButton("dash", 0xE80F, "Dashboard", "dashboard");
+  RailButton("mail", 0xE715, "Mail", "mail");
+  RailButton("appts", 0xE787, "Appointments", "appointments");
+  RailButton("bookings", 0xE8F4, "Bookings", "bookings");
+  RailButton("clients", 0xE716, "Clients", "clients");
+  RailButton("sales", 0xE8D4, "Sales", "sales");
+  RailButton("collect", 0xE8C7, "Collections", "collections");
+  RailButton("accounting", 0xE8EF, "Accounting", "accounting");
+  RailButton("staff", 0xE77B, "Staff", "staff");
+  RailButton("reports", 0xE9D2, "Reports", "reports");
+  RailButton("quality", 0xE734, "Quality", "quality");
+  RailButton("extras", 0xE712, "Extras", "");
+  RailButton("settings", 0xE713, "Settings", "settings");
+  RailButton("help", 0xE897, "Help", "help");
+  _rail = new Grid { RowDefinitions = new RowDefinitions("Auto,*") };
+  var railScroll = new ScrollViewer { Content = buttons, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Hidden };
+  Grid.SetRow(railScroll, 1);
+  _rail.Children.Add(head);
+  _rail.Children.Add(railScroll);
+  _rail.SizeChanged += handlers.FitRailOnResize;
+  _side = new Border { Width = 76, Background = BrushOf("#1F2937"), Child = _rail };
+  Grid.SetRow(_side, 1);
+  // The screens mount here (Mount, RenderDashboard).
+  _host = new Grid { Margin = new Thickness(12, 10, 12, 0) };
+  Grid.SetRow(_host, 1);
+  Grid.SetColumn(_host, 1);
+  // Foot strip: who is signed in on the left, the note chips (Foot) in the middle, Log out on the
+  // right, and the thin busy bar along its top edge.
+  _status = new TextBlock { Text = SignedLine(), FontSize = 12, Foreground = BrushOf("#374151"), VerticalAlignment = VerticalAlignment.Center,
+   Margin = new Thickness(12, 0, 8, 0), TextTrimming = TextTrimming.CharacterEllipsis };
+  _footStrip = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Right };
+  _footNote = new Border { Child = _footStrip, ClipToBounds = true, IsVisible = false, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+  var logout = new Button { Classes = { "quiet" }, Content = "Log out", FontSize = 12, Margin = new Thickness(8, 3, 12, 3), VerticalAlignment = VerticalAlignment.Center };
+  logout.Click += handlers.HandleLogoutClick;
+  _busyBar = new Border { Height = 3, Background = BrushOf("#6D28D9"), VerticalAlignment = VerticalAlignment.Top, IsVisible = false };
+  _footGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), MinHeight = 34, Background = BrushOf("#E5E7EB") };
+  Grid.SetColumn(_footNote, 1);
+  Grid.SetColumn(logout, 2);
+  Grid.SetColumnSpan(_busyBar, 3);
+  _footGrid.Children.Add(_status);
+  _footGrid.Children.Add(_footNote);
+  _footGrid.Children.Add(logout);
+  _footGrid.Children.Add(_busyBar);
+  handlers.footGrid = _footGrid;
+  _footGrid.SizeChanged += handlers.FitFootOnResize;
+  Grid.SetRow(_footGrid, 2);
+  Grid.SetColumnSpan(_footGrid, 2);
+  var shell = new Grid { RowDefinitions = new RowDefinitions("Auto,*,Auto"), ColumnDefinitions = new ColumnDefinitions("Auto,*") };
+  shell.Children.Add(top);
+  shell.Children.Add(_side);
+  shell.Children.Add(_host);
+  shell.Children.Add(_footGrid);
+  // Minimized float windows park in the top bar's band, which moves with the window size.
+  shell.SizeChanged += handlers.ParkMinisOnResize;
+  Root.Children.Add(shell);
+  // Above the float windows (ZIndex 70): the scrim layer ShowSheet and the cards paint into (ClosePop
+  // restores this scrim), and the sheet layer PhoneSheets and the day sheets use. The sheet layer has
+  // no background, so while empty it lets every press through (PhoneSheets only adds to it).
+  _overlay = new Grid { IsVisible = false, ZIndex = 90, Background = new SolidColorBrush(Color.Parse("#66000000")) };
+  _sheets = new Grid { ZIndex = 95 };
+  // The shared popup (cards, menus) and the hover card beside list rows.
+  _pop = new Popup { IsLightDismissEnabled = true, PlacementTarget = this };
+  _fly = new Popup { IsLightDismissEnabled = true, Placement = PlacementMode.Right };
+  Root.Children.Add(_overlay);
+  Root.Children.Add(_sheets);
+  Root.Children.Add(_pop);
+  Root.Children.Add(_fly);
+ }
+ // Each rail button is about 52 px with its label and 38 without; when the rail is too short for all
+ // of them with labels (or the rail is set collapsed), the labels go and the icons stay.
+ private void FitRail()
+ {
+  if (_rail == null || _railLabels.Count == 0) return;
+  var head = _rail.Children.Count > 0 ? _rail.Children[0].Bounds.Height : 0;
+  bool show = !_collapsed && _rail.Bounds.Height - head >= _railBtns.Count * 52;
+  foreach (var t in _railLabels) t.IsVisible = show;
  }
  private async Task DoLogout()
  {

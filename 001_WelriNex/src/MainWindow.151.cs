@@ -18,6 +18,10 @@ namespace WelriNex;
 
 public partial class MainWindow
 {
+    // An error message on one line, for the one-line failure notice.
+    private static string Flat(string text) =>
+        string.Join(" ", (text ?? "").Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+
     private async System.Threading.Tasks.Task DownloadUpdate()
     {
         _updateCts = new System.Threading.CancellationTokenSource();
@@ -77,11 +81,11 @@ public partial class MainWindow
                         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                         {
                             var frac = t > 0 ? Math.Min(1.0, (double)snap / t) : 0;
-                            pct.Text = t > 0 ? ((int)(frac * 100) + "%") : (FormatBytes(snap / 1048576L) + " MB");
+                            pct.Text = t > 0 ? ((int)(frac * 100) + "%") : FmtBytes(snap);
                             fill.Width = Math.Max(0, track.Bounds.Width) * frac;
-                            detail.Text = (t > 0 ? FormatBytes(snap) + " of " + FormatBytes(t) : FormatBytes(snap))
-                                          + (rate > 0 ? "   " + FormatBytes((long)rate) + "/s" : "")
-                                          + (t > 0 && rate > 0 ? "   " + ClockFor((t - snap) / rate) + " left" : "");
+                            detail.Text = (t > 0 ? FmtBytes(snap) + " of " + FmtBytes(t) : FmtBytes(snap))
+                                          + (rate > 0 ? "   " + FmtBytes((long)rate) + "/s" : "")
+                                          + (t > 0 && rate > 0 ? "   " + FmtDuration((long)((t - snap) / rate)) + " left" : "");
                         });
                     }
                 }
@@ -95,7 +99,7 @@ public partial class MainWindow
                 {
                     fill.Width = Math.Max(0, track.Bounds.Width);
                     pct.Text = "100%";
-                    detail.Text = FormatBytes(got) + (rateDone > 0 ? "   " + FormatBytes((long)rateDone) + "/s" : "");
+                    detail.Text = FmtBytes(got) + (rateDone > 0 ? "   " + FmtBytes((long)rateDone) + "/s" : "");
                 });
             }
         }
@@ -130,7 +134,7 @@ public partial class MainWindow
             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => ShowDownloadFailed("Could not save the update: " + Flat(ex.Message)));
             return;
         }
-        await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(ShowUpdateReady);
+        await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => ShowRestart(finalPath));
     }
 
     /// <summary>Adds or removes one cleaner on an appointment through the server, then updates

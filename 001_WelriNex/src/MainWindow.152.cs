@@ -23,6 +23,14 @@ namespace WelriNex
 {
     public partial class MainWindow : Window
     {
+        // A cleaner's name on a pill in the cleaner's colour (slate when the cleaner has none).
+        private static Border DspChip(string label, string color) => new()
+        {
+            Background = BrushOf(color.Length > 0 ? color : "#334155"), CornerRadius = new CornerRadius(99),
+            Padding = new Thickness(10, 4), Margin = new Thickness(0, 0, 6, 6),
+            Child = new TextBlock { Text = label, FontSize = 12, FontWeight = FontWeight.Bold, Foreground = Brushes.White },
+        };
+
         private async Task ShowEmailSheet(List<JsonElement> cleaners, string day)
         {
             var notify = new List<(string name, string id)>();
@@ -71,7 +79,7 @@ namespace WelriNex
             var send = new Button { Content = "Send", Background = BrushOf("#047857"), BorderBrush = BrushOf("#064E3B"), BorderThickness = new Thickness(2) };
             var cancel = new Button { Content = "Cancel", Background = Brushes.White, Foreground = BrushOf("#0F172A"), BorderBrush = BrushOf("#1E293B"), BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(8), Padding = new Thickness(12, 6) };
             cancel.Classes.Add("quiet");
-            cancel.Click += (_, _) => HideSheet();
+            cancel.Click += (_, _) => CloseSheet();
             send.Classes.Add("solid");
             send.Click += OnSendClicked;
 
@@ -103,6 +111,17 @@ namespace WelriNex
                     box.Children.Add(row);
                 }
                 foreach (var (name, _) in notify) addChip(name);
+            }
+
+            // Send: the route emails of the cleaners in the box, as the board's Email route
+            // (DspEmail); typed addresses join the recipients.
+            async void OnSendClicked(object? sender, RoutedEventArgs e)
+            {
+                AddTokenFromInput();
+                var ids = notify.Where((p) => p.id.Length > 0).Select((p) => p.id).ToHashSet();
+                var extra = notify.Where((p) => p.id.Length == 0 && p.name.Contains('@')).Select((p) => p.name).ToList();
+                CloseSheet();
+                await Guard(() => DspEmail(day, cleaners.Where((c) => ids.Contains(JsonFields.S(c, "id"))).ToList(), extra));
             }
 
             void AddTokenFromInput()
@@ -143,6 +162,13 @@ namespace WelriNex
             // yields nothing and gets no fallback.
             if (!JsonFields.List(job, "cleaner_ids").Any() && JsonFields.I(job, "provider_id") > 0)
                 yield return JsonFields.I(job, "provider_id");
+        }
+
+        /// <summary>One OSRM route: the road path, per-leg minutes, turn steps, and the totals.</summary>
+        private sealed record DspOsrmResult(List<(double lat, double lng)>? Path = null, List<(string name, int min)>? Legs = null,
+            List<string>? Steps = null, double Miles = 0, int Minutes = 0)
+        {
+            public int DriveMin => Minutes;
         }
 
         async Task<DspOsrmResult> FetchDspOsrm(List<JsonElement> stops)

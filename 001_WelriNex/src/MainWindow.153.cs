@@ -175,7 +175,7 @@ public partial class MainWindow : Window
         };
         // Deleting an existing note, or pressing Delete on an unsaved one, closes the editor and
         // redraws the desktop board.
-        deleteBtn.Click += async (_, _) => { if (id > 0) await _api.Call("sticky_delete", new() { ["id"] = id }); ClosePop(); SetView(Desktop);};
+        deleteBtn.Click += async (_, _) => { if (id > 0) await _api.Call("sticky_delete", new() { ["id"] = id }); ClosePop(); await RefreshChrome(); };
         var cancelBtn = new Button { Content = new TextBlock { Text = "Cancel", Foreground = BrushOf("#111827"), FontWeight = FontWeight.Bold }, Background = Brushes.White, BorderBrush = BrushOf("#1E293B"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 6) };
         cancelBtn.Click += (_, _) => ClosePop();
         var saveBtn = new Button { Classes = { "solid" }, Content = "Save" };
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
             if (id > 0) payload["id"] = id;
             await _api.Call("sticky_save", payload);
             ClosePop();
-            SetView(Desktop);
+            await RefreshChrome();
         };
 
         var actRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };

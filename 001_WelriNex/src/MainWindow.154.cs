@@ -126,7 +126,7 @@ public partial class MainWindow : Window
         chrome.Opacity = 1.0;
     }
 
-    private async Task<JsonElement> FetchDocFile(int id, string source, bool thumb)
+    private async Task<JsonElement> FetchDoc(int id, string source, bool thumb)
     {
         return await _api.Call("client_docs", new()
         {
@@ -188,20 +188,6 @@ public partial class MainWindow : Window
         }
         // Rethrows the last attempt's exception.
         throw pending ?? new InvalidOperationException("This photo could not be shown.");
-    }
-
-    private async Task<JsonElement> FetchWeek(string anchor, string mode, string key)
-    {
-        int span = 3;
-        JsonElement r = await _api.Call("appt_week", new()
-        {
-            { "date", anchor },
-            { "mode", mode },
-            { "span", span }
-        });
-        RememberWeek(key, r);
-        // Prefer the copy RememberWeek kept under this key, falling back to the raw response.
-        return _weekMem.TryGetValue(key, out JsonElement kept) ? kept : r;
     }
 
     private static async Task FillAbout(TextBlock cpuName, TextBlock cpuLoad, TextBlock ram, StackPanel drives)

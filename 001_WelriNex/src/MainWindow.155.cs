@@ -206,6 +206,15 @@ public partial class MainWindow
         }
     }
 
+    // A decoded document image and the frame it is shown in.
+    private sealed class ImageHolder
+    {
+        public Border host;
+        public Bitmap bmp;
+
+        internal void ShowImage() => host.Child = new Image { Source = bmp, Stretch = Stretch.Uniform };
+    }
+
     // Fetches a customer document (or its thumbnail) and shows it in the host; failures leave the host as it is.
     private async Task FillImageAsync(Border host, JsonElement item, bool thumb)
     {

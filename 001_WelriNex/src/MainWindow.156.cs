@@ -19,7 +19,7 @@ namespace WelriNex;
 public partial class MainWindow : Window
 {
     // Payment popup body.
-    private async Task RenderPayBodyAsync(Panel host, Panel page, JsonElement seed, bool unpaidBanner)
+    private async Task RenderPayBodyAsync(Grid host, StackPanel page, JsonElement seed, bool unpaidBanner)
     {
         var context = new ChargeContext { host = host, Owner = this, page = page, seed = seed, unpaidBanner = unpaidBanner };
         // Each render takes a new epoch. A render whose pay_prep call finishes after a newer
@@ -65,7 +65,7 @@ public partial class MainWindow : Window
             var cc = new Border { Background = BrushOf("#DC2626"), BorderBrush = Brushes.Black, BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(12), Padding = new Thickness(12, 10) };
             var bstack = new StackPanel { Spacing = 8 };
             bstack.Children.Add(new TextBlock { Text = "Credit card processing has not been configured yet. Would you like to configure it now?", Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, FontSize = 12 });
-            bstack.Children.Add(context.MakeActionButton("Configure CC", "#111827", "#FFFFFF", context.LoadPaymentAsync));
+            bstack.Children.Add(context.MakeActionButton("Configure CC", "#111827", "#FFFFFF", context.OpenProcessorWizardAsync));
             cc.Child = bstack;
             page.Children.Add(cc);
         }
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
         if (context.clientId.Length > 0)
         {
             var edit = new Button { Content = "Edit", Padding = new Thickness(8, 2), Background = BrushOf("#F5F3FF"), Foreground = BrushOf("#5B21B6"), BorderBrush = BrushOf("#DDD6FE"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), FontSize = 11, FontWeight = FontWeight.Bold };
-            edit.Click += context.OnSubmitClicked;
+            edit.Click += async (_, _) => await context.OpenCustomerAsync();
             st.Children.Add(edit);
         }
         leftStack.Children.Add(st);
@@ -124,7 +124,7 @@ public partial class MainWindow : Window
             page.Children.Add(new TextBlock { Text = "This invoice is paid in full.", FontWeight = FontWeight.SemiBold, Foreground = BrushOf("#111827") });
             page.Children.Add(new TextBlock { Text = "Marking unpaid lets you take another payment. Card charges, last 4, Stripe confirmations, and check images stay on file as history — they are not deleted.", TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = BrushOf("#475569") });
             context.RenderPaymentHistory();
-            page.Children.Add(context.MakeActionButton("Mark unpaid", "#D97706", "#FFFFFF", context.ProcessPaymentAsync));
+            page.Children.Add(context.MakeActionButton("Mark unpaid", "#D97706", "#FFFFFF", context.OnUnpaidAsync));
             return;
         }
 
@@ -274,7 +274,7 @@ public partial class MainWindow : Window
         context.syncMethod = context.RefreshPaymentView;
 
         context.achBtn = null;
-        var ach = context.MakeActionButton("Electronic check (ACH)", "#FFFFFF", "#0F172A", context.WaitForProcessorSetupAsync);
+        var ach = context.MakeActionButton("Electronic check (ACH)", "#FFFFFF", "#0F172A", context.OnAchAsync);
         context.achBtn = ach;
         ach.BorderBrush = BrushOf("#CBD5E1"); ach.BorderThickness = new Thickness(1.5);
         page.Children.Add(new TextBlock { Text = "AMOUNT", FontSize = 10, FontWeight = FontWeight.Bold, Foreground = BrushOf("#64748B") });
@@ -329,7 +329,7 @@ public partial class MainWindow : Window
 
         context.mpShade = null;
         Button mpSubmit = new Button { Content = "Submit payment", Background = BrushOf("#047857"), Foreground = Brushes.White, FontWeight = FontWeight.Bold, Padding = new Thickness(12, 8), CornerRadius = new CornerRadius(8), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
-        mpSubmit.Click += context.OnSaveLinkAsync;
+        mpSubmit.Click += async (_, _) => await context.Owner.Guard(context.OnMpConfirmAsync);
         context.mpCard = new Border { MaxWidth = 440, Background = Brushes.White, BorderBrush = BrushOf("#10B981"), BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(16), Padding = new Thickness(14), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
             Child = new StackPanel { Spacing = 8, Children =
             {
@@ -340,7 +340,7 @@ public partial class MainWindow : Window
                 new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { new Button { Content = "Cancel", Padding = new Thickness(14, 8), Background = Brushes.White, BorderBrush = BrushOf("#CBD5E1"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8) }, mpSubmit } },
             } } };
         ((StackPanel)context.mpCard.Child!).Children.OfType<StackPanel>().Last().Children.OfType<Button>().First().Click += context.OnShadeClick;
-        page.Children.Add(context.MakeActionButton("Mark paid", "#ECFDF5", "#065F46", context.ReloadAsync));
+        page.Children.Add(context.MakeActionButton("Mark paid", "#ECFDF5", "#065F46", context.ShowMarkPaidAsync));
         page.Children.Add(new TextBlock { Text = "Records how the remaining balance was paid, then marks this invoice paid.", FontSize = 10, Foreground = BrushOf("#64748B"), TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center });
 
         // Initial method: cash when offered, else the first method button.

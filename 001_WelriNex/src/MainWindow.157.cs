@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Runtime.Versioning;
 using System.Text.Json;
 using System.Threading.Tasks;
-using MaidQuantum;
 using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;

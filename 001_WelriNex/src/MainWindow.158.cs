@@ -59,11 +59,11 @@ public partial class MainWindow : Window
                 ToolTip.SetTip(holder, "Open photo");
                 var threadId = id;
                 // mid is declared per iteration, so each thumbnail opens its own message's photo.
-                holder.PointerPressed += (_, __) => ArtShowMediaPopup(threadId, mid);
+                holder.PointerPressed += (_, __) => _ = Guard(() => OpenSmsPhoto(threadId, mid));
                 inner.Children.Add(holder);
                 // Not awaited, so the bubble is laid out now and the thumbnail fills in when its
                 // load finishes.
-                _ = FillSmsThumb(img, threadId, mid);
+                _ = SmsPhoto(threadId, mid, img);
             }
             inner.Children.Add(new TextBlock
             {
@@ -95,9 +95,10 @@ public partial class MainWindow : Window
         // Stays hidden until an error text is put in it.
         exNote.IsVisible = false;
         var send = new Button();
-        send.Click += async (_, __) => await AxSend(box, id);
+        var sender = new ClientPanelHost { Owner = this, box = box, note = exNote, ThreadId = id, host = host };
+        send.Click += sender.OnSendClick;
         // Enter sends the reply just as the Send button does.
-        box.KeyDown += (s, ke) => { if (ke.Key == Key.Return) _ = AxSend(box, id); };
+        box.KeyDown += sender.OnKeyDown;
         send.Content = new TextBlock { Text = "Send", Foreground = Brushes.White, FontWeight = FontWeight.Bold };
         send.Background = BrushOf("#0084FF");
         send.BorderThickness = new Thickness(0);
@@ -174,9 +175,32 @@ public partial class MainWindow : Window
         try
         {
             wx = await _api.Call("weather", null);
+            _wxFailures = 0;
+        }
+        // A 401 stops here, with no retry; the next guarded call sends the user to login.
+        catch (MvAuthException ex) when (ex.Status == 401)
+        {
+            return;
         }
         catch
         {
+            _wxFailures++;
+            // Only when no good reply has been kept. Otherwise the last strip stays on screen
+            // while retries continue.
+            if (_wxBase.ValueKind == JsonValueKind.Undefined && weatherHost == _wxHost)
+            {
+                // No good paint yet: collapse to a quiet line (never a card) until a reply lands.
+                weatherHost.Child = new TextBlock
+                {
+                    Text = "Weather is unavailable right now.", FontSize = 12,
+                    Foreground = BrushOf("#92400E"), Margin = new Thickness(4, 2, 4, 6)
+                };
+                weatherHost.IsVisible = true;
+            }
+            // Backoff after failures: 5 s after the first, 15 s after the second, then 30 s for
+            // every later one. The counter resets only on a good reply. The retry is not awaited.
+            await Task.Delay(_wxFailures switch { 1 => 5000, 2 => 15000, _ => 30000 });
+            _ = LoadWeather();
             return;
         }
         // _wxHost may have been replaced while the call was pending. A result fetched for an older
@@ -188,6 +212,20 @@ public partial class MainWindow : Window
         _wxBase = wx;
         // A fresh forecast becomes the base, so any day shift applied to the old one is reset.
         _wxShiftDays = 0;
+        // First paint only: fade the strip in. Refetches swap silently.
+        bool first = !weatherHost.IsVisible;
         PaintWeather(wx);
+        if (weatherHost.Child is { } child)
+        {
+            (child as Border)?.Classes.Add("wxcard");
+            if (first)
+            {
+                child.Opacity = 0;
+                child.Transitions = new Avalonia.Animation.Transitions
+                    { new Avalonia.Animation.DoubleTransition { Property = Visual.OpacityProperty,
+                        Duration = TimeSpan.FromMilliseconds(WxFadeInMs) } };
+                Dispatcher.UIThread.Post(() => child.Opacity = 1, DispatcherPriority.Render);
+            }
+        }
     }
 }

@@ -24,6 +24,19 @@ namespace WelriNex;
 
     public partial class MainWindow
     {
+        // A picked file's bytes, or null when it cannot be read.
+        private static async Task<byte[]?> ReadFileSafe(IStorageFile file)
+        {
+            try
+            {
+                await using var s = await file.OpenReadAsync();
+                using var ms = new MemoryStream();
+                await s.CopyToAsync(ms);
+                return ms.ToArray();
+            }
+            catch { return null; }
+        }
+
         // ---------------------------------------------------------- Admin: Our Website
         private async Task SiteAsync(StackPanel host)
         {
@@ -86,7 +99,7 @@ namespace WelriNex;
                     // dividing by zero.
                     var ratio = Math.Min(1f, 640f / Math.Max(1, Math.Max(bmp.Width, bmp.Height)));
                     using var small = bmp.Resize(new SKImageInfo(Math.Max(1, (int)(bmp.Width * ratio)),
-                        Math.Max(1, (int)(bmp.Height * ratio))), SKSamplingOptions.Default);
+                        Math.Max(1, (int)(bmp.Height * ratio))), SKFilterQuality.Medium);
                     // A failed resize stops here and nothing is uploaded.
                     if (small == null) { Toast("Could not make the photo smaller."); return; }
                     using var img = SKImage.FromBitmap(small);
@@ -149,8 +162,9 @@ namespace WelriNex;
         private async Task<JsonElement> LoadWeek(string anchor, string mode)
         {
             var weekKey = WeekCacheKey(anchor, mode);
+            // A memory hit is handed out as a clone and never touches the network.
             if (_weekMem.TryGetValue(weekKey, out var cached))
-                return cached;
+                return cached.Clone();
             if (_weekTasks.TryGetValue(weekKey, out var running))
                 return await running;
             var fetchTask = FetchWeek(weekKey, anchor, mode);
@@ -252,7 +266,23 @@ namespace WelriNex;
             };
             // Not awaited; the method finishes through the completion source once the window
             // closes.
-            _ = Pop(win);
+            Pop(win);
             await done.Task;
         }
     }
+
+// File pickers shared by the admin pages.
+internal static class Pickers
+{
+    // One photo from the machine, or null when the picker is cancelled.
+    public static async Task<IStorageFile?> PickImage(TopLevel owner)
+    {
+        var files = await owner.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = "Choose a photo",
+            AllowMultiple = false,
+            FileTypeFilter = new[] { FilePickerFileTypes.ImageAll },
+        });
+        return files.Count > 0 ? files[0] : null;
+    }
+}

@@ -265,4 +265,73 @@ public partial class MainWindow : Window
             Render5();
         }
     }
+
+    // Wizard step 1: the login email.
+    private sealed class EmailStep
+    {
+        public PortalPanel Portal;
+        public TextBox email;
+
+        internal void OnNextClicked(object? sender, RoutedEventArgs e)
+        {
+            string v = (email.Text ?? "").Trim();
+            if (!v.Contains('@')) { Portal.ShowMessage("Type the customer's email address.", false); return; }
+            Portal.Owner._cePortalEmail = v;
+            Portal.Owner._cePortalStep = 2;
+            Portal.Render5();
+        }
+    }
+
+    // Wizard step 2: the initial password, typed or generated.
+    private sealed class PasswordStep
+    {
+        public PortalPanel Portal;
+        public TextBox pass;
+
+        internal void OnGenerateClicked(object? sender, RoutedEventArgs e) => pass.Text = GenPw();
+
+        internal void OnBackClicked(object? sender, RoutedEventArgs e)
+        {
+            // What was typed is kept, so coming back to this step shows it again.
+            Portal.Owner._cePortalPass = (pass.Text ?? "").Trim();
+            Portal.Owner._cePortalStep = 1;
+            Portal.Render5();
+        }
+
+        internal void OnNextClicked(object? sender, RoutedEventArgs e)
+        {
+            string pw = (pass.Text ?? "").Trim();
+            if (pw.Length < 8) { Portal.ShowMessage("Password must be at least 8 characters.", false); return; }
+            Portal.Owner._cePortalPass = pw;
+            Portal.Owner._cePortalStep = 3;
+            Portal.Render5();
+        }
+    }
+
+    // Wizard step 3: create the login, then show the "account created" view.
+    private sealed class CreateAccountHandlers
+    {
+        public PortalPanel Portal;
+        public Button create;
+
+        internal async void OnCreateClicked(object? sender, RoutedEventArgs e)
+        {
+            create.IsEnabled = false;
+            try
+            {
+                await Portal.CallApiAsync("create", new Dictionary<string, object?>
+                {
+                    ["email"] = Portal.Owner._cePortalEmail, ["password"] = Portal.Owner._cePortalPass,
+                    ["first_name"] = JsonFields.S(Portal.snap, "first"), ["client_id"] = Portal.ClientId
+                });
+                Portal.Owner._cePortalStep = 4;
+                Portal.ShowAccountCreated();
+            }
+            catch (Exception ex)
+            {
+                create.IsEnabled = true;
+                Portal.ShowMessage(ex.Message.Length > 0 ? ex.Message : "Could not create the portal account.", false);
+            }
+        }
+    }
 }

@@ -83,7 +83,7 @@ namespace WelriNex
             form.kind.SelectedIndex = 0;
             form.rate = new TextBox { Watermark = "Rate" };
             form.email = new TextBox { Watermark = "Email" };
-            var save = DeskBtn("Save", "#0F172A", form.SaveWorkerAsync);
+            var save = DeskBtn("Save", "#0F172A", form.SaveEmployee);
             ShowCard("Add person", new StackPanel
             {
                 Spacing = 6,

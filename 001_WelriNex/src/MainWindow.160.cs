@@ -127,7 +127,7 @@ public partial class MainWindow : Window
             // The sheet closes and the toast shows only after the server call returns.
             CloseSheet();
             Toast("Assignment saved");
-            await RefreshAfterBillingChange();
+            await RefreshOpenAppts();
         }
 
         // Click handlers need the void signature, so the awaited save is wrapped here.
@@ -171,6 +171,13 @@ public partial class MainWindow : Window
 
     private int _backupGen;
 
+    // Elapsed seconds as m:ss, or h:mm:ss from an hour up.
+    private static string FmtDuration(long secs)
+    {
+        var t = TimeSpan.FromSeconds(Math.Max(0, secs));
+        return t.TotalHours >= 1 ? $"{(int)t.TotalHours}:{t.Minutes:00}:{t.Seconds:00}" : $"{t.Minutes}:{t.Seconds:00}";
+    }
+
     /// <summary>
     /// Owner-only: manage encrypted archives on the server.
     /// </summary>
@@ -203,7 +210,7 @@ public partial class MainWindow : Window
                 var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 2, 0, 2) };
                 row.Children.Add(new TextBlock
                 {
-                    Text = JsonFieldReader.S(item, "name") + "  (" + FmtDuration(JsonFieldReader.L(item, "size")) + ")",
+                    Text = JsonFieldReader.S(item, "name") + "  (" + FmtBytes(JsonFieldReader.L(item, "size")) + ")",
                     FontSize = 12, TextWrapping = TextWrapping.Wrap, Foreground = BrushOf("#334155"),
                     TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center
                 });
@@ -215,7 +222,7 @@ public partial class MainWindow : Window
                 {
                     // The delete call runs only after confirmation. The list is reloaded only if
                     // it succeeds; on failure the error is toasted and the rows stay as they were.
-                    if (await Confirm.Ask(this, "Delete backup", "Remove " + fn + " from the server?", "Delete", true))
+                    if (await CcConfirm("Delete backup", "Remove " + fn + " from the server?", "Delete", "#DC2626"))
                     { try { await _api.Call("backup_delete", new Dictionary<string, object?> { ["name"] = fn }); await refreshList(); } catch (Exception e) { Toast(e.Message); } }
                 };
                 Grid.SetColumn(rm, 1); row.Children.Add(rm);
@@ -248,8 +255,8 @@ public partial class MainWindow : Window
         {
             // Only a quick backup asks for confirmation; a full backup starts as soon as it is
             // clicked.
-            if (!await Confirm.Ask(this, "Backup & restore", "Encrypt jobs, customers, receipts, and assignments into one file.\n\nRestore later with RESTORE and your sign-in password.",
-                "Backup now", false)) return;
+            if (!await CcConfirm("Backup & restore", "Encrypt jobs, customers, receipts, and assignments into one file.\n\nRestore later with RESTORE and your sign-in password.",
+                "Backup now", "#6D28D9")) return;
             await start(() => _api.Call("quick_backup"));
         }
 

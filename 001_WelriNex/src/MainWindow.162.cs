@@ -18,6 +18,14 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    // Closes the open lead window; its Closed handler releases the lead and clears _ccOpen.
+    private void CloseColdCall()
+    {
+        var c = _ccOpen;
+        if (c == null) return;
+        try { c.Win.Close(); } catch { }
+    }
+
     /// <summary>
     /// Only one cold-call window exists at a time. Asking for a different lead closes the current
     /// one first, and asking for the lead already open does nothing.
@@ -73,6 +81,8 @@ public partial class MainWindow : Window
         PaintColdNotes(session, res.TryGetProperty("notes", out var notes) ? notes : default);
         PaintColdScript(session);
     }
+
+    private System.Threading.Tasks.Task OpenInvoice(int id) => OpenBillInvoice(id, false);
 
     private async System.Threading.Tasks.Task OpenBillInvoice(int id, bool pay)
     {

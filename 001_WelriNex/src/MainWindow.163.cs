@@ -85,7 +85,7 @@ namespace WelriNex
                     try
                     {
                         var delr = await _api.Call("emailmon", new Dictionary<string, object> { ["op"] = "purge", ["src"] = src, ["slug"] = slug, ["id"] = id });
-                        if (JsonFields.B(delr, "ok")) { await RefreshCurrent(); win.Close(); }
+                        if (JsonFields.B(delr, "ok")) { await RefreshEmailMonitorIfShown(); win.Close(); }
                         else { missingText.Text = delr.TryGetProperty("error", out var err2) ? err2.GetString() ?? "Could not delete." : "Could not delete."; }
                     }
                     catch (Exception ex) { missingText.Text = ex.Message; }
@@ -138,7 +138,7 @@ namespace WelriNex
                     try
                     {
                         var pr = await _api.Call("emailmon", new Dictionary<string, object> { ["op"] = "purge", ["src"] = psrc, ["slug"] = pslug, ["id"] = pid });
-                        if (JsonFields.B(pr, "ok")) { await RefreshCurrent(); win.Close(); }
+                        if (JsonFields.B(pr, "ok")) { await RefreshEmailMonitorIfShown(); win.Close(); }
                     }
                     catch (Exception ex) { body.Text = ex.Message; }
                 };

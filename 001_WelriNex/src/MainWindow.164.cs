@@ -12,6 +12,8 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    Button Btn(string label, string bg, Func<Task> work) => DeskBtn(label, bg, work);
+
     async Task OpenShown(JsonElement lead)
     {
         // Always edit the live lead.
@@ -34,22 +36,19 @@ public partial class MainWindow : Window
         var notes = new TextBox { Text = JsonFieldReader.S(full, "notes"), Watermark = "Sales notes", AcceptsReturn = true, MinHeight = 80, TextWrapping = TextWrapping.Wrap };
         var stage = new ComboBox { ItemsSource = new[] { "New Inquiry", "Contacted", "Site Visit", "Quote Sent", "Won" }, SelectedItem = JsonFieldReader.S(full, "stage"), MinHeight = 32 };
         var actions = new WrapPanel();
-        // There is no separate value field on save. "name" carries the trimmed first name, then a
-        // space and the last name if one is given, then Job.Div and the trimmed estimated value.
-        // With no stage selected, stage is sent as "".
-        actions.Children.Add(Btn("Save", "#059669", async () => { var (ok, data) = await _api.PostOk("lead_save", new() { ["id"] = id, ["name"] = (first.Text ?? "").Trim() + (last.Text is { Length: > 0 } ? " " + last.Text : "") + Job.Div + (value.Text ?? "").Trim(), ["phone"] = phone.Text ?? "", ["email"] = email.Text ?? "", ["source"] = source.Text ?? "", ["stage"] = stage.SelectedItem as string ?? "", ["notes"] = notes.Text ?? "", ["address"] = address.Text ?? "", ["city"] = city.Text ?? "" }); Toast(ok ? "Saved" : "Could not save"); if (ok) _ = Refresh(); }));
+        // Save, convert, print and archive are the lead detail sheet's own (EstimateContext,
+        // 18.axaml.cs): lead_update with every box, lead_convert, PrintLead, lead_archive.
+        var ec = new EstimateContext { Owner = this, id = id, first = first, last = last, phone = phone, email = email, source = source,
+            value = value, address = address, city = city, notes = notes, stage = stage, full = full };
+        actions.Children.Add(Btn("Save", "#059669", ec.SaveLeadAsync));
         actions.Children.Add(Btn("Email", "#0369A1", async () => { await _api.Call("lead_email", new() { ["id"] = id }); }));
         actions.Children.Add(Btn("Call", "#1D4ED8", async () => { await _api.Call("lead_call", new() { ["id"] = id }); }));
         actions.Children.Add(Btn("+Clean", "#7C3AED", async () => MarkActivity(await _api.Call("lead_stamp", new() { ["id"] = id, ["kind"] = "cleaning" }))));
         actions.Children.Add(Btn("+Assess", "#B45309", async () => MarkActivity(await _api.Call("lead_stamp", new() { ["id"] = id, ["kind"] = "assessment" }))));
-        // Pending edits are saved first, so the conversion works from what the form shows.
-        actions.Children.Add(Btn("Convert to customer", "#047857", async () => { await SaveIfChanged(id, first, last, phone, email, source, stage, notes, address, city, value); MarkActivity(await _api.Call("lead_win", new() { ["id"] = id })); RefreshCurrent(); }));
+        actions.Children.Add(Btn("Convert to customer", "#047857", ec.ConvertLeadAsync));
         // Prints from `full` as it was loaded, so edits still in the boxes are not printed.
-        // service_type has no box on this sheet.
-        actions.Children.Add(Btn("Print", "#334155", async () => QuoteFlow.Letter(JsonFieldReader.S(full, "first"), JsonFieldReader.S(full, "last"), JsonFieldReader.S(full, "phone"), JsonFieldReader.S(full, "email"), JsonFieldReader.S(full, "service_type"), JsonFieldReader.S(full, "address"), (double[])null)));
-        // Removes the passed-in `lead` rather than `full`, because that is the element `_stages`
-        // holds. The list and cache are touched only when the server returns ok.
-        actions.Children.Add(Btn("Archive", "#BE123C", async () => { if (JsonFieldReader.B(await _api.Call("lead_archive", new() { ["id"] = id }), "ok")) { _stages.Remove(lead); Cloud.Forget("leads", id); RefreshCurrent(); } }));
+        actions.Children.Add(Btn("Print", "#334155", ec.PrintLeadAsync));
+        actions.Children.Add(Btn("Archive", "#BE123C", ec.ArchiveLeadAsync));
         var panel = new StackPanel { Spacing = 6, Width = 560 };
         panel.Children.Add(new TextBlock { Text = JsonFieldReader.S(full, "name"), FontSize = 18, FontWeight = FontWeight.Bold, Foreground = BrushOf("#111827") });
         panel.Children.Add(actions);
@@ -59,6 +58,13 @@ public partial class MainWindow : Window
         panel.Children.Add(source); panel.Children.Add(value); panel.Children.Add(address); panel.Children.Add(city); panel.Children.Add(notes);
         ShowSheet(new ScrollViewer { Content = panel, MaxHeight = 640 }, 620);
     }
+
+    // Draws the screen that is showing again, so a change made in a sheet shows up there.
+    Task RefreshCurrent() => OpenScreen(_screen);
+
+    // What a lead stamp reports, in the foot strip.
+    void MarkActivity(JsonElement r) =>
+        Toast(JsonFieldReader.S(r, "message").Length > 0 ? JsonFieldReader.S(r, "message") : "Saved on the lead.");
 
 
 }
@@ -100,13 +106,13 @@ public partial class MainWindow
             var d = await _api.Call("books", new() { ["op"] = "autocat", ["from"] = _booksShownFrom, ["to"] = _booksShownTo });
             Toast(JsonFieldReader.B(d, "ok") ? "Lucrum refiled what it could" : (JsonFieldReader.S(d, "message").Length > 0 ? JsonFieldReader.S(d, "message") : "Lucrum had nothing new to file"));
             // The status line is overwritten only when it already shows text.
-            if (!string.IsNullOrWhiteSpace(BooksStatus.Text)) BooksStatus.Text = JsonFieldReader.S(d, "message");
+            if (!string.IsNullOrWhiteSpace(_booksFlash)) _booksFlash = JsonFieldReader.S(d, "message");
             // Reopening rebuilds every row from the server, so refiled lines drop out. Only Close
             // sends the picks made on this card.
             await OpenOtherRefile();
         });
         // Saves the picks before hiding, then returns to the "more" sheet.
-        var close = DeskGhost("Close", async () => { await PersistLineEdits(lines); Hide(); await OpenSheet("more"); });
+        var close = DeskGhost("Close", async () => { await PersistLineEdits(lines); ClosePop(); await OpenScreen("more"); });
         ShowCard("Refile these charges", new StackPanel
         {
             Spacing = 8,
@@ -120,6 +126,19 @@ public partial class MainWindow
                 new ScrollViewer { MaxHeight = 360, Content = list },
             },
         }, 720);
+    }
+
+    // Files each line whose picker now shows another account under that account.
+    async Task PersistLineEdits(List<(System.Text.Json.JsonElement line, ComboBox pick)> lines)
+    {
+        foreach (var (line, pick) in lines)
+        {
+            int catId = pick.SelectedItem is ComboBoxItem ci && ci.Tag is int v ? v : 0;
+            if (catId < 1 || catId == JsonFieldReader.I(line, "account_id")) continue;
+            string payee = JsonFieldReader.S(line, "payee");
+            await _api.Call("books_save", new() { ["op"] = "categorize", ["id"] = JsonFieldReader.I(line, "id"), ["account_id"] = catId,
+                ["payee"] = payee.Length > 0 ? payee : JsonFieldReader.S(line, "description") });
+        }
     }
 }
 
@@ -145,7 +164,7 @@ public partial class MainWindow
                 // The preview is used when present, otherwise the full content.
                 var text = StickyPlain(JsonFieldReader.S(note, "preview").Length > 0 ? JsonFieldReader.S(note, "preview") : JsonFieldReader.S(note, "content"));
                 var item = new Button { Classes = { "menu" }, Content = new TextBlock { Text = "Pinned  ·  " + text, TextWrapping = TextWrapping.Wrap, FontSize = 11, MaxWidth = 330 } };
-                item.Click += async (_, _) => { Hide(); await ShowNightshiftNote(note); };
+                item.Click += async (_, _) => { ClosePop(); await ShowNightshiftNote(note); };
                 list.Children.Add(item);
             }
             var clear = new Button { Classes = { "menu" }, Content = "Clear pinned reminders" };
@@ -154,14 +173,14 @@ public partial class MainWindow
                 // The kind string selects which reminders the server clears.
                 var d = await _api.Call("clear_nightshift", new() { ["kind"] = "Nightshift reminder" });
                 Toast(JsonFieldReader.B(d, "ok") ? "Cleared" : JsonFieldReader.S(d, "message"));
-                await Refresh();
-                Hide();
+                await RefreshCurrent();
+                ClosePop();
             };
             list.Children.Add(clear);
             var read = new Button { Classes = { "solid" }, Content = "Mark all read", HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left, Margin = new Avalonia.Thickness(6, 0, 6, 4), FontSize = 11 };
             // The unread count is zeroed only when the server confirms. The menu re-renders and
             // closes either way.
-            read.Click += async (_, _) => { var d = await _api.Call("nightshift_reminders_seen", new() { ["last_id"] = _nightLastId }); if (JsonFieldReader.B(d, "ok")) _nightUnread = 0; QueueRender(); Hide(); };
+            read.Click += async (_, _) => { var d = await _api.Call("nightshift_reminders_seen", new() { ["last_id"] = _nightLastId }); if (JsonFieldReader.B(d, "ok")) _nightUnread = 0; _ = RefreshChrome(); ClosePop(); };
             list.Children.Add(read);
         }
 
@@ -174,12 +193,23 @@ public partial class MainWindow
             var text = string.Join("   ·   ", row.Where(s => s.Length > 0));
             var item = new Button { Classes = { "menu" }, Content = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontSize = 11, MaxWidth = 330 } };
             // Any row opens the full screen it came from.
-            item.Click += async (_, _) => { Hide(); await OpenSheet(screen); };
+            item.Click += async (_, _) => { ClosePop(); await OpenScreen(screen); };
             list.Children.Add(item);
         }
         var more = new Button { Classes = { "menu" }, Content = "Open full list" };
-        more.Click += async (_, _) => { Hide(); await OpenSheet("more"); };
+        more.Click += async (_, _) => { ClosePop(); await OpenScreen("more"); };
         list.Children.Add(more);
         ShowMenu(target, new ScrollViewer { Content = list, MaxHeight = 420 }, PlacementMode.Bottom);
+    }
+
+    // Nightshift reminders: the newest one seen and how many are unread.
+    int _nightLastId;
+    int _nightUnread;
+
+    // One pinned reminder in full.
+    Task ShowNightshiftNote(System.Text.Json.JsonElement note)
+    {
+        ShowCard("Nightshift reminder", new TextBlock { Text = StickyPlain(JsonFieldReader.S(note, "content")), TextWrapping = TextWrapping.Wrap, FontSize = 14 });
+        return Task.CompletedTask;
     }
 }

@@ -8,6 +8,9 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    // The sign-in role; the users editor offers "user" and "admin".
+    internal bool OfficeAdmin() => string.Equals(_userRole, "admin", StringComparison.OrdinalIgnoreCase);
+
     private async Task PayrollSheet(int id)
     {
         // Ids below 1 return without calling the server or showing a sheet.
@@ -40,25 +43,25 @@ public partial class MainWindow : Window
                 Toast("Refreshed");
                 // Close, then reopen with the same id, so the sheet shows the run's new status and
                 // totals. The reload is not awaited.
-                Close();
+                ClosePop();
                 _ = PayrollSheet(id);
             }));
             actions.Children.Add(DeskBtn("Approve", "#059669", async () =>
             {
                 await _api.Call("payroll", new() { ["op"] = "approve", ["id"] = id });
                 Toast("Approved");
-                Close();
+                ClosePop();
                 _ = PayrollSheet(id);
             }));
             actions.Children.Add(DeskGhost("Delete draft", async () =>
             {
                 // Only a reported removal of exactly 1 closes the sheet and goes to Reports;
                 // otherwise the sheet stays open with no toast.
-                if ((await _api.Call("payroll", new() { ["op"] = "delete", ["id"] = id })).I("removed") == 1)
+                if (JsonFields.I(await _api.Call("payroll", new() { ["op"] = "delete", ["id"] = id }), "removed") == 1)
                 {
                     Toast("Draft deleted");
-                    Close();
-                    _ = Reports();
+                    ClosePop();
+                    _ = OpenScreen("reports");
                 }
             }));
         }
@@ -68,19 +71,22 @@ public partial class MainWindow : Window
             {
                 await _api.Call("payroll", new() { ["op"] = "pay", ["id"] = id });
                 Toast("Marked paid");
-                Close();
+                ClosePop();
                 _ = PayrollSheet(id);
             }));
             actions.Children.Add(DeskGhost("Reopen", async () =>
             {
                 await _api.Call("payroll", new() { ["op"] = "reopen", ["id"] = id });
                 Toast("Reopened");
-                Close();
+                ClosePop();
                 _ = PayrollSheet(id);
             }));
         }
-        actions.Children.Add(DeskGhost("Print", async () =>
-            await Viewer.Open(Store.Client.Value.BaseUrl.TrimEnd('/') + "/payroll/" + id, "Payroll Run " + id, this)));
+        actions.Children.Add(DeskGhost("Print", () =>
+        {
+            OpenBrowser(MvApi.BaseUrl + "/payroll/" + id);
+            return Task.CompletedTask;
+        }));
         body.Children.Add(actions);
         // One card per employee: the hours plus every line.
         foreach (var line in JsonFields.List(run, "lines"))
@@ -130,10 +136,10 @@ public partial class MainWindow : Window
                     {
                         // This removes one employee line by its own id, not the run id; the sheet
                         // reloads only when one line was removed.
-                        if ((await _api.Call("payroll", new() { ["op"] = "remove", ["id"] = lid })).I("removed") == 1)
+                        if (JsonFields.I(await _api.Call("payroll", new() { ["op"] = "remove", ["id"] = lid }), "removed") == 1)
                         {
                             Toast("Removed");
-                            Close();
+                            ClosePop();
                             _ = PayrollSheet(id);
                         }
                     }),
@@ -153,7 +159,7 @@ public partial class MainWindow : Window
                 {
                     await _api.Call("payroll", new() { ["op"] = "add_person", ["id"] = id, ["staff_id"] = sid });
                     Toast("Added");
-                    Close();
+                    ClosePop();
                     _ = PayrollSheet(id);
                 }
             });

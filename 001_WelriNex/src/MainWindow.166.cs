@@ -10,7 +10,7 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
-    private async Task OpenRecur(int apptId, Action<string> onThisDate)
+    private async Task OpenRecurringVisits(int apptId, Action<string> onThisDate)
     {
         var editor = new RecurEditor();
         editor.Owner = this;

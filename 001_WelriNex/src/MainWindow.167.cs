@@ -185,6 +185,29 @@ public partial class MainWindow : Window
         }
     }
 
+    // The "Request a review" sheet: the customer, the review sites offered and the error line.
+    private sealed class ReviewRequestContext
+    {
+        public MainWindow Owner;
+        public string email = "";
+        public JsonElement snap;
+        public List<(CheckBox box, string name, string url)> picks;
+        public TextBlock err;
+
+        internal void OnCloseClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Owner.ClosePop();
+
+        // Opens the mail composer with a link for each ticked site.
+        internal void SendReviewRequest(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            var chosen = picks.Where(p => p.box.IsChecked == true).ToList();
+            if (chosen.Count == 0) { err.Text = "Pick at least one review site."; return; }
+            var links = string.Join("\n", chosen.Select(p => (p.name.Length > 0 ? p.name + ": " : "") + p.url));
+            Owner.ClosePop();
+            Owner.OpenCompose(email, "A quick favor?",
+                "Hi " + JsonFields.S(snap, "name") + ",\n\nIf you have a minute, a public review helps other families find us:\n\n" + links + "\n\nThank you,\n" + Owner._companyName + "\n", 0);
+        }
+    }
+
     async Task ShowRowDetail(string screen, string[] row, List<string> cols)
     {
         if (screen == "help" && row.Length > 1)

@@ -75,7 +75,7 @@ public partial class MainWindow : Window
                 if (u.Length == 0) continue;
                 // Relative paths get the site root; trimming leading slashes turns "/a.jpg" into
                 // ".../a.jpg" with no double slash.
-                if (!u.StartsWith("http", StringComparison.OrdinalIgnoreCase)) u = "https://app.welrinex.example/" + u.TrimStart('/');
+                if (!u.StartsWith("http", StringComparison.OrdinalIgnoreCase)) u = MvApi.Base + u.TrimStart('/');
                 // Pictures are awaited one at a time, so they load in series and keep the array's
                 // order.
                 imgs.Children.Add(await SmsPic(u));
@@ -193,7 +193,41 @@ public partial class MainWindow : Window
         catch (Exception ex) { parts.title.Text = "Could not open"; parts.title.Foreground = BrushOf("#fca5a5"); parts.body.Text = ex.Message.Length > 0 ? ex.Message : "Network error"; }
     }
 
-    async Task SmsPhoto(int threadId, int messageId)
+    // The query detail window: its title, the label/value grid and the statement text.
+    private sealed class DetailDialogParts
+    {
+        public Window win;
+        public TextBlock title;
+        public Grid meta;
+        public TextBlock body;
+
+        internal void OnCloseClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => win.Close();
+
+        // A green title for a query that ran clean, red for one that failed.
+        internal void ShowDetails(string heading, bool good, IEnumerable<(string label, string value)> lines, string text)
+        {
+            title.Text = heading.Length > 0 ? heading : "Query";
+            title.Foreground = BrushOf(good ? "#86efac" : "#fca5a5");
+            meta.Children.Clear();
+            meta.RowDefinitions.Clear();
+            int r = 0;
+            foreach (var (label, value) in lines)
+            {
+                meta.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+                var l = new TextBlock { Text = label, Foreground = BrushOf("#94a3b8"), FontSize = 12, Margin = new Thickness(0, 2) };
+                var v = new TextBlock { Text = value, Foreground = BrushOf("#e2e8f0"), FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2) };
+                Grid.SetRow(l, r);
+                Grid.SetRow(v, r);
+                Grid.SetColumn(v, 1);
+                meta.Children.Add(l);
+                meta.Children.Add(v);
+                r++;
+            }
+            body.Text = text;
+        }
+    }
+
+    async Task OpenSmsPhoto(int threadId, int messageId)
     {
         var bytes = await SmsPhotoBytes(threadId, messageId);
         var pic = SmsBitmap(bytes);

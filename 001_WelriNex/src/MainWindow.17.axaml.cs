@@ -205,7 +205,7 @@ public partial class MainWindow : Window
         {
             // Marks the click handled so it does not bubble to the enclosing card.
             e.Handled = true;
-            await Owner.Guard(PrimaryAction ??= RunPrimaryAction);
+            await Owner.Guard(PrimaryAction ??= ArchiveLeadAsync);
         }
 
         internal void OnCallClick(object sender, RoutedEventArgs e)

@@ -329,7 +329,7 @@ namespace WelriNex
                 // A null result means the save went through. Anything else is the text to show.
                 string refusal = await SaveJob(job, new Dictionary<string, object> { ["scheduled_on"] = date, ["starts_at"] = start, ["ends_at"] = end, ["provider_id"] = provider.Length == 0 ? null : providerId, ["status"] = status });
                 if (refusal != null) SetLightText(err, refusal);
-                else { CloseSheet(); Refresh(true); _ = OfferNotify(job, id, name, oldWhen, after, providerId); }
+                else { CloseSheet(); _ = RefreshCurrent(); _ = AskNotifyForChange(id, providerId, name, oldWhen, after, job); }
                 saving = false;
             }
             ArmPress(yes, Save);
@@ -338,6 +338,72 @@ namespace WelriNex
             ShowSheet(sheet, 480, true);
         }
         private static Control PlaceInColumn(int col, Control child) { Grid.SetColumn(child, col); return child; }
+
+        // A status pill's fill, rim and ink, in the hues StatusColor (66.cs) gives each status.
+        private static (string fill, string line, string ink) StatusPillColours(string status) => status switch
+        {
+            "Active" => ("#EDE9FE", "#7C3AED", "#4C1D95"),
+            "Completed" => ("#D1FAE5", "#10B981", "#065F46"),
+            "Hold" => ("#FEF3C7", "#F59E0B", "#92400E"),
+            "Cancelled" or "Canceled" => ("#FEE2E2", "#EF4444", "#991B1B"),
+            _ => ("#F1F5F9", "#94A3B8", "#334155"),
+        };
+
+        // A round badge with a person's initials.
+        private static Control Monogram(string name, double size) => new Border
+        {
+            Width = size, Height = size, CornerRadius = new CornerRadius(size / 2), Background = BrushOf("#EDE9FE"),
+            Child = new TextBlock { Text = Initials(name), FontSize = size * 0.42, FontWeight = FontWeight.Bold, Foreground = BrushOf("#4C1D95"),
+                HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
+        };
+
+        // The wheels' reading as "h:mm AM": the minute wheel holds 5-minute steps, so index 3 is :15.
+        private static string ToTime(int hour12, int minuteIndex, bool pm) =>
+            hour12 + ":" + (Math.Clamp(minuteIndex, 0, 11) * 5).ToString("00") + (pm ? " PM" : " AM");
+
+        // The month grid's plain-language footer, e.g. "Thursday, March 5".
+        private static string HumanDate(DateTime d) =>
+            d.ToString(d.Year == DateTime.Today.Year ? "dddd, MMMM d" : "dddd, MMMM d, yyyy", System.Globalization.CultureInfo.InvariantCulture);
+
+        // Shows a refusal in the confirm bubble's error line.
+        private static void SetLightText(TextBlock line, string text)
+        {
+            line.Text = text;
+            line.IsVisible = true;
+        }
+
+        // The strings of a JSON array, e.g. a day's scheduled staff ids.
+        private static string[] JsonStrings(JsonElement arr) =>
+            arr.ValueKind == JsonValueKind.Array ? arr.EnumerateArray().Select(x => x.ValueKind == JsonValueKind.String ? x.GetString() ?? "" : x.ToString()).ToArray() : Array.Empty<string>();
+
+        // Saves the adjusted appointment through appt_reschedule; null when it went through, else
+        // the server's refusal to show.
+        private async System.Threading.Tasks.Task<string?> SaveJob(JsonElement job, Dictionary<string, object> change)
+        {
+            try
+            {
+                await _api.Call("appt_reschedule", new Dictionary<string, object?>
+                {
+                    ["id"] = JsonFields.I(job, "id"), ["date"] = change.GetValueOrDefault("scheduled_on"),
+                    ["start"] = change.GetValueOrDefault("starts_at"), ["end"] = change.GetValueOrDefault("ends_at"),
+                    ["provider_id"] = change.GetValueOrDefault("provider_id"), ["status"] = change.GetValueOrDefault("status"),
+                });
+                return null;
+            }
+            catch (Exception ex) { return ex.Message; }
+        }
+
+        // A pressable pill (a Border, not a Button): a left press runs the action once per press.
+        private void ArmPress(Border pill, Action act)
+        {
+            pill.Cursor = new Cursor(StandardCursorType.Hand);
+            pill.PointerPressed += (_, e) =>
+            {
+                if (!e.GetCurrentPoint(pill).Properties.IsLeftButtonPressed) return;
+                e.Handled = true;
+                act();
+            };
+        }
 
         private static void OpenChecklistPrint(string path)
         {

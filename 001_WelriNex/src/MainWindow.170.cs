@@ -19,6 +19,31 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    // Puts a file's picture into its tile face; a file that will not load leaves the face as drawn.
+    private async Task FillDocImage(Border face, JsonElement item, bool thumb)
+    {
+        try
+        {
+            int id = JsonFields.I(item, "row_id");
+            if (id == 0) id = JsonFields.I(item, "id");
+            var bytes = DocBytes(await FetchDoc(id, JsonFields.S(item, "source") is { Length: > 0 } src ? src : "customer", thumb));
+            if (bytes.Length == 0) return;
+            face.Child = new Image { Source = new Avalonia.Media.Imaging.Bitmap(new MemoryStream(bytes)), Stretch = Stretch.UniformToFill };
+        }
+        catch { }
+    }
+
+    private async Task DeleteClientDoc(int id, int clientId, TextBlock msg, WrapPanel grid)
+    {
+        if (!await AskDoc("Delete this file from the customer?", "Delete", "Cancel")) return;
+        try
+        {
+            await _api.Call("client_docs", new Dictionary<string, object?> { ["op"] = "delete", ["id"] = id });
+            await RenderClientDocs(clientId, msg, grid);
+        }
+        catch (Exception ex) { msg.Text = ex.Message; msg.IsVisible = true; }
+    }
+
     private async Task RenderClientDocs(int clientId, TextBlock msg, WrapPanel grid, Func<bool>? current = null)
     {
         var d = await _api.Call("client_docs", new() { ["op"] = "list", ["client_id"] = clientId.ToString(CultureInfo.InvariantCulture) });
@@ -50,7 +75,7 @@ public partial class MainWindow : Window
             // The viewer gets the whole list plus the clicked index so it can step through every
             // file.
             var held = items.Select(x => x.Clone()).ToList();
-            open.Click += (_, _) => { if (JsonFields.S(snap, "kind") == "text") _ = OpenDocText(held, idx, clientId, msg, grid); else _ = OpenDocLightbox(held, idx, clientId, msg, grid); };
+            open.Click += (_, _) => _ = GalleryOpenAsync(0, clientId.ToString(CultureInfo.InvariantCulture), held, false, idx);
             t.Children.Add(open);
             // Files that come from an appointment get no delete button.
             bool isAppt = JsonFields.S(snap, "source") == "appointment";

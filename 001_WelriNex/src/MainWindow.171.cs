@@ -14,15 +14,6 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class InvoicePrintModel
-    {
-        public int id;
-        public MainWindow Owner;
-        public Border sheet;
-        public TextBlock note;
-        public Window preview;
-    }
-
     private async Task PrintApptPdf(int apptId, string? notes, bool print)
     {
         // An id below 1 means the appointment has not been saved, so there is nothing for the
@@ -224,4 +215,7 @@ public partial class MainWindow : Window
         Pop(model.preview);
         await Task.CompletedTask;
     }
+
+    // Characters allowed in a file name taken from the server: letters, digits, dot, dash, underscore.
+    private static bool IsSlugChar(char c) => char.IsAsciiLetterOrDigit(c) || c is '.' or '-' or '_';
 }

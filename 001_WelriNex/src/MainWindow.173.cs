@@ -21,9 +21,14 @@ public partial class MainWindow : Window
 {
     async Task ReloadPackets()
     {
-        var r = await _api.Call("packet", new Dictionary<string, object?> { ["op"] = "list" });
-        if (_deskScreen == "marketing")
-            PaintPackets(r);
+        try
+        {
+            // On failure the grid already shown stays.
+            var r = await _api.Call("packet", new Dictionary<string, object?> { ["op"] = "list" });
+            if (_deskScreen == "marketing")
+                PaintPackets(r);
+        }
+        catch { }
     }
 
     async Task ReloadReviews()
@@ -40,7 +45,7 @@ public partial class MainWindow : Window
         }
     }
 
-    async Task SaveBooks(string op)
+    async Task QueueBooks(string op)
     {
         var r = await _api.Call("books_save", new Dictionary<string, object?>
         {
@@ -52,7 +57,7 @@ public partial class MainWindow : Window
     }
 
     // ---------------- shell polling (badges / notifications) ----------------
-    async Task PollShell()
+    async Task RefreshChrome()
     {
         var s = await _api.Call("shell");
         // The previous value is kept when the field is absent.
@@ -134,7 +139,7 @@ public partial class MainWindow : Window
                     _liveQuiet = true;
                     var moved = await RenderWeek(0);
                     if (moved && tok == _navToken && _screen == "appointments")
-                        ShowLivePill("Schedule updated");
+                        Toast("Schedule updated");
                 }
             } while (_liveAgain && _api.Token.Length > 0);
         }
@@ -146,6 +151,23 @@ public partial class MainWindow : Window
         }
         catch { }
         finally { _liveBusy = 0; }
+    }
+
+    // Every answer carries the server's live revision (MvApi.LiveSeen). The first one for a company
+    // only sets the mark; a later, higher one written by another session redraws the open screen.
+    // This session's own writes only move the mark, since the screen that wrote has redrawn already.
+    void OnApiLive(string tenant, long rev, string area, bool self, string action)
+    {
+        if (!Dispatcher.UIThread.CheckAccess())
+        {
+            Dispatcher.UIThread.Post(() => OnApiLive(tenant, rev, area, self, action));
+            return;
+        }
+        bool known = _liveRev.TryGetValue(tenant, out var last);
+        if (known && rev <= last) return;
+        _liveRev[tenant] = rev;
+        if (!known || self) return;
+        _ = LiveRefresh();
     }
 
     // ---------------- cold-call location lock ----------------
@@ -169,4 +191,19 @@ public partial class MainWindow : Window
             Children = { new TextBlock { Text = "Remove " + name + " from staff? Their past jobs stay on the calendar.", TextWrapping = TextWrapping.Wrap }, rm2 } }, 420);
         await Task.CompletedTask;
     }
+
+    async Task DeleteStaffAsync(int id, string name)
+    {
+        await _api.Call("staff", new Dictionary<string, object?> { ["op"] = "delete", ["id"] = id });
+        ClosePop();
+        Toast("Removed " + name);
+        await RenderStaffBoard();
+    }
+
+    // A live redraw waits while a sheet or popup is open, so it never pulls the page out from
+    // under an edit.
+    bool LiveHold() => _sheetOn || _pop is { IsOpen: true };
+
+    // Cuts text to max characters, ending with an ellipsis when something was cut.
+    static string Short(string text, int max) => (text ?? "").Length <= max ? text ?? "" : text[..Math.Max(0, max - 1)] + "…";
 }

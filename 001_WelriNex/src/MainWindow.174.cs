@@ -89,9 +89,9 @@ public partial class MainWindow : Window
                     HorizontalContentAlignment = HorizontalAlignment.Left, Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand) };
                 // Copies into locals so each button's handler keeps its own person's values.
                 int personId = p.id; string pname = p.name; string pcolor = p.color;
-                // The week offset is reset so a person's schedule always opens on the current
-                // week, not the week last viewed for someone else.
-                btn.Click += async (_, _) => { _assignWeekOffset = 0; await ShowAssignedPersonPage(personId, pname, pcolor); };
+                // The person's schedule opens on the current week, not the week last viewed for
+                // someone else.
+                btn.Click += async (_, _) => await OpenStaffSchedule(personId, pname);
                 var card = new Border { Background = Brushes.White, BorderBrush = BrushOf("#E2E8F0"), BorderThickness = new Thickness(1),
                     CornerRadius = new CornerRadius(14), Padding = new Thickness(0), HorizontalAlignment = HorizontalAlignment.Stretch,
                     Child = btn, ClipToBounds = true };
@@ -121,7 +121,7 @@ public partial class MainWindow : Window
         _host.Children.Clear();
         _host.Children.Add(new Border { Background = BrushOf("#F3F4F6"), HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch, Child = shell });
     }
-    async Task ShowBooksPage()
+    async Task RenderBooks()
     {
         if (_host is null) return;
 
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
     /// Checklists page: job list templates that can be attached to an
     /// appointment and printed as a checkbox sheet.
     /// </summary>
-    async Task ShowChecklistsPage()
+    async Task RenderChecklistBoard()
     {
         if (_host is null) return;
         Mark("checklists");
@@ -185,6 +185,7 @@ public partial class MainWindow : Window
         if (token != _navToken || _host is null) return;
 
         var templates = JsonFields.List(data, "templates");
+        var panel = new ChecklistPanel { Owner = this, templates = templates };
         var root = new StackPanel { Spacing = 10, MaxWidth = 1100 };
 
         var head = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
@@ -194,10 +195,11 @@ public partial class MainWindow : Window
         head.Children.Add(left);
         var rightActs = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
         var newBlank = ClBtn("New blank", "#7C3AED", "#FFFFFF", "#6D28D9");
-        // The editor task is discarded; the click handler does not wait for the page to open.
-        newBlank.Click += (_, _) => _ = ShowChecklistTemplateEditorPage(0);
+        // New blank asks for a name, creates the list and opens it in the editor; the item library
+        // sits beside the editor.
+        newBlank.Click += panel.OnNewChecklistClick;
         var library = ClBtn("Item library", "#FFFFFF", "#0F172A", "#0F172A");
-        library.Click += (_, _) => _ = ShowChecklistLibraryPage();
+        library.Click += panel.OnOpenFirstClick;
         rightActs.Children.Add(newBlank); rightActs.Children.Add(library);
         Grid.SetColumn(rightActs, 1);
         head.Children.Add(rightActs);
@@ -223,9 +225,8 @@ public partial class MainWindow : Window
             card.Child = body;
             card.PointerEntered += (_, _) => { card.BorderBrush = BrushOf("#7C3AED"); card.Background = BrushOf("#F5F3FF"); };
             card.PointerExited += (_, _) => { card.BorderBrush = BrushOf("#E2E8F0"); card.Background = Brushes.White; };
-            // A starter opens in the editor with id 0, the same as "New blank", but carries the
-            // starter's contents.
-            card.PointerPressed += (_, _) => _ = ShowChecklistTemplateEditorPage(0, snap);
+            // A starter opens in the editor.
+            card.PointerPressed += new ChecklistCardHandler { card = card, snap = snap, Owner = panel }.OnCardPressed;
             starters.Children.Add(card);
         }
         // Companies with no system templates get a note instead of an empty strip.
@@ -237,8 +238,10 @@ public partial class MainWindow : Window
         var list = new StackPanel { Spacing = 8 };
         // The list is rebuilt from the full template set on each change of the search text. It is
         // also filled once right away, so it shows before any typing.
-        search.TextChanged += (_, _) => RebuildChecklistList(templates, search, list);
-        RebuildChecklistList(templates, search, list);
+        panel.search = search;
+        panel.list = list;
+        search.TextChanged += panel.OnSearchChanged;
+        panel.Render3();
         var mineHead = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 0, 0, 8) };
         var mineLbl = new TextBlock { Text = "YOUR CHECKLISTS", FontSize = 10, FontWeight = FontWeight.Black, Foreground = BrushOf("#6D28D9"), VerticalAlignment = VerticalAlignment.Center };
         mineHead.Children.Add(mineLbl);

@@ -1,5 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
 using Microsoft.Win32;
 using System.Net.Http.Json;
 using System.Runtime.InteropServices;
@@ -9,7 +12,7 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
-    private async Task LoadColdCallAsync(bool quiet = false)
+    private async Task RenderColdCall(bool quiet = false)
     {
         // A call made while a load is already in flight is dropped, not queued.
         if (_host == null || _ccBusy) return;
@@ -55,6 +58,95 @@ public partial class MainWindow : Window
             // Runs on every early return and exception, so the guard can never stay set.
             _ccBusy = false;
         }
+    }
+
+    // The Cold Call page: progress, status chips, category tiles, filters and the lead rows.
+    // The pieces are kept in the _cc fields so later loads only repaint them (PaintColdChrome).
+    private void BuildColdPage()
+    {
+        if (_host == null) return;
+        _ccLeft = new TextBlock { FontSize = 13, FontWeight = FontWeight.Bold, Foreground = BrushOf("#334155"), VerticalAlignment = VerticalAlignment.Center };
+        _ccShown = new TextBlock { FontSize = 12, Foreground = BrushOf("#64748B"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
+        _ccBarFill = new Border { Background = BrushOf("#7C3AED"), CornerRadius = new CornerRadius(6) };
+        _ccBar = new Grid { Height = 10, Background = BrushOf("#E2E8F0"), ClipToBounds = true, Margin = new Thickness(0, 6, 0, 8) };
+        _ccBar.Children.Add(_ccBarFill);
+        _ccChips = new WrapPanel { Orientation = Orientation.Horizontal };
+        _ccCats = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 6) };
+
+        _ccSearch = new TextBox { Text = _ccQuery, Watermark = "Search name, town, phone, notes…", MinWidth = 240, MinHeight = 34 };
+        _ccSearch.TextChanged += (_, _) => { _ccQuery = _ccSearch.Text ?? ""; PaintColdRows(); };
+        _ccTypeBox = new ComboBox { MinWidth = 180, MinHeight = 34 };
+        _ccTypeBox.SelectionChanged += (_, _) =>
+        {
+            if (_ccLock || _ccTypeBox.SelectedIndex < 0 || _ccTypeBox.SelectedIndex >= _ccTypeKeys.Count) return;
+            _categoryFilter = _ccTypeKeys[_ccTypeBox.SelectedIndex];
+            PaintColdCats();
+            PaintColdRows();
+        };
+        _ccTownBox = new ComboBox { MinWidth = 160, MinHeight = 34 };
+        _ccTownBox.SelectionChanged += (_, _) =>
+        {
+            if (_ccLock || _ccTownBox.SelectedIndex < 0 || _ccTownBox.SelectedIndex >= _ccTownKeys.Count) return;
+            _ccTown = _ccTownKeys[_ccTownBox.SelectedIndex];
+            PaintColdRows();
+        };
+        // The status picks which leads the server sends, so it loads the list again.
+        _ccStatusBox = new ComboBox { MinWidth = 220, MinHeight = 34 };
+        _ccStatusBox.SelectionChanged += async (_, _) =>
+        {
+            if (_ccLock || _ccStatusBox.SelectedIndex < 0 || _ccStatusBox.SelectedIndex >= _ccStatusKeys.Count) return;
+            _ccView = _ccStatusKeys[_ccStatusBox.SelectedIndex];
+            await Guard(() => RenderColdCall(true));
+        };
+        var filters = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
+        foreach (var c in new Control[] { _ccSearch, _ccTypeBox, _ccTownBox, _ccStatusBox })
+        {
+            c.Margin = new Thickness(0, 0, 8, 6);
+            filters.Children.Add(c);
+        }
+
+        _ccRows = new StackPanel();
+        _ccEmpty = new TextBlock { Text = "No leads match.", FontSize = 14, Foreground = BrushOf("#64748B"), Margin = new Thickness(8), IsVisible = false };
+        var table = new StackPanel();
+        // The table heading is white text, so it sits on a dark strip; phones get cards instead.
+        if (!ColdPhone()) table.Children.Add(new Border { Background = BrushOf("#4C1D95"), Padding = new Thickness(0, 8), CornerRadius = new CornerRadius(8, 8, 0, 0), Child = ColdHeadRow() });
+        table.Children.Add(_ccRows);
+        table.Children.Add(_ccEmpty);
+
+        var head = new StackPanel { Orientation = Orientation.Horizontal };
+        head.Children.Add(new TextBlock { Text = "Cold Call", FontSize = 22, FontWeight = FontWeight.Black, Foreground = BrushOf("#1E1B4B"), Margin = new Thickness(0, 0, 16, 0) });
+        head.Children.Add(_ccLeft);
+        head.Children.Add(_ccShown);
+        var page = new StackPanel { Margin = new Thickness(12) };
+        page.Children.Add(head);
+        page.Children.Add(_ccBar);
+        page.Children.Add(_ccChips);
+        page.Children.Add(_ccCats);
+        page.Children.Add(filters);
+        page.Children.Add(table);
+        _ccRoot = new ScrollViewer { Content = page, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
+        _host.Children.Clear();
+        _host.Children.Add(_ccRoot);
+        PaintColdChrome();
+    }
+
+    // While the Cold Call page is showing, the list is pulled again every 30 seconds so other
+    // callers' progress shows up; the timer stops itself once the page is left.
+    private void EnsureCcTimer()
+    {
+        if (_ccTimer != null) return;
+        _ccTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
+        _ccTimer.Tick += async (_, _) =>
+        {
+            if (_screen != "coldcall" || _host == null || _ccRoot == null || !_host.Children.Contains(_ccRoot))
+            {
+                _ccTimer?.Stop();
+                _ccTimer = null;
+                return;
+            }
+            await RenderColdCall(true);
+        };
+        _ccTimer.Start();
     }
     private async Task ReloadClientsDataAsync()
     {

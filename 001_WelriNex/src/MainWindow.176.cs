@@ -162,4 +162,72 @@ public partial class MainWindow : Window
         _dspWatch.Tick += state.OnDispatchWatchTick;
         _dspWatch.Start();
     }
+
+    Button DspSquare(string text, Func<Task> act)
+    {
+        var b = new Button { Content = text, Width = 36, Height = 36, FontSize = 18, FontWeight = FontWeight.Black,
+            HorizontalContentAlignment = HorizontalAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center,
+            Background = Brushes.White, BorderBrush = BrushOf("#0F172A"), BorderThickness = new Thickness(2),
+            Foreground = BrushOf("#0F172A"), CornerRadius = new CornerRadius(8) };
+        b.Click += async (_, _) => await Guard(act);
+        return b;
+    }
+
+    Button DspAction(string label, string bg, string edge, IBrush fg, Func<Task> act)
+    {
+        var b = new Button { Content = label, Height = 36, Padding = new Thickness(14, 0), FontSize = 13, FontWeight = FontWeight.Black,
+            VerticalContentAlignment = VerticalAlignment.Center,
+            Background = BrushOf(bg), BorderBrush = BrushOf(edge), BorderThickness = new Thickness(2),
+            Foreground = fg, CornerRadius = new CornerRadius(8) };
+        b.Click += async (_, _) => await Guard(act);
+        return b;
+    }
+
+    private sealed partial class BoardState
+    {
+        // Cleaner chips to drag, one drop card per job, and the job pins on the map.
+        internal void RenderJobs(bool pins)
+        {
+            chips.Children.Clear();
+            foreach (var c in cleaners)
+            {
+                var chip = new Border { Background = BrushOf("#EDE9FE"), BorderBrush = BrushOf("#5B21B6"), BorderThickness = new Thickness(2),
+                    CornerRadius = new CornerRadius(14), Padding = new Thickness(10, 4), Margin = new Thickness(0, 0, 6, 6),
+                    Cursor = new Cursor(StandardCursorType.Hand),
+                    Child = new TextBlock { Text = DspShort(c), FontSize = 13, FontWeight = FontWeight.Bold, Foreground = BrushOf("#4C1D95") } };
+                var drag = new ChipDragHandler { chip = chip, ChipId = JsonFields.I(c, "provider_id") };
+                chip.PointerPressed += drag.OnChipPressed;
+                chip.PointerMoved += drag.OnChipMoved;
+                chip.PointerReleased += drag.OnChipReleased;
+                chips.Children.Add(chip);
+            }
+
+            jobsHost.Children.Clear();
+            if (jobs.Count == 0)
+                jobsHost.Children.Add(new TextBlock { Text = "No jobs on this day.", FontSize = 14, Foreground = BrushOf("#64748B") });
+            foreach (var j in jobs)
+            {
+                int id = JsonFields.I(j, "id");
+                var team = DspTeam(j).Select(cid => cleaners.FirstOrDefault(x => JsonFields.I(x, "provider_id") == cid))
+                    .Where(x => x.ValueKind == JsonValueKind.Object).Select(DspShort).ToList();
+                var card = new StackPanel { Spacing = 2 };
+                card.Children.Add(new TextBlock { Text = JsonFields.S(j, "name").Length > 0 ? JsonFields.S(j, "name") : "Job",
+                    FontSize = 14, FontWeight = FontWeight.Black, Foreground = BrushOf("#0F172A"), TextWrapping = TextWrapping.Wrap });
+                card.Children.Add(new TextBlock { Text = DspSliceTime(JsonFields.S(j, "start_time")) + " · " + JsonFields.S(j, "addr"),
+                    FontSize = 12, Foreground = BrushOf("#475569"), TextWrapping = TextWrapping.Wrap });
+                card.Children.Add(new TextBlock { Text = team.Count > 0 ? string.Join(", ", team) : "Drop a cleaner here",
+                    FontSize = 12, FontWeight = FontWeight.Bold, Foreground = BrushOf(team.Count > 0 ? "#5B21B6" : "#94A3B8") });
+                var box = new Border { Background = Brushes.White, BorderBrush = BrushOf("#0F172A"), BorderThickness = new Thickness(2),
+                    CornerRadius = new CornerRadius(10), Padding = new Thickness(10, 8), Child = card };
+                DragDrop.SetAllowDrop(box, true);
+                box.AddHandler(DragDrop.DropEvent, async (object? _, DragEventArgs e) =>
+                {
+                    if (!int.TryParse(e.Data.Get(DataFormats.Text) as string, out int pid) || pid <= 0) return;
+                    await Owner.Guard(() => Owner.SetJobProvider(jobs, id, pid, false, () => RenderJobs(false)));
+                });
+                jobsHost.Children.Add(box);
+            }
+            if (pins) map.ShowStops(DspPins(jobs, ""));
+        }
+    }
 }

@@ -142,7 +142,7 @@ namespace WelriNex
 
         // Estimates: the list, or the editor when one is open or being started. After every await the nav
         // token is checked, so a stale response can't paint over a page that's no longer on screen.
-        async Task ShowEstimates()
+        async Task RenderEstimateDesk()
         {
             if (_host == null) return;
             Mark("estimates");
@@ -220,7 +220,7 @@ namespace WelriNex
             catch (Exception ex) { if (token == _navToken) ShowFail("Estimates", ex); }
         }
 
-        async Task ShowGiftCards()
+        async Task RenderGiftDesk()
         {
             if (_host == null) return;
             Mark("giftcards");

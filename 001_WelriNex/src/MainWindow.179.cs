@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
+using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Avalonia;
@@ -17,6 +18,60 @@ namespace WelriNex
 {
     public partial class MainWindow : Window
     {
+        // One cell of a mail row, drawn like the message list's cells in 146.cs; bold marks unread.
+        static void Cell(Grid row, string text, int col, bool bold, TextAlignment align = TextAlignment.Left)
+        {
+            var tb = new TextBlock
+            {
+                Text = text.Length == 0 ? "—" : text, FontSize = 12.0, FontWeight = bold ? FontWeight.Bold : FontWeight.Normal,
+                Foreground = BrushOf(bold ? "#0F172A" : "#334155"), VerticalAlignment = VerticalAlignment.Center,
+                TextAlignment = align, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(4, 0),
+            };
+            Grid.SetColumn(tb, col);
+            row.Children.Add(tb);
+        }
+
+        // The mail control used last; the search box debounces its typing only while it has been.
+        private string _mailLast = "";
+
+        // A small square dark-ink button for the pick boxes of the mail list.
+        static Button DarkMini(string text) => new Button
+        {
+            Content = text, Width = 24, Height = 24, Padding = new Thickness(0), FontSize = 14,
+            Background = Brushes.Transparent, BorderThickness = new Thickness(0), Foreground = BrushOf("#0F172A"),
+            HorizontalContentAlignment = HorizontalAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center,
+            Cursor = new Cursor(StandardCursorType.Hand),
+        };
+
+        // Column heads over the message list, on the same columns as its rows.
+        Control MailHead()
+        {
+            var g = new Grid { ColumnDefinitions = new ColumnDefinitions("28,168,*,132") };
+            Cell(g, _mailFolder == "sent" || _mailFolder == "drafts" ? "To" : "From", 1, true);
+            Cell(g, "Subject", 2, true);
+            Cell(g, "Date", 3, true, TextAlignment.Right);
+            return new Border { Background = BrushOf("#F1F5F9"), BorderBrush = BrushOf("#E2E8F0"), BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(2, 5), Child = g };
+        }
+
+        // The list's date column: the time for today, the day and month otherwise, as sent when
+        // it cannot be read.
+        static string ShortWhen(string raw)
+        {
+            if (!DateTime.TryParse(raw, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d)) return raw;
+            return d.Date == DateTime.Today ? d.ToString("h:mm tt", System.Globalization.CultureInfo.InvariantCulture)
+                : d.ToString(d.Year == DateTime.Today.Year ? "MMM d" : "MMM d, yyyy", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        // Asks for a folder name; FolderDialogHandlers (147.cs) creates it and redraws the screen.
+        private Task PickFolder()
+        {
+            var h = new FolderDialogHandlers { Window = this, box = new TextBox { Watermark = "Folder name", MinWidth = 260 } };
+            var create = new Button { Classes = { "solid" }, Content = "Create folder" };
+            create.Click += h.OnCreateFolderClicked;
+            ShowCard("New folder", new StackPanel { Spacing = 8, Children = { h.box, create } }, 360);
+            return Task.CompletedTask;
+        }
+
         /// <summary>
         /// Rebuilds the whole mail screen from one mail_list call. Folder switches, searches,
         /// checkbox toggles and deletes all re-enter here, so any state kept only in controls
@@ -72,6 +127,7 @@ namespace WelriNex
                 // tree that holds this search box.
                 Dispatcher.UIThread.Post(() => _ = RenderMail());
             };
+            search.GotFocus += (_, __) => _mailLast = "search";
             search.TextChanged += (_, te) => {
                 // Restarts the debounce only when _mailLast is "search" and the change came from
                 // this box.
@@ -92,7 +148,7 @@ namespace WelriNex
                 Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6,
                     Children = { new TextBlock { Text = Ico(0xE3C9), FontFamily = IconFont, FontSize = 13, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center },
                                  new TextBlock { Text = "Compose", Foreground = Brushes.White, FontWeight = FontWeight.SemiBold, FontSize = 13, VerticalAlignment = VerticalAlignment.Center } } } };
-            compose.Click += async (_, __) => await RenderCompose(0);
+            compose.Click += (_, __) => OpenCompose("", "", "", 0);
             var topgrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
             topgrid.Children.Add(banner);
             Grid.SetColumn(search, 1); topgrid.Children.Add(search);
@@ -179,7 +235,7 @@ namespace WelriNex
                 delSel.Click += async (_, __) => {
                     if (_mailPick.Count == 0) return;
                     // In trash, deleting is permanent, and only managers may do it.
-                    if (_mailFolder == "trash" && OfficeAdmin() == false) { _toast.Show("Trash is for managers to clear", "warning"); return; }
+                    if (_mailFolder == "trash" && OfficeAdmin() == false) { Toast("Trash is for managers to clear", true); return; }
                     // The first click only arms the button and relabels it. A re-render rebuilds
                     // the button unarmed, so the confirmation never carries over between renders.
                     if (delSel.Classes.Contains("armed") == false) { // arm-confirm: click again to fire
@@ -188,11 +244,11 @@ namespace WelriNex
                     // Outside trash the same call is sent with permanent false, and the toast
                     // reports a move to trash.
                     var perm = _mailFolder == "trash";
-                    await _api.Call("mail_delete", new Dictionary<string, object?> { ["ids"] = _mailPick.ConvertAll(x => (object?)x), ["permanent"] = perm });
+                    await _api.Call("mail_delete", new Dictionary<string, object?> { ["ids"] = _mailPick.Select(x => (object?)x).ToList(), ["permanent"] = perm });
                     // The deleted ids no longer exist, so the picks must not survive into the next
                     // render.
                     _mailPick.Clear();
-                    _toast.Show(perm ? "Deleted forever" : "Moved to trash", "success");
+                    Toast(perm ? "Deleted forever" : "Moved to trash", false);
                     await RenderMail();
                 };
                 Grid.SetColumn(delSel, 4); fileBar.Children.Add(delSel);
@@ -212,7 +268,7 @@ namespace WelriNex
                         _mailPick.Clear(); _mailId = 0;
                         // The removed count is shown exactly as the server text, with empty
                         // parentheses when the response lacks it.
-                        _toast.Show("Trash emptied (" + JsonFields.S(r, "removed") + ")", "success"); await RenderMail();
+                        Toast("Trash emptied (" + JsonFields.S(r, "removed") + ")", false); await RenderMail();
                     };
                     Grid.SetColumn(empty, 3); empty.HorizontalAlignment = HorizontalAlignment.Right; fileBar.Children.Add(empty);
                 }
@@ -246,7 +302,7 @@ namespace WelriNex
                         Cursor = new Cursor(StandardCursorType.Hand), Child = row };
                     // Any press with ClickCount of at least 1 opens the message, so a single click
                     // is enough.
-                    line.PointerPressed += (_, pe) => { if (pe.ClickCount >= 1) _ = ShowMail(mid); };
+                    line.PointerPressed += (_, pe) => { if (pe.ClickCount >= 1) { _mailId = mid; _ = LoadMessageAsync(mid); } };
                     list.Children.Add(line);
                 }
                 var listWrap = new Border { Background = Brushes.White, BorderBrush = BrushOf("#E2E8F0"), BorderThickness = new Thickness(0,0,0,1),
@@ -293,7 +349,7 @@ namespace WelriNex
             _host.Children.Clear(); _host.Children.Add(root);
             // Reopens the previously open message so the reading pane survives searches,
             // selections and folder refreshes.
-            if (_mailId > 0) await ShowMail(_mailId);
+            if (_mailId > 0) await LoadMessageAsync(_mailId);
         }
     }
 }

@@ -190,7 +190,7 @@ public partial class MainWindow : Window
         internal async void OnCachedActionClicked(object sender, RoutedEventArgs e)
         {
             // The delegate is created on the first click and reused on every later click.
-            await Owner.Guard(CachedAction ??= RunActionAsync);
+            await Owner.Guard(CachedAction ??= OpenBookedAsync);
         }
     }
 }

@@ -34,6 +34,9 @@ public partial class MainWindow : Window
         return new TextBox { Watermark = watermark, MinHeight = 32, Background = Brushes.White, Foreground = BrushOf("#0F172A"), BorderBrush = BrushOf("#94A3B8"), BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(8), Padding = new Thickness(8, 4) };
     }
 
+    // A one-line question; null when cancelled. A number question labels the box as an amount.
+    private Task<string> Ask(string title, string seed = "", bool number = false) => ClAskText(title, number ? "Amount" : "", seed);
+
     private async Task<string> ClAskText(string title, string label, string seed)
     {
         var win = new Window { Title = title, Width = 380, Height = 168, CanResize = false, WindowStartupLocation = WindowStartupLocation.CenterOwner };
@@ -122,36 +125,12 @@ public partial class MainWindow : Window
         Border bar = new() { Height = 6, CornerRadius = new CornerRadius(99), Background = BrushOf("#DDD6FE"), ClipToBounds = true, IsVisible = false, Child = barIn, Margin = new Thickness(0, 6, 0, 0), HorizontalAlignment = HorizontalAlignment.Stretch };
         WrapPanel grid = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
         Button add = new() { Content = "Add files", Background = BrushOf("#6D28D9"), Foreground = Brushes.White, FontWeight = FontWeight.Black, FontSize = 13, BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(10), Padding = new Thickness(14, 8), MinHeight = 42, HorizontalAlignment = HorizontalAlignment.Left, Cursor = new Cursor(StandardCursorType.Hand) };
-        add.Click += async (_s, _e) =>
-        {
-            try
-            {
-                var files = await PickCustomerMedia("Choose photos and documents");
-                // Nothing is picked, or every pick failed to read, so there is nothing to upload
-                // and the message area is left alone.
-                if (files.Count == 0)
-                {
-                    return;
-                }
-                // The pre-increment makes any first paint still in flight stale before the upload
-                // starts.
-                await DocsUploadSequential(files, clientId, msg, prog, bar, barIn, grid, ++paintGen);
-            }
-            catch (Exception ex)
-            {
-                ErrLog.Write("ClientDocs/add", ex);
-                msg.Foreground = BrushOf("#DC2626");
-                msg.Text = "Couldn't open the picker: " + ErrLog.LineOf(ex);
-                msg.IsVisible = true;
-            }
-        };
-        // Posting lets the pane be returned and attached before the first paint. The generation is
-        // read when the post runs, so an upload started in between wins.
-        Dispatcher.UIThread.Post(new Action(async () =>
-        {
-            var gen = paintGen;
-            await PaintClientDocs(grid, clientId, msg, () => gen == paintGen);
-        }));
+        // The pane's upload and repaint live on AttachmentPanelHandler (106.cs): client_docs upload,
+        // one file at a time with the progress bar, then a repaint.
+        var docs = new AttachmentPanelHandler { Owner = this, bar = bar, barIn = barIn, grid = grid, clientId = clientId, msg = msg, add = add, prog = prog, paintGen = paintGen };
+        add.Click += docs.OnAddClicked;
+        // Posting lets the pane be returned and attached before the first paint.
+        Dispatcher.UIThread.Post(new Action(async () => await docs.RefreshDocuments()));
         var body = new StackPanel
         {
             Spacing = 0,
@@ -477,8 +456,69 @@ public partial class MainWindow : Window
         return row;
     }
 
+    // One line of a caught error for the log and the pane's message.
+    private static class ErrLog
+    {
+        public static void Write(string where, Exception ex) => System.Diagnostics.Debug.WriteLine(where + ": " + ex);
+        public static string LineOf(Exception ex) => (ex.Message ?? "").Split('\n')[0].Trim();
+    }
+
+    // Files picked in the system picker, each with its local path and name.
+    private async Task<List<(string Path, string Name)>> ClPickFiles(string title)
+    {
+        var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions { Title = title, AllowMultiple = true });
+        return files.Select(f => (Avalonia.Platform.Storage.StorageProviderExtensions.TryGetLocalPath(f) ?? "", f.Name)).Where(f => f.Item1.Length > 0).ToList();
+    }
+
     private sealed partial class DocumentGallery
     {
+        // The client's files (with the job's when there is one), four to a row.
+        internal async void LoadDocuments()
+        {
+            try
+            {
+                var j = await Owner._api.Call("client_docs", new Dictionary<string, object?>
+                    { ["op"] = apptId > 0 ? "gallery" : "list", ["client_id"] = clientId, ["appointment_id"] = apptId });
+                items = JsonFields.List(j, "items").Select(x => x.Clone()).ToList();
+            }
+            catch (Exception ex)
+            {
+                view.Children.Clear();
+                view.Children.Add(new TextBlock { Text = ex.Message, FontSize = 12, Foreground = BrushOf("#B91C1C"), TextWrapping = TextWrapping.Wrap });
+                return;
+            }
+            start = 0;
+            ShowPage();
+        }
+
+        internal void OnPrevClick(object? sender, RoutedEventArgs e) { start = Math.Max(0, start - 4); ShowPage(); }
+
+        internal void OnNextClick(object? sender, RoutedEventArgs e) { if (start + 4 < items.Count) start += 4; ShowPage(); }
+
+        // A tile opens the full viewer (GalleryOpenAsync, Program.6.cs) on that file.
+        private void ShowPage()
+        {
+            view.Children.Clear();
+            count.Text = items.Count == 1 ? "1 file" : items.Count + " files";
+            prev.IsVisible = start > 0;
+            next.IsVisible = start + 4 < items.Count;
+            if (items.Count == 0)
+            {
+                view.Children.Add(new TextBlock { Text = "No customer photos yet.", FontSize = 12, Foreground = BrushOf("#64748B"), Margin = new Thickness(2, 8) });
+                return;
+            }
+            for (int k = 0; k < 4 && start + k < items.Count; k++)
+            {
+                int idx = start + k;
+                var item = items[idx];
+                var face = DocThumbFace(item);
+                var tile = new Button { Content = face, Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(0), Margin = new Thickness(2), Cursor = new Cursor(StandardCursorType.Hand) };
+                tile.Click += async (_, _) => await Owner.GalleryOpenAsync(apptId, clientId, items, apptId > 0, idx);
+                Grid.SetColumn(tile, k);
+                view.Children.Add(tile);
+                if (JsonFields.S(item, "kind") == "image" && !DocIsHeic(JsonFields.S(item, "name"))) _ = Owner.FillDocImage(face, item, true);
+            }
+        }
         public MainWindow Owner;
         public string clientId;
         public int apptId;
@@ -489,4 +529,16 @@ public partial class MainWindow : Window
         public Button prev;
         public Button next;
     }
+}
+
+/// <summary>The client files store: a client's documents (client_docs list), and work moved off the UI
+/// thread.</summary>
+internal sealed class AzureClient
+{
+    public static AzureClient Instance { get; } = new();
+
+    public async Task<List<JsonElement>> GetClientFilesAsync(int clientId)
+        => JsonFields.List(await MvApi.Current.Call("client_docs", new() { ["op"] = "list", ["client_id"] = clientId }), "items");
+
+    public Task<T> RunOffUi<T>(Func<T> work) => Task.Run(work);
 }

@@ -49,15 +49,16 @@ public partial class MainWindow : Window
         TextBlock heart = new TextBlock { Text = "♥", FontSize = 28, Foreground = BrushOf("#ef4444"), Margin = new Avalonia.Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         TextBlock msg = new TextBlock { FontSize = 11, FontWeight = FontWeight.SemiBold, Foreground = BrushOf("#475569"), VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
         StackPanel log = new StackPanel();
+        // The page's state and handlers (74/75.cs): gateway check, log pull and the timer tick.
+        var st = new SmsPanelState { Owner = this, token = token, meta = meta, heart = heart, msg = msg, log = log };
         Border surfaceCard = new Border
         {
             Background = Brushes.Black,
             MaxHeight = 520,
             Child = new ScrollViewer { Content = log, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled },
         };
-        Button check = DeskBtn("Check SMS gateway", "#059669", async () => await RenderSmsAsync(meta, heart, msg, log));
-        // Opens system monitoring first, then follows the activity link only when one is set.
-        Button mon = LinkBtn("System mon", async () => { await NavSys(); if (SysActivityLink is not null) await ActActAsync(SysActivityLink); });
+        Button check = DeskBtn("Check SMS gateway", "#059669", st.CheckGatewayAsync);
+        Button mon = LinkBtn("System mon", st.OpenMonitorScreen);
         Grid header = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Avalonia.Thickness(0, 0, 0, 10) };
         header.Children.Add(new TextBlock { Text = "SMS monitor", FontSize = 18, FontWeight = FontWeight.Black, Foreground = BrushOf("#0f172a"), VerticalAlignment = VerticalAlignment.Center });
         WrapPanel cards = new WrapPanel { Orientation = Orientation.Horizontal };
@@ -74,13 +75,13 @@ public partial class MainWindow : Window
         Border docs = new Border { Background = BrushOf("#f0ecf9"), Padding = new Avalonia.Thickness(12), Child = new ScrollViewer { Content = new StackPanel { Spacing = 0, Children = { header, metaCard } } } };
         _host.Children.Clear();
         _host.Children.Add(docs);
-        await RenderSmsAsync(meta, heart, msg, log);
+        await st.RefreshMonitorAsync();
         // Leaving during the first load returns before a timer exists, so an abandoned page never
         // starts polling.
         if (token != _navToken) return;
         _smsTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
         // The handler captures this page's controls, so each tick refreshes only this instance.
-        _smsTimer.Tick += async (_, _) => await RenderSmsAsync(meta, heart, msg, log);
+        _smsTimer.Tick += st.OnSmsTimerTick;
         _smsTimer.Start();
     }
 }

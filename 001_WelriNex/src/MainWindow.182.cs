@@ -10,6 +10,9 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    // The budget editor's tool button lives on its page context (82.cs); only the owner matters to it.
+    Button CreateToolButton(string text, Action go) => new BudgetPageContext { Owner = this }.CreateToolButton(text, go);
+
     private async Task ShowWeeklyBudget()
     {
         if (_host is null) return;
@@ -17,7 +20,7 @@ public partial class MainWindow : Window
         // _navToken means the user moved on, so the result is dropped.
         Mark("accounting"); _banner = "budget"; var token = _navToken;
         ShowBusyPage("accounting");
-        DateTime week = BudgetMonday(_budgetShift);
+        string week = BudgetMonday(_budgetShift);
         JsonElement doc;
         try { doc = await _api.Call("budget_doc", new() { ["op"] = "get", ["week"] = week }); }
         catch (Exception ex) { if (token == _navToken) ShowFail("Weekly Budget", ex); return; }
@@ -40,13 +43,15 @@ public partial class MainWindow : Window
         tools.Children.Add(DeskGhost("›", () => { _budgetShift++; _budgetNav = true; return ShowWeeklyBudget(); }));
         tools.Children.Add(DeskGhost("This week", () => { _budgetShift = 0; _budgetNav = true; return ShowWeeklyBudget(); }));
         var bar = new WrapPanel { Orientation = Orientation.Horizontal };
+        // The formatting buttons work on the body box through the budget page context (82.cs).
+        var ctx = new BudgetPageContext { Owner = this, body = body };
         bar.Children.Add(CreateToolButton("Undo", () => { if (histAt > 0) { histAt--; applyView(); } })); bar.Children.Add(CreateToolButton("Redo", () => { if (histAt < history.Count - 1) { histAt++; applyView(); } }));
-        bar.Children.Add(CreateToolButton("B", () => WrapSelection("**","**", ""))); bar.Children.Add(CreateToolButton("I", () => WrapSelection("*","*", ""))); bar.Children.Add(CreateToolButton("U", () => WrapSelection("<u>","</u>", "")));
-        bar.Children.Add(CreateToolButton("Left", () => Align("left"))); bar.Children.Add(CreateToolButton("Center", () => Align("center"))); bar.Children.Add(CreateToolButton("Right", () => Align("right")));
-        bar.Children.Add(CreateToolButton("Bullets", () => BlockPrefix("- "))); bar.Children.Add(CreateToolButton("1.", () => BlockPrefix("1. ")));
-        bar.Children.Add(CreateToolButton("Red", () => WrapSelection("<span style=\"color:#b00020\">", "</span>", ""))); bar.Children.Add(CreateToolButton("Highlight", () => WrapSelection("<span style=\"background:#fff3a3\">", "</span>", "")));
-        bar.Children.Add(CreateToolButton("13", () => WrapSelection("<span style=\"font-size:13px\">", "</span>", ""))); bar.Children.Add(CreateToolButton("20", () => WrapSelection("<span style=\"font-size:20px\">", "</span>", "")));
-        bar.Children.Add(CreateToolButton("Georgia", () => WrapSelection("<span style=\"font-family:Georgia\">", "</span>", ""))); bar.Children.Add(CreateToolButton("Courier", () => WrapSelection("<span style=\"font-family:Courier\">", "</span>", "")));
+        bar.Children.Add(CreateToolButton("B", () => ctx.WrapSelection("**", "**"))); bar.Children.Add(CreateToolButton("I", () => ctx.WrapSelection("*", "*"))); bar.Children.Add(CreateToolButton("U", () => ctx.WrapSelection("<u>", "</u>")));
+        bar.Children.Add(CreateToolButton("Left", () => ctx.AlignLeft())); bar.Children.Add(CreateToolButton("Center", () => ctx.AlignCenter())); bar.Children.Add(CreateToolButton("Right", () => ctx.AlignRight()));
+        bar.Children.Add(CreateToolButton("Bullets", () => ctx.BulletList())); bar.Children.Add(CreateToolButton("1.", () => ctx.NumberedList()));
+        bar.Children.Add(CreateToolButton("Red", () => ctx.WrapSelection("<span style=\"color:#b00020\">", "</span>"))); bar.Children.Add(CreateToolButton("Highlight", () => ctx.WrapSelection("<span style=\"background:#fff3a3\">", "</span>")));
+        bar.Children.Add(CreateToolButton("13", () => ctx.WrapSelection("<span style=\"font-size:13px\">", "</span>"))); bar.Children.Add(CreateToolButton("20", () => ctx.WrapSelection("<span style=\"font-size:20px\">", "</span>")));
+        bar.Children.Add(CreateToolButton("Georgia", () => ctx.WrapSelection("<span style=\"font-family:Georgia\">", "</span>"))); bar.Children.Add(CreateToolButton("Courier", () => ctx.WrapSelection("<span style=\"font-family:Courier\">", "</span>")));
         void ArmSave()
         {
             // The save closure is built once per page load and reused by every timer, so it always
@@ -106,7 +111,7 @@ public partial class MainWindow : Window
                     if (_host is null || !body.IsAttachedToVisualTree()) return;
                     body.CaretIndex = target;
                     body.SelectionStart = target; body.SelectionEnd = target; body.Foreground = ink;
-                }, DispatcherPriority.MinValue);
+                }, DispatcherPriority.SystemIdle);
             }
             timer?.Dispose(); timer = null; status.Text = "All changes saved";
         }
@@ -119,6 +124,19 @@ public partial class MainWindow : Window
         _host.Children.Clear(); _host.Children.Add(DeskShell("Weekly Budget", label, null, new ScrollViewer { Content = editPanel, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled }));
         if (_status is not null) _status.Text = WithStatus("Weekly Budget");
     }
+
+    // Set when the week arrows or "This week" moved the budget page.
+    bool _budgetNav;
+
+    // Where the caret goes after undo/redo restores a text: its end. html says it holds markup.
+    static int EditorToPlain(string text, out bool html)
+    {
+        html = text.Contains('<');
+        return text.Length;
+    }
+
+    // Whether keyboard focus is in a text box of this window.
+    bool OfficeEditorFocused() => TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement() is TextBox;
 
     private async Task RenderWorkOrder()
     {
@@ -153,7 +171,7 @@ public partial class MainWindow : Window
         // Closing a window that is already gone may throw, and that is ignored.
         c.Status = "open"; c.Released = true; Toast("Back on the list."); try { c.Win.Close(); } catch { }
         if (ReferenceEquals(_ccOpen, c)) _ccOpen = null;
-        await RenderColdCall(picked: true);
+        await RenderColdCall(quiet: true);
     }
 
     private async Task ConfirmRestoreQuick()
@@ -166,7 +184,12 @@ public partial class MainWindow : Window
         await ConfirmRestore(file);
     }
 
-    private async Task RevalidateWeek(string key, string anchor, string mode, int token, string viewKey, string painted)
+    /// <summary>
+    /// The background refresh for the week on screen. A clean read updates
+    /// memory, so bookings made elsewhere show up; if the job lists differ
+    /// from what is on screen, the calendar is drawn again.
+    /// </summary>
+    private async Task RevalidateWeek(string key, string anchor, string mode, int token, string painted, string viewKey)
     {
         // A separate "|fresh" key keeps at most one revalidation per week key running. finally
         // frees the key even on failure.
@@ -181,6 +204,8 @@ public partial class MainWindow : Window
             // No repaint happens if the calendar view changed or the fetched data matches what is
             // already painted.
             if (viewKey != CalendarViewKey()) return;
+            // Warm the ranges the user is most likely to turn to next.
+            WarmWeeks(r, mode);
             if (CalendarFingerprint(r) == painted) return;
             await RenderWeek(2);
         }

@@ -97,7 +97,7 @@ public partial class MainWindow : Window
         await RenderColdCall(true);
     }
 
-    private async Task SaveDownloadedFile(byte[] bytes, string name)
+    private async Task SaveDoc(string name, byte[] bytes)
     {
         // An empty download shows a message and never opens the picker.
         if (bytes.Length == 0)

@@ -54,8 +54,9 @@ public partial class MainWindow:Window{
             var b=new Button{Classes={"flat"},Width=CalSlot,Height=CalSlot,Margin=new Thickness(2),Background=BrushOf(bg),CornerRadius=new CornerRadius(6),Padding=new Thickness(0),HorizontalAlignment=HorizontalAlignment.Center,Content=stack};
             if(holiday!=null)ToolTip.SetTip(b,holiday);else if(n>0)ToolTip.SetTip(b,n+(n==1?" job":" jobs"));else ToolTip.SetTip(b,"Open this day");
             string picked=iso;
-            // The view task is started and not awaited.
-            b.Click+=(_,_)=>_=StartView(picked);
+            // The view task is started and not awaited. The day's job count decides the list span.
+            int count=n;
+            b.Click+=(_,_)=>_=GoToCalDayFlash(picked,count);
             Grid.SetColumn(b,i%7);Grid.SetRow(b,1+i/7);g.Children.Add(b);
         }
         // The chevrons shift the stored week by 7 days and rebuild the whole popup, including the
@@ -101,11 +102,13 @@ public partial class MainWindow:Window{
             double h=Math.Max(220,Bounds.Height-210);
             body.Children.Add(new ScrollViewer{Content=list,Height=h,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});
         }
+        // ShowMenuStay turns light-dismiss off, so the sheet needs its own way out.
+        var close=new Button{Classes={"solid"},Content="Close",HorizontalAlignment=HorizontalAlignment.Right};close.Click+=(_,_)=>ClosePop();body.Children.Add(close);
         await Dispatcher.UIThread.InvokeAsync(()=>ShowMenuStay(null,body,PlacementMode.Bottom));
     }
 
 
-    private async Task Dash(string? date=null){
+    private async Task ShowDashboard(string? date){
         // If another navigation changes the token during the await, this result is dropped.
         int nav=_navToken;
         if(_screen!="dashboard")Mark("dashboard");

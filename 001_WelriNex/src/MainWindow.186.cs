@@ -6,6 +6,8 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -37,18 +39,11 @@ public partial class MainWindow : Window
         // Inside trash the button deletes permanently; anywhere else it moves the message to
         // trash.
         var rm    = HubPill(_mailFolder == "trash" ? "Delete forever" : "Delete", "#DC2626", "#FFFFFF", "#FECACA", 0xE872);
-        reply.Click += async (s, e) => await DeliverMail(to, "Re: " + subject, body + "\n\n——\n", "reply", id, false);
-        fwd.Click   += async (s, e) => await DeliverMail("", "Fwd: " + subject, body + "\n\n—— Forwarded ——\n", "forward", id, false);
-        prt.Click += async (s, e) =>
-        {
-            try
-            {
-                var path = await _api.ExportMessage(id);
-                await ExportMessageToPdfAsync(id, path);
-                await ShowMailSendResult("Nana saved your Mail PDF at:\n\n" + path, true);
-            }
-            catch (Exception x) { await ShowMailSendResult("Nana could not create the PDF. Nothing was sent to the printer.\n\n" + x.Message, false); }
-        };
+        reply.Click += (s, e) => OpenCompose(to, "Re: " + subject, body + "\n\n——\n", 0);
+        fwd.Click   += (s, e) => OpenCompose("", "Fwd: " + subject, body + "\n\n—— Forwarded ——\n", 0);
+        // Printed the way the full-page message view prints (146.cs).
+        prt.Click += (s, e) => PrintPlain(subject.Length == 0 ? "Message" : subject,
+            JsonFields.S(m, "from_name") + " <" + JsonFields.S(m, "from_email") + ">\nTo: " + JsonFields.S(m, "to") + "\n" + JsonFields.S(m, "when") + "\n\n" + body);
         int mid = id;
         // The target is taken from _mailFolder when the button is clicked, while the label above
         // was chosen when the pane was built.
@@ -68,7 +63,7 @@ public partial class MainWindow : Window
         if (_mailFolder == "drafts")
         {
             var edit = HubPill("Edit", "#6D28D9", "#FFFFFF", "#DDD6FE", 0xE3C9);
-            edit.Click += async (s, e) => await BeginEditDraft(id);
+            edit.Click += (s, e) => OpenCompose(JsonFields.S(m, "to"), subject, body, id);
             row.Children.Add(edit);
         }
         foreach (var f in _mailFolders)
@@ -104,7 +99,13 @@ public partial class MainWindow : Window
             var ab = new Button { Content = new TextBlock { Text = aname.Length > 0 ? aname : "Attachment", Foreground = BrushOf("#5B21B6"), FontWeight = FontWeight.Bold, FontSize = 11 }, Background = BrushOf("#F5F3FF"), BorderBrush = BrushOf("#5B21B6"), BorderThickness = new Thickness(1d), CornerRadius = new CornerRadius(8d), Padding = new Thickness(8d, 4d), Margin = new Thickness(0, 4, 6, 0), IsEnabled = aid > 0 };
             var snapId = aid;
             var snapName = aname;
-            ab.Click += async (s, e) => { try { var path = await _api.DownloadMailAttachment(snapId, snapName); await ConfirmLocalFileAction("Nana saved that attachment at:\n\n" + path + "\n\nWould you like to view, hear, edit, or print it?", path); } catch (Exception x) { await ShowMailSendResult("Could not download that attachment.\n\n" + x.Message, false); } };
+            // Fetched and opened the way the full-page message view opens attachments (146.cs).
+            ab.Click += async (s, e) => await Guard(async () =>
+            {
+                var c = await _api.Call("mail_file", new Dictionary<string, object?> { { "op", "get" }, { "id", snapId } });
+                string fileName = JsonFields.S(c, "filename");
+                await OpenServerPdf(JsonFields.S(c, "pdf_base64"), fileName.Length > 0 ? fileName : snapName);
+            });
             att.Children.Add(ab);
         }
         var p = new StackPanel { Spacing = 6 };
@@ -121,5 +122,44 @@ public partial class MainWindow : Window
         // instead of growing sideways.
         border.Child = new ScrollViewer { Content = p, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
         await RefreshChrome();
+    }
+
+    // The mail screen's reading pane: the border tagged "reader" under root.
+    private static Border? FindReader(Control root)
+    {
+        if (root is Border { Tag: "reader" } b) return b;
+        foreach (var child in root.GetLogicalChildren())
+            if (child is Control c && FindReader(c) is { } found) return found;
+        return null;
+    }
+
+    // A rounded action pill of the reading pane: icon and label.
+    private static Button HubPill(string label, string fg, string bg, string border, int icon) => new Button
+    {
+        Background = BrushOf(bg), BorderBrush = BrushOf(border), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(99),
+        Padding = new Thickness(10, 4), Margin = new Thickness(0, 4, 6, 0), Cursor = new Cursor(StandardCursorType.Hand),
+        Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5, Children =
+        {
+            new TextBlock { Text = Ico(icon), FontFamily = IconFont, FontSize = 13, Foreground = BrushOf(fg), VerticalAlignment = VerticalAlignment.Center },
+            new TextBlock { Text = label, FontSize = 12, FontWeight = FontWeight.Bold, Foreground = BrushOf(fg), VerticalAlignment = VerticalAlignment.Center },
+        } },
+    };
+
+    // Moves one message: "trash" and "delete" (forever) go through mail_delete, "inbox" out of
+    // trash is a restore, any other folder a move. With ask, the user confirms first.
+    private async Task ConfirmMailMoveId(int id, string dest, bool ask)
+    {
+        string what = dest == "delete" ? "Delete this message forever?" : dest == "trash" ? "Move this message to trash?"
+            : _mailFolder == "trash" && dest == "inbox" ? "Put this message back in the inbox?" : "Move this message?";
+        if (ask && !await ClConfirm(what)) return;
+        if (dest is "delete" or "trash")
+            await _api.Call("mail_delete", new Dictionary<string, object?> { { "id", id }, { "forever", dest == "delete" ? 1 : 0 } });
+        else if (_mailFolder == "trash" && dest == "inbox")
+            await _api.Call("mail_restore", new Dictionary<string, object?> { { "id", id } });
+        else
+            await _api.Call("mail_move", new Dictionary<string, object?> { { "id", id }, { "folder", dest } });
+        _mailId = 0;
+        await RefreshChrome();
+        await RenderMail();
     }
 }

@@ -22,7 +22,7 @@ public partial class MainWindow : Window
         if (name == "clients") { await RenderClientsBoard(); return; }
         if (name == "books") { await RenderBooks(); return; }
         if (name == "accounting") {
-            if (_banner == "budget") await RenderWeeklyBudget(); else await RenderInvoiceDesk(); return; }
+            if (_banner == "budget") await ShowWeeklyBudget(); else await RenderInvoiceDesk(); return; }
         if (name == "estimates") {
             // A fresh Estimates visit is the standard desk: a retained estimate/client from a
             // prior job must never leak in.
@@ -36,7 +36,7 @@ public partial class MainWindow : Window
         // Every Reports visit starts from range "6" and day 0, whatever was chosen last time.
         if (name == "reports") { _reportRange = "6"; _reportDay = 0; await OpenWebReport(); return; }
         if (name == "staff") { await RenderStaffBoard(); return; }
-        if (name == "assigned") { await RenderAssignedSchedule(); return; }
+        if (name == "assigned") { await ShowAssignedSchedulePage(); return; }
         if (name == "competition")
         {
             // Competition research is built locally and never waits on the server.
@@ -50,8 +50,8 @@ public partial class MainWindow : Window
             return;
         }
         if (name == "checklists") { await RenderChecklistBoard(); return; }
-        if (name == "collections") { await RenderCollectionsBoard(); return; }
-        if (name == "dispatch") { await RenderDispatchBoard(); return; }
+        if (name == "collections") { await RenderCollectionsAsync(); return; }
+        if (name == "dispatch") { await RenderDispatch(); return; }
         // Sales shows its busy page and then falls through to the server call below instead of
         // returning.
         if (name == "sales") ShowBusyPage("sales");
@@ -80,7 +80,7 @@ public partial class MainWindow : Window
         await WatchBackup(gen, status, reload);
     }
 
-    private async Task BooksSyncNow()
+    private async Task SyncBank()
     {
         var result = await _api.Call("books_save", new Dictionary<string, object> { ["op"] = "sync" });
         // The server's note wins, and the fixed text is used only when it is empty.
@@ -90,13 +90,13 @@ public partial class MainWindow : Window
 
     /// <summary>Thumbnails in Messages: cached per message, and the in-flight task is stored so
     /// any number of cells sharing one photo await ONE request.</summary>
-    private async Task<byte[]?> SmsPhoto(int threadId, int messageId)
+    private async Task<byte[]?> SmsPhotoBytes(int threadId, int messageId)
     {
         // One key per message within a thread, e.g. thread 12, message 345 gives "12:345".
         string key = threadId + ":" + messageId;
         if (_smsPhotos.TryGetValue(key, out var hit)) return hit;
         if (_smsPhotoLoads.TryGetValue(key, out var inflight)) return await inflight;
-        var load = FetchSmsPhoto(key, threadId, messageId);
+        var load = FetchSmsPhoto(threadId, messageId, key);
         // The task is stored before it is awaited, so a second cell asking for the same photo
         // while this one is loading awaits it rather than sending another request.
         _smsPhotoLoads[key] = load;
@@ -104,6 +104,13 @@ public partial class MainWindow : Window
         // requested again later.
         try { return await load; }
         finally { _smsPhotoLoads.Remove(key); }
+    }
+
+    // The photo bytes as a bitmap; null when there are none or they are not a readable image.
+    private static Bitmap? SmsBitmap(byte[]? bytes)
+    {
+        if (bytes == null || bytes.Length == 0) return null;
+        try { return new Bitmap(new MemoryStream(bytes)); } catch { return null; }
     }
 
     /// <summary>A bordered tile with a photo, from a data: URI or a fetched picture URL.</summary>

@@ -65,7 +65,7 @@ public partial class MainWindow
         if (!inline) { b.HorizontalAlignment = HorizontalAlignment.Right; b.VerticalAlignment = VerticalAlignment.Top; b.Margin = new Thickness(0, top, 4, 0); }
         ToolTip.SetTip(b, "Photos and files");
         // Start 0 with withJob false opens the client's full gallery, not the job's files.
-        b.Click += async (_, _) => await OpenClientGallery(clientId, apptId, 0, false);
+        b.Click += async (_, _) => await GalleryOpenAsync(apptId, clientId, null, false, 0);
         b.PointerPressed += (_, e) => { e.Handled = true; };    // never opens the dialog underneath
         return b;
     }
@@ -133,7 +133,7 @@ public partial class MainWindow
             ClearClientDataCache();
             // reopen the viewer on the fresh data when it was showing this job and has closed
             if (_docsApptId == apptId && _docsShade is null)
-                await OpenMediaViewer(_docsClientId ?? "", apptId);
+                await OpenApptGallery(_docsClientId ?? "", apptId);
         }
         catch (Exception ex) { Toast("Upload failed: " + ex.Message, MainWindow.Ic.Error); }
     }
@@ -142,24 +142,10 @@ public partial class MainWindow
     {
         if (string.IsNullOrEmpty(clientId)) return;
 
-        // A preset list skips the fetch. Without one, the client's "pics" are loaded fresh each
-        // time.
-        var pics = preset
-            ?? JsonFields.List((await WelriNexApi.GetClientFiles(clientId)).Data, "pics").ToArray();
-
-        var dialog = new WelriNex.UI.PhotoGalleryDialog
-        {
-            ClientId = clientId,
-            ApptId = withJob ? apptId : 0,
-            Pics = pics,
-            Start = start,
-            ResyncSelection = OnBeforeSelectJob,
-        };
-        await ShowCard(dialog, closeable: true);
-
-        // delete / add / set-reference → refresh the current client card in place
-        if (CurrentClientId is { } cc && cc == clientId)
-            await Go();
+        // The photo gallery is the full-window media viewer (Program.6.cs): a preset list skips the
+        // fetch; without one the client's files (client_docs gallery, or list without the job) are
+        // loaded fresh each time. Without the job, no appointment is offered for adding media.
+        await GalleryOpenAsync(withJob ? apptId : 0, clientId, preset, withJob, start);
     }
 
     private void CloseDocs()
@@ -182,7 +168,7 @@ public partial class MainWindow
     }
 
     // a document that can't be previewed: its name and a Download button on the viewer stage
-    private void PaintDocCard(Avalonia.Controls.Grid stage, string name, Func<Task> download)
+    private void PaintDocCard(Avalonia.Controls.Panel stage, string name, Func<Task> download)
     {
         var downloadBtn = new Avalonia.Controls.Button
         {
@@ -225,6 +211,64 @@ public partial class MainWindow
     }
 
     // === Clients tab: live board with paging and whole-dataset KPIs ========
+
+    // The board's filters, the load generations that drop late replies, and the portal rows
+    // that have an open request.
+    private string _clientTypeF = "";
+    private string _clientSourceF = "";
+    private string _clientSearch = "";
+    private bool _leadsOnly;
+    private int _clientBoardGen;
+    private int _clientFillGen;
+    private readonly HashSet<int> _clientPortalRequests = new();
+
+    // The job and client whose media viewer was last open.
+    private int _docsApptId;
+    private string? _docsClientId;
+
+    // One page request of the clients board; the property names are the clients_list keys.
+    private sealed record ClientBoardRequest(
+        [property: System.Text.Json.Serialization.JsonPropertyName("view")] string View,
+        [property: System.Text.Json.Serialization.JsonPropertyName("letter")] string Letter,
+        [property: System.Text.Json.Serialization.JsonPropertyName("kind")] string Type,
+        [property: System.Text.Json.Serialization.JsonPropertyName("source")] string Source,
+        [property: System.Text.Json.Serialization.JsonPropertyName("q")] string Search,
+        [property: System.Text.Json.Serialization.JsonPropertyName("page")] int Page,
+        [property: System.Text.Json.Serialization.JsonPropertyName("leads_only")] bool LeadsOnly)
+    {
+        [System.Text.Json.Serialization.JsonPropertyName("touched_kind")] public string? TouchedKind { get; init; }
+        [System.Text.Json.Serialization.JsonPropertyName("touched_n")] public int TouchedN { get; init; }
+    }
+
+    // Glyphs (Font Awesome solid for the Books tabs, emoji for the Books banner) and the toast
+    // tones that Toast(message, tone) takes.
+    internal static class Ic
+    {
+        public const int ChartBar = 0xF080, ArrowRightLeft = 0xF0EC, Sparkles = 0x2728, Seedling = 0x1F331;
+        public const int Success = 1, Warning = 2, Error = 3;
+    }
+
+    // Error and success set the foot strip's tone; a warning is toned by its wording, as Toast does.
+    private void Toast(string message, int tone)
+    {
+        if (tone == Ic.Error) { Toast(message, true); return; }
+        if (tone != Ic.Success || _host == null) { Toast(message); return; }
+        Foot("ok", message ?? "");
+    }
+
+    // Marks the client data as changed from here, so the next board or gallery request carries the
+    // stamp and the server answers past its cache (WelriNexApi.ClientDataStamp).
+    private static void ClearClientDataCache() => WelriNexApi.Touch("clients");
+
+    // One file from the system picker, limited to the given type; null when nothing was picked.
+    private async Task<string?> ChooseOne(string title, Avalonia.Platform.Storage.FilePickerFileType type)
+    {
+        var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        {
+            Title = title, AllowMultiple = false, FileTypeFilter = new[] { type },
+        });
+        return files.Count > 0 ? Avalonia.Platform.Storage.StorageProviderExtensions.TryGetLocalPath(files[0]) : null;
+    }
 
     private async Task RenderClientsBoard()
     {
@@ -329,9 +373,9 @@ public partial class MainWindow
         var clientsTab = TabBtn("Clients", !_clientPortal);
         // Clicking the tab that is already active does nothing. Switching resets to page 1 because
         // the two views page different lists.
-        clientsTab.Click += async (_, _) => { if (!_clientPortal) return; _clientPortal = false; _clientPage = 1; Show(P.Clients); await Go(); };
+        clientsTab.Click += async (_, _) => { if (!_clientPortal) return; _clientPortal = false; _clientPage = 1; Mark("clients"); await RenderClientsBoard(); };
         var portalTab = TabBtn("Portal", _clientPortal);
-        portalTab.Click += async (_, _) => { if (_clientPortal) return; _clientPortal = true; _clientPage = 1; Show(P.Clients); await Go(); };
+        portalTab.Click += async (_, _) => { if (_clientPortal) return; _clientPortal = true; _clientPage = 1; Mark("clients"); await RenderClientsBoard(); };
         var right = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         right.Children.Add(clientsTab);
         right.Children.Add(portalTab);
@@ -417,7 +461,7 @@ public partial class MainWindow
         foreach (var id in _clientPicked)
             if (_clientMails.TryGetValue(id, out var mail) && mail.Contains('@') && !addresses.Contains(mail)) addresses.Add(mail);
         if (addresses.Count == 0) { Toast("Select customers who have an email."); return; }
-        ClientCompose(string.Join(", ", addresses), "", "");
+        OpenCompose(string.Join(", ", addresses), "", "");
     }
 
     // promote / demote the selection (admin only)
@@ -453,4 +497,58 @@ public partial class MainWindow
         kpis.Children.Add(tot);
         return kpis;
     }
+}
+
+/// <summary>
+/// The client pages' server calls, onto the desktop_api actions that do those jobs: a job's file
+/// upload (appt_media upload), the client's pictures (client_docs gallery), the client board
+/// (clients_list) and a type change (client_bulk). Portal requests have no action and keep their
+/// route. A refusal comes back as Ok = false with the server's text.
+/// </summary>
+internal static class WelriNexApi
+{
+    public sealed record Result(bool Ok, string Message, System.Text.Json.JsonElement Data);
+
+    static MvApi M => MvApi.Current;
+
+    static async Task<Result> Run(Func<Task<System.Text.Json.JsonElement>> call)
+    {
+        try { return new(true, "", await call()); }
+        catch (MvAuthException ex) { return new(false, ex.Message, default); }
+    }
+
+    // Parts with a file name are files (read and sent as filename + data_base64); the rest are keys.
+    public static Task<Result> PostMultipart(string path, (string Field, string Value, string? FileName)[] parts) => Run(async () =>
+    {
+        var keys = new Dictionary<string, object?> { ["op"] = "upload" };
+        var seg = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
+        int at = Array.IndexOf(seg, "appointment");
+        if (at >= 0 && at + 1 < seg.Length) keys["appointment_id"] = seg[at + 1];
+        foreach (var (field, value, fileName) in parts)
+        {
+            if (fileName == null) { keys[field] = value; continue; }
+            keys["filename"] = fileName;
+            keys["data_base64"] = Convert.ToBase64String(await File.ReadAllBytesAsync(value));
+        }
+        var r = await M.CallSlow("appt_media", keys);
+        Touch("media");
+        return r;
+    });
+
+    public static Task<Result> GetClientFiles(string clientId) => Run(() => M.Call("client_docs", new() { ["op"] = "gallery", ["client_id"] = clientId }));
+    public static Task<Result> PortalRequests() => Run(() => M.PostApp("portal_requests", new()));
+    public static Task<System.Text.Json.JsonElement> GetClientBoard(object request) => M.Call("clients_list", MvApi.Keys(request));
+    public static async Task<System.Text.Json.JsonElement> SetClientType(int id, string type)
+    {
+        var r = await M.Call("client_bulk", new() { ["ids"] = new[] { id }, ["type"] = type });
+        Touch("type");
+        return r;
+    }
+
+    // What this session last changed in client data through these calls, and how many changes so far;
+    // the board request carries it so the server does not answer from a cache older than the change.
+    static string? _touchedKind;
+    static int _touchedN;
+    internal static void Touch(string kind) { _touchedKind = kind; Interlocked.Increment(ref _touchedN); }
+    public static (string? kind, int n) ClientDataStamp() => (_touchedKind, _touchedN);
 }

@@ -127,7 +127,7 @@ public partial class MainWindow
         // The selection is emptied before the rows are refilled, so no row is drawn as picked.
         Opt("Clear selection", () => { _clientPicked.Clear(); return FillClientRows(); });
 
-        ShowPopover(tasks, Glass(0, 0, 0, 0, GlassDark, menu, 8), 196);
+        ShowMenu(tasks, Glass(0, 0, 0, 0, GlassDark, menu, 8), Avalonia.Controls.PlacementMode.Bottom);
     }
 
     /// <summary>

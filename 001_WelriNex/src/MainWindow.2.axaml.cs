@@ -41,12 +41,40 @@ public partial class MainWindow : Window
         return s;
     }
 
+    // The REST routes these panes were written against. Assigning a visit (appt_assign set), the books
+    // year (books overview) and moving a bank line to an account (books_save categorize) go to the
+    // desktop_api actions that do those jobs; the other routes stay as they are on the same host.
+    async Task<JsonDocument> ApiJson(HttpMethod method, string path, RestArgs? args = null)
+    {
+        var keys = new Dictionary<string, object?>(args ?? new RestArgs());
+        var seg = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
+        JsonElement r;
+        if (seg is ["api", "appointments", var appt, "send"]) { keys["op"] = "set"; keys["id"] = int.Parse(appt); r = await _api.Call("appt_assign", keys); }
+        else if (seg is ["api", "banktxns", var txn, "category"]) { keys["op"] = "categorize"; keys["id"] = int.Parse(txn); r = await _api.Call("books_save", keys); }
+        else if (path == "/api/books") { keys["op"] = "overview"; r = await _api.Call("books", keys); }
+        else if (method == HttpMethod.Get) r = await _api.GetApp(path + (keys.Count == 0 ? "" : "?" + string.Join("&", keys.Select(kv => Uri.EscapeDataString(kv.Key) + "=" + Uri.EscapeDataString($"{kv.Value}")))));
+        else r = await _api.PostApp(path, keys);
+        return JsonDocument.Parse(r.GetRawText());
+    }
+
+    // A REST call's arguments: the keys of a body, or a query string ("year=2025") read as keys.
+    sealed class RestArgs : Dictionary<string, object?>
+    {
+        public static implicit operator RestArgs(string query)
+        {
+            var keys = new RestArgs();
+            foreach (var pair in query.Split('&', StringSplitOptions.RemoveEmptyEntries))
+                keys[Uri.UnescapeDataString(pair.Split('=')[0])] = Uri.UnescapeDataString(pair[(pair.IndexOf('=') + 1)..]);
+            return keys;
+        }
+    }
+
     async Task OpenAssignStaffDialog(int apptId, string customer)
     {
         string staff = "";
         // The save action reads staff when it runs, so it sees the latest text typed into the box.
         // Leading and trailing spaces are trimmed before posting.
-        await OpenCustomDialog(new[] { ("save", "Assign", new Func<Task>(async () => { await Api(HttpMethod.Post, "/api/appointments/" + apptId + "/send", new() { ["staff"] = staff.Trim() }); Toast("Team member assigned"); await RenderCalendar(); })) }, card =>
+        await OpenCustomDialog(new[] { ("save", "Assign", new Func<Task>(async () => { await ApiJson(HttpMethod.Post, "/api/appointments/" + apptId + "/send", new() { ["staff"] = staff.Trim() }); Toast("Team member assigned"); await RenderWeek(); })) }, card =>
         {
             var sign = new TextBox { Text = staff, Watermark = "Who's on this job?", Margin = new Thickness(14, 10, 14, 10) };
             // A null Text is stored as "", so the Trim at save time never runs on null.
@@ -57,6 +85,27 @@ public partial class MainWindow : Window
             p.Children.Add(Labeled("Team member", sign));
             card.Child = p;
         });
+    }
+
+    // A small dialog window: build fills the card; each button runs its action, then the window closes.
+    async Task OpenCustomDialog((string id, string label, Func<Task> act)[] buttons, Action<Border> build)
+    {
+        var win = new Window { Width = 480, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            CanResize = false, Background = Brushes.White };
+        var card = new Border();
+        build(card);
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(14, 0, 14, 14) };
+        var cancel = new Button { Content = "Cancel", Classes = { "quiet" } };
+        cancel.Click += (_, _) => win.Close();
+        row.Children.Add(cancel);
+        foreach (var (_, label, act) in buttons)
+        {
+            var b = new Button { Content = label, Classes = { "solid" } };
+            b.Click += async (_, _) => { await Guard(act); win.Close(); };
+            row.Children.Add(b);
+        }
+        win.Content = new StackPanel { Children = { card, row } };
+        await PopDialog(win);
     }
 
     Control GlyphLabel(int icon, string text, string fg)
@@ -77,9 +126,17 @@ public partial class MainWindow : Window
 
     static bool BooksPhone() => false;
 
+    // Cold Call follows the same phone-layout switch as the books.
+    static bool ColdPhone() => BooksPhone();
+
     // ===================== BOOKS =====================
 
-    async Task RenderBooks()
+    // The overview's year, whether every category chip shows, and the chip picked (0: none).
+    int _booksYear = DateTime.Today.Year;
+    bool _booksAllCats;
+    int _booksCat;
+
+    async Task RenderBooksOverview()
     {
         var page = NewPage();
 
@@ -104,7 +161,7 @@ public partial class MainWindow : Window
             string code = b.Code;
             // The tab is stored through SetConfig before the page is rebuilt, so the rebuild
             // already reads the new tab.
-            pill.PointerPressed += async (_, _) => { _booksTab = code; await SetConfig("books_tab", code); await RenderBooks(); };
+            pill.PointerPressed += async (_, _) => { _booksTab = code; await SetConfig("books_tab", code); await RenderBooksOverview(); };
             Grid.SetColumn(pill, ti); tabBar.Children.Add(pill);
         }
         page.Children.Add(tabBar);
@@ -120,9 +177,9 @@ public partial class MainWindow : Window
             return;
         }
 
-        var data = await Api(HttpMethod.Get, "/api/books", "year=" + _booksYear);
+        var data = await ApiJson(HttpMethod.Get, "/api/books", "year=" + _booksYear);
         var sum = JsonFields.O(data, "summary");
-        var sts = await Api(HttpMethod.Get, "/api/books/statements");
+        var sts = await ApiJson(HttpMethod.Get, "/api/books/statements");
 
         // Year strip with every category listed for easy access
         var lines = JsonFields.List(data, "lines");
@@ -149,7 +206,7 @@ public partial class MainWindow : Window
             {
                 Background = selc ? BrushOf(col) : Brushes.White, CornerRadius = new CornerRadius(999), Margin = new Thickness(0, 0, 6, 6),
                 BorderBrush = BrushOf(selc ? col : "#E5E7EB"), BorderThickness = new Thickness(1), Padding = new Thickness(10, 5),
-                Cursor = new Cursor(StandardCursorType.Hand), ToolTip = $"{code} · {JsonFields.S(r, "name")}: {Money(amt)}. Click to show only this category below.",
+                Cursor = new Cursor(StandardCursorType.Hand), [ToolTip.TipProperty] = $"{code} · {JsonFields.S(r, "name")}: {Money(amt)}. Click to show only this category below.",
                 Child = new TextBlock { Text = code + " " + JsonFields.S(r, "name") + " " + Money(amt), Foreground = selc ? Brushes.White : BrushOf("#1E293B"), FontWeight = FontWeight.SemiBold, FontSize = 11 },
             });
         }
@@ -172,12 +229,11 @@ public partial class MainWindow : Window
         // charts are drawn.
         if (JsonFields.Bool(sum, "needs_bank"))
         {
-            var card = Card();
-            card.Child = new StackPanel
+            var card = Card(new StackPanel
             {
                 Spacing = 12, Margin = new Thickness(20), HorizontalAlignment = HorizontalAlignment.Center,
                 Children = { new TextBlock { Text = "Which way did the acre turn?", FontSize = 14, Foreground = BrushOf("#44403C"), TextAlignment = TextAlignment.Center } }
-            };
+            });
             page.Children.Add(card);
             Show(page);
             return;
@@ -377,7 +433,7 @@ public partial class MainWindow : Window
         {
             // The transactions are looked up by category name and the current books year. Ids are
             // de-duplicated so each transaction is posted only once.
-            using var doc = await Api(HttpMethod.Get, "/api/banktxns/search", "category=" + Uri.EscapeDataString(name) + "&year=" + _booksYear);
+            using var doc = await ApiJson(HttpMethod.Get, "/api/banktxns/search", "category=" + Uri.EscapeDataString(name) + "&year=" + _booksYear);
             var ids = JsonFields.List(doc, "items").Select(x => JsonFields.I(x, "id")).Distinct().ToList();
             // The numbering is 1-based in id order. For example, ids 12 and 40 give
             // "[12,'#1'],[40,'#2']".
@@ -389,9 +445,9 @@ public partial class MainWindow : Window
             // Each id is posted one at a time to account 5400. The toast and the re-render wait
             // until every post has been awaited.
             foreach (var id in ids)
-                await Api(HttpMethod.Post, "/api/banktxns/" + id + "/category", new() { ["acct"] = 5400, ["year"] = _booksYear });
+                await ApiJson(HttpMethod.Post, "/api/banktxns/" + id + "/category", new() { ["acct"] = 5400, ["year"] = _booksYear });
             Toast($"Moved {ids.Count} to contractor pay");
-            await RenderBooks();
+            await RenderBooksOverview();
         };
         return clickable;
     }
@@ -450,7 +506,7 @@ public partial class MainWindow : Window
                 {
                     // This mirrors the key-chip refile in KeyChip. Both look up by category name
                     // and year, then post every matched id to account 5400.
-                    using var doc = await Api(HttpMethod.Get, "/api/banktxns/search", "category=" + Uri.EscapeDataString(JsonFields.S(r, "name")) + "&year=" + _booksYear);
+                    using var doc = await ApiJson(HttpMethod.Get, "/api/banktxns/search", "category=" + Uri.EscapeDataString(JsonFields.S(r, "name")) + "&year=" + _booksYear);
                     var ids = JsonFields.List(doc, "items").Select(x => JsonFields.I(x, "id")).Distinct().ToList();
                     string opts = string.Join(",", ids.Select((id, n) => $"[{id}, '#{n + 1}']"));
                     await MioPrompt(
@@ -458,9 +514,9 @@ public partial class MainWindow : Window
                         new R("", "date", "") { Code = "_value_date = date.today().strftime('%Y-%m-01')" }
                     );
                     foreach (var id in ids)
-                        await Api(HttpMethod.Post, "/api/banktxns/" + id + "/category", new() { ["acct"] = 5400, ["year"] = _booksYear });
+                        await ApiJson(HttpMethod.Post, "/api/banktxns/" + id + "/category", new() { ["acct"] = 5400, ["year"] = _booksYear });
                     Toast($"Moved {ids.Count} to contractor pay");
-                    await RenderBooks();
+                    await RenderBooksOverview();
                 };
                 cell = b;
             }
@@ -489,4 +545,11 @@ public partial class MainWindow : Window
         }
         return grid;
     }
+}
+
+// One field of a MioPrompt form: its label, kind ("sel", "date"), starting value and a size hint
+// (1 on the pick lists), plus the script line that fills it (Code: the options, or a date value).
+sealed record R(string Label, string Kind, string Value, int Size = 0)
+{
+    public string Code { get; init; } = "";
 }

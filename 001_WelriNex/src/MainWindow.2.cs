@@ -61,10 +61,10 @@ public partial class MainWindow : Window
         AddDetailRow("Access", JsonFields.S(job, "access"));
         AddDetailRow("Notes",  JsonFields.S(job, "notes"));
         var close = Solid("Close", "#059669");
-        close.Click += (_, _) => DismissModal();
+        close.Click += (_, _) => ClosePop();
         var hold = new StackPanel { Spacing = 8 };
         hold.Children.Add(title); hold.Children.Add(body); hold.Children.Add(close);
-        ShowSheet(hold, 640, dim: true);
+        ShowSheet(hold, 640);
     }
 
     /// <summary>
@@ -84,7 +84,8 @@ public partial class MainWindow : Window
 
     // ------------------------------------------------ the availability editor
 
-    private void OpenEditor(JsonElement job, string ymd, string startText, string endText)
+    // Empty date and times fall back to the job's own date, time and end (OpenEditModal).
+    private void OpenEditor(JsonElement job, string ymd = "", string startText = "", string endText = "")
     {
         OpenEditModal(job, ymd, startText, endText);
     }
@@ -275,41 +276,19 @@ public partial class MainWindow : Window
 
     // ------------------------------------------------------- staff management
 
-    private async Task RenderStaffBoard()
-    {
-        Body.Children.Clear();
-        var people = JsonFields.Items(await Api("list-staff"), "staff");
-        Body.Children.Add(new TextBlock { Text = "Staff", FontSize = 24, FontWeight = FontWeight.SemiBold });
-        // A pending toast's text is reused, and the stock message is shown only when there is
-        // none.
-        var toast = _toast?.Text?.Length > 0 ? _toast.Text : "Staff were loaded from CHOICE.";
-        // Reset after one use, so the "just added" note shows on this render only.
-        if (_flashStaff != 0) { toast += " That account was just added."; _flashStaff = 0; }
-        VeryOfflineBanner(toast);
-        var a = People(people, "active");
-        Body.Children.Add(Panel("Active staff", sub: "These people can open their own portal.", body: a.Item2));
-        // The pattern attaches the click handler inline and always yields the same button to Add.
-        Body.Children.Add(new Button { Content = Label("+ Add staff"), Background = BrushOf("#6D28D9"), Foreground = Brushes.White, Padding = new Thickness(16, 10), CornerRadius = new CornerRadius(10), HorizontalAlignment = HorizontalAlignment.Left, Classes = { "ink" } } is var add && add.Also(b => b.Click += (_, _) =>
-        {
-            // A new staff draft starts with id 0 and active true.
-            var s = new JsonObject { ["id"] = 0, ["active"] = true };
-            OpenStaffForm(s, null);
-        }) is var _ ? add : add);
-        Body.Children.Add(new Button { Content = Label("Customize schedule"), Margin = new Thickness(8, 10, 0, 0), Background = BrushOf("#0D9488"), Foreground = Brushes.White, Padding = new Thickness(16, 10), CornerRadius = new CornerRadius(10), HorizontalAlignment = HorizontalAlignment.Left, Classes = { "ink" } } is var cust && cust.Also(b => b.Click += (_, _) => OpenStaffScheduleBoard()) is var _cu ? cust : cust);
-        Body.Children.Add(new TextBlock { Text = "People you remove stay searchable in CHOICE and can be added back by name.", Foreground = BrushOf("#6B7280") });
-        Body.Children.Add(Panel("Northgate Staffing", sub: "employee pay and quick temp help. Staff, teams, and schedules.", body: new TextBlock { Text = "Employee payroll, staff records, and temp schedules.", Foreground = BrushOf("#6B7280") }));
-        Body.Children.Add(Panel("WelriNex", sub: "Customers, booking, invoices, and team payouts.", body: new TextBlock { Text = "Customers, booking, and business payouts.", Foreground = BrushOf("#6B7280") }));
-        await RenderArchivedStaff();
-        Busy(false);
-    }
-
     /// <summary>Active staff on the month schedule — every job an active
     /// cleaner is assigned this month, as a map or as a list of names that
     /// each open the month calendar (CenterMonth).</summary>
     private async Task RenderAssignedSchedule()
     {
+        if (_host == null) return;
+        // The page is one scrolling column over the main area. (A local: the name Body is also
+        // 60.cs's request-body helper.)
+        var Body = new StackPanel { Spacing = 10, Margin = new Thickness(16) };
+        _host.Children.Clear();
+        _host.Children.Add(new ScrollViewer { Content = Body });
         Body.Children.Clear();
-        var month = await Api("assigned-month");
+        var month = await ApiJson("assigned-month");
         // Cleared again after the await, so anything added to Body while the request was pending
         // is gone before the month is drawn.
         Body.Children.Clear();
@@ -426,7 +405,7 @@ public partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch,
             VerticalContentAlignment = VerticalAlignment.Center, ClipToBounds = true,
             Content = row,
-        }.Also(b => { var id = person.id; var name = person.name; b.Click += (_, _) => { _prevBody = CaptureBody(); _screen = "driving"; PaintRail(); _ = RenderDriving(id, name); }; });
+        }.Also(b => { var id = person.id; var name = person.name; b.Click += async (_, _) => await Guard(() => OpenStaffSchedule(id, name)); });
     }
 
     /// <summary>One staff member as a card: a round colour badge with the
@@ -476,119 +455,17 @@ public partial class MainWindow : Window
             var b = Solid(label, "#6D28D9");
             // The handler is async void, so a throw would escape it. Errors are caught and shown
             // as an error sheet posted to the UI thread.
-            b.Click += async (_, _) => { try { await act(); } catch (Exception ex) { Avalonia.Threading.Dispatcher.UIThread.Post(() => OpenModal(new WelriNex.ErrorSheet(ex).BuildView())); } };
+            b.Click += async (_, _) => { try { await act(); } catch (Exception ex) { Avalonia.Threading.Dispatcher.UIThread.Post(() => Toast(ex.Message, true)); } };
             bar.Children.Add(b);
         }
         bar = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
-        AddDashLink("Availability", async () =>
-        {
-            var det = await Api("staff-detail", new JsonObject { ["id"] = id });
-            // A missing or null availability becomes an empty object, so the per-day reads below
-            // still run.
-            var av = JsonFields.Obj(det).TryGetValue("availability", out var a) && !a.IsNull() ? a : new JsonObject();
-            var out_ = new JsonObject { ["action"] = "staff-editor", ["id"] = id, ["name"] = name,
-                ["note"] = JsonFields.S(det, "note"), ["primary"] = JsonFields.S(det, "primary") };
-            foreach (var d in DAYS) out_[d] = new JsonObject { ["can"] = JsonFields.S(av, d, "yes") };
-            OpenEditor(out_);
-        });
+        // The card's actions open the desktop_api staff sheets: availability (117.cs), the week
+        // schedule (3.cs), the staff editor (3.cs) and remove (173.cs).
+        AddDashLink("Availability", () => OpenStaffAvailability(id, name));
         string staffName = name; int staffId = id;
-        AddDashLink("Schedule", async () =>
-        {
-            // The steps run in this order on the UI thread: close any modal, set the screen and
-            // scope, then render the week.
-            Dispatcher.UIThread.Post(() =>
-            {
-                DismissModal();
-                _screen = "availability";
-                NavScope(DateTime.Now.Year.ToString(), "staff");
-                _markTitles = true;
-                _ = RenderAvailabilityWeek();
-            });
-        });
-        AddDashLink("Edit", async () =>
-        {
-            var det = await Api("staff-detail", new JsonObject { ["id"] = id });
-            var av = JsonFields.Obj(det).TryGetValue("availability", out var a) && !a.IsNull() ? a : new JsonObject();
-            var full = new JsonObject { ["action"] = "staff-editor", ["id"] = id, ["name"] = name,
-                ["title"]      = JsonFields.S(s, "title"),
-                ["email"]      = JsonFields.S(s, "email"),
-                ["phone"]      = JsonFields.S(s, "phone"),
-                ["emergency"]  = JsonFields.S(s, "emergency_contact_name"),
-                ["emergencyphone"] = JsonFields.S(s, "emergency_contact_phone"),
-                ["pairs"]      = JsonFields.S(s, "pairs"),
-                ["employment"] = JsonFields.S(s, "employment_type"),
-                ["type"]       = JsonFields.S(s, "type"),
-                ["status"]     = JsonFields.S(s, "status"),
-                ["active"]     = JsonFields.B(s, "active"),
-                ["color"]      = JsonFields.S(s, "color"),
-                ["note"]       = JsonFields.S(det, "note"),
-                ["primary"]    = JsonFields.S(det, "primary"),
-                ["paymode"]    = JsonFields.S(s, "pay_mode"),
-                ["hourly"]     = JsonFields.D(s, "hourly_rate"),
-                ["flat"]       = JsonFields.D(s, "flat_pay_rate"),
-            };
-            var hired = JsonFields.S(s, "hired");
-            // The hire date is preferred, and go_live is used only when it is blank.
-            full["joined"] = hired.Length > 0 ? hired : JsonFields.S(s, "go_live");
-            full["ssn"]            = JsonFields.S(s, "ssn_masked");
-            full["rosterstatus"]   = JsonFields.S(s, "roster_status");
-            full["vacation"]       = JsonFields.S(s, "vacation_status");
-            full["coverage"]       = JsonFields.S(s, "coverage_duties");
-            full["coverageswap"]   = JsonFields.S(s, "coverage_swap_task");
-            full["coverageextra"]  = JsonFields.S(s, "coverage_extra_day");
-            full["coveragefuture"] = JsonFields.S(s, "coverage_future");
-            full["coveragepost"]   = JsonFields.S(s, "post_coverage");
-            full["suspension"]     = JsonFields.S(s, "suspension");
-            full["laundry"]        = JsonFields.S(s, "laundry_duty");
-            full["training"]       = JsonFields.S(s, "training_status");
-            full["references"]     = JsonFields.S(s, "references_status");
-            full["docscomplete"]   = JsonFields.S(s, "documents_status");
-            full["docsmissing"]    = JsonFields.S(s, "documents_missing");
-            full["bankhold"]       = JsonFields.S(s, "bank_status");
-            full["payrollconfirm"] = JsonFields.S(s, "payroll_confirmation");
-            full["payrollmissing"] = JsonFields.S(s, "payroll_missing");
-            full["services"]       = JsonFields.S(s, "service_ratings");
-            full["acknowledgments"]= JsonFields.S(s, "acknowledgments");
-            full["payslip"]        = JsonFields.S(s, "payslip");
-            full["payslipweek"]    = JsonFields.S(s, "payslip_week");
-            full["payslipnet"]     = JsonFields.S(s, "payslip_net");
-            full["payslipgross"]   = JsonFields.S(s, "payslip_gross");
-            full["payslipdeduct"]  = JsonFields.S(s, "payslip_deductions");
-            full["payslipeff"]     = JsonFields.S(s, "payslip_effective");
-            full["b26comp"]        = JsonFields.D(s, "b26_comp_rate");
-            full["b26hours"]       = JsonFields.D(s, "b26_hours_rate");
-            foreach (var d in DAYS) full[d] = new JsonObject { ["can"] = JsonFields.S(av, d, "yes") };
-            OpenEditor(full);
-            // Posted so it runs after the editor has been placed in ModalHost. If no modal-delete
-            // button is found, nothing changes.
-            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-            {
-                if (FindByAction(ModalHost, "modal-delete") is Button deleteButton)
-                {
-                    deleteButton.Background = BrushOf("#DC2626");
-                    deleteButton.Foreground = Brushes.White;
-                    deleteButton.BorderBrush = BrushOf("#DC2626");
-                }
-            });
-        });
-        AddDashLink("Remove", async () =>
-        {
-            // Cancelling the confirmation returns before any save request is sent.
-            if (!await ConfirmInApp(this, $"Remove {name}?", "They'll move to the bottom and stay searchable by name.")) return;
-            // Removal is a save with active = false, not a delete, so the record stays and can be
-            // added back by name.
-            var data = await Api("save-staff", new JsonObject { ["id"] = id, ["name"] = name, ["active"] = false });
-            var how = JsonFields.S(data, "how");
-            // The message is chosen from the "how" the server returns: a "choice" prefix first,
-            // then any mention of "register", otherwise the general text.
-            Flash(how.StartsWith("choice", StringComparison.OrdinalIgnoreCase)
-                    ? $"Removed in CHOICE HRS (327). That is where {name} is removed now; the app no longer writes a second copy of who they are. You can confirm it on the next run if your login is online."
-                  : how.Contains("register", StringComparison.OrdinalIgnoreCase) == true
-                    ? $"Removed from the register. No matching employee row in CHOICE to clear — only the register is updated."
-                    : $"Removed in CHOICE. CHOICE is the only place you remove staff from now; the app never removes a name on its own.", false);
-            // The board is redrawn so the removed person leaves the active list.
-            await RenderStaffBoard();
-        });
+        AddDashLink("Schedule", () => OpenStaffSchedule(staffId, staffName));
+        AddDashLink("Edit", () => { OpenStaffEditor(s); return Task.CompletedTask; });
+        AddDashLink("Remove", () => RemoveStaff(id, name));
         facts.Children.Add(bar);
 
         var layout = new Grid { ColumnDefinitions = new ColumnDefinitions("44,*"), Margin = new Thickness(0, 0, 0, 6) };
@@ -615,4 +492,14 @@ public partial class MainWindow : Window
         Background = BrushOf(bg), CornerRadius = new CornerRadius(999), Padding = new Thickness(8, 1),
         Child = new TextBlock { Text = text.Length > 0 ? text : "—", FontSize = 10, FontWeight = FontWeight.Bold, Foreground = BrushOf(fg) },
     };
+}
+
+// x.Also(f) runs f on x and hands x back, so a control can be finished inside an initializer.
+internal static class AlsoExtension
+{
+    public static T Also<T>(this T x, Action<T> act)
+    {
+        act(x);
+        return x;
+    }
 }

@@ -29,54 +29,25 @@ public partial class MainWindow : Window
             foreach (var person in team) if (person.Item2.Length > 0 && !people.Any(p => p.id.Equals(person.Item2, StringComparison.OrdinalIgnoreCase))) people.Add(person);
 
             var provHost = new StackPanel { Spacing = 4 };
-            provControls(provHost, provId, provName, people, line.Lat, line.Long, onChange => { provId = onChange; });
+            // The provider chips, the picked date and times, and Save are PickerScope's (126.cs):
+            // Save moves the visit through appt_recur op=move (MoveRecurLine) and lists the series
+            // again.
+            var scope = new PickerScope { provHost = provHost, people = people.Select(p => (p.id, p.name)).ToList(), provName = provName,
+                provId = provId, pickedDate = pickedDate, startMin = startMin, endMin = endMin, err = err, line = line, Editor = this };
+            scope.RebuildProviders();
 
             var pickerBody = new StackPanel { Spacing = 4 };
-            pickerBody.Children.Add(Owner.MonthGrid(pickedDate, d => pickedDate = d));
-            pickerBody.Children.Add(BuildStepper("Start", () => startMin, m => startMin = m));
-            pickerBody.Children.Add(BuildStepper("End", () => endMin, m => endMin = m));
+            pickerBody.Children.Add(Owner.MonthGrid(pickedDate, scope.SetPickedDate));
+            pickerBody.Children.Add(BuildStepper("Start", scope.GetStartMinutes, scope.SetStartMinutes));
+            pickerBody.Children.Add(BuildStepper("End", scope.GetEndMinutes, scope.SetEndMinutes));
             pickerBody.Children.Add(provHost);
             pickerBody.Children.Add(err);
 
             var cancelBtn = new Button { Classes = { "quiet" }, Content = new TextBlock { Text = "Cancel", Foreground = Brushes.White, FontSize = 16, FontWeight = FontWeight.ExtraBold, HorizontalAlignment = HorizontalAlignment.Center }, Background = BrushOf("#64748B"), BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(12), MinHeight = 48, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
             var saveBtn = new Button { Classes = { "quiet" }, Content = new TextBlock { Text = "Save", Foreground = Brushes.White, FontSize = 16, FontWeight = FontWeight.ExtraBold, HorizontalAlignment = HorizontalAlignment.Center }, Background = BrushOf("#7C3AED"), BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(12), MinHeight = 48, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
             cancelBtn.Click += (_, _) => ClearPicker();
-            bool saving = false;
-            saveBtn.Click += async (_, _) =>
-            {
-                // Blocks a second click while a save is awaiting; the flag is reset only on
-                // failure, because success closes the picker.
-                if (saving) return;
-                saving = true;
-                var when = pickedDate.ToString("yyyy-MM-dd");
-                // Copies the times now, so stepper changes made during the await don't reach the
-                // call.
-                var st = startMin; var en = endMin;
-                var name = line.Client + (string.IsNullOrWhiteSpace(line.Last) ? "" : " " + line.Last);
-
-                // Same provider means the visit is rescheduled; any other choice re-offers it. A
-                // null ProvId leaves provId as "", which never equals null, so that line always
-                // takes the re-offer path.
-                if (provId == line.ProvId) {
-                    var (ok, msg) = await OnCall.ReassignCall(Owner.config, line.Id, provId, when, st, en, line.Service, name, line.Body.Length == 0 ? "" : DecodeXml(line.Body));
-                    // The colour is set again on every error, so the message always shows in red.
-                    if (!ok) { err.Foreground = BrushOf("#B91C1C"); err.Text = msg; err.IsVisible = true; saving = false; return; }
-                    // Jumps the main view to the saved day by re-parsing the yyyy-MM-dd string,
-                    // falling back to today.
-                    ClearPicker(); Owner.day = DateTime.TryParse(when, out var chosen) ? chosen : DateTime.Today; Owner.render();
-                } else {
-                    // A missing id gives the default tuple, whose null id the next check catches.
-                    var chosen = people.FirstOrDefault(p => p.id.Equals(provId, StringComparison.OrdinalIgnoreCase));
-                    if (string.IsNullOrWhiteSpace(chosen.id)) {
-                        err.Foreground = BrushOf("#B91C1C"); err.Text = "Pick someone to re-offer to."; err.IsVisible = true; saving = false; return;
-                    }
-                    var (ok, msg) = await OnCall.OfferCall(Owner.config, line.Id, chosen, when, st, en, line.Service, name, line.Lat, line.Long, line.Body.Length == 0 ? "" : DecodeXml(line.Body));
-                    if (!ok) { err.Foreground = BrushOf("#B91C1C"); err.Text = msg; err.IsVisible = true; saving = false; return; }
-                    // A re-offer only closes the picker; the view keeps its day and is not
-                    // re-rendered.
-                    ClearPicker();
-                }
-            };
+            scope.saveWhen = saveBtn;
+            saveBtn.Click += scope.OnSaveClicked;
 
             var body = new Grid { ColumnDefinitions = new ColumnDefinitions("*,10,*"), Margin = new Thickness(0, 8, 0, 0) };
             body.Children.Add(cancelBtn);

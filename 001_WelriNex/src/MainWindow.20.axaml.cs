@@ -11,11 +11,8 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
-    private sealed class LeadMenu
+    private sealed partial class LeadMenu
     {
-        public MainWindow Window;
-        public JsonElement data;
-
         internal Task ShowFreshEstimate() => Window.OpenFreshEstimate();
 
         /// <summary>
@@ -96,7 +93,7 @@ public partial class MainWindow : Window
             // of a tenant subdomain.
             if (slug.Length == 0) slug = "app";
             MainWindow.OpenBrowser(slug == "app"
-                ? "https://app.service.example/login.php"
+                ? MvApi.Base + "login.php"
                 : "https://" + slug + ".service.example/portal/forgot.php");
         }
 
@@ -121,7 +118,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                MainWindow.OpenBrowser("https://app.service.example/signup.php?from=app");
+                MainWindow.OpenBrowser(MvApi.Base + "signup.php?from=app");
             }
             catch (Exception ex)
             {

@@ -123,7 +123,7 @@ public partial class MainWindow
                 },
             };
             ToolTip.SetTip(pin, "View map");
-            pin.Click += (_, _) => ViewCustomerMap(mapQuery, title, open);
+            pin.Click += (_, _) => _ = OpenAddressAsync(mapQuery, title);
             host.Children.Add(pin);
         }
         return host;
@@ -142,12 +142,12 @@ public partial class MainWindow
         bar.Children.Add(ClAct("Call", 0xE717, "#D1FAE5", "#065F46", "#047857", phone.Length > 0,
             () => { if (phone.Length == 0) Toast("No phone on file for this customer"); else Dial(phone); }));
         bar.Children.Add(ClAct("Email", 0xE715, "#F0F9FF", "#0369A1", "#0284C7", email.Contains('@'),
-            () => { if (!email.Contains('@')) Toast("No email on file for this customer."); else ClientCompose(email, "Message from " + _companyName, $"Dear {dear},\n\n"); }));
+            () => { if (!email.Contains('@')) Toast("No email on file for this customer."); else OpenCompose(email, "Message from " + _companyName, $"Dear {dear},\n\n"); }));
         // Clone lets the element outlive the JsonDocument that rec came from, since the Review and
         // Quote handlers run later.
         var snap = rec.Clone();
         bar.Children.Add(ClAct("Review", 0xE734, "#F5F3FF", "#5B21B6", "#7C3AED", email.Contains('@'),
-            () => { if (!email.Contains('@')) Toast("No email on file for this customer."); else Guard(() => OpenReviewRequest(snap)); }));
+            () => { if (!email.Contains('@')) Toast("No email on file for this customer."); else Guard(() => RequestReview(snap)); }));
         bar.Children.Add(ClAct("Quote", 0xE8A5, "#FFF7ED", "#9A3412", "#C2410C", true,
             () => Guard(() => OpenEstimateForClient(snap))));
         Button? more = null;
@@ -264,6 +264,20 @@ public partial class MainWindow
         _overlay.Children.Clear();
         _overlay.Background = new SolidColorBrush(Color.Parse("#66000000"), 1);
     }
+    // One row of the customer "More" menu; the menu closes before the row's action runs.
+    private Button MenuItem(string text, string color, Action act)
+    {
+        var b = new Button
+        {
+            Content = new TextBlock { Text = text, Foreground = BrushOf(color), FontWeight = FontWeight.SemiBold, FontSize = 13 },
+            Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(10, 7),
+            HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left,
+            Cursor = new Cursor(StandardCursorType.Hand),
+        };
+        b.Click += (_, _) => { if (_fly != null) _fly.IsOpen = false; act(); };
+        return b;
+    }
+
     private void OpenClientMenu(Control anchor, int id, string name)
     {
         if (_fly != null) _fly.IsOpen = false;
@@ -276,7 +290,7 @@ public partial class MainWindow
         }));
         if (OfficeAdmin())
             stack.Children.Add(MenuItem("Delete customer…", "#BE123C",
-                () => Guard(() => DeleteClient(id, name))));
+                () => OpenDelete(id, name)));
         var menu = new Border
         {
             Background = Brushes.White, BorderBrush = BrushOf("#334155"), BorderThickness = new Thickness(1.5),

@@ -16,8 +16,8 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
-    private async Task<string> ChooseOptions(string title, string message,
-                                             params (string id, string label, string color)[] options)
+    private async Task<string> AskChoice(string title, string message,
+                                         params (string id, string label, string color)[] options)
     {
         var picked = new TaskCompletionSource<string>();
         Window win = new() {
@@ -82,13 +82,13 @@ public partial class MainWindow : Window
             // Clone each match so the button's click handler keeps its own copy of the record.
             var cm = mm.Clone(); string cid2 = JsonFields.S(cm, "id");
             Button b = new() { Content = new TextBlock { Text = JsonFields.S(cm, "name") + "   ·   " + JsonFields.S(cm, "why") + "   ·   " + JsonFields.S(cm, "phone"), TextWrapping = TextWrapping.Wrap }, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Background = Brushes.White, BorderBrush = BrushOf("#0F172A"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(8), Padding = new Thickness(8, 6) };
-            b.Click += (_, _) => { Close(); OpenBooked(full, cid2, assess); };
+            b.Click += (_, _) => { ClosePop(); OpenBooked(full, cid2, assess); };
             sp.Children.Add(b);
         }
         Button nw = new() { Content = "Add as new customer", Classes = { "solid" }, HorizontalAlignment = HorizontalAlignment.Left };
         // Creates the customer only when this button is chosen. The lead is converted with won set
         // to false.
-        nw.Click += async (_, _) => { JsonElement nc = await _api.Call("lead_convert", new() { ["id"] = lid, ["won"] = false }); Close(); OpenBooked(full, JsonFields.S(nc, "client_id"), assess); };
+        nw.Click += async (_, _) => { JsonElement nc = await _api.Call("lead_convert", new() { ["id"] = lid, ["won"] = false }); ClosePop(); OpenBooked(full, JsonFields.S(nc, "client_id"), assess); };
         sp.Children.Add(nw);
         ShowSheet(sp, 460, true);
     }

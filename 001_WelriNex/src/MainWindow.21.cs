@@ -142,6 +142,34 @@ public partial class MainWindow : Window
         return g;
     }
 
+    // One portal login change through the desktop_api portal action. The pairs are the keys as
+    // key='value'; the verb names the op. An "open" reply's url goes to the browser.
+    private async void DoPortal(string verb, params string[] pairs)
+    {
+        var op = verb switch
+        {
+            "PORTAL_UPDATE" => "save", "PORTAL_EMAIL" => "email", "PORTAL_SET_PASSWORD" => "password", "PORTAL_RESET" => "reset",
+            "PORTAL_ACTIVE" => "active", "PORTAL_DELETE" => "delete", "PORTAL_OPEN" => "open", _ => verb.ToLowerInvariant()
+        };
+        var keys = new Dictionary<string, object?> { ["op"] = op };
+        foreach (var pair in pairs)
+        {
+            int eq = pair.IndexOf('=');
+            if (eq > 0) keys[pair[..eq]] = pair[(eq + 1)..].Trim('\'');
+        }
+        try
+        {
+            var r = await _api.Call("portal", keys);
+            if (op == "open") { var url = JsonFields.S(r, "url"); if (url.Length > 0) OpenBrowser(url); else RespBox(false, "No portal link came back."); return; }
+            RespBox(true, JsonFields.S(r, "message").Length > 0 ? JsonFields.S(r, "message") : "Saved.");
+            await FillClientRows();
+        }
+        catch (Exception ex) { RespBox(false, ex.Message); }
+    }
+
+    // The answer to a portal change, in the foot strip.
+    private void RespBox(bool ok, string text) => Toast(text, !ok);
+
     private void OpenPortalUser(JsonElement row)
     {
         int id = JsonFields.I(row, "id");
@@ -171,10 +199,10 @@ public partial class MainWindow : Window
         // An empty or non-numeric client id opens the editor with 0.
         client.Click += (_, _) => OpenClientEditor(int.TryParse(clientId.Text, out var ci) ? ci : 0);
         var jump = Solid("Open portal", "#059669");
-        jump.Click += (_, _) => ScrollTo("p_portal");
+        jump.Click += (_, _) => DoPortal("PORTAL_OPEN", $"id='{id}'");
         var msgs = Solid("Messages", "#0084FF");
         // Posting at Background priority lets the click finish before the messages view is built.
-        msgs.Click += (_, _) => Dispatcher.UIThread.Post(() => OpenPortalMessages(row), DispatcherPriority.Background);
+        msgs.Click += (_, _) => Dispatcher.UIThread.Post(() => { ClosePop(); OpenMessages(null); }, DispatcherPriority.Background);
 
         var setPass = Solid("Set password", "#6D28D9");
         setPass.Click += (_, _) =>

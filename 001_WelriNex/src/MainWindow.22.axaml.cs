@@ -17,7 +17,7 @@ namespace WelriNex;
 
 public partial class MainWindow : Avalonia.Controls.Window
 {
-    private async Task ConfirmAndCancelOtherVisits(int apptId)
+    private async Task OfferCancelFuture(int apptId)
     {
         JsonElement fr;
         try
@@ -99,6 +99,14 @@ public partial class MainWindow : Avalonia.Controls.Window
         await PopDialog(win);
     }
 
+    // A dialog button in one of the app's button classes ("solid", "quiet").
+    static Button Btn(string text, string cls)
+    {
+        var b = new Button { Content = text };
+        b.Classes.Add(cls);
+        return b;
+    }
+
     // Asks whether to tell the customer and the provider about a changed appointment.
     private async Task AskNotifyForChange(int id, string providerId, string name, string oldWhen, string newWhen, JsonElement job)
     {
@@ -107,18 +115,20 @@ public partial class MainWindow : Avalonia.Controls.Window
                 new Dictionary<string, object?> { ["id"] = id, ["provider_id"] = providerId,
                     ["email"] = JsonFieldReader.S(job, "email"), ["phone"] = JsonFieldReader.S(job, "phone") }); }
         catch { opts = default; }
-        CheckBox custEmail = CreateToggle("cust_email", "Email", out TextBlock ce);
-        CheckBox custSms = CreateToggle("cust_sms", "Text", out TextBlock cs);
-        CheckBox provEmail = CreateToggle("prov_email", "Email", out TextBlock pe);
-        CheckBox provSms = CreateToggle("prov_sms", "Text", out TextBlock ps);
+        // The dialog's state and its toggles, clear and send live on NotifyDialog (103.cs).
+        var dlg = new NotifyDialog { Owner = this, opts = opts, Id4 = id, providerId = providerId, name = name, oldWhen = oldWhen, newWhen = newWhen };
+        CheckBox custEmail = dlg.custEmail = dlg.CreateToggle("cust_email", "Email", out TextBlock ce);
+        CheckBox custSms = dlg.custSms = dlg.CreateToggle("cust_sms", "Text", out TextBlock cs);
+        CheckBox provEmail = dlg.provEmail = dlg.CreateToggle("prov_email", "Email", out TextBlock pe);
+        CheckBox provSms = dlg.provSms = dlg.CreateToggle("prov_sms", "Text", out TextBlock ps);
         // If no provider name is read, the card is labelled "Unassigned".
         string provName = JsonFieldReader.S(opts, "provider").Length > 0 ? JsonFieldReader.S(opts, "provider") : "Unassigned";
         var note = new TextBlock { Foreground = BrushOf("#9F1239"), TextWrapping = TextWrapping.Wrap, IsVisible = false };
         Button go = Btn("Continue", "solid");
         Button skip = Btn("Don't notify", "quiet");
-        ArmPress(skip, delegate { ClearDialog(); PopDialog(null); });
-        bool sending = false;
-        ArmPress(go, delegate { _ = SendNotify(id, name, oldWhen, newWhen); });
+        dlg.note = note; dlg.skip = skip; dlg.SubmitButton = go;
+        ArmPress(skip, delegate { dlg.CloseDialog(); PopDialog(null); });
+        ArmPress(go, delegate { dlg.Send(); });
         ShowSheet(new StackPanel { Spacing = 8, Width = 460, Children = {
             new TextBlock { Text = "Notify about this change?", FontSize = 18, FontWeight = FontWeight.Bold,
                 Foreground = BrushOf("#6D28D9") },

@@ -18,6 +18,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 
 namespace WelriNex;
@@ -65,7 +66,7 @@ public partial class MainWindow : Window
         var opts = await Api.PatchAsync($"https://app.example/api/clients/{id}", JsonSerializer.Serialize(new { notify_sms = _ceSms }));
         if (t != _ceNotifyToken) return;
         _ceNotifyDirty = false;
-        if (opts is not null && opts.Value.TryGetProperty("owner_phone", out var o)) mod.Text = FormatPhone(JsonFieldReader.S(o, "owner_phone"));
+        if (opts is not null && opts.Value.TryGetProperty("owner_phone", out var o)) mod.Text = Phone(JsonFieldReader.S(o, "owner_phone"));
       }
       catch (Exception ex) { if (t == _ceNotifyToken) status.Text = ex.Message; } };
     // Come back follow-up toggle (six-week winback texts/emails).
@@ -74,7 +75,7 @@ public partial class MainWindow : Window
         var opts = await Api.PatchAsync($"https://app.example/api/clients/{id}", JsonSerializer.Serialize(new { notify_retention = on }));
         if (t != _ceNotifyToken) return;
         _ceNotifyDirty = false;
-        if (opts is not null && opts.Value.TryGetProperty("owner_phone", out var o)) mod.Text = FormatPhone(JsonFieldReader.S(o, "owner_phone"));
+        if (opts is not null && opts.Value.TryGetProperty("owner_phone", out var o)) mod.Text = Phone(JsonFieldReader.S(o, "owner_phone"));
       }
       catch (Exception ex) { if (t == _ceNotifyToken) status.Text = ex.Message; } }, out var setKeep);
     var keepText = new TextBlock { Text = "Come back / retention texts and emails", FontSize = 13, FontWeight = FontWeight.Bold, VerticalAlignment = VerticalAlignment.Center, Foreground = BrushOf("#0F172A") };
@@ -122,6 +123,28 @@ public partial class MainWindow : Window
     return panel;
   }
 
+  // A text-preference change as client_notify takes it (Api.PutAsync sends it as the keys): the
+  // text channel, the message slug and its switch; Save sends no slug with the cached email
+  // choice and the retention switch.
+  private sealed record SmsPrefsForm(
+    [property: JsonPropertyName("sms")] bool Sms,
+    [property: JsonPropertyName("slug")] string Slug,
+    [property: JsonPropertyName("on")] bool On,
+    [property: JsonPropertyName("notify_retention")] bool? Retention = null);
+
+  // The pane's "modified" label from a client_notify reply: set when the client's choices differ
+  // from the company defaults (the reply's "modified" is 1 or true).
+  static string SmsJson(JsonElement? reply) =>
+    reply is { } r && (JsonFieldReader.I(r, "modified") == 1 || JsonFieldReader.B(r, "modified")) ? "(modified from default)" : "";
+
+  // The same label; with addressOnly, the contact the notices go to (owner_email, else owner_phone).
+  static string ViewerModified(JsonElement? reply, bool addressOnly = false)
+  {
+    if (!addressOnly || reply is not { } r) return SmsJson(reply);
+    var mail = JsonFieldReader.S(r, "owner_email");
+    return mail.Length > 0 ? mail : Phone(JsonFieldReader.S(r, "owner_phone"));
+  }
+
   /// <summary>
   /// A missing, null or undefined key counts as on. Only a stored value can turn a channel off,
   /// which matches "on by default".
@@ -152,13 +175,9 @@ public partial class MainWindow : Window
     win.Content = new Border { BorderBrush = BrushOf("#DDD6FE"), BorderThickness = new Thickness(1.5), Child = dock };
     list.Children.Add(new TextBlock { Text = "Loading…", Margin = new Thickness(12), Foreground = BrushOf("#64748B") });
     Pop(win);
-    _ = Guard(async () =>
-    {
-      // The Loading placeholder stays until SmsCustomRender replaces the rows. On failure the list
-      // is emptied and the message goes to err.
-      try { SmsCustomRender(list, err, mod, await Api.GetTextPrefsAsync(id), id); }
-      catch (Exception ex) { list.Children.Clear(); err.Text = ex.Message; }
-    });
+    // The Loading placeholder stays until the window's JobListDialog (16.axaml.cs, 112.cs) loads
+    // client_notify op=get and draws the rows; on failure it says so in the list.
+    _ = Guard(new JobListDialog { win = win, Owner = this, ClientId = id, mod = mod, list = list, err = err }.LoadNotifyAsync);
   }
 
   Control SmsToggle(int id, string slug, bool on, bool email, TextBlock mod, TextBlock err)
@@ -260,6 +279,14 @@ public partial class MainWindow : Window
       ["sqft"] = JsonFieldReader.S(c, "sqft"), ["access"] = JsonFieldReader.S(c, "access")
     }));
     return doc.RootElement.Clone();
+  }
+
+  // Puts one of the client's work orders on the work-order screen (workorder_open).
+  void StageCenter(JsonElement wo)
+  {
+    _billWo = JsonFieldReader.I(wo, "id");
+    _billAppt = JsonFieldReader.I(wo, "appointment_id");
+    _ = Guard(RenderWorkOrder);
   }
 
   Control WorkPane(int clientId, List<JsonElement> rows)

@@ -47,15 +47,15 @@ public partial class MainWindow
 
         // The reply may carry a "kpis" block with the bucket totals. Fall back
         // to the bare totals if it is missing.
-        loadState.kpi = default;
+        loadState.Kpi = default;
         // kpi stays default (Undefined) unless "kpis" is a JSON object, so the checks below can
         // test ValueKind.
         if (res.TryGetProperty("kpis", out JsonElement kp) && kp.ValueKind == JsonValueKind.Object)
-            loadState.kpi = kp;
+            loadState.Kpi = kp;
 
         // Take the count from the kpis block when it is an object, otherwise from the top of the
         // reply.
-        int cnt = loadState.kpi.ValueKind == JsonValueKind.Object ? JsonFields.I(loadState.kpi, "count") : JsonFields.I(res, "count");
+        int cnt = loadState.Kpi.ValueKind == JsonValueKind.Object ? JsonFields.I(loadState.Kpi, "count") : JsonFields.I(res, "count");
 
         loadState.tileBtns = new List<Avalonia.Controls.Button>();
         loadState.kpis = new WrapPanel();

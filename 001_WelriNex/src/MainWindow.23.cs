@@ -21,29 +21,19 @@ public partial class MainWindow : Window
         string email = "", string first = "")
     {
         var root = new StackPanel { Spacing = 8 };
+        // The estimate desk opens a new estimate for this client, or a row's saved one
+        // (EstimateOpenContext, 114.cs: estimate op=get / a new one seeded with the client).
+        var ctx = new EstimateOpenContext { Owner = this, clientId = clientId, name = name };
         var add = Solid("New estimate", "#6D28D9");
         add.HorizontalAlignment = HorizontalAlignment.Left;
-        add.Click += (_, _) =>
-        {
-            if (!ClientExists(clientId)) { Refresh(); return; }
-            Push("L" + clientId, () => JobEditorView(clientId, 0));
-            var evt = CalendarEvent("estimate", "Estimate for " + name, null, clientId, "", "", "",
-                L("New estimate"), "");
-            evt["return_route"] = "L" + clientId;
-            Push("E0", () => EventEditorView(evt));
-            Refresh();
-        };
+        add.Click += ctx.OnOpenEstimateClick;
         root.Children.Add(add);
         root.Children.Add(EditorTable(new[] { "NUMBER", "DATE", "STATUS", "TOTAL" },
             rows.Select(e => new Control[] {
                 CellText(JsonFields.S(e, "number")), CellText(ShortDate(JsonFields.S(e, "date"))),
                 CellText(JsonFields.S(e, "status")), CellText(JsonFields.S(e, "total"))
             }),
-            rows.Select(e => (Action)(() =>
-            {
-                int id = JsonFields.I(e, "id");
-                if (id > 0) { Push($"E{id}", () => AppHtml.EstimateDetail(JsonFields.S(AppState, "cfg"), id)); Refresh(); }
-            })).ToList(),
+            rows.Select(ctx.BuildEstimateOpener).ToList(),
             "No estimates yet. Click a row to email it."));
         return root;
     }
@@ -191,11 +181,16 @@ public partial class MainWindow : Window
         var yes = PropBtn("Remove", true);
         yes.Background = BrushOf("#B91C1C");
         cancel.Click += (_, _) => ClosePropDialog();
-        yes.Click += (_, _) =>
+        // Removed through the desktop_api client_property action; the reply's list is repainted.
+        yes.Click += async (_, _) =>
         {
-            AppState["property_del"] = pid;
-            Eval(AppHtml.Script("ViaWelriNexShell.removeProperty(WelriNexShell.state.lastClientRef.id,WelriNexShell.state.property_del);"));
-            Dispatcher.UIThread.Post(() => RecordThen(() => paint(RefreshClientProperties(clientId))), DispatcherPriority.Background);
+            try
+            {
+                var r = await _api.Call("client_property", new Dictionary<string, object?> { ["op"] = "delete", ["client_id"] = clientId, ["property_id"] = pid });
+                ClosePropDialog();
+                paint(JsonFields.List(r, "properties"));
+            }
+            catch (Exception ex) { Toast(ex.Message, true); }
         };
         card.Child = new StackPanel
         {
@@ -254,33 +249,23 @@ public partial class MainWindow : Window
         var save = PropBtn("Save", true);
         cancel.Click += (_, _) => ClosePropDialog();
         int pid = editing ? JsonFields.I(current, "id") : 0;
-        save.Click += (_, _) =>
+        // Saved through the desktop_api client_property action (as 115.cs does); its reply holds
+        // the client's whole property list, which is repainted.
+        save.Click += async (_, _) =>
         {
-            AppState["prop_label"] = label.Text ?? "";
-            AppState["prop_address"] = address.Text ?? "";
-            AppState["prop_access"] = access.Text ?? "";
-            AppState["prop_city"] = city.Text ?? "";
-            AppState["prop_state"] = state.Text ?? "";
-            AppState["prop_zip"] = zip.Text ?? "";
-            Eval(AppHtml.Script("(function(){try{var ref=WelriNexShell.state.lastClientRef;" +
-                (editing
-                    ? "ViaWelriNexShell.editProperty(ref.id," + pid + ",WelriNexShell.state.prop_label,WelriNexShell.state.prop_address,WelriNexShell.state.prop_access,WelriNexShell.state.prop_city,WelriNexShell.state.prop_state,WelriNexShell.state.prop_zip);"
-                    : "ViaWelriNexShell.addProperty(ref.id,WelriNexShell.state.prop_label,WelriNexShell.state.prop_address,WelriNexShell.state.prop_access,WelriNexShell.state.prop_city,WelriNexShell.state.prop_state,WelriNexShell.state.prop_zip);") +
-                "}catch(e){WelriNexShell.reportException('Property Save',e);ViaWelriNexShell.propertyState('script')}})();"));
-            Dispatcher.UIThread.Post(() => RecordThen(() =>
+            try
             {
-                if (AppJsonState("prop_state") != "ok")
+                var args = new Dictionary<string, object?>
                 {
-                    AddVConstraintKey = "viawelrinex-client-property";
-                    ShowVConstraintBanner(AppScriptErrorMessage("prop_error",
-                        "The property could not be saved. Check the address, then try again."),
-                        "Don't worry — this can be fixed right here. Try Save again, or restart WelriNex if it keeps failing.",
-                        true);
-                    return;
-                }
+                    ["op"] = "save", ["client_id"] = clientId, ["label"] = label.Text ?? "", ["address"] = address.Text ?? "",
+                    ["access_details"] = access.Text ?? "", ["city"] = city.Text ?? "", ["state"] = state.Text ?? "", ["zip"] = zip.Text ?? ""
+                };
+                if (editing) args["property_id"] = pid;
+                var r = await _api.Call("client_property", args);
                 ClosePropDialog();
-                paint(RefreshClientProperties(clientId));
-            }), DispatcherPriority.Background);
+                paint(JsonFields.List(r, "properties"));
+            }
+            catch (Exception ex) { Toast("The property could not be saved. " + ex.Message, true); }
         };
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 0, 0, 8) };
         grid.Children.Add(new TextBlock { Text = editing ? "Edit property" : "Add a property", FontSize = 15, FontWeight = FontWeight.Black,
@@ -389,23 +374,26 @@ public partial class MainWindow : Window
             line.Children.Add(new TextBlock { Text = JsonFields.S(e, "phone") + (JsonFields.S(e, "type").Length > 0 ? "  ·  " + JsonFields.S(e, "type") : ""),
                 FontSize = 12, Foreground = BrushOf("#111827"), VerticalAlignment = VerticalAlignment.Center });
             var rm = Solid("Remove", "#B91C1C");
-            rm.Click += (_, _) =>
+            // Phones change through the desktop_api client_phone action; the client card then
+            // reopens on the new list, as 115.cs's phone dialog does.
+            rm.Click += async (_, _) => await Guard(async () =>
             {
                 int pid = JsonFields.I(e, "id");
-                Eval(AppHtml.Script($"WelriNexShell.state.lastClientRef={{id:{clientId}}};ViaWelriNexShell.removeContact({pid});"));
-            };
+                await _api.Call("client_phone", new Dictionary<string, object?> { ["op"] = "delete", ["client_id"] = clientId, ["phone_id"] = pid });
+                await OpenClientEditor(clientId, "");
+            });
             line.Children.Add(rm);
             root.Children.Add(line);
         }
         var phone = Box("", "Phone");
         var type = Choice(PhoneTypes, "Mobile");
         var add = Solid("Add phone", "#6D28D9");
-        add.Click += (_, _) =>
+        add.Click += async (_, _) => await Guard(async () =>
         {
-            AppState["phone"] = phone.Text ?? "";
-            AppState["type"] = type.SelectedItem?.ToString() ?? "";
-            Eval(AppHtml.Script($"WelriNexShell.state.lastClientRef={{id:{clientId}}};ViaWelriNexShell.addContact(WelriNexShell.state.phone,WelriNexShell.state.type);"));
-        };
+            await _api.Call("client_phone", new Dictionary<string, object?> { ["op"] = "save", ["client_id"] = clientId,
+                ["phone"] = phone.Text ?? "", ["phone_type"] = type.SelectedItem?.ToString() ?? "" });
+            await OpenClientEditor(clientId, "");
+        });
         root.Children.Add(Label("Add phone"));
         root.Children.Add(phone);
         root.Children.Add(type);
@@ -433,14 +421,18 @@ public partial class MainWindow : Window
             {
                 var open = WhiteBtn("Open");
                 string snap = url;
-                open.Click += (_, _) => Eval(AppHtml.Script(
-                    "WelriNexShell.openExternal(" + Js(snap) + ");"));
+                open.Click += (_, _) => OpenBrowser(snap);
                 var copy = WhiteBtn("Copy");
-                copy.Click += (_, _) => Eval(AppHtml.Script(
-                    $"WelriNexShell.state.lastClientRef={{id:{AppState["client_ref"]}}};ViaWelriNexShell.copyText({Js(snap)});"));
+                copy.Click += async (_, _) =>
+                {
+                    var clip = TopLevel.GetTopLevel(this)?.Clipboard;
+                    if (clip != null) { await clip.SetTextAsync(snap); Toast("Link copied."); }
+                };
                 var email = Solid("Email request", "#6D28D9");
-                email.Click += (_, _) => Eval(AppHtml.Script(
-                    $"WelriNexShell.state.lastClientRef={{id:{AppState["client_ref"]}}};WelriNexShell.openExternal({Js(AppHtml.ReviewMailto(JsonFields.S(AppState, "cfg"), client, snap))});"));
+                // The request goes out through the mail composer, worded as the review request
+                // sheets word it (14.axaml.cs).
+                email.Click += (_, _) => OpenCompose(JsonFields.S(client, "email"), "A quick favor?",
+                    "Hi " + JsonFields.S(client, "name") + ",\n\nIf you have a minute, a public review helps other families find us:\n\n" + snap + "\n\nThank you,\n" + _companyName + "\n", 0);
                 line.Children.Add(open);
                 line.Children.Add(copy);
                 line.Children.Add(email);

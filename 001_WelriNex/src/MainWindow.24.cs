@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -82,7 +83,7 @@ public partial class MainWindow : Window
             if (res.data is JsonElement el && el.TryGetProperty("id", out var id))
             {
                 // GetInt32 throws if the id is not an integer number.
-                await OpenCustomerPopup(id.GetInt32());
+                await OpenClientEditor(id.GetInt32());
                 return;
             }
             Toast("Could not save client");
@@ -116,7 +117,60 @@ public partial class MainWindow : Window
         col.Children.Add(ret);
         col.Children.Add(bring);
         col.Children.Add(save);
-        ShowSheet(col, 480, floating: true);
+        ShowSheet(col, 480);
+    }
+
+    // A new client as client_save takes it: Api.PostAsync sends these properties as its keys,
+    // the first phone row as phone and phone_type.
+    private sealed class ClientProfile
+    {
+        [JsonPropertyName("first_name")] public string first { get; set; } = "";
+        [JsonPropertyName("last_name")] public string last { get; set; } = "";
+        public string email { get; set; } = "";
+        public string address { get; set; } = "";
+        public string city { get; set; } = "";
+        public string state { get; set; } = "";
+        public string zip { get; set; } = "";
+        public string type { get; set; } = "";
+        [JsonPropertyName("marketing_source")] public string source { get; set; } = "";
+        [JsonPropertyName("pickup_keys")] public bool pickup { get; set; }
+        [JsonPropertyName("return_keys")] public bool returned { get; set; }
+        [JsonPropertyName("bring_keys")] public bool bring { get; set; }
+        [JsonIgnore] public List<PhoneRow> phones { get; } = new();
+        public string phone => phones.Count > 0 ? phones[0].number : "";
+        public string phone_type => phones.Count > 0 ? phones[0].label : "";
+    }
+
+    private sealed class PhoneRow
+    {
+        public string number = "";
+        public string label = "";
+    }
+
+    private static ClientProfile NewProfile() => new();
+
+    // Head and body cells of the client invoice table.
+    private static void InvHead(Grid row, string text, int col)
+    {
+        var t = new TextBlock { Text = text, FontSize = 11, FontWeight = FontWeight.Black, Foreground = BrushOf("#5B21B6"), Margin = new Avalonia.Thickness(10, 8) };
+        Grid.SetColumn(t, col);
+        row.Children.Add(t);
+    }
+
+    private static void InvCell(Grid row, string text, int col)
+    {
+        var t = new TextBlock { Text = text, FontSize = 13, Foreground = BrushOf("#0F172A"), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Avalonia.Thickness(10, 6) };
+        Grid.SetColumn(t, col);
+        row.Children.Add(t);
+    }
+
+    // One figure tile over the client's credits.
+    private static void CreditCard(Panel host, string label, string value, string color)
+    {
+        var s = new StackPanel { Spacing = 2 };
+        s.Children.Add(new TextBlock { Text = label, FontSize = 10, FontWeight = FontWeight.Black, Foreground = BrushOf("#64748B") });
+        s.Children.Add(new TextBlock { Text = value, FontSize = 18, FontWeight = FontWeight.Black, Foreground = BrushOf(color) });
+        host.Children.Add(new Border { Background = Brushes.White, BorderBrush = BrushOf("#E5E7EB"), BorderThickness = new Avalonia.Thickness(1), CornerRadius = new Avalonia.CornerRadius(10), Padding = new Avalonia.Thickness(12, 8), Child = s });
     }
 
     // ── Customer tabs ────────────────────────────────────────────
@@ -190,7 +244,7 @@ public partial class MainWindow : Window
                     Toast(string.IsNullOrEmpty(msg) ? "Invoice update failed" : msg);
                     // Reloads the tab whatever the outcome, so status and paid come from the
                     // server rather than being guessed.
-                    await ShowCustomerTab("invoices");
+                    await OpenClientEditor(clientId, "Invoices");
                 };
                 Grid.SetColumn(pay, 5);
                 line.Children.Add(pay);
@@ -233,7 +287,7 @@ public partial class MainWindow : Window
             });
             var msg = res.data is JsonElement el ? JsonFields.S(el, "message") : "";
             Toast(string.IsNullOrEmpty(msg) ? "Credit saved" : msg);
-            await ShowCustomerTab("credits");
+            await OpenClientEditor(clientId, "Pay/Cred/Gift");
         };
         var cards = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         CreditCard(cards, "CREDIT BALANCE", Money(balance), "#5B21B6");
@@ -326,16 +380,11 @@ public partial class MainWindow : Window
         var scroll = new ScrollViewer { Content = list, MaxHeight = 340 };
         var newEst = Solid("New estimate", "#6D28D9");
         newEst.HorizontalAlignment = HorizontalAlignment.Stretch;
-        // Order matters: close this window, start a fresh pending booking, apply the default
-        // profile type, then set mode and surface before render draws the booking view.
+        // A new estimate for this client opens in the estimate editor (31.cs OpenEstimateForClient).
         newEst.Click += (_, _) =>
         {
             win.Close();
-            _pending = new PendingBook();
-            ApplyMemberAndType(NewProfile().type);
-            _mode = "appt";
-            _surface = Surface.Book;
-            render();
+            _ = Guard(() => OpenEstimateForClient(snap));
         };
         var no = WhiteBtn("Cancel");
         no.Click += (_, _) => win.Close();
@@ -402,7 +451,7 @@ public partial class MainWindow : Window
                 {
                     Toast("Loading estimate…");
                     // The client record is passed along so the loaded estimate keeps its client.
-                    await LoadEstimateIntoBook(estId, snap);
+                    await ShowEstimateEditor(est.Clone(), snap, default, "");
                 };
                 list.Children.Add(lb);
             }
@@ -496,6 +545,13 @@ public partial class MainWindow : Window
         }
     }
 
+    // A stored client type as words: "recurring_weekly" reads "Recurring weekly".
+    private static string Nice(string raw)
+    {
+        var t = raw.Replace('_', ' ').Replace('-', ' ').Trim();
+        return t.Length == 0 ? t : char.ToUpperInvariant(t[0]) + t[1..];
+    }
+
     private void OpenDelete(int id, string name)
     {
         var info = new StackPanel { Spacing = 3 };
@@ -514,7 +570,7 @@ public partial class MainWindow : Window
         var go = Solid("Delete permanently", "#9F1239");
         go.IsVisible = false;
         var cancel = WhiteBtn("Cancel");
-        cancel.Click += (_, _) => _sheet?.Close();
+        cancel.Click += (_, _) => ClosePop();
         cont.Click += (_, _) =>
         {
             step2.IsVisible = true;
@@ -539,12 +595,12 @@ public partial class MainWindow : Window
             });
             var msg = res.data is JsonElement el ? JsonFields.S(el, "message") : "";
             Toast(string.IsNullOrEmpty(msg) ? "Deleted" : msg);
-            _sheet?.Close();
-            // The list is reloaded only when it is the visible surface, using the current search
-            // text.
-            if (_surface == Surface.Customers)
+            ClosePop();
+            // The list is reloaded only when it is the visible screen; the board keeps its own
+            // search text.
+            if (_screen == "clients")
             {
-                await LoadClients(_q?.Text ?? "");
+                await RenderClientsBoard();
             }
         };
         var col = new StackPanel
@@ -560,7 +616,7 @@ public partial class MainWindow : Window
                 new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8, Children = { cancel, cont, go } }
             }
         };
-        ShowSheet(col, 520, floating: true);
+        ShowSheet(col, 520);
         // Not awaited. The sheet appears at once with "Checking related records…" and the counts
         // replace that text when the response arrives.
         LoadDeletePreview(id, info);

@@ -190,7 +190,7 @@ public partial class MainWindow
         JsonElement lead;
         try
         {
-            var d = await OpsApi.POST("cold_leads_start.php", new Dictionary<string, object?> { ["id"] = id });
+            var d = await _api.Call("cold_call_get", new Dictionary<string, object?> { ["id"] = id, ["claim"] = true });
             lead = d.GetProperty("lead");
         }
         catch (Exception ex)
@@ -206,7 +206,7 @@ public partial class MainWindow
         // Someone else has it open: say so and lock the controls.
         if (JsonFields.Bool(lead, "working", false))
         {
-            shell.Warn.Children.Add(ColdBanner(JsonFields.S(lead, "working_by") + " is already working this lead — " + JsonFields.S(lead, "working_since"), true));
+            shell.Warn.Children.Add(CcBanner(JsonFields.S(lead, "working_by") + " is already working this lead — " + JsonFields.S(lead, "working_since"), true));
             shell.Warn.Children.Add(new TextBlock
             {
                 Text = "Two people on one lead means two opinions on what was said. Close this and wait for them to finish.",
@@ -222,7 +222,41 @@ public partial class MainWindow
             shell.Restore.IsEnabled = false;
         }
 
-        RenderColdLead(shell, lead);
+        ApplyColdLead(shell, lead);
+    }
+
+    // The lead window opens at once; BuildColdShell fills it once the lead has loaded.
+    private CcOpen ColdLeadShell()
+    {
+        var win = new Window
+        {
+            Title = "Cold Call", Width = ColdPhone() ? 400 : 1000, Height = ColdPhone() ? 700 : 760,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Brushes.White, CanResize = true
+        };
+        Pop(win);
+        return new CcOpen { Win = win, Status = "open" };
+    }
+
+    // Deletes the open lead after a confirmation; "Put back on list" can restore it.
+    private async Task ColdDelete(CcOpen s)
+    {
+        var title = s.Title.Text ?? "this business";
+        if (!await CcConfirm("Delete this lead?", "This takes " + title + " off the call list.", "Delete", "#DC2626")) return;
+        await _api.Call("cold_call_delete", new Dictionary<string, object?> { ["id"] = s.Id });
+        s.Status = "deleted";
+        s.Released = true;
+        Toast("Lead deleted.");
+        try { s.Win.Close(); } catch { }
+        if (ReferenceEquals(_ccOpen, s)) _ccOpen = null;
+        await RenderColdCall(true);
+    }
+
+    // Dials the lead through the system's phone handler.
+    private Task CallOut(CcOpen s)
+    {
+        string digits = new string(s.Tel.Where(char.IsDigit).ToArray());
+        try { OpenBrowser("tel:" + digits); } catch { Toast("Could not start the call."); }
+        return Task.CompletedTask;
     }
 
     /// <summary>
@@ -289,7 +323,7 @@ public partial class MainWindow
         save.HorizontalAlignment = HorizontalAlignment.Right;
         save.Margin = new Thickness(0, 6, 0, 0);
         // A null note text is sent as an empty string.
-        save.Click += async (_, _) => await ColdAction(s, null, "note", new Dictionary<string, object?> { ["text"] = s.Note.Text ?? "" });
+        save.Click += async (_, _) => await SaveColdCallNote();
         s.Notes = new StackPanel { Spacing = 0, Margin = new Thickness(0, 8, 0, 0) };
         var noteStack = new StackPanel();
         noteStack.Children.Add(s.Note);
@@ -303,12 +337,12 @@ public partial class MainWindow
             // since Tips is only created after this handler is attached.
             if (s.SuppressScriptChange || s.Tips == null) return;
             int i = s.Scripts.SelectedIndex;
-            // Indexes outside ScriptList, including -1 for no selection, are ignored.
-            if (i < 0 || i >= s.ScriptList.Count) return;
+            // Indexes outside ScriptSlugs, including -1 for no selection, are ignored.
+            if (i < 0 || i >= s.ScriptSlugs.Count) return;
             int keep = s.ScriptIndex;
             s.ScriptIndex = i;
             // If rendering fails, the previous ScriptIndex is put back and the reason is shown.
-            try { RenderOneScript(s); }
+            try { PaintColdScript(s); }
             catch (Exception ex) { s.ScriptIndex = keep; Toast("Could not show that script: " + ex.Message); }
         };
         s.Tips = new StackPanel { Spacing = 6 };
@@ -320,10 +354,10 @@ public partial class MainWindow
         s.Restore = CcBtn(0xF2EA, "Put back on list", "#047857", "#FFFFFF", "#064E3B", false);
         // Restore starts hidden and the other three actions start shown.
         s.Restore.IsVisible = false;
-        s.Mark.Click += async (_, _) => await ColdAction(s, null, "mark", new Dictionary<string, object?>());
-        s.Move.Click += async (_, _) => await ColdMove(s);
+        s.Mark.Click += async (_, _) => await MarkColdCalled("");
+        s.Move.Click += async (_, _) => await MoveColdToSales();
         s.Delete.Click += async (_, _) => await ColdDelete(s);
-        s.Restore.Click += async (_, _) => await ColdAction(s, null, "restore", new Dictionary<string, object?>());
+        s.Restore.Click += async (_, _) => await ColdCallDone();
 
         var leadBox = CcBox("Business info", StackOf(s.CallWrap, s.Info));
         var resultBox = CcBox("After the call", StackOf(s.AfterHint, s.Results));

@@ -102,7 +102,7 @@ public partial class MainWindow
                 string k = key;
                 // The returned task is discarded, so the click handler returns without waiting for
                 // the result to be saved.
-                b.Click += (_, _) => _ = CcResult(s, k);
+                b.Click += (_, _) => _ = MarkColdCalled(k);
                 s.Results.Children.Add(b);
             }
         }

@@ -136,51 +136,6 @@ namespace WelriNex
             s.Note.Text = result == "ok" ? "Saved" : result;
         }
 
-        // Mark the open prospect called (with result + optional note) and move
-        // on to the next lead.
-        async Task MarkColdCalled(string result)
-        {
-            CcOpen s = _ccOpen;
-            JsonElement row = s.Selected();
-            if (row.ValueKind != JsonValueKind.Object)
-                return;
-            int id = JsonFields.I(row, "id");
-            string phone = JsonFields.S(row, "phone");
-            // The same local, minute-precision stamp goes to the row save, the call log and the
-            // note line.
-            string stamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
-            string body = s.Note.Text ?? "";
-            string line = result + "  " + stamp + (body.Length > 0 ? " : " + body : "");
-            // Older notes are saved above; the new entry goes at the top.
-            body = body.Length > 0 ? line + "\n" + body : line;
-
-            // The call log below is sent whatever this save returns.
-            await SaveColdRow(id, new JsonObject { ["last_result"] = result, ["last_called_at"] = stamp, ["note"] = body });
-
-            var fields = new JsonObject
-            {
-                ["call_id"] = phone.Length > 0 ? phone : id.ToString(),
-                ["disposition"] = result,
-                ["call_result"] = "transferred",
-                ["notes"] = body,
-                ["called_at"] = stamp,
-                ["source"] = "welrinex"
-            };
-            if (result == "callback")
-            {
-                string cb = s.CallbackWhen.Text?.Trim();
-                // An empty box means tomorrow at 10:00 local time; typed text is passed through
-                // without parsing.
-                fields["callback_at"] = string.IsNullOrWhiteSpace(cb) ? DateTime.Now.AddDays(1).ToString("yyyy-MM-dd 10:00") : JsonValue.Create(cb)!;
-            }
-            await SignalListCallLog(fields);
-            // Inputs are cleared before moving, so the next prospect starts blank.
-            s.Note.Text = "";
-            s.CallbackWhen.Text = "";
-            _ccAutoDialNumber = ""; // next lead, re-arm auto-dial
-            await MoveCold();
-        }
-
         // Move to the next prospect waiting to be called, if there is one.
         async Task MoveCold()
         {
@@ -190,7 +145,7 @@ namespace WelriNex
             if (next < s.Page.Count)
             {
                 s.Queue.SelectedIndex = next;
-                await LoadColdPage();
+                await RenderColdCall(true);
                 await DialSelected();
             }
         }
@@ -217,7 +172,7 @@ namespace WelriNex
             // The selection is cleared before the reload, so no row stays selected at the deleted
             // row's old index.
             s.Queue.SelectedIndex = -1;
-            await LoadCold();
+            await RenderColdCall(true);
             s.Note.Text = "Prospect deleted.";
         }
 
@@ -243,10 +198,33 @@ namespace WelriNex
             // only once.
             _ccTrash = null;
             s.Undo.IsEnabled = false;
-            await LoadCold();
+            await RenderColdCall(true);
         }
 
-        async Task<bool> CcConfirm(string title, string message, string yes, string bg)
+        // The last deleted prospect, kept so Undo can post it back.
+        (int id, JsonElement record)? _ccTrash;
+
+        // Saves changed fields of one prospect; gives "ok" or the text to show.
+        async Task<string> SaveColdRow(int id, JsonObject fields)
+        {
+            var (_, err) = await Api.Post("cold_call_share.php", $"save_prospect&id={id}", fields);
+            return err is null ? "ok" : "Save failed: " + err;
+        }
+
+        // Dials the picked prospect through the system's phone handler.
+        Task DialSelected()
+        {
+            string digits = new string(JsonFields.S(_ccOpen.Selected(), "phone").Where(char.IsDigit).ToArray());
+            if (digits.Length > 0) OpenBrowser("tel:" + digits);
+            return Task.CompletedTask;
+        }
+
+        Task<bool> ConfirmAsync(string title, string message) => CcConfirm(title, message, "OK", "#6D28D9");
+
+        // The same question over another window of the app (the dialog centres on its owner).
+        Task<bool> ConfirmAsync(Window owner, string message, string title) => CcConfirm(title, message, "OK", "#6D28D9", owner);
+
+        async Task<bool> CcConfirm(string title, string message, string yes, string bg, Window? owner = null)
         {
             bool answer = false;
             var win = new Window
@@ -272,7 +250,7 @@ namespace WelriNex
             buttons.Children.Add(go);
             layout.Children.Add(buttons);
             win.Content = layout;
-            await win.ShowDialog(this);
+            await win.ShowDialog(owner ?? this);
             return answer;
         }
 
@@ -454,7 +432,8 @@ namespace WelriNex
 
             // The closure captures this render's jobs and cleaners lists; DspAssign changes jobs
             // in place and calls this again to repaint.
-            Action paint = () =>
+            Action paint = null;
+            paint = () =>
             {
                 dispatchBoard.Children.Clear();
                 int totalMin = 0;
@@ -721,6 +700,76 @@ namespace WelriNex
             _dspWatch = null;
         }
 
+        // Phone dispatch board state: the day shown, the drafted teams and the route e-mail.
+        DateTime _dspDate = DateTime.Today;
+        Dictionary<int, List<int>> _dspAssign = new();
+        List<JsonElement> _dspJobs = new();
+        List<JsonElement> _dspCleaners = new();
+        List<(string, string)> _dspRecipients = new();
+        bool _dspCloud;
+        bool _dspPopulated;
+        List<string> _dspEmailTo = new();
+        string _dspEmailSubject = "", _dspEmailBody = "", _dspEmailPlainBody = "", _dspEmailUrl = "";
+
+        // The page: a header whose Sub line carries the day summary, a loading line, and the board.
+        DispHead disp = new();
+        // The board's status line: load failures, team saves, the route e-mail step.
+        TextBlock status = new() { FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = BrushOf("#334155"), TextWrapping = TextWrapping.Wrap };
+        StackPanel dispatchBoard = new() { Spacing = 8 };
+        TextBlock _dspBusy = new() { Text = "Loading dispatch…", FontSize = 13, Foreground = BrushOf("#6B7280") };
+        StackPanel _dspPage;
+
+        private sealed class DispHead
+        {
+            public readonly TextBlock Line = new() { FontSize = 13, Foreground = BrushOf("#6B7280"), TextWrapping = TextWrapping.Wrap };
+            public string Sub { get => Line.Text ?? ""; set => Line.Text = value; }
+        }
+
+        // Puts the page on screen with an empty board and the loading line showing.
+        void DispBodyShow()
+        {
+            if (_host == null) return;
+            _dspPage ??= new StackPanel
+            {
+                Spacing = 6, Margin = new Thickness(12),
+                Children = { new TextBlock { Text = "Dispatch", FontSize = 20, FontWeight = FontWeight.Black, Foreground = BrushOf("#111111") }, disp.Line, status, _dspBusy, dispatchBoard }
+            };
+            dispatchBoard.Children.Clear();
+            status.Text = "";
+            _dspBusy.IsVisible = true;
+            _host.Children.Clear();
+            _host.Children.Add(new ScrollViewer { Content = _dspPage });
+        }
+
+        void DispBodyHide() => _dspBusy.IsVisible = false;
+
+        // A cleaner counts as available when listed for the day and not switched off.
+        bool DspAvail(int providerId) =>
+            _dspCleaners.Any(c => JsonFields.I(c, "provider_id") == providerId && JsonFields.B(c, "active", true));
+
+        // GET on the public OSRM router; a reachability probe gets a short timeout.
+        static async Task<(HttpResponseMessage resp, string err)> DspHttp(bool reach, string path)
+        {
+            try
+            {
+                var http = new HttpClient { Timeout = TimeSpan.FromSeconds(reach ? 5 : 25) };
+                http.DefaultRequestHeaders.UserAgent.ParseAdd("WelriNexDispatch/1.67");
+                var resp = await http.GetAsync(OSRM_PUBLIC_ROUTER + "/" + path);
+                return resp.IsSuccessStatusCode ? (resp, null) : (null, "HTTP " + (int)resp.StatusCode);
+            }
+            catch (Exception ex) { return (null, ex.Message); }
+        }
+
+        private sealed class MailtoLink
+        {
+            public string[] To = Array.Empty<string>();
+            public string Subject = "";
+            public string Body = "";
+
+            public override string ToString() =>
+                "mailto:" + string.Join(",", To) + "?subject=" + Uri.EscapeDataString(Subject) + "&body=" + Uri.EscapeDataString(Body);
+        }
+
         async Task DspAssign(
             List<JsonElement> jobs,
             int appointmentId,
@@ -846,7 +895,7 @@ namespace WelriNex
             return DspParseClock(_dspDepart.Length > 0 ? _dspDepart : "8:00 AM");
         }
 
-        async Task DspEmail(string day, List<JsonElement> cleaners)
+        async Task DspEmail(string day, List<JsonElement> cleaners, List<string>? extra = null)
         {
             // One preview request per cleaner, all sent at once; Task.WhenAll returns results in
             // the same order as cleaners.
@@ -892,6 +941,8 @@ namespace WelriNex
                 }
             }
 
+            // Addresses typed into the Email route sheet go after the cleaners'.
+            if (extra != null) to.AddRange(extra);
             // Duplicates are dropped case-insensitively, and the first spelling is kept.
             _dspEmailTo = to.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             _dspEmailSubject = subject;
@@ -910,7 +961,7 @@ namespace WelriNex
             _dspEmailPlainBody = _dspEmailBody;
 
             status.Text = "Opening provider-link emails";
-            await OpenTarget(new Uri(mailto));
+            OpenBrowser(mailto);
         }
 
         static List<DispatchPin> DspPins(List<JsonElement> jobs, string time)

@@ -233,7 +233,7 @@ public partial class MainWindow
             CornerRadius = new AvaloniaCornerRadius(8), Cursor = new Cursor(StdCur.Hand),
         };
         ToolTip.SetTip(editClient, "Edit customer");
-        editClient.Click += cmd.OnSaveClicked;
+        editClient.Click += cmd.OnEditClientClicked;
         var clientRow = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*,Auto"),
@@ -341,8 +341,8 @@ public partial class MainWindow
         accessRow.Children.Add(cmd.unit);
         Grid.SetColumn(cmd.delProp, 1);
         accessRow.Children.Add(cmd.delProp);
-        cmd.delProp.Click += cmd.OnRefreshClicked;
-        addBigAddr.Click += cmd.OnCancelClicked;
+        cmd.delProp.Click += cmd.ConfirmDeleteAddress;
+        addBigAddr.Click += cmd.AddServiceAddress;
 
         // ============ ACCESS ============
         cmd.access = Field(RealAccess(JsonFields.S(cmd.job, "access")));
@@ -497,25 +497,25 @@ public partial class MainWindow
         cmd.errorField = null;
 
         // ============ WIRING ============
-        cmd.turn.Item2.IsCheckedChanged += cmd.HandleSaveClick;
-        cmd.saveHead.Click += cmd.HandleCancelClick;
-        editWoHead.Click += cmd.HandleSendClick;
-        invoiceHead.Click += cmd.HandleDeleteClick;
+        cmd.turn.Item2.IsCheckedChanged += cmd.OnTurnoverChanged;
+        cmd.saveHead.Click += cmd.OnSaveClicked;
+        editWoHead.Click += cmd.OnWorkOrderClicked;
+        invoiceHead.Click += cmd.OnInvoiceClicked;
 
         // Task menu entries.
         cmd.taskMenu.Child = new StackPanel();
         cmd.AddTaskMenuItem("Generate and Print W/O", cmd.SaveAndPrintAsync);
         cmd.AddTaskMenuItem("Export W.O. PDF", cmd.SaveAsync);
-        cmd.AddTaskMenuItem("Email Customer", cmd.OpenClientEmailAsync);
+        cmd.AddTaskMenuItem("Email Customer", cmd.SendConfirmationGuardedAsync);
         cmd.AddTaskMenuItem("Send confirmation", cmd.ConfirmAppointmentAsync);
         cmd.AddTaskMenuItem("1-Day T/O", cmd.ToggleTurnAsync);
-        cmd.AddTaskMenuItem("Customer Media", cmd.ConfirmAppointmentFlowAsync);
-        cmd.AddTaskMenuItem(invHeadLabel, cmd.OpenSubmitFlowAsync);
+        cmd.AddTaskMenuItem("Customer Media", cmd.OpenCustomerMediaAsync);
+        cmd.AddTaskMenuItem(invHeadLabel, cmd.OpenBillingAsync);
         cmd.AddTaskMenuItem("Issue Refund", cmd.OpenRefundAsync);
-        cmd.AddTaskMenuItem("Edit recurring services", cmd.LoadDatesAsync);
+        cmd.AddTaskMenuItem("Edit recurring services", cmd.OpenRecurringVisitsAsync);
         // Delete Appointment is added only for office admins. Every other entry is added for
         // everyone.
-        if (OfficeAdmin()) cmd.AddTaskMenuItem("Delete Appointment", cmd.LoadDateOptionsAsync);
+        if (OfficeAdmin()) cmd.AddTaskMenuItem("Delete Appointment", cmd.DeleteAppointmentAsync);
 
         // ============ REPEATS cadence ============
         cmd.freqWrap = new WrapPanel { Margin = new AvaloniaThickness(0, 4, 0, 0) };
@@ -659,7 +659,7 @@ public partial class MainWindow
         cmd.cancel.Click += cmd.CloseCancelPopup;
         var saveMain = Solid("Save", "#7C3AED");
         saveMain.HorizontalAlignment = HorizontalAlignment.Stretch;
-        saveMain.Click += cmd.HandleDeleteAddressClick;
+        saveMain.Click += cmd.OnSaveClicked;
         var footer = new Grid { ColumnDefinitions = new ColumnDefinitions("*,8,*"),
             Margin = new AvaloniaThickness(10, 0, 16, 10) };
         footer.Children.Add(cmd.cancel);
@@ -680,6 +680,17 @@ public partial class MainWindow
         ShowSheet(sheet, 980, false);
 
         // Not awaited, so OpenEditModal returns before the address refresh finishes.
-        cmd.RefreshAddressesAsync();
+        _ = cmd.LoadMetaAsync();
+    }
+
+    private sealed partial class AppointmentCommands
+    {
+        // Event handlers for the sheet's buttons and boxes; each runs the matching task.
+        internal async void OnEditClientClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => await OpenClientAsync();
+        internal async void OnStatusChanged(object? sender, SelectionChangedEventArgs e) => await OnStatusPickedAsync();
+        internal async void OnTurnoverChanged(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => await ToggleTurnoverAsync();
+        internal async void OnSaveClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => await Owner.Guard(SaveAsync);
+        internal async void OnWorkOrderClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => await OpenWorkOrderAsync();
+        internal async void OnInvoiceClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => await OpenBillingAsync();
     }
 }

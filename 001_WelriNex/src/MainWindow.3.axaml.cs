@@ -131,42 +131,9 @@ namespace WelriNex
                     Content = row, Cursor = new Cursor(StandardCursorType.Hand),
                 };
                 ToolTip.SetTip(hit, "Other expense. Click to refile.");
-                hit.Click += async (_, _) =>
-            {
-                // The month range is read when the row is clicked, not when the chart was built.
-                int from = startMonth, to = endMonth;
-                var items = new List<JsonElement>();
-                // Months are fetched one request at a time. A month whose request or parse fails
-                // is skipped, and the rest still load.
-                for (int ym = from; ym <= to; ym++)
-                    try { foreach (var p in JsonDocument.Parse(await Http.GetStringAsync($"{BooksApi}/journal/transactions?year={year}&month={ym}")).RootElement.GetProperty("items").EnumerateArray()) items.Add(p); } catch { }
-                // Show the lines coded to Miscellaneous so the user can correct each one.
-                var miscItems = items
-                    .Where(p => JsonFields.S(p, "type") == "expense" && JsonFields.S(p, "category").StartsWith("6900 ", StringComparison.Ordinal))
-                    .OrderByDescending(p => JsonFields.D(p, "amount"))
-                    .ToList();
-                // Fall back to the whole feed only if no line carries the
-                // Miscellaneous code. Without the guard this dialog opens
-                // empty and reads as if there were no expenses at all.
-                var pool = miscItems.Count > 0
-                    ? miscItems
-                    : items.Where(p => JsonFields.S(p, "type") == "expense")
-                           .OrderByDescending(p => JsonFields.D(p, "amount")).ToList();
-                // The 6900 line always exists in top here, because this handler is attached only
-                // to that row.
-                string intro = miscItems.Count > 0
-                    ? $"{Money(top.First(r => JsonFields.S(r, "code") == "6900").GetProperty("amt").GetDouble())} is sitting in Miscellaneous. Tap any row to give it a real category, or add a rule so it files itself next time."
-                    : "Every expense in the current period, biggest first. Tap any row to give it a real category.";
-                await PickTransaction("Other expenses", intro, pool,
-                    async (journalId, autoRule) =>
-                {
-                    // The new category is posted for that journal entry, then every view is
-                    // redrawn.
-                    await Http.PostAsync($"{BooksApi}/journal/{journalId}/recategorise",
-                        new StringContent(JsonSerializer.Serialize(new { category = autoRule }), Encoding.UTF8, "application/json"));
-                    RefreshAll();
-                }, _ => null);
-            };
+                // The Miscellaneous lines open in the books refile editor (164.cs OpenOtherRefile:
+                // books op=other, a category picker per line, saved as books_save categorize).
+                hit.Click += async (_, _) => await Guard(OpenOtherRefile);
                 stack.Children.Add(hit);
             }
             return stack;

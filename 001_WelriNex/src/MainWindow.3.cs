@@ -23,38 +23,55 @@ public partial class MainWindow : Window
     private static TextBlock FieldCap(string text) =>
         new() { Text = text, FontSize = 10, FontWeight = FontWeight.Bold, Foreground = BrushOf("#6B7280") };
 
-    private async Task RemoveStaff(int id, string name)
+    // A small flat button of the schedule sheet's week bar.
+    private static Button WeekBtn(string text, string bg, string fg, Action act)
     {
-        if (id <= 0) return;
-        var list = await GetAsync($"staff_report.php?staff_id={id}&hide_archived=0&include_deleted=1", "staff");
-        // If the record isn't found, order stays empty and the plain delete prompt below is used.
-        var info = JsonFields.Find(list, id);
-        string order = info.ValueKind == JsonValueKind.Object ? JsonFields.S(info, "company_order") : "";
+        var b = new Button { Content = text, Background = BrushOf(bg), Foreground = BrushOf(fg), FontWeight = FontWeight.Bold,
+            BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(8), Padding = new Thickness(10, 4),
+            Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand) };
+        b.Click += (_, _) => act();
+        return b;
+    }
 
-        if (order.Length > 0)
-        {
-            bool archive = await ConfirmAsync(
-                "Remove from this device",
-                $"{name} is really a copy of a staff member who also works for another company. Remove their {order} from this company's list — or archive the person everywhere?",
-                "Remove from this company", "Archive everywhere", "#334155");
-            await MutateAsync(archive
-                ? $"staff_write.php?action=archive&id={id}"
-                : $"company_hide.php?kind=staff&id={id}");
-            // Not awaited, so the realtime restart runs in the background after the change.
-            _ = RestartRealtimeAsync();
-            return;
-        }
+    // After a staff change the live watch starts over and pulls at once, so open screens catch up.
+    private Task RestartRealtimeAsync()
+    {
+        StartLiveWatch();
+        return PullLive();
+    }
 
-        bool options = await ConfirmAsync(
-            "Delete staff member",
-            $"Remove {name} from this company, or archive them everywhere? Past jobs and time clock history stay either way.",
-            $"Archive {name}", "Remove from this company", "#334155");
-        if (options) await MutateAsync($"staff_write.php?action=archive&id={id}");
-        else if (await ConfirmAsync("Remove from this company",
-                     $"Remove {name} from this company's list? They stay in the other companies' lists.",
-                     "Remove", "Cancel") == false)
-            await MutateAsync($"company_hide.php?kind=staff&id={id}");
-        _ = RestartRealtimeAsync();
+    // The staff pages' server calls, written against PHP pages ("page.php?k=v"). A page whose job the
+    // staff action does goes there (staff_schedule.php: op schedule; staff_write.php?action=save: op
+    // save) with the query and form keys as they are; any other page keeps its route on the same host.
+    // A read hands back the reply's named part, or the whole reply when it has none.
+    private async Task<JsonElement> GetAsync(string url, string part)
+    {
+        var r = url.StartsWith("staff_schedule.php") ? await _api.Call("staff", PageKeys(url, "schedule")) : await _api.GetApp(url);
+        return r.TryGetProperty(part, out var p) ? p : r;
+    }
+
+    private Task<JsonElement> MutateAsync(string url, Dictionary<string, object?> form)
+    {
+        var keys = PageKeys(url, null);
+        foreach (var kv in form) keys[kv.Key] = kv.Value;
+        if (!url.StartsWith("staff_write.php") || $"{keys.GetValueOrDefault("action")}" != "save") return _api.PostApp(url, form);
+        keys.Remove("action");
+        keys["op"] = "save";
+        return _api.Call("staff", keys);
+    }
+
+    private static Dictionary<string, object?> Form(Dictionary<string, string> body) => body.ToDictionary(kv => kv.Key, kv => (object?)kv.Value);
+
+    // A page URL's query as keys, with the op when one is given.
+    private static Dictionary<string, object?> PageKeys(string url, string? op)
+    {
+        var keys = new Dictionary<string, object?>();
+        int q = url.IndexOf('?');
+        if (q >= 0)
+            foreach (var pair in url[(q + 1)..].Split('&', StringSplitOptions.RemoveEmptyEntries))
+                keys[Uri.UnescapeDataString(pair.Split('=')[0])] = Uri.UnescapeDataString(pair[(pair.IndexOf('=') + 1)..]);
+        if (op != null) keys["op"] = op;
+        return keys;
     }
 
     // The staff member's own shift calendar — one week at a time of
@@ -71,7 +88,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            await InfoAsync("Schedule", ex.InvalidOp());
+            await Notice("Schedule", ex.Message);
             return;
         }
 
@@ -120,9 +137,9 @@ public partial class MainWindow : Window
                     HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center,
                     Children =
                     {
-                        Button("‹", "#EEF2F7", "#334155", () => { anchor = anchor.AddDays(-7); SetWeek(anchor); }),
-                        Button("Today", "#EEF2F7", "#334155", () => { anchor = DateTime.Today; SetWeek(anchor); }),
-                        Button("›", "#EEF2F7", "#334155", () => { anchor = anchor.AddDays(7); SetWeek(anchor); }),
+                        WeekBtn("‹", "#EEF2F7", "#334155", () => { anchor = anchor.AddDays(-7); SetWeek(anchor); }),
+                        WeekBtn("Today", "#EEF2F7", "#334155", () => { anchor = DateTime.Today; SetWeek(anchor); }),
+                        WeekBtn("›", "#EEF2F7", "#334155", () => { anchor = anchor.AddDays(7); SetWeek(anchor); }),
                     },
                 },
             },
@@ -468,6 +485,6 @@ public partial class MainWindow : Window
         col.Children.Add(FieldCap("Notes")); col.Children.Add(notes);
         col.Children.Add(save);
         var scroll = new ScrollViewer { Content = col, MaxHeight = 640 };
-        ShowSheet(scroll, 460, keepWidth: true);
+        ShowSheet(scroll, 460);
     }
 }

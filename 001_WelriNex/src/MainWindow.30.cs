@@ -47,11 +47,20 @@ public partial class MainWindow : Window
     }
 
     // A white, dark-ink text box matching the design fields.
-    private static TextBox Field(string text, double width)
+    private static TextBox Field(string text, double width = 0)
     {
         // A width of 0 or less gives NaN, which lets the box size itself.
         var tb = new TextBox { Text = text, Width = width > 0 ? width : double.NaN, MinHeight = 30, FontSize = 13, FontWeight = FontWeight.SemiBold,
             Foreground = BrushOf("#0F172A"), BorderBrush = BrushOf("#CBD5E1"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(8, 4) };
+        return tb;
+    }
+
+    // The same box holding a value, with its caption as the watermark (sign-in form, refund and
+    // receipt forms).
+    private static TextBox Field(string label, string text)
+    {
+        var tb = Field(text);
+        tb.Watermark = label;
         return tb;
     }
 
@@ -192,151 +201,6 @@ public partial class MainWindow : Window
     }
 
     // ---------- Checklist + media on the appointment dialog ----------
-    private async Task PaintApptChecklist(StackPanel host, int id)
-    {
-        host.Children.Clear();
-        host.Children.Add(new TextBlock { Text = "Loading...", Foreground = BrushOf("#64748B"), FontSize = 12 });
-        // This try covers only loading and building. The click and key handlers run later, outside
-        // it.
-        try
-        {
-            var forAppt = await Get($"/api/welrinex/checklist?appointmentId={id}");
-            var asked = forAppt.Array;
-
-            host.Children.Clear();
-            if (asked is Node[] rows && rows.Length > 0)
-            {
-                foreach (var task in rows)
-                {
-                    string tid = task["id"].Str;
-                    bool done = task["isCompleted"].Bool;
-                    var cb = new CheckBox { IsChecked = done, VerticalAlignment = VerticalAlignment.Center };
-                    // The handler is attached after IsChecked is set, so building the row sends
-                    // nothing. The request does not carry the new checked state.
-                    cb.PropertyChanged += async (_, e) => { if (e.Property == CheckBox.IsCheckedProperty) await Post($"/api/welrinex/visit-checklist/{tid}/toggle", "x", "1"); };
-                    var remove = new Button
-                    {
-                        Content = new TextBlock { Text = "Remove", FontSize = 10, FontWeight = FontWeight.Bold, Foreground = BrushOf("#B91C1C") },
-                        Background = BrushOf("#FFF1F2"), BorderBrush = BrushOf("#FECDD3"), BorderThickness = new Thickness(1),
-                        CornerRadius = new CornerRadius(8), Padding = new Thickness(6, 2), Margin = new Thickness(6, 0, 0, 0),
-                        Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand)
-                    };
-                    // After a removal the whole list is reloaded and rebuilt from the server.
-                    remove.Click += async (_, _) => { await Post("/api/welrinex/visit-checklist/remove", "id", tid); await PaintApptChecklist(host, id); };
-                    var line = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
-                    Grid.SetColumn(cb, 0); line.Children.Add(cb);
-                    var name = new TextBlock { Text = task["description"].Str, FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = BrushOf("#0F172A"), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 0, 0) };
-                    Grid.SetColumn(name, 1); line.Children.Add(name);
-                    Grid.SetColumn(remove, 2); line.Children.Add(remove);
-                    host.Children.Add(line);
-                }
-            }
-            else
-            {
-                host.Children.Add(new TextBlock { Text = "No tasks set for this visit yet.", Foreground = BrushOf("#64748B"), FontSize = 12 });
-            }
-            // Add one task of your own, just for this visit.
-            var add = new TextBox { Watermark = "Add a task for this visit", FontSize = 12, MinHeight = 30 };
-            var addBtn = new Button { Content = "Add", FontSize = 11, FontWeight = FontWeight.Bold, Foreground = BrushOf("#FFFFFF"), Background = BrushOf("#0E7490"), BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(8), Padding = new Thickness(10, 4), Margin = new Thickness(6, 0, 0, 0) };
-            var addRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-            Grid.SetColumn(add, 0); addRow.Children.Add(add);
-            Grid.SetColumn(addBtn, 1); addRow.Children.Add(addBtn);
-            host.Children.Add(addRow);
-            async Task submit()
-            {
-                string text = add.Text ?? "";
-                // Blank or whitespace-only text is ignored; other text is sent untrimmed.
-                if (text.Trim().Length == 0) return;
-                var res = await Post("/api/welrinex/visit-checklist/add", "clientId", id.ToString(), "description", text, "ordinal", "1");
-                // A reply with an "error" key counts as failure. The list is not rebuilt, so the
-                // typed text stays for another try; on success the rebuild creates a fresh, empty
-                // box.
-                if (res.TryGetValue("error", out _)) { Toast("Could not add that task."); return; }
-                await PaintApptChecklist(host, id);
-            }
-            addBtn.Click += async (_, _) => await submit();
-            add.KeyDown += async (_, e) => { if (e.Key == Avalonia.Input.Key.Enter) await submit(); };
-        }
-        catch (Exception ex)
-        {
-            // Any failure replaces the whole section, including the add row, with the message.
-            host.Children.Clear();
-            host.Children.Add(new TextBlock { Text = ex.Message, Foreground = BrushOf("#B91C1C"), TextWrapping = TextWrapping.Wrap });
-        }
-    }
-
-    // Photo and video tiles for this visit, with the addresses and a place to leave a note.
-    private async Task PaintApptMedia(StackPanel host, int id, string email)
-    {
-        host.Children.Clear();
-        host.Children.Add(new TextBlock { Text = "Loading...", Foreground = BrushOf("#64748B"), FontSize = 12 });
-        try
-        {
-            var vis = await Get($"/api/welrinex/visit?appointmentId={id}&email={Uri.EscapeDataString(email)}");
-            // A null reply, or one without myMedia, is treated as no media.
-            var media = vis is not null && vis.TryGetValue("myMedia", out var arr) ? arr.Array : null;
-            host.Children.Clear();
-            if (media is not Node[] rows || rows.Length == 0)
-            {
-                host.Children.Add(new TextBlock { Text = "No photos or videos on this visit yet. Addresses show here once the phone has uploaded.", Foreground = BrushOf("#64748B"), FontSize = 12, TextWrapping = TextWrapping.Wrap });
-                return;
-            }
-            var wrap = new WrapPanel();
-            foreach (var m in rows)
-            {
-                var mid = m["id"].Str;
-                var kind = m["mediaType"].Str;
-                var mime = m["mimeType"].Str;
-                var name = m["fileName"].Str;
-                bool video = kind == "video" || mime.StartsWith("video");
-                var tile = new Border { Width = 160, Margin = new Thickness(4), CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), ClipToBounds = true, BorderBrush = BrushOf("#D8B4FE"), Background = BrushOf("#F8FAFC") };
-                var stack = new StackPanel { Margin = new Thickness(6) };
-                var thumb = new Border { Height = 100, CornerRadius = new CornerRadius(6), ClipToBounds = true, Background = BrushOf(video ? "#0F766E" : "#E2E8F0"), VerticalAlignment = VerticalAlignment.Stretch };
-                var thumbInner = new Grid();
-                thumbInner.Children.Add(new TextBlock { Text = video ? "VIDEO" : "PHOTO", HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, FontSize = 11, FontWeight = FontWeight.Bold, Foreground = video ? BrushOf("#CCFBF1") : BrushOf("#94A3B8") });
-                if (!video)
-                {
-                    var data = await Get($"/api/welrinex/media?id={mid}");
-                    if (data.TryGetValue("data", out var b64) && b64.Str.Length > 0)
-                    {
-                        // Bytes that fail to decode leave the PHOTO label in place.
-                        try { var bytes = Convert.FromBase64String(b64.Str); var bmp = new Avalonia.Media.Imaging.Bitmap(new MemoryStream(bytes)); thumbInner.Children.Clear(); thumbInner.Children.Add(new Avalonia.Controls.Image { Source = bmp, Stretch = Avalonia.Media.Stretch.UniformToFill }); } catch { }
-                    }
-                }
-                thumb.Child = thumbInner;
-                var open = new Button { Content = video ? "Play" : "Open", FontSize = 10, FontWeight = FontWeight.Bold, Foreground = BrushOf("#FFFFFF"), Background = BrushOf("#0E7490"), BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(8), Padding = new Thickness(8, 3), Margin = new Thickness(0, 4, 0, 0), Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand) };
-                // Open fetches the file again rather than reusing the thumbnail bytes. An empty
-                // reply reaches ShowApptPhoto as "" and shows a toast there.
-                open.Click += async (_, _) => { var d = await Get($"/api/welrinex/media?id={mid}"); ShowApptPhoto(name, mime, d.TryGetValue("data", out var v) ? v.Str : "", kind ?? ""); };
-                var note = new TextBox { Text = m["note"].Str, FontSize = 11, MinHeight = 28, Margin = new Thickness(0, 4, 0, 0), Watermark = "Note" };
-                var save = new Button { Content = "Save note", FontSize = 10, FontWeight = FontWeight.Bold, Foreground = BrushOf("#0E7490"), Background = BrushOf("#FFFFFF"), BorderBrush = BrushOf("#A5F3FC"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(8, 3), Margin = new Thickness(0, 4, 0, 0), Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand) };
-                save.Click += async (_, _) => { try { await Post("/api/welrinex/media-note", "id", mid, "note", note.Text ?? ""); Toast("Note saved."); } catch (Exception ex) { Toast(ex.Message); } };
-                stack.Children.Add(thumb); stack.Children.Add(open); stack.Children.Add(note); stack.Children.Add(save);
-                tile.Child = stack; wrap.Children.Add(tile);
-                // Where it was taken, looked up in the background so painting never waits.
-                var address = m["address"].Str;
-                var streetImg = new Avalonia.Controls.Image(); var mapImg = new Avalonia.Controls.Image();
-                streetImg.Width = 56; streetImg.Height = 38; mapImg.Width = 56; mapImg.Height = 38;
-                var note3 = new TextBlock { Text = "", Foreground = BrushOf("#64748B"), FontSize = 9, TextWrapping = TextWrapping.Wrap };
-                var grid = new Grid();
-                var streetCell = new Border { Background = BrushOf("#E5E7EB"), BorderThickness = new Thickness(1), BorderBrush = BrushOf("#CBD5E1"), Margin = new Thickness(6, 0, 4, 0), Width = 60, Height = 46 }; streetCell.Child = streetImg;
-                var mapCell = new Border { Background = BrushOf("#E5E7EB"), BorderThickness = new Thickness(1), BorderBrush = BrushOf("#CBD5E1"), Margin = new Thickness(4, 0, 6, 0), Width = 60, Height = 46 }; mapCell.Child = mapImg;
-                var pics = new StackPanel { Orientation = Orientation.Horizontal }; pics.Children.Add(streetCell); pics.Children.Add(mapCell);
-                grid.Children.Add(pics);
-                stack.Children.Add(grid); stack.Children.Add(note3);
-                _ = LoadThumbs(address, streetImg, mapImg, note3);
-            }
-            // The tiles are attached only after the loop, and each photo's data is awaited in
-            // turn, so the section stays blank until every thumbnail has been fetched.
-            host.Children.Add(wrap);
-        }
-        catch (Exception ex)
-        {
-            host.Children.Clear();
-            host.Children.Add(new TextBlock { Text = ex.Message, Foreground = BrushOf("#B91C1C"), TextWrapping = TextWrapping.Wrap });
-        }
-    }
-
     private void ShowApptPhoto(string name, string mime, string b64, string kind)
     {
         if (b64.Length == 0) { Toast("No file came back."); return; }

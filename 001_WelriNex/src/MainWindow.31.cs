@@ -421,7 +421,7 @@ public partial class MainWindow : Window
 
     private async Task OpenEstimateForLead(JsonElement lead)
     {
-        var r = await PcList("estimate_for_lead", ("lead_id", I(lead, "id").ToString()));
+        var r = await PcList("estimate_for_lead", ("lead_id", JsonFields.I(lead, "id").ToString()));
         JsonElement item;
         if (r.ValueKind == JsonValueKind.Object && r.TryGetProperty("item", out item))
         {
@@ -449,7 +449,7 @@ public partial class MainWindow : Window
 
     private async Task OpenEstimateForClient(JsonElement rec)
     {
-        var r = await PcList("estimate_for_client", ("client_id", I(rec, "id").ToString()));
+        var r = await PcList("estimate_for_client", ("client_id", JsonFields.I(rec, "id").ToString()));
         JsonElement item;
         if (r.ValueKind == JsonValueKind.Object && r.TryGetProperty("item", out item))
         {
@@ -470,11 +470,44 @@ public partial class MainWindow : Window
         await ShowEstimateEditor(item, JsonFields.Q(item, "contact"), snap, JsonFields.S(item, "number"));
     }
 
-    private async Task RenderEstimateDesk()
+    private async Task RenderEstimateListPc()
     {
         if (_host is null) return;
         var r = await PcList("estimate_list");
         PaintEstimateList(r);
+    }
+
+    // The shop-app calls, through the route table of Api (MvApi.cs): a verb with a desktop_api
+    // action goes there, any other keeps its route on the app host.
+    private static Task<JsonElement> PcCall(string verb, Dictionary<string, object?>? keys = null) => Api.Post(verb, keys);
+
+    private static Task<JsonElement> PcList(string verb, params (string Key, string Value)[] args) =>
+        Api.Post(verb, args.ToDictionary(a => a.Key, a => (object?)a.Value));
+
+    // A lead's or client's text field, trimmed.
+    private static string HqVal(JsonElement e, string key) => JsonFields.S(e, key).Trim();
+
+    // A money field, read as a decimal in the invariant culture; 0 when missing or unreadable.
+    private static decimal HqDec(JsonElement e, string key) =>
+        decimal.TryParse(JsonFields.S(e, key), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0m;
+
+    // Opens an estimate in the editor: the desk loads it by id (estimate op=get) with its client
+    // and lead. A new one (no id) starts from the contact it was made for.
+    private Task ShowEstimateEditor(JsonElement item, JsonElement contact, JsonElement snapshot, string number)
+    {
+        _estId = JsonFields.I(item, "id");
+        _estEditing = true;
+        if (_estId == 0 && contact.ValueKind == JsonValueKind.Object) { _estSeedClient = contact.Clone(); _estHasSeedClient = true; }
+        return RenderEstimateDesk();
+    }
+
+    // Takes down a modal this file put on the overlay (a card on a shade).
+    private void DismissCenteredModal()
+    {
+        if (_overlay == null) return;
+        _overlay.Children.Clear();
+        _overlay.IsVisible = false;
+        _overlay.IsHitTestVisible = false;
     }
 
     /// <summary>
@@ -535,9 +568,9 @@ public partial class MainWindow : Window
             // blank.
             if (nm.Length == 0 && JsonFields.I(snap, "lead_id") > 0) nm = "Lead #" + JsonFields.I(snap, "lead_id");
             var open = EstBtn("Open", "#F0F9FF", "#0369A1", true);
-            open.Click += async (_, _) => await LoadInvoiceFromList(snap);
+            open.Click += async (_, _) => await ShowEstimateEditor(snap, default, default, "");
             var del = EstBtn("Delete", "#FFF1F2", "#BE123C", true);
-            del.Click += async (_, _) => await ConfirmDeleteEstimate(snap);
+            del.Click += async (_, _) => await DeleteEstimate(snap);
             var btns = new WrapPanel { Orientation = Orientation.Horizontal };
             btns.Children.Add(open);
             btns.Children.Add(del);

@@ -15,6 +15,9 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    // An estimate row's cell, as its row closure (EstimateActions2, 128.cs) draws it.
+    void AddCell(Grid line, string text, int col, bool bold = false) => new EstimateActions2 { line = line }.AddCell(text, col, bold);
+
     /// <summary>
     /// Builds a header row and then one bordered row per estimate. withDelete adds a × button
     /// beside Open.
@@ -52,14 +55,14 @@ public partial class MainWindow : Window
             var act = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4,
                                        Margin = new Thickness(4, 4, 8, 4) };
             var open = EstBtn("Open", "#F0F9FF", "#0369A1", true);
-            open.Click += (_, _) => LoadEstimate(snap);
+            open.Click += (_, _) => _ = ShowEstimateEditor(snap, default, default, "");
             act.Children.Add(open);
             if (withDelete)
             {
                 var del = new Button { Content = "×", Width = 28, Background = Brushes.Transparent,
                                        Foreground = BrushOf("#BE123C"), FontWeight = FontWeight.Bold,
                                        Cursor = new Cursor(StandardCursorType.Hand) };
-                del.Click += (_, _) => DeleteSavedEstimate(snap);
+                del.Click += (_, _) => _ = DeleteEstimate(snap);
                 act.Children.Add(del);
             }
             Grid.SetColumn(act, 5);
@@ -113,7 +116,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                using var resp = await _http.GetAsync(AppConfig.ApiBase + "/api/estimates?limit=200");
+                using var resp = await _api.Http.GetAsync("api/estimates?limit=200");
                 var raw = await resp.Content.ReadAsStringAsync();
                 // Every change to body is posted to the UI thread.
                 Dispatcher.UIThread.Post(() =>

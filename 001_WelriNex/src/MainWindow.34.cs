@@ -216,11 +216,14 @@ namespace WelriNex
             var win = new MainWindow.FloatWin { Chrome = chrome, BodyHost = body, Width = width, Height = height, FullTitle = title, Pill = winPill,
                 TitleText = titleText, TitleGlyph = titleGlyph, MinGlyph = minGlyph,
                 MinBtn = minus, CloseBtn = close, CloseGlyph = closeGlyph, Head = head, MaxBtn = maxBtn, MaxGlyph = maxGlyph };
-            if (maxBtn != null) maxBtn.Click += (_, __) => ToggleMaximize(win);
-            minus.Click += (_, __) => Minimize(win);
-            // Posted rather than called directly, so Close runs after the close button's Click
-            // handler has returned.
-            close.Click += (_, __) => { Dispatcher.UIThread.Post(() => Close(win)); };
+            if (maxBtn != null) maxBtn.Click += (_, __) => ToggleMax(win);
+            // Minimize and close work on this window's parts through its DragState (133.cs). Close
+            // hides the float; a bare Close(win) here closed the main window.
+            var ds = new DragState { Owner = this, win = win, minGlyph = minGlyph, body = body, grip = grip, actions = actions,
+                minus = minus, close = close, titleGlyph = titleGlyph, titleText = titleText, chrome = chrome, head = head,
+                fill = fill, ring = ring, Id = id };
+            minus.Click += ds.OnMinClicked;
+            close.Click += ds.OnCloseFloatClicked;
 
             // resize from the bottom-right grip
             bool resizing = false; Avalonia.Point resizeStart = new Avalonia.Point(); double resizeWidth = 0, resizeHeight = 0;
@@ -457,6 +460,20 @@ namespace WelriNex
             // Stored as the home position for this window.
             win.HomeLeft = left;
             win.HomeTop = top;
+        }
+
+        // The float being dragged by its header, and where the drag started in the main window.
+        private MainWindow.FloatWin? draggingWindow;
+        private bool _vtDrag, _vtHold;
+        private Avalonia.Point _dragPx;
+
+        // A float taken by its header comes to the front of the other floats.
+        private void DragChrome(Avalonia.Input.IPointer pointer, Border chrome)
+        {
+            if (_floats == null) return;
+            int top = 0;
+            foreach (var c in _floats.Children) top = Math.Max(top, c.ZIndex);
+            chrome.ZIndex = top + 1;
         }
     }
 }

@@ -154,6 +154,25 @@ public partial class MainWindow : Window
         });
     }
 
+    private static void Post(Action action) => Dispatcher.UIThread.Post(action);
+
+    // Unread notifications, as the last notes fetch counted them.
+    private int _unreadCount;
+
+    // Re-fetches and repaints the notes popout when it is open (NotesLoader, 134.cs).
+    private void RefreshNotifications()
+    {
+        if (_floatWins.TryGetValue("notes", out var win)) _ = Guard(new NotesLoader { Owner = this, win = win }.LoadNotesAsync);
+    }
+
+    // A small action pill on a notification row; the caller wires its click.
+    private static Button MiniBtn(string label, string fore, string back) => new Button
+    {
+        Content = new TextBlock { Text = label, Foreground = BrushOf(fore), FontWeight = FontWeight.Bold, FontSize = 11 },
+        Background = BrushOf(back), BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(6),
+        Padding = new Thickness(8, 2), Cursor = new Cursor(StandardCursorType.Hand),
+    };
+
     private Control NotesBody(JsonElement data)
     {
         var root = new StackPanel { Spacing = 6, Margin = new Thickness(8, 6, 6, 0) };
@@ -223,8 +242,8 @@ public partial class MainWindow : Window
             }
             if (estimateOrBooking)
             {
-                MakeButton("Approve", "#FFFFFF", "#059669").Click += async (_, _) => { try { await _api.PostAsync("/api/client/v1/bookings/" + bid + "/approve", new { }); await _api.PostAsync("/api/client/v1/notifications/" + id + "/read", new { }); } catch { } RefreshNotifications(); Guard(Refresh); };
-                MakeButton("Decline", "#FFFFFF", "#E11D48").Click += async (_, _) => { try { await _api.PostAsync("/api/client/v1/bookings/" + bid + "/decline", new { }); await _api.PostAsync("/api/client/v1/notifications/" + id + "/read", new { }); } catch { } RefreshNotifications(); Guard(Refresh); };
+                MakeButton("Approve", "#FFFFFF", "#059669").Click += async (_, _) => { try { await _api.PostAsync("/api/client/v1/bookings/" + bid + "/approve", new { }); await _api.PostAsync("/api/client/v1/notifications/" + id + "/read", new { }); } catch { } RefreshNotifications(); Guard(RefreshCurrent); };
+                MakeButton("Decline", "#FFFFFF", "#E11D48").Click += async (_, _) => { try { await _api.PostAsync("/api/client/v1/bookings/" + bid + "/decline", new { }); await _api.PostAsync("/api/client/v1/notifications/" + id + "/read", new { }); } catch { } RefreshNotifications(); Guard(RefreshCurrent); };
             }
             MakeButton("Mark read", "#047857", "#ECFDF5").Click += async (_, _) => { try { await Task.Run(() => _api.PostAsync("/api/client/v1/notifications/" + id + "/read", new { })); } catch { } RefreshNotifications(); };
             MakeButton("×", "#E11D48", "#FFF1F2").Click += async (_, _) => { try { await Task.Run(() => _api.PostJsonStr("/api/client/v1/notifications/delete", "{\"id\":" + id + "}")); } catch { } RefreshNotifications(); };
@@ -239,11 +258,11 @@ public partial class MainWindow : Window
         }
 
         var clear = new Button { Content = new TextBlock { Text = "Clear reminders", Foreground = BrushOf("#E11D48"), FontWeight = FontWeight.Bold, FontSize = 11 }, Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(0), Cursor = new Cursor(StandardCursorType.Arrow) };
-        clear.Click += async (_, _) => { try { await Task.Run(() => _api.PostAsync("/api/client/v1/notifications/clear", new { mode = "unread" })); } catch { } _unreadCount = 0; Post(() => { RefreshSwitcher(); UpdatePillBadges(); RefreshNotifications(); }); };
+        clear.Click += async (_, _) => { try { await Task.Run(() => _api.PostAsync("/api/client/v1/notifications/clear", new { mode = "unread" })); } catch { } _unreadCount = 0; Post(() => { _ = RefreshChrome(); RefreshNotifications(); }); };
 
         // Footer with Mark all read + Clear so they never scroll off; body scrolls.
         var markAll = new Button { Content = new TextBlock { Text = "Mark all read", Foreground = BrushOf("#111827"), FontWeight = FontWeight.Bold, FontSize = 11 }, Background = Brushes.White, BorderBrush = BrushOf("#1E293B"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 3), Cursor = new Cursor(StandardCursorType.Arrow) };
-        markAll.Click += async (_, _) => { try { await Task.Run(() => _api.PostAsync("/api/client/v1/notifications/readall", new { })); } catch { } _unreadCount = 0; Post(() => { RefreshSwitcher(); UpdatePillBadges(); RefreshNotifications(); }); };
+        markAll.Click += async (_, _) => { try { await Task.Run(() => _api.PostAsync("/api/client/v1/notifications/readall", new { })); } catch { } _unreadCount = 0; Post(() => { _ = RefreshChrome(); RefreshNotifications(); }); };
         var notesHead = new Border
         {
             Background = BrushOf("#F8FAFC"), BorderBrush = BrushOf("#E5E7EB"), BorderThickness = new Thickness(0, 1, 0, 0), Padding = new Thickness(8, 6),

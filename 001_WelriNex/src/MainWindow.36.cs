@@ -18,6 +18,37 @@ public partial class MainWindow
     /// Every gift card in the ledger, one row per card — searchable by the card
     /// itself, by who paid, and by who it was bought for.
     /// </summary>
+    // A card's detail drawer: its fields, the customer it credits and, for admins, Revoke.
+    private void GiftOpenDrawer(JsonElement row)
+    {
+        var d = new DetailContext2 { Owner = this, Body = new StackPanel { Spacing = 6, Width = 380 } };
+        d.Body.Children.Add(new TextBlock { Text = "Gift card " + JsonFields.S(row, "code"), FontSize = 18, FontWeight = FontWeight.Black, Foreground = BrushOf("#1E1B4B") });
+        d.AddRow("Amount", Money0(JsonFields.D(row, "amount")));
+        d.AddRow("Status", JsonFields.S(row, "status"));
+        d.AddRow("Purchased", ShortDate(JsonFields.S(row, "purchased")));
+        d.AddRow("Expires", ShortDate(JsonFields.S(row, "expires")));
+        d.AddRow("Recipient", JsonFields.S(row, "recipient"));
+        d.AddRow("Email", JsonFields.S(row, "recipient_email"));
+        d.AddRow("Address", JsonFields.S(row, "address"));
+        d.AddRow("Paid by", JsonFields.S(row, "payer"));
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 8, 0, 0) };
+        int cid = JsonFields.I(row, "client_id");
+        if (cid > 0)
+        {
+            var edit = WhiteBtn("Open customer");
+            edit.Click += new CustomerLink { clientId = cid, Parent = d }.OnEditClick;
+            actions.Children.Add(edit);
+        }
+        if (OfficeAdmin())
+        {
+            var revoke = Solid("Revoke", "#BE123C");
+            revoke.Click += new GiftRevokeHandler { id = JsonFields.I(row, "id"), code = JsonFields.S(row, "code"), Parent = d }.OnRevokeClick;
+            actions.Children.Add(revoke);
+        }
+        d.Body.Children.Add(actions);
+        ShowSheet(new ScrollViewer { Content = d.Body }, 440, true);
+    }
+
     private void PaintGiftDesk(JsonElement data)
     {
         // With no host to draw into, nothing is built.
@@ -72,13 +103,15 @@ public partial class MainWindow
             IsVisible = false, Child = suggest
         };
 
-        box.TextChanged += (_, _) => RefreshSuggestions();
+        // Suggestions come from the desk's search context (136.cs).
+        var gd = new GiftDeskContext { Owner = this, data = data, box = box, suggest = suggest, suggestBox = suggestBox, kpis = kpis };
+        box.TextChanged += (_, _) => gd.RefreshSuggestions();
         var search = new Button { Content = "Search", Background = BrushOf("#6D28D9"), Foreground = Brushes.White, FontWeight = FontWeight.Bold, BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(10), Padding = new Thickness(12, 8) };
         // Only Search commits the query. Typing just refreshes suggestions, and _giftQuery
         // outlives the Reload that redraws this page with it.
-        search.Click += (_, _) => { _giftQuery = box != null ? box.Text ?? "" : ""; Reload(); };
+        search.Click += (_, _) => { _giftQuery = box != null ? box.Text ?? "" : ""; PaintGiftDesk(data); };
         var clear = new Button { Content = "Clear", Background = Brushes.White, Foreground = BrushOf("#334155"), FontWeight = FontWeight.Bold, BorderBrush = BrushOf("#CBD5E1"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(10), Padding = new Thickness(12, 8) };
-        clear.Click += (_, _) => { _giftQuery = ""; Reload(); };
+        clear.Click += (_, _) => { _giftQuery = ""; PaintGiftDesk(data); };
 
         var search_row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto,Auto") };
         var gifts = new StackPanel { Spacing = 0 };
@@ -97,7 +130,7 @@ public partial class MainWindow
         if (pub.Length > 0)
         {
             var open = new Button { Content = "Public purchase page", Background = Brushes.White, Foreground = BrushOf("#334155"), FontWeight = FontWeight.Bold, BorderBrush = BrushOf("#CBD5E1"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(10), Padding = new Thickness(12, 8), Margin = new Thickness(8, 0, 0, 0) };
-            open.Click += (_, _) => OpenUrl(pub);
+            open.Click += (_, _) => OpenBrowser(pub);
             Grid.SetColumn(open, 3);
             search_row.Children.Add(open);
         }
@@ -240,7 +273,7 @@ public partial class MainWindow
                     // handled stops the same click from also opening the detail drawer for the
                     // card being revoked.
                     e.Handled = true;
-                    await RevokeGiftCard(id, ccode);
+                    await RevokeGift(id, ccode);
                 };
                 Grid.SetColumn(miss, col2++);
                 gift_grid.Children.Add(miss);

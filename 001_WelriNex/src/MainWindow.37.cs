@@ -66,7 +66,7 @@ public partial class MainWindow
         if (cid > 0)
         {
             var open = new Button { Content = "Open customer · Credits", Background = BrushOf("#6D28D9"), Foreground = Brushes.White, FontWeight = FontWeight.Bold, BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(10), Padding = new Thickness(12, 8), HorizontalAlignment = HorizontalAlignment.Stretch };
-            open.Click += async (s, e) => await LoadClient(cid, true);
+            open.Click += async (s, e) => await OpenClientEditor(cid, "Pay/Cred/Gift");
             box.Children.Add(open);
         }
         else box.Children.Add(new TextBlock { Text = "No customer profile is linked to this card yet.", TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = BrushOf("#64748B") });
@@ -83,19 +83,36 @@ public partial class MainWindow
     }
 
 
+    // The gift-card page's post goes to the gift action, the page's own "action" verb as the op; any
+    // other page keeps its route. A refusal comes back as {"error": ...}, which is what callers read.
+    async System.Threading.Tasks.Task<JsonElement> QuickPost(string page, object body)
+    {
+        var keys = MvApi.Keys(body);
+        try
+        {
+            if (page != "gift-cards") return await _api.PostApp(page, keys);
+            if (keys.Remove("action", out var verb)) keys["op"] = verb;
+            return await _api.Call("gift", keys);
+        }
+        catch (MvAuthException ex) { return JsonSerializer.SerializeToElement(new { error = ex.Message }); }
+    }
+
+    // The web form's anti-forgery value is the signed-in session's token here.
+    string CsrfToken() => _api.Token;
+
     async System.Threading.Tasks.Task RevokeGift(int id, string code)
     {
         // A missing or non-positive id returns before the confirmation prompt is shown.
         if (id <= 0) return;
-        if (!await Confirm("Revoke " + code + "?", "Revoking disables the code for new purchases. Cards that were already bought are not changed.")) return;
+        if (!await ConfirmAsync("Revoke " + code + "?", "Revoking disables the code for new purchases. Cards that were already bought are not changed.")) return;
         var b = new { action = "revoke", csrf = CsrfToken(), id = id };
         var r = await QuickPost("gift-cards", b);
         // The server reports failure through an "error" property. On failure the list is left as
         // it is and not reloaded.
-        if (r.TryGetProperty("error", out _)) { ToastErr("Could not revoke: " + JsonFields.S(r, "error")); return; }
+        if (r.TryGetProperty("error", out _)) { Toast("Could not revoke: " + JsonFields.S(r, "error"), true); return; }
         Toast("Gift card revoked");
         // The list is reloaded so the revoked status shows without a manual refresh.
-        await LoadGiftCards();
+        await RenderGiftDesk();
     }
 
     // --- Help menu: gold-shimmer glow when an update is waiting ---

@@ -16,20 +16,6 @@ public partial class MainWindow : Window
     private Grid? _host;
     private TextBlock? _status;
 
-    /// <summary>
-    /// Label is the bold title, Kind the grey subtitle, and Screen the value passed to
-    /// ShowScreenAsync.
-    /// </summary>
-    private static readonly (string Label, string Screen, string Kind)[] MoreModules =
-    {
-        ("Sales", Sales, "Leads pipeline - Mac-first CRM"),
-        ("Security", Sysmon, "Line 11 - policy and protection"),
-        ("Books", Books, "Line 13 - bookkeeping apps"),
-        ("Payroll", Hours, "Line 11 - time rolls to payroll"),
-        ("Chat", Leo, "Hi Robin - replies in her voice"),
-        ("Jobber sync", Jobber, "Line 11 - pull a short list"),
-    };
-
     private void RenderMore()
     {
         // Without a host there is nowhere to draw, so the menu is not built.
@@ -76,11 +62,11 @@ public partial class MainWindow : Window
                 },
             };
             // Each closure captures its own loop variable, so every button opens its own screen.
-            button.Click += (_, _) => _ = ShowScreenAsync(screen);
+            button.Click += (_, _) => _ = Navigate(screen);
             grid.Children.Add(button);
         }
         var out_ = new Button { Classes = { "solid", "rose" }, Content = "Log out", HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };
-        out_.Click += async (_, _) => await LogoutAsync();
+        out_.Click += async (_, _) => await DoLogout();
         panel.Children.Add(grid);
         panel.Children.Add(out_);
         // Clearing first means the new screen replaces the previous one rather than stacking under
@@ -104,7 +90,7 @@ public partial class MainWindow : Window
         header.Children.Add(title);
         var actions = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 6, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
         var addLead = new Button { Classes = { "solid" }, Content = "Add lead" };
-        addLead.Click += (_, _) => SalesAdd(data);
+        addLead.Click += (_, _) => OpenNewLead();
         var assess = new Button
         {
             Content = "+ Assessment Appt",
@@ -135,7 +121,7 @@ public partial class MainWindow : Window
             // The button label is fixed at render time, so it shows the new state only once the
             // board is built again.
             _salesArchived = !_salesArchived;
-            await LoadSalesAsync();
+            await ShowScreen("sales");
         };
         actions.Children.Add(addLead);
         var cold = new Button
@@ -149,7 +135,7 @@ public partial class MainWindow : Window
             Padding = new Thickness(10, 6),
             Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand),
         };
-        cold.Click += async (_, _) => await AutoDialAsync();
+        cold.Click += async (_, _) => await OpenScreen("coldcall");
         actions.Children.Add(cold);
         actions.Children.Add(assess);
         actions.Children.Add(toggle);
@@ -193,13 +179,13 @@ public partial class MainWindow : Window
         var find = new Button { Classes = { "solid" }, Content = "Search" };
         // The query is kept in a field so the rebuilt search box shows it again. A null text
         // becomes an empty query.
-        find.Click += async (_, _) => { _query = search.Text ?? ""; await LoadSalesAsync(); };
+        find.Click += async (_, _) => { _query = search.Text ?? ""; await ShowScreen("sales"); };
         search.KeyDown += async (_, e) =>
         {
             // Only Enter runs the search. Typing alone never reloads the board.
             if (e.Key != Avalonia.Input.Key.Enter) return;
             _query = search.Text ?? "";
-            await LoadSalesAsync();
+            await ShowScreen("sales");
         };
         var searchRow = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 6, Margin = new Thickness(8, 0, 12, 8) };
         searchRow.Children.Add(search);
@@ -304,6 +290,23 @@ public partial class MainWindow : Window
             await KanbanMoveAsync(leadId, stage);
         }, Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble);
         return column;
+    }
+
+    // The drag payload's format key; the payload itself is "<key>:<lead id>".
+    private const string LeadDragKey = "welrinex-lead";
+
+    // lead_move to the column's stage, then the board reloads (as the lead menu's Move does).
+    private async Task KanbanMoveAsync(string leadId, string stage)
+    {
+        await _api.Call("lead_move", new Dictionary<string, object?> { ["id"] = leadId, ["stage"] = stage });
+        await ShowScreen("sales");
+    }
+
+    // A new assessment visit in the appointment editor, with no booking request behind it.
+    private Task ScheduleAssessmentAsync(JsonElement data)
+    {
+        OpenBookingVisit(default, assess: true);
+        return Task.CompletedTask;
     }
 
     /// <summary>Sticky-note lead card. Drag it to another column to move the stage.</summary>

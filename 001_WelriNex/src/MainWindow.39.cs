@@ -18,6 +18,9 @@ namespace WelriNex
 {
     public partial class MainWindow : Window
     {
+        // Set when a calendar view button picks a new mode.
+        private bool _needsRefresh;
+
         private Button ViewBtn(string mode, string label)
         {
             bool sel = (_calMode == mode);

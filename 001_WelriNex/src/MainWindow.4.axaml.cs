@@ -90,6 +90,14 @@ namespace WelriNex
             };
         }
         // ============================================================== PRINT / PDF
+        // Runs a file/OS step (document export, shell open) from a click; a failure is shown as a
+        // toast instead of escaping the handler.
+        private void RunNative(Action work)
+        {
+            try { work(); }
+            catch (Exception ex) { Toast(ex.Message, true); }
+        }
+
         // The visible range laid out on letter paper, shown in a sheet with a Print button.
         private void OpenApptPrint(List<JsonElement> days)
         {
@@ -104,14 +112,14 @@ namespace WelriNex
                 CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 6),
                 HorizontalAlignment = HorizontalAlignment.Left };
             TextBlock note = new TextBlock { Foreground = BrushOf("#9F1239"), TextWrapping = TextWrapping.Wrap, IsVisible = false };
-            print.Click += (_, _) => Native(() =>
+            print.Click += (_, _) => RunNative(() =>
             {
                 var file = ExportApptWord(days);
                 // The file name and a timestamp are shown, so a repeated click visibly updates the
                 // note.
                 note.Text = file + "  (" + DateTime.Now.ToString("h:mm:ss tt") + ")";
                 note.IsVisible = true;
-                OpenFile(file);
+                OpenLocalFile(file, "application/msword");
             });
 
             var head = new DockPanel { LastChildFill = true, Width = 760 };
@@ -123,7 +131,32 @@ namespace WelriNex
             head.Children.Add(headActions);
             head.Children.Add(new Border { Background = BrushOf("#E5E7EB"), Padding = new Thickness(12),
                 Child = view, Height = 640 });
-            ShowSheet(head, 820, text: true);
+            ShowSheet(head, 820, chrome: true);
+        }
+
+        // The same table as Paper, written as a Word-readable HTML document under %TEMP%; returns its path.
+        private string ExportApptWord(List<JsonElement> days)
+        {
+            static string H(string s) => System.Net.WebUtility.HtmlEncode(s);
+            var sb = new System.Text.StringBuilder();
+            sb.Append("<html><head><meta charset=\"utf-8\"></head><body><h2>Appointments</h2><table border=\"1\" cellspacing=\"0\" cellpadding=\"3\">");
+            sb.Append("<tr><th>Date</th><th>Time</th><th>Customer</th><th>Service</th><th>City</th><th>Provider</th><th>Status</th><th>Price</th></tr>");
+            foreach (var d in days)
+                foreach (var j in JsonFields.List(d, "jobs"))
+                {
+                    if (!CalHit(j)) continue;
+                    string time = JsonFields.S(j, "time") + (JsonFields.S(j, "end").Length > 0 ? "–" + JsonFields.S(j, "end") : "");
+                    string price = JsonFields.D(j, "price").ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+                    sb.Append("<tr>");
+                    foreach (var c in new[] { Pretty(JsonFields.S(j, "date")), time, JsonFields.S(j, "name"), JsonFields.S(j, "service"),
+                        JsonFields.S(j, "city"), JsonFields.S(j, "provider"), JsonFields.S(j, "status"), price })
+                        sb.Append("<td>").Append(H(c)).Append("</td>");
+                    sb.Append("</tr>");
+                }
+            sb.Append("</table></body></html>");
+            var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "WelriNex-appointments.doc");
+            System.IO.File.WriteAllText(path, sb.ToString());
+            return path;
         }
 
         private Border Paper(List<JsonElement> days)

@@ -174,7 +174,7 @@ public partial class MainWindow : Window
             }
             catch
             {
-                ShowToast("Copy failed");
+                Toast("Copy failed");
             }
         };
         left.Children.Add(copyChip);
@@ -303,7 +303,7 @@ public partial class MainWindow : Window
         };
         ToolTip.SetTip(burger, "Actions");
         // The menu receives the row data captured when the card was built.
-        burger.Click += (_, _) => ShowCollectionRowMenu(burger, snap);
+        burger.Click += (_, _) => OpenCollectionMenu(burger, snap);
         Grid.SetColumn(burger, 1);
         row.Children.Add(burger);
 

@@ -460,7 +460,7 @@ namespace WelriNex
             {
                 // Each header is toned from the date in the current week that shares its weekday.
                 var tone = DayTone(DateTime.Today.AddDays(-(int)DateTime.Today.DayOfWeek + c));
-                var hdr = new Border { Background = BrushOf(tone.bg), BorderBrush = BrushOf("#334155"),
+                var hdr = new Border { Background = BrushOf(tone.select), BorderBrush = BrushOf("#334155"),
                     BorderThickness = new Thickness(1), Child = new TextBlock { Text = names[c],
                         FontWeight = FontWeight.Bold, FontSize = 11,
                         Foreground = BrushOf("#052E16"),                              // green header text
@@ -477,7 +477,7 @@ namespace WelriNex
                 // Same CalHit filter as the height pass, so each cell's contents match its row
                 // height.
                 var jobs = JsonFields.List(d, "jobs").Where(CalHit).ToList();
-                var cell = MonthCell(jobs, ds, JsonFields.S(d, "dom"), tone.body, ds == _today);
+                var cell = MonthCell(jobs, ds, JsonFields.S(d, "dom"), tone.hover, ds == _today);
                 var pos = pad + i;
                 Grid.SetColumn(cell, pos % 7);
                 Grid.SetRow(cell, 1 + pos / 7);
@@ -514,7 +514,7 @@ namespace WelriNex
             var cell = new Border { Background = BrushOf(body), BorderBrush = today ? BrushOf("#6D28D9") : BrushOf("#94A3B8"),
                 BorderThickness = new Thickness(today ? 2 : 1), ClipToBounds = false,
                 Child = cellGrid, Cursor = new Cursor(StandardCursorType.Hand) };
-            cell.PointerPressed += (_, e) => OpenDay(ymd);
+            cell.PointerPressed += new DayOpener { Host31 = this, openDay = ymd }.OnDayPressed;
             // The branches below use the same bands as MonthRowHeight: under 5, 5 to 9, and 10 or
             // more.
             if (jobs.Count == 0) return cell;

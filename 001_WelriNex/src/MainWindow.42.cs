@@ -26,10 +26,11 @@ namespace WelriNex
                 cards.Add(card);
                 canvas.Children.Add(card);
             }
-            int hot = -1;
+            // The layout and the hovered index live on the CardStack closure.
+            var stack = new CardStack { canvas = canvas, cell = cell, cards = cards, n = n, hot = -1 };
             // Layout runs once now and again on every resize of the canvas.
-            canvas.SizeChanged += (_, __) => LayoutCards();
-            LayoutCards();
+            canvas.SizeChanged += (_, __) => stack.LayoutCards();
+            stack.LayoutCards();
 
             for (int i = 0; i < n; i++)
             {
@@ -47,14 +48,14 @@ namespace WelriNex
                 card.PointerEntered += async (_, __) =>
                 {
                     // Lift this card above the others once instead of bumping every card's z-order on every hover.
-                    if (hot != index)
+                    if (stack.hot != index)
                     {
-                        if (hot >= 0)
+                        if (stack.hot >= 0)
                         {
-                            cards[hot].ZIndex = hot + 1;
-                            cards[hot].BoxShadow = restShadow;
+                            cards[stack.hot].ZIndex = stack.hot + 1;
+                            cards[stack.hot].BoxShadow = restShadow;
                         }
-                        hot = index;
+                        stack.hot = index;
                         // int.MaxValue - 1 stays above every resting card, whose z-order is at
                         // most n. The card stays raised after the pointer leaves, until a
                         // different card is entered.
@@ -85,9 +86,10 @@ namespace WelriNex
                 canvas.Children.Add(pill);
             }
 
-            int hot = -1;
-            canvas.SizeChanged += (_, __) => LayoutPills();
-            LayoutPills();
+            // The layout and the hovered index live on the MonthPillsContext closure.
+            var ctx = new MonthPillsContext { canvas = canvas, cell = cell, pills = pills, two = two, hot = -1 };
+            canvas.SizeChanged += ctx.OnCanvasSizeChanged;
+            ctx.LayoutPills();
 
             for (int i = 0; i < pills.Count; i++)
             {
@@ -104,14 +106,14 @@ namespace WelriNex
 
                 pill.PointerEntered += async (_, __) =>
                 {
-                    if (hot != index)
+                    if (ctx.hot != index)
                     {
-                        if (hot >= 0)
+                        if (ctx.hot >= 0)
                         {
-                            pills[hot].ZIndex = hot + 1;
-                            pills[hot].BoxShadow = restShadow;
+                            pills[ctx.hot].ZIndex = ctx.hot + 1;
+                            pills[ctx.hot].BoxShadow = restShadow;
                         }
-                        hot = index;
+                        ctx.hot = index;
                         pill.ZIndex = int.MaxValue - 1;
                         pill.BoxShadow = BoxShadows.Parse("0 5 12 0 #3A000000");
                     }
@@ -254,6 +256,49 @@ namespace WelriNex
                 await EaseMonth(token, () => gen, scale, lift, 1, 0, 0);
             };
         }
+
+        // A week/day/provider board card: accent strip, time span, name and service, coloured the way
+        // MonthApptFace colours a job. The board sizes it and wires its presses.
+        Border WeekCard(JsonElement job, string ymd)
+        {
+            var cancelled = JsonFields.B(job, "cancelled");
+            var completed = JsonFields.B(job, "completed");
+            var accent = cancelled ? "#EF4444" : completed ? "#10B981"
+                : JsonFields.S(job, "color").Length > 0 ? JsonFields.S(job, "color") : "#7C3AED";
+            var name = JsonFields.S(job, "name");
+            if (name.Length == 0) name = "Appointment";
+            var time = JsonFields.S(job, "time");
+            var end = JsonFields.S(job, "end");
+            var service = JsonFields.S(job, "service");
+            var body = new StackPanel { Margin = new Thickness(5, 3, 3, 2) };
+            if (time.Length > 0) body.Children.Add(new TextBlock
+            {
+                Text = end.Length > 0 ? time + " – " + end : time, FontSize = 11, FontWeight = FontWeight.Black,
+                Foreground = BrushOf(accent), TextTrimming = TextTrimming.CharacterEllipsis
+            });
+            body.Children.Add(new TextBlock
+            {
+                Text = name, FontSize = 12, FontWeight = FontWeight.Bold, Foreground = BrushOf("#111827"),
+                TextWrapping = TextWrapping.Wrap, TextTrimming = TextTrimming.CharacterEllipsis, MaxLines = 2,
+                TextDecorations = cancelled ? TextDecorations.Strikethrough : null
+            });
+            if (service.Length > 0) body.Children.Add(new TextBlock
+            {
+                Text = service, FontSize = 10, Foreground = BrushOf("#475569"), TextTrimming = TextTrimming.CharacterEllipsis
+            });
+            var face = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("5,*") };
+            face.Children.Add(new Border { Background = BrushOf(accent) });
+            Grid.SetColumn(body, 1);
+            face.Children.Add(body);
+            return new Border
+            {
+                Background = cancelled ? BrushOf("#FEF2F2") : completed ? BrushOf("#ECFDF5") : (IBrush)Brushes.White,
+                BorderBrush = BrushOf(accent), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8),
+                ClipToBounds = true, Cursor = new Cursor(StandardCursorType.Hand), Child = face
+            };
+        }
+
+        static double Lerp(double a, double b, double k) => a + (b - a) * k;
 
         // The animation owns only scale and translate, never row height, grid columns, or neighboring bounds.
         static async Task EaseMonth(int token, Func<int> gen, ScaleTransform scale, TranslateTransform lift,

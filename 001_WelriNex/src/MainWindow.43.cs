@@ -20,6 +20,15 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    // The worksite queries ("verb&k=v"): no desktop_api action does these jobs, so they keep their
+    // api/index.php?api= route on the same host. The card is built from the whole reply; a failed
+    // call gives status 0 and its message.
+    private async Task<(JsonElement wo, int status, JsonElement json)> ApiAsync(string query)
+    {
+        try { var r = await _api.GetApp("api/index.php?api=" + query); return (r, 200, r); }
+        catch (Exception ex) { var e = JsonSerializer.SerializeToElement(new { message = ex.Message }); return (e, 0, e); }
+    }
+
     // ===== Customer documents on appointment popups (open straight to Documents) =====
     private void OpenCustomerMedia(JsonElement job)
     {
@@ -87,34 +96,6 @@ public partial class MainWindow : Window
             new Grid { ColumnDefinitions=new ColumnDefinitions("*,8,*"), Children={ (Control)cancel, send } } } };
         ShowApptMenu(card);
     }
-    private async Task OpenDayWorkOrders(string ymd)
-    {
-        var head = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,8,Auto") };
-        var titles = new StackPanel { Spacing = 1 }; Grid.SetColumn(titles, 0);
-        titles.Children.Add(new TextBlock { Text = "Customer Work Orders", FontSize = 16, FontWeight = FontWeight.Bold, Foreground = BrushOf("#0F172A") });
-        var sub = new TextBlock { Text = Pretty(ymd), FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = BrushOf("#64748B") };
-        titles.Children.Add(sub);
-        head.Children.Add(titles);
-        var gen = new Button { Content = new TextBlock { Text = "＋ Work", FontSize = 12, FontWeight = FontWeight.Bold, Foreground = BrushOf("#5B21B6") }, Background = BrushOf("#F3E8FF"), BorderThickness = new Thickness(0), Padding = new Thickness(10, 6), CornerRadius = new CornerRadius(999), VerticalAlignment = VerticalAlignment.Top };
-        Grid.SetColumn(gen, 1); ToolTip.SetTip(gen, "Create a work order for someone not yet in your schedule");
-        head.Children.Add(gen);
-        var close = new Button { Classes = { "sheetx" }, Content = new TextBlock { Text = "×", FontSize = 18, FontWeight = FontWeight.Black, Foreground = BrushOf("#0F172A"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }, VerticalAlignment = VerticalAlignment.Top };
-        close.Click += (_, __) => CloseApptMenu();
-        Grid.SetColumn(close, 2); head.Children.Add(close);
-        var list = new StackPanel { Spacing = 8 };
-        var scroll = new ScrollViewer { Content = list, MaxHeight = 460 };
-        var card = new StackPanel { Spacing = 10, Width = 520, Children = { head, scroll } };
-        gen.Click += async (_, __) =>
-        {
-            // Only a "created" result refreshes the list, and any other outcome leaves it as it
-            // was.
-            var (op, bpayload, _) = await AddWorkAsync(ymd, null);
-            if (op == "created") await FillDayWorkOrders(ymd, list, sub, null);
-        };
-        ShowApptMenu(card, true);
-        // The sheet is shown before the lookup so it appears at once while data loads.
-        await FillDayWorkOrders(ymd, list, sub, null);
-    }
     /// <summary>
     /// Only a null or false generate runs the lookup, and true leaves the list untouched.
     /// </summary>
@@ -149,13 +130,13 @@ public partial class MainWindow : Window
         // A non-200 status or an empty operators list shows the server's message if it has one, or
         // "Office not found." otherwise, and no sheet opens.
         if (st != 200 || JsonFields.Arr(j, "operators") is not { } ops || ops.Count == 0)
-        { MessageBox("Phone", JsonFields.S(j, "message") is { Length: > 0 } m ? m : "Office not found."); return; }
+        { await Notice("Phone", JsonFields.S(j, "message") is { Length: > 0 } m ? m : "Office not found."); return; }
         // Only the first operator returned is shown.
         var op2 = ops[0];
         var head = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         var titles = new StackPanel { Spacing = 1 };
         titles.Children.Add(new TextBlock { Text = JsonFields.S(op2, "name"), FontSize = 16, FontWeight = FontWeight.Bold, Foreground = BrushOf("#0F172A") });
-        titles.Children.Add(new TextBlock { Text = fmtPhone(JsonFields.S(op2, "phone")) + "  ·  " + Pretty(ymd), FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = BrushOf("#6D28D9") });
+        titles.Children.Add(new TextBlock { Text = Phone(JsonFields.S(op2, "phone")) + "  ·  " + Pretty(ymd), FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = BrushOf("#6D28D9") });
         head.Children.Add(titles);
         var close = new Button { Classes = { "sheetx" }, Content = new TextBlock { Text = "×", FontSize = 18, FontWeight = FontWeight.Black, Foreground = BrushOf("#0F172A"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }, VerticalAlignment = VerticalAlignment.Top };
         close.Click += (_, __) => CloseApptMenu();
@@ -268,6 +249,12 @@ public partial class MainWindow : Window
         // end fields.
         OpenEditor(job.Clone(), ymd, JsonFields.S(job, "time"), JsonFields.S(job, "end"));
     }
+    // appt_media op=email sends the visit's photos and videos; a refusal arrives as the call's exception.
+    private async Task<string?> SendApptEmailAsync(int apptId, string email)
+    {
+        await _api.Call("appt_media", new() { ["op"] = "email", ["appointment_id"] = apptId, ["to"] = email });
+        return null;
+    }
     // Create: same editor, blank job.
     private void AskAppt(string ymd, string start = "9:00 AM", string end = "11:00 AM")
     {
@@ -279,6 +266,6 @@ public partial class MainWindow : Window
         var add = new Button { Classes={"menu"}, Content="Create new appointment", HorizontalAlignment=HorizontalAlignment.Stretch, HorizontalContentAlignment=HorizontalAlignment.Left };
         // The popup closes before the editor opens so the two are not shown together.
         ArmPress(add, () => { ClosePop(); AskAppt(ymd, start, end); });
-        ShowMenu(anchor, new StackPanel { MinWidth = 220, Children = { add } });
+        ShowMenu(anchor, new StackPanel { MinWidth = 220, Children = { add } }, PlacementMode.Bottom);
     }
 }

@@ -213,6 +213,10 @@ public partial class MainWindow : Window
         // This runs before the early return, so the updater is told the window is visible even
         // when there is no saved place.
         SignalUpdaterReady();
+        // The window is published and up: from here UI-thread faults go to the crash file, and a
+        // second launch that came during start-up raises it now.
+        Program.HookUi();
+        Program.MarkUiReady();
         // This is a one-shot handler, and the saved place is cleared after its single use.
         Opened -= OnOpenedPlace;
         var place = _updatePlace;
@@ -348,17 +352,6 @@ public partial class MainWindow : Window
         return TimeZoneInfo.Local;
     }
 
-    async Task Guard(Func<Task> work)
-    {
-        // Cancellation is silent, and network and timeout failures get one fixed message. Any
-        // other exception shows its own message, or a generic one when the message is empty.
-        try { await work(); }
-        catch (OperationCanceledException) { }
-        catch (HttpRequestException) { Say("The server did not respond."); }
-        catch (TimeoutException) { Say("The server did not respond."); }
-        catch (Exception ex) { Say(ex.Message is { Length: > 0 } m ? m : "Something went wrong."); }
-    }
-
     /// <summary>Stops the background timers.</summary>
     void StopTimers()
     {
@@ -410,6 +403,9 @@ public partial class MainWindow : Window
         // whatever screen was showing.
         HideFloats();
         Root.Children.Clear();
+        // The office shell went with it: until the next sign-in builds one, messages come here
+        // (Toast) and screen loads that finish late have nowhere to mount.
+        _host = null;
         var wash = new LinearGradientBrush
         {
             StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
@@ -598,5 +594,40 @@ public partial class MainWindow : Window
         form.Children.Add(errorBox);
         form.Children.Add(signIn);
         return form;
+    }
+
+    /// <summary>The app mark beside the name, centred, as the sign-in screen shows it.</summary>
+    static Control BrandRow(double fontSize, string text, double markSize) => new StackPanel
+    {
+        Orientation = Orientation.Horizontal,
+        HorizontalAlignment = HorizontalAlignment.Center,
+        Spacing = 10,
+        Children =
+        {
+            new MvMark { Width = markSize, Height = markSize, VerticalAlignment = VerticalAlignment.Center },
+            new TextBlock { Text = text, FontSize = fontSize, FontWeight = FontWeight.Bold, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center },
+        },
+    };
+
+    /// <summary>
+    /// A finished web signup hands back the new login: it is put in the sign-in form and signed in
+    /// at once. The empty record is the failed-redemption signal.
+    /// </summary>
+    void OnSignupReturn(SignupReturn.Creds creds)
+    {
+        // Taken once, so the same login is not replayed by a later window or wake.
+        SignupReturn.Pending = null;
+        // A signed-in office stays as it is.
+        if (_api.Token.Length > 0) return;
+        if (creds.Email.Length == 0 || creds.Password.Length == 0)
+        {
+            ShowLoginFault("The signup link could not be used. Sign in with the details from your welcome e-mail.");
+            return;
+        }
+        if (_tenantBox == null || _userBox == null || _passBox == null) return;
+        _tenantBox.Text = creds.Tenant;
+        _userBox.Text = creds.Email;
+        _passBox.Text = creds.Password;
+        _ = Guard(DoLogin);
     }
 }

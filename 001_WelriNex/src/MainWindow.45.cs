@@ -18,6 +18,66 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    // The top bar's shed ("squash") state used by OpenScreen: the pieces of the bar it resizes, and the
+    // values it remembers on the first shed so the next dashboard open can put them back.
+    private const double BtnH = 32;
+    private const double CellH = 22;
+    private const double DateSquashW = 110;
+    private Control _topBlock;
+    private Control _topBarOuter;
+    private Control _topBarInner;
+    private Control _circleToday;
+    private Control _circleNow;
+    private Control _pillToday;
+    private Control _pillNow;
+    private readonly List<Control> _squashCells = new();
+    private readonly List<Control> _barSlots = new();
+    private Border _squashStart;
+    private Border _squashServer;
+    private Control _squashTime;
+    private Control _squashName;
+    private Control _squashCity;
+    private Control _squashShift;
+    private Control _squashBreak;
+    private Border _dateMargin;
+    private Control _dateZone;
+    private Control _statusMargin;
+    private Border _selectPad;
+    private Control _dayLabel;
+    private TextBlock _server;
+    private TextBlock _city;
+    private TextBlock _name;
+    private TextBlock _shiftText;
+    // The More pill's count badge. OpenScreen styles it on every open, so it exists from the start;
+    // the top bar decides where it shows.
+    private Border _moreBadge = new()
+    {
+        Background = BrushOf("#E11D48"), CornerRadius = new CornerRadius(8), Padding = new Thickness(3, 0),
+        HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, IsVisible = false,
+    };
+    private TextBlock _moreBadgeText = new() { FontSize = 9, Foreground = Brushes.White, FontWeight = FontWeight.Bold, HorizontalAlignment = HorizontalAlignment.Center };
+    private bool _squashed;
+    private bool _sqSquash;
+    private double _sqCapName;
+    private double _sqCapCity;
+    private (double w, double c) _sqServerFont;
+    private Thickness _sqName;
+    private Thickness _sqCity;
+    private Thickness _sqClockZone;
+    private Thickness _sqServerWidget;
+    private Thickness _sqDate;
+    private Thickness _sqDateZone;
+    private Thickness _sqDateShape;
+    private Thickness[] _sqBars;
+    private Thickness _sqStatus;
+    private Thickness _sqSelectPad;
+    private Thickness _sqStartMargin;
+    private Thickness _sqStartPad;
+    private double _sqStartHeight;
+    private Thickness _sqStartShift;
+    private double _sqShiftFont;
+    private string _lastError;
+
     static Control BadgeIcon(int icon, double size, out Border badge, out TextBlock text)
     {
         var stack = new Grid { Width = 28, Height = PillH };
@@ -191,6 +251,11 @@ public partial class MainWindow : Window
         return false;
     }
 
+    // The status line: who is signed in, then the open screen's own note (as the books page writes it).
+    string SignedLine() => "Signed in as " + _userName + (_userRole.Length > 0 ? " (" + _userRole + ")" : "");
+
+    string WithStatus(string text) => string.IsNullOrEmpty(text) ? SignedLine() : SignedLine() + "   ·   " + text;
+
     async Task OpenScreen(string name, string banner = null, string date = null)
     {
         // A date hint takes precedence over the banner.
@@ -209,12 +274,12 @@ public partial class MainWindow : Window
             // drawer, so open it alone and mark neither the rail nor a drawer as current.
             bool drawer = name is not ("dashboard" or "mail" or "accounting" or "collections" or "quality" or "reports" or "marketing" or "settings" or "sales" or "staff" or "workorders" or "bookings" or "widgets");
             // The tab row shows only for screens outside the list above.
-            tabsRow.IsVisible = drawer;
+            _tabRow.IsVisible = drawer;
             // The cached dashboard surfaces survive only a dashboard reopen whose data has "_wx"
             // while the weather host still holds content; any other open drops them.
             if (name != "dashboard" || JsonFields.Find(data, "_wx") == null || _wxHost?.Child == null) DropCachedSurfaces();
             if (name == "dashboard") await ShowDashboard(hint);
-            else Mount(Page(name, data));
+            else Mount(PanelFor(name, data));
             // a drawer that hosts a full list/workbench sheds the window to that pane - the bar drops the
             // date line and its spacings compress (Fold, 2026-01-31); the dashboard keeps the date.
             bool sheds = name is "mail" or "collections" or "sales" or "staff";

@@ -79,6 +79,11 @@ namespace WelriNex
             catch { return null; }
         }
 
+        // Rendered place pictures by address, for this run.
+        static readonly Dictionary<string, (Bitmap bmp, Bitmap client)> PlaceBmpCache = new();
+        // Per-screen "show on the dashboard" flags; a KPI click turns its screen's flag off.
+        private readonly Dictionary<string, bool> _showDashboard = new();
+
         public async Task<(Bitmap bmp, Bitmap client)> PlaceThumb(string address)
         {
             // Rendered bitmaps stay in memory; the downloaded base64 picture is cached on disk.
@@ -234,7 +239,7 @@ namespace WelriNex
             // Stops the previous timer and board playback before a new board replaces it.
             StopRadar();
             var w = EnsureWin("radar", "Radar", "#0F172A", "#FDE68A", 920, 640, 0, null);
-            Reveal(w);
+            Reveal(w, anchor);
             CenterFloat(w);
             // Skipped if the window was minimised or hidden before the posted call runs.
             Dispatcher.UIThread.Post(() =>
@@ -253,6 +258,10 @@ namespace WelriNex
 
         static string SkyKind(JsonElement d) { var i = J.S(d, "icon"); return i.Length > 0 ? i : J.S(d, "label"); }
         static string SkyKind(string label) => label;
+
+        // The weather boards' ink and rain red (BoardFrame stripes, frame borders).
+        static IBrush Ink() => BrushOf("#0F172A");
+        static IBrush R() => BrushOf("#DC2626");
 
         // ---------- Weather calendar: months -> week -> day detail -----------
         async Task OpenWeatherDay(string date)
@@ -486,9 +495,10 @@ namespace WelriNex
                 // A left margin on every cell but the first puts gaps only between cells.
                 cell.Margin = new Thickness(j == 0 ? 0 : 6, 0, 0, 0);
                 var dest = scr; var which2 = which;
+                var kpi = new KpiTarget { which = which2, dest = dest, Window = this };
                 // Turns off the dashboard flag for the figure's screen, if it names one, then
                 // starts the detail view without awaiting it.
-                cell.Click += (_, _) => { if (dest.Length > 0) _showDashboard[dest] = false; _ = ShowKpiDetail(which2); };
+                cell.Click += (s, e) => { if (dest.Length > 0) _showDashboard[dest] = false; kpi.OnReportClicked(s, e); };
                 Grid.SetColumn(cell, j);
                 grid.Children.Add(cell);
             }

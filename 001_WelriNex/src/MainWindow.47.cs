@@ -75,6 +75,10 @@ public partial class MainWindow
             },
         };
 
+    // The dashboard's quick routes ("dispatchme", "schedule/stepdate"): no desktop_api action does these
+    // jobs, so they keep their routes on the app host.
+    private Task<System.Text.Json.JsonElement> Post(string route, Dictionary<string, object?> body) => _api.PostApp(route, body);
+
     private Control QuickTools()
     {
         var dispatch = QvTool(0xE804, "Dispatch");
@@ -102,6 +106,9 @@ public partial class MainWindow
             },
         };
     }
+
+    // Rebuilds the dashboard for _dashDate, which repaints this card (as AppointmentScope's Today does).
+    private void ScheduleAppt() => _ = Guard(() => ShowDashboard(_dashDate));
 
     private Control ApptCard(System.Text.Json.JsonElement data)
     {

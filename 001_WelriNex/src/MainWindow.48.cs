@@ -24,6 +24,37 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    // MvApi's client and the server's address (the WELRINEX_API setting), for the pages that build
+    // their own requests: the job site's logged_in pages and the books journal.
+    private HttpClient Http => _api.Http;
+    private static string Site => Api.BaseUrl;
+    private static string BooksApi => Api.BaseUrl + "/api/books";
+
+    // Opens a job page over the main area under a Back bar with its title. Back puts back what the
+    // page covered, then runs onBack (the caller's redraw of the card or list).
+    Task Push(Control page, string title, Action? onBack = null)
+    {
+        if (_host == null) return Task.CompletedTask;
+        var covered = _host.Children.ToList();
+        var back = new Button { Content = "← Back", Cursor = new Cursor(StandardCursorType.Hand) };
+        var bar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Margin = new Thickness(12, 8) };
+        bar.Children.Add(back);
+        bar.Children.Add(new TextBlock { Text = title, FontSize = 16, FontWeight = FontWeight.Bold, VerticalAlignment = VerticalAlignment.Center });
+        var shell = new DockPanel();
+        DockPanel.SetDock(bar, Dock.Top);
+        shell.Children.Add(bar);
+        shell.Children.Add(new ScrollViewer { Content = page });
+        back.Click += (_, _) =>
+        {
+            _host.Children.Clear();
+            foreach (var c in covered) _host.Children.Add(c);
+            onBack?.Invoke();
+        };
+        _host.Children.Clear();
+        _host.Children.Add(shell);
+        return Task.CompletedTask;
+    }
+
     Control JobRow(JsonElement job)
     {
         // Clone gives an element that stays valid after the parsed document is disposed. The
@@ -110,9 +141,11 @@ public partial class MainWindow : Window
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         var actionLabels = new List<TextBlock>();
+        // The card's builders and its relayout live on the AppointmentCard2 closure, which holds this row's state.
+        var row = new AppointmentCard2 { Owner = this, snap = snap, job = job, name = name, time = time, end = end, phone = phone, email = email, status = status, actions = actions, actionLabels = actionLabels, text = text };
         // Closing the edit page swaps this card for one rebuilt from the snapshot.
-        actions.Children.Add(BuildActionButton(0xE70F, "APPT", "Edit appointment", "#EDE9FE", "#5B21B6", false, () => { _ = Push(EditPage(job), ApptTitle(job), () => Swap(card, JobRow(snap), JobId(snap))); }));
-        actions.Children.Add(BuildActionButton(hasInvoice ? 0xE890 : 0xE710, "INV", hasInvoice ? "Invoice on file" : "No invoice yet", hasInvoice ? "#ECFDF5" : "#F8FAFC", "#0F172A", hasInvoice, () =>
+        actions.Children.Add(row.BuildActionButton(0xE70F, "APPT", "Edit appointment", "#EDE9FE", "#5B21B6", false, () => { _ = Push(EditPage(job), ApptTitle(job), () => Swap(card, JobRow(snap), JobId(snap))); }));
+        actions.Children.Add(row.BuildActionButton(hasInvoice ? 0xE890 : 0xE710, "INV", hasInvoice ? "Invoice on file" : "No invoice yet", hasInvoice ? "#ECFDF5" : "#F8FAFC", "#0F172A", hasInvoice, () =>
         {
             string invUrl = JsonFields.S(job, "invoice_url");
             // A stored invoice link opens in the browser. Without an invoice, or without a link,
@@ -120,7 +153,7 @@ public partial class MainWindow : Window
             if (hasInvoice && invUrl.Length > 0) OpenWeb(ResolveHref(invUrl, Site));
             else _ = Push(InvoicePage(job, username), ApptTitle(job), () => Swap(card, JobRow(snap), JobId(snap)));
         }));
-        actions.Children.Add(BuildActionButton(0xE734, "REV", "Review request", "#FFFBEB", "#92400E", false, async () =>
+        actions.Children.Add(row.BuildActionButton(0xE734, "REV", "Review request", "#FFFBEB", "#92400E", false, async () =>
         {
             int jobId = JsonFields.I(job, "id");
             // Ids below 1 are never sent to the server.
@@ -131,7 +164,7 @@ public partial class MainWindow : Window
             if (link.Length <= 1 || link.Equals("0", StringComparison.OrdinalIgnoreCase)) { Notice("This appointment does not have a review link yet."); return; }
             _ = Clipboard?.SetTextAsync(link); Notice("Review request link copied.");
         }));
-        actions.Children.Add(BuildActionButton(0xE8A5, "W.O.", hasWorkOrder ? "Work order attached" : "No work order yet", hasWorkOrder ? "#ECFDF5" : "#F8FAFC", "#0F172A", hasWorkOrder, async () =>
+        actions.Children.Add(row.BuildActionButton(0xE8A5, "W.O.", hasWorkOrder ? "Work order attached" : "No work order yet", hasWorkOrder ? "#ECFDF5" : "#F8FAFC", "#0F172A", hasWorkOrder, async () =>
         {
             int jobId = JsonFields.I(job, "id");
             string wo = JsonFields.S(job, "work_order_id");
@@ -148,29 +181,30 @@ public partial class MainWindow : Window
             if (new_id.Length == 0 || new_id == "0") { Notice("A work order could not be created for this appointment."); return; }
             OpenWeb($"{Site}/logged_in/provider_work_orders.php?id={Uri.EscapeDataString(new_id)}&display=Edit");
         }));
-        actions.Children.Add(BuildActionButton(0xE8C7, paid ? "PAID" : "PAY", paid ? "Invoice paid" : "Not paid yet", paid ? "#D1FAE5" : "#FFF7ED", paid ? "#047857" : "#9A3412", paid, () => { _ = Push(PaymentPage(job, username), ApptTitle(job), () => Swap(card, JobRow(snap), JobId(snap))); }));
+        actions.Children.Add(row.BuildActionButton(0xE8C7, paid ? "PAID" : "PAY", paid ? "Invoice paid" : "Not paid yet", paid ? "#D1FAE5" : "#FFF7ED", paid ? "#047857" : "#9A3412", paid, () => { _ = Push(PaymentPage(job, username), ApptTitle(job), () => Swap(card, JobRow(snap), JobId(snap))); }));
         string maps = "https://www.google.com/maps/dir/?api=1&destination=" + Uri.EscapeDataString(address);
-        actions.Children.Add(BuildActionButton(0xE707, "", "Map this address", "#EFF6FF", "#1D4ED8", false, () => Launch(maps)));
+        actions.Children.Add(row.BuildActionButton(0xE707, "", "Map this address", "#EFF6FF", "#1D4ED8", false, () => Launch(maps)));
 
         var menuStack = new StackPanel { MinWidth = 220, Spacing = 6 };
+        row.menuStack = menuStack; row.maps = maps;
         // 31 is the length of "customer_media_library.php?tab=". The five characters after that
         // marker are parsed as the company number. If parsing fails or the number is 0 or less,
         // the plain appointments page opens instead.
-        AddMenuButton("Customer Media", async () => { string z = await Http.GetStringAsync($"{Site}/logged_in/resources/customer_management_tool_jobs.php?select_job_number={JsonFields.I(job, "id")}"); int tab = z.IndexOf("customer_media_library.php?tab=", StringComparison.OrdinalIgnoreCase); OpenWeb(tab >= 0 && int.TryParse(z.Substring(tab + 31, 5), out int c) && c > 0 ? $"{Site}/logged_in/customer_appointments.php?company={c}&tab=3" : $"{Site}/logged_in/provider_appointments.php"); });
-        AddMenuButton("Export W.O. PDF", () => { OpenWeb($"{Site}/logged_in/work_order_pdf_exporter.php?workOrderId={JsonFields.S(job, "id")}"); return Task.CompletedTask; });
-        AddMenuButton("Email Customer", () => _ = Push(EmailPage(job), ApptTitle(job), () => Swap(card, JobRow(snap), JobId(snap))));
-        AddMenuButton("1-Day T/O", () => { OpenWeb($"{Site}/logged_in/provider_appointments.php?turnover=1&editable=1&job_number={JsonFields.I(job, "id")}"); return Task.CompletedTask; });
+        row.AddMenuButton("Customer Media", async () => { string z = await Http.GetStringAsync($"{Site}/logged_in/resources/customer_management_tool_jobs.php?select_job_number={JsonFields.I(job, "id")}"); int tab = z.IndexOf("customer_media_library.php?tab=", StringComparison.OrdinalIgnoreCase); OpenWeb(tab >= 0 && int.TryParse(z.Substring(tab + 31, 5), out int c) && c > 0 ? $"{Site}/logged_in/customer_appointments.php?company={c}&tab=3" : $"{Site}/logged_in/provider_appointments.php"); });
+        row.AddMenuButton("Export W.O. PDF", () => { OpenWeb($"{Site}/logged_in/work_order_pdf_exporter.php?workOrderId={JsonFields.S(job, "id")}"); return Task.CompletedTask; });
+        row.AddMenuButton("Email Customer", () => _ = Push(EmailPage(job), ApptTitle(job), () => Swap(card, JobRow(snap), JobId(snap))));
+        row.AddMenuButton("1-Day T/O", () => { OpenWeb($"{Site}/logged_in/provider_appointments.php?turnover=1&editable=1&job_number={JsonFields.I(job, "id")}"); return Task.CompletedTask; });
         // The label order is paid first, then an existing invoice, then neither. The URL is the
         // same in all three cases.
-        AddMenuButton(paid ? "Modify Invoice" : hasInvoice ? "Edit and Bill" : "Complete & Bill", () => { OpenWeb($"{Site}/logged_in/invoice.php?from_job=1&id={JsonFields.I(job, "id")}"); return Task.CompletedTask; });
-        AddMenuButton("Issue Refund", async () =>
+        row.AddMenuButton(paid ? "Modify Invoice" : hasInvoice ? "Edit and Bill" : "Complete & Bill", () => { OpenWeb($"{Site}/logged_in/invoice.php?from_job=1&id={JsonFields.I(job, "id")}"); return Task.CompletedTask; });
+        row.AddMenuButton("Issue Refund", async () =>
         {
             int jobId = JsonFields.I(job, "id");
             if (jobId < 1) return;
             string page = await Http.GetStringAsync($"{Site}/logged_in/import_appointments_tool.php?edit_job=1&job_number={jobId}");
             // A refund is offered only when the edit page contains the quick_refund=1 marker.
             if (page.IndexOf("quick_refund=1", StringComparison.OrdinalIgnoreCase) < 0) { Notice("This appointment does not have a payment to refund yet."); return; }
-            if (Confirm($"Process a refund for {JsonFields.S(job, "name")}?") != true) return;
+            if (await ConfirmAsync($"Process a refund for {JsonFields.S(job, "name")}?", "") != true) return;
             string r = await Http.GetStringAsync($"{Site}/logged_in/import_appointments_tool.php?quick_refund=1&job_id={jobId}");
             // Success is recognised only by these phrases in the reply.
             bool ok = r.Contains("Refund Successful") || r.Contains("successfully Refunded") || r.Contains("full or partial refund");
@@ -182,23 +216,23 @@ public partial class MainWindow : Window
             // The card is rebuilt only after a successful refund.
             if (ok) Swap(card, JobRow(snap), jobId);
         });
-        AddMenuButton("Edit recurring services", () => { OpenWeb($"{Site}/logged_in/recurring_appointments.php?job_id={JsonFields.I(job, "id")}"); return Task.CompletedTask; });
+        row.AddMenuButton("Edit recurring services", () => { OpenWeb($"{Site}/logged_in/recurring_appointments.php?job_id={JsonFields.I(job, "id")}"); return Task.CompletedTask; });
         // Deleting is available only to office admins.
-        if (OfficeAdmin()) AddMenuButton("Delete Appointment", async () =>
+        if (OfficeAdmin()) row.AddMenuButton("Delete Appointment", async () =>
         {
             // Billed appointments ask for permanent deletion. All others get the move-to-trash
             // wording.
             if (JsonFields.B(job, "billed_locked"))
             {
-                if (Confirm(JsonFields.S(job, "name") + " is already billed. Delete it permanently?") != true) return;
+                if (await ConfirmAsync(JsonFields.S(job, "name") + " is already billed. Delete it permanently?", "") != true) return;
             }
-            else if (Confirm("Move " + JsonFields.S(job, "name") + "?", "This appointment will be moved to trash. A supervisor can restore it later.") != true) return;
+            else if (await ConfirmAsync("Move " + JsonFields.S(job, "name") + "?", "This appointment will be moved to trash. A supervisor can restore it later.") != true) return;
             // The card leaves the list before the server call is awaited.
             Remove(card, JobId(job), JsonFields.S(job, "name"));
             await Deletion(JobId(job), "provider_appointments.php");
         });
 
-        var more = BuildActionButton(0xE70D, "MORE", "More actions", "#E0F2FE", "#075985", false, () => AddMenuButton("Edit Appointment", () => _ = Push(DetailPage(job), $"Edit Appointment - {JsonFields.S(job, "time")}" + (JsonFields.S(job, "end").Length > 0 ? $"-{JsonFields.S(job, "end")}" : ""), () => Swap(card, JobRow(snap), JsonFields.I(snap, "id")))));
+        var more = row.BuildActionButton(0xE70D, "MORE", "More actions", "#E0F2FE", "#075985", false, () => row.AddMenuButton("Edit Appointment", () => _ = Push(DetailPage(job), $"Edit Appointment - {JsonFields.S(job, "time")}" + (JsonFields.S(job, "end").Length > 0 ? $"-{JsonFields.S(job, "end")}" : ""), () => Swap(card, JobRow(snap), JsonFields.I(snap, "id")))));
         actions.Children.Add(more);
 
         bool turnover = JsonFields.B(job, "turnover");
@@ -206,8 +240,9 @@ public partial class MainWindow : Window
         // 44.
         int clockW = turnover ? 68 : 46;
         var clock = new StackPanel { Width = turnover ? 66 : 44, Spacing = -1, VerticalAlignment = VerticalAlignment.Center };
-        AddStatusChip(time, turnover);
-        if (end.Length > 0) { clock.Children.Add(new TextBlock { Text = "–", FontSize = 11, FontWeight = FontWeight.Black, Foreground = BrushOf("#475569"), TextAlignment = TextAlignment.Center, Margin = new Thickness(0, -1, 0, -1) }); AddStatusChip(end, false); }
+        row.clock = clock; row.clockW = clockW;
+        row.AddStatusChip(time, turnover);
+        if (end.Length > 0) { clock.Children.Add(new TextBlock { Text = "–", FontSize = 11, FontWeight = FontWeight.Black, Foreground = BrushOf("#475569"), TextAlignment = TextAlignment.Center, Margin = new Thickness(0, -1, 0, -1) }); row.AddStatusChip(end, false); }
         // The columns are clock, text, and an auto-sized side with the price, badges and buttons.
         var body = new Grid { ColumnDefinitions = new ColumnDefinitions($"{clockW},*,Auto"), MinHeight = 52, Margin = new Thickness(8, 0, 0, 0) };
         body.Children.Add(clock);
@@ -258,10 +293,14 @@ public partial class MainWindow : Window
         card.Child = cardBody;
         // Both triggers are needed: resizing after a layout change, and the first measure once the
         // card is on screen.
-        card.SizeChanged += (_, _) => ResizeActions();
-        card.AttachedToVisualTree += (_, _) => ResizeActions();
+        row.card = card; row.gap = gap; row.stamp = stamp; row.badge = badge;
+        card.SizeChanged += (_, _) => row.RelayoutActions();
+        card.AttachedToVisualTree += (_, _) => row.RelayoutActions();
         return card;
     }
+
+    // A one-line notice from a row action goes to the footer.
+    void Notice(string message) => Toast(message);
 
     Task PickQuickStatus(Control anchor, JsonElement job, string current)
     {
@@ -324,5 +363,22 @@ public partial class MainWindow : Window
         // 0.80, so it gets dark text. A colour that cannot be parsed falls back to dark text.
         try { var c = Color.Parse(hex); double luminance = 0.2126 * Channel(c.R) + 0.7152 * Channel(c.G) + 0.0722 * Channel(c.B); return luminance > 0.42 ? "#0F172A" : "#FFFFFF"; }
         catch { return "#0F172A"; }
+    }
+}
+
+// The service watermark in an appointment row's gap column: the kind in faint capitals, centred
+// or at the left, shrunk to the width when it is long.
+internal sealed class WmMark : Control
+{
+    public string Kind { get; set; } = "";
+    public bool Center { get; set; }
+
+    public override void Render(DrawingContext dc)
+    {
+        if (Kind.Length == 0 || Bounds.Width < 8 || Bounds.Height < 8) return;
+        var text = new FormattedText(Kind.ToUpperInvariant(), System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
+            new Typeface(FontFamily.Default, FontStyle.Normal, FontWeight.Black), Bounds.Height * 0.45, Brushes.SlateGray);
+        if (text.Width > Bounds.Width) text.SetFontSize(Bounds.Height * 0.45 * Bounds.Width / text.Width);
+        dc.DrawText(text, new Point(Center ? (Bounds.Width - text.Width) / 2 : 0, (Bounds.Height - text.Height) / 2));
     }
 }

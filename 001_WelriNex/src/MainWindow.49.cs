@@ -44,7 +44,7 @@ public partial class MainWindow
             if (email.Length == 0 || !email.Contains('@') || !email.Contains('.'))
             { err.Text = "Add a valid email address."; err.IsVisible = true; return; }
 
-            var (ok, msg) = await Screen.SaveEmail(cid, name, email);
+            var (ok, msg) = await SaveClientEmail(cid, email);
             // On failure the card stays open with the server message and the dashboard is not
             // refreshed.
             if (!ok) { err.Text = msg; err.IsVisible = true; return; }
@@ -59,7 +59,7 @@ public partial class MainWindow
                     new Button { Content = "OK", HorizontalAlignment = HorizontalAlignment.Right }.Done(_ => HideCardAndFocus()),
                 },
             });
-            await RefreshDash();
+            await ShowDashboard(_dashDate);
         };
 
         var stack = new StackPanel
@@ -118,45 +118,31 @@ public partial class MainWindow
     private void ShowJob(System.Text.Json.JsonElement job)
         => OpenEditor(job.Clone(), _dashDate, JsonFields.S(job, "time"), JsonFields.S(job, "end"));
 
-    // ---- Turnover / cleaner shift ------------------------------
-    private async Task ShiftCleaners(int delta)
+    // client_email, as EmailPrompt (69.cs) saves it; a refusal comes back as (false, its message).
+    private async Task<(bool ok, string msg)> SaveClientEmail(string clientId, string email)
     {
-        ShowCard("Preparing shift...");
-        // The placeholder card stays up until the fetch returns, and then one of the cards below
-        // replaces it.
-        var res = await Screen.FetchDayAsync(_dashDate, delta);
-        // The error is checked before the rows, so an error is reported even when rows are
-        // present.
-        if (res.error != null)   { ShowCard("Couldn't build the shift", new TextBlock { Text = res.error, TextWrapping = TextWrapping.Wrap }); return; }
-        if (res.rows.Count == 0) { ShowCard("Nothing to do", new TextBlock { Text = "No cleaner work in that window.", TextWrapping = TextWrapping.Wrap }); return; }
-
-        var lines = new StackPanel { Spacing = 3 };
-        foreach (var r in res.rows)
-            lines.Children.Add(new TextBlock
-            { Text = $"{r.time:hh\\:mm} tt   {r.label}   — {r.cleaners}", FontSize = 12.5, Foreground = BrushOf("#333333") });
-
-        var openEmail = new Button { Content = "Open in mail app", HorizontalAlignment = HorizontalAlignment.Right };
-        openEmail.Classes.Add("solid");
-        // The same date and delta used for the listing are passed to the mail step, so the message
-        // covers the same window.
-        openEmail.Click += async (_, _) => { ShowCard("Opening mail app..."); await Screen.SubmitTurnDay("mailto", _dashDate, delta); HideCardAndFocus(); };
-
-        var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8 };
-        actions.Children.Add(openEmail);
-
-        ShowCard("Upcoming turnover", new StackPanel
+        try
         {
-            Spacing = 10,
-            Children =
-            {
-                new TextBlock { Text = $"{res.rows.Count} cleaner shifts in the next {delta} days.", TextWrapping = TextWrapping.Wrap, Foreground = BrushOf("#555555") },
-                new Border
-                {
-                    BorderBrush = BrushOf("#ffffff"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(4),
-                    Padding = new Thickness(10, 8), Child = lines, MaxHeight = 260,
-                },
-                LabelAbove("Cleaner shifts", actions),
-            },
-        }, 560);
+            await _api.Call("client_email", new System.Collections.Generic.Dictionary<string, object?> { ["id"] = clientId, ["email"] = email });
+            return (true, "");
+        }
+        catch (Exception ex) { return (false, ex.Message); }
+    }
+
+    // Closes the card and gives the keyboard back to the window.
+    private void HideCardAndFocus()
+    {
+        ClosePop();
+        Focus();
+    }
+}
+
+static class ButtonDoneExtension
+{
+    // Wires a click and hands the button back, so it can be built inline in a Children list.
+    public static Button Done(this Button button, Action<Avalonia.Interactivity.RoutedEventArgs> act)
+    {
+        button.Click += (_, e) => act(e);
+        return button;
     }
 }

@@ -42,7 +42,7 @@ public partial class MainWindow : Window
             Child = new TextBlock { Text = label, FontSize = 9, FontWeight = FontWeight.Bold,
                 Foreground = BrushOf("#94A3B8"), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
         });
-        void reload() { _ = PopulateClientsAsync(); }
+        void reload() { _ = RenderClientsBoard(); }
         heading("STATUS");
         // Pressing the chip that is already on switches it off, which returns to "" and so lights
         // All.
@@ -120,7 +120,7 @@ public partial class MainWindow : Window
             };
             // Sets the query straight away with no delay, and always goes back to page 1.
             b.AddHandler(Avalonia.Input.InputElement.PointerPressedEvent,
-                (_, _) => { _clientQuery = q; _clientPage = 1; _ = PopulateClientsAsync(); },
+                (_, _) => { _clientQuery = q; _clientPage = 1; _ = RenderClientsBoard(); },
                 Avalonia.Interactivity.RoutingStrategies.Bubble, true);
             letters.Children.Add(b);
         }
@@ -154,6 +154,12 @@ public partial class MainWindow : Window
         _ = RunClientSearch(++_clientFind, q, now);
     }
 
+    // A client row's fill under the pointer.
+    private static IBrush Hover => BrushOf("#EEF2FF");
+
+    // Run after a client-list repaint when a page or search changes; nothing is hooked by default.
+    private Action JumpOnPage;
+
     private async Task RunClientSearch(int find, string q, bool now)
     {
         // Enter skips the delay but still goes through the counter check below.
@@ -167,7 +173,7 @@ public partial class MainWindow : Window
         // A new search starts at the top. Paging, and only paging, leaves the
         // page number alone.
         if (changed) _clientPage = 1;
-        await PopulateClientsAsync();
+        await RenderClientsBoard();
         // Runs after the repaint, so the jump reaches the new rows.
         JumpOnPage?.Invoke();
     }
@@ -250,8 +256,8 @@ public partial class MainWindow : Window
         _clientPager = new TextBlock { Text = "", FontSize = 12, Foreground = BrushOf("#334155"), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
         _clientPrev = WhiteBtn("Prev"); _clientNext = WhiteBtn("Next");
         // Never goes below page 1.
-        _clientPrev.Click += async (_, _) => { _clientPage = Math.Max(1, _clientPage - 1); await PopulateClientsAsync(); JumpOnPage?.Invoke(); };
-        _clientNext.Click += async (_, _) => { _clientPage++; await PopulateClientsAsync(); JumpOnPage?.Invoke(); };
+        _clientPrev.Click += async (_, _) => { _clientPage = Math.Max(1, _clientPage - 1); await RenderClientsBoard(); JumpOnPage?.Invoke(); };
+        _clientNext.Click += async (_, _) => { _clientPage++; await RenderClientsBoard(); JumpOnPage?.Invoke(); };
         var buttons = new StackPanel
         {
             Orientation = Avalonia.Layout.Orientation.Horizontal,
@@ -337,7 +343,7 @@ public partial class MainWindow : Window
             var snap = r.Clone();
             // Identity on top, the row's actions under it.
             var body = new StackPanel { Spacing = 0 };
-            var ident = ClientBlock(snap, () => _ = OpenClientAsync(cid));
+            var ident = ClientBlock(snap, () => _ = OpenClientEditor(cid));
             body.Children.Add(ident);
             body.Children.Add(RowActions(snap));
             Grid.SetColumn(body, 1);
@@ -394,7 +400,7 @@ public partial class MainWindow : Window
                 // the customer, one at 10,300 is ignored, and one at 10,600 opens again.
                 if (now - opened < 500) return;     // a double-click cannot open twice
                 opened = now;
-                _ = OpenClientAsync(cid);
+                _ = OpenClientEditor(cid);
             }, RoutingStrategies.Tunnel, handledEventsToo: true);
             _clientList.Children.Add(stripe);
         }

@@ -97,7 +97,7 @@ public partial class MainWindow
         {
             // An appointment id of zero or less means there is nothing to generate from. The link
             // stays visible but only tells the desk, and the server is never called.
-            if (apptId <= 0) { DeskTell("That row has no linked appointment, yet."); return; }
+            if (apptId <= 0) { Toast("That row has no linked appointment, yet."); return; }
             await GenerateCollectionInvoice(apptId);
         };
         body.Children.Add(gen);
@@ -139,6 +139,9 @@ public partial class MainWindow
         };
     }
 
+    // The desk's calls are made only when signed in; the token is the client's own.
+    Task<string?> EnsureTokenAsync() => Task.FromResult(string.IsNullOrEmpty(_api.Token) ? null : _api.Token);
+
     async Task GenerateCollectionInvoice(int appointmentId)
     {
         try
@@ -149,10 +152,10 @@ public partial class MainWindow
             if (token == null) throw new Exception("NO_TOKEN");
             var created = await _api.GenerateCollectionInvoiceAsync(token, appointmentId);
             if (created.TryGetProperty("message", out var m))
-                DeskTell(m.GetString() ?? "Done.");
+                Toast(m.GetString() ?? "Done.");
             // Set the screen before repainting so the refreshed list lands on collections, not on
             // whatever screen was showing.
-            DeskScreen = "collections";
+            _deskScreen = "collections";
             ReloadAndRepaint();
             // open the new unpaid invoice, ready to take payment
             var invoiceId = JsonFields.I(created, "invoice_id");
@@ -160,7 +163,7 @@ public partial class MainWindow
             // only the list refresh happens.
             if (invoiceId > 0) await OpenCollectionInvoice(invoiceId, true);
         }
-        catch (Exception ex) { DeskTell("Couldn't generate: " + ex.Message); }
+        catch (Exception ex) { Toast("Couldn't generate: " + ex.Message); }
     }
 
     async Task OpenCollectionInvoice(int id, bool pay)
@@ -173,7 +176,7 @@ public partial class MainWindow
             // The billing view is built through RunOnUi because it creates controls.
             RunOnUi(() => VistaLogic.OpenBilling(r, "collections", pay, scrollParked: false));
         }
-        catch (Exception ex) { DeskTell("Couldn't open that invoice: " + ex.Message); }
+        catch (Exception ex) { Toast("Couldn't open that invoice: " + ex.Message); }
     }
 
     void OpenCollectionMenu(Control anchor, JsonElement snap)
@@ -198,7 +201,7 @@ public partial class MainWindow
             // The menu closes before the action starts. The action runs through Guard without
             // being awaited, so exceptions thrown below, such as NO_TOKEN, go to Guard rather than
             // to a local catch.
-            item.Click += (_, _) => { CloseMenu(); _ = Guard(run); };
+            item.Click += (_, _) => { ClosePop(); _ = Guard(run); };
             menu.Children.Add(item);
         }
 
@@ -209,7 +212,7 @@ public partial class MainWindow
         else
             AddMenuItem("Open invoice", "#0F172A", async () => await OpenCollectionInvoice(id, false));
         if (phone.Length > 0)
-            AddMenuItem("Call", "#0F172A", () => { CloseMenu(); try { Process.Start(new ProcessStartInfo(PhoneHref(phone)) { UseShellExecute = true }); } catch { } return Task.CompletedTask; });
+            AddMenuItem("Call", "#0F172A", () => { ClosePop(); try { Process.Start(new ProcessStartInfo(PhoneHref(phone)) { UseShellExecute = true }); } catch { } return Task.CompletedTask; });
         // Email, note, payment, mark paid and archive all work on an invoice id. A row with no
         // invoice only gets generate and call.
         if (!ni)
@@ -227,8 +230,8 @@ public partial class MainWindow
                 // This records the full due amount as an "other" payment. The amount was read when
                 // the menu opened, not re-read now.
                 var r = await _api.ReceivePaymentAsync(token, id, due, "other", "Paid outside WelriNex", "");
-                DeskTell(r.TryGetProperty("message", out var mm) ? (mm.GetString() ?? "Done.") : "Done.");
-                DeskScreen = "collections"; ReloadAndRepaint();
+                Toast(r.TryGetProperty("message", out var mm) ? (mm.GetString() ?? "Done.") : "Done.");
+                _deskScreen = "collections"; ReloadAndRepaint();
             });
             AddMenuItem("Archive invoice", "#9F1239", async () =>
             {
@@ -236,8 +239,8 @@ public partial class MainWindow
                 var token = await EnsureTokenAsync();
                 if (token == null) throw new Exception("NO_TOKEN");
                 var r = await _api.ArchiveInvoiceAsync(token, id);
-                DeskTell(r.TryGetProperty("message", out var mm) ? (mm.GetString() ?? "Done.") : "Done.");
-                DeskScreen = "collections"; ReloadAndRepaint();
+                Toast(r.TryGetProperty("message", out var mm) ? (mm.GetString() ?? "Done.") : "Done.");
+                _deskScreen = "collections"; ReloadAndRepaint();
             });
         }
         ShowMenu(anchor, menu, PlacementMode.BottomEdgeAlignedRight);
@@ -303,6 +306,31 @@ public partial class MainWindow
     {
         await OpenPaymailer(row);
     }
+
+    // A reminder email about the row's open balance, in the compose card (as the Collections desk's Send Reminder does).
+    Task OpenPaymailer(JsonElement row)
+    {
+        string to = JsonFields.S(row, "email");
+        if (to.Length == 0) { Toast("This invoice has no email on file."); return Task.CompletedTask; }
+        OpenCompose(to, "Invoice " + JsonFields.S(row, "number"),
+            "Hi " + JsonFields.S(row, "name") + ",\n\nYour balance of " + Money(JsonFields.D(row, "due")) +
+            " is still open.\n\nThank you,\n" + _companyName + "\n", 0);
+        return Task.CompletedTask;
+    }
+
+    // Reloads the desk screen now showing, so the list reflects the change.
+    void ReloadAndRepaint() => _ = Guard(() => ShowScreen(_deskScreen));
+
+    static string PhoneHref(string phone) => "tel:" + new string(phone.Where(c => char.IsDigit(c) || c == '+').ToArray());
+
+    async Task<bool> ConfirmAction(string title, string message, string okLabel, string color) =>
+        await AskChoice(title, message, ("no", "Cancel", "#64748B"), ("yes", okLabel, color)) == "yes";
+
+    Task<bool> ConfirmMarkPaid(double due) =>
+        ConfirmAction("Mark this invoice paid?", "Records " + Money(due) + " as paid outside WelriNex.", "Mark paid", "#065F46");
+
+    // Without a token the packets come from the MvApi packet list instead.
+    void RenderPackets() => _ = ReloadPackets();
 
     Task EditCollectionNote(JsonElement row)
     {

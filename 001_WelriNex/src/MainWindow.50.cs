@@ -106,10 +106,10 @@ public partial class MainWindow : Window
         int[] revSteps = { 6, 12, 13, 24, 36, 60 };
         // This moves up to the first preset above the current value, or stays at 60. So 13 becomes
         // 24, and an off-preset 10 becomes 12. The reload task is discarded, not awaited.
-        revPlus.Click += (_, _) => { _revMonths = revSteps.FirstOrDefault(s => s > _revMonths, revSteps[^1]); _ = LoadLiveAsync(); };
+        revPlus.Click += (_, _) => { _revMonths = revSteps.FirstOrDefault(s => s > _revMonths, revSteps[^1]); _ = ShowDashboard(_dashDate); };
         // This moves down to the last preset below the current value, with a floor of 6. So 13
         // becomes 12, and 6 stays 6.
-        revMinus.Click += (_, _) => { _revMonths = revSteps.LastOrDefault(s => s < _revMonths, revSteps[0]); _ = LoadLiveAsync(); };
+        revMinus.Click += (_, _) => { _revMonths = revSteps.LastOrDefault(s => s < _revMonths, revSteps[0]); _ = ShowDashboard(_dashDate); };
         revHdrC.Children.Add(revMinus);
         revHdrC.Children.Add(revPlus);
         var revSub = new TextBlock { Text = $"{yNow - 1} vs {yNow}", FontSize = 10, FontWeight = FontWeight.SemiBold, Foreground = BrushOf("#8B5CF6"), VerticalAlignment = VerticalAlignment.Center };
@@ -125,8 +125,8 @@ public partial class MainWindow : Window
         revHdr.Children.Add(revReport);
         var cleanBtnL = MiniChev(false);
         var cleanBtnR = MiniChev(true);
-        cleanBtnL.Click += (_, _) => { _cleanShift--; _ = LoadLiveAsync(); };
-        cleanBtnR.Click += (_, _) => { _cleanShift++; _ = LoadLiveAsync(); };
+        cleanBtnL.Click += (_, _) => { _cleanShift--; _ = ShowDashboard(_dashDate); };
+        cleanBtnR.Click += (_, _) => { _cleanShift++; _ = ShowDashboard(_dashDate); };
         var cleanHdr = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(0, 0, 0, 4) };
         cleanHdr.Children.Add(new TextBlock { Text = "TOP CLEANERS", FontSize = 10, FontWeight = FontWeight.Bold, Foreground = BrushOf("#B45309"), VerticalAlignment = VerticalAlignment.Center });
         cleanHdr.Children.Add(cleanBtnL);
@@ -193,6 +193,8 @@ public partial class MainWindow : Window
             // invoice is void or archived.
             bool isVoid = status.Equals("void", StringComparison.OrdinalIgnoreCase) || status.Equals("voided", StringComparison.OrdinalIgnoreCase) || status.Equals("archived", StringComparison.OrdinalIgnoreCase);
             var bar = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 0) };
+            // Pay and Void run through the row's closure (MvApi billing / invoice_void).
+            var rc = new InvoiceRowContext { bar = bar, id = (int)invId, email = invEmail, number = number, name = name, total = total, Window = this };
             void AddDashLink(string text, Func<Task> go)
             {
                 var b = new Button { Content = text };
@@ -202,12 +204,11 @@ public partial class MainWindow : Window
             // A failure to launch the browser is swallowed, so the click does nothing.
             AddDashLink("Open", async () => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo{ FileName = $"{Api.BaseUrl}/wp-admin/admin.php?page=quotes-invoices&invoice_id={invId}", UseShellExecute = true }); } catch {} });
             // A balance at or under 0.009 counts as settled, so 0.004 due shows no Pay button.
-            if (due > 0.009 && !isVoid) AddDashLink("Pay", async () => await MarkPaidAsync(invId, total, "", name, number));
-            // The PDF URL is looked up at click time, and a missing URL shows an error instead of
-            // an empty email.
-            AddDashLink("Email", async () => { if (string.IsNullOrEmpty(InvoicePdfUrl(r))) ShowModal("FILE ERROR", "Could not open the invoice.", "ERROR", "#DE002F"); else ComposeEmail(invEmail, number, meta, InvoicePdfUrl(r)); });
-            AddDashLink("Print", async () => { if (string.IsNullOrEmpty(InvoicePdfUrl(r))) ShowModal("FILE ERROR", "Could not open the invoice.", "ERROR", "#DE002F"); else PrintInvoice(InvoicePdfUrl(r)); });
-            if (!isVoid) AddDashLink("Void", async () => await VoidInvoiceAsync(invId, name, number));
+            if (due > 0.009 && !isVoid) AddDashLink("Pay", async () => await rc.PayInvoiceAsync());
+            // Email opens the compose card for the row's address; Print fetches the invoice PDF by id.
+            AddDashLink("Email", rc.EmailInvoice);
+            AddDashLink("Print", rc.PrintInvoice);
+            if (!isVoid) AddDashLink("Void", async () => await rc.VoidInvoice());
             // Unpaid rows drop the status pill and use the amber accent.
             var row = InvoiceRow(name, meta, amt, unpaid ? "" : status, unpaid ? "#B45309" : "#047857", bar);
             list.Children.Add(row);

@@ -123,6 +123,9 @@ public partial class MainWindow : Window
         _pop.IsOpen = true;
     }
 
+    // Sheets opened with ShowSheet close with the popup.
+    private void CloseSheet() => ClosePop();
+
     private void ClosePop()
     {
         ClearFloatLayer();
@@ -130,6 +133,7 @@ public partial class MainWindow : Window
         // go on.
         try { _updateCts?.Cancel(); } catch { }
         if (_pop is { } pp) { pp.IsLightDismissEnabled = true; pp.IsOpen = false; pp.Child = null; }
+        if (_glassPop != null) _glassPop.IsVisible = false;
         // Undoes everything Paint set, including going back to the lighter default scrim.
         if (_sheetOn && _overlay != null) { _sheetOn = false; _overlay.IsVisible = false; _overlay.Margin = new Thickness(0); _overlay.ClipToBounds = false; _overlay.Children.Clear(); _overlay.Background = new SolidColorBrush(Avalonia.Media.Color.Parse("#66000000")); }
         ClearDropGhost();
@@ -259,9 +263,9 @@ public partial class MainWindow : Window
             // Empty or blank text just closes the bar and saves nothing.
             if (string.IsNullOrEmpty(t)) { ClosePop(); return; }
             ClosePop();
-            await Vista.Json($"{Feed.ReminderSave}({Feed.U(t)})");
+            await _api.Call("reminder_add", new System.Collections.Generic.Dictionary<string, object?> { ["content"] = t });
             // Reloads after the save finishes so the new reminder shows.
-            Guard(() => Load());
+            Guard(RefreshChrome);
         }
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(4) };
         bar.Children.Add(box);
@@ -358,16 +362,6 @@ public partial class MainWindow : Window
     /// Walks back from the last day of the month, at most six steps.
     /// </summary>
     static int LastWeekday(int year, int month, DayOfWeek dow) { var d = new DateTime(year, month, DateTime.DaysInMonth(year, month)); while (d.DayOfWeek != dow) d = d.AddDays(-1); return d.Day; }
-
-    private async Task DoLogout()
-    {
-        await Vista.Json(Feed.Logout);
-        // The logout call finishes before the window state is dropped, and Boot rebuilds that
-        // state afterwards.
-        _cal = null; _calMaid = null; _pop = null; _overlay = null; _sheetOn = false; _clientSheet = false;
-        _updatePill = null; _softPill = null;
-        await Boot();
-    }
 
     private void FitFoot(Grid foot)
     {

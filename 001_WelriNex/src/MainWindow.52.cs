@@ -270,96 +270,6 @@ public partial class MainWindow : Window
         return d.ToString("MMM ", System.Globalization.CultureInfo.InvariantCulture) + d.Day + ", " + hour + ":" + d.ToString("mm") + (d.Hour >= 12 ? " PM" : " AM");
     }
 
-    private async Task RenderSysmonBoard()
-    {
-        var tabs = this.FindControl<StackPanel>("MonTabs")!;
-        // The board's host is the Grid kept in the Tag of whichever tab button has the "selected"
-        // class. With no tab selected, nothing is cleared or drawn.
-        var host = tabs.Children
-            .OfType<Button>()
-            .FirstOrDefault(b => b.Classes.Contains("selected"))
-            ?.Tag as Grid;
-        if (host == null) return;
-        // The throughput and memory series are cleared before the fetch, so a failed fetch also
-        // leaves them empty.
-        _sysmonM.Throughput.Clear();
-        _sysmonM.MemPct.Clear();
-        host.Children.Clear();
-        host.RowDefinitions.Clear();
-        JsonElement data;
-        try
-        {
-            data = (await Node.GetJsonAsync("/api/doctor/sysmon")).GetProperty("data");
-        }
-        catch (Exception ex)
-        {
-            // On failure the board holds a single Auto row with the error text.
-            host.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-            host.Children.Add(new TextBlock { Text = "System monitor failed: " + ex.Message, Foreground = Amber(), Margin = new Thickness(8, 6) });
-            return;
-        }
-
-        var scan = new TextBlock
-        {
-            Text = $"{JsonFields.S(data, "host")}   PHP {JsonFields.S(data, "php_version")}   {JsonFields.S(data, "platform")}   {DateTime.Now:yyyy-MM-dd HH:mm:ss}",
-            Foreground = Amber(), FontWeight = FontWeight.ExtraBold, FontSize = 11
-        };
-        var rowTeal = SiCard(scan);
-        rowTeal.BorderBrush = BrushOf("#87edf8");
-        rowTeal.Background = BrushOf("#ecfbfe");
-        AddRow(host, rowTeal);
-        AddRow(host, Spacer(6));
-
-        double PctOf(string key)
-        {
-            var o = data.TryGetProperty(key, out var v) ? v : default;
-            // Accepts either an object carrying "pct" or a plain number under the same key.
-            return o.ValueKind == JsonValueKind.Object ? JsonFields.D(o, "pct") : JsonFields.D(data, key);
-        }
-
-        // Three states: true, false, or null when "ok" is missing or not a boolean. Null gives the
-        // grey "—" styling.
-        bool? ok = data.TryGetProperty("ok", out var okv) && okv.ValueKind is JsonValueKind.True or JsonValueKind.False ? okv.ValueKind == JsonValueKind.True : null;
-        AddRow(host, SubStripForCard("Link reachability", 3, new[]
-        {
-            new KV("URL", JsonFields.S(data, "url")),
-            new KV("STATUS", data.TryGetProperty("status", out var st) && st.ValueKind == JsonValueKind.Number ? st.ToString() : "—"),
-            new KV("RESULT", ok == true ? "OK" : ok == false ? "ISSUE" : "—"),
-        }, ok == true ? "#f0fdf4" : ok == false ? "#fff1f2" : "#f8fafc",
-            ok == true ? "#22c55e" : ok == false ? "#ef4444" : "#64748b",
-            null, ok, _emojiLink));
-
-        var cpu = data.TryGetProperty("cpu_cores", out _) ? JsonFields.D(data, "cpu_cores") : 0;
-        // A value of 0 is treated as missing and the second key is tried, so a real 0% also falls
-        // through to it.
-        var mp = PctOf("mem"); if (mp == 0) mp = PctOf("mem_percent");
-        var dp = PctOf("disk") != 0 ? PctOf("disk") : PctOf("disk_usage");
-        AddRow(host, SubStripForCard("CPU, Memory & Disk", 4, new[]
-        {
-            new KV("CPU CORES", cpu > 0 ? cpu.ToString("0") : "—"),
-            new KV("MEMORY", $"{mp:0.0}% used"),
-            new KV("DISK", $"{dp:0.0}% used"),
-        }, null, null, _emojiResource, null, _emojiMetrics));
-
-        // Bytes to gigabytes at 1024³, rounded to one place. 1610612736 gives "1.5 GB", and
-        // 5368709120 gives "5 GB".
-        static string GB(double b) => Math.Round(b / 1024.0 / 1024.0 / 1024.0, 1) + " GB";
-        var memLines = new List<KV>();
-        if (data.TryGetProperty("mem_detail", out var md) && md.ValueKind == JsonValueKind.Object)
-            foreach (var p in md.EnumerateObject())
-                memLines.Add(new KV(p.Name.Replace('_', ' ').ToUpperInvariant(), GB(p.Value.GetDouble())));
-        AddRow(host, SubStackForCard("Memory", memLines, 0, null, _emojiMetrics));
-
-        var diskLines = new List<KV>();
-        if (data.TryGetProperty("disk", out var dd) && dd.ValueKind == JsonValueKind.Object)
-            foreach (var p in dd.EnumerateObject())
-                diskLines.Add(new KV(p.Name.ToUpperInvariant(), GB(p.Value.GetDouble())));
-        AddRow(host, SubStackForCard("Disk", diskLines, 0, null, _emojiResource));
-
-        if (data.TryGetProperty("server", out var srv) && srv.ValueKind == JsonValueKind.Object)
-            AddRow(host, SubStackForCard("This PHP process", srv.EnumerateObject().Select(p => new KV(p.Name.ToUpperInvariant(), p.Value.ToString())), 6, null, _emojiScreen));
-    }
-
     /// <summary>
     /// Rebuilds the info panel from scratch. Each card gets its own grid row in the order added.
     /// </summary>
@@ -530,6 +440,16 @@ public partial class MainWindow : Window
     /// Both requests must succeed before the window opens, and one toast reports a failure of
     /// either.
     /// </summary>
+    // The backup center's dark console look, the same greens as the backup progress window (53.cs).
+    private const bool IsDark = true;
+    private const string S_PANEL = "#111827";
+    private const string S_EDITOR = "#020617";
+    private const string S_SELECT = "#052e16";
+    private const string S_BORDER = "#166534";
+    private const string S_ACC = "#4ade80";
+    private const string S_LABEL = "#bbf7d0";
+    private static IBrush Amber() => BrushOf("#fde68a");
+
     private async Task OpenBackupRun(string mode)
     {
         JsonElement data, files;
@@ -589,7 +509,7 @@ public partial class MainWindow : Window
                 }
                 var rel0 = JsonFields.S(js0, "backup");
                 var name0 = JsonFields.S(js0, "name", Path.GetFileName(rel0));
-                var detail0 = (data2.TryGetProperty("file_count", out _) ? JsonFields.I(data2, "file_count").ToString() : JsonFields.S(data2, "file_count")) +
+                var detail0 = (data2.TryGetProperty("file_count", out var _) ? JsonFields.I(data2, "file_count").ToString() : JsonFields.S(data2, "file_count")) +
                               " tables · " + (data2.TryGetProperty("size", out var sz0) && sz0.ValueKind == JsonValueKind.String ? sz0.GetString() : JsonFields.S(data2, "size")) +
                               " · alias " + a0;
                 // Each argument goes through JsonSerializer.Serialize, so strings arrive as
@@ -770,10 +690,27 @@ public partial class MainWindow : Window
         }
         else
         {
-            box.Children.Add(new TextBlock { Text = "No exclusive archive found yet — run Backup first.", Foreground = Red(), Margin = new Thickness(0, 8) });
+            box.Children.Add(new TextBlock { Text = "No exclusive archive found yet — run Backup first.", Foreground = V(Red), Margin = new Thickness(0, 8) });
         }
 
         win.Content = new ScrollViewer { Content = box, Padding = new Thickness(16) };
         win.ShowDialog(this);
+    }
+
+    // The SMS detail and backup-center routes, through MvApi. The SMS detail is the smsmon action's
+    // detail (168.cs), whose message sits under "row"; the backup routes (run data, file list, source,
+    // incremental, library delete/rename) have no action with their replies and stay on the host.
+    private static class Node
+    {
+        const string SmsInbox = "/admin-api/sms-inbox/";
+
+        public static async Task<JsonElement> GetJsonAsync(string path)
+        {
+            if (!path.StartsWith(SmsInbox)) return await MvApi.Current.GetApp(path);
+            var r = await MvApi.Current.CallSlow("smsmon", new() { ["op"] = "detail", ["id"] = path[SmsInbox.Length..] });
+            return r.TryGetProperty("row", out var row) ? row : r;
+        }
+
+        public static async Task<string> GetStringAsync(string path) => (await MvApi.Current.GetApp(path)).GetRawText();
     }
 }

@@ -99,6 +99,16 @@ public partial class MainWindow : Window
         return win;
     }
 
+    // Stops the export: the poll loop ends on the token bump, and backup_stop's reply paints the final state.
+    private void StopBackup()
+    {
+        _bakToken++;
+        _ = Guard(async () => PaintBackup(await _api.Call("backup_stop", null)));
+    }
+
+    // A note on the footer's one status chip.
+    private void Status(string text) => Foot("status", text);
+
     private void PaintBackup(System.Text.Json.JsonElement s)
     {
         // Updates that arrive before the window's controls exist are ignored.
@@ -323,6 +333,8 @@ public partial class MainWindow : Window
         }
         return panel;
     }
+
+    private static Control Facts(string title, params (string, string)[] rows) => Facts(title, (IEnumerable<(string, string)>)rows);
 
     private Button MiniBtn(string label, string bg, string border, IBrush fg, Func<Task> work)
     {

@@ -419,12 +419,12 @@ public partial class MainWindow
             if (statusPick.SelectedItem is string picked)
             {
                 _bookStatus = picked;
-                await LoadScreen("bookings");
+                await ShowScreen("bookings");
             }
         };
         Control tools = ToolRow(
             statusPick,
-            DeskGhost("Refresh", () => LoadScreen("bookings")),
+            DeskGhost("Refresh", () => ShowScreen("bookings")),
             DeskBtn("Approve selected", "#6D28D9", async () =>
             {
                 if (_deskSel.Count == 0)
@@ -442,7 +442,7 @@ public partial class MainWindow
                     done += await BookingDecision(one, true, "", "") ? 1 : 0;
                 }
                 // Reloads once, after all the decisions, not once per request.
-                await LoadScreen("bookings");
+                await ShowScreen("bookings");
                 Toast(done + " booking request noted and emailed");
             }));
 
@@ -458,6 +458,18 @@ public partial class MainWindow
 
     // ---- simple office desks: checklists --------------------------------
 
+    // The office-call posts ({fn, ...}): a new checklist is checklist_save op new; other functions keep
+    // the route. ack, when given, is toasted once the call succeeds.
+    private async Task<JsonElement> SendPost(string route, object body, string? ack = null)
+    {
+        var keys = MvApi.Keys(body);
+        var r = $"{keys.GetValueOrDefault("fn")}" == "tracer.new_list"
+            ? await _api.Call("checklist_save", new(keys) { ["op"] = "new" })
+            : await _api.PostApp(route, keys);
+        if (ack != null) Toast(ack);
+        return r;
+    }
+
     private Control CheckButtons(JsonElement data)
     {
         Button blank = DeskBtn("New blank", "#6D28D9", async () =>
@@ -470,7 +482,7 @@ public partial class MainWindow
                 return;
             }
             await SendPost("/api/office-call", new { fn = "tracer.new_list", kind = "checklist", @base = "" }, ack: "Blank checklist saved");
-            await LoadScreen("checklists");
+            await ShowScreen("checklists");
         });
         // Users who are not owner or admin never see this button.
         blank.IsVisible = OfficeAdmin();
@@ -499,5 +511,24 @@ public partial class MainWindow
                 // Trim is used only to test for emptiness. Any non-blank text is shown as built.
                 Toast(text.Trim().Length > 0 ? text : "The checklist item library is empty");
             }));
+    }
+
+    // booking_decide for one request; false (with the reason in a toast) when the server refused it.
+    private async Task<bool> BookingDecision(int id, bool approve, string amount, string reason)
+    {
+        var args = new Dictionary<string, object?> { ["id"] = id, ["op"] = approve ? "approve" : "decline", ["reason"] = reason ?? "" };
+        if (!string.IsNullOrWhiteSpace(amount)) args["amount"] = amount.Trim();
+        try { await _api.Call("booking_decide", args); return true; }
+        catch (Exception ex) { Toast(ex.Message, true); return false; }
+    }
+
+    // The request's day on the appointments screen.
+    private Task ScheduleOffice(string day) => OpenScreen("appointments", null, day);
+
+    // The map half of the address's place thumb.
+    private async Task LoadOfficeMapAsync(string address, Image image)
+    {
+        var (_, map) = await LoadPlaceThumb(address);
+        image.Source = map;
     }
 }

@@ -30,7 +30,7 @@ public partial class MainWindow : Window
             inner.Children.Add(new TextBlock { Text = JsonFields.S(r, "status"), FontSize = 12, Foreground = BrushOf("#6D28D9") });
             card.Child = inner;
             if (JsonFields.S(data, "screen") == "checklists" && OfficeAdmin())
-                ((StackPanel)card.Child).Children.Add(ToolRow(DeskGhost("Edit", async () => OpenChecklistEdit(jid, name)), DeskGhost("Duplicate", async () => { try { await ChecklistSaveOp(id: -1, name: name + " (copy)", status: "Active"); RunDesk("checklists", "Choose checklist"); } catch (Exception ex) { Alert(ex.Message); } })));
+                ((StackPanel)card.Child).Children.Add(ToolRow(DeskGhost("Edit", async () => OpenChecklistEdit(jid, name)), DeskGhost("Duplicate", async () => { try { await ChecklistSaveOp(id: -1, name: name + " (copy)", status: "Active"); await ShowScreen("checklists"); } catch (Exception ex) { Toast(ex.Message, true); } })));
             grid.Children.Add(card);
         }
         return DeskShell(title, sub, tools, new ScrollViewer { Content = grid });
@@ -39,7 +39,7 @@ public partial class MainWindow : Window
     private void OpenChecklistEdit(int id, string name)
     {
         var box = new TextBox { Text = name, Watermark = "Checklist name" };
-        var save = DeskBtn("Save", "#059669", async () => { if (await ChecklistSaveOp(id, box.Text ?? "", "Active")) { Desk.Close(); RunDesk("checklists", "Choose checklist"); } else Toast("save failed"); });
+        var save = DeskBtn("Save", "#059669", async () => { if (await ChecklistSaveOp(id, box.Text ?? "", "Active")) { ClosePop(); await ShowScreen("checklists"); } else Toast("save failed"); });
         ShowCard("Edit checklist", new StackPanel { Spacing = 8, Children = { box, save } }, 480, false);
     }
 
@@ -118,7 +118,7 @@ public partial class MainWindow : Window
             progPct.Text = "100%"; progFill.Width = progBack.Bounds.Width;
             var res = r!.Value.GetProperty("results");
             _crRows.Clear();
-            foreach (var x in All(res, "results")) _crRows.Add(x.Clone());
+            foreach (var x in JsonFields.List(res, "results")) _crRows.Add(x.Clone());
             _crHasMore = res.TryGetProperty("has_more", out var hm) && hm.ValueKind == JsonValueKind.True;
             _crNextOffset = _crRows.Count;
             RenderCompetitionRows(body, res);
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
             go.IsEnabled = true; go.Content = "Research";
         });
         var copy = DeskGhost("Print / save PDF sheet", async () => PrintHtml(CompetitionHtml(data, await CurrentCompetitionTable())));
-        limit.SelectionChanged += async (_, _) => { if (_crRows.Count > 0) { _crLimit = CrVal(limit, 20); go.IsEnabled = false; var p = BuildCrParams($"{researchQuery} {_crArea}"); p["offset"] = "0"; try { var r = (await Task.Run(() => Api.Get("competition.php", p)))!.Value; var res = r.GetProperty("results"); _crRows.Clear(); foreach (var x in All(res, "results")) _crRows.Add(x.Clone()); _crHasMore = res.TryGetProperty("has_more", out var hm2) && hm2.ValueKind == JsonValueKind.True; _crNextOffset = _crRows.Count; RenderCompetitionRows(body, res); if (_crHasMore) AddCrMore(body); } finally { go.IsEnabled = true; } } };
+        limit.SelectionChanged += async (_, _) => { if (_crRows.Count > 0) { _crLimit = CrVal(limit, 20); go.IsEnabled = false; var p = BuildCrParams($"{researchQuery} {_crArea}"); p["offset"] = "0"; try { var r = (await Task.Run(() => Api.Get("competition.php", p)))!.Value; var res = r.GetProperty("results"); _crRows.Clear(); foreach (var x in JsonFields.List(res, "results")) _crRows.Add(x.Clone()); _crHasMore = res.TryGetProperty("has_more", out var hm2) && hm2.ValueKind == JsonValueKind.True; _crNextOffset = _crRows.Count; RenderCompetitionRows(body, res); if (_crHasMore) AddCrMore(body); } finally { go.IsEnabled = true; } } };
         var tools = new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal }; Control withLabel(string s, Control c, string tip = "") => HelpLabel(s, c, tip + " Accepted: 92602, or a ZIP plus city/state such as 92602 Irvine CA.");
         tools.Margin = new Thickness(0, 0, 0, 8);
         tools.Children.Add(withLabel("ZIP / city", zip));
@@ -159,6 +159,19 @@ public partial class MainWindow : Window
         { var token = ++_crToken; Guard(async () => await Task.Yield()); }
         return DeskShell("Competition Research", "", null, layout);
     }
+
+    // checklist_save: id -1 makes a new checklist, any other id renames that one.
+    private async Task<bool> ChecklistSaveOp(int id, string name, string status)
+    {
+        var args = new Dictionary<string, object?> { ["op"] = id < 0 ? "new" : "rename", ["name"] = name, ["status"] = status };
+        if (id >= 0) args["id"] = id;
+        await _api.Call("checklist_save", args);
+        return true;
+    }
+
+    // Whether the last research page said more rows follow, and the offset the next page starts at.
+    private bool _crHasMore;
+    private int _crNextOffset;
 
     private static ComboBox CrPick(int[] values, int selected, string suffix)
     {
@@ -218,6 +231,9 @@ public partial class MainWindow : Window
     }
 
     // ---- estimates: email / print ----
+    // One value of the desk data as text for a printed HTML page (escaped).
+    private static string Cell(JsonElement data, string key) => System.Net.WebUtility.HtmlEncode(JsonFields.S(data, key));
+
     private Control EstimateTools(JsonElement data)
     {
         return ToolRow(

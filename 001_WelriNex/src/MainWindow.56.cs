@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using MaidMobile;
 using System;
 using System.Text.Json;
 
@@ -60,6 +59,15 @@ public partial class MainWindow
         {
             Group(text, old, c, null);
         }
+        // One group: its heading over its rows, placed on the page and listed for the search.
+        void Group(string keys, string heading, Control[] rows, Action phoneOnly)
+        {
+            var box = new StackPanel { Spacing = 2, Margin = new Avalonia.Thickness(0, 0, 0, 12) };
+            box.Children.Add(new TextBlock { Text = heading, FontSize = 15, FontWeight = FontWeight.Black, Foreground = BrushOf("#111827"), Margin = new Avalonia.Thickness(0, 0, 0, 4) });
+            foreach (var c in rows) box.Children.Add(c);
+            groups.Add((keys + " " + heading, box, null, phoneOnly));
+            page.Children.Add(box);
+        }
         // The first string holds only search keywords. The second is the group heading.
         T("company branding logo payments accepted status colors provider " +
           "cancellation policy estimate templates", "Company & Branding", new[]
@@ -79,7 +87,7 @@ public partial class MainWindow
             PlainRow("Cancellation policy", "Short and full text on invoices and the booking form.", "Edit",
                 () => CancelPolicy()),
             PlainRow("Estimate messages", "Default estimate templates.", "Edit",
-                () => Goto(Screen.Estimates))
+                () => _ = Guard(() => OpenSettingsPage("estimate_templates")))
         });
         T("website offer gallery rebuild reviews", "Website", new[]
         {
@@ -202,6 +210,21 @@ public partial class MainWindow
             new ScrollViewer { Content = head });
     }
 
+    /// One settings entry: its title and a short line on the left, its button on the right.
+    private Control PlainRow(string title, string sub, string button, Action open)
+    {
+        var text = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
+        text.Children.Add(new TextBlock { Text = title, FontWeight = FontWeight.Bold, FontSize = 13, TextWrapping = TextWrapping.Wrap });
+        text.Children.Add(new TextBlock { Text = sub, FontSize = 11, Foreground = BrushOf("#64748B"), TextWrapping = TextWrapping.Wrap });
+        var go = DeskGhost(button, () => { open(); return Task.CompletedTask; });
+        go.VerticalAlignment = VerticalAlignment.Center;
+        var row = new DockPanel { Margin = new Avalonia.Thickness(0, 0, 0, 6) };
+        DockPanel.SetDock(go, Dock.Right);
+        row.Children.Add(go);
+        row.Children.Add(text);
+        return row;
+    }
+
     /// Website offer and link, saved together.
     private Control WebsiteDesk(JsonElement r)
     {
@@ -224,7 +247,7 @@ public partial class MainWindow
                 JsonFields.B(j, "ok"));
             // The screen is re-rendered only after a successful save, so a failed save leaves the
             // typed values in place.
-            if (JsonFields.B(j, "ok")) await RenderWebsiteDesk();
+            if (JsonFields.B(j, "ok")) await ShowScreen("website");
         });
         // Same rule as the company page: only office admins get Save.
         save.IsVisible = OfficeAdmin();
@@ -255,7 +278,7 @@ public partial class MainWindow
                 ? (JsonFields.B(re, "running") ? "Gateway is on and contactable."
                     : "The gateway is not running.")
                 : JsonFields.S(re, "notice", "Could not check the gateway.");
-            await RenderSmsDesk();
+            await ShowScreen("sms");
         }));
         var rows = new StackPanel { Spacing = 6 };
         foreach (var m in DeskRecs(r))
@@ -544,6 +567,96 @@ public partial class MainWindow
         return DeskShell("Weekly Budget", "Collected payments in, approved payroll out.", null,
             new ScrollViewer { Content = body });
     }
+
+    // The settings rows' targets, mapped onto this app's settings pages and screens — the same ones
+    // BuildSettingsDesk's cards (79.cs) open.
+    private enum Mode { Website, Bookings, Lost, Checklists, Reviews, Email, Dispatch, WorkOrders, Employees }
+
+    private void Desk(Mode mode) => _ = Guard(() => mode switch
+    {
+        Mode.Lost => OpenSettingsPage("portal"),
+        Mode.Website => OpenScreen("website"),
+        Mode.Bookings => OpenScreen("bookings"),
+        Mode.Checklists => OpenScreen("checklists"),
+        Mode.Reviews => OpenScreen("reviews"),
+        Mode.Email => OpenScreen("mail"),
+        Mode.Dispatch => OpenScreen("dispatch"),
+        Mode.WorkOrders => OpenScreen("workorders"),
+        _ => OpenScreen("staff"),
+    });
+
+    private void RunDeskHub(string hub) => _ = Guard(() => OpenSettingsPage(hub switch
+    {
+        "look" => "provider_colors",
+        "hub:pay" => "stripe",
+        "portals" => "portal",
+        "comms" => "comms",
+        "hub:templates" => "email_templates",
+        "hub:sms" => "sms_templates",
+        "marketing-manage" => "review_links",
+        "marketing-send" => "review_request",
+        "marketing-sources" => "referrals",
+        _ => hub,
+    }));
+
+    private void Open(string page) => _ = Guard(() => page switch
+    {
+        "backup-restore" => OpenBackupDesk(),
+        "owner-setup" => OpenSettingsPage("docs"),
+        "ui-settings" => OpenSettingsPage("status_colors"),
+        "service-templates" => OpenSettingsPage("service_types"),
+        _ => OpenSettingsPage(page),
+    });
+
+    private void ColorTick(string key, string title, string blurb) =>
+        _ = Guard(() => OpenSettingsPage(key switch { "co_payments" => "pay_methods", "cal_status" => "status_colors", _ => key }));
+
+    private void EditCompany() => _ = Guard(() => OpenSettingsPage("company"));
+    private void CancelPolicy() => _ = Guard(() => OpenSettingsPage("cancel_policy"));
+    private void EditWebsite() => _ = Guard(() => OpenSettingsPage("website"));
+    private void OpenBankDesk() => _ = Guard(() => OpenScreen("books"));
+    private void OpenCommercialRates() => _ = Guard(() => OpenSettingsPage("commercial_rates"));
+    private void EditDurationTable() => _ = Guard(() => OpenSettingsPage("job_duration"));
+    private void EditBookingEmail(bool confirmed) =>
+        _ = Guard(() => OpenSettingsPage("email_templates", confirmed ? "booking-confirmed" : "booking-thank-you"));
+
+    // The "Print" and "Save as PDF" button colours of the payroll report.
+    private const string Blue = "#2563EB";
+    private const string Green = "#059669";
+
+    // A labelled box filled from the desk record of the same name (its note holds the value).
+    private TextBox Tb(JsonElement r, string label)
+    {
+        var rec = DeskRecs(r).FirstOrDefault(x => JsonFields.S(x, "name") == label);
+        return new TextBox { Text = rec.ValueKind == JsonValueKind.Object ? JsonFields.S(rec, "note") : "", Watermark = label };
+    }
+
+    private void ToastMessage(string text, bool ok) => Toast(text, !ok);
+
+    // The server's explanation of a desk, in a card: its title, body and details.
+    private void ShowExplain(string caption, string title, string body, string details)
+    {
+        var view = new StackPanel { Spacing = 8 };
+        view.Children.Add(new TextBlock { Text = title, FontSize = 15, FontWeight = FontWeight.Bold, TextWrapping = TextWrapping.Wrap });
+        if (body.Length > 0) view.Children.Add(new TextBlock { Text = body, FontSize = 13, TextWrapping = TextWrapping.Wrap });
+        if (details.Length > 0) view.Children.Add(new TextBlock { Text = details, FontSize = 12, Foreground = BrushOf("#475569"), TextWrapping = TextWrapping.Wrap });
+        ShowCard(caption, view, 520);
+    }
+
+    // Writes a server PDF under %TEMP%\WelriNexPdf, as OpenServerPdf does, and returns its path.
+    private static string SavePdf(byte[] data, string name)
+    {
+        string file = string.IsNullOrWhiteSpace(name) ? "form.pdf" : name;
+        var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "WelriNexPdf");
+        System.IO.Directory.CreateDirectory(dir);
+        var path = System.IO.Path.Combine(dir, System.Text.RegularExpressions.Regex.Replace(file, "[^A-Za-z0-9._-]", "_"));
+        System.IO.File.WriteAllBytes(path, data);
+        return path;
+    }
+
+    // A file:// address as a plain local path; anything else is returned as it is.
+    private static string LocalFromUrl(string path) =>
+        Uri.TryCreate(path, UriKind.Absolute, out var u) && u.IsFile ? u.LocalPath : path;
 
     private static TextBlock InCell(string text, int col)
     {

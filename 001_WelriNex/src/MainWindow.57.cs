@@ -63,26 +63,6 @@ public partial class MainWindow : Window
         _host.Children.Add(DeskShell("Dispatch", Pretty(day), tools, new ScrollViewer { Content = list }));
     }
 
-    private async Task RenderSysmonLive()
-    {
-        if (_host == null) return;
-        // Ownership is claimed and live status is checked only on the first render. Later
-        // refreshes skip both steps.
-        if (!_boardOwned)
-        {
-            // _mine is set only when the server accepts the claim, and is null otherwise.
-            _mine = (await Api.Act("board.matters.on", JsonOf(("page", "sysmon.live"), ("owner", _client), ("scope", "private")))) ? "sysmon.live" : null;
-            var block = LiveStatus.Blocked(await LiveStatus.FetchAll(App.ApiBase));
-            if (block != null)
-            { _host.Children.Clear(); _host.Children.Add(ReportView(block)); return; }
-        }
-        _boardOwned = true;
-        // A tab of -1 means the report is popped out. The page key is passed only in that case.
-        var popped = _reportTab == -1;
-        _host.Children.Clear();
-        _host.Children.Add(ReportView(Document.SystemMonitorLive(), FmtTime(DateTime.Now), _reportTab, popped ? -1 : _reportTab, popped ? "sysmon.live" : ""));
-    }
-
     /// <summary>
     /// The Monday that starts the week <paramref name="shift"/> whole weeks away
     /// from today.
@@ -138,7 +118,7 @@ public partial class MainWindow : Window
     private async Task OpenRecurDesk()
     {
         Work.SeriesPurpose = "";
-        await RunRecurClients();
+        await RecurringJobs();
     }
 
     /// <summary>
@@ -253,14 +233,15 @@ public partial class MainWindow : Window
     {
         if (_host == null) return;
         // The client id comes from the response, not from the argument.
-        _recurClientId = JsonFields.S(data, "client_id");
         var name = JsonFields.S(data, "name"); if (name.Length == 0) name = "This client";
+        // The schedule's picks, boxes, note and bulk actions live on its closure.
+        var rs = new RecurScheduleState { OwnerWindow = this, clientId = JsonFields.S(data, "client_id"), name = name };
         var fl = FreqLabel(JsonFields.S(data, "frequency")); if (fl == "Select frequency") fl = "Recurring";
         var items = JsonFields.List(data, "items");
         // Selection state starts empty on every paint, so picks from a previous client never carry
         // over.
-        _recurPicked = new HashSet<string>();
-        _recurBoxes = new List<CheckBox>();
+        rs.picked = new HashSet<string>();
+        rs.boxes = new List<CheckBox>();
         var p = new StackPanel { Spacing = 12, Margin = new Thickness(4, 2, 4, 18) };
 
         var back = ReportLink("‹  Recurring clients", "#6D28D9");
@@ -277,19 +258,20 @@ public partial class MainWindow : Window
         // Select-all sets only the boxes that differ. Each box's own handler then updates
         // _recurPicked, so the set stays in step with the boxes. Unchecking one box leaves "Select
         // all" checked.
-        all.IsCheckedChanged += (_, _) => { foreach (var b in _recurBoxes) if (b.IsChecked != all.IsChecked) b.IsChecked = all.IsChecked; };
+        rs.all = all;
+        all.IsCheckedChanged += (_, _) => { foreach (var b in rs.boxes) if (b.IsChecked != all.IsChecked) b.IsChecked = all.IsChecked; };
         p.Children.Add(all);
         // The note is created hidden and is placed below the action buttons.
-        _recurNote = new TextBlock { Foreground = BrushOf("#9F1239"), TextWrapping = TextWrapping.Wrap, IsVisible = false };
+        rs.note = new TextBlock { Foreground = BrushOf("#9F1239"), TextWrapping = TextWrapping.Wrap, IsVisible = false };
 
-        _recurTools = new WrapPanel { Orientation = Orientation.Horizontal };
-        MakeActionButton("Cancel selected", "#DC2626", "#FFFFFF", CancelVisitsAsync);
-        MakeActionButton("Edit selected", "#7C3AED", "#FFFFFF", EditVisitsAsync);
+        rs.tools = new WrapPanel { Orientation = Orientation.Horizontal };
+        rs.MakeActionButton("Cancel selected", "#DC2626", "#FFFFFF", rs.CancelVisitsAsync);
+        rs.MakeActionButton("Edit selected", "#7C3AED", "#FFFFFF", rs.EditVisitsAsync);
         // Delete is offered only to office admins. Cancel and Edit are always shown.
         if (OfficeAdmin())
-            MakeActionButton("Delete selected", "#FFFFFF", "#BE123C", DeleteVisitsAsync);
-        p.Children.Add(_recurTools);
-        p.Children.Add(_recurNote);
+            rs.MakeActionButton("Delete selected", "#FFFFFF", "#BE123C", rs.DeleteVisitsAsync);
+        p.Children.Add(rs.tools);
+        p.Children.Add(rs.note);
 
         if (items.Count == 0)
             p.Children.Add(new TextBlock { Text = "No upcoming visits for this client.", FontSize = 14, Foreground = BrushOf("#6B7280") });
@@ -317,10 +299,35 @@ public partial class MainWindow : Window
             box.Foreground = BrushOf("#111827");
             // Because picks are a set, two visits with the same id count once, and unchecking
             // either one removes that id.
-            box.IsCheckedChanged += (_, _) => { if (box.IsChecked == true) _recurPicked.Add(rid); else _recurPicked.Remove(rid); };
-            _recurBoxes.Add(box);
+            box.IsCheckedChanged += (_, _) => { if (box.IsChecked == true) rs.picked.Add(rid); else rs.picked.Remove(rid); };
+            rs.boxes.Add(box);
             p.Children.Add(new Border { Background = Brushes.White, BorderBrush = BrushOf("#E5E7EB"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(10, 8), Child = box });
         }
         ShowRecurPage(p);
+    }
+
+    // The id last opened on the recurring desk, as it was passed in.
+    private string _recurLastId;
+    // The report rows and the report the desk's back link returns to; no target means the catalogue.
+    private List<JsonElement> _office;
+    private string _officeTarget;
+
+    // The recurring desk's shared state: what the series was opened for (a fresh desk clears it)
+    // and the client id as the server expects it (no surrounding spaces).
+    private static class Work
+    {
+        public static string SeriesPurpose = "";
+
+        public static string NormalizeId(string id) => (id ?? "").Trim();
+    }
+
+    private Task RunOfficeReport(string slug) => OpenWebReport(slug ?? "");
+
+    // The desk's pages replace the main area and scroll inside it.
+    private void ShowRecurPage(Control page)
+    {
+        if (_host == null) return;
+        _host.Children.Clear();
+        _host.Children.Add(new ScrollViewer { Content = page });
     }
 }

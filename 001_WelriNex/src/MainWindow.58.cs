@@ -59,7 +59,7 @@ public partial class MainWindow
         sitesBorder.Margin = new Thickness(0, 0, 0, 12);
 
         var send = RevBtn("Send selected", "#6D28D9", "#FFFFFF", "#6D28D9");
-        send.Click += async (_, _) => await SendReviewBatch();
+        send.Click += async (_, _) => await StartReviewPicker();
         // stable placeholders (mutated in place; never recreated)
         _revReadyN = new TextBlock { FontSize = 14, FontWeight = FontWeight.Bold, Foreground = Brushes.White, Opacity = 0.8 };
         _revAll = new CheckBox { Content = new TextBlock { Text = "Select all", FontSize = 11, FontWeight = FontWeight.Bold, Foreground = Brushes.White }, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center };

@@ -188,7 +188,7 @@ public partial class MainWindow : Window
             };
             ToolTip.SetTip(hide,
                 "Never send this person a review request. Their customer record stays — they are only hidden from this list.");
-            hide.Click += async (_, _) => await HideOne(id);
+            hide.Click += new ReadyRow { cid = id, Owner = this }.OnHideClick;
             var one = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
@@ -253,7 +253,7 @@ public partial class MainWindow : Window
                 line.Inlines!.Add(new Run("  " + em) { Foreground = BrushOf("#64748B") });
             var back = RevMini("Unhide");
             ToolTip.SetTip(back, "Show this person in Ready to request again");
-            back.Click += async (_, _) => await UnhideOne(cid);
+            back.Click += new HiddenRow { cid = cid, Owner = this }.OnUnhideClick;
             var row = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("*,Auto"),
@@ -308,7 +308,7 @@ public partial class MainWindow : Window
             var cid2 = JsonFields.S(r, "client_id");
             // Request id and client id are sent as one key, for example request 12 of client "c7"
             // gives "12:c7".
-            back.Click += async (_, _) => await ReopenRequest($"{rid}:{cid2}");
+            back.Click += new ReviewActions { rid = rid, cid = cid2, Owner = this }.ConfirmMoveBack;
             var one = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"),
@@ -336,10 +336,10 @@ public partial class MainWindow : Window
     {
         var ids = _revPicks.Where(p => p.Cb.IsChecked == true).Select(p => p.Id).ToList();
         // People are checked before sites, so with neither ticked only the people notice appears.
-        if (ids.Count == 0) { CustomerPage.Notice("Tick at least one page to request"); return; }
+        if (ids.Count == 0) { Toast("Tick at least one page to request"); return; }
         var sites = _revSitePicks.Where(s => s.Cb.IsChecked == true).Select(s => s.Id).ToList();
-        if (sites.Count == 0) { CustomerPage.Notice("Choose at least one review page"); return; }
-        await MailHandoff(sites, null);
+        if (sites.Count == 0) { Toast("Choose at least one review page"); return; }
+        StartReviewQueue(ids, sites, null, false);
     }
 
     /// <summary>Start the review run at the first person in the queue.</summary>
@@ -354,49 +354,5 @@ public partial class MainWindow : Window
         // The queue is saved before the first person is opened.
         RevQueueSave(_revQ);
         Guard(OpenCurrentReview);
-    }
-
-    /// <summary>Open (or re-open) the compose bar for the person now at the
-    /// head of the queue.</summary>
-    async Task OpenCurrentReview()
-    {
-        if (_revQ == null || _revQ.I >= _revQ.Ids.Count) return;
-        var id = _revQ.Ids[_revQ.I];
-        // Holds the queue as it was at the call, because _revQ can be replaced while the fetch
-        // below is awaited.
-        var subs = _revQ;
-        JsonElement r;
-        try { r = await Api.Get($"/api/clients/{id}/review-request"); }
-        catch (Exception e)
-        {
-            // On a failed load the queue index is left as it is, so this same person can be opened
-            // again.
-            CustomerPage.Notice("Could not load this person: " + e.Message);
-            return;
-        }
-        // The compose bar and status are updated on the UI thread, since the code after the await
-        // may resume on another thread.
-        await Dispatcher.UIThread.InvokeAsync(() =>
-        {
-            var totalN = subs.Ids.Count;
-            // Shown 1-based: I = 2 in a queue of 5 reads "3 of 5". A queue of one reads "this
-            // one".
-            var n = subs.I + 1;
-            // Name who this goes to and how far along the queue is.
-            if (_revQ == subs) RevQueueHeadWanted = id;
-            var who = JsonFields.S(r, "name").Trim();
-            var where = totalN <= 1 ? "this one" : $"{n} of {totalN}";
-            var of = $" — {where}" + (who.Length > 0 ? $" ({who})" : "") + "  ";
-            var picks = new HashSet<int>();
-            // The ticked sites come from this person's server response, not from the site chips on
-            // screen.
-            foreach (var s in JsonFields.List(r, "sources"))
-                if (JsonFields.B(s, "selected")) picks.Add(JsonFields.I(s, "id"));
-            // In single mode no pending text is passed and no queue status line is shown.
-            RevMailCompose(id, JsonFields.S(r, "template_id"), picks,
-                           subs.Single ? null : "Mail pending…",
-                           subsequent: true);
-            if (!subs.Single) RevMailStatus(of + "Mail pending…", revQueue: true);
-        });
     }
 }

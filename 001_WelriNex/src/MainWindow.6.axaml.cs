@@ -59,14 +59,14 @@ public partial class MainWindow : Window
         state.files = new List<Dictionary<string, object>>();
         state.fileLine = new TextBlock { FontSize = 12, Foreground = BrushOf("#5B21B6"), TextWrapping = Avalonia.Media.TextWrapping.Wrap };
         var attach = new Button { Content = new TextBlock { Text = "Attach", Foreground = BrushOf("#111827"), FontWeight = Avalonia.Media.FontWeight.Bold }, Background = Avalonia.Media.Brushes.White, BorderBrush = BrushOf("#111827"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(8), Padding = new Thickness(10, 5) };
-        attach.Click += state.OnSendDraftClicked;
+        attach.Click += state.OnAttachFileClick;
         state.savedSig = "";
 
         state.send = new Button { Classes = { "solid" }, Content = "Send" };
         var saveDraftBtn = new Button { Content = new TextBlock { Text = "Save draft", Foreground = BrushOf("#111827"), FontWeight = Avalonia.Media.FontWeight.Bold }, Background = Avalonia.Media.Brushes.White, BorderBrush = BrushOf("#111827"), BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(8), Padding = new Thickness(12, 7) };
         state.sendState = new TextBlock { FontSize = 12, Foreground = BrushOf("#475569"), VerticalAlignment = VerticalAlignment.Center };
-        state.send.Click += state.OnAttachClicked;
-        saveDraftBtn.Click += state.OnDiscardClicked;
+        state.send.Click += state.OnSendClick;
+        saveDraftBtn.Click += state.OnSaveClick;
         var sigAdd = new Button { Content = new TextBlock { Text = "Signature", Foreground = BrushOf("#5B21B6"), FontWeight = Avalonia.Media.FontWeight.Bold }, Background = BrushOf("#F5F3FF"), BorderBrush = BrushOf("#C4B5FD"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(16), Padding = new Thickness(12, 6) };
         sigAdd.Click += state.OnSendButtonClick;
         var sigEdit = new Button { Content = new TextBlock { Text = "Edit signature", Foreground = BrushOf("#111827"), FontWeight = Avalonia.Media.FontWeight.Bold }, Background = Avalonia.Media.Brushes.White, BorderBrush = BrushOf("#CBD5E1"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(16), Padding = new Thickness(12, 6) };
@@ -134,4 +134,16 @@ public partial class MainWindow : Window
     }
 
     public Grid SheetLayer => _sheets;
+
+    private sealed partial class ComposeState
+    {
+        // Fills the template picker and adds the saved signature to a new message.
+        internal async Task StartBodyWorkAsync()
+        {
+            await LoadTemplatesAsync();
+            await ApplySignatureAsync();
+        }
+
+        internal async void OnAttachFileClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => await Owner.Guard(AttachFileAsync);
+    }
 }

@@ -16,6 +16,50 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    // The desk's command-line calls ("--json project <command> --key value ..."), onto the desktop_api
+    // actions that do those jobs: packets and packet-* to packet, desk-* to helpdesk, with the options
+    // as keys. A file named on the line is read (upload) or written (download) here; a refusal comes
+    // back as ok = false with the server's text, as the tool's did.
+    private async Task<(bool ok, string msg, System.Text.Json.JsonElement? data)> RunJsonAsync(string? stdin, params string[] args)
+    {
+        string command = args[2];
+        var keys = new Dictionary<string, object?>();
+        var slots = new List<string>();
+        string? file = null;
+        for (int i = 3; i < args.Length; i++)
+        {
+            if (!args[i].StartsWith("--")) { file = args[i]; continue; }
+            string key = args[i][2..], value = i + 1 < args.Length ? args[++i] : "";
+            if (key == "slot") slots.Add(value);
+            keys[key] = value;
+        }
+        if (command == "packet-send") keys["slots"] = slots;
+        if (command == "packet-upload" && file != null)
+        {
+            keys["filename"] = Path.GetFileName(file);
+            keys["data_base64"] = Convert.ToBase64String(await File.ReadAllBytesAsync(file));
+        }
+        var (action, op) = command switch
+        {
+            "packets" => ("packet", "list"),
+            "desk-search" => ("helpdesk", "search"),
+            "desk-resolve" => ("helpdesk", "article"),
+            "desk-chat" => ("helpdesk", "chat"),
+            "desk-ticket" => ("helpdesk", "create_ticket"),
+            "desk-tickets" => ("helpdesk", "my_tickets"),
+            _ => ("packet", command["packet-".Length..])
+        };
+        keys["op"] = op;
+        try
+        {
+            var data = await _api.Call(action, keys);
+            if (command == "packet-download" && file != null)
+                await File.WriteAllBytesAsync(file, Convert.FromBase64String(JsonFields.S(data, "pdf_base64")));
+            return (true, "", data);
+        }
+        catch (MvAuthException ex) { return (false, ex.Message, default); }
+    }
+
     // Packets light mini page: edit, upload (pdf or image), send.
     private void PaintPackets(System.Text.Json.JsonElement data)
     {
@@ -55,17 +99,6 @@ public partial class MainWindow : Window
         // Clearing first keeps only one screen in the host.
         _host.Children.Clear();
         _host.Children.Add(DeskShell("Marketing", $"{slots.Count} packets", topbar, new ScrollViewer { Content = grid }));
-    }
-
-    private async Task ReloadPackets()
-    {
-        try
-        {
-            // On failure or a missing reply the grid already shown stays.
-            var (ok, _, data) = await RunJsonAsync(null, "--json", "project", "packets");
-            if (ok && data.HasValue) PaintPackets(data.Value);
-        }
-        catch { }
     }
 
     private void OpenPacketEditor(System.Text.Json.JsonElement slot)
@@ -108,7 +141,7 @@ public partial class MainWindow : Window
         {
             // Uses the title box as it is now, even unsaved. The slot key is used only when Text
             // is null, so an empty title still gives an empty part.
-            var p = $"{DeskCompany()} {Dash()} {title.Text ?? key}.pdf";
+            var p = $"{DeskCompany()} - {title.Text ?? key}.pdf";
             // Company name, dash and title can hold characters a file name cannot, such as a
             // slash, so each is turned into '_' before the picker suggests the name.
             foreach (var inv in Path.GetInvalidFileNameChars()) p = p.Replace(inv, '_');
@@ -419,4 +452,19 @@ public partial class MainWindow : Window
         _host.Children.Clear();
         _host.Children.Add(DeskShell("Help & Support", "Guides and a person, on a light desk.", null, new ScrollViewer { Content = page }));
     }
+
+    // The desk's one-line outcome: the success text, or on failure the server's own message when it sent one.
+    private static string DeskMsg(bool ok, System.Text.Json.JsonElement? data, string okText, string failText)
+    {
+        if (ok) return okText;
+        if (data is { ValueKind: System.Text.Json.JsonValueKind.Object } d)
+        {
+            var m = JsonFields.S(d, "message");
+            if (m.Length == 0) m = JsonFields.S(d, "error");
+            if (m.Length > 0) return m;
+        }
+        return failText;
+    }
+
+    private string DeskCompany() => _companyName ?? "";
 }

@@ -30,6 +30,11 @@ namespace WelriNex
 {
     public partial class MainWindow : Window
     {
+        // The review pages' own routes on the server (the WELRINEX_API setting), through MvApi's client.
+        static string ServerUrl => Api.BaseUrl;
+        // A review route's request body: the fields as JSON.
+        static HttpContent Body(object fields) => new StringContent(JsonSerializer.Serialize(fields), System.Text.Encoding.UTF8, "application/json");
+
         void ShowReviewMail(RevQueue q, JsonElement draft, string err)
         {
             TextBlock Lab(string text) => new TextBlock
@@ -65,7 +70,7 @@ namespace WelriNex
                 // it; the fields already on screen are not reloaded here.
                 q.Tpl = slug;
             };
-            var to = RevField(JsonFields.S(draft, "to")), subject = RevField(JsonFields.S(draft, "subject"));
+            TextBox to = RevField(JsonFields.S(draft, "to")), subject = RevField(JsonFields.S(draft, "subject"));
             var body = new TextBox
             {
                 Text = JsonFields.S(draft, "text"), AcceptsReturn = true, TextWrapping = TextWrapping.Wrap,
@@ -102,12 +107,12 @@ namespace WelriNex
             // Skip moves to the next id while one remains. Only the last id reaches the else
             // branch, where q.I + 1 equals q.Ids.Count, so the sheet reads, for example, "Skipped
             // 5 of 5".
-            ArmPress(skipBtn, () => { if (q.I + 1 < q.Ids.Count) { q.I++; ShowReviewMail(q, new JsonElement(), ""); } else ShowSheet(RevMessage("No more reviews", $"Skipped {q.I + 1} of {q.Ids.Count}.")); });
-            ArmPress(okBtn, () => { Close(); _page = -1; GoTo(0); });
+            ArmPress(skipBtn, () => { if (q.I + 1 < q.Ids.Count) { q.I++; ShowReviewMail(q, new JsonElement(), ""); } else ShowSheet(RevMessage("No more reviews", $"Skipped {q.I + 1} of {q.Ids.Count}."), 420); });
+            ArmPress(okBtn, () => { ClosePop(); _page = -1; GoTo(0); });
             var close = new Button { Content = new TextBlock { Text = "✕", FontWeight = FontWeight.Black, Foreground = BrushOf("#64748B"), FontSize = 16 }, Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(8, 2), VerticalAlignment = VerticalAlignment.Top };
             // Clearing the ids as well as closing ends the batch, so no later email is shown from
             // this queue.
-            ArmPress(close, () => { q.Ids.Clear(); Close(); });
+            ArmPress(close, () => { q.Ids.Clear(); ClosePop(); });
 
             var header = new StackPanel { Spacing = 6, Margin = new Thickness(16, 16, 16, 0), Children =
             {
@@ -147,7 +152,7 @@ namespace WelriNex
                 body,
                 footer,
             } };
-            ShowSheet(sheet, 700, scrim: false);
+            ShowSheet(sheet, 700, chrome: false);
         }
 
         async Task SendCurrentReview(RevQueue q, TextBox to, TextBox subject, TextBox body,
@@ -210,7 +215,7 @@ namespace WelriNex
                 if (r.IsSuccessStatusCode) FillReviewUrls(list, (await r.Content.ReadAsStringAsync()).ToJson());
             });
             var close = new Button { Content = new TextBlock { Text = "✕", FontWeight = FontWeight.Black, Foreground = BrushOf("#64748B"), FontSize = 16 }, Background = Brushes.Transparent, BorderThickness = new Thickness(0) };
-            ArmPress(close, () => Close());
+            ArmPress(close, () => ClosePop());
             var form = new StackPanel { Width = 480, Margin = new Thickness(16), Spacing = 8, Children =
             {
                 new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 0, 0, 8), Children =
@@ -226,7 +231,7 @@ namespace WelriNex
                 add,
                 list,
             } };
-            ShowSheet(form, 530, scrim: false);
+            ShowSheet(form, 530, chrome: false);
             // The list loads after the sheet is shown, so the form appears before the request
             // finishes.
             Guard(async () =>
@@ -270,6 +275,22 @@ namespace WelriNex
                 });
             }
         }
+        // Places a control in a grid column (optionally with a margin) and hands it back, for inline Children lists.
+        static Control Put(Control c, int col, Thickness? margin = null)
+        {
+            if (margin is { } m) c.Margin = m;
+            return PlaceInColumn(col, c);
+        }
+        // A short end-of-batch message in the review card style.
+        static Control RevMessage(string title, string text) => new StackPanel
+        {
+            Spacing = 6, Margin = new Thickness(4),
+            Children =
+            {
+                new TextBlock { Text = title, FontSize = 16, FontWeight = FontWeight.Black, Foreground = BrushOf("#4C1D95") },
+                new TextBlock { Text = text, FontSize = 13, Foreground = BrushOf("#334155"), TextWrapping = TextWrapping.Wrap },
+            },
+        };
         static Border RevCard(Control child) => new Border
         {
             Background = Brushes.White, BorderBrush = BrushOf("#1E1B4B"), BorderThickness = new Thickness(2),

@@ -19,6 +19,21 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    // The settings panels' /planedge routes. A panel read again with a query (the portal search) is
+    // settings_page get for that page, with the query as its data, painted as the settings sheet. The
+    // other reads and posts have no desktop_api action and keep their routes on the same host.
+    async Task LoadPanel(string path)
+    {
+        string page = path.StartsWith("/planedge/portals") ? "portal" : path.Split('?')[0].TrimEnd('/').Split('/')[^1];
+        var reply = await _api.Call("settings_page", new() { ["op"] = "get", ["page"] = page, ["data"] = PageKeys(path, null) });
+        PaintSettings(reply, page, "");
+    }
+
+    Task<JsonElement> AdminGet(string path) => _api.GetApp(path);
+
+    Task<JsonElement> DoJson(string method, string path, object body)
+        => method == "GET" ? _api.GetApp(path) : _api.PostApp(path, MvApi.Keys(body));
+
     Control PortalSettings(JsonElement data)
     {
         var panel = new StackPanel { Spacing = 6 };
@@ -213,8 +228,8 @@ public partial class MainWindow : Window
         };
         StackPanel body = new StackPanel { Spacing = 10 };
         body.Children.Add(since);
-        body.Children.Add(DeskGhost("Back up now", async () => await StartBackup("backup", DeskToken, status, LoadBackups)));
-        body.Children.Add(DeskGhost("Put the latest backup back", async () => await StartBackup("restore", DeskToken, status, LoadBackups)));
+        body.Children.Add(DeskGhost("Back up now", async () => await StartBackup("backup", _navToken, status, LoadBackups)));
+        body.Children.Add(DeskGhost("Put the latest backup back", async () => await StartBackup("restore", _navToken, status, LoadBackups)));
         body.Children.Add(auto);
         body.Children.Add(status);
         body.Children.Add(new TextBlock
@@ -303,9 +318,9 @@ public partial class MainWindow : Window
     async Task WatchBackup(int gen, TextBlock status, Func<Task> reload)
     {
         // 180 rounds of 5 s each caps polling at 15 minutes. The loop also ends early once
-        // DeskToken moves on from the generation captured at click time, so opening another page
+        // _navToken moves on from the generation captured at click time, so opening another page
         // or card stops it.
-        for (int i = 0; i < 180 && gen == DeskToken; i++)
+        for (int i = 0; i < 180 && gen == _navToken; i++)
         {
             await Task.Delay(5000);
             JsonElement data = await AdminGet("/planedge/backup/state");
@@ -352,83 +367,6 @@ public partial class MainWindow : Window
         ShowCard("Restore " + file, body, 460, false);
     }
 
-    async Task RenderSqlMonitor()
-    {
-        // Each render takes a new generation, and the check after the await drops this result if a
-        // later render or card started meanwhile.
-        int gen = ++DeskToken;
-        ClearPage();
-        Page.Children.Add(MutedText("Reading the trace file…"));
-        JsonElement data = await AdminGet("/planedge/sqlmon/state");
-        if (gen != DeskToken) return;
-        ClearPage();
-        StackPanel bar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-        bar.Children.Add(PageH1("SQL Monitor – Harmony"));
-        bar.Children.Add(DeskBtn("Refresh", "#059669", async () => await RenderSqlMonitor()));
-        bar.Children.Add(DeskGhost("Clear everything", async () => await DoJson("POST", "/planedge/sqlmon/clear", new { })));
-        bar.Children.Add(DeskGhost("Clear log", async () => await DoJson("POST", "/planedge/sqlmon/clear-log", new { })));
-        Page.Children.Add(bar);
-
-        bool on = JsonFields.B(data, "enabled");
-        Page.Children.Add(new TextBlock
-        {
-            Text = on
-                ? "Recording. " + JsonFields.Num(data, "configured") + " jobs over the 800 ms floor. Clearing stops recording until it is restarted."
-                : "Clear is on, so new jobs are not being recorded.",
-            Foreground = BrushOf(on ? "#475569" : DeskRed)
-        });
-        Page.Children.Add(new TextBlock
-        {
-            Text = string.IsNullOrEmpty(JsonFields.S(data, "file"))
-                ? "No trace file yet."
-                : "Reading " + JsonFields.S(data, "file"),
-            FontFamily = new FontFamily("Consolas, /System/Library/Fonts/Menlo.ttc, monospace"),
-            FontSize = 12, Foreground = BrushOf("#64748B"), TextWrapping = TextWrapping.Wrap
-        });
-        Page.Children.Add(MutedText("Any job over 800 ms. Slow ones are marked red; quick ones are green."));
-
-        JsonElement lines = JsonFields.Element(data, "lines");
-        bool any = lines.ValueKind == JsonValueKind.Array && EnumLen(lines) > 0;
-        if (!any)
-        {
-            Page.Children.Add(new TextBlock
-            {
-                Text = "Harmony has not written anything over the floor yet. Open a window with a number of jobs in it and it will show here.\nA job 8 MB or bigger is not printed in full, so long queries are cut down.",
-                Foreground = BrushOf("#64748B"), TextWrapping = TextWrapping.Wrap
-            });
-            return;
-        }
-
-        StackPanel rows = new StackPanel();
-        int index = 0;
-        // index counts every line, raw ones included, so the id sent to the detail view is the
-        // 1-based position in the array, not among parsed lines only.
-        foreach (JsonElement l in lines.EnumerateArray())
-        {
-            index++;
-            string raw = JsonFields.S(l, "raw");
-            int time = JsonFields.Num(l, "time");
-            int secs = JsonFields.Num(l, "secs");
-            string sql = JsonFields.S(l, "sql");
-            string module = JsonFields.S(l, "module");
-            string company = JsonFields.S(l, "company");
-            bool hot = JsonFields.B(l, "hot");
-            // Raw lines are shown as one cell and skip the parsed fields.
-            if (raw.Length > 0)
-            {
-                rows.Children.Add(SqlLine(raw, hot, ""));
-                continue;
-            }
-            rows.Children.Add(SqlLine(
-                time > 0 ? DateTimeOffset.FromUnixTimeSeconds(time).LocalDateTime.ToString("h:mm:ss tt") : "",
-                company, module,
-                sql + " (" + secs + " sec)",
-                hot,
-                index.ToString()));
-        }
-        Page.Children.Add(rows);
-    }
-
     Control SqlLine(string text, bool hot, string id)
     {
         // Passes empty time, company and module so the single-column layout below is used.
@@ -466,20 +404,28 @@ public partial class MainWindow : Window
         return box;
     }
 
+    // One monospaced cell of a SQL monitor line, in the line's colour.
+    static void AddCell(Grid grid, string text, int col, string color)
+    {
+        var t = new TextBlock { Text = text, FontFamily = Mono, FontSize = 12, Foreground = BrushOf(color), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 8, 0) };
+        Grid.SetColumn(t, col);
+        grid.Children.Add(t);
+    }
+
     async Task OpenSqlDetail(string id)
     {
-        // Bumping DeskToken here also stops any backup polling and voids a SQL page load still in
+        // Bumping _navToken here also stops any backup polling and voids a SQL page load still in
         // flight.
-        int gen = ++DeskToken;
+        int gen = ++_navToken;
         StackPanel body = new StackPanel { Spacing = 10 };
         // The card opens empty and is filled once the line arrives.
         ShowCard("", body, 700, false);
         JsonElement data = await AdminGet("/planedge/sqlmon/line?line=" + Uri.EscapeDataString(id));
         // If another page or card took over while this request was out, the response is dropped
         // and nothing is added to this card.
-        if (gen != DeskToken) return;
+        if (gen != _navToken) return;
         HarmonyLineFields(data);
-        body.Children.Add(Buttons(new Dictionary<string, string> { { "Close", CardKey } }, (_, _) => HideCard()));
+        body.Children.Add(Buttons(new Dictionary<string, string> { { "Close", CardKey } }, (_, _) => ClosePop()));
         void HarmonyLineFields(JsonElement d)
         {
             StackPanel two = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 24 };
@@ -559,5 +505,40 @@ public partial class MainWindow : Window
             }
         };
         return track;
+    }
+
+    // The desk page's ink, warning red and row-hover tint.
+    const string DeskInk = "#0F172A";
+    const string DeskRed = "#B91C1C";
+    const string DeskTint = "#1F2937";
+    // The tag of a card's Close button.
+    const string CardKey = "close";
+
+    void ClearPage() => _host?.Children.Clear();
+
+    static TextBlock MutedText(string text) =>
+        new TextBlock { Text = text, FontSize = 13, Foreground = BrushOf("#64748B"), TextWrapping = TextWrapping.Wrap };
+
+    static TextBlock PageH1(string text) =>
+        new TextBlock { Text = text, FontSize = 22, FontWeight = FontWeight.Bold, Foreground = BrushOf(DeskInk), VerticalAlignment = VerticalAlignment.Center };
+
+    static TextBlock DeskLabel(string text) => SiLabel(text);
+
+    static SelectableTextBlock DeskValue(string text) =>
+        new SelectableTextBlock { Text = text, FontSize = 13, Foreground = BrushOf(DeskInk), TextWrapping = TextWrapping.Wrap, MaxWidth = 320 };
+
+    static int EnumLen(JsonElement array) => array.ValueKind == JsonValueKind.Array ? array.GetArrayLength() : 0;
+
+    // A right-aligned row of buttons, label -> tag; every button reports to the one handler.
+    static StackPanel Buttons(Dictionary<string, string> buttons, EventHandler<Avalonia.Interactivity.RoutedEventArgs> click)
+    {
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
+        foreach (var (label, key) in buttons)
+        {
+            var b = new Button { Classes = { "solid" }, Content = label, Tag = key };
+            b.Click += click;
+            row.Children.Add(b);
+        }
+        return row;
     }
 }

@@ -580,7 +580,35 @@ public partial class MainWindow
         else
             ok = await _s.Post("/api/stickies", body);
         // The list reloads only after a successful post.
-        if (ok) await LoadLocation();
+        if (ok) await RefreshChrome();
+    }
+
+    // A dialog around a ready-made form: true on Save, false on Cancel or when the window is closed.
+    private async Task<bool> AskYesNo(string title, Control body)
+    {
+        var picked = new TaskCompletionSource<bool>();
+        Window win = new()
+        {
+            Title = title, Width = 520, SizeToContent = SizeToContent.Height,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner, CanResize = false, Background = Brushes.White,
+        };
+        var save = new Button { Classes = { "solid" }, Content = "Save" };
+        var cancel = new Button { Content = "Cancel" };
+        ArmPress(save, () => { picked.TrySetResult(true); win.Close(); });
+        ArmPress(cancel, () => { picked.TrySetResult(false); win.Close(); });
+        win.Closing += (_, _) => picked.TrySetResult(false);
+        win.Content = new StackPanel
+        {
+            Margin = new Thickness(16), Spacing = 12,
+            Children =
+            {
+                new TextBlock { Text = title, FontSize = 16, FontWeight = FontWeight.Bold, Foreground = BrushOf("#0F172A") },
+                body,
+                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { cancel, save } },
+            },
+        };
+        await PopDialog(win);
+        return await picked.Task;
     }
 
     private static void ApplyStickyLook(TextBox box, bool bold, bool italic, bool under, string align)

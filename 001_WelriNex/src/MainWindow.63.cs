@@ -51,7 +51,7 @@ public partial class MainWindow : Window
     /// Seven tones whose background colours match AssignedStripes entry for entry; keep the two
     /// tables in the same order and length.
     /// </summary>
-    private static readonly (string bg, string head, string text)[] ScheduleTones =
+    private static readonly (string Band, string Header, string Ink)[] ScheduleTones =
     {
         ("#FFF7ED", "#FFEDD5", "#9A3412"),
         ("#F0FDF4", "#DCFCE7", "#166534"),
@@ -84,7 +84,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Labels and screens are not one to one: "Invoices" and "Weekly budget" both open
-    /// "accounting", while "Accounting" opens "books".
+    /// "accounting", while "Accounting" opens "books". The label is the bold title, the hint the
+    /// grey subtitle, and the screen the value passed to ShowScreenAsync.
     /// </summary>
     private static readonly (string label, string screen, string hint)[] MoreModules =
     {
@@ -104,6 +105,7 @@ public partial class MainWindow : Window
         ("Payment log", "payments", "Money received"),
         ("Reports", "reports", "Revenue figures"),
         ("Reviews", "reviews", "Review requests"),
+        ("Sales", "sales", "Leads pipeline - Mac-first CRM"),
         ("Service quality", "quality", "Quality follow-up"),
         ("Settings", "settings", "Company profile"),
         ("Website", "website", "Public site profile"),
@@ -124,7 +126,7 @@ public partial class MainWindow : Window
     private static readonly HttpClient WebPictures = CreateWebPictures();
     private static readonly Dictionary<string, Bitmap> PictureCache = new();
     private static readonly Queue<string> PictureOrder = new();
-    private static readonly Dictionary<string, (byte[], byte[])> PlaceMem = new();
+    private static readonly Dictionary<string, (byte[] street, byte[] map)> PlaceMem = new();
     private static readonly FontFamily Mono = new("Consolas, DejaVu Sans Mono, monospace");
     private static readonly string[] StickyColors =
     {
@@ -173,6 +175,9 @@ public partial class MainWindow : Window
         b.Click += (_, e) => { e.Handled = true; go(); };
         return b;
     }
+
+    private struct ColumnLayoutState { public StackPanel column; public double inner; public Border page; public List<Border> pages; public double used; }
+    private struct PdfWriterState { public System.IO.Stream Stream; public long[] offsets; }
 
     private static void StartNewPage(ref ColumnLayoutState p)
     {
@@ -229,6 +234,19 @@ public partial class MainWindow : Window
     /// </summary>
     private static double RowHeight(CollLine line) => line.NoInvoice ? 84 : 56;
 
+    // The collections statement's options: the end-date box and balance ticks (at depth 0 the plain ones,
+    // deeper the "proposed" ones), the values they last gave, and whether a PDF was asked for.
+    private TextBox fEnd;
+    private CheckBox cBalance;
+    private CheckBox cbEnd;
+    private CheckBox cbBalance;
+    private DateTimeOffset? _statementEnd;
+    private bool _statementBalance;
+    private int _statementDepth;
+    private DateTimeOffset? _statementProposedEnd;
+    private bool _statementProposedBalance;
+    private bool _wantPdf;
+
     private async Task StartAsync()
     {
         // An end date that does not parse leaves the previous _statementEnd in place.
@@ -254,6 +272,23 @@ public partial class MainWindow : Window
         _wantPdf = false;
 
         await OpenScreen("collections", null, null);
+    }
+
+    // A desk route query ("route=X&k=v") through MvApi, as JSON text. packettype_save is the packet
+    // action's add (as 140.cs's Add packet; the name is the packet's title); other routes keep their
+    // route on the host. A refusal comes back as {"id": null, "error": ...}, the shape the callers read.
+    private async Task<string> P(string query)
+    {
+        var keys = query.Split('&').Select(p => p.Split('=', 2)).Where(p => p.Length == 2)
+            .ToDictionary(p => Uri.UnescapeDataString(p[0]), p => (object?)Uri.UnescapeDataString(p[1]));
+        keys.Remove("route", out var route);
+        try
+        {
+            return ($"{route}" == "packettype_save"
+                ? await _api.Call("packet", new() { ["op"] = "add", ["title"] = keys.GetValueOrDefault("name") })
+                : await _api.PostApp($"{route}", keys)).GetRawText();
+        }
+        catch (MvAuthException e) { return JsonSerializer.Serialize(new { id = (int?)null, error = e.Message }); }
     }
 
     private async Task ShowAddPacketDialog()
@@ -287,6 +322,9 @@ public partial class MainWindow : Window
             body,
         } },
     };
+
+    // Closure state for the service suggestions: the query and the matches ranked so far.
+    private struct SearchRankState { public string query; public List<string> ranked; }
 
     private static void FillRankedMatches(IEnumerable<string> src, ref SearchRankState a)
     {
@@ -365,7 +403,7 @@ public partial class MainWindow : Window
 
     private async void HandleClickAsync(object? _, RoutedEventArgs __)
     {
-        await ReloadScreen();
+        await OpenScreen(_screen);
     }
 
     private async Task OpenAccounting()

@@ -71,6 +71,8 @@ public partial class MainWindow : Window
         // On a wide screen the 8px left margin keeps the cards off the title column. On a phone
         // the margin is reset to zero during the relayout.
         var kpis = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,*,*"), Margin = new Avalonia.Thickness(phone ? 0 : 8, 0, 0, 0) };
+        // The KPI cards, tab buttons and category pickers are built by the BooksRenderContext closure.
+        var books = new BooksRenderContext { phone = phone, kpis = kpis, accounts = accounts, Window = this };
         double draw = JsonFields.D(summary, "owner_draw");
         double cash = JsonFields.D(summary, "cash");
         double income = JsonFields.D(summary, "money_in");
@@ -78,12 +80,12 @@ public partial class MainWindow : Window
 
         // The phone layout below places cards by their order in kpis.Children. Keep these four
         // calls in this order or the 2x2 arrangement shifts.
-        AddKpiCard(kpis, "Cash posted", Money(cash), "#0F172A", "", 0);
+        books.AddKpiCard("Cash posted", Money(cash), "#0F172A", "", 0);
         // The owner's draw is carried on the "Money in" card.
-        AddKpiCard(kpis, "Money in", Money(income), "#047857", Money(draw), 1);
-        AddKpiCard(kpis, "Money out", Money(spend), "#9F1239", "", 2);
+        books.AddKpiCard("Money in", Money(income), "#047857", Money(draw), 1);
+        books.AddKpiCard("Money out", Money(spend), "#9F1239", "", 2);
         int un = JsonFields.I(summary, "uncategorized");
-        AddKpiCard(kpis, "Needs a category", un.ToString(),
+        books.AddKpiCard("Needs a category", un.ToString(),
                "#B45309",
                "", 3);
 
@@ -99,7 +101,7 @@ public partial class MainWindow : Window
             ("reports", "Reports"), ("budget", phone ? "Budget" : "Weekly Budget"),
             ("setup", phone ? "Setup" : "Bank setup"),
         };
-        foreach (var t in tabList) tabs.Children.Add(MakeTabButton(t.key, t.label));
+        foreach (var t in tabList) tabs.Children.Add(books.MakeTabButton(t.key, t.label));
 
         // On a wider screen the tabs sit in their own tray above the active page.
         Border? tabBar = null;
@@ -121,7 +123,7 @@ public partial class MainWindow : Window
         // check at the end relies on that by treating "" the same as "overview".
         if (_booksTab == "bank") PaintBank(panel, data, accounts, classes);
         else if (_booksTab == "ledger") PaintLedger(panel, data, accounts);
-        else if (_booksTab == "bills") PaintBills(panel, data, accounts, MakeCategoryPicker);
+        else if (_booksTab == "bills") PaintBills(panel, data, accounts, books.MakeCategoryPicker);
         else if (_booksTab == "payroll") PaintPay(panel, data);
         else if (_booksTab == "reports") PaintReports(panel, data);
         else if (_booksTab == "setup") PaintSetup(panel, data);
@@ -198,7 +200,7 @@ public partial class MainWindow : Window
     {
         ClosePop();
         // The popup is closed before the import runs, and the import goes through Guard.
-        Guard(() => ImportChosen(ledger));
+        Guard(() => Book_Import(ledger));
     }
 
     internal static ComboBox CreateBookComboBox(IEnumerable<string> items, string selected)

@@ -26,6 +26,8 @@ public partial class MainWindow
         return b;
     }
 
+    private struct ClientSaveContext { public Dictionary<string, object> over; public JsonElement Source; }
+
     /// A saved value wins over the client's; without either, the fallback.
     private static bool ReadFlag(string key, [Optional, DefaultParameterValue(true)] bool fallback, ref ClientSaveContext c)
     {
@@ -51,6 +53,14 @@ public partial class MainWindow
         Cursor = new(StandardCursorType.Hand),
         Margin = new(0, 0, 8, 0),
     };
+
+    /// The one look of a text input (as BillBox draws it), for boxes built elsewhere.
+    internal static void StyleBox(TextBox box)
+    {
+        box.MinHeight = 32; box.Background = Brushes.White; box.Foreground = BrushOf("#111827");
+        box.BorderBrush = BrushOf("#334155"); box.BorderThickness = new(1.5);
+        box.CornerRadius = new(8); box.Padding = new(8, 4);
+    }
 
     /// One text input; the caller supplies layout.
     internal static TextBox MakeTextBox(string text, string watermark)
@@ -85,6 +95,9 @@ public partial class MainWindow
         b.Children.Add(input);
         return b;
     }
+
+    // Closure state for the bullet list filled by AddBullet.
+    private struct BulletBox { public StackPanel info; }
 
     private static void AddBullet(string text, ref BulletBox a)
         => a.info.Children.Add(new TextBlock { Text = "•  " + text, FontSize = 13, Foreground = BrushOf("#475569"), TextWrapping = TextWrapping.Wrap });
@@ -213,6 +226,9 @@ public partial class MainWindow
         stepper.Rebuild();
         return stepper.host;
     }
+
+    // Closure state for the header grid filled by AddHeaderCell.
+    private struct HeaderRow { public Grid heads; }
 
     private static void AddHeaderCell(string text, int col, TextAlignment align, ref HeaderRow a)
     {

@@ -49,7 +49,7 @@ public partial class MainWindow : Window
 
     private async void RefreshClick(object? a, RoutedEventArgs b)
     {
-        await DemandUpdateCheck();
+        await CheckUpdateNow();
     }
 
     private void ShowAboutFromMenu(object? a, RoutedEventArgs b)
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
     {
         // The month is taken in Zone(), not the machine's local time, as a four-digit year, a dash
         // and a two-digit month.
-        return OpenWeatherMonth(TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, Zone()).ToString("yyyy-MM"));
+        return ShowWeatherMonth(TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, Zone()).ToString("yyyy-MM"));
     }
 
     private Task OpenDashboardDispatch()
@@ -226,6 +226,13 @@ public partial class MainWindow : Window
     {
         return OpenScreen("dashboard", null, null);
     }
+
+    // Closure state for the SMS detail rows: the reply's row and the label/value grid.
+    private struct JsonRowContext { public JsonElement row; public Grid grid; }
+    private struct ParkedWindowsState { public List<FloatWin> parked; }
+    private struct HostGridContext { public Grid host; public JsonElement info; public int Index3; }
+    private struct GridContext { public Grid grid; }
+    private struct LineContext { public Grid line; }
 
     private static string LookupState(string key, string fallback, ref JsonRowContext a)
     {
@@ -365,6 +372,14 @@ public partial class MainWindow : Window
     internal static string JoinKeyValue(string k, string v)
     {
         return k + "    " + v;
+    }
+
+    // The report hub being built: the catalog rows, the categories already drawn, and the page.
+    private struct PageBuildState
+    {
+        public System.Collections.Generic.List<JsonElement> items;
+        public System.Collections.Generic.HashSet<string> seen;
+        public StackPanel page;
     }
 
     private void AddReportCategory(string cat, ref PageBuildState a)

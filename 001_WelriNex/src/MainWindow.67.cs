@@ -221,6 +221,17 @@ namespace WelriNex
             NameScope.SetNameScope(window, names);
         }
 
+        void InitializeComponent()
+        {
+            LoadComponent(this);
+            // As a generated InitializeComponent does: the named parts are looked up once the
+            // frame is loaded, whichever loader built it.
+            Root = this.FindNameScope()?.Find<Grid>("Root");
+        }
+
+        // A loader that builds the window itself (a designer or previewer sets it); null in the app.
+        internal static Action<MainWindow>? CompiledLoader;
+
         static void LoadComponent(MainWindow rootObject)
         {
             // When CompiledLoader is set it does all setup and the built-in frame is never built.
@@ -252,6 +263,8 @@ namespace WelriNex
         private sealed class FloatWin
         {
             public Border Chrome, BodyHost;
+            // Hides the window, as CloseRefund does for the refund window.
+            public void Exit() => Chrome.IsVisible = false;
             public bool Min, Max;
             public double Width, Height;
             public double RestoreW, RestoreH, RestoreLeft, RestoreTop;
@@ -268,7 +281,7 @@ namespace WelriNex
             public TextBlock MaxGlyph;
         }
 
-        private sealed class RecurLine { public bool Current; public string Id="", Service="", ProvName="", ProvId=""; public Border Row; public TextBox Date; public TextBlock When,Visit; public ComboBox StartH,StartM,StartAp,EndH,EndM,EndAp,Prov; public TextBlock DateFace; public int StartMin, EndMin; }
+        private sealed class RecurLine { public bool Current; public string Id="", Service="", ProvName="", ProvId="", Client="", Body=""; public Border Row; public TextBox Date; public TextBlock When,Visit; public ComboBox StartH,StartM,StartAp,EndH,EndM,EndAp,Prov; public TextBlock DateFace; public int StartMin, EndMin; }
 
         private sealed class CcOpen
         {
@@ -294,6 +307,14 @@ namespace WelriNex
             public Button Mark,Move,Delete,Restore;
             public string Best="";
             public List<(string Status,string Hits)> ResultMap = new();
+            public int ScriptIndex;
+            public bool SuppressScriptChange;
+            public string Tel="";
+            // The list-page view: the prospects on the shown page and the row picked in it.
+            public ListBox Queue;
+            public List<JsonElement> Page = new();
+            public Button Undo;
+            public JsonElement Selected() => Queue != null && Queue.SelectedIndex >= 0 && Queue.SelectedIndex < Page.Count ? Page[Queue.SelectedIndex] : default;
         }
 
         private sealed class RevQueue

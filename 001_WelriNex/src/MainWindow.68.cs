@@ -24,6 +24,12 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    // The month calendar that owns its cells.
+    private sealed class CalendarNavigation
+    {
+        public MainWindow OwnerWindow;
+    }
+
     /// <summary>A month-calendar cell: a left click opens that job's day.</summary>
     private sealed class CalendarCell
     {
@@ -39,7 +45,7 @@ public partial class MainWindow : Window
             await Owner.OwnerWindow.Guard(OpenSnapWeatherDay);
         }
 
-        internal Task OpenSnapWeatherDay() => Owner.OwnerWindow.OpenWeatherDay(snap);
+        internal Task OpenSnapWeatherDay() => Owner.OwnerWindow.ShowWeatherDay(snap);
     }
 
     /// <summary>A dashboard KPI tile: opens the report or screen behind it.</summary>
@@ -346,7 +352,10 @@ public partial class MainWindow : Window
             menuStack.Children.Add(button);
         }
 
-        internal Task PrintAppointmentPdf() => Owner.PrintApptPdf(JsonFields.I(snap, "id"), false, null);
+        internal Task PrintAppointmentPdf() => Owner.PrintApptPdf(JsonFields.I(snap, "id"), null, false);
+
+        // The card's Print: the appointment PDF straight to the printer.
+        internal Task RunPrintWorkflow() => Owner.PrintApptPdf(JsonFields.I(snap, "id"), null, true);
 
         /// <summary>
         /// RunPrintWorkflow is stored as PrintHandler only when no handler is set yet. An existing

@@ -107,6 +107,41 @@ public partial class MainWindow : Window
         Foot(kind, message ?? "");
     }
 
+    // The flag marks the note as an error outright instead of guessing from its wording.
+    private void Toast(string message, bool error)
+    {
+        if (!error) { Toast(message); return; }
+        if (_host == null) { BuildLogin(message); return; }
+        Foot("error", message ?? "");
+    }
+
+    // The open office screen's search: the screen action with the typed keys, repainted here.
+    private async Task Req(string op, Dictionary<string, object?> keys)
+    {
+        var k = new Dictionary<string, object?>(keys) { ["screen"] = _officeScreen };
+        try { RenderOffice(await _api.Call("screen", k)); }
+        catch (Exception ex) { Toast(ex.Message, true); }
+    }
+
+    // The office grid's row and toolbar actions, each onto the desktop_api action that does the job,
+    // with the id and any extra keys as they are. The reply comes back, or null once the refusal is
+    // in the foot strip; tone is the strip kind for the reply's own message.
+    private async Task<JsonElement?> ActionT(string action, int? id, object? extra, string tone)
+    {
+        var keys = MvApi.Keys(extra);
+        if (id != null) keys["id"] = id;
+        if (keys.Remove("decision", out var decision)) keys["op"] = decision;
+        if (action == "estimate") keys["op"] = "get";
+        action = action switch { "open_client" => "client_open", "open_work_order" => "workorder_open", "open_job" => "appt_get", _ => action };
+        try
+        {
+            var r = await _api.Call(action, keys);
+            if (JsonFields.S(r, "message") is { Length: > 0 } m) Foot(tone, m);
+            return r;
+        }
+        catch (Exception ex) { Foot("error", ex.Message); return null; }
+    }
+
     // One office grid for every list tab: true columns, a selectable
     // detail panel, and row activation.
     private void RenderOffice(JsonElement data)
@@ -433,9 +468,9 @@ public partial class MainWindow : Window
                 };
                 var recv = new Button { Classes = { "solid" }, Content = "Receive +1" };
                 // Each press sends a single-unit change under "var": +1 to receive, -1 to use.
-                recv.Click += async (_, _) => { await ActionT("part_adjust", partId, new { var = 1 }, "success"); Close(); };
+                recv.Click += async (_, _) => { await ActionT("part_adjust", partId, new { var = 1 }, "success"); ClosePop(); };
                 var use = new Button { Classes = { "solid" }, Content = "Use -1" };
-                use.Click += async (_, _) => { await ActionT("part_adjust", partId, new { var = -1 }, "success"); Close(); };
+                use.Click += async (_, _) => { await ActionT("part_adjust", partId, new { var = -1 }, "success"); ClosePop(); };
                 partActions.Children.Add(recv);
                 partActions.Children.Add(use);
                 box.Children.Add(partActions);
@@ -453,6 +488,15 @@ public partial class MainWindow : Window
                 break;
         }
     }
+
+    // A card listing label/value pairs, or the plain fields of a record the server sent.
+    private void ShowCard(string title, (string, string)[] pairs, double width, bool top) => ShowCard(title, Facts("", pairs), width, top);
+
+    private void ShowCard(string title, JsonElement record, double width, bool top) =>
+        ShowCard(title, Facts("", record.ValueKind == JsonValueKind.Object
+            ? record.EnumerateObject().Where(p => p.Value.ValueKind is not (JsonValueKind.Object or JsonValueKind.Array))
+                .Select(p => (p.Name.Replace('_', ' '), p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString() ?? "" : p.Value.ToString())).ToArray()
+            : Array.Empty<(string, string)>()), width, top);
 
     /// <summary>
     /// Labels are positional and 1-based, so ["Ann", "555"] gives ("Field 1", "Ann") and ("Field
@@ -482,9 +526,9 @@ public partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Left };
         var decline = new Button { Classes = { "solid", "rose" }, Content = "Decline",
             HorizontalAlignment = HorizontalAlignment.Left };
-        approve.Click += async (_, _) => { Close(); await ActionT("booking_decide", id, new { decision = "approve" }, "success"); };
+        approve.Click += async (_, _) => { ClosePop(); await ActionT("booking_decide", id, new { decision = "approve" }, "success"); };
         // The reason is read and trimmed before Close, then sent with the decline.
-        decline.Click += async (_, _) => { string r = (reason.Text ?? "").Trim(); Close(); await ActionT("booking_decide", id, new { decision = "decline", reason = r }, "success"); };
+        decline.Click += async (_, _) => { string r = (reason.Text ?? "").Trim(); ClosePop(); await ActionT("booking_decide", id, new { decision = "decline", reason = r }, "success"); };
         string title = $"Booking · {who}";
         var box = new StackPanel { Spacing = 8, Children =
         {

@@ -54,7 +54,7 @@ public partial class MainWindow
         editor.commonServices = JsonFields.Strings(inv, "common_services");
         // The catalog is fetched only while it is empty, so reopening invoices in the same session
         // does not fetch it again.
-        if (_serviceCatalog.Count == 0) WarmServices();
+        if (_serviceCatalog.Count == 0) _ = LoadServiceCatalog();
         foreach (var li in JsonFields.List(inv, "items"))
             editor.AddLineItem(JsonFields.S(li, "description"),
                 JsonFields.D(li, "quantity").ToString(CultureInfo.InvariantCulture),
@@ -699,5 +699,27 @@ public partial class MainWindow
         HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
         Content = page
     };
+    }
+
+    // The editor's buttons and autosave timer, each forwarded to the command (73.cs) that does what
+    // the button's label says.
+    private sealed partial class InvoiceCommands
+    {
+        internal Task SaveInvoiceAsync2() => OpenPaymentAsync();          // Pay
+        internal Task SendReminderAsync() => FocusFirstRowAsync();        // Edit
+        internal Task VoidInvoiceAsync() => ArchiveInvoiceAsync();        // Archive (paid)
+        internal Task ExportInvoiceAsync() => ConfirmArchiveAsync();      // Delete (asks, then archives)
+        internal Task SaveInvoiceAsync() => SaveInvoiceAsync3();          // Save
+        internal Task ShowHistoryAsync() => HistoryAsync();               // Email
+        internal Task PromptPaymentAsync() => PaymentPromptAsync();       // Email tab
+        private Task LoadPaymentsAsync() => RefreshAsync(true);           // save and repaint
+
+        internal async void OnSaveTickAsync(object? sender, System.EventArgs e) => await SaveInvoiceAsync3();
+
+        // "Yes, archive" on the delete card.
+        internal async void OnPaymentClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => await Owner.Guard(ArchiveAndClosePopAsync);
+
+        // "Mark unpaid": asks, then removes the payment.
+        internal async void OnActionClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => await Owner.Guard(GuardedActionAsync);
     }
 }

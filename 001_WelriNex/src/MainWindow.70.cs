@@ -54,7 +54,7 @@ public partial class MainWindow : Window {
         internal void OnCloseClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Owner.ClosePop();
     }
 
-    private sealed class InvoicePrintModel {
+    private sealed partial class InvoicePrintModel {
         public Avalonia.Controls.Border sheet = null!;
         public int id;
         public Window preview = null!;
@@ -168,6 +168,6 @@ public partial class MainWindow : Window {
         public string? banner;
         public MenuBuilder Owner = null!;
 
-        internal async void OnMenuItemClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => await Owner.Owner.Guard(ShowScreenAsync);
+        internal async void OnMenuItemClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => await Owner.Owner.Guard(OpenScreenAsync);
     }
 }

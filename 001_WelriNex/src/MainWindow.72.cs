@@ -71,7 +71,7 @@ public partial class MainWindow : Window
     {
         public string picked; public int DayNumber; public CalendarContext Navigator; public Func<Task> OpenDayAction;
         internal async void OnDayClicked(object s, RoutedEventArgs e) { e.Handled=true; await Navigator.Owner.Guard(OpenDayAction ??= OpenDayAsync); }
-        internal Task OpenDayAsync() => Navigator.Owner.OpenCalDay(picked, DayNumber);
+        internal Task OpenDayAsync() => Navigator.Owner.GoToCalDayFlash(picked, DayNumber);
     }
 
     private sealed class InvoiceRowState

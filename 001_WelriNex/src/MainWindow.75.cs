@@ -197,7 +197,7 @@ public partial class MainWindow : Window
         {
             // The delegate is created once and stored, so the button gets the same action every
             // time the card is opened.
-            Button content = Owner.DeskBtn("Run 5 seconds", "#be123c", StressAction ?? (StressAction = RunStressTest));
+            Button content = Owner.DeskBtn("Run 5 seconds", "#be123c", StressAction ?? (StressAction = RunStress));
             Owner.ShowCard("Stress test", new StackPanel
             {
                 Spacing = 8.0,

@@ -66,7 +66,7 @@ public partial class MainWindow : Window
             await Task.CompletedTask;
         }
 
-        internal async Task PollMetrics()
+        internal async Task RefreshSystemInfo()
         {
             // The poll is dropped once the page has been navigated away from.
             if (token != Owner._navToken) return;

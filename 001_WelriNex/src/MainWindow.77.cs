@@ -18,6 +18,8 @@ public partial class MainWindow
 {
     // ---------------- Market Research tab ----------------
 
+    private struct HeaderState { public Grid head; }
+
     private sealed partial class CompetitionContext
     {
         public StackPanel progWrap;

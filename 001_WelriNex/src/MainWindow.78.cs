@@ -81,7 +81,7 @@ namespace WelriNex
                 }
                 // The ??= stores FinishAsync on first use, so every later Finished button runs the
                 // same delegate unless one was set beforehand.
-                page.Children.Add(MakeButton("Finished", "#111827", FinishedAction ??= FinishAsync));
+                page.Children.Add(MakeButton("Finished", "#111827", FinishedAction ??= CloseRefundAsync));
                 // Clear also removed the status line, so adding it last keeps it below the
                 // buttons.
                 page.Children.Add(status);

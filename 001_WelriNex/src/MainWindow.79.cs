@@ -15,6 +15,11 @@ namespace WelriNex;
 
 public partial class MainWindow
 {
+    // The settings desk's data and the page BuildSettingsDesk fills; Orange is its Save colour.
+    private JsonElement _deskData;
+    private StackPanel _settingsPage;
+    private const string Orange = "#EA580C";
+
     // Everything in Settings, regrouped the way an owner thinks about it.
     Control BuildSettingsDesk()
     {

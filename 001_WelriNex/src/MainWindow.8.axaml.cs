@@ -78,7 +78,22 @@ public partial class MainWindow : Window
     }
 
     private async Task OpenSettingsPage(string page, string slug = "")
-        => await ServeSheet(() => Native.Action(Json.O(("a", "settings_open"), ("page", page), ("slug", slug))));
+        => await LoadSettingsPage(page, slug);
+
+    // An action body from key/value pairs, in the dictionary form MvApi.Keys takes as it is.
+    private static class Json
+    {
+        public static Dictionary<string, object?> O(params (string Key, object? Value)[] pairs)
+        {
+            var d = new Dictionary<string, object?>();
+            foreach (var (k, v) in pairs) d[k] = v;
+            return d;
+        }
+    }
+
+    // The error sheet's width and its "Try again" colour.
+    private const double PostingWidth = 480;
+    private const string SlateDk = "#334155";
 
     private void PaintSettings(JsonElement data, string page, string slug)
     {
@@ -444,6 +459,25 @@ public partial class MainWindow : Window
             FontSize = 11,
             Foreground = BrushOf("#64748B"),
         });
+        // One band: its heading and the from/to/rate/minimum boxes, filled from the first row of that kind
+        // (the rows RateRows in 88.cs reads: sqft_min, sqft_max, rate_per_sqft, flat_fee).
+        TextBox[] BuildBandSection(string kind, string heading)
+        {
+            var rows = JsonFields.List(data, kind);
+            var r = rows.Count > 0 ? rows[0] : default;
+            var boxes = new[] { "sqft_min", "sqft_max", "rate_per_sqft", "flat_fee" }
+                .Select(k => SetBox(r.ValueKind == JsonValueKind.Object ? JsonFields.S(r, k) : "")).ToArray();
+            var g = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,*,*") };
+            for (int i = 0; i < boxes.Length; i++)
+            {
+                boxes[i].Margin = new Thickness(0, 0, i < 3 ? 4 : 0, 0);
+                Grid.SetColumn(boxes[i], i);
+                g.Children.Add(boxes[i]);
+            }
+            stack.Children.Add(new TextBlock { Text = heading, FontWeight = FontWeight.Bold });
+            stack.Children.Add(g);
+            return boxes;
+        }
         var office = BuildBandSection("office", "Office / Business");
         var rest = BuildBandSection("restaurant", "Restaurant / Kitchen");
         stack.Children.Add(new StackPanel
@@ -555,5 +589,27 @@ public partial class MainWindow : Window
             await SettingsAct("duration", "extras_save", extraData);
         }));
         return stack;
+    }
+}
+
+/// <summary>
+/// The settings pages' bridge: each request names its sub-action in "a". settings_open is the
+/// settings_page get, settings_post the settings_page op it carries (arg is the slug); any other
+/// sub-action goes to settings_page as its op with the keys as they are. A refusal comes back as
+/// {"status": "error", "reason": ...}, the shape the settings sheets read.
+/// </summary>
+internal static class Native
+{
+    public static Task<JsonElement> Action(object request) => PostActionAsync(request);
+
+    public static async Task<JsonElement> PostActionAsync(object request)
+    {
+        var keys = MvApi.Keys(request);
+        keys.Remove("a", out var a);
+        if ($"{a}" == "settings_open") keys["op"] = "get";
+        else if ($"{a}" != "settings_post") keys["op"] = a;
+        if (keys.Remove("arg", out var slug)) keys["slug"] = slug;
+        try { return await MvApi.Current.Call("settings_page", keys); }
+        catch (MvAuthException ex) { return JsonSerializer.SerializeToElement(new { status = "error", reason = ex.Message }); }
     }
 }

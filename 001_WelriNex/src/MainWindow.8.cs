@@ -17,6 +17,9 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    // A billing request's fields, in order.
+    private static Dictionary<string, string> Bill(params (string Key, string Value)[] fields) => fields.ToDictionary(f => f.Key, f => f.Value);
+
     // The Stripe refund form.
     // The server sends its own headroom in card_refundable, so the Amount box opens
     // at the cap the server will allow rather than at the full amount paid.
@@ -112,9 +115,9 @@ public partial class MainWindow : Window
                 ("check_number", chargeId),
                 ("note", note.Text ?? "")));
 
-            // If _popEpoch moved on or _current was cleared during the await, this form is stale
-            // and nothing is written to it.
-            if (epoch != _popEpoch || _current == null) return;
+            // If the refund window was closed or reopened during the await (_refundEpoch moved on),
+            // this form is stale and nothing is written to it.
+            if (epoch != _refundEpoch) return;
 
             if (r.ValueKind != JsonValueKind.Object || !JsonFields.B(r, "ok"))
             {
@@ -129,7 +132,7 @@ public partial class MainWindow : Window
             {
                 JsonElement ls = await ApiClient.Call("latest_send",
                     new Dictionary<string, string> { ["invoice_id"] = invoiceId.ToString(CultureInfo.InvariantCulture) });
-                if (epoch != _popEpoch || _current == null) return;
+                if (epoch != _refundEpoch) return;
 
                 // Email is checked before text, so when both fail only the email error shows.
                 if (ls.ValueKind == JsonValueKind.Object
@@ -165,7 +168,7 @@ public partial class MainWindow : Window
         }));
 
         // Back repaints from the summary this form was opened with, not a fresh one.
-        page.Children.Add(Btn("Back", "#64748B", () => { OpenPayBill(sum); return Task.CompletedTask; }));
+        page.Children.Add(Btn("Back", "#64748B", () => { PaintRefund(sum, invoiceId, page, new Grid(), epoch); return Task.CompletedTask; }));
         // Status goes last so messages sit under the buttons.
         page.Children.Add(status);
     }
@@ -362,11 +365,12 @@ public partial class MainWindow : Window
             return b;
         }
 
-        foreach (string m in methods)
-            methodRow.Children.Add(MethodButton(m));
-
+        // Declared before the buttons, whose clicks reach them through PickMethod.
         var check = BillBox("", "Check number");
         var note = BillBox("", "Venmo, Cash App, or note");
+
+        foreach (string m in methods)
+            methodRow.Children.Add(MethodButton(m));
 
         void RefreshChange()
         {
@@ -557,4 +561,84 @@ public partial class MainWindow : Window
         _host.Children.Clear();
         _host.Children.Add(grid);
     }
+
+    // Reopens the desk with that order on the right.
+    private void SelectWorkOrder(int woId)
+    {
+        _billWo = woId;
+        _ = Guard(RenderWorkOrder);
+    }
+
+    // Amounts are typed as dollars, so a leading "$" and thousands commas are allowed.
+    private static bool de(string? text, out double value) =>
+        double.TryParse((text ?? "").Trim().TrimStart('$'), NumberStyles.Number, CultureInfo.InvariantCulture, out value);
+
+    private static string AmountCaption(string invoiceId, string note) =>
+        "Invoice #" + invoiceId + (note.Length > 0 ? "  ·  " + note : "");
+
+    private async Task<(bool ok, string error)> RecordPayment(int invoiceId, string method, double amount, string? tendered, string note, string checkNumber)
+    {
+        de(tendered, out double given);
+        try
+        {
+            var res = await _api.Call("invoice_pay", new Dictionary<string, object?>
+            {
+                { "id", invoiceId },
+                { "method", method },
+                { "amount", amount },
+                { "tendered", given },
+                { "check_number", checkNumber },
+                { "notes", note }
+            });
+            PaintInvoice(res, false);
+            return (true, "");
+        }
+        catch (Exception ex)
+        {
+            return (false, ex.Message);
+        }
+    }
+
+    private static class EmailSlc
+    {
+        // The server passes mail errors on as they are; an empty one still needs words.
+        internal static string Friendly(string error) => string.IsNullOrWhiteSpace(error) ? "no reason was given." : error.Trim();
+    }
+
+    private static class PaymentSuccessVerb
+    {
+        internal static string Word(double amount) => "Recorded " + Money(amount);
+    }
+}
+
+/// <summary>
+/// The billing pages' server calls by name. A refund is invoice_adjust op refund and the work-order
+/// list is workorder_open; other names keep their route on the app host. A refusal comes back as
+/// {"ok": false, "error": ...}, which is what the pages read.
+/// </summary>
+internal static class Backend
+{
+    public static async Task<JsonElement> Run(string name, Dictionary<string, string> fields)
+    {
+        var keys = fields.ToDictionary(f => f.Key, f => (object?)f.Value);
+        try
+        {
+            switch (name)
+            {
+                case "record_refund":
+                    keys["op"] = "refund";
+                    return await MvApi.Current.Call("invoice_adjust", keys);
+                case "list_work_orders":
+                    return await MvApi.Current.Call("workorder_open", keys);
+                default:
+                    return await MvApi.Current.PostApp(name, keys);
+            }
+        }
+        catch (MvAuthException ex) { return JsonSerializer.SerializeToElement(new { ok = false, error = ex.Message }); }
+    }
+}
+
+internal static class ApiClient
+{
+    public static Task<JsonElement> Call(string name, Dictionary<string, string> fields) => Backend.Run(name, fields);
 }

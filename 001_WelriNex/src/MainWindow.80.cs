@@ -188,30 +188,8 @@ public partial class MainWindow : Window
             await window.OpenPayrollRun(id);
         }
 
-        internal Task RunNoopAsync()
-        {
-            EmptyStateMachine stateMachine = default(EmptyStateMachine);
-            stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-            stateMachine.Owner = this;
-            stateMachine.State = -1;
-            // Start runs the state machine's first step on the calling thread before the task is
-            // returned.
-            stateMachine.Builder.Start(ref stateMachine);
-            return stateMachine.Builder.Task;
-        }
-
-        [StructLayout(LayoutKind.Auto)]
-        internal partial struct EmptyStateMachine : IAsyncStateMachine
-        {
-            public int State;
-
-            public AsyncTaskMethodBuilder Builder;
-
-            public PayrollActions Owner;
-
-            private TaskAwaiter<JsonElement> JsonAwaiter;
-
-            private TaskAwaiter FileAwaiter;
-        }
+        // Its state machine awaited one server reply (JsonElement) and then one file task: the
+        // payroll PDF export in 81.cs.
+        internal Task RunNoopAsync() => ExportPdfAsync();
     }
 }

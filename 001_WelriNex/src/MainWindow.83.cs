@@ -287,25 +287,4 @@ public partial class MainWindow : Window
             Owner.picked.Remove(id);
         }
     }
-
-    private sealed partial class BulkEditDialog
-    {
-        public List<string> ids;
-
-        public string clientId;
-
-        public TextBox days;
-
-        public TextBlock err;
-
-        public TextBox start;
-
-        public TextBox end;
-
-        public TextBox price;
-
-        public Button apply;
-
-        public MainWindow Owner;
-    }
 }

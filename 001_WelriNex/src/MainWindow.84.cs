@@ -18,6 +18,16 @@ public partial class MainWindow : Window
     // The day shift, time window and price go to appt_recur as op=bulk action=edit.
     private sealed partial class BulkEditDialog
     {
+        public MainWindow Owner = default!;
+        public List<string> ids = default!;
+        public string clientId = "";
+        public TextBox days = default!;
+        public TextBox start = default!;
+        public TextBox end = default!;
+        public TextBox price = default!;
+        public TextBlock err = default!;
+        public Button apply = default!;
+
         internal async void ApplyBulk(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
             var req = new Dictionary<string, object?> { ["op"] = "bulk", ["action"] = "edit", ["ids"] = ids, ["client_id"] = clientId };
@@ -69,6 +79,36 @@ public partial class MainWindow : Window
             }
             catch (Exception ex) { err.Text = ex.Message; err.IsVisible = true; apply.IsEnabled = true; }
         }
+    }
+
+    // Every field is optional; ApplyBulk sends only the ones filled in.
+    private void OpenRecurEdit(List<string> ids, string clientId, string name)
+    {
+        var dlg = new BulkEditDialog
+        {
+            Owner = this, ids = ids, clientId = clientId,
+            days = SetBox(""), start = SetBox(""), end = SetBox(""), price = SetBox(""),
+            err = new TextBlock { Foreground = BrushOf("#B91C1C"), TextWrapping = TextWrapping.Wrap, IsVisible = false },
+            apply = new Button { Content = "Apply to " + ids.Count + (ids.Count == 1 ? " visit" : " visits"), Background = BrushOf("#4C1D95"), Foreground = Brushes.White, FontWeight = FontWeight.Bold, Padding = new Thickness(12, 6), CornerRadius = new CornerRadius(8) },
+        };
+        dlg.days.Watermark = "7"; dlg.start.Watermark = "09:00"; dlg.end.Watermark = "11:30"; dlg.price.Watermark = "Leave blank to keep";
+        dlg.apply.Click += dlg.ApplyBulk;
+        var wrap = new StackPanel { Spacing = 8, Margin = new Thickness(4) };
+        wrap.Children.Add(new TextBlock { Text = "Edit visits  ·  " + name, FontSize = 18, FontWeight = FontWeight.Black, Foreground = BrushOf("#0F172A") });
+        wrap.Children.Add(SetLabeled("Move by days", dlg.days));
+        wrap.Children.Add(SetLabeled("Start", dlg.start));
+        wrap.Children.Add(SetLabeled("End", dlg.end));
+        wrap.Children.Add(SetLabeled("Price", dlg.price));
+        wrap.Children.Add(dlg.err);
+        wrap.Children.Add(dlg.apply);
+        ShowSheet(wrap, 460, true);
+    }
+
+    // "Cancelled 3 visits." from the bulk reply's count; without a count, just the verb.
+    private static string BulkLine(JsonElement res, string verb)
+    {
+        int n = JsonFields.I(res, "count");
+        return n > 0 ? verb + " " + n + (n == 1 ? " visit." : " visits.") : verb + ".";
     }
 
     private sealed class CategoryFilter {
@@ -143,6 +183,7 @@ public partial class MainWindow : Window
         }
     }
 
+    // Form state shared with the editor's actions.
     private sealed partial class AppointmentEditor {
         public string statusRaw = default!;
         public ComboBox status = default!;

@@ -188,7 +188,7 @@ public partial class MainWindow : Window
             if (tplQuiet) return;
             // Only entries tagged with a positive int id load; other entries do nothing.
             if (tpl.SelectedItem is ComboBoxItem it && it.Tag is int tid && tid > 0)
-                await Owner.Guard(new ChecklistItemContext { Owner = this, ItemId = tid }.ApplyItemAsync);
+                await Owner.Guard(new ChecklistItemContext { Owner = this, ItemId = tid }.LoadChecklistAsync);
         }
 
         internal void OnLibraryClick(object? o, RoutedEventArgs e)
@@ -253,23 +253,5 @@ public partial class MainWindow : Window
     {
         public int ItemId;
         public AppointmentEditor Owner = null!;
-
-        internal async Task ApplyItemAsync()
-        {
-            var atts = await Owner.Owner._api.Call("visit_package_open", new() { ["appointment_id"] = ItemId });
-            var body = atts.Get("checklist_body");
-            var tpl = atts.Get("template");
-            // Leaves the work order unchanged when neither a checklist object nor a template came
-            // back.
-            if ((body is null || body.Value.ValueKind != JsonValueKind.Object) && tpl is null) return;
-            // With no current WorkOrderView, _workOrder stays null.
-            Owner.Owner._workOrder = Owner.Owner._workOrder is WorkOrderView w ? w with
-            {
-                checklistAttachment = body is JsonElement ? body.Value.Clone() : w.checklistAttachment,
-                templateAttachment = tpl is not null && tpl.Value.ValueKind == JsonValueKind.Object
-                    ? tpl : w.templateAttachment,
-            } : null;
-            await PublishHome();
-        }
     }
 }

@@ -26,6 +26,23 @@ public partial class MainWindow : Window
 {
     private sealed partial class MediaHandlers
     {
+        public MainWindow Owner;
+
+        public int apptId;
+
+        public int woId;
+
+        public WrapPanel grid;
+
+        public TextBlock status;
+
+        internal Task InitializeAsync() => ReloadWoMedia();
+
+        internal async void OnImportClick(object? sender, RoutedEventArgs e)
+        {
+            await Owner.Guard(AttachWoMedia);
+        }
+
         internal async Task AttachWoMedia()
         {
             var files = await Owner.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
@@ -198,7 +215,7 @@ public partial class MainWindow : Window
             // Updated before the save call, so the new name is held locally even if the save
             // fails. Without a company_name box the previous name is kept.
             Owner._companyName = map.TryGetValue("company_name", out var nm) ? (nm.Text ?? "").Trim() : Owner._companyName;
-            await Owner.SettingsAct("company", "save", body, "", full: true);
+            await Owner.SettingsAct("company", "save", body, "", reopen: true);
         }
     }
 

@@ -13,12 +13,12 @@ namespace WelriNex
 {
     public partial class MainWindow : Window
     {
-        private async Task SaveBoxes(string page)
+        private async Task SaveBoxes(string page, Dictionary<string, TextBox> boxes, Dictionary<string, CheckBox> checks, string slug)
         {
             Dictionary<string, object> data = new Dictionary<string, object>();
             foreach (var kv in boxes) data[kv.Key] = kv.Value.Text ?? "";
             foreach (var kv in checks) data[kv.Key] = (kv.Value.IsChecked == true);
-            await SettingsAct(page, "save", data, this.slug, true);
+            await SettingsAct(page, "save", data, slug, true);
         }
 
         private async Task EstSaveList(string page, System.Collections.Generic.List<(JsonElement ex, TextBox box)> eboxes)
@@ -53,7 +53,7 @@ namespace WelriNex
             await SettingsAct("estimate_templates", "save", new Dictionary<string, object> { { "rows", list } }, "", true);
         }
 
-        private System.Collections.Generic.List<(TextBox min, TextBox max, TextBox rate, TextBox flat)> RateRows(string key, string title)
+        private System.Collections.Generic.List<(TextBox min, TextBox max, TextBox rate, TextBox flat)> RateRows(string key, string title, JsonElement data, StackPanel stack)
         {
             StackPanel block = new StackPanel { Spacing = 4 };
             block.Children.Add(new TextBlock { Text = title, FontWeight = FontWeight.Bold });
@@ -108,6 +108,10 @@ namespace WelriNex
             var tb = SetBox(JsonFields.S(extras, key), false); extraBoxes[key] = tb; stack.Children.Add(SetLabeled(label, tb));
         }
 
+        // True when a reply carries "ok": true, as _api.Call replies always do.
+        private static bool OK(JsonElement r) =>
+            r.ValueKind == JsonValueKind.Object && r.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True;
+
         private void BindTypeahead(TextBox q, StackPanel hits, Action<string, string> add)
         {
             DispatcherTimer timer = null;
@@ -127,7 +131,7 @@ namespace WelriNex
                     string email2 = JsonFields.S(row, "email");
                     string name = nm.Length > 0 ? nm : email2;
                     string value = name.Length > 0 ? name : "Customer #" + JsonFields.S(row, "qb_id");
-                    Button btn = Solid(label.Length > 0 ? label : value, Brush("card"), null, async delegate
+                    Button btn = DeskGhost(label.Length > 0 ? label : value, async delegate
                    {
                        add(JsonFields.S(row, "qb_id"), value);
                        ClosePop();

@@ -8,7 +8,6 @@ using Avalonia;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using WelriNex.AvaUtil;
 namespace WelriNex;
 
 public partial class MainWindow
@@ -16,6 +15,21 @@ public partial class MainWindow
     // --- Works library search: each matching item's "Add" hands its section and label back to the list ---
     private sealed partial class LibraryContext
     {
+        public MainWindow Owner;
+        public Action<string, string> add;
+        public StackPanel hits;
+        public TextBox SearchBox;
+        public Avalonia.Threading.DispatcherTimer timer;
+
+        // Each keystroke restarts the timer, so the search runs once typing pauses.
+        internal void OnSearchTextChanged(object? s, TextChangedEventArgs e)
+        {
+            timer.Stop();
+            timer.Start();
+        }
+
+        internal void OnDebounceTickAsync(object? s, EventArgs e) => OnSearchAdd(s, new RoutedEventArgs());
+
         async void OnSearchAdd(object? s, RoutedEventArgs e)
         {
             timer.Stop();

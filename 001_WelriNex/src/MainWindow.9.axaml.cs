@@ -86,7 +86,7 @@ public partial class MainWindow : Window
         await System.Threading.Tasks.Task.CompletedTask;
     }
 
-    private async void OpenOtherGuarded() => await Guard(OpenOther);
+    private async void OpenOtherGuarded() => await Guard(OpenOtherRefile);
 
     // ----- Sticky notes -----
     private async void ClearStickyPinsThenNotes() => await Guard(async () =>

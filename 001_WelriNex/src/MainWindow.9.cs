@@ -12,33 +12,16 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
-    // ---------- work order editor (job-detail form) ----------
-
-    // Form state shared with the editor's actions.
-    private sealed partial class AppointmentEditor
+    // The logo stand-in: first letters of the first two words, or the first two letters of a
+    // single word, so the "MV" fallback shows as "MV".
+    static string Initials(string name)
     {
-        public MainWindow Owner;
-        public JsonElement wo;
-        public int id;
-        public int apptId;
-        public TextBox service;
-        public TextBox tin;
-        public TextBox tout;
-        public TextBox notes;
-        public TextBox prov;
-        public ComboBox status;
-        public string statusRaw;
-        public StackPanel items;
-        public List<(TextBox desc, TextBox qty, TextBox price)> rows;
-        public TextBlock totalLine;
-        public StackPanel checks;
-        public List<(string key, string section, CheckBox box)> boxes;
-        public Dictionary<CheckBox, string> sections;
-        public TextBlock msg;
-        public int checklistId;
-        public ComboBox tpl;
-        public bool tplQuiet;
+        var words = name.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        string s = words.Length switch { 0 => "", 1 => words[0].Length > 1 ? words[0][..2] : words[0], _ => $"{words[0][0]}{words[1][0]}" };
+        return s.ToUpperInvariant();
     }
+
+    // ---------- work order editor (job-detail form) ----------
 
     /// <summary>
     /// Builds the whole editor for one work order. Every read goes through JsonFields, and the

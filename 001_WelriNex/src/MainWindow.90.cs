@@ -159,4 +159,13 @@ public partial class MainWindow : Window
             await Portal.OwnerWindow.SettingsAct("portal", "link", new Dictionary<string, object?> { { "id", CustomerId }, { "client_id", "" } }, "", true);
         }
     }
+
+    // One search hit: its button links the portal account to that client.
+    private sealed class PortalLinkContext
+    {
+        public CustomerSearch Scope = null!;
+        public string ClientId = "";
+
+        internal Task StartLink() => Scope.Portal.OwnerWindow.SetLinkedClient(Scope.CustomerId, ClientId);
+    }
 }

@@ -18,6 +18,11 @@ public partial class MainWindow : Window
         => await SettingsAct("portal", "link", new() { ["id"] = id, ["client_id"] = cid });
 
     // Company documents
+    // The picked file waits here until Upload; fileCap is the page's caption that names it.
+    private string fileB64 = "";
+    private string fileName = "";
+    private TextBlock fileCap = new();
+
     private async Task SaveEin(TextBox ein)
         => await SettingsAct("company_docs", "save_ein", new() { ["ein"] = ein.Text ?? "" });
     private async Task PickUploadFile(TextBox ein)

@@ -18,6 +18,14 @@ namespace WelriNex
 	{
 	private sealed partial class BackupPanel
 	{
+		public MainWindow Host48;
+
+		public TextBlock status;
+
+		public StackPanel list;
+
+		public int gen;
+
 		internal void UpdateStatus(JsonElement st)
 		{
 			// Empty parts are dropped so no separator is left dangling. pct appears only above
@@ -113,7 +121,7 @@ namespace WelriNex
 				// Anything starting with "http" in any case counts as absolute. Other links are
 				// joined to a fixed host, and a slash is added when missing, so "a.zip" becomes
 				// host + "/a.zip".
-				text = "https://welrinex.example" + (text.StartsWith("/") ? text : ("/" + text));
+				text = MvApi.BaseUrl + (text.StartsWith("/") ? text : ("/" + text));
 			}
 			OpenBrowser(text);
 			Owner.Host48.Toast("Download opened in the browser.");

@@ -16,6 +16,11 @@ public partial class MainWindow : Window
 {
     private sealed partial class PrintContext
     {
+        public MainWindow window;
+        public JsonElement wo;
+        public Button send;
+        public TextBlock statusLine;
+
         internal async Task OnPrintWorkOrder()
         {
             // The disabled button doubles as a guard against a second click while a print is

@@ -303,7 +303,12 @@ public partial class MainWindow : Window
             if (chart.HitCode(e.GetPosition(chart)) != "6900")
                 return;
             e.Handled = true;
-            await Owner.Guard(Owner.OpenOther);
+            await Owner.Guard(Owner.OpenOtherRefile);
+        }
+
+        internal async void OnOtherClicked(object? sender, RoutedEventArgs e)
+        {
+            await Owner.Guard(Owner.OpenOtherRefile);
         }
     }
 }

@@ -17,7 +17,7 @@ public partial class MainWindow : Window
     {
         internal async Task OpenOtherAsync()
         {
-            await Owner.Guard(Owner.OpenOther);
+            await Owner.Guard(Owner.OpenOtherRefile);
         }
     }
 
@@ -28,7 +28,7 @@ public partial class MainWindow : Window
         internal bool MatchesType(JsonElement r) => JsonFields.S(r, "type") == type;
     }
 
-    private sealed class BankPageState
+    private sealed partial class BankPageState
     {
         public MainWindow Owner = null!;
         public WrapPanel tools = null!;
@@ -36,7 +36,7 @@ public partial class MainWindow : Window
         public TextBox toBox = null!;
         public TextBox q = null!;
         public int pageNo;
-        public List<JsonElement> accounts = null!;
+        public List<JsonElement> accounts = new();
         public TextBox amtBox = null!;
         public ComboBox addCat = null!;
         public ComboBox addCls = null!;

@@ -157,17 +157,17 @@ public partial class MainWindow : Window
             tools.Children.Add(c);
         }
 
-        internal Task DownloadPdf() => Owner.BooksFile("pdf");
+        internal Task DownloadPdf() => Owner.ExportBooks("pdf");
 
-        internal Task DownloadCsv() => Owner.BooksFile("csv");
+        internal Task DownloadCsv() => Owner.ExportBooks("csv");
 
-        internal Task DownloadIif() => Owner.BooksFile("iif");
+        internal Task DownloadIif() => Owner.ExportBooks("iif");
 
         internal Task EmailAccountantAsync() =>
-            Owner.EmailAccountant(name.Text?.Trim() ?? "", email.Text?.Trim() ?? "");
+            Owner.BooksEmail(name.Text?.Trim() ?? "", email.Text?.Trim() ?? "");
 
         internal Task EmailAccountantReplyAsync() =>
-            Owner.EmailAccountant(name.Text?.Trim() ?? "", email.Text?.Trim() ?? "");
+            Owner.BooksEmail(name.Text?.Trim() ?? "", email.Text?.Trim() ?? "");
     }
 
     private sealed class BankSetupContext

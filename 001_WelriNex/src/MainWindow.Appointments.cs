@@ -80,7 +80,7 @@ public partial class MainWindow : Window
             var next = CalNav("›", false);
             next.Click += state.OnNextWeekClicked;
             var today = CalNav("Today", true);
-            today.Click += (_, _) => RenderCurrentWeekAsync();
+            today.Click += (_, _) => DashCalGo();
             var newAppt = ModeLook("New appt", true);
             newAppt.Click += state.OnAskApptFirstClick;
             var plus = new Button
@@ -93,7 +93,7 @@ public partial class MainWindow : Window
             ToolTip.SetTip(plus, "New appointment");
             plus.Click += state.OnAskApptSecondClick;
             var dispatch = ModeLook("Dispatch", false);
-            dispatch.Click += (_, _) => DispatchClick();
+            dispatch.Click += (_, _) => ShowListDispatch();
 
             var navRow = new StackPanel { Orientation = Orientation.Horizontal };
             navRow.Children.Add(prev);
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
             var print = ModeLook("Print", false);
             print.Click += state.OnPrintApptClick;
             var mapToggle = ModeLook(_calMode == "map" ? "Calendar" : "Provider map", _calMode == "map");
-            mapToggle.Click += (_, _) => MapToggleClick();
+            mapToggle.Click += (_, _) => DashCalToggle();
             modes.Children.Add(print);
             modes.Children.Add(mapToggle);
             var strip = ProviderStrip(state.days);

@@ -43,8 +43,8 @@ public partial class MainWindow
     private sealed partial class BookLineContext
     {
         public JsonElement snap;
-        public ComboBox cat;
-        public ComboBox cls;
+        public ComboBox CategoryBox;
+        public ComboBox ClassBox;
         public string payee;
         public BooksContext Owner;
 

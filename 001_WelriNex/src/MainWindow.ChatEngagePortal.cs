@@ -12,6 +12,17 @@ public partial class MainWindow
 {
     private sealed partial class PortalPanel
     {
+        // The customer-portal account calls, onto the portal action: each step's name is its op where
+        // the portal action has that job under another name; status and send_welcome keep theirs.
+        internal Task<JsonElement> CallApiAsync(string step, Dictionary<string, object?> keys)
+        {
+            var k = new Dictionary<string, object?>(keys)
+            {
+                ["op"] = step switch { "send_reset" => "reset", "set_active" => "active", "set_password" => "password", "create" => "save", _ => step }
+            };
+            return Owner._api.Call("portal", k);
+        }
+
         internal async Task RefreshAsync()
         {
             root.Children.Clear();

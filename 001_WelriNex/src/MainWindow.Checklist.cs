@@ -14,7 +14,7 @@ public partial class MainWindow
     /// Builds and shows the editing sheet for one checklist. Throws InvalidOperationException for a
     /// bad id or a missing checklist.
     /// </summary>
-    async Task ClPreview(int id)
+    async Task OpenChecklist(int id)
     {
         var menu = new ActionMenu { host2 = this, id = id };
         // Ids below 1 are rejected before any server call is made.
@@ -136,5 +136,15 @@ public partial class MainWindow
         stack.Children.Add(body);
         stack.Children.Add(editRow);
         ShowSheet(stack, 980, true);
+    }
+
+    // The sheet's buttons reuse the editor's handlers in 105.cs; the button captions say which.
+    private sealed partial class ActionMenu
+    {
+        internal async void OnAddSectionClicked(object? sender, RoutedEventArgs e) => await host2.Guard(AddItem);
+        internal async void OnAddLibraryClicked(object? sender, RoutedEventArgs e) => await host2.Guard(AddItemFromInput);
+        internal void OnCopyClicked(object? sender, RoutedEventArgs e) => AddSectionClick(sender!, e);
+        internal void OnArchiveClicked(object? sender, RoutedEventArgs e) => ArchiveClick(sender!, e);
+        internal void OnPrintClicked(object? sender, RoutedEventArgs e) => GuardedReload(sender!, e);
     }
 }

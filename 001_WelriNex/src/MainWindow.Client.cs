@@ -18,12 +18,14 @@ public partial class MainWindow
 {
     // ---------------- Full client sheet ----------------------------------
 
-    public async Task OpenClient(int id, string tab = "")
+    public async Task OpenClientEditor(int id, string tab = "")
     {
         // GetProperty throws KeyNotFoundException when the response has no "client" member, so the
         // sheet is never shown in that case.
         var data = await _api.Call("client_open", new Dictionary<string, object?> { ["id"] = id });
         var client = data.GetProperty("client");
+        // The sheet's state and pane builders live in ClientSheetContext (MainWindow.111.cs).
+        var ctx = new ClientSheetContext { Owner = this, client = client, data = data, RecordId = id, tab = tab };
 
         var close = new Button
         {
@@ -33,47 +35,47 @@ public partial class MainWindow
             Content = new TextBlock { Text = "×", FontSize = 18, FontWeight = FontWeight.Bold, Foreground = BrushOf("#0F172A"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
             Cursor = new Cursor(StandardCursorType.Hand)
         };
-        close.Click += OnCloseSheetClicked;
+        close.Click += ctx.OnCloseSheetClicked;
 
         // Keys are the short labels in order, matched without regard to case, so a tab argument of
         // "appts" finds the same pane as "Appts".
-        var views = new Dictionary<string, Func<Control>>(StringComparer.OrdinalIgnoreCase);
+        var views = ctx.views = new Dictionary<string, Func<Control>>(StringComparer.OrdinalIgnoreCase);
         void RegisterView(string name, Func<Control> build) => views[name] = build;
-        RegisterView("Invoices", BuildInvoicePane);
-        RegisterView("Marketing", BuildMarketingPane);
-        RegisterView("Appts", BuildAppointmentsPane);
-        RegisterView("Pay/Cred/Gift", BuildCreditPane);
-        RegisterView("Notify", BuildNotifyPane);
-        RegisterView("Portal", BuildPortalPane);
-        RegisterView("Work orders", BuildWorkPane);
-        RegisterView("Reviews", BuildReviewPane);
-        RegisterView("Estimates", BuildEstimatePane);
+        RegisterView("Invoices", ctx.BuildInvoicePane);
+        RegisterView("Marketing", ctx.BuildMarketingPane);
+        RegisterView("Appts", ctx.BuildAppointmentsPane);
+        RegisterView("Pay/Cred/Gift", ctx.BuildCreditPane);
+        RegisterView("Notify", ctx.BuildNotifyPane);
+        RegisterView("Portal", ctx.BuildPortalPane);
+        RegisterView("Work orders", ctx.BuildWorkPane);
+        RegisterView("Reviews", ctx.BuildReviewPane);
+        RegisterView("Estimates", ctx.BuildEstimatePane);
         // order and names are parallel by index: order holds lookup keys, and names holds the
         // captions shown on the buttons. Both must keep the same length and sequence, as must
         // tabBody and tabIdle.
-        var order = new[] { "Details", "Invoices", "Marketing", "Appts", "Work orders", "Reviews", "Pay/Cred/Gift", "Estimates", "Notify", "Portal" };
+        var order = ctx.order = new[] { "Details", "Invoices", "Marketing", "Appts", "Work orders", "Reviews", "Pay/Cred/Gift", "Estimates", "Notify", "Portal" };
         var names = new[] { "Details", "Invoices", "Marketing", "Appointments", "Work orders", "Reviews", "Pay/Cred/Gift", "Estimates", "Notify", "Portal" };
 
         Func<Task>? saveDetails = null;
         // Clone gives an element that stays valid after the parsed response document it came from
         // is disposed.
-        var detailSnap = client.Clone();
-        var propSnap = JsonFields.List(data, "properties");
-        var phoneSnap = JsonFields.List(data, "phones");
+        var detailSnap = ctx.detailSnap = client.Clone();
+        var propSnap = ctx.propSnap = JsonFields.List(data, "properties");
+        var phoneSnap = ctx.phoneSnap = JsonFields.List(data, "phones");
         // Details goes in last, after the snapshots it may read have been taken.
-        views["Details"] = BuildPhoneForm;
+        views["Details"] = ctx.BuildPhoneForm;
 
-        var built = new Dictionary<string, Control>(StringComparer.OrdinalIgnoreCase);
+        var built = ctx.built = new Dictionary<string, Control>(StringComparer.OrdinalIgnoreCase);
         var index = 0;
         // index 0 is Details, so the sheet opens on that pane unless a tab argument selects
         // another.
-        var host = new Border { Background = BrushOf("#F7F5FF"), Child = GetOrBuildPane(0) };
+        var host = ctx.host = new Border { Background = BrushOf("#F7F5FF"), Child = ctx.GetOrBuildPane(0) };
         ScrollViewer? pageScroll = null;
-        var tabBody = new[] { "#F7F5FF", "#F3F7FF", "#FBF4F8", "#F2FBF6", "#FBF6F1", "#FBF8EF", "#F2FBFA", "#F4F5FF", "#FBF4F5", "#F5F6F8" };
-        var tabIdle = new[] { "#EDE9FE", "#E0E7FF", "#F3E8FF", "#D1FAE5", "#FFEDD5", "#FEF3C7", "#CCFBF1", "#E0E7FF", "#FFE4E6", "#E2E8F0" };
+        var tabBody = ctx.tabBody = new[] { "#F7F5FF", "#F3F7FF", "#FBF4F8", "#F2FBF6", "#FBF6F1", "#FBF8EF", "#F2FBFA", "#F4F5FF", "#FBF4F5", "#F5F6F8" };
+        var tabIdle = ctx.tabIdle = new[] { "#EDE9FE", "#E0E7FF", "#F3E8FF", "#D1FAE5", "#FFEDD5", "#FEF3C7", "#CCFBF1", "#E0E7FF", "#FFE4E6", "#E2E8F0" };
         Button[]? winTabs = null;
         // Sheet tabs: a bar with an accent rule underneath.
-        winTabs = new Button[names.Length];
+        winTabs = ctx.winTabs = new Button[names.Length];
         var tabRow = new WrapPanel { Orientation = Orientation.Horizontal };
         for (int t = 0; t < names.Length; t++)
         {
@@ -82,12 +84,12 @@ public partial class MainWindow
             var Index2 = t;
             var txt = new TextBlock { Text = names[t], FontSize = 13, FontWeight = FontWeight.SemiBold };
             var tabBtn = new Button { Classes = { "quiet" }, Content = txt, Padding = new Thickness(12, 8, 12, 7), CornerRadius = new CornerRadius(10, 10, 0, 0), Cursor = new Cursor(StandardCursorType.Hand), VerticalAlignment = VerticalAlignment.Bottom };
-            tabBtn.Click += (_, _) => SelectTab(Index2);
+            tabBtn.Click += (_, _) => ctx.SelectTab(Index2);
             winTabs[t] = tabBtn;
             tabRow.Children.Add(tabBtn);
         }
 
-        ApplyTabStyles();
+        ctx.ApplyTabStyles();
         var tabBar = new Border { Background = BrushOf("#F8F7FC"), BorderBrush = BrushOf("#7C3AED"), BorderThickness = new Thickness(0, 0, 0, 2), Padding = new Thickness(10, 6, 8, 0), ClipToBounds = false, Child = tabRow };
 
         var name = JsonFields.S(client, "name");
@@ -142,9 +144,8 @@ public partial class MainWindow
                 Content = new TextBlock { Text = "Apply payment", FontSize = 11, FontWeight = FontWeight.ExtraBold, Foreground = Brushes.White }
             };
             var snapPay = openInv;
-            // The sheet is rebuilt on the same tab after paying or after the toast, which fetches
-            // fresh balances.
-            abBtn.Click += async (_, _) => { if (snapPay > 0) await this.Pay(snapPay); else _toast.Show("SHOW", "NO OPEN INVOICE TO PAY"); await OpenClient(id, tab); };
+            // Opens that invoice's pay panel, returning to this client's Details afterwards.
+            abBtn.Click += new PaymentClickContext { Owner = ctx, snapPay = snapPay }.OnApplyPaymentClicked;
             leftCol.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { abChip, abBtn } });
         }
         var titleRow = new Grid
@@ -159,11 +160,11 @@ public partial class MainWindow
 
         // Save / Cancel bar for the Details tab.
         var saveBtn = new Button { Classes = { "quiet" }, Content = new TextBlock { Text = "Save", FontWeight = FontWeight.ExtraBold, Foreground = Brushes.White }, Background = BrushOf("#7C3AED"), BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(12), Padding = new Thickness(16, 9) };
-        // Save does nothing while saveDetails is still null.
-        saveBtn.Click += async (_, _) => { if (saveDetails != null) await saveDetails(); };
+        // Save does nothing while the details form has not registered its save.
+        saveBtn.Click += async (_, _) => { if (ctx.saveDetails != null) await ctx.saveDetails(); };
         var cancelBtn = new Button { Classes = { "quiet" }, Content = new TextBlock { Text = "Cancel", FontWeight = FontWeight.SemiBold, Foreground = BrushOf("#111827") }, Background = Brushes.White, BorderBrush = BrushOf("#E5E7EB"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(14, 9) };
-        // Does nothing when Self is null.
-        cancelBtn.Click += (_, _) => Self?.Render();
+        // Reloads the sheet on the same tab, dropping unsaved edits.
+        cancelBtn.Click += async (_, _) => await OpenClientEditor(id, tab);
         var footer = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(12, 8, 12, 10) };
         footer.Children.Add(new TextBlock { Text = "#" + id, FontSize = 11, Foreground = BrushOf("#94A3B8"), VerticalAlignment = VerticalAlignment.Center });
         var btnRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { cancelBtn, saveBtn } };
@@ -176,8 +177,8 @@ public partial class MainWindow
             VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
             Padding = new Thickness(10, 2, 18, 8)
         };
-        pageScroll = scroll;
-        ApplyTabStyles();
+        pageScroll = ctx.pageScroll = scroll;
+        ctx.ApplyTabStyles();
         // Docked children go in first and scroll goes in last, so LastChildFill gives the
         // remaining height to the pane area.
         var panel = new DockPanel { LastChildFill = true, Background = Brushes.White };
@@ -207,7 +208,7 @@ public partial class MainWindow
             // Matches against order rather than names, so "Appts" selects a tab and "Appointments"
             // does not. An unknown name leaves Details selected.
             var ti = Array.FindIndex(order, o => string.Equals(o, tab, StringComparison.OrdinalIgnoreCase));
-            if (ti >= 0) SelectTab(ti);
+            if (ti >= 0) ctx.SelectTab(ti);
         }
         ShowClientSheet(sheet);
     }

@@ -75,6 +75,37 @@ public partial class MainWindow
 
     // Service quality: an average + counts by score over a chosen range, a score/date filter over the
     // list, and per row an email, a text, a copy of the rating or a request for a public review.
+    // A notice for the Office screens: the headline, with the server's detail after it.
+    private void ShowMessage(string text, string detail) => Toast(detail.Length > 0 ? text + " " + detail : text);
+
+    // mailto: deep links go to the default mail program.
+    private Task OpenAsync(string url)
+    {
+        OpenBrowser(url);
+        return Task.CompletedTask;
+    }
+
+    private Task TextCompose(string phone, string text)
+    {
+        OpenSmsComposer(phone, text);
+        return Task.CompletedTask;
+    }
+
+    private async Task CopyAsync(string text)
+    {
+        // The clipboard can be absent when there is no top-level, and then nothing is copied.
+        var clip = TopLevel.GetTopLevel(this)?.Clipboard;
+        if (clip != null) await clip.SetTextAsync(text.Trim());
+        Toast("Rating copied.");
+    }
+
+    // Same as RatingActions.DeleteRatingAsync (MainWindow.74.cs).
+    private async Task QualityDeleteAsync(JsonElement rating)
+    {
+        await _api.Call("quality_delete", new Dictionary<string, object> { { "id", JsonFields.I(rating, "id") } });
+        await RenderQuality();
+    }
+
     private void PaintQuality()
     {
         if (_host is null) return;
@@ -114,6 +145,13 @@ public partial class MainWindow
             // The summary cards use n == 0 to show a dash and empty stars. Example: scores 5, 4
             // and 4 give 4.333, shown as "4.3" with 3 ratings.
             return scored.Count == 0 ? (0, 0, 0) : (scored.Average(r => JsonFields.I(r, "score")), scored.Average(r => JsonFields.I(r, "score")), scored.Count);
+        }
+        // A plain button for a rating's actions; each caller styles its own.
+        static Button Button(string text, EventHandler<RoutedEventArgs> click)
+        {
+            var b = new Button { Content = text, FontSize = 12, Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand) };
+            b.Click += click;
+            return b;
         }
         var stack = new StackPanel { Spacing = 10, Margin = new Thickness(8, 8, 16, 12) };
         stack.Children.Add(new TextBlock { Text = "Service quality", FontSize = 22, FontWeight = FontWeight.Bold, Foreground = BrushOf("#111827") });
@@ -232,6 +270,47 @@ public partial class MainWindow
 // SMS monitor: inbound and outbound messages merged into one list, newest first.
 public partial class MainWindow
 {
+    // The office's sending number is the company phone.
+    private string OfficeSmsSender() => _companyPhone;
+
+    // The monitor's inline composer: a number and a message, sent through im_sms (as the new-text
+    // popup sends, MainWindow.135.cs); onSent runs after a send goes out.
+    private Control SmsCompose(string label, string sender, string to, string body, EventHandler onSent)
+    {
+        var toBox = new TextBox { Text = to, Watermark = label };
+        var bodyBox = new TextBox { Text = body, Watermark = "Text message…", AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, MinHeight = 60 };
+        var note = new TextBlock { FontSize = 12, IsVisible = false, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        var send = DeskBtn("Send text", "#0369A1", async () =>
+        {
+            var phone = (toBox.Text ?? "").Trim();
+            var text = (bodyBox.Text ?? "").Trim();
+            if (phone.Length == 0 || text.Length == 0) { note.Text = "Add a number and a message."; note.IsVisible = true; return; }
+            await _api.Call("im_sms", new Dictionary<string, object?> { ["contact_id"] = "", ["phone"] = phone, ["text"] = text });
+            bodyBox.Text = "";
+            note.Text = "Text sent."; note.IsVisible = true;
+            onSent(this, EventArgs.Empty);
+        });
+        var panel = new StackPanel { Spacing = 6 };
+        if (sender.Length > 0) panel.Children.Add(new TextBlock { Text = "From " + sender, FontSize = 12, Foreground = BrushOf("#64748B") });
+        panel.Children.Add(toBox);
+        panel.Children.Add(bodyBox);
+        panel.Children.Add(note);
+        panel.Children.Add(send);
+        return new Border { Background = Brushes.White, BorderBrush = BrushOf("#E2E8F0"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(12), Padding = new Thickness(12, 8), Child = panel };
+    }
+
+    // One receipt off the monitor, on the monitor's own route (desktop_api's smsmon has no delete);
+    // in and out are logged apart, so the direction goes with the id. Then done.
+    private async Task DeleteReceiptAsync(JsonElement row, Action done)
+    {
+        try
+        {
+            await _api.PostApp("office/sms-monitor/delete", new Dictionary<string, object?> { ["id"] = JsonFields.S(row, "id"), ["direction"] = JsonFields.S(row, "direction") });
+            done();
+        }
+        catch (Exception ex) { ShowMessage("Couldn't delete the receipt.", ex.Message); }
+    }
+
     private async Task RenderSmsMonitor()
     {
         if ((Session.Token ?? "") == "") { ShowMessage("Sign in to Office first.", ""); return; }

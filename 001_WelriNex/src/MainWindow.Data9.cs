@@ -30,7 +30,7 @@ public partial class MainWindow
                 BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12),
                 Padding = new Thickness(12, 6), Margin = new Thickness(0, 0, 8, 8), FontSize = 12,
                 FontWeight = FontWeight.Bold, Foreground = enabled ? BrushOf("#065F46") : BrushOf("#D1D5DB") };
-            if (enabled) b.Click += async (_, _) => { _reportDay = offset; await Run(LoadReports); };
+            if (enabled) b.Click += async (_, _) => { _reportDay = offset; await Guard(LoadReports); };
             return b;
         }
         var wrap = new WrapPanel { Orientation = Orientation.Horizontal };
@@ -42,7 +42,7 @@ public partial class MainWindow
                 Background = Brushes.White, BorderBrush = BrushOf("#E5E7EB"), BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(12), Padding = new Thickness(10, 6), Margin = new Thickness(0, 0, 8, 8),
                 FontSize = 10, FontWeight = FontWeight.SemiBold, Foreground = BrushOf("#4B5563") };
-            latest.Click += async (_, _) => { _reportDay = 0; await Run(LoadReports); };
+            latest.Click += async (_, _) => { _reportDay = 0; await Guard(LoadReports); };
             wrap.Children.Add(latest);
             // Going forward clamps at zero, so an offset of 20 returns to the latest window rather
             // than going negative.
@@ -133,7 +133,7 @@ public partial class MainWindow
         {
             // These three slugs open the review launcher instead of a server report page.
             if (slug is "review-20-off" or "reviews-scan" or "reviews-one-off") await ShowAllReviews();
-            else ShowReportPage(await Svc(() => _api.PilotOpsReportAsync(slug)));
+            else await OpenWebReport(slug);
         };
         return card;
     }
@@ -293,6 +293,17 @@ public partial class MainWindow
         ShowReportPage(BeginReviews());
     }
 
+    // The queue as sent, when it is one; ApplyReviewsPage paints it the way ReloadReviews does.
+    static JsonElement? RenderReviewsQueue(JsonElement data) => data.ValueKind == JsonValueKind.Object ? data.Clone() : null;
+
+    void ApplyReviewsPage(JsonElement? queue)
+    {
+        if (queue is { } q) PaintReviewLists(q, !_revSitesBuilt);
+    }
+
+    // Timing notes for the reviews page, for a developer watching the debug output.
+    static void RevLog(string line) => System.Diagnostics.Debug.WriteLine("reviews: " + line);
+
     Control BeginReviews()
     {
         // The site picker is rebuilt on every entry to the launcher, so earlier picks do not carry
@@ -304,13 +315,13 @@ public partial class MainWindow
             // The 250 ms timer is built once and reused. Each tick stops it, so a burst of typing
             // triggers a single page load.
             _revSearchTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
-            _revSearchTimer.Tick += (_, _) => { _revSearchTimer.Stop(); Guard(LoadReviewsPage); };
+            _revSearchTimer.Tick += (_, _) => { _revSearchTimer.Stop(); Guard(ReloadReviews); };
         }
         var scroll = BuildReviewsChrome();
         var token = _deskScreen;
         Guard(async () =>
         {
-            var data = await Svc(() => _api.ReviewsQueueAsync());
+            var data = await _api.ReviewsQueueAsync();
             // The screen token was taken before the await. If the user moved to another screen
             // while the queue loaded, the result is discarded instead of drawn over that screen.
             if (_deskScreen != token) return;

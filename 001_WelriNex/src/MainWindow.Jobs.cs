@@ -13,7 +13,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using BelvoVio.Core.Data;
 
 namespace WelriNex;
 
@@ -112,9 +111,9 @@ public partial class MainWindow
         actions.Children.Add(JobBtn("Clear", "#FFFFFF", "#B91C1C", async () => { await _api.Call("appt_checklist", new Dictionary<string, object?> {
             ["op"] = "detach_all", ["appointment_id"] = id }); await JobsChecklistAsync(id, host); }));
         actions.Children.Add(JobBtn("Save checklist", "#6D28D9", "#FFFFFF", async () => { await _api.Call("appt_checklist", new Dictionary<string, object?> {
-            ["op"] = "save_as_template", ["appointment_id"] = id, ["name"] = attached ? JsonFields.S(run, "template_name") : ProfileName(_profiles.Company) + " checklist" }); }));
+            ["op"] = "save_as_template", ["appointment_id"] = id, ["name"] = attached ? JsonFields.S(run, "template_name") : _companyName + " checklist" }); }));
         actions.Children.Add(JobBtn("Print", "#1E293B", "#FFFFFF", async () => { var r = await _api.Call("appt_checklist", new Dictionary<string, object?> {
-            ["op"] = "print", ["company"] = CompanyPrintInfo() }); SetStatus(r.S("message")); }));
+            ["op"] = "print", ["company"] = CompanyPrintInfo() }); SetStatus(JsonFields.S(r, "message")); }));
 
         host.Children.Add(pick);
         host.Children.Add(actions);
@@ -152,7 +151,7 @@ public partial class MainWindow
                 preview = new TextBlock { Text = mtype == "video" ? "Video" : "Photo", HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Foreground = BrushOf("#64748B") };
             var open = new Button { Width = 96, Height = 72, Padding = new Thickness(0), Background = BrushOf("#F8FAFC"), BorderBrush = BrushOf("#E2E8F0"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Content = preview, Cursor = new Cursor(StandardCursorType.Hand) };
             // Does nothing when the stored file is not on disk.
-            open.Click += (_, _) => { var stored = StoredFile(mid); if (File.Exists(stored)) OpenWithSystem(stored); };
+            open.Click += (_, _) => { var stored = StoredFile(mid); if (File.Exists(stored)) OpenBrowser(stored); };
             var delete = new Button { Content = "×", Width = 22, Height = 22, Padding = new Thickness(0), Background = BrushOf("#FEE2E2"), Foreground = BrushOf("#B91C1C"),
                 FontWeight = FontWeight.Bold, BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(11),
                 HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top };
@@ -174,8 +173,25 @@ public partial class MainWindow
         var to = new TextBox { Text = email, Watermark = "Email photos to", MinWidth = 220, Background = Brushes.White, Foreground = BrushOf("#111827") };
         actions.Children.Add(to);
         actions.Children.Add(JobBtn("Email media", "#0369A1", "#FFFFFF", async () => { var r = await _api.Call("appt_media", new Dictionary<string, object?> {
-            ["op"] = "email", ["appointment_id"] = id, ["recipient"] = to.Text ?? "" }); SetStatus(r.S("message")); }));
+            ["op"] = "email", ["appointment_id"] = id, ["recipient"] = to.Text ?? "" }); SetStatus(JsonFields.S(r, "message")); }));
         host.Children.Add(grid);
         host.Children.Add(actions);
+    }
+
+    // The company block the server prints on the checklist.
+    private Dictionary<string, object?> CompanyPrintInfo() => new()
+    {
+        ["name"] = _companyName, ["phone"] = _companyPhone, ["email"] = _companyEmail,
+        ["address"] = _companyAddress, ["city"] = _companyCity, ["zip"] = _companyZip,
+    };
+
+    // Media kept on this computer, one file per media id, beside the other local caches.
+    private static string StoredFile(int mediaId) =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WelriNex", "media", mediaId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+
+    // The status line under the top bar.
+    private void SetStatus(string text)
+    {
+        if (_status is not null) _status.Text = text;
     }
 }

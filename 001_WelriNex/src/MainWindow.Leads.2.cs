@@ -147,7 +147,7 @@ namespace WelriNex
             if (skData == null) throw new InvalidOperationException("Could not draw the route.");
             // The PDF gets one page made of the JPEG bytes and its pixel size.
             byte[] doc = SchedulePdf(new[] { (skData.ToArray(), skBmp.Width, skBmp.Height) });
-            await DeliverPdf(Convert.ToBase64String(doc), "dispatch-route.pdf", print: true, title: "Dispatch route", message: "The stops for " + Pretty(day) + ".");
+            await DeliverPdf(Convert.ToBase64String(doc), "dispatch-route.pdf", print: true, job: "Dispatch route", note: "The stops for " + Pretty(day) + ".");
         }
     }
 }

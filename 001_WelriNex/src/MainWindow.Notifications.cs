@@ -78,7 +78,7 @@ namespace WelriNex
             await OpenScreen("accounting", null, null);
         }
 
-        private static async Task<(double, double, string)?> Geocode(string query)
+        private static async Task<(double Lat, double Lon, string Formatted)?> Geocode(string query)
         {
             string q = query.Trim();
             // Empty or whitespace-only input returns null without any network call.
@@ -156,14 +156,19 @@ namespace WelriNex
                 {
                     retry = true;
                 }
+                catch (OperationCanceledException) { }
                 catch (Exception ex)
                 {
+                    // Network and timeout failures get one fixed message; any other exception shows
+                    // its own message, or a generic one when the message is empty.
+                    var m = ex is HttpRequestException or TimeoutException ? "The server did not respond."
+                        : ex.Message is { Length: > 0 } s ? s : "Something went wrong.";
                     // With the login form up and no token, errors go to the login form instead of
                     // a toast.
                     if (_loginError != null && string.IsNullOrEmpty(_api.Token))
-                        ShowLoginFault(ex.Message);
+                        ShowLoginFault(m);
                     else
-                        Toast(ex.Message);
+                        Toast(m);
                 }
                 if (retry)
                 {
@@ -198,6 +203,14 @@ namespace WelriNex
             }
         }
 
+        // Shows the message in the sign-in form's error box; the box is the text block's parent.
+        private void ShowLoginFault(string message)
+        {
+            if (_loginError is null) return;
+            _loginError.Text = message;
+            if (_loginError.Parent is Border box) box.IsVisible = true;
+        }
+
         private async Task HearNotes()
         {
             // Without a token the notifications call is skipped.
@@ -210,8 +223,8 @@ namespace WelriNex
 
         private async Task ImportBooks()
         {
-            var checking = DeskBtn("Business checking", "#0F172A", () => BankRequestFlow());
-            var card = DeskBtn("Business credit card", "#4C1D95", () => CardRequestFlow());
+            var checking = DeskBtn("Business checking", "#0F172A", () => ImportBankLedgerAsync());
+            var card = DeskBtn("Business credit card", "#4C1D95", () => ImportCardLedgerAsync());
             var body = new StackPanel();
             body.Spacing = 8;
             var lead = new TextBlock();

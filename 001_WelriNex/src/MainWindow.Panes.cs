@@ -20,6 +20,38 @@ public partial class MainWindow
     // Client editor: Info / Profile / Marketing.
     // ============================================================
 
+    // The form kit the client panes share: an input, and the caption above it.
+    static TextBox Box(string text, string watermark) => CreateTextBox(text, watermark);
+
+    static TextBlock Label(string text) => new() { Text = text, Foreground = BrushOf("#0F172A"), FontWeight = FontWeight.Bold };
+
+    // A multi-line input; a pick list that opens on the saved value; a yes/no flag.
+    static TextBox Area(string text, string watermark)
+    {
+        var box = SetBox(text, true);
+        box.Watermark = watermark;
+        return box;
+    }
+
+    static ComboBox Choice(IEnumerable<string> items, string selected) => CreateBookComboBox(items, selected);
+
+    static CheckBox Flag(string label, bool on) => new() { Content = label, IsChecked = on };
+
+    // After a save the client list is read again when it is on screen. The old loader's flags
+    // (a quiet reload, a booking resync) have no counterpart in the desktop_api client list.
+    private Task LoadData(bool silent = false, bool bookings = true) =>
+        _screen == "clients" ? ReloadClientsDataAsync() : Task.CompletedTask;
+
+    // Mail and map links go to the system's handler; a failure is a toast, not an error page.
+    private Task TryOpenUrl(string url)
+    {
+        try { OpenBrowser(url); }
+        catch (Exception ex) { Toast(ex.Message); }
+        return Task.CompletedTask;
+    }
+
+    static bool IsDesktop() => Application.Current?.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime;
+
     Control PhoneClientForm(JsonElement c, int id, List<JsonElement> properties, List<JsonElement> phones, Action<Func<Task>> registerSave)
     {
         // The customer bundle as an edit form: address, phones, properties,
@@ -273,9 +305,9 @@ public partial class MainWindow
             // Empty or whitespace-only email stops here with a status message, so neither route is
             // opened.
             if (string.IsNullOrWhiteSpace(email.Text)) { SetStatus("No email on file"); return; }
-            // The desktop route gets the address URI-escaped. The mailto fallback appends it as
-            // typed.
-            if (IsDesktop()) Desktop($"/email?to={Uri.EscapeDataString(email.Text)}");
+            // On the desktop the app's own composer opens. The mailto fallback appends the
+            // address as typed.
+            if (IsDesktop()) OpenCompose(email.Text);
             else await TryOpenUrl("mailto:" + email.Text);
         };
         var map = WhiteBtn("Map");
@@ -293,23 +325,11 @@ public partial class MainWindow
         // Cloned once when the pane is built, so the booking sees the client as loaded even if the
         // document behind c is later released.
         var snap = c.Clone();
-        bookNew.Click += async (_, _) =>
+        bookNew.Click += (_, _) =>
         {
-            var od = AddBooking(c, snap, null);
-            // The assigned occurrence is looked up from the new booking's title before the editor
-            // opens.
-            var occ = await GetOccurrenceTitle(JsonFields.S(od, "title"));
-            // Each contact field takes the booking's own key first and falls back to the matching
-            // client_ key.
-            var v = new EventEditor(() => od, JsonFields.S(od, "id", "event"), title: JsonFields.S(od, "client", JsonFields.S(od, "title")),
-                    phone: JsonFields.S(od, "phone", JsonFields.S(od, "client_phone")),
-                    email: JsonFields.S(od, "email", JsonFields.S(od, "client_email")),
-                    address: JsonFields.S(od, "address", JsonFields.S(od, "client_address")),
-                    city: JsonFields.S(od, "city", JsonFields.S(od, "client_city")),
-                    state: JsonFields.S(od, "state", JsonFields.S(od, "client_state")),
-                    zip: JsonFields.S(od, "zip", JsonFields.S(od, "client_zip")), notes: JsonFields.S(od, "notes"))
-                { AssignedTitle = occ, Pinned = true };
-            await ShowEventEditor(v);
+            // The appointment editor on a blank visit prefilled from this customer (ClientJob),
+            // today 9:00 to 11:00 AM, as the client sheet's New appointment opens it (111.cs).
+            OpenEditor(ClientJob(snap), DateTime.Today.ToString("yyyy-MM-dd"), "9:00 AM", "11:00 AM");
         };
         // Laid out as two columns: contact fields on the left, the rest and
         // the buttons on the right.
@@ -367,6 +387,8 @@ public partial class MainWindow
         stack.Children.Add(PropertyPane(id, properties, null));
         return stack;
     }
+
+    static object? V(Dictionary<string, object?> over, string key) => over.TryGetValue(key, out var v) ? v : null;
 
     /// <summary>
     /// Saves the whole client from the loaded record, with any key in over taking precedence. Where

@@ -11,7 +11,7 @@ public partial class MainWindow
     private sealed partial class ChargeContext
     {
         // Electronic check: confirm, then hand the customer to the bank login in Stripe.
-        async Task OnAchAsync()
+        internal async Task OnAchAsync()
         {
             var ok = await ShowConfirm("Electronic check", "Start an electronic check for this invoice? The customer bank pull includes a $1.00 minimum surcharge, 0.8% after that, capped at $5.00, and clears in a few days.", "Start", "Cancel", "#0F172A");
             // The epoch is rechecked after the dialog because the pay panel may have been replaced
@@ -34,7 +34,7 @@ public partial class MainWindow
             finally { achBtn.IsEnabled = true; }
         }
 
-        async Task OnMpConfirmAsync()
+        internal async Task OnMpConfirmAsync()
         {
             if (mpKey.Length == 0) { mpErr.Text = "Select a payment method."; mpErr.IsVisible = true; return; }
             if (mpKey == "check" && string.IsNullOrWhiteSpace(mpCheck.Text)) { mpErr.Text = "Enter the check number."; mpErr.IsVisible = true; return; }
@@ -50,7 +50,7 @@ public partial class MainWindow
         }
 
         // Mark paid opens as a shade over the host; presses on the shade stay there.
-        async Task ShowMarkPaidAsync()
+        internal async Task ShowMarkPaidAsync()
         {
             mpErr.IsVisible = false;
             UpdateProcessorPanels();
@@ -62,13 +62,13 @@ public partial class MainWindow
             await Task.CompletedTask;
         }
 
-        async Task OpenProcessorWizardAsync()
+        internal async Task OpenProcessorWizardAsync()
         {
-            Owner.OpenPayLink("https://app.welrinex.example/payment_processor_wizard.php");
+            Owner.OpenPayLink(MvApi.Base + "payment_processor_wizard.php");
             await Task.CompletedTask;
         }
 
-        async Task OpenCustomerAsync()
+        internal async Task OpenCustomerAsync()
         {
             var opener = new ClientEditorOpener4 { Context = this };
             // A client id that is not numeric, or is below 1, is treated as no customer attached.
@@ -83,7 +83,7 @@ public partial class MainWindow
 
         // Mark unpaid: flips paid back off. Card charges, last 4, Stripe
         // confirmations and check images stay on file.
-        async Task OnUnpaidAsync()
+        internal async Task OnUnpaidAsync()
         {
             var ok = await ShowConfirm("Mark unpaid?", "Mark this invoice unpaid?\n\nCard charges, last 4 digits, Stripe confirmations, and check images stay on file. They will not count toward the balance so you can take another payment.", "Yes, mark unpaid", "Cancel", "#D97706");
             if (!ok || epoch != Owner._payEpoch) return;
@@ -104,7 +104,7 @@ public partial class MainWindow
                 {
                     prompted = true;
                     var want = await ShowConfirm("Set up card processing?", "Credit card processing is not set up yet (Stripe is available; Square is coming soon). Set it up now so you can charge cards on invoices?", "Yes, set it up", "Not now", "#6D28D9");
-                    if (want) Owner.OpenPayLink("https://app.welrinex.example/payment_processor_wizard.php");
+                    if (want) Owner.OpenPayLink(MvApi.Base + "payment_processor_wizard.php");
                 }
                 status.Text = "Stripe is not configured.";
                 return;

@@ -134,7 +134,7 @@ public partial class MainWindow
                 return;
             }
             if (await ShowConfirm("Set up card processing?", "Credit card processing is not set up yet (Stripe is available; Square is coming soon). Set it up now so you can charge cards on invoices?", "Yes, set it up", "Not now", "#6D28D9"))
-                Owner.OpenPayLink("https://app.service-desk.example/payment_processor_wizard.php");
+                Owner.OpenPayLink(MvApi.Base + "payment_processor_wizard.php");
         }
 
         internal void ToggleBillFields(object sender, RoutedEventArgs e)
@@ -176,6 +176,10 @@ public partial class MainWindow
 
         internal void SetReceiptData(string s) => receiptData = s;
 
+        // Repaints the invoice behind the panel from the server, so it shows the payment before
+        // the panel closes.
+        Task WaitForSave() => OpenInvoiceStateMachine();
+
         internal async void OnRecordClickAsync(object sender, RoutedEventArgs e)
         {
             // Ignores clicks while a record or charge is running. The finally block always clears
@@ -188,10 +192,10 @@ public partial class MainWindow
                 if (returning) { await WaitForSave(); Owner.ClosePay(); return; }
                 busy = true;
                 string method = CurrentMethod();
-                // Methods that are neither terminal nor card also go through RecordTerminalAsync.
-                if (IsTerminalMethod(method)) await RecordTerminalAsync();
-                else if (IsCardPaymentMethod(method)) await ChargeCardAsync();
-                else await RecordTerminalAsync();
+                // Methods that are neither terminal nor card also go through PendingPaymentFlow.
+                if (IsTerminalMethod(method)) await PendingPaymentFlow();
+                else if (IsCardPaymentMethod(method)) await OnSendAsync();
+                else await PendingPaymentFlow();
             }
             catch (Exception ex) { status.Text = ex.Message; Owner.Toast(ex.Message); }
             finally { busy = false; }
@@ -232,7 +236,7 @@ public partial class MainWindow
 
         internal void OpenPayLinkWizard()
         {
-            Owner.OpenPayLink("https://app.service-desk.example/payment_processor_wizard.php");
+            Owner.OpenPayLink(MvApi.Base + "payment_processor_wizard.php");
         }
 
         internal void HighlightProcessorButtons()

@@ -11,7 +11,7 @@ public partial class MainWindow
     /// Opens a report by slug (empty for the catalog). Recurring-client reports go to their own
     /// desk; anything else is fetched from the server and painted unless a newer navigation won.
     /// </summary>
-    private async Task OpenReport(string slug, string? range = null, int? dayOffset = null)
+    private async Task OpenWebReport(string slug = "", string? range = null, int? dayOffset = null)
     {
         // Every call takes a fresh token. The checks after the await compare against it, so only
         // the newest navigation may paint or report an error.
@@ -62,4 +62,43 @@ public partial class MainWindow
             ShowFail("Report", e);
         }
     }
+
+    // The report hub: the catalog's cards under their categories, in the order the server lists
+    // them (AddReportCategory, MainWindow.66.cs).
+    private void PaintReportCatalog(JsonElement result)
+    {
+        _reportsSub = result.Clone();
+        var a = new PageBuildState { items = JsonFields.List(result, "catalog"), seen = new HashSet<string>(), page = new Avalonia.Controls.StackPanel { Spacing = 8 } };
+        a.page.Children.Add(new Avalonia.Controls.TextBlock { Text = "Reports", FontSize = 20, FontWeight = Avalonia.Media.FontWeight.Black, Foreground = BrushOf("#0F172A") });
+        foreach (var item in a.items)
+        {
+            var cat = JsonFields.S(item, "category");
+            if (!a.seen.Contains(cat)) AddReportCategory(cat, ref a);
+        }
+        ShowReportPage(a.page);
+    }
+
+    // One report: back to the hub, its title, the day window for daily revenue, then its table.
+    private void PaintReportDetail(JsonElement result)
+    {
+        _reportsSub = result.Clone();
+        var page = new Avalonia.Controls.StackPanel { Spacing = 10 };
+        var head = new Avalonia.Controls.StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8 };
+        head.Children.Add(ReportBack(() => OpenWebReport("")));
+        var title = JsonFields.S(result, "title");
+        head.Children.Add(new Avalonia.Controls.TextBlock { Text = title.Length > 0 ? title : _reportSlug, FontSize = 18, FontWeight = Avalonia.Media.FontWeight.Black, Foreground = BrushOf("#0F172A"), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center });
+        page.Children.Add(head);
+        if (_reportSlug == "daily-revenue") page.Children.Add(ReportDayBar(result));
+        var rows = new List<string[]>();
+        foreach (var r in JsonFields.List(result, "rows"))
+            rows.Add(r.ValueKind == JsonValueKind.Array ? r.EnumerateArray().Select(c => c.ValueKind == JsonValueKind.String ? c.GetString() ?? "" : c.ToString()).ToArray() : new[] { r.ToString() });
+        page.Children.Add(ReportTable(_reportSlug, rows));
+        ShowReportPage(page);
+    }
+
+    // The last report reply painted; BeginReviews' launcher waits for one.
+    private JsonElement? _reportsSub;
+
+    // Draws the shown report again, e.g. after the day window moved.
+    private Task LoadReports() => OpenWebReport(_reportSlug ?? "");
 }

@@ -5,7 +5,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using MaidCore;
 
 namespace WelriNex;
 
@@ -15,6 +14,22 @@ public partial class MainWindow
     /// Builds the service list with a Deactivate button per row, followed by a form that adds a
     /// service. The defaults are 60 minutes and a price of 0.
     /// </summary>
+    // The settings host: each change goes to settings_page, the action the other settings forms post
+    // through, with the change's kind as the op (snake_case) and its arguments in order. The key names
+    // the change; the new-message path sends none.
+    private static class Host
+    {
+        public static Task<JsonElement> Save(string? key, ClientAction action) => MvApi.Current.Call("settings_page", new()
+        {
+            ["op"] = System.Text.Json.JsonNamingPolicy.SnakeCaseLower.ConvertName(action.Kind.ToString()),
+            ["args"] = action.Args,
+            ["key"] = key,
+        });
+    }
+
+    // The trimmed text of a form box, as the settings actions send it.
+    private static string Field(TextBox box) => box.Text?.Trim() ?? "";
+
     private Control ServiceSettings(JsonElement data)
     {
         TextBox serviceName = null;
@@ -230,7 +245,7 @@ public partial class MainWindow
         idBox = 0;
         title = SetBox("");
         subject = SetBox("");
-        body = SetBox("", multi: true);
+        body = SetBox("", area: true);
         // A requested slug pre-fills the editor, so a new message starts with it.
         slugBox = SetBox(slug);
         category = SetBox("sales");
@@ -401,7 +416,7 @@ public partial class MainWindow
                 // with the next save.
                 email.Text = JsonFields.S(snap, "email");
                 user.Text = JsonFields.S(snap, "username");
-                role.SelectedIndex = AdvertStudio.Find(roles, JsonFields.S(snap, "role"));
+                role.SelectedIndex = roles.IndexOf(JsonFields.S(snap, "role"));
                 active.IsChecked = JsonFields.B(snap, "active");
             };
             panel.Children.Add(button);
@@ -582,4 +597,21 @@ public partial class MainWindow
         }));
         return stackPanel;
     }
+}
+
+/// <summary>One settings change as the settings host takes it: what to do and its arguments in order
+/// (an argument may itself be a change, as an edited message carries its saved form).</summary>
+internal sealed class ClientAction
+{
+    public ClientActionKind Kind { get; }
+    public object[] Args { get; }
+    public ClientAction(ClientActionKind kind, params object[] args) { Kind = kind; Args = args; }
+}
+
+[System.Text.Json.Serialization.JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter<ClientActionKind>))]
+internal enum ClientActionKind
+{
+    AddService, DeactivateService, AddSupplier, RemoveSupplier, AddTeamMember, RemoveTeamMember, SetNotification,
+    SaveMessage, UpdateMessage, ClearMessage, DeleteMessage, SaveAccount, ClearAccount, RemoveAccount,
+    AddLink, UpdateLink, SetLink, RemoveLink, FindClient, AskReview
 }

@@ -42,23 +42,33 @@ public partial class MainWindow
         var cores = new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
         var procBody = new StackPanel();
         var infoHost = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*") };
+        // The board's live state and its actions are held by MaintenanceActions (MainWindow.75/76.cs).
+        var actions = new MaintenanceActions
+        {
+            Owner = this, token = token, ts = sysTs, stressMsg = sysStressMsg, loadText = loadText,
+            Load1Text = Load1Text, Load1Bar = Load1Bar, Load5Text = Load5Text, Load5Bar = Load5Bar,
+            Load15Text = Load15Text, Load15Bar = Load15Bar, hint = hint, memText = memText, memBar = memBar,
+            diskText = diskText, diskBar = diskBar, phpText = phpText, notes = notes, netLine = netLine,
+            cores = cores, procBody = procBody, infoHost = infoHost,
+        };
         var stressBtn = MiniBtn("STRESS 5s", "#be123c", "#881337", Brushes.White, async () =>
         {
-            await RunSysmonStress(false);
+            await actions.RunStress();
         });
         Button? bakBtn = null;
-        bakBtn = MiniBtn("Backup", "#065f46", "#34d399", BrushOf("#d1fae5"), async () => await RunBackupClick(false));
+        bakBtn = MiniBtn("Backup", "#065f46", "#34d399", BrushOf("#d1fae5"), async () => await actions.OpenBackupPopup());
+        actions.bakBtn = bakBtn;
         var btnRow = new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
         btnRow.Children.Add(bakBtn);
-        btnRow.Children.Add(MiniBtn("Restore zip", "#92400e", "#f59e0b", BrushOf("#fef3c7"), OpenRestoreList));
-        btnRow.Children.Add(MiniBtn("Restore latest quick", "#b45309", "#fbbf24", BrushOf("#fffbeb"), RestoreLatestQuick));
+        btnRow.Children.Add(MiniBtn("Restore zip", "#92400e", "#f59e0b", BrushOf("#fef3c7"), OpenBackupDesk));
+        btnRow.Children.Add(MiniBtn("Restore latest quick", "#b45309", "#fbbf24", BrushOf("#fffbeb"), ConfirmRestoreQuick));
         btnRow.Children.Add(MiniBtn("SQL mon", "#6d28d9", "#5b21b6", Brushes.White, async () =>
         {
-            await RenderSqlMonitorLive();
+            await actions.OpenSqlMonitor();
         }));
-        btnRow.Children.Add(MiniBtn("Email mon", "#0369a1", "#075985", Brushes.White, async () => { await RenderEmailLive(false); }));
-        btnRow.Children.Add(MiniBtn("SMS Monitor", "#ca8a04", "#854d0e", Brushes.Black, async () => { await RenderSmsLive(); }));
-        btnRow.Children.Add(LinkBtn("Settings", async () => { await RenderSettingsSelf(); }));
+        btnRow.Children.Add(MiniBtn("Email mon", "#0369a1", "#075985", Brushes.White, async () => { await actions.OpenEmailMonitor(); }));
+        btnRow.Children.Add(MiniBtn("SMS Monitor", "#ca8a04", "#854d0e", Brushes.Black, async () => { await actions.OpenSms(); }));
+        btnRow.Children.Add(LinkBtn("Settings", async () => { await actions.OpenSettings(); }));
         var loadCard = CreateLabeledSection("System load (1 / 5 / 15 min)", new StackPanel
         {
             Children =
@@ -166,14 +176,14 @@ public partial class MainWindow
         _sysTimer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
         // OnRefreshTick is attached to the new timer only, so ticks reach just this board's
         // refresh handler.
-        _sysTimer.Tick += OnRefreshTick;
+        _sysTimer.Tick += actions.OnRefreshTick;
         _sysTimer.Start();
         // The timer is already running while this first refresh is awaited, so a tick can arrive
         // before the awaited refresh completes.
-        await RefreshSystemInfo();
+        await actions.RefreshSystemInfo();
         // The discard means the render finishes without waiting for FetchSystemInfo. Guard wraps
         // that call.
-        _ = Guard(FetchSystemInfo);
+        _ = Guard(actions.FetchSystemInfo);
     }
 
     /// <summary>

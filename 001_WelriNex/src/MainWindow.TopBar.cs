@@ -47,7 +47,7 @@ public partial class MainWindow
             Content = MailMark(out _mailBadge, out _mailBadgeText),
         };
         ToolTip.SetTip(mail, "Communications");
-        mail.Click += (_, _) => Nav("Communications");
+        mail.Click += (_, _) => Navigate("Communications");
         Grid.SetColumn(mail, 0);
 
         var tabsRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, VerticalAlignment = VerticalAlignment.Bottom };
@@ -59,7 +59,7 @@ public partial class MainWindow
         // "More" drops the rest of the modules from the end of the bar,
         // so the most used modules stay in plain sight.
         _moreBtn = new Button { Classes = { "tab" }, Content = MoreLabel(), Focusable = false };
-        _moreBtn.Click += (_, _) => ShowMoreMenu();
+        _moreBtn.Click += (_, _) => OpenMore();
         tabsRow.Children.Add(_moreBtn);
         _tabRow = tabsRow;
         Grid.SetColumn(tabsRow, 1);
@@ -82,20 +82,20 @@ public partial class MainWindow
         };
         // With both scrollbars disabled, the strip cannot scroll. Reminders are refitted to the
         // visible width on every resize instead.
-        _remScroller.SizeChanged += (_, __) => RefreshReminders();
+        _remScroller.SizeChanged += (_, __) => PaintStickies();
 
         // Message + notification buttons, next to the reminder strip.
         _msgBtn = MiniBtn(0xE8BD, Brushes.White, BrushOf("#2563EB"), true, out _msgBadge, out _msgBadgeText);
         ToolTip.SetTip(_msgBtn, "Messages");
-        _msgBtn.Click += (_, _) => Nav("Messages");
+        _msgBtn.Click += (_, _) => Navigate("Messages");
         _bellBtn = MiniBtn(0xEA8F, BrushOf("#1E1B4B"), BrushOf("#F6C445"), true, out _bellBadge, out _bellBadgeText);
         ToolTip.SetTip(_bellBtn, "Notifications");
-        _bellBtn.Click += (_, _) => Nav("Notifications");
+        _bellBtn.Click += (_, _) => Navigate("Notifications");
         // This row only stages the slot and the two buttons. They are moved into zone below, and
         // these margins are replaced there.
         var actionRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"), Margin = new Thickness(8, 4, 8, 30), VerticalAlignment = VerticalAlignment.Top };
         _stickySlot = new Border { Background = BrushOf("#1AFFFFFF"), CornerRadius = new CornerRadius(16), Padding = new Thickness(6, 4, 6, 3), ClipToBounds = true, HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Center, Child = _remScroller };
-        _stickySlot.SizeChanged += (_, __) => RefreshReminders();
+        _stickySlot.SizeChanged += (_, __) => PaintStickies();
         Grid.SetColumn(_stickySlot, 0);
         Grid.SetColumn(_msgBtn, 1);
         Grid.SetColumn(_bellBtn, 2);
@@ -127,10 +127,10 @@ public partial class MainWindow
             Content = new TextBlock { Text = Ico(0xE787), FontFamily = IconFont, FontSize = 14, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center },
         };
         ToolTip.SetTip(calBtn, "Open quick calendar");
-        calBtn.Click += (_, _) => OpenQuickCalendar(calBtn);
+        calBtn.Click += (_, _) => OpenCalendar(calBtn);
         // Clicking the date opens the same quick calendar as the button and anchors it to the
         // button, so the popup appears in one place either way.
-        _dateText.PointerPressed += (_, _) => OpenQuickCalendar(calBtn);
+        _dateText.PointerPressed += (_, _) => OpenCalendar(calBtn);
 
         var datePanel = new StackPanel
         {
@@ -158,7 +158,7 @@ public partial class MainWindow
             ClipToBounds = false,
             Content = OfficeBrand(),
         };
-        brandBtn.Click += (_, _) => Nav("dashboard");
+        brandBtn.Click += (_, _) => Navigate("dashboard");
         var dockRow = new Grid
         {
             RowDefinitions = new RowDefinitions("*,Auto"),
@@ -228,9 +228,9 @@ public partial class MainWindow
         zone.Children.Add(_msgBtn);
         zone.Children.Add(_bellBtn);
         zone.Children.Add(tabsRow);
-        // RefreshReminders is hooked to the scroller, the slot and the zone. A single resize can
-        // therefore call it several times, so it has to be safe to repeat.
-        zone.SizeChanged += (_, __) => RefreshReminders();
+        // PaintStickies (the reminder strip) is hooked to the scroller, the slot and the zone. A
+        // single resize can therefore call it several times, so it has to be safe to repeat.
+        zone.SizeChanged += (_, __) => PaintStickies();
 
         Grid.SetColumn(mail, 0);
         Grid.SetColumn(zone, 1);
@@ -243,14 +243,45 @@ public partial class MainWindow
         return _topBar;
     }
 
-    // "More ▾" label: the caret sets it apart from a plain tab.
-    private static StackPanel MoreLabel()
+    // "More ▾" label: the caret sets it apart from a plain tab. Its badge carries the dashboard's
+    // activity count (OpenScreen writes and sizes it) and shows only while it has text.
+    private StackPanel MoreLabel()
     {
+        _moreBadgeText = new TextBlock { FontSize = 10, FontWeight = FontWeight.Bold, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        _moreBadge = new Border
+        {
+            Background = BrushOf("#E11D48"), CornerRadius = new CornerRadius(8), MinWidth = 18, Height = 17, Padding = new Thickness(3, 0),
+            VerticalAlignment = VerticalAlignment.Center, IsVisible = false, Child = _moreBadgeText,
+        };
+        _moreBadgeText.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == TextBlock.TextProperty) _moreBadge.IsVisible = !string.IsNullOrEmpty(_moreBadgeText.Text);
+        };
         return new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 4,
-            Children = { new TextBlock { Text = "More", VerticalAlignment = VerticalAlignment.Center }, new TextBlock { Text = "▾", FontSize = 10, VerticalAlignment = VerticalAlignment.Center } },
+            Children = { new TextBlock { Text = "More", VerticalAlignment = VerticalAlignment.Center }, new TextBlock { Text = "▾", FontSize = 10, VerticalAlignment = VerticalAlignment.Center }, _moreBadge },
+        };
+    }
+
+    // The office's mark and name at the right of the bar: tenant logo, else the app logo, else
+    // initials, as the work-order badge does (MainWindow.9.cs).
+    private Control OfficeBrand()
+    {
+        var mark = _tenantLogo ?? _logo;
+        var badge = new Border
+        {
+            Width = 28, Height = 28, Background = Brushes.White, CornerRadius = new CornerRadius(8),
+            Padding = new Thickness(2), VerticalAlignment = VerticalAlignment.Center,
+            Child = mark is { }
+                ? new Image { Source = mark, Stretch = Stretch.Uniform }
+                : (Control)new TextBlock { Text = Initials(_companyName.Length > 0 ? _companyName : "MV"), FontWeight = FontWeight.Bold, FontSize = 11, Foreground = BrushOf("#5B21B6"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
+        };
+        return new StackPanel
+        {
+            Orientation = Orientation.Horizontal, Spacing = 6,
+            Children = { badge, new TextBlock { Text = _companyName, FontWeight = FontWeight.Bold, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center } },
         };
     }
 
@@ -260,7 +291,7 @@ public partial class MainWindow
         // screen. The More button does the same.
         var b = new Button { Classes = { "tab" }, Content = label, Focusable = false };
         // The file sub-window is closed before navigating, so every tab switch leaves it shut.
-        b.Click += (_, _) => { CloseFileSubWindow(); Nav(screen); };
+        b.Click += (_, _) => { CloseDocs(); Navigate(screen); };
         tabs.Children.Add(b);
         // Buttons are stored by key, not by screen. The four tabs here use the same string for
         // both.

@@ -120,6 +120,13 @@ public partial class MainWindow
     /// <summary>A month of daily forecasts as a calendar; a day opens its hourly card.</summary>
     private async Task ShowWeatherMonth(string ym)
     {
+        var (title, body) = await WeatherMonth(ym);
+        ShowCard(title, body, 720, false);
+    }
+
+    /// <summary>The month card's title and body (also shown in the weather strip's month overlay).</summary>
+    private async Task<(string title, Control body)> WeatherMonth(string ym)
+    {
         // An unparseable ym falls back to the current month. The next line normalizes ym to a
         // four-digit year and two-digit month, so prev/next keys match.
         if (!DateTime.TryParse(ym + "-01", out var month)) month = DateTime.Today;
@@ -235,6 +242,6 @@ public partial class MainWindow
         body.Children.Add(bar);
         body.Children.Add(grid);
         body.Children.Add(note);
-        ShowCard(month.ToString("MMMM yyyy"), body, 720, false);
+        return (month.ToString("MMMM yyyy"), body);
     }
 }

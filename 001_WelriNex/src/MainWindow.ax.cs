@@ -132,7 +132,7 @@ namespace WelriNex
                         try { await _api.Call("appt_checklist", new Dictionary<string, object?> { ["op"] = "remove_item", ["appointment_id"] = id, ["id"] = itemId }); Toast("Removed. This customer's copy of this checklist skips that item next time."); await PaintApptChecklist(host, id); }
                         catch (Exception ex) { Toast(ex.Message); }
                     };
-                    var row = Row(new TextBlock { Text = Icons.Icon("check"), FontFamily = Icons.Font, Foreground = V(done ? Green : Border), FontSize = 16, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }, box, new Thickness(0, 2, 0, 2), del);
+                    var row = Row(new TextBlock { Text = Icons.Icon("check"), FontFamily = Icons.Font, Foreground = V(done ? Green : BorderGrey), FontSize = 16, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }, box, new Thickness(0, 2, 0, 2), del);
                     stack.Children.Add(row);
                     // The check runs after the row is added and idx increments afterwards, so rows
                     // for idx 0 through 40 (41 items) are shown before the note is added and the
@@ -176,7 +176,7 @@ namespace WelriNex
                 foreach (var it in items.EnumerateArray())
                 {
                     var mediaId = JsonFields.I(it, "id");
-                    var thumb = new Border { Width = 96, Height = 96, CornerRadius = new CornerRadius(8), Margin = new Thickness(0, 0, 6, 6), ClipToBounds = true, BorderThickness = new Thickness(1), BorderBrush = V(Border) };
+                    var thumb = new Border { Width = 96, Height = 96, CornerRadius = new CornerRadius(8), Margin = new Thickness(0, 0, 6, 6), ClipToBounds = true, BorderThickness = new Thickness(1), BorderBrush = V(BorderGrey) };
                     ToolTip.SetTip(thumb, JsonFields.S(it, "filename") + "  ·  click to enlarge");
                     // Each iteration has its own "it", so every thumbnail opens its own photo and
                     // filename.
@@ -211,6 +211,82 @@ namespace WelriNex
             row.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left;
             stack.Children.Add(row);
             host.Children.Add(card);
+        }
+
+        // The section kit these two panels are drawn with: a padded card holding a stack, a
+        // text button (filled when primary), the check glyph, and the photo thumbnails.
+        private static Border Card(Thickness padding, Thickness margin) => new()
+        {
+            Background = Brushes.White, BorderBrush = BrushOf("#E2E8F0"), BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(12), Padding = padding, Margin = margin,
+            Child = new StackPanel { Spacing = 6 },
+        };
+
+        private static Button TextButton(string text, bool primary) => new()
+        {
+            Content = text, FontSize = 12, FontWeight = FontWeight.SemiBold, Padding = new Thickness(10, 5),
+            CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1),
+            Background = primary ? BrushOf("#6D28D9") : Brushes.White,
+            Foreground = primary ? Brushes.White : BrushOf("#4C1D95"),
+            BorderBrush = BrushOf(primary ? "#6D28D9" : "#C4B5FD"),
+            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+        };
+
+        // One line: a lead glyph or label, the main control filling the middle, a trailing button.
+        private static Grid Row(Control lead, Control main, Thickness margin, Control tail)
+        {
+            var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), Margin = margin };
+            main.Margin = new Thickness(8, 0);
+            Grid.SetColumn(main, 1);
+            Grid.SetColumn(tail, 2);
+            row.Children.Add(lead);
+            row.Children.Add(main);
+            row.Children.Add(tail);
+            return row;
+        }
+
+        // A plain pick list opened on the given entry.
+        private static ComboBox Combo(string[] items, int selected) => new()
+        {
+            ItemsSource = items, SelectedIndex = selected, MinHeight = 30, FontSize = 12,
+            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+        };
+
+        // The panels' palette, as hex for V (Green is the desk's save green, 56.cs): muted text,
+        // the delete red and the grey of an unticked check / a thumbnail's frame.
+        private const string Mono2 = "#64748B", Red = "#DC2626", BorderGrey = "#CBD5E1";
+
+        private static IBrush V(string hex) => BrushOf(hex);
+
+        private static class Icons
+        {
+            internal static FontFamily Font => IconFont;
+
+            internal static string Icon(string name) => name switch
+            {
+                "check" => Ico(0xE73E),
+                _ => "",
+            };
+        }
+
+        // Opens one photo full size, as the appointment dialog's media panel does (124.cs).
+        private async void ShowPhoto(int mediaId, string fileName)
+        {
+            try
+            {
+                var r = await _api.Call("appt_media", new Dictionary<string, object?> { ["op"] = "file", ["id"] = mediaId });
+                ShowApptPhoto(JsonFields.S(r, "name").Length > 0 ? JsonFields.S(r, "name") : fileName, JsonFields.S(r, "mime"),
+                    JsonFields.S(r, "data_base64"), JsonFields.S(r, "media_type"));
+            }
+            catch (Exception ex) { Toast(ex.Message); }
+        }
+
+        // A thumbnail that cannot be fetched leaves the frame empty.
+        private static async Task LoadThumb(Border thumb, string url)
+        {
+            if (url.Length == 0) return;
+            var bmp = await FetchPicture(WoAsset(url));
+            if (bmp != null) thumb.Child = new Image { Source = bmp, Stretch = Stretch.UniformToFill };
         }
     }
 }

@@ -294,26 +294,17 @@ public partial class MainWindow : Window
 
     private async Task OpenStaffForms()
     {
-        try
+        // Each staff form opens as Word or PDF through staff op=form_file (FormEntry).
+        var res = await _api.Call("staff", new() { ["op"] = "forms" });
+        var list = new StackPanel { Spacing = 6 };
+        foreach (var form in JsonFields.List(res, "forms"))
         {
-            if (_sv == null) throw new InvalidOperationException("Wait for data to load.");
-            res = "Staff forms";
-            Pop(new StaffForms(_cid, _empId, JsonFields.List(_sv, "employees"), "employee", Email
-                , () => { ClosePop(); }
-                , () => { ClosePop(); Pop(_adminView); }));
+            var entry = new FormEntry { snap = form, Window = this };
+            list.Children.Add(ToolRow(new TextBlock { Text = JsonFields.S(form, "name"), MinWidth = 220, VerticalAlignment = VerticalAlignment.Center },
+                DeskGhost("Word", entry.OpenDocxFileAsync), DeskGhost("PDF", entry.OpenPdfFileAsync)));
         }
-        catch (Exception ex) { await AlertAsync(ex.Message); }
-    }
-
-    private async Task PrintRoutePhone(string day)
-    {
-        try
-        {
-            MainWindow.Diagnostic($"print.route.start batch={(BatchPrint.IsConfigured ? "playwright" : "system")} day={day}");
-            await BatchPrint.RunAsync(CardKind.Route, "Tag16.Cache\\web-print", Token);
-            MainWindow.Diagnostic("print.route.done");
-        }
-        catch (Exception ex) { await AlertAsync(BatchPrint.UserError(ex, CardKind.Route)); }
+        if (list.Children.Count == 0) list.Children.Add(new TextBlock { Text = "No staff forms yet." });
+        ShowCard("Staff forms", list, 480, true);
     }
 
     private void PrintRouteSheet(string day)
@@ -397,38 +388,9 @@ public partial class MainWindow : Window
         Pop(preview);
     }
 
-    private async Task RenderCollectionsBoard()
-    {
-        try
-        {
-            var cv = OfflineData.GetCachedViewIfHit(_cid, "collections");
-            var pm = OfflineData.GetCachedViewIfHit(_cid, "paymentSettings");
-            if (cv == null)
-            {
-                return;
-            }
-            res = Loading("One ready-to-copy note per billing method: works with your QuickBooks email link where payment runs through it, prefilled for card on file, plain-text last resort where the bank only gives payment details.");
-            var cvNow = await RefreshViewAsync(_cid, "collections");
-            var pmNow = await RefreshViewAsync(_cid, "paymentSettings");
-            if (_closed)
-            {
-                return;
-            }
-            await RenderPayCollectionsAsync(cvNow, pmNow);
-        }
-        catch (OperationCanceledException) { }
-        catch (Exception ex)
-        {
-            if (!_closed)
-            {
-                res = Banner(ex.Message, "#FEE2E2", "#991B1B");
-            }
-        }
-    }
-
     private void QueueCollections()
     {
-        Avalonia.Threading.Dispatcher.UIThread.Post(() => { _ = RenderCollectionsBoard(); },
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => { _ = RenderCollectionsAsync(); },
             Avalonia.Threading.DispatcherPriority.Background);
     }
 

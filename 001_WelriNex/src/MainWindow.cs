@@ -24,8 +24,6 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
-    private int _editorToken;
-
     private string _staffMonth;
     private string _collSort;
     private string _collBucket;
@@ -125,9 +123,10 @@ public partial class MainWindow : Window
     private Avalonia.Controls.ComboBox _ccStatusBox;
     private Avalonia.Controls.Panel _ccRows;
     private Avalonia.Controls.TextBlock _ccEmpty;
-    private List<string> _ccTypeKeys;
-    private List<string> _ccTownKeys;
-    private readonly List<string> _ccStatusKeys;
+    private List<string> _ccTypeKeys = new();
+    private List<string> _ccTownKeys = new();
+    // Same order as the five status labels SyncColdCombos adds; "active" is the default view.
+    private readonly List<string> _ccStatusKeys = new() { "active", "open", "called", "moved", "deleted" };
     private DispatcherTimer _ccTimer;
     private CcOpen _ccOpen;
 
@@ -162,7 +161,6 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, FloatWin> _floatWins; // client id → its open window (one over each client)
 
     private const double MiniW = 160;
-    private const double PillH = 26;
     private const double BarH = 76;
 
     private readonly Dictionary<string, byte[]> _smsPhotos;
@@ -193,7 +191,7 @@ public partial class MainWindow : Window
     private string _updateNotes;
     private readonly List<(string, string, string[])> _updateLog;
     private DateTime _updateCheckedUtc;
-    private const string UpdateFeed = "https://updates.example/windows-version.json";
+    internal const string UpdateFeed = "https://updates.example/windows-version.json";
 
     private string _calMode;
     private string _calFp;
@@ -248,8 +246,6 @@ public partial class MainWindow : Window
     private const string IconFace = "Segoe MDL2 Assets, Segoe Fluent Icons, Segoe UI Symbol";
     private readonly MvApi _api;
     private readonly UiPrefs _prefs;
-    private Bitmap _logo;
-    private Bitmap _tenantLogo;
     private DispatcherTimer _clock;
     private DispatcherTimer _poll;
     private DispatcherTimer _updateTimer;
@@ -262,7 +258,6 @@ public partial class MainWindow : Window
     private string[] _cleanLabels;
     private double[] _cleanValues;
     private string _screen;
-    private string _query;
     private string _dashDate;
     private string _listDate;
     private string _banner;
@@ -274,30 +269,24 @@ public partial class MainWindow : Window
     private string _userName;
     private string _userRole;
     private bool _canBackup;
-    private string _companyName;
     private string _companyZip;
     private readonly List<string> _serviceCatalog;
     private readonly List<string> _popularServices;
-    private string _companyPhone;
-    private string _companyEmail;
-    private string _companyAddress;
-    private string _companyCity;
     private string _calMonth;
     private string _calWeek;
     private string _clientLetter;
-    private bool _salesArchived;
     private JsonElement _lastDash;
     private List<JsonElement> _stickies;
     private Border _wxHost;
     private JsonElement _wxBase;
     private int _wxShiftDays;
+    private int _wxFailures; // weather failures in a row, for the retry backoff
     private Popup _fly;
     private Border _side;
     private Grid _rail;
     private Border _stickySlot;
     private ScrollViewer _remScroller;
     private StackPanel _reminders;
-    private Grid _host;
     private ScrollViewer _dashScroll;
     private Border _slotHello;
     private Border _slotKpi;
@@ -318,7 +307,6 @@ public partial class MainWindow : Window
     private string _sigPhone;
     private Border _hello;
     private Border _busyBar;
-    private TextBlock _status;
     private Border _footNote;
     private Grid _footGrid;
     private StackPanel _footStrip;
@@ -374,7 +362,6 @@ public partial class MainWindow : Window
     private int _officePick = -1; // the office the Favorites sheet stands for (-1 none)
     private string _officeScreen = "";
     private System.Text.Json.JsonElement _quality;
-    private int _qScore; // min visits before a tech counts
     private string _qFrom;
     private string _qTo;
     private DispatcherTimer _smsTimer;
@@ -399,16 +386,9 @@ public partial class MainWindow : Window
     private string _bookFlash;
     private string _booksTab = "all";
     private int _booksPage;
-    private string _booksFilter;
-    private string _booksQ;
     private bool _booksCustom;
     private string _booksFrom;
     private string _booksTo;
-    private string _booksShownFrom;
-    private string _booksShownTo;
-    private string _booksRegister;
-    private int _booksAcct;
-    private string _booksFlash;
     private bool _booksWizardOff;
     private int _budgetShift;
     private string _crZip;
@@ -444,14 +424,13 @@ public partial class MainWindow : Window
     private TextBlock _revHiddenN;
     private CheckBox _revAll;
     private TextBox _revSearch;
-    private readonly List<(int, CheckBox)> _revSitePicks;
-    private readonly List<(string, CheckBox, bool)> _revPicks;
+    private readonly List<(int Id, CheckBox Cb)> _revSitePicks;
+    private readonly List<(string Id, CheckBox Cb, bool HasEmail)> _revPicks;
     private RevQueue _revQ;
-    private int _backupGen;
     private DispatcherTimer _sqlLiteTimer;
     private DispatcherTimer _sqlSnapTimer;
     private int _sqlPulling;
-    private readonly Dictionary<string, JsonElement> _sqlQIndex;
+    private readonly Dictionary<string, JsonElement> _sqlQIndex = new();
     // A sticky's laid size: the window's previous ceiling (wider than any
     // note asks for, so the measured height wraps rows the way the note will
     // set them) and the height once measured — zero while measurement is due
@@ -473,6 +452,21 @@ public partial class MainWindow : Window
     /// </summary>
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx lpBuffer);
+
+    // The Win32 MEMORYSTATUSEX layout; dwLength must be set to its size before the call.
+    [StructLayout(LayoutKind.Sequential)]
+    private struct MemoryStatusEx
+    {
+        public uint dwLength;
+        public uint dwMemoryLoad;
+        public ulong ullTotalPhys;
+        public ulong ullAvailPhys;
+        public ulong ullTotalPageFile;
+        public ulong ullAvailPageFile;
+        public ulong ullTotalVirtual;
+        public ulong ullAvailVirtual;
+        public ulong ullAvailExtendedVirtual;
+    }
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool GetSystemTimes(out long idle, out long kernel, out long user);
 
@@ -576,61 +570,6 @@ public partial class MainWindow : Window
         state.LoadAsync();
     }
 
-    private async Task SetApptStatus(int id, string status)
-    {
-        // The print endpoint returns the whole week record that holds this appointment. The status
-        // is changed inside that record and the full record is saved back.
-        var p = await Api.Get("/admin/appointments/print/" + id);
-        // A failed fetch shows the error and returns before anything is saved, so the sheet stays
-        // open on the old status.
-        if (!p.Field("ok")) { ShowError(Loc.Text("Nx0/4A==")); return; }
-        var rec = p.Field("record");
-        bool transitioned = false;
-        // A week record holds seven slots, day0 to day6, each a JSON string. An empty slot holds
-        // no appointments and is left untouched.
-        for (int i = 0; i < 7; i++)
-        {
-            var day = JsonFields.S(rec, "day" + i);
-            if (day.Length == 0) continue;
-            using JsonDocument doc = JsonDocument.Parse(day);
-            // A slot may hold an array of appointments or a single object. A lone object is
-            // wrapped as a one-element list so the same search covers both.
-            JsonElement[] appts = doc.RootElement.ValueKind == JsonValueKind.Array ? doc.RootElement.EnumerateArray().ToArray() : new[] { doc.RootElement };
-            for (int j = 0; j < appts.Length; j++)
-            {
-                var appt = appts[j];
-                // The id may come as a JSON number or a numeric string. Any other shape, or a
-                // string that doesn't parse, leaves 0, which matches only when the requested id is
-                // itself 0.
-                int a_id = 0; appt.TryGetProperty("id", out var idv); if (idv.ValueKind == JsonValueKind.Number && idv.TryGetInt32(out var ai)) a_id = ai; else if (idv.ValueKind == JsonValueKind.String) int.TryParse(idv.GetString(), out a_id);
-                if (a_id != id) continue;
-                // The replacement entry carries only the app id and the new status, written to
-                // both reservation and reservationOld. No other field of the matched appointment
-                // is copied into it.
-                var newState = JsonSerializer.Deserialize<JsonElement>("{\"__app_id\":" + id + ",\"reservation\":\"" + status + "\",\"reservationOld\":\"" + status + "\"}");
-                if (transitioned) appts = appts.Where((_, ii) => ii != j).ToArray();
-                // While j is inside the array, the new entry takes position j and the entries
-                // before and after keep their order. Otherwise it is appended at the end.
-                var destArr = j < appts.Length ? appts.Take(j).Concat(new[] { newState }).Concat(appts.Skip(j + 1)) : appts.Concat(new[] { newState });
-                day = JsonSerializer.Serialize(destArr);
-                transitioned = true;
-                // Only the first entry in a slot with a matching id is rewritten. Later entries
-                // with the same id in that slot stay as they were.
-                break;
-            }
-            rec[("day" + i)] = day;
-        }
-        // cust_id counts only when it is a JSON number that fits an int. A string, a missing field
-        // or a value below 1 skips the save, but the sheet still closes and the list still
-        // reloads.
-        var cust_id = rec.TryGetProperty("cust_id", out var custV) && custV.ValueKind == JsonValueKind.Number && custV.TryGetInt32(out var c) ? c : 0;
-        // The save sends the whole record with an empty address and an empty sign.
-        if (cust_id >= 1) await Api.Post("/admin/appointments/save", new { address = "", record = rec, sign = "", cust_id = cust_id });
-        CloseSheet();
-        // The reload is not awaited, so the sheet is already closed while the list refreshes.
-        _ = LoadList();
-    }
-
     private async Task EmailAppt(JsonElement job)
     {
         // The appointment's customer is made sure of before the mail text is fetched, which
@@ -639,9 +578,9 @@ public partial class MainWindow : Window
         var p = await Api.Get("/workorder/appt-mail?id=" + JsonFields.I(job, "id"));
         // This failure and the client failure below show the same message, and both return before
         // the sheet closes.
-        if (!p.Field("ok")) { ShowError(Loc.Text("ZAkTyw==")); return; }
+        if (!JsonFields.B(p, "ok")) { ShowError(Loc.Text("ZAkTyw==")); return; }
         var client = await Api.Client(JsonFields.I(p, "client_id"));
-        if (!client.Field("ok")) { ShowError(Loc.Text("ZAkTyw==")); return; }
+        if (!JsonFields.B(client, "ok")) { ShowError(Loc.Text("ZAkTyw==")); return; }
         // The sheet closes and the Email screen opens before any composer appears.
         CloseSheet();
         ShowScreen("Email");
@@ -655,7 +594,7 @@ public partial class MainWindow : Window
         }
         int id = JsonFields.I(client, "id");
         // Contacts with an empty "to" are dropped, so every composer below has an address.
-        var mailbox = Arr(client, "contacts").Where(c => S(c, "to") != "").ToList();
+        var mailbox = JsonFields.Arr(client, "contacts").Where(c => S(c, "to") != "").ToList();
         // With no addressable contact, one composer still opens with a blank address and the
         // fetched subject and body.
         if (mailbox.Count == 0) await Messenger.Compose(id, "", Loc.Text("gQHRBNi7HNK2hdyGu9Y8"), null, Array.Empty<string>(), null, null, null, null, 0, false, false, S(p, "mail_subject"), S(p, "mail_body"));
@@ -667,4 +606,49 @@ public partial class MainWindow : Window
             await Messenger.Compose(id, JsonFields.S(c2, "to"), JsonFields.S(c2, "bezeichnung"), null, mailbox.Select(x => JsonFields.S(x, "to")), null, null, null, null, Convert.ToInt32(c2.GetProperty("contact_id").GetInt64()), false, false, S(p, "mail_subject"), S(p, "mail_body"));
         }
     }
+
+    private static string S(JsonElement e, string name) => JsonFields.S(e, name);
+
+    private void ShowError(string message) => Toast(message, true);
+
+    private void ToastOk(string message) => Foot("ok", message);
+
+    private void ShowInfo(string message) => Foot("info", message);
+
+    // The appointment must name a customer before its mail can be written.
+    private async Task EnsureApptCustomer(int apptId)
+    {
+        var r = await _api.Call("appt_get", new Dictionary<string, object?> { ["id"] = apptId });
+        if (JsonFields.I(JsonFields.O(r, "appointment"), "client_id") < 1)
+            throw new InvalidOperationException("This appointment has no customer on file.");
+    }
+
+    // Opens the composer and finishes when it is closed, so several open one after another.
+    internal Task ComposeAndWait(string to, string subject, string body)
+    {
+        OpenCompose(to, subject, body);
+        if (_pop is not { IsOpen: true } pop) return Task.CompletedTask;
+        var closed = new TaskCompletionSource();
+        void OnClosed(object? sender, EventArgs e) { pop.Closed -= OnClosed; closed.TrySetResult(); }
+        pop.Closed += OnClosed;
+        return closed.Task;
+    }
+}
+
+// A customer's mail composer on the main window, to one contact with the mail's subject and body;
+// done when the composer closes. The app's composer takes nothing else, so the other arguments
+// (contact name, every address, contact id and the unnamed ones) go unused.
+internal static class Messenger
+{
+    public static Task Compose(int clientId, string to, string contactName, object? extra1, IEnumerable<string> addresses, object? extra2, object? extra3, object? extra4, object? extra5, int contactId, bool flag1, bool flag2, string subject, string body)
+    {
+        var main = (Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow as MainWindow;
+        return main?.ComposeAndWait(to, subject, body) ?? Task.CompletedTask;
+    }
+}
+
+// The code keeps these messages hidden on purpose; they are not decoded here, so each is shown as written.
+internal static class Loc
+{
+    public static string Text(string key) => key;
 }

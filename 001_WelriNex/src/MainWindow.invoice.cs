@@ -19,7 +19,7 @@ public partial class MainWindow
         internal void BuildEmailCard(string smsNote)
         {
             var draft = new EmailDraft();
-            draft.Owner = this;
+            draft.owner = this;
             // The greeting names the client itself, not the person who pressed
             // send, who is a rep or the owner.
             string who = JsonFields.S(inv, "client_first");
@@ -59,7 +59,7 @@ public partial class MainWindow
 
         internal Button MakeButton(string text, string bg, string fg, string border, Func<Task> go, bool on = true, int icon = 0)
         {
-            var handler = new ButtonHandler { Owner = this, Action2 = go };
+            var handler = new ButtonHandler { owner = this, Action2 = go };
             var b = new Button { Content = text, Height = 40, MinHeight = 40, MinWidth = 78,
                 Padding = new Thickness(12, 0), Margin = new Thickness(0, 0, 8, 6),
                 Background = BrushOf(on ? bg : "#E2E8F0"), Foreground = BrushOf(on ? fg : "#64748B"),
@@ -115,12 +115,12 @@ public partial class MainWindow
 
         internal Task MarkAsPaidAsync()
         {
-            return PreviewInvoiceAsync(true);
+            return ExportPdfAsync(true);
         }
 
         internal Task MarkAsUnpaidAsync()
         {
-            return PreviewInvoiceAsync(false);
+            return ExportPdfAsync(false);
         }
 
         internal void AddHeaderCell(string t, int col, TextAlignment align = TextAlignment.Left)

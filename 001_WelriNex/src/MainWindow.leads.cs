@@ -76,37 +76,34 @@ namespace WelriNex
             WrapPanel actions = new() { Orientation = Orientation.Horizontal };
             if (phone.Length > 0)
             {
-                actions.Children.Add(CardButton("Call", () => DialLead(phone)));
+                actions.Children.Add(DashLink("Call", () => DialLead(phone)));
             }
             else
             {
                 // Call is always shown, so the action row keeps the same layout. Without a phone
                 // it only explains why.
-                actions.Children.Add(CardButton("Call", () =>
+                actions.Children.Add(DashLink("Call", () =>
                 {
                     Toast("No phone number on this lead.");
                     return Task.CompletedTask;
                 }));
             }
 
-            actions.Children.Add(CardButton("Email", () => EmailLead(lead)));
-            actions.Children.Add(CardButton("Print", () => PrintLead(lead)));
-            actions.Children.Add(CardButton("Schedule clean", () => BeginSchedule(lead, false)));
-            actions.Children.Add(CardButton("+Assess", () => BeginSchedule(lead, true)));
-            actions.Children.Add(CardButton("Move", () =>
+            actions.Children.Add(DashLink("Email", () => EmailLead(lead)));
+            actions.Children.Add(DashLink("Print", () => PrintLead(lead)));
+            actions.Children.Add(DashLink("Schedule clean", () => BeginSchedule(lead, false)));
+            actions.Children.Add(DashLink("+Assess", () => BeginSchedule(lead, true)));
+            actions.Children.Add(DashLink("Move", () =>
             {
                 OpenMoveMenu(lead);
                 return Task.CompletedTask;
             }));
-            actions.Children.Add(CardButton("Quote", () =>
+            actions.Children.Add(DashLink("Quote", () =>
             {
-                // Id 0 and an empty client id open a blank estimate prefilled with the lead's name
-                // and phone.
-                EstimateWindow ew = new(this, false, 0, string.Empty, name, phone);
-                ew.Show();
-                return Task.CompletedTask;
+                // The lead's estimate, seeded from its service and total (estimate_for_lead).
+                return OpenEstimateForLead(lead);
             }));
-            actions.Children.Add(CardButton("More", () =>
+            actions.Children.Add(DashLink("More", () =>
             {
                 OpenLeadMenu(lead);
                 return Task.CompletedTask;
@@ -114,6 +111,9 @@ namespace WelriNex
             root.Children.Add(actions);
             return root;
         }
+
+        // The card's × archives the lead, as the lead menu's Archive does (LeadArchiveScope).
+        private Task CloseLead(int id) => Guard(new LeadArchiveScope { Owner = this, id = id }.ArchiveLeadAsync);
 
         /// <summary>Count pill for a pipeline stage header.</summary>
         private static Border CountPill(string text)
@@ -134,8 +134,7 @@ namespace WelriNex
             // "0" is the no-client value passed to EstimateWindow when no customer matches the
             // lead.
             string clientId = await DesktopPortal.FindClientForLeadAsync(Client, lead) ?? "0";
-            EstimateWindow ew = new(this, false, id, clientId, JsonFields.S(lead, "name"), JsonFields.S(lead, "phone"));
-            ew.Show();
+            await OpenEstimateForLead(lead);
         }
 
         private Task DialLead(string phone)
@@ -179,7 +178,7 @@ namespace WelriNex
             }
             catch (Exception ex)
             {
-                Toast("Could not schedule: " + Desc(ex));
+                Toast("Could not schedule: " + ex.Message);
             }
         }
 
@@ -253,7 +252,7 @@ namespace WelriNex
                     await DesktopPortal.MoveLeadStageAsync(Client, id, pick);
                     Toast(pick == "Won" ? "Lead won — added as a customer." : "Moved to " + pick + ".");
                     ClosePop();
-                    await Search();
+                    await OpenSalesScreen();
                 };
                 stack.Children.Add(b);
             }
@@ -290,21 +289,18 @@ namespace WelriNex
             Add("Move card", () => { OpenMoveMenu(lead); return Task.CompletedTask; });
             Add("New estimate", () =>
             {
-                EstimateWindow ew = new(this, false, 0, string.Empty, JsonFields.S(lead, "name"), JsonFields.S(lead, "phone"));
-                ew.Show();
-                return Task.CompletedTask;
+                return OpenEstimateForLead(lead);
             });
             Add("Day's schedule", () =>
             {
-                DayMapWindow dw = new(this, _today.Length > 0 ? _today : DateTime.Today.ToString("yyyy-MM-dd"));
-                dw.Show(this);
-                return Task.CompletedTask;
+                // The day's jobs with their map: the dispatch screen on that day.
+                return OpenScreen("dispatch", null, _today.Length > 0 ? _today : DateTime.Today.ToString("yyyy-MM-dd"));
             });
             Add("Convert to customer", async () =>
             {
                 bool ok = await DesktopPortal.ConvertLeadAsync(Client, id);
                 Toast(ok ? "Lead converted to a customer." : "Could not convert the lead.");
-                await Search();
+                await OpenSalesScreen();
             });
             Add("Add as new customer", async () =>
             {
@@ -312,13 +308,13 @@ namespace WelriNex
                 // Success needs both an HTTP success status and a body that ResultOk accepts.
                 bool ok = r.IsSuccessStatusCode && DesktopPortal.ResultOk(r.Body);
                 Toast(ok ? "Added as a new customer." : "Could not add the customer.");
-                await Search();
+                await OpenSalesScreen();
             });
             Add("Archive", async () =>
             {
                 await DesktopPortal.ArchiveLeadAsync(Client, id);
                 Toast("Lead archived.");
-                await Search();
+                await OpenSalesScreen();
             });
 
             ShowSheet(stack, 320, true);
@@ -335,7 +331,7 @@ namespace WelriNex
             }
             catch (Exception ex)
             {
-                Toast("Could not build the print page: " + Desc(ex));
+                Toast("Could not build the print page: " + ex.Message);
                 return;
             }
             try
@@ -374,8 +370,8 @@ namespace WelriNex
                     new("email", email.Text),
                     new("source", source.Text),
                     new("notes", notes.Text),
-                    new("token", PortalToken ?? string.Empty),
-                    new("device_id", DeviceId)
+                    new("token", Token ?? string.Empty),
+                    new("device_id", Environment.MachineName)
                 });
                 bool ok = r.IsSuccessStatusCode && DesktopPortal.ResultOk(r.Body);
                 Toast(ok ? "Lead saved." : "Could not save the lead.");
@@ -383,7 +379,7 @@ namespace WelriNex
                 if (ok)
                 {
                     ClosePop();
-                    await Search();
+                    await OpenSalesScreen();
                 }
             };
             StackPanel stack = new() { Spacing = 6 };
@@ -429,32 +425,27 @@ namespace WelriNex
         }
 
         /// <summary>
-        /// Jobs around the selected calendar date. Served from the in-memory
-        /// ranges when they are there; otherwise fetched from the server.
-        /// </summary>
-        private async Task<JsonElement> LoadWeek(string anchor, string mode)
-        {
-            // A memory hit returns a clone and never touches the network. A miss goes to
-            // FetchWeek, which stores the result.
-            string key = WeekCacheKey(anchor, mode);
-            if (_weekMem.TryGetValue(key, out JsonElement hit))
-            {
-                return hit.Clone();
-            }
-
-            return await FetchWeek(key, anchor, mode);
-        }
-
-        /// <summary>
         /// Fetches a range and remembers it, so panning hits memory instead of
         /// the network.
         /// </summary>
         private async Task<JsonElement> FetchWeek(string key, string anchor, string mode)
         {
-            var result = await DesktopPortal.ScheduleWeekAsync(Client, anchor, mode);
-            // Undefined data means the server gave no usable range. Result.Apology may still carry
+            int span = 3;
+            JsonElement data;
+            string apology = "";
+            try
+            {
+                data = await _api.Call("appt_week", new()
+                {
+                    { "date", anchor },
+                    { "mode", mode },
+                    { "span", span }
+                });
+            }
+            catch (Exception ex) { data = default; apology = ex.Message; }
+            // Undefined data means the server gave no usable range. The apology may still carry
             // text to show.
-            if (result.Data.ValueKind == JsonValueKind.Undefined)
+            if (data.ValueKind == JsonValueKind.Undefined)
             {
                 if (_weekMem.TryGetValue(key, out JsonElement held))
                 {
@@ -467,12 +458,12 @@ namespace WelriNex
                     _weekOrder.Add(key);
                     return held.Clone();
                 }
-                if (result.Apology.Length > 0)
+                if (apology.Length > 0)
                 {
                     // No range on hand and the server is down — say so once.
                     if (_flashTimer is null || !_flashTimer.IsEnabled)
                     {
-                        Toast(result.Apology);
+                        Toast(apology);
                     }
                 }
                 // An empty "days" array is returned instead of Undefined, so callers can read
@@ -480,43 +471,9 @@ namespace WelriNex
                 return JsonSerializer.Deserialize<JsonElement>("{\"days\":[]}");
             }
 
-            RememberWeek(key, result.Data);
-            return result.Data;
-        }
-
-        /// <summary>
-        /// The background refresh for the week on screen. A clean read updates
-        /// memory, so bookings made elsewhere show up; if the job lists differ
-        /// from what is on screen, the calendar is drawn again.
-        /// </summary>
-        private async Task RevalidateWeek(string key, string anchor, string mode, int token, string painted, string viewKey)
-        {
-            var result = await DesktopPortal.ScheduleWeekAsync(Client, anchor, mode);
-            if (result.Data.ValueKind == JsonValueKind.Undefined)
-            {
-                return;
-            }
-            // Memory is updated even when the user has since moved to another view. Only the
-            // warming and the repaint below depend on the view still matching.
-            RememberWeek(key, result.Data);
-
-            // Warm the ranges the user is most likely to turn to next.
-            if (token == _calToken && CalendarViewKey() == viewKey)
-            {
-                WarmWeeks(result.Data, mode);
-            }
-
-            if (token != _calToken || CalendarViewKey() != viewKey)
-            {
-                return;
-            }
-            string now = CalendarFingerprint(result.Data);
-            // The list is redrawn if the fingerprint differs from the painted string, or if the
-            // list is empty, even when nothing changed.
-            if (now != painted || CalList.Children.Count == 0)
-            {
-                RenderWeek();
-            }
+            RememberWeek(key, data);
+            // Prefer the copy RememberWeek kept under this key, falling back to the raw response.
+            return _weekMem.TryGetValue(key, out JsonElement kept) ? kept : data;
         }
 
         /// <summary>Fetches the ranges around the edge just rendered, in memory only.</summary>
@@ -570,6 +527,98 @@ namespace WelriNex
                 DateTime first = new(s.Year, s.Month, 1);
                 LoadWeek(first.AddMonths(1).ToString("yyyy-MM-dd"), "month");
                 LoadWeek(first.AddMonths(-1).ToString("yyyy-MM-dd"), "month");
+            }
+        }
+
+        // The calendar's day list that RenderWeek fills.
+        private StackPanel CalList = new();
+
+        // The rest of the calendar RenderWeek draws into: the title line (a tap goes to today on
+        // the day and map views), the weeks toggle, the scroller round the list, the loading cue,
+        // and the split view's job list beside its map.
+        private readonly TextBlock _calDate = new();
+        private readonly CheckBox _calWeeks = new() { Content = "Weeks" };
+        private readonly ScrollViewer _scroller = new();
+        private readonly Border _calCue = new();
+        private readonly StackPanel _splitList = new();
+        private bool useSplitView = true;
+        private static readonly bool _runningOnAndroid = OperatingSystem.IsAndroid();
+        // Bumped by every render; a render that finds it moved on is stale.
+        private int _calToken;
+        // Running while a failure message is up, so a second one is not stacked on it.
+        private Avalonia.Threading.DispatcherTimer? _flashTimer;
+        // "DAY:yyyy-MM-dd/embed" for each day whose list position the user holds.
+        private readonly HashSet<string> _heldScrolls = new();
+        // Ranges of up to 10 days as last drawn, by CalendarViewKey.
+        private readonly Dictionary<string, JsonElement> _calCache = new();
+        // The day NativeListSet brings into view.
+        private string _listLand = "";
+
+        // The map the split view shows, which the highlight goes to.
+        private MapView _windowView => CalList.Children.OfType<MapView>().FirstOrDefault() ?? new MapView(new List<JsonElement>(), false, 0);
+
+        private void TodayOnPointer(object? sender, PointerPressedEventArgs e) => _ = DashCalGo();
+
+        private void LandListOnDay(string ymd) => _listLand = ymd;
+
+        private void ResetToToday() => _listLand = _today.Length > 0 ? _today : DateTime.Today.ToString("yyyy-MM-dd");
+
+        private string JobCharge(JsonElement job) => JsonFields.D(job, "price") > 0 ? Money(JsonFields.D(job, "price")) : "";
+
+        // Every day as its own list, at the height given.
+        private Control CompactDay(JsonElement day, int height)
+        {
+            Control list = Agenda(new List<JsonElement> { day });
+            list.Height = height;
+            return list;
+        }
+
+        /// <summary>
+        /// Fills the list view from RenderWeek's lines, "date:start-end name done charge;…" one day
+        /// a line, and brings the landing day into view.
+        /// </summary>
+        private void NativeListSet(string lines)
+        {
+            CalList.Children.Clear();
+            Control? land = null;
+            foreach (string line in lines.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+            {
+                int colon = line.IndexOf(':');
+                string ymd = colon < 0 ? line : line[..colon];
+                TextBlock head = new() { Text = Pretty(ymd), FontWeight = FontWeight.Bold, FontSize = 14, Foreground = BrushOf("#111827"), Margin = new Thickness(0, 6, 0, 0) };
+                CalList.Children.Add(head);
+                if (ymd == _listLand)
+                {
+                    land = head;
+                }
+                foreach (string item in line[(colon + 1)..].Split(';', StringSplitOptions.RemoveEmptyEntries))
+                {
+                    // Times first, then the name (which may hold spaces), the done flag and the charge.
+                    string[] parts = item.Split(' ');
+                    if (parts.Length < 3)
+                    {
+                        continue;
+                    }
+                    string name = string.Join(" ", parts[1..^2]);
+                    string text = parts[0].Replace("-", " – ") + "    " + name + (parts[^2] == "1" ? "    ✓" : "") + (parts[^1].Length > 0 ? "    " + parts[^1] : "");
+                    CalList.Children.Add(new TextBlock { Text = text, FontSize = 12, Foreground = BrushOf("#111827"), Margin = new Thickness(8, 2, 0, 0) });
+                }
+            }
+            land?.BringIntoView();
+        }
+
+        // Keeps the drawn range on disk under its view key.
+        private static void PersistCalView(string key, JsonElement data)
+        {
+            try
+            {
+                string dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WelriNex", "calendar");
+                System.IO.Directory.CreateDirectory(dir);
+                System.IO.File.WriteAllText(System.IO.Path.Combine(dir, key.Replace('|', '_') + ".json"), data.GetRawText());
+            }
+            catch
+            {
+                // A range that cannot be kept is only drawn.
             }
         }
 
@@ -706,7 +755,7 @@ namespace WelriNex
             {
                 // Job list on the left, live map on the right — in step.
                 _splitList.Children.Clear();
-                foreach (Control c in CalGrid(days))
+                foreach (Control c in new[] { TimeBoard(days) })
                 {
                     _splitList.Children.Add(c);
                 }
@@ -744,7 +793,7 @@ namespace WelriNex
             else
             {
                 CalList.Children.Clear();
-                foreach (Control c in CalGrid(days))
+                foreach (Control c in new[] { TimeBoard(days) })
                 {
                     CalList.Children.Add(c);
                 }
@@ -889,6 +938,129 @@ namespace WelriNex
             }
 
             return Pretty(JsonFields.S(data, "start")) + "  –  " + Pretty(JsonFields.S(data, "end"));
+        }
+
+        /// <summary>
+        /// The split view's map of the range: a column per day, a dot per job at its start hour
+        /// (7:00–21:00); the slots named by SetMapData ("date;hm,hm,…|") are lit.
+        /// </summary>
+        private sealed class MapView : Control
+        {
+            private readonly List<JsonElement> _days;
+            private readonly HashSet<string> _lit = new();
+
+            public MapView(List<JsonElement> days, bool interactive, int height)
+            {
+                _days = days;
+                Height = height;
+                IsHitTestVisible = interactive;
+            }
+
+            public void SetMapData(string payload)
+            {
+                _lit.Clear();
+                foreach (string day in payload.Split('|', StringSplitOptions.RemoveEmptyEntries))
+                {
+                    string[] parts = day.Split(';');
+                    foreach (string hm in parts.Length > 1 ? parts[1].Split(',', StringSplitOptions.RemoveEmptyEntries) : Array.Empty<string>())
+                    {
+                        _lit.Add(parts[0] + ";" + hm);
+                    }
+                }
+                InvalidateVisual();
+            }
+
+            public override void Render(DrawingContext context)
+            {
+                if (_days.Count == 0 || Bounds.Width <= 0 || Bounds.Height <= 0)
+                {
+                    return;
+                }
+                double w = Bounds.Width / _days.Count;
+                for (int i = 0; i < _days.Count; i++)
+                {
+                    context.FillRectangle(i % 2 == 0 ? Brushes.WhiteSmoke : Brushes.White, new Rect(i * w, 0, w, Bounds.Height));
+                    string ymd = JsonFields.S(_days[i], "date");
+                    foreach (JsonElement job in JsonFields.List(_days[i], "jobs"))
+                    {
+                        string hm = JsonFields.S(job, "start_hm");
+                        string[] t = hm.Split(':');
+                        double hour = t.Length > 0 && double.TryParse(t[0], out double h) ? h + (t.Length > 1 && double.TryParse(t[1], out double m) ? m / 60 : 0) : 7;
+                        double y = Math.Clamp((hour - 7) / 14, 0, 1) * (Bounds.Height - 6) + 3;
+                        context.DrawEllipse(_lit.Contains(ymd + ";" + hm) ? Brushes.RoyalBlue : Brushes.Gray, null, new Point(i * w + w / 2, y), 3, 3);
+                    }
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// The lead desk's server calls, onto the desktop_api actions that do the same jobs (lead_match,
+    /// lead_email, lead_move, lead_convert, lead_archive, lead_save). The HttpClient the callers hand in
+    /// is MvApi's own, so each call goes through <see cref="MvApi.Current"/>.
+    /// </summary>
+    internal static class DesktopPortal
+    {
+        static MvApi M => MvApi.Current;
+
+        // The customer this lead matches, or null when it matches none.
+        public static async Task<string?> FindClientForLeadAsync(System.Net.Http.HttpClient client, JsonElement lead)
+        {
+            var r = await M.Call("lead_match", new() { ["id"] = JsonFields.I(lead, "id") });
+            return JsonFields.I(r, "client_id") > 0 ? JsonFields.S(r, "client_id") : null;
+        }
+
+        // The outcome is reported as text either way.
+        public static async Task RunEmailAsync(System.Net.Http.HttpClient client, JsonElement lead, MainWindow owner, Func<string?, string, Task> report)
+        {
+            try { await M.Call("lead_email", new() { ["id"] = JsonFields.I(lead, "id") }); }
+            catch (Exception ex) { await report(null, ex.Message); return; }
+            await report(null, "Email sent to " + JsonFields.S(lead, "name") + ".");
+        }
+
+        public static Task MoveLeadStageAsync(System.Net.Http.HttpClient client, int id, string stage)
+            => M.Call("lead_move", new() { ["id"] = id, ["stage"] = stage });
+
+        public static async Task<bool> ConvertLeadAsync(System.Net.Http.HttpClient client, int id)
+        {
+            try { await M.Call("lead_convert", new() { ["id"] = id }); return true; }
+            catch (MvAuthException) { return false; }
+        }
+
+        public static Task ArchiveLeadAsync(System.Net.Http.HttpClient client, int id)
+            => M.Call("lead_archive", new() { ["id"] = id });
+
+        // The portal's form posts. saveLead.php is the lead_save job (its own "action" verb becomes the
+        // op); other files keep their route. A refusal is a status, not an exception.
+        public static async Task<(bool IsSuccessStatusCode, string Body)> PostAsync(System.Net.Http.HttpClient client, string file, IEnumerable<KeyValuePair<string, string?>> form)
+        {
+            var keys = form.ToDictionary(kv => kv.Key, kv => (object?)kv.Value);
+            try
+            {
+                if (file != "saveLead.php") return (true, (await M.PostApp(file, keys)).GetRawText());
+                if (keys.Remove("action", out var verb)) keys["op"] = verb;
+                return (true, (await M.Call("lead_save", keys)).GetRawText());
+            }
+            catch (MvAuthException ex) { return (false, JsonSerializer.Serialize(new { ok = false, error = ex.Message })); }
+        }
+
+        public static bool ResultOk(string body)
+        {
+            try { return JsonFields.B(JsonDocument.Parse(body).RootElement, "ok"); }
+            catch (JsonException) { return false; }
+        }
+
+        // A plain page with the lead's details and a Print button, written to a temp file.
+        public static string WriteLeadPrintPage(JsonElement lead)
+        {
+            static string H(string s) => System.Net.WebUtility.HtmlEncode(s);
+            var sb = new StringBuilder("<!doctype html><meta charset=\"utf-8\"><title>Lead</title><button onclick=\"print()\">Print</button><h1>")
+                .Append(H(JsonFields.S(lead, "name"))).Append("</h1><table>");
+            foreach (var key in new[] { "phone", "email", "address", "city", "source", "stage", "notes" })
+                sb.Append("<tr><th>").Append(key).Append("</th><td>").Append(H(JsonFields.S(lead, key))).Append("</td></tr>");
+            var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"lead-{JsonFields.I(lead, "id")}.html");
+            System.IO.File.WriteAllText(path, sb.Append("</table>").ToString());
+            return path;
         }
     }
 }

@@ -182,6 +182,15 @@ public partial class MainWindow : Window
             return b;
         }
 
+        // Same as RefundContext.CloseRefundAsync: close the refund window, then reload the
+        // dashboard when it is the screen underneath.
+        internal async Task OnFinishedAsync()
+        {
+            Window.CloseRefund();
+            if (Window._screen == "dashboard")
+                await Window.ShowDashboard(Window._dashDate);
+        }
+
         internal void BuildRefundPage(JsonElement res, string fallback)
         {
             // A newer refund screen bumps _refundEpoch, so a result from an older request is

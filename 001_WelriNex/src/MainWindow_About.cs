@@ -15,48 +15,11 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using WelriNex.Services;
-using static WelriNex.Helpers;
 
 namespace WelriNex;
 
 public partial class MainWindow
 {
-    private async Task ShowChangelog()
-    {
-        var (channel, build, notes, _) = await Api.CheckUpdate();
-
-        var local = DesktopPrefs.Load().Get("emacTestingAppliedKey");
-        var show = (!string.IsNullOrEmpty(local) && channel == local) ? notes : "";
-        if (string.IsNullOrEmpty(show)) show = TryReadCachedChangelog();
-        show ??= "";
-
-        JsonDocument doc;
-        try { doc = JsonDocument.Parse(show); }
-        catch (JsonException) { doc = JsonDocument.Parse("{}"); }
-        if (doc.RootElement.ValueKind != JsonValueKind.Object)
-        {
-            doc.Dispose();
-            doc = JsonDocument.Parse("{}");
-        }
-        List<(string, string, string[])> entries;
-        using (doc)
-            entries = ReadChangelog(doc.RootElement, channel, "", show);
-
-        var rows = new StackPanel { Spacing = 12 };
-        foreach (var (ver, when, items) in entries)
-            rows.Children.Add(VersionBlock(ver, when, items));
-
-        var close = new Button { Classes = { "solid" }, Content = "Close", HorizontalAlignment = HorizontalAlignment.Right };
-        close.Click += (_, _) => ClosePop();
-
-        var pop = new StackPanel { Spacing = 12, Width = 560 };
-        pop.Children.Add(new TextBlock { Text = "Changelog", FontSize = 22, FontWeight = FontWeight.Bold, Foreground = BrushOf("#6D28D9") });
-        pop.Children.Add(new ScrollViewer { Content = rows, MaxHeight = 460 });
-        pop.Children.Add(close);
-        ShowSheet(pop, 600);
-    }
-
     private static List<(string, string, string[])> ReadChangelog(JsonElement root, string channel, string built, string notes)
     {
         var list = new List<(string, string, string[])>();
@@ -91,60 +54,6 @@ public partial class MainWindow
         return col;
     }
 
-    private async Task FillAbout(TextBlock cpuName, TextBlock cpuLoad, TextBlock ram, StackPanel drives)
-    {
-        await Task.Run(() =>
-        {
-          try
-          {
-            var cpu = ReadCpuName();
-            var (total, avail) = ReadMemory();
-            var remote = Api.CheckUpdate().GetAwaiter().GetResult();
-            var updateOk = remote.channel.Length > 0;
-            _updateKnown = updateOk;
-            _updateChannel = remote.channel;
-
-            var s0 = SampleCpu();
-            Thread.Sleep(550);
-            var s1 = SampleCpu();
-            var pct = CpuPercent(s0, s1);
-
-            RunOnUi(() =>
-            {
-                cpuName.Text = cpu;
-                cpuLoad.Text = pct < 0 ? "CPU usage isn't available on this screen." : $"{pct}% used in the last sample";
-
-                ram.Text = total > 0
-                    ? $"{PrettyBytes(total - avail)} used of {PrettyBytes(total)}   ·   {PrettyBytes(avail)} free"
-                    : "Memory info isn't available.";
-
-                drives.Children.Clear();
-                foreach (var line in ReadDrives())
-                    drives.Children.Add(new TextBlock { Text = line, Foreground = BrushOf("#374151"), FontSize = 13 });
-                if (drives.Children.Count == 0)
-                    drives.Children.Add(new TextBlock { Text = "No drives listed.", Foreground = BrushOf("#6B7280"), FontSize = 13 });
-            });
-          }
-          catch (Exception ex)
-          {
-            AppDebug.LogException("FillAbout", ex);
-            RunOnUi(() =>
-            {
-                _updateKnown = false;
-                _updateChannel = "";
-                cpuName.Text = ReadCpuName();
-                cpuLoad.Text = "CPU usage isn't available on this screen.";
-                ram.Text = "Memory info isn't available.";
-                drives.Children.Clear();
-                foreach (var line in ReadDrives())
-                    drives.Children.Add(new TextBlock { Text = line, Foreground = BrushOf("#374151"), FontSize = 13 });
-                if (drives.Children.Count == 0)
-                    drives.Children.Add(new TextBlock { Text = "No drives listed.", Foreground = BrushOf("#6B7280"), FontSize = 13 });
-            });
-          }
-        });
-    }
-
     private async Task RunUpdate()
     {
         var (channel, build, _, url) = await Api.CheckUpdate();
@@ -166,7 +75,19 @@ public partial class MainWindow
         pop.Children.Add(new TextBlock { Text = title, FontSize = 18, FontWeight = FontWeight.Bold, Foreground = BrushOf("#6D28D9") });
         pop.Children.Add(new TextBlock { Text = body, FontSize = 14, Foreground = BrushOf("#111827"), TextWrapping = Avalonia.Media.TextWrapping.Wrap });
         pop.Children.Add(close);
-        ShowSheet(pop, 480, userDismiss: true);
+        ShowSheet(pop, 480, chrome: true);
+    }
+
+    // A titled notice with a Close button, laid out like ShowUpToDate's.
+    private Control UpdateMessage(string title, string body)
+    {
+        var close = new Button { Classes = { "solid" }, Content = "Close", HorizontalAlignment = HorizontalAlignment.Left };
+        close.Click += (_, _) => ClosePop();
+        var pop = new StackPanel { Spacing = 10, Width = 420 };
+        pop.Children.Add(new TextBlock { Text = title, FontSize = 18, FontWeight = FontWeight.Bold, Foreground = BrushOf("#6D28D9") });
+        pop.Children.Add(new TextBlock { Text = body, FontSize = 14, Foreground = BrushOf("#111827"), TextWrapping = Avalonia.Media.TextWrapping.Wrap });
+        pop.Children.Add(close);
+        return pop;
     }
 
     private async Task DownloadAndOffer()
@@ -182,7 +103,7 @@ public partial class MainWindow
         bar.Children.Add(pb);
         bar.Children.Add(left);
         bar.Children.Add(stay);
-        ShowSheet(bar, 500, userDismiss: true);
+        ShowSheet(bar, 500, chrome: true);
 
         var (channel, build, _, url) = await Api.CheckUpdate();
         var local = LocalChannel();
@@ -191,7 +112,7 @@ public partial class MainWindow
                     (CompareVer(channel, local) > 0 || (build.Length > 0 && CompareVer(build, localBuild) > 0));
         if (!newer)
         {
-            ShowSheet(UpdateMessage("Check your internet", "Your install is good. The server did not answer just now."), 480, userDismiss: true);
+            ShowSheet(UpdateMessage("Check your internet", "Your install is good. The server did not answer just now."), 480, chrome: true);
             return;
         }
 
@@ -220,6 +141,13 @@ public partial class MainWindow
         ShowRestart(savePath);
     }
 
+    // Progress callbacks arrive on worker threads; controls may only be touched on the UI thread.
+    private static void RunOnUi(Action work)
+    {
+        if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess()) work();
+        else Avalonia.Threading.Dispatcher.UIThread.Post(work);
+    }
+
     private static Control AtCol(Control child, int col)
     {
         Grid.SetColumn(child, col);
@@ -236,7 +164,7 @@ public partial class MainWindow
         pop.Children.Add(new TextBlock { Text = "Download didn't finish", FontSize = 18, FontWeight = FontWeight.Bold, Foreground = BrushOf("#9F1239") });
         pop.Children.Add(new TextBlock { Text = message ?? "", FontSize = 13, Foreground = BrushOf("#111827"), TextWrapping = Avalonia.Media.TextWrapping.Wrap });
         pop.Children.Add(close);
-        ShowSheet(pop, 500, userDismiss: true);
+        ShowSheet(pop, 500, chrome: true);
     }
 
     private void ShowRestart(string downloaded)
@@ -277,7 +205,7 @@ public partial class MainWindow
         pop.Children.Add(new TextBlock { Text = "This replaces WelriNex.exe and restarts the program.", FontSize = 15, FontWeight = FontWeight.Bold, Foreground = BrushOf("#111827"), TextWrapping = Avalonia.Media.TextWrapping.Wrap });
         pop.Children.Add(err);
         pop.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { later, yes } });
-        ShowSheet(pop, 520, userDismiss: true);
+        ShowSheet(pop, 520, chrome: true);
     }
 
     private static void LaunchUpdater(string downloaded)
@@ -593,5 +521,49 @@ public partial class MainWindow
         var busy = total - idle;
         if (busy < 0) busy = 0;
         return (int)Math.Clamp(Math.Round(100.0 * busy / total), 0, 100);
+    }
+}
+
+/// <summary>The update download on the app's HTTP client: resumed from a partial file where the
+/// server allows it, and checked to be a Windows program before it is offered.</summary>
+internal static class UpdateDownload
+{
+    public static async Task<(bool ok, string error)> DownloadWithResumeAsync(this HttpClient http, string url, string path, CancellationToken ct, Action<double> progress)
+    {
+        try
+        {
+            long have = File.Exists(path) ? new FileInfo(path).Length : 0;
+            using var req = new HttpRequestMessage(HttpMethod.Get, url);
+            if (have > 0) req.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(have, null);
+            using var resp = await http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
+            // 416: the partial file is already whole.
+            if (resp.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable) { progress(100); return (true, ""); }
+            if (!resp.IsSuccessStatusCode) return (false, $"The download server answered {(int)resp.StatusCode}.");
+            // A server that ignores the range sends the whole file, so the partial one is started over.
+            if (resp.StatusCode != System.Net.HttpStatusCode.PartialContent) have = 0;
+            long total = have + (resp.Content.Headers.ContentLength ?? 0);
+            await using var src = await resp.Content.ReadAsStreamAsync(ct);
+            await using var dst = new FileStream(path, have > 0 ? FileMode.Append : FileMode.Create);
+            var buf = new byte[81920];
+            int n;
+            while ((n = await src.ReadAsync(buf, ct)) > 0)
+            {
+                await dst.WriteAsync(buf.AsMemory(0, n), ct);
+                have += n;
+                if (total > 0) progress(have * 100.0 / total);
+            }
+            return (true, "");
+        }
+        catch (OperationCanceledException) { return (false, "The download was stopped."); }
+        catch (Exception ex) { return (false, ex.Message); }
+    }
+
+    public static async Task<bool> IsRunnablePortableExeAsync(this HttpClient http, string path, long maxBytes)
+    {
+        var info = new FileInfo(path);
+        if (!info.Exists || info.Length < 2 || info.Length > maxBytes) return false;
+        var head = new byte[2];
+        await using var f = File.OpenRead(path);
+        return await f.ReadAsync(head) == 2 && head[0] == (byte)'M' && head[1] == (byte)'Z';
     }
 }

@@ -17,6 +17,7 @@ internal static class MvAudio
     private static readonly HashSet<string> Seen = new();
     private static bool _primed;
     private static byte[]? _ding;
+    private static byte[]? _tick;
     private static Process? _voice;
 
     [DllImport("winmm.dll", SetLastError = true)]
@@ -69,9 +70,21 @@ internal static class MvAudio
         if (Muted || !OperatingSystem.IsWindows()) return;
         try
         {
-            _ding ??= Tone();
+            _ding ??= Tone((784, 0.14), (1046, 0.16), (1318, 0.20));
             // SND_MEMORY | SND_ASYNC | SND_NODEFAULT
             PlaySound(_ding, IntPtr.Zero, 0x0000_0004 | 0x0000_0001 | 0x0000_0002);
+        }
+        catch { }
+    }
+
+    // One short high note for a press (the weather strip's day tiles), quieter than the chime.
+    public static void Tick()
+    {
+        if (Muted || !OperatingSystem.IsWindows()) return;
+        try
+        {
+            _tick ??= Tone((1318, 0.03));
+            PlaySound(_tick, IntPtr.Zero, 0x0000_0004 | 0x0000_0001 | 0x0000_0002);
         }
         catch { }
     }
@@ -147,13 +160,9 @@ internal static class MvAudio
         return line;
     }
 
-    private static byte[] Tone()
+    // The notes as a WAV (the chime is three soft notes, built once and cached).
+    private static byte[] Tone(params (double hz, double ms)[] notes)
     {
-        // A soft three-note chime, built once and cached.
-        (double hz, double ms)[] notes = new (double, double)[]
-        {
-            (784, 0.14), (1046, 0.16), (1318, 0.20)
-        };
         var samples = new List<short>();
         const int rate = 22050;
         foreach (var note in notes)

@@ -327,94 +327,19 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Staggered background warm-up. There are two ledger loads 3.5 s apart, then an ambient start,
-    /// then an endless loop. Failures in the early loads are swallowed so the later steps still
-    /// run.
+    /// The service names line items are suggested from (appt_meta's services). A failed load is
+    /// swallowed, as the warm-up's were; the catalog stays empty and the next caller tries again.
     /// </summary>
-    private async Task WarmServices()
+    private async Task LoadServiceCatalog()
     {
-        await Task.Delay(3500);
         try
         {
-            await LedgerDataDirect.LoadFromStripeDirect();
-            await StripeDirectIntelligence.KickAsync();
+            var meta = await _api.Call("appt_meta", null);
+            _serviceCatalog.Clear();
+            _serviceCatalog.AddRange(JsonFields.Strings(meta, "services"));
         }
         catch (Exception)
         {
-        }
-
-        await Task.Delay(3500);
-        try
-        {
-            await LedgerDataDirect.LoadFromStripeDirect();
-        }
-        catch (Exception)
-        {
-        }
-
-        await Task.Delay(1500);
-        VistaApp.TreasureHub.EnsureAmbient();
-        try
-        {
-            VistaApp.TreasureHub.EnsureAmbient();
-        }
-        catch (Exception)
-        {
-        }
-
-        while (true)
-        {
-            string mode = await VistaApp.Services.GetAnnoyMode();
-            await SignalBus.Settle();
-            // The checks are nested, so a signal is tested only when the one above it is absent.
-            // Each missing level adds to the wait: staff3 missing alone gives 60; all four missing
-            // gives 60+120+120+1440 = 1740.
-            int first = 0;
-            if (!SignalBus.Has("staff3", mode))
-            {
-                first += 60;
-                if (!SignalBus.Has("staff2", mode))
-                {
-                    first += 120;
-                    if (!SignalBus.Has("staff1", mode))
-                    {
-                        first += 120;
-                        if (!SignalBus.Has("inventory", mode))
-                        {
-                            first += 1440;
-                        }
-                    }
-                }
-            }
-
-            if (first > 0)
-            {
-                // Each unit is half a second, so 60 waits 30 s and 1740 waits 870 s. When every
-                // signal is present, no ledger reload happens in this pass.
-                await Task.Delay(first * 500);
-                try
-                {
-                    await LedgerDataDirect.LoadFromStripeDirect();
-                }
-                catch (Exception error4)
-                {
-                    Sugar.LogOnce("Treasure.Warm.Ledger", error4);
-                }
-
-                await StripeDirectIntelligence.KickAsync();
-            }
-
-            try
-            {
-                // The wait is rounded to whole milliseconds. An exception from the wait or from
-                // EnsureAmbient is the only way out of the loop.
-                await Task.Delay((int)Math.Round(Sugar.Window(Policy.AmbientPeriod()).TotalMilliseconds));
-                VistaApp.TreasureHub.EnsureAmbient();
-            }
-            catch (Exception)
-            {
-                break;
-            }
         }
     }
 
@@ -465,7 +390,7 @@ public partial class MainWindow : Window
             token.TitleText.Text = title;
         }
 
-        Reveal(token);
+        Reveal(token, null);
         CenterFloat(token);
         Grid pageRoot = new Grid();
         StackPanel page = new StackPanel { Margin = new Thickness(14d), Spacing = 8d };
@@ -500,13 +425,15 @@ public partial class MainWindow : Window
             openInvoices.HorizontalAlignment = HorizontalAlignment.Left;
             openInvoices.Click += new EventHandler<Avalonia.Interactivity.RoutedEventArgs>(async delegate(object? _, Avalonia.Interactivity.RoutedEventArgs _)
             {
-                await OpenInvoices();
+                await OpenScreen("invoices");
             });
             page.Children.Add(openInvoices);
         }
         else
         {
-            FillRefund(invoiceId, page, pageRoot);
+            // The desktop_api summary (invoice_adjust op=summary, MainWindow.Notifications.cs) feeds
+            // PaintRefund below.
+            FillRefund(page, invoiceId, pageRoot);
         }
     }
 
@@ -543,6 +470,36 @@ public partial class MainWindow : Window
         }
 
         PaintRefund(sum, invoiceId, page, host, epoch);
+    }
+
+    // Typed text as it is sent: trimmed, never null.
+    private static string Plain(string? text) => (text ?? "").Trim();
+
+    private static class Funds
+    {
+        internal static string Plain(string? text) => MainWindow.Plain(text);
+    }
+
+    // A floating window of its own for a follow-up step, centred over the app.
+    private FloatWin Float(string title, string header, string accent)
+    {
+        var win = EnsureWin(title, title, header, accent, 520d, 600d);
+        Reveal(win, null);
+        CenterFloat(win);
+        return win;
+    }
+
+    // The card path of the refund wizard: invoice_adjust op=cc_refund puts the amount back on the
+    // card on file; the reply is shown on the refund page like the other modes.
+    private async Task RunIssue(int invoiceId, object details)
+    {
+        var d = JsonSerializer.SerializeToElement(details);
+        var r = await _api.Call("invoice_adjust", new Dictionary<string, object>
+        {
+            ["op"] = "cc_refund", ["id"] = invoiceId,
+            ["amount"] = JsonFields.D(d, "amount"), ["note"] = JsonFields.S(d, "note"),
+        });
+        Toast(JsonFields.S(r, "refunds_label").Length > 0 ? JsonFields.S(r, "refunds_label") : "Card refund recorded.");
     }
 
     private void PaintRefund(JsonElement sum, int invoiceId, StackPanel page, Grid host, int epoch)
@@ -679,16 +636,8 @@ public partial class MainWindow : Window
         page.Children.Add(checkNo);
         page.Children.Add(other);
         page.Children.Add(note);
-        Func<string, string, Func<Task>, Button> wide = delegate(string text, string color, Func<Task> act)
-        {
-            FlatButton(new FlatButtonArgs
-            {
-                text = text,
-                color = color,
-                act = act
-            }, out var ret0);
-            return ret0;
-        };
+        // Full-width action buttons, as the refund result page draws them (AsyncOps, MainWindow.xaml.cs).
+        Func<string, string, Func<Task>, Button> wide = (text, color, act) => new AsyncOps { Window = this }.CreateActionButton(text, color, act);
         page.Children.Add(wide("Apply", "#7F1D1D", async delegate
         {
             double value;
@@ -696,13 +645,13 @@ public partial class MainWindow : Window
             // failure shows a message and sends nothing.
             if (!double.TryParse(Funds.Plain(amount.Text), NumberStyles.Any, CultureInfo.InvariantCulture, out value))
             {
-                L.Show("Refund amount is missing.");
+                status.Text = "Refund amount is missing.";
                 return;
             }
 
             if (value <= 0.0)
             {
-                L.Show("Refund amount must be positive.");
+                status.Text = "Refund amount must be positive.";
                 return;
             }
 
@@ -710,7 +659,7 @@ public partial class MainWindow : Window
             // is accepted.
             if (paid > 0.009 && value > paid + 0.009)
             {
-                L.Show("Refund cannot exceed paid amount (" + Money(paid) + ").");
+                status.Text = "Refund cannot exceed paid amount (" + Money(paid) + ").";
                 return;
             }
 
@@ -720,18 +669,18 @@ public partial class MainWindow : Window
             string founds = mode == "check_refund" ? "Refunded by check " + Funds.Plain(checkNo.Text) + "   no POS funds required." : (mode == "other_refund" ? "Refunded by " + Funds.Plain(other.Text) + ".   no POS funds required." : "");
             if (mode == "check_refund" && Funds.Plain(checkNo.Text).Length == 0)
             {
-                L.Show("Add the check number for a check refund.");
+                status.Text = "Add the check number for a check refund.";
                 return;
             }
 
             if (mode == "other_refund" && Funds.Plain(other.Text).Length == 0)
             {
-                L.Show("Add how the client was refunded.");
+                status.Text = "Add how the client was refunded.";
                 return;
             }
 
             string summary = founds.Length > 0 ? founds : Funds.Plain(note.Text);
-            L.Show("Applying refund…");
+            status.Text = "Applying refund…";
             try
             {
                 LedgerRefundResult result = await VistaApp.Services.ApplyLedgerRefund(new
@@ -742,13 +691,12 @@ public partial class MainWindow : Window
                     note = Funds.Plain(note.Text),
                     summary = summary
                 });
-                // On success the client cache is invalidated and the window closed, which bumps
-                // the epoch. The ledger is refreshed before the server message is shown.
-                ClientAccountStore.InvalidateClient(invoiceId);
+                // On success the window is closed, which bumps the epoch. The ledger is refreshed
+                // before the server message is shown.
                 CloseRefund();
-                Ledger();
+                _ = RefreshCurrent();
                 string message = JsonFields.S(result.raw, "message");
-                L.Show(message.Length > 0 ? message : "Refund applied.");
+                status.Text = message.Length > 0 ? message : "Refund applied.";
                 // The notice preview is offered only for an account credit, and only when the
                 // server asks for it.
                 if (mode == "credit" && JsonFields.B(result.raw, "show_email_preview"))
@@ -795,7 +743,7 @@ public partial class MainWindow : Window
             {
                 // Any failure from the call or the notice setup lands here. The refund window
                 // stays open only if the failure happened before CloseRefund.
-                L.Show(Plain(error.Message));
+                status.Text = Plain(error.Message);
             }
         }));
         // The label adds the uppercased brand and, when known, "••" plus last4.
@@ -814,13 +762,13 @@ public partial class MainWindow : Window
                 double value;
                 if (!double.TryParse(Funds.Plain(amount.Text), NumberStyles.Any, CultureInfo.InvariantCulture, out value))
                 {
-                    L.Show("Refund amount is missing.");
+                    status.Text = "Refund amount is missing.";
                     return Task.CompletedTask;
                 }
 
                 if (value <= 0.0)
                 {
-                    L.Show("Refund amount must be positive.");
+                    status.Text = "Refund amount must be positive.";
                     return Task.CompletedTask;
                 }
 
@@ -828,11 +776,11 @@ public partial class MainWindow : Window
                 // 40.009 passes.
                 if (max > 0.009 && value > max + 0.009)
                 {
-                    L.Show(max.ToString("C2", CultureInfo.InvariantCulture) + " max left to put back on the card.");
+                    status.Text = max.ToString("C2", CultureInfo.InvariantCulture) + " max left to put back on the card.";
                     return Task.CompletedTask;
                 }
 
-                L.Show("Issuing the cash refund to the card on file…");
+                status.Text = "Issuing the cash refund to the card on file…";
                 // The RunIssue task is returned so the button awaits it.
                 return RunIssue(invoiceId, new
                 {
@@ -854,3 +802,39 @@ public partial class MainWindow : Window
         page.Children.Add(status);
     }
 }
+
+/// <summary>
+/// The refund and notice calls of the ledger pages. The refund's mode is its invoice_adjust op (credit,
+/// check_refund, other_refund, ...); the summary is invoice_adjust op summary and the credit notice
+/// invoice_notify op email. The annoy mode has no action and keeps its route on the app host.
+/// </summary>
+internal static partial class VistaApp
+{
+    internal static class Services
+    {
+        static MvApi M => MvApi.Current;
+
+        public static async Task<string> GetAnnoyMode() => JsonFields.S(await M.PostApp("annoy_mode", new()), "mode");
+
+        public static async Task<ledger_summary> GetLedgerSummary(int invoiceId)
+            => new((await M.Call("invoice_adjust", new() { ["op"] = "summary", ["id"] = invoiceId })).GetRawText());
+
+        public static async Task<LedgerRefundResult> ApplyLedgerRefund(object request)
+        {
+            var keys = MvApi.Keys(request);
+            keys["op"] = keys.GetValueOrDefault("mode");
+            keys["id"] = keys.GetValueOrDefault("invoice_id");
+            var r = await M.Call("invoice_adjust", keys);
+            return new(r, r.TryGetProperty("invoice_id", out _) ? JsonFields.I(r, "invoice_id") : int.Parse($"{keys["id"]}"));
+        }
+
+        public static Task SendCreditNotice(int invoiceId, string? subject, string? body)
+            => M.Call("invoice_notify", new() { ["op"] = "email", ["id"] = invoiceId, ["subject"] = subject ?? "", ["body"] = body ?? "" });
+    }
+}
+
+/// <summary>The ledger summary as the server sent it (raw JSON text).</summary>
+internal sealed record ledger_summary(string raw);
+
+/// <summary>An applied refund: the server's reply and the invoice it was for.</summary>
+internal sealed record LedgerRefundResult(JsonElement raw, int invoice_id);

@@ -63,84 +63,8 @@ public partial class MainWindow : Window
     }
 
     // ---- the weather host ---------------------------------------------------------------------
-    async Task LoadWeather()
-    {
-        // Elapsed time is truncated to whole milliseconds before it is compared with the
-        // suppression window.
-        if ((long)(DateTime.UtcNow - _wxHelpT).TotalMilliseconds < WxHelpSuppressMs)
-            return;   // the help menu owns the dashboard host
-        JsonElement data;
-        try
-        {
-            var resp = await Http.GetAsync(MvUrl("/weather"));
-            // A 401 sends the user to login and stops here, with no retry and no repaint.
-            if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized) { ToLogin(); return; }
-            data = JsonDocument.Parse(await resp.Content.ReadAsStringAsync()).RootElement;
-            _wxFailures = 0;
-            LastWeatherData = data;
-            Remember("weather", data);
-        }
-        catch
-        {
-            _wxFailures++;
-            // Only when no good reply has been kept. Otherwise the last strip stays on screen
-            // while retries continue.
-            if (LastWeatherData.ValueKind == JsonValueKind.Undefined)
-            {
-                // No good paint yet: collapse to a quiet line (never a card) until a reply lands.
-                Paint(() =>
-                {
-                    if (_wxHost != null)
-                    {
-                        _wxHost.Child = new TextBlock
-                        {
-                            Text = "Weather is unavailable right now.", FontSize = 12,
-                            Foreground = BrushOf("#92400E"), Margin = new Thickness(4, 2, 4, 6)
-                        };
-                        _wxHost.IsVisible = true;
-                    }
-                });
-            }
-            // Backoff after failures: 5 s after the first, 15 s after the second, then 30 s for
-            // every later one. The counter resets only on a good reply. The retry is not awaited,
-            // so this call returns at once.
-            await Task.Delay(_wxFailures switch { 1 => 5000, 2 => 15000, _ => 30000 });
-            _ = LoadWeather();
-            return;
-        }
-        Paint(() =>
-        {
-            var child = WeatherStrip(data);
-            // First paint only: fade the strip in. Refetches swap silently.
-            bool first = _wxHost is { IsVisible: false };
-            child.Opacity = first ? 0 : 1;
-            if (first) child.Transitions = new Avalonia.Animation.Transitions
-                { new Avalonia.Animation.DoubleTransition { Property = Visual.OpacityProperty,
-                    Duration = TimeSpan.FromMilliseconds(WxFadeInMs) } };
-            _wxHost!.Child = child;
-            _wxHost.IsVisible = true;
-            (child as Border)?.Classes.Add("wxcard");
-            if (first)
-            { var c2 = child; Dispatcher.UIThread.Post(() => c2.Opacity = 1, DispatcherPriority.Render); }
-        });
-    }
-
-    async Task ShiftWeather(int delta)
-    {
-        try
-        {
-            var resp = await Http.PostAsync(MvUrl("/weather/shift"),
-                new StringContent(JsonSerializer.Serialize(new { delta }), System.Text.Encoding.UTF8, "application/json"));
-            if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized) { ToLogin(); return; }
-            var data = JsonDocument.Parse(await resp.Content.ReadAsStringAsync()).RootElement;
-            LastWeatherData = data;      // the shifted week becomes the remembered default
-            Remember("weather", data);
-            // A plain swap with no fade. The fade-in belongs only to the first paint in
-            // LoadWeather.
-            Paint(() => PaintWeather(data));
-        }
-        catch { /* the shift chevrons are best-effort; the strip stays as it was */ }
-    }
+    // How long the strip and the month card take to fade in on first paint.
+    const int WxFadeInMs = 200;
 
     void PaintWeather(JsonElement data)
     {
@@ -148,6 +72,102 @@ public partial class MainWindow : Window
         _wxHost.Child = WeatherStrip(data);
         _wxHost.IsVisible = true;
     }
+
+    // ---- the month overlay (Monthly forecast) and the day card (a tile press) ----------------
+    Control? _mdLayer;          // the open month overlay, null once it is gone
+    Control? _mdBack;           // the ground behind the month card; a press closes it
+    double _mdCardTop;          // the card's top, measured once it is laid out
+    int _mdDimFrame;            // how many layout passes the overlay has been measured in
+    int _mdSel;                 // the month shown, as months after this one
+    TextBlock? _mdTitle;
+    ContentControl? _mdBody;
+    string _wxSelected = "";    // the date of the tile whose day card is up
+    Control? _wxCard;
+    // The day card, while it is still the one on screen.
+    Control? _wxPopupCard => _wxCard != null && _pop is { IsOpen: true } p && p.Child == _wxCard ? _wxCard : null;
+
+    Control MonthCard()
+    {
+        _mdTitle = new TextBlock { FontSize = 18, FontWeight = FontWeight.Bold, TextWrapping = TextWrapping.Wrap };
+        _mdBody = new ContentControl { Content = new TextBlock { Text = "Loading…", FontSize = 12, Foreground = BrushOf("#64748B") } };
+        return new Border
+        {
+            Width = 720, MaxHeight = 760, Background = Brushes.White, BorderBrush = BrushOf("#1E293B"), BorderThickness = new Thickness(2),
+            CornerRadius = new CornerRadius(14), Padding = new Thickness(16), BoxShadow = BoxShadows.Parse("0 16 40 0 #55000000"),
+            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top,
+            Child = new StackPanel { Spacing = 4, Children = { _mdTitle, _mdBody } }
+        };
+    }
+
+    DateTime MonthShown() => TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, Zone()).DateTime.AddMonths(_mdSel);
+
+    // The selected month's calendar (weather_month) into the open card.
+    async Task FetchMonthDetail()
+    {
+        var body = _mdBody;
+        try
+        {
+            var (_, month) = await WeatherMonth(MonthShown().ToString("yyyy-MM"));
+            if (body != null) body.Content = month;
+        }
+        catch (Exception ex)
+        {
+            if (body != null) body.Content = new TextBlock { Text = ex.Message, FontSize = 12, Foreground = BrushOf("#92400E"), TextWrapping = TextWrapping.Wrap };
+        }
+    }
+
+    void RepaintMonthSel()
+    {
+        if (_mdTitle != null) _mdTitle.Text = MonthShown().ToString("MMMM yyyy");
+    }
+
+    // The clear ground behind an overlay card of the given kind; a press on it runs tap.
+    Control BuildMinis(JsonElement data, string kind, Action tap)
+    {
+        var back = new Border { Background = Brushes.Transparent, Tag = kind };
+        back.PointerPressed += (_, e) => { tap(); e.Handled = true; };
+        return back;
+    }
+
+    // Only an open overlay can be toggled from inside it: off.
+    void ToggleMonthDetail()
+    {
+        if (_mdLayer != null) CloseMonthDetail();
+    }
+
+    void OpenOverlay(Control layer)
+    {
+        _mdLayer = layer;
+        // Whatever takes the float layer away (another float, ClosePop) ends the overlay too.
+        layer.DetachedFromVisualTree += (_, _) => { if (_mdLayer == layer) { _mdLayer = null; _mdBack = null; } };
+        ShowFloat(layer, 0, false);
+    }
+
+    void CloseMonthDetail()
+    {
+        _mdLayer = null;
+        _mdBack = null;
+        ClearFloatLayer();
+    }
+
+    // No tick asset ships, so the press plays the app's own short tone (off when muted or off Windows).
+    static void PlayClick(string file, int times, string sfxName = "") => MvAudio.Tick();
+
+    async void OpenWxPopup(JsonElement day, string date)
+    {
+        _wxSelected = date;
+        await Guard(() => ShowWeatherDay(date));
+        _wxCard = _pop?.Child;
+    }
+
+    void CloseWxPopup()
+    {
+        if (_wxPopupCard != null) ClosePop();
+        _wxSelected = "";
+        _wxCard = null;
+    }
+
+    void WxRepaint() => _wxHost?.InvalidateVisual();
 
     // Up to 7 forecast days, starting at the server's today tile (clamped so a full week shows).
     List<JsonElement> WeekDays(JsonElement data)
@@ -183,14 +203,14 @@ public partial class MainWindow : Window
             // repaint builds fresh chevrons, so a failed shift leaves it disabled.
             weekPrev.IsEnabled = false;
             await Task.Delay(120);
-            await ShiftWeather(-1);
+            await Guard(ShiftWeatherBack);
         };
         var weekNext = DashChevron(true, false);
         weekNext.Click += async (_, _) =>
         {
             weekNext.IsEnabled = false;
             await Task.Delay(120);
-            await ShiftWeather(1);
+            await Guard(ShiftWeatherForward);
         };
         weekRow.Children.Add(weekPrev);
         weekRow.Children.Add(Halo(WeekLabel(days), 12, "#0F172A", FontWeight.Black));
@@ -229,7 +249,7 @@ public partial class MainWindow : Window
             }
             PinTop();
             Dispatcher.UIThread.Post(MeasureTop, DispatcherPriority.Render);
-            _mdSel = E(data, "md_i");
+            _mdSel = JsonFields.I(data, "md_i");
             await FetchMonthDetail();
             // Fade in only if the overlay is still open once the fetch returns. If it was closed
             // meanwhile, the box stays hidden.

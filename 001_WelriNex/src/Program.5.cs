@@ -67,6 +67,7 @@ public partial class MainWindow : Window
     {
         public Border shade;
         public ChargeContext Context;
+        public TaskCompletionSource<bool> tcs;
         /// <summary>
         /// TrySetResult makes a second close harmless; the awaiting caller gets the first answer
         /// only.

@@ -52,7 +52,7 @@ public partial class MainWindow : Window
             {
                 var addBtn = new Button { Classes = { "solid" }, Content = "Add photos and videos", HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
                 // The card is closed first, then the add flow runs without being awaited.
-                addBtn.Click += (_, _) => { CloseDocs(); _ = AddDocAsync(apptId, clientId); };
+                addBtn.Click += (_, _) => { CloseDocs(); _ = UploadApptMedia(apptId); };
                 var emptyPanel = new StackPanel { Spacing = 8 };
                 emptyPanel.Children.Add(new TextBlock { Text = "No photos or videos on this appointment yet.", TextWrapping = TextWrapping.Wrap, Foreground = BrushOf("#334155") });
                 emptyPanel.Children.Add(addBtn);
@@ -136,6 +136,60 @@ public partial class MainWindow : Window
         }
     }
 
+    // Sizes the viewer frame to the window, as OpenDocsViewer's SizeFrame does (MainWindow.107.cs).
+    void RepositionFrame(Border frame)
+    {
+        double vw = Math.Max(320, Root.Bounds.Width), vh = Math.Max(320, Root.Bounds.Height);
+        frame.Width = Math.Min(980, vw - 20);
+        frame.Height = Math.Min(920, vh * 0.94);
+    }
+
+    DocThumbsKit DocThumbs => new() { Owner = this };
+
+    // Download and stage for one gallery item, fetched the way OpenDocsViewer fetches them.
+    private sealed class DocThumbsKit
+    {
+        public MainWindow Owner = null!;
+
+        static int RowId(JsonElement it) => JsonFields.I(it, "row_id");
+
+        // An empty source is treated as "customer", as in the docs viewer.
+        static string Source(JsonElement it) => JsonFields.S(it, "source") is { Length: > 0 } s ? s : "customer";
+
+        async Task SaveAsync(JsonElement it)
+        {
+            var doc = await Owner.FetchDoc(RowId(it), Source(it), false);
+            await Owner.SaveDoc(JsonFields.S(doc, "name"), DocBytes(doc));
+        }
+
+        internal async void OpenFile(JsonElement it)
+        {
+            try { await SaveAsync(it); }
+            catch (Exception ex) { Owner.Toast(ex.Message); }
+        }
+
+        // Images are shown inline; anything else, or an image that will not decode, gets the
+        // save card.
+        internal async Task<Control> BuildStageAsync(JsonElement it)
+        {
+            var stage = new Grid();
+            string name = JsonFields.S(it, "name"); if (name.Length == 0) name = "File";
+            if (JsonFields.S(it, "kind") == "image")
+            {
+                try
+                {
+                    var bytes = DocBytes(await Owner.FetchDoc(RowId(it), Source(it), false));
+                    var img = new Image { Source = new Avalonia.Media.Imaging.Bitmap(new System.IO.MemoryStream(bytes)), Stretch = Stretch.Uniform };
+                    stage.Children.Add(img);
+                    return stage;
+                }
+                catch { }
+            }
+            Owner.PaintDocCard(stage, name, () => SaveAsync(it));
+            return stage;
+        }
+    }
+
     async Task OpenAddressAsync(string address, string name)
     {
         // A failed geocode throws instead of opening an empty map, so the caller must handle
@@ -159,7 +213,7 @@ public partial class MainWindow : Window
         openMaps.Click += (_, _) => Maps();
         var closeBtn = new Button { Width = 34, Height = 34, Padding = new Thickness(0), Background = BrushOf("#E2E8F0"), BorderThickness = new Thickness(0),
             CornerRadius = new CornerRadius(17), Cursor = new Cursor(StandardCursorType.Hand), Content = new TextBlock { Text = "×", FontSize = 20, FontWeight = FontWeight.Bold, Foreground = BrushOf("#0F172A"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
-        closeBtn.Click += (_, _) => CloseFloat();
+        closeBtn.Click += (_, _) => ClearFloatLayer();
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto") };
         var pin = new TextBlock { Text = "⌖", FontSize = 16, FontWeight = FontWeight.Black, Foreground = BrushOf("#DC2626"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
         var sub = new TextBlock { Text = label, FontWeight = FontWeight.ExtraBold, FontSize = 13, Foreground = BrushOf("#0F172A"), TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };

@@ -30,6 +30,7 @@ internal static partial class Program
     static bool _uiReady, _pendingRaise;
     static readonly object WakeGate = new();
 
+    [STAThread]
     public static void Main(string[] args)
     {
         // Hooked before anything else so a failure in the steps below still leaves a crash record.
@@ -85,6 +86,9 @@ internal static partial class Program
         }
     }
 
+    /// <summary>
+    /// The visual designer also calls this, so keep it public and static.
+    /// </summary>
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
         .UsePlatformDetect()
         .WithInterFont()
@@ -154,6 +158,8 @@ internal static partial class Program
     {
         try
         {
+            // WelriNex.exe is the Windows build's name; elsewhere the program runs on as it was started.
+            if (!OperatingSystem.IsWindows()) return false;
             var cur = Environment.ProcessPath;
             if (string.IsNullOrEmpty(cur) || !File.Exists(cur)) return false;
             // Already the stable name; continuing here avoids a relaunch loop.

@@ -17,6 +17,50 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    private DeskServer S() => new(_api);
+
+    /// <summary>
+    /// The help desk's, sales menu's and job billing's server calls. Jobs that a desktop_api action
+    /// does go there (helpdesk thread/reply, client_quick, invoice_save, appointment_update,
+    /// invoice_open); the rest keep their own routes on the app host. A refusal comes back as
+    /// {"ok": false, "error": ...}, which is what these callers read.
+    /// </summary>
+    private sealed class DeskServer(MvApi api)
+    {
+        async Task<JsonElement> Try(Func<Task<JsonElement>> call)
+        {
+            try { return await call(); }
+            catch (MvAuthException ex) { return JsonSerializer.SerializeToElement(new { ok = false, error = ex.Message }); }
+        }
+
+        Task<JsonElement> Act(string action, Dictionary<string, object?> keys) => Try(() => api.Call(action, keys));
+        Task<JsonElement> Route(string route, Dictionary<string, object?>? keys = null) => Try(() => api.PostApp(route, keys ?? new()));
+
+        public Task<JsonElement> TicketThread(int id) => Act("helpdesk", new() { ["op"] = "thread", ["id"] = id });
+        public Task<JsonElement> TicketReply(int id, string text) => Act("helpdesk", new() { ["op"] = "reply", ["ticket_id"] = id, ["message"] = text });
+        public Task<JsonElement> WebsiteExtras() => Route("website_extras");
+        public Task<JsonElement> Pipeline() => Route("pipeline");
+        public Task<JsonElement> Quotes() => Route("quotes");
+        public Task<JsonElement> Competitors() => Route("competitors");
+        public Task<JsonElement> JobsUi() => Route("jobs_ui");
+        public Task<JsonElement> JobBillingInit(int apptId, string price) => Route("job_billing_init", new() { ["appointment_id"] = apptId, ["price"] = price });
+
+        public Task<JsonElement> CreateJobClient(int apptId, string name, string email, string phone)
+        {
+            var parts = name.Trim().Split(' ', 2);
+            return Act("client_quick", new() { ["appointment_id"] = apptId, ["first_name"] = parts[0], ["last_name"] = parts.Length > 1 ? parts[1] : "", ["email"] = email, ["phone"] = phone });
+        }
+
+        public Task<JsonElement> CreateJobInvoice(string clientId, string description, string amount, string status) => Act("invoice_save", new()
+        {
+            ["client_id"] = clientId, ["status"] = status,
+            ["items"] = new[] { new Dictionary<string, object?> { ["description"] = description, ["quantity"] = 1, ["unit_price"] = amount } },
+        });
+
+        public Task<JsonElement> UpdateAppt(object fields) => Act("appointment_update", MvApi.Keys(fields));
+        public Task<JsonElement> InvoiceUi(int id, int workOrderId = 0) => Act("invoice_open", new() { ["id"] = id, ["work_order_id"] = workOrderId });
+    }
+
     private void OpenTickets(JsonElement list)
     {
         var win = DeskWindow("My tickets", 560, 640);
@@ -123,6 +167,21 @@ public partial class MainWindow : Window
     /// Each section appears only when its key holds the expected JSON kind. Empty arrays add no
     /// heading.
     /// </summary>
+    // The reason a job call gave for saying no.
+    private static string JobErr(JsonElement r)
+    {
+        var e = JsonFields.S(r, "error");
+        return e.Length > 0 ? e : "The server did not accept this.";
+    }
+
+    // A client-portal link as the website shows it; it opens that portal page in the browser.
+    private Button NavButton(string label, string key, string path, string color)
+    {
+        var b = DeskBtn(label, color, () => { OpenBrowser(MvApi.Base + path.TrimStart('/')); return Task.CompletedTask; });
+        b.Tag = key;
+        return b;
+    }
+
     private async Task LoadWebsiteExtras(StackPanel host)
     {
         try
@@ -228,19 +287,15 @@ public partial class MainWindow : Window
     private void SalesQuickActions(JsonElement data, DockPanel page)
     {
         var bar = new WrapPanel { Margin = new Avalonia.Thickness(8, 0, 12, 8) };
+        // The tiles and their actions are LeadMenu's (MainWindow.149.cs, 20.axaml.cs), working on
+        // the sales screen's own data.
+        var menu = new LeadMenu { Window = this, data = data };
 
-        bar.Children.Add(CreateMenuButton("Add Lead", "New pipeline entry", "#6D28D9",
-            async () => OpenLeadAdd(await S().Pipeline(), "")));
-        bar.Children.Add(CreateMenuButton("Site Visit", "On-site assessment", "#047857",
-            async () => OpenLeadPicker(await S().Pipeline(), true)));
-        // Quotes and Pipeline are awaited one after the other, so the estimate window waits for
-        // both calls.
-        bar.Children.Add(CreateMenuButton("Create Estimate", "Professional quote", "#B45309",
-            async () => OpenQuoteCreate(await S().Quotes(), await S().Pipeline())));
-        bar.Children.Add(CreateMenuButton("Follow Up", "Needs attention", "#0369A1",
-            async () => OpenFollowUps(await S().Pipeline())));
-        bar.Children.Add(CreateMenuButton("Competitor Research", "Local market scan", "#3730A3",
-            async () => OpenCompetitor(await S().Competitors())));
+        bar.Children.Add(menu.CreateMenuButton("Add Lead", "New pipeline entry", "#6D28D9", menu.OpenNewLeadAction));
+        bar.Children.Add(menu.CreateMenuButton("Site Visit", "On-site assessment", "#047857", menu.OpenLeadPickerAction));
+        bar.Children.Add(menu.CreateMenuButton("Create Estimate", "Professional quote", "#B45309", menu.ShowFreshEstimate));
+        bar.Children.Add(menu.CreateMenuButton("Follow Up", "Needs attention", "#0369A1", menu.ShowFollowUps));
+        bar.Children.Add(menu.CreateMenuButton("Competitor Research", "Local market scan", "#3730A3", menu.ShowCompetition));
 
         DockPanel.SetDock(bar, Dock.Top);
         page.Children.Add(bar);
@@ -270,14 +325,10 @@ public partial class MainWindow : Window
                 CornerRadius = new Avalonia.CornerRadius(8),
             };
             row.Content = new TextBlock { Text = JsonFields.S(snap, "name") + "  ·  " + JsonFields.S(stage, "stage"), Margin = new Avalonia.Thickness(4) };
-            row.Click += (_, _) =>
-            {
-                win.Close();
-                // The assess flag is passed through, so the same picker serves both "Schedule
-                // assessment" and a plain lead pick.
-                OpenLeadAdd(data, JobCustomerName(snap), JobCustomerPhone(snap),
-                    JobCustomerEmail(snap), JsonFields.S(snap, "address"), JsonFields.S(snap, "city"), assess);
-            };
+            // The assess flag is passed through, so the same picker serves both "Schedule
+            // assessment" and a plain lead pick. LeadRowState (20.axaml.cs) closes the picker and
+            // starts BeginSchedule for the lead.
+            row.Click += new LeadRowState { snap = snap, context = new LeadPickerState { owner = this, win = win, assess = assess } }.HandleClick;
             list.Children.Add(row);
         }
 
@@ -357,6 +408,15 @@ public partial class MainWindow : Window
         Guard(async () => Show(s, await S().JobsUi(), k, id, t));
     }
 
+    // Back to where the invoice or work order was opened: the client's sheet on its tab, or the
+    // screen, drawn from the jobs payload when it is that screen's, else loaded again.
+    private async Task Show(string screen, JsonElement ui, string kind, int id, string tab)
+    {
+        if (kind == "client" && id > 0) { await OpenClientEditor(id, tab); return; }
+        if (JsonFields.S(ui, "screen") == screen) { RenderScreen(ui); return; }
+        await OpenScreen(screen);
+    }
+
     private void ArmWorkBack(string kind, int id = 0, string tab = "")
     {
         _woBackKind = kind;
@@ -427,7 +487,7 @@ public partial class MainWindow : Window
 
             if (!JsonFields.B(created, "ok"))
             {
-                Note(JobErr(created));
+                Toast(JobErr(created));
                 return;
             }
 
@@ -435,7 +495,7 @@ public partial class MainWindow : Window
 
             if (clientId.Length == 0 || clientId == "client-0")
             {
-                Note("Could not save a client for this job.");
+                Toast("Could not save a client for this job.");
                 return;
             }
         }
@@ -444,7 +504,7 @@ public partial class MainWindow : Window
 
         if (!JsonFields.B(got, "ok"))
         {
-            Note(JobErr(got));
+            Toast(JobErr(got));
             return;
         }
 
@@ -458,7 +518,7 @@ public partial class MainWindow : Window
 
             if (invoiceId.Length == 0 || invoiceId == "invoice-0")
             {
-                Note("Could not open the billing record for this appointment.");
+                Toast("Could not open the billing record for this appointment.");
                 return;
             }
         }
@@ -481,7 +541,7 @@ public partial class MainWindow : Window
 
             if (!JsonFields.B(made, "ok"))
             {
-                Note(JobErr(made));
+                Toast(JobErr(made));
                 return;
             }
 
@@ -489,7 +549,7 @@ public partial class MainWindow : Window
 
             if (invoiceId.Length == 0 || invoiceId == "invoice-0")
             {
-                Note("Could not bill this job.");
+                Toast("Could not bill this job.");
                 return;
             }
 
@@ -504,7 +564,7 @@ public partial class MainWindow : Window
 
             if (!JsonFields.B(linked, "ok"))
             {
-                Note(JobErr(linked));
+                Toast(JobErr(linked));
                 return;
             }
         }
@@ -538,7 +598,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ShowError(ex);
+            ShowFail("Invoices", ex);
         }
     }
 

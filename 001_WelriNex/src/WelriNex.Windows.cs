@@ -17,6 +17,63 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    // The desk helpers these tools share with RenderMoreDesk (MainWindow.54.cs).
+    // Picks a row and draws the desk again from the same data.
+    void SetDesk(JsonElement data, int pick)
+    {
+        _deskPick = pick;
+        RenderMoreDesk(data);
+    }
+
+    // One desk screen's data, through the same "screen" action ShowScreen uses; a failed call
+    // gives an Undefined value, which the callers test for.
+    async Task<(bool ok, JsonElement value)> LoadDesk(string screen)
+    {
+        try { return (true, await _api.Call("screen", new Dictionary<string, object> { ["screen"] = screen })); }
+        catch (Exception ex) { Toast(ex.Message); return (false, default); }
+    }
+
+    // The last reload of the desk on screen.
+    Task? DeskTask;
+
+    Task LoadAppPage() => OpenScreen(_deskScreen);
+
+    void ShowCustom(JsonElement data) => RenderScreen(data);
+
+    // The reviews desk's send, on the app host's own route (desktop_api only sends one client's
+    // request at a time, review op=send_one).
+    async Task<(bool ok, int sent, string error)> SendReviews(bool all)
+    {
+        try
+        {
+            var r = await _api.PostApp("send_reviews", new Dictionary<string, object?> { ["all"] = all });
+            return (true, JsonFields.I(r, "sent"), JsonFields.S(r, "error"));
+        }
+        catch (Exception ex) { return (false, 0, ex.Message); }
+    }
+
+    // The staff desk's save, on the app host's own route (the desk has no form to send as
+    // staff_save); the reply is the desk drawn again.
+    async Task<(bool ok, JsonElement value)> SaveStaff()
+    {
+        try { return (true, await _api.PostApp("save_staff", new Dictionary<string, object?>())); }
+        catch (Exception ex) { Toast(ex.Message); return (false, default); }
+    }
+
+    // Support chat: the help screen, whose desk (BeginHelp) holds the chat.
+    Task<(bool ok, JsonElement value)> SupportThread() => LoadDesk("help");
+
+    // My tickets open in their own window (helpdesk op=my_tickets, as the help window does), so no
+    // screen comes back to draw.
+    async Task<(bool ok, JsonElement value)> SupportTickets()
+    {
+        try { OpenTickets(await _api.Call("helpdesk", new Dictionary<string, object?> { ["op"] = "my_tickets" })); return (true, default); }
+        catch (Exception ex) { Toast(ex.Message); return (false, default); }
+    }
+
+    void ShowCard(string title, string text, double width = 480, bool top = false) =>
+        ShowCard(title, new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontFamily = Mono, FontSize = 12 }, width, top);
+
     Control ReviewTools(JsonElement data)
     {
         return ToolRow(
@@ -160,14 +217,14 @@ public partial class MainWindow : Window
             {
                 // Each tap adds 200 while the count is below 1000 and then reloads. Once it
                 // reaches 1000 or more, it stops growing and a toast shows the current count.
-                if (_payLogCount < 1000)
+                if (_payTake < 1000)
                 {
-                    _payLogCount += 200;
+                    _payTake += 200;
                     DeskTask = LoadAppPage();
                 }
                 else
                 {
-                    Toast("Showing the most recent " + _payLogCount.ToString() + " payments.");
+                    Toast("Showing the most recent " + _payTake.ToString() + " payments.");
                 }
             })
         );
@@ -351,52 +408,5 @@ public partial class MainWindow : Window
         // empty.
         var sum = string.Join("    ", JsonFields.List(data, "kpis").Select(k => JsonFields.S(k, "label") + " " + JsonFields.S(k, "value")));
         return DeskShell("Reports", sum, null, new ScrollViewer { Content = wrap });
-    }
-
-    async Task OpenReport(string name)
-    {
-        var cfg = await Call("report_config", "\"report\": " + JsonEncodedText.Encode(name));
-        if (cfg.value.ValueKind < JsonValueKind.Object) { Toast("Could not load report."); return; }
-        pendingText = "";
-        var grid = new Grid { RowDefinitions = new RowDefinitions("Auto,*"), Margin = new Thickness(16) };
-        var head = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 0, 0, 10) };
-        head.Children.Add(new StackPanel
-        {
-            Spacing = 7,
-            Children =
-            {
-                new TextBlock { Text = name, FontSize = 18, FontWeight = FontWeight.Black, Foreground = BrushOf("#0F172A") },
-                new TextBlock { Text = "Switch the grouping to look at the numbers from a new angle.", Foreground = BrushOf("#475569"), TextWrapping = TextWrapping.Wrap, MaxWidth = 520 },
-            }
-        });
-        var groups = new ComboBox { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, Width = 200 };
-        groups.Items.Clear();
-        foreach (var g in JsonFields.Strings(cfg.value, "groups")) groups.Items.Add(g);
-        // A negative "active" value falls back to the first grouping. No index is set when the
-        // list is empty.
-        if (groups.ItemCount > 0) groups.SelectedIndex = Math.Max(0, JsonFields.I(cfg.value, "active"));
-        var groupsBox = new StackPanel { Orientation = Avalonia.Layout.Orientation.Vertical, Margin = new Thickness(12, 0, 0, 0), Spacing = 8 };
-        var caption = new TextBlock { Text = "Group by", Foreground = BrushOf("#64748B"), HorizontalAlignment = HorizontalAlignment.Right, FontSize = 12 };
-        groupsBox.Children.Add(caption);
-        groupsBox.Children.Add(groups);
-        Grid.SetColumn(groupsBox, 1);
-        head.Children.Add(groupsBox);
-        grid.Children.Add(head);
-        var scroll = new ScrollViewer();
-        grid.Children.Add(scroll);
-        Grid.SetRow(scroll, 1);
-        var baseName = name;
-        // The handler is attached after SelectedIndex is set above, so that first selection loads
-        // nothing. Data is requested only when the user changes the grouping.
-        groups.SelectionChanged += async (_, __) =>
-        {
-            scroll.Content = new ProgressBar { IsIndeterminate = true };
-            // The grouping is sent as the selected item's text, or as an empty string if nothing
-            // is selected.
-            var data = await Call("report_data", "\"report\": " + JsonEncodedText.Encode(baseName) + ", \"grouping\": " + JsonEncodedText.Encode(groups.SelectedItem?.ToString() ?? ""));
-            scroll.Content = data.value.ValueKind >= JsonValueKind.Object ? ReportPreviewBody(data.value) : new TextBlock { Text = "Could not load report." };
-            Opacity = 1.0;
-        };
-        ShowCustom(grid, name, true);
     }
 }

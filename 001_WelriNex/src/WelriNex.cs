@@ -19,6 +19,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.Layout;
+using Path = System.IO.Path;
 
 namespace WelriNex;
 

@@ -209,6 +209,19 @@ public partial class MainWindow : Window
         OpenEditor(item, date, start, end);
     }
 
+    // The typed answer, or null when the prompt is dismissed (ClAskText, MainWindow.18.cs).
+    private Task<string> ConfirmVoid(string title, string message) => ClAskText(title, message + " Type void to confirm.", "");
+
+    // These two run on a pool thread (Task.Run): the browser start needs no UI thread, while the
+    // record and any failure notice are posted to it.
+    private void OpenEditorSafe(string url)
+    {
+        try { OpenBrowser(url); }
+        catch (Exception ex) { Avalonia.Threading.Dispatcher.UIThread.Post(() => Toast(ex.Message, true)); }
+    }
+
+    private void OpenCustomerRecordSafe(int id) => Avalonia.Threading.Dispatcher.UIThread.Post(() => _ = Guard(() => OpenClientEditor(id, "")));
+
     private async Task VoidDashInvoice(int id, string name, string number)
     {
         var label = number.Length > 0 ? number : $"#{id}";
@@ -222,11 +235,11 @@ public partial class MainWindow : Window
         // touched.
         if (!entered.Equals("void", StringComparison.OrdinalIgnoreCase))
         {
-            ErrorToast("That did not match. Type void to confirm.");
+            Toast("That did not match. Type void to confirm.", true);
             return;
         }
-        var res = await Api("invoice_void", "POST", new() { ["id"] = id });
-        if (JsonFields.S(res, "error").Length > 0) ErrorToast(JsonFields.S(res, "error")); else Toast($"{label} voided.");
+        var res = await ApiJson("invoice_void", "POST", new() { ["id"] = id });
+        if (JsonFields.S(res, "error").Length > 0) Toast(JsonFields.S(res, "error"), true); else Toast($"{label} voided.");
         // Invoices are reloaded after both success and error, so the list shows the server's
         // current state.
         await ShowScreen("invoices");
@@ -245,15 +258,15 @@ public partial class MainWindow : Window
             // With ResponseHeadersRead the status is checked before the body is downloaded, so a
             // failed response is rejected without reading its content.
             using var res = await Client.SendAsync(req, HttpCompletionOption.ResponseHeadersRead);
-            if (!res.IsSuccessStatusCode) { ErrorToast("Could not load the invoice."); return; }
+            if (!res.IsSuccessStatusCode) { Toast("Could not load the invoice.", true); return; }
             var bytes = await res.Content.ReadAsByteArrayAsync();
             // An empty body is treated as a failure, so no zero-byte PDF is written or printed.
-            if (bytes.Length == 0) { ErrorToast("No invoice was returned."); return; }
+            if (bytes.Length == 0) { Toast("No invoice was returned.", true); return; }
             File.WriteAllBytes(target, bytes);
         }
         catch (Exception ex)
         {
-            ErrorToast("Could not load the invoice: " + ex.Message);
+            Toast("Could not load the invoice: " + ex.Message, true);
             return;
         }
         // Process start runs on the thread pool so launching the shell or opener does not block
@@ -491,6 +504,42 @@ public partial class MainWindow : Window
         RenderScreen(data);
     }
 
+    // The server these cards open pages on, its token and its client (MvApi's, at the WELRINEX_API base).
+    private static string Base => Api.BaseUrl;
+    private static string BaseUrl => Api.BaseUrl;
+    private string Token => _api.Token;
+    private HttpClient Client => _api.Http;
+
+    // The old api/index.php?api=NAME calls. A job that a desktop_api action does goes there (a plain
+    // screen name is a screen load); the rest keep their route on the same host. A refusal comes back
+    // as {"error": message}, the shape these callers read.
+    private async Task<JsonElement> ApiJson(string name, string method = "GET", System.Collections.Generic.Dictionary<string, object?>? body = null)
+    {
+        var keys = body == null ? new System.Collections.Generic.Dictionary<string, object?>() : new(body);
+        try
+        {
+            switch (name)
+            {
+                case "book_approve" or "book_decline":
+                    keys["op"] = name == "book_approve" ? "approve" : "decline";
+                    return await _api.Call("booking_decide", keys);
+                case "invoice_void":
+                    return await _api.Call("invoice_void", keys);
+                case "list-staff":
+                    keys["op"] = "list";
+                    return await _api.Call("staff", keys);
+                case "save-staff":
+                    return await _api.Call("staff_save", keys);
+            }
+            if (method == "GET" && name.All(char.IsLetter) && name is not ("services" or "areas" or "terms"))
+                return await _api.Call("screen", new() { ["screen"] = name });
+            return method == "GET" ? await _api.GetApp("api/index.php?api=" + name) : await _api.PostApp("api/index.php?api=" + name, keys);
+        }
+        catch (MvAuthException e) { return JsonSerializer.SerializeToElement(new { error = e.Message }); }
+    }
+
+    private Task<JsonElement> ApiJson(string name, System.Text.Json.Nodes.JsonObject body) => ApiJson(name, "POST", MvApi.Keys(body));
+
     private void RenderScreen(JsonElement data)
     {
         // With no host panel there is nowhere to render, so the data is discarded.
@@ -499,7 +548,8 @@ public partial class MainWindow : Window
         if (screen == "sales") { RenderSales(data); return; }
         if (screen == "clients") { RenderClientsBoard(); return; }
         if (screen == "dispatch") { RenderDispatch(data); return; }
-        if (screen == "appointments") { RenderAppointments(data); return; }
+        // The calendar loads its own week (appt_week); 0 asks for a fresh read.
+        if (screen == "appointments") { _ = RenderAppointments(0); return; }
         // MoreScreen is checked before the literal "more", so any screen it accepts goes to
         // RenderMoreDesk. Unknown names end up in RenderOffice.
         if (MoreScreen(screen)) { RenderMoreDesk(data); return; }
@@ -607,7 +657,7 @@ public partial class MainWindow : Window
 
         if (table == "taskers" && row.Length > 0 && int.TryParse(row[0], out var tid))
         {
-            var item = await Api($"tasker_get&id={tid}");
+            var item = await ApiJson($"tasker_get&id={tid}");
             // A truthy "error" or a non-object reply falls back to the browser page for that
             // tasker.
             if (JsonFields.B(item, "error") || JsonFields.O(item) != JsonValueKind.Object)
@@ -623,7 +673,7 @@ public partial class MainWindow : Window
         {
             var sid = row[0];
             var list = await ApiJson("services", "GET");
-            if (JsonFields.A(list, "services") is { } svs && svs.ValueKind == JsonValueKind.Array)
+            if (JsonFields.O(list, "services") is { } svs && svs.ValueKind == JsonValueKind.Array)
                 foreach (var s in svs.EnumerateArray())
                     if (JsonFields.S(s, "service") == sid) { OpenEditor(s); return; }
             await Task.Run(() => OpenEditorSafe(BaseUrl + "/services"));
@@ -635,7 +685,7 @@ public partial class MainWindow : Window
         {
             var zip = row[0];
             var list = await ApiJson("areas", "GET");
-            if (JsonFields.A(list, "areas") is { } ars && ars.ValueKind == JsonValueKind.Array)
+            if (JsonFields.O(list, "areas") is { } ars && ars.ValueKind == JsonValueKind.Array)
                 foreach (var a in ars.EnumerateArray())
                     if (JsonFields.S(a, "zip") == zip) { OpenEditor(a); return; }
             await Task.Run(() => OpenEditorSafe(BaseUrl + "/areas"));
@@ -647,7 +697,7 @@ public partial class MainWindow : Window
         if (table == "paymentterms" && row.Length > 0 && int.TryParse(row[0], out var tmId))
         {
             var list = await ApiJson("terms", "GET");
-            if (JsonFields.A(list, "terms") is { } tms && tms.ValueKind == JsonValueKind.Array)
+            if (JsonFields.O(list, "terms") is { } tms && tms.ValueKind == JsonValueKind.Array)
                 foreach (var t in tms.EnumerateArray())
                     if (JsonFields.I(t, "id") == tmId) { OpenEditor(t); return; }
             await Task.Run(() => OpenEditorSafe(BaseUrl + "/admin/invoice_terms.php"));
@@ -668,7 +718,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var item2 = await Api($"get&table={table}&id={id}");
+        var item2 = await ApiJson($"get&table={table}&id={id}");
         // A truthy "error" or a non-object reply opens the record on the web instead of in the
         // desktop editor.
         if (JsonFields.B(item2, "error") || JsonFields.O(item2) != JsonValueKind.Object)

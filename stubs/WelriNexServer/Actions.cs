@@ -41,6 +41,13 @@ public static partial class Actions
         ["notifications"] = c => new JsonObject { ["items"] = new JsonArray(c.Store.Rows("notifications").Select(n => (JsonNode)n.DeepClone()).ToArray()) },
     };
 
+    // Each area's file (Actions.<Area>.cs) adds its actions to All here.
+    static Actions()
+    {
+        AddAppointments();
+        AddClients();
+    }
+
     public static string Hash(string password) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(password))).ToLowerInvariant();
 
     static bool Admin(JsonObject user) => (string?)user["role"] == "admin";
@@ -163,4 +170,11 @@ public static partial class Actions
 public static partial class Routes
 {
     public static readonly Dictionary<string, Func<Call, JsonObject>> All = new();
+
+    // Each area's file adds its routes to All here.
+    static Routes()
+    {
+        AddAppointments();
+        AddClients();
+    }
 }

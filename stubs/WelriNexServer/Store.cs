@@ -1,5 +1,6 @@
 // The stand-in server's data: tables of JSON records with numeric ids, held in memory and loaded
 // from the seed file at start. Every write moves the live revision.
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 
@@ -23,6 +24,13 @@ public sealed class Store
         var store = new Store { Tenant = (string?)seed["tenant"] ?? "", Company = seed["company"]!.AsObject().DeepClone().AsObject() };
         foreach (var kv in seed["tables"]!.AsObject())
             store._tables[kv.Key] = kv.Value!.AsArray().DeepClone().AsArray();
+        // A seed row may give its date as days from today ("day_offset"), so the data stays current.
+        foreach (var row in store._tables.Values.SelectMany(t => t.OfType<JsonObject>()))
+            if (row["day_offset"] is JsonValue off && off.TryGetValue(out int days))
+            {
+                row["date"] = DateTime.Today.AddDays(days).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                row.Remove("day_offset");
+            }
         return store;
     }
 
