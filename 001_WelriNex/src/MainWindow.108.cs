@@ -9,7 +9,7 @@ public partial class MainWindow
 {
     // The glass popups' panel: the child inside padding left, top, right, bottom on a tint; a
     // shade darker than the #EFEDF2 card it sits on.
-    static readonly IBrush GlassDark = BrushOf("#E4E0EA");
+    static IBrush GlassDark => BrushOf("#E4E0EA");
 
     static Border Glass(double left, double top, double right, double bottom, IBrush tint, Control child, double radius = 22) => new()
     {
@@ -18,8 +18,8 @@ public partial class MainWindow
     };
 
     // Text and shadow of the glass popups.
-    static readonly IBrush GlassInk = BrushOf("#1E1B2E");
-    static readonly IBrush GlassMute = BrushOf("#6B6578");
+    static IBrush GlassInk => BrushOf("#1E1B2E");
+    static IBrush GlassMute => BrushOf("#6B6578");
     static readonly IEffect GlassShadow = new DropShadowEffect { OffsetX = 0, OffsetY = 12, BlurRadius = 36, Color = Color.FromArgb(70, 0, 0, 0) };
 
     // The glass popup layer over the whole window, made on first use: a backdrop (PopBg) under a

@@ -176,7 +176,7 @@ public partial class MainWindow
             sub.Text = "Marking jobs and work orders completed…";
             var res = await Owner._api.Call("wo_day", new() { ["op"] = "complete", ["date"] = date });
             sub.Text = JsonFields.I(res, "jobs") + " appointments and " + JsonFields.I(res, "work_orders") + " work orders marked completed.";
-            await Owner.FillDayWorkOrders(date, list, sub, false);
+            await Owner.FillDayWorkOrdersAsync(false, date, sub, list);
             done.IsEnabled = true;
         }
     }

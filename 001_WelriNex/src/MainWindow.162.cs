@@ -247,7 +247,7 @@ public partial class MainWindow : Window
         // list.
         try
         {
-            await FillDayWorkOrders(panel.date, panel.list, panel.sub, true);
+            await FillDayWorkOrdersAsync(true, panel.date, panel.sub, panel.list);
         }
         catch (Exception ex)
         {

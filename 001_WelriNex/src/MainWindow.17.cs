@@ -148,7 +148,7 @@ namespace WelriNex
 
                 // "Herself" is the only noun a cleaner knows; the studio's
                 // "primary contact" collides with the ruler's orange "P".
-                int customerId = JsonFields.I(snap, "customer_id");
+                int customerId = JsonFields.I(snap, "client_id");
                 string customer = CustomerName(customerId);
                 bool hasCustomer = customer.Length > 0;
                 var customerWrap = new WrapPanel { MaxWidth = 980, Margin = new Thickness(0, 12, 0, 0), IsVisible = hasCustomer };
@@ -209,6 +209,8 @@ namespace WelriNex
             root.Children.Add(err);
             root.Children.Add(new Grid { ColumnDefinitions = new ColumnDefinitions("*,10,*"), Margin = new Thickness(0, 4, 0, 0), Children = { PlaceInColumn(0, back), PlaceInColumn(2, confirm) } });
             ShowSheet(root, 520, true);
+            // The day's roster comes in after the form shows; the staff block is built again then.
+            _ = LoadDayRoster(pickedDate.ToString("yyyy-MM-dd"), RebuildTeam);
             // teamHost stays empty until this first build. Every later rebuild replaces its single
             // child.
             RebuildTeam();
@@ -375,6 +377,50 @@ namespace WelriNex
         // The strings of a JSON array, e.g. a day's scheduled staff ids.
         private static string[] JsonStrings(JsonElement arr) =>
             arr.ValueKind == JsonValueKind.Array ? arr.EnumerateArray().Select(x => x.ValueKind == JsonValueKind.String ? x.GetString() ?? "" : x.ToString()).ToArray() : Array.Empty<string>();
+
+        // The Adjust form's day roster: the staff list (staff op=list) and the jobs of the day the
+        // form opened on (appt_week, one day).
+        private string _rosterDay = "";
+        private List<JsonElement> _rosterStaff = new();
+        private List<JsonElement> _rosterJobs = new();
+
+        private async System.Threading.Tasks.Task LoadDayRoster(string day, Action rebuild)
+        {
+            // Another day's jobs must not stand in while this day loads.
+            if (day != _rosterDay) { _rosterDay = day; _rosterJobs = new(); }
+            try
+            {
+                _rosterStaff = JsonFields.List(await _api.Call("staff", new Dictionary<string, object?> { ["op"] = "list" }), "staff");
+                var range = await LoadWeek(day, "day");
+                // A form opened on another day since then owns the roster now.
+                if (day != _rosterDay) return;
+                _rosterJobs = JsonFields.List(range, "days").Where(d => JsonFields.S(d, "date") == day).SelectMany(d => JsonFields.List(d, "jobs")).ToList();
+            }
+            catch { return; }
+            rebuild();
+        }
+
+        // Who works the roster's day: everyone on one of its jobs (the job's team, else its
+        // provider), and the person on this job (by id, else by name). Null until the staff list
+        // is in.
+        private JsonElement? FindStaffToday(string providerId, string provider)
+        {
+            if (_rosterStaff.Count == 0) return null;
+            if (providerId.Length == 0) providerId = JsonFields.S(_rosterStaff.FirstOrDefault(s => string.Equals(JsonFields.S(s, "name"), provider, StringComparison.OrdinalIgnoreCase)), "id");
+            var ids = _rosterJobs.SelectMany(j => JsonFields.Strings(j, "team").DefaultIfEmpty(JsonFields.S(j, "provider_id"))).Prepend(providerId)
+                .Where(id => _rosterStaff.Any(s => JsonFields.S(s, "id") == id)).Distinct().ToList();
+            return JsonSerializer.SerializeToElement(new Dictionary<string, object> { ["working"] = ids.Count > 0, ["scheduled_ids"] = ids });
+        }
+
+        private JsonElement RosterStaff(string id) => _rosterStaff.FirstOrDefault(s => JsonFields.S(s, "id") == id);
+
+        private string StaffName(string id) => JsonFields.S(RosterStaff(id), "name");
+
+        private string StaffRole(string id) => JsonFields.S(RosterStaff(id), "title");
+
+        // The customer's name as the day's jobs carry it; empty when none of them is theirs.
+        private string CustomerName(int customerId) =>
+            JsonFields.S(_rosterJobs.FirstOrDefault(j => customerId > 0 && JsonFields.I(j, "client_id") == customerId), "name");
 
         // Saves the adjusted appointment through appt_reschedule; null when it went through, else
         // the server's refusal to show.

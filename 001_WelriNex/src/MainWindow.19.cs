@@ -240,11 +240,9 @@ public partial class MainWindow
         [System.Text.Json.Serialization.JsonPropertyName("touched_n")] public int TouchedN { get; init; }
     }
 
-    // Glyphs (Font Awesome solid for the Books tabs, emoji for the Books banner) and the toast
-    // tones that Toast(message, tone) takes.
+    // The toast tones that Toast(message, tone) takes.
     internal static class Ic
     {
-        public const int ChartBar = 0xF080, ArrowRightLeft = 0xF0EC, Sparkles = 0x2728, Seedling = 0x1F331;
         public const int Success = 1, Warning = 2, Error = 3;
     }
 

@@ -131,130 +131,6 @@ public partial class MainWindow : Window
 
     // ===================== BOOKS =====================
 
-    // The overview's year, whether every category chip shows, and the chip picked (0: none).
-    int _booksYear = DateTime.Today.Year;
-    bool _booksAllCats;
-    int _booksCat;
-
-    async Task RenderBooksOverview()
-    {
-        var page = NewPage();
-
-        // ----- Section tabs: Overview | Transactions -----
-        var tabBar = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), Margin = new Thickness(0, 0, 0, 14) };
-        (string Code, string Name, int Icon)[] books = new[]
-        {
-            ("overview", "Overview", Ic.ChartBar),
-            ("transactions", "Transactions", Ic.ArrowRightLeft),
-        };
-        for (int ti = 0; ti < books.Length; ti++)
-        {
-            var b = books[ti];
-            bool selected = _booksTab == b.Code;
-            var pill = new Border
-            {
-                Background = selected ? BrushOf("#DC2626") : Brushes.White, CornerRadius = new CornerRadius(12),
-                BorderBrush = selected ? BrushOf("#DC2626") : BrushOf("#D1D5DB"), BorderThickness = new Thickness(1),
-                Padding = new Thickness(8, 11), Cursor = new Cursor(StandardCursorType.Hand),
-                Child = GlyphLabel(b.Icon, b.Name, selected ? "#FFFFFF" : "#475569"),
-            };
-            string code = b.Code;
-            // The tab is stored through SetConfig before the page is rebuilt, so the rebuild
-            // already reads the new tab.
-            pill.PointerPressed += async (_, _) => { _booksTab = code; await SetConfig("books_tab", code); await RenderBooksOverview(); };
-            Grid.SetColumn(pill, ti); tabBar.Children.Add(pill);
-        }
-        page.Children.Add(tabBar);
-
-        // The transactions tab returns before /api/books is fetched, so only the overview pays for
-        // that request.
-        if (_booksTab == "transactions")
-        {
-            page.Children.Add(await BooksPage());
-            if (BooksPhone())
-                page.Classes.Add("bk-phone");
-            Show(page);
-            return;
-        }
-
-        var data = await ApiJson(HttpMethod.Get, "/api/books", "year=" + _booksYear);
-        var sum = JsonFields.O(data, "summary");
-        var sts = await ApiJson(HttpMethod.Get, "/api/books/statements");
-
-        // Year strip with every category listed for easy access
-        var lines = JsonFields.List(data, "lines");
-        var active = new List<JsonElement>();
-        var inactive = new List<JsonElement>();
-        // With _booksAllCats set, every row whose type is not "neither" is listed even at a zero
-        // amount. Otherwise only rows with a non-zero amount are listed. A "neither" row still
-        // shows if its amount is non-zero.
-        foreach (var r in lines)
-            if (JsonFields.S(r, "type") != "neither" && _booksAllCats) active.Add(r);
-            else if (JsonFields.D(r, "amt") != 0) active.Add(r);
-            else inactive.Add(r);
-
-        var strip = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 10) };
-        foreach (var r in active)
-        {
-            var code = JsonFields.S(r, "code"); double amt = JsonFields.D(r, "amt");
-            // int.Parse throws a FormatException if a line's code is empty or not numeric.
-            bool selc = _booksCat == int.Parse(code);
-            // Income chips are green. Every other type, including "neither", is drawn in the
-            // expense red.
-            string col = JsonFields.S(r, "type") == "income" ? "#059669" : "#E11D48";
-            strip.Children.Add(new Border
-            {
-                Background = selc ? BrushOf(col) : Brushes.White, CornerRadius = new CornerRadius(999), Margin = new Thickness(0, 0, 6, 6),
-                BorderBrush = BrushOf(selc ? col : "#E5E7EB"), BorderThickness = new Thickness(1), Padding = new Thickness(10, 5),
-                Cursor = new Cursor(StandardCursorType.Hand), [ToolTip.TipProperty] = $"{code} · {JsonFields.S(r, "name")}: {Money(amt)}. Click to show only this category below.",
-                Child = new TextBlock { Text = code + " " + JsonFields.S(r, "name") + " " + Money(amt), Foreground = selc ? Brushes.White : BrushOf("#1E293B"), FontWeight = FontWeight.SemiBold, FontSize = 11 },
-            });
-        }
-        if (inactive.Count > 0)
-        {
-            // The flag is flipped only while the label text is built and is restored two lines
-            // down, so this render leaves _booksAllCats exactly as it found it.
-            _booksAllCats = !_booksAllCats;
-            strip.Children.Add(new Border
-            {
-                Background = BrushOf("#EEF2FF"), CornerRadius = new CornerRadius(999), Margin = new Thickness(0, 0, 6, 6),
-                BorderThickness = new Thickness(1), Padding = new Thickness(10, 5), Cursor = new Cursor(StandardCursorType.Hand),
-                Child = new TextBlock { Text = (_booksAllCats ? "Show fewer" : $"Show all {active.Count + inactive.Count} categories") + " ▾", Foreground = BrushOf("#4338CA"), FontSize = 11, FontWeight = FontWeight.SemiBold },
-            });
-            _booksAllCats = !_booksAllCats;
-        }
-        page.Children.Add(strip);
-
-        // When a bank connection is still needed, the page stops at this card, and no banner or
-        // charts are drawn.
-        if (JsonFields.Bool(sum, "needs_bank"))
-        {
-            var card = Card(new StackPanel
-            {
-                Spacing = 12, Margin = new Thickness(20), HorizontalAlignment = HorizontalAlignment.Center,
-                Children = { new TextBlock { Text = "Which way did the acre turn?", FontSize = 14, Foreground = BrushOf("#44403C"), TextAlignment = TextAlignment.Center } }
-            });
-            page.Children.Add(card);
-            Show(page);
-            return;
-        }
-
-        // Preview card
-        var nextTip = JsonFields.O(JsonFields.EL(sts, 0), "coverage_next");
-        // The sparkles glyph is shown only when nothing is uncategorized and the first statement's
-        // coverage_next is missing, not a string, or empty. Otherwise the seedling is used.
-        var bannerIcon = (JsonFields.I(sum, "uncategorized") == 0 && (nextTip.ValueKind != JsonValueKind.String || string.IsNullOrEmpty(nextTip.GetString()))) ? Ic.Sparkles : Ic.Seedling;
-        page.Children.Add(new Border
-        {
-            Background = BrushOf("#ECFDF5"), CornerRadius = new CornerRadius(12), BorderBrush = BrushOf("#10B981"), BorderThickness = new Thickness(1), Padding = new Thickness(12, 10),
-            Child = new TextBlock { Text = (bannerIcon != 0 ? char.ConvertFromUtf32(bannerIcon) + " " : "") + JsonFields.S(data, "preview"), TextWrapping = TextWrapping.Wrap, Foreground = BrushOf("#065F46"), FontWeight = FontWeight.SemiBold, FontSize = 13 }
-        });
-
-        // Overview: charts and the how-it-works note
-        PaintOverview(page, data, sum);
-        Show(page);
-    }
-
     void PaintOverview(StackPanel page, JsonElement data, JsonElement sum)
     {
         double fees = JsonFields.D(sum, "stripe_fees");
@@ -369,42 +245,20 @@ public partial class MainWindow : Window
         if (top.Count == 0 && other <= 0)
             return new TextBlock { Text = "Categorize expenses to see this chart.", FontSize = 12, Foreground = BrushOf("#64748B"), TextWrapping = TextWrapping.Wrap };
 
-        void AddDonutSlice(string name, string code, double amt, string color)
-        {
-            chart.Slices.Add((Name: name, Code: code, Amt: amt, Color: color));
-            key.Children.Add(KeyChip(name, code, color));
-        }
-
-        void OnLegendPressed(object? sender, PointerPressedEventArgs e2)
-        {
-            var pt = e2.GetPosition(chart);
-            // Hit regions are checked from last to first, so where rectangles overlap, the one
-            // added last wins. Both edges count as inside.
-            for (int k = chart.Hot.Count - 1; k >= 0; k--)
-            {
-                var hh = chart.Hot[k];
-                if (pt.X >= hh.Rect.X && pt.X <= hh.Rect.X + hh.Rect.Width && pt.Y >= hh.Rect.Y && pt.Y <= hh.Rect.Y + hh.Rect.Height)
-                {
-                    // Marking the press handled keeps it from also reaching the parent controls.
-                    e2.Handled = true;
-                    if (chart.ShowCallouts) chart.Say(hh.Index);
-                    else Navigate(hh.Index);
-                    return;
-                }
-            }
-        }
+        // The slices, the key and a press on the 6900 slice are the chart's state (95.cs).
+        var st = new DonutChartState { Owner = this, chart = chart, key = key };
 
         int i = 0;
         foreach (var r in top)
         {
-            AddDonutSlice(JsonFields.S(r, "name"), JsonFields.S(r, "code"), JsonFields.D(r, "amt"), colors[i % colors.Length]);
+            st.AddDonutSlice(JsonFields.S(r, "name"), JsonFields.S(r, "code"), JsonFields.D(r, "amt"), colors[i % colors.Length]);
             i++;
         }
         // Remainders under 0.004 get no "Other" slice, so a rounding leftover does not draw a
         // sliver.
         if (other > 0.004)
-            AddDonutSlice("Other", "", other, colors[i % colors.Length]);
-        chart.PointerPressed += OnLegendPressed;
+            st.AddDonutSlice("Other", "", other, colors[i % colors.Length]);
+        chart.PointerPressed += st.OnLegendPressed;
         var donut = new StackPanel();
         donut.Children.Add(chart);
         donut.Children.Add(key);
@@ -429,26 +283,9 @@ public partial class MainWindow : Window
             Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(0),
             Content = row, Cursor = new Cursor(StandardCursorType.Hand),
         };
-        clickable.Click += async (_, _) =>
-        {
-            // The transactions are looked up by category name and the current books year. Ids are
-            // de-duplicated so each transaction is posted only once.
-            using var doc = await ApiJson(HttpMethod.Get, "/api/banktxns/search", "category=" + Uri.EscapeDataString(name) + "&year=" + _booksYear);
-            var ids = JsonFields.List(doc, "items").Select(x => JsonFields.I(x, "id")).Distinct().ToList();
-            // The numbering is 1-based in id order. For example, ids 12 and 40 give
-            // "[12,'#1'],[40,'#2']".
-            string opts = String.Join(",", ids.Select((id, n) => "[" + id + ",'#" + (n + 1) + "']"));
-            await MioPrompt(
-                new R("Move to", "sel", "1099-NEC payments (WI contractors & subs)", 1) { Code = "opts = [" + opts + "]" },
-                new R("", "date", "") { Code = "_value_date = date.today().strftime('%Y-%m-01')" }
-            );
-            // Each id is posted one at a time to account 5400. The toast and the re-render wait
-            // until every post has been awaited.
-            foreach (var id in ids)
-                await ApiJson(HttpMethod.Post, "/api/banktxns/" + id + "/category", new() { ["acct"] = 5400, ["year"] = _booksYear });
-            Toast($"Moved {ids.Count} to contractor pay");
-            await RenderBooksOverview();
-        };
+        // The Other expense lines open in the books refile editor (164.cs), as the donut's legend
+        // does (DonutChartState, 95.cs).
+        clickable.Click += async (_, _) => await Guard(OpenOtherRefile);
         return clickable;
     }
 
@@ -502,22 +339,8 @@ public partial class MainWindow : Window
                     Content = chip, Cursor = new Cursor(StandardCursorType.Hand),
                 };
                 ToolTip.SetTip(b, "Other expense. Click to refile.");
-                b.Click += async (_, _) =>
-                {
-                    // This mirrors the key-chip refile in KeyChip. Both look up by category name
-                    // and year, then post every matched id to account 5400.
-                    using var doc = await ApiJson(HttpMethod.Get, "/api/banktxns/search", "category=" + Uri.EscapeDataString(JsonFields.S(r, "name")) + "&year=" + _booksYear);
-                    var ids = JsonFields.List(doc, "items").Select(x => JsonFields.I(x, "id")).Distinct().ToList();
-                    string opts = string.Join(",", ids.Select((id, n) => $"[{id}, '#{n + 1}']"));
-                    await MioPrompt(
-                        new R("Move to", "sel", "1099-NEC payments (WI contractors & subs)", 1) { Code = $"opts = [{opts}]" },
-                        new R("", "date", "") { Code = "_value_date = date.today().strftime('%Y-%m-01')" }
-                    );
-                    foreach (var id in ids)
-                        await ApiJson(HttpMethod.Post, "/api/banktxns/" + id + "/category", new() { ["acct"] = 5400, ["year"] = _booksYear });
-                    Toast($"Moved {ids.Count} to contractor pay");
-                    await RenderBooksOverview();
-                };
+                // This mirrors the key-chip refile in KeyChip: the books refile editor (164.cs).
+                b.Click += async (_, _) => await Guard(OpenOtherRefile);
                 cell = b;
             }
 
@@ -545,11 +368,4 @@ public partial class MainWindow : Window
         }
         return grid;
     }
-}
-
-// One field of a MioPrompt form: its label, kind ("sel", "date"), starting value and a size hint
-// (1 on the pick lists), plus the script line that fills it (Code: the options, or a date value).
-sealed record R(string Label, string Kind, string Value, int Size = 0)
-{
-    public string Code { get; init; } = "";
 }

@@ -36,7 +36,7 @@ public partial class MainWindow : Window
             };
             // TrySetResult, not SetResult, so a second press or the later Closing event cannot
             // throw on an already completed task.
-            ArmPress(b, () => picked.TrySetResult(id));
+            ArmPress(b, () => { picked.TrySetResult(id); win.Close(); });
             flow.Children.Add(b);
         }
         // Closing the window without pressing a button completes the task with an empty string.

@@ -20,9 +20,8 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
-    // The worksite queries ("verb&k=v"): no desktop_api action does these jobs, so they keep their
-    // api/index.php?api= route on the same host. The card is built from the whole reply; a failed
-    // call gives status 0 and its message.
+    // The worksite query ("verb&k=v"): no desktop_api action does this job, so it keeps its
+    // api/index.php?api= route on the same host. A failed call gives status 0 and its message.
     private async Task<(JsonElement wo, int status, JsonElement json)> ApiAsync(string query)
     {
         try { var r = await _api.GetApp("api/index.php?api=" + query); return (r, 200, r); }
@@ -95,33 +94,6 @@ public partial class MainWindow : Window
             spin, bar, status,
             new Grid { ColumnDefinitions=new ColumnDefinitions("*,8,*"), Children={ (Control)cancel, send } } } };
         ShowApptMenu(card);
-    }
-    /// <summary>
-    /// Only a null or false generate runs the lookup, and true leaves the list untouched.
-    /// </summary>
-    private async Task FillDayWorkOrders(string date, StackPanel list, TextBlock sub, bool? generate)
-    {
-        bool available = false; // a worksite for this address already existed
-        if (generate != true)
-        {
-            try
-            {
-                var (wo, st, j) = await ApiAsync("worksite_lookup&date=" + date);
-                if (st == 200)
-                {
-                    available = JsonFields.B(j, "available");
-                    var card = Make(wo);
-                    card.Margin = new Thickness(0, 0, 0, 10); card.MaxHeight = 300;
-                    var scroll = new ScrollViewer { Content = card };
-                    // The list is cleared only on a 200 response, so on any other status the
-                    // earlier content stays.
-                    list.Children.Clear(); list.Children.Add(scroll);
-                }
-            }
-            catch { }
-            // The note is added when the lookup failed, threw, or came back with available false.
-            if (!available) list.Children.Add(new TextBlock { Text = "Loading workorders", FontSize = 12, Foreground = BrushOf("#64748B"), Margin = new Thickness(6, 4, 0, 10) });
-        }
     }
     // Phone → that office's agenda for one day.
     private async Task PhoneWoDay(string op, string ymd)

@@ -256,6 +256,14 @@ public partial class MainWindow : Window
 
     string WithStatus(string text) => string.IsNullOrEmpty(text) ? SignedLine() : SignedLine() + "   ·   " + text;
 
+    // The loaded day's booked revenue: the last dashboard's appointments, cancelled ones left out.
+    // Empty while nothing priced is loaded; nothing is fetched for it.
+    string StatusMoney()
+    {
+        double sum = JsonFields.List(_lastDash, "appointments").Where(j => !JsonFields.B(j, "cancelled")).Sum(j => JsonFields.D(j, "price"));
+        return sum > 0 ? Money(sum) : "";
+    }
+
     async Task OpenScreen(string name, string banner = null, string date = null)
     {
         // A date hint takes precedence over the banner.
@@ -279,7 +287,7 @@ public partial class MainWindow : Window
             // while the weather host still holds content; any other open drops them.
             if (name != "dashboard" || JsonFields.Find(data, "_wx") == null || _wxHost?.Child == null) DropCachedSurfaces();
             if (name == "dashboard") await ShowDashboard(hint);
-            else Mount(PanelFor(name, data));
+            else RenderScreen(data ?? default);
             // a drawer that hosts a full list/workbench sheds the window to that pane - the bar drops the
             // date line and its spacings compress (Fold, 2026-01-31); the dashboard keeps the date.
             bool sheds = name is "mail" or "collections" or "sales" or "staff";
@@ -337,39 +345,25 @@ public partial class MainWindow : Window
             }
             else if (name == "payments")
             {
-                _status.Text = WithStatus(TPay.QueueSave
+                _status.Text = WithStatus(JsonFields.Has(data, "queue_count")
                     ? (JsonFields.S(data, "queue_count").Length > 0 ? JsonFields.S(data, "queue_count") + " invoices" : "Invoice not queued yet")
                     : "Settings");
             }
             else if (name == "sync")
                 _status.Text = WithStatus(string.Join("  ", JsonFields.List(data, "sources").Select(s => JsonFields.S(s, "label") + ":" + JsonFields.S(s, "status"))));
 
+            // Each page comes from the existing per-screen renderers: the invoice desk (or the weekly
+            // budget) for accounting, the mail screen, the packets desk, RenderScreen's pages, and the
+            // office grid for the rest. The dashboard is already drawn.
             if (name == "accounting")
             {
-                // The accounting summary "Work" figures are COMPANY-LOCAL dates, not UTC midnights - and the
-                // front end sends those same dates back to production/sales/messages/BookClick, whose
-                // dateString helper is ToISOString().slice(0,10).  Rendering an instant as "the day it
-                // covers" gave same-day bookings a +1 offset and sent sales hunting a day that was never
-                // asked.  Server draws local dates for server locales; wire dates pass through verbatim.
-                Request ToWork(Loader.Button b)
-                {
-                    // Date is rewritten before Request is read, and only dates that Api.Local
-                    // accepts lose their slashes.
-                    if (Api.Local(b.Date)) b.Date = b.Date.Replace("/", "-");
-                    return b.Request;
-                }
-                // A missing Label or Value becomes an empty string. The Select is lazy, so the
-                // tiles are built in the loop below.
-                var parts = JsonFields.List(data, "summary").Select(d => Tile(d["Label"]?.ToString() ?? "", d["Value"]?.ToString() ?? "", ToWork));
-                var row = new WrapPanel();
-                foreach (var p in parts) row.Children.Add(p);
-                Mount(new StackPanel { Spacing = 8, Children = { row } });
+                if (banner == "budget") await ShowWeeklyBudget(); else await RenderInvoiceDesk();
             }
-            else if (name == "mail") Mount(MailPanel(data));
-            else if (name is "collections" or "payments" or "sales" or "clients" or "staff" or "workorders" or "bookings") Mount(PanelFor(name, data));
-            else if (name == "marketing") Mount(MarketingPanel(data));
-            else if (name is "quality" or "reports" or "sync" or "giftcards" or "checklists" or "reviews" or "settings" or "website" or "payroll" or "dispatch" or "coldcall" or "appointments" or "widgets") Mount(PanelFor(name, data));
-            else Mount(TableFor(data));
+            else if (name == "mail") await RenderMail();
+            else if (name is "collections" or "payments" or "sales" or "clients" or "staff" or "workorders" or "bookings") RenderScreen(data ?? default);
+            else if (name == "marketing") Mount(BeginPackets());
+            else if (name is "quality" or "reports" or "sync" or "giftcards" or "checklists" or "reviews" or "settings" or "website" or "payroll" or "dispatch" or "coldcall" or "appointments" or "widgets") RenderScreen(data ?? default);
+            else if (name != "dashboard") RenderOffice(data ?? default);
 
             // Only the window shrinks - the name line, activity icons and the search block stay put (Fold,
             // 2026-01-29).  Set only when it CHANGES: an unconditional Height = NaN on a 1280-wide bar reads as

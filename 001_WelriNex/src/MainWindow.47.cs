@@ -75,25 +75,17 @@ public partial class MainWindow
             },
         };
 
-    // The dashboard's quick routes ("dispatchme", "schedule/stepdate"): no desktop_api action does these
-    // jobs, so they keep their routes on the app host.
+    // The dashboard's day step ("schedule/stepdate"): no desktop_api action does this job, so it keeps
+    // its route on the app host.
     private Task<System.Text.Json.JsonElement> Post(string route, Dictionary<string, object?> body) => _api.PostApp(route, body);
 
     private Control QuickTools()
     {
         var dispatch = QvTool(0xE804, "Dispatch");
-        dispatch.Click += async (_, __) =>
-        {
-            // Only an object reply triggers the flash. A null reply or any other JSON kind is
-            // ignored.
-            if (await Post("dispatchme", new()) is { } r && r.ValueKind == System.Text.Json.JsonValueKind.Object)
-                FlashButton(_host!, "dispatchme", r);
-        };
+        // The day's dispatch board (dispatch op=day) and the calendar, opened as the top bar opens screens.
+        dispatch.Click += (_, __) => Guard(() => Navigate("dispatch"));
         var schedule = QvTool(0xE787, "Full Schedule");
-        schedule.Click += (_, __) =>
-        {
-            OpenRoute(Route.Schedule);
-        };
+        schedule.Click += (_, __) => Guard(() => Navigate("appointments"));
         return new StackPanel
         {
             Orientation = Avalonia.Layout.Orientation.Horizontal,

@@ -24,36 +24,8 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
-    // MvApi's client and the server's address (the WELRINEX_API setting), for the pages that build
-    // their own requests: the job site's logged_in pages and the books journal.
+    // MvApi's client, for the update download (MainWindow_About.cs).
     private HttpClient Http => _api.Http;
-    private static string Site => Api.BaseUrl;
-    private static string BooksApi => Api.BaseUrl + "/api/books";
-
-    // Opens a job page over the main area under a Back bar with its title. Back puts back what the
-    // page covered, then runs onBack (the caller's redraw of the card or list).
-    Task Push(Control page, string title, Action? onBack = null)
-    {
-        if (_host == null) return Task.CompletedTask;
-        var covered = _host.Children.ToList();
-        var back = new Button { Content = "← Back", Cursor = new Cursor(StandardCursorType.Hand) };
-        var bar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Margin = new Thickness(12, 8) };
-        bar.Children.Add(back);
-        bar.Children.Add(new TextBlock { Text = title, FontSize = 16, FontWeight = FontWeight.Bold, VerticalAlignment = VerticalAlignment.Center });
-        var shell = new DockPanel();
-        DockPanel.SetDock(bar, Dock.Top);
-        shell.Children.Add(bar);
-        shell.Children.Add(new ScrollViewer { Content = page });
-        back.Click += (_, _) =>
-        {
-            _host.Children.Clear();
-            foreach (var c in covered) _host.Children.Add(c);
-            onBack?.Invoke();
-        };
-        _host.Children.Clear();
-        _host.Children.Add(shell);
-        return Task.CompletedTask;
-    }
 
     Control JobRow(JsonElement job)
     {
@@ -125,9 +97,8 @@ public partial class MainWindow : Window
         else
         {
             var add = new Button { Background = Brushes.Transparent, Padding = new Thickness(0), HorizontalAlignment = HorizontalAlignment.Left, Cursor = new Cursor(StandardCursorType.Hand), Content = new TextBlock { Text = "Click here to add Email", FontSize = 13, FontWeight = FontWeight.Bold, Foreground = BrushOf("#DC2626"), TextDecorations = TextDecorations.Underline } };
-            // The pattern rejects both null and empty input. A typed address is only copied to the
-            // clipboard.
-            add.Click += async (_, _) => { if (await TextPrompt("Add a customer email address", "someone@example.com") is { Length: > 0 } typed) { _ = Clipboard?.SetTextAsync(typed); Notice("Email copied."); } };
+            // Asks for the address and saves it on the client (client_email), as the card closure's OnAskEmailClicked does.
+            add.Click += (_, _) => AskEmail(snap, name);
             var ar = MailRow(add, "#DC2626");
             // Uses the same column rule as the email row, so the prompt lines up in the same
             // place.
@@ -136,87 +107,32 @@ public partial class MainWindow : Window
             contact.Children.Add(ar);
         }
         if (contact.Children.Count > 0) text.Children.Add(contact);
-        // On return, the list is reloaded only when the current page is a ListView.
-        text.PointerPressed += (_, _) => { _ = Push(DetailPage(job), "Appointment Details", () => { if (Current() is ListView v) _ = Populate(v, false); }); };
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         var actionLabels = new List<TextBlock>();
         // The card's builders and its relayout live on the AppointmentCard2 closure, which holds this row's state.
         var row = new AppointmentCard2 { Owner = this, snap = snap, job = job, name = name, time = time, end = end, phone = phone, email = email, status = status, actions = actions, actionLabels = actionLabels, text = text };
-        // Closing the edit page swaps this card for one rebuilt from the snapshot.
-        actions.Children.Add(row.BuildActionButton(0xE70F, "APPT", "Edit appointment", "#EDE9FE", "#5B21B6", false, () => { _ = Push(EditPage(job), ApptTitle(job), () => Swap(card, JobRow(snap), JobId(snap))); }));
-        actions.Children.Add(row.BuildActionButton(hasInvoice ? 0xE890 : 0xE710, "INV", hasInvoice ? "Invoice on file" : "No invoice yet", hasInvoice ? "#ECFDF5" : "#F8FAFC", "#0F172A", hasInvoice, () =>
-        {
-            string invUrl = JsonFields.S(job, "invoice_url");
-            // A stored invoice link opens in the browser. Without an invoice, or without a link,
-            // the invoice page opens in the app.
-            if (hasInvoice && invUrl.Length > 0) OpenWeb(ResolveHref(invUrl, Site));
-            else _ = Push(InvoicePage(job, username), ApptTitle(job), () => Swap(card, JobRow(snap), JobId(snap)));
-        }));
-        actions.Children.Add(row.BuildActionButton(0xE734, "REV", "Review request", "#FFFBEB", "#92400E", false, async () =>
-        {
-            int jobId = JsonFields.I(job, "id");
-            // Ids below 1 are never sent to the server.
-            if (jobId < 1) return;
-            string link = await Http.GetStringAsync($"{Site}/logged_in/provider_appointments.php?get_stats=1&extra=review_link&job_id={jobId}");
-            // A reply of one character or less, or "0", means the appointment has no review link.
-            // Any other reply is treated as the link itself.
-            if (link.Length <= 1 || link.Equals("0", StringComparison.OrdinalIgnoreCase)) { Notice("This appointment does not have a review link yet."); return; }
-            _ = Clipboard?.SetTextAsync(link); Notice("Review request link copied.");
-        }));
-        actions.Children.Add(row.BuildActionButton(0xE8A5, "W.O.", hasWorkOrder ? "Work order attached" : "No work order yet", hasWorkOrder ? "#ECFDF5" : "#F8FAFC", "#0F172A", hasWorkOrder, async () =>
-        {
-            int jobId = JsonFields.I(job, "id");
-            string wo = JsonFields.S(job, "work_order_id");
-            // An existing work order is opened directly, and no new one is created.
-            if (hasWorkOrder)
-            {
-                if (wo.Length > 0 && wo != "0") OpenWeb($"{Site}/logged_in/provider_work_orders.php?id={Uri.EscapeDataString(wo)}&display=Edit");
-                return;
-            }
-            // No work order yet - create a blank one for this appointment, then open it.
-            string new_id = await Http.GetStringAsync($"{Site}/logged_in/provider_appointments.php?recurring=&need_work=1&job_number={jobId}&new_work_order=1");
-            // The reply is trimmed first, so a padded "0" still counts as a failure.
-            new_id = new_id.Trim();
-            if (new_id.Length == 0 || new_id == "0") { Notice("A work order could not be created for this appointment."); return; }
-            OpenWeb($"{Site}/logged_in/provider_work_orders.php?id={Uri.EscapeDataString(new_id)}&display=Edit");
-        }));
-        actions.Children.Add(row.BuildActionButton(0xE8C7, paid ? "PAID" : "PAY", paid ? "Invoice paid" : "Not paid yet", paid ? "#D1FAE5" : "#FFF7ED", paid ? "#047857" : "#9A3412", paid, () => { _ = Push(PaymentPage(job, username), ApptTitle(job), () => Swap(card, JobRow(snap), JobId(snap))); }));
+        // Each action is the closure's desktop_api handler: pressing the text or APPT opens the appointment editor.
+        text.PointerPressed += row.OnCardPressed;
+        actions.Children.Add(row.BuildActionButton(0xE70F, "APPT", "Edit appointment", "#EDE9FE", "#5B21B6", false, row.OpenAppointmentEditor));
+        actions.Children.Add(row.BuildActionButton(hasInvoice ? 0xE890 : 0xE710, "INV", hasInvoice ? "Invoice on file" : "No invoice yet", hasInvoice ? "#ECFDF5" : "#F8FAFC", "#0F172A", hasInvoice, row.OnInvoiceClicked));
+        actions.Children.Add(row.BuildActionButton(0xE734, "REV", "Review request", "#FFFBEB", "#92400E", false, row.OnReviewClicked));
+        actions.Children.Add(row.BuildActionButton(0xE8A5, "W.O.", hasWorkOrder ? "Work order attached" : "No work order yet", hasWorkOrder ? "#ECFDF5" : "#F8FAFC", "#0F172A", hasWorkOrder, row.OnWorkOrderClicked));
+        actions.Children.Add(row.BuildActionButton(0xE8C7, paid ? "PAID" : "PAY", paid ? "Invoice paid" : "Not paid yet", paid ? "#D1FAE5" : "#FFF7ED", paid ? "#047857" : "#9A3412", paid, row.OnInvoicePaidClicked));
         string maps = "https://www.google.com/maps/dir/?api=1&destination=" + Uri.EscapeDataString(address);
-        actions.Children.Add(row.BuildActionButton(0xE707, "", "Map this address", "#EFF6FF", "#1D4ED8", false, () => Launch(maps)));
+        actions.Children.Add(row.BuildActionButton(0xE707, "", "Map this address", "#EFF6FF", "#1D4ED8", false, row.OpenMapsLink));
 
         var menuStack = new StackPanel { MinWidth = 220, Spacing = 6 };
         row.menuStack = menuStack; row.maps = maps;
-        // 31 is the length of "customer_media_library.php?tab=". The five characters after that
-        // marker are parsed as the company number. If parsing fails or the number is 0 or less,
-        // the plain appointments page opens instead.
-        row.AddMenuButton("Customer Media", async () => { string z = await Http.GetStringAsync($"{Site}/logged_in/resources/customer_management_tool_jobs.php?select_job_number={JsonFields.I(job, "id")}"); int tab = z.IndexOf("customer_media_library.php?tab=", StringComparison.OrdinalIgnoreCase); OpenWeb(tab >= 0 && int.TryParse(z.Substring(tab + 31, 5), out int c) && c > 0 ? $"{Site}/logged_in/customer_appointments.php?company={c}&tab=3" : $"{Site}/logged_in/provider_appointments.php"); });
-        row.AddMenuButton("Export W.O. PDF", () => { OpenWeb($"{Site}/logged_in/work_order_pdf_exporter.php?workOrderId={JsonFields.S(job, "id")}"); return Task.CompletedTask; });
-        row.AddMenuButton("Email Customer", () => _ = Push(EmailPage(job), ApptTitle(job), () => Swap(card, JobRow(snap), JobId(snap))));
-        row.AddMenuButton("1-Day T/O", () => { OpenWeb($"{Site}/logged_in/provider_appointments.php?turnover=1&editable=1&job_number={JsonFields.I(job, "id")}"); return Task.CompletedTask; });
-        // The label order is paid first, then an existing invoice, then neither. The URL is the
-        // same in all three cases.
-        row.AddMenuButton(paid ? "Modify Invoice" : hasInvoice ? "Edit and Bill" : "Complete & Bill", () => { OpenWeb($"{Site}/logged_in/invoice.php?from_job=1&id={JsonFields.I(job, "id")}"); return Task.CompletedTask; });
-        row.AddMenuButton("Issue Refund", async () =>
-        {
-            int jobId = JsonFields.I(job, "id");
-            if (jobId < 1) return;
-            string page = await Http.GetStringAsync($"{Site}/logged_in/import_appointments_tool.php?edit_job=1&job_number={jobId}");
-            // A refund is offered only when the edit page contains the quick_refund=1 marker.
-            if (page.IndexOf("quick_refund=1", StringComparison.OrdinalIgnoreCase) < 0) { Notice("This appointment does not have a payment to refund yet."); return; }
-            if (await ConfirmAsync($"Process a refund for {JsonFields.S(job, "name")}?", "") != true) return;
-            string r = await Http.GetStringAsync($"{Site}/logged_in/import_appointments_tool.php?quick_refund=1&job_id={jobId}");
-            // Success is recognised only by these phrases in the reply.
-            bool ok = r.Contains("Refund Successful") || r.Contains("successfully Refunded") || r.Contains("full or partial refund");
-            int i = r.Replace("*hide_refund*", "").IndexOf('*');
-            // Both branches strip the hide_refund marker, the br tags and the script snippet, so
-            // the notice shows plain text.
-            string message = (ok ? System.Net.WebUtility.HtmlDecode(i >= 0 ? r.Substring(i + 1) : "The refund was processed.") : System.Net.WebUtility.HtmlDecode(ExtractMessage(r, "The refund did not complete.")).Replace("*hide_refund*", "").Trim()).Replace("<br>", " ").Replace("<br />", " ").Replace("<script>$('#hide_refund').remove();</script>", "").Trim();
-            Notice(message);
-            // The card is rebuilt only after a successful refund.
-            if (ok) Swap(card, JobRow(snap), jobId);
-        });
-        row.AddMenuButton("Edit recurring services", () => { OpenWeb($"{Site}/logged_in/recurring_appointments.php?job_id={JsonFields.I(job, "id")}"); return Task.CompletedTask; });
+        row.AddMenuButton("Customer Media", () => { OpenCustomerMedia(snap); return Task.CompletedTask; });
+        row.AddMenuButton("Export W.O. PDF", row.PrintAppointmentPdf);
+        row.AddMenuButton("Email Customer", () => { OpenCompose(email, "Your appointment", "Hi " + name + ",\n\n", 0); return Task.CompletedTask; });
+        row.AddMenuButton("1-Day T/O", row.FlagAppointmentAsync);
+        // The label order is paid first, then an existing invoice, then neither. The bill flow is
+        // the same in all three cases.
+        row.AddMenuButton(paid ? "Modify Invoice" : hasInvoice ? "Edit and Bill" : "Complete & Bill", row.OpenBillFlowAsync);
+        row.AddMenuButton("Issue Refund", row.OpenRefund);
+        row.AddMenuButton("Edit recurring services", row.OpenRecurring);
         // Deleting is available only to office admins.
         if (OfficeAdmin()) row.AddMenuButton("Delete Appointment", async () =>
         {
@@ -227,12 +143,11 @@ public partial class MainWindow : Window
                 if (await ConfirmAsync(JsonFields.S(job, "name") + " is already billed. Delete it permanently?", "") != true) return;
             }
             else if (await ConfirmAsync("Move " + JsonFields.S(job, "name") + "?", "This appointment will be moved to trash. A supervisor can restore it later.") != true) return;
-            // The card leaves the list before the server call is awaited.
-            Remove(card, JobId(job), JsonFields.S(job, "name"));
-            await Deletion(JobId(job), "provider_appointments.php");
+            // appt_delete, then the dashboard redraws without the card.
+            await row.DeleteAppointmentAsync();
         });
 
-        var more = row.BuildActionButton(0xE70D, "MORE", "More actions", "#E0F2FE", "#075985", false, () => row.AddMenuButton("Edit Appointment", () => _ = Push(DetailPage(job), $"Edit Appointment - {JsonFields.S(job, "time")}" + (JsonFields.S(job, "end").Length > 0 ? $"-{JsonFields.S(job, "end")}" : ""), () => Swap(card, JobRow(snap), JsonFields.I(snap, "id")))));
+        var more = row.BuildActionButton(0xE70D, "MORE", "More actions", "#E0F2FE", "#075985", false, row.OpenApptMenu2);
         actions.Children.Add(more);
 
         bool turnover = JsonFields.B(job, "turnover");
@@ -315,6 +230,7 @@ public partial class MainWindow : Window
             ("Stand by", "Standby", "#0284C7"), ("Locked Out", "Locked", "#9F1239"),
             ("Bump", "Bump", "#6D28D9")
         };
+        var context = new StatusContext { Owner = this, now = now, id = id };
         var list = new StackPanel { MinWidth = 220, Spacing = 2 };
         list.Children.Add(new TextBlock { Text = "Appointment status", FontSize = 11, FontWeight = FontWeight.Bold, Foreground = BrushOf("#64748B"), Margin = new Thickness(8, 4, 8, 2) });
         foreach (var (key, label, color) in options)
@@ -330,28 +246,17 @@ public partial class MainWindow : Window
                 HorizontalContentAlignment = HorizontalAlignment.Left, Cursor = new Cursor(StandardCursorType.Hand),
                 Content = new TextBlock { Text = (same ? "●  " : "○  ") + label, FontSize = 13, FontWeight = FontWeight.Bold, Foreground = same ? Brushes.White : BrushOf("#0F172A") }
             };
-            row.Click += async (_, _) =>
-            {
-                // The form sends the option key, not the shorter display label.
-                var r = new System.Net.Http.FormUrlEncodedContent(new[]
-                {
-                    new KeyValuePair<string, string>("quick_status", key),
-                    new KeyValuePair<string, string>("job_id", id.ToString())
-                });
-                string reply = (await (await Http.PostAsync($"{Site}/logged_in/icons.php", r)).Content.ReadAsStringAsync()).Trim();
-                // The menu closes before the reply is checked, whether or not the change
-                // succeeded.
-                Dismiss();
-                // Only a reply of "OK", in any letter case, counts as success. Anything else is
-                // shown to the user as the error text.
-                if (reply.Equals("OK", StringComparison.OrdinalIgnoreCase)) { if (Current() is ListView v) _ = Populate(v, false); }
-                else Notice(reply.Length > 0 ? reply : "The status could not be changed.");
-            };
+            // The option's closure closes the menu, confirms, sends the option key (not the shorter
+            // label) as appt_status and redraws the dashboard.
+            row.Click += new StatusOption { same = same, key = key, label = label, color = color, Context = context }.OnOptionClick;
             list.Children.Add(row);
         }
         ShowMenu(anchor, list, PlacementMode.Bottom);
         return Task.CompletedTask;
     }
+
+    // The watermark kind is the service's first word ("Deep Clean" gives DEEP); no service, no mark.
+    static string WmKind(string service) => service.Trim().Split(' ', 2)[0];
 
     // Pick black or white letters, whichever reads better on the given color.
     static string ReadableInk(string hex)

@@ -174,7 +174,7 @@ public partial class MainWindow
             if (token == null) throw new Exception("NO_TOKEN");
             var r = await _api.BillingInvoiceAsync(token, id);
             // The billing view is built through RunOnUi because it creates controls.
-            RunOnUi(() => VistaLogic.OpenBilling(r, "collections", pay, scrollParked: false));
+            RunOnUi(() => PaintInvoice(r, pay));
         }
         catch (Exception ex) { Toast("Couldn't open that invoice: " + ex.Message); }
     }
@@ -373,7 +373,7 @@ public partial class MainWindow
             if (token != null)
             {
                 var r = await _api.PacketsAsync(token);
-                RunOnUi(() => VistaLogic.OpenPackets(r));
+                RunOnUi(() => PaintPackets(r));
                 return;
             }
             // With no token the server is never asked, and packets are rendered from whatever is

@@ -171,7 +171,7 @@ public partial class MainWindow : Window
         void AddMenuItem(string label, string screen, string? tab = null)
         {
             var item = new Button { Classes = { "menu" }, Content = new TextBlock { Text = label } };
-            item.Click += (_, _) => { ClosePop(); Guard(() => OpenPanel(screen, _moreBtn)); };
+            item.Click += (_, _) => { ClosePop(); Guard(() => Navigate(screen, null, tab)); };
             menu.Children.Add(item);
         }
         AddMenuItem("Assigned Schedule", "assigned");
@@ -210,7 +210,7 @@ public partial class MainWindow : Window
         void AddMenuItem(string label, string screen)
         {
             var item = new Button { Classes = { "menu" }, Content = new TextBlock { Text = label } };
-            item.Click += (_, _) => { ClosePop(); Guard(() => OpenPanel(screen, _extrasBtn)); };
+            item.Click += (_, _) => { ClosePop(); Guard(() => Navigate(screen)); };
             menu.Children.Add(item);
         }
         AddMenuItem("Checklists", "checklists");
@@ -271,23 +271,6 @@ public partial class MainWindow : Window
         bar.Children.Add(box);
         bar.Children.Add(add);
         ShowMenu(target, bar, PlacementMode.Bottom);
-    }
-
-    private async Task OpenPanel(string screen, Control? target)
-    {
-        // The screen host is the panel that holds the More or Extras button.
-        var g = _moreBtn?.Parent as Panel ?? _extrasBtn?.Parent as Panel;
-        if (g == null) return;
-        // The parked screen is created once and stays in the panel.
-        if (_parked == null) { _parked = new Screen(); g.Children.Add(_parked); }
-        var hadHost = false;
-        // Hides every sibling Panel except the host and the parked screen. Children that are not
-        // Panels are left alone.
-        foreach (var ch in g.Children) { if (ReferenceEquals(ch, _host)) hadHost = true; else if (ReferenceEquals(ch, _parked)) continue; else if (ch is Panel) ch.IsVisible = false; }
-        if (!hadHost) _host = UI.Panel();
-        await RefreshChrome();
-        _parked.Host = _host;
-        await _parked.Show(screen);
     }
 
     private void ApplyLogo(string b64)

@@ -159,12 +159,11 @@ public partial class MainWindow : Window
             if (zip.Length > 0)
                 _bakDone.Children.Add(DeskBtn($"Download {zip}", "#166534", async () =>
                 {
-                    var info = await Core.GetAsync<System.Text.Json.JsonElement>(
-                        $"/api/download?path={Uri.EscapeDataString(zip)}", new());
+                    var info = await _api.Call("backup_download", new Dictionary<string, object?> { ["file"] = zip });
                     var url = JsonFields.S(info, "url");
-                    // The download URL from the core is preferred. When it is empty, the sidecar's
-                    // own download route is opened with the same escaped path.
-                    OpenBrowser(url.Length > 0 ? url : $"{Core.Sidecar.BaseUrl}/download?path={Uri.EscapeDataString(zip)}");
+                    // No sidecar here to fall back on: an empty link is reported, as the backup list's Download does (76.cs).
+                    if (url.Length == 0) throw new InvalidOperationException("No download link.");
+                    OpenBrowser(url);
                 }));
         }
         else if (st == "error") _bakDone.Children.Add(new TextBlock

@@ -46,12 +46,12 @@ public partial class MainWindow : Window
     private Control CollectionsDesk(JsonElement data)
     {
         TextBox search = new() { Watermark = "Invoice or client", Text = _query, Width = 240, Height = 34 };
-        var sort = DeskBtn("Archive invoice", "#64748B", async () => { await Desk.RefreshAsync($"collections.php?action=archive&company_id={_companyId}"); });
+        var sort = DeskBtn("Archive invoice", "#64748B", async () => { int id = JsonFields.I(DeskAt(data, _deskPick), "id"); if (id < 1) { Toast("Select an invoice."); return; } await _api.Call("invoice_pay", new Dictionary<string, object> { ["id"] = id, ["do"] = "archive" }); await ShowScreen("collections"); });
         sort.IsVisible = OfficeAdmin();
-        var tools = ToolRow(search, DeskBtn("Apply", "#6D28D9", async () => { _query = search.Text ?? ""; await DeskRefresh(); }), DeskGhost("Email", async () => await Desk.RefreshAsync($"collections.php?action=email&company_id={_companyId}")), sort);
+        var tools = ToolRow(search, DeskBtn("Apply", "#6D28D9", async () => { _query = search.Text ?? ""; await ShowScreen("collections"); }), DeskGhost("Email", () => OpenPaymailer(DeskAt(data, _deskPick))), sort);
         var total = DeskRecs(data).Sum(r => JsonFields.D(r, "due"));
         var summary = new TextBlock { Text = $"{DeskRecs(data).Count} open    ·    {Money(total)} past due", FontWeight = FontWeight.Bold, Foreground = BrushOf("#BE123C"), Margin = new Thickness(0, 0, 0, 6) };
-        var table = DeskTable(data, async id => await Desk.RefreshAsync($"collections.php?action=email&company_id={_companyId}&id={id}"));
+        var table = DeskTable(data, async id => await OpenPaymailer(DeskAt(data, id)));
         var body = new StackPanel { Children = { summary, DeskCard(table) } };
         return DeskShell("Collections", $"{_companyName}  ·  Past due", tools, body);
     }
@@ -83,58 +83,26 @@ public partial class MainWindow : Window
         var progPct = new TextBlock { Text = "0%", FontSize = 11, Foreground = BrushOf("#64748B") };
         progBack.Child = progFill;
         progWrap.Children.Add(progLabel); progWrap.Children.Add(progBack); progWrap.Children.Add(progPct);
+        // The research runs through the context's competition_research calls (search, pdf) and draws its rows.
+        var ctx = new CompetitionContext { Owner = this, progWrap = progWrap, progLabel = progLabel, progPct = progPct, progFill = progFill,
+            title = title, sub = sub, own = own, body = body, zip = zip, q = query, rad = radius, limit = limit, hint = hint };
         var go = new Button();
         go = DeskBtn("Research", "#6D28D9", async () =>
         {
-            var t = ++_crToken;
-            body.Children.Clear();
-            progWrap.IsVisible = true;
-            progLabel.Text = "Searching this service area…";
-            progFill.Width = 0;
-            progPct.Text = "0%";
-            go.IsEnabled = false;
             go.Content = "Researching...";
-            var crLimit = CrVal(limit, 20);
-            const int page = 10;   // small pages = REAL progress ticks, no stall on giants
-            var pct = new Progress<double>(v =>
-            {
-                var p = (int)Math.Round(Math.Max(0, Math.Min(1, v)) * 100);
-                progPct.Text = p + "%";
-                progFill.Width = Math.Max(0, progBack.Bounds.Width * v);
-                progLabel.Text = v < 0.1 ? "Geocoding ZIP…"
-                    : v <= 0.15 ? "Map area ready — searching…"
-                    : v <= 0.95 ? "Searching competitors…" : "Ranking results…";
-            });
-            var q = query.Text ?? "";
-            researchQuery = q; _crArea = ""; radiusMiles = CrVal(radius, 20);
-            var r = await Task.Run(() => Api.Get("competition.php", new Dictionary<string, string?>
-            {
-                ["query"] = q, ["zip"] = zip.Text, ["company_zip"] = ownCompanyName.Length > 0 ? ownCompanyName : _companyName,
-                ["radius"] = CrVal(radius, 20).ToString(), ["limit"] = crLimit.ToString(),
-                ["offset"] = "0", ["page"] = page.ToString(),
-                ["sort"] = "overall", ["dir"] = "desc", ["ts"] = Api.Stamp
-            }, pct));
-            if (t != _crToken) return;                       // a newer research superseded this one
-            progPct.Text = "100%"; progFill.Width = progBack.Bounds.Width;
-            var res = r!.Value.GetProperty("results");
-            _crRows.Clear();
-            foreach (var x in JsonFields.List(res, "results")) _crRows.Add(x.Clone());
-            _crHasMore = res.TryGetProperty("has_more", out var hm) && hm.ValueKind == JsonValueKind.True;
-            _crNextOffset = _crRows.Count;
-            RenderCompetitionRows(body, res);
-            hint.Text = $"Ranking {researchQuery} competitors around {JsonFields.S(res, "city")}, {JsonFields.S(res, "region")} within {radiusMiles} miles.";
-            if (_crHasMore) AddCrMore(body);
-            go.IsEnabled = true; go.Content = "Research";
+            await ctx.FetchRowsAsync();
+            go.Content = "Research";
         });
-        var copy = DeskGhost("Print / save PDF sheet", async () => PrintHtml(CompetitionHtml(data, await CurrentCompetitionTable())));
-        limit.SelectionChanged += async (_, _) => { if (_crRows.Count > 0) { _crLimit = CrVal(limit, 20); go.IsEnabled = false; var p = BuildCrParams($"{researchQuery} {_crArea}"); p["offset"] = "0"; try { var r = (await Task.Run(() => Api.Get("competition.php", p)))!.Value; var res = r.GetProperty("results"); _crRows.Clear(); foreach (var x in JsonFields.List(res, "results")) _crRows.Add(x.Clone()); _crHasMore = res.TryGetProperty("has_more", out var hm2) && hm2.ValueKind == JsonValueKind.True; _crNextOffset = _crRows.Count; RenderCompetitionRows(body, res); if (_crHasMore) AddCrMore(body); } finally { go.IsEnabled = true; } } };
-        var tools = new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal }; Control withLabel(string s, Control c, string tip = "") => HelpLabel(s, c, tip + " Accepted: 92602, or a ZIP plus city/state such as 92602 Irvine CA.");
+        ctx.go = go;
+        var copy = DeskGhost("Print / save PDF sheet", ctx.ExportPdfAsync);
+        limit.SelectionChanged += ctx.OnLimitChanged;
+        var tools = new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal }; ctx.tools = tools; void withLabel(string s, Control c, string tip = "") => ctx.AddToolField(s, c, tip + " Accepted: 92602, or a ZIP plus city/state such as 92602 Irvine CA.");
         tools.Margin = new Thickness(0, 0, 0, 8);
-        tools.Children.Add(withLabel("ZIP / city", zip));
+        withLabel("ZIP / city", zip);
         tools.Children.Add(hint);
-        tools.Children.Add(withLabel("Service area", radius));
-        tools.Children.Add(withLabel("Show", limit));
-        tools.Children.Add(withLabel("Search", query));
+        withLabel("Service area", radius);
+        withLabel("Show", limit);
+        withLabel("Search", query);
         go.Margin = new Thickness(0, 14, 8, 0);
         copy.Margin = new Thickness(0, 14, 8, 0);
         go.VerticalAlignment = VerticalAlignment.Top;
@@ -155,7 +123,7 @@ public partial class MainWindow : Window
             ClipToBounds = true, Child = new StackPanel { Children =
             { bar, new ScrollViewer { Content = body, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto } } } };
         var layout = new StackPanel { Spacing = 0, Children = { tools, progWrap, tableCard } };
-        if (_crRows.Count > 0) RenderCompetitionRows(body, data); else body.Children.Add(new TextBlock { Text = "Choose a ZIP and service area, then click Research." , HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(8, 28), Foreground = BrushOf("#64748B"), TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, FontSize = 13 });
+        if (_crRows.Count > 0) ctx.RenderResults(); else body.Children.Add(new TextBlock { Text = "Choose a ZIP and service area, then click Research." , HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(8, 28), Foreground = BrushOf("#64748B"), TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, FontSize = 13 });
         { var token = ++_crToken; Guard(async () => await Task.Yield()); }
         return DeskShell("Competition Research", "", null, layout);
     }
@@ -237,20 +205,30 @@ public partial class MainWindow : Window
     private Control EstimateTools(JsonElement data)
     {
         return ToolRow(
-            DeskBtn("Email", "#0369A1", async () => await Desk.RefreshAsync($"estimates.php?action=email&company_id={_companyId}")),
+            DeskBtn("Email", "#0369A1", new EstimateActions3 { Owner = this, data = data }.EmailEstimateAsync),
             DeskGhost("Print", () => { var html = HtmlWrap($"{JsonFields.S(data, "title")} for {_companyName}", $"<p>{Cell(data, "summary")}</p>"); PrintHtml(html); return Task.CompletedTask; })
         );
+    }
+
+    // A page that prints itself from the browser: its Print button, the title as heading, then the body (as the lead print page, leads.cs).
+    private static string HtmlWrap(string title, string body)
+    {
+        var t = System.Net.WebUtility.HtmlEncode(title);
+        return $"<!doctype html><meta charset=\"utf-8\"><title>{t}</title><button onclick=\"print()\">Print</button><h1>{t}</h1>{body}";
+    }
+
+    // The page goes to a temp file and opens in the browser, where it is printed.
+    private void PrintHtml(string html)
+    {
+        var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "welrinex-print.html");
+        System.IO.File.WriteAllText(path, html);
+        OpenBrowser(path);
     }
 
     // ---- gift cards (office admins only) ----
     private Control GiftTools(JsonElement data)
     {
         if (!OfficeAdmin()) return new StackPanel();
-        return ToolRow(DeskBtn("Revoke card", "#BE123C", async () =>
-        {
-            var code = await Ask("Card code");
-            if (string.IsNullOrWhiteSpace(code)) return;
-            if (await Api.Post("giftcards.php", new Dictionary<string, string?>{["action"]="revoke",["company_id"]=_companyId.ToString(),["code"]=code.Trim(),["ts"]=Api.Stamp}) is {} p && p.TryGetProperty("status", out var s) && s.GetString()=="ok"){ Desk.Close(); await DeskRefresh($"giftcards.php?company_id={_companyId}"); Toast("card revoked"); }
-        }));
+        return ToolRow(DeskBtn("Revoke card", "#BE123C", new GiftToolsContext { Host37 = this, data = data }.RevokeSelectedGiftAsync));
     }
 }

@@ -260,7 +260,7 @@ public partial class MainWindow
         main.Children.Add(reviewsBox);
         main.Children.Add(save);
         main.Children.Add(extras);
-        Guard(RunWebsiteFill);
+        Guard(new WebsiteDeskState { Window = this, on = offerOn, text = offerText, href = offerHref, reviews = reviewsBox, extras = extras }.LoadExtrasAsync);
         return DeskShell("Website", "Offer bar, gallery, offer codes, and the public site.", null,
             DeskCard(new Avalonia.Controls.Border { Padding = new Avalonia.Thickness(12), Child = main }));
     }

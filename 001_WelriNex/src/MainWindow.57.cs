@@ -13,56 +13,6 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
-    private void RenderDispatch(JsonElement data)
-    {
-        if (_host == null) return;
-        Mark("dispatch");
-        var jobs = JsonFields.List(data, "jobs");
-        // Jobs with an empty provider all fall into one "Unassigned" group. A cleaner whose
-        // provider text is literally "Unassigned" would merge into that same group.
-        var groups = jobs.GroupBy(j => { var t = JsonFields.S(j, "provider"); return t.Length > 0 ? t : "Unassigned"; })
-                         .OrderBy(g => g.Key == "Unassigned" ? "zzz" : g.Key).ToList(); // unassigned to the end
-        var list = new StackPanel { Spacing = 8 };
-        foreach (var g in groups)
-        {
-            var block = new StackPanel { Spacing = 4 };
-            block.Children.Add(new TextBlock { Text = g.Key + "    ·    " + g.Count() + (g.Count() == 1 ? " stop" : " stops"), FontWeight = FontWeight.Bold, FontSize = 14 });
-            foreach (var j in g)
-            {
-                // Clone gives the row a copy of the job that stays usable after the source JSON
-                // document is gone, because the click handler reads it later.
-                var snap = j.Clone();
-                var row = new Border
-                {
-                    Background = BrushOf("#F8FAFC"), CornerRadius = new CornerRadius(8),
-                    Padding = new Thickness(8, 6),
-                    Cursor = new Cursor(StandardCursorType.Hand),
-                };
-                row.Child = new TextBlock { Text = JsonFields.S(j, "time") + "    " + JsonFields.S(j, "name") + "    " + JsonFields.S(j, "service") + "    " + JsonFields.S(j, "city"), FontSize = 13, TextWrapping = TextWrapping.Wrap };
-                row.PointerPressed += (_, _) => { _detailSnapshot = snap; ShowPage("recur-edit"); PaintRecurEdit(snap, "from-schedule"); };
-                block.Children.Add(row);
-            }
-            list.Children.Add(DeskCard(new Border { Padding = new Thickness(10), Child = block }));
-        }
-        if (!jobs.Any())
-            list.Children.Add(new TextBlock { Text = "No jobs on this day.", Foreground = BrushOf("#64748B") });
-        var day = JsonFields.S(data, "date");                                    // an empty day still has a date to walk from
-        // When the payload has no date, stepping starts from _listDate instead, so the arrows
-        // still move one day either way.
-        var prev = DeskGhost("‹", async () => await ChangeCalendarDate(day.Length > 0 ? day : _listDate, -1, "list"));
-        var next = DeskGhost("›", async () => await ChangeCalendarDate(day.Length > 0 ? day : _listDate, 1, "list"));
-        var tools = ToolRow(
-            prev,
-            new TextBlock { Text = Pretty(day.Length > 0 ? day : _listDate), VerticalAlignment = VerticalAlignment.Center, FontWeight = FontWeight.Bold, MinWidth = 140 },
-            next,
-            DeskBtn("Build routes", "#6D28D9", () => { EnterWorker(_workerPending ? "schedule" : "build"); return Task.CompletedTask; }),
-            DeskGhost("Print", () => Print(jobs, "list")),
-            DeskGhost("Email route", () => EmailShare(jobs, "list")),
-            DeskGhost("Full schedule", () => { EnterWorker("schedule"); return Task.CompletedTask; }));
-        _host.Children.Clear();
-        _host.Children.Add(DeskShell("Dispatch", Pretty(day), tools, new ScrollViewer { Content = list }));
-    }
-
     /// <summary>
     /// The Monday that starts the week <paramref name="shift"/> whole weeks away
     /// from today.
@@ -74,29 +24,6 @@ public partial class MainWindow : Window
         // landing on that week's Monday.
         var back = ((int)d.DayOfWeek + 6) % 7;                       // Monday=0 … Sunday=6
         return d.AddDays(-back).ToString("yyyy-MM-dd");
-    }
-
-    private async Task RenderWeeklyBudget()
-    {
-        if (_host == null) return;
-        string iso; int shift;
-        // Period 0 uses the week the user picked. Any other period uses last week's Monday and
-        // goes back to the first tab.
-        if (_reportPeriod == 0) { iso = _budgetWeek; shift = -1; }
-        else                    { iso = BudgetMonday(-1); shift = -1; _reportTab = 0; }
-        var data = await Api.Data("report.weekly-budget", JsonOf(("week_start", iso)));
-        var dataTabs = JsonFields.List(data, "tabs");
-        var plans = new JsonElement?[dataTabs.Count];
-        // Plans are fetched one at a time, in tab order, so plans[i] always belongs to tabs[i].
-        for (int planIdx = 0; planIdx < dataTabs.Count; planIdx++)
-            plans[planIdx] = await Api.Data("report.weekly-budget", JsonOf(("week_start", JsonFields.S(dataTabs[planIdx], "week_start"))));
-        var popped = _reportTab == -1;
-        _host.Children.Clear();
-        _host.Children.Add(ReportView(this, data, BudgetWeekLabel(_budgetWeek), _reportTab, popped ? -1 : _reportTab,
-            popped ? "weekly-budget" : "",
-            plans,
-            onWeek: async w => { _budgetWeek = w; await RenderWeeklyBudget(); },
-            list: CalendarList.Bind(this, "weekly-budget")));
     }
 
     private static string BudgetWeekLabel(string iso)
@@ -225,7 +152,7 @@ public partial class MainWindow : Window
         ShowRecurPage(new Border { Padding = new Thickness(4, 8), Child = loading });
         // The request sends the normalized id, while _recurLastId keeps the id exactly as it was
         // passed in.
-        var data = await Api.Data("report.recur-client", JsonOf(("client_id", Work.NormalizeId(clientId))));
+        var data = await _api.Call("appt_recur", new() { ["op"] = "schedule", ["client_id"] = Work.NormalizeId(clientId) });
         PaintRecurSchedule(data);
     }
 

@@ -68,7 +68,7 @@ public partial class MainWindow : Window
         state.send.Click += state.OnSendClick;
         saveDraftBtn.Click += state.OnSaveClick;
         var sigAdd = new Button { Content = new TextBlock { Text = "Signature", Foreground = BrushOf("#5B21B6"), FontWeight = Avalonia.Media.FontWeight.Bold }, Background = BrushOf("#F5F3FF"), BorderBrush = BrushOf("#C4B5FD"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(16), Padding = new Thickness(12, 6) };
-        sigAdd.Click += state.OnSendButtonClick;
+        sigAdd.Click += (_, _) => Guard(state.InsertSignatureAsync);
         var sigEdit = new Button { Content = new TextBlock { Text = "Edit signature", Foreground = BrushOf("#111827"), FontWeight = Avalonia.Media.FontWeight.Bold }, Background = Avalonia.Media.Brushes.White, BorderBrush = BrushOf("#CBD5E1"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(16), Padding = new Thickness(12, 6) };
         sigEdit.Click += state.OnSignatureButtonClick;
         var toolbar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };

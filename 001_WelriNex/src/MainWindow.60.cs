@@ -108,7 +108,7 @@ namespace WelriNex
             // branch, where q.I + 1 equals q.Ids.Count, so the sheet reads, for example, "Skipped
             // 5 of 5".
             ArmPress(skipBtn, () => { if (q.I + 1 < q.Ids.Count) { q.I++; ShowReviewMail(q, new JsonElement(), ""); } else ShowSheet(RevMessage("No more reviews", $"Skipped {q.I + 1} of {q.Ids.Count}."), 420); });
-            ArmPress(okBtn, () => { ClosePop(); _page = -1; GoTo(0); });
+            ArmPress(okBtn, () => { ClosePop(); _ = Guard(ReloadReviews); });
             var close = new Button { Content = new TextBlock { Text = "✕", FontWeight = FontWeight.Black, Foreground = BrushOf("#64748B"), FontSize = 16 }, Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(8, 2), VerticalAlignment = VerticalAlignment.Top };
             // Clearing the ids as well as closing ends the batch, so no later email is shown from
             // this queue.

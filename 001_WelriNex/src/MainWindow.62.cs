@@ -574,13 +574,10 @@ public partial class MainWindow
             ["is_bold"] = bold, ["is_italic"] = italic, ["is_underline"] = under,
             ["font_size"] = (int)slider.Value, ["font"] = fontMode, ["text_align"] = align,
         };
-        bool ok;
-        if (editing)
-            ok = await _s.Post($"/api/stickies/{Uri.EscapeDataString(id)}", body);
-        else
-            ok = await _s.Post("/api/stickies", body);
-        // The list reloads only after a successful post.
-        if (ok) await RefreshChrome();
+        if (editing) body["id"] = id;
+        // A refusal throws (Guard shows it), so the list reloads only after a successful save.
+        await _api.Call("sticky_save", body);
+        await RefreshChrome();
     }
 
     // A dialog around a ready-made form: true on Save, false on Cancel or when the window is closed.
@@ -618,6 +615,16 @@ public partial class MainWindow
         box.TextAlignment = align switch { "center" => TextAlignment.Center,
                                            "right" => TextAlignment.Right,
                                            _ => TextAlignment.Left };
+    }
+
+    // The linked size: the wanted size, capped in step with the slot. The sticky row's full room
+    // (_stickyCeiling) allows the largest size, a narrower slot proportionally less, never below the
+    // smallest. The cap reads only the width, so refitting an already fitted size returns it unchanged.
+    private int SizeFitting(double width, int wanted, int largest, int smallest)
+    {
+        double room = Math.Max(_stickyCeiling, width);
+        int cap = (int)Math.Floor(largest * width / room);
+        return Math.Clamp(Math.Min(wanted, cap), smallest, largest);
     }
 
     /// <summary>

@@ -218,12 +218,12 @@ public partial class MainWindow : Window
 
         internal Task OpenQuickBackup()
         {
-            return Owner.OpenBackupRun("quick");
+            return Owner.StartBackupAsync("quick");
         }
 
         internal Task OpenFullBackup()
         {
-            return Owner.OpenBackupRun("full");
+            return Owner.StartBackupAsync("full");
         }
 
         internal Task OpenSqlMonitor()

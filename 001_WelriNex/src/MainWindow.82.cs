@@ -199,19 +199,19 @@ public partial class MainWindow : Window
         {
             // The shift is a week offset from the current week; ResetWeekAsync returns it to 0.
             Owner._budgetShift = Owner._budgetShift - 1;
-            await Owner.RenderWeeklyBudget();
+            await Owner.ShowWeeklyBudget();
         }
 
         internal async Task ShiftWeekForwardAsync()
         {
             Owner._budgetShift = Owner._budgetShift + 1;
-            await Owner.RenderWeeklyBudget();
+            await Owner.ShowWeeklyBudget();
         }
 
         internal async Task ResetWeekAsync()
         {
             Owner._budgetShift = 0;
-            await Owner.RenderWeeklyBudget();
+            await Owner.ShowWeeklyBudget();
         }
 
         internal void AddBarButton(Control c)

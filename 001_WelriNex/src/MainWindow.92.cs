@@ -250,12 +250,12 @@ namespace WelriNex
 
 		internal Task RunQuickBackup()
 		{
-			return Owner.OpenBackupRun("quick");
+			return Owner.StartBackupAsync("quick");
 		}
 
 		internal Task RunFullBackup()
 		{
-			return Owner.OpenBackupRun("full");
+			return Owner.StartBackupAsync("full");
 		}
 
 		internal Task OpenEmailMonitor()

@@ -187,7 +187,7 @@ public partial class MainWindow : Window
             if (id == "budget")
             {
                 Owner.Window._banner = "budget";
-                await Owner.Window.RenderWeeklyBudget();
+                await Owner.Window.ShowWeeklyBudget();
                 return;
             }
             Owner.Window._booksTab = id;

@@ -547,7 +547,7 @@ public partial class MainWindow : Window
         var screen = JsonFields.S(data, "screen");
         if (screen == "sales") { RenderSales(data); return; }
         if (screen == "clients") { RenderClientsBoard(); return; }
-        if (screen == "dispatch") { RenderDispatch(data); return; }
+        if (screen == "dispatch") { _ = RenderDispatch(); return; }
         // The calendar loads its own week (appt_week); 0 asks for a fresh read.
         if (screen == "appointments") { _ = RenderAppointments(0); return; }
         // MoreScreen is checked before the literal "more", so any screen it accepts goes to

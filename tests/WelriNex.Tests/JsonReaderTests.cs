@@ -1,0 +1,269 @@
+using System.Globalization;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace WelriNex.Tests;
+
+// The lenient readers over the server's loose JSON (J, also called JsonFields and JsonFieldReader):
+// what each reads from a field that is missing, null, of the wrong kind, or a number given as text.
+// Rows write JSON with ' for " to stay readable; the field read is always "v".
+public class JsonReaderTests
+{
+    static JsonElement E(string json) { using var doc = JsonDocument.Parse(json.Replace('\'', '"')); return doc.RootElement.Clone(); }
+    static string Show(JsonElement x) => x.ValueKind == JsonValueKind.Undefined ? "undefined" : x.GetRawText();
+
+    [Theory]
+    [InlineData("{'v':'abc'}", "abc")]
+    [InlineData("{'v':12.50}", "12.50")]        // a number keeps its own text
+    [InlineData("{'v':true}", "True")]         // .NET's own spelling
+    [InlineData("{'v':{'a':1}}", "{'a':1}")]    // an object gives its raw JSON
+    [InlineData("{'v':null}", "")]
+    [InlineData("{}", "")]
+    [InlineData("['v']", "")]                   // not an object
+    public void TextReadsAnyValueAndMissingOrNullAsEmpty(string json, string expected)
+        => Assert.Equal(expected.Replace('\'', '"'), J.S(E(json), "v"));
+
+    [Theory]
+    [InlineData("{'v':42}", 42)]
+    [InlineData("{'v':'42'}", 42)]
+    [InlineData("{'v':'-7'}", -7)]
+    [InlineData("{'v':12.5}", 0)]               // fractional
+    [InlineData("{'v':3000000000}", 0)]         // past int
+    [InlineData("{'v':'abc'}", 0)]
+    [InlineData("{'v':true}", 0)]
+    [InlineData("{'v':null}", 0)]
+    [InlineData("{}", 0)]
+    [InlineData("42", 0)]
+    public void WholeNumbersReadFromNumbersOrTextElseZero(string json, int expected) => Assert.Equal(expected, J.I(E(json), "v"));
+
+    [Theory]
+    [InlineData("{'v':9000000000}", 9000000000L)]
+    [InlineData("{'v':'9000000000'}", 9000000000L)]
+    [InlineData("{'v':1.5}", 0L)]
+    [InlineData("{'v':'x'}", 0L)]
+    public void LongReadsPastIntTheSameWay(string json, long expected) => Assert.Equal(expected, J.L(E(json), "v"));
+
+    [Theory]
+    [InlineData("{'v':1.5}", 1.5)]
+    [InlineData("{'v':'2.25'}", 2.25)]
+    [InlineData("{'v':'1,234.5'}", 1234.5)]
+    [InlineData("{'v':'abc'}", 0)]
+    [InlineData("{'v':true}", 0)]
+    [InlineData("{'v':null}", 0)]
+    [InlineData("{}", 0)]
+    public void DecimalsReadWithTheInvariantCultureWhateverTheUsersCulture(string json, double expected)
+    {
+        var was = CultureInfo.CurrentCulture;
+        // A user culture with a decimal comma (as de-DE), built so it needs no culture data.
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        comma.NumberFormat.NumberGroupSeparator = ".";
+        CultureInfo.CurrentCulture = comma;
+        try
+        {
+            Assert.Equal(expected, J.D(E(json), "v"));
+            Assert.Equal(expected, J.N(E(json), "v"));
+        }
+        finally { CultureInfo.CurrentCulture = was; }
+    }
+
+    [Theory]
+    [InlineData("{'v':true}", true)]
+    [InlineData("{'v':'true'}", true)]
+    [InlineData("{'v':'True'}", true)]
+    [InlineData("{'v':'1'}", true)]
+    [InlineData("{'v':1}", true)]
+    [InlineData("{'v':false}", false)]
+    [InlineData("{'v':'TRUE'}", false)]
+    [InlineData("{'v':'yes'}", false)]
+    [InlineData("{'v':2}", false)]
+    [InlineData("{'v':0}", false)]
+    [InlineData("{'v':null}", false)]
+    [InlineData("{}", false)]
+    public void OnlyTrueOneAndTheWordTrueReadAsTrue(string json, bool expected) => Assert.Equal(expected, J.B(E(json), "v"));
+
+    [Theory]
+    [InlineData("{'v':'x'}", "fb", "x")]
+    [InlineData("{'v':0}", "fb", "0")]
+    [InlineData("{'v':''}", "fb", "fb")]
+    [InlineData("{'v':null}", "fb", "fb")]
+    [InlineData("{}", "fb", "fb")]
+    public void TextFallbackStandsInForWhatReadsAsEmpty(string json, string fallback, string expected)
+        => Assert.Equal(expected, J.S(E(json), "v", fallback));
+
+    [Theory]
+    [InlineData("{'v':5}", 5)]
+    [InlineData("{'v':'5'}", 5)]
+    [InlineData("{'v':0}", 14)]
+    [InlineData("{'v':'x'}", 14)]
+    [InlineData("{}", 14)]
+    public void NumberFallbackStandsInForWhatReadsAsZero(string json, int expected)
+    {
+        Assert.Equal(expected, J.I(E(json), "v", 14));
+        Assert.Equal(expected, J.N(E(json), "v", 14));
+    }
+
+    [Theory]
+    [InlineData("{'run_id':7,'id':3}", 7)]
+    [InlineData("{'run_id':0,'id':3}", 3)]
+    [InlineData("{'id':'3'}", 3)]
+    [InlineData("{}", 0)]
+    public void SecondFieldIsReadWhenTheFirstReadsAsZero(string json, int expected)
+        => Assert.Equal(expected, J.I(E(json), "run_id", "id"));
+
+    [Theory]
+    [InlineData("{'v':true}", false, true)]
+    [InlineData("{'v':false}", true, false)]
+    [InlineData("{'v':'no'}", true, false)]
+    [InlineData("{'v':'1'}", false, true)]
+    [InlineData("{'v':null}", true, true)]
+    [InlineData("{}", true, true)]
+    [InlineData("{}", false, false)]
+    public void FlagFallbackStandsInOnlyForAMissingOrNullField(string json, bool fallback, bool expected)
+    {
+        Assert.Equal(expected, J.B(E(json), "v", fallback));
+        Assert.Equal(expected, J.Bool(E(json), "v", fallback));
+    }
+
+    [Theory]
+    [InlineData("{'v':[1,'a',{}]}", "1|\"a\"|{}")]
+    [InlineData("{'v':[]}", "")]
+    [InlineData("{'v':{'a':1}}", "")]
+    [InlineData("{'v':'ab'}", "")]
+    [InlineData("{'v':null}", "")]
+    [InlineData("{}", "")]
+    [InlineData("[[1]]", "")]
+    public void ListsAreTheArraysItemsElseEmpty(string json, string expected)
+        => Assert.Equal(expected, string.Join("|", J.List(E(json), "v").Select(Show)));
+
+    [Fact]
+    public void ArrayReadersKeepOrDropItemsByTheirKind()
+    {
+        var e = E("{'v':['a',1,true,null,'2.5','x'],'rows':[['a',1],'skip',[null],{}]}");
+        // Strings keep every item (null as ""); Doubles drops what is no number.
+        Assert.Equal(new[] { "a", "1", "True", "", "2.5", "x" }, J.Strings(e, "v"));
+        Assert.Equal(new[] { 1d, 2.5 }, J.Doubles(e, "v"));
+        // Rows skips non-array rows and keeps non-string cells as their text.
+        Assert.Equal(new[] { "a,1", "" }, J.Rows(e).Select(r => string.Join(",", r)));
+    }
+
+    [Theory]
+    [InlineData("{'v':[1]}", "[1]")]
+    [InlineData("{'v':null}", "null")]
+    [InlineData("{}", "undefined")]
+    [InlineData("[1]", "undefined")]
+    public void FieldElementIsTheValueAsItIsElseUndefined(string json, string expected)
+        => Assert.Equal(expected, Show(J.O(E(json), "v")));
+
+    [Theory]
+    [InlineData("[1,2]", 1, "2")]
+    [InlineData("[1,2]", 2, "undefined")]
+    [InlineData("[1,2]", -1, "undefined")]
+    [InlineData("{'a':1}", 0, "undefined")]
+    public void ItemAtIndexIsUndefinedOutsideTheArray(string json, int index, string expected)
+        => Assert.Equal(expected, Show(J.EL(E(json), index)));
+
+    [Theory]
+    [InlineData("{'v':null}", "null", true)]
+    [InlineData("{'v':0}", "0", true)]
+    [InlineData("{}", "absent", false)]
+    [InlineData("[1]", "absent", false)]
+    public void FindAndHasTellAMissingFieldFromANullOne(string json, string expected, bool has)
+    {
+        Assert.Equal(expected, J.Find(E(json), "v") is { } v ? v.GetRawText() : "absent");
+        Assert.Equal(has, J.Has(E(json), "v"));
+    }
+
+    [Theory]
+    [InlineData(3, "a")]     // "3" as text matches too, and the first match wins
+    [InlineData(4, "c")]
+    [InlineData(9, "")]
+    public void FindByIdGivesTheFirstItemWhoseIdReadsAsIt(int id, string expected)
+        => Assert.Equal(expected, J.S(J.Find(E("[{'id':'3','n':'a'},{'id':3,'n':'b'},{'id':4,'n':'c'}]"), id), "n"));
+
+    [Theory]
+    [InlineData("{'data':{'n':1},'n':2}", 1)]
+    [InlineData("{'data':[1],'n':2}", 2)]
+    [InlineData("{'data':null,'n':2}", 2)]
+    [InlineData("{'n':2}", 2)]
+    public void ReplyDataIsItsDataObjectElseTheReplyItself(string json, int expected)
+        => Assert.Equal(expected, J.I(J.D(E(json)), "n"));
+
+    [Theory]
+    [InlineData(12.5, "12.5")]
+    [InlineData(-3.25, "-3.25")]
+    [InlineData(double.NaN, "0")]
+    [InlineData(double.PositiveInfinity, "0")]
+    [InlineData(1e30, "0")]
+    public void MoneyAsDecimalReadsNonNumbersAndOverflowAsZero(double x, string expected)
+        => Assert.Equal(decimal.Parse(expected, CultureInfo.InvariantCulture), J.F(x));
+
+    [Fact]
+    public void AbsentReplyReadsAsAnEmptyOne()
+    {
+        JsonElement? none = null, some = E("{'v':'x','f':true,'l':[1]}");
+        Assert.Equal("", J.S(none, "v"));
+        Assert.False(J.Bool(none, "f"));
+        Assert.False(J.Has(none, "v"));
+        Assert.Empty(J.List(none, "l"));
+        Assert.Null(J.Labels(none));
+        Assert.Equal("x", J.S(some, "v"));
+        Assert.True(J.Bool(some, "f"));
+        Assert.True(J.Has(some, "v"));
+        Assert.Single(J.List(some, "l"));
+    }
+
+    [Fact]
+    public void ParsedDocumentIsReadAtItsRoot()
+    {
+        using var doc = JsonDocument.Parse("{\"v\":\"x\",\"l\":[{\"a\":1}]}");
+        Assert.Equal("x", J.S(doc, "v"));
+        Assert.Single(J.List(doc, "l"));
+        Assert.Equal("[{\"a\":1}]", J.O(doc, "l").GetRawText());
+        Assert.Equal("undefined", Show(J.EL(doc, 0)));
+    }
+
+    [Fact]
+    public void ParsedTextOutlivesItsDocument()
+    {
+        var e = J.Parse("{\"record\":{\"daily\":[1,2]}}");
+        GC.Collect();
+        Assert.Equal(2, J.List(J.P(e, "record"), "daily").Count);
+    }
+
+    [Theory]
+    [InlineData("mon", "no")]
+    [InlineData("tue", "yes")]   // null
+    [InlineData("wed", "yes")]   // ""
+    [InlineData("thu", "yes")]   // missing
+    [InlineData("fri", "0")]
+    public void EditableObjectFieldsReadByTheSameRules(string day, string expected)
+    {
+        var obj = J.Obj(E("{'availability':{'mon':'no','tue':null,'wed':'','fri':0}}"));
+        Assert.True(obj.TryGetValue("availability", out var av));
+        Assert.Equal(expected, J.S(av, day, "yes"));
+    }
+
+    [Fact]
+    public void NonObjectsGiveAnEmptyEditableObjectAndReadAsTheFallback()
+    {
+        Assert.Empty(J.Obj(E("[1]")));
+        Assert.Equal("yes", J.S((JsonNode?)null, "mon", "yes"));
+        Assert.Equal("yes", J.S(new JsonArray(1), "mon", "yes"));
+    }
+
+    [Theory]
+    [InlineData("(555) 123-4567", "5551234567")]
+    [InlineData("+1 555.123", "1555123")]
+    [InlineData("abc", "")]
+    [InlineData(null, "")]
+    public void DigitsKeepsOnlyTheDigits(string? raw, string expected) => Assert.Equal(expected, J.Digits(raw!));
+
+    [Theory]
+    [InlineData("", "a@b.com", "Hi & bye", "Line1\nLine2", "mailto:a@b.com?subject=Hi%20%26%20bye&body=Line1%0ALine2")]
+    [InlineData("c@d.com", "a@b.com", "s", "", "mailto:a@b.com?cc=c@d.com&subject=s&body=")]
+    [InlineData("", "x?y@b.com", "", "", "mailto:x%3Fy@b.com?subject=&body=")]
+    public void MailLinkEncodesEveryPart(string cc, string to, string subject, string body, string expected)
+        => Assert.Equal(expected, J.DeepLink(cc, to, subject, body));
+}

@@ -1,0 +1,84 @@
+using System.Net;
+using System.Net.Sockets;
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using WelriNexServer;
+using Xunit;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(WelriNex.Tests.TestApp))]
+
+namespace WelriNex.Tests;
+
+/// <summary>The app under Avalonia.Headless: its own App, no display.</summary>
+public class TestApp
+{
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+}
+
+/// <summary>Tests that point the process-wide WELRINEX_API setting at a server run one at a time.</summary>
+[CollectionDefinition("server", DisableParallelization = true)]
+public class ServerCollection { }
+
+/// <summary>The stand-in server from stubs/, in this process on a free port, with a fresh store
+/// from its seed; WELRINEX_API points at it until disposed.</summary>
+public sealed class StandIn : IDisposable
+{
+    readonly HttpListener _listener;
+    public Store Store { get; }
+
+    public StandIn()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Store = Store.Load(Path.Combine(AppContext.BaseDirectory, "seed.json"));
+        var server = new Server(Store);
+        _listener = server.Start(port);
+        _ = server.Serve(_listener);
+        Environment.SetEnvironmentVariable("WELRINEX_API", $"http://127.0.0.1:{port}/");
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("WELRINEX_API", null);
+        _listener.Close();
+    }
+}
+
+/// <summary>Driving a window as a person would: find a control by what it shows, type, click, wait.</summary>
+public static class Ui
+{
+    public static T Find<T>(ILogical root, Func<T, bool> match) where T : class, ILogical =>
+        root.GetLogicalDescendants().OfType<T>().FirstOrDefault(match)
+        ?? throw new Xunit.Sdk.XunitException($"No {typeof(T).Name} found on screen.");
+
+    public static bool Shows(ILogical root, string text) =>
+        root.GetLogicalDescendants().Any(c => c switch
+        {
+            Avalonia.Controls.TextBlock t => t.Text?.Contains(text) == true,
+            Avalonia.Controls.ContentControl cc => cc.Content is string s && s.Contains(text),
+            _ => false,
+        });
+
+    public static void Click(Avalonia.Controls.Button b) =>
+        b.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+
+    public static Avalonia.Controls.Button Button(ILogical root, string text) =>
+        Find<Avalonia.Controls.Button>(root, b => b.Content is string s && s == text);
+
+    /// <summary>Runs the UI thread until the condition holds, or fails after the timeout.</summary>
+    public static async Task Until(Func<bool> condition, string what, int ms = 15000)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(ms);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > end) throw new Xunit.Sdk.XunitException("Timed out waiting for: " + what);
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
+}
