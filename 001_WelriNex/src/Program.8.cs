@@ -88,7 +88,7 @@ public static class SignupReturn
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
             // The code is escaped again after being unescaped above, so reserved characters
             // survive the round trip.
-            string body = await http.GetStringAsync("https://app.example/signup_handoff.php?code=" + Uri.EscapeDataString(code));
+            string body = await http.GetStringAsync(MvApi.Base + "signup_handoff.php?code=" + Uri.EscapeDataString(code));
             using var doc = JsonDocument.Parse(body);
             var root = doc.RootElement;
             // A reply without "ok": true raises nothing and reports nothing, so listeners hear no
