@@ -70,6 +70,26 @@ public static class Ui
     public static Avalonia.Controls.Button Button(ILogical root, string text) =>
         Find<Avalonia.Controls.Button>(root, b => b.Content is string s && s == text);
 
+    /// <summary>Opens the main window and signs in with the given password, as a person would.</summary>
+    public static MainWindow SignIn(string password = "clean-2026")
+    {
+        var w = new MainWindow();
+        w.Show();
+        Find<Avalonia.Controls.TextBox>(w, t => t.Watermark as string == "Company code").Text = "sparkle";
+        Find<Avalonia.Controls.TextBox>(w, t => t.Watermark as string == "Username").Text = "office";
+        Find<Avalonia.Controls.TextBox>(w, t => t.Watermark as string == "Password").Text = password;
+        Click(Button(w, "Sign in"));
+        return w;
+    }
+
+    /// <summary>Signs in and waits for the office (the dashboard) to show.</summary>
+    public static async Task<MainWindow> Office()
+    {
+        var w = SignIn();
+        await Until(() => Shows(w, "Sparkle Home Cleaning") && Shows(w, "Log out"), "the office after sign-in");
+        return w;
+    }
+
     /// <summary>Runs the UI thread until the condition holds, or fails after the timeout.</summary>
     public static async Task Until(Func<bool> condition, string what, int ms = 15000)
     {

@@ -10,23 +10,11 @@ namespace WelriNex.Tests;
 [Collection("server")]
 public class StartTests
 {
-    static MainWindow SignIn(string password)
-    {
-        var w = new MainWindow();
-        w.Show();
-        Ui.Find<TextBox>(w, t => t.Watermark as string == "Company code").Text = "sparkle";
-        Ui.Find<TextBox>(w, t => t.Watermark as string == "Username").Text = "office";
-        Ui.Find<TextBox>(w, t => t.Watermark as string == "Password").Text = password;
-        Ui.Click(Ui.Button(w, "Sign in"));
-        return w;
-    }
-
     [AvaloniaFact]
     public async Task SignInShowsTheOfficeAndSignOutReturnsToSignIn()
     {
         using var server = new StandIn();
-        var w = SignIn("clean-2026");
-        await Ui.Until(() => Ui.Shows(w, "Sparkle Home Cleaning"), "the office after sign-in");
+        var w = await Ui.Office();
         Ui.Click(Ui.Button(w, "Log out"));
         await Ui.Until(() => Ui.Shows(w, "Signed out."), "the sign-in screen after sign-out");
         w.Close();
@@ -36,7 +24,7 @@ public class StartTests
     public async Task WrongPasswordShowsTheServersRefusal()
     {
         using var server = new StandIn();
-        var w = SignIn("wrong");
+        var w = Ui.SignIn("wrong");
         await Ui.Until(() => Ui.Shows(w, "Wrong username or password."), "the refusal on the sign-in screen");
         Assert.True(Ui.Shows(w, "Sign in"));
         w.Close();
