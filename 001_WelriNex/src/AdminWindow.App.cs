@@ -28,9 +28,8 @@ public partial class MainWindow
         /// </summary>
         internal async Task OpenBillFlowAsync()
         {
-            await Owner.OpenBillFlow(snap, JsonFields.I(snap, "id"), JsonFields.S(snap, "client_id"), name,
-                JsonFields.S(snap, "status"), JsonFields.D(snap, "price").ToString(CultureInfo.InvariantCulture),
-                email, JsonFields.S(snap, "phone"), _ => { });
+            await Owner.StartJobWrapAsync(JsonFields.I(snap, "id"), _ => { }, name,
+                JsonFields.D(snap, "price").ToString(CultureInfo.InvariantCulture), snap, JsonFields.S(snap, "status"));
         }
 
         internal Task OpenRefund()

@@ -377,7 +377,7 @@ namespace WelriNex
                 // and stay blank.
                 x = ((x % n) + n) % n;
                 var bmp = await MainWindow.FetchPicture(
-                    $"https://server.arcgisonline.com/ArcGIS/rest/services/World_Street_Map/MapServer/tile/{_zoom}/{y}/{x}");
+                    $"{TileBase}/{_zoom}/{y}/{x}");
                 // The generation is checked before the UI-thread hop and again inside it, because
                 // a reload can run between the two.
                 if (bmp is null || gen != _gen) return;
@@ -389,6 +389,10 @@ namespace WelriNex
             }
             catch { }   // never let a tile break the map
         }
+
+        // The street tiles; the setting WELRINEX_TILES points them elsewhere (runs and tests: the stand-in).
+        static string TileBase => Environment.GetEnvironmentVariable("WELRINEX_TILES") is { Length: > 0 } t ? t.TrimEnd('/')
+            : "https://server.arcgisonline.com/ArcGIS/rest/services/World_Street_Map/MapServer/tile";
 
         static (int x, int y) TileAt(double lon, double lat, int z)
         {

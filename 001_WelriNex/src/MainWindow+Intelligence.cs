@@ -85,7 +85,7 @@ public partial class MainWindow
             {
                 // The delegate is created once and reused on later opens. "done_only" shows the
                 // visit as Completed locally without another save.
-                await Owner.OpenBillFlow(job, id, clientId, (first.Text + " " + last.Text).Trim(), status, price.Text ?? "", email, JsonFields.S(job, "phone"), PickCallback ?? (PickCallback = delegate(string next)
+                await Owner.StartJobWrapAsync(id, PickCallback ?? (PickCallback = delegate(string next)
                 {
                     if (next == "done_only")
                     {
@@ -97,7 +97,7 @@ public partial class MainWindow
                         statusLock = false;
                         RebuildStatusButtons();
                     }
-                }));
+                }), (first.Text + " " + last.Text).Trim(), price.Text ?? "", job, status);
             }
         }
 

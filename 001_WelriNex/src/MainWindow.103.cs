@@ -195,7 +195,8 @@ namespace WelriNex
             public StackPanel list;
             public TextBox search;
 
-            internal async void OnNewChecklistClick(object sender, RoutedEventArgs e)
+            // Under Guard, so a refused name shows the server's text.
+            internal async void OnNewChecklistClick(object sender, RoutedEventArgs e) => await Owner.Guard(async () =>
             {
                 string name = await Owner.ClAskText("New checklist", "Checklist name", "Custom checklist");
                 // A cancelled or empty name returns before any server call, so nothing is created.
@@ -209,7 +210,7 @@ namespace WelriNex
                 // the library.
                 await Owner.OpenChecklist(JsonFields.I(created, "id"));
                 await Owner.RenderChecklistBoard();
-            }
+            });
 
             internal async void OnOpenFirstClick(object sender, RoutedEventArgs e)
             {

@@ -74,7 +74,7 @@ public partial class MainWindow : Window
             return Task.CompletedTask;
         }
 
-        internal Task EmailRoute() => Owner.DspEmail(day, cleaners);
+        internal Task EmailRoute() => Owner.ShowEmailSheet(cleaners, day);
 
         // Dispatch checks the shared day quietly while it is open — a changed
         // hash rebuilds it in place.

@@ -148,7 +148,8 @@ namespace WelriNex
 
         // ---- routed email + point-to-point navigation ----
 
-        const string OSRM_PUBLIC_ROUTER = "https://router.project-osrm.org";
+        // The road router; the setting WELRINEX_OSRM points it elsewhere (runs and tests: the stand-in).
+        static string OSRM_PUBLIC_ROUTER => Environment.GetEnvironmentVariable("WELRINEX_OSRM") is { Length: > 0 } r ? r.TrimEnd('/') : "https://router.project-osrm.org";
 
         static IEnumerable<int> JobCleanerIds(JsonElement job)
         {

@@ -82,11 +82,8 @@ public partial class MainWindow : Window
                 _ = PayrollSheet(id);
             }));
         }
-        actions.Children.Add(DeskGhost("Print", () =>
-        {
-            OpenBrowser(MvApi.BaseUrl + "/payroll/" + id);
-            return Task.CompletedTask;
-        }));
+        // Print is the desktop_api export (PayrollActions, 81.cs): the server's PDF of the run.
+        actions.Children.Add(DeskGhost("Print", new PayrollActions { window = this, id = id }.ExportPdfAsync));
         body.Children.Add(actions);
         // One card per employee: the hours plus every line.
         foreach (var line in JsonFields.List(run, "lines"))

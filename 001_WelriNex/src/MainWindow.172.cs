@@ -28,7 +28,7 @@ namespace WelriNex
                 http.DefaultRequestHeaders.UserAgent.ParseAdd("WelriNex/" + LocalBuild());
                 // The Unix-seconds query value changes every second, so caches along the way can't
                 // return an older copy of the file.
-                json = await http.GetStringAsync("https://welrinex.example/windows-version.json?t=" + new System.DateTimeOffset(System.DateTime.UtcNow).ToUnixTimeSeconds());
+                json = await http.GetStringAsync((System.Environment.GetEnvironmentVariable("WELRINEX_UPDATE_FEED") is { Length: > 0 } feed ? feed : "https://welrinex.example/windows-version.json") + "?t=" + new System.DateTimeOffset(System.DateTime.UtcNow).ToUnixTimeSeconds());
                 using var doc = System.Text.Json.JsonDocument.Parse(json);
                 var r = doc.RootElement;
                 context.channel = ReadStr(r, "channel");

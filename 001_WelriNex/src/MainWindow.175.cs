@@ -159,7 +159,7 @@ public partial class MainWindow : Window
         var seq = ++_clientSeq;
         try
         {
-            bundle = await LoadClients();
+            bundle = await FetchCustomerListQuery();
         }
         catch (Exception ex)
         {

@@ -75,7 +75,7 @@ public partial class MainWindow:Window{
     private async Task ShowChangelog(){
         // The probe runs only when nothing is loaded. If it still yields nothing, the error text
         // below is shown.
-        if(_updateLog.Count==0){await ProbeUpdate();}
+        if(_updateLog.Count==0){await UpdateCheck();}
         // The banner names the first newer entry in log order, which is not necessarily the
         // highest version.
         string cur=LocalChannel();var newer=new List<(string,string,string[])>();foreach(var u in _updateLog)if(CompareVer(u.Item1,cur)>0)newer.Add(u);

@@ -18,7 +18,8 @@ public partial class MainWindow : Window
         int nav = _navToken;                 // a newer tap must win over this render
         if (name == "more") { Mark("more"); RenderMore(); return; }
         if (name == "mail") { await RenderMail(); return; }
-        if (name == "appointments") { await RenderWeek(0); return; }
+        // Marked first: RenderWeek repaints the desktop calendar only while it is the screen.
+        if (name == "appointments") { Mark("appointments"); await RenderWeek(0); return; }
         if (name == "clients") { await RenderClientsBoard(); return; }
         if (name == "books") { await RenderBooks(); return; }
         if (name == "accounting") {

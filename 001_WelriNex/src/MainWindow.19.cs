@@ -218,6 +218,7 @@ public partial class MainWindow
     private string _clientSourceF = "";
     private string _clientSearch = "";
     private bool _leadsOnly;
+    private bool? _clientBoardPortal;
     private int _clientBoardGen;
     private int _clientFillGen;
     private readonly HashSet<int> _clientPortalRequests = new();
@@ -273,7 +274,14 @@ public partial class MainWindow
         // Each render takes a new generation, so a slower earlier load that finishes late is
         // dropped instead of overwriting a newer view.
         var gen = ++_clientBoardGen;
-        var data = await LoadClients();
+        // The page itself is built once per view (ReloadClientsDataAsync); later renders refill it.
+        if (_clientBoardPortal != _clientPortal || _clientList == null || TopLevel.GetTopLevel(_clientList) == null)
+        {
+            _clientBoardPortal = _clientPortal;
+            await ReloadClientsDataAsync();
+            return;
+        }
+        var data = await FetchCustomerListQuery();
         if (gen != _clientBoardGen) return;
         ApplyClientData(data);
         await FillClientRows();
@@ -316,7 +324,7 @@ public partial class MainWindow
 
         // a later call may already have started; an older one must not paint over it
         if (gen != _clientFillGen) return;
-        var page = await LoadClients();
+        var page = await FetchCustomerListQuery();
         if (gen != _clientFillGen) return;
         ApplyClientData(page);
     }

@@ -25,7 +25,8 @@ public partial class MainWindow : Window
             return Task.CompletedTask;
         }
 
-        internal Task ShowCompetition() => Window.OpenScreen("competition", null, null);
+        // Navigate, as the menu's Competition Research does: OpenScreen would draw the office grid over the desk.
+        internal Task ShowCompetition() => Window.Navigate("competition");
     }
 
     private sealed class ActionButtonContext2

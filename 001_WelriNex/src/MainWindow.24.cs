@@ -466,6 +466,7 @@ public partial class MainWindow : Window
         }
         var seq = ++_hoverSeq;
         var snap = rec.Clone();
+        _fly.PlacementTarget = anchor;
 
         // The post runs after the current input handling, so the pointer may already be on another
         // row; if the flyout is no longer placed on this anchor, nothing is drawn and a stale card
@@ -619,7 +620,7 @@ public partial class MainWindow : Window
         ShowSheet(col, 520);
         // Not awaited. The sheet appears at once with "Checking related records…" and the counts
         // replace that text when the response arrives.
-        LoadDeletePreview(id, info);
+        _ = Client_Delete(info, id);
     }
 
     private async Task LoadDeletePreview(int id, StackPanel info)

@@ -78,25 +78,15 @@ public partial class MainWindow : Window
     // everything booked for them.
     private async Task OpenStaffSchedule(int id, string name)
     {
-        JsonElement data;
-        try
-        {
-            var from = DateTime.Today.AddDays(-7);   // show last week too
-            // The fetch covers 35 days from a week back: today minus 7 through today plus 27.
-            // Paging does not refetch, so weeks outside that span show no entries.
-            data = await GetAsync($"staff_schedule.php?staff_id={id}&from={from:yyyy-MM-dd}&days=35", "schedule");
-        }
-        catch (Exception ex)
-        {
-            await Notice("Schedule", ex.Message);
-            return;
-        }
-
         var labelHolder = new TextBlock();
         var week = new StackPanel();
         // Weeks run from the anchor day, not a fixed weekday. The Today button starts the week on
         // today itself.
-        DateTime anchor = DateTime.Today.AddDays(-7);
+        DateTime anchor = DateTime.Today;
+        // Each week is read on its own (staff op=schedule) by the desktop_api schedule state
+        // (117.cs), which also keeps the week on screen for the PDF.
+        var st = new ScheduleState { Owner = this, start = anchor, rangeBlock = labelHolder, week = week, staffId = id, staffName = name,
+            nameBlock = new TextBlock { Text = name, FontSize = 12, FontWeight = FontWeight.Bold, Foreground = BrushOf("#6B7280") } };
         Control Leg(string color, string label) => new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -113,8 +103,8 @@ public partial class MainWindow : Window
         void SetWeek(DateTime from)
         {
             // The label spans seven days inclusive: from through from plus 6.
-            labelHolder.Text = ScheduleRange(from, from.AddDays(6));
-            PaintWeek(week, from, data);
+            st.start = from;
+            _ = st.LoadWeekAsync();
         }
 
         var panel = new StackPanel { Spacing = 10 };
@@ -128,7 +118,7 @@ public partial class MainWindow : Window
                     Children =
                     {
                         new TextBlock { Text = "Schedule", FontSize = 19, FontWeight = FontWeight.Bold },
-                        new TextBlock { Text = name, FontSize = 12, FontWeight = FontWeight.Bold, Foreground = BrushOf("#6B7280") },
+                        st.nameBlock,
                     },
                 },
                 new StackPanel
@@ -140,6 +130,7 @@ public partial class MainWindow : Window
                         WeekBtn("‹", "#EEF2F7", "#334155", () => { anchor = anchor.AddDays(-7); SetWeek(anchor); }),
                         WeekBtn("Today", "#EEF2F7", "#334155", () => { anchor = DateTime.Today; SetWeek(anchor); }),
                         WeekBtn("›", "#EEF2F7", "#334155", () => { anchor = anchor.AddDays(7); SetWeek(anchor); }),
+                        WeekBtn("PDF", "#7C3AED", "#FFFFFF", st.ExportPdf),
                     },
                 },
             },
@@ -162,6 +153,7 @@ public partial class MainWindow : Window
 
         SetWeek(anchor);
         ShowSheet(panel, 600);
+        await Task.CompletedTask;
     }
 
     private static (int, int) ScheduleSafe() => (0, 0);
@@ -450,27 +442,18 @@ public partial class MainWindow : Window
         // A local function, so it can be called above its declaration.
         string ReadField(string k) => Profile.ValueKind == JsonValueKind.Object ? JsonFields.S(Profile, k) : "";
 
+        // The save is the desktop_api editor's (StaffEditorState, 114.cs): staff op=save, then the
+        // board again; the live watch restarts after it.
+        var editor = new StaffEditorState
+        {
+            Owner = this, StaffId = StaffId, Profile = Profile, first = first, last = last, title = title, email = email, phone = phone,
+            address = address, DateOfBirthBox = DateOfBirthBox, hire = hire, EmergencyContactNameBox = EmergencyContactNameBox,
+            EmergencyContactPhoneBox = EmergencyContactPhoneBox, rate = rate, color = color, notes = notes, status = status,
+            EmploymentTypeCombo = EmploymentTypeCombo, SsnBox = SsnBox, clear = clear, pass = pass, mates = mates,
+        };
         var save = DeskBtn("Save", "#7C3AED", async () =>
         {
-            var body = new Dictionary<string, string>
-            {
-                ["id"] = StaffId.ToString(),
-                ["first_name"] = first.Text?.Trim() ?? "", ["last_name"] = last.Text?.Trim() ?? "",
-                ["title"] = title.Text?.Trim() ?? "", ["email"] = email.Text?.Trim() ?? "",
-                ["phone"] = phone.Text?.Trim() ?? "", ["address"] = address.Text?.Trim() ?? "",
-                ["pay_rate"] = rate.Text?.Trim() ?? "", ["employment_type"] = EmploymentTypeCombo.SelectedItem?.ToString() ?? "Hourly",
-                ["date_of_birth"] = DateOfBirthBox.Text?.Trim() ?? "", ["hire_date"] = hire.Text?.Trim() ?? "",
-                ["emergency_contact_name"] = EmergencyContactNameBox.Text?.Trim() ?? "", ["emergency_contact_phone"] = EmergencyContactPhoneBox.Text?.Trim() ?? "",
-                ["status"] = status.SelectedItem?.ToString() ?? "Active", ["color"] = color.Text?.Trim() ?? "#8B5CF6",
-                ["notes"] = notes.Text?.Trim() ?? "", ["password"] = pass.Text ?? "",
-                ["preferred_staff_ids"] = mates.Text?.Trim() ?? "",
-            };
-            // A typed SSN wins over the clear box. Blank and unchecked leaves the key out of the
-            // form entirely, so the saved number is kept.
-            var ed = SsnBox.Text?.Trim() ?? "";
-            if (ed.Length > 0) body["employee_id_number"] = ed;
-            else if (clear.IsChecked == true) body["employee_id_number"] = "";
-            await MutateAsync("staff_write.php?action=save", Form(body));
+            await editor.SaveAsync();
             _ = RestartRealtimeAsync();
         });
 

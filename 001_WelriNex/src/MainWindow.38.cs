@@ -135,7 +135,8 @@ public partial class MainWindow : Window
             Padding = new Thickness(10, 6),
             Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand),
         };
-        cold.Click += async (_, _) => await OpenScreen("coldcall");
+        // Navigate is what draws the Cold Call page (RenderColdCall); a plain screen load has none.
+        cold.Click += async (_, _) => await Navigate("coldcall");
         actions.Children.Add(cold);
         actions.Children.Add(assess);
         actions.Children.Add(toggle);
@@ -376,7 +377,9 @@ public partial class MainWindow : Window
             data.Set(LeadDragKey, LeadDragKey + ":" + id);
             await DragDrop.DoDragDrop(e, data, DragDropEffects.Move);
         };
-        card.PointerReleased += (_, _) => press = null;
+        // A release that started no drag is a click: it opens the lead (a press on the card's own
+        // buttons is theirs and never sets press).
+        card.PointerReleased += (_, _) => { if (press is not null) OpenLead(item); press = null; };
         return card;
     }
 

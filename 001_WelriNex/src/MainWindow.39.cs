@@ -28,6 +28,8 @@ namespace WelriNex
             // The button's colours are fixed when it is built, so a click alone does not restyle
             // it; it only records the mode and flags a refresh.
             b.Click += delegate { _calMode = mode; _needsRefresh = true; };
+            // The refresh itself: the view's closure repaints the calendar in the new mode.
+            b.Click += new ModeViewState { Owner = this, mode = mode }.OnRefreshClick;
             return b;
         }
         private Button CalNav(string text, bool today)

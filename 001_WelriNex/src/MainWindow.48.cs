@@ -147,7 +147,15 @@ public partial class MainWindow : Window
             await row.DeleteAppointmentAsync();
         });
 
-        var more = row.BuildActionButton(0xE70D, "MORE", "More actions", "#E0F2FE", "#075985", false, row.OpenApptMenu2);
+        // MORE drops the card's menu above; its last entry opens the appointment's action tiles.
+        row.AddMenuButton("More actions", () => { row.OpenApptMenu2(); return Task.CompletedTask; });
+        Button more = null!;
+        more = row.BuildActionButton(0xE70D, "MORE", "More actions", "#E0F2FE", "#075985", false, () =>
+        {
+            // The menu keeps its one panel across openings: the last popup's frame lets go of it first.
+            if (menuStack.Parent is Border old) old.Child = null;
+            ShowMenu(more, menuStack, PlacementMode.Bottom);
+        });
         actions.Children.Add(more);
 
         bool turnover = JsonFields.B(job, "turnover");

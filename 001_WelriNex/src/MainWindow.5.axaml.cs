@@ -388,6 +388,10 @@ public partial class MainWindow : Window
             var tone = stripe.Background;
             stripe.PointerEntered += (_, _) => stripe.Background = Hover;
             stripe.PointerExited += (_, _) => stripe.Background = tone;
+            // The hover card beside the client's name (ClientRow, MainWindow.109.cs).
+            var hover = new ClientRow { ident = ident, snap = snap, Scope = new ClientRowsScope { Window = this } };
+            stripe.PointerEntered += hover.OnRowPointerEntered;
+            stripe.PointerExited += hover.OnRowPointerExited;
             // Zero means not yet opened. TickCount64 counts up from system start, so the first
             // press is normally far more than 500 ms past zero.
             long opened = 0;

@@ -349,8 +349,8 @@ public partial class MainWindow
                 return;
             }
             ToastMessage("Report ready", true);
-            // The new run is opened by the id returned in the response.
-            await OpenPayrollRun(JsonFields.I(j, "id"));
+            // The new run is opened by the id returned in the response, on the run sheet (165.cs).
+            await PayrollSheet(JsonFields.I(j, "id"));
         });
         // Only office admins can start a run. Anyone can still open existing reports from the
         // table.
@@ -371,7 +371,7 @@ public partial class MainWindow
             int id = JsonFields.I(DeskAt(r, idx), "run_id", "id");
             // An id of zero or below means the row has no run, and the click is ignored. The open
             // is not awaited, so the table stays responsive.
-            if (id > 0) _ = OpenPayrollRun(id);
+            if (id > 0) _ = Guard(() => PayrollSheet(id));
         });
         main.Children.Add(tbl);
         return DeskShell("Payroll", "Pay is calculated from visits on the schedule. The week runs Saturday through Friday.",

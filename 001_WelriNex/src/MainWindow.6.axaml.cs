@@ -82,7 +82,7 @@ public partial class MainWindow : Window
         var formatTools = new Border { Background = BrushOf("#F5F3FF"), BorderBrush = BrushOf("#E2E8F0"), BorderThickness = new Thickness(0, 0, 0, 1), CornerRadius = new CornerRadius(10, 10, 0, 0), Padding = new Thickness(10, 6),
             Child = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { new TextBlock { Text = Ico(0xE3C9), FontFamily = IconFont, FontSize = 14, Foreground = BrushOf("#7C3AED"), VerticalAlignment = VerticalAlignment.Center }, new TextBlock { Text = state.draftId > 0 ? "Edit draft" : "New message", FontSize = 14, FontWeight = Avalonia.Media.FontWeight.ExtraBold, Foreground = BrushOf("#0F172A"), VerticalAlignment = VerticalAlignment.Center } } } };
         state.RefreshSpelling();
-        state.AttachFileAsync();
+        state.RefreshFileLine();
         string composeTitle = "Compose";
         var doc = new StackPanel { Spacing = 8 };
         doc.Children.Add(formatTools);

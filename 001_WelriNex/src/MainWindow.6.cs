@@ -57,7 +57,8 @@ public partial class MainWindow : Window
                 await File.WriteAllBytesAsync(file, Convert.FromBase64String(JsonFields.S(data, "pdf_base64")));
             return (true, "", data);
         }
-        catch (MvAuthException ex) { return (false, ex.Message, default); }
+        // The server's text rides in data too, where DeskMsg reads it.
+        catch (MvAuthException ex) { return (false, ex.Message, System.Text.Json.JsonSerializer.SerializeToElement(new { error = ex.Message })); }
     }
 
     // Packets light mini page: edit, upload (pdf or image), send.

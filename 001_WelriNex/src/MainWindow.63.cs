@@ -303,7 +303,7 @@ public partial class MainWindow : Window
             var t = JsonSerializer.Deserialize<JsonElement>(await P("route=packettype_save&name=" + Uri.EscapeDataString(title.Text ?? "")));
             // A non-null id counts as saved. Anything else keeps the dialog open and shows the
             // returned error or the stock message.
-            if (t.Resolve("id").ValueKind != JsonValueKind.Null) { win.Close(); await OpenScreen("operations"); }
+            if (t.Resolve("id").ValueKind != JsonValueKind.Null) { win.Close(); await OpenScreen("marketing"); }
             else note.Text = t.Resolve("error", "Could not add the packet.");
         });
         win.Content = new StackPanel { Margin = new Thickness(16), Spacing = 8, Children = { title, add, note } };

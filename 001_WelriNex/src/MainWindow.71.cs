@@ -175,7 +175,7 @@ public partial class MainWindow : Window
                     return;
                 }
                 owner.ClosePop();
-                await owner.RenderInvoiceDesk();
+                await owner.OpenInvoiceDeskAsync();
                 after(selectedAction);
             }
             catch (Exception ex)

@@ -192,7 +192,7 @@ public partial class MainWindow : Window
         win.BodyHost.Child = bodyGrid;
 
         // The task is not awaited, so the window shows before the summary arrives.
-        _ = FillPay(inv, page, bodyGrid, false);
+        _ = RenderPayBodyAsync(bodyGrid, page, inv, false);
     }
 
     private async Task FillPay(
@@ -484,7 +484,9 @@ public partial class MainWindow : Window
 
     private async Task RenderWorkOrderDesk()
     {
-        JsonElement d = await Backend.Run("list_work_orders", new Dictionary<string, string>());
+        // The order its caller aimed at (_billWo, else _billAppt) opens on the right.
+        JsonElement d = await Backend.Run("list_work_orders", _billWo > 0 ? new() { ["id"] = $"{_billWo}" }
+            : _billAppt > 0 ? new() { ["appointment_id"] = $"{_billAppt}" } : new Dictionary<string, string>());
 
         // A reply that is not an object leaves the desk as it was.
         if (d.ValueKind == JsonValueKind.Object)

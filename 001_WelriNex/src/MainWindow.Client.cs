@@ -161,7 +161,7 @@ public partial class MainWindow
         // Save / Cancel bar for the Details tab.
         var saveBtn = new Button { Classes = { "quiet" }, Content = new TextBlock { Text = "Save", FontWeight = FontWeight.ExtraBold, Foreground = Brushes.White }, Background = BrushOf("#7C3AED"), BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(12), Padding = new Thickness(16, 9) };
         // Save does nothing while the details form has not registered its save.
-        saveBtn.Click += async (_, _) => { if (ctx.saveDetails != null) await ctx.saveDetails(); };
+        saveBtn.Click += ctx.OnSaveClicked;
         var cancelBtn = new Button { Classes = { "quiet" }, Content = new TextBlock { Text = "Cancel", FontWeight = FontWeight.SemiBold, Foreground = BrushOf("#111827") }, Background = Brushes.White, BorderBrush = BrushOf("#E5E7EB"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(14, 9) };
         // Reloads the sheet on the same tab, dropping unsaved edits.
         cancelBtn.Click += async (_, _) => await OpenClientEditor(id, tab);

@@ -65,12 +65,9 @@ public partial class MainWindow
     {
         // Without a session token no request is made.
         if ((Session.Token ?? "") == "") { ShowMessage("Sign in to Office first.", ""); return; }
-        var (ok, val, msg) = await WelriNex.Api.GetJsonAsync("office/feedback");
-        if (!ok) { ShowMessage("Couldn't load feedback.", msg); return; }
-        // The loaded feedback is kept so the score buttons and Filter can repaint from memory
-        // without asking the server again.
-        _quality = val;
-        PaintQuality();
+        // The board comes from desktop_api's quality_board (NavQuality, 180.cs), which keeps it in
+        // _quality so the score buttons and Filter can repaint from memory.
+        await NavQuality();
     }
 
     // Service quality: an average + counts by score over a chosen range, a score/date filter over the

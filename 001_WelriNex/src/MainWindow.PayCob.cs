@@ -91,7 +91,7 @@ public partial class MainWindow
             Owner.PaintInvoice(data, false);
             // The seed invoice is used when the response has no invoice object.
             var inv = data.TryGetProperty("invoice", out var i) ? i : seed;
-            await Owner.FillPay(inv, page, host, true);
+            await Owner.RenderPayBodyAsync(host, page, inv, true);
         }
 
         async Task OnSendAsync()

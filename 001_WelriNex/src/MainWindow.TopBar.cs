@@ -37,6 +37,7 @@ public partial class MainWindow
         };
 
         // Mail envelope at the far left of the bar.
+        var bar = new TopBarHandlers { owner = this };
         var mail = new Button
         {
             Classes = { "flat" }, Width = CalSlot, Height = 32, Margin = new Thickness(6, 2, 4, 0), Padding = new Thickness(0),
@@ -47,7 +48,7 @@ public partial class MainWindow
             Content = MailMark(out _mailBadge, out _mailBadgeText),
         };
         ToolTip.SetTip(mail, "Communications");
-        mail.Click += (_, _) => Navigate("Communications");
+        mail.Click += bar.HandleMailClick;
         Grid.SetColumn(mail, 0);
 
         var tabsRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, VerticalAlignment = VerticalAlignment.Bottom };
@@ -87,10 +88,12 @@ public partial class MainWindow
         // Message + notification buttons, next to the reminder strip.
         _msgBtn = MiniBtn(0xE8BD, Brushes.White, BrushOf("#2563EB"), true, out _msgBadge, out _msgBadgeText);
         ToolTip.SetTip(_msgBtn, "Messages");
-        _msgBtn.Click += (_, _) => Navigate("Messages");
+        bar.msg = _msgBtn;
+        _msgBtn.Click += bar.HandleMessagesClick;
         _bellBtn = MiniBtn(0xEA8F, BrushOf("#1E1B4B"), BrushOf("#F6C445"), true, out _bellBadge, out _bellBadgeText);
         ToolTip.SetTip(_bellBtn, "Notifications");
-        _bellBtn.Click += (_, _) => Navigate("Notifications");
+        bar.bell = _bellBtn;
+        _bellBtn.Click += bar.HandleNotesClick;
         // This row only stages the slot and the two buttons. They are moved into zone below, and
         // these margins are replaced there.
         var actionRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"), Margin = new Thickness(8, 4, 8, 30), VerticalAlignment = VerticalAlignment.Top };

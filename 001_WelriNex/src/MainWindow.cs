@@ -191,7 +191,8 @@ public partial class MainWindow : Window
     private string _updateNotes;
     private readonly List<(string, string, string[])> _updateLog;
     private DateTime _updateCheckedUtc;
-    internal const string UpdateFeed = "https://updates.example/windows-version.json";
+    // The update feed; the WELRINEX_UPDATE_FEED setting points it elsewhere (a stand-in on this machine).
+    internal static string UpdateFeed => Environment.GetEnvironmentVariable("WELRINEX_UPDATE_FEED") is { Length: > 0 } feed ? feed : "https://updates.example/windows-version.json";
 
     private string _calMode;
     private string _calFp;

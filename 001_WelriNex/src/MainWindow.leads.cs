@@ -130,11 +130,9 @@ namespace WelriNex
 
         private async void OpenLead(JsonElement lead)
         {
-            int id = JsonFields.I(lead, "id");
-            // "0" is the no-client value passed to EstimateWindow when no customer matches the
-            // lead.
-            string clientId = await DesktopPortal.FindClientForLeadAsync(Client, lead) ?? "0";
-            await OpenEstimateForLead(lead);
+            // The lead's own sheet (lead_get, then save, call, stamp, convert, archive); the card's
+            // Quote opens its estimate.
+            await OpenShown(lead);
         }
 
         private Task DialLead(string phone)
@@ -172,9 +170,8 @@ namespace WelriNex
         {
             try
             {
-                // An empty string here and "0" from other callers are both rejected by OpenBooked.
-                string clientId = await DesktopPortal.FindClientForLeadAsync(Client, lead) ?? string.Empty;
-                OpenBooked(lead, clientId, assess);
+                // The lead's customer, one it matches (asked), or a new one (OfferLead, lead_match).
+                await OfferLead(lead, assess);
             }
             catch (Exception ex)
             {
@@ -630,6 +627,9 @@ namespace WelriNex
         {
             // cache: 1 or 2 lets an empty read carry forward to the range the
             // server named; 0 never carries.
+            // Where this list is not mounted, the calendar on screen is the desktop one
+            // (RenderAppointments): repaint that instead, and only while it is showing.
+            if (CalList.Parent == null) return _screen == "appointments" && await RenderAppointments(cache);
             DateTime anchorDate = DateTime.TryParse(_listDate.Length > 0 ? _listDate : _today, out DateTime parsedDate) ? parsedDate : DateTime.Today;
 
             JsonElement data = await LoadWeek(anchorDate.ToString("yyyy-MM-dd"), _calMode);
@@ -1037,6 +1037,8 @@ namespace WelriNex
             var keys = form.ToDictionary(kv => kv.Key, kv => (object?)kv.Value);
             try
             {
+                // addClientFromIntake.php makes the lead (the intake) a brand-new customer: lead_convert with force_new.
+                if (file == "addClientFromIntake.php") return (true, (await M.Call("lead_convert", new() { ["id"] = keys["intake_id"], ["force_new"] = true })).GetRawText());
                 if (file != "saveLead.php") return (true, (await M.PostApp(file, keys)).GetRawText());
                 if (keys.Remove("action", out var verb)) keys["op"] = verb;
                 return (true, (await M.Call("lead_save", keys)).GetRawText());

@@ -69,16 +69,10 @@ public partial class MainWindow
     {
         var title = _updateKnown ? "You're up to date" : "Couldn't check";
         var body = _updateKnown ? $"{LocalChannel()} is the newest WelriNex on the server." : "WelriNex could not reach the update server. Try again in a moment.";
-        var close = new Button { Classes = { "solid" }, Content = "Close", HorizontalAlignment = HorizontalAlignment.Left };
-        close.Click += (_, _) => ClosePop();
-        var pop = new StackPanel { Spacing = 10, Width = 420 };
-        pop.Children.Add(new TextBlock { Text = title, FontSize = 18, FontWeight = FontWeight.Bold, Foreground = BrushOf("#6D28D9") });
-        pop.Children.Add(new TextBlock { Text = body, FontSize = 14, Foreground = BrushOf("#111827"), TextWrapping = Avalonia.Media.TextWrapping.Wrap });
-        pop.Children.Add(close);
-        ShowSheet(pop, 480, chrome: true);
+        ShowSheet(UpdateMessage(title, body), 480, chrome: true);
     }
 
-    // A titled notice with a Close button, laid out like ShowUpToDate's.
+    // A titled notice with a Close button.
     private Control UpdateMessage(string title, string body)
     {
         var close = new Button { Classes = { "solid" }, Content = "Close", HorizontalAlignment = HorizontalAlignment.Left };
@@ -424,6 +418,9 @@ public partial class MainWindow
     private static bool SafeUpdateUrl(string url)
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out var u)) return false;
+        // A feed that the WELRINEX_UPDATE_FEED setting points elsewhere is trusted for downloads on its own host.
+        if (Uri.TryCreate(Environment.GetEnvironmentVariable("WELRINEX_UPDATE_FEED"), UriKind.Absolute, out var feed) && u.Authority == feed.Authority)
+            return u.AbsolutePath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
         if (!u.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase)) return false;
         if (!u.Host.Equals("welrinex.com", StringComparison.OrdinalIgnoreCase) &&
             !u.Host.Equals("www.welrinex.com", StringComparison.OrdinalIgnoreCase)) return false;

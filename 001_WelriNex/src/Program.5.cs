@@ -135,7 +135,7 @@ public partial class MainWindow : Window
             if(!await Context.ShowConfirm("Remove this saved card?","Remove this saved card?","Remove","Cancel","#E11D48")||Context.epoch!=Context.Owner._payEpoch)return;
             await Context.Owner._api.Call("pay_charge",new(){["id"]=Context.id,["method"]="detach",["client_id"]=Context.clientId,["card_id"]=CardId});
             // After detaching, the whole pay panel is rebuilt so the removed card disappears.
-            await Context.Owner.FillPay(Context.seed,Context.page,Context.host,Context.unpaidBanner);
+            await Context.Owner.RenderPayBodyAsync(Context.host,Context.page,Context.seed,Context.unpaidBanner);
         }
     }
 

@@ -500,6 +500,11 @@ public partial class MainWindow : Window
 
     private async Task ShowScreen(string name)
     {
+        // The board's search and archived view ride on the screen call (RunNav sends them); the
+        // estimates desk (estimate op=list, the editor) is RunNav's too.
+        if (name is "sales" or "estimates") { await RunNav(name); return; }
+        // The checklist library board loads its own templates (checklist op=list).
+        if (name == "checklists") { await RenderChecklistBoard(); return; }
         var data = await ApiJson(name, "GET");
         RenderScreen(data);
     }
@@ -550,6 +555,13 @@ public partial class MainWindow : Window
         if (screen == "dispatch") { _ = RenderDispatch(); return; }
         // The calendar loads its own week (appt_week); 0 asks for a fresh read.
         if (screen == "appointments") { _ = RenderAppointments(0); return; }
+        // Collections and gift cards load their own boards (collections list, gift list).
+        if (screen == "collections") { _ = RenderCollectionsAsync(); return; }
+        if (screen == "giftcards") { _ = RenderGiftDesk(); return; }
+        // The staff board and the assigned roster load their own list (staff op=list).
+        if (screen is "staff" or "assigned") { _ = RunNav(screen); return; }
+        // The More menu's Weekly Budget is accounting with the "budget" banner (budget_doc).
+        if (screen == "accounting" && _banner == "budget") { _ = ShowWeeklyBudget(); return; }
         // MoreScreen is checked before the literal "more", so any screen it accepts goes to
         // RenderMoreDesk. Unknown names end up in RenderOffice.
         if (MoreScreen(screen)) { RenderMoreDesk(data); return; }

@@ -26,7 +26,8 @@ public static partial class Actions
             ["appt_clients"] = ApptClients,
             ["appt_save"] = Save,
             ["appt_status"] = c => Change(c, a => a["status"] = c.Str("status").Length > 0 ? c.Str("status") : throw new Refusal(400, "The status is missing.")),
-            ["appt_flag"] = c => Change(c, a => a[c.Req.ContainsKey("turnover") ? "turnover" : "flagged"] = c.Req.ContainsKey("turnover") ? On(c.Req, "turnover") : !On(a, "flagged")),
+            // The day card's "1-Day T/O" sends the id alone and flips the flag; the editor's toggle sends its value.
+            ["appt_flag"] = c => Change(c, a => a["turnover"] = c.Req.ContainsKey("turnover") ? On(c.Req, "turnover") : !On(a, "turnover")),
             ["appt_delete"] = ApptDelete,
             ["appt_reschedule"] = Reschedule,
             ["appt_assign"] = Assign,
@@ -814,10 +815,24 @@ public static partial class Actions
     static JsonObject Kpi(string key, string label, string value, string tone, string screen) =>
         new() { ["key"] = key, ["label"] = label, ["value"] = value, ["tone"] = tone, ["screen"] = screen };
 
+    /// <summary>The day each session's dashboard last showed, which the day step moves from.</summary>
+    static readonly Dictionary<string, DateTime> DashDay = new();
+
+    /// <summary>Route schedule/stepdate: the dashboard's ‹ › send only a step of days.</summary>
+    public static JsonObject StepDate(Call c)
+    {
+        if (c.Session == null) throw new Refusal(400, "Please sign in again.");
+        if (c.Long("step") == 0 && c.Str("step") != "0") throw new Refusal(400, "The step is a whole number of days.");
+        var day = DashDay.GetValueOrDefault(c.Session.Token, Today).AddDays(c.Long("step"));
+        DashDay[c.Session.Token] = day;
+        return new JsonObject { ["date"] = Ymd(day) };
+    }
+
     static JsonObject Dashboard(Call c)
     {
         var s = c.Store;
         var day = c.Str("date").Length > 0 ? NeedDay(c, "date") : Today;
+        if (c.Session != null) DashDay[c.Session.Token] = day;
         string ymd = Ymd(day), month = day.ToString("yyyy-MM", Inv);
         var appts = Appts(s).ToList();
         var live = appts.Where(a => !Cancelled(a)).ToList();
@@ -930,5 +945,9 @@ public static partial class Actions
 
 public static partial class Routes
 {
-    static void AddAppointments() => All["estimate_schedule_api.php"] = Actions.SendApptConfirm;
+    static void AddAppointments()
+    {
+        All["estimate_schedule_api.php"] = Actions.SendApptConfirm;
+        All["schedule/stepdate"] = Actions.StepDate;
+    }
 }

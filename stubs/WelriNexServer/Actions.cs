@@ -8,7 +8,7 @@ using System.Text.Json.Nodes;
 namespace WelriNexServer;
 
 /// <summary>One request as a handler sees it.</summary>
-public sealed record Call(Store Store, JsonObject Req, Session? Session, string Method, string Query)
+public sealed record Call(Store Store, JsonObject Req, Session? Session, string Method, string Query, string Path = "")
 {
     public string Str(string key) => Req[key] switch
     {
@@ -46,6 +46,12 @@ public static partial class Actions
     {
         AddAppointments();
         AddClients();
+        AddAdmin();
+        AddSales();
+        AddMessages();
+        AddDispatch();
+        AddStaff();
+        AddBilling();
     }
 
     public static string Hash(string password) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(password))).ToLowerInvariant();
@@ -176,5 +182,8 @@ public static partial class Routes
     {
         AddAppointments();
         AddClients();
+        AddAdmin();
+        AddDispatch();
+        AddStaff();
     }
 }

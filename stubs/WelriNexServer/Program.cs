@@ -43,6 +43,7 @@ public sealed class Server(Store store)
         var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
+        Store.BaseUrl = $"http://127.0.0.1:{port}/";
         return listener;
     }
 
@@ -78,9 +79,12 @@ public sealed class Server(Store store)
             status = 500;
             reply = new JsonObject { ["ok"] = false, ["error"] = e.Message };
         }
-        var bytes = Encoding.UTF8.GetBytes(reply.ToJsonString());
+        // A route that hands out a file (a download) answers with its bytes under "file_base64";
+        // desktop_api replies (they carry "ok") stay JSON, e.g. staff op=form_file.
+        bool file = status == 200 && reply["file_base64"] is JsonValue && reply["ok"] is null;
+        var bytes = file ? Convert.FromBase64String((string)reply["file_base64"]!) : Encoding.UTF8.GetBytes(reply.ToJsonString());
         ctx.Response.StatusCode = status;
-        ctx.Response.ContentType = "application/json";
+        ctx.Response.ContentType = file ? "application/octet-stream" : "application/json";
         ctx.Response.ContentLength64 = bytes.Length;
         await ctx.Response.OutputStream.WriteAsync(bytes);
         ctx.Response.Close();
@@ -95,8 +99,12 @@ public sealed class Server(Store store)
         catch (Exception) { throw new Refusal(400, "The request is not JSON."); }
         if (path != "desktop_api.php")
         {
-            if (!Routes.All.TryGetValue(path, out var route)) throw new Refusal(404, "No such route: " + path);
-            lock (Store) return route(new Call(Store, req, Store.SessionFor(token), method, query));
+            // A route ending in "/" also answers every path below it (the road router's
+            // route/v1/driving/{points}).
+            if (!Routes.All.TryGetValue(path, out var route))
+                route = Routes.All.Where(r => r.Key.EndsWith('/') && path.StartsWith(r.Key, StringComparison.Ordinal)).OrderByDescending(r => r.Key.Length).Select(r => r.Value).FirstOrDefault()
+                    ?? throw new Refusal(404, "No such route: " + path);
+            lock (Store) return route(new Call(Store, req, Store.SessionFor(token), method, query, path));
         }
         string action = (string?)req["action"] ?? "";
         if (!Actions.All.TryGetValue(action, out var handler)) throw new Refusal(400, "Unknown action: " + action);

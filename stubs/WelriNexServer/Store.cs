@@ -17,6 +17,8 @@ public sealed class Store
     public JsonObject Company { get; private set; } = new();
     public long Rev { get; private set; } = 1;
     public string LastArea { get; private set; } = "";
+    /// <summary>The stand-in's own address, for the links it hands out (downloads).</summary>
+    public string BaseUrl { get; set; } = "";
 
     public static Store Load(string path)
     {

@@ -73,6 +73,7 @@ public static class Ui
     /// <summary>Opens the main window and signs in with the given password, as a person would.</summary>
     public static MainWindow SignIn(string password = "clean-2026")
     {
+        PlainFonts();
         var w = new MainWindow();
         w.Show();
         Find<Avalonia.Controls.TextBox>(w, t => t.Watermark as string == "Company code").Text = "sparkle";
@@ -86,7 +87,8 @@ public static class Ui
     public static async Task<MainWindow> Office()
     {
         var w = SignIn();
-        await Until(() => Shows(w, "Sparkle Home Cleaning") && Shows(w, "Log out"), "the office after sign-in");
+        // The dashboard's first paint lands after the shell; a screen opened before it is painted over.
+        await Until(() => Shows(w, "Log out") && Shows(w, "Your executive overview"), "the office after sign-in");
         return w;
     }
 
@@ -101,4 +103,26 @@ public static class Ui
             await Task.Delay(20);
         }
     }
+
+    /// <summary>A left-button press on a control that is clicked by its PointerPressed (list rows, cards).</summary>
+    public static void Press(Avalonia.Controls.Control c)
+    {
+        var top = Avalonia.Controls.TopLevel.GetTopLevel(c) ?? throw new Xunit.Sdk.XunitException("The control is not on screen.");
+        var pointer = new Avalonia.Input.Pointer(Avalonia.Input.Pointer.GetNextFreeId(), Avalonia.Input.PointerType.Mouse, true);
+        var props = new Avalonia.Input.PointerPointProperties(Avalonia.Input.RawInputModifiers.LeftMouseButton, Avalonia.Input.PointerUpdateKind.LeftButtonPressed);
+        c.RaiseEvent(new Avalonia.Input.PointerPressedEventArgs(c, pointer, top, new Point(1, 1), 0, props, Avalonia.Input.KeyModifiers.None, 1));
+    }
+
+    /// <summary>Headless drawing cannot make glyphs from the app's own font files (avares://, the icon
+    /// font), so a layout pass over them throws (a popup or a window that opens runs one at once);
+    /// from this call on, a control given such a font gets the default font instead.</summary>
+    public static void PlainFonts()
+    {
+        if (_plainFonts) return;
+        _plainFonts = true;
+        Avalonia.Controls.TextBlock.FontFamilyProperty.Changed.AddClassHandler<Avalonia.Controls.TextBlock>((t, e) => { if (t.FontFamily?.Key != null) t.FontFamily = Avalonia.Media.FontFamily.Default; });
+        Avalonia.Controls.Primitives.TemplatedControl.FontFamilyProperty.Changed.AddClassHandler<Avalonia.Controls.Primitives.TemplatedControl>((c, e) => { if (c.FontFamily?.Key != null) c.FontFamily = Avalonia.Media.FontFamily.Default; });
+    }
+
+    static bool _plainFonts;
 }

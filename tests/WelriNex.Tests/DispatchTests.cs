@@ -1,0 +1,287 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Xunit;
+
+namespace WelriNex.Tests;
+
+// Dispatch, work orders, checklists and marketing packets, each opened from the office as a person
+// would. The road router is the stand-in's (WELRINEX_OSRM points at its /osrm).
+[Collection("server")]
+public class DispatchTests
+{
+    // A button by what it shows: plain text content, or a text block inside it.
+    static Button Press(ILogical root, string text) =>
+        Ui.Find<Button>(root, b => b.Content is string s ? s == text : b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text));
+
+    /// <summary>Points the app's road router (or the given address) and map tiles at the stand-in until disposed.</summary>
+    sealed class Router : IDisposable
+    {
+        public Router(string? at = null)
+        {
+            Environment.SetEnvironmentVariable("WELRINEX_OSRM", at ?? Environment.GetEnvironmentVariable("WELRINEX_API") + "osrm");
+            Environment.SetEnvironmentVariable("WELRINEX_TILES", Environment.GetEnvironmentVariable("WELRINEX_API") + "tiles");
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("WELRINEX_OSRM", null);
+            Environment.SetEnvironmentVariable("WELRINEX_TILES", null);
+        }
+    }
+
+    static async Task<MainWindow> Board(StandIn server)
+    {
+        var w = await Ui.Office();
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<Button>().Any(b => Ui.Shows(b, "Dispatch")), "the dashboard's Dispatch button");
+        Ui.Click(Press(w, "Dispatch"));
+        await Ui.Until(() => Ui.Shows(w, "12 Oak Ave, Austin, TX") && Ui.Shows(w, "7 Elm St, Round Rock, TX") && Ui.Shows(w, "Ana S."), "today's jobs and cleaners on the board");
+        return w;
+    }
+
+    static List<long> Team(StandIn server, long id) =>
+        server.Store.Find("appointments", id)!["team"]!.AsArray().Select(x => (long)x!).ToList();
+
+    [AvaloniaFact]
+    public async Task DispatchBuildsTheRouteAndADroppedCleanerJoinsTheJob()
+    {
+        using var server = new StandIn();
+        using var router = new Router();
+        var w = await Board(server);
+        Ui.Click(Press(w, "Build routes"));
+        await Ui.Until(() => Ui.Shows(w, "Day route"), "the day's route");
+        // 8:00 depart; Emma's 2½-hour clean, then about 5.6 km at town speed to Liam.
+        Assert.True(Ui.Shows(w, "Arrive 8:00 am · leave 10:30 am"));
+        Assert.True(Ui.Shows(w, "Arrive 10:38 am"));
+        Assert.False(Ui.Shows(w, "Road times were unavailable"));
+
+        var card = Ui.Find<Border>(w, b => DragDrop.GetAllowDrop(b) && Ui.Shows(b, "Emma Johnson"));
+        var data = new DataObject();
+        data.Set(DataFormats.Text, "3");
+        card.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, data, card, new Avalonia.Point(1, 1), KeyModifiers.None));
+        await Ui.Until(() => Team(server, 1).SequenceEqual([1L, 3L]), "Ana added to Emma's job");
+        await Ui.Until(() => Ui.Shows(w, "Maria L., Ana S."), "the card showing the new team");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task DispatchDayArrowsWalkToTheNextDaysJobs()
+    {
+        using var server = new StandIn();
+        using var router = new Router();
+        var w = await Board(server);
+        Ui.Click(Press(w, "›"));
+        await Ui.Until(() => Ui.Shows(w, "No jobs on this day."), "tomorrow's only job is cancelled");
+        Ui.Click(Press(w, "›"));
+        await Ui.Until(() => Ui.Shows(w, "12 Oak Ave, Austin, TX") && !Ui.Shows(w, "7 Elm St"), "the day after's job");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task DispatchKeepsAppointmentOrderWhenTheRouterIsDown()
+    {
+        using var server = new StandIn();
+        using var router = new Router("http://127.0.0.1:9/osrm");
+        var w = await Board(server);
+        Ui.Click(Press(w, "Build routes"));
+        await Ui.Until(() => Ui.Shows(w, "Road times were unavailable, so the stops stay in appointment order."), "the router's failure note", 30000);
+        Assert.True(Ui.Shows(w, "Arrive 10:30 am"));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task DispatchPrintAsksForARouteFirst()
+    {
+        using var server = new StandIn();
+        using var router = new Router();
+        var w = await Board(server);
+        Ui.Click(Press(w, "Print"));
+        await Ui.Until(() => Ui.Shows(w, "Build routes first."), "the refusal to print without a route");
+        w.Close();
+    }
+
+    // A window the office opened over itself, found by what it shows.
+    static Window Dialog(MainWindow w, string text) =>
+        w.OwnedWindows.LastOrDefault(d => Ui.Shows(d, text) || d.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Watermark as string == text))
+        ?? throw new Xunit.Sdk.XunitException("No window shows " + text);
+
+    static async Task Menu(MainWindow w, string opener, string item)
+    {
+        // The dashboard finishes loading first, so it does not paint over the screen opened here.
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<Button>().Any(b => Ui.Shows(b, "Dispatch")), "the dashboard");
+        Ui.Click(opener == "Extras" ? Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "Extras") : Press(w, opener));
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<Button>().Any(b => b.Classes.Contains("menu") && b.Content is TextBlock t && t.Text == item), "the menu item " + item);
+        Ui.Click(w.GetLogicalDescendants().OfType<Button>().First(b => b.Classes.Contains("menu") && b.Content is TextBlock t && t.Text == item));
+    }
+
+    static string Field(StandIn server, string table, long id, string key) => server.Store.Find(table, id)?[key]?.ToString() ?? "";
+
+    [AvaloniaFact]
+    public async Task WorkOrderOpensFromTheListAndSavesItsNotes()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await Menu(w, "More", "Work orders");
+        await Ui.Until(() => Ui.Shows(w, "WO-1001") && w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "WO-1002"), "the work orders list");
+        Ui.Press(Ui.Find<TextBlock>(w, t => t.Text == "WO-1002").GetLogicalAncestors().OfType<Border>().First());
+        await Ui.Until(() => Ui.Shows(w, "Noah Davis") && Ui.Shows(w, "7 Elm St, Round Rock, TX, 78664"), "the work order editor");
+        Ui.Find<TextBox>(w, t => t.Watermark as string == "Job notes").Text = "Bring the ladder.";
+        Ui.Click(Press(w, "Save"));
+        await Ui.Until(() => Field(server, "work_orders", 2, "notes") == "Bring the ladder.", "the notes saved");
+        Assert.Equal("Oven needs a second pass.", Field(server, "work_orders", 2, "provider_notes"));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ChecklistBoardMakesANewListAndRefusesATakenName()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await Menu(w, "Extras", "Checklists");
+        await Ui.Until(() => Ui.Shows(w, "Standard clean   Custom") && Ui.Shows(w, "Move-out   Custom"), "the checklist board");
+        foreach (var name in new[] { "Office clean", "Move-out" })
+        {
+            Ui.Click(Ui.Button(w, "New blank"));
+            await Ui.Until(() => w.OwnedWindows.Any(d => Ui.Shows(d, "Checklist name")), "the name dialog");
+            var d = Dialog(w, "Checklist name");
+            Ui.Find<TextBox>(d, _ => true).Text = name;
+            Ui.Click(Ui.Button(d, "Save"));
+            await Ui.Until(() => !w.OwnedWindows.Contains(d), "the dialog closed");
+        }
+        await Ui.Until(() => Ui.Shows(w, "A checklist named Move-out already exists."), "the refusal of a taken name");
+        Assert.Single(server.Store.Rows("checklists"), t => (string?)t["name"] == "Office clean");
+        Assert.Single(server.Store.Rows("checklists"), t => (string?)t["name"] == "Move-out");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ChecklistDuplicateCopiesEveryItem()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await Menu(w, "Extras", "Checklists");
+        await Ui.Until(() => Ui.Shows(w, "Move-out   Custom"), "the checklist board");
+        var card = Ui.Find<TextBlock>(w, t => t.Text == "Move-out   Custom").GetLogicalAncestors().OfType<Grid>().First();
+        Ui.Click(Ui.Button(card, "Duplicate"));
+        await Ui.Until(() => server.Store.Rows("checklists").Any(t => (string?)t["name"] == "Move-out (copy)"), "the copy saved");
+        Assert.Equal(5, server.Store.Rows("checklists").First(t => (string?)t["name"] == "Move-out (copy)")["items"]!.AsArray().Count);
+        await Ui.Until(() => Ui.Shows(w, "Copied 5 items."), "the notice");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task PacketAddedByNameShowsOnTheMarketingScreen()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await Menu(w, "Extras", "Marketing");
+        await Ui.Until(() => Ui.Shows(w, "Welcome guide") && Ui.Shows(w, "Price sheet"), "the packets");
+        Ui.Click(Press(w, "Add packet"));
+        await Ui.Until(() => w.OwnedWindows.Any(d => Ui.Shows(d, "Add")), "the add dialog");
+        var d = Dialog(w, "Packet name");
+        Ui.Click(Press(d, "Add"));
+        await Ui.Until(() => Ui.Shows(d, "The packet needs a name."), "the refusal of an empty name");
+        Ui.Find<TextBox>(d, t => t.Watermark as string == "Packet name").Text = "Gift card flyer";
+        Ui.Click(Press(d, "Add"));
+        await Ui.Until(() => Ui.Shows(w, "Gift card flyer"), "the new packet on the screen");
+        Assert.Contains(server.Store.Rows("packets"), p => (string?)p["title"] == "Gift card flyer" && (string?)p["slot"] == "p3");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task PacketSendMailsTheClientAndRefusesABadAddress()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await Menu(w, "Extras", "Marketing");
+        await Ui.Until(() => Ui.Shows(w, "Welcome guide"), "the packets");
+        var card = Ui.Find<TextBlock>(w, t => t.Text == "Welcome guide").GetLogicalAncestors().OfType<Border>().First(b => b.Width == 220);
+        Ui.Click(Press(card, "Send"));
+        await Ui.Until(() => w.OwnedWindows.Any(x => x.GetLogicalDescendants().OfType<CheckBox>().Any()), "the send window with its packets");
+        var d = Dialog(w, "Email");
+        var to = Ui.Find<TextBox>(d, t => t.Watermark as string == "Email");
+        to.Text = "emma";
+        Ui.Click(Press(d, "Send attached"));
+        await Ui.Until(() => Ui.Shows(d, "Enter a valid email address."), "the refusal of a bad address");
+        to.Text = "emma@example.test";
+        Ui.Click(Press(d, "Send attached"));
+        await Ui.Until(() => server.Store.Rows("mail").Any(m => (string?)m["to"] == "emma@example.test" && ((string?)m["body"])!.Contains("welcome.pdf")), "the mail kept");
+        Assert.Single(server.Store.Rows("packet_sends"));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task WorkOrderChecklistPickLoadsTheTemplateAndSaves()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await Menu(w, "More", "Work orders");
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "WO-1002"), "the work orders list");
+        Ui.Press(Ui.Find<TextBlock>(w, t => t.Text == "WO-1002").GetLogicalAncestors().OfType<Border>().First());
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<ComboBox>().Any(c => c.Items.OfType<ComboBoxItem>().Any(i => i.Content as string == "Standard clean")), "the work order editor");
+        var pick = Ui.Find<ComboBox>(w, c => c.Items.OfType<ComboBoxItem>().Any(i => i.Content as string == "Standard clean"));
+        pick.SelectedItem = pick.Items.OfType<ComboBoxItem>().First(i => i.Content as string == "Standard clean");
+        await Ui.Until(() => Ui.Shows(w, "Checklist updated."), "the checklist loaded");
+        var wo = server.Store.Find("work_orders", 2)!;
+        Assert.Equal("1", wo["checklist_id"]!.ToString());
+        Assert.Equal(8, wo["checklist"]!.AsArray().Count);
+        Assert.Contains(wo["checklist"]!.AsArray(), i => (string?)i!["key"] == "Bathrooms|Scrub toilets");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task DaysWorkOrdersAreMadeForEveryVisitThenMarkedDone()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await Ui.Until(() => Ui.Shows(w, "12 Oak Ave, Austin"), "today's day cards");
+        var day = Ui.Find<TextBlock>(w, t => t.Text?.Contains("12 Oak Ave") == true).GetLogicalAncestors().OfType<Border>()
+            .First(b => b.GetLogicalDescendants().OfType<Button>().Any(x => ToolTip.GetTip(x) as string == "More actions"));
+        Ui.Click(Ui.Find<Button>(day, b => ToolTip.GetTip(b) as string == "More actions"));
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<Button>().Any(b => b.Content is string s ? s == "More actions" : b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "More actions")), "the card's menu");
+        Ui.Click(Press(w, "More actions"));
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Day's work orders"), "the action tiles");
+        Ui.Click(Press(w, "Day's work orders"));
+        await Ui.Until(() => Ui.Shows(w, "3 new · 0 updated"), "the day's work orders made");
+        Assert.All(new long[] { 1, 2, 3 }, id => Assert.NotEqual("", Field(server, "appointments", id, "work_order_id")));
+        Ui.Click(Press(w, "Mark every job done"));
+        await Ui.Until(() => Ui.Shows(w, "3 appointments and 3 work orders marked completed."), "the day marked done");
+        Assert.Equal("Completed", Field(server, "appointments", 2, "status"));
+        Assert.Equal("done", Field(server, "work_orders", long.Parse(Field(server, "appointments", 2, "work_order_id")), "status"));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ChecklistEditorAddsAnItemToASectionAndALineToTheLibrary()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await Menu(w, "Extras", "Checklists");
+        await Ui.Until(() => Ui.Shows(w, "Move-out   Custom"), "the checklist board");
+        Ui.Click(Ui.Button(Ui.Find<TextBlock>(w, t => t.Text == "Move-out   Custom").GetLogicalAncestors().OfType<Grid>().First(), "Edit"));
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Watermark as string == "Add item to this list"), "the checklist editor");
+        TextBox Box(string mark) => Ui.Find<TextBox>(w, t => t.Watermark as string == mark);
+        Box("Add item to this list").Text = "Light switches";
+        Box("Section").Text = "Whole home";
+        Ui.Click(Ui.Button(w, "Add item"));
+        await Ui.Until(() => server.Store.Find("checklists", 2)!["items"]!.AsArray().Any(i => (string?)i!["label"] == "Light switches" && (string?)i["section"] == "Whole home"), "the item saved in its section");
+        Box("New custom item").Text = "Polish chrome";
+        Ui.Click(Ui.Button(w, "Add"));
+        await Ui.Until(() => server.Store.Rows("checklist_library").Any(i => (string?)i["label"] == "Polish chrome"), "the library line saved");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task DispatchWatchRebuildsWhenTheDayChangesElsewhere()
+    {
+        using var server = new StandIn();
+        using var router = new Router();
+        var w = await Board(server);
+        Assert.False(Ui.Shows(w, "Ana S., Maria L."));
+        // Another office user adds Maria to Noah's job; the board's 20-second watch sees the new hash.
+        lock (server.Store) { server.Store.Find("appointments", 3)!["team"] = new System.Text.Json.Nodes.JsonArray(3, 1); server.Store.Wrote("appointments"); }
+        await Ui.Until(() => Ui.Shows(w, "Ana S., Maria L."), "the board rebuilt", 30000);
+        w.Close();
+    }
+}
