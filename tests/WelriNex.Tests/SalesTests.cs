@@ -29,8 +29,10 @@ public class SalesTests
     }
 
     /// <summary>A link or button on the card of the named lead.</summary>
-    static Button OnCard(MainWindow w, string lead, string label)
+    static async Task<Button> OnCard(MainWindow w, string lead, string label)
     {
+        // The board reloads after a change; its card comes back a moment later.
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == lead), "the card of " + lead);
         ILogical at = Ui.Find<TextBlock>(w, t => t.Text == lead);
         while (at.LogicalParent is { } up)
         {
@@ -74,7 +76,7 @@ public class SalesTests
         var w = await Board(server);
         Assert.True(Ui.Shows(w, "Quote Sent") && Ui.Shows(w, "Jack Lewis") && !Ui.Shows(w, "Kara Young"));
 
-        Ui.Click(OnCard(w, "Grace Miller", "Move"));
+        Ui.Click(await OnCard(w, "Grace Miller", "Move"));
         await Ui.Until(() => Ui.Shows(w, "Move card"), "the move sheet");
         Ui.Click(Ui.Button(w, "Site Visit"));
         await Ui.Until(() => Field(server.Store, 1, "stage") == "Site Visit", "the lead moved in the store");
@@ -106,7 +108,7 @@ public class SalesTests
         Assert.Equal("New Inquiry", (string?)lead["stage"]);
         long id = Store.Id(lead);
 
-        Ui.Click(OnCard(w, "Mia Park", "More"));
+        Ui.Click(await OnCard(w, "Mia Park", "More"));
         await Ui.Until(() => Ui.Shows(w, "Open lead"), "the lead menu");
         Ui.Click(Ui.Button(w, "Open lead"));
         await Ui.Until(() => Ui.Shows(w, "Convert to customer") && Ui.Shows(w, "+Clean"), "the lead sheet");
@@ -115,7 +117,7 @@ public class SalesTests
         Ui.Click(Ui.Button(w, "Save"));
         await Ui.Until(() => Field(server.Store, id, "value") == "275" && Field(server.Store, id, "city") == "Austin", "the sheet's save in the store");
 
-        Ui.Click(OnCard(w, "Mia Park", "More"));
+        Ui.Click(await OnCard(w, "Mia Park", "More"));
         await Ui.Until(() => Ui.Shows(w, "Open lead"), "the lead menu");
         Ui.Click(Ui.Button(w, "Open lead"));
         await Ui.Until(() => Ui.Shows(w, "+Clean"), "the lead sheet again");
@@ -209,7 +211,7 @@ public class SalesTests
         using var server = new StandIn();
         var w = await Board(server);
         int clients = server.Store.Rows("clients").Count();
-        Ui.Click(OnCard(w, "Noah Davis", "Schedule clean"));
+        Ui.Click(await OnCard(w, "Noah Davis", "Schedule clean"));
         await Ui.Until(() => Ui.Shows(w, "This lead matches a customer already on file."), "the match question");
         Assert.True(Ui.Shows(w, "Same phone"));
         Assert.Equal(clients, server.Store.Rows("clients").Count());
@@ -226,7 +228,7 @@ public class SalesTests
     {
         using var server = new StandIn();
         var w = await Board(server);
-        Ui.Click(OnCard(w, lead, action));
+        Ui.Click(await OnCard(w, lead, action));
         await Ui.Until(() => Ui.Shows(w, message), "the card's message");
         w.Close();
     }
