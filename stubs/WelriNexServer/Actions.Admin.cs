@@ -59,12 +59,7 @@ public static partial class Actions
 
         static readonly CultureInfo IC = CultureInfo.InvariantCulture;
 
-        static string S(JsonObject? r, string k) => r?[k] switch
-        {
-            null => "",
-            JsonValue v when v.TryGetValue(out string? s) => s,
-            JsonNode n => n.ToJsonString(),
-        };
+        static string S(JsonObject? r, string k) => F(r, k);
 
         static bool B(JsonNode? n) => Clients.B(n);
         static JsonArray Arr(IEnumerable<JsonNode?> xs) => new(xs.ToArray());

@@ -70,16 +70,11 @@ public static partial class Actions
 
         // ---------- readers ----------
 
-        static string S(JsonObject? r, string k) => r?[k] switch
-        {
-            null => "",
-            JsonValue v when v.TryGetValue(out string? s) => s,
-            JsonNode n => n.ToJsonString(),
-        };
+        static string S(JsonObject? r, string k) => F(r, k);
 
-        static long L(JsonObject? r, string k) => long.TryParse(S(r, k), NumberStyles.Integer, IC, out var n) ? n : 0;
-        static bool Num(string s, out double d) => double.TryParse(s.Trim().TrimStart('$').Replace(",", ""), NumberStyles.Float, IC, out d);
-        static double D(JsonObject? r, string k) => Num(S(r, k), out var d) ? d : 0;
+        static long L(JsonObject? r, string k) => Clients.L(r, k);
+        static bool Num(string s, out double d) => Clients.Num(s, out d);
+        static double D(JsonObject? r, string k) => Clients.D(r, k);
         static bool B(JsonObject? r, string k) => Clients.B(r?[k]);
         static JsonArray Arr(IEnumerable<JsonNode?> xs) => new(xs.ToArray());
         static double R2(double v) => Math.Round(v, 2, MidpointRounding.AwayFromZero);

@@ -59,15 +59,10 @@ public static partial class Actions
 
         static readonly CultureInfo IC = CultureInfo.InvariantCulture;
 
-        static string S(JsonObject? r, string k) => r?[k] switch
-        {
-            null => "",
-            JsonValue v when v.TryGetValue(out string? s) => s,
-            JsonNode n => n.ToJsonString(),
-        };
+        static string S(JsonObject? r, string k) => F(r, k);
 
-        static long L(JsonObject r, string k) => long.TryParse(S(r, k), NumberStyles.Integer, IC, out var n) ? n : 0;
-        static double D(JsonObject r, string k) => double.TryParse(S(r, k).TrimStart('$').Replace(",", ""), NumberStyles.Float, IC, out var d) ? d : 0;
+        static long L(JsonObject r, string k) => Clients.L(r, k);
+        static double D(JsonObject r, string k) => Clients.D(r, k);
         static bool Archived(JsonObject r) => S(r, "archived") is "true" or "1";
         static string Digits(string s) => new(s.Where(char.IsDigit).ToArray());
         static string Now => DateTime.Now.ToString("yyyy-MM-dd HH:mm", IC);

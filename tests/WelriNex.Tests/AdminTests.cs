@@ -11,8 +11,6 @@ namespace WelriNex.Tests;
 [Collection("server")]
 public class AdminTests
 {
-    static Button Rail(MainWindow w, string label) => Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == label && b.Classes.Contains("rail"));
-
     // The button of a settings row, found by the row's title.
     static Button RowButton(MainWindow w, string title) =>
         Ui.Find<DockPanel>(w, d => d.Children.OfType<StackPanel>().Any(s => s.Children.OfType<TextBlock>().Any(t => t.Text == title)))
@@ -26,7 +24,7 @@ public class AdminTests
         // A click while the dashboard is still loading can be overtaken by it; a person clicks again.
         for (int i = 0; i < 3 && !Ui.Shows(w, "Company info, branding and logo"); i++)
         {
-            Ui.Click(Rail(w, "Settings"));
+            Ui.Click(Ui.Rail(w, "Settings"));
             try { await Ui.Until(() => Ui.Shows(w, "Company info, branding and logo"), "the settings page", 5000); }
             catch (Xunit.Sdk.XunitException) when (i < 2) { }
         }

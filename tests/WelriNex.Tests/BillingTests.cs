@@ -12,38 +12,6 @@ namespace WelriNex.Tests;
 [Collection("server")]
 public class BillingTests
 {
-    // A button by what it shows: plain text, or a text beside its icon.
-    // A button on screen (hidden panels hold buttons of the same name) by what it shows: plain
-    // text, or a text beside its icon.
-    static bool Says(Button b, string text) => b.IsEffectivelyVisible
-        && (b.Content is string s ? s == text : b.Content is ILogical l && l.GetSelfAndLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text));
-
-    static Button Btn(ILogical root, string text) => Ui.Find<Button>(root, b => Says(b, text));
-
-    static bool HasBtn(ILogical root, string text) => root.GetLogicalDescendants().OfType<Button>().Any(b => Says(b, text));
-
-    // The question the app asks in its own small window, answered by the button's label.
-    static async Task Answer(MainWindow w, string label)
-    {
-        await Wait(w, () => w.OwnedWindows.Count > 0, "the question window");
-        var dlg = w.OwnedWindows[^1];
-        Ui.Click(Btn(dlg, label));
-        await Wait(w, () => !w.OwnedWindows.Contains(dlg), "the question window to close");
-    }
-
-    // While the tests are written: what the window shows, when a wait times out.
-    static async Task Wait(ILogical w, Func<bool> cond, string what)
-    {
-        try { await Ui.Until(cond, what); }
-        catch
-        {
-            File.WriteAllLines("/tmp/w/area13-dump.txt", w.GetLogicalDescendants().Select(c => c switch
-            {
-                TextBlock t => "T: " + t.Text, Button b => "B: " + (b.Content as string ?? "") + " vis=" + b.IsEffectivelyVisible, TextBox x => "X: " + x.Watermark + "=" + x.Text, _ => "" }).Where(x => x.Length > 0));
-            throw;
-        }
-    }
-
     static Button Rail(ILogical root, string label) => Ui.Find<Button>(root, b => ToolTip.GetTip(b) as string == label);
 
     static JsonObject Invoice(StandIn server, long id) => server.Store.Find("invoices", id)!;
@@ -52,7 +20,7 @@ public class BillingTests
     static async Task<MainWindow> Office()
     {
         var w = await Ui.Office();
-        await Wait(w, () => Ui.Shows(w, "UNPAID") && Ui.Shows(w, "Your executive overview for " + DateTime.Today.ToString("dddd, MMMM d, yyyy", System.Globalization.CultureInfo.InvariantCulture)), "the dashboard");
+        await Ui.Wait(w, () => Ui.Shows(w, "UNPAID") && Ui.Shows(w, "Your executive overview for " + DateTime.Today.ToString("dddd, MMMM d, yyyy", System.Globalization.CultureInfo.InvariantCulture)), "the dashboard");
         return w;
     }
 
@@ -60,25 +28,25 @@ public class BillingTests
     {
         var w = await Office();
         Ui.Click(Rail(w, "Accounting"));
-        await Wait(w, () => Ui.Shows(w, "Select an invoice, or open one from an appointment."), "the invoice list");
-        Ui.Click(Btn(w, tile));
-        await Wait(w, () => Ui.Shows(w, "Invoice actions"), "the invoice editor");
+        await Ui.Wait(w, () => Ui.Shows(w, "Select an invoice, or open one from an appointment."), "the invoice list");
+        Ui.Click(Ui.Btn(w, tile));
+        await Ui.Wait(w, () => Ui.Shows(w, "Invoice actions"), "the invoice editor");
         return w;
     }
 
     static async Task OpenPay(MainWindow w)
     {
-        Ui.Click(Btn(w, "Pay"));
-        await Wait(w, () => HasBtn(w, "Mark paid"), "the take-payment window");
+        Ui.Click(Ui.Btn(w, "Pay"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Mark paid"), "the take-payment window");
     }
 
     static async Task OpenFromMore(MainWindow w, string item)
     {
         // The tab row with More shows on the drawer screens, the calendar among them.
         Ui.Click(Rail(w, "Appointments"));
-        await Wait(w, () => HasBtn(w, "More"), "the More tab");
-        Ui.Click(Btn(w, "More"));
-        await Wait(w, () => w.GetLogicalDescendants().OfType<Button>().Any(b => b.Content is TextBlock t && t.Text == item), "the More menu");
+        await Ui.Wait(w, () => Ui.HasBtn(w, "More"), "the More tab");
+        Ui.Click(Ui.Btn(w, "More"));
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<Button>().Any(b => b.Content is TextBlock t && t.Text == item), "the More menu");
         Ui.Click(Ui.Find<Button>(w, b => b.Content is TextBlock t && t.Text == item));
     }
 
@@ -87,12 +55,12 @@ public class BillingTests
     {
         using var server = new StandIn();
         var w = await OpenInvoice(server, "INV-1003  ·  Noah Davis");
-        Ui.Click(Btn(w, "+ Add line item"));
+        Ui.Click(Ui.Btn(w, "+ Add line item"));
         var boxes = w.GetLogicalDescendants().OfType<TextBox>().Where(t => t.Watermark as string == "Search a service").ToList();
         boxes[^1].Text = "Window washing";
         w.GetLogicalDescendants().OfType<TextBox>().Last(t => t.Watermark as string == "Price").Text = "45";
-        Ui.Click(Btn(w, "Save"));
-        await Wait(w, () => (double?)Invoice(server, 3)["total"] == 365, "the saved total");
+        Ui.Click(Ui.Btn(w, "Save"));
+        await Ui.Wait(w, () => (double?)Invoice(server, 3)["total"] == 365, "the saved total");
         Assert.Equal(["Move-out Clean", "Window washing"], Invoice(server, 3)["items"]!.AsArray().Select(i => (string?)i!["description"]));
         w.Close();
     }
@@ -103,13 +71,13 @@ public class BillingTests
         using var server = new StandIn();
         var w = await OpenInvoice(server, "INV-1003  ·  Noah Davis");
         await OpenPay(w);
-        Ui.Click(Btn(w, "Record payment"));
-        await Wait(w, () => (string?)Invoice(server, 3)["status"] == "paid", "the invoice paid");
+        Ui.Click(Ui.Btn(w, "Record payment"));
+        await Ui.Wait(w, () => (string?)Invoice(server, 3)["status"] == "paid", "the invoice paid");
         var paid = server.Store.Rows("payments").Last();
         Assert.Equal("3 cash 320", $"{paid["invoice_id"]} {paid["method"]} {paid["amount"]}");
 
         await OpenFromMore(w, "Payment log");
-        await Wait(w, () => Ui.Shows(w, "Each payment, newest first. Tap one to open the invoice."), "the payment log");
+        await Ui.Wait(w, () => Ui.Shows(w, "Each payment, newest first. Tap one to open the invoice."), "the payment log");
         Assert.True(Ui.Shows(w, "INV-1003") && Ui.Shows(w, "1 payment  -  $320.00"));
         w.Close();
     }
@@ -125,10 +93,10 @@ public class BillingTests
         {
             var w = await OpenInvoice(server, "INV-1004  ·  Noah Davis");
             await OpenPay(w);
-            Ui.Click(Btn(w, "Card"));
+            Ui.Click(Ui.Btn(w, "Card"));
             Ui.Find<RadioButton>(w, r => r.Content is string s && s.Contains("4242")).IsChecked = true;
-            Ui.Click(Btn(w, "Charge Credit Card"));
-            await Wait(w, () => approve ? (string?)Invoice(server, 4)["status"] == "paid" : Ui.Shows(w, message), "the charge's outcome");
+            Ui.Click(Ui.Btn(w, "Charge Credit Card"));
+            await Ui.Wait(w, () => approve ? (string?)Invoice(server, 4)["status"] == "paid" : Ui.Shows(w, message), "the charge's outcome");
             Assert.Equal(status, (string?)Invoice(server, 4)["status"]);
             w.Close();
         }
@@ -141,13 +109,13 @@ public class BillingTests
         using var server = new StandIn();
         var w = await Office();
         Ui.Click(Rail(w, "Collections"));
-        await Wait(w, () => Ui.Shows(w, "Outstanding") && Ui.Shows(w, "$420.00"), "the aging board with two open invoices");
+        await Ui.Wait(w, () => Ui.Shows(w, "Outstanding") && Ui.Shows(w, "$420.00"), "the aging board with two open invoices");
         Ui.Click(Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "Actions"));
-        await Wait(w, () => w.GetLogicalDescendants().OfType<Button>().Any(b => b.Content is TextBlock { Text: "Force mark paid" }), "the row menu");
-        Ui.Click(Btn(w, "Force mark paid"));
-        await Answer(w, "Mark paid");
-        await Wait(w, () => server.Store.Rows("invoices").Count(i => (string?)i["status"] == "paid") == 3, "one more invoice paid");
-        await Wait(w, () => Ui.Shows(w, "1 invoice"), "the board reloaded with one open invoice");
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<Button>().Any(b => b.Content is TextBlock { Text: "Force mark paid" }), "the row menu");
+        Ui.Click(Ui.Btn(w, "Force mark paid"));
+        await Ui.Answer(w, "Mark paid");
+        await Ui.Wait(w, () => server.Store.Rows("invoices").Count(i => (string?)i["status"] == "paid") == 3, "one more invoice paid");
+        await Ui.Wait(w, () => Ui.Shows(w, "1 invoice"), "the board reloaded with one open invoice");
         w.Close();
     }
 
@@ -157,12 +125,12 @@ public class BillingTests
         using var server = new StandIn();
         var w = await Office();
         Ui.Click(Rail(w, "Extras"));
-        await Wait(w, () => HasBtn(w, "Gift cards"), "the Extras menu");
-        Ui.Click(Btn(w, "Gift cards"));
-        await Wait(w, () => Ui.Shows(w, "GIFT-7Q2M") && Ui.Shows(w, "Face value"), "the gift card ledger");
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Gift cards"), "the Extras menu");
+        Ui.Click(Ui.Btn(w, "Gift cards"));
+        await Ui.Wait(w, () => Ui.Shows(w, "GIFT-7Q2M") && Ui.Shows(w, "Face value"), "the gift card ledger");
         Ui.Click(Ui.Find<Button>(w, b => b.Content is TextBlock { Text: "×" }));
-        await Answer(w, "OK");
-        await Wait(w, () => (string?)server.Store.Find("gift_cards", 1)!["status"] == "Revoked", "the card revoked");
+        await Ui.Answer(w, "OK");
+        await Ui.Wait(w, () => (string?)server.Store.Find("gift_cards", 1)!["status"] == "Revoked", "the card revoked");
         Assert.Contains(server.Store.Rows("credits"), c => (long?)c["client_id"] == 1 && (double?)c["amount"] == -100);
         w.Close();
     }
@@ -175,10 +143,10 @@ public class BillingTests
         using var server = new StandIn();
         var w = await OpenInvoice(server, "INV-1003  ·  Noah Davis");
         await OpenPay(w);
-        Ui.Click(Btn(w, method));
+        Ui.Click(Ui.Btn(w, method));
         Ui.Find<TextBox>(w, t => t.IsEffectivelyVisible && t.Watermark as string == "Amount").Text = amount;
-        Ui.Click(Btn(w, "Record payment"));
-        await Wait(w, () => Ui.Shows(w, message), "the reason");
+        Ui.Click(Ui.Btn(w, "Record payment"));
+        await Ui.Wait(w, () => Ui.Shows(w, message), "the reason");
         Assert.Equal("unpaid", (string?)Invoice(server, 3)["status"]);
         Assert.DoesNotContain(server.Store.Rows("payments"), p => (long?)p["invoice_id"] == 3);
         w.Close();
@@ -190,8 +158,8 @@ public class BillingTests
         using var server = new StandIn();
         var w = await OpenInvoice(server, "INV-1003  ·  Noah Davis");
         Ui.Find<TextBox>(w, t => t.Watermark as string == "Invoice date").Text = "next Tuesday";
-        Ui.Click(Btn(w, "Save"));
-        await Wait(w, () => Ui.Shows(w, "The invoice date is not a date (yyyy-MM-dd)."), "the refusal in the save note");
+        Ui.Click(Ui.Btn(w, "Save"));
+        await Ui.Wait(w, () => Ui.Shows(w, "The invoice date is not a date (yyyy-MM-dd)."), "the refusal in the save note");
         Assert.Equal(server.Store.Find("invoices", 3)!["date"]!.ToString(), DateTime.Today.AddDays(-2).ToString("yyyy-MM-dd"));
         w.Close();
     }
@@ -203,14 +171,14 @@ public class BillingTests
     {
         using var server = new StandIn();
         var w = await OpenInvoice(server, "INV-1003  ·  Noah Davis");
-        Ui.Click(Btn(w, "Email"));
-        await Wait(w, () => HasBtn(w, "Continue"), "the send card");
+        Ui.Click(Ui.Btn(w, "Email"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Continue"), "the send card");
         Ui.Find<CheckBox>(w, c => c.Content is "Text message").IsChecked = false;
-        Ui.Click(Btn(w, "Continue"));
-        await Wait(w, () => HasBtn(w, "Send with pay link"), "the email card");
+        Ui.Click(Ui.Btn(w, "Continue"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Send with pay link"), "the email card");
         Ui.Find<TextBox>(w, t => t.Watermark as string == "To").Text = to;
-        Ui.Click(Btn(w, "Send with pay link"));
-        await Wait(w, () => Ui.Shows(w, result), "the send result");
+        Ui.Click(Ui.Btn(w, "Send with pay link"));
+        await Ui.Wait(w, () => Ui.Shows(w, result), "the send result");
         Assert.Equal(result.StartsWith("Email sent") ? 1 : 0, server.Store.Rows("invoice_sends").Count(x => (string?)x["to"] == to));
         w.Close();
     }
@@ -221,11 +189,11 @@ public class BillingTests
         using var server = new StandIn();
         var w = await Office();
         Ui.Click(Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "More actions"));
-        await Wait(w, () => HasBtn(w, "Complete & Bill"), "the appointment's menu");
-        Ui.Click(Btn(w, "Complete & Bill"));
-        await Wait(w, () => HasBtn(w, "Continue"), "the Complete & Bill card");
-        Ui.Click(Btn(w, "Continue"));
-        await Wait(w, () => Ui.Shows(w, "Invoice actions") && HasBtn(w, "Mark paid"), "the new invoice with the payment window");
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Complete & Bill"), "the appointment's menu");
+        Ui.Click(Ui.Btn(w, "Complete & Bill"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Continue"), "the Complete & Bill card");
+        Ui.Click(Ui.Btn(w, "Continue"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Invoice actions") && Ui.HasBtn(w, "Mark paid"), "the new invoice with the payment window");
         var job = server.Store.Find("appointments", 1)!;
         var inv = server.Store.Find("invoices", (long)job["invoice_id"]!)!;
         Assert.Equal(("Completed", 140.0, 1L), ((string?)job["status"], (double?)inv["total"], (long?)inv["client_id"]));
@@ -238,13 +206,13 @@ public class BillingTests
     {
         using var server = new StandIn();
         var w = await OpenInvoice(server, "INV-1003  ·  Noah Davis");
-        Ui.Click(Btn(w, "Issue credit"));
-        await Wait(w, () => w.GetLogicalDescendants().OfType<Button>().Any(b => b.Content is "Issue credit"), "the credit card");
+        Ui.Click(Ui.Btn(w, "Issue credit"));
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<Button>().Any(b => b.Content is "Issue credit"), "the credit card");
         w.GetLogicalDescendants().OfType<TextBox>().Last(t => t.IsEffectivelyVisible && t.Watermark as string == "Amount").Text = "25";
         Ui.Click(Ui.Find<Button>(w, b => b.Content is "Issue credit"));
-        await Wait(w, () => HasBtn(w, "Apply credit"), "the invoice offering the new credit");
-        Ui.Click(Btn(w, "Apply credit"));
-        await Wait(w, () => (string?)Invoice(server, 3)["status"] == "partial", "the credit applied");
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Apply credit"), "the invoice offering the new credit");
+        Ui.Click(Ui.Btn(w, "Apply credit"));
+        await Ui.Wait(w, () => (string?)Invoice(server, 3)["status"] == "partial", "the credit applied");
         Assert.Equal((25.0, 0.0), ((double?)Invoice(server, 3)["paid"], server.Store.Rows("credits").Where(c => (long?)c["client_id"] == 3).Sum(c => (double)c["amount"]!)));
         w.Close();
     }
@@ -254,8 +222,8 @@ public class BillingTests
     {
         using var server = new StandIn();
         var w = await OpenInvoice(server, "INV-1003  ·  Noah Davis");
-        Ui.Click(Btn(w, "Print"));
-        await Wait(w, () => Ui.Shows(w, "Print preview") && Ui.Shows(w, "Move-out Clean    $320.00") && Ui.Shows(w, "Amount due  $320.00"), "the print preview");
+        Ui.Click(Ui.Btn(w, "Print"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Print preview") && Ui.Shows(w, "Move-out Clean    $320.00") && Ui.Shows(w, "Amount due  $320.00"), "the print preview");
         Assert.StartsWith("%PDF-", File.ReadAllText(Path.Combine(Path.GetTempPath(), "print-INV-1003.pdf")));
         w.Close();
     }

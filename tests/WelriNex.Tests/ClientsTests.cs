@@ -13,9 +13,6 @@ namespace WelriNex.Tests;
 [Collection("server")]
 public class ClientsTests
 {
-    // The rail buttons show an icon and a label; the label is also their tooltip.
-    static Button Rail(MainWindow w, string label) => Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == label && b.Classes.Contains("rail"));
-
     // A button by what it reads: a plain label, a TextBlock label, or a tooltip.
     static Button Btn(Avalonia.LogicalTree.ILogical root, string text) => Ui.Find<Button>(root, b =>
         b.IsVisible && (b.Content is string s && s == text || b.Content is TextBlock t && t.Text == text || ToolTip.GetTip(b) as string == text));
@@ -42,7 +39,7 @@ public class ClientsTests
         var w = await Ui.Office();
         // A desktop-sized window, so the list has room below the board's filters.
         w.Width = 1600; w.Height = 1400;
-        Ui.Click(Rail(w, "Clients"));
+        Ui.Click(Ui.Rail(w, "Clients"));
         await Ui.Until(() => Ui.Shows(w, "Showing 1"), "the clients board");
         return w;
     }

@@ -11,10 +11,6 @@ namespace WelriNex.Tests;
 [Collection("server")]
 public class DispatchTests
 {
-    // A button by what it shows: plain text content, or a text block inside it.
-    static Button Press(ILogical root, string text) =>
-        Ui.Find<Button>(root, b => b.Content is string s ? s == text : b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text));
-
     /// <summary>Points the app's road router (or the given address) and map tiles at the stand-in until disposed.</summary>
     sealed class Router : IDisposable
     {
@@ -35,7 +31,7 @@ public class DispatchTests
     {
         var w = await Ui.Office();
         await Ui.Until(() => w.GetLogicalDescendants().OfType<Button>().Any(b => Ui.Shows(b, "Dispatch")), "the dashboard's Dispatch button");
-        Ui.Click(Press(w, "Dispatch"));
+        Ui.Click(Ui.Btn(w, "Dispatch"));
         await Ui.Until(() => Ui.Shows(w, "12 Oak Ave, Austin, TX") && Ui.Shows(w, "7 Elm St, Round Rock, TX") && Ui.Shows(w, "Ana S."), "today's jobs and cleaners on the board");
         return w;
     }
@@ -49,7 +45,7 @@ public class DispatchTests
         using var server = new StandIn();
         using var router = new Router();
         var w = await Board(server);
-        Ui.Click(Press(w, "Build routes"));
+        Ui.Click(Ui.Btn(w, "Build routes"));
         await Ui.Until(() => Ui.Shows(w, "Day route"), "the day's route");
         // 8:00 depart; Emma's 2½-hour clean, then about 5.6 km at town speed to Liam.
         Assert.True(Ui.Shows(w, "Arrive 8:00 am · leave 10:30 am"));
@@ -71,9 +67,9 @@ public class DispatchTests
         using var server = new StandIn();
         using var router = new Router();
         var w = await Board(server);
-        Ui.Click(Press(w, "›"));
+        Ui.Click(Ui.Btn(w, "›"));
         await Ui.Until(() => Ui.Shows(w, "No jobs on this day."), "tomorrow's only job is cancelled");
-        Ui.Click(Press(w, "›"));
+        Ui.Click(Ui.Btn(w, "›"));
         await Ui.Until(() => Ui.Shows(w, "12 Oak Ave, Austin, TX") && !Ui.Shows(w, "7 Elm St"), "the day after's job");
         w.Close();
     }
@@ -84,7 +80,7 @@ public class DispatchTests
         using var server = new StandIn();
         using var router = new Router("http://127.0.0.1:9/osrm");
         var w = await Board(server);
-        Ui.Click(Press(w, "Build routes"));
+        Ui.Click(Ui.Btn(w, "Build routes"));
         await Ui.Until(() => Ui.Shows(w, "Road times were unavailable, so the stops stay in appointment order."), "the router's failure note", 30000);
         Assert.True(Ui.Shows(w, "Arrive 10:30 am"));
         w.Close();
@@ -96,7 +92,7 @@ public class DispatchTests
         using var server = new StandIn();
         using var router = new Router();
         var w = await Board(server);
-        Ui.Click(Press(w, "Print"));
+        Ui.Click(Ui.Btn(w, "Print"));
         await Ui.Until(() => Ui.Shows(w, "Build routes first."), "the refusal to print without a route");
         w.Close();
     }
@@ -110,7 +106,7 @@ public class DispatchTests
     {
         // The dashboard finishes loading first, so it does not paint over the screen opened here.
         await Ui.Until(() => w.GetLogicalDescendants().OfType<Button>().Any(b => Ui.Shows(b, "Dispatch")), "the dashboard");
-        Ui.Click(opener == "Extras" ? Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "Extras") : Press(w, opener));
+        Ui.Click(opener == "Extras" ? Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "Extras") : Ui.Btn(w, opener));
         await Ui.Until(() => w.GetLogicalDescendants().OfType<Button>().Any(b => b.Classes.Contains("menu") && b.Content is TextBlock t && t.Text == item), "the menu item " + item);
         Ui.Click(w.GetLogicalDescendants().OfType<Button>().First(b => b.Classes.Contains("menu") && b.Content is TextBlock t && t.Text == item));
     }
@@ -127,7 +123,7 @@ public class DispatchTests
         Ui.Press(Ui.Find<TextBlock>(w, t => t.Text == "WO-1002").GetLogicalAncestors().OfType<Border>().First());
         await Ui.Until(() => Ui.Shows(w, "Noah Davis") && Ui.Shows(w, "7 Elm St, Round Rock, TX, 78664"), "the work order editor");
         Ui.Find<TextBox>(w, t => t.Watermark as string == "Job notes").Text = "Bring the ladder.";
-        Ui.Click(Press(w, "Save"));
+        Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Until(() => Field(server, "work_orders", 2, "notes") == "Bring the ladder.", "the notes saved");
         Assert.Equal("Oven needs a second pass.", Field(server, "work_orders", 2, "provider_notes"));
         w.Close();
@@ -177,13 +173,13 @@ public class DispatchTests
         var w = await Ui.Office();
         await Menu(w, "Extras", "Marketing");
         await Ui.Until(() => Ui.Shows(w, "Welcome guide") && Ui.Shows(w, "Price sheet"), "the packets");
-        Ui.Click(Press(w, "Add packet"));
+        Ui.Click(Ui.Btn(w, "Add packet"));
         await Ui.Until(() => w.OwnedWindows.Any(d => Ui.Shows(d, "Add")), "the add dialog");
         var d = Dialog(w, "Packet name");
-        Ui.Click(Press(d, "Add"));
+        Ui.Click(Ui.Btn(d, "Add"));
         await Ui.Until(() => Ui.Shows(d, "The packet needs a name."), "the refusal of an empty name");
         Ui.Find<TextBox>(d, t => t.Watermark as string == "Packet name").Text = "Gift card flyer";
-        Ui.Click(Press(d, "Add"));
+        Ui.Click(Ui.Btn(d, "Add"));
         await Ui.Until(() => Ui.Shows(w, "Gift card flyer"), "the new packet on the screen");
         Assert.Contains(server.Store.Rows("packets"), p => (string?)p["title"] == "Gift card flyer" && (string?)p["slot"] == "p3");
         w.Close();
@@ -197,15 +193,15 @@ public class DispatchTests
         await Menu(w, "Extras", "Marketing");
         await Ui.Until(() => Ui.Shows(w, "Welcome guide"), "the packets");
         var card = Ui.Find<TextBlock>(w, t => t.Text == "Welcome guide").GetLogicalAncestors().OfType<Border>().First(b => b.Width == 220);
-        Ui.Click(Press(card, "Send"));
+        Ui.Click(Ui.Btn(card, "Send"));
         await Ui.Until(() => w.OwnedWindows.Any(x => x.GetLogicalDescendants().OfType<CheckBox>().Any()), "the send window with its packets");
         var d = Dialog(w, "Email");
         var to = Ui.Find<TextBox>(d, t => t.Watermark as string == "Email");
         to.Text = "emma";
-        Ui.Click(Press(d, "Send attached"));
+        Ui.Click(Ui.Btn(d, "Send attached"));
         await Ui.Until(() => Ui.Shows(d, "Enter a valid email address."), "the refusal of a bad address");
         to.Text = "emma@example.test";
-        Ui.Click(Press(d, "Send attached"));
+        Ui.Click(Ui.Btn(d, "Send attached"));
         await Ui.Until(() => server.Store.Rows("mail").Any(m => (string?)m["to"] == "emma@example.test" && ((string?)m["body"])!.Contains("welcome.pdf")), "the mail kept");
         Assert.Single(server.Store.Rows("packet_sends"));
         w.Close();
@@ -240,12 +236,12 @@ public class DispatchTests
             .First(b => b.GetLogicalDescendants().OfType<Button>().Any(x => ToolTip.GetTip(x) as string == "More actions"));
         Ui.Click(Ui.Find<Button>(day, b => ToolTip.GetTip(b) as string == "More actions"));
         await Ui.Until(() => w.GetLogicalDescendants().OfType<Button>().Any(b => b.Content is string s ? s == "More actions" : b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "More actions")), "the card's menu");
-        Ui.Click(Press(w, "More actions"));
+        Ui.Click(Ui.Btn(w, "More actions"));
         await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Day's work orders"), "the action tiles");
-        Ui.Click(Press(w, "Day's work orders"));
+        Ui.Click(Ui.Btn(w, "Day's work orders"));
         await Ui.Until(() => Ui.Shows(w, "3 new · 0 updated"), "the day's work orders made");
         Assert.All(new long[] { 1, 2, 3 }, id => Assert.NotEqual("", Field(server, "appointments", id, "work_order_id")));
-        Ui.Click(Press(w, "Mark every job done"));
+        Ui.Click(Ui.Btn(w, "Mark every job done"));
         await Ui.Until(() => Ui.Shows(w, "3 appointments and 3 work orders marked completed."), "the day marked done");
         Assert.Equal("Completed", Field(server, "appointments", 2, "status"));
         Assert.Equal("done", Field(server, "work_orders", long.Parse(Field(server, "appointments", 2, "work_order_id")), "status"));

@@ -11,14 +11,7 @@ namespace WelriNex.Tests;
 [Collection("server")]
 public class MessagesTests
 {
-    static Button Rail(MainWindow w, string label) => Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == label && b.Classes.Contains("rail"));
-
     static Button Tip(MainWindow w, string tip) => Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == tip);
-
-    // A button by what it reads: a plain label, a TextBlock label, or a panel holding that label.
-    static Button Btn(ILogical root, string text) => Ui.Find<Button>(root, b => b.IsEffectivelyVisible &&
-        (b.Content is string s && s == text || b.Content is TextBlock t && t.Text == text
-         || b.Content is Panel p && p.Children.OfType<TextBlock>().Any(t => t.Text == text)));
 
     static TextBox Box(ILogical root, string watermark) => Ui.Find<TextBox>(root, t => t.IsEffectivelyVisible && t.Watermark as string == watermark);
 
@@ -27,7 +20,7 @@ public class MessagesTests
         var w = await Ui.Office();
         // The first dashboard draw marks its screen when it lands; a rail click before it is overtaken.
         await Ui.Until(() => Ui.Shows(w, "Your executive overview"), "the dashboard");
-        Ui.Click(Rail(w, "Mail"));
+        Ui.Click(Ui.Rail(w, "Mail"));
         await Ui.Until(() => Ui.Shows(w, "Gate code for Friday") && Ui.Shows(w, "Receipt for last visit"), "the inbox");
         return w;
     }
@@ -44,12 +37,12 @@ public class MessagesTests
         await Ui.Until(() => Ui.Shows(w, "Hi, the new gate code is 7781. See you Friday!"), "the message in the reader");
         Assert.Equal(1, (int?)server.Store.Find("mail", 1)!["is_read"]);
 
-        Ui.Click(Btn(w, "Compose"));
+        Ui.Click(Ui.Btn(w, "Compose"));
         var templates = Ui.Find<ComboBox>(w, c => c.PlaceholderText == "Choose a template");
         await Ui.Until(() => templates.ItemCount == 2, "the templates");
         templates.SelectedIndex = 0;
         Box(w, "one@email.com, two@email.com").Text = "emma@example.test";
-        Ui.Click(Btn(w, "Send"));
+        Ui.Click(Ui.Btn(w, "Send"));
         await Ui.Until(() => server.Store.Rows("mail").Any(m => (string?)m["folder"] == "sent" && (string?)m["to"] == "emma@example.test"), "the sent message");
         await Ui.Until(() => Ui.Shows(w, "Thank you for choosing Sparkle"), "the sent folder");
         Assert.Contains(server.Store.Rows("mail"), m => (string?)m["subject"] == "Thank you for choosing Sparkle" && ((string?)m["body"])!.Contains("We hope everything sparkles"));
@@ -63,10 +56,10 @@ public class MessagesTests
     {
         using var server = new StandIn();
         var w = await Mail();
-        Ui.Click(Btn(w, "Compose"));
+        Ui.Click(Ui.Btn(w, "Compose"));
         Box(w, "one@email.com, two@email.com").Text = to;
         Box(w, "Subject").Text = "Hello";
-        Ui.Click(Btn(w, "Send"));
+        Ui.Click(Ui.Btn(w, "Send"));
         await Ui.Until(() => Ui.Shows(w, shown), shown);
         Assert.DoesNotContain(server.Store.Rows("mail"), m => (string?)m["folder"] == "sent");
         w.Close();
@@ -79,19 +72,19 @@ public class MessagesTests
         var w = await Mail();
         Ui.Click(Ui.Find<Button>(w, b => b.Content as string == "☐"));
         await Ui.Until(() => Ui.Shows(w, "2 selected"), "both picked");
-        var del = Btn(w, "Delete");
+        var del = Ui.Btn(w, "Delete");
         Ui.Click(del);
         Ui.Click(del);
         await Ui.Until(() => server.Store.Rows("mail").Count(m => (string?)m["folder"] == "trash") == 2, "both in trash");
         Assert.All(server.Store.Rows("mail").Where(m => (string?)m["folder"] == "trash"), m => Assert.Equal("inbox", (string?)m["was"]));
 
-        Ui.Click(Btn(w, "Trash"));
+        Ui.Click(Ui.Btn(w, "Trash"));
         await Ui.Until(() => Ui.Shows(w, "Gate code for Friday"), "the trash folder");
-        var empty = Btn(w, "Empty trash");
+        var empty = Ui.Btn(w, "Empty trash");
         Ui.Click(empty);
         Ui.Click(empty);
         await Ui.Until(() => w.OwnedWindows.Count > 0, "the confirm");
-        Ui.Click(Btn(w.OwnedWindows[0], "OK"));
+        Ui.Click(Ui.Btn(w.OwnedWindows[0], "OK"));
         await Ui.Until(() => Ui.Shows(w, "Trash emptied (2)"), "the emptied note");
         Assert.DoesNotContain(server.Store.Rows("mail"), m => (string?)m["folder"] == "trash");
         w.Close();
@@ -105,19 +98,19 @@ public class MessagesTests
         Ui.Click(Tip(w, "Messages"));
         await Ui.Until(() => Ui.Shows(w, "Can you come at 10 instead of 9 on Friday?"), "Emma's thread");
         Box(w, "Text message…").Text = "We will be there at 10.";
-        Ui.Click(Btn(w, "Send"));
+        Ui.Click(Ui.Btn(w, "Send"));
         await Ui.Until(() => Ui.Shows(w, "We will be there at 10."), "the reply in the thread");
         Assert.Contains(server.Store.Rows("im_messages"), m => (string?)m["phone"] == "512-555-0201" && (string?)m["body"] == "We will be there at 10." && (string?)m["direction"] == "out");
 
         // A new text to a customer found by name.
-        Ui.Click(Btn(w, "Send text"));
+        Ui.Click(Ui.Btn(w, "Send text"));
         var search = Box(w, "Customer name or phone");
         search.Text = "Sophia";
         search.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyUpEvent, Key = Key.A });
         await Ui.Until(() => Ui.Shows(w, "Sophia Wilson   512-555-0204"), "the contact search");
-        Ui.Click(Btn(w, "Sophia Wilson   512-555-0204"));
+        Ui.Click(Ui.Btn(w, "Sophia Wilson   512-555-0204"));
         Box(w, "Text message…").Text = "Your visit is confirmed.";
-        Ui.Click(Btn(w, "Send text"));
+        Ui.Click(Ui.Btn(w, "Send text"));
         await Ui.Until(() => server.Store.Rows("im_messages").Any(m => (string?)m["phone"] == "512-555-0204"), "the new text");
         w.Close();
     }
@@ -131,10 +124,10 @@ public class MessagesTests
         using var server = new StandIn();
         var w = await Ui.Office();
         Ui.Click(Tip(w, "Messages"));
-        Ui.Click(Btn(w, "Send text"));
+        Ui.Click(Ui.Btn(w, "Send text"));
         Box(w, "Customer name or phone").Text = to;
         Ui.Find<TextBox>(w, t => t.IsEffectivelyVisible && t.Watermark as string == "Text message…" && t.AcceptsReturn).Text = text;
-        Ui.Click(Btn(w, "Send text"));
+        Ui.Click(Ui.Btn(w, "Send text"));
         await Ui.Until(() => Ui.Shows(w, shown), shown);
         Assert.Equal(3, server.Store.Rows("im_messages").Count());
         w.Close();
@@ -151,7 +144,7 @@ public class MessagesTests
         Ui.Click(Tip(w, "Notifications"));
         await Ui.Until(() => Ui.Shows(w, "New online booking"), "the booking notice");
         // The notice's own buttons, beside its title.
-        Ui.Click(Btn(Ui.Find<TextBlock>(w, t => t.Text == "New online booking").GetLogicalAncestors().OfType<Grid>().First(), action));
+        Ui.Click(Ui.Btn(Ui.Find<TextBlock>(w, t => t.Text == "New online booking").GetLogicalAncestors().OfType<Grid>().First(), action));
         await Ui.Until(() => !Ui.Shows(w, "New online booking"), "the notice gone from the unread list");
         var note = server.Store.Find("notifications", 1);
         if (action == "×") Assert.Null(note);
@@ -166,9 +159,9 @@ public class MessagesTests
         using var server = new StandIn();
         var w = await Ui.Office();
         await Ui.Until(() => Ui.Shows(w, "Your executive overview"), "the dashboard");
-        Ui.Click(Rail(w, "Quality"));
+        Ui.Click(Ui.Rail(w, "Quality"));
         await Ui.Until(() => Ui.Shows(w, "Spotless, thank you!") && Ui.Shows(w, "Missed the back porch."), "the ratings");
-        Ui.Click(Btn(Row(w, "Missed the back porch."), "×"));
+        Ui.Click(Ui.Btn(Row(w, "Missed the back porch."), "×"));
         await Ui.Until(() => !Ui.Shows(w, "Missed the back porch."), "the board without the deleted rating");
         Assert.Null(server.Store.Find("quality_ratings", 2));
         w.Close();
@@ -185,7 +178,7 @@ public class MessagesTests
         var editor = w.OwnedWindows[0];
         Ui.Find<TextBox>(editor, t => t.AcceptsReturn).Text = "Restock the vans";
         Ui.Find<CheckBox>(editor, c => c.Content as string == "Pin to the bell (is_nag)").IsChecked = true;
-        Ui.Click(Btn(editor, "Save"));
+        Ui.Click(Ui.Btn(editor, "Save"));
         await Ui.Until(() => server.Store.Rows("sticky_notes").Any(n => (string?)n["content"] == "Restock the vans"), "the saved note");
         Assert.True((bool?)server.Store.Rows("sticky_notes").Last()["is_nag"]);
         Ui.Click(Tip(w, "Notifications"));

@@ -11,11 +11,6 @@ namespace WelriNex.Tests;
 [Collection("server")]
 public class StaffTests
 {
-    static Button Rail(MainWindow w, string label) => Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == label && b.Classes.Contains("rail"));
-
-    static Button Btn(ILogical root, string text) => Ui.Find<Button>(root, b =>
-        b.IsVisible && (b.Content is string s && s == text || b.Content is TextBlock t && t.Text == text));
-
     // A card's own button: the card's facts column holds the name and the button row.
     static Button CardBtn(MainWindow w, string person, string label) => Ui.Find<Button>(w, b =>
         b.Content is TextBlock t && t.Text == label && b.GetLogicalParent()?.GetLogicalParent() is StackPanel facts
@@ -32,7 +27,7 @@ public class StaffTests
         // A click while the dashboard is still loading can be overtaken by it; a person clicks again.
         for (int i = 0; ; i++)
         {
-            Ui.Click(Rail(w, "Staff"));
+            Ui.Click(Ui.Rail(w, "Staff"));
             try { await Ui.Until(() => Ui.Shows(w, "Staff / Service Providers") && Ui.Shows(w, "Maria Lopez"), "the staff board", 3000); return w; }
             catch (Xunit.Sdk.XunitException) when (i < 2) { }
         }
@@ -44,12 +39,12 @@ public class StaffTests
         using var server = new StandIn();
         var w = await Board();
         Assert.True(Ui.Shows(w, "James Carter") && Ui.Shows(w, "Ana Silva"));
-        Ui.Click(Btn(w, "Add staff"));
+        Ui.Click(Ui.Btn(w, "Add staff"));
         Type(w, "First name", "Rosa");
         Type(w, "Last name", "Diaz");
         Type(w, "Email", "rosa@sparkle.test");
         Type(w, "Pay rate", "18.50");
-        Ui.Click(Btn(w, "Save"));
+        Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Until(() => Ui.Shows(w, "Rosa Diaz") && Ui.Shows(w, "rosa@sparkle.test"), "the new card");
         var rosa = Person(server.Store, "Rosa Diaz");
         Assert.Equal(18.5, (double)rosa["pay_rate"]!);
@@ -58,7 +53,7 @@ public class StaffTests
         // Edit another card: the form opens with that person and saves into their row.
         Ui.Click(CardBtn(w, "James Carter", "Edit"));
         Type(w, "Title", "Team lead");
-        Ui.Click(Btn(w, "Save"));
+        Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Until(() => Ui.Shows(w, "Team lead"), "the edited card");
         Assert.Equal("Team lead", (string?)Person(server.Store, "James Carter")["title"]);
         w.Close();
@@ -75,7 +70,7 @@ public class StaffTests
         var w = await Board();
         Ui.Click(CardBtn(w, "Maria Lopez", "Edit"));
         Type(w, field, text);
-        Ui.Click(Btn(w, "Save"));
+        Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Until(() => Ui.Shows(w, message), "the refusal");
         Assert.Equal("Maria Lopez", (string?)Person(server.Store, "Maria Lopez")["name"]);
         Assert.Null(Person(server.Store, "Maria Lopez")["hire_date"]);
@@ -103,13 +98,13 @@ public class StaffTests
         Ui.Click(CardBtn(w, "Maria Lopez", "Availability"));
         await Ui.Until(() => Ui.Shows(w, "Availability — Maria Lopez"), "the availability card");
         // Nothing picked: the code's own message, and no call.
-        Ui.Click(Btn(w, "Mark off"));
+        Ui.Click(Ui.Btn(w, "Mark off"));
         await Ui.Until(() => Ui.Shows(w, "Click the days first."), "the empty-pick message");
         string Label(int days) => DateTime.Today.AddDays(days).ToString("ddd d MMM");
-        Ui.Click(Btn(w, Label(1)));
-        Ui.Click(Btn(w, Label(2)));
+        Ui.Click(Ui.Btn(w, Label(1)));
+        Ui.Click(Ui.Btn(w, Label(2)));
         Ui.Find<ComboBox>(w, c => c.ItemCount == 4 && c.IsEffectivelyVisible).SelectedItem = "vacation";
-        Ui.Click(Btn(w, "Mark off"));
+        Ui.Click(Ui.Btn(w, "Mark off"));
         string Ymd(int days) => DateTime.Today.AddDays(days).ToString("yyyy-MM-dd");
         List<string> Off() => server.Store.Rows("staff_time_off").Where(o => (long)o["staff_id"]! == 1).Select(o => (string)o["date"]!).Order().ToList();
         await Ui.Until(() => Off().Count == 2, "two days off in the store");
@@ -118,8 +113,8 @@ public class StaffTests
 
         // The card opens again with those days off; one of them is made available again.
         await Ui.Until(() => Ui.Shows(w, "Availability — Maria Lopez"), "the card again");
-        Ui.Click(Btn(w, Label(2)));
-        Ui.Click(Btn(w, "Mark available"));
+        Ui.Click(Ui.Btn(w, Label(2)));
+        Ui.Click(Ui.Btn(w, "Mark available"));
         await Ui.Until(() => Off().Count == 1, "one day off left");
         Assert.Equal(new[] { Ymd(1) }, Off());
         w.Close();
@@ -134,9 +129,9 @@ public class StaffTests
         Ui.Click(CardBtn(w, "James Carter", "Schedule"));
         await Ui.Until(() => Ui.Shows(w, "Deep Clean") && Ui.Shows(w, "Liam Brown"), "this week's job");
         Assert.True(Ui.Shows(w, "12:30 PM") && Ui.Shows(w, "vacation · Family trip"));
-        Ui.Click(Btn(w, "›"));
+        Ui.Click(Ui.Btn(w, "›"));
         await Ui.Until(() => !Ui.Shows(w, "Liam Brown") && !Ui.Shows(w, "Loading the week…"), "next week");
-        Ui.Click(Btn(w, "Today"));
+        Ui.Click(Ui.Btn(w, "Today"));
         await Ui.Until(() => Ui.Shows(w, "Liam Brown"), "back to this week");
         w.Close();
     }
@@ -146,7 +141,7 @@ public class StaffTests
     {
         using var server = new StandIn();
         var w = await Board();
-        Ui.Click(Btn(w, "Forms"));
+        Ui.Click(Ui.Btn(w, "Forms"));
         await Ui.Until(() => Ui.Shows(w, "W-4 Employee Withholding") && Ui.Shows(w, "Direct Deposit Authorization"), "the forms list");
         var dir = Path.Combine(Path.GetTempPath(), "WelriNexPdf");
         var docx = Path.Combine(dir, "w-4-employee-withholding.docx");
@@ -168,7 +163,7 @@ public class StaffTests
         using var server = new StandIn();
         var w = await Ui.Office();
         Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("tab") && b.Content is not string));
-        Ui.Click(Btn(w, "Assigned Schedule"));
+        Ui.Click(Ui.Btn(w, "Assigned Schedule"));
         await Ui.Until(() => Ui.Shows(w, "Tap your name.") && Ui.Shows(w, "Ana Silva") && Ui.Shows(w, "Maria Lopez"), "the roster");
         Type(w, "Search by name", "ana");
         await Ui.Until(() => !Ui.Shows(w, "Maria Lopez"), "the search");
@@ -187,12 +182,12 @@ public class StaffTests
     static async Task<MainWindow> RunToday(StandIn server)
     {
         var w = await Board();
-        Ui.Click(Btn(w, "Payroll"));
+        Ui.Click(Ui.Btn(w, "Payroll"));
         await Ui.Until(() => Ui.Shows(w, "No payroll yet."), "the payroll desk");
         var today = DateTime.Today.ToString("yyyy-MM-dd");
         Type(w, "From", today);
         Type(w, "To", today);
-        Ui.Click(Btn(w, "Run payroll"));
+        Ui.Click(Ui.Btn(w, "Run payroll"));
         await Ui.Until(() => Ui.Shows(w, "Refresh from schedule"), "the run sheet");
         return w;
     }
@@ -206,10 +201,10 @@ public class StaffTests
         Assert.Equal(81, (double)Line(server.Store, "James Carter")["total"]!);
         Assert.Equal(160, (double)Line(server.Store, "Ana Silva")["total"]!);
         Assert.True(Ui.Shows(w, "across 3 people"));
-        Ui.Click(Btn(w, "Approve"));
+        Ui.Click(Ui.Btn(w, "Approve"));
         await Ui.Until(() => Ui.Shows(w, "Mark paid"), "the approved sheet");
         Assert.Equal("approved", (string?)Run(server.Store)["status"]);
-        Ui.Click(Btn(w, "Mark paid"));
+        Ui.Click(Ui.Btn(w, "Mark paid"));
         await Ui.Until(() => (string?)Run(server.Store)["status"] == "paid", "the run paid");
         w.Close();
     }
@@ -222,7 +217,7 @@ public class StaffTests
         // Maria's line (the first): a $25 bonus and $5 off.
         Type(w, "Bonus", "25");
         Type(w, "Deductions", "5");
-        Ui.Click(Btn(w, "Save"));
+        Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Until(() => (double)Line(server.Store, "Maria Lopez")["total"]! == 70, "Maria's new total");
         // James's line goes, and he comes back through Add person (with no visits until a refresh).
         Ui.Click(Ui.Find<Button>(w, b => b.Content is string s && s == "Remove" && b.GetLogicalParent()?.GetLogicalParent() is StackPanel lc
@@ -233,20 +228,20 @@ public class StaffTests
         await Ui.Until(() => Pick() != null, "the sheet again, James to add");
         var pick = Pick()!;
         pick.SelectedItem = pick.Items.OfType<ComboBoxItem>().Single(i => (string?)i.Content == "James Carter");
-        Ui.Click(Btn(w, "Add person"));
+        Ui.Click(Ui.Btn(w, "Add person"));
         await Ui.Until(() => Run(server.Store)["lines"]!.AsArray().Count == 3, "James added");
         Assert.Equal(0, (double)Line(server.Store, "James Carter")["total"]!);
         await Ui.Until(() => Ui.Shows(w, "Refresh from schedule"), "the sheet again");
-        Ui.Click(Btn(w, "Refresh from schedule"));
+        Ui.Click(Ui.Btn(w, "Refresh from schedule"));
         await Ui.Until(() => (double)Line(server.Store, "James Carter")["total"]! == 81, "James priced from the schedule");
         Assert.Equal(70, (double)Line(server.Store, "Maria Lopez")["total"]!);
         // Approved, then reopened as a draft, then the draft deleted.
         await Ui.Until(() => Ui.Shows(w, "Approve"), "the sheet again");
-        Ui.Click(Btn(w, "Approve"));
+        Ui.Click(Ui.Btn(w, "Approve"));
         await Ui.Until(() => Ui.Shows(w, "Reopen"), "the approved sheet");
-        Ui.Click(Btn(w, "Reopen"));
+        Ui.Click(Ui.Btn(w, "Reopen"));
         await Ui.Until(() => (string?)Run(server.Store)["status"] == "draft" && Ui.Shows(w, "Delete draft"), "the draft again");
-        Ui.Click(Btn(w, "Delete draft"));
+        Ui.Click(Ui.Btn(w, "Delete draft"));
         await Ui.Until(() => !server.Store.Rows("payroll_runs").Any(), "the draft deleted");
         w.Close();
     }
@@ -259,11 +254,11 @@ public class StaffTests
     {
         using var server = new StandIn();
         var w = await Board();
-        Ui.Click(Btn(w, "Payroll"));
+        Ui.Click(Ui.Btn(w, "Payroll"));
         await Ui.Until(() => Ui.Shows(w, "Run payroll"), "the payroll desk");
         Type(w, "From", from);
         Type(w, "To", to);
-        Ui.Click(Btn(w, "Run payroll"));
+        Ui.Click(Ui.Btn(w, "Run payroll"));
         await Ui.Until(() => Ui.Shows(w, message), "the refusal");
         Assert.Empty(server.Store.Rows("payroll_runs"));
         w.Close();
@@ -275,13 +270,13 @@ public class StaffTests
         using var server = new StandIn();
         var w = await RunToday(server);
         Type(w, "Bonus", "lots");
-        Ui.Click(Btn(w, "Save"));
+        Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Until(() => Ui.Shows(w, "The bonus is not an amount: lots"), "the refusal");
         Assert.Equal(50, (double)Line(server.Store, "Maria Lopez")["total"]!);
         var pdf = Path.Combine(Path.GetTempPath(), "WelriNexPdf", $"payroll-{DateTime.Today:yyyy-MM-dd}.pdf");
         Directory.CreateDirectory(Path.GetDirectoryName(pdf)!);
         File.Delete(pdf);
-        Ui.Click(Btn(w, "Print"));
+        Ui.Click(Ui.Btn(w, "Print"));
         await Ui.Until(() => File.Exists(pdf), "the payroll PDF");
         Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(pdf), 0, 4));
         w.Close();
@@ -295,22 +290,22 @@ public class StaffTests
         using var server = new StandIn();
         var w = await Ui.Office();
         Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("tab") && b.Content is not string));
-        Ui.Click(Btn(w, "Weekly Budget"));
+        Ui.Click(Ui.Btn(w, "Weekly Budget"));
         await Ui.Until(() => Ui.Shows(w, "Weekly Budget") && Ui.Shows(w, "Week of "), "the budget page");
         TextBox? Shown() => w.GetLogicalDescendants().OfType<TextBox>().FirstOrDefault(t => t.Watermark as string == "Start typing. It saves itself.");
         TextBox Body() => Shown() ?? throw new Xunit.Sdk.XunitException("No budget page on screen.");
         Body().Text = "Supplies 120";
         Body().SelectionStart = 0; Body().SelectionEnd = 8;
-        Ui.Click(Btn(w, "B"));
+        Ui.Click(Ui.Btn(w, "B"));
         Assert.Equal("**Supplies** 120", Body().Text);
         string monday = DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7)).ToString("yyyy-MM-dd");
         string? Saved(string week) => (string?)server.Store.Rows("budget_docs").FirstOrDefault(d => (string?)d["week"] == week)?["html"];
         await Ui.Until(() => Saved(monday) == "**Supplies** 120" && Ui.Shows(w, "All changes saved"), "the autosave");
 
         // The next week is its own (empty) document; back again shows this week's text.
-        Ui.Click(Btn(w, "›"));
+        Ui.Click(Ui.Btn(w, "›"));
         await Ui.Until(() => Shown()?.Text == "", "next week's page");
-        Ui.Click(Btn(w, "This week"));
+        Ui.Click(Ui.Btn(w, "This week"));
         await Ui.Until(() => Shown()?.Text == "**Supplies** 120", "this week's text again");
         w.Close();
     }
@@ -324,14 +319,14 @@ public class StaffTests
         var w = await Ui.Office();
         for (int i = 0; ; i++)
         {
-            Ui.Click(Rail(w, "Reports"));
+            Ui.Click(Ui.Rail(w, "Reports"));
             try { await Ui.Until(() => Ui.Shows(w, "Jobs this month"), "the reports desk", 3000); break; }
             catch (Xunit.Sdk.XunitException) when (i < 2) { }
         }
-        Ui.Click(Btn(w, "Top cleaners"));
+        Ui.Click(Ui.Btn(w, "Top cleaners"));
         await Ui.Until(() => Ui.Shows(w, "Ana Silva    ") && Ui.Shows(w, "Maria Lopez    "), "the top cleaners card");
-        Ui.Click(Btn(w, "Close"));
-        Ui.Click(Btn(w, "daily-revenue"));
+        Ui.Click(Ui.Btn(w, "Close"));
+        Ui.Click(Ui.Btn(w, "daily-revenue"));
         await Ui.Until(() => Ui.Shows(w, "Daily revenue") && Ui.Shows(w, DateTime.Today.ToString("MMM dd")), "the daily revenue report");
         w.Close();
     }

@@ -104,6 +104,39 @@ public static class Ui
         }
     }
 
+    /// <summary>A rail button: it shows an icon and a label, and the label is also its tooltip.</summary>
+    public static Avalonia.Controls.Button Rail(ILogical root, string label) =>
+        Find<Avalonia.Controls.Button>(root, b => Avalonia.Controls.ToolTip.GetTip(b) as string == label && b.Classes.Contains("rail"));
+
+    /// <summary>A button on screen (hidden panels hold buttons of the same name) that shows this text:
+    /// plain text, or a text beside its icon.</summary>
+    public static bool Says(Avalonia.Controls.Button b, string text) => b.IsEffectivelyVisible
+        && (b.Content is string s ? s == text : b.Content is ILogical l && l.GetSelfAndLogicalDescendants().OfType<Avalonia.Controls.TextBlock>().Any(t => t.Text == text));
+
+    public static Avalonia.Controls.Button Btn(ILogical root, string text) => Find<Avalonia.Controls.Button>(root, b => Says(b, text));
+
+    public static bool HasBtn(ILogical root, string text) => root.GetLogicalDescendants().OfType<Avalonia.Controls.Button>().Any(b => Says(b, text));
+
+    /// <summary>The question the app asks in its own small window, answered by the button's label.</summary>
+    public static async Task Answer(Avalonia.Controls.Window w, string label)
+    {
+        await Wait(w, () => w.OwnedWindows.Count > 0, "the question window");
+        var dlg = w.OwnedWindows[^1];
+        Click(Btn(dlg, label));
+        await Wait(w, () => !w.OwnedWindows.Contains(dlg), "the question window to close");
+    }
+
+    /// <summary>Until, and on a time-out what the window shows, to tell why.</summary>
+    public static async Task Wait(ILogical w, Func<bool> condition, string what, int ms = 15000)
+    {
+        try { await Until(condition, what, ms); }
+        catch (Xunit.Sdk.XunitException e)
+        {
+            throw new Xunit.Sdk.XunitException(e.Message + " — on screen: " + string.Join(" | ", w.GetLogicalDescendants().OfType<Avalonia.Controls.TextBlock>()
+                .Where(t => t.IsEffectivelyVisible).Select(t => t.Text).Where(t => !string.IsNullOrWhiteSpace(t)).Take(80)));
+        }
+    }
+
     /// <summary>A left-button press on a control that is clicked by its PointerPressed (list rows, cards).</summary>
     public static void Press(Avalonia.Controls.Control c)
     {
