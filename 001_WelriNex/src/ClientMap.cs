@@ -161,7 +161,7 @@ namespace WelriNex
 			Canvas.SetLeft(img, c * Tile);
 			Canvas.SetTop(img, r * Tile);
 			_world.Children.Add(img);
-			string url = "https://server.arcgisonline.com/ArcGIS/rest/services/World_Street_Map/MapServer/tile/"
+			string url = TileBase + "/"
 			           + _zoom + "/" + (_originY + r) + "/" + (_originX + c);
 			// Tiles load without waiting; each fills in whenever its fetch finishes.
 			_ = Put(img, url);
@@ -260,6 +260,10 @@ namespace WelriNex
 		// Inverse of TileFrac: at zoom 16 (n = 65536), fy = 32768 gives latitude 0.
 		_lat = Math.Atan(Math.Sinh(Math.PI * (1 - 2 * fy / n))) * 180 / Math.PI;
 	}
+
+	// The street tiles; WELRINEX_TILES points them elsewhere, as for the dispatch map (DispatchMap.cs).
+	private static string TileBase => Environment.GetEnvironmentVariable("WELRINEX_TILES") is { Length: > 0 } t ? t.TrimEnd('/')
+		: "https://server.arcgisonline.com/ArcGIS/rest/services/World_Street_Map/MapServer/tile";
 
 	private static async Task Put(Avalonia.Controls.Image img, string url)
 	{

@@ -280,6 +280,8 @@ namespace WelriNex
                     commands.AddLink("Duplicate", "#075985", commands.DuplicateChecklist);
                     if (custom)
                     {
+                        // A custom list is renamed in its name card (checklist_save rename, 55.cs).
+                        commands.AddLink("Rename", "#6D28D9", commands.Rename);
                         commands.AddLink("Archive", "#BE123C", commands.ArchiveChecklist);
                     }
                     // The info column takes the remaining width and the links column sizes to its
@@ -391,6 +393,12 @@ namespace WelriNex
             internal Task ExportPdf()
             {
                 return Filter.Owner.Owner.PrintChecklist(Id5, true);
+            }
+
+            internal Task Rename()
+            {
+                Filter.Owner.Owner.OpenChecklistEdit(Id5, name);
+                return Task.CompletedTask;
             }
         }
     }

@@ -123,6 +123,9 @@ public partial class MainWindow : Window
             try
             {
                 error.IsVisible = false;
+                // Printing first rebuilds the appointment's note from the saved notes, so the work
+                // order carries them.
+                if (print) await Owner.RebuildApptNote(id, notes.Text, print);
                 // Notes are passed only when printing; sending passes null.
                 await Owner.PrintApptPdf(id, print ? (notes.Text ?? "") : null, print);
             }
@@ -275,7 +278,7 @@ public partial class MainWindow : Window
                 // picked yet. Late results can't redraw the list under the latest text or reopen
                 // it over a filled form.
                 if (my != findGen || clientId.Length > 0) return;
-                var rows = r.ValueKind == JsonValueKind.Array ? r.EnumerateArray().ToList() : new List<JsonElement>();
+                var rows = r.ValueKind == JsonValueKind.Array ? r.EnumerateArray().ToList() : JsonFields.List(r, "clients");
                 hits.Children.Clear();
                 foreach (var cc in rows)
                 {

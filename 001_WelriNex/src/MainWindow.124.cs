@@ -58,7 +58,7 @@ namespace WelriNex
                     });
                     Window.Toast("Added.");
                     // The list is repainted after upload so that it includes the new item.
-                    await Window.PaintApptMedia(host, id, email);
+                    await Window.PaintApptMedia(host, id, email, this);
                 }
             }
 
@@ -83,7 +83,7 @@ namespace WelriNex
             var add = DeskBtn("Add photo or video", "#6D28D9", panel.AddMediaAsync);
             ShowCard("Photos and videos" + (JsonFields.S(snap, "name").Length > 0 ? " · " + JsonFields.S(snap, "name") : ""),
                 new StackPanel { Spacing = 10, Children = { add, panel.host } }, 560);
-            _ = Guard(() => PaintApptMedia(panel.host, id, panel.email));
+            _ = Guard(() => PaintApptMedia(panel.host, id, panel.email, panel));
         }
 
         private sealed class ApptMediaActions
@@ -122,7 +122,7 @@ namespace WelriNex
                         ["appointment_id"] = Owner.id
                     });
                     // The list is repainted from the server after the delete.
-                    await Owner.Window.PaintApptMedia(Owner.host, Owner.id, Owner.email);
+                    await Owner.Window.PaintApptMedia(Owner.host, Owner.id, Owner.email, Owner);
                 }
                 catch (Exception ex)
                 {
@@ -216,7 +216,7 @@ namespace WelriNex
             var views = new PhotoViews { street = street, map = map, note = note };
             try
             {
-                var updater = new PicsUpdater { Views = views, pics = await PlaceThumb(address) };
+                var updater = new PicsUpdater { Views = views, pics = await LoadPlaceThumb(address) };
                 updater.ApplyPics();
             }
             catch (Exception ex)

@@ -243,9 +243,9 @@ public partial class MainWindow : Window
 
         internal void OnSpeakNewMailClicked(object? sender, RoutedEventArgs e) => Owner.SpeakNewMail();
 
-        internal Task OpenSystemMonitor() => Owner.OpenScreen("sysmon", null, null);
+        internal Task OpenSystemMonitor() => Owner.Navigate("sysmon");
 
-        internal Task OpenSqlMonitor() => Owner.OpenScreen("sqlmon", null, null);
+        internal Task OpenSqlMonitor() => Owner.Navigate("sqlmon");
 
         /// <summary>
         /// When nothing is selected, the name falls back to "ALL BOXES".

@@ -69,7 +69,7 @@ namespace WelriNex
                     Host32.Toast("Save the appointment first.");
                     return;
                 }
-                Host32.Guard(() => Host32.OpenAssignStaffDialog(id, name));
+                Host32.Guard(() => Host32.ShowStaffPicker(id, name));
             }
             internal void OpenMedia() => Host32.OpenApptMedia(snap, DateKey);
 

@@ -278,7 +278,9 @@ public partial class MainWindow
     Task SplitTxn(JsonElement snap, List<JsonElement> accounts)
     {
         var lines = new StackPanel { Spacing = 4 };
-        double total = JsonFields.D(snap, "amount");
+        // The lines are positive parts of the line's size (the server keeps the line's sign), so a
+        // charge (a negative amount) can be split too.
+        double total = Math.Abs(JsonFields.D(snap, "amount"));
         void AddLine(double part)
         {
             var box = new TextBox { Text = SaneMile(part), Watermark = "0.00", Width = 110 };

@@ -175,11 +175,12 @@ public partial class MainWindow : Window
         };
         // Deleting an existing note, or pressing Delete on an unsaved one, closes the editor and
         // redraws the desktop board.
-        deleteBtn.Click += async (_, _) => { if (id > 0) await _api.Call("sticky_delete", new() { ["id"] = id }); ClosePop(); await RefreshChrome(); };
+        // A refusal shows through Guard, as the editor's twin (SheetOptions, 94.cs) does.
+        deleteBtn.Click += (_, _) => Guard(async () => { if (id > 0) await _api.Call("sticky_delete", new() { ["id"] = id }); CloseSticky(); await RefreshChrome(); });
         var cancelBtn = new Button { Content = new TextBlock { Text = "Cancel", Foreground = BrushOf("#111827"), FontWeight = FontWeight.Bold }, Background = Brushes.White, BorderBrush = BrushOf("#1E293B"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 6) };
-        cancelBtn.Click += (_, _) => ClosePop();
+        cancelBtn.Click += (_, _) => CloseSticky();
         var saveBtn = new Button { Classes = { "solid" }, Content = "Save" };
-        saveBtn.Click += async (_, _) =>
+        saveBtn.Click += (_, _) => Guard(async () =>
         {
             // The size is sent as "Npx", for example 24 becomes "24px", which is the form parsed
             // back at load. The flags below are added only when true.
@@ -190,9 +191,9 @@ public partial class MainWindow : Window
             if (nag) payload["is_nag"] = true;
             if (id > 0) payload["id"] = id;
             await _api.Call("sticky_save", payload);
-            ClosePop();
+            CloseSticky();
             await RefreshChrome();
-        };
+        });
 
         var actRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         foreach (var b in new Control[] { bBtn, iBtn, uBtn, lBtn, cBtn, rBtn, btnSmall, sizeLabel, btnBig, textColorRow })
@@ -250,7 +251,7 @@ public partial class MainWindow : Window
 
         var stickyScrim = new Border { Background = Brushes.Transparent };
         // A press on the transparent scrim outside the card closes the editor without saving.
-        stickyScrim.PointerPressed += (_, _) => { _overlay.Children.Clear(); ClosePop(); _fly!.IsOpen = false; };
+        stickyScrim.PointerPressed += (_, _) => { CloseSticky(); _fly!.IsOpen = false; };
         // Whatever the overlay held before is cleared, so only one editor is ever shown.
         _overlay.Children.Clear();
         // The scrim is added before the card so the card is drawn on top and receives its own

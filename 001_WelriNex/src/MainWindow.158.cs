@@ -152,7 +152,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var (a, b) = await PlaceThumb(address);
+            var (a, b) = await LoadPlaceThumb(address);
             // Image sources are set on the UI thread. A null picture or target leaves that image
             // unchanged, so one can load without the other.
             await Dispatcher.UIThread.InvokeAsync(() => { if (a != null && street != null) street.Source = a; if (b != null && map != null) map.Source = b; });

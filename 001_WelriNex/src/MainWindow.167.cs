@@ -308,10 +308,11 @@ public partial class MainWindow : Window
             await ShowDashboard(string.IsNullOrEmpty(_dashDate) ? _today : _dashDate);
         else if (name == "sysmon")
             await RenderSysmonBoard();
+        // The monitors on desktop_api (smsmon, emailmon): NavSms (180.cs) and ShowEmailMonitor (177.cs).
         else if (name == "sms")
-            await RenderSmsMonitor();
+            await NavSms();
         else if (name == "emailmon")
-            await RenderEmailMonitor();
+            await ShowEmailMonitor();
         else if (name == "sqlmon")
             await RenderSqlMonitor();
         else if (name == "coldcall")

@@ -148,6 +148,10 @@ public partial class MainWindow : Window
         progRow.Children.Add(state.progLbl);
         route.Children.Add(state.bar);
         route.Children.Add(progRow);
+        // The board's status line (28.cs) tells the route e-mail step; it leaves the last page first.
+        (status.Parent as Panel)?.Children.Remove(status);
+        status.Text = "";
+        route.Children.Add(status);
         route.Children.Add(hint);
         route.Children.Add(state.chips);
         route.Children.Add(mainGrid);

@@ -23,10 +23,10 @@ public partial class MainWindow : Window
             var provId = line.ProvId ?? "";
 
             var err = new TextBlock { Foreground = BrushOf("#B91C1C"), FontWeight = FontWeight.Bold, TextWrapping = TextWrapping.Wrap, IsVisible = false, FontSize = 13 };
-            var people = new List<(string name, string id)>();
+            var people = new List<(string id, string name)>();
             // Builds the provider list from team, skipping entries with an empty id and any
             // repeated id (compared ignoring case), so the first entry per id wins.
-            foreach (var person in team) if (person.Item2.Length > 0 && !people.Any(p => p.id.Equals(person.Item2, StringComparison.OrdinalIgnoreCase))) people.Add(person);
+            foreach (var person in team) if (person.Item2.Length > 0 && !people.Any(p => p.id.Equals(person.Item1, StringComparison.OrdinalIgnoreCase))) people.Add(person);
 
             var provHost = new StackPanel { Spacing = 4 };
             // The provider chips, the picked date and times, and Save are PickerScope's (126.cs):

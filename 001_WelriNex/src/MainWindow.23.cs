@@ -41,7 +41,10 @@ public partial class MainWindow : Window
     Control PropertyPane(int clientId, List<System.Text.Json.JsonElement> rows,
         Func<(string, string, string, string, string)> main = null)
     {
-        return DesktopPropertyList(clientId, rows, main);
+        // The list with its add, modify, primary and remove buttons (114.cs).
+        var list = new PropertyListPanel { host = new StackPanel { Spacing = 0 }, Owner = this, clientId = clientId, main = main };
+        list.RenderProperties(rows);
+        return list.host;
     }
 
     // Desktop property editor: one block of rows per additional property.
@@ -242,8 +245,8 @@ public partial class MainWindow : Window
         {
             if (main == null) return;
             var m = main();
-            address.Text = m.Item1; access.Text = m.Item2;
-            city.Text = m.Item3; state.Text = m.Item4; zip.Text = m.Item5;
+            address.Text = m.Item1; city.Text = m.Item2;
+            state.Text = m.Item3; zip.Text = m.Item4; access.Text = m.Item5;
         };
         var cancel = PropBtn("Cancel", false);
         var save = PropBtn("Save", true);

@@ -232,20 +232,8 @@ public partial class MainWindow : Window
             {
                 var pay = Solid("Mark paid", "#059669");
                 pay.Margin = new Avalonia.Thickness(0, 4, 6, 4);
-                pay.Click += async (_, _) =>
-                {
-                    var res = await Api.PostAsync("/office/invoice_pay", new Dictionary<string, object?>
-                    {
-                        { "id", id }
-                    });
-                    // Shows the server's message when it gives one; an empty or missing reply
-                    // counts as a failure.
-                    var msg = res.data is JsonElement e ? JsonFields.S(e, "message") : "";
-                    Toast(string.IsNullOrEmpty(msg) ? "Invoice update failed" : msg);
-                    // Reloads the tab whatever the outcome, so status and paid come from the
-                    // server rather than being guessed.
-                    await OpenClientEditor(clientId, "Invoices");
-                };
+                // The desktop_api mark-paid (client_invoice_paid, MainWindow.116.cs) records the balance.
+                pay.Click += new MarkPaidClosure { invId = id, Parent = new CellRowBuilder { HeaderBuilder = new ClientInvoicesScope { Owner = this, clientId = clientId }, openId = id } }.OnMarkPaidClicked;
                 Grid.SetColumn(pay, 5);
                 line.Children.Add(pay);
             }
@@ -276,20 +264,9 @@ public partial class MainWindow : Window
         amount.Width = 120;
         var note = Box("", "Note — credit, refund, or gift");
         var add = Solid("Add credit", "#6D28D9");
-        add.Click += async (_, _) =>
-        {
-            // The amount goes as raw text, "0" when null; no number check is done here.
-            var res = await Api.PostAsync("/office/credit", new Dictionary<string, object?>
-            {
-                { "client_id", clientId },
-                { "amount", amount.Text ?? "0" },
-                { "note", note.Text ?? "" }
-            });
-            var msg = res.data is JsonElement el ? JsonFields.S(el, "message") : "";
-            Toast(string.IsNullOrEmpty(msg) ? "Credit saved" : msg);
-            await OpenClientEditor(clientId, "Pay/Cred/Gift");
-        };
         var cards = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        // The credit dialog's save (116.cs): the amount is checked, then client_credit under Guard.
+        add.Click += new CreditDialogClosure { Owner = this, amount = amount, note = note, clientId = clientId, cards = cards }.OnCreditClicked;
         CreditCard(cards, "CREDIT BALANCE", Money(balance), "#5B21B6");
         CreditCard(cards, "ACCOUNT BALANCE", Money(JsonFields.D(data, "account_balance")), "#0F172A");
         CreditCard(cards, "GIFT CARDS", gifts.Count.ToString(), "#047857");

@@ -365,7 +365,7 @@ public partial class MainWindow : Window
         if (ok && msg.StartsWith("SPEAK:", StringComparison.Ordinal))
         {
             SpeakNewMail();
-            await RenderEmailMonitor();
+            await ShowEmailMonitor();
         }
         else
         {
@@ -408,67 +408,13 @@ public partial class MainWindow : Window
         return s.Trim();
     }
 
-    private async Task OpenFreshEstimate()
-    {
-        // Saving an empty JSON object creates a new estimate. The returned item is then opened as
-        // if it were a lead.
-        var r = await PcList("estimate_save", ("json", "{}"));
-        if (r.ValueKind != JsonValueKind.Object || !r.TryGetProperty("item", out var item)) return;
-        // Cloned so the element stays usable after the reply's JsonDocument is released.
-        var fresh = item.Clone();
-        await OpenEstimateForLead(fresh);
-    }
+    // A new estimate (blank, for a lead or for a client) opens in the desk's editor (163.cs) on
+    // desktop_api `estimate`; the service the lead or client asked for seeds its first line there.
+    private Task OpenFreshEstimate() => NewEstimateBlank();
 
-    private async Task OpenEstimateForLead(JsonElement lead)
-    {
-        var r = await PcList("estimate_for_lead", ("lead_id", JsonFields.I(lead, "id").ToString()));
-        JsonElement item;
-        if (r.ValueKind == JsonValueKind.Object && r.TryGetProperty("item", out item))
-        {
-            item = item.Clone();
-        }
-        else return;
-        var snap = JsonFields.Q(item, "snapshot");
-        // Only an empty snapshot array is seeded. A filled or non-array snapshot is passed through
-        // untouched.
-        if (snap.ValueKind == JsonValueKind.Array && snap.GetArrayLength() == 0)
-        {
-            // Prefers "service" over "service_name", and "est_total" over "total". When neither
-            // total is above zero, the price is 0.
-            string ls = HqVal(lead, "service").Length > 0 ? HqVal(lead, "service") : HqVal(lead, "service_name");
-            decimal lTot = HqDec(lead, "est_total") > 0 ? HqDec(lead, "est_total") : HqDec(lead, "total");
-            // Serialize quotes and escapes the service name, and the invariant culture keeps "."
-            // as the decimal mark. "Deep clean" at 180.5 gives [{"service":"Deep
-            // clean","qty":1,"price":180.5}].
-            snap = JsonDocument.Parse(
-                "[{\"service\":" + JsonSerializer.Serialize(ls)
-                + ",\"qty\":1,\"price\":" + lTot.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}]").RootElement;
-        }
-        await ShowEstimateEditor(item, JsonFields.Q(item, "contact"), snap, JsonFields.S(item, "number"));
-    }
+    private Task OpenEstimateForLead(JsonElement lead) => NewEstimateFromLead(lead);
 
-    private async Task OpenEstimateForClient(JsonElement rec)
-    {
-        var r = await PcList("estimate_for_client", ("client_id", JsonFields.I(rec, "id").ToString()));
-        JsonElement item;
-        if (r.ValueKind == JsonValueKind.Object && r.TryGetProperty("item", out item))
-        {
-            item = item.Clone();
-        }
-        else return;
-        var snap = JsonFields.Q(item, "snapshot");
-        if (snap.ValueKind == JsonValueKind.Array && snap.GetArrayLength() == 0)
-        {
-            // The client fields differ from the lead's: "service" or "service_type", then
-            // "est_price" or "rate".
-            string cs = HqVal(rec, "service").Length > 0 ? HqVal(rec, "service") : HqVal(rec, "service_type");
-            decimal cTot = HqDec(rec, "est_price") > 0 ? HqDec(rec, "est_price") : HqDec(rec, "rate");
-            snap = JsonDocument.Parse(
-                "[{\"service\":" + JsonSerializer.Serialize(cs)
-                + ",\"qty\":1,\"price\":" + cTot.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}]").RootElement;
-        }
-        await ShowEstimateEditor(item, JsonFields.Q(item, "contact"), snap, JsonFields.S(item, "number"));
-    }
+    private Task OpenEstimateForClient(JsonElement rec) => NewEstimateClient(rec);
 
     private async Task RenderEstimateListPc()
     {

@@ -151,6 +151,17 @@ namespace WelriNex
             if (est.ValueKind == JsonValueKind.Object)
                 foreach (JsonElement li in JsonFields.List(est, "items"))
                     ed.AddLine(JsonFields.S(li, "description"), JsonFields.D(li, "quantity").ToString(CultureInfo.InvariantCulture), JsonFields.D(li, "unit_price").ToString(CultureInfo.InvariantCulture), JsonFields.S(li, "service_id"));
+            // A new estimate for a client or lead starts with the service it asked for: the client's
+            // service or service_type at est_price or rate, the lead's service or service_name at
+            // est_total or total.
+            bool forClient = client.ValueKind == JsonValueKind.Object;
+            if (ed.lines.Count == 0 && est.ValueKind != JsonValueKind.Object && (forClient || lead.ValueKind == JsonValueKind.Object))
+            {
+                var who = forClient ? client : lead;
+                string svc = HqVal(who, "service").Length > 0 ? HqVal(who, "service") : HqVal(who, forClient ? "service_type" : "service_name");
+                decimal pr = HqDec(who, forClient ? "est_price" : "est_total") > 0 ? HqDec(who, forClient ? "est_price" : "est_total") : HqDec(who, forClient ? "rate" : "total");
+                ed.AddLine(svc, "1", pr.ToString(CultureInfo.InvariantCulture), "");
+            }
             // The table always starts with at least one row, with a quantity of 1 and an empty
             // price.
             if (ed.lines.Count == 0) ed.AddLine("", "1", "", "");

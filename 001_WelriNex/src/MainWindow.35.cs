@@ -258,7 +258,8 @@ public partial class MainWindow : Window
         }
 
         var clear = new Button { Content = new TextBlock { Text = "Clear reminders", Foreground = BrushOf("#E11D48"), FontWeight = FontWeight.Bold, FontSize = 11 }, Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(0), Cursor = new Cursor(StandardCursorType.Arrow) };
-        clear.Click += async (_, _) => { try { await Task.Run(() => _api.PostAsync("/api/client/v1/notifications/clear", new { mode = "unread" })); } catch { } _unreadCount = 0; Post(() => { _ = RefreshChrome(); RefreshNotifications(); }); };
+        // The pinned reminders above are cleared through sticky_clear_pins, which reopens these notes.
+        clear.Click += (_, _) => ClearStickyPinsThenNotes();
 
         // Footer with Mark all read + Clear so they never scroll off; body scrolls.
         var markAll = new Button { Content = new TextBlock { Text = "Mark all read", Foreground = BrushOf("#111827"), FontWeight = FontWeight.Bold, FontSize = 11 }, Background = Brushes.White, BorderBrush = BrushOf("#1E293B"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 3), Cursor = new Cursor(StandardCursorType.Arrow) };

@@ -219,7 +219,8 @@ namespace WelriNex
             if (Math.Abs(lat) < 0.01) return "";
             // Satellite tiles take y before x.
             var (x, y) = RadarTileOf(lon, lat, zoom);
-            return "https://server.arcgisonline.com/ArcGIS/rest/services/World_Imagery/MapServer/tile/" + zoom + "/" + y + "/" + x;
+            // WELRINEX_TILES points the map pictures at another host (a stand-in here), as for the dispatch map.
+            return (Environment.GetEnvironmentVariable("WELRINEX_TILES") is { Length: > 0 } t ? t.TrimEnd('/') : "https://server.arcgisonline.com/ArcGIS/rest/services/World_Imagery/MapServer/tile") + "/" + zoom + "/" + y + "/" + x;
         }
         static (int x, int y) RadarTileOf(double lon, double lat, int z)
         {

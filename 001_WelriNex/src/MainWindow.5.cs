@@ -181,69 +181,29 @@ public partial class MainWindow
 
     void OpenCollectionMenu(Control anchor, JsonElement snap)
     {
-        var id = JsonFields.I(snap, "id");
-        var phone = JsonFields.S(snap, "phone");
         var note = JsonFields.S(snap, "note");
-        var due = JsonFields.D(snap, "due");
-        var menu = new StackPanel { MinWidth = 230, Spacing = 1 };
-
-        void AddMenuItem(string label, string color, Func<Task> run)
-        {
-            var item = new Button
-            {
-                Classes = { "quiet" }, Background = Brushes.Transparent,
-                BorderThickness = new Thickness(0), Padding = new Thickness(10, 6),
-                HorizontalAlignment = HorizontalAlignment.Stretch,
-                HorizontalContentAlignment = HorizontalAlignment.Left,
-                Cursor = new Cursor(StandardCursorType.Hand),
-                Content = new TextBlock { Text = label, FontSize = 13, FontWeight = FontWeight.SemiBold, Foreground = BrushOf(color) },
-            };
-            // The menu closes before the action starts. The action runs through Guard without
-            // being awaited, so exceptions thrown below, such as NO_TOKEN, go to Guard rather than
-            // to a local catch.
-            item.Click += (_, _) => { ClosePop(); _ = Guard(run); };
-            menu.Children.Add(item);
-        }
+        // The row's menu state and its desktop_api handlers (collections log/paid_toggle, invoice_pay archive).
+        var row = new CollectionMenuContext { Owner = this, snap = snap, InvoiceId = JsonFields.I(snap, "id"), phone = JsonFields.S(snap, "phone"), AmountDue = JsonFields.D(snap, "due"), menu = new StackPanel { MinWidth = 230, Spacing = 1 } };
 
         // The no_invoice flag counts whether it arrives as the number 1 or as JSON true.
         bool ni = JsonFields.I(snap, "no_invoice") == 1 || JsonFields.B(snap, "no_invoice");
         if (ni)
-            AddMenuItem("Generate invoice", "#1D4ED8", async () => await GenerateCollectionInvoice(JsonFields.I(snap, "appointment_id")));
+            row.AddMenuItem("Generate invoice", "#1D4ED8", row.GenerateInvoiceFromSnapshot);
         else
-            AddMenuItem("Open invoice", "#0F172A", async () => await OpenCollectionInvoice(id, false));
-        if (phone.Length > 0)
-            AddMenuItem("Call", "#0F172A", () => { ClosePop(); try { Process.Start(new ProcessStartInfo(PhoneHref(phone)) { UseShellExecute = true }); } catch { } return Task.CompletedTask; });
+            row.AddMenuItem("Open invoice", "#0F172A", row.OpenInvoice);
+        if (row.phone.Length > 0)
+            row.AddMenuItem("Call", "#0F172A", row.CallClient);
         // Email, note, payment, mark paid and archive all work on an invoice id. A row with no
         // invoice only gets generate and call.
         if (!ni)
         {
-            AddMenuItem("Email", "#0F172A", async () => await OpenCollectionMail(snap));
-            AddMenuItem(note.Length > 0 ? "Edit note" : "Add note", note.Length > 0 ? "#B45309" : "#0F172A", () => EditCollectionNote(snap));
-            AddMenuItem("Take payment", "#0F172A", async () => await OpenCollectionInvoice(id, true));
-            AddMenuItem("Force mark paid", "#065F46", async () =>
-            {
-                // Nothing is sent unless the desk confirms. Cancelling leaves the invoice as it
-                // was.
-                if (!await ConfirmMarkPaid(due)) return;
-                var token = await EnsureTokenAsync();
-                if (token == null) throw new Exception("NO_TOKEN");
-                // This records the full due amount as an "other" payment. The amount was read when
-                // the menu opened, not re-read now.
-                var r = await _api.ReceivePaymentAsync(token, id, due, "other", "Paid outside WelriNex", "");
-                Toast(r.TryGetProperty("message", out var mm) ? (mm.GetString() ?? "Done.") : "Done.");
-                _deskScreen = "collections"; ReloadAndRepaint();
-            });
-            AddMenuItem("Archive invoice", "#9F1239", async () =>
-            {
-                if (!await ConfirmAction("Archive this invoice?", "It leaves the list and stops counting as receivable. Take the note first if there is one.", "Archive", "#9F1239")) return;
-                var token = await EnsureTokenAsync();
-                if (token == null) throw new Exception("NO_TOKEN");
-                var r = await _api.ArchiveInvoiceAsync(token, id);
-                Toast(r.TryGetProperty("message", out var mm) ? (mm.GetString() ?? "Done.") : "Done.");
-                _deskScreen = "collections"; ReloadAndRepaint();
-            });
+            row.AddMenuItem("Email", "#0F172A", row.MailClient);
+            row.AddMenuItem(note.Length > 0 ? "Edit note" : "Add note", note.Length > 0 ? "#B45309" : "#0F172A", row.EditNote);
+            row.AddMenuItem("Take payment", "#0F172A", row.OpenPaymentView);
+            row.AddMenuItem("Force mark paid", "#065F46", row.MarkPaid);
+            row.AddMenuItem("Archive invoice", "#9F1239", row.Archive);
         }
-        ShowMenu(anchor, menu, PlacementMode.BottomEdgeAlignedRight);
+        ShowMenu(anchor, row.menu, PlacementMode.BottomEdgeAlignedRight);
     }
 
     // ── Print Collections — the aging list ─────
@@ -307,27 +267,11 @@ public partial class MainWindow
         await OpenPaymailer(row);
     }
 
-    // A reminder email about the row's open balance, in the compose card (as the Collections desk's Send Reminder does).
-    Task OpenPaymailer(JsonElement row)
-    {
-        string to = JsonFields.S(row, "email");
-        if (to.Length == 0) { Toast("This invoice has no email on file."); return Task.CompletedTask; }
-        OpenCompose(to, "Invoice " + JsonFields.S(row, "number"),
-            "Hi " + JsonFields.S(row, "name") + ",\n\nYour balance of " + Money(JsonFields.D(row, "due")) +
-            " is still open.\n\nThank you,\n" + _companyName + "\n", 0);
-        return Task.CompletedTask;
-    }
+    // A reminder email about the row's open balance, from the collections templates (collections op=meta, op=send).
+    Task OpenPaymailer(JsonElement row) => ComposeCollectionEmail(row);
 
     // Reloads the desk screen now showing, so the list reflects the change.
     void ReloadAndRepaint() => _ = Guard(() => ShowScreen(_deskScreen));
-
-    static string PhoneHref(string phone) => "tel:" + new string(phone.Where(c => char.IsDigit(c) || c == '+').ToArray());
-
-    async Task<bool> ConfirmAction(string title, string message, string okLabel, string color) =>
-        await AskChoice(title, message, ("no", "Cancel", "#64748B"), ("yes", okLabel, color)) == "yes";
-
-    Task<bool> ConfirmMarkPaid(double due) =>
-        ConfirmAction("Mark this invoice paid?", "Records " + Money(due) + " as paid outside WelriNex.", "Mark paid", "#065F46");
 
     // Without a token the packets come from the MvApi packet list instead.
     void RenderPackets() => _ = ReloadPackets();
@@ -335,20 +279,8 @@ public partial class MainWindow
     Task EditCollectionNote(JsonElement row)
     {
         var box = new TextBox { Text = JsonFields.S(row, "note"), AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 90, Watermark = "Note for the next person who calls" };
-        var save = DeskBtn("Save note", "#059669", async () =>
-        {
-            var token = await EnsureTokenAsync();
-            if (token == null) throw new Exception("NO_TOKEN");
-            // The invoice id, the kind tag and the appointment id must switch together. A
-            // NO_INVOICE row sends a null invoice id, the "NO_INVOICE" tag and its appointment id.
-            // Any other row sends its invoice id with a null tag and a null appointment.
-            await _api.LogContactAsync(token,
-                JsonFields.S(row, "kind") == "NO_INVOICE" ? null : JsonFields.I(row, "id"),
-                JsonFields.S(row, "kind") == "NO_INVOICE" ? "NO_INVOICE" : null,
-                JsonFields.S(row, "kind") == "NO_INVOICE" ? JsonFields.I(row, "appointment_id") : null,
-                "note", null, null, false, 0, 0, box.Text ?? "");
-            ReloadAndRepaint();
-        });
+        // The note card's save (NoteEditContext, MainWindow.139.cs): collections op=note, then the board again.
+        var save = DeskBtn("Save note", "#059669", new NoteEditContext { Owner = this, row = row, box = box }.SaveNoteAsync);
         var body = new StackPanel { Spacing = 8 };
         body.Children.Add(box); body.Children.Add(save);
         ShowCard("Note", body, 420, false);

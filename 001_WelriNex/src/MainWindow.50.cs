@@ -76,16 +76,9 @@ public partial class MainWindow : Window
             return b;
         }
         Control Plain(string title, string color) => new TextBlock { Text = title, FontSize = 10, FontWeight = FontWeight.Bold, Foreground = BrushOf(color), Margin = new Thickness(0, 0, 0, 4) };
-        Control BuildChartCard(Control header, Control chart, string slug, string range)
-        {
-            var tile = new DockPanel { LastChildFill = true };
-            // The header is docked top and added first, because LastChildFill makes the last
-            // child, the chart, take the remaining space.
-            DockPanel.SetDock(header, Dock.Top);
-            tile.Children.Add(header);
-            tile.Children.Add(chart);
-            return tile;
-        }
+        // The card's chart opens its report (slug, range) on a click (ChartCardState, MainWindow.69.cs).
+        Control BuildChartCard(Control header, Control chart, string slug, string range) =>
+            new ChartCardState { Window = this, rank = rank, amber = amber, labels = labels }.BuildChartCard(header, chart, slug, range);
         var donut = new DoughnutChart { Labels = sp.Select(p => p.Item1).ToArray(), Values = sp.Select(p => p.Item2).ToArray(), Colors = sp.Select(p => StatusColor(p.Item1)).ToArray(), HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch, MinHeight = 130 };
         // Rows were already filtered to drop blank names, counts of zero or less, and the "No
         // data" and "Unassigned" placeholders. Height grows 28 per cleaner above a floor of 120,
@@ -125,8 +118,11 @@ public partial class MainWindow : Window
         revHdr.Children.Add(revReport);
         var cleanBtnL = MiniChev(false);
         var cleanBtnR = MiniChev(true);
-        cleanBtnL.Click += (_, _) => { _cleanShift--; _ = ShowDashboard(_dashDate); };
-        cleanBtnR.Click += (_, _) => { _cleanShift++; _ = ShowDashboard(_dashDate); };
+        // The chevrons step through ChartCardState (MainWindow.69.cs), which loads the shown month's
+        // counts (cleaners); a bare repaint has none for any month but this one.
+        var cleanState = new ChartCardState { Window = this, rank = rank, amber = amber, labels = labels };
+        cleanBtnL.Click += cleanState.OnCleanersBackClick;
+        cleanBtnR.Click += cleanState.OnCleanersForwardClick;
         var cleanHdr = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(0, 0, 0, 4) };
         cleanHdr.Children.Add(new TextBlock { Text = "TOP CLEANERS", FontSize = 10, FontWeight = FontWeight.Bold, Foreground = BrushOf("#B45309"), VerticalAlignment = VerticalAlignment.Center });
         cleanHdr.Children.Add(cleanBtnL);

@@ -350,7 +350,7 @@ public partial class MainWindow
                 }
                 _deskPick = idx;
                 // Redraws from the data already in hand, without fetching the requests again.
-                RenderOffice(data);
+                RenderMoreDesk(data);
             };
             list.Children.Add(line);
         }

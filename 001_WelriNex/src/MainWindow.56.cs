@@ -261,6 +261,10 @@ public partial class MainWindow
         main.Children.Add(save);
         main.Children.Add(extras);
         Guard(new WebsiteDeskState { Window = this, on = offerOn, text = offerText, href = offerHref, reviews = reviewsBox, extras = extras }.LoadExtrasAsync);
+        // The gallery, offer codes and rebuild (MainWindow.159.cs) below the offer bar, as the subtitle says.
+        var site = new StackPanel { Spacing = 6 };
+        main.Children.Add(site);
+        Guard(() => SiteAsync(site));
         return DeskShell("Website", "Offer bar, gallery, offer codes, and the public site.", null,
             DeskCard(new Avalonia.Controls.Border { Padding = new Avalonia.Thickness(12), Child = main }));
     }

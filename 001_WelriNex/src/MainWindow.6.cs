@@ -68,7 +68,7 @@ public partial class MainWindow : Window
         if (_host == null) return;
         var slots = JsonFieldReader.List(data, "slots");
         var topbar = ToolRow(
-            DeskGhost("Print all packets", StartAsync),
+            DeskGhost("Print all packets", ShowMarketingPrintDirect),
             DeskBtn("Add packet", "#6D28D9", ShowAddPacketDialog));
         var grid = new WrapPanel();
         // An empty list shows a hint instead of a blank area. The header then reads "0 packets".
@@ -261,20 +261,7 @@ public partial class MainWindow : Window
         // Captures which desk screen was current, so a late search reply does not paint over a
         // screen the user has since opened.
         var token = _deskScreen;
-        Guard(async () =>
-        {
-            try
-            {
-                var (ok, _, data) = await RunJsonAsync(null, "--json", "project", "desk-search");
-                // A failed reply, or a screen change while the search ran, leaves the "Loading
-                // help…" placeholder as it is.
-                if (!ok || !data.HasValue || token != _deskScreen) return;
-                // Posted to the UI thread because the continuation after the await may resume
-                // elsewhere.
-                Dispatcher.UIThread.Post(() => PaintHelp(data.Value, ""));
-            }
-            catch { }
-        });
+        Guard(new HelpLoader { WindowOwner = this, token = token }.StartSearch);
         return DeskShell("Help & Support", "Articles, chat, and your tickets.", null,
             new TextBlock { Text = "Loading help…", Margin = new Thickness(12), Foreground = BrushOf("#64748B") });
     }
@@ -296,50 +283,11 @@ public partial class MainWindow : Window
         if (_host == null) return;
         var search = new TextBox { Watermark = "Search articles", MinHeight = CalSlot, Background = Brushes.White, Foreground = BrushOf("#0F172A"), BorderBrush = BrushOf("#CBD5E1"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(8, 4) };
         var articles = new StackPanel { Spacing = 6 };
-        void FillArticles(List<System.Text.Json.JsonElement> rows)
-        {
-            articles.Children.Clear();
-            if (rows.Count == 0) { articles.Children.Add(new TextBlock { Text = "Nothing matched.", Foreground = BrushOf("#64748B") }); return; }
-            foreach (var a in rows)
-            {
-                var txt = JsonFieldReader.S(a, "article");
-                // Rows whose text starts with this phrase get the amber ticket colour instead of
-                // purple.
-                var isTicket = txt.StartsWith("Ticket will open");
-                var button = DeskBtn(txt, isTicket ? "#B45309" : "#6D28D9", async () =>
-                {
-                    try
-                    {
-                        var (ok, msg, d) = await RunJsonAsync(null, "--json", "project", "desk-resolve", "--article", txt);
-                        // Repaints the whole help page with the first data and this result as the
-                        // chat text. A ticket reply shows its id; otherwise the message is shown,
-                        // or a fallback when it is empty.
-                        await Dispatcher.UIThread.InvokeAsync(() => PaintHelp(data, (ok && d.HasValue && JsonFieldReader.B(d.Value, "ticket")) ? $"Ticket {JsonFieldReader.N(d.Value, "id")} opened. Find it under My tickets." : (msg.Length > 0 ? msg : "Nothing to show.")));
-                    }
-                    catch { }
-                });
-                articles.Children.Add(button);
-            }
-        }
-        FillArticles(JsonFieldReader.List(data, "rows"));
-        // Each search fetches the full article list again and filters it here. The match ignores
-        // case and looks only at title and blurb. An empty query keeps every row.
-        void Search() { Guard(async () =>
-        {
-            var q = (search.Text ?? "").Trim().ToLowerInvariant();
-            try
-            {
-                var (ok, _, d) = await RunJsonAsync(null, "--json", "project", "desk-search");
-                if (!ok || !d.HasValue) return;
-                var rows = JsonFieldReader.List(d.Value, "rows").Where(a => q.Length == 0 || JsonFieldReader.S(a, "title").ToLowerInvariant().Contains(q) || JsonFieldReader.S(a, "blurb").ToLowerInvariant().Contains(q)).ToList();
-                await Dispatcher.UIThread.InvokeAsync(() => { FillArticles(rows); });
-            }
-            catch { }
-        });
-        }
-        search.KeyDown += (s, e) => { if (e.Key == Avalonia.Input.Key.Enter) Search(); };
-        // Search starts its own background work, so this handler returns at once.
-        var go = DeskBtn("Search", "#6D28D9", async () => Search());
+        // The page's controls, which the desktop_api handlers (HelpPageState) read.
+        var st = new HelpPageState { WindowOwner = this, search = search, articles = articles };
+        st.RenderArticles(data);
+        search.KeyDown += st.OnKeyDown;
+        var go = DeskBtn("Search", "#6D28D9", st.SearchArticles);
 
         var chatBox = new TextBox { Watermark = "Ask in plain language", AcceptsReturn = true, MinHeight = 72, TextWrapping = TextWrapping.Wrap, Background = Brushes.White, Foreground = BrushOf("#0F172A") };
         var chatOut = new TextBlock { Text = chatLog.Length > 0 ? chatLog : "Answers stay on this card.", TextWrapping = TextWrapping.Wrap, FontSize = 13, Foreground = BrushOf("#1E293B") };
@@ -348,19 +296,7 @@ public partial class MainWindow : Window
             var q = (chatBox.Text ?? "").Trim();
             // An empty question never reaches the help command.
             if (q.Length == 0) { chatOut.Text = "Ask something first."; return; }
-            try
-            {
-                var (ok, msg, d) = await RunJsonAsync(null, "--json", "project", "desk-chat", "--message", q);
-                var preview = ok && d.HasValue ? JsonFieldReader.S(d.Value, "answer") : (msg.Length > 0 ? msg : "That did not finish.");
-                chatOut.Text = preview;
-                // When the answer is tied to an article, the page is rebuilt with the answer as
-                // chatLog. That resets the search box, the article list and any ticket draft.
-                if (ok && JsonFieldReader.B(d!.Value, "article") && search.Text != preview)
-                {
-                    Dispatcher.UIThread.Post(() => PaintHelp(data, preview));
-                }
-            }
-            catch { }
+            await st.SendChat();
         });
 
         var subject = new TextBox { Watermark = "Short subject", MinHeight = 34, Background = Brushes.White, Foreground = BrushOf("#0F172A") };
@@ -373,39 +309,11 @@ public partial class MainWindow : Window
             // Whitespace alone counts as empty. Both subject and description are needed before
             // anything is sent.
             if (string.IsNullOrWhiteSpace(subject.Text) || string.IsNullOrWhiteSpace(desc.Text)) { ticketNote.Text = "A subject and a description can do it."; return; }
-            var (ok, msg, d) = await RunJsonAsync(null, "--json", "project", "desk-ticket", "--subject", subject.Text ?? "", "--message", desc.Text ?? "", "--priority", (priority.SelectedItem as string) ?? "normal");
-            // Without reply data the id part is left blank, giving "Ticket  opened."
-            ticketNote.Text = DeskMsg(ok, d, $"Ticket {(d.HasValue ? JsonFieldReader.N(d.Value, "id").ToString() : "")} opened.", "The ticket did not open.");
-            // Fields are cleared only on success, so a failed draft stays for another try.
-            if (ok) { subject.Text = ""; desc.Text = ""; }
+            await st.CreateTicket();
+            subject.Text = ""; desc.Text = "";
         });
-        var mine = DeskGhost("My tickets", async () =>
-        {
-            try
-            {
-                var (ok, _, d) = await RunJsonAsync(null, "--json", "project", "desk-tickets");
-                if (!ok || !d.HasValue) return;
-                // My tickets reuses the article list area. The next search or repaint replaces the
-                // tickets.
-                await Dispatcher.UIThread.InvokeAsync(() =>
-                {
-                    articles.Children.Clear();
-                    var rows = JsonFieldReader.List(d.Value, "rows");
-                    if (rows.Count == 0) { articles.Children.Add(new TextBlock { Text = "No tickets yet.", Foreground = BrushOf("#64748B") }); return; }
-                    foreach (var t in rows)
-                        articles.Children.Add(new Border
-                        {
-                            Background = BrushOf("#F8FAFC"), BorderBrush = BrushOf("#E2E8F0"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10),
-                            Padding = new Thickness(10), Child = new TextBlock
-                            {
-                                Text = $"#{JsonFieldReader.N(t, "id")}  {JsonFieldReader.S(t, "subject")}  ({JsonFieldReader.S(t, "status")})" + (string.IsNullOrEmpty(JsonFieldReader.S(t, "company_response")) ? "" : $"\n{JsonFieldReader.S(t, "company_response")}"),
-                                TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = BrushOf("#0F172A")
-                            }
-                        });
-                });
-            }
-            catch { }
-        });
+        var mine = DeskGhost("My tickets", st.LoadMyTickets);
+        st.chatBox = chatBox; st.chatOut = chatOut; st.subject = subject; st.desc = desc; st.priority = priority; st.ticketNote = ticketNote;
 
         var leftBody = new StackPanel { Spacing = 8 };
         // Search box stretches, then an 8 px gap, then the button in the Auto column. Column 2 is

@@ -103,11 +103,13 @@ namespace WelriNex
                 CornerRadius = new CornerRadius(12), Padding = new Thickness(12),
                 Child = new StackPanel { Spacing = 8, Children = { doneTitle, doneN, okBtn } },
             };
-            ArmPress(send, () => SendCurrentReview(q, to, subject, body, errLine, done, doneTitle, doneN));
-            // Skip moves to the next id while one remains. Only the last id reaches the else
-            // branch, where q.I + 1 equals q.Ids.Count, so the sheet reads, for example, "Skipped
-            // 5 of 5".
-            ArmPress(skipBtn, () => { if (q.I + 1 < q.Ids.Count) { q.I++; ShowReviewMail(q, new JsonElement(), ""); } else ShowSheet(RevMessage("No more reviews", $"Skipped {q.I + 1} of {q.Ids.Count}."), 420); });
+            // The send goes through desktop_api (review op=send_one, SendReview), which then opens the
+            // next draft.
+            ArmPress(send, () => SendReview(to, errLine, q, subject, body, doneTitle, doneN, done));
+            // Skip moves to the next id while one remains, and loads that customer's draft. Only the
+            // last id reaches the else branch, where q.I + 1 equals q.Ids.Count, so the sheet reads,
+            // for example, "Skipped 5 of 5".
+            ArmPress(skipBtn, () => { if (q.I + 1 < q.Ids.Count) { q.I++; RevQueueSave(q); Guard(OpenCurrentReview); } else ShowSheet(RevMessage("No more reviews", $"Skipped {q.I + 1} of {q.Ids.Count}."), 420); });
             ArmPress(okBtn, () => { ClosePop(); _ = Guard(ReloadReviews); });
             var close = new Button { Content = new TextBlock { Text = "✕", FontWeight = FontWeight.Black, Foreground = BrushOf("#64748B"), FontSize = 16 }, Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(8, 2), VerticalAlignment = VerticalAlignment.Top };
             // Clearing the ids as well as closing ends the batch, so no later email is shown from

@@ -399,7 +399,7 @@ public partial class MainWindow : Window
         {
             box.PointerEntered += (_, _) => box.Background = BrushOf(DeskTint);
             box.PointerExited += (_, _) => box.Background = null;
-            box.PointerPressed += async (_, _) => await OpenSqlDetail(id);
+            box.PointerPressed += async (_, _) => await SqlDetail(id);
         }
         return box;
     }

@@ -401,7 +401,7 @@ public partial class MainWindow
 
     private void OpenStickyEditor(JsonElement? note)
     {
-        Guard(() => EditSticky(note));
+        Guard(() => PopStickyNote(note));
     }
 
     private async Task EditSticky(JsonElement? note)

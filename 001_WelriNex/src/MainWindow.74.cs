@@ -316,7 +316,7 @@ public partial class MainWindow : Window
 
         internal Task OpenMonitorScreen()
         {
-            return Owner.OpenScreen("sysmon", null, null);
+            return Owner.Navigate("sysmon");
         }
     }
 }

@@ -228,17 +228,17 @@ public partial class MainWindow : Window
 
         internal Task OpenSqlMonitor()
         {
-            return Owner.OpenScreen("sqlmon");
+            return Owner.Navigate("sqlmon");
         }
 
         internal Task OpenEmailMonitor()
         {
-            return Owner.OpenScreen("emailmon");
+            return Owner.Navigate("emailmon");
         }
 
         internal Task OpenSms()
         {
-            return Owner.OpenScreen("sms");
+            return Owner.Navigate("sms");
         }
 
         internal Task OpenSettings()

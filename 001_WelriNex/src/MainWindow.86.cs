@@ -61,7 +61,7 @@ public partial class MainWindow : Window
 
         internal async Task LoadThumbsAsync()
         {
-            var p = await Owner.PlaceThumb(address);
+            var p = await Owner.LoadPlaceThumb(address);
             if (p.Item1 != null) street.Source = p.Item1;
             if (p.Item2 != null) map.Source = p.Item2;
             // Each box shows only when its picture loaded. The whole row hides when neither did.

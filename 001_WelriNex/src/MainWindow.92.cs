@@ -260,12 +260,12 @@ namespace WelriNex
 
 		internal Task OpenEmailMonitor()
 		{
-			return Owner.OpenScreen("emailmon", null, null);
+			return Owner.Navigate("emailmon");
 		}
 
 		internal Task OpenSystemMonitor()
 		{
-			return Owner.OpenScreen("sysmon", null, null);
+			return Owner.Navigate("sysmon");
 		}
 
 		internal bool IsTenantHot(JsonElement tenant)

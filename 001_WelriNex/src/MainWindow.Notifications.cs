@@ -87,7 +87,7 @@ namespace WelriNex
             try
             {
                 string url = "https://geocoding.geo.census.gov/geocoder/locations/onelineaddress?benchmark=Public_AR_Current&format=json&address=" + Uri.EscapeDataString(q);
-                string text = await MapHttp.GetStringAsync(url);
+                string text = await MapHttp.GetStringAsync(ZipGeo.Via(url));
                 using (var doc = JsonDocument.Parse(text))
                 {
                     JsonElement result, matches;
@@ -108,7 +108,7 @@ namespace WelriNex
             try
             {
                 string url = "https://nominatim.openstreetmap.org/search?format=json&limit=1&countrycodes=us&q=" + Uri.EscapeDataString(q);
-                using (var req = new HttpRequestMessage(HttpMethod.Get, url))
+                using (var req = new HttpRequestMessage(HttpMethod.Get, ZipGeo.Via(url)))
                 {
                     req.Headers.TryAddWithoutValidation("User-Agent", "WelriNex/1.8");
                     using (var resp = await MapHttp.SendAsync(req))

@@ -89,6 +89,9 @@ public partial class MainWindow
         head.Children.Add(new Avalonia.Controls.TextBlock { Text = title.Length > 0 ? title : _reportSlug, FontSize = 18, FontWeight = Avalonia.Media.FontWeight.Black, Foreground = BrushOf("#0F172A"), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center });
         page.Children.Add(head);
         if (_reportSlug == "daily-revenue") page.Children.Add(ReportDayBar(result));
+        // The report's chart data (labels, datasets) drawn by ReportChart.
+        if (result.TryGetProperty("chart", out var chart) && chart.ValueKind == JsonValueKind.Object)
+            page.Children.Add(new Avalonia.Controls.Border { Height = 260, Background = Avalonia.Media.Brushes.White, CornerRadius = new Avalonia.CornerRadius(16), Padding = new Avalonia.Thickness(8), Child = ReportChart.From(chart) });
         var rows = new List<string[]>();
         foreach (var r in JsonFields.List(result, "rows"))
             rows.Add(r.ValueKind == JsonValueKind.Array ? r.EnumerateArray().Select(c => c.ValueKind == JsonValueKind.String ? c.GetString() ?? "" : c.ToString()).ToArray() : new[] { r.ToString() });

@@ -159,7 +159,7 @@ namespace WelriNex
             host.Children.Add(card);
         }
 
-        private async Task PaintApptMedia(StackPanel host, int id, string email)
+        private async Task PaintApptMedia(StackPanel host, int id, string email, MediaPanelContext? panel = null)
         {
             var j = await _api.Call("appt_media", new Dictionary<string, object?> { ["op"] = "list", ["appointment_id"] = id });
             // GetProperty throws if "items" is missing, before the host is cleared. A present but
@@ -184,7 +184,11 @@ namespace WelriNex
                     // Thumbnails load in the background, and the section is built without waiting
                     // for them.
                     _ = LoadThumb(thumb, JsonFields.S(it, "thumb_url"));
-                    wrap.Children.Add(thumb);
+                    // The tile menu's panel (124.cs) also deletes a file, through its ApptMediaActions.
+                    var del = new Button { Content = "×", Width = 22, Height = 22, Padding = new Thickness(0), IsVisible = panel != null,
+                        HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top };
+                    if (panel != null) del.Click += new ApptMediaActions { mid = mediaId, Owner = panel }.OnDeleteClicked;
+                    wrap.Children.Add(new Grid { Children = { thumb, del } });
                 }
                 stack.Children.Add(wrap);
             }

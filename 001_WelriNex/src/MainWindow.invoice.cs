@@ -98,7 +98,7 @@ public partial class MainWindow
 
         internal Task AssignStaffAsync()
         {
-            return Owner.OpenAssignStaffDialog(JsonFields.I(inv, "appointment_id"), name);
+            return Owner.ShowStaffPicker(JsonFields.I(inv, "appointment_id"), name);
         }
 
         internal async void OnGuardedClick(object sender, RoutedEventArgs e)

@@ -72,7 +72,7 @@ public partial class MainWindow : Window
 
         internal async Task LoadThumbnailAsync()
         {
-            var (thumb, full) = await Parent.Owner.PlaceThumb(addr);
+            var (thumb, full) = await Parent.Owner.LoadPlaceThumb(addr);
             // The full image is preferred over the thumbnail. If neither is an image, the current
             // map stays.
             if ((full ?? thumb) is IImage i) map.Source = i;

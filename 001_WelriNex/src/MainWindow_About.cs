@@ -249,7 +249,8 @@ public partial class MainWindow
             CreateNoWindow = true,
             WorkingDirectory = folder
         };
-        var helper = Process.Start(start) ?? throw new IOException("Could not start the updater.");
+        // The updater is started through cmd.exe, which only Windows has.
+        var helper = (OperatingSystem.IsWindows() ? Process.Start(start) : null) ?? throw new IOException("Could not start the updater.");
         if (!helper.WaitForExit(8000))
         {
             try { helper.Kill(true); } catch { }

@@ -177,7 +177,7 @@ public sealed class RadarThumb : Border
 			_world.Children.Add(baseImg);
 			_world.Children.Add(echoImg);
 			// Street tiles take z/y/x order, while the radar URL below uses z/x/y.
-			_ = Put(baseImg, $"https://server.arcgisonline.com/ArcGIS/rest/services/World_Street_Map/MapServer/tile/{Zoom}/{yt}/{xt}");
+			_ = Put(baseImg, $"{(Environment.GetEnvironmentVariable("WELRINEX_TILES") is { Length: > 0 } t ? t.TrimEnd('/') : "https://server.arcgisonline.com/ArcGIS/rest/services/World_Street_Map/MapServer/tile")}/{Zoom}/{yt}/{xt}");
 			// With no radar frame the grid still shows the street map, leaving radar images
 			// without a source.
 			if (path.Length > 0)

@@ -81,12 +81,7 @@ public sealed class MvApi
     public Task<JsonElement> GenerateCollectionInvoiceAsync(string token, int appointmentId)
         => Call("collections", new() { ["op"] = "gen_invoice", ["appointment_id"] = appointmentId });
     public Task<JsonElement> BillingInvoiceAsync(string token, int id) => Call("invoice_open", new() { ["id"] = id });
-    public Task<JsonElement> ReceivePaymentAsync(string token, int id, double amount, string method, string notes, string checkNumber)
-        => Call("invoice_pay", new() { ["id"] = id, ["amount"] = amount, ["method"] = method, ["notes"] = notes, ["check_number"] = checkNumber });
     public Task<JsonElement> ArchiveInvoiceAsync(string token, int id) => Call("invoice_pay", new() { ["do"] = "archive", ["id"] = id });
-    public Task<JsonElement> LogContactAsync(string token, int? invoiceId, string? kind, int? appointmentId, string type,
-        string? outcome, string? followUp, bool promised, double amount, int days, string note)
-        => Call("collections", new() { ["op"] = type, ["invoice_id"] = invoiceId, ["kind"] = kind, ["appointment_id"] = appointmentId, ["note"] = note });
     public Task<JsonElement> PacketsAsync(string token) => Call("packet", new() { ["op"] = "list" });
 
     public Task<JsonElement> PilotOpsReportAsync(string slug) => Call("report", new() { ["slug"] = slug });

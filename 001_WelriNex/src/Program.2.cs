@@ -489,19 +489,6 @@ public partial class MainWindow : Window
         return win;
     }
 
-    // The card path of the refund wizard: invoice_adjust op=cc_refund puts the amount back on the
-    // card on file; the reply is shown on the refund page like the other modes.
-    private async Task RunIssue(int invoiceId, object details)
-    {
-        var d = JsonSerializer.SerializeToElement(details);
-        var r = await _api.Call("invoice_adjust", new Dictionary<string, object>
-        {
-            ["op"] = "cc_refund", ["id"] = invoiceId,
-            ["amount"] = JsonFields.D(d, "amount"), ["note"] = JsonFields.S(d, "note"),
-        });
-        Toast(JsonFields.S(r, "refunds_label").Length > 0 ? JsonFields.S(r, "refunds_label") : "Card refund recorded.");
-    }
-
     private void PaintRefund(JsonElement sum, int invoiceId, StackPanel page, Grid host, int epoch)
     {
         page.Children.Clear();
@@ -776,18 +763,13 @@ public partial class MainWindow : Window
                 // 40.009 passes.
                 if (max > 0.009 && value > max + 0.009)
                 {
-                    status.Text = max.ToString("C2", CultureInfo.InvariantCulture) + " max left to put back on the card.";
+                    status.Text = Money(max) + " max left to put back on the card.";
                     return Task.CompletedTask;
                 }
 
                 status.Text = "Issuing the cash refund to the card on file…";
-                // The RunIssue task is returned so the button awaits it.
-                return RunIssue(invoiceId, new
-                {
-                    amount = value,
-                    mode = "cash",
-                    note = Funds.Plain(note.Text)
-                });
+                // The refund's task is returned so the button awaits it; its page then offers the receipt.
+                return new RefundContext { Owner = this, invoiceId = invoiceId, amount = amount, note = note, status = status, page = page, epoch = epoch, clientEmail = clientEmail, cap = max, sum = sum }.RefundAsync();
             }));
         }
 

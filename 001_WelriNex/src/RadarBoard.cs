@@ -505,6 +505,8 @@ public sealed class RadarBoard : UserControl
 
     private string ImageryAt(int z, int x, int y)
     {
+        // WELRINEX_TILES points the map pictures at another host (a stand-in here), as for the dispatch map.
+        if (Environment.GetEnvironmentVariable("WELRINEX_TILES") is { Length: > 0 } t) return t.TrimEnd('/') + "/" + z + "/" + y + "/" + x;
         var layer = _satellite ? "World_Imagery" : "World_Street_Map";
         // This service orders tile URLs as zoom/row/column, so y comes before x.
         return "https://server.arcgisonline.com/ArcGIS/rest/services/" + layer + "/MapServer/tile/" + z + "/" + y + "/" + x;

@@ -501,8 +501,8 @@ public partial class MainWindow : Window
     private async Task ShowScreen(string name)
     {
         // The board's search and archived view ride on the screen call (RunNav sends them); the
-        // estimates desk (estimate op=list, the editor) is RunNav's too.
-        if (name is "sales" or "estimates") { await RunNav(name); return; }
+        // estimates desk (estimate op=list, the editor) and the quality board (quality_board) are RunNav's too.
+        if (name is "sales" or "estimates" or "quality") { await RunNav(name); return; }
         // The checklist library board loads its own templates (checklist op=list).
         if (name == "checklists") { await RenderChecklistBoard(); return; }
         var data = await ApiJson(name, "GET");
@@ -558,8 +558,8 @@ public partial class MainWindow : Window
         // Collections and gift cards load their own boards (collections list, gift list).
         if (screen == "collections") { _ = RenderCollectionsAsync(); return; }
         if (screen == "giftcards") { _ = RenderGiftDesk(); return; }
-        // The staff board and the assigned roster load their own list (staff op=list).
-        if (screen is "staff" or "assigned") { _ = RunNav(screen); return; }
+        // The staff board and the assigned roster load their own list (staff op=list), the books their tab (books).
+        if (screen is "staff" or "assigned" or "books") { _ = RunNav(screen); return; }
         // The More menu's Weekly Budget is accounting with the "budget" banner (budget_doc).
         if (screen == "accounting" && _banner == "budget") { _ = ShowWeeklyBudget(); return; }
         // MoreScreen is checked before the literal "more", so any screen it accepts goes to

@@ -27,7 +27,7 @@ internal static class ZipGeo
         {
             using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(8) };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("WelriNex/1.19");
-            string json = await http.GetStringAsync($"https://api.zippopotam.us/us/{z}");
+            string json = await http.GetStringAsync(Via($"https://api.zippopotam.us/us/{z}"));
             using var doc = JsonDocument.Parse(json);
             // Any throw inside this block drops through to the second service instead of
             // returning.
@@ -52,7 +52,7 @@ internal static class ZipGeo
             using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(8) };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("WelriNex/1.21");
             string json = await http.GetStringAsync(
-                $"https://geocoding-api.open-meteo.com/v1/search?name={z}&count=8&language=en&format=json&country=US");
+                Via($"https://geocoding-api.open-meteo.com/v1/search?name={z}&count=8&language=en&format=json&country=US"));
             using var doc = JsonDocument.Parse(json);
             if (!doc.RootElement.TryGetProperty("results", out var res)) return null;
             // Only the first US entry inside the bounds is taken; count=8 gives a few candidates
@@ -72,6 +72,11 @@ internal static class ZipGeo
         catch { return null; }
         return null;
     }
+
+    /// <summary>A geocoder's address; the setting WELRINEX_GEOCODER (runs and tests: the stand-in) takes
+    /// the place of every geocoding host, which stays as the first part of the path.</summary>
+    public static string Via(string url) => Environment.GetEnvironmentVariable("WELRINEX_GEOCODER") is { Length: > 0 } g
+        ? g.TrimEnd('/') + "/" + url["https://".Length..] : url;
 
     public static string Zip5(string? raw)
     {

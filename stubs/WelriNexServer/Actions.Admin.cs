@@ -5,7 +5,12 @@
 // A backup run is a row of backup_runs: it runs for a few seconds from its start, its progress is
 // computed from the clock, and its archive (a row of backups) counts once the run is done; a
 // stopped run leaves none.
-// The system monitor (sysmon: metrics, info, stress) reads the machine the stand-in runs on.
+// The website's gallery, offer codes and rebuild (site) are kept in site_photos, site_codes, site_builds; its
+// preview of the public site (route website_extras) is computed from the company and the price list.
+// The system monitor (sysmon: metrics, info, stress) reads the machine the stand-in runs on; the SQL
+// monitor (sqlmon) the calls it answered; the SMS monitor (smsmon, sms_check) the texts of im_messages;
+// the email monitor (emailmon, routes email_pull and email_detail) the mail table; finish_emails mails a
+// refund receipt.
 // The update feed (route windows-version.json) is computed from the releases table, newest version
 // first; a release's build is served at downloads/<file>: "MZ", then its version, padded to its size.
 using System.Globalization;
@@ -36,6 +41,13 @@ public static partial class Actions
             ["backup_restore"] = Restore,
             ["backup_delete"] = Delete,
             ["sysmon"] = Sysmon,
+            ["site"] = Site,
+            ["sqlmon"] = SqlMon,
+            ["smsmon"] = SmsMon,
+            // The gateway is the stand-in itself: it is up while it answers.
+            ["sms_check"] = c => new JsonObject { ["up"] = true, ["running"] = true, ["state"] = "ready" },
+            ["emailmon"] = EmailMon,
+            ["finish_emails"] = FinishEmails,
         };
 
         public static readonly Dictionary<string, Func<Call, JsonObject>> RouteHandlers = new()
@@ -54,6 +66,20 @@ public static partial class Actions
             ["downloads/"] = DownloadBuild,
             // The help menu's short probe (MainWindow.37.cs ProbeUpdate): the newest channel. It sends
             // no version of its own, so whether that is newer is left to the app.
+            // The website screen's preview of the public site (Program.cs LoadWebsiteExtras): the company, its
+            // offer bar when on, its price list.
+            ["website_extras"] = c => new JsonObject
+            {
+                ["hero"] = new JsonObject { ["title"] = S(c.Store.Company, "name"), ["body"] = B(c.Store.Company["offer_on"]) ? S(c.Store.Company, "offer_text") : "Home cleaning in " + S(c.Store.Company, "city") + "." },
+                ["services"] = Arr(c.Store.Rows("services").Select(v => (JsonNode)new JsonObject
+                    { ["name"] = S(v, "name"), ["price"] = "$" + S(v, "price"), ["description"] = S(v, "category") + " · " + S(v, "minutes") + " min" })),
+                ["branches"] = new JsonArray(new JsonObject { ["name"] = S(c.Store.Company, "name"), ["phone"] = S(c.Store.Company, "phone"),
+                    ["address"] = S(c.Store.Company, "address") + ", " + S(c.Store.Company, "city") + ", " + S(c.Store.Company, "state") + " " + S(c.Store.Company, "zip") }),
+            },
+            // The email monitor's pull (MainWindow.31.cs PullEmailNow) and a message's card (OpenEmailDetail).
+            ["email_pull"] = EmailPull,
+            ["email_detail"] = c => Mail(c) is var m && S(m, "folder") == "sent"
+                ? MailCard(m, "out", S(m, "to")) : MailCard(m, "in", S(m, "from_name").Length > 0 ? S(m, "from_name") + " <" + S(m, "from") + ">" : S(m, "from")),
             ["api/update"] = c => { var f = Feed(c); return new JsonObject { ["channel"] = f["channel"]?.DeepClone(), ["latest"] = f["version"]?.DeepClone() }; },
         };
 
@@ -274,6 +300,224 @@ public static partial class Actions
             }
             c.Store.Insert("backup_restores", new JsonObject { ["file"] = S(b, "name"), ["by"] = S(user, "username"), ["at"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", IC) });
             return new JsonObject { ["mode"] = "restore", ["file"] = S(b, "name"), ["message"] = "Putting " + S(b, "name") + " back. The office reloads when it is done." };
+        }
+
+        // ---------- website ----------
+
+        // The website screen's gallery, offer codes and rebuild (MainWindow.159.cs SiteAsync): photos are
+        // rows of site_photos, codes of site_codes (one row a code), each rebuild a row of site_builds.
+        static JsonObject Site(Call c)
+        {
+            var s = c.Store;
+            JsonObject Photo() => s.Find("site_photos", c.Long("id")) ?? throw new Refusal(400, "That photo is no longer in the gallery.");
+            switch (c.Str("op"))
+            {
+                case "list":
+                    return new JsonObject
+                    {
+                        ["photos"] = Arr(s.Rows("site_photos").Select(p => (JsonNode)new JsonObject { ["id"] = Store.Id(p), ["thumb"] = S(p, "thumb"), ["caption"] = S(p, "caption") })),
+                        ["codes"] = Arr(s.Rows("site_codes").Select(k => k.DeepClone())),
+                    };
+                case "save_photo" when c.Long("id") > 0:
+                    Photo()["caption"] = c.Str("caption");
+                    break;
+                case "save_photo":
+                    if (c.Str("content_base64").Length == 0) throw new Refusal(400, "Pick a photo first.");
+                    if (s.Rows("site_photos").Count() >= 18) throw new Refusal(400, "The gallery holds 18 photos. Delete one first.");
+                    s.Insert("site_photos", new JsonObject { ["caption"] = c.Str("caption"), ["file_name"] = c.Str("file_name"), ["image"] = c.Str("content_base64"), ["thumb"] = c.Str("thumbnail_base64") });
+                    break;
+                case "delete_photo":
+                    s.Delete("site_photos", Store.Id(Photo()));
+                    break;
+                case "save_code":
+                    string code = c.Str("code").ToUpperInvariant();
+                    if (code.Length == 0) throw new Refusal(400, "Type the offer code.");
+                    if (!int.TryParse(c.Str("pct"), NumberStyles.Integer, IC, out var pct) || pct < 1 || pct > 100)
+                        throw new Refusal(400, "The percent off is a whole number from 1 to 100.");
+                    // Saving a code that exists changes it.
+                    var row = s.Rows("site_codes").FirstOrDefault(k => S(k, "code") == code) ?? s.Insert("site_codes", new JsonObject { ["code"] = code });
+                    row["label"] = c.Str("label");
+                    row["pct"] = pct;
+                    row["active"] = B(c.Req["active"]);
+                    s.Wrote("site_codes");
+                    return new JsonObject { ["message"] = "Offer code " + code + " saved." };
+                case "delete_code":
+                    if (!s.Delete("site_codes", c.Long("id"))) throw new Refusal(400, "That offer code is already gone.");
+                    break;
+                case "rebuild":
+                    int photos = s.Rows("site_photos").Count(), codes = s.Rows("site_codes").Count(k => B(k["active"]));
+                    s.Insert("site_builds", new JsonObject { ["at"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", IC), ["photos"] = photos, ["codes"] = codes });
+                    return new JsonObject
+                    {
+                        ["message"] = "The website was rebuilt.",
+                        ["detail"] = (photos == 0 ? "The sample photos" : photos + (photos == 1 ? " photo" : " photos")) + " and " + codes + " live offer codes are on it.",
+                    };
+                default:
+                    throw new Refusal(400, "Unknown website step: " + c.Str("op"));
+            }
+            s.Wrote("site_photos");
+            return new JsonObject();
+        }
+
+        // ---------- SQL, SMS and email monitors ----------
+
+        // The stand-in has no database: its SQL monitor's queries are the desktop_api calls it answered
+        // (Store.Calls, kept by Logged), the one being answered now the only live one.
+        internal static void Logged(Store s, JsonObject req, Session? session)
+        {
+            var keys = req.DeepClone().AsObject();
+            foreach (var k in new[] { "action", "tenant", "password" }) keys.Remove(k);
+            string text = keys.ToJsonString();
+            s.Calls.Add(new JsonObject
+            {
+                ["id"] = s.Calls.Count == 0 ? 1 : (long)s.Calls[^1]["id"]! + 1, ["utc"] = DateTime.UtcNow.Ticks, ["at"] = DateTime.Now.ToString("HH:mm:ss", IC),
+                ["module"] = req["action"]?.ToString() ?? "", ["verb"] = req["op"]?.ToString() ?? "", ["name"] = S(session?.User, "name"),
+                ["sql"] = text.Length > 400 ? text[..400] + "…" : text,
+            });
+            s.Calls[^1]["title"] = S(s.Calls[^1], "module") + (S(s.Calls[^1], "verb").Length > 0 ? " · " + S(s.Calls[^1], "verb") : "");
+            if (s.Calls.Count > 300) s.Calls.RemoveAt(0);
+        }
+
+        static JsonObject SqlMon(Call c)
+        {
+            Owner(c);
+            var s = c.Store;
+            string op = c.Str("op");
+            if (op == "detail")
+            {
+                var q = s.Calls.FirstOrDefault(x => S(x, "id") == c.Str("id")) ?? throw new Refusal(400, "That query is gone from the buffer.");
+                return new JsonObject
+                {
+                    ["title"] = S(q, "title"), ["good"] = true, ["body"] = S(q, "sql"),
+                    ["lines"] = Arr(new[] { ("At", "at"), ("User", "name"), ("Action", "module"), ("Op", "verb") }.Select(l => (JsonNode)new JsonObject { ["label"] = l.Item1, ["value"] = S(q, l.Item2) })),
+                };
+            }
+            if (op is not ("snap" or "lite")) throw new Refusal(400, "Unknown sqlmon op: " + op);
+            long now = DateTime.UtcNow.Ticks;
+            var minute = s.Calls.Where(x => now - (long)x["utc"]! < TimeSpan.TicksPerMinute).ToList();
+            double load = File.Exists("/proc/loadavg") ? double.Parse(File.ReadAllText("/proc/loadavg").Split(' ')[0], IC) : 0;
+            var r = new JsonObject
+            {
+                ["ts"] = DateTime.Now.ToString("HH:mm:ss", IC), ["lite"] = op == "lite",
+                ["active_queries"] = 1, ["recent_queries"] = s.Calls.Count, ["total_threads"] = System.Diagnostics.Process.GetCurrentProcess().Threads.Count,
+                ["cpu"] = new JsonObject { ["pct"] = Math.Min(100, Math.Round(100 * load / Environment.ProcessorCount)), ["load"] = load, ["cores"] = Environment.ProcessorCount },
+                ["sql"] = new JsonObject { ["pct"] = Math.Min(100, minute.Count), ["running"] = 1, ["qps"] = Math.Round(minute.Count / 60.0, 2), ["connected"] = minute.Select(x => S(x, "name")).Distinct().Count() },
+            };
+            if (op == "snap")
+            {
+                r["queries"] = Arr(s.Calls.AsEnumerable().Reverse().Take(100).Select(x => (JsonNode)x.DeepClone().AsObject().Also(o =>
+                {
+                    o["slug"] = s.Tenant; o["live"] = ReferenceEquals(x, s.Calls[^1]);
+                    o["sql_short"] = S(x, "sql").Length > 80 ? S(x, "sql")[..80] + "…" : S(x, "sql");
+                })));
+                r["tenants"] = new JsonArray(new JsonObject { ["slug"] = s.Tenant, ["name"] = S(s.Company, "name"), ["db"] = "stand-in store", ["running"] = 1, ["recent"] = minute.Count, ["sleeping"] = 0 });
+            }
+            return r;
+        }
+
+        // The SMS log: the texts in im_messages (sent by the office or received) and the gateway checks
+        // (sms_heartbeats), newest first. Ids say the table: m<id> a text, h<id> a check.
+        static IEnumerable<JsonObject> SmsLog(Store s) =>
+            s.Rows("im_messages").Select(m => new JsonObject
+            {
+                ["id"] = "m" + Store.Id(m), ["slug"] = S(m, "direction") == "in" ? "reply" : "message", ["body"] = S(m, "body"),
+                ["to_number"] = S(m, "direction") == "in" ? S(s.Company, "phone") : S(m, "phone"), ["from_number"] = S(m, "direction") == "in" ? S(m, "phone") : S(s.Company, "phone"),
+                ["created_at"] = S(m, "date"), ["sent_at"] = S(m, "date"), ["status"] = S(m, "direction") == "in" ? "inbound" : "sent",
+            }).Concat(s.Rows("sms_heartbeats").Select(h => new JsonObject
+            {
+                ["id"] = "h" + Store.Id(h), ["slug"] = "heartbeat", ["body"] = "Gateway check by " + S(h, "by"), ["to_number"] = S(s.Company, "phone"),
+                ["from_number"] = S(s.Company, "phone"), ["created_at"] = S(h, "date"), ["sent_at"] = S(h, "date"), ["status"] = "delivered",
+            })).Select(r => r.Also(o => o["tenant"] = s.Tenant)).OrderByDescending(r => S(r, "sent_at"));
+
+        static JsonObject SmsMon(Call c)
+        {
+            var s = c.Store;
+            switch (c.Str("op"))
+            {
+                case "list":
+                    return new JsonObject { ["rows"] = Arr(SmsLog(s).Take(200)) };
+                case "heartbeat":
+                    s.Insert("sms_heartbeats", new JsonObject { ["date"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", IC), ["by"] = S(c.Session!.User, "name") });
+                    return new JsonObject { ["state"] = "delivered" };
+                case "detail":
+                    var row = SmsLog(s).FirstOrDefault(r => S(r, "id") == c.Str("id")) ?? throw new Refusal(400, "There is no text " + c.Str("id") + " in the log.");
+                    row["gateway_state"] = S(row, "status");
+                    row["gateway_response_code"] = 200;
+                    row["gateway_response_snippet"] = "accepted by the stand-in gateway";
+                    return new JsonObject { ["row"] = row };
+                default:
+                    throw new Refusal(400, "Unknown smsmon op: " + c.Str("op"));
+            }
+        }
+
+        // The email monitor: the office's mail (the mail table) as one box; received mail is inbound, sent
+        // mail of the last 48 hours delivered. The stand-in delivers at once, so nothing waits in the queue.
+        static JsonObject EmRow(Store s, JsonObject m, bool inbound) => new()
+        {
+            ["id"] = Store.Id(m), ["src"] = "job", ["slug"] = "office", ["dir"] = inbound ? "in" : "out", ["ok"] = true, ["time"] = S(m, "date"),
+            ["company"] = S(s.Company, "name"), ["who"] = inbound ? (S(m, "from_name").Length > 0 ? S(m, "from_name") : S(m, "from")) : S(m, "to"), ["subj"] = S(m, "subject"),
+        };
+
+        static JsonObject EmailMon(Call c)
+        {
+            Owner(c);
+            var s = c.Store;
+            string since = DateTime.Today.AddDays(-2).ToString("yyyy-MM-dd", IC);
+            switch (c.Str("op"))
+            {
+                case "snap":
+                    if (c.Str("box") is not ("" or "all" or "office")) throw new Refusal(400, "No mailbox " + c.Str("box") + ".");
+                    var mail = s.Rows("mail").OrderByDescending(m => S(m, "date")).ToList();
+                    return new JsonObject
+                    {
+                        ["ts"] = DateTime.Now.ToString("HH:mm:ss", IC), ["queue_count"] = 0,
+                        ["boxes"] = new JsonArray(new JsonObject { ["slug"] = "office", ["name"] = S(s.Company, "email") }),
+                        ["inbound"] = Arr(mail.Where(m => S(m, "folder") == "inbox").Take(50).Select(m => (JsonNode)EmRow(s, m, true))),
+                        ["outbound"] = new JsonArray(),
+                        ["delivered"] = Arr(mail.Where(m => S(m, "folder") == "sent" && string.CompareOrdinal(S(m, "date"), since) >= 0).Select(m => (JsonNode)EmRow(s, m, false))),
+                    };
+                case "purge_stuck":
+                    return new JsonObject { ["message"] = "No mail has been stuck for 24 hours." };
+                case "purge":
+                    throw new Refusal(400, "That message is not in the queue: it was delivered.");
+                default:
+                    throw new Refusal(400, "Unknown emailmon op: " + c.Str("op"));
+            }
+        }
+
+        static JsonObject Mail(Call c) => c.Store.Find("mail", c.Long("id")) ?? throw new Refusal(400, "That message is no longer there.");
+
+        static JsonObject MailCard(JsonObject m, string dir, string who) => new()
+        {
+            ["ok"] = true, ["message"] = "", ["subject"] = S(m, "subject"), ["from"] = who, ["dir"] = dir, ["time"] = S(m, "date"), ["body"] = S(m, "body"),
+        };
+
+        // A pull announces the received mail that came in since the last pull ("SPEAK:" makes the app say so).
+        static JsonObject EmailPull(Call c)
+        {
+            Owner(c);
+            var s = c.Store;
+            long seen = (long?)s.Company["mail_pulled"] ?? 0;
+            var fresh = s.Rows("mail").Where(m => S(m, "folder") == "inbox" && Store.Id(m) > seen).ToList();
+            if (fresh.Count == 0) return new JsonObject { ["ok"] = true, ["message"] = "No new mail." };
+            s.Company["mail_pulled"] = fresh.Max(Store.Id);
+            return new JsonObject { ["ok"] = true, ["message"] = "SPEAK:" + fresh.Count + (fresh.Count == 1 ? " new message." : " new messages.") };
+        }
+
+        // The refund page's receipt (MainWindow.xaml.cs): a sent mail to the address typed.
+        static JsonObject FinishEmails(Call c)
+        {
+            string to = c.Str("to");
+            if (!to.Contains('@')) throw new Refusal(400, (to.Length > 0 ? to : "An empty address") + " is not an email address.");
+            var inv = c.Store.Find("invoices", c.Long("id")) ?? throw new Refusal(400, "There is no invoice " + c.Str("id") + ".");
+            string amount = double.TryParse(c.Str("refund_amount"), NumberStyles.Float, IC, out var a) ? a.ToString("0.00", IC) : c.Str("refund_amount");
+            c.Store.Insert("mail", new JsonObject
+            {
+                ["folder"] = "sent", ["from"] = S(c.Store.Company, "email"), ["to"] = to, ["subject"] = "Your refund receipt", ["is_read"] = 1,
+                ["body"] = $"We refunded ${amount} ({c.Str("refund_method")}) on invoice {(S(inv, "number").Length > 0 ? S(inv, "number") : S(inv, "id"))}.",
+                ["date"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm", IC),
+            });
+            return new JsonObject();
         }
 
         // ---------- system monitor ----------

@@ -443,10 +443,15 @@ public static partial class Actions
         var a = Appt(c);
         var v = View(c.Store, a);
         var p = Provider(c, a);
+        string email = c.Str("email").Length > 0 ? c.Str("email") : F(v, "email"), phone = c.Str("phone").Length > 0 ? c.Str("phone") : F(v, "phone");
+        // Each channel as the notify dialog reads it: ticked when there is an address, locked with the reason when not.
+        JsonObject Rule(string to, bool sms) => (sms ? to.Any(char.IsDigit) : to.Contains('@'))
+            ? new JsonObject { ["on"] = true, ["lock"] = false, ["why"] = "" }
+            : new JsonObject { ["on"] = false, ["lock"] = true, ["why"] = sms ? "No phone number on file." : "No email address on file." };
         return new JsonObject
         {
-            ["provider"] = F(p, "name"), ["provider_email"] = F(p, "email"), ["provider_phone"] = F(p, "phone"),
-            ["email"] = c.Str("email").Length > 0 ? c.Str("email") : F(v, "email"), ["phone"] = c.Str("phone").Length > 0 ? c.Str("phone") : F(v, "phone"),
+            ["provider"] = F(p, "name"), ["provider_email"] = F(p, "email"), ["provider_phone"] = F(p, "phone"), ["email"] = email, ["phone"] = phone,
+            ["cust_email"] = Rule(email, false), ["cust_sms"] = Rule(phone, true), ["prov_email"] = Rule(F(p, "email"), false), ["prov_sms"] = Rule(F(p, "phone"), true),
         };
     }
 
@@ -474,7 +479,7 @@ public static partial class Actions
             $"Hi {F(v, "first")},\n\nThis confirms your {F(v, "service")} on {when}{(where.Length > 0 ? " at " + where : "")}.\n\n{F(s.Company, "name")} · {F(s.Company, "phone")}");
     }
 
-    static JsonObject SendConfirmations(Call c)
+    internal static JsonObject SendConfirmations(Call c)
     {
         var v = View(c.Store, Appt(c, "appointment_id"));
         var (subject, body) = Confirmation(c.Store, v);
@@ -949,5 +954,13 @@ public static partial class Routes
     {
         All["estimate_schedule_api.php"] = Actions.SendApptConfirm;
         All["schedule/stepdate"] = Actions.StepDate;
+        // The confirmation dialog posts to this route of the host (PcCall, MainWindow.31.cs) and reads ok and message itself.
+        All["send_appt_confirmations"] = c =>
+        {
+            if (c.Session == null) throw new Refusal(401, "auth");
+            var r = Actions.SendConfirmations(c);
+            r["ok"] = true;
+            return r;
+        };
     }
 }

@@ -173,7 +173,7 @@ public static partial class Actions
 
         static void Unpay(Store s, JsonObject inv)
         {
-            foreach (var p in PaymentsOf(s, inv)) p["ignored"] = 1;
+            foreach (var p in PaymentsOf(s, inv)) p["ignored"] = true;
             inv["paid_before"] = 0;
             Settle(s, inv);
         }
@@ -385,7 +385,7 @@ public static partial class Actions
                 case "unapply":
                     var p = PaymentsOf(s, inv).FirstOrDefault(x => Store.Id(x) == c.Long("payment_id")) ?? throw new Refusal(400, "That payment is not on this invoice.");
                     if (B(p, "ignored")) throw new Refusal(400, "That payment is already off this invoice.");
-                    p["ignored"] = 1;
+                    p["ignored"] = true;
                     Settle(s, inv);
                     return Reply(s, inv);
                 default:
@@ -491,9 +491,10 @@ public static partial class Actions
                     double amount = Amount(c);
                     double room = R2(PaidIn(s, inv) - Refunded(s, inv));
                     if (amount > room + 0.009) throw new Refusal(400, $"Refund cannot exceed paid amount ({room:0.00}).");
-                    if (kind == "cc_refund" && amount > D(Summary(s, inv), "card_refundable") + 0.009) throw new Refusal(400, "That is more than was charged to the card.");
+                    // A plain refund with no method is the wizard's card refund.
+                    string method = kind == "refund" ? (c.Str("method").Length > 0 ? c.Str("method") : "cc_refund") : kind;
+                    if (method == "cc_refund" && amount > D(Summary(s, inv), "card_refundable") + 0.009) throw new Refusal(400, "That is more than was charged to the card.");
                     if (kind == "check_refund" && c.Str("check_no").Length == 0) throw new Refusal(400, "Enter the check number.");
-                    string method = kind == "refund" && c.Str("method").Length > 0 ? c.Str("method") : kind;
                     var p = Payment(s, inv, method, -amount);
                     p["notes"] = string.Join(" · ", new[] { c.Str("note"), c.Str("check_no").Length > 0 ? "check #" + c.Str("check_no") : "", c.Str("other_details") }.Where(x => x.Length > 0));
                     // A refund to account credit puts the money on the customer's account.
@@ -504,8 +505,15 @@ public static partial class Actions
                     r["message"] = $"Refund of ${amount:0.00} recorded.";
                     r["refund"] = amount;
                     r["refunds_label"] = $"Refunded ${Refunded(s, inv):0.00}";
-                    r["method"] = RefundKinds[kind];
+                    r["method"] = RefundKinds.GetValueOrDefault(method, RefundKinds[kind]);
                     r["invoice"] = Full(s, inv);
+                    // A refund to account credit offers the customer a notice (the wizard's preview).
+                    if (kind == "credit" && S(cl, "email").Length > 0)
+                    {
+                        r["show_email_preview"] = true;
+                        r["notice_subject"] = $"Account credit from {S(s.Company, "name")}";
+                        r["notice_body"] = $"Hi {(S(cl, "first").Length > 0 ? S(cl, "first") : Name(cl))},\n\n${amount:0.00} from invoice {S(inv, "number")} is now credit on your account, ${CreditOf(s, L(inv, "client_id")):0.00} in all. It comes off your next invoice.\n\nThank you,\n{S(s.Company, "name")}";
+                    }
                     return r;
                 }
                 default:

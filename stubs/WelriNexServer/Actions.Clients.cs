@@ -10,6 +10,7 @@ using System.Globalization;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
+using System.Web;
 
 namespace WelriNexServer;
 
@@ -280,7 +281,9 @@ public static partial class Actions
             // The profile form's phones[]{number,label}: the first is the main number, the rest are extra.
             var more = (c.Req["phones"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Where(p => S(p, "number").Trim().Length > 0).ToList();
             if (more.Count > 0 && !c.Req.ContainsKey("phone")) { cl["phone"] = S(more[0], "number").Trim(); cl["phone_type"] = S(more[0], "label"); more.RemoveAt(0); }
-            if (Name(cl).Length == 0) throw new Refusal(400, "Enter the client's first or last name.");
+            // Name falls back to the stored name; a form that sends first and last empty still means no name.
+            if (Name(cl).Length == 0 || (new[] { "first_name", "first", "last_name", "last" }.Any(c.Req.ContainsKey) && (S(cl, "first") + S(cl, "last")).Trim().Length == 0))
+                throw new Refusal(400, "Enter the client's first or last name.");
             if (S(cl, "email").Length > 0) cl["email"] = NeedEmail(S(cl, "email"));
             cl["name"] = Name(cl);
             var phones = cl["phones"] as JsonArray ?? (JsonArray)(cl["phones"] = new JsonArray());
@@ -816,6 +819,30 @@ public static partial class Routes
             Login(c);
             var people = c.Store.Rows("clients").Where(cl => c.Str("q").Length > 0 && ((string?)cl["name"] ?? "").Contains(c.Str("q"), StringComparison.OrdinalIgnoreCase) || c.Str("q") == cl["id"]?.ToString());
             return new JsonObject { ["ok"] = true, ["people"] = new JsonArray(people.Select(cl => (JsonNode?)new JsonObject { ["id"] = cl["id"]?.DeepClone(), ["name"] = cl["name"]?.DeepClone() }).ToArray()) };
+        };
+        // The geocoders, reached through the app's WELRINEX_GEOCODER setting (this host + "/geo", the
+        // geocoder's own host following): an address or a zip is found among the clients and their
+        // properties, where the clients carry lat/lng. The others (the fallbacks) have no route: not found.
+        var places = (Call c) => c.Store.Rows("clients").Where(cl => cl["lat"] != null).SelectMany(cl => (cl["properties"] as JsonArray ?? new JsonArray())
+            .OfType<JsonObject>().Append(cl).Select(p => (Line: $"{p["address"]}, {p["city"]}, {p["state"]}, {p["zip"]}", Zip: (string?)p["zip"] ?? "", City: (string?)p["city"] ?? "", Cl: cl)));
+        All["geo/geocoding.geo.census.gov/"] = c =>
+        {
+            string q = HttpUtility.ParseQueryString(c.Query)["address"] ?? "";
+            var hits = places(c).Where(p => q.Length > 0 && p.Line.StartsWith(q.Split(',')[0].Trim() + ",", StringComparison.OrdinalIgnoreCase)).Take(1);
+            return new JsonObject { ["result"] = new JsonObject { ["addressMatches"] = new JsonArray(hits.Select(p => (JsonNode?)new JsonObject
+            {
+                ["matchedAddress"] = p.Line.ToUpperInvariant(),
+                ["coordinates"] = new JsonObject { ["x"] = p.Cl["lng"]!.DeepClone(), ["y"] = p.Cl["lat"]!.DeepClone() },
+            }).ToArray()) } };
+        };
+        All["geo/api.zippopotam.us/us/"] = c =>
+        {
+            var hit = places(c).FirstOrDefault(p => p.Zip == c.Path.Split('/')[^1]);
+            if (hit.Cl == null) throw new Refusal(404, "No such zip.");
+            return new JsonObject { ["places"] = new JsonArray(new JsonObject
+            {
+                ["place name"] = hit.City, ["latitude"] = hit.Cl["lat"]!.ToString(), ["longitude"] = hit.Cl["lng"]!.ToString(),
+            }) };
         };
         All["planedge/portals/clear"] = c => { Actions.Clients.Link(c.Store, Login(c), ""); c.Store.Wrote("portal_logins"); return new JsonObject { ["ok"] = true }; };
         All["planedge/portals/on"] = c =>

@@ -390,8 +390,8 @@ public static partial class Actions
                 {
                     var cl = Client();
                     string to = c.Str("to");
-                    if (!to.Contains('@')) return new JsonObject { ["ok"] = false, ["error"] = "No email address to send to." };
-                    if (Sites().Count == 0) return new JsonObject { ["ok"] = false, ["error"] = "Pick at least one review site." };
+                    if (!to.Contains('@')) throw new Refusal(400, "No email address to send to.");
+                    if (Sites().Count == 0) throw new Refusal(400, "Pick at least one review site.");
                     s.Insert("mail", new JsonObject { ["folder"] = "sent", ["from"] = F(s.Company, "email"), ["to"] = to, ["subject"] = c.Str("subject"), ["body"] = (string?)c.Req["text"] ?? "", ["date"] = Now, ["is_read"] = 1 });
                     s.Insert("review_requests", new JsonObject { ["client_id"] = Store.Id(cl), ["to"] = to, ["sites"] = Arr(Sites().Select(x => (JsonNode?)F(x, "name"))), ["date"] = Now });
                     return new JsonObject { ["ok"] = true };

@@ -534,7 +534,7 @@ public static partial class Actions
                 case "templates":
                     return new JsonObject
                     {
-                        ["templates"] = new JsonArray(Templates.Select(t => (JsonNode)new JsonObject { ["slug"] = t.Slug, ["title"] = t.Title, ["intro_html"] = t.Intro }).ToArray()),
+                        ["templates"] = new JsonArray(Templates.Select(t => (JsonNode)new JsonObject { ["slug"] = t.Slug, ["title"] = t.Title, ["body_html"] = t.Intro }).ToArray()),
                         ["default_slug"] = Templates[0].Slug, ["intro_html"] = Templates[0].Intro, ["company_name"] = S(co, "name"),
                         ["company"] = new JsonObject { ["name"] = S(co, "name"), ["address"] = S(co, "address"), ["email"] = S(co, "email"), ["phone"] = S(co, "phone"), ["website"] = S(co, "website") },
                     };

@@ -238,8 +238,22 @@ public static partial class Actions
             };
         }
 
-        /// <summary>report: the catalog (no slug) or one report's rows; daily-revenue is the jobs and
-        /// booked revenue per day over a window of days (range) ending day_offset days back.</summary>
+        // The web reports: title, category, blurb, colour, and how the rows are bucketed (d: days, w: weeks, m: months).
+        static readonly Dictionary<string, (string Title, string Cat, string Blurb, string Color, char By)> Reports = new()
+        {
+            ["daily-revenue"] = ("Daily revenue", "Revenue", "Jobs and booked revenue per day.", "#059669", 'd'),
+            ["weekly-revenue"] = ("Weekly revenue", "Revenue", "Jobs, booked and paid per week.", "#059669", 'w'),
+            ["monthly-revenue"] = ("Monthly revenue", "Revenue", "Jobs, booked and paid per month.", "#059669", 'm'),
+            ["revenue-trend"] = ("Revenue trend", "Revenue", "Paid per month against the same month a year before.", "#7C3AED", 'm'),
+            ["avg-job-value"] = ("Average job value", "Revenue", "Jobs and their average price per month.", "#7C3AED", 'm'),
+            ["jobs-completed"] = ("Jobs completed", "Jobs", "Completed and booked jobs per month.", "#0284C7", 'm'),
+            ["completion-rate"] = ("Completion rate", "Jobs", "Completed, cancelled and the share done per month.", "#047857", 'm'),
+            ["staff-workload"] = ("Staff workload", "Team", "Jobs and hours per person over the months.", "#B45309", 'm'),
+        };
+
+        /// <summary>report: the catalog (no slug) or one report: its rows (a header row first) and its
+        /// chart, from the appointments and payments over range buckets (days, weeks or months) that
+        /// end day_offset days back.</summary>
         static JsonObject Report(Call c)
         {
             string slug = c.Str("slug");
@@ -249,17 +263,89 @@ public static partial class Actions
                 return new JsonObject
                 {
                     ["range"] = range.ToString(Inv), ["day_offset"] = back,
-                    ["catalog"] = new JsonArray(new JsonObject { ["category"] = "Revenue", ["slug"] = "daily-revenue", ["title"] = "Daily revenue", ["blurb"] = "Jobs and booked revenue per day.", ["color"] = "#059669" }),
+                    ["catalog"] = Arr(Reports.Select(r => (JsonNode?)new JsonObject { ["category"] = r.Value.Cat, ["slug"] = r.Key, ["title"] = r.Value.Title, ["blurb"] = r.Value.Blurb, ["color"] = r.Value.Color })),
                 };
-            if (slug != "daily-revenue") throw new Refusal(400, "No such report: " + slug);
+            if (!Reports.TryGetValue(slug, out var rep)) throw new Refusal(400, "No such report: " + slug);
             var end = Today.AddDays(-back);
-            var rows = new JsonArray(new JsonArray("Day", "Jobs", "Revenue"));
-            for (var d = end.AddDays(-range); d <= end; d = d.AddDays(1))
+            var buckets = rep.By switch
             {
-                var jobs = Appts(c.Store).Where(a => !Cancelled(a) && F(a, "date") == Ymd(d)).ToList();
-                rows.Add(new JsonArray(d.ToString("MMM dd", Inv), jobs.Count.ToString(Inv), Money(jobs.Sum(a => Num(a, "price")))));
+                'd' => Enumerable.Range(0, range + 1).Select(i => end.AddDays(i - range)).Select(d => (Label: d.ToString("MMM dd", Inv), From: d, To: d.AddDays(1))),
+                'w' => Enumerable.Range(0, range).Select(i => end.AddDays(-(int)end.DayOfWeek + 7 * (i - range + 1))).Select(d => (Label: "Week of " + d.ToString("MMM d", Inv), From: d, To: d.AddDays(7))),
+                _ => Enumerable.Range(0, range).Select(i => new DateTime(end.Year, end.Month, 1).AddMonths(i - range + 1)).Select(d => (Label: d.ToString("MMM yyyy", Inv), From: d, To: d.AddMonths(1))),
+            };
+            var appts = Appts(c.Store).Select(a => (Row: a, Day: Day(F(a, "date")) ?? DateTime.MinValue)).ToList();
+            var pays = c.Store.Rows("payments").Select(p => (Day: Day(F(p, "date")) ?? DateTime.MinValue, Amount: Num(p, "amount"))).ToList();
+            var b = buckets.Select(k =>
+            {
+                var all = appts.Where(a => a.Day >= k.From && a.Day < k.To).Select(a => a.Row).ToList();
+                var jobs = all.Where(a => !Cancelled(a)).ToList();
+                double Paid(int years) => pays.Where(p => p.Day >= k.From.AddYears(years) && p.Day < k.To.AddYears(years)).Sum(p => p.Amount);
+                return (k.Label, Jobs: jobs, Booked: jobs.Sum(a => Num(a, "price")), Paid: Paid(0), Prior: Paid(-1),
+                    Done: jobs.Count(a => F(a, "status") == "Completed"), Off: all.Count - jobs.Count);
+            }).ToList();
+            string[] head; IEnumerable<string[]> rows; string kind = "bar", unit = "money";
+            string[] labels = b.Select(x => x.Label).ToArray();
+            List<(string Label, IEnumerable<double> Data, string Color)> sets;
+            switch (slug)
+            {
+                case "daily-revenue":
+                    head = ["Day", "Jobs", "Revenue"];
+                    rows = b.Select(x => new[] { x.Label, x.Jobs.Count.ToString(Inv), Money(x.Booked) });
+                    sets = [("Revenue", b.Select(x => x.Booked), "#059669")];
+                    break;
+                case "revenue-trend":
+                    head = ["Month", "Paid", "A year before"];
+                    rows = b.Select(x => new[] { x.Label, Money(x.Paid), Money(x.Prior) });
+                    sets = [("Paid", b.Select(x => x.Paid), "#7C3AED"), ("A year before", b.Select(x => x.Prior), "#A78BFA")];
+                    kind = "line";
+                    break;
+                case "avg-job-value":
+                    head = ["Month", "Jobs", "Average"];
+                    rows = b.Select(x => new[] { x.Label, x.Jobs.Count.ToString(Inv), Money(x.Jobs.Count > 0 ? x.Booked / x.Jobs.Count : 0) });
+                    sets = [("Average job", b.Select(x => x.Jobs.Count > 0 ? Math.Round(x.Booked / x.Jobs.Count, 2) : 0), "#7C3AED")];
+                    kind = "line";
+                    break;
+                case "jobs-completed":
+                    head = ["Month", "Completed", "Booked"];
+                    rows = b.Select(x => new[] { x.Label, x.Done.ToString(Inv), x.Jobs.Count.ToString(Inv) });
+                    sets = [("Completed", b.Select(x => (double)x.Done), "#0284C7"), ("Booked", b.Select(x => (double)x.Jobs.Count), "#7DD3FC")];
+                    unit = "count";
+                    break;
+                case "completion-rate":
+                    head = ["Month", "Completed", "Cancelled", "Done"];
+                    double Rate(int done, int all) => all > 0 ? Math.Round(100.0 * done / all, 1) : 0;
+                    rows = b.Select(x => new[] { x.Label, x.Done.ToString(Inv), x.Off.ToString(Inv), Rate(x.Done, x.Jobs.Count + x.Off).ToString("0.#", Inv) + "%" });
+                    sets = [("Done", b.Select(x => Rate(x.Done, x.Jobs.Count + x.Off)), "#047857")];
+                    kind = "line"; unit = "percent";
+                    break;
+                case "staff-workload":
+                    var team = b.SelectMany(x => x.Jobs).SelectMany(a => Team(a).Select(id => (Id: id, Job: a))).GroupBy(t => t.Id)
+                        .Select(g => (Name: F(c.Store.Find("staff", g.Key), "name"), Jobs: g.Count(), Hours: g.Sum(t => Hours(t.Job))))
+                        .Where(t => t.Name.Length > 0).OrderByDescending(t => t.Jobs).ThenBy(t => t.Name, StringComparer.Ordinal).ToList();
+                    head = ["Person", "Jobs", "Hours"];
+                    rows = team.Select(t => new[] { t.Name, t.Jobs.ToString(Inv), t.Hours.ToString("0.##", Inv) });
+                    labels = team.Select(t => t.Name).ToArray();
+                    sets = [("Jobs", team.Select(t => (double)t.Jobs), "#F59E0B")];
+                    unit = "count";
+                    break;
+                default: // weekly-revenue, monthly-revenue
+                    head = [rep.By == 'w' ? "Week" : "Month", "Jobs", "Booked", "Paid"];
+                    rows = b.Select(x => new[] { x.Label, x.Jobs.Count.ToString(Inv), Money(x.Booked), Money(x.Paid) });
+                    sets = [("Paid", b.Select(x => x.Paid), "#059669"), ("Booked", b.Select(x => x.Booked), "#A7F3D0")];
+                    break;
             }
-            return new JsonObject { ["slug"] = slug, ["title"] = "Daily revenue", ["range"] = range.ToString(Inv), ["day_offset"] = back, ["rows"] = rows };
+            JsonArray Row(IEnumerable<string> cells) => Arr(cells.Select(x => (JsonNode?)x));
+            return new JsonObject
+            {
+                ["slug"] = slug, ["title"] = rep.Title, ["range"] = range.ToString(Inv), ["day_offset"] = back,
+                ["rows"] = Arr(rows.Prepend(head).Select(r => (JsonNode?)Row(r))),
+                ["chart"] = new JsonObject
+                {
+                    ["chartType"] = kind, ["unit"] = unit, ["labels"] = Row(labels),
+                    ["datasets"] = Arr(sets.Select(s => (JsonNode?)new JsonObject { ["label"] = s.Label, ["borderColor"] = s.Color, ["backgroundColor"] = s.Color,
+                        ["data"] = Arr(s.Data.Select(v => (JsonNode?)Math.Round(v, 2))) })),
+                },
+            };
         }
 
         /// <summary>The weekly budget document: one per week (its Monday), in budget_docs; only an admin writes it.</summary>

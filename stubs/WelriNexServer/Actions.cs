@@ -52,6 +52,7 @@ public static partial class Actions
         AddDispatch();
         AddStaff();
         AddBilling();
+        AddBooks();
     }
 
     public static string Hash(string password) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(password))).ToLowerInvariant();
@@ -185,5 +186,6 @@ public static partial class Routes
         AddAdmin();
         AddDispatch();
         AddStaff();
+        AddBooks();
     }
 }

@@ -115,6 +115,7 @@ public sealed class Server(Store store)
             if (session != null && !string.Equals((string?)req["tenant"] ?? "", Store.Tenant, StringComparison.OrdinalIgnoreCase))
                 throw new Refusal(403, "This session belongs to another company.");
             long before = Store.Rev;
+            Actions.AdminDesk.Logged(Store, req, session);
             var result = handler(new Call(Store, req, session, method, query));
             result["ok"] = true;
             result["live"] = new JsonObject { ["rev"] = Store.Rev, ["area"] = Store.Rev != before ? Store.LastArea : "" };

@@ -19,6 +19,8 @@ public sealed class Store
     public string LastArea { get; private set; } = "";
     /// <summary>The stand-in's own address, for the links it hands out (downloads).</summary>
     public string BaseUrl { get; set; } = "";
+    /// <summary>The desktop_api calls answered lately, oldest first (the SQL monitor's queries).</summary>
+    public List<JsonObject> Calls { get; } = new();
 
     public static Store Load(string path)
     {

@@ -111,6 +111,56 @@ public class AdminTests
         w.Close();
     }
 
+    // Settings -> "Gallery and rebuild" opens the website screen with its gallery and offer codes.
+    static async Task<MainWindow> Gallery()
+    {
+        var w = await Settings();
+        Ui.Click(RowButton(w, "Gallery and rebuild"));
+        await Ui.Wait(w, () => Ui.Shows(w, "WELCOME10  10%  First visit") && Ui.HasBtn(w, "Save caption") && Ui.Shows(w, "Core Care Services"), "the gallery and the site's preview");
+        return w;
+    }
+
+    static void TypeCode(MainWindow w, string code, string pct)
+    {
+        Ui.Find<TextBox>(w, t => t.Watermark as string == "CODE").Text = code;
+        Ui.Find<TextBox>(w, t => t.Watermark as string == "Label").Text = "Spring";
+        Ui.Find<TextBox>(w, t => t.Watermark as string == "%").Text = pct;
+        Ui.Click(Ui.Btn(w, "Save code"));
+    }
+
+    [AvaloniaFact]
+    public async Task GalleryCaptionsCodesAndRebuild()
+    {
+        using var server = new StandIn();
+        var w = await Gallery();
+        var card = (StackPanel)Box(w, "Living room").Parent!;
+        Box(w, "Living room").Text = "Living room, after";
+        Ui.Click(Ui.Btn(card, "Save caption"));
+        await Ui.Wait(w, () => (string?)server.Store.Find("site_photos", 2)!["caption"] == "Living room, after", "the saved caption");
+        Ui.Click(Ui.Btn((StackPanel)Box(w, "Kitchen after a deep clean").Parent!, "Delete"));
+        await Ui.Wait(w, () => server.Store.Find("site_photos", 1) == null && !Ui.Shows(w, "Kitchen after a deep clean"), "the deleted photo");
+        TypeCode(w, "spring", "20");
+        await Ui.Wait(w, () => Ui.Shows(w, "SPRING  20%  Spring"), "the new code");
+        Ui.Click(Ui.Btn(w, "Regenerate website"));
+        await Ui.Wait(w, () => Ui.Shows(w, "The website was rebuilt.  1 photo and 2 live offer codes are on it."), "the rebuild");
+        Assert.Single(server.Store.Rows("site_builds"));
+        w.Close();
+    }
+
+    [AvaloniaTheory]
+    [InlineData("", "20", "Type the offer code.")]
+    [InlineData("SPRING", "twenty", "The percent off is a whole number from 1 to 100.")]
+    [InlineData("SPRING", "150", "The percent off is a whole number from 1 to 100.")]
+    public async Task OfferCodeRefusesABadField(string code, string pct, string message)
+    {
+        using var server = new StandIn();
+        var w = await Gallery();
+        TypeCode(w, code, pct);
+        await Ui.Wait(w, () => Ui.Shows(w, message), "the refusal");
+        Assert.Single(server.Store.Rows("site_codes"));
+        w.Close();
+    }
+
     static async Task<MainWindow> BackupCard()
     {
         var w = await Settings();
@@ -164,6 +214,7 @@ public class AdminTests
     }
 
     static string Staged => Path.Combine(Path.GetDirectoryName(Environment.ProcessPath)!, "WelriNex.update.exe");
+    static string Updater => Path.Combine(Path.GetDirectoryName(Environment.ProcessPath)!, "mw_updater.exe");
 
     [AvaloniaFact]
     public async Task AboutShowsTheVersionAndThisComputer()
@@ -202,9 +253,17 @@ public class AdminTests
             var build = File.ReadAllBytes(Staged);
             Assert.Equal(6_200_000, build.Length);
             Assert.Equal("MZ WelriNex 1.1.0", System.Text.Encoding.ASCII.GetString(build, 0, 17));
+            // "Yes, restart" writes the updater out; off Windows there is no cmd.exe to start it.
+            Ui.Click(Ui.Btn(w, "Yes, restart"));
+            await Ui.Wait(w, () => Ui.Shows(w, "Could not start the updater."), "the updater's start");
+            Assert.True(new FileInfo(Updater).Length >= 10_000);
+            File.SetUnixFileMode(Updater, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            var psi = new System.Diagnostics.ProcessStartInfo(Updater, "--pid 0 --source none --dest none") { RedirectStandardError = true };
+            using var p = System.Diagnostics.Process.Start(psi)!;
+            Assert.Equal("The update file is missing.", p.StandardError.ReadToEnd().Trim());
             w.Close();
         }
-        finally { File.Delete(Staged); Environment.SetEnvironmentVariable("WELRINEX_UPDATE_FEED", null); }
+        finally { File.Delete(Staged); File.Delete(Updater); Environment.SetEnvironmentVariable("WELRINEX_UPDATE_FEED", null); }
     }
 
     [AvaloniaTheory]
@@ -226,24 +285,72 @@ public class AdminTests
         finally { File.Delete(Staged); Environment.SetEnvironmentVariable("WELRINEX_UPDATE_FEED", null); }
     }
 
-    // A button by its label, whether the label is its content or a text block inside it.
-    static Button Labeled(Avalonia.LogicalTree.ILogical root, string label) => Ui.Find<Button>(root, b =>
-        b.Content as string == label || (b.Content is Control c && (c as TextBlock ?? c.GetLogicalDescendants().OfType<TextBlock>().FirstOrDefault())?.Text == label));
-
-    // The system monitor (More -> System mon), then its Backup button's Quick or Full.
-    static async Task<MainWindow> SystemMonitor(string mode)
+    // The system monitor (More -> System mon) with its load figures.
+    static async Task<MainWindow> Board()
     {
         var w = await Ui.Office();
-        Ui.Click(Labeled(w, "More"));
-        await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "System mon"), "the More menu");
-        Ui.Click(Labeled(w, "System mon"));
+        Ui.Click(Ui.Btn(w, "More"));
+        await Ui.Until(() => Ui.HasBtn(w, "System mon"), "the More menu");
+        Ui.Click(Ui.Btn(w, "System mon"));
         await Ui.Until(() => Ui.Shows(w, "Server Information") && Ui.Shows(w, Environment.MachineName), "the system monitor");
         if (File.Exists("/proc/loadavg"))
             await Ui.Until(() => Ui.Shows(w, " · " + Environment.ProcessorCount + " cores"), "the load figures");
-        Ui.Click(Labeled(w, "Backup"));
+        return w;
+    }
+
+    // The board's Backup button, then its Quick or Full.
+    static async Task<MainWindow> SystemMonitor(string mode)
+    {
+        var w = await Board();
+        Ui.Click(Ui.Btn(w, "Backup"));
         await Ui.Until(() => w.GetLogicalDescendants().OfType<Button>().Any(b => b.Content as string == "Quick"), "the backup choices");
         Ui.Click(Ui.Button(w, mode));
         return w;
+    }
+
+    // The board's monitor buttons: the SQL monitor lists the calls the stand-in answered (the board's
+    // own sysmon among them), the email monitor the office's mail, the SMS monitor the texts.
+    [AvaloniaTheory]
+    [InlineData("SQL mon", "sysmon")]
+    [InlineData("Email mon", "Liam Brown")]
+    [InlineData("SMS Monitor", "· 3 · pull 10s")]
+    public async Task MonitorShowsTheStandInsRecords(string button, string text)
+    {
+        using var server = new StandIn();
+        var w = await Board();
+        Ui.Click(Ui.Btn(w, button));
+        await Ui.Wait(w, () => Ui.Shows(w, text), button);
+        w.Close();
+    }
+
+    // A monitor's line opens its record: a SQL monitor line the call it stands for, an email line its message.
+    [AvaloniaTheory]
+    [InlineData("SQL mon", "sysmon", "sysmon · ")]
+    [InlineData("Email mon", "Liam Brown", "Could you send me the receipt for the last deep clean? Thanks, Liam")]
+    public async Task MonitorLineOpensItsRecord(string button, string line, string record)
+    {
+        using var server = new StandIn();
+        var w = await Board();
+        Ui.Click(Ui.Btn(w, button));
+        await Ui.Wait(w, () => Ui.Shows(w, line), button);
+        Assert.False(Ui.Shows(w, record));
+        Ui.Press(Ui.Find<TextBlock>(w, t => t.Text == line));
+        await Ui.Wait(w, () => Ui.Shows(w, record) || w.OwnedWindows.Any(o => Ui.Shows(o, record)), "the record");
+        foreach (var o in w.OwnedWindows.ToList()) o.Close();
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task SmsGatewayCheckIsLogged()
+    {
+        using var server = new StandIn();
+        var w = await Board();
+        Ui.Click(Ui.Btn(w, "SMS Monitor"));
+        await Ui.Wait(w, () => Ui.Shows(w, "· 3 · pull 10s"), "the SMS monitor");
+        Ui.Click(Ui.Btn(w, "Check SMS gateway"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Gateway accepted · delivered") && Ui.Shows(w, "· 4 · pull 10s"), "the logged check");
+        Assert.Single(server.Store.Rows("sms_heartbeats"));
+        w.Close();
     }
 
     static Window? BackupWindow(MainWindow w, string text) => w.OwnedWindows.FirstOrDefault(o => Ui.Shows(o, text));
@@ -273,6 +380,41 @@ public class AdminTests
         Assert.DoesNotContain(server.Store.Rows("backups"), b => (string?)b["name"] == (string?)run["zip"]);
         Assert.Equal(2, server.Store.Rows("backups").Count());
         foreach (var o in w.OwnedWindows.ToList()) o.Close();
+        w.Close();
+    }
+
+    // Each module of the More menu opens its screen with the stand-in's records.
+    [AvaloniaTheory]
+    [InlineData("Assigned Schedule", "512-555-0113")]
+    [InlineData("Accounting", "INV-1004  ·  Noah Davis")]
+    [InlineData("Weekly Budget", "This week")]
+    [InlineData("Bookings", "Olivia Green")]
+    [InlineData("Checklists", "YOUR CHECKLISTS")]
+    [InlineData("Collections", "OUTSTANDING")]
+    [InlineData("Competition Research", "ZIP / city")]
+    [InlineData("Dispatch", "12 Oak Ave, Austin, TX")]
+    [InlineData("Estimates", "EST-1001")]
+    [InlineData("Gift Cards", "GIFT-7Q2M")]
+    [InlineData("Marketing", "Welcome guide")]
+    [InlineData("Payment log", "1 payment  -  $40.00")]
+    [InlineData("Reports", "Jobs this month")]
+    [InlineData("Reviews", "Yelp")]
+    [InlineData("Service quality", "Missed the back porch.")]
+    [InlineData("Settings", "Company info, branding and logo")]
+    [InlineData("Website", "WELCOME10  10%  First visit")]
+    [InlineData("SMS Monitor", "SMS log")]
+    [InlineData("Staff", "ana@sparkle.test")]
+    [InlineData("Payroll", "No payroll yet.")]
+    [InlineData("System mon", "Server Information")]
+    [InlineData("Work orders", "WO-1002")]
+    public async Task MoreMenuOpensEachModule(string item, string text)
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        Ui.Click(Ui.Btn(w, "More"));
+        await Ui.Until(() => Ui.HasBtn(w, item), "the More menu");
+        Ui.Click(Ui.Btn(w, item));
+        await Ui.Wait(w, () => Ui.Shows(w, text), item);
         w.Close();
     }
 }

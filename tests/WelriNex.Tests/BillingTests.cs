@@ -51,17 +51,23 @@ public class BillingTests
     }
 
     [AvaloniaFact]
-    public async Task InvoiceEditorSavesANewLineAndItsTotal()
+    public async Task InvoiceEditorSavesANewLinePickedFromTheServiceSuggestions()
     {
         using var server = new StandIn();
         var w = await OpenInvoice(server, "INV-1003  ·  Noah Davis");
         Ui.Click(Ui.Btn(w, "+ Add line item"));
-        var boxes = w.GetLogicalDescendants().OfType<TextBox>().Where(t => t.Watermark as string == "Search a service").ToList();
-        boxes[^1].Text = "Window washing";
+        // A new line opens the services list; typing narrows it.
+        IEnumerable<string?> Picks() => w.GetLogicalDescendants().OfType<Border>().Where(b => b.IsEffectivelyVisible && b.Child is TextBlock && b.Parent is StackPanel { Parent: Border }).Select(b => ((TextBlock)b.Child!).Text);
+        await Ui.Wait(w, () => Picks().Contains("Standard Clean") && Picks().Contains("Deep Clean"), "the service suggestions");
+        var search = w.GetLogicalDescendants().OfType<TextBox>().Last(t => t.Watermark as string == "Search a service");
+        Assert.True(search.Focus());
+        search.Text = "deep";
+        await Ui.Wait(w, () => Picks().SequenceEqual(["Deep Clean"]), "the list narrowed to the typed service");
+        Ui.Press(Ui.Find<Border>(w, b => b.IsEffectivelyVisible && b.Child is TextBlock { Text: "Deep Clean" }));
         w.GetLogicalDescendants().OfType<TextBox>().Last(t => t.Watermark as string == "Price").Text = "45";
         Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Wait(w, () => (double?)Invoice(server, 3)["total"] == 365, "the saved total");
-        Assert.Equal(["Move-out Clean", "Window washing"], Invoice(server, 3)["items"]!.AsArray().Select(i => (string?)i!["description"]));
+        Assert.Equal(["Move-out Clean", "Deep Clean"], Invoice(server, 3)["items"]!.AsArray().Select(i => (string?)i!["description"]));
         w.Close();
     }
 
@@ -104,23 +110,114 @@ public class BillingTests
     }
 
     [AvaloniaFact]
-    public async Task CollectionsBoardForceMarksAnInvoicePaid()
+    public async Task ACheckAndMarkPaidSettleTheInvoiceThePaidChipReopensItAndTheClientSheetMarksAnotherPaid()
     {
         using var server = new StandIn();
-        var w = await Office();
-        Ui.Click(Rail(w, "Collections"));
-        await Ui.Wait(w, () => Ui.Shows(w, "Outstanding") && Ui.Shows(w, "$420.00"), "the aging board with two open invoices");
-        Ui.Click(Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "Actions"));
-        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<Button>().Any(b => b.Content is TextBlock { Text: "Force mark paid" }), "the row menu");
-        Ui.Click(Ui.Btn(w, "Force mark paid"));
-        await Ui.Answer(w, "Mark paid");
-        await Ui.Wait(w, () => server.Store.Rows("invoices").Count(i => (string?)i["status"] == "paid") == 3, "one more invoice paid");
-        await Ui.Wait(w, () => Ui.Shows(w, "1 invoice"), "the board reloaded with one open invoice");
+        var w = await OpenInvoice(server, "INV-1004  ·  Noah Davis");
+        await OpenPay(w);
+        // The card on file is listed, and can be taken off.
+        Ui.Click(Ui.Btn(w, "Card"));
+        Ui.Click(Ui.Find<Button>(w, b => b.Content is "×" && b.Parent is Grid g && g.Children.OfType<RadioButton>().Any(r => r.Content is "VISA  xxxx-xxxx-xxxx-4242  08/2028")));
+        Ui.Click(Ui.Btn(w, "Remove"));
+        await Ui.Wait(w, () => server.Store.Find("cards", 1) == null && !Ui.Shows(w, "VISA  xxxx-xxxx-xxxx-4242  08/2028"), "the card off the list");
+
+        Ui.Click(Ui.Btn(w, "Check"));
+        Ui.Find<TextBox>(w, t => t.IsEffectivelyVisible && t.Watermark as string == "Amount").Text = "60";
+        Ui.Find<TextBox>(w, t => t.IsEffectivelyVisible && t.Watermark as string == "Check number").Text = "1042";
+        Ui.Click(Ui.Btn(w, "Record payment"));
+        await Ui.Wait(w, () => (double?)Invoice(server, 4)["paid"] == 100, "the check recorded");
+        Assert.Equal("check 60 1042", $"{server.Store.Rows("payments").Last()["method"]} {server.Store.Rows("payments").Last()["amount"]} {server.Store.Rows("payments").Last()["check_number"]}");
+
+        await OpenPay(w);
+        Ui.Click(Ui.Btn(w, "Mark paid"));
+        var modal = Ui.Find<StackPanel>(w, p => p.Children.OfType<TextBlock>().Any(t => t.Text == "PAYMENT METHOD"));
+        Ui.Click(Ui.Btn(modal, "Submit payment"));
+        await Ui.Wait(w, () => Ui.Shows(modal, "Select a payment method."), "the method asked for");
+        Ui.Click(Ui.Btn(modal, "Other"));
+        Ui.Click(Ui.Btn(modal, "Submit payment"));
+        await Ui.Wait(w, () => (string?)Invoice(server, 4)["status"] == "paid", "the rest marked paid");
+        // The paid chip takes the payments off again.
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<Button>().Any(b => ToolTip.GetTip(b) as string == "Paid. Click to remove the payment."), "the paid invoice");
+        Ui.Click(Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "Paid. Click to remove the payment."));
+        await Ui.Answer(w, "Yes, remove payment");
+        await Ui.Wait(w, () => (string?)Invoice(server, 4)["status"] == "unpaid" && Ui.Shows(w, "Payment removed."), "the invoice unpaid");
+
+        // The client sheet's Invoices tab marks a balance paid as well.
+        Ui.Click(Ui.Rail(w, "Clients"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Showing 1"), "the clients board");
+        Ui.Click(Ui.Find<Button>(w, b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Noah Davis")));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Invoices"), "the client sheet");
+        Ui.Click(Ui.Btn(w, "Invoices"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Mark paid"), "the client's invoices");
+        Ui.Click(Ui.Find<Button>(w, b => Ui.Says(b, "Mark paid") && b.Parent is Grid g && g.Children.OfType<TextBlock>().Any(t => t.Text == "INV-1003")));
+        await Ui.Wait(w, () => (string?)Invoice(server, 3)["status"] == "paid" && Ui.Shows(w, "Invoice marked paid."), "the invoice paid from the sheet");
         w.Close();
     }
 
     [AvaloniaFact]
-    public async Task GiftCardsDeskRevokesACardAndItsCredit()
+    public async Task CollectionsBoardFiltersSortsAndWorksEachRowFromItsMenu()
+    {
+        using var server = new StandIn();
+        var w = await Office();
+        Ui.Click(Ui.Rail(w, "Collections"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Outstanding") && Ui.Shows(w, "$420.00") && Ui.Shows(w, "Showing 2"), "the aging board with two open invoices");
+        IEnumerable<string?> Rows() => w.GetLogicalDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible && t.Text is "INV-1003" or "INV-1004").Select(t => t.Text);
+        Button Tile(string title) => Ui.Find<Button>(w, b => b.Content is StackPanel p && p.Children.OfType<TextBlock>().Any(t => t.Text == title));
+        async Task Menu(string number, string item)
+        {
+            Ui.Click(Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "Actions" && b.Parent is ILogical row && row.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == number)));
+            await Ui.Wait(w, () => Ui.HasBtn(w, item), "the row menu");
+            Ui.Click(Ui.Btn(w, item));
+        }
+
+        // Aging buckets, search, sort.
+        Ui.Click(Tile("CURRENT"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Showing 0 of 2  ·  Current") && !Rows().Any(), "the current bucket, empty");
+        Ui.Click(Tile("1–30 DAYS"));
+        await Ui.Wait(w, () => Rows().Count() == 2, "both in 1–30 days");
+        Ui.Find<TextBox>(w, t => t.Watermark as string == "Search name, last name, phone, address…").Text = "1004";
+        await Ui.Wait(w, () => Rows().SequenceEqual(["INV-1004"]), "the search");
+        Ui.Find<TextBox>(w, t => t.Watermark as string == "Search name, last name, phone, address…").Text = "";
+        var sort = Ui.Find<ComboBox>(w, c => c.IsEffectivelyVisible && c.ItemCount == 4);
+        sort.SelectedIndex = 1;
+        await Ui.Wait(w, () => Rows().SequenceEqual(["INV-1003", "INV-1004"]), "largest balance first");
+        sort.SelectedIndex = 0;
+        await Ui.Wait(w, () => Rows().SequenceEqual(["INV-1004", "INV-1003"]), "oldest first");
+
+        // A reminder from a template; an address that is not one is refused.
+        await Menu("INV-1003", "Email");
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Watermark as string == "Subject" && t.Text == "A friendly reminder: invoice INV-1003"), "the friendly template");
+        Ui.Find<ComboBox>(w, c => c.IsEffectivelyVisible && c.Items.Contains("final")).SelectedItem = "final";
+        var to = Ui.Find<TextBox>(w, t => t.IsEffectivelyVisible && t.Watermark as string == "Email");
+        to.Text = "noah@";
+        Ui.Click(Ui.Btn(w, "Send"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Enter a valid email address."), "the refusal");
+        to.Text = "noah@example.test";
+        Ui.Click(Ui.Btn(w, "Send"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Collection email sent."), "the reminder sent");
+        Assert.Equal("final Final notice: invoice INV-1003", $"{server.Store.Rows("invoice_sends").Last()["template"]} {server.Store.Rows("invoice_sends").Last()["subject"]}");
+
+        // A note, then archive one and force the other paid.
+        await Ui.Wait(w, () => Rows().Count() == 2, "the board again");
+        await Menu("INV-1003", "Add note");
+        Ui.Find<TextBox>(w, t => t.Watermark as string == "Note for the next person who calls").Text = "Pays Friday";
+        Ui.Click(Ui.Btn(w, "Save note"));
+        await Ui.Wait(w, () => (string?)Invoice(server, 3)["coll_note"] == "Pays Friday", "the note kept");
+        await Ui.Wait(w, () => Rows().Count() == 2, "the board again");
+        await Menu("INV-1004", "Archive invoice");
+        await Ui.Answer(w, "Archive");
+        await Ui.Wait(w, () => Rows().SequenceEqual(["INV-1003"]) && (bool?)Invoice(server, 4)["archived"] == true, "one left");
+        await Menu("INV-1003", "Force mark paid");
+        await Ui.Answer(w, "Force mark paid");
+        await Ui.Wait(w, () => (string?)Invoice(server, 3)["status"] == "paid" && Ui.Shows(w, "Showing 0"), "none left");
+
+        Ui.Click(Ui.Btn(w, "Print"));
+        await Ui.Wait(w, () => w.OwnedWindows.Any(p => Ui.Shows(p, "Sparkle Home Cleaning  ·  Past due") && Ui.Shows(p, "Nothing to print.")), "the printed list");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task GiftCardsDeskCountsSearchesRevokesAndOpensACardsCustomer()
     {
         using var server = new StandIn();
         var w = await Office();
@@ -128,10 +225,28 @@ public class BillingTests
         await Ui.Wait(w, () => Ui.HasBtn(w, "Gift cards"), "the Extras menu");
         Ui.Click(Ui.Btn(w, "Gift cards"));
         await Ui.Wait(w, () => Ui.Shows(w, "GIFT-7Q2M") && Ui.Shows(w, "Face value"), "the gift card ledger");
+        string Kpis() => string.Join(" ", w.GetLogicalDescendants().OfType<TextBlock>().Where(t => t.FontSize == 16 && t.Parent is StackPanel { Parent: Border { Parent: StackPanel } }).Select(t => t.Text));
+        Assert.Equal("3 $225 2 1", Kpis());
+        IEnumerable<string?> Codes() => w.GetLogicalDescendants().OfType<TextBlock>().Where(t => t.Text?.StartsWith("GIFT-") == true).Select(t => t.Text);
+        Button Bar(string label) => Ui.Find<Button>(w, b => b.Content is string s && s == label && b.Parent is Grid);
+
+        // The search matches a payer's name; Clear brings the ledger back.
+        Ui.Find<TextBox>(w, t => t.Watermark as string == "Type a name, email, or address…").Text = "sophia";
+        Ui.Click(Bar("Search"));
+        await Ui.Wait(w, () => Codes().SequenceEqual(["GIFT-1A9Z"]), "the search");
+        Ui.Click(Bar("Clear"));
+        await Ui.Wait(w, () => Codes().Count() == 3, "the whole ledger");
+
         Ui.Click(Ui.Find<Button>(w, b => b.Content is TextBlock { Text: "×" }));
         await Ui.Answer(w, "OK");
-        await Ui.Wait(w, () => (string?)server.Store.Find("gift_cards", 1)!["status"] == "Revoked", "the card revoked");
+        await Ui.Wait(w, () => (string?)server.Store.Find("gift_cards", 1)!["status"] == "Revoked" && Kpis() == "2 $125 1 1", "the card revoked");
         Assert.Contains(server.Store.Rows("credits"), c => (long?)c["client_id"] == 1 && (double?)c["amount"] == -100);
+
+        // Picking a card opens its drawer, and from there its customer.
+        Ui.Click(Ui.Find<Button>(w, b => b.Content is Grid g && g.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "GIFT-3K8P")));
+        await Ui.Wait(w, () => Ui.Shows(w, "Gift card GIFT-3K8P") && Ui.HasBtn(w, "Open customer"), "the card's drawer");
+        Ui.Click(Ui.Btn(w, "Open customer"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Edit customer — Liam Brown"), "the customer's sheet");
         w.Close();
     }
 
@@ -165,17 +280,19 @@ public class BillingTests
     }
 
     [AvaloniaTheory]
-    [InlineData("noah@example.test", "Email sent to noah@example.test.")]
-    [InlineData("noah@", "Enter a valid email address.")]
-    public async Task SendingTheInvoiceByEmailGoesToTheAddressTyped(string to, string result)
+    [InlineData(true, "noah@example.test", "Email sent to noah@example.test.")]
+    [InlineData(false, "noah@", "Enter a valid email address.")]
+    public async Task SendingTheInvoiceByTextAndEmailGoesToThePhoneAndTheAddressTyped(bool text, string to, string result)
     {
         using var server = new StandIn();
         var w = await OpenInvoice(server, "INV-1003  ·  Noah Davis");
         Ui.Click(Ui.Btn(w, "Email"));
         await Ui.Wait(w, () => Ui.HasBtn(w, "Continue"), "the send card");
-        Ui.Find<CheckBox>(w, c => c.Content is "Text message").IsChecked = false;
+        Ui.Find<CheckBox>(w, c => c.Content is "Text message").IsChecked = text;
         Ui.Click(Ui.Btn(w, "Continue"));
         await Ui.Wait(w, () => Ui.HasBtn(w, "Send with pay link"), "the email card");
+        Assert.Equal(text, Ui.Shows(w, "Text sent to"));
+        Assert.Equal(text ? 1 : 0, server.Store.Rows("invoice_sends").Count(x => (string?)x["channel"] == "sms" && (string?)x["to"] == "512-555-0203"));
         Ui.Find<TextBox>(w, t => t.Watermark as string == "To").Text = to;
         Ui.Click(Ui.Btn(w, "Send with pay link"));
         await Ui.Wait(w, () => Ui.Shows(w, result), "the send result");
@@ -225,6 +342,85 @@ public class BillingTests
         Ui.Click(Ui.Btn(w, "Print"));
         await Ui.Wait(w, () => Ui.Shows(w, "Print preview") && Ui.Shows(w, "Move-out Clean    $320.00") && Ui.Shows(w, "Amount due  $320.00"), "the print preview");
         Assert.StartsWith("%PDF-", File.ReadAllText(Path.Combine(Path.GetTempPath(), "print-INV-1003.pdf")));
+        w.Close();
+    }
+
+    // A button under one invoice's row on the dashboard's invoice cards.
+    static Button RowBtn(MainWindow w, string number, string label) => Ui.Find<Button>(w, b => Ui.Says(b, label)
+        && b.Parent?.Parent is ILogical row && row.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith(number + "  ·") == true));
+
+    [AvaloniaTheory]
+    [InlineData("INV-1003", "void", "INV-1003 voided.", "void")]
+    [InlineData("INV-1003", "delete", "That did not match. Type void to confirm.", "unpaid")]
+    [InlineData("INV-1004", "VOID", "This invoice has payments. Refund or remove them before voiding.", "partial")]
+    public async Task VoidingAnInvoiceFromTheDashboardTakesTheWordVoidAndNoPayments(string number, string typed, string message, string status)
+    {
+        using var server = new StandIn();
+        var w = await Office();
+        Ui.Click(RowBtn(w, number, "Void"));
+        await Ui.Wait(w, () => w.OwnedWindows.Count > 0, "the question window");
+        Ui.Find<TextBox>(w.OwnedWindows[^1], _ => true).Text = typed;
+        Ui.Click(Ui.Btn(w.OwnedWindows[^1], "Save"));
+        await Ui.Wait(w, () => Ui.Shows(w, message), "the outcome");
+        Assert.Equal(status, (string?)server.Store.Rows("invoices").Single(i => (string?)i["number"] == number)["status"]);
+        w.Close();
+    }
+
+    // The refund wizard from the menu of the dashboard's job some days back (its only job that day).
+    static async Task<MainWindow> OpenRefund(int daysBack, string paid)
+    {
+        var w = await Office();
+        for (int d = 1; d <= daysBack; d++)
+        {
+            Ui.Click(Ui.Find<Button>(w, b => b.Content is TextBlock { Text: "‹" } && b.Parent is StackPanel p && p.Children.OfType<CheckBox>().Any()));
+            var day = DateTime.Today.AddDays(-d).ToString("dddd, MMMM d, yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            await Ui.Wait(w, () => Ui.Shows(w, day), "the day before");
+        }
+        Ui.Click(Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "More actions"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Issue Refund"), "the appointment's menu");
+        Ui.Click(Ui.Btn(w, "Issue Refund"));
+        await Ui.Wait(w, () => Ui.Shows(w, paid), "the refund wizard");
+        return w;
+    }
+
+    [AvaloniaFact]
+    public async Task ARefundToAccountCreditIsCappedAtWhatWasPaidAndSendsItsNotice()
+    {
+        using var server = new StandIn();
+        // INV-1004 ($40 paid of $140) is the job four days back.
+        var w = await OpenRefund(4, "Paid $40.00   ·   Total $140.00");
+        var amount = w.GetLogicalDescendants().OfType<TextBox>().Last(t => t.IsEffectivelyVisible && t.Watermark as string == "Amount");
+        amount.Text = "50";
+        Ui.Click(w.GetLogicalDescendants().OfType<Button>().Last(b => Ui.Says(b, "Apply")));
+        await Ui.Wait(w, () => Ui.Shows(w, "Refund cannot exceed paid amount ($40.00)."), "the cap");
+        amount.Text = "25";
+        Ui.Click(w.GetLogicalDescendants().OfType<Button>().Last(b => Ui.Says(b, "Apply")));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Send notice"), "the credit notice");
+        Ui.Click(Ui.Btn(w, "Send notice"));
+        await Ui.Wait(w, () => server.Store.Rows("invoice_sends").Any(x => (string?)x["to"] == "noah@example.test" && ((string?)x["subject"])!.StartsWith("Account credit")), "the notice sent");
+        var refund = server.Store.Rows("payments").Last();
+        Assert.Equal("4 credit -25 15", $"{refund["invoice_id"]} {refund["method"]} {refund["amount"]} {Invoice(server, 4)["paid"]}");
+        Assert.Equal(25.0, server.Store.Rows("credits").Where(c => (long?)c["client_id"] == 3).Sum(c => (double)c["amount"]!));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ACardRefundIsCappedAtTheCardChargeAndEmailsItsReceipt()
+    {
+        using var server = new StandIn();
+        // INV-1003, the job two days back, was paid with Noah's card on file.
+        server.Store.Insert("payments", new JsonObject { ["invoice_id"] = 3, ["client_id"] = 3, ["method"] = "card", ["amount"] = 320, ["brand"] = "VISA", ["last4"] = "4242" });
+        var w = await OpenRefund(2, "Card refundable $320.00");
+        var amount = w.GetLogicalDescendants().OfType<TextBox>().Last(t => t.IsEffectivelyVisible && t.Watermark as string == "Amount");
+        amount.Text = "400";
+        Ui.Click(Ui.Btn(w, "CC Refund  ·  VISA ••4242"));
+        await Ui.Wait(w, () => Ui.Shows(w, "$320.00 max left to put back on the card."), "the cap");
+        amount.Text = "100";
+        Ui.Click(Ui.Btn(w, "CC Refund  ·  VISA ••4242"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Refunded $100.00") && Ui.HasBtn(w, "Email receipt"), "the refund's receipt page");
+        Ui.Click(Ui.Btn(w, "Email receipt"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Receipt sent to noah@example.test"), "the receipt sent");
+        Assert.Equal((220.0, "Refund receipt INV-1003"), ((double?)Invoice(server, 3)["paid"], (string?)server.Store.Rows("invoice_sends").Last()["subject"]));
         w.Close();
     }
 }

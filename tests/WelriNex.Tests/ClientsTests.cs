@@ -31,8 +31,7 @@ public class ClientsTests
     static Border Chip(MainWindow w, string text, int nth = 0) =>
         w.GetLogicalDescendants().OfType<Border>().Where(b => b.Child is TextBlock t && t.Text == text).ElementAt(nth);
 
-    static void Type(MainWindow w, string watermark, string text) =>
-        Ui.Find<TextBox>(w, t => t.IsEffectivelyVisible && t.Watermark as string == watermark).Text = text;
+    static void Type(MainWindow w, string watermark, string text) => Box(w, watermark).Text = text;
 
     static async Task<MainWindow> Board()
     {
@@ -132,6 +131,242 @@ public class ClientsTests
             Ui.Click(Btn(SheetOf(w), tab));
             await Ui.Until(() => Ui.Shows(SheetOf(w), text), tab);
         }
+        w.Close();
+    }
+    static TextBox Box(Avalonia.LogicalTree.ILogical root, string watermark, bool empty = false) =>
+        Ui.Find<TextBox>(root, t => t.IsEffectivelyVisible && t.Watermark as string == watermark && (!empty || string.IsNullOrEmpty(t.Text)));
+
+    [AvaloniaFact]
+    public async Task ClientSheetSavesTheDetailsAPhoneAndAProperty()
+    {
+        using var server = new StandIn();
+        var w = await Sheet("Liam Brown");
+        var liam = server.Store.Find("clients", 2)!;
+        Box(SheetOf(w), "Last name").Text = "Brown-Hale";
+        Ui.Click(Ui.Btn(SheetOf(w), "Save"));
+        await Ui.Wait(w, () => (string?)liam["last"] == "Brown-Hale" && Ui.Shows(w, "Customer saved."), "the details save");
+
+        Box(SheetOf(w), "Phone", empty: true).Text = "512-555-0299";
+        Ui.Click(Ui.Btn(SheetOf(w), "Add phone"));
+        await Ui.Wait(w, () => Ui.Shows(SheetOf(w), "512-555-0299"), "the added phone");
+        Assert.Contains(liam["phones"]!.AsArray(), p => (string?)p!["phone"] == "512-555-0299");
+
+        Ui.Click(Ui.Btn(SheetOf(w), "+ Add property"));
+        var dialog = Ui.Find<TextBlock>(w, t => t.Text == "Add a property").GetLogicalAncestors().OfType<Border>().First();
+        Box(dialog, "Cabin 2, Unit B, Lake house…").Text = "Guest house";
+        Box(dialog, "Street address").Text = "50 Pine Rd";
+        Ui.Click(Ui.Btn(dialog, "Save"));
+        await Ui.Wait(w, () => Ui.Shows(SheetOf(w), "50 Pine Rd"), "the added property");
+        Assert.Contains(liam["properties"]!.AsArray(), p => (string?)p!["label"] == "Guest house");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ClientSheetSavesMarketingNotificationsAndCredit()
+    {
+        using var server = new StandIn();
+        var w = await Sheet("Noah Davis");
+        var noah = server.Store.Find("clients", 3)!;
+        Ui.Click(Ui.Btn(SheetOf(w), "Marketing"));
+        Box(SheetOf(w), "How they found you").Text = "Saw the van";
+        Ui.Click(Ui.Btn(SheetOf(w), "Save marketing"));
+        await Ui.Wait(w, () => (string?)noah["marketing_notes"] == "Saw the van", "the marketing save");
+
+        Ui.Click(Ui.Btn(SheetOf(w), "Notify"));
+        var mail = Ui.Find<CheckBox>(SheetOf(w), c => c.Content as string == "Email notifications");
+        mail.IsChecked = false;
+        Ui.Click(mail);
+        await Ui.Wait(w, () => noah["notify_email"]?.GetValue<bool>() == false, "email notifications off");
+
+        Ui.Click(Ui.Btn(SheetOf(w), "Pay/Cred/Gift"));
+        Box(SheetOf(w), "Amount").Text = "25";
+        Ui.Click(Ui.Btn(SheetOf(w), "Add credit"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Credit saved."), "the credit");
+        Assert.Contains(server.Store.Rows("credits"), c => (long?)c["client_id"] == 3 && (double?)c["amount"] == 25);
+        w.Close();
+    }
+
+    // An empty field: the credit amount is checked by the pane, a phone number and the name by the server.
+    [AvaloniaTheory]
+    [InlineData("Pay/Cred/Gift", "Add credit", "Enter a credit amount.", "credits", "")]
+    [InlineData("Details", "Add phone", "Enter a phone number.", "clients", "")]
+    [InlineData("Details", "Save", "Enter the client's first or last name.", "clients", "First name|Last name")]
+    public async Task ClientSheetRefusesAnEmptyField(string tab, string button, string message, string table, string emptied)
+    {
+        using var server = new StandIn();
+        var w = await Sheet("Emma Johnson");
+        var before = server.Store.Rows(table).Sum(r => r.ToJsonString().Length);
+        Ui.Click(Ui.Btn(SheetOf(w), tab));
+        foreach (var box in emptied.Split('|', StringSplitOptions.RemoveEmptyEntries)) Box(SheetOf(w), box).Text = "";
+        Ui.Click(Ui.Btn(SheetOf(w), button));
+        await Ui.Wait(w, () => Ui.Shows(w, message), message);
+        Assert.Equal(before, server.Store.Rows(table).Sum(r => r.ToJsonString().Length));
+        w.Close();
+    }
+    static async Task<MainWindow> PortalTab(string name, string button)
+    {
+        var w = await Sheet(name);
+        Ui.Click(Ui.Btn(SheetOf(w), "Portal"));
+        await Ui.Wait(w, () => Ui.HasBtn(SheetOf(w), button), "the portal tab");
+        return w;
+    }
+
+    [AvaloniaFact]
+    public async Task PortalTabCreatesALoginAndSendsTheWelcome()
+    {
+        using var server = new StandIn();
+        var w = await PortalTab("Noah Davis", "Add customer to the portal");
+        Ui.Click(Ui.Btn(SheetOf(w), "Add customer to the portal"));
+        Ui.Click(Ui.Btn(SheetOf(w), "Next"));
+        Box(SheetOf(w), "Min 8 characters").Text = "Elm-street-7";
+        Ui.Click(Ui.Btn(SheetOf(w), "Next"));
+        Ui.Click(Ui.Btn(SheetOf(w), "Create portal account"));
+        await Ui.Wait(w, () => Ui.Shows(SheetOf(w), "Portal account created"), "the new login");
+        Ui.Click(Ui.Btn(SheetOf(w), "Send welcome email"));
+        await Ui.Answer(w, "OK");
+        var login = Assert.Single(server.Store.Rows("portal_logins"), p => (string?)p["email"] == "noah@example.test");
+        Assert.Equal("3", (string?)login["client_id"]);
+        Assert.Contains(server.Store.Rows("mail"), m => (string?)m["to"] == "noah@example.test" && ((string?)m["body"])!.Contains("Elm-street-7"));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task PortalTabChangesTheLoginThenRemovesIt()
+    {
+        using var server = new StandIn();
+        var w = await PortalTab("Emma Johnson", "Deactivate");
+        var emma = server.Store.Find("portal_logins", 1)!;
+        Box(SheetOf(w), "Min 8 characters").Text = "Maple-row-42";
+        Ui.Click(Ui.Btn(SheetOf(w), "Save password"));
+        await Ui.Wait(w, () => (string?)emma["password"] == "Maple-row-42", "the new password");
+        Ui.Click(Ui.Btn(SheetOf(w), "Email reset link"));
+        await Ui.Answer(w, "OK");
+        Assert.Contains(server.Store.Rows("mail"), m => (string?)m["to"] == "emma@example.test" && ((string?)m["body"])!.Contains("reset?token="));
+        Ui.Click(Ui.Btn(SheetOf(w), "Deactivate"));
+        await Ui.Wait(w, () => emma["active"]?.GetValue<bool>() == false && Ui.HasBtn(SheetOf(w), "Reactivate"), "the login switched off");
+        Ui.Click(Ui.Btn(SheetOf(w), "Remove portal login"));
+        await Ui.Answer(w, "Remove portal login");
+        await Ui.Wait(w, () => Ui.HasBtn(SheetOf(w), "Add customer to the portal"), "the login removed");
+        Assert.DoesNotContain(server.Store.Rows("portal_logins"), p => (string?)p["email"] == "emma@example.test");
+        w.Close();
+    }
+
+    [AvaloniaTheory]
+    [InlineData("noah", null, "Type the customer's email address.")]
+    [InlineData("noah@example.test", "short", "Password must be at least 8 characters.")]
+    public async Task PortalWizardChecksTheEmailAndPassword(string email, string? password, string message)
+    {
+        using var server = new StandIn();
+        var w = await PortalTab("Noah Davis", "Add customer to the portal");
+        Ui.Click(Ui.Btn(SheetOf(w), "Add customer to the portal"));
+        Box(SheetOf(w), "name@email.com").Text = email;
+        Ui.Click(Ui.Btn(SheetOf(w), "Next"));
+        if (password != null)
+        {
+            Box(SheetOf(w), "Min 8 characters").Text = password;
+            Ui.Click(Ui.Btn(SheetOf(w), "Next"));
+        }
+        await Ui.Wait(w, () => Ui.Shows(SheetOf(w), message), message);
+        Assert.Equal(3, server.Store.Rows("portal_logins").Count());
+        w.Close();
+    }
+    [AvaloniaFact]
+    public async Task NewAppointmentFromTheSheetShowsTheAddressAndAddsANewClient()
+    {
+        using var server = new StandIn();
+        var w = await Sheet("Emma Johnson");
+        Ui.Click(Ui.Btn(SheetOf(w), "Appointments"));
+        Ui.Click(Ui.Btn(SheetOf(w), "+ New Appointment"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Add new client"), "the appointment editor");
+        // The pictures of Emma's address (place_thumb), each in its labelled box.
+        bool Pic(string label) => Ui.Find<TextBlock>(w, t => t.Text == label).GetLogicalAncestors().OfType<Border>().ElementAt(1)
+            .GetLogicalDescendants().OfType<Image>().Any(i => i.Source != null);
+        await Ui.Wait(w, () => Pic("STREET") && Pic("MAP"), "the address pictures");
+        Ui.Click(Ui.Btn(w, "Add new client"));
+        var add = (StackPanel)Ui.Btn(w, "Save client").GetLogicalParent()!;
+        Box(add, "First name").Text = "Ava";
+        Box(add, "Last name").Text = "Moore";
+        Box(add, "Phone").Text = "512-555-0210";
+        Ui.Click(Ui.Btn(add, "Save client"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Client saved."), "the new client");
+        Assert.Contains(server.Store.Rows("clients"), c => (string?)c["name"] == "Ava Moore" && (string?)c["phone"] == "512-555-0210");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task BoardPinOpensTheClientsMap()
+    {
+        using var server = new StandIn();
+        // The geocoder and the map tiles are the stand-in's, as the settings point them.
+        var api = Environment.GetEnvironmentVariable("WELRINEX_API");
+        Environment.SetEnvironmentVariable("WELRINEX_GEOCODER", api + "geo");
+        Environment.SetEnvironmentVariable("WELRINEX_TILES", api + "tiles");
+        try
+        {
+            var w = await Board();
+            Ui.Click(w.GetLogicalDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == "View map"));
+            await Ui.Wait(w, () => Ui.Shows(w, "Emma Johnson · 12 OAK AVE, AUSTIN, TX, 78702"), "the map of Emma's address");
+            Assert.True(Ui.HasBtn(w, "Open in Maps"));
+            w.Close();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("WELRINEX_GEOCODER", null);
+            Environment.SetEnvironmentVariable("WELRINEX_TILES", null);
+        }
+    }
+    [AvaloniaFact]
+    public async Task ClientFilesOpenInTheViewerAndDelete()
+    {
+        using var server = new StandIn();
+        var w = await Sheet("Emma Johnson");
+        await Ui.Wait(w, () => Ui.Shows(SheetOf(w), "Front door.png"), "Emma's files");
+        Ui.Click(Ui.Find<Button>(SheetOf(w), b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Entry instructions.txt")));
+        await Ui.Wait(w, () => Ui.Shows(w, "1 / 2"), "the viewer");
+        Ui.Click(Ui.Find<Button>(w, b => b.Content as string == "›" && b.IsVisible));
+        // The viewer (its counter's grid) shows the picture itself.
+        await Ui.Wait(w, () => Ui.Shows(w, "2 / 2") && Ui.Find<TextBlock>(w, t => t.Text == "2 / 2").GetLogicalAncestors().OfType<Grid>().ElementAt(1)
+            .GetLogicalDescendants().OfType<Image>().Any(i => i.Source != null), "the picture");
+        Ui.Click(Ui.Find<Button>(w, b => b.Content as string == "×" && b.Width == 40));
+        // The × on a file's tile deletes it, after a question.
+        Ui.Click(Ui.Find<Button>(SheetOf(w), b => b.Content as string == "×" && b.Width == 28));
+        Ui.Click(Ui.Button(w, "Delete"));
+        await Ui.Wait(w, () => server.Store.Rows("client_docs").Select(d => (string?)d["name"]).SequenceEqual(new[] { "Front door.png" }), "the file gone");
+        w.Close();
+    }
+    // The Portal board's Manage sheet for a login (Olivia's: the third by email).
+    static async Task<MainWindow> ManageLogin()
+    {
+        var w = await Board();
+        Ui.Click(Ui.Btn(w, "Portal"));
+        await Ui.Wait(w, () => Ui.Shows(w, "olivia@example.test"), "the portal logins");
+        Ui.Click(w.GetLogicalDescendants().OfType<Button>().Where(b => Ui.Says(b, "Manage")).ElementAt(2));
+        return w;
+    }
+
+    [AvaloniaFact]
+    public async Task PortalBoardManageSavesALoginsEmail()
+    {
+        using var server = new StandIn();
+        var w = await ManageLogin();
+        Box(w, "Email").Text = "olivia.green@example.test";
+        Ui.Click(Ui.Btn(w, "Save email"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Portal email saved."), "the saved email");
+        Assert.Equal("olivia.green@example.test", (string?)server.Store.Find("portal_logins", 3)!["email"]);
+        w.Close();
+    }
+
+    [AvaloniaTheory]
+    [InlineData("Save email", "Enter a valid email address.")]
+    [InlineData("Delete", "Type D to confirm the delete.")]
+    public async Task PortalBoardManageRefusesAMistake(string button, string message)
+    {
+        using var server = new StandIn();
+        var w = await ManageLogin();
+        Box(w, "Email").Text = "olivia";
+        Ui.Click(Ui.Btn(w, button));
+        await Ui.Wait(w, () => Ui.Shows(w, message), message);
+        Assert.Equal("olivia@example.test", (string?)server.Store.Find("portal_logins", 3)?["email"]);
         w.Close();
     }
 }

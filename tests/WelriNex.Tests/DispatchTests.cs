@@ -97,6 +97,31 @@ public class DispatchTests
         w.Close();
     }
 
+    [AvaloniaTheory]
+    [InlineData("Maria L.", "Opening provider-link emails")]
+    [InlineData("", "No workload for the selected day")]
+    public async Task EmailRouteMailsThePickedCleanersRoute(string cleaner, string shown)
+    {
+        using var server = new StandIn();
+        using var router = new Router();
+        var w = await Board(server);
+        Ui.Click(Ui.Btn(w, "Email route"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Send"), "the Email route sheet");
+        var sheet = Ui.Find<TextBlock>(w, t => t.Text?.StartsWith("Drag or tap a cleaner") == true).GetLogicalParent<StackPanel>()!;
+        if (cleaner.Length > 0)
+        {
+            var chip = Ui.Find<Border>(sheet, b => b.Child is TextBlock t && t.Text == cleaner);
+            var move = new PointerEventArgs(InputElement.PointerMovedEvent, chip, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true), w, new Avalonia.Point(1, 1), 0,
+                new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.Other), KeyModifiers.None);
+            chip.RaiseEvent(new TappedEventArgs(Gestures.TappedEvent, move));
+            await Ui.Wait(w, () => Ui.Shows(sheet, cleaner + " ✕"), "the cleaner in the notify box");
+        }
+        Ui.Click(Ui.Btn(sheet, "Send"));
+        // The route mail opens in the computer's mail program (a mailto: link); there is none here.
+        await Ui.Wait(w, () => Ui.Shows(w, shown), "the route e-mail step");
+        w.Close();
+    }
+
     // A window the office opened over itself, found by what it shows.
     static Window Dialog(MainWindow w, string text) =>
         w.OwnedWindows.LastOrDefault(d => Ui.Shows(d, text) || d.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Watermark as string == text))
@@ -208,6 +233,49 @@ public class DispatchTests
     }
 
     [AvaloniaFact]
+    public async Task PacketFileIsUploadedAndEveryPacketPrinted()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await Menu(w, "Extras", "Marketing");
+        await Ui.Until(() => Ui.Shows(w, "Price sheet"), "the packets");
+        // The editor's Upload picker hands the picked file's path to RunJsonAsync (packet-upload).
+        var file = Path.Combine(Path.GetTempPath(), "prices.pdf");
+        File.WriteAllText(file, "%PDF-1.4 prices");
+        var run = typeof(MainWindow).GetMethod("RunJsonAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        await (Task)run.Invoke(w, [null, new[] { "--json", "project", "packet-upload", "--slot", "p2", file, "--welcome", "false" }])!;
+        Assert.Equal("prices.pdf", Field(server, "packets", 2, "file_name"));
+
+        var print = Path.Combine(Path.GetTempPath(), "print-packets.pdf");
+        File.Delete(print);
+        Ui.Click(Ui.Btn(w, "Print all packets"));
+        await Ui.Wait(w, () => File.Exists(print), "the packets' print file");
+        Assert.Contains("Welcome guide: welcome.pdf", File.ReadAllText(print));
+        Assert.Contains("Price sheet: prices.pdf", File.ReadAllText(print));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task PacketFileIsRemovedAndPrintingNoFilesSaysWhy()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await Menu(w, "Extras", "Marketing");
+        await Ui.Until(() => Ui.Shows(w, "Welcome guide"), "the packets");
+        Ui.Click(Ui.Btn(Ui.Find<TextBlock>(w, t => t.Text == "Welcome guide").GetLogicalAncestors().OfType<Border>().First(b => b.Width == 220), "Edit"));
+        await Ui.Until(() => w.OwnedWindows.Any(d => d.Title == "Edit packet"), "the packet editor");
+        var d = w.OwnedWindows.First(x => x.Title == "Edit packet");
+        Ui.Click(Ui.Btn(d, "Remove file"));
+        await Ui.Wait(d, () => Ui.Shows(d, "File removed."), "the file removed");
+        Assert.Equal("", Field(server, "packets", 1, "file_name"));
+        d.Close();
+        await Ui.Wait(w, () => !Ui.Shows(w, "welcome.pdf"), "the card without its file");
+        Ui.Click(Ui.Btn(w, "Print all packets"));
+        await Ui.Wait(w, () => Ui.Shows(w, "No packet has a file yet."), "the refusal to print no files");
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public async Task WorkOrderChecklistPickLoadsTheTemplateAndSaves()
     {
         using var server = new StandIn();
@@ -223,6 +291,46 @@ public class DispatchTests
         Assert.Equal("1", wo["checklist_id"]!.ToString());
         Assert.Equal(8, wo["checklist"]!.AsArray().Count);
         Assert.Contains(wo["checklist"]!.AsArray(), i => (string?)i!["key"] == "Bathrooms|Scrub toilets");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task WorkOrderTakesLibraryItemsMakesItsPdfAndDropsItsPhotos()
+    {
+        using var server = new StandIn();
+        // A page photo and a worksite photo sent from the phone for WO-1002 (visit 8); the pickers
+        // that add them cannot be driven headless.
+        const string png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==";
+        lock (server.Store)
+        {
+            server.Store.Find("work_orders", 2)!["photo_front_base64"] = png;
+            server.Store.Insert("appt_media", new() { ["appointment_id"] = 8, ["work_order_id"] = 2, ["media_type"] = "photo", ["filename"] = "oven.png", ["data_base64"] = png });
+        }
+        var w = await Ui.Office();
+        await Menu(w, "More", "Work orders");
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "WO-1002"), "the work orders list");
+        Ui.Press(Ui.Find<TextBlock>(w, t => t.Text == "WO-1002").GetLogicalAncestors().OfType<Border>().First());
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Add items"), "the work order editor");
+
+        Ui.Click(Ui.Btn(w, "Add items"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Scrub toilets"), "the checklist library");
+        Ui.Click(Ui.Button(Ui.Find<TextBlock>(w, t => t.Text == "Scrub toilets").GetLogicalAncestors().OfType<Grid>().First(), "Add"));
+        await Ui.Wait(w, () => server.Store.Find("work_orders", 2)!["checklist"]!.AsArray().Any(i => (string?)i!["key"] == "Bathrooms|Scrub toilets"), "the library item on the order");
+
+        var pdf = Path.Combine(Path.GetTempPath(), "WelriNexPdf", "work-order-WO-1002.pdf");
+        File.Delete(pdf);
+        Ui.Click(Ui.Btn(w, "PDF"));
+        await Ui.Wait(w, () => File.Exists(pdf), "the work order PDF");
+        Assert.Contains("Scrub toilets", File.ReadAllText(pdf));
+
+        Ui.Click(Ui.Find<Button>(Ui.Find<TextBlock>(w, t => t.Text == "Page 1").GetLogicalParent<StackPanel>()!, b => b.Content as string == "×"));
+        await Ui.Wait(w, () => Field(server, "work_orders", 2, "photo_front_base64") == "", "the page photo taken off");
+
+        Ui.Click(Ui.Btn(w, "Site photos"));
+        StackPanel Sheet() => Ui.Find<TextBlock>(w, t => t.Text == "Worksite photos").GetLogicalParent<StackPanel>()!;
+        await Ui.Wait(w, () => Ui.Shows(w, "Worksite photos") && Ui.HasBtn(Sheet(), "×"), "the worksite photos");
+        Ui.Click(Ui.Btn(Sheet(), "×"));
+        await Ui.Wait(w, () => Ui.Shows(w, "No worksite photos yet.") && !server.Store.Rows("appt_media").Any(), "the worksite photo deleted");
         w.Close();
     }
 
@@ -265,6 +373,40 @@ public class DispatchTests
         Box("New custom item").Text = "Polish chrome";
         Ui.Click(Ui.Button(w, "Add"));
         await Ui.Until(() => server.Store.Rows("checklist_library").Any(i => (string?)i["label"] == "Polish chrome"), "the library line saved");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ChecklistIsRenamedPrintedAndArchived()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await Menu(w, "Extras", "Checklists");
+        await Ui.Until(() => Ui.Shows(w, "Move-out   Custom"), "the checklist board");
+        Grid Card(string name) => Ui.Find<TextBlock>(w, t => t.Text == name + "   Custom").GetLogicalAncestors().OfType<Grid>().First();
+        foreach (var name in new[] { "Standard clean", "Move-out deep" })
+        {
+            Ui.Click(Ui.Button(Card("Move-out"), "Rename"));
+            await Ui.Wait(w, () => Ui.Shows(w, "Edit checklist"), "the name card");
+            Ui.Find<TextBox>(w, t => t.Watermark as string == "Checklist name").Text = name;
+            Ui.Click(Ui.Btn(w, "Save"));
+            if (name == "Standard clean") await Ui.Wait(w, () => Ui.Shows(w, "A checklist named Standard clean already exists."), "the refusal of a taken name");
+        }
+        await Ui.Wait(w, () => Ui.Shows(w, "Move-out deep   Custom"), "the renamed list on the board");
+        Assert.Equal("Move-out deep", Field(server, "checklists", 2, "name"));
+
+        var html = Path.Combine(Path.GetTempPath(), "checklist-2-print.html");
+        var pdf = Path.Combine(Path.GetTempPath(), "WelriNexPdf", "checklist-2.pdf");
+        File.Delete(html); File.Delete(pdf);
+        Ui.Click(Ui.Button(Card("Move-out deep"), "Print"));
+        Ui.Click(Ui.Button(Card("Move-out deep"), "PDF"));
+        await Ui.Wait(w, () => File.Exists(html) && File.Exists(pdf), "the print page and the PDF");
+        Assert.Contains("<h1>Move-out deep</h1>", File.ReadAllText(html));
+        Assert.StartsWith("%PDF-", File.ReadAllText(pdf));
+
+        Ui.Click(Ui.Button(Card("Move-out deep"), "Archive"));
+        await Ui.Answer(w, "Yes");
+        await Ui.Wait(w, () => Field(server, "checklists", 2, "archived") == "true" && !Ui.Shows(w, "Move-out deep"), "the list archived");
         w.Close();
     }
 

@@ -49,6 +49,56 @@ public class MessagesTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public async Task MailRepliesListsAttachmentsMovesAMessageAndKeepsADraft()
+    {
+        using var server = new StandIn();
+        var w = await Mail();
+        Ui.Press(Row(w, "Gate code for Friday"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Reply"), "the reader");
+        Ui.Click(Ui.Btn(w, "Reply"));
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.IsEffectivelyVisible && t.Text == "Re: Gate code for Friday"), "the reply");
+        Assert.Equal("emma@example.test", Box(w, "one@email.com, two@email.com").Text);
+        Ui.Click(Ui.Btn(w, "Signature"));
+        await Ui.Wait(w, () => Ui.Shows(w, "No signature is saved yet. Use Edit signature."), "the signature note");
+        Ui.Click(Ui.Btn(w, "Edit signature"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Save signature"), "the signature editor");
+        Ui.Find<TextBox>(w, t => t.IsEffectivelyVisible && t.MinHeight == 140).Text = "Olivia, Sparkle Home Cleaning";
+        Ui.Click(Ui.Btn(w, "Save signature"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Signature"), "the reply again");
+        Ui.Click(Ui.Btn(w, "Signature"));
+        Ui.Click(Ui.Btn(w, "Send"));
+        await Ui.Until(() => server.Store.Rows("mail").Any(m => (string?)m["folder"] == "sent" && (string?)m["to"] == "emma@example.test" && (string?)m["subject"] == "Re: Gate code for Friday"), "the reply sent");
+        Assert.EndsWith("Olivia, Sparkle Home Cleaning", (string?)server.Store.Rows("mail").Last(m => (string?)m["folder"] == "sent")["body"]);
+        // A sent message lands in the Sent folder; the next folder is opened only after that.
+        await Ui.Wait(w, () => Ui.Shows(w, "Re: Gate code for Friday"), "the sent folder");
+
+        // Noah's archived message lists its attachment and moves to the inbox.
+        Ui.Click(Ui.Btn(w, "Archive"));
+        // The list may be drawn again as the reply's reload lands, so the row is pressed until it opens.
+        await Ui.Wait(w, () =>
+        {
+            if (Ui.Shows(w, "Office cleaning contract") && Row(w, "Office cleaning contract") is var r && TopLevel.GetTopLevel(r) != null) Ui.Press(r);
+            return Ui.HasBtn(w, "contract.txt");
+        }, "the attachment");
+        Ui.Click(Ui.Btn(Ui.Find<TextBlock>(w, t => t.Text == "Move to").Parent!, "Inbox"));
+        await Ui.Until(() => (string?)server.Store.Find("mail", 3)!["folder"] == "inbox", "the message moved");
+
+        Ui.Click(Ui.Btn(w, "Compose"));
+        Box(w, "one@email.com, two@email.com").Text = "noah@example.test";
+        Box(w, "Subject").Text = "Renewal terms";
+        Ui.Click(Ui.Btn(w, "Save draft"));
+        await Ui.Until(() => server.Store.Rows("mail").Any(m => (string?)m["folder"] == "drafts" && (string?)m["subject"] == "Renewal terms"), "the draft");
+
+        Ui.Click(Ui.Btn(w, "Inbox"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Office cleaning contract") && Ui.Shows(w, "Gate code for Friday"), "the inbox with the moved message");
+        var search = Box(w, "Search mail…");
+        search.Focus();
+        search.Text = "contract";
+        await Ui.Wait(w, () => Ui.Shows(w, "Office cleaning contract") && !Ui.Shows(w, "Gate code for Friday"), "the search");
+        w.Close();
+    }
+
     [AvaloniaTheory]
     [InlineData("", "Failed. Add at least one recipient.")]
     [InlineData("emma", "Failed. Not an email address: emma")]
@@ -66,7 +116,7 @@ public class MessagesTests
     }
 
     [AvaloniaFact]
-    public async Task DeletedMailGoesToTrashAndEmptyingTrashRemovesIt()
+    public async Task DeletedMailGoesToTrashIsRestoredOrEmptied()
     {
         using var server = new StandIn();
         var w = await Mail();
@@ -80,12 +130,18 @@ public class MessagesTests
 
         Ui.Click(Ui.Btn(w, "Trash"));
         await Ui.Until(() => Ui.Shows(w, "Gate code for Friday"), "the trash folder");
+        Ui.Press(Row(w, "Receipt for last visit"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Restore"), "the trashed message");
+        Ui.Click(Ui.Btn(w, "Restore"));
+        await Ui.Answer(w, "Yes");
+        await Ui.Until(() => (string?)server.Store.Find("mail", 2)!["folder"] == "inbox", "the message restored");
+        await Ui.Wait(w, () => !Ui.Shows(w, "Receipt for last visit"), "the trash without it");
         var empty = Ui.Btn(w, "Empty trash");
         Ui.Click(empty);
         Ui.Click(empty);
         await Ui.Until(() => w.OwnedWindows.Count > 0, "the confirm");
         Ui.Click(Ui.Btn(w.OwnedWindows[0], "OK"));
-        await Ui.Until(() => Ui.Shows(w, "Trash emptied (2)"), "the emptied note");
+        await Ui.Until(() => Ui.Shows(w, "Trash emptied (1)"), "the emptied note");
         Assert.DoesNotContain(server.Store.Rows("mail"), m => (string?)m["folder"] == "trash");
         w.Close();
     }
@@ -115,6 +171,28 @@ public class MessagesTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public async Task MessagesShowAPhotoTextATypedNumberAndDeleteThatThread()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        Ui.Click(Tip(w, "Messages"));
+        Border Thread(string text) => Ui.Find<Border>(w, b => b.Tag is int && Ui.Shows(b, text));
+        await Ui.Until(() => Ui.Shows(w, "Can you come at 10 instead of 9 on Friday?"), "Emma's thread");
+        Ui.Press(Thread("Liam Brown"));
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<Border>().Any(b => ToolTip.GetTip(b) as string == "Open photo" && (b.Child as Image)?.Source != null), "Liam's photo");
+
+        Ui.Click(Ui.Btn(w, "Send text"));
+        Box(w, "Customer name or phone").Text = "512-555-0299";
+        Ui.Find<TextBox>(w, t => t.IsEffectivelyVisible && t.Watermark as string == "Text message…" && t.AcceptsReturn).Text = "Your quote is ready.";
+        Ui.Click(Ui.Btn(w, "Send text"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Text · 512-555-0299"), "the new thread");
+        Ui.Click(Ui.Find<Button>(Thread("Text · 512-555-0299"), b => ToolTip.GetTip(b) as string == "Delete this conversation"));
+        await Ui.Until(() => !server.Store.Rows("im_messages").Any(m => (string?)m["phone"] == "512-555-0299"), "the thread deleted");
+        await Ui.Wait(w, () => !Ui.Shows(w, "Text · 512-555-0299") && Ui.Shows(w, "Text · 512-555-0202"), "the list without it");
+        w.Close();
+    }
+
     [AvaloniaTheory]
     [InlineData("", "Hi", "Choose a customer or type a phone number.")]
     [InlineData("512-555-0299", "", "Write a message.")]
@@ -135,6 +213,7 @@ public class MessagesTests
 
     [AvaloniaTheory]
     [InlineData("Approve")]
+    [InlineData("Decline")]
     [InlineData("Mark read")]
     [InlineData("×")]
     public async Task TheBellActsOnABookingNotification(string action)
@@ -149,7 +228,25 @@ public class MessagesTests
         var note = server.Store.Find("notifications", 1);
         if (action == "×") Assert.Null(note);
         else Assert.Equal(1, (int?)note!["is_read"]);
-        Assert.Equal(action == "Approve" ? "approved" : "pending", (string?)server.Store.Find("bookings", 1)!["status"]);
+        Assert.Equal(action switch { "Approve" => "approved", "Decline" => "declined", _ => "pending" }, (string?)server.Store.Find("bookings", 1)!["status"]);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task TheBellBadgeCountsUnreadNoticesAndPinnedNotesUntilReadAndCleared()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        var bell = Tip(w, "Notifications");
+        string Badge() => bell.GetLogicalDescendants().OfType<Border>().Last(b => b.Child is TextBlock) is var b && b.IsVisible ? ((TextBlock)b.Child!).Text! : "";
+        // One unread notice and one pinned note.
+        await Ui.Until(() => Badge() == "2", "the bell badge");
+        Ui.Click(bell);
+        await Ui.Wait(w, () => Ui.Shows(w, "New online booking"), "the notes");
+        Ui.Click(Ui.Btn(w, "Mark all read"));
+        await Ui.Wait(w, () => Badge() == "1", "the badge without the read notice");
+        Ui.Click(Ui.Btn(w, "Clear reminders"));
+        await Ui.Wait(w, () => Badge() == "", "the badge without the pin");
         w.Close();
     }
 
@@ -168,21 +265,114 @@ public class MessagesTests
     }
 
     [AvaloniaFact]
-    public async Task ANewPinnedReminderIsSavedAndShowsUnderTheBell()
+    public async Task StickyNotesAreSavedPinnedDeletedAndUnpinnedUnderTheBell()
     {
         using var server = new StandIn();
         var w = await Ui.Office();
         await Ui.Until(() => w.GetLogicalDescendants().OfType<Button>().Any(b => ToolTip.GetTip(b) as string == "Click to add reminder"), "the reminder strip");
         Ui.Click(Tip(w, "Click to add reminder"));
-        await Ui.Until(() => w.OwnedWindows.Count > 0, "the reminder editor");
-        var editor = w.OwnedWindows[0];
-        Ui.Find<TextBox>(editor, t => t.AcceptsReturn).Text = "Restock the vans";
-        Ui.Find<CheckBox>(editor, c => c.Content as string == "Pin to the bell (is_nag)").IsChecked = true;
-        Ui.Click(Ui.Btn(editor, "Save"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Save"), "the note editor");
+        Ui.Click(Ui.Btn(w, "Save"));
+        await Ui.Wait(w, () => Ui.Shows(w, "The note is empty."), "the empty-note refusal");
+        Box(w, "Write your note here...").Text = "Restock the vans";
+        Ui.Find<CheckBox>(w, c => c.Content is TextBlock { Text: "Pin to notifications" }).IsChecked = true;
+        Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Until(() => server.Store.Rows("sticky_notes").Any(n => (string?)n["content"] == "Restock the vans"), "the saved note");
         Assert.True((bool?)server.Store.Rows("sticky_notes").Last()["is_nag"]);
         Ui.Click(Tip(w, "Notifications"));
-        await Ui.Until(() => Ui.Shows(w, "Restock the vans"), "the pinned note under the bell");
+        await Ui.Wait(w, () => Ui.Shows(w, "Restock the vans") && Ui.Shows(w, "Order more microfiber cloths"), "both pinned notes under the bell");
+
+        // A pinned note opens in the editor, whose Delete removes it; Clear reminders unpins the rest.
+        Ui.Press(Row(w, "Order more microfiber cloths"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Delete"), "the editor of a saved note");
+        Ui.Click(Ui.Btn(w, "Delete"));
+        await Ui.Until(() => server.Store.Find("sticky_notes", 1) == null, "the deleted note");
+        Ui.Click(Ui.Btn(w, "Clear reminders"));
+        await Ui.Until(() => server.Store.Rows("sticky_notes").All(n => (bool?)n["is_nag"] == false), "the pins cleared");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task HelpDeskFindsAnArticleAnswersAndOpensATicketThatGetsAReply()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        Ui.Click(Ui.Rail(w, "Help"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Sending email to customers") && Ui.Shows(w, "Texting a customer"), "the articles");
+        Box(w, "Search articles").Text = "text";
+        Ui.Click(Ui.Btn(w, "Search"));
+        await Ui.Wait(w, () => !Ui.Shows(w, "Sending email to customers"), "the search");
+        Ui.Click(Ui.Btn(w, "Texting a customer"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Open Messages from the top bar"), "the article");
+        Box(w, "Ask in plain language").Text = "How do I send email?";
+        Ui.Click(Ui.Btn(w, "Ask"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Sending email to customers: Compose"), "the answer");
+
+        Ui.Click(Ui.Btn(w, "Create ticket"));
+        await Ui.Wait(w, () => Ui.Shows(w, "A subject and a description can do it."), "the empty-ticket note");
+        Box(w, "Short subject").Text = "Bell stays red";
+        Box(w, "What happened, and what you already tried").Text = "It shows 1 after I read all.";
+        Ui.Click(Ui.Btn(w, "Create ticket"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Ticket T-1001 is open."), "the new ticket");
+        Ui.Click(Ui.Btn(w, "My tickets"));
+        await Ui.Wait(w, () => w.OwnedWindows.Count == 1, "my tickets");
+        Ui.Click(Ui.Btn(w.OwnedWindows[0], "T-1001  ·  Bell stays red\nopen"));
+        await Ui.Wait(w, () => w.OwnedWindows.Count == 2, "the ticket's thread");
+        var thread = w.OwnedWindows[1];
+        Assert.True(Ui.Shows(thread, "It shows 1 after I read all."));
+        Ui.Find<TextBox>(thread, t => t.Watermark as string == "Reply").Text = "It is fine after a restart.";
+        Ui.Click(Ui.Btn(thread, "Reply"));
+        await Ui.Wait(w, () => server.Store.Rows("help_messages").Count() == 2, "the reply");
+        Assert.Equal("It is fine after a restart.", (string?)server.Store.Rows("help_messages").Last()["message"]);
+        w.Close();
+    }
+
+    // A review list row: its line starts with the customer's name.
+    static Grid RevRow(MainWindow w, string name) =>
+        (Grid)Ui.Find<TextBlock>(w, t => t.IsEffectivelyVisible && t.Inlines?.OfType<Avalonia.Controls.Documents.Run>().FirstOrDefault()?.Text == name).Parent!;
+
+    [AvaloniaFact]
+    public async Task ReviewRequestsStepThroughTheQueueResumeAndMoveBackOrHide()
+    {
+        using var server = new StandIn();
+        File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WelriNex", "review-queue-sparkle.json"));
+        var w = await Ui.Office();
+        Ui.Click(Ui.Rail(w, "Extras"));
+        await Ui.Until(() => Ui.HasBtn(w, "Reviews"), "the Extras menu");
+        Ui.Click(Ui.Btn(w, "Reviews"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Yelp") && Ui.Shows(w, "(4)"), "the ready list");
+        Ui.Click(Ui.Btn(w, "Send selected"));
+        await Ui.Answer(w, "OK");
+        foreach (var n in new[] { "Emma Johnson", "Liam Brown" }) Ui.Find<CheckBox>(RevRow(w, n), _ => true).IsChecked = true;
+        Ui.Click(Ui.Btn(w, "Send selected"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Review request  —  Emma Johnson") && Ui.Shows(w, "Email 1 of 2 · 1 left after this"), "Emma's draft");
+        Ui.Click(Ui.Btn(w, "Send & next"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Review request  —  Liam Brown"), "Liam's draft");
+        Assert.Contains(server.Store.Rows("mail"), m => (string?)m["to"] == "emma@example.test" && ((string?)m["body"])!.Contains("Google: https://g.page/sparkle/review"));
+
+        // Closed half-way, the queue is offered again at Liam; an empty To is refused.
+        Ui.Click(Ui.Btn(Ui.Find<TextBlock>(w, t => t.Text?.StartsWith("Review request  —  Liam") == true).GetLogicalAncestors().OfType<Grid>().First(), "✕"));
+        Ui.Click(Ui.Btn(w, "Send selected"));
+        await Ui.Answer(w, "Resume");
+        await Ui.Wait(w, () => Ui.Shows(w, "Review request  —  Liam Brown"), "Liam's draft again");
+        var to = Ui.Find<TextBox>(w, t => t.Text == "liam@example.test");
+        to.Text = "";
+        Ui.Click(Ui.Btn(w, "Send & next"));
+        await Ui.Wait(w, () => Ui.Shows(w, "No email address to send to."), "the refusal");
+        to.Text = "liam@example.test";
+        // The button acts once per click; a second try is a new press, not within 400 ms.
+        await Task.Delay(450);
+        Ui.Press(Ui.Btn(w, "Send & next"));
+        await Ui.Wait(w, () => Ui.Shows(w, "2 review emails sent successfully."), "the finished batch");
+        Ui.Click(Ui.Btn(w, "OK"));
+
+        Ui.Click(Ui.Btn(RevRow(w, "Emma Johnson"), "Back"));
+        await Ui.Answer(w, "Move back");
+        await Ui.Until(() => server.Store.Rows("review_requests").Count() == 1, "Emma moved back");
+        await Ui.Wait(w, () => Ui.HasBtn(RevRow(w, "Noah Davis"), "Hide"), "the ready list again");
+        Ui.Click(Ui.Btn(RevRow(w, "Noah Davis"), "Hide"));
+        await Ui.Answer(w, "Hide");
+        await Ui.Until(() => (bool?)server.Store.Find("clients", 3)!["review_hidden"] == true, "Noah hidden");
         w.Close();
     }
 }

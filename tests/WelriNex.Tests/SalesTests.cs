@@ -59,6 +59,31 @@ public class SalesTests
         return w.OwnedWindows.First(x => x.Title == title);
     }
 
+    /// <summary>The estimates desk, from the More menu.</summary>
+    static async Task<MainWindow> Desk(StandIn server)
+    {
+        var w = await Board(server);
+        Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("tab") && b.Content is not string));
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<Button>().Any(b => b.Content is TextBlock { Text: "Estimates" }), "the More menu");
+        Ui.Click(Ui.Find<Button>(w, b => b.Content is TextBlock { Text: "Estimates" }));
+        await Ui.Wait(w, () => Ui.Shows(w, "EST-1001") && Ui.HasBtn(w, "New estimate"), "the estimates desk");
+        return w;
+    }
+
+    static TextBox Box(ILogical root, string watermark) => Ui.Find<TextBox>(root, t => t.Watermark as string == watermark);
+
+    /// <summary>Picks who the open estimate is for by the bill-to search.</summary>
+    static async Task BillTo(MainWindow w, string name)
+    {
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Save"), "the estimate editor");
+        if (name.Length == 0) return;
+        Box(w, "Search customers or leads — or add a new lead").Text = name;
+        Func<Button, bool> hit = b => b.Content is StackPanel p && p.Children.OfType<TextBlock>().Any(t => t.Text!.StartsWith(name + " ") && t.Text.Contains("   "));
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<Button>().Any(hit), "the bill-to hits");
+        Ui.Click(Ui.Find(w, hit));
+        await Ui.Wait(w, () => !Ui.Shows(w, "Select a customer"), "the bill-to picked");
+    }
+
     static async Task<MainWindow> ColdCalls(StandIn server)
     {
         var w = await Board(server);
@@ -178,11 +203,72 @@ public class SalesTests
     public async Task TheEstimatesDeskListsTheQuotesOnFile()
     {
         using var server = new StandIn();
+        var w = await Desk(server);
+        Assert.True(Ui.Shows(w, "Noah Davis"));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AQuoteForALeadStartsFromItsServiceIsSavedAndEmailed()
+    {
+        using var server = new StandIn();
         var w = await Board(server);
-        Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("tab") && b.Content is not string));
-        await Ui.Until(() => w.GetLogicalDescendants().OfType<Button>().Any(b => b.Content is TextBlock { Text: "Estimates" }), "the More menu");
-        Ui.Click(Ui.Find<Button>(w, b => b.Content is TextBlock { Text: "Estimates" }));
-        await Ui.Until(() => Ui.Shows(w, "EST-1001") && Ui.Shows(w, "Noah Davis"), "the estimates desk");
+        Ui.Click(await OnCard(w, "Grace Miller", "Quote"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Save") && Ui.Shows(w, "EST-1002"), "the estimate editor");
+        Assert.Equal("Standard Clean", Box(w, "Search or type a service…").Text);
+        Box(w, "Price").Text = "180";
+        Box(w, "Tax %").Text = "10";
+        await Ui.Wait(w, () => Ui.Shows(w, "$198.00"), "the total with tax");
+        Ui.Click(Ui.Btn(w, "Save"));
+        await Ui.Wait(w, () => Ui.Shows(w, "EST-1002 is saved."), "the save");
+        Assert.Equal("1", Field(server.Store, 2, "lead_id", "estimates"));
+        Ui.Click(Ui.Btn(w, "Email"));
+        var mail = await Owned(w, "Email this estimate");
+        Ui.Click(Ui.Btn(mail, "Send"));
+        await Ui.Wait(mail, () => Ui.Shows(mail, "Estimate sent to grace@example.test."), "the estimate mailed");
+        Assert.Equal("Quote Sent", Field(server.Store, 1, "stage"));
+        Assert.Equal("Sent", Field(server.Store, 2, "status", "estimates"));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AQuoteFromAClientsRowIsBilledToThatClient()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        w.Width = 1600; w.Height = 1400;
+        Ui.Click(Ui.Rail(w, "Clients"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Liam Brown") && Ui.HasBtn(w, "Quote"), "the clients board");
+        ILogical row = Ui.Find<TextBlock>(w, t => t.Text == "Liam Brown");
+        while (!Ui.HasBtn(row, "Quote")) row = row.LogicalParent!;
+        Ui.Click(Ui.Btn(row, "Quote"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Save") && Ui.Shows(w, "liam@example.test"), "the estimate for Liam");
+        Box(w, "Search or type a service…").Text = "Deep Clean";
+        Box(w, "Price").Text = "260";
+        Ui.Click(Ui.Btn(w, "Save"));
+        await Ui.Wait(w, () => Field(server.Store, 2, "client_id", "estimates") == "2", "the estimate saved for Liam");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ANewEstimateFindsItsCustomerTakesATemplateAndIsDeleted()
+    {
+        using var server = new StandIn();
+        var w = await Desk(server);
+        Ui.Click(Ui.Btn(w, "New estimate"));
+        await BillTo(w, "Emma");
+        Ui.Find<ComboBox>(w, c => c.PlaceholderText == "Message template").SelectedIndex = 1;
+        Assert.StartsWith("We start every new home", Box(w, "Message to the client").Text);
+        Box(w, "Search or type a service…").Text = "Deep Clean";
+        Box(w, "Price").Text = "260";
+        Ui.Click(Ui.Btn(w, "Save"));
+        await Ui.Wait(w, () => Ui.Shows(w, "EST-1002 is saved."), "the save");
+        Assert.Equal("1", Field(server.Store, 2, "client_id", "estimates"));
+        Ui.Click(Ui.Btn(w, "All estimates"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Emma Johnson") && Ui.HasBtn(w, "New estimate"), "the desk with the new quote");
+        Ui.Click(Ui.Find<Button>(w, b => b.Content as string == "×"));
+        await Ui.Answer(w, "Delete");
+        await Ui.Wait(w, () => server.Store.Find("estimates", 2) == null && !Ui.Shows(w, "Emma Johnson"), "the quote deleted");
         w.Close();
     }
 
@@ -230,6 +316,27 @@ public class SalesTests
         var w = await Board(server);
         Ui.Click(await OnCard(w, lead, action));
         await Ui.Until(() => Ui.Shows(w, message), "the card's message");
+        w.Close();
+    }
+
+    [AvaloniaTheory]
+    [InlineData("", "Deep Clean", "1", "Save", "Pick the client or lead this estimate is for.")]
+    [InlineData("Emma", "", "1", "Save", "Add at least one line.")]
+    [InlineData("Emma", "Deep Clean", "0", "Save", "Each line needs a description and a quantity.")]
+    [InlineData("Henry", "Deep Clean", "1", "Email", "There is no email address to send the estimate to.")]
+    public async Task AnEstimateIsNotSavedOrSentWithoutWhatItNeeds(string who, string line, string qty, string action, string message)
+    {
+        using var server = new StandIn();
+        var w = await Desk(server);
+        Ui.Click(Ui.Btn(w, "New estimate"));
+        await BillTo(w, who);
+        Box(w, "Search or type a service…").Text = line;
+        Box(w, "Qty").Text = qty;
+        Box(w, "Price").Text = "100";
+        Ui.Click(Ui.Btn(w, action));
+        if (action == "Email") Ui.Click(Ui.Btn(await Owned(w, "Email this estimate"), "Send"));
+        await Ui.Wait(w, () => Ui.Shows(w, message), "the refusal");
+        Assert.Equal(action == "Email" ? 2 : 1, server.Store.Rows("estimates").Count());
         w.Close();
     }
 

@@ -330,4 +330,240 @@ public class StaffTests
         await Ui.Until(() => Ui.Shows(w, "Daily revenue") && Ui.Shows(w, DateTime.Today.ToString("MMM dd")), "the daily revenue report");
         w.Close();
     }
+
+    [AvaloniaFact]
+    public async Task DashboardChartOpensItsReportPageWithTheChartAndTheCatalog()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        // The jobs volume chart opens "Jobs completed" over 6 months, this month's row from the store.
+        BarChart? bar = null;
+        await Ui.Until(() => (bar = w.GetLogicalDescendants().OfType<BarChart>().FirstOrDefault(b => TopLevel.GetTopLevel(b) != null)) != null, "the jobs chart");
+        Ui.Press(bar!);
+        await Ui.Wait(w, () => Ui.Shows(w, "Jobs completed") && Ui.Shows(w, DateTime.Today.ToString("MMM yyyy")), "the jobs report");
+        var month = DateTime.Today.ToString("yyyy-MM");
+        var jobs = server.Store.Rows("appointments").Where(a => ((string)a["date"]!).StartsWith(month) && (string?)a["status"] != "Cancelled").ToList();
+        var row = Ui.Find<Grid>(w, g => g.Children.OfType<TextBlock>().FirstOrDefault()?.Text == DateTime.Today.ToString("MMM yyyy"));
+        Assert.Equal(new[] { jobs.Count(a => (string?)a["status"] == "Completed").ToString(), jobs.Count.ToString() }, row.Children.OfType<TextBlock>().Skip(1).Select(t => t.Text));
+        var chart = Ui.Find<ReportChart>(w, _ => true);
+        Assert.Equal(6, chart.Labels.Length);
+        Assert.Equal(new[] { "Completed", "Booked" }, chart.Series.Select(s => s.Label));
+        // Back to the catalog, then the staff workload report.
+        Ui.Click(Ui.Btn(w, "‹ Back"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Staff workload"), "the report catalog");
+        Ui.Click(Ui.Find<Button>(w, b => b.Content is StackPanel p && p.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "Staff workload")));
+        await Ui.Wait(w, () => Ui.Shows(w, "Person") && Ui.Shows(w, "Maria Lopez") && Ui.Shows(w, "James Carter"), "the workload report");
+        w.Close();
+    }
+
+    // ---------- books ----------
+
+    static void Pick(ComboBox box, string item) => box.SelectedItem = box.Items.OfType<ComboBoxItem>().Single(i => i.Content as string == item);
+
+    // A register row: its title (payee or bank text, then the posting state), category, Split and Save.
+    static Grid BookRow(MainWindow w, string title) => Ui.Find<Grid>(w, g => g.ColumnDefinitions.Count == 6 && g.IsEffectivelyVisible
+        && g.Children.OfType<StackPanel>().Any(p => p.Children.OfType<TextBlock>().Any(t => t.Text?.StartsWith(title) == true)));
+
+    static JsonObject Txn(StandIn server, long id) => server.Store.Find("books_txns", id)!;
+
+    static async Task<MainWindow> Books()
+    {
+        var w = await Ui.Office();
+        Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("tab") && b.Content is not string));
+        Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("menu") && Ui.Says(b, "Accounting")));
+        await Ui.Wait(w, () => Ui.Shows(w, "NEEDS A CATEGORY") && Ui.Shows(w, "Where the money went"), "the books overview");
+        return w;
+    }
+
+    // More → Accounting, then the Bank tab over the last 30 days (the tabs after it keep that range).
+    static async Task<MainWindow> BankTab()
+    {
+        var w = await Books();
+        await Last30Days(w);
+        return w;
+    }
+
+    static async Task Last30Days(MainWindow w)
+    {
+        Ui.Click(Ui.Btn(w, "Bank"));
+        await Ui.Wait(w, () => Ui.Shows(w, "BALANCE"), "the bank register");
+        Type(w, "From", DateTime.Today.AddDays(-30).ToString("yyyy-MM-dd"));
+        Ui.Click(Ui.Btn(w, "Show"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Showing 1–7 of 7"), "the register over 30 days");
+    }
+
+    [AvaloniaFact]
+    public async Task BooksRegisterSavesARowWithItsTwinsAndQuickAdds()
+    {
+        using var server = new StandIn();
+        var w = await BankTab();
+        Assert.True(Ui.Shows(w, "$2,557.31") && Ui.Shows(w, "SHELL OIL 5521   needs category"));
+        // Filing one Home Depot charge files the other one of that payee too.
+        var row = BookRow(w, "HOME DEPOT #1234 AUSTIN   needs category");
+        Pick(row.Children.OfType<ComboBox>().First(), "5000  Cleaning supplies");
+        Ui.Click(row.Children.OfType<Button>().Single(b => b.Content as string == "Save"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Saved. Also filed 1 matching charge the same way (HOME DEPOT #1234 AUSTIN)."), "the saved row");
+        Assert.Equal(8, (long)Txn(server, 2)["account_id"]!);
+        Assert.Equal(8, (long)Txn(server, 5)["account_id"]!);
+        // Quick add: a charge under a category moves the balance.
+        Type(w, "What was this?", "Window cleaner");
+        Type(w, "-45.20", "-12.75");
+        Pick(Ui.Find<ComboBox>(w, c => c.IsEffectivelyVisible && Grid.GetColumn(c) == 3 && c.Parent is Grid g && g.Children.OfType<TextBox>().Any()), "5000  Cleaning supplies");
+        Ui.Click(Ui.Btn(w, "Add"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Window cleaner   posted") && Ui.Shows(w, "$2,544.56"), "the added line");
+        var added = server.Store.Rows("books_txns").Single(t => (string?)t["description"] == "Window cleaner");
+        Assert.Equal((-12.75, 8L, "bank"), ((double)added["amount"]!, (long)added["account_id"]!, (string?)added["register"]));
+        // Only the lines still to file; the payee rules (Grok) file the Shell one; the bank feed has nothing new.
+        Ui.Click(Ui.Btn(w, "Uncategorized"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Showing 1–1 of 1") && Ui.Shows(w, "SHELL OIL 5521   needs category"), "the lines to file");
+        Ui.Click(Ui.Btn(w, "Grok"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Filed 1 line(s) by the payee rules.") && Ui.Shows(w, "0 lines"), "the rules applied");
+        Assert.Equal(11, (long)Txn(server, 3)["account_id"]!);
+        Ui.Click(Ui.Btn(w, "Sync"));
+        await Ui.Wait(w, () => Ui.Shows(w, "nothing new from the bank."), "the sync note");
+        // The card register holds the card's lines.
+        Ui.Click(Ui.Btn(w, "Credit Card"));
+        await Ui.Wait(w, () => Ui.Shows(w, "STAPLES 0093   Card   needs category") && !Ui.Shows(w, "Window cleaner"), "the card register");
+        w.Close();
+    }
+
+    [AvaloniaTheory]
+    [InlineData("", "-5", "Say what this was.")]
+    [InlineData("Mop", "lots", "Enter an amount.")]
+    [InlineData("Mop", "0", "Enter an amount.")]
+    public async Task BooksQuickAddRefusesAMissingWhatOrAmount(string what, string amount, string message)
+    {
+        using var server = new StandIn();
+        var w = await BankTab();
+        Type(w, "What was this?", what);
+        Type(w, "-45.20", amount);
+        Ui.Click(Ui.Btn(w, "Add"));
+        await Ui.Wait(w, () => Ui.Shows(w, message), "the refusal");
+        Assert.Equal(8, server.Store.Rows("books_txns").Count());
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task BooksSplitLedgerAccountsAndPayeeRules()
+    {
+        using var server = new StandIn();
+        var w = await BankTab();
+        // The $86.40 charge split $60 supplies and $26.40 other: each part posts on its own.
+        Ui.Click(BookRow(w, "HOME DEPOT #1234 AUSTIN   needs category").Children.OfType<StackPanel>().SelectMany(p => p.Children.OfType<Button>()).Single());
+        await Ui.Wait(w, () => Ui.Shows(w, "Split $86.40. The lines must add up to that amount."), "the split card");
+        var lines = w.GetLogicalDescendants().OfType<StackPanel>().Where(p => p.Children.Count == 2 && p.Children[0] is ComboBox && p.Children[1] is TextBox).ToList();
+        Pick((ComboBox)lines[0].Children[0], "5000  Cleaning supplies"); ((TextBox)lines[0].Children[1]).Text = "60";
+        Pick((ComboBox)lines[1].Children[0], "6900  Other expense"); ((TextBox)lines[1].Children[1]).Text = "26.40";
+        Ui.Click(Ui.Btn(w, "Save split"));
+        await Ui.Wait(w, () => Txn(server, 2)["parts"] is JsonArray { Count: 2 } && Ui.Shows(w, "Split saved") && Ui.HasBtn(w, "General ledger"), "the split saved");
+        // The ledger of 5000 shows the $60 debit and not the other part.
+        Ui.Click(Ui.Btn(w, "General ledger"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Every posted debit and credit"), "the ledger");
+        Pick(Ui.Find<ComboBox>(w, c => c.Items.OfType<ComboBoxItem>().Any(i => i.Content as string == "All accounts")), "5000  Cleaning supplies");
+        await Ui.Wait(w, () => Ui.Shows(w, "$60.00") && !Ui.Shows(w, "$26.40"), "the supplies ledger");
+        // A new account joins the chart; a payee rule files the open Home Depot charge.
+        Type(w, "6400", "6400");
+        Type(w, "New account name", "Software");
+        Ui.Click(Ui.Btn(w, "Add account"));
+        await Ui.Wait(w, () => Ui.Shows(w, "6400 Software"), "the new account");
+        Type(w, "description contains…", "HOME DEPOT");
+        Pick(Ui.Find<ComboBox>(w, c => c.IsEffectivelyVisible && c.Items.OfType<ComboBoxItem>().Any(i => i.Content as string == "Pick a category")), "5000  Cleaning supplies");
+        Ui.Click(Ui.Btn(w, "Save rule"));
+        await Ui.Wait(w, () => Ui.Shows(w, "“HOME DEPOT”  →  5000 Cleaning supplies"), "the rule");
+        Assert.Equal(8, (long)Txn(server, 5)["account_id"]!);
+        // A code in use is refused with the server's reason.
+        Type(w, "6400", "5000");
+        Type(w, "New account name", "Supplies again");
+        Ui.Click(Ui.Btn(w, "Add account"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Code 5000 is already Cleaning supplies."), "the refusal");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task BooksBillsVendorsAndPayroll()
+    {
+        using var server = new StandIn();
+        var w = await BankTab();
+        Ui.Click(Ui.Btn(w, "Bills"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Clean Supply Co") && Ui.Shows(w, "$210.00"), "the bills");
+        Ui.Click(Ui.Btn(w, "Pay"));
+        await Ui.Wait(w, () => Ui.Shows(w, "paid") && !Ui.HasBtn(w, "Pay"), "the bill paid");
+        Assert.Contains(server.Store.Rows("books_txns"), t => (double)t["amount"]! == -210 && (long)t["account_id"]! == 2);
+        Ui.Click(Ui.Btn(w, "Add vendor"));
+        Ui.Click(Ui.Btn(w, "Save vendor"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Enter the vendor name."), "the nameless vendor refused");
+        Type(w, "Vendor name", "Lone Star Fuel");
+        Ui.Click(Ui.Btn(w, "Save vendor"));
+        await Ui.Wait(w, () => server.Store.Rows("books_vendors").Count() == 2 && Ui.Shows(w, "Vendor saved.") && Ui.HasBtn(w, "Add bill"), "the vendor");
+        Ui.Click(Ui.Btn(w, "Add bill"));
+        Pick(Ui.Find<ComboBox>(w, c => c.IsEffectivelyVisible && c.Items.OfType<ComboBoxItem>().Any(i => i.Content as string == "Pick a vendor")), "Lone Star Fuel");
+        Type(w, "0.00", "75.5");
+        Pick(Ui.Find<ComboBox>(w, c => c.IsEffectivelyVisible && c.Items.OfType<ComboBoxItem>().Any(i => i.Content as string == "Pick a category")), "6100  Fuel and mileage");
+        Ui.Click(Ui.Btn(w, "Save bill"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Lone Star Fuel") && Ui.Shows(w, "$75.50") && Ui.HasBtn(w, "Pay"), "the new bill");
+        // Books payroll: a person, then a paycheck that pays the net from checking.
+        Ui.Click(Ui.Btn(w, "Payroll"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Olivia Office   ·   salary   ·   $1,200.00"), "the books payroll");
+        Ui.Click(Ui.Btn(w, "Add person"));
+        Type(w, "Name", "Rosa Diaz");
+        Type(w, "Rate", "18");
+        Ui.Click(Ui.Btn(w, "Save"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Rosa Diaz   ·   hourly   ·   $18.00"), "the new person");
+        Ui.Click(Ui.Btn(w, "Add pay run"));
+        Pick(Ui.Find<ComboBox>(w, c => c.IsEffectivelyVisible && c.Items.OfType<ComboBoxItem>().Any(i => i.Content as string == "Pick a person")), "Rosa Diaz");
+        Ui.Click(Ui.Btn(w, "Record paycheck"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Enter the gross pay."), "the empty gross refused");
+        Type(w, "Gross", "500");
+        Type(w, "Withheld", "60");
+        Type(w, "Net paid", "440");
+        Ui.Click(Ui.Btn(w, "Record paycheck"));
+        await Ui.Wait(w, () => Ui.Shows(w, "$440.00") && Ui.Shows(w, "Rosa Diaz"), "the pay run");
+        Assert.Contains(server.Store.Rows("books_txns"), t => (double)t["amount"]! == -440 && (string?)t["payee"] == "Rosa Diaz");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task BooksWizardRefileSetupAndAccountantPack()
+    {
+        using var server = new StandIn();
+        var settings = server.Store.Rows("books_settings").Single();
+        settings["bank"] = "";
+        // No bank yet: the overview offers the setup, and typing by hand puts it away for good.
+        var w = await Books();
+        await Ui.Wait(w, () => Ui.Shows(w, "Connect the business bank"), "the bank setup card");
+        Ui.Click(Ui.Btn(w, "I'll type transactions myself"));
+        await Ui.Wait(w, () => (bool?)settings["wizard_skipped"] == true && Ui.Shows(w, "No bank connected yet"), "the wizard skipped");
+        // The Other expense lines refiled from the overview's chart key.
+        await Last30Days(w);
+        Ui.Click(Ui.Btn(w, "Overview"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Other expense · click to refile"), "the overview again");
+        Ui.Click(Ui.Find<Button>(w, b => b.IsEffectivelyVisible && Ui.Says(b, "Other expense · click to refile")));
+        await Ui.Wait(w, () => Ui.Shows(w, "Refile these charges") && Ui.Shows(w, "AMAZON MKTPLACE"), "the refile card");
+        Pick(Ui.Find<ComboBox>(w, c => c.IsEffectivelyVisible && c.SelectedItem is ComboBoxItem { Content: "6900  Other expense" }), "5000  Cleaning supplies");
+        Ui.Click(w.GetLogicalDescendants().OfType<Button>().Last(b => Ui.Says(b, "Close")));
+        await Ui.Wait(w, () => (long)Txn(server, 4)["account_id"]! == 8, "the line refiled");
+        // Bank setup: the month is checked before anything is saved.
+        w.Close();
+        w = await Books();
+        Ui.Click(Ui.Btn(w, "Bank setup"));
+        await Ui.Wait(w, () => Ui.Shows(w, "The bank is not connected yet."), "the setup tab");
+        Type(w, "Accountant name", "Pat Ledger");
+        Type(w, "Accountant email", "pat@ledger.test");
+        Type(w, "Bank name", "Hill Country Bank");
+        Type(w, "Fiscal month 1–12", "13");
+        Ui.Click(Ui.Btn(w, "Save"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Fiscal month has to be 1 to 12."), "the month refused");
+        Assert.Equal("", (string?)settings["accountant_name"]);
+        Type(w, "Fiscal month 1–12", "7");
+        Ui.Click(Ui.Btn(w, "Save"));
+        await Ui.Wait(w, () => Ui.Shows(w, "The bank link is on.") && Ui.Shows(w, "Hill Country Bank"), "the settings saved");
+        Assert.Equal(("Pat Ledger", 7L), ((string?)settings["accountant_name"], (long)settings["fiscal_month"]!));
+        // The accountant pack goes to the saved accountant from the Reports tab.
+        Ui.Click(Ui.Find<Button>(w, b => !b.Classes.Contains("rail") && Ui.Says(b, "Reports")));
+        await Ui.Wait(w, () => Ui.Shows(w, "Profit") && Ui.HasBtn(w, "Email the pack"), "the books reports");
+        Ui.Click(Ui.Btn(w, "Email the pack"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Sent to pat@ledger.test."), "the pack sent");
+        Assert.Equal("pat@ledger.test", (string?)server.Store.Rows("books_emails").Single()["to"]);
+        w.Close();
+    }
 }
