@@ -78,13 +78,6 @@ namespace WelriNex
             },
         });
 
-        // After a refund change: the card closes and the change is confirmed.
-        private void BuildRefundPage(JsonElement result, string message)
-        {
-            if (won.Parent is Border card && card.Parent is Panel host) host.Children.Remove(card);
-            Toast(JsonFields.S(result, "message").Length > 0 ? JsonFields.S(result, "message") : message);
-        }
-
         // The sale being rung up on the desk: its payment method list, the amount, and the
         // desk's loaded data with the clients.
         private readonly ListBox PaymentsList = new();
@@ -225,7 +218,7 @@ namespace WelriNex
                 if (op == "check_refund") args["check_no"] = checkNo.Text?.Trim() ?? "";
                 if (op == "other_refund") args["other_details"] = other.Text?.Trim() ?? "";
                 var r = await _api.Call("invoice_adjust", args);
-                BuildRefundPage(r, "Refund recorded.");
+                new AsyncOps { Window = this, status = status, epoch = epoch, page = page, clientEmail = clientEmail, invoiceId = invoiceId }.BuildRefundPage(r, "Refund recorded.");
             });
             var back = new Button { Content = "Back" };
             OnClickGuarded(back, status, async () =>

@@ -695,6 +695,15 @@ public static partial class Actions
             };
         }
 
+        // A completed visit with no invoice yet: the row's menu offers "Generate invoice" (collections gen_invoice).
+        static JsonObject Unbilled(Store s, JsonObject a)
+        {
+            var r = CollRow(s, a);
+            r["id"] = 0; r["invoice_id"] = 0; r["appointment_id"] = Store.Id(a); r["service"] = S(a, "service");
+            r["due"] = D(a, "price"); r["total"] = D(a, "price"); r["status"] = "Not invoiced"; r["no_invoice"] = 1;
+            return r;
+        }
+
         static JsonObject Collections(Call c)
         {
             var s = c.Store;
@@ -702,7 +711,8 @@ public static partial class Actions
             {
                 case "list" or "":
                 {
-                    var open = s.Rows("invoices").Where(i => !B(i, "archived") && !Void(i) && Due(i) > 0.009).Select(i => CollRow(s, i)).ToList();
+                    var open = s.Rows("invoices").Where(i => !B(i, "archived") && !Void(i) && Due(i) > 0.009).Select(i => CollRow(s, i))
+                        .Concat(s.Rows("appointments").Where(a => S(a, "status") == "Completed" && s.Find("invoices", L(a, "invoice_id")) == null).Select(a => Unbilled(s, a))).ToList();
                     var kpis = new JsonObject
                     {
                         ["count"] = open.Count, ["total"] = R2(open.Sum(r => D(r, "due"))),

@@ -249,6 +249,8 @@ public static partial class Actions
             ["jobs-completed"] = ("Jobs completed", "Jobs", "Completed and booked jobs per month.", "#0284C7", 'm'),
             ["completion-rate"] = ("Completion rate", "Jobs", "Completed, cancelled and the share done per month.", "#047857", 'm'),
             ["staff-workload"] = ("Staff workload", "Team", "Jobs and hours per person over the months.", "#B45309", 'm'),
+            // The app opens its recurring desk (appt_recur clients/schedule) for this slug instead of asking for rows.
+            ["recurring"] = ("Recurring clients", "Jobs", "Clients with upcoming recurring visits; cancel, change or delete several at once.", "#0D9488", 'm'),
         };
 
         /// <summary>report: the catalog (no slug) or one report: its rows (a header row first) and its

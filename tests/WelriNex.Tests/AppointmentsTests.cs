@@ -480,6 +480,59 @@ public class AppointmentsTests
         w.Close();
     }
 
+    // Reports → the catalog → "Recurring clients" → Liam Brown's schedule; its visit boxes (today's, 2, 4 and 6 weeks on).
+    static async Task<List<CheckBox>> RecurSchedule(MainWindow w)
+    {
+        await Ui.Wait(w, () => Ui.Shows(w, "48 Pine Rd, Austin"), "the dashboard");
+        Ui.Click(Ui.Rail(w, "Reports"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "daily-revenue"), "the reports desk");
+        Ui.Click(Ui.Btn(w, "daily-revenue"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "‹ Back"), "the daily report");
+        Ui.Click(Ui.Btn(w, "‹ Back"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Recurring clients"), "the report catalog");
+        Ui.Click(Ui.Btn(w, "Recurring clients"));
+        await Ui.Wait(w, () => Ui.Shows(w, "1 recurring client") && Ui.HasBtn(w, "Liam Brown"), "the recurring desk");
+        Ui.Click(Ui.Btn(w, "Liam Brown"));
+        await Ui.Wait(w, () => Ui.Shows(w, "4 upcoming"), "the schedule");
+        return w.GetLogicalDescendants().OfType<CheckBox>().Where(c => c.Content is StackPanel).ToList();
+    }
+
+    [AvaloniaFact]
+    public async Task RecurringClientsReportCancelsTheCheckedVisitsTogether()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        foreach (var box in (await RecurSchedule(w)).Skip(1).Take(2)) box.IsChecked = true;
+        Ui.Click(Ui.Btn(w, "Cancel selected"));
+        await Ui.Answer(w, "Cancel selected");
+        await Ui.Wait(w, () => Ui.Shows(w, "Cancelled 2 visits."), "the toast");
+        Assert.Equal(["Active", "Cancelled", "Cancelled", "Active"], new long[] { 2, 6, 7, 14 }.Select(i => Status(server, i)));
+        w.Close();
+    }
+
+    // The bulk edit's own checks, and the stand-in's refusal of a time the form lets through; the visit stays as it was.
+    [AvaloniaTheory]
+    [InlineData("", "", "", "", "Enter a day shift, a time, or a price.")]
+    [InlineData("0", "", "", "", "Day shift is a whole number from -120 to 120")]
+    [InlineData("", "9:00", "", "", "Enter both a start and an end")]
+    [InlineData("", "", "", "abc", "Price has to be a number")]
+    [InlineData("", "25:00", "26:00", "", "The start time is not a time: 25:00")]
+    public async Task RecurringBulkEditShowsWhatIsWrongAndChangesNothing(string days, string start, string end, string price, string message)
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        (await RecurSchedule(w))[1].IsChecked = true;
+        var before = server.Store.Find("appointments", 6)!.ToJsonString();
+        Ui.Click(Ui.Btn(w, "Edit selected"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Apply to 1 visit"), "the edit sheet");
+        foreach (var (mark, text) in new[] { ("7", days), ("09:00", start), ("11:30", end), ("Leave blank to keep", price) })
+            Ui.Find<TextBox>(w, t => t.Watermark as string == mark).Text = text;
+        Ui.Click(Ui.Btn(w, "Apply to 1 visit"));
+        await Ui.Wait(w, () => Ui.Shows(w, message), "the message");
+        Assert.Equal(before, server.Store.Find("appointments", 6)!.ToJsonString());
+        w.Close();
+    }
+
     [AvaloniaFact]
     public async Task AppointmentPhotosOpenGoByEmailAndDelete()
     {

@@ -217,6 +217,31 @@ public class BillingTests
     }
 
     [AvaloniaFact]
+    public async Task AJobCompletedWithoutBillingIsInvoicedFromCollections()
+    {
+        using var server = new StandIn();
+        var w = await Office();
+        Ui.Click(Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "More actions"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Complete & Bill"), "the appointment's menu");
+        Ui.Click(Ui.Btn(w, "Complete & Bill"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Mark the appointment completed. No invoice is created yet."), "the Complete & Bill card");
+        w.UpdateLayout();
+        Ui.Press(Ui.Find<Border>(w, b => b.Child is Grid g && g.Children.OfType<StackPanel>().Any(p => p.Children.OfType<TextBlock>().FirstOrDefault()?.Text == "Complete")));
+        Ui.Click(Ui.Btn(w, "Continue"));
+        await Ui.Wait(w, () => server.Store.Rows("appointments").Count(a => (string?)a["status"] == "Completed") == 5, "the job completed");
+        var job = server.Store.Rows("appointments").Single(a => (string?)a["status"] == "Completed" && a["invoice_id"] is null);
+
+        Ui.Click(Rail(w, "Collections"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Showing 3"), "the unbilled job on the board");
+        Ui.Click(Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "Actions" && b.Parent is ILogical row && !row.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith("INV-") == true)));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Generate invoice") && !Ui.HasBtn(w, "Open invoice"), "the unbilled row's menu");
+        Ui.Click(Ui.Btn(w, "Generate invoice"));
+        await Ui.Wait(w, () => job["invoice_id"] is not null && Ui.Shows(w, (string)Invoice(server, (long)job["invoice_id"]!)["number"]!), "the new invoice, open");
+        Assert.Equal((double?)job["price"], (double?)Invoice(server, (long)job["invoice_id"]!)["total"]);
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public async Task GiftCardsDeskCountsSearchesRevokesAndOpensACardsCustomer()
     {
         using var server = new StandIn();

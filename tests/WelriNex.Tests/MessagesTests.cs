@@ -99,6 +99,40 @@ public class MessagesTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public async Task MailForwardsOpensAnAttachmentAndMakesAFolder()
+    {
+        using var server = new StandIn();
+        var w = await Mail();
+        Ui.Press(Row(w, "Gate code for Friday"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Forward"), "the reader");
+        Ui.Click(Ui.Btn(w, "Forward"));
+        Box(w, "one@email.com, two@email.com").Text = "liam@example.test";
+        Ui.Click(Ui.Btn(w, "Send"));
+        await Ui.Until(() => server.Store.Rows("mail").Any(m => (string?)m["folder"] == "sent" && (string?)m["subject"] == "Fwd: Gate code for Friday" && ((string?)m["body"])!.Contains("7781")), "the forward");
+
+        // The attachment is written to the temp folder, then handed to the system (none here).
+        var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "WelriNexPdf", "contract.txt");
+        System.IO.File.Delete(file);
+        await Ui.Wait(w, () => Ui.Shows(w, "Fwd: Gate code for Friday"), "the sent folder");
+        Ui.Click(Ui.Btn(w, "Archive"));
+        await Ui.Wait(w, () =>
+        {
+            if (Ui.Shows(w, "Office cleaning contract") && Row(w, "Office cleaning contract") is var r && TopLevel.GetTopLevel(r) != null) Ui.Press(r);
+            return Ui.HasBtn(w, "contract.txt");
+        }, "the attachment");
+        Ui.Click(Ui.Btn(w, "contract.txt"));
+        await Ui.Until(() => System.IO.File.Exists(file), "the attachment file");
+        Assert.StartsWith("Office cleaning contract", System.IO.File.ReadAllText(file));
+
+        Ui.Click(Ui.Btn(w, "New folder"));
+        Box(w, "Folder name").Text = "Contracts";
+        Ui.Click(Ui.Btn(w, "Create folder"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Contracts"), "the new folder");
+        Assert.Equal("contracts", (string?)server.Store.Rows("mail_folders").Single()["slug"]);
+        w.Close();
+    }
+
     [AvaloniaTheory]
     [InlineData("", "Failed. Add at least one recipient.")]
     [InlineData("emma", "Failed. Not an email address: emma")]
