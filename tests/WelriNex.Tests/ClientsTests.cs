@@ -31,7 +31,7 @@ public class ClientsTests
     static Border Chip(MainWindow w, string text, int nth = 0) =>
         w.GetLogicalDescendants().OfType<Border>().Where(b => b.Child is TextBlock t && t.Text == text).ElementAt(nth);
 
-    static void Type(MainWindow w, string watermark, string text) => Box(w, watermark).Text = text;
+    static void Type(MainWindow w, string watermark, string text) => Ui.Box(w, watermark).Text = text;
 
     static async Task<MainWindow> Board()
     {

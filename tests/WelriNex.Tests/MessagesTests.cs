@@ -13,8 +13,6 @@ public class MessagesTests
 {
     static Button Tip(MainWindow w, string tip) => Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == tip);
 
-    static TextBox Box(ILogical root, string watermark) => Ui.Find<TextBox>(root, t => t.IsEffectivelyVisible && t.Watermark as string == watermark);
-
     static async Task<MainWindow> Mail()
     {
         var w = await Ui.Office();
@@ -41,7 +39,7 @@ public class MessagesTests
         var templates = Ui.Find<ComboBox>(w, c => c.PlaceholderText == "Choose a template");
         await Ui.Until(() => templates.ItemCount == 2, "the templates");
         templates.SelectedIndex = 0;
-        Box(w, "one@email.com, two@email.com").Text = "emma@example.test";
+        Ui.Box(w, "one@email.com, two@email.com").Text = "emma@example.test";
         Ui.Click(Ui.Btn(w, "Send"));
         await Ui.Until(() => server.Store.Rows("mail").Any(m => (string?)m["folder"] == "sent" && (string?)m["to"] == "emma@example.test"), "the sent message");
         await Ui.Until(() => Ui.Shows(w, "Thank you for choosing Sparkle"), "the sent folder");
@@ -58,7 +56,7 @@ public class MessagesTests
         await Ui.Wait(w, () => Ui.HasBtn(w, "Reply"), "the reader");
         Ui.Click(Ui.Btn(w, "Reply"));
         await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.IsEffectivelyVisible && t.Text == "Re: Gate code for Friday"), "the reply");
-        Assert.Equal("emma@example.test", Box(w, "one@email.com, two@email.com").Text);
+        Assert.Equal("emma@example.test", Ui.Box(w, "one@email.com, two@email.com").Text);
         Ui.Click(Ui.Btn(w, "Signature"));
         await Ui.Wait(w, () => Ui.Shows(w, "No signature is saved yet. Use Edit signature."), "the signature note");
         Ui.Click(Ui.Btn(w, "Edit signature"));
@@ -85,14 +83,14 @@ public class MessagesTests
         await Ui.Until(() => (string?)server.Store.Find("mail", 3)!["folder"] == "inbox", "the message moved");
 
         Ui.Click(Ui.Btn(w, "Compose"));
-        Box(w, "one@email.com, two@email.com").Text = "noah@example.test";
-        Box(w, "Subject").Text = "Renewal terms";
+        Ui.Box(w, "one@email.com, two@email.com").Text = "noah@example.test";
+        Ui.Box(w, "Subject").Text = "Renewal terms";
         Ui.Click(Ui.Btn(w, "Save draft"));
         await Ui.Until(() => server.Store.Rows("mail").Any(m => (string?)m["folder"] == "drafts" && (string?)m["subject"] == "Renewal terms"), "the draft");
 
         Ui.Click(Ui.Btn(w, "Inbox"));
         await Ui.Wait(w, () => Ui.Shows(w, "Office cleaning contract") && Ui.Shows(w, "Gate code for Friday"), "the inbox with the moved message");
-        var search = Box(w, "Search mail…");
+        var search = Ui.Box(w, "Search mail…");
         search.Focus();
         search.Text = "contract";
         await Ui.Wait(w, () => Ui.Shows(w, "Office cleaning contract") && !Ui.Shows(w, "Gate code for Friday"), "the search");
@@ -107,7 +105,7 @@ public class MessagesTests
         Ui.Press(Row(w, "Gate code for Friday"));
         await Ui.Wait(w, () => Ui.HasBtn(w, "Forward"), "the reader");
         Ui.Click(Ui.Btn(w, "Forward"));
-        Box(w, "one@email.com, two@email.com").Text = "liam@example.test";
+        Ui.Box(w, "one@email.com, two@email.com").Text = "liam@example.test";
         Ui.Click(Ui.Btn(w, "Send"));
         await Ui.Until(() => server.Store.Rows("mail").Any(m => (string?)m["folder"] == "sent" && (string?)m["subject"] == "Fwd: Gate code for Friday" && ((string?)m["body"])!.Contains("7781")), "the forward");
 
@@ -126,7 +124,7 @@ public class MessagesTests
         Assert.StartsWith("Office cleaning contract", System.IO.File.ReadAllText(file));
 
         Ui.Click(Ui.Btn(w, "New folder"));
-        Box(w, "Folder name").Text = "Contracts";
+        Ui.Box(w, "Folder name").Text = "Contracts";
         Ui.Click(Ui.Btn(w, "Create folder"));
         await Ui.Wait(w, () => Ui.HasBtn(w, "Contracts"), "the new folder");
         Assert.Equal("contracts", (string?)server.Store.Rows("mail_folders").Single()["slug"]);
@@ -141,8 +139,8 @@ public class MessagesTests
         using var server = new StandIn();
         var w = await Mail();
         Ui.Click(Ui.Btn(w, "Compose"));
-        Box(w, "one@email.com, two@email.com").Text = to;
-        Box(w, "Subject").Text = "Hello";
+        Ui.Box(w, "one@email.com, two@email.com").Text = to;
+        Ui.Box(w, "Subject").Text = "Hello";
         Ui.Click(Ui.Btn(w, "Send"));
         await Ui.Until(() => Ui.Shows(w, shown), shown);
         Assert.DoesNotContain(server.Store.Rows("mail"), m => (string?)m["folder"] == "sent");
@@ -163,7 +161,8 @@ public class MessagesTests
         Assert.All(server.Store.Rows("mail").Where(m => (string?)m["folder"] == "trash"), m => Assert.Equal("inbox", (string?)m["was"]));
 
         Ui.Click(Ui.Btn(w, "Trash"));
-        await Ui.Until(() => Ui.Shows(w, "Gate code for Friday"), "the trash folder");
+        // The folder's rows are on screen once drawn, not when their text first shows.
+        await Ui.Until(() => Ui.Shows(w, "Gate code for Friday") && Ui.Shows(w, "Receipt for last visit") && TopLevel.GetTopLevel(Row(w, "Receipt for last visit")) != null, "the trash folder");
         Ui.Press(Row(w, "Receipt for last visit"));
         await Ui.Wait(w, () => Ui.HasBtn(w, "Restore"), "the trashed message");
         Ui.Click(Ui.Btn(w, "Restore"));
@@ -187,19 +186,19 @@ public class MessagesTests
         var w = await Ui.Office();
         Ui.Click(Tip(w, "Messages"));
         await Ui.Until(() => Ui.Shows(w, "Can you come at 10 instead of 9 on Friday?"), "Emma's thread");
-        Box(w, "Text message…").Text = "We will be there at 10.";
+        Ui.Box(w, "Text message…").Text = "We will be there at 10.";
         Ui.Click(Ui.Btn(w, "Send"));
         await Ui.Until(() => Ui.Shows(w, "We will be there at 10."), "the reply in the thread");
         Assert.Contains(server.Store.Rows("im_messages"), m => (string?)m["phone"] == "512-555-0201" && (string?)m["body"] == "We will be there at 10." && (string?)m["direction"] == "out");
 
         // A new text to a customer found by name.
         Ui.Click(Ui.Btn(w, "Send text"));
-        var search = Box(w, "Customer name or phone");
+        var search = Ui.Box(w, "Customer name or phone");
         search.Text = "Sophia";
         search.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyUpEvent, Key = Key.A });
         await Ui.Until(() => Ui.Shows(w, "Sophia Wilson   512-555-0204"), "the contact search");
         Ui.Click(Ui.Btn(w, "Sophia Wilson   512-555-0204"));
-        Box(w, "Text message…").Text = "Your visit is confirmed.";
+        Ui.Box(w, "Text message…").Text = "Your visit is confirmed.";
         Ui.Click(Ui.Btn(w, "Send text"));
         await Ui.Until(() => server.Store.Rows("im_messages").Any(m => (string?)m["phone"] == "512-555-0204"), "the new text");
         w.Close();
@@ -217,7 +216,7 @@ public class MessagesTests
         await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<Border>().Any(b => ToolTip.GetTip(b) as string == "Open photo" && (b.Child as Image)?.Source != null), "Liam's photo");
 
         Ui.Click(Ui.Btn(w, "Send text"));
-        Box(w, "Customer name or phone").Text = "512-555-0299";
+        Ui.Box(w, "Customer name or phone").Text = "512-555-0299";
         Ui.Find<TextBox>(w, t => t.IsEffectivelyVisible && t.Watermark as string == "Text message…" && t.AcceptsReturn).Text = "Your quote is ready.";
         Ui.Click(Ui.Btn(w, "Send text"));
         await Ui.Wait(w, () => Ui.Shows(w, "Text · 512-555-0299"), "the new thread");
@@ -237,7 +236,7 @@ public class MessagesTests
         var w = await Ui.Office();
         Ui.Click(Tip(w, "Messages"));
         Ui.Click(Ui.Btn(w, "Send text"));
-        Box(w, "Customer name or phone").Text = to;
+        Ui.Box(w, "Customer name or phone").Text = to;
         Ui.Find<TextBox>(w, t => t.IsEffectivelyVisible && t.Watermark as string == "Text message…" && t.AcceptsReturn).Text = text;
         Ui.Click(Ui.Btn(w, "Send text"));
         await Ui.Until(() => Ui.Shows(w, shown), shown);
@@ -308,7 +307,7 @@ public class MessagesTests
         await Ui.Wait(w, () => Ui.HasBtn(w, "Save"), "the note editor");
         Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Wait(w, () => Ui.Shows(w, "The note is empty."), "the empty-note refusal");
-        Box(w, "Write your note here...").Text = "Restock the vans";
+        Ui.Box(w, "Write your note here...").Text = "Restock the vans";
         Ui.Find<CheckBox>(w, c => c.Content is TextBlock { Text: "Pin to notifications" }).IsChecked = true;
         Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Until(() => server.Store.Rows("sticky_notes").Any(n => (string?)n["content"] == "Restock the vans"), "the saved note");
@@ -333,19 +332,19 @@ public class MessagesTests
         var w = await Ui.Office();
         Ui.Click(Ui.Rail(w, "Help"));
         await Ui.Wait(w, () => Ui.Shows(w, "Sending email to customers") && Ui.Shows(w, "Texting a customer"), "the articles");
-        Box(w, "Search articles").Text = "text";
+        Ui.Box(w, "Search articles").Text = "text";
         Ui.Click(Ui.Btn(w, "Search"));
         await Ui.Wait(w, () => !Ui.Shows(w, "Sending email to customers"), "the search");
         Ui.Click(Ui.Btn(w, "Texting a customer"));
         await Ui.Wait(w, () => Ui.Shows(w, "Open Messages from the top bar"), "the article");
-        Box(w, "Ask in plain language").Text = "How do I send email?";
+        Ui.Box(w, "Ask in plain language").Text = "How do I send email?";
         Ui.Click(Ui.Btn(w, "Ask"));
         await Ui.Wait(w, () => Ui.Shows(w, "Sending email to customers: Compose"), "the answer");
 
         Ui.Click(Ui.Btn(w, "Create ticket"));
         await Ui.Wait(w, () => Ui.Shows(w, "A subject and a description can do it."), "the empty-ticket note");
-        Box(w, "Short subject").Text = "Bell stays red";
-        Box(w, "What happened, and what you already tried").Text = "It shows 1 after I read all.";
+        Ui.Box(w, "Short subject").Text = "Bell stays red";
+        Ui.Box(w, "What happened, and what you already tried").Text = "It shows 1 after I read all.";
         Ui.Click(Ui.Btn(w, "Create ticket"));
         await Ui.Wait(w, () => Ui.Shows(w, "Ticket T-1001 is open."), "the new ticket");
         Ui.Click(Ui.Btn(w, "My tickets"));

@@ -46,9 +46,6 @@ public class SalesTests
     static string Field(Store s, long id, string key, string table = "leads") => s.Find(table, id)?[key]?.ToString() ?? "";
 
     /// <summary>A button whose face is an icon and a label (the cold-call page's).</summary>
-    static Button Labelled(ILogical root, string label) =>
-        Ui.Find<Button>(root, b => b.Content is Panel p && p.Children.OfType<TextBlock>().Any(t => t.Text == label));
-
     /// <summary>The list row (a button) of the named business.</summary>
     static Button Row(ILogical root, string name) =>
         Ui.Find<Button>(root, b => b.Content is Grid && b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == name));
@@ -70,14 +67,12 @@ public class SalesTests
         return w;
     }
 
-    static TextBox Box(ILogical root, string watermark) => Ui.Find<TextBox>(root, t => t.Watermark as string == watermark);
-
     /// <summary>Picks who the open estimate is for by the bill-to search.</summary>
     static async Task BillTo(MainWindow w, string name)
     {
         await Ui.Wait(w, () => Ui.HasBtn(w, "Save"), "the estimate editor");
         if (name.Length == 0) return;
-        Box(w, "Search customers or leads — or add a new lead").Text = name;
+        Ui.Box(w, "Search customers or leads — or add a new lead").Text = name;
         Func<Button, bool> hit = b => b.Content is StackPanel p && p.Children.OfType<TextBlock>().Any(t => t.Text!.StartsWith(name + " ") && t.Text.Contains("   "));
         await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<Button>().Any(hit), "the bill-to hits");
         Ui.Click(Ui.Find(w, hit));
@@ -87,7 +82,7 @@ public class SalesTests
     static async Task<MainWindow> ColdCalls(StandIn server)
     {
         var w = await Board(server);
-        Ui.Click(Labelled(w, "Cold Call"));
+        Ui.Click(Ui.Btn(w, "Cold Call"));
         await Ui.Until(() => Ui.Shows(w, "2 of 3 left"), "the cold-call list");
         return w;
     }
@@ -166,7 +161,7 @@ public class SalesTests
         var call = await Owned(w, "Lakeway Property Group");
         Assert.Equal("Olivia Office", Field(server.Store, 1, "working_by", "cold_leads"));
         Ui.Find<TextBox>(call, t => (t.Watermark as string ?? "").StartsWith("What did they say")).Text = "Spoke to Ann, wants a quote.";
-        Ui.Click(Labelled(call, "Talked to them"));
+        Ui.Click(Ui.Btn(call, "Talked to them"));
         await Ui.Until(() => Field(server.Store, 1, "status", "cold_leads") == "called", "the call marked");
         Assert.Contains(server.Store.Rows("cold_notes"), n => (string?)n["body"] == "Talked to them: Spoke to Ann, wants a quote.");
         call.Close();
@@ -174,7 +169,7 @@ public class SalesTests
 
         Ui.Click(Row(w, "Hill Country Stays"));
         call = await Owned(w, "Hill Country Stays");
-        Ui.Click(Labelled(call, "Move to Sales Card"));
+        Ui.Click(Ui.Btn(call, "Move to Sales Card"));
         var sure = await Owned(w, "WelriNex");
         Ui.Click(Ui.Button(sure, "Move to Sales"));
         await Ui.Until(() => Field(server.Store, 2, "status", "cold_leads") == "moved", "the business moved");
@@ -194,7 +189,7 @@ public class SalesTests
         await Ui.Until(() => Ui.Shows(w, "Oak Street Realty"), "the deleted list");
         Ui.Click(Row(w, "Oak Street Realty"));
         var call = await Owned(w, "Oak Street Realty");
-        Ui.Click(Labelled(call, "Put back on list"));
+        Ui.Click(Ui.Btn(call, "Put back on list"));
         await Ui.Until(() => Field(server.Store, 4, "status", "cold_leads") == "open", "the business back on the list");
         w.Close();
     }
@@ -215,9 +210,9 @@ public class SalesTests
         var w = await Board(server);
         Ui.Click(await OnCard(w, "Grace Miller", "Quote"));
         await Ui.Wait(w, () => Ui.HasBtn(w, "Save") && Ui.Shows(w, "EST-1002"), "the estimate editor");
-        Assert.Equal("Standard Clean", Box(w, "Search or type a service…").Text);
-        Box(w, "Price").Text = "180";
-        Box(w, "Tax %").Text = "10";
+        Assert.Equal("Standard Clean", Ui.Box(w, "Search or type a service…").Text);
+        Ui.Box(w, "Price").Text = "180";
+        Ui.Box(w, "Tax %").Text = "10";
         await Ui.Wait(w, () => Ui.Shows(w, "$198.00"), "the total with tax");
         Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Wait(w, () => Ui.Shows(w, "EST-1002 is saved."), "the save");
@@ -243,8 +238,8 @@ public class SalesTests
         while (!Ui.HasBtn(row, "Quote")) row = row.LogicalParent!;
         Ui.Click(Ui.Btn(row, "Quote"));
         await Ui.Wait(w, () => Ui.HasBtn(w, "Save") && Ui.Shows(w, "liam@example.test"), "the estimate for Liam");
-        Box(w, "Search or type a service…").Text = "Deep Clean";
-        Box(w, "Price").Text = "260";
+        Ui.Box(w, "Search or type a service…").Text = "Deep Clean";
+        Ui.Box(w, "Price").Text = "260";
         Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Wait(w, () => Field(server.Store, 2, "client_id", "estimates") == "2", "the estimate saved for Liam");
         w.Close();
@@ -258,9 +253,9 @@ public class SalesTests
         Ui.Click(Ui.Btn(w, "New estimate"));
         await BillTo(w, "Emma");
         Ui.Find<ComboBox>(w, c => c.PlaceholderText == "Message template").SelectedIndex = 1;
-        Assert.StartsWith("We start every new home", Box(w, "Message to the client").Text);
-        Box(w, "Search or type a service…").Text = "Deep Clean";
-        Box(w, "Price").Text = "260";
+        Assert.StartsWith("We start every new home", Ui.Box(w, "Message to the client").Text);
+        Ui.Box(w, "Search or type a service…").Text = "Deep Clean";
+        Ui.Box(w, "Price").Text = "260";
         Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Wait(w, () => Ui.Shows(w, "EST-1002 is saved."), "the save");
         Assert.Equal("1", Field(server.Store, 2, "client_id", "estimates"));
@@ -279,7 +274,7 @@ public class SalesTests
     {
         using var server = new StandIn();
         var w = await Board(server);
-        Ui.Click(Labelled(w, "Competitor Research"));
+        Ui.Click(Ui.Btn(w, "Competitor Research"));
         await Ui.Until(() => Ui.Shows(w, "COMPETITION RESEARCH"), "the research desk");
         Ui.Find<TextBox>(w, t => t.Watermark as string == "Company ZIP").Text = zip;
         Ui.Click(Ui.Button(w, "Research"));
@@ -330,9 +325,9 @@ public class SalesTests
         var w = await Desk(server);
         Ui.Click(Ui.Btn(w, "New estimate"));
         await BillTo(w, who);
-        Box(w, "Search or type a service…").Text = line;
-        Box(w, "Qty").Text = qty;
-        Box(w, "Price").Text = "100";
+        Ui.Box(w, "Search or type a service…").Text = line;
+        Ui.Box(w, "Qty").Text = qty;
+        Ui.Box(w, "Price").Text = "100";
         Ui.Click(Ui.Btn(w, action));
         if (action == "Email") Ui.Click(Ui.Btn(await Owned(w, "Email this estimate"), "Send"));
         await Ui.Wait(w, () => Ui.Shows(w, message), "the refusal");

@@ -17,7 +17,7 @@ public class StaffTests
         && facts.Children.OfType<TextBlock>().Any(x => x.Text == person));
 
     static void Type(MainWindow w, string watermark, string text) =>
-        Ui.Find<TextBox>(w, t => t.IsEffectivelyVisible && t.Watermark as string == watermark).Text = text;
+        Ui.Box(w, watermark).Text = text;
 
     static JsonObject Person(WelriNexServer.Store s, string name) => s.Rows("staff").Single(r => (string?)r["name"] == name);
 

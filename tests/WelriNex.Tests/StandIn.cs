@@ -115,6 +115,10 @@ public static class Ui
 
     public static Avalonia.Controls.Button Btn(ILogical root, string text) => Find<Avalonia.Controls.Button>(root, b => Says(b, text));
 
+    /// <summary>A text box on screen by its watermark.</summary>
+    public static Avalonia.Controls.TextBox Box(ILogical root, string watermark) =>
+        Find<Avalonia.Controls.TextBox>(root, t => t.IsEffectivelyVisible && t.Watermark as string == watermark);
+
     public static bool HasBtn(ILogical root, string text) => root.GetLogicalDescendants().OfType<Avalonia.Controls.Button>().Any(b => Says(b, text));
 
     /// <summary>The question the app asks in its own small window, answered by the button's label.</summary>
