@@ -54,7 +54,7 @@ namespace WelriNex
         public DispatchMap()
         {
             ClipToBounds = true;
-            var world = new Canvas { RenderTransform = _shift, Background = BrushOf("#E7E5E4") };
+            var world = new Canvas { RenderTransform = _shift, Background = BrushOf("#E7E5E4"), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
             _world = world;
             _view = new Border { ClipToBounds = true, Background = BrushOf("#E7E5E4"), Child = world,
                 Cursor = new Cursor(StandardCursorType.Hand) };

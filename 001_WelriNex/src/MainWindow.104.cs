@@ -184,6 +184,7 @@ public partial class MainWindow
 
         internal Task PrintChecklistDetailed() => host2.PrintChecklist(id, true);
 
-        internal void OnCloseClicked(object? sender, RoutedEventArgs e) => host2.ClosePop();
+        // The board behind the sheet is drawn again, so its item counts take the edits in.
+        internal async void OnCloseClicked(object? sender, RoutedEventArgs e) { host2.ClosePop(); await host2.Guard(host2.RenderChecklistBoard); }
     }
 }

@@ -39,6 +39,7 @@ public partial class MainWindow : Window
                 await Task.Delay(500);
                 Owner.ClosePop();
                 Owner._mailFolder = "sent";
+                Owner._mailId = 0;
                 await Owner.RefreshChrome();
                 // The list is redrawn only if the mail screen is the one showing.
                 if (Owner._screen == "mail") await Owner.RenderMail();
@@ -113,6 +114,8 @@ public partial class MainWindow : Window
             await Owner._api.Call("mail_draft", BuildDraft());
             Owner.ClosePop();
             Owner.Toast("Draft saved.");
+            // The folder counts take the new draft in, as a send does.
+            if (Owner._screen == "mail") await Owner.RenderMail();
         }
 
         internal async Task ApplySignatureAsync()

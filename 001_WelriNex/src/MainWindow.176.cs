@@ -158,7 +158,7 @@ public partial class MainWindow : Window
 
         // The busy card is replaced only after a successful load.
         _host.Children.Clear();
-        _host.Children.Add(new Border { Background = BrushOf("#F8FAFC"), Padding = new Thickness(4, 4, 4, 12), Child = route });
+        _host.Children.Add(new Border { Background = BrushOf("#F8FAFC"), Padding = new Thickness(4, 4, 4, 12), Child = new ScrollViewer { Content = route } });
 
         // stale-cache watcher
         _dspWatchToken = state.token;

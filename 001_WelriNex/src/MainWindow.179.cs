@@ -129,9 +129,9 @@ namespace WelriNex
             };
             search.GotFocus += (_, __) => _mailLast = "search";
             search.TextChanged += (_, te) => {
-                // Restarts the debounce only when _mailLast is "search" and the change came from
-                // this box.
-                if (_mailLast == "search" && te.Source == search) { searchTimer.Stop(); searchTimer.Start(); }
+                // Restarts the debounce only when _mailLast is "search", the change came from this
+                // box and its text is not the search already shown (a new box starts with that text).
+                if (_mailLast == "search" && te.Source == search && (search.Text ?? "") != _mailQuery) { searchTimer.Stop(); searchTimer.Start(); }
             };
             search.KeyDown += (_, ke) => {
                 // Enter searches at once. Stopping the timer first keeps a pending tick from
@@ -189,9 +189,9 @@ namespace WelriNex
                     Background = on ? BrushOf("#EDE9FE") : Brushes.Transparent, BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(10), Padding = new Thickness(8,6),
                     Content = li };
                 string pick = slug;
-                // Selected ids belong to the folder being left, so the picks and the query are
-                // cleared before the new folder renders.
-                fb.Click += (_, __) => { _mailFolder = pick; _mailQuery = ""; _mailPick.Clear(); _ = RenderMail(); };
+                // Selected ids and the open message belong to the folder being left, so the picks,
+                // the reader and the query are cleared before the new folder renders.
+                fb.Click += (_, __) => { _mailFolder = pick; _mailQuery = ""; _mailPick.Clear(); _mailId = 0; _ = RenderMail(); };
                 left.Children.Add(fb);
             }
             var newFolder = new Button { Classes = { "quiet" }, Background = Brushes.Transparent, BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(10), Padding = new Thickness(8,6),

@@ -82,7 +82,9 @@ public partial class MainWindow : Window
             // place of this sheet.
             if (res.data is JsonElement el && el.TryGetProperty("id", out var id))
             {
-                // GetInt32 throws if the id is not an integer number.
+                // GetInt32 throws if the id is not an integer number. The board takes the new row in
+                // first, as a Details save does.
+                await FillClientRows();
                 await OpenClientEditor(id.GetInt32());
                 return;
             }

@@ -118,9 +118,9 @@ public partial class MainWindow : Window
                     VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
                 },
             };
-            // Sets the query straight away with no delay, and always goes back to page 1.
+            // Sets the last-name letter straight away with no delay, and always goes back to page 1.
             b.AddHandler(Avalonia.Input.InputElement.PointerPressedEvent,
-                (_, _) => { _clientQuery = q; _clientPage = 1; _ = RenderClientsBoard(); },
+                (_, _) => { _clientLetter = q; _clientPage = 1; _ = RenderClientsBoard(); },
                 Avalonia.Interactivity.RoutingStrategies.Bubble, true);
             letters.Children.Add(b);
         }
@@ -132,7 +132,7 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 4, 0),
         });
         pill("All", "");
-        // Gives 26 letter pills after All, and each one searches by its own letter.
+        // Gives 26 letter pills after All, and each one lists the last names that start with it.
         for (char c = 'A'; c <= 'Z'; c++) pill(c.ToString(), c.ToString());
         return new Border
         {
@@ -396,9 +396,11 @@ public partial class MainWindow : Window
             // press is normally far more than 500 ms past zero.
             long opened = 0;
             // Registered for the tunnel phase and for handled events too, so the stripe sees the
-            // press before any control inside the row does, and nothing inside can stop it.
-            stripe.AddHandler(InputElement.PointerPressedEvent, (_, _) =>
+            // press before any control inside the row does; a press on the row's own buttons and
+            // boxes (the pick box, Call, the menu) is left to them, as ClientRow.OnRowPressed does.
+            stripe.AddHandler(InputElement.PointerPressedEvent, (_, e) =>
             {
+                if (InChrome(e.Source)) return;
                 var now = Environment.TickCount64;
                 // Milliseconds from Environment.TickCount64, kept per row. A press at 10,000 opens
                 // the customer, one at 10,300 is ignored, and one at 10,600 opens again.

@@ -274,9 +274,8 @@ public partial class MainWindow
 
     private Control BookingsDesk(JsonElement data)
     {
-        // Records whose status is "approved" are left out of this list. Records with no status
-        // stay in.
-        List<JsonElement> records = DeskRecs(data).Where(r => JsonFields.S(r, "status").Length == 0 || JsonFields.S(r, "status") != "approved").ToList();
+        // Only the records of the status picked above are listed (a blank status counts as pending).
+        List<JsonElement> records = DeskRecs(data).Where(new BookingStatusFilter { Owner = this }.IsMatchingStatus).ToList();
         StackPanel list = new StackPanel { Spacing = 6, Margin = new Thickness(0, 0, 0, 8) };
         if (_bookFlash.Length > 0)
         {
@@ -404,9 +403,9 @@ public partial class MainWindow
             TextBox reason = new TextBox { Watermark = "Why this request is declined", MinHeight = 64, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap };
             detail.Children.Add(new TextBlock { Text = "Add to schedule", FontWeight = FontWeight.Bold, Margin = new Thickness(0, 6, 0, 0) });
             detail.Children.Add(ToolRow(
-                DeskBtn("Accept and add", "#059669", async () => await BookingDecision(id, true, amount.Text, "")),
-                DeskBtn("Decline", "#BE123C", async () => await BookingDecision(id, false, "", reason.Text))));
-            detail.Children.Add(DeskBtn("Send to Sales", "#6D28D9", async () => await BookingDecision(id, false, "", reason.Text)));
+                DeskBtn("Accept and add", "#059669", async () => { if (await BookingDecision(id, true, amount.Text, "")) await ShowScreen("bookings"); }),
+                DeskBtn("Decline", "#BE123C", async () => { if (await BookingDecision(id, false, "", reason.Text)) await ShowScreen("bookings"); })));
+            detail.Children.Add(DeskBtn("Send to Sales", "#6D28D9", async () => { if (await BookingDecision(id, false, "", reason.Text)) await ShowScreen("bookings"); }));
             detail.Children.Add(reason);
             detail.Children.Add(DeskGhost("View this day's schedule", () => ScheduleOffice(day)));
         }

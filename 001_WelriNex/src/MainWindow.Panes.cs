@@ -118,6 +118,7 @@ public partial class MainWindow
                 email = email.Text?.Trim() ?? "", phone = phone.Text?.Trim() ?? "",
                 phone_type = phoneType.SelectedItem as string ?? "",
                 address = address.Text?.Trim() ?? "",
+                city = city.Text?.Trim() ?? "", state = state.Text?.Trim() ?? "", zip = zip.Text?.Trim() ?? "",
                 address_descriptor = descriptor.Text?.Trim() ?? "",
                 descriptor = descriptor.Text?.Trim() ?? "",
                 access = access.Text?.Trim() ?? "",
@@ -234,8 +235,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Full profile editor with its own save button. Unlike PhoneClientForm, it edits city, state,
-    /// zip, company, marketing notes and room counts directly, and a blank phone type stays blank.
+    /// Full profile editor with its own save button. Unlike PhoneClientForm, it edits company,
+    /// marketing notes and room counts directly, and a blank phone type stays blank.
     /// </summary>
     Control ProfilePane(JsonElement c, int id, List<JsonElement> properties)
     {

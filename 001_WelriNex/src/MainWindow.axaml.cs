@@ -371,7 +371,7 @@ public partial class MainWindow : Window
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Background = BrushOf("#E2E8F0"),
         };
-        print.Click += (_, _) => { preview.Close(); };
+        print.Click += new PrintSheetContext { sheet = sheet, title = title, preview = preview, owner = this }.OnPrintClicked;
         preview.Content = new ScrollViewer
         {
             Content = new StackPanel

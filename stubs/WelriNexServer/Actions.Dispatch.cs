@@ -488,6 +488,9 @@ public static partial class Actions
                 {
                     var ready = c.Store.Rows("packets").Where(Has).ToList();
                     if (ready.Count == 0) throw new Refusal(400, "No packet has a file yet.");
+                    // save_pdfs: each packet's file into the folder the desk picked on this machine.
+                    if (c.Str("op") == "save_pdfs")
+                        foreach (var p in ready) File.WriteAllBytes(Path.Combine(c.Str("dir"), Path.GetFileName(F(p, "file_name"))), Convert.FromBase64String(F(p, "file_base64")));
                     return new JsonObject
                     {
                         ["n"] = ready.Count, ["filename"] = "packets.pdf",

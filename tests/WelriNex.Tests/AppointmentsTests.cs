@@ -591,7 +591,7 @@ public class AppointmentsTests
     {
         using var server = new StandIn();
         string pdf = Path.Combine(Path.GetTempPath(), "WelriNexPdf", "work-order-3.pdf");
-        File.Delete(pdf);
+        Ui.Fresh(pdf);
         var w = await Ui.Office();
         await Ui.Wait(w, () => Ui.Shows(w, "7 Elm St, Round Rock"), "today's day cards");
         Ui.Click(Ui.Find<Button>(DayCard(w, "7 Elm St"), b => ToolTip.GetTip(b) as string == "More actions"));
@@ -630,11 +630,17 @@ public class AppointmentsTests
         var appt = server.Store.Find("appointments", (long)server.Store.Find("bookings", 3)!["appointment_id"]!)!;
         Assert.Equal(("Deep Clean", "13:00", 275.0), ((string?)appt["service"], (string?)appt["start"], (double?)appt["price"]));
         Assert.Contains(server.Store.Rows("clients"), c => (string?)c["name"] == "Olivia Green");
+        // The desk reloads: the pending list no longer holds the decided request.
+        await Ui.Wait(w, () => Ui.Shows(w, "1 pending") && !Ui.Shows(w, "Olivia Green"), "the list without the approved request");
         await PickBooking(w, "Emma Johnson");
         Ui.Find<TextBox>(w, t => t.Watermark as string == "Why this request is declined").Text = "We are fully booked that day.";
         Ui.Click(Ui.Btn(w, "Decline"));
         await Ui.Wait(w, () => (string?)server.Store.Find("bookings", 1)!["reason"] == "We are fully booked that day.", "the request declined");
         Assert.Equal("declined", (string?)server.Store.Find("bookings", 1)!["status"]);
+        await Ui.Wait(w, () => Ui.Shows(w, "No open booking requests."), "the empty pending list");
+        // The status pick lists the requests of that status; "rejected" holds the declined one.
+        Ui.Find<ComboBox>(w, c => c.SelectedItem as string == "pending").SelectedItem = "rejected";
+        await Ui.Wait(w, () => Ui.Shows(w, "1 rejected") && Ui.Shows(w, "Emma Johnson"), "the declined request");
         w.Close();
     }
 

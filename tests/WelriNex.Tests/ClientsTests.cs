@@ -65,9 +65,16 @@ public class ClientsTests
         Press(w, Chip(w, "Former"));
         await Ui.Until(() => Ui.Shows(w, "of 4 "), "the filter off");
 
-        // The A-Z bar searches by the letter.
-        Press(w, Chip(w, "B"));
-        await Ui.Until(() => Ui.Shows(w, "of 1 ") && Ui.Shows(w, "Liam Brown"), "the B letter");
+        // The A-Z bar lists the last names that start with the letter (a W in Liam's email does not count).
+        Press(w, Chip(w, "W"));
+        await Ui.Until(() => Ui.Shows(w, "of 1 ") && Ui.Shows(w, "Sophia Wilson") && !Ui.Shows(w, "Liam Brown"), "the W letter");
+
+        // A new client joins the board as it is saved.
+        Ui.Click(Btn(w, "＋ New Client"));
+        Type(w, "First name", "Zoe");
+        Type(w, "Last name", "Williams");
+        Ui.Click(Btn(w, "Save client"));
+        await Ui.Until(() => Ui.Shows(w, "of 2 ") && Ui.Shows(w, "Zoe Williams"), "the new client under W");
         w.Close();
     }
 
@@ -77,13 +84,18 @@ public class ClientsTests
         using var server = new StandIn();
         var w = await Board();
         // The select-all box, then the rows in the board's order (by name): Emma, Liam, Noah, Sophia.
-        var picks = w.GetLogicalDescendants().OfType<CheckBox>().Where(c => c.IsEffectivelyVisible).ToList();
+        List<CheckBox> Picks() => w.GetLogicalDescendants().OfType<CheckBox>().Where(c => c.IsEffectivelyVisible && TopLevel.GetTopLevel(c) != null).ToList();
+        await Ui.Until(() => Picks().Count == 5, "the rows' boxes");
+        var picks = Picks();
+        // A press on a row's box is left to the box: it does not open the client.
+        Ui.Press(picks[1]);
         picks[1].IsChecked = true;
         picks[3].IsChecked = true;
         Ui.Click(Btn(w, "Tasks"));
         Ui.Click(Btn(w, "Set selected to Lead"));
         await Ui.Until(() => Ui.Shows(w, "Changed 2 record(s) to Lead."), "the bulk change note");
         Assert.Equal(new[] { "Emma Johnson", "Noah Davis" }, server.Store.Rows("clients").Where(c => (string?)c["type"] == "Lead").Select(c => (string?)c["name"]).Order());
+        Assert.False(Ui.Shows(w, "Edit customer"));
         w.Close();
     }
 
@@ -143,8 +155,10 @@ public class ClientsTests
         var w = await Sheet("Liam Brown");
         var liam = server.Store.Find("clients", 2)!;
         Box(SheetOf(w), "Last name").Text = "Brown-Hale";
+        Box(SheetOf(w), "City").Text = "Pflugerville";
         Ui.Click(Ui.Btn(SheetOf(w), "Save"));
         await Ui.Wait(w, () => (string?)liam["last"] == "Brown-Hale" && Ui.Shows(w, "Customer saved."), "the details save");
+        Assert.Equal("Pflugerville", (string?)liam["city"]);
 
         Box(SheetOf(w), "Phone", empty: true).Text = "512-555-0299";
         Ui.Click(Ui.Btn(SheetOf(w), "Add phone"));

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
@@ -51,6 +52,10 @@ public class DispatchTests
         Assert.True(Ui.Shows(w, "Arrive 8:00 am · leave 10:30 am"));
         Assert.True(Ui.Shows(w, "Arrive 10:38 am"));
         Assert.False(Ui.Shows(w, "Road times were unavailable"));
+        // The map fits the stops: every pin lands inside its view.
+        var map = (Control)w.GetLogicalDescendants().First(c => c.GetType().Name == "DispatchMap");
+        await Ui.Until(() => map.GetLogicalDescendants().OfType<Avalonia.Controls.Shapes.Ellipse>().ToList() is { Count: > 0 } pins && pins.All(p =>
+            p.TranslatePoint(new Avalonia.Point(18, 18), map) is { } at && at.X > 0 && at.Y > 0 && at.X < map.Bounds.Width && at.Y < map.Bounds.Height), "the stops' pins in the map");
 
         var card = Ui.Find<Border>(w, b => DragDrop.GetAllowDrop(b) && Ui.Shows(b, "Emma Johnson"));
         var data = new DataObject();
@@ -83,6 +88,25 @@ public class DispatchTests
         Ui.Click(Ui.Btn(w, "Build routes"));
         await Ui.Until(() => Ui.Shows(w, "Road times were unavailable, so the stops stay in appointment order."), "the router's failure note", 30000);
         Assert.True(Ui.Shows(w, "Arrive 10:30 am"));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task DispatchPrintsTheBuiltRouteSheet()
+    {
+        using var server = new StandIn();
+        using var router = new Router();
+        var w = await Board(server);
+        Ui.Click(Ui.Btn(w, "Build routes"));
+        await Ui.Until(() => Ui.Shows(w, "Day route"), "the day's route");
+        Ui.Click(Ui.Btn(w, "Print"));
+        await Ui.Until(() => w.OwnedWindows.Any(o => o.Title == "Print route"), "the route's print preview");
+        var preview = w.OwnedWindows.First(o => o.Title == "Print route");
+        Assert.True(Ui.Shows(preview, "7 Elm St, Round Rock"));
+        // The preview's Print renders the page and hands it to the system's print handler; this machine
+        // has none for it, and the footer says so (error 1155: no program for that file and verb).
+        Ui.Click(Ui.Btn(preview, "Print"));
+        await Ui.Until(() => !preview.IsVisible && Ui.Shows(w, "1155"), "the page handed to the printer");
         w.Close();
     }
 
@@ -318,7 +342,7 @@ public class DispatchTests
         await Ui.Wait(w, () => server.Store.Find("work_orders", 2)!["checklist"]!.AsArray().Any(i => (string?)i!["key"] == "Bathrooms|Scrub toilets"), "the library item on the order");
 
         var pdf = Path.Combine(Path.GetTempPath(), "WelriNexPdf", "work-order-WO-1002.pdf");
-        File.Delete(pdf);
+        Ui.Fresh(pdf);
         Ui.Click(Ui.Btn(w, "PDF"));
         await Ui.Wait(w, () => File.Exists(pdf), "the work order PDF");
         Assert.Contains("Scrub toilets", File.ReadAllText(pdf));
@@ -373,6 +397,9 @@ public class DispatchTests
         Box("New custom item").Text = "Polish chrome";
         Ui.Click(Ui.Button(w, "Add"));
         await Ui.Until(() => server.Store.Rows("checklist_library").Any(i => (string?)i["label"] == "Polish chrome"), "the library line saved");
+        // Closing the editor draws the board again with the new count.
+        Ui.Click(Ui.Button(w, "Close"));
+        await Ui.Until(() => Ui.Shows(w, "6 items"), "the board's new item count");
         w.Close();
     }
 
@@ -397,7 +424,7 @@ public class DispatchTests
 
         var html = Path.Combine(Path.GetTempPath(), "checklist-2-print.html");
         var pdf = Path.Combine(Path.GetTempPath(), "WelriNexPdf", "checklist-2.pdf");
-        File.Delete(html); File.Delete(pdf);
+        File.Delete(html); Ui.Fresh(pdf);
         Ui.Click(Ui.Button(Card("Move-out deep"), "Print"));
         Ui.Click(Ui.Button(Card("Move-out deep"), "PDF"));
         await Ui.Wait(w, () => File.Exists(html) && File.Exists(pdf), "the print page and the PDF");

@@ -26,6 +26,13 @@ public class MessagesTests
     static Control Row(MainWindow w, string text) =>
         Ui.Find<TextBlock>(w, t => t.Text == text).GetLogicalAncestors().OfType<Border>().First();
 
+    // A folder on the mail rail (its name, then the count pill beside it).
+    static Button Folder(MainWindow w, string name) =>
+        Ui.Find<TextBlock>(w, t => t.Text == name && t.Parent is Grid).GetLogicalAncestors().OfType<Button>().First();
+
+    static string? FolderCount(MainWindow w, string name) =>
+        ((Folder(w, name).Content as Grid)!.Children[2] as Border)!.Child is TextBlock t ? t.Text : null;
+
     [AvaloniaFact]
     public async Task MailHubReadsAMessageAndSendsOneFromATemplate()
     {
@@ -87,6 +94,7 @@ public class MessagesTests
         Ui.Box(w, "Subject").Text = "Renewal terms";
         Ui.Click(Ui.Btn(w, "Save draft"));
         await Ui.Until(() => server.Store.Rows("mail").Any(m => (string?)m["folder"] == "drafts" && (string?)m["subject"] == "Renewal terms"), "the draft");
+        await Ui.Wait(w, () => FolderCount(w, "Drafts") == "1", "the Drafts count");
 
         Ui.Click(Ui.Btn(w, "Inbox"));
         await Ui.Wait(w, () => Ui.Shows(w, "Office cleaning contract") && Ui.Shows(w, "Gate code for Friday"), "the inbox with the moved message");
@@ -94,6 +102,10 @@ public class MessagesTests
         search.Focus();
         search.Text = "contract";
         await Ui.Wait(w, () => Ui.Shows(w, "Office cleaning contract") && !Ui.Shows(w, "Gate code for Friday"), "the search");
+        // The search runs once: the list is not drawn again by itself.
+        search = Ui.Box(w, "Search mail…");
+        await Task.Delay(1000);
+        Assert.Same(search, Ui.Box(w, "Search mail…"));
         w.Close();
     }
 
@@ -111,7 +123,7 @@ public class MessagesTests
 
         // The attachment is written to the temp folder, then handed to the system (none here).
         var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "WelriNexPdf", "contract.txt");
-        System.IO.File.Delete(file);
+        Ui.Fresh(file);
         await Ui.Wait(w, () => Ui.Shows(w, "Fwd: Gate code for Friday"), "the sent folder");
         Ui.Click(Ui.Btn(w, "Archive"));
         await Ui.Wait(w, () =>
@@ -122,6 +134,9 @@ public class MessagesTests
         Ui.Click(Ui.Btn(w, "contract.txt"));
         await Ui.Until(() => System.IO.File.Exists(file), "the attachment file");
         Assert.StartsWith("Office cleaning contract", System.IO.File.ReadAllText(file));
+        // Another folder opens with its own list and no message left open from Archive.
+        Ui.Click(Folder(w, "Inbox"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Gate code for Friday") && !Ui.HasBtn(w, "contract.txt"), "the inbox, nothing open");
 
         Ui.Click(Ui.Btn(w, "New folder"));
         Ui.Box(w, "Folder name").Text = "Contracts";
@@ -368,7 +383,8 @@ public class MessagesTests
     public async Task ReviewRequestsStepThroughTheQueueResumeAndMoveBackOrHide()
     {
         using var server = new StandIn();
-        File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WelriNex", "review-queue-sparkle.json"));
+        // The app keeps the queue under the user's settings folder, which a fresh machine may not have yet.
+        Ui.Fresh(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "WelriNex", "review-queue-sparkle.json"));
         var w = await Ui.Office();
         Ui.Click(Ui.Rail(w, "Extras"));
         await Ui.Until(() => Ui.HasBtn(w, "Reviews"), "the Extras menu");

@@ -146,8 +146,7 @@ public class StaffTests
         var dir = Path.Combine(Path.GetTempPath(), "WelriNexPdf");
         var docx = Path.Combine(dir, "w-4-employee-withholding.docx");
         var pdf = Path.Combine(dir, "direct-deposit-authorization.pdf");
-        Directory.CreateDirectory(dir);
-        File.Delete(docx); File.Delete(pdf);
+        Ui.Fresh(docx); Ui.Fresh(pdf);
         Ui.Click(Ui.Find<Button>(w, b => b.Content is string s && s == "Word"));
         await Ui.Until(() => File.Exists(docx), "the Word file written");
         Ui.Click(w.GetLogicalDescendants().OfType<Button>().Where(b => b.Content is string s && s == "PDF").Last());
@@ -274,8 +273,7 @@ public class StaffTests
         await Ui.Until(() => Ui.Shows(w, "The bonus is not an amount: lots"), "the refusal");
         Assert.Equal(50, (double)Line(server.Store, "Maria Lopez")["total"]!);
         var pdf = Path.Combine(Path.GetTempPath(), "WelriNexPdf", $"payroll-{DateTime.Today:yyyy-MM-dd}.pdf");
-        Directory.CreateDirectory(Path.GetDirectoryName(pdf)!);
-        File.Delete(pdf);
+        Ui.Fresh(pdf);
         Ui.Click(Ui.Btn(w, "Print"));
         await Ui.Until(() => File.Exists(pdf), "the payroll PDF");
         Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(pdf), 0, 4));

@@ -52,6 +52,13 @@ public sealed class StandIn : IDisposable
 /// <summary>Driving a window as a person would: find a control by what it shows, type, click, wait.</summary>
 public static class Ui
 {
+    /// <summary>A file a test waits for: its folder made, an old copy gone (a fresh machine has neither).</summary>
+    public static void Fresh(string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.Delete(path);
+    }
+
     public static T Find<T>(ILogical root, Func<T, bool> match) where T : class, ILogical =>
         root.GetLogicalDescendants().OfType<T>().FirstOrDefault(match)
         ?? throw new Xunit.Sdk.XunitException($"No {typeof(T).Name} found on screen.");
