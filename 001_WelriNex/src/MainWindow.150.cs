@@ -170,7 +170,9 @@ public partial class MainWindow : Window
   // right, and the thin busy bar along its top edge.
   _status = new TextBlock { Text = SignedLine(), FontSize = 12, Foreground = BrushOf("#374151"), VerticalAlignment = VerticalAlignment.Center,
    Margin = new Thickness(12, 0, 8, 0), TextTrimming = TextTrimming.CharacterEllipsis };
-  _footStrip = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Right };
+  // Laid out from the right (Foot adds the newest first), so when the chips outgrow the strip it is
+  // the oldest ones on the left that are cut off.
+  _footStrip = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Right, FlowDirection = FlowDirection.RightToLeft };
   _footNote = new Border { Child = _footStrip, ClipToBounds = true, IsVisible = false, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
   var logout = new Button { Classes = { "quiet" }, Content = "Log out", FontSize = 12, Margin = new Thickness(8, 3, 12, 3), VerticalAlignment = VerticalAlignment.Center };
   logout.Click += handlers.HandleLogoutClick;

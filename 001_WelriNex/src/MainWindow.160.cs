@@ -246,9 +246,9 @@ public partial class MainWindow : Window
             // status keeps its last text.
             try { show(await fn()); }
             catch (Exception e) { Toast(e.Message); return; }
-            // The watcher gets the same generation, so its updates stop counting once the sheet is
-            // reopened.
-            WatchBackup(gen, status, refreshList);
+            // The watcher runs while the page it was started on stays (WatchBackup checks the page
+            // generation, _navToken).
+            WatchBackup(_navToken, status, refreshList);
         }
         async Task doFull() => await start(() => _api.Call("backup_run"));
         async Task doQuick()
@@ -277,6 +277,6 @@ public partial class MainWindow : Window
         col.Children.Add(top);
         col.Children.Add(list);
         ShowSheet(new ScrollViewer { Content = col, MaxHeight = 640 }, 720, true);
-        WatchBackup(gen, status, refreshList);
+        WatchBackup(_navToken, status, refreshList);
     }
 }

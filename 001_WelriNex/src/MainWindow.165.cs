@@ -55,13 +55,13 @@ public partial class MainWindow : Window
             }));
             actions.Children.Add(DeskGhost("Delete draft", async () =>
             {
-                // Only a reported removal of exactly 1 closes the sheet and goes to Reports;
-                // otherwise the sheet stays open with no toast.
+                // Only a reported removal of exactly 1 closes the sheet and goes back to the payroll
+                // desk, without the draft; otherwise the sheet stays open with no toast.
                 if (JsonFields.I(await _api.Call("payroll", new() { ["op"] = "delete", ["id"] = id }), "removed") == 1)
                 {
                     Toast("Draft deleted");
                     ClosePop();
-                    _ = OpenScreen("reports");
+                    _ = OpenScreen("payroll");
                 }
             }));
         }

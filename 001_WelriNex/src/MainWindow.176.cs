@@ -134,7 +134,7 @@ public partial class MainWindow : Window
         jobsCol.Children.Add(jobsHdr);
         // This is capped at the map card's height, so a long job list scrolls instead of
         // stretching past the map.
-        jobsCol.Children.Add(new ScrollViewer { Content = state.jobsHost, MaxHeight = mapCard.Height });
+        jobsCol.Children.Add(new ScrollViewer { Content = state.jobsHost, MaxHeight = mapCard.Height, VerticalAlignment = VerticalAlignment.Top });
         // Two equal columns with a 16-pixel gutter. jobsCol stays in column 0 by default.
         var mainGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,16,*") };
         mainGrid.Children.Add(jobsCol);

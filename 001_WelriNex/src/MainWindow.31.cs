@@ -306,7 +306,7 @@ public partial class MainWindow : Window
             FontSize = 13, Foreground = BrushOf("#94a3b8"), TextWrapping = TextWrapping.Wrap,
         };
         var subTxt = new TextBlock {
-            Text = subj, FontSize = 17, FontWeight = FontWeight.Bold,
+            Text = subj, FontSize = 17, FontWeight = FontWeight.Bold, Foreground = BrushOf("#f8fafc"),
             TextWrapping = TextWrapping.Wrap,
         };
         var panel = new StackPanel { Spacing = 10 };
@@ -338,6 +338,7 @@ public partial class MainWindow : Window
         // Unlike the confirmation dialog, this one has no busy state, so any click outside the
         // card closes it.
         shade.PointerPressed += (_, _) => DismissCenteredModal();
+        _overlay.IsHitTestVisible = true;
         _overlay.IsVisible = true;
         _overlay.Children.Add(shade);
     }

@@ -363,7 +363,7 @@ public partial class MainWindow : Window
             else if (name is "collections" or "payments" or "sales" or "clients" or "staff" or "workorders" or "bookings") RenderScreen(data ?? default);
             else if (name == "marketing") Mount(BeginPackets());
             else if (name == "quality") await RenderQuality();
-            else if (name is "reports" or "sync" or "giftcards" or "checklists" or "reviews" or "settings" or "website" or "payroll" or "dispatch" or "coldcall" or "appointments" or "widgets") RenderScreen(data ?? default);
+            else if (name is "reports" or "sync" or "giftcards" or "checklists" or "reviews" or "settings" or "website" or "payroll" or "dispatch" or "coldcall" or "appointments" or "widgets" or "more") RenderScreen(data ?? default);
             else if (name != "dashboard") RenderOffice(data ?? default);
 
             // Only the window shrinks - the name line, activity icons and the search block stay put (Fold,

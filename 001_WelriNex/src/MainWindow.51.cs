@@ -60,7 +60,7 @@ public partial class MainWindow : Window
         {
             _sheetOn = true;
             _overlay.Margin = new Thickness(0);
-            _overlay.IsVisible = true; _overlay.ClipToBounds = true;
+            _overlay.IsVisible = true; _overlay.IsHitTestVisible = true; _overlay.ClipToBounds = true;
             _overlay.Children.Clear(); _overlay.Children.Add(box);
             // This scrim is darker than the default that ClosePop restores.
             _overlay.Background = new SolidColorBrush(Color.Parse("#C0000000"));
@@ -105,6 +105,9 @@ public partial class MainWindow : Window
                 Padding = new Thickness(16, 16, 8, 16), BoxShadow = BoxShadows.Parse("0 16 40 0 #55000000"), Child = scroll,
             };
             if (_pop == null) return;
+            // A card shown over another one takes the popup afresh (closed first, as ShowSheet
+            // does), so the popup is sized and drawn for the new card.
+            _pop.IsOpen = false;
             _pop.Placement = PlacementMode.Center;
             _pop.PlacementTarget = this;
             _pop.Child = box;

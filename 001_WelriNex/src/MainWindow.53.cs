@@ -94,7 +94,8 @@ public partial class MainWindow : Window
         xButton.Click += async (_, _) => { StopBackup(); win.Close(); };
         // Any close of this window also stops the backup, including a close by the title bar. The
         // × button therefore reaches StopBackup both directly and through this handler.
-        win.Closing += (_, _) => { StopBackup(); Status("Backup window closed — the backup was stopped."); };
+        // A closed window cannot be shown again, so the next backup makes a new one.
+        win.Closing += (_, _) => { StopBackup(); _bakWin = null; Status("Backup window closed — the backup was stopped."); };
         _bakWin = win;
         return win;
     }
@@ -189,7 +190,8 @@ public partial class MainWindow : Window
     {
         var btn = new Button
         {
-            Content = label, Background = Brushes.Transparent, Foreground = BrushOf("#d1fae5"),
+            // Dark ink: the menu opens on the light popup card (OpenPopup).
+            Content = label, Background = Brushes.Transparent, Foreground = BrushOf("#065F46"),
             HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left,
             BorderThickness = new Thickness(0), Padding = new Thickness(10, 8),
             FontWeight = FontWeight.Black, FontSize = 12

@@ -194,7 +194,7 @@ public partial class MainWindow
             }
             bool any = false;
             foreach (var g in groups)
-                if (g.Old == null && (q.Length == 0 || g.Text.ToLowerInvariant().Contains(q)))
+                if (q.Length == 0 || g.Text.ToLowerInvariant().Contains(q))
                     any = true;
             // The "No setting matches." line appears only while something is typed and the second
             // loop found no match.
@@ -266,7 +266,7 @@ public partial class MainWindow
         main.Children.Add(site);
         Guard(() => SiteAsync(site));
         return DeskShell("Website", "Offer bar, gallery, offer codes, and the public site.", null,
-            DeskCard(new Avalonia.Controls.Border { Padding = new Avalonia.Thickness(12), Child = main }));
+            DeskCard(new ScrollViewer { Content = new Avalonia.Controls.Border { Padding = new Avalonia.Thickness(12), Child = main } }));
     }
 
     private Control SmsDesk(JsonElement r)
@@ -353,7 +353,9 @@ public partial class MainWindow
                 return;
             }
             ToastMessage("Report ready", true);
-            // The new run is opened by the id returned in the response, on the run sheet (165.cs).
+            // The desk lists the new run; the run itself opens by the id returned in the response, on
+            // the run sheet (165.cs).
+            await OpenScreen("payroll");
             await PayrollSheet(JsonFields.I(j, "id"));
         });
         // Only office admins can start a run. Anyone can still open existing reports from the

@@ -217,14 +217,15 @@ public partial class MainWindow : Window
     {
         TextBlock status = new TextBlock
         {
-            Text = "Reading the backup folder…", FontSize = 13,
+            FontSize = 13,
             Foreground = BrushOf("#64748B"), TextWrapping = TextWrapping.Wrap
         };
         StackPanel list = new StackPanel { Spacing = 4 };
         CheckBox auto = new CheckBox { Content = "Run the backup on a daily schedule" };
+        // The line LoadBackups rewrites with the folder's state once it is read.
         TextBlock since = new TextBlock
         {
-            Text = "", FontSize = 12, Foreground = BrushOf("#64748B"), TextWrapping = TextWrapping.Wrap
+            Text = "Reading the backup folder…", FontSize = 12, Foreground = BrushOf("#64748B"), TextWrapping = TextWrapping.Wrap
         };
         StackPanel body = new StackPanel { Spacing = 10 };
         body.Children.Add(since);

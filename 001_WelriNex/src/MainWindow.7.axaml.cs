@@ -52,9 +52,10 @@ public partial class MainWindow : Window
         // the oldest, so a ninth note evicts the first.
         _footLog.Add((kind, text));
         while (_footLog.Count > 8) _footLog.RemoveAt(0);
-        // The strip is rebuilt from _footLog on every call; chips are never edited in place.
+        // The strip is rebuilt from _footLog on every call; chips are never edited in place. It runs
+        // right to left, so the newest goes in first.
         _footStrip.Children.Clear();
-        foreach (var (entryKind, entryText) in _footLog)
+        foreach (var (entryKind, entryText) in Enumerable.Reverse(_footLog))
         {
             // Any kind not listed, including "info" and "status", falls to the indigo pair.
             var (bg, foreground) = entryKind switch
@@ -77,6 +78,7 @@ public partial class MainWindow : Window
                     FontWeight = FontWeight.SemiBold,
                     Foreground = BrushOf(foreground),
                     VerticalAlignment = VerticalAlignment.Center,
+                    FlowDirection = FlowDirection.LeftToRight,
                 },
             });
         }

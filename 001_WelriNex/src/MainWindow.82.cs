@@ -178,7 +178,9 @@ public partial class MainWindow : Window
                 FontSize = 12,
                 FontWeight = FontWeight.Bold,
                 MinHeight = BooksPhone() ? 40 : 0,
-                IsEnabled = Owner.OfficeAdmin()
+                IsEnabled = Owner.OfficeAdmin(),
+                // A press keeps the focus (and so the selection) in the page, for WrapSelection.
+                Focusable = false
             };
             button.Click += (_, _) => go();
             return button;

@@ -64,6 +64,7 @@ public static partial class Actions
             // The update feed (WELRINEX_UPDATE_FEED points the app here) and its downloads.
             ["windows-version.json"] = Feed,
             ["downloads/"] = DownloadBuild,
+            ["backups/"] = ArchiveFile,
             // The help menu's short probe (MainWindow.37.cs ProbeUpdate): the newest channel. It sends
             // no version of its own, so whether that is newer is left to the app.
             // The website screen's preview of the public site (Program.cs LoadWebsiteExtras): the company, its
@@ -207,6 +208,10 @@ public static partial class Actions
             }));
         }
 
+        // The archive holds the working tables; a full one also the price list and the users.
+        static string[] Tables(string mode) => mode == "quick" ? ["clients", "appointments", "invoices", "payments", "staff"]
+            : ["clients", "appointments", "invoices", "payments", "staff", "services", "users", "settings_pages"];
+
         static JsonObject Run(Call c, string mode)
         {
             Owner(c);
@@ -215,10 +220,7 @@ public static partial class Actions
             var now = DateTime.UtcNow;
             // The mode leads the name: the board's "Restore latest quick" looks for "-quick-".
             string name = $"backup-{mode}-{DateTime.Now.ToString("yyyyMMdd-HHmmss", IC)}.zip";
-            // The archive holds the working tables; a full one also the price list and the users.
-            string[] tables = mode == "quick" ? ["clients", "appointments", "invoices", "payments", "staff"]
-                : ["clients", "appointments", "invoices", "payments", "staff", "services", "users", "settings_pages"];
-            long size = tables.SelectMany(c.Store.Rows).Sum(r => (long)r.ToJsonString().Length) * 1000;
+            long size = Tables(mode).SelectMany(c.Store.Rows).Sum(r => (long)r.ToJsonString().Length) * 1000;
             c.Store.Insert("backup_runs", new JsonObject { ["mode"] = mode, ["started"] = now.ToString("o", IC), ["zip"] = name, ["by"] = S(c.Session!.User, "username") });
             c.Store.Insert("backups", new JsonObject { ["name"] = name, ["size"] = size, ["mode"] = mode, ["created"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", IC) });
             return Status(c).Also(o => o["message"] = (mode == "quick" ? "The quick backup has started." : "The backup has started.") + " This takes a moment.");
@@ -274,7 +276,19 @@ public static partial class Actions
         static JsonObject Download(Call c)
         {
             var b = Archive(c, "file", "name");
-            return new JsonObject { ["file"] = S(b, "name"), ["url"] = "backups/" + Uri.EscapeDataString(S(b, "name")), ["size"] = b["size"]?.DeepClone() };
+            return new JsonObject { ["file"] = S(b, "name"), ["url"] = c.Store.BaseUrl + "backups/" + Uri.EscapeDataString(S(b, "name")), ["size"] = b["size"]?.DeepClone() };
+        }
+
+        // The archive behind a download link: a zip of the tables its kind of backup holds, as they are now.
+        static JsonObject ArchiveFile(Call c)
+        {
+            string name = Uri.UnescapeDataString(c.Path["backups/".Length..]);
+            var b = Ready(c.Store).FirstOrDefault(x => S(x, "name") == name) ?? throw new Refusal(404, "No such backup: " + name);
+            using var ms = new MemoryStream();
+            using (var zip = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Create, true))
+                foreach (var t in Tables(S(b, "mode")))
+                    using (var w = new StreamWriter(zip.CreateEntry(t + ".json").Open())) w.Write(Arr(c.Store.Rows(t).Select(r => (JsonNode)r.DeepClone())).ToJsonString());
+            return new JsonObject { ["file_base64"] = Convert.ToBase64String(ms.ToArray()) };
         }
 
         static JsonObject Delete(Call c)

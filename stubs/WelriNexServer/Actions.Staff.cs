@@ -271,7 +271,8 @@ public static partial class Actions
             var end = Today.AddDays(-back);
             var buckets = rep.By switch
             {
-                'd' => Enumerable.Range(0, range + 1).Select(i => end.AddDays(i - range)).Select(d => (Label: d.ToString("MMM dd", Inv), From: d, To: d.AddDays(1))),
+                // Days come 30 at a time, the window the desk's day bar steps by ("Prior 30 days").
+                'd' => Enumerable.Range(0, 30).Select(i => end.AddDays(i - 29)).Select(d => (Label: d.ToString("MMM dd", Inv), From: d, To: d.AddDays(1))),
                 'w' => Enumerable.Range(0, range).Select(i => end.AddDays(-(int)end.DayOfWeek + 7 * (i - range + 1))).Select(d => (Label: "Week of " + d.ToString("MMM d", Inv), From: d, To: d.AddDays(7))),
                 _ => Enumerable.Range(0, range).Select(i => new DateTime(end.Year, end.Month, 1).AddMonths(i - range + 1)).Select(d => (Label: d.ToString("MMM yyyy", Inv), From: d, To: d.AddMonths(1))),
             };

@@ -108,6 +108,8 @@ public static partial class Actions
     {
         string name = c.Str("screen"), q = c.Str("q");
         var result = new JsonObject { ["screen"] = name, ["title"] = name.Length > 0 ? char.ToUpperInvariant(name[0]) + name[1..] : "" };
+        // The website desk's offer bar and reviews link, as the company keeps them.
+        if (name == "website") foreach (var key in CompanyKeys[^4..]) result[key] = c.Store.Company[key]?.DeepClone();
         if (!Screens.TryGetValue(name, out var s)) { result["columns"] = new JsonArray(); result["rows"] = new JsonArray(); return result; }
         result["title"] = s.Title;
         result["columns"] = new JsonArray(s.Keys.Select(k => (JsonNode)(char.ToUpperInvariant(k[0]) + k[1..])).ToArray());

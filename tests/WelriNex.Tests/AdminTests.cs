@@ -68,6 +68,21 @@ public class AdminTests
         w.Close();
     }
 
+    // The settings search keeps the groups that match and says so when none does.
+    [AvaloniaFact]
+    public async Task SettingsSearchKeepsTheMatchingGroups()
+    {
+        using var server = new StandIn();
+        var w = await Settings();
+        var none = Ui.Find<TextBlock>(w, t => t.Text == "No setting matches.");
+        Ui.Box(w, "Logo, payments, portal, reviews, email…").Text = "backup";
+        await Ui.Until(() => RowButton(w, "Backup & restore").IsEffectivelyVisible && !RowButton(w, "Company info, branding and logo").IsEffectivelyVisible, "the backup group alone");
+        Assert.False(none.IsVisible);
+        Ui.Box(w, "Logo, payments, portal, reviews, email…").Text = "zzz";
+        await Ui.Until(() => none.IsVisible && !RowButton(w, "Backup & restore").IsEffectivelyVisible, "no group and the note");
+        w.Close();
+    }
+
     [AvaloniaFact]
     public async Task FormPageShowsAndSavesItsValues()
     {
@@ -132,7 +147,10 @@ public class AdminTests
     public async Task GalleryCaptionsCodesAndRebuild()
     {
         using var server = new StandIn();
+        server.Store.Company["offer_text"] = "10% off your first clean";
         var w = await Gallery();
+        // The offer bar above the gallery shows the offer on file.
+        Assert.Equal("10% off your first clean", Ui.Box(w, "Offer text").Text);
         var card = (StackPanel)Box(w, "Living room").Parent!;
         Box(w, "Living room").Text = "Living room, after";
         Ui.Click(Ui.Btn(card, "Save caption"));
@@ -365,6 +383,29 @@ public class AdminTests
         Assert.Equal("quick", (string?)run["mode"]);
         Assert.Contains(server.Store.Rows("backups"), b => (string?)b["name"] == (string?)run["zip"]);
         foreach (var o in w.OwnedWindows.ToList()) o.Close();
+        // A second backup opens a window of its own again.
+        Ui.Click(Ui.Btn(w, "Backup"));
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<Button>().Any(b => b.Content as string == "Quick"), "the backup choices");
+        Ui.Click(Ui.Button(w, "Quick"));
+        await Ui.Until(() => w.OwnedWindows.Any(o => o.IsVisible), "the second backup's window");
+        foreach (var o in w.OwnedWindows.ToList()) o.Close();
+        w.Close();
+    }
+
+    // The SQL monitor's Backup, with no backup drive set, opens the Backup & restore sheet; its quick
+    // backup is watched until it is done.
+    [AvaloniaFact]
+    public async Task BackupSheetWatchesAQuickBackupToTheEnd()
+    {
+        using var server = new StandIn();
+        var w = await Board();
+        Ui.Click(Ui.Btn(w, "SQL mon"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Backup"), "the SQL monitor");
+        Ui.Click(Ui.Btn(w, "Backup"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Quick backup"), "the Backup & restore sheet");
+        Ui.Click(Ui.Btn(w, "Quick backup"));
+        await Ui.Answer(w, "Backup now");
+        await Ui.Until(() => Ui.Shows(w, "Quick backup finished: backup-quick-"), "the finished backup on the sheet", 20000);
         w.Close();
     }
 

@@ -200,6 +200,8 @@ public class StaffTests
         Assert.Equal(81, (double)Line(server.Store, "James Carter")["total"]!);
         Assert.Equal(160, (double)Line(server.Store, "Ana Silva")["total"]!);
         Assert.True(Ui.Shows(w, "across 3 people"));
+        // The desk behind the sheet already lists the run.
+        Assert.False(Ui.Shows(w, "No payroll yet."));
         Ui.Click(Ui.Btn(w, "Approve"));
         await Ui.Until(() => Ui.Shows(w, "Mark paid"), "the approved sheet");
         Assert.Equal("approved", (string?)Run(server.Store)["status"]);
@@ -242,6 +244,7 @@ public class StaffTests
         await Ui.Until(() => (string?)Run(server.Store)["status"] == "draft" && Ui.Shows(w, "Delete draft"), "the draft again");
         Ui.Click(Ui.Btn(w, "Delete draft"));
         await Ui.Until(() => !server.Store.Rows("payroll_runs").Any(), "the draft deleted");
+        await Ui.Until(() => Ui.Shows(w, "No payroll yet."), "the payroll desk without it");
         w.Close();
     }
 
@@ -293,7 +296,10 @@ public class StaffTests
         TextBox? Shown() => w.GetLogicalDescendants().OfType<TextBox>().FirstOrDefault(t => t.Watermark as string == "Start typing. It saves itself.");
         TextBox Body() => Shown() ?? throw new Xunit.Sdk.XunitException("No budget page on screen.");
         Body().Text = "Supplies 120";
+        Body().Focus();
         Body().SelectionStart = 0; Body().SelectionEnd = 8;
+        // A press on B would take the focus, and with it the page's selection, if B could hold it.
+        Ui.Btn(w, "B").Focus();
         Ui.Click(Ui.Btn(w, "B"));
         Assert.Equal("**Supplies** 120", Body().Text);
         string monday = DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7)).ToString("yyyy-MM-dd");
@@ -325,7 +331,11 @@ public class StaffTests
         await Ui.Until(() => Ui.Shows(w, "Ana Silva    ") && Ui.Shows(w, "Maria Lopez    "), "the top cleaners card");
         Ui.Click(Ui.Btn(w, "Close"));
         Ui.Click(Ui.Btn(w, "daily-revenue"));
-        await Ui.Until(() => Ui.Shows(w, "Daily revenue") && Ui.Shows(w, DateTime.Today.ToString("MMM dd")), "the daily revenue report");
+        await Ui.Until(() => Ui.Shows(w, "Daily revenue") && Ui.Shows(w, DateTime.Today.ToString("MMM dd")) && Ui.Shows(w, DateTime.Today.AddDays(-29).ToString("MMM dd")), "the daily revenue report's 30 days");
+        // The day bar steps a whole window back: the 30 days before it, no gap and no overlap.
+        string Day(int back) => DateTime.Today.AddDays(-back).ToString("MMM dd");
+        Ui.Click(Ui.Btn(w, "‹  Prior 30 days"));
+        await Ui.Until(() => Ui.Shows(w, Day(30)) && Ui.Shows(w, Day(59)) && !Ui.Shows(w, Day(29)), "the prior 30 days");
         w.Close();
     }
 
@@ -540,6 +550,8 @@ public class StaffTests
         Pick(Ui.Find<ComboBox>(w, c => c.IsEffectivelyVisible && c.SelectedItem is ComboBoxItem { Content: "6900  Other expense" }), "5000  Cleaning supplies");
         Ui.Click(w.GetLogicalDescendants().OfType<Button>().Last(b => Ui.Says(b, "Close")));
         await Ui.Wait(w, () => (long)Txn(server, 4)["account_id"]! == 8, "the line refiled");
+        // Close goes on to the More sheet, the modules' tiles.
+        await Ui.Wait(w, () => Ui.Shows(w, "Same modules as the More menu on the web."), "the More sheet");
         // Bank setup: the month is checked before anything is saved.
         w.Close();
         w = await Books();
