@@ -370,7 +370,8 @@ namespace WelriNex
                         Content = new TextBlock { Text = handler.pick, FontSize = 12, Foreground = BrushOf("#111827") },
                         Cursor = new Cursor(StandardCursorType.Hand),
                     };
-                    item.PointerPressed += handler.OnPressed;
+                    // Taken in the tunnel phase, as ArmPress does: the button itself handles the press.
+                    item.AddHandler(InputElement.PointerPressedEvent, handler.OnPressed, Avalonia.Interactivity.RoutingStrategies.Tunnel, true);
                     serviceList.Children.Add(item);
                 }
                 // With no rows the panel still opens and shows a placeholder instead of vanishing.

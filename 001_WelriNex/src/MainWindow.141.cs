@@ -143,7 +143,7 @@ namespace WelriNex
                 "Mark done",
                 CompleteDay);
 
-            internal Task CompleteDay() => Host32.PhoneWoDay("complete", DateKey);
+            internal Task CompleteDay() => Host32.ApptGenMaps("complete", DateKey);
 
             /// <summary>
             /// The cancel delegate is created on first use and stored in CancelAction. Later

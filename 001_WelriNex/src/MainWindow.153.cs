@@ -44,11 +44,11 @@ public partial class MainWindow : Window
         // The stored content is preferred, and the preview is used only when the content is empty.
         var src_ = fresh_ ? "" : (JsonFields.S(current, "content").Length > 0 ? JsonFields.S(current, "content") : JsonFields.S(current, "preview"));
         // The tag patterns need whitespace or ">" after the name. So "<b>" and "<b class=x>" count
-        // as bold, but "<br>" does not.
-        bool bold = System.Text.RegularExpressions.Regex.IsMatch(src_, @"<\s*b[\s>]", System.Text.RegularExpressions.RegexOptions.IgnoreCase) || System.Text.RegularExpressions.Regex.IsMatch(src_, @"<\s*strong[\s>]", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        // as bold, but "<br>" does not. A note saved with the style flags (is_bold...) counts too.
+        bool bold = System.Text.RegularExpressions.Regex.IsMatch(src_, @"<\s*b[\s>]", System.Text.RegularExpressions.RegexOptions.IgnoreCase) || System.Text.RegularExpressions.Regex.IsMatch(src_, @"<\s*strong[\s>]", System.Text.RegularExpressions.RegexOptions.IgnoreCase) || JsonFields.B(current, "is_bold");
         // A new note starts italic even though its source is empty.
-        bool italic = fresh_ || System.Text.RegularExpressions.Regex.IsMatch(src_, @"<\s*i[\s>]", System.Text.RegularExpressions.RegexOptions.IgnoreCase) || System.Text.RegularExpressions.Regex.IsMatch(src_, @"<\s*em[\s>]", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        bool under = System.Text.RegularExpressions.Regex.IsMatch(src_, @"<\s*u[\s>]", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        bool italic = fresh_ || System.Text.RegularExpressions.Regex.IsMatch(src_, @"<\s*i[\s>]", System.Text.RegularExpressions.RegexOptions.IgnoreCase) || System.Text.RegularExpressions.Regex.IsMatch(src_, @"<\s*em[\s>]", System.Text.RegularExpressions.RegexOptions.IgnoreCase) || JsonFields.B(current, "is_italic");
+        bool under = System.Text.RegularExpressions.Regex.IsMatch(src_, @"<\s*u[\s>]", System.Text.RegularExpressions.RegexOptions.IgnoreCase) || JsonFields.B(current, "is_underline");
         // The formatting flags above are read from the raw source before it is reduced to plain
         // text for the box.
         string content = StickyPlain(src_);

@@ -227,7 +227,8 @@ namespace WelriNex
                 var header = new Grid { ColumnDefinitions = new ColumnDefinitions("40,*,40"), VerticalAlignment = VerticalAlignment.Center };
                 var back = new Button { Content = "‹", MinWidth = 40, Height = 40, HorizontalAlignment = HorizontalAlignment.Left };
                 ArmPress(back, () => { shown = shown.AddMonths(-1); Render(); }); header.Children.Add(back);
-                header.Children.Add(new TextBlock { Text = shown.ToString("MMMM yyyy"), FontSize = 16, FontWeight = FontWeight.Bold, Foreground = BrushOf("#111827"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center });
+                var title = new TextBlock { Text = shown.ToString("MMMM yyyy"), FontSize = 16, FontWeight = FontWeight.Bold, Foreground = BrushOf("#111827"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+                Grid.SetColumn(title, 1); header.Children.Add(title);
                 var forward = new Button { Content = "›", MinWidth = 40, Height = 40, HorizontalAlignment = HorizontalAlignment.Right };
                 ArmPress(forward, () => { shown = shown.AddMonths(1); Render(); }); Grid.SetColumn(forward, 2); header.Children.Add(forward);
                 host.Children.Add(header);
@@ -253,10 +254,10 @@ namespace WelriNex
                     }
                     host.Children.Add(grid);
                 }
-                // The plain-language footer only shows when the month is within a year of the
-                // current year.
+                // The plain-language footer names the picked day; it only shows when the month is
+                // within a year of the current year.
                 if (Math.Abs(shown.Year - DateTime.Today.Year) <= 1)
-                    host.Children.Add(new TextBlock { Text = HumanDate(shown), FontSize = 13, Foreground = BrushOf("#64748B") });
+                    host.Children.Add(new TextBlock { Text = HumanDate(chosen), FontSize = 13, Foreground = BrushOf("#64748B") });
             }
             Render();
             return host;

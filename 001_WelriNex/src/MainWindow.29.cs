@@ -505,7 +505,8 @@ public partial class MainWindow
         // Task menu entries.
         cmd.taskMenu.Child = new StackPanel();
         cmd.AddTaskMenuItem("Generate and Print W/O", cmd.SaveAndPrintAsync);
-        cmd.AddTaskMenuItem("Export W.O. PDF", cmd.SaveAsync);
+        // The work order's PDF of the visit as saved, as the day card's menu entry of this name does.
+        cmd.AddTaskMenuItem("Export W.O. PDF", () => PrintApptPdf(cmd.id, null, false));
         cmd.AddTaskMenuItem("Email Customer", cmd.SendConfirmationGuardedAsync);
         cmd.AddTaskMenuItem("Send confirmation", cmd.ConfirmAppointmentAsync);
         cmd.AddTaskMenuItem("1-Day T/O", cmd.ToggleTurnAsync);

@@ -448,10 +448,12 @@ public partial class MainWindow : Window
         return RenderEstimateDesk();
     }
 
-    // Takes down a modal this file put on the overlay (a card on a shade).
+    // Takes down a modal this file put on the overlay (a card on a shade). Over an open sheet (the
+    // appointment editor) only the modal, the last one added, goes; the sheet stays.
     private void DismissCenteredModal()
     {
         if (_overlay == null) return;
+        if (_sheetOn && _overlay.Children.Count > 1) { _overlay.Children.RemoveAt(_overlay.Children.Count - 1); return; }
         _overlay.Children.Clear();
         _overlay.IsVisible = false;
         _overlay.IsHitTestVisible = false;

@@ -355,7 +355,7 @@ public partial class MainWindow
         if (stacked && ymds.Count > 0)
         {
             int gen = ++_calWxGen;
-            FillCalWx(gen, ymds[0], ymds[ymds.Count - 1], wxSlots);
+            _ = FillCalWxAsync(ymds[0], ymds[ymds.Count - 1], gen, wxSlots);
         }
         return everything;
     }

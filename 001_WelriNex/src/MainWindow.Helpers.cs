@@ -118,7 +118,8 @@ public partial class MainWindow : Window
             Background = new SolidColorBrush(Color.FromArgb(150, 5, 7, 20)),
             Opacity = 0, ZIndex = 50, Child = card
         };
-        ((Button)((StackPanel)card.Child).Children[2]).Click += (_, _) => ov.Classes.Add("out");
+        // Got it takes the notice down.
+        ((Button)((StackPanel)card.Child).Children[2]).Click += (_, _) => Root.Children.Remove(ov);
         // ZIndex 50 keeps the overlay below the float layer at 70.
         Root.Children.Add(ov);
 

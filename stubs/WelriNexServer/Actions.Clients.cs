@@ -79,7 +79,7 @@ public static partial class Actions
 
         static string Name(JsonObject cl) => $"{S(cl, "first")} {S(cl, "last")}".Trim() is { Length: > 0 } n ? n : S(cl, "name");
 
-        static string NeedEmail(string e)
+        internal static string NeedEmail(string e)
         {
             e = e.Trim();
             int at = e.IndexOf('@');

@@ -499,8 +499,7 @@ public static partial class Actions
                 }
                 case "send":
                 {
-                    string to = c.Str("to");
-                    if (to.IndexOf('@') < 1) throw new Refusal(400, "Enter a valid email address.");
+                    string to = Actions.Clients.NeedEmail(c.Str("to"));
                     var picked = (c.Req["slots"] as JsonArray ?? []).Select(x => x?.ToString() ?? "").ToList();
                     var sent = c.Store.Rows("packets").Where(p => picked.Contains(F(p, "slot"))).ToList();
                     if (sent.Count == 0) throw new Refusal(400, "Pick at least one packet to send.");

@@ -105,6 +105,8 @@ public class AppointmentsTests
     {
         using var server = new StandIn();
         var w = await Calendar();
+        // The week's day headers carry the forecast (weather_range).
+        await Ui.Wait(w, () => Ui.Shows(w, "Prec "), "the week's weather");
         // Two weeks on only the every-two-weeks visit of Liam Brown is booked.
         Ui.Click(Ui.Btn(w, "›"));
         await Ui.Wait(w, () => !Ui.Shows(w, "Noah Davis"), "the next week");
@@ -210,7 +212,14 @@ public class AppointmentsTests
         Ui.Click(Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "Delete this service address"));
         await Ui.Answer(w, "Yes, delete it");
         await Ui.Wait(w, () => Ui.Shows(w, "48 Pine Rd · Austin") && server.Store.Find("clients", 2)!["properties"]!.AsArray().Count == 1, "the unit deleted");
-        Ui.Find<TextBox>(w, t => t.Watermark as string == "Search service types…").Text = "Deep Clean";
+        // The service is picked from the suggestions under its box.
+        var service = Ui.Find<TextBox>(w, t => t.Watermark as string == "Search service types…");
+        service.Focus();
+        service.Text = "Deep";
+        Button? Hit() => w.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => b.IsEffectivelyVisible && b.Content is TextBlock { Text: "Deep Clean" } && TopLevel.GetTopLevel(b) != null);
+        await Ui.Wait(w, () => Hit() != null, "the service suggestion");
+        Ui.Press(Hit()!);
+        await Ui.Wait(w, () => service.Text == "Deep Clean", "the picked service");
         Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Wait(w, () => server.Store.Rows("appointments").Count() == 15, "the visit booked");
         var a = server.Store.Rows("appointments").Last();
@@ -317,6 +326,11 @@ public class AppointmentsTests
         await Ui.Wait(w, () => Ui.Shows(w, "Liam Brown · 4 upcoming"), "the series' visits");
         await CardMenu(w, "48 Pine Rd, Austin", "More actions");
         await Ui.Wait(w, () => Ui.Shows(w, "Assign staff") && Ui.Shows(w, "Mark the day done"), "the visit's action tiles");
+        // The day's visits all completed from one tile (wo_day).
+        Ui.Click(Ui.Find<Button>(w, b => b.IsEffectivelyVisible && Ui.Says(b, "Mark the day done")));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Mark done"), "the tile's confirm step");
+        Ui.Click(Ui.Btn(w, "Mark done"));
+        await Ui.Wait(w, () => new[] { 1, 2 }.All(id => Status(server, id) == "Completed"), "the day's visits completed");
         w.Close();
     }
 
@@ -401,13 +415,15 @@ public class AppointmentsTests
         await Ui.Wait(w, () => Ui.Shows(w, "Adjust appointment"), "the move form");
         var form = Ui.Find<TextBlock>(w, t => t.Text == "Adjust appointment").GetLogicalAncestors().OfType<StackPanel>().First();
         Ui.Click(Ui.Btn(form, "›"));
-        Ui.Click(Ui.Btn(form, "1"));
+        Ui.Click(Ui.Btn(form, "15"));
+        // The grid's footer names the picked day.
+        var picked = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 15).AddMonths(1);
+        Assert.True(Ui.Shows(form, picked.ToString(picked.Year == DateTime.Today.Year ? "dddd, MMMM d" : "dddd, MMMM d, yyyy", System.Globalization.CultureInfo.InvariantCulture)));
         Ui.Click(Ui.Btn(form, "Continue"));
         await Ui.Wait(w, () => Ui.HasBtn(w, "Yes, update appointment"), "the confirm");
         Ui.Click(Ui.Btn(w, "Yes, update appointment"));
         await Ui.Wait(w, () => Ui.Shows(w, "Notify about this change?"), "the notify offer");
-        string day = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(1).ToString("yyyy-MM-dd");
-        Assert.Equal(day, (string?)server.Store.Find("appointments", 1)!["date"]);
+        Assert.Equal(picked.ToString("yyyy-MM-dd"), (string?)server.Store.Find("appointments", 1)!["date"]);
         Ui.Click(Ui.Btn(w, "Continue"));
         await Ui.Wait(w, () => Ui.Shows(w, "Customer email sent to emma@example.test."), "the notices sent");
         Assert.Contains(server.Store.Rows("mail"), m => (string?)m["to"] == "maria@sparkle.test" && (string?)m["subject"] == "A job has moved");
@@ -583,20 +599,29 @@ public class AppointmentsTests
         Ui.Click(Ui.Btn(w, "Send"));
         await Ui.Wait(w, () => Ui.Shows(w, "Email sent to emma@example.test. Text sent to 512-555-0201."), "both sent");
         Assert.Contains(server.Store.Rows("im_messages"), m => (string?)m["phone"] == "512-555-0201" && ((string?)m["body"])!.Contains("Standard Clean"));
+        // The dialog closes by itself; the editor under it stays open.
+        await Ui.Wait(w, () => !Ui.Shows(w, "Send appointment confirmation"), "the dialog gone");
+        Assert.True(Ui.HasBtn(w, "Tasks ▾"));
         w.Close();
     }
 
-    [AvaloniaFact]
-    public async Task ExportTheWorkOrderPdf()
+    // From the day card's menu, or from the editor's Tasks menu.
+    [AvaloniaTheory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task ExportTheWorkOrderPdf(bool fromEditor)
     {
         using var server = new StandIn();
         string pdf = Path.Combine(Path.GetTempPath(), "WelriNexPdf", "work-order-3.pdf");
         Ui.Fresh(pdf);
-        var w = await Ui.Office();
-        await Ui.Wait(w, () => Ui.Shows(w, "7 Elm St, Round Rock"), "today's day cards");
-        Ui.Click(Ui.Find<Button>(DayCard(w, "7 Elm St"), b => ToolTip.GetTip(b) as string == "More actions"));
-        await Ui.Wait(w, () => Ui.HasBtn(w, "Export W.O. PDF"), "the card's menu");
-        Ui.Click(Ui.Btn(w, "Export W.O. PDF"));
+        var w = fromEditor ? await EditorTask("7 Elm St", "Export W.O. PDF") : await Ui.Office();
+        if (!fromEditor)
+        {
+            await Ui.Wait(w, () => Ui.Shows(w, "7 Elm St, Round Rock"), "today's day cards");
+            Ui.Click(Ui.Find<Button>(DayCard(w, "7 Elm St"), b => ToolTip.GetTip(b) as string == "More actions"));
+            await Ui.Wait(w, () => Ui.HasBtn(w, "Export W.O. PDF"), "the card's menu");
+            Ui.Click(Ui.Btn(w, "Export W.O. PDF"));
+        }
         // Opening it in the PDF viewer is the desktop's job; the file is saved first.
         await Ui.Wait(w, () => File.Exists(pdf), "the work order saved");
         string text = File.ReadAllText(pdf);

@@ -330,9 +330,12 @@ public class MessagesTests
         Ui.Click(Tip(w, "Notifications"));
         await Ui.Wait(w, () => Ui.Shows(w, "Restock the vans") && Ui.Shows(w, "Order more microfiber cloths"), "both pinned notes under the bell");
 
-        // A pinned note opens in the editor, whose Delete removes it; Clear reminders unpins the rest.
+        // A pinned note opens in the editor with its style, whose Delete removes it; Clear reminders
+        // unpins the rest.
+        server.Store.Find("sticky_notes", 1)!["is_bold"] = true;
         Ui.Press(Row(w, "Order more microfiber cloths"));
         await Ui.Wait(w, () => Ui.HasBtn(w, "Delete"), "the editor of a saved note");
+        Assert.Equal(Avalonia.Media.FontWeight.Bold, Ui.Find<TextBox>(w, t => t.Text == "Order more microfiber cloths").FontWeight);
         Ui.Click(Ui.Btn(w, "Delete"));
         await Ui.Until(() => server.Store.Find("sticky_notes", 1) == null, "the deleted note");
         Ui.Click(Ui.Btn(w, "Clear reminders"));

@@ -216,6 +216,9 @@ public class SalesTests
         await Ui.Wait(w, () => Ui.Shows(w, "$198.00"), "the total with tax");
         Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Wait(w, () => Ui.Shows(w, "EST-1002 is saved."), "the save");
+        // Got it takes the notice down.
+        Ui.Click(Ui.Btn(w, "Got it"));
+        await Ui.Wait(w, () => !Ui.Shows(w, "EST-1002 is saved."), "the notice gone");
         Assert.Equal("1", Field(server.Store, 2, "lead_id", "estimates"));
         Ui.Click(Ui.Btn(w, "Email"));
         var mail = await Owned(w, "Email this estimate");
