@@ -123,10 +123,12 @@ public partial class MainWindow
             quiet = true;
             edBody.Children.Clear();
             UpdateMeta();
-            // Groups are still drawn below this notice, each with its own drop hint.
+            // Groups are still drawn below this notice, each with its own drop hint; a list with no
+            // section yet gets a General one to drop into.
             if (groups.Count == 0 || groups.All(g => g.Items.Count == 0))
                 edBody.Children.Add(new TextBlock { Text = "Empty list — add items or drag from the library.",
                     FontSize = 13, Foreground = BrushOf("#64748B"), Margin = new Thickness(0, 8) });
+            if (groups.Count == 0) groups.Add(new ClGroup());
 
             foreach (ClGroup g in groups)
             {

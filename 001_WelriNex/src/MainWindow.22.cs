@@ -284,6 +284,8 @@ public partial class MainWindow : Window
   // Puts one of the client's work orders on the work-order screen (workorder_open).
   void StageCenter(JsonElement wo)
   {
+    // Shown in place of the client's sheet, as its other rows do.
+    CloseClientSheet();
     _billWo = JsonFieldReader.I(wo, "id");
     _billAppt = JsonFieldReader.I(wo, "appointment_id");
     _ = Guard(RenderWorkOrder);

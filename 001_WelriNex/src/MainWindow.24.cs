@@ -240,7 +240,8 @@ public partial class MainWindow : Window
                 line.Children.Add(pay);
             }
             var openInv = id;
-            open.PointerPressed += async (_, _) => await OpenInvoice(openInv);
+            // The sheet closes first, so the invoice is not opened behind it.
+            open.PointerPressed += async (_, _) => { CloseClientSheet(); await OpenInvoice(openInv); };
             table.Children.Add(open);
         }
         // Clipping keeps the striped row backgrounds inside the rounded corners.

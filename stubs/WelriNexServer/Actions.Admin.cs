@@ -423,6 +423,9 @@ public static partial class Actions
                 {
                     o["slug"] = s.Tenant; o["live"] = ReferenceEquals(x, s.Calls[^1]);
                     o["sql_short"] = S(x, "sql").Length > 80 ? S(x, "sql")[..80] + "…" : S(x, "sql");
+                    // The row as the monitor's detail reads it: the company, then who ran what, where.
+                    o["name"] = S(s.Company, "name"); o["user"] = S(x, "name"); o["host"] = "127.0.0.1"; o["db"] = "stand-in store";
+                    o["why"] = S(x, "title"); o["caller"] = "desktop_api.php " + S(x, "module"); o["command"] = "Query"; o["state"] = "done"; o["time"] = "0";
                 })));
                 r["tenants"] = new JsonArray(new JsonObject { ["slug"] = s.Tenant, ["name"] = S(s.Company, "name"), ["db"] = "stand-in store", ["running"] = 1, ["recent"] = minute.Count, ["sleeping"] = 0 });
             }

@@ -233,7 +233,9 @@ public static partial class Actions
                 ["appointments"] = Arr(appts),
                 ["invoices"] = Arr(invs),
                 ["work_orders"] = Arr(Linked(s, "work_orders", id).Select(w => w.DeepClone())),
-                ["estimates"] = Arr(Linked(s, "estimates", id).Select(e => e.DeepClone())),
+                // Estimates under the names the sheet's tab reads, as the estimate list gives them.
+                ["estimates"] = Arr(Linked(s, "estimates", id).Select(e => e.DeepClone().AsObject().Also(v =>
+                    { v["number"] = S(e, "estimate_number"); v["date"] = S(e, "estimate_date"); v["total"] = Sales.Total(e); }))),
                 ["review_links"] = reviews?.DeepClone() ?? new JsonArray(),
                 ["credits"] = Arr(credits.Select(x => x.DeepClone())),
                 ["gifts"] = Arr(gifts.Select(x => x.DeepClone())),

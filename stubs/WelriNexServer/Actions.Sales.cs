@@ -452,7 +452,7 @@ public static partial class Actions
             ("deep", "Deep clean first", "<p>We start every new home with a deep clean, then keep it up on your schedule.</p>"),
         ];
 
-        static double Total(JsonObject e)
+        internal static double Total(JsonObject e)
         {
             double sub = (e["items"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Sum(i => D(i, "quantity") * D(i, "unit_price"));
             return Math.Round(sub * (1 + D(e, "tax_rate") / 100), 2);

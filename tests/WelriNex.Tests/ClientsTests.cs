@@ -181,6 +181,9 @@ public class ClientsTests
         using var server = new StandIn();
         var w = await Sheet("Noah Davis");
         var noah = server.Store.Find("clients", 3)!;
+        // His estimate is listed by number on its tab.
+        Ui.Click(Ui.Btn(SheetOf(w), "Estimates"));
+        await Ui.Wait(w, () => Ui.Shows(SheetOf(w), "EST-1001"), "the estimate's number");
         Ui.Click(Ui.Btn(SheetOf(w), "Marketing"));
         Box(SheetOf(w), "How they found you").Text = "Saw the van";
         Ui.Click(Ui.Btn(SheetOf(w), "Save marketing"));

@@ -193,6 +193,11 @@ public class DispatchTests
             Ui.Find<TextBox>(d, _ => true).Text = name;
             Ui.Click(Ui.Button(d, "Save"));
             await Ui.Until(() => !w.OwnedWindows.Contains(d), "the dialog closed");
+            // The new list opens in the editor with a section to drop library items into.
+            if (name != "Office clean") continue;
+            await Ui.Until(() => Ui.Shows(w, "General  ·  0") && Ui.Shows(w, "Drop items here."), "the new list's drop zone");
+            Ui.Click(Ui.Button(w, "Close"));
+            await Ui.Until(() => Ui.Shows(w, "Office clean   Custom"), "the board with the new list");
         }
         await Ui.Until(() => Ui.Shows(w, "A checklist named Move-out already exists."), "the refusal of a taken name");
         Assert.Single(server.Store.Rows("checklists"), t => (string?)t["name"] == "Office clean");
