@@ -314,10 +314,8 @@ public class ClientsTests
     public async Task BoardPinOpensTheClientsMap()
     {
         using var server = new StandIn();
-        // The geocoder and the map tiles are the stand-in's, as the settings point them.
-        var api = Environment.GetEnvironmentVariable("WELRINEX_API");
-        Environment.SetEnvironmentVariable("WELRINEX_GEOCODER", api + "geo");
-        Environment.SetEnvironmentVariable("WELRINEX_TILES", api + "tiles");
+        // The geocoder (StandIn) and the map tiles are the stand-in's, as the settings point them.
+        Environment.SetEnvironmentVariable("WELRINEX_TILES", Environment.GetEnvironmentVariable("WELRINEX_API") + "tiles");
         try
         {
             var w = await Board();
@@ -326,11 +324,7 @@ public class ClientsTests
             Assert.True(Ui.HasBtn(w, "Open in Maps"));
             w.Close();
         }
-        finally
-        {
-            Environment.SetEnvironmentVariable("WELRINEX_GEOCODER", null);
-            Environment.SetEnvironmentVariable("WELRINEX_TILES", null);
-        }
+        finally { Environment.SetEnvironmentVariable("WELRINEX_TILES", null); }
     }
     [AvaloniaFact]
     public async Task ClientFilesOpenInTheViewerAndDelete()

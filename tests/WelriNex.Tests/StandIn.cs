@@ -40,11 +40,16 @@ public sealed class StandIn : IDisposable
         _listener = server.Start(port);
         _ = server.Serve(_listener);
         Environment.SetEnvironmentVariable("WELRINEX_API", $"http://127.0.0.1:{port}/");
+        // The dashboard's radar and map strip look the office ZIP up off the UI thread and then post
+        // to it; answered here, the lookup ends within the test. Left on an outside geocoder it could
+        // land while the next test's headless session is being set up, and break that test.
+        Environment.SetEnvironmentVariable("WELRINEX_GEOCODER", $"http://127.0.0.1:{port}/geo");
     }
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("WELRINEX_API", null);
+        Environment.SetEnvironmentVariable("WELRINEX_GEOCODER", null);
         _listener.Close();
     }
 }
