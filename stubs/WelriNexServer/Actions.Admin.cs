@@ -284,11 +284,8 @@ public static partial class Actions
         {
             string name = Uri.UnescapeDataString(c.Path["backups/".Length..]);
             var b = Ready(c.Store).FirstOrDefault(x => S(x, "name") == name) ?? throw new Refusal(404, "No such backup: " + name);
-            using var ms = new MemoryStream();
-            using (var zip = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Create, true))
-                foreach (var t in Tables(S(b, "mode")))
-                    using (var w = new StreamWriter(zip.CreateEntry(t + ".json").Open())) w.Write(Arr(c.Store.Rows(t).Select(r => (JsonNode)r.DeepClone())).ToJsonString());
-            return new JsonObject { ["file_base64"] = Convert.ToBase64String(ms.ToArray()) };
+            return new JsonObject { ["file_base64"] = Staff.Zip(Tables(S(b, "mode")).Select(t =>
+                KeyValuePair.Create(t + ".json", Arr(c.Store.Rows(t).Select(r => (JsonNode)r.DeepClone())).ToJsonString()))) };
         }
 
         static JsonObject Delete(Call c)

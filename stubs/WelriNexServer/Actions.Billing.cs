@@ -355,14 +355,6 @@ public static partial class Actions
             return Encoding.ASCII.GetBytes(pdf.ToString());
         }
 
-        static string NeedEmail(string e)
-        {
-            e = e.Trim();
-            int at = e.IndexOf('@');
-            if (at < 1 || e.LastIndexOf('.') < at + 2 || e.EndsWith('.') || e.Contains(' ')) throw new Refusal(400, "Enter a valid email address.");
-            return e;
-        }
-
         static JsonObject NotifyInvoice(Call c)
         {
             var s = c.Store;
@@ -376,7 +368,7 @@ public static partial class Actions
                     return new JsonObject { ["to"] = S(cl, "phone") };
                 case "email":
                     // The credit notice sends no address: it goes to the client's email on file.
-                    string to = NeedEmail(c.Req.ContainsKey("to") ? c.Str("to") : S(cl, "email"));
+                    string to = Clients.NeedEmail(c.Req.ContainsKey("to") ? c.Str("to") : S(cl, "email"));
                     if (c.Str("subject").Length == 0) throw new Refusal(400, "The email needs a subject.");
                     s.Insert("invoice_sends", new JsonObject { ["invoice_id"] = Store.Id(inv), ["channel"] = "email", ["to"] = to, ["subject"] = c.Str("subject"), ["body"] = c.Str("body"), ["date"] = Call.Today });
                     return new JsonObject { ["to"] = to };
@@ -482,7 +474,7 @@ public static partial class Actions
                 }
                 case "email_receipt":
                 {
-                    string to = NeedEmail(c.Str("email"));
+                    string to = Clients.NeedEmail(c.Str("email"));
                     s.Insert("invoice_sends", new JsonObject { ["invoice_id"] = Store.Id(inv), ["channel"] = "email", ["to"] = to, ["subject"] = "Refund receipt " + S(inv, "number"), ["body"] = $"Refund of {D(c.Req, "amount"):0.00} by {c.Str("method")}.", ["date"] = Call.Today });
                     return new JsonObject { ["emailed"] = to };
                 }
@@ -755,7 +747,7 @@ public static partial class Actions
                 case "send":
                 {
                     var inv = Invoice(c, "invoice_id");
-                    string to = NeedEmail(c.Str("to"));
+                    string to = Clients.NeedEmail(c.Str("to"));
                     if (c.Str("subject").Length == 0 || c.Str("body").Length == 0) throw new Refusal(400, "The reminder needs a subject and a message.");
                     s.Insert("invoice_sends", new JsonObject { ["invoice_id"] = Store.Id(inv), ["channel"] = "email", ["to"] = to, ["subject"] = c.Str("subject"), ["body"] = c.Str("body"), ["template"] = c.Str("template"), ["date"] = Call.Today });
                     LogCall(c, inv, "email");

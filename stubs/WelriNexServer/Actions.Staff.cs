@@ -213,6 +213,12 @@ public static partial class Actions
                 ["word/document.xml"] = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>"
                     + Para(title, true) + string.Concat(lines.Select(l => Para(l))) + "</w:body></w:document>",
             };
+            return Zip(parts);
+        }
+
+        /// <summary>A zip of text files (name, then its text), as base64.</summary>
+        internal static string Zip(IEnumerable<KeyValuePair<string, string>> parts)
+        {
             using var ms = new MemoryStream();
             using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
                 foreach (var p in parts)
