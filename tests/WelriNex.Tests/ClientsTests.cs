@@ -18,15 +18,7 @@ public class ClientsTests
         b.IsVisible && (b.Content is string s && s == text || b.Content is TextBlock t && t.Text == text || ToolTip.GetTip(b) as string == text));
 
     // A press on a control that takes presses rather than clicks (chips, letters, rows).
-    static void Press(MainWindow w, Avalonia.Controls.Control c)
-    {
-        // Presses are hit-tested on the last drawn frame: draw the current one first.
-        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-        var p = c.TranslatePoint(new Avalonia.Point(c.Bounds.Width / 2, c.Bounds.Height / 2), w) ?? throw new Xunit.Sdk.XunitException("Not on screen.");
-        w.MouseDown(p, Avalonia.Input.MouseButton.Left);
-        w.MouseUp(p, Avalonia.Input.MouseButton.Left);
-    }
+    static void Press(MainWindow w, Avalonia.Controls.Control c) => Ui.Tap(w, c);
 
     static Border Chip(MainWindow w, string text, int nth = 0) =>
         w.GetLogicalDescendants().OfType<Border>().Where(b => b.Child is TextBlock t && t.Text == text).ElementAt(nth);

@@ -162,6 +162,26 @@ public static class Ui
         c.RaiseEvent(new Avalonia.Input.PointerPressedEventArgs(c, pointer, top, new Point(1, 1), 0, props, Avalonia.Input.KeyModifiers.None, 1));
     }
 
+    /// <summary>A left click through the window's own pointer input at the control's middle, hit-tested
+    /// as a person's click is: a layer over the window takes it instead.</summary>
+    public static void Tap(Avalonia.Controls.Window w, Avalonia.Controls.Control c)
+    {
+        // Presses are hit-tested on the last drawn frame: draw the current one first.
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
+        var p = c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), w) ?? throw new Xunit.Sdk.XunitException("Not on screen.");
+        w.MouseDown(p, Avalonia.Input.MouseButton.Left);
+        w.MouseUp(p, Avalonia.Input.MouseButton.Left);
+    }
+
+    /// <summary>The window still takes a person's clicks after a card or sheet: the rail's Clients,
+    /// pressed through the pointer, opens the clients board.</summary>
+    public static async Task StillTakesClicks(MainWindow w)
+    {
+        Tap(w, Rail(w, "Clients"));
+        await Wait(w, () => Shows(w, "Showing 1"), "the clients board after a press on the rail");
+    }
+
     /// <summary>Headless drawing cannot make glyphs from the app's own font files (avares://, the icon
     /// font), so a layout pass over them throws (a popup or a window that opens runs one at once);
     /// from this call on, a control given such a font gets the default font instead.</summary>
