@@ -110,62 +110,9 @@ public partial class MainWindow : Window
         dock.Children.Add(scroll);
         win.Content = new Border { BorderBrush = BrushOf("#0F172A"), BorderThickness = new Thickness(2),
                                    Child = dock };
-        // The request starts only once the window has opened, so "Loading…" stays visible until a
-        // result arrives.
-        win.Opened += async (_, _) =>
-        {
-            try
-            {
-                using var resp = await _api.Http.GetAsync("api/estimates?limit=200");
-                var raw = await resp.Content.ReadAsStringAsync();
-                // Every change to body is posted to the UI thread.
-                Dispatcher.UIThread.Post(() =>
-                {
-                    body.Children.Clear();
-                    // On a non-2xx status, only the code is shown and the response body is
-                    // ignored.
-                    if (((int)resp.StatusCode) < 200 || ((int)resp.StatusCode) >= 300)
-                        body.Children.Add(new TextBlock { Text = "Server error " + (int)resp.StatusCode,
-                                                          Foreground = BrushOf("#BE123C") });
-                    else
-                    {
-                        // The cutoff uses the local clock and keeps quotes from that day onward.
-                        var since = DateTime.Now.AddDays(-60).ToString("yyyy-MM-dd");
-                        try
-                        {
-                            // Ordinal comparison works because "yyyy-MM-dd" strings sort in date
-                            // order. A row with a missing date reads as an empty string, which
-                            // sorts first, so it is dropped.
-                            var rows = (JsonSerializer.Deserialize<List<JsonElement>>(raw) ?? new())
-                                       .Where(s => string.Compare(JsonFields.S(s, "date"), since, StringComparison.Ordinal) >= 0)
-                                       .ToList();
-                            body.Children.Add(EstimateTable(rows, false));
-                            // For an empty list, both the table's own "No estimates yet." line and
-                            // this message are shown.
-                            if (rows.Count == 0)
-                                body.Children.Add(new TextBlock { Text = "No quotes in the last 60 days.",
-                                                                  Foreground = BrushOf("#64748B"), Margin = new Thickness(8) });
-                        }
-                        catch
-                        {
-                            body.Children.Add(new TextBlock { Text = "Bad response from server.",
-                                                              Foreground = BrushOf("#BE123C") });
-                        }
-                    }
-                    Pop(win);
-                });
-            }
-            catch (Exception ex)
-            {
-                Dispatcher.UIThread.Post(() =>
-                {
-                    body.Children.Clear();
-                    body.Children.Add(new TextBlock { Text = "Could not load quotes (" + ex.Message + ")",
-                                                      Foreground = BrushOf("#BE123C") });
-                    Pop(win);
-                });
-            }
-        };
+        // The list is asked for only once the window has opened, so "Loading…" stays visible
+        // until a result arrives; the quotes come from the estimate list on desktop_api.
+        win.Opened += async (_, _) => await LoadEstimates(win, body);
         Pop(win);
     }
 }

@@ -230,6 +230,21 @@ public class SalesTests
     }
 
     [AvaloniaFact]
+    public async Task RecentQuotesListsTheLastSixtyDaysAndOpensOne()
+    {
+        using var server = new StandIn();
+        server.Store.Find("estimates", 1)!["estimate_date"] = DateTime.Today.AddDays(-5).ToString("yyyy-MM-dd");
+        var w = await Desk(server);
+        Ui.Click(Ui.Btn(w, "Recent quotes"));
+        var recent = await Owned(w, "Recent quotes");
+        await Ui.Wait(recent, () => Ui.Shows(recent, "EST-1001 · Noah Davis"), "the recent quotes");
+        Ui.Click(Ui.Btn(recent, "Edit"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Delete") && Ui.HasBtn(w, "Save") && Ui.Shows(w, "EST-1001"), "the quote in the editor");
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public async Task AQuoteFromAClientsRowIsBilledToThatClient()
     {
         using var server = new StandIn();
