@@ -156,35 +156,9 @@ namespace WelriNex
                 done.Children.Add(new TextBlock { Text = "Email sent", FontWeight = FontWeight.Black, FontSize = 16, Foreground = BrushOf("#047857") });
                 done.Children.Add(doneMsg); done.Children.Add(close);
                 win.Content = new Border { BorderBrush = BrushOf("#4C1D95"), BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(12), Child = new StackPanel { Margin = new Thickness(16), Spacing = 8, Children = { form, busy, done } } };
-                send.Click += async (_, __) =>
-                {
-                    // Lock Send and Cancel while the call runs so the estimate cannot be sent
-                    // twice or the window closed mid-send.
-                    busy.IsVisible = true;
-                    send.IsEnabled = false;
-                    cancel.IsEnabled = false;
-                    try
-                    {
-                        var r = await Owner._api.Call("estimate", new Dictionary<string, object?>
-                        {
-                            ["op"] = "send",
-                            ["id"] = id
-                        });
-                        // The form is swapped for the result only after the call succeeds.
-                        form.IsVisible = false;
-                        done.IsVisible = true;
-
-                        doneMsg.Text = JsonFields.S(r, "msg", "Estimate sent");
-                    }
-                    catch (Exception ex)
-                    {
-                        // On failure restore the form so the user can retry or cancel.
-                        busy.IsVisible = false;
-                        send.IsEnabled = true;
-                        cancel.IsEnabled = true;
-                        await Owner.Notice("Could not send", ex.Message);
-                    }
-                };
+                // The finished dialog sends the address in the To box, and moves a Draft to Sent
+                // in this editor too, so a later Save, PDF or Print does not write Draft back.
+                send.Click += new EmailDialog { win = win, toBox = toBox, doneMsg = doneMsg, form = form, send = send, busy = busy, done = done, Owner = this }.OnSendClick;
                 Owner.Pop(win);
             }
         }

@@ -495,6 +495,8 @@ public static partial class Actions
                 ["subject"] = $"Your estimate {S(e, "estimate_number")} from {S(c.Store.Company, "name")}", ["body"] = string.Join("\n", EstLines(c.Store, e)),
             });
             if (S(e, "status") is "" or "Draft") e["status"] = "Sent";
+            // A quote sent on a lead moves its card on to Quote Sent, whichever address it went to.
+            if (c.Store.Find("leads", L(e, "lead_id")) is { } l && Array.IndexOf(Stages, S(l, "stage")) < Array.IndexOf(Stages, "Quote Sent")) { l["stage"] = "Quote Sent"; Log(l, "quote", S(e, "estimate_number")); }
             c.Store.Wrote("estimates");
             return new JsonObject { ["to"] = to, ["msg"] = "Estimate sent to " + to + "." };
         }
@@ -580,10 +582,7 @@ public static partial class Actions
                 case "send":
                 {
                     var e = Est(c);
-                    var r = Mailed(c, e, For(s, e).Email);
-                    // A quote sent on a lead moves its card on to Quote Sent.
-                    if (s.Find("leads", L(e, "lead_id")) is { } l && Array.IndexOf(Stages, S(l, "stage")) < Array.IndexOf(Stages, "Quote Sent")) { l["stage"] = "Quote Sent"; Log(l, "quote", S(e, "estimate_number")); }
-                    return r;
+                    return Mailed(c, e, For(s, e).Email);
                 }
                 case "email":
                     return Mailed(c, Est(c), c.Str("to"));

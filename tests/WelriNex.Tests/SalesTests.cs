@@ -223,9 +223,34 @@ public class SalesTests
         Ui.Click(Ui.Btn(w, "Email"));
         var mail = await Owned(w, "Email this estimate");
         Ui.Click(Ui.Btn(mail, "Send"));
-        await Ui.Wait(mail, () => Ui.Shows(mail, "Estimate sent to grace@example.test."), "the estimate mailed");
+        await Ui.Wait(mail, () => Ui.Shows(mail, "Sent to grace@example.test"), "the estimate mailed");
         Assert.Equal("Quote Sent", Field(server.Store, 1, "stage"));
         Assert.Equal("Sent", Field(server.Store, 2, "status", "estimates"));
+        // The editor shows Sent too, so saving again keeps it.
+        Ui.Click(Ui.Btn(mail, "Done"));
+        Ui.Click(Ui.Btn(w, "Save"));
+        await Ui.Wait(w, () => Ui.Shows(w, "EST-1002 is saved."), "the second save");
+        Assert.Equal("Sent", Field(server.Store, 2, "status", "estimates"));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AnEstimateIsEmailedToTheAddressTypedInItsDialog()
+    {
+        using var server = new StandIn();
+        var w = await Desk(server);
+        Ui.Click(Ui.Btn(w, "New estimate"));
+        await BillTo(w, "Henry");
+        Ui.Box(w, "Search or type a service…").Text = "Deep Clean";
+        Ui.Box(w, "Price").Text = "260";
+        Ui.Click(Ui.Btn(w, "Email"));
+        var mail = await Owned(w, "Email this estimate");
+        Ui.Box(mail, "client@email.com").Text = "henry@clark.test";
+        Ui.Click(Ui.Btn(mail, "Send"));
+        await Ui.Wait(mail, () => Ui.Shows(mail, "Sent to henry@clark.test"), "the estimate mailed");
+        Assert.Contains(server.Store.Rows("mail"), m => (string?)m["to"] == "henry@clark.test");
+        Ui.Click(Ui.Btn(mail, "Done"));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -336,7 +361,7 @@ public class SalesTests
     [InlineData("", "Deep Clean", "1", "Save", "Pick the client or lead this estimate is for.")]
     [InlineData("Emma", "", "1", "Save", "Add at least one line.")]
     [InlineData("Emma", "Deep Clean", "0", "Save", "Each line needs a description and a quantity.")]
-    [InlineData("Henry", "Deep Clean", "1", "Email", "There is no email address to send the estimate to.")]
+    [InlineData("Henry", "Deep Clean", "1", "Email", "Enter an email address.")]
     public async Task AnEstimateIsNotSavedOrSentWithoutWhatItNeeds(string who, string line, string qty, string action, string message)
     {
         using var server = new StandIn();
@@ -347,8 +372,10 @@ public class SalesTests
         Ui.Box(w, "Qty").Text = qty;
         Ui.Box(w, "Price").Text = "100";
         Ui.Click(Ui.Btn(w, action));
-        if (action == "Email") Ui.Click(Ui.Btn(await Owned(w, "Email this estimate"), "Send"));
-        await Ui.Wait(w, () => Ui.Shows(w, message), "the refusal");
+        // The email dialog shows its own refusal.
+        Window on = action == "Email" ? await Owned(w, "Email this estimate") : w;
+        if (action == "Email") Ui.Click(Ui.Btn(on, "Send"));
+        await Ui.Wait(on, () => Ui.Shows(on, message), "the refusal");
         Assert.Equal(action == "Email" ? 2 : 1, server.Store.Rows("estimates").Count());
         w.Close();
     }
