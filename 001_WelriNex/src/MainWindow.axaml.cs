@@ -315,14 +315,14 @@ public partial class MainWindow : Window
         stack.Children.Add(new TextBlock { Text = "Dispatch route", FontSize = 22, FontWeight = FontWeight.Black });
         stack.Children.Add(new TextBlock { Text = Pretty(day) + "   ·   Depart " + JsonFields.S(_dspPrint, "depart") });
         stack.Children.Add(new Border { Height = 3, Background = Brushes.Black, Margin = new Thickness(0, 4, 0, 8) });
-        // Map rendered off-tree at print size; skipped if it can't be measured.
+        // The board's map as it stands, tiles, pins and route drawn; skipped if it can't be rendered.
+        // Laid out again at print size first, it reloaded its tiles and overlays, and the page took
+        // them before they were drawn: an empty grey box.
         if (_dspMapView != null)
         {
             try
             {
-                _dspMapView.Measure(new Avalonia.Size(720, 420));
-                _dspMapView.Arrange(new Avalonia.Rect(0, 0, 720, 420));
-                var rtb = new RenderTargetBitmap(new PixelSize(720, 420), new Avalonia.Vector(96, 96));
+                var rtb = new RenderTargetBitmap(PixelSize.FromSize(_dspMapView.Bounds.Size, 1), new Avalonia.Vector(96, 96));
                 rtb.Render(_dspMapView);
                 stack.Children.Add(new Border
                 {

@@ -454,4 +454,26 @@ public class DispatchTests
         await Ui.Until(() => Ui.Shows(w, "Ana S., Maria L."), "the board rebuilt", 30000);
         w.Close();
     }
+
+    [AvaloniaFact]
+    public async Task DispatchRouteSheetTakesTheMapAsTheBoardDrawsIt()
+    {
+        using var server = new StandIn();
+        using var router = new Router();
+        var w = await Board(server);
+        Ui.Click(Ui.Btn(w, "Build routes"));
+        await Ui.Until(() => Ui.Shows(w, "Day route"), "the day's route");
+        var map = (Control)w.GetLogicalDescendants().First(c => c.GetType().Name == "DispatchMap");
+        List<Avalonia.Point?> Pins() => map.GetLogicalDescendants().OfType<Avalonia.Controls.Shapes.Ellipse>().Select(p => p.TranslatePoint(new Avalonia.Point(18, 18), map)).ToList();
+        await Ui.Until(() => Pins().Count == 3, "the stops' pins in the map");
+        var drawn = Pins();
+        // The page is taken as Print is pressed: the pins must stand where the board drew them then.
+        Ui.Click(Ui.Btn(w, "Print"));
+        Assert.Equal(drawn, Pins());
+        await Ui.Until(() => w.OwnedWindows.Any(o => o.Title == "Print route"), "the route's print preview");
+        w.OwnedWindows.First(o => o.Title == "Print route").Close();
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
 }
