@@ -146,6 +146,10 @@ public partial class MainWindow
         await _api.Call("dispatch", new System.Collections.Generic.Dictionary<string, object?> {
             ["op"] = "assign", ["appointment_id"] = appointmentId, ["provider_id"] = providerId,
             ["remove"] = remove });
+        // The write moves the day's hash: the board takes the new one, so its watch does not read
+        // its own change as another session's and reload, dropping the route already built.
+        _dspHash = JsonFields.S(await _api.Call("dispatch", new System.Collections.Generic.Dictionary<string, object?> {
+            ["op"] = "day", ["date"] = _listDate }), "hash");
         for (int i = 0; i < jobs.Count; i++)
         {
             if (J.I(jobs[i], "id") != appointmentId) continue;

@@ -476,4 +476,23 @@ public class DispatchTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public async Task DispatchKeepsTheBuiltRouteAfterADroppedCleaner()
+    {
+        using var server = new StandIn();
+        using var router = new Router();
+        var w = await Board(server);
+        Ui.Click(Ui.Btn(w, "Build routes"));
+        await Ui.Until(() => Ui.Shows(w, "Day route"), "the day's route");
+        var card = Ui.Find<Border>(w, b => DragDrop.GetAllowDrop(b) && Ui.Shows(b, "Noah Davis"));
+        var data = new DataObject();
+        data.Set(DataFormats.Text, "1");
+        card.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, data, card, new Avalonia.Point(1, 1), KeyModifiers.None));
+        await Ui.Until(() => Ui.Shows(w, "Ana S., Maria L."), "Maria added to Noah's job");
+        // The board's own write is no other session's: its 20-second watch leaves the route be.
+        var beat = DateTime.UtcNow.AddSeconds(22);
+        await Ui.Until(() => DateTime.UtcNow > beat || !Ui.Shows(w, "Day route"), "the watch's beat", 30000);
+        Assert.True(Ui.Shows(w, "Day route"));
+        w.Close();
+    }
 }
