@@ -454,4 +454,45 @@ public class DispatchTests
         await Ui.Until(() => Ui.Shows(w, "Ana S., Maria L."), "the board rebuilt", 30000);
         w.Close();
     }
+
+    [AvaloniaFact]
+    public async Task DispatchRouteSheetTakesTheMapAsTheBoardDrawsIt()
+    {
+        using var server = new StandIn();
+        using var router = new Router();
+        var w = await Board(server);
+        Ui.Click(Ui.Btn(w, "Build routes"));
+        await Ui.Until(() => Ui.Shows(w, "Day route"), "the day's route");
+        var map = (Control)w.GetLogicalDescendants().First(c => c.GetType().Name == "DispatchMap");
+        List<Avalonia.Point?> Pins() => map.GetLogicalDescendants().OfType<Avalonia.Controls.Shapes.Ellipse>().Select(p => p.TranslatePoint(new Avalonia.Point(18, 18), map)).ToList();
+        await Ui.Until(() => Pins().Count == 3, "the stops' pins in the map");
+        var drawn = Pins();
+        // The page is taken as Print is pressed: the pins must stand where the board drew them then.
+        Ui.Click(Ui.Btn(w, "Print"));
+        Assert.Equal(drawn, Pins());
+        await Ui.Until(() => w.OwnedWindows.Any(o => o.Title == "Print route"), "the route's print preview");
+        w.OwnedWindows.First(o => o.Title == "Print route").Close();
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task DispatchKeepsTheBuiltRouteAfterADroppedCleaner()
+    {
+        using var server = new StandIn();
+        using var router = new Router();
+        var w = await Board(server);
+        Ui.Click(Ui.Btn(w, "Build routes"));
+        await Ui.Until(() => Ui.Shows(w, "Day route"), "the day's route");
+        var card = Ui.Find<Border>(w, b => DragDrop.GetAllowDrop(b) && Ui.Shows(b, "Noah Davis"));
+        var data = new DataObject();
+        data.Set(DataFormats.Text, "1");
+        card.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, data, card, new Avalonia.Point(1, 1), KeyModifiers.None));
+        await Ui.Until(() => Ui.Shows(w, "Ana S., Maria L."), "Maria added to Noah's job");
+        // The board's own write is no other session's: its 20-second watch leaves the route be.
+        var beat = DateTime.UtcNow.AddSeconds(22);
+        await Ui.Until(() => DateTime.UtcNow > beat || !Ui.Shows(w, "Day route"), "the watch's beat", 30000);
+        Assert.True(Ui.Shows(w, "Day route"));
+        w.Close();
+    }
 }
