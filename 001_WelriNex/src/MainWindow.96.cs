@@ -143,7 +143,9 @@ public partial class MainWindow : Window
                 ["payee"] = desc,
                 ["date"] = date.Text?.Trim() ?? "",
                 ["account_id"] = catId,
-                ["class_id"] = clsId > 0 ? (object)clsId : ""
+                ["class_id"] = clsId > 0 ? (object)clsId : "",
+                // The line goes on the register shown, bank or card.
+                ["register"] = Owner._booksRegister
             });
             Owner.Toast("Saved.");
             await Owner.RenderBooks();

@@ -156,6 +156,8 @@ public partial class MainWindow
                 ["date"] = date.Text?.Trim() ?? "",
                 ["account_id"] = catId,
                 ["class_id"] = clsId > 0 ? (object)clsId : "",
+                // The line goes on the register shown, bank or card.
+                ["register"] = Owner._booksRegister,
             });
             Owner.Toast("Saved.");
             await Owner.RenderBooks();

@@ -452,6 +452,21 @@ public class StaffTests
     }
 
     [AvaloniaFact]
+    public async Task BooksQuickAddOnTheCardRegisterStaysOnTheCard()
+    {
+        using var server = new StandIn();
+        var w = await BankTab();
+        Ui.Click(Ui.Btn(w, "Credit Card"));
+        await Ui.Wait(w, () => Ui.Shows(w, "STAPLES 0093   Card   needs category"), "the card register");
+        Type(w, "What was this?", "Printer paper");
+        Type(w, "-45.20", "-18.99");
+        Ui.Click(Ui.Btn(w, "Add"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Printer paper   Card   needs category"), "the line on the card register");
+        Assert.Equal("card", (string?)server.Store.Rows("books_txns").Single(t => (string?)t["description"] == "Printer paper")["register"]);
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public async Task BooksSplitLedgerAccountsAndPayeeRules()
     {
         using var server = new StandIn();
