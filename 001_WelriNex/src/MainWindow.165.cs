@@ -50,7 +50,9 @@ public partial class MainWindow : Window
             {
                 await _api.Call("payroll", new() { ["op"] = "approve", ["id"] = id });
                 Toast("Approved");
+                // The desk behind the sheet lists the run's new status too (as Run payroll does).
                 ClosePop();
+                await OpenScreen("payroll");
                 _ = PayrollSheet(id);
             }));
             actions.Children.Add(DeskGhost("Delete draft", async () =>
@@ -72,6 +74,7 @@ public partial class MainWindow : Window
                 await _api.Call("payroll", new() { ["op"] = "pay", ["id"] = id });
                 Toast("Marked paid");
                 ClosePop();
+                await OpenScreen("payroll");
                 _ = PayrollSheet(id);
             }));
             actions.Children.Add(DeskGhost("Reopen", async () =>
@@ -79,6 +82,7 @@ public partial class MainWindow : Window
                 await _api.Call("payroll", new() { ["op"] = "reopen", ["id"] = id });
                 Toast("Reopened");
                 ClosePop();
+                await OpenScreen("payroll");
                 _ = PayrollSheet(id);
             }));
         }

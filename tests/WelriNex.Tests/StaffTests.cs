@@ -202,11 +202,15 @@ public class StaffTests
         Assert.True(Ui.Shows(w, "across 3 people"));
         // The desk behind the sheet already lists the run.
         Assert.False(Ui.Shows(w, "No payroll yet."));
+        // The desk's status cell (the sheet's own header holds the status after the period).
+        bool Listed(string status) => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == status && t.IsEffectivelyVisible);
         Ui.Click(Ui.Btn(w, "Approve"));
-        await Ui.Until(() => Ui.Shows(w, "Mark paid"), "the approved sheet");
+        await Ui.Until(() => Ui.Shows(w, "Mark paid") && Listed("approved"), "the approved sheet, the desk behind it too");
         Assert.Equal("approved", (string?)Run(server.Store)["status"]);
         Ui.Click(Ui.Btn(w, "Mark paid"));
-        await Ui.Until(() => (string?)Run(server.Store)["status"] == "paid", "the run paid");
+        await Ui.Until(() => (string?)Run(server.Store)["status"] == "paid" && Listed("paid"), "the run paid, on the desk too");
+        Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
