@@ -113,11 +113,15 @@ public partial class MainWindow : Window
                     body.SelectionStart = target; body.SelectionEnd = target; body.Foreground = ink;
                 }, DispatcherPriority.SystemIdle);
             }
-            timer?.Dispose(); timer = null; status.Text = "All changes saved";
+            // The restored text is a change like any other: it is saved.
+            status.Text = "Saving…"; ArmSave();
         }
         body.TextChanged += (_, _) => Edited();
-        // Title edits are not recorded in undo history; they only restart the save timer.
-        title.TextChanged += (_, _) => { if (!mute) status.Text = "Saving…"; ArmSave(); };
+        // Title edits are not recorded in undo history; they only restart the save timer. TextChanged
+        // comes after the fact, also for the loaded title: only a changed title saves, so a week that
+        // is only shown gets no empty document.
+        string titleWas = title.Text ?? "";
+        title.TextChanged += (_, _) => { if (title.Text == titleWas) return; titleWas = title.Text ?? ""; if (!mute) status.Text = "Saving…"; ArmSave(); };
         var editPanel = new StackPanel { Spacing = 8 };
         editPanel.Children.Add(tools); editPanel.Children.Add(bar); editPanel.Children.Add(title); editPanel.Children.Add(body); editPanel.Children.Add(status);
         if (!OfficeAdmin()) editPanel.Children.Add(new TextBlock { Text = "Only an admin can change the weekly budget.", FontSize = 12, Foreground = BrushOf("#64748B") });

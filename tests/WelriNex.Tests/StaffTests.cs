@@ -318,6 +318,34 @@ public class StaffTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public async Task WeeklyBudgetSavesUndoAndNotAWeekOnlyShown()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("tab") && b.Content is not string));
+        Ui.Click(Ui.Btn(w, "Weekly Budget"));
+        await Ui.Until(() => Ui.Shows(w, "Week of "), "the budget page");
+        TextBox? Shown() => w.GetLogicalDescendants().OfType<TextBox>().FirstOrDefault(t => t.Watermark as string == "Start typing. It saves itself.");
+        TextBox Body() => Shown() ?? throw new Xunit.Sdk.XunitException("No budget page on screen.");
+        // Next week, shown past the 1.4 s save delay, stays unsaved.
+        var first = Body();
+        Ui.Click(Ui.Btn(w, "›"));
+        await Ui.Until(() => Shown() is { } page && page != first, "next week's page");
+        var past = DateTime.UtcNow.AddSeconds(2);
+        await Ui.Until(() => DateTime.UtcNow > past, "two seconds on the page");
+        Assert.Empty(server.Store.Rows("budget_docs"));
+        // Undo puts the text back, and that is saved too.
+        string? Saved() => (string?)server.Store.Rows("budget_docs").SingleOrDefault()?["html"];
+        Body().Text = "Supplies 120";
+        await Ui.Until(() => Saved() == "Supplies 120", "the autosave");
+        Body().Text = "Supplies 150";
+        await Ui.Until(() => Saved() == "Supplies 150", "the second autosave");
+        Ui.Click(Ui.Btn(w, "Undo"));
+        await Ui.Until(() => Saved() == "Supplies 120" && Ui.Shows(w, "All changes saved"), "the undone text saved");
+        w.Close();
+    }
+
     // ---------- reports ----------
 
     [AvaloniaFact]
