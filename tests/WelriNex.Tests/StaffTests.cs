@@ -208,7 +208,8 @@ public class StaffTests
         await Ui.Until(() => Ui.Shows(w, "Mark paid") && Listed("approved"), "the approved sheet, the desk behind it too");
         Assert.Equal("approved", (string?)Run(server.Store)["status"]);
         Ui.Click(Ui.Btn(w, "Mark paid"));
-        await Ui.Until(() => (string?)Run(server.Store)["status"] == "paid" && Listed("paid"), "the run paid, on the desk too");
+        await Ui.Until(() => Ui.Shows(w, "   ·   paid") && Listed("paid"), "the paid sheet, the desk behind it too");
+        Assert.Equal("paid", (string?)Run(server.Store)["status"]);
         Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
         await Ui.StillTakesClicks(w);
         w.Close();
