@@ -202,11 +202,16 @@ public class StaffTests
         Assert.True(Ui.Shows(w, "across 3 people"));
         // The desk behind the sheet already lists the run.
         Assert.False(Ui.Shows(w, "No payroll yet."));
+        // The desk's status cell (the sheet's own header holds the status after the period).
+        bool Listed(string status) => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == status && t.IsEffectivelyVisible);
         Ui.Click(Ui.Btn(w, "Approve"));
-        await Ui.Until(() => Ui.Shows(w, "Mark paid"), "the approved sheet");
+        await Ui.Until(() => Ui.Shows(w, "Mark paid") && Listed("approved"), "the approved sheet, the desk behind it too");
         Assert.Equal("approved", (string?)Run(server.Store)["status"]);
         Ui.Click(Ui.Btn(w, "Mark paid"));
-        await Ui.Until(() => (string?)Run(server.Store)["status"] == "paid", "the run paid");
+        await Ui.Until(() => Ui.Shows(w, "   ·   paid") && Listed("paid"), "the paid sheet, the desk behind it too");
+        Assert.Equal("paid", (string?)Run(server.Store)["status"]);
+        Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -311,6 +316,34 @@ public class StaffTests
         await Ui.Until(() => Shown()?.Text == "", "next week's page");
         Ui.Click(Ui.Btn(w, "This week"));
         await Ui.Until(() => Shown()?.Text == "**Supplies** 120", "this week's text again");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task WeeklyBudgetSavesUndoAndNotAWeekOnlyShown()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("tab") && b.Content is not string));
+        Ui.Click(Ui.Btn(w, "Weekly Budget"));
+        await Ui.Until(() => Ui.Shows(w, "Week of "), "the budget page");
+        TextBox? Shown() => w.GetLogicalDescendants().OfType<TextBox>().FirstOrDefault(t => t.Watermark as string == "Start typing. It saves itself.");
+        TextBox Body() => Shown() ?? throw new Xunit.Sdk.XunitException("No budget page on screen.");
+        // Next week, shown past the 1.4 s save delay, stays unsaved.
+        var first = Body();
+        Ui.Click(Ui.Btn(w, "›"));
+        await Ui.Until(() => Shown() is { } page && page != first, "next week's page");
+        var past = DateTime.UtcNow.AddSeconds(2);
+        await Ui.Until(() => DateTime.UtcNow > past, "two seconds on the page");
+        Assert.Empty(server.Store.Rows("budget_docs"));
+        // Undo puts the text back, and that is saved too.
+        string? Saved() => (string?)server.Store.Rows("budget_docs").SingleOrDefault()?["html"];
+        Body().Text = "Supplies 120";
+        await Ui.Until(() => Saved() == "Supplies 120", "the autosave");
+        Body().Text = "Supplies 150";
+        await Ui.Until(() => Saved() == "Supplies 150", "the second autosave");
+        Ui.Click(Ui.Btn(w, "Undo"));
+        await Ui.Until(() => Saved() == "Supplies 120" && Ui.Shows(w, "All changes saved"), "the undone text saved");
         w.Close();
     }
 
@@ -448,6 +481,21 @@ public class StaffTests
         Ui.Click(Ui.Btn(w, "Add"));
         await Ui.Wait(w, () => Ui.Shows(w, message), "the refusal");
         Assert.Equal(8, server.Store.Rows("books_txns").Count());
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task BooksQuickAddOnTheCardRegisterStaysOnTheCard()
+    {
+        using var server = new StandIn();
+        var w = await BankTab();
+        Ui.Click(Ui.Btn(w, "Credit Card"));
+        await Ui.Wait(w, () => Ui.Shows(w, "STAPLES 0093   Card   needs category"), "the card register");
+        Type(w, "What was this?", "Printer paper");
+        Type(w, "-45.20", "-18.99");
+        Ui.Click(Ui.Btn(w, "Add"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Printer paper   Card   needs category"), "the line on the card register");
+        Assert.Equal("card", (string?)server.Store.Rows("books_txns").Single(t => (string?)t["description"] == "Printer paper")["register"]);
         w.Close();
     }
 
