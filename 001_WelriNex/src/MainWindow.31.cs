@@ -160,6 +160,8 @@ public partial class MainWindow : Window
             // Any object with a "message" shows that text. Other replies show "Send failed."
             string msg = r.ValueKind == JsonValueKind.Object && r.TryGetProperty("message", out var m) ? m.ToString() : "Send failed.";
             results.Children.Add(new TextBlock { Text = msg, Foreground = BrushOf(ok ? "#166534" : "#991B1B"), FontSize = 14, FontWeight = FontWeight.SemiBold });
+            // Hidden until there is a result to show.
+            results.IsVisible = true;
             // On success the message stays visible for 1.4 seconds before the dialog closes
             // itself.
             if (ok) { await System.Threading.Tasks.Task.Delay(1400); DismissCenteredModal(); }

@@ -597,7 +597,8 @@ public class AppointmentsTests
         await Ui.Wait(w, () => Ui.Shows(w, "Turn on email, text, or both.") && !server.Store.Rows("mail").Any(m => (string?)m["to"] == "emma@example.test"), "the code's own warning");
         switches.ForEach(s => s.IsChecked = true);
         Ui.Click(Ui.Btn(w, "Send"));
-        await Ui.Wait(w, () => Ui.Shows(w, "Email sent to emma@example.test. Text sent to 512-555-0201."), "both sent");
+        // The server's result line shows in the dialog before it closes.
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == "Email sent to emma@example.test. Text sent to 512-555-0201."), "both sent");
         Assert.Contains(server.Store.Rows("im_messages"), m => (string?)m["phone"] == "512-555-0201" && ((string?)m["body"])!.Contains("Standard Clean"));
         // The dialog closes by itself; the editor under it stays open.
         await Ui.Wait(w, () => !Ui.Shows(w, "Send appointment confirmation"), "the dialog gone");
