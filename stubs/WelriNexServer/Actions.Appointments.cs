@@ -537,7 +537,9 @@ public static partial class Actions
             case "list":
                 JsonObject Row(JsonObject m) => new()
                 {
-                    ["id"] = Store.Id(m), ["media_type"] = F(m, "media_type"), ["filename"] = F(m, "filename"), ["thumb_url"] = "",
+                    ["id"] = Store.Id(m), ["media_type"] = F(m, "media_type"), ["filename"] = F(m, "filename"),
+                    // The editor's panel fetches the thumbnail from thumb_url; the day desk's reads thumb_base64.
+                    ["thumb_url"] = F(m, "media_type") == "photo" ? $"wo_media/{Store.Id(m)}" : "",
                     ["thumb_base64"] = F(m, "media_type") == "photo" ? F(m, "data_base64") : "",
                 };
                 return new JsonObject { ["media"] = Arr(files.Select(Row)), ["items"] = Arr(files.Select(Row)), ["max"] = MediaMax };

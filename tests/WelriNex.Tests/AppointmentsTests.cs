@@ -561,7 +561,9 @@ public class AppointmentsTests
         Ui.Click(Ui.Btn(w, "Photos and videos"));
         await Ui.Wait(w, () => Ui.Shows(w, "Photos · 2"), "the photos");
         var kitchen = Ui.Find<Border>(w, b => ToolTip.GetTip(b) as string == "kitchen.png  ·  click to enlarge");
-        Ui.Press(kitchen);
+        // The thumbnail shows the photo, and a press on its middle opens it.
+        await Ui.Wait(w, () => kitchen.Child is Image, "the thumbnail");
+        Ui.Tap(w, kitchen);
         await Ui.Wait(w, () => w.OwnedWindows.Any(d => d.Title == "kitchen.png"), "the photo");
         Ui.Click(Ui.Btn(w, "Send photos by email"));
         await Ui.Wait(w, () => Ui.Shows(w, "Photos emailed to emma@example.test"), "the photos sent");
