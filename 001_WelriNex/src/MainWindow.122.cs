@@ -139,7 +139,9 @@ public partial class MainWindow : Window
             // The menu closes before the action runs, so it isn't left open while the action
             // awaits.
             taskPopup.IsOpen = false;
-            await act();
+            // A step's thrown message goes to the editor's error line, as PrintAppt's does.
+            try { await act(); }
+            catch (Exception e) { error.Text = e.Message; error.IsVisible = true; }
         };
 
         EventHandler<RoutedEventArgs> FrequencyClick(string v) => (_, _) =>

@@ -20,7 +20,8 @@ public partial class MainWindow
         {
             e.Handled = true;
             Row8.Owner.ClosePop();
-            await act();
+            // Through Guard, so a step's thrown message reaches the screen as the other menus' do.
+            await Row8.Owner.Guard(act);
         }
     }
 

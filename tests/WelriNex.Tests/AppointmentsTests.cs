@@ -634,6 +634,32 @@ public class AppointmentsTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public async Task MenuStepsShowWhatStoppedThem()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await Ui.Wait(w, () => Ui.Shows(w, "7 Elm St, Round Rock"), "today's day cards");
+        Ui.Click(Ui.Find<Button>(DayCard(w, "7 Elm St"), b => ToolTip.GetTip(b) as string == "More actions"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Export W.O. PDF"), "the card's menu");
+        // Another session deletes the visit while its menu is open.
+        server.Store.Delete("appointments", 3);
+        Ui.Click(Ui.Btn(w, "Export W.O. PDF"));
+        await Ui.Wait(w, () => Ui.Shows(w, "That appointment is no longer on the book."), "the card menu's refusal");
+        Ui.Click(Ui.Rail(w, "Appointments"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "New appt"), "the calendar");
+        Ui.Click(Ui.Btn(w, "New appt"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Tasks ▾"), "the editor");
+        Ui.Click(Ui.Btn(w, "Tasks ▾"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Export W.O. PDF"), "the tasks menu");
+        Ui.Click(Ui.Btn(w, "Export W.O. PDF"));
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == "Save the appointment first."), "the editor's message");
+        // The editor's Cancel, the last of the two on screen.
+        Ui.Click(w.GetLogicalDescendants().OfType<Button>().Last(b => Ui.Says(b, "Cancel")));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
     // A request on the bookings desk, picked by a press on its line.
     static async Task PickBooking(MainWindow w, string name)
     {
