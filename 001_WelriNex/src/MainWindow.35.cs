@@ -243,7 +243,8 @@ public partial class MainWindow : Window
             if (estimateOrBooking)
             {
                 MakeButton("Approve", "#FFFFFF", "#059669").Click += async (_, _) => { try { await _api.PostAsync("/api/client/v1/bookings/" + bid + "/approve", new { }); await _api.PostAsync("/api/client/v1/notifications/" + id + "/read", new { }); } catch { } RefreshNotifications(); Guard(RefreshCurrent); };
-                MakeButton("Decline", "#FFFFFF", "#E11D48").Click += async (_, _) => { try { await _api.PostAsync("/api/client/v1/bookings/" + bid + "/decline", new { }); await _api.PostAsync("/api/client/v1/notifications/" + id + "/read", new { }); } catch { } RefreshNotifications(); Guard(RefreshCurrent); };
+                // The decline card (134.cs) asks for the reason and shows a refusal.
+                MakeButton("Decline", "#FFFFFF", "#E11D48").Click += (_, _) => DeclineBooking(bid, id);
             }
             MakeButton("Mark read", "#047857", "#ECFDF5").Click += async (_, _) => { try { await Task.Run(() => _api.PostAsync("/api/client/v1/notifications/" + id + "/read", new { })); } catch { } RefreshNotifications(); };
             MakeButton("×", "#E11D48", "#FFF1F2").Click += async (_, _) => { try { await Task.Run(() => _api.PostJsonStr("/api/client/v1/notifications/delete", "{\"id\":" + id + "}")); } catch { } RefreshNotifications(); };

@@ -402,10 +402,13 @@ public partial class MainWindow
             string day = JsonFields.S(pickedRec, "date");
             TextBox reason = new TextBox { Watermark = "Why this request is declined", MinHeight = 64, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap };
             detail.Children.Add(new TextBlock { Text = "Add to schedule", FontWeight = FontWeight.Bold, Margin = new Thickness(0, 6, 0, 0) });
+            // The decisions are BookingDetail's (MainWindow.xaml.cs): approve, decline with its reason,
+            // to_sales, and the flash line that says what was done.
+            var decide = new BookingDetail { id = id, amount = amount, reason = reason, day = day, Parent = new BookingStatusFilter { Owner = this, data = data } };
             detail.Children.Add(ToolRow(
-                DeskBtn("Accept and add", "#059669", async () => { if (await BookingDecision(id, true, amount.Text, "")) await ShowScreen("bookings"); }),
-                DeskBtn("Decline", "#BE123C", async () => { if (await BookingDecision(id, false, "", reason.Text)) await ShowScreen("bookings"); })));
-            detail.Children.Add(DeskBtn("Send to Sales", "#6D28D9", async () => { if (await BookingDecision(id, false, "", reason.Text)) await ShowScreen("bookings"); }));
+                DeskBtn("Accept and add", "#059669", decide.ApproveAsync),
+                DeskBtn("Decline", "#BE123C", decide.DeclineAsync)));
+            detail.Children.Add(DeskBtn("Send to Sales", "#6D28D9", decide.SendToSalesAsync));
             detail.Children.Add(reason);
             detail.Children.Add(DeskGhost("View this day's schedule", () => ScheduleOffice(day)));
         }

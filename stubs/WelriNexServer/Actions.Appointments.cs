@@ -794,7 +794,8 @@ public static partial class Actions
             case "to_sales":
             {
                 var v = BookingView(c.Store, b);
-                c.Store.Insert("leads", new JsonObject { ["name"] = F(v, "name"), ["phone"] = F(v, "phone"), ["email"] = F(v, "email"), ["service"] = F(v, "service"), ["notes"] = F(v, "note"), ["source"] = "booking", ["stage"] = "new", ["date"] = Ymd(Today) });
+                // The lead lands in the Contacted column, where the app's bookings desk says it goes.
+                c.Store.Insert("leads", new JsonObject { ["name"] = F(v, "name"), ["phone"] = F(v, "phone"), ["email"] = F(v, "email"), ["service"] = F(v, "service"), ["notes"] = F(v, "note"), ["source"] = "booking", ["stage"] = "Contacted", ["date"] = Ymd(Today) });
                 b["status"] = "sales";
                 break;
             }

@@ -699,6 +699,44 @@ public class AppointmentsTests
     }
 
     [AvaloniaFact]
+    public async Task BookingRequestWantsAReasonToDeclineAndGoesToSalesAsALead()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        Ui.Click(Ui.Rail(w, "Bookings (2)"));
+        await PickBooking(w, "Emma Johnson");
+        Ui.Click(Ui.Btn(w, "Decline"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Enter a reason before declining."), "the reason asked for");
+        Assert.Equal("pending", (string?)server.Store.Find("bookings", 1)!["status"]);
+        Ui.Click(Ui.Btn(w, "Send to Sales"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Sent to Sales, in the Contacted column."), "the request sent to Sales");
+        Assert.Equal("sales", (string?)server.Store.Find("bookings", 1)!["status"]);
+        Assert.Contains(server.Store.Rows("leads"), l => (string?)l["name"] == "Emma Johnson" && (string?)l["stage"] == "Contacted");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task TheBellsDeclineAsksForTheReason()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        Ui.Click(Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "Notifications"));
+        await Ui.Wait(w, () => Ui.Shows(w, "New online booking"), "the booking notice");
+        Ui.Click(Ui.Btn(Ui.Find<TextBlock>(w, t => t.Text == "New online booking").GetLogicalAncestors().OfType<Grid>().First(), "Decline"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Decline booking"), "the decline card");
+        var reason = Ui.Box(w, "Reason for declining");
+        var decline = Ui.Btn((StackPanel)reason.Parent!, "Decline");
+        Ui.Click(decline);
+        await Ui.Wait(w, () => Ui.Shows(w, "Enter a reason."), "the reason asked for");
+        reason.Text = "We are fully booked that day.";
+        Ui.Click(decline);
+        await Ui.Wait(w, () => (string?)server.Store.Find("bookings", 1)!["reason"] == "We are fully booked that day.", "the request declined");
+        Assert.Equal(("declined", 1), ((string?)server.Store.Find("bookings", 1)!["status"], (int?)server.Store.Find("notifications", 1)!["is_read"]));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public async Task WeatherMonthlyForecastAndOneDaysHours()
     {
         using var server = new StandIn();

@@ -261,7 +261,6 @@ public class MessagesTests
 
     [AvaloniaTheory]
     [InlineData("Approve")]
-    [InlineData("Decline")]
     [InlineData("Mark read")]
     [InlineData("×")]
     public async Task TheBellActsOnABookingNotification(string action)
@@ -276,7 +275,7 @@ public class MessagesTests
         var note = server.Store.Find("notifications", 1);
         if (action == "×") Assert.Null(note);
         else Assert.Equal(1, (int?)note!["is_read"]);
-        Assert.Equal(action switch { "Approve" => "approved", "Decline" => "declined", _ => "pending" }, (string?)server.Store.Find("bookings", 1)!["status"]);
+        Assert.Equal(action switch { "Approve" => "approved", _ => "pending" }, (string?)server.Store.Find("bookings", 1)!["status"]);
         w.Close();
     }
 
