@@ -737,6 +737,20 @@ public class AppointmentsTests
     }
 
     [AvaloniaFact]
+    public async Task AVisitAtTheClientsSecondPropertyShowsThatAddress()
+    {
+        using var server = new StandIn();
+        // Emma's visit today is booked at her Lake cabin.
+        server.Store.Find("appointments", 1)!["property_id"] = 2;
+        var w = await Ui.Office();
+        await Ui.Wait(w, () => Ui.Shows(w, "88 Shore Dr, Lago Vista"), "the visit's day card");
+        Ui.Click(Ui.Find<Button>(DayCard(w, "88 Shore Dr"), b => ToolTip.GetTip(b) as string == "Edit appointment"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Tasks ▾"), "the editor");
+        Assert.False(Ui.Shows(w, "12 Oak Ave"));
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public async Task WeatherMonthlyForecastAndOneDaysHours()
     {
         using var server = new StandIn();
