@@ -139,9 +139,9 @@ public partial class MainWindow : Window
             // The menu closes before the action runs, so it isn't left open while the action
             // awaits.
             taskPopup.IsOpen = false;
-            // A step's thrown message goes to the editor's error line, as PrintAppt's does.
+            // A step's thrown message is shown by the Save button, as SaveAppt shows the server's.
             try { await act(); }
-            catch (Exception e) { error.Text = e.Message; error.IsVisible = true; }
+            catch (Exception e) { ShowFieldError(e.Message, saveHead); }
         };
 
         EventHandler<RoutedEventArgs> FrequencyClick(string v) => (_, _) =>

@@ -1,4 +1,6 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
@@ -652,8 +654,11 @@ public class AppointmentsTests
         await Ui.Wait(w, () => Ui.HasBtn(w, "Tasks ▾"), "the editor");
         Ui.Click(Ui.Btn(w, "Tasks ▾"));
         await Ui.Wait(w, () => Ui.HasBtn(w, "Export W.O. PDF"), "the tasks menu");
+        // The editor's message pops up by its Save button, in a popup of its own.
+        Popup? note = null;
+        Popup.IsOpenProperty.Changed.AddClassHandler<Popup>((p, _) => { if (p.IsOpen) note = p; });
         Ui.Click(Ui.Btn(w, "Export W.O. PDF"));
-        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == "Save the appointment first."), "the editor's message");
+        await Ui.Wait(w, () => note is { IsOpen: true, Child: Border { Child: TextBlock { Text: "Save the appointment first." } } }, "the editor's message");
         // The editor's Cancel, the last of the two on screen.
         Ui.Click(w.GetLogicalDescendants().OfType<Button>().Last(b => Ui.Says(b, "Cancel")));
         await Ui.StillTakesClicks(w);
