@@ -159,7 +159,7 @@ public partial class MainWindow : Window
                 && (ok0.ValueKind == JsonValueKind.True || ok0.ValueKind == JsonValueKind.Number);
             // Any object with a "message" shows that text. Other replies show "Send failed."
             string msg = r.ValueKind == JsonValueKind.Object && r.TryGetProperty("message", out var m) ? m.ToString() : "Send failed.";
-            results.Children.Add(new TextBlock { Text = msg, Foreground = BrushOf(ok ? "#166534" : "#991B1B"), FontSize = 14, FontWeight = FontWeight.SemiBold });
+            results.Children.Add(new TextBlock { Text = msg, Foreground = BrushOf(ok ? "#166534" : "#991B1B"), FontSize = 14, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap });
             // Hidden until there is a result to show.
             results.IsVisible = true;
             // On success the message stays visible for 1.4 seconds before the dialog closes
