@@ -797,8 +797,10 @@ public static partial class Actions
             case "to_sales":
             {
                 var v = BookingView(c.Store, b);
-                // The lead lands in the Contacted column, where the app's bookings desk says it goes.
-                c.Store.Insert("leads", new JsonObject { ["name"] = F(v, "name"), ["phone"] = F(v, "phone"), ["email"] = F(v, "email"), ["service"] = F(v, "service"), ["notes"] = F(v, "note"), ["source"] = "booking", ["stage"] = "Contacted", ["date"] = Ymd(Today) });
+                // The lead lands in the Contacted column, where the app's bookings desk says it goes;
+                // a lead's name is kept as first and last, as the pipeline reads it.
+                var parts = F(v, "name").Split(' ', 2);
+                c.Store.Insert("leads", new JsonObject { ["first"] = parts[0], ["last"] = parts.Length > 1 ? parts[1] : "", ["phone"] = F(v, "phone"), ["email"] = F(v, "email"), ["service"] = F(v, "service"), ["notes"] = F(v, "note"), ["source"] = "booking", ["stage"] = "Contacted", ["date"] = Ymd(Today) });
                 b["status"] = "sales";
                 break;
             }

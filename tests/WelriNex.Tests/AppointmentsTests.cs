@@ -716,7 +716,9 @@ public class AppointmentsTests
         Ui.Click(Ui.Btn(w, "Send to Sales"));
         await Ui.Wait(w, () => Ui.Shows(w, "Sent to Sales, in the Contacted column."), "the request sent to Sales");
         Assert.Equal("sales", (string?)server.Store.Find("bookings", 1)!["status"]);
-        Assert.Contains(server.Store.Rows("leads"), l => (string?)l["name"] == "Emma Johnson" && (string?)l["stage"] == "Contacted");
+        Assert.Contains(server.Store.Rows("leads"), l => (string?)l["stage"] == "Contacted");
+        Ui.Click(Ui.Rail(w, "Sales"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Emma Johnson"), "the lead on the pipeline");
         w.Close();
     }
 
