@@ -137,7 +137,10 @@ public static partial class Actions
             ["properties"] = cl["properties"]?.DeepClone() ?? new JsonArray(),
             ["doc_count"] = s.Rows("appt_media").Count(m => Lng(m, "appointment_id") == Store.Id(a)),
         };
-        foreach (var k in new[] { "phone", "email", "address", "city", "state", "zip" }) v[k] = F(cl, k);
+        // The service address is the client's property the visit names (property_id); without one, the client's own.
+        var place = (cl["properties"] as JsonArray ?? []).OfType<JsonObject>().FirstOrDefault(p => Lng(a, "property_id") > 0 && Store.Id(p) == Lng(a, "property_id")) ?? cl;
+        foreach (var k in new[] { "phone", "email" }) v[k] = F(cl, k);
+        foreach (var k in new[] { "address", "city", "state", "zip" }) v[k] = F(place, k);
         foreach (var k in new[] { "notes", "bedrooms", "beds", "bathrooms", "sqft", "access", "property_id", "frequency", "invoice_id", "work_order_id", "ach_deposit" }) v[k] = F(a, k);
         foreach (var k in new[] { "paid", "ach", "recurring", "assessment", "turnover", "flagged" }) v[k] = On(a, k);
         return v;
@@ -537,7 +540,9 @@ public static partial class Actions
             case "list":
                 JsonObject Row(JsonObject m) => new()
                 {
-                    ["id"] = Store.Id(m), ["media_type"] = F(m, "media_type"), ["filename"] = F(m, "filename"), ["thumb_url"] = "",
+                    ["id"] = Store.Id(m), ["media_type"] = F(m, "media_type"), ["filename"] = F(m, "filename"),
+                    // The editor's panel fetches the thumbnail from thumb_url; the day desk's reads thumb_base64.
+                    ["thumb_url"] = F(m, "media_type") == "photo" ? $"wo_media/{Store.Id(m)}" : "",
                     ["thumb_base64"] = F(m, "media_type") == "photo" ? F(m, "data_base64") : "",
                 };
                 return new JsonObject { ["media"] = Arr(files.Select(Row)), ["items"] = Arr(files.Select(Row)), ["max"] = MediaMax };
@@ -792,7 +797,10 @@ public static partial class Actions
             case "to_sales":
             {
                 var v = BookingView(c.Store, b);
-                c.Store.Insert("leads", new JsonObject { ["name"] = F(v, "name"), ["phone"] = F(v, "phone"), ["email"] = F(v, "email"), ["service"] = F(v, "service"), ["notes"] = F(v, "note"), ["source"] = "booking", ["stage"] = "new", ["date"] = Ymd(Today) });
+                // The lead lands in the Contacted column, where the app's bookings desk says it goes;
+                // a lead's name is kept as first and last, as the pipeline reads it.
+                var parts = F(v, "name").Split(' ', 2);
+                c.Store.Insert("leads", new JsonObject { ["first"] = parts[0], ["last"] = parts.Length > 1 ? parts[1] : "", ["phone"] = F(v, "phone"), ["email"] = F(v, "email"), ["service"] = F(v, "service"), ["notes"] = F(v, "note"), ["source"] = "booking", ["stage"] = "Contacted", ["date"] = Ymd(Today) });
                 b["status"] = "sales";
                 break;
             }

@@ -1,4 +1,6 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
@@ -561,7 +563,9 @@ public class AppointmentsTests
         Ui.Click(Ui.Btn(w, "Photos and videos"));
         await Ui.Wait(w, () => Ui.Shows(w, "Photos · 2"), "the photos");
         var kitchen = Ui.Find<Border>(w, b => ToolTip.GetTip(b) as string == "kitchen.png  ·  click to enlarge");
-        Ui.Press(kitchen);
+        // The thumbnail shows the photo, and a press on its middle opens it.
+        await Ui.Wait(w, () => kitchen.Child is Image, "the thumbnail");
+        Ui.Tap(w, kitchen);
         await Ui.Wait(w, () => w.OwnedWindows.Any(d => d.Title == "kitchen.png"), "the photo");
         Ui.Click(Ui.Btn(w, "Send photos by email"));
         await Ui.Wait(w, () => Ui.Shows(w, "Photos emailed to emma@example.test"), "the photos sent");
@@ -597,7 +601,8 @@ public class AppointmentsTests
         await Ui.Wait(w, () => Ui.Shows(w, "Turn on email, text, or both.") && !server.Store.Rows("mail").Any(m => (string?)m["to"] == "emma@example.test"), "the code's own warning");
         switches.ForEach(s => s.IsChecked = true);
         Ui.Click(Ui.Btn(w, "Send"));
-        await Ui.Wait(w, () => Ui.Shows(w, "Email sent to emma@example.test. Text sent to 512-555-0201."), "both sent");
+        // The server's result line shows in the dialog before it closes.
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text == "Email sent to emma@example.test. Text sent to 512-555-0201."), "both sent");
         Assert.Contains(server.Store.Rows("im_messages"), m => (string?)m["phone"] == "512-555-0201" && ((string?)m["body"])!.Contains("Standard Clean"));
         // The dialog closes by itself; the editor under it stays open.
         await Ui.Wait(w, () => !Ui.Shows(w, "Send appointment confirmation"), "the dialog gone");
@@ -628,6 +633,35 @@ public class AppointmentsTests
         Assert.StartsWith("%PDF", text);
         Assert.Contains("Customer: Noah Davis", text);
         Assert.Contains("Access: Gate code 4412", text);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task MenuStepsShowWhatStoppedThem()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await Ui.Wait(w, () => Ui.Shows(w, "7 Elm St, Round Rock"), "today's day cards");
+        Ui.Click(Ui.Find<Button>(DayCard(w, "7 Elm St"), b => ToolTip.GetTip(b) as string == "More actions"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Export W.O. PDF"), "the card's menu");
+        // Another session deletes the visit while its menu is open.
+        server.Store.Delete("appointments", 3);
+        Ui.Click(Ui.Btn(w, "Export W.O. PDF"));
+        await Ui.Wait(w, () => Ui.Shows(w, "That appointment is no longer on the book."), "the card menu's refusal");
+        Ui.Click(Ui.Rail(w, "Appointments"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "New appt"), "the calendar");
+        Ui.Click(Ui.Btn(w, "New appt"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Tasks ▾"), "the editor");
+        Ui.Click(Ui.Btn(w, "Tasks ▾"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Export W.O. PDF"), "the tasks menu");
+        // The editor's message pops up by its Save button, in a popup of its own.
+        Popup? note = null;
+        Popup.IsOpenProperty.Changed.AddClassHandler<Popup>((p, _) => { if (p.IsOpen) note = p; });
+        Ui.Click(Ui.Btn(w, "Export W.O. PDF"));
+        await Ui.Wait(w, () => note is { IsOpen: true, Child: Border { Child: TextBlock { Text: "Save the appointment first." } } }, "the editor's message");
+        // The editor's Cancel, the last of the two on screen.
+        Ui.Click(w.GetLogicalDescendants().OfType<Button>().Last(b => Ui.Says(b, "Cancel")));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -666,6 +700,60 @@ public class AppointmentsTests
         // The status pick lists the requests of that status; "rejected" holds the declined one.
         Ui.Find<ComboBox>(w, c => c.SelectedItem as string == "pending").SelectedItem = "rejected";
         await Ui.Wait(w, () => Ui.Shows(w, "1 rejected") && Ui.Shows(w, "Emma Johnson"), "the declined request");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task BookingRequestWantsAReasonToDeclineAndGoesToSalesAsALead()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        Ui.Click(Ui.Rail(w, "Bookings (2)"));
+        await PickBooking(w, "Emma Johnson");
+        Ui.Click(Ui.Btn(w, "Decline"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Enter a reason before declining."), "the reason asked for");
+        Assert.Equal("pending", (string?)server.Store.Find("bookings", 1)!["status"]);
+        Ui.Click(Ui.Btn(w, "Send to Sales"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Sent to Sales, in the Contacted column."), "the request sent to Sales");
+        Assert.Equal("sales", (string?)server.Store.Find("bookings", 1)!["status"]);
+        Assert.Contains(server.Store.Rows("leads"), l => (string?)l["stage"] == "Contacted");
+        Ui.Click(Ui.Rail(w, "Sales"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Emma Johnson"), "the lead on the pipeline");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task TheBellsDeclineAsksForTheReason()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        Ui.Click(Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "Notifications"));
+        await Ui.Wait(w, () => Ui.Shows(w, "New online booking"), "the booking notice");
+        Ui.Click(Ui.Btn(Ui.Find<TextBlock>(w, t => t.Text == "New online booking").GetLogicalAncestors().OfType<Grid>().First(), "Decline"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Decline booking"), "the decline card");
+        var reason = Ui.Box(w, "Reason for declining");
+        var decline = Ui.Btn((StackPanel)reason.Parent!, "Decline");
+        Ui.Click(decline);
+        await Ui.Wait(w, () => Ui.Shows(w, "Enter a reason."), "the reason asked for");
+        reason.Text = "We are fully booked that day.";
+        Ui.Click(decline);
+        await Ui.Wait(w, () => (string?)server.Store.Find("bookings", 1)!["reason"] == "We are fully booked that day.", "the request declined");
+        Assert.Equal(("declined", 1), ((string?)server.Store.Find("bookings", 1)!["status"], (int?)server.Store.Find("notifications", 1)!["is_read"]));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AVisitAtTheClientsSecondPropertyShowsThatAddress()
+    {
+        using var server = new StandIn();
+        // Emma's visit today is booked at her Lake cabin.
+        server.Store.Find("appointments", 1)!["property_id"] = 2;
+        var w = await Ui.Office();
+        await Ui.Wait(w, () => Ui.Shows(w, "88 Shore Dr, Lago Vista"), "the visit's day card");
+        Ui.Click(Ui.Find<Button>(DayCard(w, "88 Shore Dr"), b => ToolTip.GetTip(b) as string == "Edit appointment"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Tasks ▾"), "the editor");
+        Assert.False(Ui.Shows(w, "12 Oak Ave"));
         w.Close();
     }
 
