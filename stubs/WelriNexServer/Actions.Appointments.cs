@@ -137,14 +137,17 @@ public static partial class Actions
             ["properties"] = cl["properties"]?.DeepClone() ?? new JsonArray(),
             ["doc_count"] = s.Rows("appt_media").Count(m => Lng(m, "appointment_id") == Store.Id(a)),
         };
-        // The service address is the client's property the visit names (property_id); without one, the client's own.
-        var place = (cl["properties"] as JsonArray ?? []).OfType<JsonObject>().FirstOrDefault(p => Lng(a, "property_id") > 0 && Store.Id(p) == Lng(a, "property_id")) ?? cl;
+        var place = Place(a, cl);
         foreach (var k in new[] { "phone", "email" }) v[k] = F(cl, k);
         foreach (var k in new[] { "address", "city", "state", "zip" }) v[k] = F(place, k);
         foreach (var k in new[] { "notes", "bedrooms", "beds", "bathrooms", "sqft", "access", "property_id", "frequency", "invoice_id", "work_order_id", "ach_deposit" }) v[k] = F(a, k);
         foreach (var k in new[] { "paid", "ach", "recurring", "assessment", "turnover", "flagged" }) v[k] = On(a, k);
         return v;
     }
+
+    /// <summary>The service address: the client's property the visit names (property_id); without one, the client's own.</summary>
+    static JsonObject Place(JsonObject a, JsonObject cl) =>
+        (cl["properties"] as JsonArray ?? []).OfType<JsonObject>().FirstOrDefault(p => Lng(a, "property_id") > 0 && Store.Id(p) == Lng(a, "property_id")) ?? cl;
 
     // ---------- the day, the week and the calendar ----------
 

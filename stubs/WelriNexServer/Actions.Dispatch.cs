@@ -68,9 +68,10 @@ public static partial class Actions
             var v = wo.DeepClone().AsObject();
             var cl = s.Find("clients", Lng(wo, "client_id")) ?? new JsonObject();
             var a = s.Find("appointments", Lng(wo, "appointment_id"));
+            var place = Place(a ?? new JsonObject(), cl);
             v["customer"] = new JsonObject
             {
-                ["name"] = F(cl, "name"), ["address"] = F(cl, "address"), ["city"] = F(cl, "city"), ["state"] = F(cl, "state"), ["zip"] = F(cl, "zip"),
+                ["name"] = F(cl, "name"), ["address"] = F(place, "address"), ["city"] = F(place, "city"), ["state"] = F(place, "state"), ["zip"] = F(place, "zip"),
                 ["phone"] = F(cl, "phone"), ["email"] = F(cl, "email"), ["access"] = F(a, "access").Length > 0 ? F(a, "access") : F(cl, "access"),
                 ["bedrooms"] = F(cl, "bedrooms"), ["bathrooms"] = F(cl, "bathrooms"), ["sqft"] = F(cl, "sqft"), ["gate_code"] = F(cl, "gate_code"),
             };

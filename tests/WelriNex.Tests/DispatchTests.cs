@@ -163,6 +163,20 @@ public class DispatchTests
     static string Field(StandIn server, string table, long id, string key) => server.Store.Find(table, id)?[key]?.ToString() ?? "";
 
     [AvaloniaFact]
+    public async Task AWorkOrderAtTheClientsSecondPropertyShowsThatAddress()
+    {
+        using var server = new StandIn();
+        // The visit of Emma's WO-1001 is booked at her Lake cabin.
+        server.Store.Find("appointments", 4)!["property_id"] = 2;
+        var w = await Ui.Office();
+        await Menu(w, "More", "Work orders");
+        await Ui.Until(() => Ui.Shows(w, "WO-1001"), "the work orders list");
+        Ui.Press(Ui.Find<TextBlock>(w, t => t.Text == "WO-1001").GetLogicalAncestors().OfType<Border>().First());
+        await Ui.Wait(w, () => Ui.Shows(w, "88 Shore Dr, Lago Vista"), "the work order at the cabin");
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public async Task WorkOrderOpensFromTheListAndSavesItsNotes()
     {
         using var server = new StandIn();
