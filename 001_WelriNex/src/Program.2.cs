@@ -676,7 +676,11 @@ public partial class MainWindow : Window
                     amount = value,
                     mode = mode,
                     note = Funds.Plain(note.Text),
-                    summary = summary
+                    summary = summary,
+                    // Under the names the refund card sends them (MainWindow.13.axaml.cs), and only
+                    // for the type that uses each, so text left in the hidden box is not sent.
+                    check_no = mode == "check_refund" ? Funds.Plain(checkNo.Text) : "",
+                    other_details = mode == "other_refund" ? Funds.Plain(other.Text) : ""
                 });
                 // On success the window is closed, which bumps the epoch. The ledger is refreshed
                 // before the server message is shown.

@@ -448,4 +448,19 @@ public class BillingTests
         Assert.Equal((220.0, "Refund receipt INV-1003"), ((double?)Invoice(server, 3)["paid"], (string?)server.Store.Rows("invoice_sends").Last()["subject"]));
         w.Close();
     }
+
+    [AvaloniaFact]
+    public async Task ARefundByCheckSendsTheCheckNumberTyped()
+    {
+        using var server = new StandIn();
+        var w = await OpenRefund(4, "Paid $40.00   ·   Total $140.00");
+        Ui.Find<ComboBox>(w, c => c.IsEffectivelyVisible && c.Items.OfType<ComboBoxItem>().Any(i => i.Content is "Refund by check")).SelectedIndex = 1;
+        w.GetLogicalDescendants().OfType<TextBox>().Last(t => t.IsEffectivelyVisible && t.Watermark as string == "Amount").Text = "25";
+        Ui.Box(w, "Check number").Text = "2201";
+        Ui.Click(w.GetLogicalDescendants().OfType<Button>().Last(b => Ui.Says(b, "Apply")));
+        await Ui.Wait(w, () => (string?)server.Store.Rows("payments").Last()["method"] == "check_refund", "the refund recorded");
+        Assert.Equal("check_refund -25 check #2201", $"{server.Store.Rows("payments").Last()["method"]} {server.Store.Rows("payments").Last()["amount"]} {server.Store.Rows("payments").Last()["notes"]}");
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
 }
