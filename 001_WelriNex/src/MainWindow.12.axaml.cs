@@ -54,6 +54,9 @@ public partial class MainWindow : Window
                 ["notes"] = notes.Text ?? "",
                 ["items"] = lines
             });
+            // The print preview is built from inv, so it takes the invoice as saved (lines, amount
+            // due) even when the screen is not repainted.
+            if (saved.TryGetProperty("invoice", out var savedInv) && savedInv.ValueKind == JsonValueKind.Object) inv = savedInv;
             // The save above always runs. The flag only decides whether the screen is repainted.
             if (!refresh) return;
             if (Owner._collInvoiceReturn)

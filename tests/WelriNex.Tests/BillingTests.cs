@@ -463,4 +463,19 @@ public class BillingTests
         await Ui.StillTakesClicks(w);
         w.Close();
     }
+
+    [AvaloniaFact]
+    public async Task PrintAfterASaveShowsTheInvoiceAsSaved()
+    {
+        using var server = new StandIn();
+        var w = await OpenInvoice(server, "INV-1003  ·  Noah Davis");
+        w.GetLogicalDescendants().OfType<TextBox>().Last(t => t.Watermark as string == "Price").Text = "300";
+        Ui.Click(Ui.Btn(w, "Save"));
+        await Ui.Wait(w, () => (double?)Invoice(server, 3)["total"] == 300 && Ui.Shows(w, "Saved"), "the save");
+        Ui.Click(Ui.Btn(w, "Print"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Print preview") && Ui.Shows(w, "Move-out Clean    $300.00") && Ui.Shows(w, "Amount due  $300.00"), "the preview of the saved invoice");
+        Ui.Click(Ui.Find<Button>(w, b => Ui.Says(b, "Close") && b.Parent is Grid g && g.Children.OfType<TextBlock>().Any(t => t.Text == "Print preview")));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
 }
