@@ -1,7 +1,8 @@
 // The stand-in's billing actions: the invoice desk and editor (invoice_open, invoice_info,
 // invoice_save, invoice_notify, invoice_void, invoice_credit, invoice_adjust), taking a payment
 // (pay_prep, pay_charge, invoice_pay, client_invoice_paid), the payment log (screen "payments"),
-// the collections board (collections and its ops) and the gift cards desk (gift, gift_revoke).
+// the collections board (collections and its ops), the gift cards desk (gift, gift_revoke) and
+// the dashboard card's Print (route api/index.php?api=invoice_print).
 // An invoice row keeps its lines in "items", the sum of its counted payments in "paid" and its
 // dates as "date" (the invoice date), due_date and service_date. Each payment is a row of the
 // payments table (invoice_id, client_id, client, method, amount, date, time); a payment taken off
@@ -12,6 +13,7 @@
 using System.Globalization;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Web;
 
 namespace WelriNexServer;
 
@@ -353,6 +355,16 @@ public static partial class Actions
             foreach (var o in offs) pdf.Append(o.ToString("D10", IC)).Append(" 00000 n \n");
             pdf.Append($"trailer\n<< /Size {objs.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
             return Encoding.ASCII.GetBytes(pdf.ToString());
+        }
+
+        /// <summary>The dashboard card's Print (PrintDashInvoice) takes the invoice's PDF as the
+        /// body of api/index.php?api=invoice_print&amp;id=N.</summary>
+        internal static JsonObject Print(Call c)
+        {
+            if (c.Session == null) throw new Refusal(401, "Please sign in again.");
+            long id = long.TryParse(HttpUtility.ParseQueryString(c.Query)["id"], out var n) ? n : 0;
+            var inv = c.Store.Find("invoices", id) ?? throw new Refusal(404, $"There is no invoice #{id}.");
+            return new JsonObject { ["file_base64"] = Convert.ToBase64String(Pdf(c.Store, inv)) };
         }
 
         static JsonObject NotifyInvoice(Call c)
@@ -826,5 +838,17 @@ public static partial class Actions
             s.Wrote("gift_cards");
             return GiftList(s);
         }
+    }
+}
+
+public static partial class Routes
+{
+    // The app host's old api/index.php takes its name in the query; the dashboard's Print asks it
+    // for invoice_print.
+    static void AddBilling()
+    {
+        var api = All.GetValueOrDefault("api/index.php");
+        All["api/index.php"] = c => HttpUtility.ParseQueryString(c.Query)["api"] == "invoice_print" ? Actions.Billing.Print(c)
+            : api != null ? api(c) : throw new Refusal(404, "No such api: " + HttpUtility.ParseQueryString(c.Query)["api"]);
     }
 }

@@ -189,5 +189,6 @@ public static partial class Routes
         AddDispatch();
         AddStaff();
         AddBooks();
+        AddBilling();
     }
 }

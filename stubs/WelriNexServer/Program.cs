@@ -66,7 +66,8 @@ public sealed class Server(Store store)
         {
             string body = await new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEndAsync();
             var path = ctx.Request.Url!.AbsolutePath.TrimStart('/');
-            var token = ctx.Request.Headers["X-MV-Token"] ?? "";
+            // A page the app fetches itself (the dashboard's Print) carries the token only as Bearer.
+            var token = ctx.Request.Headers["X-MV-Token"] ?? ctx.Request.Headers["Authorization"]?.Replace("Bearer ", "") ?? "";
             reply = Handle(ctx.Request.HttpMethod, path, ctx.Request.Url.Query, body, token);
         }
         catch (Refusal r)

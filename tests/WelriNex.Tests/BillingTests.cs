@@ -478,4 +478,17 @@ public class BillingTests
         await Ui.StillTakesClicks(w);
         w.Close();
     }
+
+    [AvaloniaFact]
+    public async Task TheDashboardCardsPrintFetchesTheInvoicePdf()
+    {
+        using var server = new StandIn();
+        var pdf = Path.Combine(Path.GetTempPath(), "invoice-INV-1003.pdf");
+        Ui.Fresh(pdf);
+        var w = await Office();
+        Ui.Click(RowBtn(w, "INV-1003", "Print"));
+        await Ui.Wait(w, () => File.Exists(pdf), "the invoice's PDF");
+        Assert.StartsWith("%PDF-", File.ReadAllText(pdf));
+        w.Close();
+    }
 }
