@@ -11,7 +11,9 @@ public partial class MainWindow : Window
     private async Task OpenBillingInvoice(System.Text.Json.JsonElement job, bool paid)
     {
         AimInvoice(job, !paid);
-        await RenderInvoiceDesk();
+        // The fuller desk load (MainWindow.178.cs): a visit with no invoice yet loads by its
+        // appointment, which RenderInvoiceDesk does not send.
+        await OpenInvoiceDeskAsync();
     }
 
     /// <summary>Open the reviews screen focused on this job's customer.</summary>

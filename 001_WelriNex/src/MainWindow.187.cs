@@ -23,7 +23,8 @@ public partial class MainWindow : Window
         if (name == "clients") { await RenderClientsBoard(); return; }
         if (name == "books") { await RenderBooks(); return; }
         if (name == "accounting") {
-            if (_banner == "budget") await ShowWeeklyBudget(); else await RenderInvoiceDesk(); return; }
+            // OpenInvoiceDeskAsync also loads an aimed visit that has no invoice yet (INV, PAY).
+            if (_banner == "budget") await ShowWeeklyBudget(); else await OpenInvoiceDeskAsync(); return; }
         if (name == "estimates") {
             // A fresh Estimates visit is the standard desk: a retained estimate/client from a
             // prior job must never leak in.

@@ -357,7 +357,7 @@ public partial class MainWindow : Window
             // office grid for the rest. The dashboard is already drawn.
             if (name == "accounting")
             {
-                if (banner == "budget") await ShowWeeklyBudget(); else await RenderInvoiceDesk();
+                if (banner == "budget") await ShowWeeklyBudget(); else await OpenInvoiceDeskAsync();
             }
             else if (name == "mail") await RenderMail();
             else if (name is "collections" or "payments" or "sales" or "clients" or "staff" or "workorders" or "bookings") RenderScreen(data ?? default);

@@ -491,4 +491,17 @@ public class BillingTests
         Assert.StartsWith("%PDF-", File.ReadAllText(pdf));
         w.Close();
     }
+
+    [AvaloniaFact]
+    public async Task InvOnAVisitWithNoInvoiceYetOpensItsNewInvoice()
+    {
+        using var server = new StandIn();
+        var w = await Office();
+        Ui.Click(Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "No invoice yet"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Invoice actions") && server.Store.Find("invoices", 5) != null, "the visit's invoice");
+        var inv = server.Store.Find("invoices", 5)!;
+        await Ui.Wait(w, () => Ui.Shows(w, (string)inv["number"]!), "its number on the desk");
+        Assert.Equal(inv["id"]!.ToString(), server.Store.Find("appointments", (long)inv["appointment_id"]!)!["invoice_id"]!.ToString());
+        w.Close();
+    }
 }
