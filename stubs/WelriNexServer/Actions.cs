@@ -100,6 +100,7 @@ public static partial class Actions
     {
         ["clients"] = ("Clients", "clients", ["id", "name", "phone", "email", "city", "status"]),
         ["payments"] = ("Payments", "payments", ["id", "date", "client", "method", "amount"]),
+        ["invoices"] = ("Invoices", "invoices", ["id", "number", "date", "total", "paid", "status"]),
         ["notifications"] = ("Notifications", "notifications", ["id", "type", "title", "body"]),
         ["staff"] = ("Staff", "staff", ["id", "name", "phone", "email", "role"]),
     };

@@ -388,6 +388,8 @@ public class BillingTests
         Ui.Click(Ui.Btn(w.OwnedWindows[^1], "Save"));
         await Ui.Wait(w, () => Ui.Shows(w, message), "the outcome");
         Assert.Equal(status, (string?)server.Store.Rows("invoices").Single(i => (string?)i["number"] == number)["status"]);
+        // A void asked for lands on the invoices list, drawn from the store's invoices.
+        if (typed != "delete") await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "INV-1001"), "the invoices list");
         w.Close();
     }
 
