@@ -208,7 +208,13 @@ private sealed class GiftRevokeHandler
   {
     await Parent.Owner.Guard(RevokeCode);
   }
-  internal Task RevokeCode()=>Parent.Owner.RevokeGift(id,code);
+  internal async Task RevokeCode()
+  {
+    await Parent.Owner.RevokeGift(id,code);
+    // The drawer was drawn from the row as it was opened; it is drawn again from the reloaded
+    // ledger, so its status shows the revoke.
+    foreach(var row in Parent.Owner._giftRows) if(JsonFields.I(row,"id")==id) Parent.Owner.GiftOpenDrawer(row);
+  }
 }
 private sealed class CollectionMenuClosure
 {

@@ -832,9 +832,8 @@ public static partial class Actions
             if (S(g, "status") == "Revoked") throw new Refusal(400, "This card is already revoked.");
             g["status"] = "Revoked";
             g["revoked"] = Call.Today;
-            // Revoking takes the card's credit back off the customer's account.
-            if (L(g, "client_id") > 0)
-                s.Insert("credits", new JsonObject { ["client_id"] = L(g, "client_id"), ["date"] = Call.Today, ["amount"] = -D(g, "amount"), ["note"] = "Gift card " + S(g, "code") + " revoked" });
+            // The revoke disables the code; the app's prompt says cards already bought are not
+            // changed, so the customer's account credit stays as it is.
             s.Wrote("gift_cards");
             return GiftList(s);
         }

@@ -265,7 +265,8 @@ public class BillingTests
         Ui.Click(Ui.Find<Button>(w, b => b.Content is TextBlock { Text: "×" }));
         await Ui.Answer(w, "OK");
         await Ui.Wait(w, () => (string?)server.Store.Find("gift_cards", 1)!["status"] == "Revoked" && Kpis() == "2 $125 1 1", "the card revoked");
-        Assert.Contains(server.Store.Rows("credits"), c => (long?)c["client_id"] == 1 && (double?)c["amount"] == -100);
+        // The prompt says cards already bought are not changed: no credit is taken off the customer.
+        Assert.DoesNotContain(server.Store.Rows("credits"), c => (long?)c["client_id"] == 1);
 
         // Picking a card opens its drawer, and from there its customer.
         Ui.Click(Ui.Find<Button>(w, b => b.Content is Grid g && g.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "GIFT-3K8P")));
@@ -504,6 +505,25 @@ public class BillingTests
         var inv = server.Store.Find("invoices", 5)!;
         await Ui.Wait(w, () => Ui.Shows(w, (string)inv["number"]!), "its number on the desk");
         Assert.Equal(inv["id"]!.ToString(), server.Store.Find("appointments", (long)inv["appointment_id"]!)!["invoice_id"]!.ToString());
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task RevokingACardFromItsPanelShowsItRevoked()
+    {
+        using var server = new StandIn();
+        var w = await Office();
+        Ui.Click(Rail(w, "Extras"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Gift cards"), "the Extras menu");
+        Ui.Click(Ui.Btn(w, "Gift cards"));
+        await Ui.Wait(w, () => Ui.Shows(w, "GIFT-3K8P"), "the gift card ledger");
+        Ui.Click(Ui.Find<Button>(w, b => b.Content is Grid g && g.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "GIFT-3K8P")));
+        await Ui.Wait(w, () => Ui.Shows(w, "Gift card GIFT-3K8P") && Ui.HasBtn(w, "Revoke"), "the card's panel");
+        Ui.Click(Ui.Btn(w, "Revoke"));
+        await Ui.Answer(w, "OK");
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<Grid>().Any(g => g.Children.OfType<TextBlock>().Select(t => t.Text).SequenceEqual(["Status", "Revoked"])), "the panel showing the revoke");
+        Ui.Tap(w, Ui.Find<Button>(w, b => b.IsEffectivelyVisible && b.Classes.Contains("sheetx")));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 }
