@@ -845,6 +845,9 @@ public static partial class Actions
         double Paid(DateTime from, DateTime to) => pays.Where(p => p.Day >= from && p.Day < to).Sum(p => p.Amount);
         DateTime weekStart = day.AddDays(-(int)day.DayOfWeek), monthStart = new(day.Year, day.Month, 1);
         var invoices = s.Rows("invoices").Select(i => InvoiceView(s, i)).ToList();
+        // Void and archived invoices are off the books (collections leaves them out too), so the
+        // Unpaid card and list count only the rest.
+        var unpaid = s.Rows("invoices").Where(i => !On(i, "archived") && F(i, "status") != "void").Select(i => InvoiceView(s, i)).Where(i => Num(i, "due") > 0).ToList();
         var monthJobs = live.Where(a => F(a, "date").StartsWith(month)).ToList();
         var bookings = s.Rows("bookings").ToList();
         var months = Enumerable.Range(1, 12).Select(m => new DateTime(day.Year, m, 1)).ToList();
@@ -863,7 +866,7 @@ public static partial class Actions
                 Kpi("week", "This week", Money(Paid(weekStart, weekStart.AddDays(7))), "emerald", ""),
                 Kpi("month", "This month", Money(Paid(monthStart, monthStart.AddMonths(1))), "sky", ""),
                 Kpi("avg", "Avg job", Money(monthJobs.Count > 0 ? monthJobs.Average(a => Num(a, "price")) : 0), "violet", ""),
-                Kpi("unpaid", "Unpaid", Money(invoices.Sum(i => Num(i, "due"))), "rose", "collections"),
+                Kpi("unpaid", "Unpaid", Money(unpaid.Sum(i => Num(i, "due"))), "rose", "collections"),
                 Kpi("recurring", "Recurring", recurring + (recurring == 1 ? " client" : " clients"), "teal", "appointments"),
                 Kpi("bookings", "Bookings", bookings.Count(b => F(b, "status") == "pending") + " pending", "amber", "bookings"),
             },
@@ -880,7 +883,7 @@ public static partial class Actions
                 ["cleaner_labels"] = Arr(cleaners.Select(g => (JsonNode?)g.Key)),
                 ["cleaner_counts"] = Arr(cleaners.Select(g => (JsonNode?)g.Count())),
             },
-            ["unpaid"] = Arr(invoices.Where(i => Num(i, "due") > 0).OrderBy(i => F(i, "date"), StringComparer.Ordinal).Select(i => i.DeepClone())),
+            ["unpaid"] = Arr(unpaid.OrderBy(i => F(i, "date"), StringComparer.Ordinal).Select(i => i.DeepClone())),
             ["recent"] = Arr(invoices.OrderByDescending(i => F(i, "date"), StringComparer.Ordinal).Take(6).Select(i => i.DeepClone())),
             ["bookings"] = Arr(bookings.Where(b => F(b, "status") == "pending").Select(b => BookingView(s, b))),
             ["approved"] = Arr(bookings.Where(b => F(b, "status") == "approved").OrderByDescending(b => F(b, "decided"), StringComparer.Ordinal).Take(5).Select(b => BookingView(s, b))),

@@ -32,9 +32,6 @@ public static partial class Actions
     {
         public static bool Approve { get; set; }
 
-        // Where the hosted checkout page would open: the stand-in on this machine.
-        public static string Base { get; set; } = "http://127.0.0.1:8765/";
-
         internal static (bool Paid, string Status) Charge(double amount) =>
             Approve && amount >= 0.5 ? (true, "succeeded") : (false, "requires_payment_method");
     }
@@ -597,12 +594,12 @@ public static partial class Actions
                 }
                 case "checkout":
                     Amount(c);
-                    return new JsonObject { ["url"] = Processor.Base + "pay/checkout?invoice=" + Store.Id(inv) + "&amount=" + Amount(c).ToString("0.00", IC) };
+                    return new JsonObject { ["url"] = c.Store.BaseUrl + "pay/checkout?invoice=" + Store.Id(inv) + "&amount=" + Amount(c).ToString("0.00", IC) };
                 case "ach":
                 {
                     double due = Due(inv);
                     if (due <= 0.009) throw new Refusal(400, "This invoice has no balance due.");
-                    return new JsonObject { ["url"] = Processor.Base + "pay/ach?invoice=" + Store.Id(inv), ["surcharge"] = R2(Math.Min(5, Math.Max(1, due * 0.008))) };
+                    return new JsonObject { ["url"] = c.Store.BaseUrl + "pay/ach?invoice=" + Store.Id(inv), ["surcharge"] = R2(Math.Min(5, Math.Max(1, due * 0.008))) };
                 }
                 case "status":
                     return new JsonObject { ["paid"] = S(inv, "status") == "paid", ["due"] = Due(inv) };

@@ -376,10 +376,10 @@ public class BillingTests
         && b.Parent?.Parent is ILogical row && row.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith(number + "  ·") == true));
 
     [AvaloniaTheory]
-    [InlineData("INV-1003", "void", "INV-1003 voided.", "void")]
-    [InlineData("INV-1003", "delete", "That did not match. Type void to confirm.", "unpaid")]
-    [InlineData("INV-1004", "VOID", "This invoice has payments. Refund or remove them before voiding.", "partial")]
-    public async Task VoidingAnInvoiceFromTheDashboardTakesTheWordVoidAndNoPayments(string number, string typed, string message, string status)
+    [InlineData("INV-1003", "void", "INV-1003 voided.", "void", "$100")]
+    [InlineData("INV-1003", "delete", "That did not match. Type void to confirm.", "unpaid", "$420")]
+    [InlineData("INV-1004", "VOID", "This invoice has payments. Refund or remove them before voiding.", "partial", "$420")]
+    public async Task VoidingAnInvoiceFromTheDashboardTakesTheWordVoidAndNoPayments(string number, string typed, string message, string status, string unpaid)
     {
         using var server = new StandIn();
         var w = await Office();
@@ -391,6 +391,9 @@ public class BillingTests
         Assert.Equal(status, (string?)server.Store.Rows("invoices").Single(i => (string?)i["number"] == number)["status"]);
         // A void asked for lands on the invoices list, drawn from the store's invoices.
         if (typed != "delete") await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "INV-1001"), "the invoices list");
+        // The dashboard's Unpaid card counts what is still owed: a void invoice is off the books.
+        Ui.Click(Ui.Rail(w, "Dashboard"));
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<StackPanel>().Any(p => p.Children.OfType<TextBlock>().Any(t => t.Text == "UNPAID") && Ui.Shows(p, unpaid)), "the Unpaid card");
         w.Close();
     }
 
@@ -525,5 +528,31 @@ public class BillingTests
         Ui.Tap(w, Ui.Find<Button>(w, b => b.IsEffectivelyVisible && b.Classes.Contains("sheetx")));
         await Ui.StillTakesClicks(w);
         w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AnElectronicCheckOpensTheProcessorsPageOnTheServersOwnAddress()
+    {
+        using var server = new StandIn();
+        // A browser on PATH that notes the address it is handed.
+        var bin = Directory.CreateTempSubdirectory().FullName;
+        var seen = Path.Combine(bin, "url");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > {seen}\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            var w = await OpenInvoice(server, "INV-1003  ·  Noah Davis");
+            await OpenPay(w);
+            Ui.Click(Ui.Btn(w, "Electronic check (ACH)"));
+            await Ui.Wait(w, () => Ui.HasBtn(w, "Start"), "the electronic check question");
+            Ui.Click(Ui.Btn(w, "Start"));
+            await Ui.Wait(w, () => File.Exists(seen) && File.ReadAllText(seen).Length > 0, "the processor's page opened");
+            Assert.StartsWith(server.Store.BaseUrl + "pay/ach?invoice=3", File.ReadAllText(seen));
+            await Ui.StillTakesClicks(w);
+            w.Close();
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 }
