@@ -491,6 +491,9 @@ public partial class MainWindow : Window
         // A reply that is not an object leaves the desk as it was.
         if (d.ValueKind == JsonValueKind.Object)
             PaintWorkOrder(d);
+        // The aim is used up, as RenderWorkOrder does: the invoice desk loads an aimed visit
+        // (OpenInvoiceDeskAsync), and this visit is not one.
+        _billAppt = 0; _billWo = 0;
     }
 
     private void PaintWorkOrder(JsonElement data)
