@@ -1,7 +1,8 @@
 // The stand-in's billing actions: the invoice desk and editor (invoice_open, invoice_info,
 // invoice_save, invoice_notify, invoice_void, invoice_credit, invoice_adjust), taking a payment
 // (pay_prep, pay_charge, invoice_pay, client_invoice_paid), the payment log (screen "payments"),
-// the collections board (collections and its ops) and the gift cards desk (gift, gift_revoke).
+// the collections board (collections and its ops), the gift cards desk (gift, gift_revoke) and
+// the dashboard card's Print (route api/index.php?api=invoice_print).
 // An invoice row keeps its lines in "items", the sum of its counted payments in "paid" and its
 // dates as "date" (the invoice date), due_date and service_date. Each payment is a row of the
 // payments table (invoice_id, client_id, client, method, amount, date, time); a payment taken off
@@ -12,6 +13,7 @@
 using System.Globalization;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Web;
 
 namespace WelriNexServer;
 
@@ -29,9 +31,6 @@ public static partial class Actions
     public static class Processor
     {
         public static bool Approve { get; set; }
-
-        // Where the hosted checkout page would open: the stand-in on this machine.
-        public static string Base { get; set; } = "http://127.0.0.1:8765/";
 
         internal static (bool Paid, string Status) Charge(double amount) =>
             Approve && amount >= 0.5 ? (true, "succeeded") : (false, "requires_payment_method");
@@ -355,6 +354,16 @@ public static partial class Actions
             return Encoding.ASCII.GetBytes(pdf.ToString());
         }
 
+        /// <summary>The dashboard card's Print (PrintDashInvoice) takes the invoice's PDF as the
+        /// body of api/index.php?api=invoice_print&amp;id=N.</summary>
+        internal static JsonObject Print(Call c)
+        {
+            if (c.Session == null) throw new Refusal(401, "Please sign in again.");
+            long id = long.TryParse(HttpUtility.ParseQueryString(c.Query)["id"], out var n) ? n : 0;
+            var inv = c.Store.Find("invoices", id) ?? throw new Refusal(404, $"There is no invoice #{id}.");
+            return new JsonObject { ["file_base64"] = Convert.ToBase64String(Pdf(c.Store, inv)) };
+        }
+
         static JsonObject NotifyInvoice(Call c)
         {
             var s = c.Store;
@@ -585,12 +594,12 @@ public static partial class Actions
                 }
                 case "checkout":
                     Amount(c);
-                    return new JsonObject { ["url"] = Processor.Base + "pay/checkout?invoice=" + Store.Id(inv) + "&amount=" + Amount(c).ToString("0.00", IC) };
+                    return new JsonObject { ["url"] = c.Store.BaseUrl + "pay/checkout?invoice=" + Store.Id(inv) + "&amount=" + Amount(c).ToString("0.00", IC) };
                 case "ach":
                 {
                     double due = Due(inv);
                     if (due <= 0.009) throw new Refusal(400, "This invoice has no balance due.");
-                    return new JsonObject { ["url"] = Processor.Base + "pay/ach?invoice=" + Store.Id(inv), ["surcharge"] = R2(Math.Min(5, Math.Max(1, due * 0.008))) };
+                    return new JsonObject { ["url"] = c.Store.BaseUrl + "pay/ach?invoice=" + Store.Id(inv), ["surcharge"] = R2(Math.Min(5, Math.Max(1, due * 0.008))) };
                 }
                 case "status":
                     return new JsonObject { ["paid"] = S(inv, "status") == "paid", ["due"] = Due(inv) };
@@ -820,11 +829,22 @@ public static partial class Actions
             if (S(g, "status") == "Revoked") throw new Refusal(400, "This card is already revoked.");
             g["status"] = "Revoked";
             g["revoked"] = Call.Today;
-            // Revoking takes the card's credit back off the customer's account.
-            if (L(g, "client_id") > 0)
-                s.Insert("credits", new JsonObject { ["client_id"] = L(g, "client_id"), ["date"] = Call.Today, ["amount"] = -D(g, "amount"), ["note"] = "Gift card " + S(g, "code") + " revoked" });
+            // The revoke disables the code; the app's prompt says cards already bought are not
+            // changed, so the customer's account credit stays as it is.
             s.Wrote("gift_cards");
             return GiftList(s);
         }
+    }
+}
+
+public static partial class Routes
+{
+    // The app host's old api/index.php takes its name in the query; the dashboard's Print asks it
+    // for invoice_print.
+    static void AddBilling()
+    {
+        var api = All.GetValueOrDefault("api/index.php");
+        All["api/index.php"] = c => HttpUtility.ParseQueryString(c.Query)["api"] == "invoice_print" ? Actions.Billing.Print(c)
+            : api != null ? api(c) : throw new Refusal(404, "No such api: " + HttpUtility.ParseQueryString(c.Query)["api"]);
     }
 }

@@ -265,7 +265,8 @@ public class BillingTests
         Ui.Click(Ui.Find<Button>(w, b => b.Content is TextBlock { Text: "×" }));
         await Ui.Answer(w, "OK");
         await Ui.Wait(w, () => (string?)server.Store.Find("gift_cards", 1)!["status"] == "Revoked" && Kpis() == "2 $125 1 1", "the card revoked");
-        Assert.Contains(server.Store.Rows("credits"), c => (long?)c["client_id"] == 1 && (double?)c["amount"] == -100);
+        // The prompt says cards already bought are not changed: no credit is taken off the customer.
+        Assert.DoesNotContain(server.Store.Rows("credits"), c => (long?)c["client_id"] == 1);
 
         // Picking a card opens its drawer, and from there its customer.
         Ui.Click(Ui.Find<Button>(w, b => b.Content is Grid g && g.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "GIFT-3K8P")));
@@ -375,10 +376,10 @@ public class BillingTests
         && b.Parent?.Parent is ILogical row && row.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith(number + "  ·") == true));
 
     [AvaloniaTheory]
-    [InlineData("INV-1003", "void", "INV-1003 voided.", "void")]
-    [InlineData("INV-1003", "delete", "That did not match. Type void to confirm.", "unpaid")]
-    [InlineData("INV-1004", "VOID", "This invoice has payments. Refund or remove them before voiding.", "partial")]
-    public async Task VoidingAnInvoiceFromTheDashboardTakesTheWordVoidAndNoPayments(string number, string typed, string message, string status)
+    [InlineData("INV-1003", "void", "INV-1003 voided.", "void", "$100")]
+    [InlineData("INV-1003", "delete", "That did not match. Type void to confirm.", "unpaid", "$420")]
+    [InlineData("INV-1004", "VOID", "This invoice has payments. Refund or remove them before voiding.", "partial", "$420")]
+    public async Task VoidingAnInvoiceFromTheDashboardTakesTheWordVoidAndNoPayments(string number, string typed, string message, string status, string unpaid)
     {
         using var server = new StandIn();
         var w = await Office();
@@ -388,6 +389,11 @@ public class BillingTests
         Ui.Click(Ui.Btn(w.OwnedWindows[^1], "Save"));
         await Ui.Wait(w, () => Ui.Shows(w, message), "the outcome");
         Assert.Equal(status, (string?)server.Store.Rows("invoices").Single(i => (string?)i["number"] == number)["status"]);
+        // A void asked for lands on the invoices list, drawn from the store's invoices.
+        if (typed != "delete") await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "INV-1001"), "the invoices list");
+        // The dashboard's Unpaid card counts what is still owed: a void invoice is off the books.
+        Ui.Click(Ui.Rail(w, "Dashboard"));
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<StackPanel>().Any(p => p.Children.OfType<TextBlock>().Any(t => t.Text == "UNPAID") && Ui.Shows(p, unpaid)), "the Unpaid card");
         w.Close();
     }
 
@@ -447,5 +453,106 @@ public class BillingTests
         await Ui.Wait(w, () => Ui.Shows(w, "Receipt sent to noah@example.test"), "the receipt sent");
         Assert.Equal((220.0, "Refund receipt INV-1003"), ((double?)Invoice(server, 3)["paid"], (string?)server.Store.Rows("invoice_sends").Last()["subject"]));
         w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ARefundByCheckSendsTheCheckNumberTyped()
+    {
+        using var server = new StandIn();
+        var w = await OpenRefund(4, "Paid $40.00   ·   Total $140.00");
+        Ui.Find<ComboBox>(w, c => c.IsEffectivelyVisible && c.Items.OfType<ComboBoxItem>().Any(i => i.Content is "Refund by check")).SelectedIndex = 1;
+        w.GetLogicalDescendants().OfType<TextBox>().Last(t => t.IsEffectivelyVisible && t.Watermark as string == "Amount").Text = "25";
+        Ui.Box(w, "Check number").Text = "2201";
+        Ui.Click(w.GetLogicalDescendants().OfType<Button>().Last(b => Ui.Says(b, "Apply")));
+        await Ui.Wait(w, () => (string?)server.Store.Rows("payments").Last()["method"] == "check_refund", "the refund recorded");
+        Assert.Equal("check_refund -25 check #2201", $"{server.Store.Rows("payments").Last()["method"]} {server.Store.Rows("payments").Last()["amount"]} {server.Store.Rows("payments").Last()["notes"]}");
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task PrintAfterASaveShowsTheInvoiceAsSaved()
+    {
+        using var server = new StandIn();
+        var w = await OpenInvoice(server, "INV-1003  ·  Noah Davis");
+        w.GetLogicalDescendants().OfType<TextBox>().Last(t => t.Watermark as string == "Price").Text = "300";
+        Ui.Click(Ui.Btn(w, "Save"));
+        await Ui.Wait(w, () => (double?)Invoice(server, 3)["total"] == 300 && Ui.Shows(w, "Saved"), "the save");
+        Ui.Click(Ui.Btn(w, "Print"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Print preview") && Ui.Shows(w, "Move-out Clean    $300.00") && Ui.Shows(w, "Amount due  $300.00"), "the preview of the saved invoice");
+        Ui.Click(Ui.Find<Button>(w, b => Ui.Says(b, "Close") && b.Parent is Grid g && g.Children.OfType<TextBlock>().Any(t => t.Text == "Print preview")));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task TheDashboardCardsPrintFetchesTheInvoicePdf()
+    {
+        using var server = new StandIn();
+        var pdf = Path.Combine(Path.GetTempPath(), "invoice-INV-1003.pdf");
+        Ui.Fresh(pdf);
+        var w = await Office();
+        Ui.Click(RowBtn(w, "INV-1003", "Print"));
+        await Ui.Wait(w, () => File.Exists(pdf), "the invoice's PDF");
+        Assert.StartsWith("%PDF-", File.ReadAllText(pdf));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task InvOnAVisitWithNoInvoiceYetOpensItsNewInvoice()
+    {
+        using var server = new StandIn();
+        var w = await Office();
+        Ui.Click(Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "No invoice yet"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Invoice actions") && server.Store.Find("invoices", 5) != null, "the visit's invoice");
+        var inv = server.Store.Find("invoices", 5)!;
+        await Ui.Wait(w, () => Ui.Shows(w, (string)inv["number"]!), "its number on the desk");
+        Assert.Equal(inv["id"]!.ToString(), server.Store.Find("appointments", (long)inv["appointment_id"]!)!["invoice_id"]!.ToString());
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task RevokingACardFromItsPanelShowsItRevoked()
+    {
+        using var server = new StandIn();
+        var w = await Office();
+        Ui.Click(Rail(w, "Extras"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Gift cards"), "the Extras menu");
+        Ui.Click(Ui.Btn(w, "Gift cards"));
+        await Ui.Wait(w, () => Ui.Shows(w, "GIFT-3K8P"), "the gift card ledger");
+        Ui.Click(Ui.Find<Button>(w, b => b.Content is Grid g && g.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "GIFT-3K8P")));
+        await Ui.Wait(w, () => Ui.Shows(w, "Gift card GIFT-3K8P") && Ui.HasBtn(w, "Revoke"), "the card's panel");
+        Ui.Click(Ui.Btn(w, "Revoke"));
+        await Ui.Answer(w, "OK");
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<Grid>().Any(g => g.Children.OfType<TextBlock>().Select(t => t.Text).SequenceEqual(["Status", "Revoked"])), "the panel showing the revoke");
+        Ui.Tap(w, Ui.Find<Button>(w, b => b.IsEffectivelyVisible && b.Classes.Contains("sheetx")));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AnElectronicCheckOpensTheProcessorsPageOnTheServersOwnAddress()
+    {
+        using var server = new StandIn();
+        // A browser on PATH that notes the address it is handed.
+        var bin = Directory.CreateTempSubdirectory().FullName;
+        var seen = Path.Combine(bin, "url");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > {seen}\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            var w = await OpenInvoice(server, "INV-1003  ·  Noah Davis");
+            await OpenPay(w);
+            Ui.Click(Ui.Btn(w, "Electronic check (ACH)"));
+            await Ui.Wait(w, () => Ui.HasBtn(w, "Start"), "the electronic check question");
+            Ui.Click(Ui.Btn(w, "Start"));
+            await Ui.Wait(w, () => File.Exists(seen) && File.ReadAllText(seen).Length > 0, "the processor's page opened");
+            Assert.StartsWith(server.Store.BaseUrl + "pay/ach?invoice=3", File.ReadAllText(seen));
+            await Ui.StillTakesClicks(w);
+            w.Close();
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 }
