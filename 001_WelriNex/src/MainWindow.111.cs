@@ -251,6 +251,9 @@ public partial class MainWindow : Window
             await saveDetails();
             Owner.Toast("Customer saved.");
             await Owner.FillClientRows();
+            // The sheet is read again on this tab, so the cached panes (Marketing's type and
+            // notes) do not hold, and resend, what the record was before this save.
+            await Owner.OpenClientEditor(RecordId, order[index]);
         }
 
         internal bool IsActiveTab(string s)

@@ -108,8 +108,9 @@ public partial class MainWindow
             var photos = new List<object>();
             foreach (var el in (c.TryGetProperty("photos", out var pjp) && pjp.ValueKind == JsonValueKind.Array) ? pjp.EnumerateArray() : Enumerable.Empty<JsonElement>())
                 if (JsonFields.S(el, "data").Length > 0) photos.Add(new { name = JsonFields.S(el, "name"), data = JsonFields.S(el, "data") });
-            // Fields this form has no input for (company, marketing_notes, bedrooms, bathrooms,
-            // sqft) go back with their loaded values. The descriptor text is written under both
+            // Fields this form has no input for (company, bedrooms, bathrooms, sqft) go back with
+            // their loaded values; the marketing notes are the Marketing tab's, so they are left
+            // out and that tab's save stands. The descriptor text is written under both
             // address_descriptor and descriptor, so whichever key the record is read by shows the
             // edit.
             await (App.Api?.Put($"/api/clients/{id}", new
@@ -122,7 +123,7 @@ public partial class MainWindow
                 address_descriptor = descriptor.Text?.Trim() ?? "",
                 descriptor = descriptor.Text?.Trim() ?? "",
                 access = access.Text?.Trim() ?? "",
-                notes = notes.Text?.Trim() ?? "", marketing_notes = JsonFields.S(c, "marketing_notes"),
+                notes = notes.Text?.Trim() ?? "",
                 type = type.SelectedItem as string ?? "",
                 marketing_source = source.SelectedItem as string ?? "",
                 bedrooms = JsonFields.S(c, "bedrooms"), bathrooms = JsonFields.S(c, "bathrooms"), sqft = JsonFields.S(c, "sqft"),
@@ -449,21 +450,19 @@ public partial class MainWindow
         var source = Choice(_clientSources, JsonFields.S(c, "marketing_source"));
         var notes = Area(JsonFields.S(c, "marketing_notes"), "How they found you");
         var save = Solid("Save marketing", "#5B21B6");
-        // Only type, source and marketing notes come from this pane. Notes and access are resent
-        // as loaded.
+        // Only type, source and marketing notes come from this pane: client_save keeps what a save
+        // leaves out, and notes and access as loaded would undo a Details save.
         save.Click += async (_, _) =>
         {
-            // Save with the other fields, not a marketing-only payload, so the
-            // backend does not overwrite the rest of the customer.
             await (App.Api?.Put($"/api/clients/{id}", new
             {
                 type = type.SelectedItem as string ?? "",
                 marketing_source = source.SelectedItem as string ?? "",
-                marketing_notes = notes.Text?.Trim() ?? "",
-                notes = JsonFields.S(c, "notes"),
-                access = JsonFields.S(c, "access")
+                marketing_notes = notes.Text?.Trim() ?? ""
             })) ;
             await LoadData();
+            // The sheet is read again, so the other tabs show and resend what was just saved.
+            await OpenClientEditor(id, "Marketing");
         };
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,16,*") };
         grid.Children.Add(new StackPanel

@@ -195,6 +195,26 @@ public class ClientsTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public async Task ClientSheetTabsSavedInTurnKeepWhatTheOtherSaved()
+    {
+        using var server = new StandIn();
+        var w = await Sheet("Noah Davis");
+        var noah = server.Store.Find("clients", 3)!;
+        var sheet = SheetOf(w);
+        Ui.Click(Ui.Btn(sheet, "Marketing"));
+        Ui.Find<ComboBox>(sheet, c => c.IsEffectivelyVisible && c.SelectedItem as string == "Commercial").SelectedItem = "Residential";
+        Box(sheet, "How they found you").Text = "Met at home show";
+        Ui.Click(Ui.Btn(sheet, "Save marketing"));
+        await Ui.Wait(w, () => (string?)noah["marketing_notes"] == "Met at home show" && SheetOf(w) != sheet, "the sheet read again after the marketing save");
+        Ui.Click(Ui.Btn(SheetOf(w), "Details"));
+        Ui.Click(Ui.Btn(SheetOf(w), "Save"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Customer saved."), "the details save");
+        Assert.Equal(("Residential", "Met at home show"), ((string?)noah["type"], (string?)noah["marketing_notes"]));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
     // An empty field: the credit amount is checked by the pane, a phone number and the name by the server.
     [AvaloniaTheory]
     [InlineData("Pay/Cred/Gift", "Add credit", "Enter a credit amount.", "credits", "")]
