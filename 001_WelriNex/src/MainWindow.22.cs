@@ -167,11 +167,13 @@ public partial class MainWindow : Window
     var dock = new DockPanel { LastChildFill = true };
     DockPanel.SetDock(header, Dock.Top); DockPanel.SetDock(err, Dock.Top);
     dock.Children.Add(header); dock.Children.Add(err); dock.Children.Add(scroll);
+    // The header leaves the dock before the divider takes it, since a control has one parent.
+    dock.Children.Remove(header);
     var divider = new Border { BorderBrush = BrushOf("#EEEEEE"), BorderThickness = new Thickness(0, 0, 0, 1), Child = header };
     // The header is swapped out for a bordered copy at index 0 because DockPanel docks children in
     // order. The divider must come before err, and scroll must stay last so it fills the remaining
     // space.
-    dock.Children.Remove(header); DockPanel.SetDock(divider, Dock.Top); dock.Children.Insert(0, divider);
+    DockPanel.SetDock(divider, Dock.Top); dock.Children.Insert(0, divider);
     win.Content = new Border { BorderBrush = BrushOf("#DDD6FE"), BorderThickness = new Thickness(1.5), Child = dock };
     list.Children.Add(new TextBlock { Text = "Loading…", Margin = new Thickness(12), Foreground = BrushOf("#64748B") });
     Pop(win);

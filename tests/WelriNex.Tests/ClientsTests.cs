@@ -215,6 +215,19 @@ public class ClientsTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public async Task NotifyTabOpensTheChoicesPerNotification()
+    {
+        using var server = new StandIn();
+        var w = await Sheet("Emma Johnson");
+        Ui.Click(Ui.Btn(SheetOf(w), "Notify"));
+        Ui.Click(Ui.Btn(SheetOf(w), "Click to customize"));
+        await Ui.Wait(w, () => w.OwnedWindows.Any(o => Ui.Shows(o, "Rate your clean")), "the customer's notifications window");
+        w.OwnedWindows[^1].Close();
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
     // An empty field: the credit amount is checked by the pane, a phone number and the name by the server.
     [AvaloniaTheory]
     [InlineData("Pay/Cred/Gift", "Add credit", "Enter a credit amount.", "credits", "")]
