@@ -219,7 +219,6 @@ public partial class MainWindow : Window
   Control PortalClientPane(JsonElement c, int id, JsonElement portal)
   {
     var pane = new PortalPanel { Owner = this, ClientId = id };
-    _ = portal;
     // Cloned so the snapshot stays valid after the document that owns c is disposed.
     pane.snap = c.Clone();
     pane.root = new StackPanel { MaxWidth = 560 };
@@ -227,6 +226,9 @@ public partial class MainWindow : Window
     // Switching customer clears the wizard step and the typed email and password, so they never
     // carry over to another customer.
     if (_cePortalClient != pane.ClientId) { _cePortalClient = pane.ClientId; _cePortalStep = 0; _cePortalEmail = ""; _cePortalPass = ""; }
+    // The login client_open found for this customer is the one shown, even when its email is no
+    // longer the customer's: RefreshAsync looks the login up by the email the pane holds.
+    if (_cePortalStep == 0 && JsonFields.B(portal, "exists")) _cePortalEmail = JsonFields.S(portal, "email");
     // Steps 1 to 3 redraw the setup form and step 4 shows the created account. Only step 0 fetches
     // from the server, so a re-render keeps wizard progress.
     if (_cePortalStep is >= 1 and <= 3) pane.Render5();

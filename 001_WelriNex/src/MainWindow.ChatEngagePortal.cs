@@ -29,7 +29,7 @@ public partial class MainWindow
             root.Children.Add(new TextBlock { Text = "Loading portal…", FontSize = 13, Foreground = BrushOf("#64748B") });
             try
             {
-                JsonElement st = await CallApiAsync("status", new Dictionary<string, object?> { ["email"] = JsonFields.S(snap, "email") });
+                JsonElement st = await CallApiAsync("status", new Dictionary<string, object?> { ["email"] = ResolveEmail() });
                 if (JsonFields.B(st, "exists")) ShowPortalDetails(st); else ShowAddToPortal();
             }
             catch { root.Children.Clear(); root.Children.Add(new TextBlock { Text = "Could not load the portal account.", FontSize = 13, Foreground = BrushOf("#64748B") }); }

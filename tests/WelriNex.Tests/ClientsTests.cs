@@ -293,6 +293,21 @@ public class ClientsTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public async Task PortalTabKeepsTheLoginAfterTheClientsEmailChanged()
+    {
+        using var server = new StandIn();
+        var w = await Sheet("Emma Johnson");
+        var sheet = SheetOf(w);
+        Box(sheet, "Email").Text = "emma.j@example.test";
+        Ui.Click(Ui.Btn(sheet, "Save"));
+        await Ui.Wait(w, () => SheetOf(w) != sheet, "the sheet read again after the save");
+        Ui.Click(Ui.Btn(SheetOf(w), "Portal"));
+        await Ui.Wait(w, () => Ui.HasBtn(SheetOf(w), "Deactivate") && Ui.Shows(SheetOf(w), "Username emma@example.test"), "Emma's portal login");
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
     [AvaloniaTheory]
     [InlineData("noah", null, "Type the customer's email address.")]
     [InlineData("noah@example.test", "short", "Password must be at least 8 characters.")]
