@@ -235,14 +235,16 @@ public partial class MainWindow : Window
             dc.Child = @do;
             cx.Add(cy);
             IAvaloniaList<Control> fg = z.Children;
+            c.lastLogin = (p.Length > 0) ? (" · last login " + p) : "";
             TextBlock go = new TextBlock
             {
-                Text = (e ? "Active" : "Deactivated") + ((p.Length > 0) ? (" · last login " + p) : ""),
+                Text = (e ? "Active" : "Deactivated") + c.lastLogin,
                 FontSize = 12.0,
                 Foreground = MainWindow.BrushOf(e ? "#059669" : "#BE123C"),
                 Margin = new Thickness(0.0, 4.0, 0.0, 0.0)
             };
             fg.Add(go);
+            c.line = go;
             IAvaloniaList<Control> lx = z.Children;
             WrapPanel ly = new WrapPanel
             {
@@ -447,6 +449,8 @@ public partial class MainWindow : Window
         public Button welcome;
         public Button toggle;
         public bool active;
+        public TextBlock line;
+        public string lastLogin;
 
         internal void OnShowPasswordClicked(object a, Avalonia.Interactivity.RoutedEventArgs b)
         {
@@ -484,6 +488,9 @@ public partial class MainWindow : Window
                 await Portal.CallApiAsync("set_active", new Dictionary<string, object> { ["email"] = Portal.ResolveEmail(), ["active"] = !active });
                 active = !active;
                 toggle.Content = new TextBlock { Text = active ? "Deactivate" : "Reactivate", Foreground = MainWindow.BrushOf("#111827"), FontWeight = FontWeight.ExtraBold, FontSize = 12 };
+                // The status line above the buttons says the same.
+                line.Text = (active ? "Active" : "Deactivated") + lastLogin;
+                line.Foreground = MainWindow.BrushOf(active ? "#059669" : "#BE123C");
                 Portal.ShowMessage(active ? "Portal login reactivated." : "Portal login deactivated.", true);
             }
             catch (Exception ex)

@@ -308,6 +308,17 @@ public class ClientsTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public async Task PortalDeactivateTurnsTheStatusLine()
+    {
+        using var server = new StandIn();
+        var w = await PortalTab("Emma Johnson", "Deactivate");
+        Ui.Click(Ui.Btn(SheetOf(w), "Deactivate"));
+        await Ui.Wait(w, () => Ui.Shows(SheetOf(w), "Deactivated · last login"), "the status line");
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
     [AvaloniaTheory]
     [InlineData("noah", null, "Type the customer's email address.")]
     [InlineData("noah@example.test", "short", "Password must be at least 8 characters.")]
