@@ -123,7 +123,8 @@ public partial class MainWindow
                 },
             };
             ToolTip.SetTip(pin, "View map");
-            pin.Click += (_, _) => _ = OpenAddressAsync(mapQuery, title);
+            // Guard shows why no map opens ("Could not find that address.").
+            pin.Click += (_, _) => _ = Guard(() => OpenAddressAsync(mapQuery, title));
             host.Children.Add(pin);
         }
         return host;

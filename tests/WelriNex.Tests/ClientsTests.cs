@@ -377,6 +377,18 @@ public class ClientsTests
         }
         finally { Environment.SetEnvironmentVariable("WELRINEX_TILES", null); }
     }
+
+    [AvaloniaFact]
+    public async Task BoardPinSaysWhenTheAddressIsNotFound()
+    {
+        using var server = new StandIn();
+        // The stand-in's geocoder finds an address among the clients that carry lat/lng: none here.
+        foreach (var c in server.Store.Rows("clients")) c.Remove("lat");
+        var w = await Board();
+        Ui.Click(w.GetLogicalDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == "View map"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Could not find that address."), "the geocoder's answer");
+        w.Close();
+    }
     [AvaloniaFact]
     public async Task ClientFilesOpenInTheViewerAndDelete()
     {
