@@ -374,7 +374,8 @@ public partial class MainWindow : Window
         {
             var e = row;
             var line = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-            line.Children.Add(new TextBlock { Text = JsonFields.S(e, "phone") + (JsonFields.S(e, "type").Length > 0 ? "  ·  " + JsonFields.S(e, "type") : ""),
+            // An extra number's type is phone_type, as Add phone below sends it.
+            line.Children.Add(new TextBlock { Text = JsonFields.S(e, "phone") + (JsonFields.S(e, "phone_type").Length > 0 ? "  ·  " + JsonFields.S(e, "phone_type") : ""),
                 FontSize = 12, Foreground = BrushOf("#111827"), VerticalAlignment = VerticalAlignment.Center });
             var rm = Solid("Remove", "#B91C1C");
             // Phones change through the desktop_api client_phone action; the client card then

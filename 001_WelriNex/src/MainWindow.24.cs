@@ -480,11 +480,8 @@ public partial class MainWindow : Window
             // Joins only the parts that are present, so a missing city leaves no double space.
             var addr = string.Join(" ", new[] { JsonFields.S(snap, "address"), JsonFields.S(snap, "city"), JsonFields.S(snap, "zip") }
                 .Where(v => v.Length > 0));
-            var type = JsonFields.S(snap, "type_label");
-            if (type.Length == 0)
-            {
-                type = JsonFields.S(snap, "client_type");
-            }
+            // The board's rows carry the client type as "type", as the rest of the code reads it.
+            var type = JsonFields.S(snap, "type");
 
             var card = new StackPanel { Spacing = 3 };
             card.Children.Add(new TextBlock { Text = name.Length > 0 ? name : "Customer", FontSize = 14, FontWeight = FontWeight.Black, Foreground = BrushOf("#0F172A") });

@@ -168,6 +168,16 @@ public class ClientsTests
     }
 
     [AvaloniaFact]
+    public async Task ClientSheetListsAnExtraPhoneWithItsType()
+    {
+        using var server = new StandIn();
+        var w = await Sheet("Emma Johnson");
+        await Ui.Wait(w, () => Ui.Shows(SheetOf(w), "512-555-0291  ·  Work"), "Emma's work phone with its type");
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public async Task ClientSheetSavesMarketingNotificationsAndCredit()
     {
         using var server = new StandIn();
@@ -387,6 +397,23 @@ public class ClientsTests
         var w = await Board();
         Ui.Click(w.GetLogicalDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == "View map"));
         await Ui.Wait(w, () => Ui.Shows(w, "Could not find that address."), "the geocoder's answer");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task BoardHoverCardShowsTheClientsType()
+    {
+        using var server = new StandIn();
+        var w = await Board();
+        // The pointer comes onto Emma's row: the row's stripe (the Border round her name's button) is entered.
+        TextBlock? name = null;
+        await Ui.Wait(w, () => (name = w.GetLogicalDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == "Emma Johnson" && TopLevel.GetTopLevel(t) == w)) != null, "Emma's row");
+        var stripe = name!.FindAncestorOfType<Button>()!.GetVisualAncestors().OfType<Border>().First();
+        var pointer = new Avalonia.Input.Pointer(Avalonia.Input.Pointer.GetNextFreeId(), Avalonia.Input.PointerType.Mouse, true);
+        stripe.RaiseEvent(new Avalonia.Input.PointerEventArgs(Avalonia.Input.InputElement.PointerEnteredEvent, stripe, pointer, w, new Point(1, 1), 0,
+            new Avalonia.Input.PointerPointProperties(), Avalonia.Input.KeyModifiers.None));
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == "Click the row to open the profile")?.Parent is StackPanel card
+            && card.Children.OfType<TextBlock>().Any(t => t.Text == "Residential"), "Emma's hover card with her type");
         w.Close();
     }
     [AvaloniaFact]
