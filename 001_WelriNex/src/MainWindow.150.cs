@@ -202,9 +202,11 @@ public partial class MainWindow : Window
   // no background, so while empty it lets every press through (PhoneSheets only adds to it).
   _overlay = new Grid { IsVisible = false, ZIndex = 90, Background = new SolidColorBrush(Color.Parse("#66000000")) };
   _sheets = new Grid { ZIndex = 95 };
-  // The shared popup (cards, menus) and the hover card beside list rows.
+  // The shared popup (cards, menus) and the hover card beside list rows. The hover card opens and
+  // closes on pointer enter and leave, so light dismiss is off, as on ChartTip: a light-dismiss
+  // popup opened on a hover drew black on X11.
   _pop = new Popup { IsLightDismissEnabled = true, PlacementTarget = this };
-  _fly = new Popup { IsLightDismissEnabled = true, Placement = PlacementMode.Right };
+  _fly = new Popup { IsLightDismissEnabled = false, Placement = PlacementMode.Right };
   Root.Children.Add(_overlay);
   Root.Children.Add(_sheets);
   Root.Children.Add(_pop);
