@@ -167,11 +167,13 @@ public partial class MainWindow : Window
     var dock = new DockPanel { LastChildFill = true };
     DockPanel.SetDock(header, Dock.Top); DockPanel.SetDock(err, Dock.Top);
     dock.Children.Add(header); dock.Children.Add(err); dock.Children.Add(scroll);
+    // The header leaves the dock before the divider takes it, since a control has one parent.
+    dock.Children.Remove(header);
     var divider = new Border { BorderBrush = BrushOf("#EEEEEE"), BorderThickness = new Thickness(0, 0, 0, 1), Child = header };
     // The header is swapped out for a bordered copy at index 0 because DockPanel docks children in
     // order. The divider must come before err, and scroll must stay last so it fills the remaining
     // space.
-    dock.Children.Remove(header); DockPanel.SetDock(divider, Dock.Top); dock.Children.Insert(0, divider);
+    DockPanel.SetDock(divider, Dock.Top); dock.Children.Insert(0, divider);
     win.Content = new Border { BorderBrush = BrushOf("#DDD6FE"), BorderThickness = new Thickness(1.5), Child = dock };
     list.Children.Add(new TextBlock { Text = "Loading…", Margin = new Thickness(12), Foreground = BrushOf("#64748B") });
     Pop(win);
@@ -217,7 +219,6 @@ public partial class MainWindow : Window
   Control PortalClientPane(JsonElement c, int id, JsonElement portal)
   {
     var pane = new PortalPanel { Owner = this, ClientId = id };
-    _ = portal;
     // Cloned so the snapshot stays valid after the document that owns c is disposed.
     pane.snap = c.Clone();
     pane.root = new StackPanel { MaxWidth = 560 };
@@ -225,6 +226,9 @@ public partial class MainWindow : Window
     // Switching customer clears the wizard step and the typed email and password, so they never
     // carry over to another customer.
     if (_cePortalClient != pane.ClientId) { _cePortalClient = pane.ClientId; _cePortalStep = 0; _cePortalEmail = ""; _cePortalPass = ""; }
+    // The login client_open found for this customer is the one shown, even when its email is no
+    // longer the customer's: RefreshAsync looks the login up by the email the pane holds.
+    if (_cePortalStep == 0 && JsonFields.B(portal, "exists")) _cePortalEmail = JsonFields.S(portal, "email");
     // Steps 1 to 3 redraw the setup form and step 4 shows the created account. Only step 0 fetches
     // from the server, so a re-render keeps wizard progress.
     if (_cePortalStep is >= 1 and <= 3) pane.Render5();

@@ -168,6 +168,16 @@ public class ClientsTests
     }
 
     [AvaloniaFact]
+    public async Task ClientSheetListsAnExtraPhoneWithItsType()
+    {
+        using var server = new StandIn();
+        var w = await Sheet("Emma Johnson");
+        await Ui.Wait(w, () => Ui.Shows(SheetOf(w), "512-555-0291  ·  Work"), "Emma's work phone with its type");
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public async Task ClientSheetSavesMarketingNotificationsAndCredit()
     {
         using var server = new StandIn();
@@ -192,6 +202,39 @@ public class ClientsTests
         Ui.Click(Ui.Btn(SheetOf(w), "Add credit"));
         await Ui.Wait(w, () => Ui.Shows(w, "Credit saved."), "the credit");
         Assert.Contains(server.Store.Rows("credits"), c => (long?)c["client_id"] == 3 && (double?)c["amount"] == 25);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ClientSheetTabsSavedInTurnKeepWhatTheOtherSaved()
+    {
+        using var server = new StandIn();
+        var w = await Sheet("Noah Davis");
+        var noah = server.Store.Find("clients", 3)!;
+        var sheet = SheetOf(w);
+        Ui.Click(Ui.Btn(sheet, "Marketing"));
+        Ui.Find<ComboBox>(sheet, c => c.IsEffectivelyVisible && c.SelectedItem as string == "Commercial").SelectedItem = "Residential";
+        Box(sheet, "How they found you").Text = "Met at home show";
+        Ui.Click(Ui.Btn(sheet, "Save marketing"));
+        await Ui.Wait(w, () => (string?)noah["marketing_notes"] == "Met at home show" && SheetOf(w) != sheet, "the sheet read again after the marketing save");
+        Ui.Click(Ui.Btn(SheetOf(w), "Details"));
+        Ui.Click(Ui.Btn(SheetOf(w), "Save"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Customer saved."), "the details save");
+        Assert.Equal(("Residential", "Met at home show"), ((string?)noah["type"], (string?)noah["marketing_notes"]));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task NotifyTabOpensTheChoicesPerNotification()
+    {
+        using var server = new StandIn();
+        var w = await Sheet("Emma Johnson");
+        Ui.Click(Ui.Btn(SheetOf(w), "Notify"));
+        Ui.Click(Ui.Btn(SheetOf(w), "Click to customize"));
+        await Ui.Wait(w, () => w.OwnedWindows.Any(o => Ui.Shows(o, "Rate your clean")), "the customer's notifications window");
+        w.OwnedWindows[^1].Close();
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -260,6 +303,32 @@ public class ClientsTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public async Task PortalTabKeepsTheLoginAfterTheClientsEmailChanged()
+    {
+        using var server = new StandIn();
+        var w = await Sheet("Emma Johnson");
+        var sheet = SheetOf(w);
+        Box(sheet, "Email").Text = "emma.j@example.test";
+        Ui.Click(Ui.Btn(sheet, "Save"));
+        await Ui.Wait(w, () => SheetOf(w) != sheet, "the sheet read again after the save");
+        Ui.Click(Ui.Btn(SheetOf(w), "Portal"));
+        await Ui.Wait(w, () => Ui.HasBtn(SheetOf(w), "Deactivate") && Ui.Shows(SheetOf(w), "Username emma@example.test"), "Emma's portal login");
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task PortalDeactivateTurnsTheStatusLine()
+    {
+        using var server = new StandIn();
+        var w = await PortalTab("Emma Johnson", "Deactivate");
+        Ui.Click(Ui.Btn(SheetOf(w), "Deactivate"));
+        await Ui.Wait(w, () => Ui.Shows(SheetOf(w), "Deactivated · last login"), "the status line");
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
     [AvaloniaTheory]
     [InlineData("noah", null, "Type the customer's email address.")]
     [InlineData("noah@example.test", "short", "Password must be at least 8 characters.")]
@@ -317,6 +386,35 @@ public class ClientsTests
             w.Close();
         }
         finally { Environment.SetEnvironmentVariable("WELRINEX_TILES", null); }
+    }
+
+    [AvaloniaFact]
+    public async Task BoardPinSaysWhenTheAddressIsNotFound()
+    {
+        using var server = new StandIn();
+        // The stand-in's geocoder finds an address among the clients that carry lat/lng: none here.
+        foreach (var c in server.Store.Rows("clients")) c.Remove("lat");
+        var w = await Board();
+        Ui.Click(w.GetLogicalDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == "View map"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Could not find that address."), "the geocoder's answer");
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task BoardHoverCardShowsTheClientsType()
+    {
+        using var server = new StandIn();
+        var w = await Board();
+        // The pointer comes onto Emma's row: the row's stripe (the Border round her name's button) is entered.
+        TextBlock? name = null;
+        await Ui.Wait(w, () => (name = w.GetLogicalDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == "Emma Johnson" && TopLevel.GetTopLevel(t) == w)) != null, "Emma's row");
+        var stripe = name!.FindAncestorOfType<Button>()!.GetVisualAncestors().OfType<Border>().First();
+        var pointer = new Avalonia.Input.Pointer(Avalonia.Input.Pointer.GetNextFreeId(), Avalonia.Input.PointerType.Mouse, true);
+        stripe.RaiseEvent(new Avalonia.Input.PointerEventArgs(Avalonia.Input.InputElement.PointerEnteredEvent, stripe, pointer, w, new Point(1, 1), 0,
+            new Avalonia.Input.PointerPointProperties(), Avalonia.Input.KeyModifiers.None));
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == "Click the row to open the profile")?.Parent is StackPanel card
+            && card.Children.OfType<TextBlock>().Any(t => t.Text == "Residential"), "Emma's hover card with her type");
+        w.Close();
     }
     [AvaloniaFact]
     public async Task ClientFilesOpenInTheViewerAndDelete()
