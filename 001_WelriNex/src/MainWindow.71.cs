@@ -74,7 +74,12 @@ public partial class MainWindow : Window
             // Nulling shade makes a second call do nothing, so close, confirm and the backdrop can
             // all call this.
             if (shade != null && owner._overlay != null)
+            {
                 owner._overlay.Children.Remove(shade);
+                // The popup turned the shared overlay on; left on with nothing on it, its dim
+                // layer would take every press. Over a sheet the sheet stays.
+                if (owner._overlay.Children.Count == 0) owner._overlay.IsVisible = false;
+            }
             shade = null;
         }
 

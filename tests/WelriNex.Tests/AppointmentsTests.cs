@@ -331,6 +331,7 @@ public class AppointmentsTests
         await Ui.Wait(w, () => Ui.HasBtn(w, "Mark done"), "the tile's confirm step");
         Ui.Click(Ui.Btn(w, "Mark done"));
         await Ui.Wait(w, () => new[] { 1, 2 }.All(id => Status(server, id) == "Completed"), "the day's visits completed");
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 

@@ -238,6 +238,7 @@ public class BillingTests
         Ui.Click(Ui.Btn(w, "Generate invoice"));
         await Ui.Wait(w, () => job["invoice_id"] is not null && Ui.Shows(w, (string)Invoice(server, (long)job["invoice_id"]!)["number"]!), "the new invoice, open");
         Assert.Equal((double?)job["price"], (double?)Invoice(server, (long)job["invoice_id"]!)["total"]);
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -340,6 +341,7 @@ public class BillingTests
         var inv = server.Store.Find("invoices", (long)job["invoice_id"]!)!;
         Assert.Equal(("Completed", 140.0, 1L), ((string?)job["status"], (double?)inv["total"], (long?)inv["client_id"]));
         Assert.True(Ui.Shows(w, (string)inv["number"]!));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
