@@ -226,7 +226,9 @@ public partial class MainWindow : Window
         mdBtn.Click += async (_, _) =>
         {
             if (_mdLayer != null) { CloseMonthDetail(); return; }               // toggle off
-            var box = new Border { Background = Brushes.Transparent, Padding = new Thickness(8, 0) };
+            // No background: the box spans the layer, and a press beside the card must reach the
+            // ground behind it (_mdBack), which closes the card.
+            var box = new Border { Padding = new Thickness(8, 0) };
             box.Opacity = _mdLayer == null && _wxHost != null ? 0 : 1;
             if (box.Opacity == 0)
                 box.Transitions = new Avalonia.Animation.Transitions

@@ -688,6 +688,21 @@ public class AppointmentsTests
     }
 
     [AvaloniaFact]
+    public async Task MonthlyForecastClosesOnAPressOnItsButton()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Monthly forecast"), "the weather strip");
+        Ui.Click(Ui.Btn(w, "Monthly forecast"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Next"), "the month card");
+        // The card lies over the strip: a press on its button lands beside the card and closes it.
+        Ui.Tap(w, Ui.Btn(w, "Monthly forecast"));
+        await Ui.Wait(w, () => !Ui.HasBtn(w, "Next"), "the month card closed");
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public async Task MovingAVisitAnotherSessionDeletedShowsTheRefusalAndOffersNoNotice()
     {
         using var server = new StandIn();
