@@ -672,6 +672,9 @@ public static partial class Routes
             string data = wo == null ? "" : (string?)wo["photo_" + parts[2] + "_base64"] ?? "";
             return data.Length > 0 ? new JsonObject { ["file_base64"] = data } : throw new Refusal(404, "No such photo.");
         };
+        // The app host's jobs payload, which a work order's or an invoice's Back reads (Program.cs
+        // Show): the jobs screen, the Work orders list, drawn from it when Back returns there.
+        All["jobs_ui"] = Actions.WorkOrders.Screen;
         All["wo_media/"] = c =>
         {
             var m = long.TryParse(c.Path["wo_media/".Length..], out var id) ? c.Store.Find("appt_media", id) : null;

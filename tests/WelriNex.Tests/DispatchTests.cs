@@ -179,6 +179,24 @@ public class DispatchTests
     }
 
     [AvaloniaFact]
+    public async Task WorkOrderBackDrawsTheListFromTheJobsPayload()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await Menu(w, "More", "Work orders");
+        await Ui.Until(() => Ui.Shows(w, "WO-1002"), "the work orders list");
+        Ui.Press(Ui.Find<TextBlock>(w, t => t.Text == "WO-1002").GetLogicalAncestors().OfType<Border>().First());
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Watermark as string == "Job notes"), "the work order editor");
+        int reads = server.Store.Calls.Count(c => (string?)c["module"] == "screen");
+        Ui.Click(Ui.Btn(w, "Back"));
+        await Ui.Until(() => Ui.Shows(w, "WO-1001") && !w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Watermark as string == "Job notes"), "the work orders list again");
+        // Drawn from the app host's jobs payload (jobs_ui), not read again.
+        Assert.Equal(reads, server.Store.Calls.Count(c => (string?)c["module"] == "screen"));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public async Task ChecklistBoardMakesANewListAndRefusesATakenName()
     {
         using var server = new StandIn();
