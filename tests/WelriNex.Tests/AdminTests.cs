@@ -50,6 +50,8 @@ public class AdminTests
         await Ui.Until(() => (string?)server.Store.Company["city"] == "Round Rock", "the saved company");
         Assert.Equal("512-555-0199", (string?)server.Store.Company["phone"]);
         Assert.Equal("Sparkle Home Cleaning", (string?)server.Store.Company["name"]);
+        Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -65,6 +67,8 @@ public class AdminTests
         await Ui.Until(() => Ui.Shows(w, message), "the refusal");
         Assert.Equal("Sparkle Home Cleaning", (string?)server.Store.Company["name"]);
         Assert.Equal("office@sparkle.test", (string?)server.Store.Company["email"]);
+        Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -123,6 +127,8 @@ public class AdminTests
             Assert.Equal(link, (string?)server.Store.Company["offer_href"]);
             Assert.True((bool?)server.Store.Company["offer_on"]);
         }
+        Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -217,6 +223,8 @@ public class AdminTests
         await Ui.Until(() => Ui.Shows(w, done ? "Restoring" : "Not done"), "the restore answer");
         Assert.Equal(done ? 1 : 0, server.Store.Rows("backup_restores").Count());
         if (done) Assert.Equal("backup-20261208-020000-full.zip", (string?)server.Store.Rows("backup_restores").Single()["file"]);
+        Ui.Click(Ui.Btn(w, "Close"));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
     // The help menu ("?" in the top bar) holds About, Changelog and Check for updates; the update
@@ -298,6 +306,8 @@ public class AdminTests
             var w = await HelpMenu(server, "Check for updates");
             await Ui.Until(() => Ui.Shows(w, message), message, 30000);
             Assert.False(File.Exists(Staged));
+            Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+            await Ui.StillTakesClicks(w);
             w.Close();
         }
         finally { File.Delete(Staged); Environment.SetEnvironmentVariable("WELRINEX_UPDATE_FEED", null); }

@@ -184,6 +184,7 @@ public class AppointmentsTests
         Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Wait(w, () => (double?)server.Store.Find("appointments", 1)!["price"] == 175, "the price saved");
         Assert.Equal("Standard Clean", (string?)server.Store.Find("appointments", 1)!["service"]);
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -226,6 +227,7 @@ public class AppointmentsTests
         Assert.Equal("2", a["client_id"]!.ToString());
         Assert.Equal("Deep Clean", (string?)a["service"]);
         Assert.Equal("3", (string?)a["property_id"]);
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -254,6 +256,7 @@ public class AppointmentsTests
         await Ui.Wait(w, () => ((string?)server.Store.Find("appointments", 3)!["note_text"])?.Contains("Dog in the yard") == true, "the note rebuilt");
         Ui.Click(Ui.Btn(w, "Delete Appointment"));
         await Ui.Wait(w, () => server.Store.Find("appointments", 3) == null && !Ui.Shows(w, "7 Elm St, Round Rock"), "the visit deleted");
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -277,6 +280,8 @@ public class AppointmentsTests
         Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Wait(w, () => Ui.Shows(w, "Choose a service before saving."), "the service needed");
         Assert.Equal(14, server.Store.Rows("appointments").Count());
+        Ui.Tap(w, w.GetLogicalDescendants().OfType<Button>().Last(b => Ui.Says(b, "Cancel")));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -296,6 +301,8 @@ public class AppointmentsTests
         await Ui.Wait(w, () => Ui.Shows(w, message), "the refusal");
         Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), (string?)server.Store.Find("appointments", 1)!["date"]);
         Assert.Equal("140", server.Store.Find("appointments", 1)!["price"]!.ToString());
+        Ui.Tap(w, w.GetLogicalDescendants().OfType<Button>().Last(b => Ui.Says(b, "Cancel")));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -362,6 +369,7 @@ public class AppointmentsTests
         // A chart opens its report.
         Ui.Press(Ui.Find<HBarChart>(w, _ => true));
         await Ui.Wait(w, () => Ui.Shows(w, "Staff workload"), "the cleaners chart's report");
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -390,6 +398,8 @@ public class AppointmentsTests
         Ui.Click(w.GetLogicalDescendants().OfType<Button>().Last(b => Ui.Says(b, "Print")));
         await Ui.Wait(w, () => Ui.Shows(w, "WelriNex-appointments.doc"), "the printed file");
         Assert.Contains("Sophia Wilson", File.ReadAllText(Path.Combine(Path.GetTempPath(), "WelriNex-appointments.doc")));
+        Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -428,6 +438,8 @@ public class AppointmentsTests
         Ui.Click(Ui.Btn(w, "Continue"));
         await Ui.Wait(w, () => Ui.Shows(w, "Customer email sent to emma@example.test."), "the notices sent");
         Assert.Contains(server.Store.Rows("mail"), m => (string?)m["to"] == "maria@sparkle.test" && (string?)m["subject"] == "A job has moved");
+        Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -444,6 +456,7 @@ public class AppointmentsTests
         Ui.Click(Ui.Btn(w, "Apply"));
         await Ui.Wait(w, () => Ui.Shows(w, "Assignment saved"), "the toast");
         Assert.Equal("[2,3]", server.Store.Find("appointments", 1)!["team"]!.ToJsonString());
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -547,6 +560,8 @@ public class AppointmentsTests
         Ui.Click(Ui.Btn(w, "Apply to 1 visit"));
         await Ui.Wait(w, () => Ui.Shows(w, message), "the message");
         Assert.Equal(before, server.Store.Find("appointments", 6)!.ToJsonString());
+        Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -570,6 +585,8 @@ public class AppointmentsTests
         Ui.Click(Ui.Btn((Grid)kitchen.Parent!, "×"));
         await Ui.Wait(w, () => Ui.Shows(w, "Photos · 1"), "the photo deleted");
         Assert.Equal("bath.png", (string?)server.Store.Rows("appt_media").Single()["filename"]);
+        Ui.Click(Ui.Btn(w, "Close"));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -603,6 +620,8 @@ public class AppointmentsTests
         // The dialog closes by itself; the editor under it stays open.
         await Ui.Wait(w, () => !Ui.Shows(w, "Send appointment confirmation"), "the dialog gone");
         Assert.True(Ui.HasBtn(w, "Tasks ▾"));
+        Ui.Tap(w, w.GetLogicalDescendants().OfType<Button>().Last(b => Ui.Says(b, "Cancel")));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -684,6 +703,8 @@ public class AppointmentsTests
         string date = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 15).ToString("dddd, MMM d");
         await Ui.Wait(w, () => Ui.Shows(w, date + "  ·  Austin, TX") && Ui.Shows(w, "9 AM"), "the day's hours");
         Assert.True(Ui.Shows(w, (string)ToolTip.GetTip(day)!));
+        Ui.Click(Ui.Btn(w, "Close"));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -715,6 +736,8 @@ public class AppointmentsTests
         Ui.Click(Ui.Btn(w, "Yes, update appointment"));
         await Ui.Wait(w, () => Ui.Shows(w, "That appointment is no longer on the book."), "the refusal in the confirm");
         Assert.False(Ui.Shows(w, "Notify about this change?"));
+        Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 }

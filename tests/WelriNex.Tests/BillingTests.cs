@@ -151,6 +151,8 @@ public class BillingTests
         await Ui.Wait(w, () => Ui.HasBtn(w, "Mark paid"), "the client's invoices");
         Ui.Click(Ui.Find<Button>(w, b => Ui.Says(b, "Mark paid") && b.Parent is Grid g && g.Children.OfType<TextBlock>().Any(t => t.Text == "INV-1003")));
         await Ui.Wait(w, () => (string?)Invoice(server, 3)["status"] == "paid" && Ui.Shows(w, "Invoice marked paid."), "the invoice paid from the sheet");
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -273,6 +275,8 @@ public class BillingTests
         await Ui.Wait(w, () => Ui.Shows(w, "Gift card GIFT-3K8P") && Ui.HasBtn(w, "Open customer"), "the card's drawer");
         Ui.Click(Ui.Btn(w, "Open customer"));
         await Ui.Wait(w, () => Ui.Shows(w, "Edit customer — Liam Brown"), "the customer's sheet");
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -323,6 +327,8 @@ public class BillingTests
         Ui.Click(Ui.Btn(w, "Send with pay link"));
         await Ui.Wait(w, () => Ui.Shows(w, result), "the send result");
         Assert.Equal(result.StartsWith("Email sent") ? 1 : 0, server.Store.Rows("invoice_sends").Count(x => (string?)x["to"] == to));
+        Ui.Click(Ui.Btn(w, "Close"));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -369,6 +375,8 @@ public class BillingTests
         Ui.Click(Ui.Btn(w, "Print"));
         await Ui.Wait(w, () => Ui.Shows(w, "Print preview") && Ui.Shows(w, "Move-out Clean    $320.00") && Ui.Shows(w, "Amount due  $320.00"), "the print preview");
         Assert.StartsWith("%PDF-", File.ReadAllText(Path.Combine(Path.GetTempPath(), "print-INV-1003.pdf")));
+        Ui.Click(Ui.Btn(w, "Close"));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 

@@ -67,6 +67,8 @@ public class ClientsTests
         Type(w, "Last name", "Williams");
         Ui.Click(Btn(w, "Save client"));
         await Ui.Until(() => Ui.Shows(w, "of 2 ") && Ui.Shows(w, "Zoe Williams"), "the new client under W");
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -106,6 +108,7 @@ public class ClientsTests
         Ui.Click(Btn(w, "Delete permanently"));
         await Ui.Until(() => Ui.Shows(w, "Showing 1–3 of 3"), "the board without the deleted client");
         Assert.DoesNotContain(server.Store.Rows("clients"), c => (string?)c["name"] == "Noah Davis");
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -135,6 +138,8 @@ public class ClientsTests
             Ui.Click(Btn(SheetOf(w), tab));
             await Ui.Until(() => Ui.Shows(SheetOf(w), text), tab);
         }
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
     static TextBox Box(Avalonia.LogicalTree.ILogical root, string watermark, bool empty = false) =>
@@ -164,6 +169,8 @@ public class ClientsTests
         Ui.Click(Ui.Btn(dialog, "Save"));
         await Ui.Wait(w, () => Ui.Shows(SheetOf(w), "50 Pine Rd"), "the added property");
         Assert.Contains(liam["properties"]!.AsArray(), p => (string?)p!["label"] == "Guest house");
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -192,6 +199,8 @@ public class ClientsTests
         Ui.Click(Ui.Btn(SheetOf(w), "Add credit"));
         await Ui.Wait(w, () => Ui.Shows(w, "Credit saved."), "the credit");
         Assert.Contains(server.Store.Rows("credits"), c => (long?)c["client_id"] == 3 && (double?)c["amount"] == 25);
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -210,6 +219,8 @@ public class ClientsTests
         Ui.Click(Ui.Btn(SheetOf(w), button));
         await Ui.Wait(w, () => Ui.Shows(w, message), message);
         Assert.Equal(before, server.Store.Rows(table).Sum(r => r.ToJsonString().Length));
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
     static async Task<MainWindow> PortalTab(string name, string button)
@@ -236,6 +247,8 @@ public class ClientsTests
         var login = Assert.Single(server.Store.Rows("portal_logins"), p => (string?)p["email"] == "noah@example.test");
         Assert.Equal("3", (string?)login["client_id"]);
         Assert.Contains(server.Store.Rows("mail"), m => (string?)m["to"] == "noah@example.test" && ((string?)m["body"])!.Contains("Elm-street-7"));
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -257,6 +270,8 @@ public class ClientsTests
         await Ui.Answer(w, "Remove portal login");
         await Ui.Wait(w, () => Ui.HasBtn(SheetOf(w), "Add customer to the portal"), "the login removed");
         Assert.DoesNotContain(server.Store.Rows("portal_logins"), p => (string?)p["email"] == "emma@example.test");
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -277,6 +292,8 @@ public class ClientsTests
         }
         await Ui.Wait(w, () => Ui.Shows(SheetOf(w), message), message);
         Assert.Equal(3, server.Store.Rows("portal_logins").Count());
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
     [AvaloniaFact]
@@ -335,6 +352,7 @@ public class ClientsTests
         Ui.Click(Ui.Find<Button>(SheetOf(w), b => b.Content as string == "×" && b.Width == 28));
         Ui.Click(Ui.Button(w, "Delete"));
         await Ui.Wait(w, () => server.Store.Rows("client_docs").Select(d => (string?)d["name"]).SequenceEqual(new[] { "Front door.png" }), "the file gone");
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
     // The Portal board's Manage sheet for a login (Olivia's: the third by email).

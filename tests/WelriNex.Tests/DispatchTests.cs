@@ -143,6 +143,7 @@ public class DispatchTests
         Ui.Click(Ui.Btn(sheet, "Send"));
         // The route mail opens in the computer's mail program (a mailto: link); there is none here.
         await Ui.Wait(w, () => Ui.Shows(w, shown), "the route e-mail step");
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -220,6 +221,7 @@ public class DispatchTests
         await Ui.Until(() => Ui.Shows(w, "A checklist named Move-out already exists."), "the refusal of a taken name");
         Assert.Single(server.Store.Rows("checklists"), t => (string?)t["name"] == "Office clean");
         Assert.Single(server.Store.Rows("checklists"), t => (string?)t["name"] == "Move-out");
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -378,6 +380,8 @@ public class DispatchTests
         await Ui.Wait(w, () => Ui.Shows(w, "Worksite photos") && Ui.HasBtn(Sheet(), "×"), "the worksite photos");
         Ui.Click(Ui.Btn(Sheet(), "×"));
         await Ui.Wait(w, () => Ui.Shows(w, "No worksite photos yet.") && !server.Store.Rows("appt_media").Any(), "the worksite photo deleted");
+        Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -423,6 +427,7 @@ public class DispatchTests
         // Closing the editor draws the board again with the new count.
         Ui.Click(Ui.Button(w, "Close"));
         await Ui.Until(() => Ui.Shows(w, "6 items"), "the board's new item count");
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 

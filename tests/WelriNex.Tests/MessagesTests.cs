@@ -159,6 +159,8 @@ public class MessagesTests
         Ui.Click(Ui.Btn(w, "Send"));
         await Ui.Until(() => Ui.Shows(w, shown), shown);
         Assert.DoesNotContain(server.Store.Rows("mail"), m => (string?)m["folder"] == "sent");
+        Ui.Click(Ui.Btn(w, "Close"));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -256,6 +258,8 @@ public class MessagesTests
         Ui.Click(Ui.Btn(w, "Send text"));
         await Ui.Until(() => Ui.Shows(w, shown), shown);
         Assert.Equal(3, server.Store.Rows("im_messages").Count());
+        Ui.Click(Ui.Btn(w, "Close"));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -340,6 +344,7 @@ public class MessagesTests
         await Ui.Until(() => server.Store.Find("sticky_notes", 1) == null, "the deleted note");
         Ui.Click(Ui.Btn(w, "Clear reminders"));
         await Ui.Until(() => server.Store.Rows("sticky_notes").All(n => (bool?)n["is_nag"] == false), "the pins cleared");
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -375,6 +380,8 @@ public class MessagesTests
         Ui.Click(Ui.Btn(thread, "Reply"));
         await Ui.Wait(w, () => server.Store.Rows("help_messages").Count() == 2, "the reply");
         Assert.Equal("It is fine after a restart.", (string?)server.Store.Rows("help_messages").Last()["message"]);
+        Ui.Click(Ui.Btn(w, "Close"));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -425,6 +432,7 @@ public class MessagesTests
         Ui.Click(Ui.Btn(RevRow(w, "Noah Davis"), "Hide"));
         await Ui.Answer(w, "Hide");
         await Ui.Until(() => (bool?)server.Store.Find("clients", 3)!["review_hidden"] == true, "Noah hidden");
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 }

@@ -109,6 +109,7 @@ public class SalesTests
         Ui.Find<TextBox>(w, t => t.Watermark as string == "Search name, phone, or email").Text = "555-0314";
         Ui.Click(Ui.Button(w, "Search"));
         await Ui.Until(() => Ui.Shows(w, "Jack Lewis") && !Ui.Shows(w, "Grace Miller"), "the search result");
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -147,6 +148,7 @@ public class SalesTests
         await Ui.Until(() => Field(server.Store, id, "stage") == "Won", "the lead won");
         var client = server.Store.Find("clients", long.Parse(Field(server.Store, id, "client_id")))!;
         Assert.Equal("Mia Park", (string?)client["name"]);
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -302,6 +304,8 @@ public class SalesTests
         Ui.Click(Ui.Button(w, "Add as new customer"));
         await Ui.Until(() => server.Store.Rows("clients").Count() == clients + 1, "the new customer");
         Assert.Equal(clients + 1, long.Parse(Field(server.Store, 5, "client_id")));
+        Ui.Tap(w, w.GetLogicalDescendants().OfType<Button>().Last(b => Ui.Says(b, "Cancel")));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -350,6 +354,8 @@ public class SalesTests
         Ui.Click(Ui.Button(w, "Save lead"));
         await Ui.Until(() => Ui.Shows(w, "Could not save the lead."), "the form's refusal");
         Assert.Equal(leads, server.Store.Rows("leads").Count());
+        Ui.Click(Ui.Btn(w, "Close"));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 }

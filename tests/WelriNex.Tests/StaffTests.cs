@@ -56,6 +56,7 @@ public class StaffTests
         Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Until(() => Ui.Shows(w, "Team lead"), "the edited card");
         Assert.Equal("Team lead", (string?)Person(server.Store, "James Carter")["title"]);
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -74,6 +75,8 @@ public class StaffTests
         await Ui.Until(() => Ui.Shows(w, message), "the refusal");
         Assert.Equal("Maria Lopez", (string?)Person(server.Store, "Maria Lopez")["name"]);
         Assert.Null(Person(server.Store, "Maria Lopez")["hire_date"]);
+        Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -117,6 +120,8 @@ public class StaffTests
         Ui.Click(Ui.Btn(w, "Mark available"));
         await Ui.Until(() => Off().Count == 1, "one day off left");
         Assert.Equal(new[] { Ymd(1) }, Off());
+        Ui.Click(Ui.Btn(w, "Close"));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -133,6 +138,8 @@ public class StaffTests
         await Ui.Until(() => !Ui.Shows(w, "Liam Brown") && !Ui.Shows(w, "Loading the week…"), "next week");
         Ui.Click(Ui.Btn(w, "Today"));
         await Ui.Until(() => Ui.Shows(w, "Liam Brown"), "back to this week");
+        Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -153,6 +160,8 @@ public class StaffTests
         await Ui.Until(() => File.Exists(pdf), "the PDF written");
         Assert.Equal("PK", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(docx), 0, 2));
         Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(pdf), 0, 4));
+        Ui.Click(Ui.Btn(w, "Close"));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -168,6 +177,8 @@ public class StaffTests
         await Ui.Until(() => !Ui.Shows(w, "Maria Lopez"), "the search");
         Ui.Click(Ui.Find<Button>(w, b => b.Content is StackPanel p && p.Children.OfType<TextBlock>().Any(t => t.Text == "Ana Silva")));
         await Ui.Until(() => Ui.Shows(w, "Noah Davis") && Ui.Shows(w, "Liam Brown"), "Ana's jobs today");
+        Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -207,6 +218,8 @@ public class StaffTests
         Assert.Equal("approved", (string?)Run(server.Store)["status"]);
         Ui.Click(Ui.Btn(w, "Mark paid"));
         await Ui.Until(() => (string?)Run(server.Store)["status"] == "paid", "the run paid");
+        Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -245,6 +258,7 @@ public class StaffTests
         Ui.Click(Ui.Btn(w, "Delete draft"));
         await Ui.Until(() => !server.Store.Rows("payroll_runs").Any(), "the draft deleted");
         await Ui.Until(() => Ui.Shows(w, "No payroll yet."), "the payroll desk without it");
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -280,6 +294,8 @@ public class StaffTests
         Ui.Click(Ui.Btn(w, "Print"));
         await Ui.Until(() => File.Exists(pdf), "the payroll PDF");
         Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(pdf), 0, 4));
+        Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -484,6 +500,8 @@ public class StaffTests
         Type(w, "New account name", "Supplies again");
         Ui.Click(Ui.Btn(w, "Add account"));
         await Ui.Wait(w, () => Ui.Shows(w, "Code 5000 is already Cleaning supplies."), "the refusal");
+        Ui.Click(Ui.Btn(w, "Close"));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
