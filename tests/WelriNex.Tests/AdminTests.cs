@@ -365,6 +365,8 @@ public class AdminTests
         Ui.Press(Ui.Find<TextBlock>(w, t => t.Text == line));
         await Ui.Wait(w, () => Ui.Shows(w, record) || w.OwnedWindows.Any(o => Ui.Shows(o, record)), "the record");
         foreach (var o in w.OwnedWindows.ToList()) o.Close();
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the email's card closes it
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 

@@ -648,6 +648,8 @@ public class AppointmentsTests
         Assert.StartsWith("%PDF", text);
         Assert.Contains("Customer: Noah Davis", text);
         Assert.Contains("Access: Gate code 4412", text);
+        if (fromEditor) Ui.Tap(w, w.GetLogicalDescendants().OfType<Button>().Last(b => Ui.Says(b, "Cancel")));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
