@@ -143,6 +143,7 @@ public class DispatchTests
         Ui.Click(Ui.Btn(sheet, "Send"));
         // The route mail opens in the computer's mail program (a mailto: link); there is none here.
         await Ui.Wait(w, () => Ui.Shows(w, shown), "the route e-mail step");
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -193,6 +194,24 @@ public class DispatchTests
     }
 
     [AvaloniaFact]
+    public async Task WorkOrderBackDrawsTheListFromTheJobsPayload()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await Menu(w, "More", "Work orders");
+        await Ui.Until(() => Ui.Shows(w, "WO-1002"), "the work orders list");
+        Ui.Press(Ui.Find<TextBlock>(w, t => t.Text == "WO-1002").GetLogicalAncestors().OfType<Border>().First());
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Watermark as string == "Job notes"), "the work order editor");
+        int reads = server.Store.Calls.Count(c => (string?)c["module"] == "screen");
+        Ui.Click(Ui.Btn(w, "Back"));
+        await Ui.Until(() => Ui.Shows(w, "WO-1001") && !w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Watermark as string == "Job notes"), "the work orders list again");
+        // Drawn from the app host's jobs payload (jobs_ui), not read again.
+        Assert.Equal(reads, server.Store.Calls.Count(c => (string?)c["module"] == "screen"));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public async Task ChecklistBoardMakesANewListAndRefusesATakenName()
     {
         using var server = new StandIn();
@@ -216,6 +235,7 @@ public class DispatchTests
         await Ui.Until(() => Ui.Shows(w, "A checklist named Move-out already exists."), "the refusal of a taken name");
         Assert.Single(server.Store.Rows("checklists"), t => (string?)t["name"] == "Office clean");
         Assert.Single(server.Store.Rows("checklists"), t => (string?)t["name"] == "Move-out");
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -374,6 +394,8 @@ public class DispatchTests
         await Ui.Wait(w, () => Ui.Shows(w, "Worksite photos") && Ui.HasBtn(Sheet(), "×"), "the worksite photos");
         Ui.Click(Ui.Btn(Sheet(), "×"));
         await Ui.Wait(w, () => Ui.Shows(w, "No worksite photos yet.") && !server.Store.Rows("appt_media").Any(), "the worksite photo deleted");
+        Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
@@ -419,6 +441,7 @@ public class DispatchTests
         // Closing the editor draws the board again with the new count.
         Ui.Click(Ui.Button(w, "Close"));
         await Ui.Until(() => Ui.Shows(w, "6 items"), "the board's new item count");
+        await Ui.StillTakesClicks(w);
         w.Close();
     }
 
