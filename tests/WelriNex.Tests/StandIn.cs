@@ -178,7 +178,12 @@ public static class Ui
     /// pressed through the pointer, opens the clients board.</summary>
     public static async Task StillTakesClicks(MainWindow w)
     {
-        Tap(w, Rail(w, "Clients"));
+        // The press must reach the rail button itself: the board may already be on screen.
+        var rail = Rail(w, "Clients");
+        bool reached = false;
+        rail.Click += (_, _) => reached = true;
+        Tap(w, rail);
+        Assert.True(reached, "A layer over the window took the press on the rail.");
         await Wait(w, () => Shows(w, "Showing 1"), "the clients board after a press on the rail");
     }
 
