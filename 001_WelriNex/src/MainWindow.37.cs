@@ -219,7 +219,8 @@ public partial class MainWindow
     {
         try
         {
-            var j = await Session.Http.GetAsync("/api/update");
+            // The probe names the build it runs, so the server can say whether its newest is newer.
+            var j = await Session.Http.GetAsync("/api/update?version=" + Uri.EscapeDataString(LocalBuild()));
             // The flag is compared before it is overwritten. The glow is reapplied only when
             // "newer" flips, so repeat probes don't restart the pulse.
             var changed = _updateNewer != JsonFields.B(j, "newer");

@@ -531,7 +531,7 @@ public partial class MainWindow
 
     /// <summary>
     /// A customer lookup, one checkbox per review site (all ticked at first), and a button that
-    /// sends the ticked sites with the customer id.
+    /// writes the review email with the ticked sites to the customer looked up.
     /// </summary>
     private Control ReviewAskSettings(JsonElement data)
     {
@@ -539,15 +539,15 @@ public partial class MainWindow
         // below then decides whether the contact card appears.
         JsonElement person = (data.TryGetProperty("person", out var value) ? value : default(JsonElement));
         TextBox client = SetBox("");
+        // The lookup and the email are ReviewAskState's (90.cs): the lookup reads this page again for
+        // the client and paints the reply; the email is written to the client it found.
+        var ask = new ReviewAskState { OwnerWindow = this, client = client, person = person, picks = new List<(CheckBox, string, string)>() };
         StackPanel stackPanel = new StackPanel
         {
             Spacing = 6.0
         };
         stackPanel.Children.Add(SetLabeled("Customer id", client));
-        stackPanel.Children.Add(DeskGhost("Look up", async delegate
-        {
-            await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.FindClient, Field(client)));
-        }));
+        stackPanel.Children.Add(DeskGhost("Look up", ask.LoadReviewAsync));
         // The contact card shows only when the lookup returned a non-empty name.
         if (JsonFields.S(person, "name").Length > 0)
         {
@@ -558,7 +558,7 @@ public partial class MainWindow
             });
         }
 
-        List<(CheckBox, string, string)> picks = new List<(CheckBox, string, string)>();
+        List<(CheckBox, string, string)> picks = ask.picks;
         foreach (JsonElement site in JsonFields.List(data, "sites"))
         {
             CheckBox checkBox = new CheckBox
@@ -572,29 +572,7 @@ public partial class MainWindow
             stackPanel.Children.Add(checkBox);
         }
 
-        stackPanel.Children.Add(DeskBtn("Write the review email", "#6D28D9", async delegate
-        {
-            // The array is sized for every site, but only the ticked ones are written, packed to
-            // the front in list order.
-            string[][] array = new string[picks.Count][];
-            int num = 0;
-            foreach (var (box, siteName, siteUrl) in picks)
-            {
-                if (box.IsChecked == true)
-                {
-                    array[num] = new string[2] { siteName, siteUrl };
-                    num++;
-                }
-            }
-
-            // The slice drops the unwritten tail, so no null entries are serialized. For example,
-            // with three sites and the second unticked, num is 2 and the payload is
-            // {"sites":[["A","urlA"],["C","urlC"]]}. With none ticked it is {"sites":[]}.
-            await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.AskReview, Field(client), JsonSerializer.Serialize(new
-            {
-                sites = array[..num]
-            })));
-        }));
+        stackPanel.Children.Add(DeskBtn("Write the review email", "#6D28D9", ask.SendReviewAsync));
         return stackPanel;
     }
 }

@@ -4,7 +4,7 @@
 // backup_download, backup_restore, backup_delete, and the backup card's state and auto routes).
 // A backup run is a row of backup_runs: it runs for a few seconds from its start, its progress is
 // computed from the clock, and its archive (a row of backups) counts once the run is done; a
-// stopped run leaves none.
+// stopped run leaves none. An archive keeps the tables as they were when it ran; a restore puts them back.
 // The website's gallery, offer codes and rebuild (site) are kept in site_photos, site_codes, site_builds; its
 // preview of the public site (route website_extras) is computed from the company and the price list.
 // The system monitor (sysmon: metrics, info, stress) reads the machine the stand-in runs on; the SQL
@@ -14,6 +14,7 @@
 // The update feed (route windows-version.json) is computed from the releases table, newest version
 // first; a release's build is served at downloads/<file>: "MZ", then its version, padded to its size.
 using System.Globalization;
+using System.Web;
 using System.Text.Json.Nodes;
 
 namespace WelriNexServer;
@@ -65,8 +66,6 @@ public static partial class Actions
             ["windows-version.json"] = Feed,
             ["downloads/"] = DownloadBuild,
             ["backups/"] = ArchiveFile,
-            // The help menu's short probe (MainWindow.37.cs ProbeUpdate): the newest channel. It sends
-            // no version of its own, so whether that is newer is left to the app.
             // The website screen's preview of the public site (Program.cs LoadWebsiteExtras): the company, its
             // offer bar when on, its price list.
             ["website_extras"] = c => new JsonObject
@@ -81,7 +80,15 @@ public static partial class Actions
             ["email_pull"] = EmailPull,
             ["email_detail"] = c => Mail(c) is var m && S(m, "folder") == "sent"
                 ? MailCard(m, "out", S(m, "to")) : MailCard(m, "in", S(m, "from_name").Length > 0 ? S(m, "from_name") + " <" + S(m, "from") + ">" : S(m, "from")),
-            ["api/update"] = c => { var f = Feed(c); return new JsonObject { ["channel"] = f["channel"]?.DeepClone(), ["latest"] = f["version"]?.DeepClone() }; },
+            // The help menu's periodic probe (MainWindow.37.cs ProbeUpdate) names its own build: newer says
+            // whether the newest release is above it.
+            ["api/update"] = c =>
+            {
+                var f = Feed(c);
+                int[] mine = Ver(HttpUtility.ParseQueryString(c.Query)["version"] ?? ""), latest = Ver(S(f, "version"));
+                bool newer = mine.Zip(latest, (a, b) => b.CompareTo(a)).FirstOrDefault(d => d != 0) > 0;
+                return new JsonObject { ["channel"] = f["channel"]?.DeepClone(), ["latest"] = f["version"]?.DeepClone(), ["newer"] = newer };
+            },
         };
 
         static readonly CultureInfo IC = CultureInfo.InvariantCulture;
@@ -119,6 +126,13 @@ public static partial class Actions
                 var values = r["values"] as JsonObject ?? new JsonObject();
                 foreach (var f in fields.OfType<JsonObject>())
                     if (values.ContainsKey(S(f, "key"))) f["value"] = values[S(f, "key")]?.DeepClone();
+            }
+            // The review request looks a client up by id (MainWindow.90.cs ReviewAskState): the page
+            // comes back with that client's card.
+            if (op == "get" && page == "review_request" && S(c.Obj("data"), "client_id") is { Length: > 0 } id)
+            {
+                var cl = c.Store.Find("clients", long.TryParse(id, out var n) ? n : 0) ?? throw new Refusal(400, $"There is no client #{id}.");
+                r["person"] = new JsonObject { ["name"] = S(cl, "name"), ["email"] = S(cl, "email"), ["phone"] = S(cl, "phone") };
             }
             return r;
         }
@@ -193,8 +207,10 @@ public static partial class Actions
 
         static JsonObject? LastRun(Store s) => s.Rows("backup_runs").LastOrDefault();
 
-        // The archives on the server: the seeded ones and those of finished runs, newest first.
+        // The archives on the server: the seeded ones and those of finished runs, newest first. A seeded
+        // archive holds the tables as the seed has them, its size that of their zip.
         static IEnumerable<JsonObject> Ready(Store s) => s.Rows("backups")
+            .Select(b => b["tables"] is JsonObject ? b : Kept(b, Snapshot(S(b, "mode"), t => s.Seed[t])))
             .Where(b => s.Rows("backup_runs").FirstOrDefault(r => S(r, "zip") == S(b, "name")) is not { } run || State(run) == "done")
             .OrderByDescending(b => S(b, "created"));
 
@@ -212,6 +228,18 @@ public static partial class Actions
         static string[] Tables(string mode) => mode == "quick" ? ["clients", "appointments", "invoices", "payments", "staff"]
             : ["clients", "appointments", "invoices", "payments", "staff", "services", "users", "settings_pages"];
 
+        // The tables a backup of this mode keeps, copied as they are now.
+        static JsonObject Snapshot(string mode, Func<string, JsonNode?> table) => new(Tables(mode).Select(t => KeyValuePair.Create(t, table(t)?.DeepClone())));
+
+        static string Zip(JsonObject tables) => Staff.Zip(tables.Select(t => KeyValuePair.Create(t.Key + ".json", t.Value?.ToJsonString() ?? "[]")));
+
+        static JsonObject Kept(JsonObject b, JsonObject tables)
+        {
+            b["tables"] = tables;
+            b["size"] = Convert.FromBase64String(Zip(tables)).LongLength;
+            return b;
+        }
+
         static JsonObject Run(Call c, string mode)
         {
             Owner(c);
@@ -220,9 +248,8 @@ public static partial class Actions
             var now = DateTime.UtcNow;
             // The mode leads the name: the board's "Restore latest quick" looks for "-quick-".
             string name = $"backup-{mode}-{DateTime.Now.ToString("yyyyMMdd-HHmmss", IC)}.zip";
-            long size = Tables(mode).SelectMany(c.Store.Rows).Sum(r => (long)r.ToJsonString().Length) * 1000;
             c.Store.Insert("backup_runs", new JsonObject { ["mode"] = mode, ["started"] = now.ToString("o", IC), ["zip"] = name, ["by"] = S(c.Session!.User, "username") });
-            c.Store.Insert("backups", new JsonObject { ["name"] = name, ["size"] = size, ["mode"] = mode, ["created"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", IC) });
+            c.Store.Insert("backups", Kept(new JsonObject { ["name"] = name, ["mode"] = mode, ["created"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", IC) }, Snapshot(mode, c.Store.Table)));
             return Status(c).Also(o => o["message"] = (mode == "quick" ? "The quick backup has started." : "The backup has started.") + " This takes a moment.");
         }
 
@@ -279,13 +306,12 @@ public static partial class Actions
             return new JsonObject { ["file"] = S(b, "name"), ["url"] = c.Store.BaseUrl + "backups/" + Uri.EscapeDataString(S(b, "name")), ["size"] = b["size"]?.DeepClone() };
         }
 
-        // The archive behind a download link: a zip of the tables its kind of backup holds, as they are now.
+        // The archive behind a download link: a zip of the tables the backup kept when it ran.
         static JsonObject ArchiveFile(Call c)
         {
             string name = Uri.UnescapeDataString(c.Path["backups/".Length..]);
             var b = Ready(c.Store).FirstOrDefault(x => S(x, "name") == name) ?? throw new Refusal(404, "No such backup: " + name);
-            return new JsonObject { ["file_base64"] = Staff.Zip(Tables(S(b, "mode")).Select(t =>
-                KeyValuePair.Create(t + ".json", Arr(c.Store.Rows(t).Select(r => (JsonNode)r.DeepClone())).ToJsonString()))) };
+            return new JsonObject { ["file_base64"] = Zip((JsonObject)b["tables"]!) };
         }
 
         static JsonObject Delete(Call c)
@@ -308,6 +334,13 @@ public static partial class Actions
                 string word = c.Str("confirm").Length > 0 ? c.Str("confirm") : c.Str("word");
                 if (word != "RESTORE") throw new Refusal(400, "Type the word RESTORE.");
                 if (Hash((string?)c.Req["password"] ?? "") != S(user, "password_sha256")) throw new Refusal(400, "That is not your sign-in password.");
+            }
+            // The kept tables replace the live ones.
+            foreach (var (table, rows) in (JsonObject)b["tables"]!)
+            {
+                c.Store.Table(table).Clear();
+                foreach (var row in rows?.AsArray() ?? []) c.Store.Table(table).Add(row?.DeepClone());
+                c.Store.Wrote(table);
             }
             c.Store.Insert("backup_restores", new JsonObject { ["file"] = S(b, "name"), ["by"] = S(user, "username"), ["at"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", IC) });
             return new JsonObject { ["mode"] = "restore", ["file"] = S(b, "name"), ["message"] = "Putting " + S(b, "name") + " back. The office reloads when it is done." };

@@ -17,6 +17,8 @@ public sealed class Store
     public JsonObject Company { get; private set; } = new();
     public long Rev { get; private set; } = 1;
     public string LastArea { get; private set; } = "";
+    /// <summary>The tables as the seed loaded them (the seeded backups hold these).</summary>
+    public JsonObject Seed { get; } = new();
     /// <summary>The stand-in's own address, for the links it hands out (downloads).</summary>
     public string BaseUrl { get; set; } = "";
     /// <summary>The desktop_api calls answered lately, oldest first (the SQL monitor's queries).</summary>
@@ -35,6 +37,7 @@ public sealed class Store
                 row["date"] = DateTime.Today.AddDays(days).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 row.Remove("day_offset");
             }
+        foreach (var kv in store._tables) store.Seed[kv.Key] = kv.Value.DeepClone();
         return store;
     }
 

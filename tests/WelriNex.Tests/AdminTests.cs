@@ -219,15 +219,75 @@ public class AdminTests
         if (done) Assert.Equal("backup-20261208-020000-full.zip", (string?)server.Store.Rows("backup_restores").Single()["file"]);
         w.Close();
     }
+
+    // A backup keeps the tables as they were when it ran: a client renamed after it is not in its
+    // archive, the archive is the size listed, and putting the backup back brings the old name back.
+    [AvaloniaFact]
+    public async Task BackupKeepsItsTablesAndRestorePutsThemBack()
+    {
+        using var server = new StandIn();
+        var w = await BackupCard();
+        Ui.Click(Ui.Button(w, "Back up now"));
+        await Ui.Until(() => server.Store.Rows("backup_runs").Any(), "the started backup");
+        var name = (string)server.Store.Rows("backup_runs").Single()["zip"]!;
+        await Ui.Until(() => Ui.Shows(w, name + "  ·  "), "the new archive in the list", 20000);
+        server.Store.Find("clients", 1)!["name"] = "Emma Renamed";
+        var zip = await new HttpClient().GetByteArrayAsync(server.Store.BaseUrl + "backups/" + name);
+        Assert.Equal(zip.LongLength, (long)server.Store.Rows("backups").Single(b => (string?)b["name"] == name)["size"]!);
+        using (var archive = new System.IO.Compression.ZipArchive(new MemoryStream(zip)))
+            Assert.Contains("Emma Johnson", new StreamReader(archive.GetEntry("clients.json")!.Open()).ReadToEnd());
+        Ui.Click(Ui.Btn(Ui.Find<StackPanel>(w, p => p.Children.OfType<TextBlock>().Any(t => t.Text!.StartsWith(name))), "Put this one back"));
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Watermark as string == "Type RESTORE"), "the restore card");
+        Ui.Find<TextBox>(w, t => t.Watermark as string == "Type RESTORE").Text = "RESTORE";
+        Ui.Find<TextBox>(w, t => t.Watermark as string == "Your sign-in password").Text = "clean-2026";
+        Ui.Click(Ui.Button(w, "Restore now"));
+        await Ui.Until(() => (string?)server.Store.Find("clients", 1)!["name"] == "Emma Johnson", "the client as the backup kept it");
+        Ui.Click(Ui.Button(w, "Close"));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    // Settings -> "Send a review request": Look up reads the page again for the client, and the
+    // review email is written to that client with the ticked sites.
+    [AvaloniaFact]
+    public async Task ReviewRequestLooksTheClientUpAndWritesTheEmail()
+    {
+        using var server = new StandIn();
+        var w = await Settings();
+        Ui.Click(RowButton(w, "Send a review request"));
+        await Ui.Until(() => Ui.HasBtn(w, "Look up"), "the review request page");
+        Ui.Find<StackPanel>(w, p => p.Children.OfType<TextBlock>().Any(t => t.Text == "Customer id")).Children.OfType<TextBox>().Single().Text = "1";
+        Ui.Click(Ui.Btn(w, "Look up"));
+        await Ui.Until(() => Ui.Shows(w, "Emma Johnson\nemma@example.test"), "the client's card");
+        Ui.Click(Ui.Btn(w, "Write the review email"));
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == "emma@example.test"), "the review email");
+        Assert.Contains("Google: https://g.page/r/sparkle-review", Ui.Find<TextBox>(w, t => t.Text?.StartsWith("Hi Emma Johnson,") == true).Text);
+        Ui.Click(Ui.Find<Button>(w, b => b.Content as string == "Send" && b.Classes.Contains("solid")));
+        await Ui.Until(() => server.Store.Rows("mail").Any(m => (string?)m["to"] == "emma@example.test" && (string?)m["subject"] == "How did we do?")
+            && !w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == "emma@example.test"), "the sent review email");
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    // The periodic update probe names the app's build; the stand-in's newer release lights the pill.
+    [AvaloniaFact]
+    public async Task UpdatePillShowsWhenTheServerHasANewerBuild()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "available" && t.IsEffectivelyVisible), "the update pill");
+        w.Close();
+    }
     // The help menu ("?" in the top bar) holds About, Changelog and Check for updates; the update
     // feed is the stand-in's, through the WELRINEX_UPDATE_FEED setting.
     static async Task<MainWindow> HelpMenu(StandIn server, string item)
     {
         if (item != "About") Environment.SetEnvironmentVariable("WELRINEX_UPDATE_FEED", server.Store.BaseUrl + "windows-version.json");
         var w = await Ui.Office();
-        Ui.Click(Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "Help"));
-        await Ui.Until(() => w.GetLogicalDescendants().OfType<Button>().Any(b => b.Content as string == item), "the help menu");
-        Ui.Click(Ui.Button(w, item));
+        // The stand-in has a newer build, so the button's tip may say so once the update probe is back.
+        Ui.Click(Ui.Find<Button>(w, b => (ToolTip.GetTip(b) as string)?.StartsWith("Help") == true));
+        await Ui.Until(() => Ui.HasBtn(w, item), "the help menu");
+        Ui.Click(Ui.Btn(w, item));
         return w;
     }
 
