@@ -594,7 +594,8 @@ public partial class MainWindow
     private void RunDeskHub(string hub) => _ = Guard(() => OpenSettingsPage(hub switch
     {
         "look" => "provider_colors",
-        "hub:pay" => "stripe",
+        // The card processor's page is saved and cleared as "processors" (91.cs), so it opens there.
+        "hub:pay" => "processors",
         "portals" => "portal",
         "comms" => "comms",
         "hub:templates" => "email_templates",
@@ -608,7 +609,8 @@ public partial class MainWindow
     private void Open(string page) => _ = Guard(() => page switch
     {
         "backup-restore" => OpenBackupDesk(),
-        "owner-setup" => OpenSettingsPage("docs"),
+        // The documents page saves under company_docs (91.cs), so it opens there.
+        "owner-setup" => OpenSettingsPage("company_docs"),
         "ui-settings" => OpenSettingsPage("status_colors"),
         "service-templates" => OpenSettingsPage("service_types"),
         _ => OpenSettingsPage(page),

@@ -75,7 +75,8 @@ public partial class MainWindow : Window
         var panel = new StackPanel { Spacing = 6 };
         var EinInput = SetBox(JsonFields.S(data, "ein"), false);
         panel.Children.Add(SetLabeled("EIN", EinInput));
-        panel.Children.Add(DeskBtn("Save EIN", "#059669", async () => await DoJson("POST", "/planedge/doc/save", new { ein = EinInput.Text ?? "" })));
+        // The EIN and the removals go to company_docs, the page this is read from (91.cs).
+        panel.Children.Add(DeskBtn("Save EIN", "#059669", () => SaveEin(EinInput)));
         foreach (var row in JsonFields.List(data, "rows"))
         {
             int id = JsonFields.I(row, "id");
@@ -86,7 +87,7 @@ public partial class MainWindow : Window
                     + (JsonFields.S(row, "expires").Length > 0 ? "  ·  expires " + JsonFields.S(row, "expires") : ""),
                 VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap
             });
-            line.Children.Add(DeskGhost("Remove", async () => await DoJson("POST", "/planedge/doc/delete", new { doc = id })));
+            line.Children.Add(DeskGhost("Remove", () => DoDelete(id)));
             panel.Children.Add(line);
         }
         var types = JsonFields.List(data, "types");
@@ -128,18 +129,10 @@ public partial class MainWindow : Window
             // An empty file also gives an empty Base64 string, so a zero-byte file is refused here
             // like no file at all.
             if (file64.Length == 0) { Toast("Pick a file first"); return; }
-            var pos = pick.SelectedIndex;
-            // If the index is -1 or past the end of keys, the upload falls back to "ein". This
-            // covers the single placeholder entry shown when the server sends no types.
-            var kind = pos >= 0 && pos < keys.Count ? keys[pos] : "ein";
-            await DoJson("POST", "/planedge/doc/upload", new
-            {
-                doc_type = kind,
-                name = fileName,
-                data = file64,
-                notes = notes.Text ?? "",
-                expires = exp.Text ?? ""
-            });
+            // The upload goes to company_docs with the other changes (DoUpload, 91.cs), which files it
+            // under the picked type.
+            (this.fileName, fileB64) = (fileName, file64);
+            await DoUpload(pick, keys, notes, exp);
         }));
         return panel;
     }
@@ -159,14 +152,9 @@ public partial class MainWindow : Window
         }
         var custom = SetBox(string.Join(", ", JsonFields.List(data, "custom").Select(c => JsonFields.S(c, "label"))), false);
         panel.Children.Add(SetLabeled("Other methods, separated by commas", custom));
-        panel.Children.Add(DeskBtn("Save payments accepted", "#059669", async () =>
-        {
-            var chosen = items.Where(i => i.box.IsChecked == true).Select(i => i.key).ToList();
-            // Splits on commas, trims, and drops blanks: " Venmo, ,Zelle " saves as Venmo and
-            // Zelle. A label containing a comma comes back as two methods.
-            var names = (custom.Text ?? "").Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
-            await DoJson("POST", "/planedge/paymethods/save", new { selected = chosen, custom = names });
-        }));
+        // The ticked methods and the others typed go to pay_methods, the page they are read from
+        // (SavePayMethodsAlways, 91.cs).
+        panel.Children.Add(DeskBtn("Save payments accepted", "#059669", () => SavePayMethodsAlways(items, custom)));
         return panel;
     }
 
@@ -195,20 +183,9 @@ public partial class MainWindow : Window
         panel.Children.Add(SetLabeled("Live webhook secret", LiveWebhookSecretBox));
         panel.Children.Add(SetLabeled("Account email", email));
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        bar.Children.Add(DeskBtn("Save processor", "#059669", async () => await DoJson("POST", "/planedge/payproc/save",
-            new
-            {
-                enabled = enabled.IsChecked == true,
-                publishable_key = PublishableKeyBox.Text ?? "",
-                secret_key = SecretKeyBox.Text ?? "",
-                live_publishable_key = LivePublishableKeyBox.Text ?? "",
-                live_secret_key = LiveSecretKeyBox.Text ?? "",
-                test_mode = test.IsChecked == true,
-                account_email = email.Text ?? "",
-                webhook_secret = WebhookSecretBox.Text ?? "",
-                live_webhook_secret = LiveWebhookSecretBox.Text ?? ""
-            })));
-        bar.Children.Add(DeskGhost("Remove keys", async () => await DoJson("POST", "/planedge/payproc/clear", new { })));
+        // Saving and removing the keys go to processors, the page this is read from (91.cs).
+        bar.Children.Add(DeskBtn("Save processor", "#059669", () => SaveStripe(enabled, test, PublishableKeyBox, SecretKeyBox, LivePublishableKeyBox, LiveSecretKeyBox, WebhookSecretBox, LiveWebhookSecretBox, email)));
+        bar.Children.Add(DeskGhost("Remove keys", ClearStripeKeys));
         panel.Children.Add(bar);
         return panel;
     }

@@ -424,29 +424,8 @@ public partial class MainWindow : Window
             });
             rows.Add((JsonFields.S(row, "slug"), title, body, check));
         }
-        stack.Children.Add(DeskBtn("Save templates", "#059669", async () =>
-        {
-            // One post per template row, awaited in order. SettingsAct does not throw on a server
-            // error, so a failed row shows its error sheet and the loop still goes on to the next
-            // row.
-            foreach ((string slug, TextBox title, TextBox body, RadioButton check) in rows)
-            {
-                var postData = new Dictionary<string, object>
-                {
-                    ["slug"] = slug,
-                    ["title"] = title.Text ?? "",
-                    ["body"] = body.Text ?? "",
-                };
-                // Rows that are not checked send no "is_default" key at all, rather than "0".
-                if (check.IsChecked == true)
-                {
-                    postData["is_default"] = "1";
-                }
-                // reopen is left at its default of true, so every successful row reopens the
-                // templates page.
-                await SettingsAct("templates", "save", postData);
-            }
-        }));
+        // The rows go out together to estimate_templates, the page they are read from (TemplateSaveList, 88.cs).
+        stack.Children.Add(DeskBtn("Save templates", "#059669", () => TemplateSaveList(rows)));
         return stack;
     }
 
@@ -493,7 +472,7 @@ public partial class MainWindow : Window
                     // shows.
                     foreach ((string kind, TextBox[] boxes) in new[] { ("office", office), ("restaurant", rest) })
                     {
-                        await SettingsAct("rates", "save", new Dictionary<string, object>
+                        await SettingsAct("commercial_rates", "save", new Dictionary<string, object>
                         {
                             ["kind"] = kind,
                             ["from"] = boxes[0].Text ?? "",
@@ -503,7 +482,7 @@ public partial class MainWindow : Window
                         });
                     }
                 }),
-                DeskGhost("Restore defaults", () => SettingsAct("rates", "restore", new Dictionary<string, object>())),
+                DeskGhost("Restore defaults", ResetIndustryBands),
             },
         });
         return stack;
@@ -563,31 +542,8 @@ public partial class MainWindow : Window
             Foreground = BrushOf("#475569"),
             TextWrapping = Avalonia.Media.TextWrapping.Wrap,
         });
-        stack.Children.Add(DeskBtn("Save table", "#059669", async () =>
-        {
-            // Bands are saved one request each, in display order, and the extras are saved last in
-            // a separate "extras_save" post.
-            foreach ((int id, TextBox labelBox, TextBox minimumBox, TextBox maximumBox, TextBox minutesBox) in bands)
-            {
-                await SettingsAct("duration", "save", new Dictionary<string, object>
-                {
-                    ["band_id"] = id.ToString(),
-                    ["label"] = labelBox.Text ?? "",
-                    ["sqft_min"] = minimumBox.Text ?? "",
-                    ["sqft_max"] = maximumBox.Text ?? "",
-                    ["minutes"] = minutesBox.Text ?? "",
-                });
-            }
-            var extraData = new Dictionary<string, object>();
-            foreach ((string key, TextBox box) in extraBoxes)
-            {
-                extraData[key] = box.Text ?? "";
-            }
-            // Notes sits outside extraBoxes because it is a multi-line box, so it is added to the
-            // post by hand.
-            extraData["notes"] = notesBox.Text ?? "";
-            await SettingsAct("duration", "extras_save", extraData);
-        }));
+        // The bands and extras go out together to job_duration, the page they are read from (DurSave, 88.cs).
+        stack.Children.Add(DeskBtn("Save table", "#059669", () => DurSave(bands, extraBoxes, notesBox)));
         return stack;
     }
 }

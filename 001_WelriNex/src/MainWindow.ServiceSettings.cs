@@ -36,6 +36,8 @@ public partial class MainWindow
         TextBox description = null;
         TextBox duration = null;
         TextBox price = null;
+        // Adding and deactivating go to service_types, the page this list is read from (89.cs).
+        var form = new ServiceFormState { Owner = this };
         StackPanel stackPanel = new StackPanel
         {
             Spacing = 6.0
@@ -56,10 +58,7 @@ public partial class MainWindow
                 VerticalAlignment = VerticalAlignment.Center,
                 TextWrapping = TextWrapping.Wrap
             });
-            row.Children.Add(DeskGhost("Deactivate", async delegate
-            {
-                await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.DeactivateService, value.ToString()));
-            }));
+            row.Children.Add(DeskGhost("Deactivate", new ServiceRow { id = value, Owner = form }.DeleteAsync));
             stackPanel.Children.Add(row);
             // The description line is added only when it is non-empty, so rows without one take no
             // extra space.
@@ -74,10 +73,10 @@ public partial class MainWindow
             }
         }
 
-        serviceName = SetBox("");
-        description = SetBox("");
-        duration = SetBox("60");
-        price = SetBox("0");
+        form.name = serviceName = SetBox("");
+        form.desc = description = SetBox("");
+        form.dur = duration = SetBox("60");
+        form.price = price = SetBox("0");
         stackPanel.Children.Add(new TextBlock
         {
             Text = "Add a service",
@@ -88,10 +87,7 @@ public partial class MainWindow
         stackPanel.Children.Add(SetLabeled("Description", description));
         stackPanel.Children.Add(SetLabeled("Default minutes", duration));
         stackPanel.Children.Add(SetLabeled("Default price", price));
-        stackPanel.Children.Add(DeskBtn("Add service", "#6D28D9", async delegate
-        {
-            await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.AddService, Field(serviceName), Field(description), Field(duration), "0", Field(price)));
-        }));
+        stackPanel.Children.Add(DeskBtn("Add service", "#6D28D9", form.SaveAsync));
         return stackPanel;
     }
 
@@ -102,6 +98,8 @@ public partial class MainWindow
     private Control NameSettings(JsonElement data, string page)
     {
         TextBox box = null;
+        // Adding and removing go to the page this list is read from (NameFormState, 89.cs).
+        var form = new NameFormState { Owner = this, page = page };
         StackPanel stackPanel = new StackPanel
         {
             Spacing = 6.0
@@ -119,21 +117,13 @@ public partial class MainWindow
                 Text = JsonFields.S(item, "name"),
                 VerticalAlignment = VerticalAlignment.Center
             });
-            row.Children.Add(DeskGhost("Remove", async delegate
-            {
-                // Only the "providers" page uses supplier actions. Any other page value manages
-                // team members.
-                await Host.Save(Guid.NewGuid().ToString(), page == "providers" ? new ClientAction(ClientActionKind.RemoveSupplier, value.ToString()) : new ClientAction(ClientActionKind.RemoveTeamMember, value.ToString()));
-            }));
+            row.Children.Add(DeskGhost("Remove", new NameRow { id = value, Owner = form }.DeleteAsync));
             stackPanel.Children.Add(row);
         }
 
-        box = SetBox("");
+        form.name = box = SetBox("");
         stackPanel.Children.Add(SetLabeled("New name", box));
-        stackPanel.Children.Add(DeskBtn("Add", "#6D28D9", async delegate
-        {
-            await Host.Save(Guid.NewGuid().ToString(), page == "providers" ? new ClientAction(ClientActionKind.AddSupplier, Field(box)) : new ClientAction(ClientActionKind.AddTeamMember, Field(box), "device", "2", "0"));
-        }));
+        stackPanel.Children.Add(DeskBtn("Add", "#6D28D9", form.AddAsync));
         return stackPanel;
     }
 
@@ -178,16 +168,11 @@ public partial class MainWindow
                     IsChecked = JsonFields.B(i, "sms_on")
                 };
                 // Handlers are attached after IsChecked is set in the initializer, so the initial
-                // state does not trigger a save. Only later toggles do.
-                emailBox.IsCheckedChanged += async delegate
-                {
-                    // A null (indeterminate) check state is sent as "off".
-                    await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.SetNotification, slug, "email", emailBox.IsChecked.GetValueOrDefault() ? "on" : "off"));
-                };
-                smsBox.IsCheckedChanged += async delegate
-                {
-                    await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.SetNotification, slug, "sms", smsBox.IsChecked.GetValueOrDefault() ? "on" : "off"));
-                };
+                // state does not trigger a save. Only later toggles do, as the comms page's toggle
+                // (ChannelToggles, 89.cs).
+                var toggles = new ChannelToggles { slug = slug, email = emailBox, sms = smsBox, Owner = this };
+                emailBox.IsCheckedChanged += toggles.OnEmailToggled;
+                smsBox.IsCheckedChanged += toggles.OnSmsToggled;
                 stackPanel.Children.Add(new Border
                 {
                     BorderBrush = BrushOf("#E9D5FF"),
@@ -234,7 +219,6 @@ public partial class MainWindow
         TextBox slugBox = null;
         TextBox category = null;
         CheckBox active = null;
-        int idBox = 0;
         // True for every channel except "sms", and only then is the Subject field shown. The name
         // reads the other way round from its value, so check the value before reusing it.
         bool sms = JsonFields.S(data, "channel") != "sms";
@@ -242,7 +226,6 @@ public partial class MainWindow
         {
             Spacing = 8.0
         };
-        idBox = 0;
         title = SetBox("");
         subject = SetBox("");
         body = SetBox("", area: true);
@@ -255,18 +238,10 @@ public partial class MainWindow
             IsChecked = true
         };
 
-        // This copies a saved row into the editor. Setting idBox makes the next Save send an
-        // update for that id instead of a new message.
-        void LoadRow(JsonElement row)
-        {
-            idBox = JsonFields.I(row, "id");
-            title.Text = JsonFields.S(row, "title");
-            subject.Text = JsonFields.S(row, "subject");
-            body.Text = JsonFields.S(row, "body");
-            slugBox.Text = JsonFields.S(row, "slug");
-            category.Text = JsonFields.S(row, "category");
-            active.IsChecked = JsonFields.B(row, "active");
-        }
+        // Save, New and Delete are MessageEditor's (89.cs), on the page this list is read from. Loading
+        // a row sets its id, so the next Save updates that message instead of adding one.
+        var editor = new MessageEditor { Owner = this, page = page, slug = slug, title = title, subject = subject, body = body, slugBox = slugBox, cat = category, active = active };
+        void LoadRow(JsonElement row) => editor.LoadRow(row);
 
         StackPanel savedList = new StackPanel
         {
@@ -291,7 +266,7 @@ public partial class MainWindow
             // A row flagged "focus" always loads. A slug match loads only while nothing is loaded
             // yet, so the first matching row wins, and a later focus row still overwrites it. An
             // empty slug never matches.
-            if (JsonFields.B(snap, "focus") || (slug.Length > 0 && string.Equals(JsonFields.S(snap, "slug"), slug, StringComparison.OrdinalIgnoreCase) && idBox == 0))
+            if (JsonFields.B(snap, "focus") || (slug.Length > 0 && string.Equals(JsonFields.S(snap, "slug"), slug, StringComparison.OrdinalIgnoreCase) && editor.idBox == 0))
             {
                 LoadRow(snap);
             }
@@ -324,35 +299,9 @@ public partial class MainWindow
             Orientation = Orientation.Horizontal,
             Spacing = 8.0
         };
-        buttons.Children.Add(DeskBtn("Save", "#059669", async delegate
-        {
-            // The value is 5 when the page is "sms" and 2 for any other page. It is sent unchanged
-            // in both the save and the update action.
-            int num = ((!(page == "sms")) ? 2 : 5);
-            ClientAction value = new ClientAction(ClientActionKind.SaveMessage, title.Text ?? "", subject.Text ?? "", body.Text ?? "", num.ToString(), active.IsChecked.GetValueOrDefault() ? "true" : "false", "");
-            if (idBox > 0)
-            {
-                // The edit action carries the full SaveMessage action as its last argument. The
-                // body travels only inside that nested action, not as a separate field.
-                await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.UpdateMessage, idBox.ToString(), title.Text ?? "", subject.Text ?? "", num.ToString(), active.IsChecked.GetValueOrDefault() ? "true" : "false", value));
-            }
-            else
-            {
-                // The new-message path passes a null key, where every other action gets a fresh
-                // Guid.
-                await Host.Save(null, value);
-            }
-        }));
-        buttons.Children.Add(DeskGhost("New", async delegate
-        {
-            // New sends ClearMessage and leaves idBox as it is in this closure.
-            await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.ClearMessage));
-        }));
-        buttons.Children.Add(DeskGhost("Delete", async delegate
-        {
-            // With nothing loaded, idBox is 0 and "0" is sent.
-            await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.DeleteMessage, idBox.ToString()));
-        }));
+        buttons.Children.Add(DeskBtn("Save", "#059669", editor.SaveAsync));
+        buttons.Children.Add(DeskGhost("New", editor.Reset));
+        buttons.Children.Add(DeskGhost("Delete", editor.DeleteAsync));
         stackPanel.Children.Add(buttons);
         return stackPanel;
     }
@@ -380,7 +329,6 @@ public partial class MainWindow
         {
             Spacing = 6.0
         };
-        int id = 0;
         name = SetBox("");
         email = SetBox("");
         user = SetBox("");
@@ -396,6 +344,8 @@ public partial class MainWindow
             Content = "Active",
             IsChecked = true
         };
+        // Save, New and Remove are UserEditor's (89.cs, 90.cs), on the users page this list is read from.
+        var editor = new UserEditor { Owner = this, name = name, email = email, user = user, pass = pass, role = role, roles = roles, active = active };
         foreach (JsonElement snap in JsonFields.List(data, "rows"))
         {
             Button button = new Button
@@ -406,19 +356,8 @@ public partial class MainWindow
                 BorderBrush = BrushOf("#CBD5E1"),
                 HorizontalContentAlignment = HorizontalAlignment.Left
             };
-            button.Click += delegate
-            {
-                // The id is shared by the Save and Remove closures below, so both act on the last
-                // row clicked. Before any click it is 0, so Save sends "new" and Remove sends "0".
-                id = JsonFields.I(snap, "id");
-                name.Text = JsonFields.S(snap, "name");
-                // Picking a row leaves the password box as it is, so text already typed there goes
-                // with the next save.
-                email.Text = JsonFields.S(snap, "email");
-                user.Text = JsonFields.S(snap, "username");
-                role.SelectedIndex = roles.IndexOf(JsonFields.S(snap, "role"));
-                active.IsChecked = JsonFields.B(snap, "active");
-            };
+            // Save and Remove act on the last row clicked; before any click the editor holds a new user.
+            button.Click += new RowClickHandler2 { snap = snap, Form = editor }.OnRowClick;
             panel.Children.Add(button);
         }
 
@@ -433,23 +372,9 @@ public partial class MainWindow
             Orientation = Orientation.Horizontal,
             Spacing = 8.0
         };
-        stackPanel.Children.Add(DeskBtn("Save user", "#059669", async delegate
-        {
-            // bool.ToString gives "True" or "False", and ToLower turns that into "true" or "false"
-            // to match the other actions.
-            ClientAction item = new ClientAction(ClientActionKind.SaveAccount, name.Text ?? "", email.Text ?? "", role.SelectedItem as string ?? "", user.Text ?? "", pass.Text ?? "", active.IsChecked.GetValueOrDefault().ToString().ToLower(), (id > 0) ? id.ToString() : "new");
-            await Host.Save(Guid.NewGuid().ToString(), item);
-        }));
-        stackPanel.Children.Add(DeskGhost("New", async delegate
-        {
-            // Ticks are 100 ns units, so the remainder runs from 0 to 999999 and its cycle repeats
-            // every 0.1 s. For example, 638000000001234567 gives the key "acct:234567".
-            await Host.Save($"acct:{DateTime.UtcNow.Ticks % 1000000}", new ClientAction(ClientActionKind.ClearAccount));
-        }));
-        stackPanel.Children.Add(DeskGhost("Remove", async delegate
-        {
-            await Host.Save($"accx:{DateTime.UtcNow.Ticks % 1000000}", new ClientAction(ClientActionKind.RemoveAccount, id.ToString()));
-        }));
+        stackPanel.Children.Add(DeskBtn("Save user", "#059669", editor.SaveUserAsync));
+        stackPanel.Children.Add(DeskGhost("New", editor.ResetForm));
+        stackPanel.Children.Add(DeskGhost("Remove", editor.DeleteUserAsync));
         panel.Children.Add(stackPanel);
         return panel;
     }
@@ -459,6 +384,8 @@ public partial class MainWindow
     /// </summary>
     private Control LinkSettings(JsonElement data)
     {
+        // Each change goes to review_links, the page this list is read from (LinkFormState, LinkEditor, 90.cs).
+        var form = new LinkFormState { OwnerWindow = this };
         StackPanel stackPanel = new StackPanel
         {
             Spacing = 6.0
@@ -469,6 +396,7 @@ public partial class MainWindow
             TextBox nameBox = SetBox(JsonFields.S(item, "name"));
             TextBox urlBox = SetBox(JsonFields.S(item, "url"));
             TextBox icon = SetBox(JsonFields.S(item, "icon_key"));
+            var editor = new LinkEditor { LinkId = id, name = nameBox, url = urlBox, icon = icon, Parent = form };
             StackPanel card = new StackPanel
             {
                 Spacing = 4.0
@@ -486,21 +414,9 @@ public partial class MainWindow
                 Orientation = Orientation.Horizontal,
                 Spacing = 6.0
             };
-            buttons.Children.Add(DeskBtn("Save", "#059669", async delegate
-            {
-                await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.UpdateLink, id.ToString(), nameBox.Text ?? "", urlBox.Text ?? "", icon.Text ?? ""));
-            }));
-            buttons.Children.Add(DeskGhost(JsonFields.B(item, "active") ? "Hide" : "Show", async delegate
-            {
-                // The new visibility is flipped from the "active" value read when this card was
-                // built, not from the current state. Repeated clicks send the same value until the
-                // screen is rebuilt with fresh data.
-                await Host.Save($"visible:{DateTime.UtcNow.Ticks % 1000000}", new ClientAction(ClientActionKind.SetLink, id.ToString(), JsonFields.B(item, "active") ? "false" : "true"));
-            }));
-            buttons.Children.Add(DeskGhost("Delete", async delegate
-            {
-                await Host.Save($"del:{DateTime.UtcNow.Ticks % 1000000}", new ClientAction(ClientActionKind.RemoveLink, id.ToString()));
-            }));
+            buttons.Children.Add(DeskBtn("Save", "#059669", editor.SaveLinkAsync));
+            buttons.Children.Add(DeskGhost(JsonFields.B(item, "active") ? "Hide" : "Show", editor.ToggleLinkAsync));
+            buttons.Children.Add(DeskGhost("Delete", editor.DeleteLinkAsync));
             card.Children.Add(buttons);
             stackPanel.Children.Add(new Border
             {
@@ -512,8 +428,8 @@ public partial class MainWindow
             });
         }
 
-        TextBox n = SetBox("");
-        TextBox u = SetBox("");
+        TextBox n = form.NameBox = SetBox("");
+        TextBox u = form.UrlBox = SetBox("");
         stackPanel.Children.Add(new TextBlock
         {
             Text = "Add a site",
@@ -522,10 +438,7 @@ public partial class MainWindow
         });
         stackPanel.Children.Add(SetLabeled("Name", n));
         stackPanel.Children.Add(SetLabeled("URL", u));
-        stackPanel.Children.Add(DeskBtn("Add", "#6D28D9", async delegate
-        {
-            await Host.Save(Guid.NewGuid().ToString(), new ClientAction(ClientActionKind.AddLink, Field(n), Field(u), "a,b,c", "pen.svg"));
-        }));
+        stackPanel.Children.Add(DeskBtn("Add", "#6D28D9", form.AddLinkAsync));
         return stackPanel;
     }
 

@@ -119,7 +119,19 @@ public static partial class Actions
             string op = c.Str("op"), page = c.Str("page");
             if (page is "company" or "form:company") return op == "get" ? CompanyPage(c.Store) : SaveCompany(c);
             if (page == "website") return op == "get" ? WebsitePage(c.Store) : SaveWebsite(c);
+            if (page == "users" && op != "get") return SaveUser(c);
+            if (page == "service_types" && op != "get") return SaveService(c);
+            if (page == "provider_colors" && op != "get")
+            {
+                foreach (var st in c.Store.Rows("staff"))
+                    if (c.Obj("colors")[Store.Id(st).ToString(IC)] is JsonNode color) st["color"] = color.DeepClone();
+                c.Store.Wrote("staff");
+                return new JsonObject { ["slug"] = "" };
+            }
+            // A blank secret box keeps the secret on file (StripeSettings).
+            if (page == "processors") foreach (var key in Secrets.Keys) if (S(c.Obj("data"), key).Length == 0) c.Obj("data").Remove(key);
             var r = frame(c);
+            if (op == "get") PageFromStore(c.Store, page, r);
             // A form page lists its fields; each shows the value last saved under its key.
             if (op == "get" && S(r, "kind") == "form" && r["fields"] is JsonArray fields)
             {
@@ -135,6 +147,81 @@ public static partial class Actions
                 r["person"] = new JsonObject { ["name"] = S(cl, "name"), ["email"] = S(cl, "email"), ["phone"] = S(cl, "phone") };
             }
             return r;
+        }
+
+        // The processor's secrets, never read back: the page says only whether each is on file.
+        static readonly Dictionary<string, string> Secrets = new()
+            { ["secret_key"] = "secret_set", ["live_secret_key"] = "live_secret_set", ["webhook_secret"] = "webhook_set", ["live_webhook_secret"] = "live_webhook_set" };
+
+        // The pages whose lists are tables of the store: the users, the services sold, the providers'
+        // colours; the processor's page without its secrets; the duration table's sample job.
+        static void PageFromStore(Store s, string page, JsonObject r)
+        {
+            switch (page)
+            {
+                case "users":
+                    r["rows"] = Arr(s.Rows("users").Select(u => (JsonNode)new JsonObject
+                        { ["id"] = Store.Id(u), ["name"] = S(u, "name"), ["username"] = S(u, "username"), ["email"] = S(u, "email"), ["role"] = S(u, "role"), ["active"] = u["active"] is null || B(u["active"]) }));
+                    break;
+                case "service_types":
+                    r["rows"] = Arr(s.Rows("services").Select(v => (JsonNode)new JsonObject
+                        { ["id"] = Store.Id(v), ["name"] = S(v, "name"), ["duration"] = v["minutes"]?.DeepClone(), ["price"] = v["price"]?.DeepClone(), ["description"] = S(v, "description") }));
+                    break;
+                case "provider_colors":
+                    r["items"] = Arr(s.Rows("staff").Where(st => S(st, "active") != "false").Select(st => (JsonNode)new JsonObject
+                        { ["key"] = Store.Id(st).ToString(IC), ["label"] = S(st, "name"), ["note"] = S(st, "role"), ["color"] = S(st, "color") }));
+                    break;
+                case "processors":
+                    foreach (var (key, flag) in Secrets) { r[flag] = S(r, key).Length > 0; r.Remove(key); }
+                    r["configured"] = S(r, "publishable_key").Length > 0 || S(r, "live_publishable_key").Length > 0;
+                    break;
+                case "job_duration":
+                    // The minutes of the band a 1,800 sqft home falls in.
+                    r["sample"] = (r["bands"] as JsonArray ?? []).OfType<JsonObject>()
+                        .FirstOrDefault(b => Num(b, "sqft_min") <= 1800 && 1800 <= Num(b, "sqft_max"))?["minutes"]?.DeepClone() ?? 0;
+                    break;
+            }
+        }
+
+        static double Num(JsonObject r, string k) => double.TryParse(S(r, k), NumberStyles.Float, IC, out var n) ? n : 0;
+
+        // Users & roles (UserEditor, MainWindow.89.cs/90.cs): save (id 0 adds a user) and delete; a blank
+        // password keeps the one on file.
+        static JsonObject SaveUser(Call c)
+        {
+            var data = c.Obj("data");
+            if (c.Str("op") == "delete")
+            {
+                if (!c.Store.Delete("users", (long)Num(data, "id"))) throw new Refusal(400, "That user is already gone.");
+                return new JsonObject { ["slug"] = "" };
+            }
+            string username = S(data, "username").Trim(), password = S(data, "password");
+            if (username.Length == 0) throw new Refusal(400, "Type a username.");
+            if (c.Store.Rows("users").Any(u => S(u, "username").Equals(username, StringComparison.OrdinalIgnoreCase) && Store.Id(u) != (long)Num(data, "id")))
+                throw new Refusal(400, "The username " + username + " is taken.");
+            var user = Num(data, "id") > 0 ? c.Store.Find("users", (long)Num(data, "id")) ?? throw new Refusal(400, "That user is already gone.")
+                : password.Length > 0 ? c.Store.Insert("users", new JsonObject()) : throw new Refusal(400, "A new user needs a password.");
+            foreach (var key in new[] { "name", "email", "username", "role" }) user[key] = S(data, key).Trim();
+            user["active"] = B(data["active"]);
+            if (password.Length > 0) user["password_sha256"] = Hash(password);
+            c.Store.Wrote("users");
+            return new JsonObject { ["slug"] = "" };
+        }
+
+        // Service types (ServiceFormState, MainWindow.89.cs): add to the services sold, or delete one.
+        static JsonObject SaveService(Call c)
+        {
+            var data = c.Obj("data");
+            if (c.Str("op") == "delete")
+            {
+                if (!c.Store.Delete("services", (long)Num(data, "id"))) throw new Refusal(400, "That service is already gone.");
+                return new JsonObject { ["slug"] = "" };
+            }
+            if (S(data, "name").Trim().Length == 0) throw new Refusal(400, "Type the service's name.");
+            if (!int.TryParse(S(data, "default_duration"), out var minutes) || minutes <= 0) throw new Refusal(400, "The minutes are a whole number above 0.");
+            if (!double.TryParse(S(data, "default_price"), NumberStyles.Float, IC, out var price) || price < 0) throw new Refusal(400, "The price is a number.");
+            c.Store.Insert("services", new JsonObject { ["name"] = S(data, "name").Trim(), ["price"] = price, ["minutes"] = minutes, ["description"] = S(data, "description").Trim() });
+            return new JsonObject { ["slug"] = "" };
         }
 
         static JsonObject CompanyPage(Store s)

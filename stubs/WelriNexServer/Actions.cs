@@ -133,7 +133,9 @@ public static partial class Actions
     }
 
     /// <summary>A settings page is a record of the settings_pages table (page, slug, kind, title,
-    /// blurb, values); ops other than get and search write into its values.</summary>
+    /// blurb, what its editor reads, values). A form page's saves go into its values; any other page's
+    /// saves stand over the lists of the same name (rates, duration bands, templates), and its rows
+    /// are added, saved (by id), toggled and deleted in place.</summary>
     static JsonObject SettingsPage(Call c)
     {
         string op = c.Str("op"), page = c.Str("page"), slug = c.Str("slug");
@@ -146,23 +148,65 @@ public static partial class Actions
                 .Select(p => (JsonNode)new JsonObject { ["id"] = p["id"]?.DeepClone(), ["name"] = p["name"]?.DeepClone() });
             return new JsonObject { ["people"] = new JsonArray(people.ToArray()) };
         }
-        var rec = c.Store.Rows("settings_pages").FirstOrDefault(p => (string?)p["page"] == page && ((string?)p["slug"] ?? "") == slug);
+        // A page opened with a slug (one email template) is its own record if it has one, else the page's.
+        var rec = c.Store.Rows("settings_pages").Where(p => (string?)p["page"] == page)
+            .OrderBy(p => ((string?)p["slug"] ?? "") == slug ? 0 : ((string?)p["slug"] ?? "") == "" ? 1 : 2).FirstOrDefault();
+        if (rec != null && ((string?)rec["slug"] ?? "") is { Length: > 0 } own && own != slug) rec = null;
+        if (page == "company" && op == "get") return c.Store.Company.DeepClone().AsObject().Also(o => { o["kind"] = "company"; o["title"] = "Company profile"; });
+        if (rec == null) throw new Refusal(400, "No such settings page: " + page);
+        var values = rec["values"] as JsonObject ?? (JsonObject)(rec["values"] = new JsonObject());
+        bool form = (string?)rec["kind"] == "form";
         if (op == "get")
         {
-            if (page == "company") return c.Store.Company.DeepClone().AsObject().Also(o => { o["kind"] = "company"; o["title"] = "Company profile"; });
-            if (rec == null) throw new Refusal(400, "No such settings page: " + page);
-            return rec.DeepClone().AsObject();
+            var r = rec.DeepClone().AsObject();
+            if (!form) foreach (var kv in values) r[kv.Key] = kv.Value?.DeepClone();
+            return r;
         }
-        if (rec == null) rec = c.Store.Insert("settings_pages", new JsonObject { ["page"] = page, ["slug"] = slug, ["kind"] = "form", ["title"] = page, ["values"] = new JsonObject() });
-        var values = rec["values"] as JsonObject ?? (JsonObject)(rec["values"] = new JsonObject());
+        var rows = rec["rows"] as JsonArray ?? (JsonArray)(rec["rows"] = new JsonArray());
+        long id = long.TryParse(data["id"]?.ToString(), out var n) ? n : 0;
+        JsonObject Row() => rows.OfType<JsonObject>().FirstOrDefault(r => Store.Id(r) == id) ?? throw new Refusal(400, "That entry is no longer on the page.");
         switch (op)
         {
             case "reset":
+            case "restore":
             case "clear":
                 values.Clear();
                 break;
+            case "toggle" when data.ContainsKey("id"):
+                Row()["active"] = !((bool?)Row()["active"] ?? true);
+                break;
             case "toggle":
-                values[(string?)data["slug"] + "." + (string?)data["channel"]] = data["on"]?.DeepClone();
+                // A notification's email or text switch (the comms page's items).
+                foreach (var item in (rec["groups"] as JsonArray ?? []).SelectMany(g => g?["items"] as JsonArray ?? []).OfType<JsonObject>().Where(i => (string?)i["slug"] == (string?)data["slug"]))
+                    item[(string?)data["channel"] + "_on"] = data["on"]?.DeepClone();
+                break;
+            case "add":
+            case "upload":
+            case "save" when id == 0 && data.ContainsKey("id"):
+                var added = data.DeepClone().AsObject();
+                added["id"] = rows.OfType<JsonObject>().Select(Store.Id).DefaultIfEmpty(0).Max() + 1;
+                added["active"] ??= true;
+                // A company document (DoUpload, MainWindow.91.cs) is listed by its type, file name and expiry.
+                if (op == "upload") (added["type"], added["name"], added["expires"]) = (data["doc_type"]?.DeepClone(), data["filename"]?.DeepClone(), data["expires_on"]?.DeepClone());
+                rows.Add(added);
+                break;
+            case "save" when id > 0:
+                foreach (var kv in data) Row()[kv.Key] = kv.Value?.DeepClone();
+                break;
+            case "delete":
+                rows.Remove(Row());
+                break;
+            case "brand_colors_save":
+                // A colour page's items, by key (MainWindow.8.axaml.cs ColorSettings).
+                foreach (var item in (rec["items"] as JsonArray ?? []).OfType<JsonObject>())
+                    if (c.Obj("colors")[(string?)item["key"] ?? ""] is JsonNode color) item["color"] = color.DeepClone();
+                break;
+            case "save" when data.ContainsKey("kind"):
+                // One band of the commercial rates (RateSettings): the first row of its kind.
+                var bands = (values[(string?)data["kind"] ?? ""] ?? rec[(string?)data["kind"] ?? ""])?.DeepClone() as JsonArray ?? [];
+                var band = new JsonObject { ["sqft_min"] = data["from"]?.DeepClone(), ["sqft_max"] = data["to"]?.DeepClone(), ["rate_per_sqft"] = data["rate"]?.DeepClone(), ["flat_fee"] = data["minimum"]?.DeepClone() };
+                if (bands.Count > 0) bands[0] = band; else bands.Add(band);
+                values[(string?)data["kind"] ?? ""] = bands;
                 break;
             default:
                 foreach (var kv in data) values[kv.Key] = kv.Value?.DeepClone();

@@ -99,6 +99,81 @@ public class AdminTests
         w.Close();
     }
 
+    // Each settings row opens its page from the stand-in's store, in the form its editor reads.
+    [AvaloniaTheory]
+    [InlineData("Payments accepted", "Bank transfer")]
+    [InlineData("Appointment status colors", "Booked, coming up")]
+    [InlineData("Provider colors", "Maria Lopez")]
+    [InlineData("Estimate messages", "Standard estimate")]
+    [InlineData("Card processing", "No processor keys yet.")]
+    [InlineData("Commercial $/sqft", "0.12")]
+    [InlineData("Job duration table", "Example 3 bed / 2 bath / 1,800 sqft estimates 180 minutes right now.")]
+    [InlineData("Booking confirmed email", "Your cleaning is booked")]
+    [InlineData("Company documents", "Save EIN")]
+    [InlineData("Service types", "Standard Clean   ·   150 min")]
+    [InlineData("Review links", "On  ·  Google")]
+    [InlineData("Referral sources", "Friend or family")]
+    [InlineData("Communications", "Appointment confirmation")]
+    [InlineData("SMS templates", "On the way")]
+    [InlineData("Users", "Olivia Office  ·  admin")]
+    public async Task SettingsRowOpensItsPage(string row, string text)
+    {
+        using var server = new StandIn();
+        var w = await Settings();
+        Ui.Click(RowButton(w, row));
+        await Ui.Wait(w, () => Ui.Shows(w, text) || Ui.HasBtn(w, text) || w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == text), row);
+        Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("sheetx")));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    // A page whose editor saves as a whole is saved under the page it is read from, and opens again as saved.
+    [AvaloniaTheory]
+    [InlineData("Commercial $/sqft", "commercial_rates", "0.12", "0.15", "Save table", 2)]
+    [InlineData("Job duration table", "job_duration", "180", "200", "Save table", 1)]
+    [InlineData("Estimate messages", "estimate_templates", "Standard estimate", "Standard quote", "Save templates", 1)]
+    public async Task PageIsSavedWhereItIsRead(string row, string page, string was, string typed, string button, int opens)
+    {
+        using var server = new StandIn();
+        var w = await Settings();
+        Ui.Click(RowButton(w, row));
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == was), row);
+        Box(w, was).Text = typed;
+        int calls = server.Store.Calls.Count;
+        Ui.Click(Ui.Btn(w, button));
+        var values = server.Store.Rows("settings_pages").Single(p => (string?)p["page"] == page)["values"]!;
+        // The rates go out a band kind at a time (office, then restaurant), each opening the page again.
+        await Ui.Wait(w, () => values.ToJsonString().Contains(typed) && server.Store.Calls.Skip(calls).Count(x => (string?)x["verb"] == "get") == opens, "the saved page");
+        await Task.Delay(300);
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == typed) && !w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == was), "the page opened again");
+        Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("sheetx")));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    // A list page adds what is typed to the list it is read from, and shows it when it opens again.
+    [AvaloniaTheory]
+    [InlineData("Referral sources", "New name", "Yard sign", "Add", "Yard sign")]
+    [InlineData("Review links", "Name", "Yelp", "Add", "On  ·  Yelp")]
+    [InlineData("Service types", "Name", "Move-out Clean", "Add service", "Move-out Clean   ·   60 min")]
+    [InlineData("Email templates", "Title", "Running late", "Save", "Running late")]
+    [InlineData("Users", "Username", "sam", "Save user", "sam  ·  admin")]
+    public async Task ListPageAddsToItsList(string row, string label, string typed, string button, string shown)
+    {
+        using var server = new StandIn();
+        var w = await Settings();
+        Ui.Click(RowButton(w, row));
+        await Ui.Wait(w, () => Ui.HasBtn(w, button), row);
+        TextBox Labeled(string text) => Ui.Find<StackPanel>(w, p => p.Children.OfType<TextBlock>().Any(t => t.Text == text)).Children.OfType<TextBox>().Single();
+        Labeled(label).Text = typed;
+        if (row == "Users") Labeled("Password (blank keeps the current one)").Text = "sparkle-2027";
+        Ui.Click(Ui.Btn(w, button));
+        await Ui.Wait(w, () => Ui.Shows(w, shown) || Ui.HasBtn(w, shown), "the page opened again");
+        Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("sheetx")));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
     [AvaloniaTheory]
     [InlineData("https://sparkle.test/spring", null)]
     [InlineData("sparkle spring", "sparkle spring is not a web address.")]
