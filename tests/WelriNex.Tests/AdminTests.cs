@@ -132,6 +132,7 @@ public class AdminTests
     [InlineData("Commercial $/sqft", "commercial_rates", "0.12", "0.15", "Save table", 2)]
     [InlineData("Job duration table", "job_duration", "180", "200", "Save table", 1)]
     [InlineData("Estimate messages", "estimate_templates", "Standard estimate", "Standard quote", "Save templates", 1)]
+    [InlineData("Appointment status colors", "status_colors", "#2563EB", "#1D4ED8", "Save colors", 0)]
     public async Task PageIsSavedWhereItIsRead(string row, string page, string was, string typed, string button, int opens)
     {
         using var server = new StandIn();
@@ -141,11 +142,30 @@ public class AdminTests
         Box(w, was).Text = typed;
         int calls = server.Store.Calls.Count;
         Ui.Click(Ui.Btn(w, button));
-        var values = server.Store.Rows("settings_pages").Single(p => (string?)p["page"] == page)["values"]!;
+        var record = server.Store.Rows("settings_pages").Single(p => (string?)p["page"] == page);
         // The rates go out a band kind at a time (office, then restaurant), each opening the page again.
-        await Ui.Wait(w, () => values.ToJsonString().Contains(typed) && server.Store.Calls.Skip(calls).Count(x => (string?)x["verb"] == "get") == opens, "the saved page");
+        await Ui.Wait(w, () => record.ToJsonString().Contains(typed) && server.Store.Calls.Skip(calls).Count(x => (string?)x["verb"] == "get") == opens, "the saved page");
         await Task.Delay(300);
         await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == typed) && !w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == was), "the page opened again");
+        Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("sheetx")));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    // A notification's switch on the Communications page is kept, and shows so when the page opens again.
+    [AvaloniaFact]
+    public async Task CommsSwitchIsKept()
+    {
+        using var server = new StandIn();
+        var w = await Settings();
+        Ui.Click(RowButton(w, "Communications"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Appointment confirmation"), "the communications page");
+        Ui.Find<CheckBox>(w, c => c.Content as string == "Text · once").IsChecked = true;
+        var item = server.Store.Rows("settings_pages").Single(p => (string?)p["page"] == "comms")["groups"]![0]!["items"]![0]!;
+        await Ui.Wait(w, () => (bool?)item["sms_on"] == true, "the kept switch");
+        Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("sheetx")));
+        Ui.Click(RowButton(w, "Communications"));
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<CheckBox>().Any(c => c.Content as string == "Text · once" && c.IsChecked == true), "the switch on");
         Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("sheetx")));
         await Ui.StillTakesClicks(w);
         w.Close();
