@@ -92,8 +92,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// One screen serves both suppliers and team members. The page value picks which add and remove
-    /// actions are sent.
+    /// One screen serves every list of names (referral sources and the like). The page value says
+    /// where adds and removals go.
     /// </summary>
     private Control NameSettings(JsonElement data, string page)
     {

@@ -1,5 +1,6 @@
 // The stand-in's admin actions: the company profile and the form pages of the settings sheet
-// (settings_page wrapped for pages "company" and "form:company", and for "form" records), and the
+// (settings_page wrapped for pages "company" and "form:company", for "form" records, and for the pages
+// read from the store's tables: users, service_types, provider_colors; processors keeps its secrets), and the
 // server backups (backup_list, backup_run, quick_backup, backup_status, backup_stop,
 // backup_download, backup_restore, backup_delete, and the backup card's state and auto routes).
 // A backup run is a row of backup_runs: it runs for a few seconds from its start, its progress is

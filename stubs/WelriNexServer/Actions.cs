@@ -149,9 +149,8 @@ public static partial class Actions
             return new JsonObject { ["people"] = new JsonArray(people.ToArray()) };
         }
         // A page opened with a slug (one email template) is its own record if it has one, else the page's.
-        var rec = c.Store.Rows("settings_pages").Where(p => (string?)p["page"] == page)
-            .OrderBy(p => ((string?)p["slug"] ?? "") == slug ? 0 : ((string?)p["slug"] ?? "") == "" ? 1 : 2).FirstOrDefault();
-        if (rec != null && ((string?)rec["slug"] ?? "") is { Length: > 0 } own && own != slug) rec = null;
+        var pages = c.Store.Rows("settings_pages").Where(p => (string?)p["page"] == page).ToList();
+        var rec = pages.FirstOrDefault(p => ((string?)p["slug"] ?? "") == slug) ?? pages.FirstOrDefault(p => ((string?)p["slug"] ?? "") == "");
         if (page == "company" && op == "get") return c.Store.Company.DeepClone().AsObject().Also(o => { o["kind"] = "company"; o["title"] = "Company profile"; });
         if (rec == null) throw new Refusal(400, "No such settings page: " + page);
         var values = rec["values"] as JsonObject ?? (JsonObject)(rec["values"] = new JsonObject());
