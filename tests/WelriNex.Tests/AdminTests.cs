@@ -152,6 +152,28 @@ public class AdminTests
         w.Close();
     }
 
+    // A page that posted to routes of its own saves where it is read, and opens again with what was typed.
+    [AvaloniaTheory]
+    [InlineData("Company documents", "company_docs", "EIN", "12-3456789", "Save EIN")]
+    [InlineData("Card processing", "processors", "Test publishable key", "pk_test_sparkle", "Save processor")]
+    [InlineData("Payments accepted", "pay_methods", "Other methods, separated by commas", "Zelle", "Save payments accepted")]
+    public async Task PageKeepsWhatIsTyped(string row, string page, string label, string typed, string button)
+    {
+        using var server = new StandIn();
+        var w = await Settings();
+        Ui.Click(RowButton(w, row));
+        await Ui.Wait(w, () => Ui.HasBtn(w, button), row);
+        TextBox Labeled() => Ui.Find<StackPanel>(w, p => p.Children.OfType<TextBlock>().Any(t => t.Text == label)).Children.OfType<TextBox>().Single();
+        var typedIn = Labeled();
+        typedIn.Text = typed;
+        Ui.Click(Ui.Btn(w, button));
+        var record = server.Store.Rows("settings_pages").Single(p => (string?)p["page"] == page);
+        await Ui.Wait(w, () => record.ToJsonString().Contains(typed) && Labeled() != typedIn && Labeled().Text == typed, "the page opened again as saved");
+        Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("sheetx")));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
     // A notification's switch on the Communications page is kept, and shows so when the page opens again.
     [AvaloniaFact]
     public async Task CommsSwitchIsKept()
