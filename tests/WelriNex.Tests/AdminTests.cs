@@ -103,6 +103,123 @@ public class AdminTests
         w.Close();
     }
 
+    // Each settings row opens its page from the stand-in's store, in the form its editor reads.
+    [AvaloniaTheory]
+    [InlineData("Payments accepted", "Bank transfer")]
+    [InlineData("Appointment status colors", "Booked, coming up")]
+    [InlineData("Provider colors", "Maria Lopez")]
+    [InlineData("Estimate messages", "Standard estimate")]
+    [InlineData("Card processing", "No processor keys yet.")]
+    [InlineData("Commercial $/sqft", "0.12")]
+    [InlineData("Job duration table", "Example 3 bed / 2 bath / 1,800 sqft estimates 180 minutes right now.")]
+    [InlineData("Booking confirmed email", "Your cleaning is booked")]
+    [InlineData("Company documents", "Save EIN")]
+    [InlineData("Service types", "Standard Clean   ·   150 min")]
+    [InlineData("Review links", "On  ·  Google")]
+    [InlineData("Referral sources", "Friend or family")]
+    [InlineData("Communications", "Appointment confirmation")]
+    [InlineData("SMS templates", "On the way")]
+    [InlineData("Users", "Olivia Office  ·  admin")]
+    public async Task SettingsRowOpensItsPage(string row, string text)
+    {
+        using var server = new StandIn();
+        var w = await Settings();
+        Ui.Click(RowButton(w, row));
+        await Ui.Wait(w, () => Ui.Shows(w, text) || Ui.HasBtn(w, text) || w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == text), row);
+        Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("sheetx")));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    // A page whose editor saves as a whole is saved under the page it is read from, and opens again as saved.
+    [AvaloniaTheory]
+    [InlineData("Commercial $/sqft", "commercial_rates", "0.12", "0.15", "Save table", 2)]
+    [InlineData("Job duration table", "job_duration", "180", "200", "Save table", 1)]
+    [InlineData("Estimate messages", "estimate_templates", "Standard estimate", "Standard quote", "Save templates", 1)]
+    [InlineData("Appointment status colors", "status_colors", "#2563EB", "#1D4ED8", "Save colors", 0)]
+    public async Task PageIsSavedWhereItIsRead(string row, string page, string was, string typed, string button, int opens)
+    {
+        using var server = new StandIn();
+        var w = await Settings();
+        Ui.Click(RowButton(w, row));
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == was), row);
+        Box(w, was).Text = typed;
+        int calls = server.Store.Calls.Count;
+        Ui.Click(Ui.Btn(w, button));
+        var record = server.Store.Rows("settings_pages").Single(p => (string?)p["page"] == page);
+        // The rates go out a band kind at a time (office, then restaurant), each opening the page again.
+        await Ui.Wait(w, () => record.ToJsonString().Contains(typed) && server.Store.Calls.Skip(calls).Count(x => (string?)x["verb"] == "get") == opens, "the saved page");
+        await Task.Delay(300);
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == typed) && !w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == was), "the page opened again");
+        Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("sheetx")));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    // A page that posted to routes of its own saves where it is read, and opens again with what was typed.
+    [AvaloniaTheory]
+    [InlineData("Company documents", "company_docs", "EIN", "12-3456789", "Save EIN")]
+    [InlineData("Card processing", "processors", "Test publishable key", "pk_test_sparkle", "Save processor")]
+    [InlineData("Payments accepted", "pay_methods", "Other methods, separated by commas", "Zelle", "Save payments accepted")]
+    public async Task PageKeepsWhatIsTyped(string row, string page, string label, string typed, string button)
+    {
+        using var server = new StandIn();
+        var w = await Settings();
+        Ui.Click(RowButton(w, row));
+        await Ui.Wait(w, () => Ui.HasBtn(w, button), row);
+        TextBox Labeled() => Ui.Find<StackPanel>(w, p => p.Children.OfType<TextBlock>().Any(t => t.Text == label)).Children.OfType<TextBox>().Single();
+        var typedIn = Labeled();
+        typedIn.Text = typed;
+        Ui.Click(Ui.Btn(w, button));
+        var record = server.Store.Rows("settings_pages").Single(p => (string?)p["page"] == page);
+        await Ui.Wait(w, () => record.ToJsonString().Contains(typed) && Labeled() != typedIn && Labeled().Text == typed, "the page opened again as saved");
+        Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("sheetx")));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    // A notification's switch on the Communications page is kept, and shows so when the page opens again.
+    [AvaloniaFact]
+    public async Task CommsSwitchIsKept()
+    {
+        using var server = new StandIn();
+        var w = await Settings();
+        Ui.Click(RowButton(w, "Communications"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Appointment confirmation"), "the communications page");
+        Ui.Find<CheckBox>(w, c => c.Content as string == "Text · once").IsChecked = true;
+        var item = server.Store.Rows("settings_pages").Single(p => (string?)p["page"] == "comms")["groups"]![0]!["items"]![0]!;
+        await Ui.Wait(w, () => (bool?)item["sms_on"] == true, "the kept switch");
+        Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("sheetx")));
+        Ui.Click(RowButton(w, "Communications"));
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<CheckBox>().Any(c => c.Content as string == "Text · once" && c.IsChecked == true), "the switch on");
+        Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("sheetx")));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    // A list page adds what is typed to the list it is read from, and shows it when it opens again.
+    [AvaloniaTheory]
+    [InlineData("Referral sources", "New name", "Yard sign", "Add", "Yard sign")]
+    [InlineData("Review links", "Name", "Yelp", "Add", "On  ·  Yelp")]
+    [InlineData("Service types", "Name", "Move-out Clean", "Add service", "Move-out Clean   ·   60 min")]
+    [InlineData("Email templates", "Title", "Running late", "Save", "Running late")]
+    [InlineData("Users", "Username", "sam", "Save user", "sam  ·  admin")]
+    public async Task ListPageAddsToItsList(string row, string label, string typed, string button, string shown)
+    {
+        using var server = new StandIn();
+        var w = await Settings();
+        Ui.Click(RowButton(w, row));
+        await Ui.Wait(w, () => Ui.HasBtn(w, button), row);
+        TextBox Labeled(string text) => Ui.Find<StackPanel>(w, p => p.Children.OfType<TextBlock>().Any(t => t.Text == text)).Children.OfType<TextBox>().Single();
+        Labeled(label).Text = typed;
+        if (row == "Users") Labeled("Password (blank keeps the current one)").Text = "sparkle-2027";
+        Ui.Click(Ui.Btn(w, button));
+        await Ui.Wait(w, () => Ui.Shows(w, shown) || Ui.HasBtn(w, shown), "the page opened again");
+        Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("sheetx")));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
     [AvaloniaTheory]
     [InlineData("https://sparkle.test/spring", null)]
     [InlineData("sparkle spring", "sparkle spring is not a web address.")]
@@ -227,15 +344,75 @@ public class AdminTests
         await Ui.StillTakesClicks(w);
         w.Close();
     }
+
+    // A backup keeps the tables as they were when it ran: a client renamed after it is not in its
+    // archive, the archive is the size listed, and putting the backup back brings the old name back.
+    [AvaloniaFact]
+    public async Task BackupKeepsItsTablesAndRestorePutsThemBack()
+    {
+        using var server = new StandIn();
+        var w = await BackupCard();
+        Ui.Click(Ui.Button(w, "Back up now"));
+        await Ui.Until(() => server.Store.Rows("backup_runs").Any(), "the started backup");
+        var name = (string)server.Store.Rows("backup_runs").Single()["zip"]!;
+        await Ui.Until(() => Ui.Shows(w, name + "  ·  "), "the new archive in the list", 20000);
+        server.Store.Find("clients", 1)!["name"] = "Emma Renamed";
+        var zip = await new HttpClient().GetByteArrayAsync(server.Store.BaseUrl + "backups/" + name);
+        Assert.Equal(zip.LongLength, (long)server.Store.Rows("backups").Single(b => (string?)b["name"] == name)["size"]!);
+        using (var archive = new System.IO.Compression.ZipArchive(new MemoryStream(zip)))
+            Assert.Contains("Emma Johnson", new StreamReader(archive.GetEntry("clients.json")!.Open()).ReadToEnd());
+        Ui.Click(Ui.Btn(Ui.Find<StackPanel>(w, p => p.Children.OfType<TextBlock>().Any(t => t.Text!.StartsWith(name))), "Put this one back"));
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Watermark as string == "Type RESTORE"), "the restore card");
+        Ui.Find<TextBox>(w, t => t.Watermark as string == "Type RESTORE").Text = "RESTORE";
+        Ui.Find<TextBox>(w, t => t.Watermark as string == "Your sign-in password").Text = "clean-2026";
+        Ui.Click(Ui.Button(w, "Restore now"));
+        await Ui.Until(() => (string?)server.Store.Find("clients", 1)!["name"] == "Emma Johnson", "the client as the backup kept it");
+        Ui.Click(Ui.Button(w, "Close"));
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    // Settings -> "Send a review request": Look up reads the page again for the client, and the
+    // review email is written to that client with the ticked sites.
+    [AvaloniaFact]
+    public async Task ReviewRequestLooksTheClientUpAndWritesTheEmail()
+    {
+        using var server = new StandIn();
+        var w = await Settings();
+        Ui.Click(RowButton(w, "Send a review request"));
+        await Ui.Until(() => Ui.HasBtn(w, "Look up"), "the review request page");
+        Ui.Find<StackPanel>(w, p => p.Children.OfType<TextBlock>().Any(t => t.Text == "Customer id")).Children.OfType<TextBox>().Single().Text = "1";
+        Ui.Click(Ui.Btn(w, "Look up"));
+        await Ui.Until(() => Ui.Shows(w, "Emma Johnson\nemma@example.test"), "the client's card");
+        Ui.Click(Ui.Btn(w, "Write the review email"));
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == "emma@example.test"), "the review email");
+        Assert.Contains("Google: https://g.page/r/sparkle-review", Ui.Find<TextBox>(w, t => t.Text?.StartsWith("Hi Emma Johnson,") == true).Text);
+        Ui.Click(Ui.Find<Button>(w, b => b.Content as string == "Send" && b.Classes.Contains("solid")));
+        await Ui.Until(() => server.Store.Rows("mail").Any(m => (string?)m["to"] == "emma@example.test" && (string?)m["subject"] == "How did we do?")
+            && !w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == "emma@example.test"), "the sent review email");
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    // The periodic update probe names the app's build; the stand-in's newer release lights the pill.
+    [AvaloniaFact]
+    public async Task UpdatePillShowsWhenTheServerHasANewerBuild()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "available" && t.IsEffectivelyVisible), "the update pill");
+        w.Close();
+    }
     // The help menu ("?" in the top bar) holds About, Changelog and Check for updates; the update
     // feed is the stand-in's, through the WELRINEX_UPDATE_FEED setting.
     static async Task<MainWindow> HelpMenu(StandIn server, string item)
     {
         if (item != "About") Environment.SetEnvironmentVariable("WELRINEX_UPDATE_FEED", server.Store.BaseUrl + "windows-version.json");
         var w = await Ui.Office();
-        Ui.Click(Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "Help"));
-        await Ui.Until(() => w.GetLogicalDescendants().OfType<Button>().Any(b => b.Content as string == item), "the help menu");
-        Ui.Click(Ui.Button(w, item));
+        // The stand-in has a newer build, so the button's tip may say so once the update probe is back.
+        Ui.Click(Ui.Find<Button>(w, b => (ToolTip.GetTip(b) as string)?.StartsWith("Help") == true));
+        await Ui.Until(() => Ui.HasBtn(w, item), "the help menu");
+        Ui.Click(Ui.Btn(w, item));
         return w;
     }
 
