@@ -258,6 +258,8 @@ public partial class MainWindow : Window
         // clicks.
         _overlay.Children.Add(stickyScrim);
         _overlay.Children.Add(card);
+        // A card dismissed before (DismissCenteredModal) leaves the overlay refusing presses.
+        _overlay.IsHitTestVisible = true;
         _overlay.IsVisible = true;
         // Focus is posted at Background priority so it runs after the new controls are attached.
         Dispatcher.UIThread.Post(() => box.Focus(), DispatcherPriority.Background);

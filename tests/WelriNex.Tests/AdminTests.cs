@@ -547,6 +547,24 @@ public class AdminTests
         w.Close();
     }
 
+    // After an email's card is closed, a sticky note's editor on the same overlay takes presses.
+    [AvaloniaFact]
+    public async Task AStickyNoteAfterAnEmailsCardTakesPresses()
+    {
+        using var server = new StandIn();
+        var w = await Board();
+        Ui.Click(Ui.Btn(w, "Email mon"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Liam Brown"), "the email monitor");
+        Ui.Press(Ui.Find<TextBlock>(w, t => t.Text == "Liam Brown"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Could you send me the receipt for the last deep clean? Thanks, Liam"), "the email's card");
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
+        Ui.Click(Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "Click to add reminder"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Save"), "the note editor");
+        Ui.Tap(w, Ui.Btn(w, "Save"));
+        await Ui.Wait(w, () => Ui.Shows(w, "The note is empty."), "the editor's own refusal");
+        w.Close();
+    }
+
     [AvaloniaFact]
     public async Task SmsGatewayCheckIsLogged()
     {

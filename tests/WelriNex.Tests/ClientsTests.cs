@@ -180,6 +180,7 @@ public class ClientsTests
         using var server = new StandIn();
         var w = await Sheet("Emma Johnson");
         await Ui.Wait(w, () => Ui.Shows(SheetOf(w), "512-555-0291  ·  Work"), "Emma's work phone with its type");
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
         await Ui.StillTakesClicks(w);
         w.Close();
     }
@@ -230,6 +231,7 @@ public class ClientsTests
         Ui.Click(Ui.Btn(SheetOf(w), "Save"));
         await Ui.Wait(w, () => Ui.Shows(w, "Customer saved."), "the details save");
         Assert.Equal(("Residential", "Met at home show"), ((string?)noah["type"], (string?)noah["marketing_notes"]));
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
         await Ui.StillTakesClicks(w);
         w.Close();
     }
@@ -243,6 +245,7 @@ public class ClientsTests
         Ui.Click(Ui.Btn(SheetOf(w), "Click to customize"));
         await Ui.Wait(w, () => w.OwnedWindows.Any(o => Ui.Shows(o, "Rate your clean")), "the customer's notifications window");
         w.OwnedWindows[^1].Close();
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
         await Ui.StillTakesClicks(w);
         w.Close();
     }
@@ -329,6 +332,7 @@ public class ClientsTests
         await Ui.Wait(w, () => SheetOf(w) != sheet, "the sheet read again after the save");
         Ui.Click(Ui.Btn(SheetOf(w), "Portal"));
         await Ui.Wait(w, () => Ui.HasBtn(SheetOf(w), "Deactivate") && Ui.Shows(SheetOf(w), "Username emma@example.test"), "Emma's portal login");
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
         await Ui.StillTakesClicks(w);
         w.Close();
     }
@@ -340,6 +344,7 @@ public class ClientsTests
         var w = await PortalTab("Emma Johnson", "Deactivate");
         Ui.Click(Ui.Btn(SheetOf(w), "Deactivate"));
         await Ui.Wait(w, () => Ui.Shows(SheetOf(w), "Deactivated · last login"), "the status line");
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
         await Ui.StillTakesClicks(w);
         w.Close();
     }
@@ -450,6 +455,7 @@ public class ClientsTests
         Ui.Click(Ui.Find<Button>(SheetOf(w), b => b.Content as string == "×" && b.Width == 28));
         Ui.Click(Ui.Button(w, "Delete"));
         await Ui.Wait(w, () => server.Store.Rows("client_docs").Select(d => (string?)d["name"]).SequenceEqual(new[] { "Front door.png" }), "the file gone");
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
         await Ui.StillTakesClicks(w);
         w.Close();
     }
