@@ -184,8 +184,6 @@ public static partial class Actions
             }
         }
 
-        static double Num(JsonObject r, string k) => double.TryParse(S(r, k), NumberStyles.Float, IC, out var n) ? n : 0;
-
         // Users & roles (UserEditor, MainWindow.89.cs/90.cs): save (id 0 adds a user) and delete; a blank
         // password keeps the one on file.
         static JsonObject SaveUser(Call c)

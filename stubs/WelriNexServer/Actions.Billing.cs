@@ -843,8 +843,7 @@ public static partial class Routes
     // for invoice_print.
     static void AddBilling()
     {
-        var api = All.GetValueOrDefault("api/index.php");
-        All["api/index.php"] = c => HttpUtility.ParseQueryString(c.Query)["api"] == "invoice_print" ? Actions.Billing.Print(c)
-            : api != null ? api(c) : throw new Refusal(404, "No such api: " + HttpUtility.ParseQueryString(c.Query)["api"]);
+        All["api/index.php"] = c => HttpUtility.ParseQueryString(c.Query)["api"] is "invoice_print" ? Actions.Billing.Print(c)
+            : throw new Refusal(404, "No such api: " + HttpUtility.ParseQueryString(c.Query)["api"]);
     }
 }

@@ -17,9 +17,6 @@ public class ClientsTests
     static Button Btn(Avalonia.LogicalTree.ILogical root, string text) => Ui.Find<Button>(root, b =>
         b.IsVisible && (b.Content is string s && s == text || b.Content is TextBlock t && t.Text == text || ToolTip.GetTip(b) as string == text));
 
-    // A press on a control that takes presses rather than clicks (chips, letters, rows).
-    static void Press(MainWindow w, Avalonia.Controls.Control c) => Ui.Tap(w, c);
-
     static Border Chip(MainWindow w, string text, int nth = 0) =>
         w.GetLogicalDescendants().OfType<Border>().Where(b => b.Child is TextBlock t && t.Text == text).ElementAt(nth);
 
@@ -52,13 +49,13 @@ public class ClientsTests
         await Ui.Until(() => Ui.Shows(w, "of 4 "), "the whole list again");
 
         // The status chips: Former is the client marked inactive.
-        Press(w, Chip(w, "Former"));
+        Ui.Tap(w, Chip(w, "Former"));
         await Ui.Until(() => Ui.Shows(w, "of 1 ") && Ui.Shows(w, "Sophia Wilson"), "the Former filter");
-        Press(w, Chip(w, "Former"));
+        Ui.Tap(w, Chip(w, "Former"));
         await Ui.Until(() => Ui.Shows(w, "of 4 "), "the filter off");
 
         // The A-Z bar lists the last names that start with the letter (a W in Liam's email does not count).
-        Press(w, Chip(w, "W"));
+        Ui.Tap(w, Chip(w, "W"));
         await Ui.Until(() => Ui.Shows(w, "of 1 ") && Ui.Shows(w, "Sophia Wilson") && !Ui.Shows(w, "Liam Brown"), "the W letter");
 
         // A new client joins the board as it is saved.
