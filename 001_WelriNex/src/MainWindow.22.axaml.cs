@@ -127,7 +127,7 @@ public partial class MainWindow : Avalonia.Controls.Window
         Button go = Btn("Continue", "solid");
         Button skip = Btn("Don't notify", "quiet");
         dlg.note = note; dlg.skip = skip; dlg.SubmitButton = go;
-        ArmPress(skip, delegate { dlg.CloseDialog(); PopDialog(null); });
+        ArmPress(skip, delegate { dlg.CloseDialog(); });
         ArmPress(go, delegate { dlg.Send(); });
         ShowSheet(new StackPanel { Spacing = 8, Width = 460, Children = {
             new TextBlock { Text = "Notify about this change?", FontSize = 18, FontWeight = FontWeight.Bold,

@@ -155,7 +155,8 @@ public static partial class Actions
             { ["secret_key"] = "secret_set", ["live_secret_key"] = "live_secret_set", ["webhook_secret"] = "webhook_set", ["live_webhook_secret"] = "live_webhook_set" };
 
         // The pages whose lists are tables of the store: the users, the services sold, the providers'
-        // colours; the processor's page without its secrets; the duration table's sample job.
+        // colours; the processor's page without its secrets; the duration table's sample job; the review
+        // request's sites, the review links page's active rows.
         static void PageFromStore(Store s, string page, JsonObject r)
         {
             switch (page)
@@ -175,6 +176,9 @@ public static partial class Actions
                 case "processors":
                     foreach (var (key, flag) in Secrets) { r[flag] = S(r, key).Length > 0; r.Remove(key); }
                     r["configured"] = S(r, "publishable_key").Length > 0 || S(r, "live_publishable_key").Length > 0;
+                    break;
+                case "review_request":
+                    r["sites"] = ReviewSites(s);
                     break;
                 case "job_duration":
                     // The minutes of the band a 1,800 sqft home falls in.

@@ -142,6 +142,8 @@ public static partial class Actions
         foreach (var k in new[] { "address", "city", "state", "zip" }) v[k] = F(place, k);
         foreach (var k in new[] { "notes", "bedrooms", "beds", "bathrooms", "sqft", "access", "property_id", "frequency", "invoice_id", "work_order_id", "ach_deposit" }) v[k] = F(a, k);
         foreach (var k in new[] { "paid", "ach", "recurring", "assessment", "turnover", "flagged" }) v[k] = On(a, k);
+        // A visit with an invoice is paid when its invoice is.
+        if (s.Find("invoices", Lng(a, "invoice_id")) is { } inv) v["paid"] = F(inv, "status") == "paid";
         return v;
     }
 

@@ -94,7 +94,9 @@ public static partial class Actions
             s.Rows("payments").Where(p => !B(p["archived"]) && (L(p, "client_id") == Store.Id(cl) || (!p.ContainsKey("client_id") && S(p, "client") == Name(cl))));
 
         static double Total(JsonObject inv) => D(inv, "total");
-        static double Due(JsonObject inv) => inv.ContainsKey("due") ? D(inv, "due") : Total(inv) - D(inv, inv.ContainsKey("paid") ? "paid" : "amount_paid");
+        static double Owed(JsonObject inv) => inv.ContainsKey("due") ? D(inv, "due") : Total(inv) - D(inv, inv.ContainsKey("paid") ? "paid" : "amount_paid");
+        // A void invoice is owed nothing: it counts in no balance.
+        static double Due(JsonObject inv) => S(inv, "status").Equals("void", StringComparison.OrdinalIgnoreCase) ? 0 : Owed(inv);
 
         // The list's status words: Active, Lead or Former ("inactive" reads as Former; an active
         // client typed Lead or Former Customer shows as that).
@@ -117,7 +119,7 @@ public static partial class Actions
             r["status"] = Status(cl);
             r["recurring"] = S(cl, "type").StartsWith("Recurring", StringComparison.OrdinalIgnoreCase) || appts.Any(a => B(a["recurring"]));
             r["unpaid"] = invs.Any(i => Due(i) > 0.009);
-            r["paid"] = invs.Any(i => Total(i) > 0 && Due(i) <= 0.009);
+            r["paid"] = invs.Any(i => Total(i) > 0 && Owed(i) <= 0.009);
             r["activity"] = appts.Select(a => S(a, "date")).Where(d => d.Length > 0 && string.CompareOrdinal(d, today) <= 0).DefaultIfEmpty(S(cl, "date")).Max() ?? "";
             r["staff"] = Arr(appts.SelectMany(a => S(a, "provider").Split(", ")).Where(n => n is not ("" or "Unassigned")).Distinct().Select(n => (JsonNode?)n));
             return r;
@@ -216,14 +218,13 @@ public static partial class Actions
                 var v = i.DeepClone().AsObject();
                 v["total"] = Total(i).ToString("0.00", IC);
                 v["due"] = Math.Round(Due(i), 2);
-                v["paid"] = (Total(i) - Due(i)).ToString("0.00", IC);
+                v["paid"] = (Total(i) - Owed(i)).ToString("0.00", IC);
                 return v;
             }).ToList();
             var credits = Linked(s, "credits", id).ToList();
             var gifts = Linked(s, "gift_cards", id).ToList();
             var card = Card(s, cl);
             card["job_count"] = appts.Count;
-            var reviews = s.Rows("settings_pages").FirstOrDefault(p => S(p, "page") == "review_request")?["sites"] as JsonArray;
             var login = s.Rows("portal_logins").FirstOrDefault(p => L(p, "client_id") == id);
             return new JsonObject
             {
@@ -236,7 +237,7 @@ public static partial class Actions
                 // Estimates under the names the sheet's tab reads, as the estimate list gives them.
                 ["estimates"] = Arr(Linked(s, "estimates", id).Select(e => e.DeepClone().AsObject().Also(v =>
                     { v["number"] = S(e, "estimate_number"); v["date"] = S(e, "estimate_date"); v["total"] = Sales.Total(e); }))),
-                ["review_links"] = reviews?.DeepClone() ?? new JsonArray(),
+                ["review_links"] = ReviewSites(s),
                 ["credits"] = Arr(credits.Select(x => x.DeepClone())),
                 ["gifts"] = Arr(gifts.Select(x => x.DeepClone())),
                 ["gift_cards"] = Arr(gifts.Select(x => x.DeepClone())),

@@ -217,6 +217,10 @@ public static partial class Actions
     }
 
     static T Also<T>(this T x, Action<T> f) { f(x); return x; }
+
+    /// <summary>The sites a review request offers: the active review links the business keeps (Settings, Review links).</summary>
+    static JsonArray ReviewSites(Store s) => new(s.Rows("settings_pages").Where(p => (string?)p["page"] == "review_links")
+        .SelectMany(p => p["rows"] as JsonArray ?? []).OfType<JsonObject>().Where(r => (bool?)r["active"] ?? true).Select(r => (JsonNode)r.DeepClone()).ToArray());
 }
 
 /// <summary>The app host's own routes (posted with MvApi.PostApp), by path.</summary>

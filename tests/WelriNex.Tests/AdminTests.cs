@@ -373,11 +373,14 @@ public class AdminTests
     }
 
     // Settings -> "Send a review request": Look up reads the page again for the client, and the
-    // review email is written to that client with the ticked sites.
+    // review email is written to that client with the ticked sites, the active review links.
     [AvaloniaFact]
     public async Task ReviewRequestLooksTheClientUpAndWritesTheEmail()
     {
         using var server = new StandIn();
+        var links = server.Store.Rows("settings_pages").Single(p => (string?)p["page"] == "review_links")["rows"]!.AsArray();
+        links.Add(new JsonObject { ["id"] = 2, ["name"] = "Yelp", ["url"] = "https://yelp.test/sparkle", ["active"] = true });
+        links.Add(new JsonObject { ["id"] = 3, ["name"] = "Houzz", ["url"] = "https://houzz.test/sparkle", ["active"] = false });
         var w = await Settings();
         Ui.Click(RowButton(w, "Send a review request"));
         await Ui.Until(() => Ui.HasBtn(w, "Look up"), "the review request page");
@@ -386,7 +389,9 @@ public class AdminTests
         await Ui.Until(() => Ui.Shows(w, "Emma Johnson\nemma@example.test"), "the client's card");
         Ui.Click(Ui.Btn(w, "Write the review email"));
         await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == "emma@example.test"), "the review email");
-        Assert.Contains("Google: https://g.page/r/sparkle-review", Ui.Find<TextBox>(w, t => t.Text?.StartsWith("Hi Emma Johnson,") == true).Text);
+        var text = Ui.Find<TextBox>(w, t => t.Text?.StartsWith("Hi Emma Johnson,") == true).Text;
+        Assert.Contains("Google: https://g.page/r/sparkle-review\nYelp: https://yelp.test/sparkle", text);
+        Assert.DoesNotContain("Houzz", text);
         Ui.Click(Ui.Find<Button>(w, b => b.Content as string == "Send" && b.Classes.Contains("solid")));
         await Ui.Until(() => server.Store.Rows("mail").Any(m => (string?)m["to"] == "emma@example.test" && (string?)m["subject"] == "How did we do?")
             && !w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == "emma@example.test"), "the sent review email");
@@ -621,7 +626,9 @@ public class AdminTests
     {
         using var server = new StandIn();
         var w = await SystemMonitor("Full");
-        await Ui.Until(() => BackupWindow(w, "FULL BACKUP") != null, "the backup window");
+        await Ui.Until(() => BackupWindow(w, "FULL BACKUP") != null && server.Store.Rows("backup_runs").Any(), "the backup window and its run");
+        // The run's start is put an hour ahead, so Stop finds it running however slow the machine.
+        server.Store.Rows("backup_runs").Single()["started"] = DateTime.UtcNow.AddHours(1).ToString("o");
         Ui.Click(Ui.Button(BackupWindow(w, "FULL BACKUP")!, "Stop"));
         await Ui.Until(() => BackupWindow(w, "Stopped. Partial files were deleted.") != null, "the stopped backup");
         var run = server.Store.Rows("backup_runs").Single();

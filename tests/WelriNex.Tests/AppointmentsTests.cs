@@ -419,8 +419,11 @@ public class AppointmentsTests
         return w;
     }
 
-    [AvaloniaFact]
-    public async Task MoveAVisitConfirmsAndNotifiesTheCustomer()
+    // After the move, Continue sends the notices; Don't notify closes the card, sending nothing.
+    [AvaloniaTheory]
+    [InlineData("Continue")]
+    [InlineData("Don't notify")]
+    public async Task MoveAVisitConfirmsAndNotifiesTheCustomer(string choice)
     {
         using var server = new StandIn();
         var w = await Tiles(server, "12 Oak Ave");
@@ -437,10 +440,18 @@ public class AppointmentsTests
         Ui.Click(Ui.Btn(w, "Yes, update appointment"));
         await Ui.Wait(w, () => Ui.Shows(w, "Notify about this change?"), "the notify offer");
         Assert.Equal(picked.ToString("yyyy-MM-dd"), (string?)server.Store.Find("appointments", 1)!["date"]);
-        Ui.Click(Ui.Btn(w, "Continue"));
-        await Ui.Wait(w, () => Ui.Shows(w, "Customer email sent to emma@example.test."), "the notices sent");
-        Assert.Contains(server.Store.Rows("mail"), m => (string?)m["to"] == "maria@sparkle.test" && (string?)m["subject"] == "A job has moved");
-        Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+        // A press that throws is caught by the dispatcher (the app writes it to its crash file): this one may not.
+        Exception? thrown = null;
+        DispatcherUnhandledExceptionEventHandler seen = (_, e) => thrown ??= e.Exception;
+        Dispatcher.UIThread.UnhandledException += seen;
+        try { Ui.Tap(w, Ui.Btn(w, choice)); } finally { Dispatcher.UIThread.UnhandledException -= seen; }
+        Assert.Null(thrown);
+        if (choice == "Continue")
+        {
+            await Ui.Wait(w, () => Ui.Shows(w, "Customer email sent to emma@example.test."), "the notices sent");
+            Ui.Tap(w, Ui.Find<Button>(w, b => b.Classes.Contains("sheetx") && b.IsEffectivelyVisible));
+        }
+        Assert.Equal(choice == "Continue", server.Store.Rows("mail").Any(m => (string?)m["to"] == "maria@sparkle.test" && (string?)m["subject"] == "A job has moved"));
         await Ui.StillTakesClicks(w);
         w.Close();
     }

@@ -521,6 +521,22 @@ public class BillingTests
         w.Close();
     }
 
+    // A visit is paid when its invoice is: Emma's PAY reads PAID once her new invoice is paid in cash.
+    [AvaloniaFact]
+    public async Task PayingAVisitsInvoiceInFullMarksTheVisitPaid()
+    {
+        using var server = new StandIn();
+        var w = await Office();
+        Ui.Click(Ui.Find<Button>(w, b => ToolTip.GetTip(b) as string == "No invoice yet"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Invoice actions") && server.Store.Find("invoices", 5) != null, "the visit's invoice");
+        await OpenPay(w);
+        Ui.Click(Ui.Btn(w, "Record payment"));
+        await Ui.Wait(w, () => (string?)Invoice(server, 5)["status"] == "paid", "the invoice paid");
+        Ui.Click(Rail(w, "Dashboard"));
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<Button>().Any(b => ToolTip.GetTip(b) as string == "Invoice paid"), "the visit's PAID");
+        w.Close();
+    }
+
     [AvaloniaFact]
     public async Task RevokingACardFromItsPanelShowsItRevoked()
     {

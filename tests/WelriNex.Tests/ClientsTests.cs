@@ -126,10 +126,12 @@ public class ClientsTests
     public async Task ClientSheetOpensFromTheBoardWithEveryTab()
     {
         using var server = new StandIn();
+        server.Store.Rows("settings_pages").Single(p => (string?)p["page"] == "review_links")["rows"]!.AsArray()
+            .Add(new System.Text.Json.Nodes.JsonObject { ["id"] = 2, ["name"] = "Yelp", ["url"] = "https://yelp.test/sparkle", ["active"] = true });
         var w = await Sheet("Emma Johnson");
-        // Each tab shows what the stand-in keeps for Emma: an invoice, a visit, a work order, a gift card, her portal login.
+        // Each tab shows what the stand-in keeps for Emma: an invoice, a visit, a work order, the review links, a gift card, her portal login.
         foreach (var (tab, text) in new[] { ("Invoices", "INV-1001"), ("Marketing", "Save marketing"), ("Appointments", "Standard Clean"),
-            ("Work orders", "WO-1001"), ("Reviews", "Email request"), ("Pay/Cred/Gift", "GIFT-7Q2M"), ("Estimates", "No estimates yet"),
+            ("Work orders", "WO-1001"), ("Reviews", "Yelp"), ("Pay/Cred/Gift", "GIFT-7Q2M"), ("Estimates", "No estimates yet"),
             ("Notify", "emma@example.test"), ("Portal", "Send welcome email"), ("Details", "Lake cabin") })
         {
             Ui.Click(Btn(SheetOf(w), tab));
@@ -177,6 +179,19 @@ public class ClientsTests
         using var server = new StandIn();
         var w = await Sheet("Emma Johnson");
         await Ui.Wait(w, () => Ui.Shows(SheetOf(w), "512-555-0291  ·  Work"), "Emma's work phone with its type");
+        Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
+        await Ui.StillTakesClicks(w);
+        w.Close();
+    }
+
+    // A void invoice is owed nothing: Noah's balance is INV-1004's $100 alone.
+    [AvaloniaFact]
+    public async Task ClientSheetBalanceLeavesOutAVoidInvoice()
+    {
+        using var server = new StandIn();
+        server.Store.Find("invoices", 3)!["status"] = "void";
+        var w = await Sheet("Noah Davis");
+        await Ui.Wait(w, () => Ui.Shows(w, "Acct balance: $100.00"), "Noah's balance");
         Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
         await Ui.StillTakesClicks(w);
         w.Close();
