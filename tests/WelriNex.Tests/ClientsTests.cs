@@ -58,12 +58,12 @@ public class ClientsTests
         Ui.Tap(w, Chip(w, "W"));
         await Ui.Until(() => Ui.Shows(w, "of 1 ") && Ui.Shows(w, "Sophia Wilson") && !Ui.Shows(w, "Liam Brown"), "the W letter");
 
-        // A new client joins the board as it is saved.
+        // A new client joins the board as it is saved, and its sheet opens.
         Ui.Click(Btn(w, "＋ New Client"));
         Type(w, "First name", "Zoe");
         Type(w, "Last name", "Williams");
         Ui.Click(Btn(w, "Save client"));
-        await Ui.Until(() => Ui.Shows(w, "of 2 ") && Ui.Shows(w, "Zoe Williams"), "the new client under W");
+        await Ui.Until(() => Ui.Shows(w, "of 2 ") && Ui.Shows(w, "Zoe Williams") && Ui.Shows(w, "Edit customer — Zoe Williams"), "the new client under W and its sheet");
         Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
         await Ui.StillTakesClicks(w);
         w.Close();
