@@ -26,6 +26,13 @@ public class MessagesTests
     static Control Row(MainWindow w, string text) =>
         Ui.Find<TextBlock>(w, t => t.Text == text).GetLogicalAncestors().OfType<Border>().First();
 
+    // The list may be drawn again as a reload lands, so the row is pressed until the message opens.
+    static Task Open(MainWindow w, string row, Func<bool> opened, string what) => Ui.Wait(w, () =>
+    {
+        if (Ui.Shows(w, row) && Row(w, row) is var r && TopLevel.GetTopLevel(r) != null) Ui.Press(r);
+        return opened();
+    }, what);
+
     // A folder on the mail rail (its name, then the count pill beside it).
     static Button Folder(MainWindow w, string name) =>
         Ui.Find<TextBlock>(w, t => t.Text == name && t.Parent is Grid).GetLogicalAncestors().OfType<Button>().First();
@@ -38,8 +45,7 @@ public class MessagesTests
     {
         using var server = new StandIn();
         var w = await Mail();
-        Ui.Press(Row(w, "Gate code for Friday"));
-        await Ui.Until(() => Ui.Shows(w, "Hi, the new gate code is 7781. See you Friday!"), "the message in the reader");
+        await Open(w, "Gate code for Friday", () => Ui.Shows(w, "Hi, the new gate code is 7781. See you Friday!"), "the message in the reader");
         Assert.Equal(1, (int?)server.Store.Find("mail", 1)!["is_read"]);
 
         Ui.Click(Ui.Btn(w, "Compose"));
@@ -59,8 +65,7 @@ public class MessagesTests
     {
         using var server = new StandIn();
         var w = await Mail();
-        Ui.Press(Row(w, "Gate code for Friday"));
-        await Ui.Wait(w, () => Ui.HasBtn(w, "Reply"), "the reader");
+        await Open(w, "Gate code for Friday", () => Ui.HasBtn(w, "Reply"), "the reader");
         Ui.Click(Ui.Btn(w, "Reply"));
         await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.IsEffectivelyVisible && t.Text == "Re: Gate code for Friday"), "the reply");
         Assert.Equal("emma@example.test", Ui.Box(w, "one@email.com, two@email.com").Text);
@@ -70,8 +75,10 @@ public class MessagesTests
         await Ui.Wait(w, () => Ui.HasBtn(w, "Save signature"), "the signature editor");
         Ui.Find<TextBox>(w, t => t.IsEffectivelyVisible && t.MinHeight == 140).Text = "Olivia, Sparkle Home Cleaning";
         Ui.Click(Ui.Btn(w, "Save signature"));
-        await Ui.Wait(w, () => Ui.HasBtn(w, "Signature"), "the reply again");
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Signature") && !Ui.HasBtn(w, "Save signature"), "the reply again");
         Ui.Click(Ui.Btn(w, "Signature"));
+        // The reopened reply reads the saved signature from the server before it adds it.
+        await Ui.Wait(w, () => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text?.EndsWith("Olivia, Sparkle Home Cleaning") == true && t.MinHeight != 140), "the signature in the reply");
         Ui.Click(Ui.Btn(w, "Send"));
         await Ui.Until(() => server.Store.Rows("mail").Any(m => (string?)m["folder"] == "sent" && (string?)m["to"] == "emma@example.test" && (string?)m["subject"] == "Re: Gate code for Friday"), "the reply sent");
         Assert.EndsWith("Olivia, Sparkle Home Cleaning", (string?)server.Store.Rows("mail").Last(m => (string?)m["folder"] == "sent")["body"]);
@@ -80,12 +87,7 @@ public class MessagesTests
 
         // Noah's archived message lists its attachment and moves to the inbox.
         Ui.Click(Ui.Btn(w, "Archive"));
-        // The list may be drawn again as the reply's reload lands, so the row is pressed until it opens.
-        await Ui.Wait(w, () =>
-        {
-            if (Ui.Shows(w, "Office cleaning contract") && Row(w, "Office cleaning contract") is var r && TopLevel.GetTopLevel(r) != null) Ui.Press(r);
-            return Ui.HasBtn(w, "contract.txt");
-        }, "the attachment");
+        await Open(w, "Office cleaning contract", () => Ui.HasBtn(w, "contract.txt"), "the attachment");
         Ui.Click(Ui.Btn(Ui.Find<TextBlock>(w, t => t.Text == "Move to").Parent!, "Inbox"));
         await Ui.Until(() => (string?)server.Store.Find("mail", 3)!["folder"] == "inbox", "the message moved");
 
@@ -114,8 +116,7 @@ public class MessagesTests
     {
         using var server = new StandIn();
         var w = await Mail();
-        Ui.Press(Row(w, "Gate code for Friday"));
-        await Ui.Wait(w, () => Ui.HasBtn(w, "Forward"), "the reader");
+        await Open(w, "Gate code for Friday", () => Ui.HasBtn(w, "Forward"), "the reader");
         Ui.Click(Ui.Btn(w, "Forward"));
         Ui.Box(w, "one@email.com, two@email.com").Text = "liam@example.test";
         Ui.Click(Ui.Btn(w, "Send"));
@@ -126,11 +127,7 @@ public class MessagesTests
         Ui.Fresh(file);
         await Ui.Wait(w, () => Ui.Shows(w, "Fwd: Gate code for Friday"), "the sent folder");
         Ui.Click(Ui.Btn(w, "Archive"));
-        await Ui.Wait(w, () =>
-        {
-            if (Ui.Shows(w, "Office cleaning contract") && Row(w, "Office cleaning contract") is var r && TopLevel.GetTopLevel(r) != null) Ui.Press(r);
-            return Ui.HasBtn(w, "contract.txt");
-        }, "the attachment");
+        await Open(w, "Office cleaning contract", () => Ui.HasBtn(w, "contract.txt"), "the attachment");
         Ui.Click(Ui.Btn(w, "contract.txt"));
         await Ui.Until(() => System.IO.File.Exists(file), "the attachment file");
         Assert.StartsWith("Office cleaning contract", System.IO.File.ReadAllText(file));
