@@ -860,7 +860,7 @@ public static partial class Actions
         var invoices = s.Rows("invoices").Select(i => InvoiceView(s, i)).ToList();
         // Void and archived invoices are off the books (collections leaves them out too), so the
         // Unpaid card and list count only the rest.
-        var unpaid = s.Rows("invoices").Where(i => !On(i, "archived") && F(i, "status") != "void").Select(i => InvoiceView(s, i)).Where(i => Num(i, "due") > 0).ToList();
+        var unpaid = s.Rows("invoices").Where(i => !On(i, "archived") && !Billing.Void(i)).Select(i => InvoiceView(s, i)).Where(i => Num(i, "due") > 0).ToList();
         var monthJobs = live.Where(a => F(a, "date").StartsWith(month)).ToList();
         var bookings = s.Rows("bookings").ToList();
         var months = Enumerable.Range(1, 12).Select(m => new DateTime(day.Year, m, 1)).ToList();

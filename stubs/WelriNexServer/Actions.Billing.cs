@@ -102,7 +102,7 @@ public static partial class Actions
 
         static IEnumerable<JsonObject> PaymentsOf(Store s, JsonObject inv) => s.Rows("payments").Where(p => L(p, "invoice_id") == Store.Id(inv));
 
-        static bool Void(JsonObject inv) => S(inv, "status").Equals("void", StringComparison.OrdinalIgnoreCase);
+        internal static bool Void(JsonObject inv) => S(inv, "status").Equals("void", StringComparison.OrdinalIgnoreCase);
 
         // ---------- the invoice's sums ----------
 

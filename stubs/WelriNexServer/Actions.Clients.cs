@@ -96,7 +96,7 @@ public static partial class Actions
         static double Total(JsonObject inv) => D(inv, "total");
         static double Owed(JsonObject inv) => inv.ContainsKey("due") ? D(inv, "due") : Total(inv) - D(inv, inv.ContainsKey("paid") ? "paid" : "amount_paid");
         // A void invoice is owed nothing: it counts in no balance.
-        static double Due(JsonObject inv) => S(inv, "status").Equals("void", StringComparison.OrdinalIgnoreCase) ? 0 : Owed(inv);
+        static double Due(JsonObject inv) => Billing.Void(inv) ? 0 : Owed(inv);
 
         // The list's status words: Active, Lead or Former ("inactive" reads as Former; an active
         // client typed Lead or Former Customer shows as that).
