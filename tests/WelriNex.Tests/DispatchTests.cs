@@ -37,6 +37,10 @@ public class DispatchTests
         return w;
     }
 
+    // A work order's row on the list, while the list shows it.
+    static Control? WorkOrderRow(MainWindow w, string number) =>
+        w.GetLogicalDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == number)?.GetLogicalAncestors().OfType<Border>().First();
+
     static List<long> Team(StandIn server, long id) =>
         server.Store.Find("appointments", id)!["team"]!.AsArray().Select(x => (long)x!).ToList();
 
@@ -184,8 +188,7 @@ public class DispatchTests
         var w = await Ui.Office();
         await Menu(w, "More", "Work orders");
         await Ui.Until(() => Ui.Shows(w, "WO-1001") && w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "WO-1002"), "the work orders list");
-        Ui.Press(Ui.Find<TextBlock>(w, t => t.Text == "WO-1002").GetLogicalAncestors().OfType<Border>().First());
-        await Ui.Until(() => Ui.Shows(w, "Noah Davis") && Ui.Shows(w, "7 Elm St, Round Rock, TX, 78664"), "the work order editor");
+        await Ui.PressUntil(w, () => WorkOrderRow(w, "WO-1002"), () => Ui.Shows(w, "Noah Davis") && Ui.Shows(w, "7 Elm St, Round Rock, TX, 78664"), "the work order editor");
         Ui.Find<TextBox>(w, t => t.Watermark as string == "Job notes").Text = "Bring the ladder.";
         Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Until(() => Field(server, "work_orders", 2, "notes") == "Bring the ladder.", "the notes saved");
@@ -200,8 +203,7 @@ public class DispatchTests
         var w = await Ui.Office();
         await Menu(w, "More", "Work orders");
         await Ui.Until(() => Ui.Shows(w, "WO-1002"), "the work orders list");
-        Ui.Press(Ui.Find<TextBlock>(w, t => t.Text == "WO-1002").GetLogicalAncestors().OfType<Border>().First());
-        await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Watermark as string == "Job notes"), "the work order editor");
+        await Ui.PressUntil(w, () => WorkOrderRow(w, "WO-1002"), () => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Watermark as string == "Job notes"), "the work order editor");
         int reads = server.Store.Calls.Count(c => (string?)c["module"] == "screen");
         Ui.Click(Ui.Btn(w, "Back"));
         await Ui.Until(() => Ui.Shows(w, "WO-1001") && !w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Watermark as string == "Job notes"), "the work orders list again");
@@ -345,8 +347,7 @@ public class DispatchTests
         var w = await Ui.Office();
         await Menu(w, "More", "Work orders");
         await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "WO-1002"), "the work orders list");
-        Ui.Press(Ui.Find<TextBlock>(w, t => t.Text == "WO-1002").GetLogicalAncestors().OfType<Border>().First());
-        await Ui.Until(() => w.GetLogicalDescendants().OfType<ComboBox>().Any(c => c.Items.OfType<ComboBoxItem>().Any(i => i.Content as string == "Standard clean")), "the work order editor");
+        await Ui.PressUntil(w, () => WorkOrderRow(w, "WO-1002"), () => w.GetLogicalDescendants().OfType<ComboBox>().Any(c => c.Items.OfType<ComboBoxItem>().Any(i => i.Content as string == "Standard clean")), "the work order editor");
         var pick = Ui.Find<ComboBox>(w, c => c.Items.OfType<ComboBoxItem>().Any(i => i.Content as string == "Standard clean"));
         pick.SelectedItem = pick.Items.OfType<ComboBoxItem>().First(i => i.Content as string == "Standard clean");
         await Ui.Until(() => Ui.Shows(w, "Checklist updated."), "the checklist loaded");
@@ -372,8 +373,7 @@ public class DispatchTests
         var w = await Ui.Office();
         await Menu(w, "More", "Work orders");
         await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "WO-1002"), "the work orders list");
-        Ui.Press(Ui.Find<TextBlock>(w, t => t.Text == "WO-1002").GetLogicalAncestors().OfType<Border>().First());
-        await Ui.Wait(w, () => Ui.HasBtn(w, "Add items"), "the work order editor");
+        await Ui.PressUntil(w, () => WorkOrderRow(w, "WO-1002"), () => Ui.HasBtn(w, "Add items"), "the work order editor");
 
         Ui.Click(Ui.Btn(w, "Add items"));
         await Ui.Wait(w, () => Ui.Shows(w, "Scrub toilets"), "the checklist library");

@@ -26,12 +26,7 @@ public class MessagesTests
     static Control Row(MainWindow w, string text) =>
         Ui.Find<TextBlock>(w, t => t.Text == text).GetLogicalAncestors().OfType<Border>().First();
 
-    // The list may be drawn again as a reload lands, so the row is pressed until the message opens.
-    static Task Open(MainWindow w, string row, Func<bool> opened, string what) => Ui.Wait(w, () =>
-    {
-        if (Ui.Shows(w, row) && Row(w, row) is var r && TopLevel.GetTopLevel(r) != null) Ui.Press(r);
-        return opened();
-    }, what);
+    static Task Open(MainWindow w, string row, Func<bool> opened, string what) => Ui.PressUntil(w, () => Ui.Shows(w, row) ? Row(w, row) : null, opened, what);
 
     // A folder on the mail rail (its name, then the count pill beside it).
     static Button Folder(MainWindow w, string name) =>

@@ -153,6 +153,19 @@ public static class Ui
         }
     }
 
+    /// <summary>A list may be drawn again as a reload lands, leaving a row found a moment ago off screen:
+    /// until what the row opens shows, each row drawn on screen is pressed once.</summary>
+    public static Task PressUntil(ILogical w, Func<Avalonia.Controls.Control?> row, Func<bool> opened, string what)
+    {
+        Avalonia.Controls.Control? pressed = null;
+        return Wait(w, () =>
+        {
+            if (opened()) return true;
+            if (row() is { } r && r != pressed && Avalonia.Controls.TopLevel.GetTopLevel(r) != null) { Press(r); pressed = r; }
+            return false;
+        }, what);
+    }
+
     /// <summary>A left-button press on a control that is clicked by its PointerPressed (list rows, cards).</summary>
     public static void Press(Avalonia.Controls.Control c)
     {
