@@ -160,9 +160,9 @@ namespace WelriNex
                 CornerRadius = dir > 0 ? new CornerRadius(6, 6, 0, 0) : new CornerRadius(0, 0, 6, 6),
                 Content = new TextBlock { Text = glyph, FontSize = 18, FontWeight = FontWeight.Black,
                     Foreground = BrushOf("#0F172A"), HorizontalAlignment = HorizontalAlignment.Center } };
-            // Button zoom is held to levels 8–16 and marks the view pinned, so later size changes
-            // no longer refit.
-            b.Click += (_, _) => { _pinned = true; _zoom = Math.Clamp(_zoom + dir, 8, 16); Reload(); };
+            // Button zoom is held to levels 8–16 (or the fitted level, if it lies outside) and marks
+            // the view pinned, so later size changes no longer refit.
+            b.Click += (_, _) => { _pinned = true; _zoom = Math.Clamp(_zoom + dir, Math.Min(8, _zoom), Math.Max(16, _zoom)); Reload(); };
             return b;
         }
 
@@ -170,7 +170,8 @@ namespace WelriNex
         {
             // Any wheel movement counts as a single zoom level, whatever the size of the delta.
             int step = e.Delta.Y > 0 ? 1 : -1;                    // one tick, one level
-            int want = Math.Clamp(_zoom + step, 8, 16);
+            // Held to 8–16 as the buttons are, or to the fitted level if it lies outside.
+            int want = Math.Clamp(_zoom + step, Math.Min(8, _zoom), Math.Max(16, _zoom));
             if (want != _zoom) { _pinned = true; _zoom = want; Reload(); }
             e.Handled = true;
         }
