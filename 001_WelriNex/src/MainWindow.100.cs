@@ -16,7 +16,12 @@ public partial class MainWindow : Window
 		internal async Task SaveEmployee()
 		{
 			double rate;
-			double.TryParse(this.rate.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out rate);
+			// Amounts here are read invariant without group separators first, so a decimal comma
+			// ("18,50") falls to the user's culture instead of reading as 1850.
+			if (!double.TryParse(this.rate.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out rate)
+				&& !double.TryParse(this.rate.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out rate)
+				&& !string.IsNullOrWhiteSpace(this.rate.Text))
+				throw new InvalidOperationException("Enter the pay rate.");
 			await Window._api.Call("books_save", new Dictionary<string, object> { ["op"] = "add_employee", ["name"] = name.Text?.Trim() ?? "", ["pay_type"] = kind.SelectedItem?.ToString() ?? "hourly", ["rate"] = rate.ToString(CultureInfo.InvariantCulture), ["email"] = email.Text?.Trim() ?? "" });
 			Window.ClosePop();
 			Window.Toast("Person saved.");
@@ -37,15 +42,17 @@ public partial class MainWindow : Window
 		internal async Task SavePayRun()
 		{
 			double g;
-			if (!double.TryParse(gross.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out g)
+			if (!double.TryParse(gross.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out g)
 				&& !double.TryParse(gross.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out g))
 				throw new InvalidOperationException("Enter the gross pay.");
 			double wtax;
-			double.TryParse(withhold.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out wtax);
+			if (!double.TryParse(withhold.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out wtax))
+				double.TryParse(withhold.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out wtax);
 			double worked;
-			double.TryParse(hours.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out worked);
+			if (!double.TryParse(hours.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out worked))
+				double.TryParse(hours.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out worked);
 			double takeHome;
-			if (!double.TryParse(net.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out takeHome)
+			if (!double.TryParse(net.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out takeHome)
 				&& !double.TryParse(net.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out takeHome))
 				takeHome = g - wtax;
 			int eid;
