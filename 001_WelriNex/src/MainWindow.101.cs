@@ -126,8 +126,8 @@ public partial class MainWindow : Window
                 // Letter paper at 150 dpi: 8.5 in × 150 = 1275 px wide and 11 in × 150 = 1650 px
                 // tall. Measure and Arrange must both run before Render, or the sheet has no
                 // layout to draw.
-                paper.Measure(new Size(1275, 1650));
-                paper.Arrange(new Rect(0, 0, 1275, 1650));
+                paper.Measure(new Size(1275 * 96.0 / 150, 1650 * 96.0 / 150));
+                paper.Arrange(new Rect(0, 0, 1275 * 96.0 / 150, 1650 * 96.0 / 150));
                 var bmp = new RenderTargetBitmap(new PixelSize(1275, 1650), new Vector(150, 150));
                 bmp.Render(paper);
                 // The file name is fixed, so each print overwrites the previous image.
