@@ -44,10 +44,10 @@ namespace WelriNex
                 host.Children.Add(grid);
                 var body = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,*,*,*,*,*") };
                 for (int r = 0; r < 6; r++) body.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-                // Cells before day 1 equal shown's weekday with Sunday as 0, matching the S-first
-                // header. If shown falls on a Wednesday (3), cells 0–2 stay blank and cell 3 holds
+                // Cells before day 1 equal the weekday of the month's 1st with Sunday as 0, matching the S-first
+                // header. If the 1st falls on a Wednesday (3), cells 0–2 stay blank and cell 3 holds
                 // day 1.
-                int first = (int)shown.DayOfWeek, ndays = DateTime.DaysInMonth(shown.Year, shown.Month);
+                int first = (int)new DateTime(shown.Year, shown.Month, 1).DayOfWeek, ndays = DateTime.DaysInMonth(shown.Year, shown.Month);
                 // All 42 cells are always built, so the grid stays six rows even for a month that
                 // needs only four or five.
                 for (int cell = 0; cell < 42; cell++)
