@@ -220,8 +220,8 @@ namespace WelriNex
                     return;
                 }
                 // This opens the first template of the full list, not the first one that matches
-                // the search.
-                await Owner.OpenChecklist(JsonFields.I(templates[0], "id"));
+                // the search. Under Guard, as the New button is, so a failed load shows its message.
+                await Owner.Guard(() => Owner.OpenChecklist(JsonFields.I(templates[0], "id")));
             }
 
             internal void Render3()
