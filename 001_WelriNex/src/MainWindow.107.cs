@@ -86,6 +86,7 @@ public partial class MainWindow : Window
             stage.Children.Clear();
             stage.Children.Add(new TextBlock { Text = "Loading…", Foreground = BrushOf("#CBD5E1"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center });
             int mine = gen;
+            int myIdx = index;
             int rowId = JsonFields.I(it, "row_id");
             // An empty source is treated as "customer", both here and in the download handler.
             string source = JsonFields.S(it, "source"); if (source.Length == 0) source = "customer";
@@ -108,7 +109,7 @@ public partial class MainWindow : Window
                 var fetched = await FetchDoc(rowId, source, false);
                 // Re-checked after the await because the fetch can finish after a newer viewer has
                 // replaced this one.
-                if (mine != _docsGen) return;
+                if (mine != _docsGen || myIdx != index) return;
                 var bytes = DocBytes(fetched);
                 Avalonia.Media.Imaging.Bitmap? bmp = null;
                 try { bmp = new Avalonia.Media.Imaging.Bitmap(new MemoryStream(bytes)); } catch { bmp = null; }
@@ -119,6 +120,7 @@ public partial class MainWindow : Window
                     try { bmp = new Avalonia.Media.Imaging.Bitmap(new MemoryStream(DocBytes(await FetchDoc(rowId, source, true)))); } catch { bmp = null; }
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                 {
+                    if (mine != _docsGen || myIdx != index) return;
                     // A null bitmap means neither decode worked, so the file falls back to the
                     // save card.
                     if (bmp == null) { PaintDocCard(stage, nm, SaveCurrentDoc); return; }
@@ -129,6 +131,7 @@ public partial class MainWindow : Window
             }
             catch (Exception ex)
             {
+                if (mine != _docsGen || myIdx != index) return;
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => PaintDocCard(stage, nm, SaveCurrentDoc));
             }
         }
