@@ -131,7 +131,7 @@ public partial class MainWindow
             {
                 // An empty or whitespace-only query matches everyone.
                 if (q.Length > 0 && p.Item2.IndexOf(q, StringComparison.OrdinalIgnoreCase) < 0) continue;
-                list.Children.Add(AssignedRow(p, AssignedStripes[stripe++ % AssignedStripes.Length]));
+                list.Children.Add(AssignedRow(p, AssignedStripes[stripe++ % AssignedStripes.Length], () => onPick(p)));
             }
             // Tells apart an empty list ("No active staff.") and a query that matches no one.
             if (stripe == 0)

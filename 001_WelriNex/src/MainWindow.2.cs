@@ -301,8 +301,9 @@ public partial class MainWindow : Window
         return ok ? c : "#7C3AED";
     }
 
-    /// <summary>One person row for the board — a solid-filled row, never a list.</summary>
-    private Button AssignedRow((int id, string name, string sub, string phone, string color) person, string stripe)
+    /// <summary>One person row for the board — a solid-filled row, never a list. A click opens the
+    /// person's schedule, or in a picker runs its pick instead.</summary>
+    private Button AssignedRow((int id, string name, string sub, string phone, string color) person, string stripe, Func<Task>? pick = null)
     {
         var subs = new List<string>();
         if (person.sub.Length > 0) subs.Add(person.sub);
@@ -323,7 +324,7 @@ public partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch,
             VerticalContentAlignment = VerticalAlignment.Center, ClipToBounds = true,
             Content = row,
-        }.Also(b => { var id = person.id; var name = person.name; b.Click += async (_, _) => await Guard(() => OpenStaffSchedule(id, name)); });
+        }.Also(b => { var id = person.id; var name = person.name; b.Click += async (_, _) => await Guard(pick ?? (() => OpenStaffSchedule(id, name))); });
     }
 
     /// <summary>One staff member as a card: a round colour badge with the
