@@ -104,15 +104,15 @@ namespace WelriNex
 
             internal async Task ConfirmClient()
             {
-                // Flips the state first, so the new value is sent and then drives the button label
-                // and the toast.
-                activeNow = !activeNow;
+                // Sends the flipped state and keeps it only once the call succeeds, so it then
+                // drives the button label and the toast.
                 await Host2._api.Call("portal", new Dictionary<string, object>
                 {
                     ["op"] = "active",
                     ["id"] = id,
-                    ["active"] = activeNow
+                    ["active"] = !activeNow
                 });
+                activeNow = !activeNow;
                 toggle.Content = new TextBlock
                 {
                     Text = (activeNow ? "Deactivate" : "Activate"),
