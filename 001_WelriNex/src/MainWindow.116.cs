@@ -109,10 +109,10 @@ public partial class MainWindow : Window
         {
             double value;
             // The amount is parsed as invariant first, then in the current culture.
-            // NumberStyles.Any also accepts currency symbols and group separators, so "1,234.50"
-            // parses as 1234.5. Text that fails both parses throws here, before any call goes to
-            // the server.
-            if (!double.TryParse(amount.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out value) && !double.TryParse(amount.Text, out value))
+            // The invariant parse accepts currency symbols but not group separators, so a comma
+            // is left to the current culture. Text that fails both parses throws here, before any
+            // call goes to the server.
+            if (!double.TryParse(amount.Text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value) && !double.TryParse(amount.Text, out value))
             {
                 throw new InvalidOperationException("Enter a credit amount.");
             }
