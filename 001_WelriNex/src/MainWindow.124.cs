@@ -11,6 +11,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 
 namespace WelriNex
 {
@@ -188,17 +189,22 @@ namespace WelriNex
 
             internal void OnBoxKeyDown(object? sender, KeyEventArgs e)
             {
-                if (locked) return;
-                string text = (box.Text ?? "").Trim();
-                if (MainWindow.HouseBlank(text)) return;
-                if (double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out double d))
+                // The typed character reaches the box after key down, so the text is read once it
+                // has landed.
+                Dispatcher.UIThread.Post(() =>
                 {
-                    locked = true;
-                    // Typed numbers are read with the invariant culture, so "1.5" is accepted but
-                    // "1,5" is not read as 1.5. Out-of-range values are clamped to min..max.
-                    slider.Value = Math.Clamp(d, min, max);
-                    locked = false;
-                }
+                    if (locked) return;
+                    string text = (box.Text ?? "").Trim();
+                    if (MainWindow.HouseBlank(text)) return;
+                    if (double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out double d))
+                    {
+                        locked = true;
+                        // Typed numbers are read with the invariant culture, so "1.5" is accepted but
+                        // "1,5" is not read as 1.5. Out-of-range values are clamped to min..max.
+                        slider.Value = Math.Clamp(d, min, max);
+                        locked = false;
+                    }
+                });
             }
         }
 
