@@ -110,7 +110,7 @@ public partial class MainWindow : Window
             BorderBrush = BrushOf("#E2E8F0"), Padding = new Thickness(10,6) };
         Grid.SetRow(bar, 0);
         var back = Frost("← Back", C.Blue, "#FFFFFF");
-        back.Click += async (a,e) => { _mailId = 0; await RefreshChrome(); await RenderMail(); };
+        back.Click += async (a,e) => await Guard(async () => { _mailId = 0; await RefreshChrome(); await RenderMail(); });
         bar.Child = back;
         root.Children.Add(bar);
 
@@ -167,7 +167,7 @@ public partial class MainWindow : Window
             VerticalContentAlignment = VerticalAlignment.Center };
         // The prefix check ignores case, so "re: Quote" stays as is rather than becoming "Re: re:
         // Quote". The trailing 0 opens a new message, while the draft editor passes mid.
-        reply.Click += (a,e) => OpenCompose(to, subject.StartsWith("Re:", StringComparison.OrdinalIgnoreCase) ? subject : "Re: " + subject,
+        reply.Click += (a,e) => OpenCompose(JsonFields.S(m, "from_email") ?? "", subject.StartsWith("Re:", StringComparison.OrdinalIgnoreCase) ? subject : "Re: " + subject,
             "\n\n----- Original -----\n" + body, 0);
         btnRow.Children.Add(reply);
         
