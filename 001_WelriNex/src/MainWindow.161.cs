@@ -206,6 +206,7 @@ public partial class MainWindow
             _overlay.Children.Add(popup.shade);
             return;
         }
+        popup.shade.Child = null;
         ShowSheet(innerCenter, 520, false);
     }
 }
