@@ -330,7 +330,7 @@ namespace WelriNex
                 // that were sent.
                 string after = Pretty(date) + " " + start + " – " + end + (provider.Length == 0 ? "" : " · " + provider);
                 // A null result means the save went through. Anything else is the text to show.
-                string refusal = await SaveJob(job, new Dictionary<string, object> { ["scheduled_on"] = date, ["starts_at"] = start, ["ends_at"] = end, ["provider_id"] = provider.Length == 0 ? null : providerId, ["status"] = status });
+                string refusal = await SaveJob(job, new Dictionary<string, object> { ["scheduled_on"] = date, ["starts_at"] = start, ["ends_at"] = end, ["provider_id"] = providerId.Length == 0 ? null : providerId, ["status"] = status });
                 if (refusal != null) SetLightText(err, refusal);
                 else { CloseSheet(); _ = RefreshCurrent(); _ = AskNotifyForChange(id, providerId, name, oldWhen, after, job); }
                 saving = false;
