@@ -79,8 +79,19 @@ public partial class MainWindow : Avalonia.Controls.Window
             note.Foreground = Brushes.White; note.IsVisible = true;
             var arr = new List<object?>();
             foreach (var s in sel) arr.Add(s);
-            var r = await _api.Call("appt_future", new Dictionary<string, object?>
-                { ["op"] = "cancel_list", ["ids"] = arr });
+            JsonElement r;
+            try
+            {
+                r = await _api.Call("appt_future", new Dictionary<string, object?>
+                    { ["op"] = "cancel_list", ["ids"] = arr });
+            }
+            catch
+            {
+                go.IsEnabled = true; skip.IsEnabled = true;
+                note.Text = "Could not cancel the selected visits. Please try again.";
+                note.Foreground = BrushOf("#9F1239"); note.IsVisible = true;
+                return;
+            }
             win.Close();
             // This shows the count the server reports, which can differ from the number selected.
             Toast("Cancelled " + JsonFieldReader.I(r, "count") + " visit(s).");
