@@ -145,18 +145,23 @@ public partial class MainWindow : Window
             // The server receives the channel flags as the strings "1" and "0", not as booleans.
             string emSend = emailSwitch.IsChecked == true ? "1" : "0";
             string phSend = textSwitch.IsChecked == true ? "1" : "0";
-            JsonElement r = await PcCall("send_appt_confirmations", new Dictionary<string, object?>
+            JsonElement r = default;
+            try
             {
-                ["appointment_id"] = apptId,
-                ["send_email"] = emSend,
-                ["send_text"] = phSend,
-            });
+                r = await PcCall("send_appt_confirmations", new Dictionary<string, object?>
+                {
+                    ["appointment_id"] = apptId,
+                    ["send_email"] = emSend,
+                    ["send_text"] = phSend,
+                });
+            }
+            catch (Exception) { }
             // Controls are re-enabled before the result is read, so a failed send can be retried
             // at once.
             busy = false; send.IsEnabled = true; cancel.IsEnabled = true; send.Content = "Send";
             bool ok = r.ValueKind == JsonValueKind.Object
                 && r.TryGetProperty("ok", out var ok0)
-                && (ok0.ValueKind == JsonValueKind.True || ok0.ValueKind == JsonValueKind.Number);
+                && (ok0.ValueKind == JsonValueKind.True || (ok0.ValueKind == JsonValueKind.Number && ok0.GetDouble() != 0));
             // Any object with a "message" shows that text. Other replies show "Send failed."
             string msg = r.ValueKind == JsonValueKind.Object && r.TryGetProperty("message", out var m) ? m.ToString() : "Send failed.";
             results.Children.Add(new TextBlock { Text = msg, Foreground = BrushOf(ok ? "#166534" : "#991B1B"), FontSize = 14, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap });
@@ -357,7 +362,7 @@ public partial class MainWindow : Window
             Toast(ex.Message.Length > 0 ? ex.Message : "Could not reach the shop app.");
             return;
         }
-        // Unlike the confirmation send, a numeric "ok" must be nonzero here to count as success.
+        // As in the confirmation send, a numeric "ok" must be nonzero here to count as success.
         bool ok = r.ValueKind == JsonValueKind.Object
             && r.TryGetProperty("ok", out var ov)
             && (ov.ValueKind == JsonValueKind.True || (ov.ValueKind == JsonValueKind.Number && ov.GetInt32() != 0));
