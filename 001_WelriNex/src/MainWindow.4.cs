@@ -120,9 +120,9 @@ public partial class MainWindow : Window
         // For example, 12 days gives "12d overdue", while 0 or fewer days gives "Current".
         string ago = days <= 0 ? "Current" : days + "d overdue";
         string bucket = JsonFields.S(snap, "bucket");
-        // Reads the row's own bucket field rather than the bucket worked out in MakeCollLine, so
-        // an empty field shows "current" whatever the day count.
-        if (bucket.Length == 0) bucket = "current";
+        // Reads the row's own bucket field, falling back to the bucket worked out in MakeCollLine
+        // when that field is empty.
+        if (bucket.Length == 0) bucket = line.Bucket;
         string note = JsonFields.S(snap, "note");
         // Any one of three signals marks the card as ACH pending: the flag, a deposit date, or
         // that status text.
