@@ -254,6 +254,9 @@ namespace WelriNex
             {
                 var token = ++gen;
                 await EaseMonth(token, () => gen, scale, lift, 1, 0, 0);
+                if (token != gen) return;
+                card.ZIndex = restZ;
+                card.BoxShadow = restShadow;
             };
         }
 
