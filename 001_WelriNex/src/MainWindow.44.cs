@@ -250,6 +250,10 @@ public partial class MainWindow : Window
                 {
                     WindowStartupLocation = WindowStartupLocation.CenterScreen;
                     WindowState = WindowState.Normal;
+                    var target = Screens?.Primary ?? screens[0];
+                    var work = target.WorkingArea;
+                    Position = new PixelPoint(work.X + (work.Width - (int)(ClientSize.Width * target.Scaling)) / 2,
+                        work.Y + (work.Height - (int)(ClientSize.Height * target.Scaling)) / 2);
                     return;
                 }
             }
