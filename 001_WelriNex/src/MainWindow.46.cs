@@ -280,7 +280,7 @@ namespace WelriNex
             string dir = "";
             if (data.TryGetProperty("current_dir", out var d) && d.ValueKind == JsonValueKind.Number)
             {
-                int mod = d.GetInt32();
+                int mod = (int)Math.Round(d.GetDouble());
                 // The sector index is direction / 45, rounded, mod 8: 350° gives 7.78 → 8 → 0 →
                 // "N", and 200° gives 4.44 → 4 → "S". Math.Round sends halves to even, so 22.5°
                 // gives "N" and 67.5° gives "E". Negative directions get no suffix.
@@ -291,7 +291,7 @@ namespace WelriNex
 
         static LinearGradientBrush Grad(string a, string b)
         {
-            var g = new LinearGradientBrush { StartPoint = new RelativePoint(0, 0, RelativeUnit.Absolute), EndPoint = new RelativePoint(0, 1, RelativeUnit.Absolute) };
+            var g = new LinearGradientBrush { StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative), EndPoint = new RelativePoint(0, 1, RelativeUnit.Relative) };
             g.GradientStops.Add(new GradientStop(Color.Parse(a), 0));
             g.GradientStops.Add(new GradientStop(Color.Parse(b), 1));
             return g;
