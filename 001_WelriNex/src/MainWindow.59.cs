@@ -28,6 +28,7 @@ public partial class MainWindow : Window
         var hidden = JsonFields.List(data, "hidden");
         // Deep links by client id or by name: filter the lists to that
         // person and pre-tick them.
+        var revMatched = false;
         if (_revOnly.Length > 0 || _revName.Length > 0)
         {
             // The focus list starts as every ready row. Each filter replaces it only when that
@@ -38,7 +39,7 @@ public partial class MainWindow : Window
             {
                 var byId = ready.Where(r => JsonFields.S(r, "id") == _revOnly
                                             || JsonFields.S(r, "client_id") == _revOnly).ToList();
-                if (byId.Count > 0) focus = byId;
+                if (byId.Count > 0) { focus = byId; revMatched = true; }
             }
             // The name is used when no id was given, or when the id matched zero or several rows.
             // A single id match is final.
@@ -56,7 +57,7 @@ public partial class MainWindow : Window
                         // "ann" and the name "ann lee smith".
                         return nm == needle || nm.Contains(needle) || needle.Contains(nm);
                     }).ToList();
-                    if (byName.Count > 0) focus = byName;
+                    if (byName.Count > 0) { focus = byName; revMatched = true; }
                 }
             }
             ready = focus;
@@ -219,7 +220,7 @@ public partial class MainWindow : Window
             // Deep-linked request: pre-tick the named person.
             _revQuiet = true;
             foreach (var p in _revPicks)
-                if (p.HasEmail) p.Cb.IsChecked = true;
+                if (p.HasEmail && revMatched) p.Cb.IsChecked = true;
             if (_revSearch != null && ready.Count > 0)
             {
                 _revSearch.Text = JsonFields.S(ready[0], "name");
