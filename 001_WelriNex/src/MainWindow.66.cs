@@ -298,6 +298,7 @@ public partial class MainWindow : Window
     {
         // Two cells share each row, so slot 5 lands in row 2, column 1. A spanning cell starts at
         // column 0, covers both columns and uses two slots.
+        if (span && a.Index3 % 2 == 1) a.Index3++;
         int row = a.Index3 / 2;
         int col = span ? 0 : a.Index3 % 2;
         // Rows are added only when a cell needs them, so the grid grows to exactly the rows in
