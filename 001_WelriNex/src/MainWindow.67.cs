@@ -118,9 +118,13 @@ namespace WelriNex
                     {
                         var start=new Point(cx+Math.Cos(angle)*outer,cy+Math.Sin(angle)*outer);
                         var end=new Point(cx+Math.Cos(angle+sweep)*outer,cy+Math.Sin(angle+sweep)*outer);
+                        var mid=new Point(cx+Math.Cos(angle+sweep/2)*outer,cy+Math.Sin(angle+sweep/2)*outer);
                         // The large-arc flag is needed once a slice passes half the circle, or the
                         // arc would take the short way round.
-                        g.BeginFigure(new Point(cx,cy),true);g.LineTo(start);g.ArcTo(end,new Size(outer,outer),0,sweep>Math.PI,SweepDirection.Clockwise);g.EndFigure(true);
+                        g.BeginFigure(new Point(cx,cy),true);g.LineTo(start);
+                        if(sweep>=Math.PI*2-.001){g.ArcTo(mid,new Size(outer,outer),0,false,SweepDirection.Clockwise);g.ArcTo(end,new Size(outer,outer),0,false,SweepDirection.Clockwise);}
+                        else g.ArcTo(end,new Size(outer,outer),0,sweep>Math.PI,SweepDirection.Clockwise);
+                        g.EndFigure(true);
                     }
                     context.DrawGeometry(BrushOf(slice.Color),null,path);
                     _hits.Add((angle,sweep,cx,cy,outer,slice.Code));
