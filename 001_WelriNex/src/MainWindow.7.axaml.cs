@@ -20,6 +20,9 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
+    // Column names of the office screen whose row was last activated.
+    private List<string> _officeCols = new();
+
     /// Adds a note to the bottom strip. Same note repeated just moves
     /// to the end; a new note shifts the rest one chip over. Most recent
     /// always lands right-most; older pile to the left. At most 8 are kept.
@@ -308,6 +311,7 @@ public partial class MainWindow : Window
                     // Only the stored pick changes here; the grid highlight and the Record panel
                     // follow on the next RenderOffice.
                     _officePick = pick;
+                    _officeCols = cols;
                     // The task is discarded, so the handler returns before the activation
                     // finishes.
                     _ = OfficeActivate(name, ScreenId(data, pick), rows.Count > pick ? rows[pick] : Array.Empty<string>());
@@ -410,9 +414,9 @@ public partial class MainWindow : Window
             case "dispatch":
                 var prow = Pair(row);
                 int appt = 0;
-                foreach (var kv in prow)
-                    if (kv.Item1.StartsWith("Job#", StringComparison.OrdinalIgnoreCase)
-                        && int.TryParse(kv.Item2, out int jid) && jid > 0)
+                for (int c = 0; c < prow.Length && c < _officeCols.Count; c++)
+                    if (_officeCols[c].StartsWith("Job#", StringComparison.OrdinalIgnoreCase)
+                        && int.TryParse(prow[c].Item2, out int jid) && jid > 0)
                     { appt = jid; break; }
                 if (appt > 0 && await ActionT("open_job", appt, null, "success") is { } ajob)
                     ShowCard($"Job {JsonFields.S(ajob, "number", "J-" + appt)}", ajob, 520, false);
