@@ -138,6 +138,8 @@ public partial class MainWindow
             // The message shows only when no group is visible.
             empty.IsVisible = !any;
         };
+        _settingsPage.Children.Add(search);
+        _settingsPage.Children.Add(empty);
 
         // company + opening the shop
         Group("company business info address timezone notification words email phone offer online booking provider colors theme accent seat slot status estate website portal payment squarespace",
