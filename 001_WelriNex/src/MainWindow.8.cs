@@ -30,9 +30,9 @@ public partial class MainWindow : Window
 
         double paid = JsonFields.D(sum, "amount_paid");
         double server = JsonFields.D(sum, "card_refundable");
-        // A server headroom under a cent counts as none and the cap falls back to the amount paid.
-        // Paid 120.00 with card_refundable 80.00 caps at 80.00; card_refundable 0 caps at 120.00.
-        double cap = server > 0.009 ? server : paid;
+        // A server headroom under a cent counts as none. The cap falls back to the amount paid only when the field is absent.
+        // Paid 120.00 with card_refundable 80.00 caps at 80.00; card_refundable 0 caps at 0.00.
+        double cap = sum.TryGetProperty("card_refundable", out _) ? (server > 0.009 ? server : 0) : paid;
 
         JsonElement stripe = sum.TryGetProperty("stripe", out var st)
             && st.ValueKind == JsonValueKind.Object ? st : default;
