@@ -152,9 +152,9 @@ public partial class MainWindow : Window
         {
             if (!Owner.OfficeAdmin()) { return; }
             string text = body.Text ?? "";
-            // Both ends are clamped to the text, and a reversed selection gives length 0.
-            int start = Math.Clamp(body.SelectionStart, 0, text.Length);
-            int length = Math.Max(0, Math.Clamp(body.SelectionEnd, 0, text.Length) - start);
+            // Both ends are ordered and clamped to the text, so a reversed selection is wrapped too.
+            int start = Math.Clamp(Math.Min(body.SelectionStart, body.SelectionEnd), 0, text.Length);
+            int length = Math.Max(0, Math.Clamp(Math.Max(body.SelectionStart, body.SelectionEnd), 0, text.Length) - start);
             string selected = length > 0 ? text.Substring(start, length) : "";
             // With text "abc", "b" selected and Bold, this gives "a<b>b</b>c"; the selection then
             // covers 4 to 5, which is "b" again. With nothing selected, an empty tag pair is
