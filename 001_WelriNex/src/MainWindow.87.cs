@@ -110,9 +110,9 @@ public partial class MainWindow : Window
                     // still added.
                     if (bmp != null) img.Source = bmp;
                 }
-                // The image opened on click is the same one shown: the thumbnail when present,
-                // else the full url.
-                photo.openSrc = src;
+                // The item opened on click is the full url when present, else the thumbnail.
+                string full = JsonFields.S(item, "url");
+                photo.openSrc = full.Length > 0 ? full : src;
                 img.PointerPressed += photo.OnPhotoPressed;
                 var del = new Button { Content = "×", Width = 28, Height = 28, Background = BrushOf("#B91C1C"), Foreground = Brushes.White, FontWeight = FontWeight.Black, BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(14), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(4) };
                 del.Click += photo.OnDeleteClicked;
