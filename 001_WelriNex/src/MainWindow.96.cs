@@ -123,12 +123,12 @@ public partial class MainWindow : Window
         }
 
         /// <summary>
-        /// Parses with the invariant culture first and falls back to the current culture, and
-        /// throws only when both fail.
+        /// Parses with the invariant culture first, without group separators so "12,50" is not
+        /// read as 1250, and falls back to the current culture; throws only when both fail.
         /// </summary>
         internal async Task SaveTransaction()
         {
-            if (!double.TryParse(amtBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var amt) &&
+            if (!double.TryParse(amtBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var amt) &&
                 !double.TryParse(amtBox.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out amt))
                 throw new InvalidOperationException("Enter an amount.");
             // Gives 0 when nothing is selected or the item's tag isn't an int.
