@@ -137,9 +137,9 @@ public partial class MainWindow
         /// <summary>Saves a hand-entered transaction from the add form.</summary>
         internal async Task AddTransactionAsync()
         {
-            // The invariant culture is tried first, so with NumberStyles.Any "12,50" reads as
-            // 1250. The current culture is used only when invariant parsing fails.
-            if (!double.TryParse(amtBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var amount)
+            // The invariant culture is tried first without group separators, so "12,50" is not
+            // read as 1250. The current culture is used only when invariant parsing fails.
+            if (!double.TryParse(amtBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var amount)
                 && !double.TryParse(amtBox.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out amount))
                 throw new InvalidOperationException("Enter an amount.");
             // With no selection or a non-int tag the id is 0. Class 0 is sent as an empty string.
