@@ -18,7 +18,7 @@ public partial class MainWindow : Window
         {
             // Invariant culture is tried first, so text that both cultures accept is read with '.'
             // as the decimal point. The current culture is used only when invariant parsing fails.
-            if (!double.TryParse(amount.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double amt)
+            if (!double.TryParse(amount.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double amt)
                 && !double.TryParse(amount.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out amt))
                 throw new InvalidOperationException("Enter an amount.");
             // The sign comes from the form's direction, not from what was typed. For income, "-40"
@@ -96,7 +96,7 @@ public partial class MainWindow : Window
                 int acct = (catBox?.SelectedItem as ComboBoxItem)?.Tag is int a ? a : 0;
                 // One unreadable amount aborts the whole split before anything is sent. Line
                 // amounts keep the sign they were typed with.
-                if (!double.TryParse(amtBox?.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double a1)
+                if (!double.TryParse(amtBox?.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double a1)
                     && !double.TryParse(amtBox?.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out a1))
                     throw new InvalidOperationException("Each line needs an amount.");
                 parts.Add(new Dictionary<string, object?>
@@ -176,7 +176,7 @@ public partial class MainWindow : Window
 
         internal async Task SaveBillAsync()
         {
-            if (!double.TryParse(amount.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double amt)
+            if (!double.TryParse(amount.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double amt)
                 && !double.TryParse(amount.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out amt))
                 throw new InvalidOperationException("Enter an amount.");
             int v = (vendor.SelectedItem as ComboBoxItem)?.Tag is int a
