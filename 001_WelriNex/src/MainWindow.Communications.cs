@@ -159,8 +159,8 @@ public partial class MainWindow
         {
             var (avg, _, n) = Avg(keep);
             // Math.Round rounds halves to even, so an average of 3.5 shows four stars but 4.5 also
-            // shows four. A filled count above 5 would make the empty count negative and throw.
-            var starText = n == 0 ? "☆☆☆☆☆" : new string('★', (int)Math.Round(avg)) + new string('☆', 5 - (int)Math.Round(avg));
+            // shows four. The filled count is capped at 5, so the empty count never goes negative.
+            var starText = n == 0 ? "☆☆☆☆☆" : new string('★', Math.Clamp((int)Math.Round(avg), 0, 5)) + new string('☆', Math.Max(0, 5 - (int)Math.Round(avg)));
             cards.Children.Add(new Border { Background = Brushes.White, BorderBrush = BrushOf("#CBD5E1"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(12), Padding = new Thickness(12, 8), MinWidth = 150, Margin = new Thickness(0, 0, 8, 8), Child = new StackPanel {
                 Children = {
                     new TextBlock { Text = label.ToUpperInvariant(), FontSize = 11, FontWeight = FontWeight.Bold, Foreground = BrushOf("#64748B") },
