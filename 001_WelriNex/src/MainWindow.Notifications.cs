@@ -137,8 +137,8 @@ namespace WelriNex
 
         private async Task Guard(Func<Task> work)
         {
-            // The busy bar is hidden both before the work and after it, whatever the outcome.
-            if (_busyBar != null) _busyBar.IsVisible = false;
+            // The busy bar is shown before the work and hidden after it, whatever the outcome.
+            if (_busyBar != null) _busyBar.IsVisible = true;
             try
             {
                 bool retry = false;
