@@ -208,7 +208,7 @@ public partial class MainWindow
             {
                 // Only a left press opens the day. Other buttons do nothing.
                 if (!e.GetCurrentPoint(cell).Properties.IsLeftButtonPressed) return;
-                await ShowWeatherDay(snap);
+                await Guard(() => ShowWeatherDay(snap));
             };
             grid.Children.Add(cell);
         }
@@ -218,9 +218,9 @@ public partial class MainWindow
         var nextYm = month.AddMonths(1).ToString("yyyy-MM");
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         var prev = new Button { Classes = { "solid", "dark" }, Content = "Previous", Padding = new Thickness(8, 3), FontSize = 11 };
-        prev.Click += async (_, _) => await ShowWeatherMonth(prevYm);
+        prev.Click += async (_, _) => await Guard(() => ShowWeatherMonth(prevYm));
         var next = new Button { Classes = { "solid", "dark" }, Content = "Next", Padding = new Thickness(8, 3), FontSize = 11 };
-        next.Click += async (_, _) => await ShowWeatherMonth(nextYm);
+        next.Click += async (_, _) => await Guard(() => ShowWeatherMonth(nextYm));
         bar.Children.Add(prev);
         bar.Children.Add(next);
         bar.Children.Add(new TextBlock
