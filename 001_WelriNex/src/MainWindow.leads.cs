@@ -632,13 +632,13 @@ namespace WelriNex
             if (CalList.Parent == null) return _screen == "appointments" && await RenderAppointments(cache);
             DateTime anchorDate = DateTime.TryParse(_listDate.Length > 0 ? _listDate : _today, out DateTime parsedDate) ? parsedDate : DateTime.Today;
 
-            JsonElement data = await LoadWeek(anchorDate.ToString("yyyy-MM-dd"), _calMode);
-
-            // The token is taken after the load has finished, so any render that starts later
+            // The token is taken before the load starts, so any render that starts later
             // invalidates this one. The checks against _calToken and CalendarViewKey() further
             // down stop a stale render from overwriting the one now on screen.
             int token = ++_calToken;
             string viewKey = CalendarViewKey();
+
+            JsonElement data = await LoadWeek(anchorDate.ToString("yyyy-MM-dd"), _calMode);
             // Map and list are grouped with month here, so the weeks toggle is switched off and
             // made untappable for them.
             bool monthMode = _calMode == "month" || _calMode == "map" || _calMode == "list";
@@ -654,7 +654,7 @@ namespace WelriNex
             if (_calMode == "list")
             {
                 string landing = JsonFields.S(data, "focus_land");
-                bool todayWindow = DateTime.TryParse(JsonFields.S(data, "start"), out DateTime todayWindowStart) && todayWindowStart.Date == DateTime.Today.AddDays((int)DateTime.Today.DayOfWeek);
+                bool todayWindow = DateTime.TryParse(JsonFields.S(data, "start"), out DateTime todayWindowStart) && todayWindowStart.Date == DateTime.Today.AddDays(-(int)DateTime.Today.DayOfWeek);
                 bool cachedHold = !string.IsNullOrEmpty(landing) && DateTime.TryParse(landing, out DateTime landingDay) && _heldScrolls.Contains("DAY:" + landingDay.ToString("yyyy-MM-dd") + "/embed");
                 if (landing.Length > 0 && !cachedHold && days.Any(day => JsonFields.S(day, "date") == landing))
                 {
@@ -809,7 +809,7 @@ namespace WelriNex
                 bool drift = !string.IsNullOrEmpty(viewKey) && focus.Length > 0
                     && string.Compare(focus, JsonFields.S(days[0], "date"), StringComparison.Ordinal) >= 0
                     && string.Compare(focus, JsonFields.S(days[^1], "date"), StringComparison.Ordinal) <= 0;
-                if (_calCue.IsVisible && (!drift || _scroller.Opacity >= 0.5))
+                if (_calCue.IsVisible && (drift || _scroller.Opacity >= 0.5))
                 {
                     _calCue.IsVisible = false;
                 }
