@@ -61,6 +61,8 @@ public partial class MainWindow
         var localBuild = LocalBuild();
         var newer = channel.Length > 0 && SafeUpdateUrl(url) &&
                     (CompareVer(channel, local) > 0 || (build.Length > 0 && CompareVer(build, localBuild) > 0));
+        _updateKnown = channel.Length > 0;
+        _updateChannel = channel;
         if (!newer) { ShowUpToDate(); return; }
         await DownloadAndOffer();
     }
