@@ -81,6 +81,7 @@ internal sealed class PhoneFit
             Grid.SetColumn(k, 0);
             Grid.SetRow(k, i);
             Grid.SetColumnSpan(k, 1);
+            Grid.SetRowSpan(k, 1);
             var m = k.Margin;
             // Side margins are dropped, and every card but the first gets at least 8 above it.
             k.Margin = new Thickness(0, i == 0 ? m.Top : Math.Max(m.Top, 8), 0, m.Bottom);
