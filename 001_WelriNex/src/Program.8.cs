@@ -91,8 +91,7 @@ public static class SignupReturn
             string body = await http.GetStringAsync(MvApi.Base + "signup_handoff.php?code=" + Uri.EscapeDataString(code));
             using var doc = JsonDocument.Parse(body);
             var root = doc.RootElement;
-            // A reply without "ok": true raises nothing and reports nothing, so listeners hear no
-            // result at all.
+            // A reply without "ok": true posts the empty failure record to listeners.
             if (root.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True)
             {
                 var creds = new Creds(
@@ -103,6 +102,10 @@ public static class SignupReturn
                 // the handler.
                 Pending = creds;
                 Dispatcher.UIThread.Post(() => Arrived?.Invoke(creds));
+            }
+            else
+            {
+                Dispatcher.UIThread.Post(() => Arrived?.Invoke(new Creds("", "", "")));
             }
         }
         catch { Dispatcher.UIThread.Post(() => Arrived?.Invoke(new Creds("", "", ""))); }
