@@ -653,7 +653,7 @@ public partial class MainWindow : Window
                 tile.Content = lines;
                 // Tiles always open without the payment panel, whatever openPay was for this
                 // render.
-                tile.Click += async (_, _) => PaintInvoice(await S().InvoiceUi(rid), false);
+                tile.Click += (_, _) => Guard(async () => PaintInvoice(await S().InvoiceUi(rid), false));
                 left.Children.Add(tile);
             }
 
