@@ -75,7 +75,7 @@ internal static class TreeGuard
     {
         if (item is null) throw new ArgumentNullException(nameof(item), "A null control cannot be added to a Controls collection.");
         // Runs before the add goes on, so the control is free by the time the collection takes it.
-        if (item.GetVisualParent() is not null) Release(item);
+        if (item.Parent is not null || item.GetVisualParent() is not null) Release(item);
     }
 
     /// <summary>Take a control out of whatever it is currently parented into, through the owner Avalonia expects.</summary>
