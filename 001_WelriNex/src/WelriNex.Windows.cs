@@ -137,9 +137,9 @@ public partial class MainWindow : Window
         var id = JsonFields.I(rec, "id");
         var save = DeskBtn("Save", "#059669", async () =>
         {
-            ShowCard("Save staff", "{ action: \"save_staff\", id: " + id + ", name: " + JsonEncodedText.Encode(name.Text ?? "") +
-                ", email: " + JsonEncodedText.Encode(email.Text ?? "") + ", role: " + JsonEncodedText.Encode(role.Text ?? "") +
-                ", active_on: \"" + (active.IsChecked == true ? "on" : "off") + "\" }", 420);
+            ShowCard("Save staff", "{ action: \"save_staff\", id: " + id + ", name: \"" + JsonEncodedText.Encode(name.Text ?? "") +
+                "\", email: \"" + JsonEncodedText.Encode(email.Text ?? "") + "\", role: \"" + JsonEncodedText.Encode(role.Text ?? "") +
+                "\", active_on: \"" + (active.IsChecked == true ? "on" : "off") + "\" }", 420);
         });
         var title = JsonFields.S(rec, "name");
         var body = new StackPanel { Spacing = 8 };
