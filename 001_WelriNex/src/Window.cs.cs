@@ -286,7 +286,7 @@ public partial class MainWindow : Window
                     new System.Diagnostics.ProcessStartInfo
                     {
                         FileName = OperatingSystem.IsMacOS() ? "open" : "xdg-open",
-                        ArgumentList = { OperatingSystem.IsMacOS() ? "-a" : target, target },
+                        ArgumentList = { target },
                         UseShellExecute = false,
                     });
                 // True only means a process was started; it does not confirm that anything was
