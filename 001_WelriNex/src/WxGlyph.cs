@@ -117,18 +117,18 @@ namespace WelriNex
             void Blob(double x, double y, double rx, double ry)
             {
                 // The 0.4 is added after scaling, so it stays a constant pixel margin at any size.
-                dc.DrawEllipse(Brushes.White, haloPen, C(x, y), rx * k + 0.4, ry * k + 0.4);
+                dc.DrawEllipse(Brushes.White, haloPen, C(x, y), rx * k * s + 0.4, ry * k * s + 0.4);
             }
             // Every halo is drawn before any fill, so no halo paints over a neighbouring puff.
             Blob(12, 16, 5.4, 4.3);
             Blob(17.2, 13.4, 6.6, 5.3);
             Blob(22.2, 16.2, 4.6, 3.7);
-            dc.DrawEllipse(puff, ringPen, C(12, 16), 5.4 * k, 4.3 * k);
-            dc.DrawEllipse(puff, ringPen, C(17.2, 13.4), 6.6 * k, 5.3 * k);
-            dc.DrawEllipse(puff, ringPen, C(22.2, 16.2), 4.6 * k, 3.7 * k);
+            dc.DrawEllipse(puff, ringPen, C(12, 16), 5.4 * k * s, 4.3 * k * s);
+            dc.DrawEllipse(puff, ringPen, C(17.2, 13.4), 6.6 * k * s, 5.3 * k * s);
+            dc.DrawEllipse(puff, ringPen, C(22.2, 16.2), 4.6 * k * s, 3.7 * k * s);
             // This unoutlined puff is drawn last and covers the lower ring seams where the puffs
             // overlap.
-            dc.DrawEllipse(puff, null, C(17, 17.2), 8 * k, 2.6 * k);
+            dc.DrawEllipse(puff, null, C(17, 17.2), 8 * k * s, 2.6 * k * s);
         }
 
         private static void DrawRain(DrawingContext dc, Func<double,double,Point> p, double k, int n, double weight)
