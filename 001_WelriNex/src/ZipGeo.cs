@@ -40,7 +40,7 @@ internal static class ZipGeo
             double lon = double.Parse(p.GetProperty("longitude").GetString() ?? "0", System.Globalization.CultureInfo.InvariantCulture);
             string city = p.TryGetProperty("place name", out var pn) ? (pn.GetString() ?? z) : z;
             // Reject points outside the US bounds.
-            if (lat is < 24 or > 72 || lon is > -66 or < -168)
+            if (lat is < 18 or > 72 || lon is > -66 and < 172)
                 throw new InvalidOperationException();
             return (lat, lon, city);
         }
@@ -64,7 +64,7 @@ internal static class ZipGeo
                 // A missing coordinate becomes 0, which the bounds check then rejects.
                 double la = it.TryGetProperty("latitude", out var l1) && l1.TryGetDouble(out var dl) ? dl : 0;
                 double lo = it.TryGetProperty("longitude", out var l2) && l2.TryGetDouble(out var dlo) ? dlo : 0;
-                if (la is < 24 or > 72 || lo is > -66 or < -168) continue;
+                if (la is < 18 or > 72 || lo is > -66 and < 172) continue;
                 string name = it.TryGetProperty("name", out var nm) ? (nm.GetString() ?? z) : z;
                 return (la, lo, name);
             }
