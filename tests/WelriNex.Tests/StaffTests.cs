@@ -330,6 +330,11 @@ public class StaffTests
         await Ui.Until(() => Shown()?.Text == "", "next week's page");
         Ui.Click(Ui.Btn(w, "This week"));
         await Ui.Until(() => Shown()?.Text == "**Supplies** 120", "this week's text again");
+        // A selection made right to left is wrapped the same.
+        Body().Focus();
+        Body().SelectionStart = 16; Body().SelectionEnd = 13;
+        Ui.Click(Ui.Btn(w, "I"));
+        Assert.Equal("**Supplies** *120*", Body().Text);
         w.Close();
     }
 
