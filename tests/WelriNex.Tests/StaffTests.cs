@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -515,6 +516,29 @@ public class StaffTests
         Ui.Click(Ui.Btn(w, "Add"));
         await Ui.Wait(w, () => Ui.Shows(w, "Printer paper   Card   needs category"), "the line on the card register");
         Assert.Equal("card", (string?)server.Store.Rows("books_txns").Single(t => (string?)t["description"] == "Printer paper")["register"]);
+        w.Close();
+    }
+
+    // On a machine whose culture writes a decimal comma, "-12,75" is -12.75, not -1275.
+    [AvaloniaFact]
+    public async Task BooksQuickAddReadsADecimalCommaOnACommaMachine()
+    {
+        using var server = new StandIn();
+        var w = await BankTab();
+        var was = CultureInfo.CurrentCulture;
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        comma.NumberFormat.NumberGroupSeparator = ".";
+        CultureInfo.CurrentCulture = comma;
+        try
+        {
+            Type(w, "What was this?", "Window cleaner");
+            Type(w, "-45.20", "-12,75");
+            Ui.Click(Ui.Btn(w, "Add"));
+            await Ui.Until(() => server.Store.Rows("books_txns").Count() == 9, "the added line");
+            Assert.Equal(-12.75, (double)server.Store.Rows("books_txns").Last()["amount"]!);
+        }
+        finally { CultureInfo.CurrentCulture = was; }
         w.Close();
     }
 
