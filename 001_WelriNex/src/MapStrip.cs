@@ -210,7 +210,7 @@ public sealed class RadarThumb : Border
 	/// A rough latitude/longitude box; points outside it, including the 0,0 default, are never
 	/// painted.
 	/// </summary>
-	static bool Office(double lat, double lon) => lat >= 24 && lat <= 72 && lon <= -66 && lon >= -168;
+	static bool Office(double lat, double lon) => lat >= 18 && lat <= 72 && (lon <= -66 || lon >= 172);
 	static async Task Put(Image img, string url)
 	{
 		// Fetch failures are swallowed and leave the image blank.
