@@ -169,7 +169,7 @@ public sealed class RadarBoard : UserControl
     /// <summary>
     /// A rough latitude/longitude box; anything outside it is treated as no location.
     /// </summary>
-    private static bool Office(double lat, double lon) => lat >= 24 && lat <= 72 && lon <= -66 && lon >= -168;
+    private static bool Office(double lat, double lon) => lat >= 18 && lat <= 72 && (lon <= -66 || lon >= 172);
 
     public void StopPlay()
     {
