@@ -809,6 +809,20 @@ public class AppointmentsTests
         w.Close();
     }
 
+    // The radar centres on the office ZIP, which may lie outside the mainland (Honolulu).
+    [AvaloniaFact]
+    public async Task RadarCentresOnAHawaiiOfficeZip()
+    {
+        using var server = new StandIn();
+        server.Store.Company["zip"] = "96813";
+        var client = server.Store.Find("clients", 1)!;
+        client["zip"] = "96813"; client["city"] = "Honolulu"; client["lat"] = 21.3069; client["lng"] = -157.8583;
+        var w = await Ui.Office();
+        await Ui.PressUntil(w, () => w.GetLogicalDescendants().OfType<Border>().FirstOrDefault(b => ToolTip.GetTip(b) as string == "Open radar"),
+            () => Ui.Shows(w, "Honolulu  96813   ·   "), "the radar centred on Honolulu");
+        w.Close();
+    }
+
     [AvaloniaFact]
     public async Task MonthlyForecastClosesOnAPressOnItsButton()
     {
