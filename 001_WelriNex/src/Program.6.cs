@@ -124,8 +124,10 @@ public partial class MainWindow : Window
             counter.Text = $"{index + 1} / {items.Count}";
             prevBtn.IsVisible = index > 0; nextBtn.IsVisible = index < items.Count - 1;
             // The old stage is cleared before the await. If building the new one fails, the stage
-            // stays empty and the error is swallowed.
-            try { stage.Children.Clear(); stage.Children.Add(await DocThumbs.BuildStageAsync(items[index])); }
+            // stays empty and the error is swallowed. A stage that arrives after the user has paged
+            // on is left out, so it cannot show under another file's title.
+            int mine = index;
+            try { stage.Children.Clear(); var built = await DocThumbs.BuildStageAsync(items[index]); if (mine == index) { stage.Children.Clear(); stage.Children.Add(built); } }
             catch { }
         }
 
