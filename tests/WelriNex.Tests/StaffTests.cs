@@ -610,6 +610,17 @@ public class StaffTests
         Type(w, "Rate", "18");
         Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Wait(w, () => Ui.Shows(w, "Rosa Diaz   ·   hourly   ·   $18.00"), "the new person");
+        // A rate typed with the dollar sign of a culture that writes one is that rate, not zero.
+        var was = CultureInfo.CurrentCulture;
+        var dollar = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        dollar.NumberFormat.CurrencySymbol = "$";
+        Ui.Click(Ui.Btn(w, "Add person"));
+        Type(w, "Name", "Sam Lee");
+        Type(w, "Rate", "$22.50");
+        CultureInfo.CurrentCulture = dollar;
+        try { Ui.Click(Ui.Btn(w, "Save")); }
+        finally { CultureInfo.CurrentCulture = was; }
+        await Ui.Wait(w, () => Ui.Shows(w, "Sam Lee   ·   hourly   ·   $22.50"), "the second person");
         Ui.Click(Ui.Btn(w, "Add pay run"));
         Pick(Ui.Find<ComboBox>(w, c => c.IsEffectivelyVisible && c.Items.OfType<ComboBoxItem>().Any(i => i.Content as string == "Pick a person")), "Rosa Diaz");
         Ui.Click(Ui.Btn(w, "Record paycheck"));
