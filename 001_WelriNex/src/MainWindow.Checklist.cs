@@ -138,7 +138,7 @@ public partial class MainWindow
         ShowSheet(stack, 980, true);
     }
 
-    // The sheet's buttons reuse the editor's handlers in 105.cs; the button captions say which.
+    // The sheet's buttons reuse the editor's handlers in MainWindow.ChecklistSectionsItems.cs; the button captions say which.
     private sealed partial class ActionMenu
     {
         internal async void OnAddSectionClicked(object? sender, RoutedEventArgs e) => await host2.Guard(AddItem);

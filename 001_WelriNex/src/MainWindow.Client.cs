@@ -24,7 +24,7 @@ public partial class MainWindow
         // sheet is never shown in that case.
         var data = await _api.Call("client_open", new Dictionary<string, object?> { ["id"] = id });
         var client = data.GetProperty("client");
-        // The sheet's state and pane builders live in ClientSheetContext (MainWindow.111.cs).
+        // The sheet's state and pane builders live in ClientSheetContext (MainWindow.ClientSheetTabs.cs).
         var ctx = new ClientSheetContext { Owner = this, client = client, data = data, RecordId = id, tab = tab };
 
         var close = new Button

@@ -65,7 +65,7 @@ public partial class MainWindow
     {
         // Without a session token no request is made.
         if ((Session.Token ?? "") == "") { ShowMessage("Sign in to Office first.", ""); return; }
-        // The board comes from desktop_api's quality_board (NavQuality, 180.cs), which keeps it in
+        // The board comes from desktop_api's quality_board (NavQuality, MainWindow.QualitySmsNav.cs), which keeps it in
         // _quality so the score buttons and Filter can repaint from memory.
         await NavQuality();
     }
@@ -96,7 +96,7 @@ public partial class MainWindow
         Toast("Rating copied.");
     }
 
-    // Same as RatingActions.DeleteRatingAsync (MainWindow.74.cs).
+    // Same as RatingActions.DeleteRatingAsync (MainWindow.PaymentCreditQuality.cs).
     private async Task QualityDeleteAsync(JsonElement rating)
     {
         await _api.Call("quality_delete", new Dictionary<string, object> { { "id", JsonFields.I(rating, "id") } });
@@ -271,7 +271,7 @@ public partial class MainWindow
     private string OfficeSmsSender() => _companyPhone;
 
     // The monitor's inline composer: a number and a message, sent through im_sms (as the new-text
-    // popup sends, MainWindow.135.cs); onSent runs after a send goes out.
+    // popup sends, MainWindow.SmsMessageThreads.cs); onSent runs after a send goes out.
     private Control SmsCompose(string label, string sender, string to, string body, EventHandler onSent)
     {
         var toBox = new TextBox { Text = to, Watermark = label };

@@ -330,7 +330,7 @@ public partial class MainWindow
         bookNew.Click += (_, _) =>
         {
             // The appointment editor on a blank visit prefilled from this customer (ClientJob),
-            // today 9:00 to 11:00 AM, as the client sheet's New appointment opens it (111.cs).
+            // today 9:00 to 11:00 AM, as the client sheet's New appointment opens it (MainWindow.ClientSheetTabs.cs).
             OpenEditor(ClientJob(snap), DateTime.Today.ToString("yyyy-MM-dd"), "9:00 AM", "11:00 AM");
         };
         // Laid out as two columns: contact fields on the left, the rest and

@@ -64,7 +64,7 @@ public partial class MainWindow
     }
 
     // The report hub: the catalog's cards under their categories, in the order the server lists
-    // them (AddReportCategory, MainWindow.66.cs).
+    // them (AddReportCategory, MainWindow.ShellEventHandlers.cs).
     private void PaintReportCatalog(JsonElement result)
     {
         _reportsSub = result.Clone();

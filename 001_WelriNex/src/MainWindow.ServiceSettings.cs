@@ -36,7 +36,7 @@ public partial class MainWindow
         TextBox description = null;
         TextBox duration = null;
         TextBox price = null;
-        // Adding and deactivating go to service_types, the page this list is read from (89.cs).
+        // Adding and deactivating go to service_types, the page this list is read from (MainWindow.SettingsEditorForms.cs).
         var form = new ServiceFormState { Owner = this };
         StackPanel stackPanel = new StackPanel
         {
@@ -98,7 +98,7 @@ public partial class MainWindow
     private Control NameSettings(JsonElement data, string page)
     {
         TextBox box = null;
-        // Adding and removing go to the page this list is read from (NameFormState, 89.cs).
+        // Adding and removing go to the page this list is read from (NameFormState, MainWindow.SettingsEditorForms.cs).
         var form = new NameFormState { Owner = this, page = page };
         StackPanel stackPanel = new StackPanel
         {
@@ -169,7 +169,7 @@ public partial class MainWindow
                 };
                 // Handlers are attached after IsChecked is set in the initializer, so the initial
                 // state does not trigger a save. Only later toggles do, as the comms page's toggle
-                // (ChannelToggles, 89.cs).
+                // (ChannelToggles, MainWindow.SettingsEditorForms.cs).
                 var toggles = new ChannelToggles { slug = slug, email = emailBox, sms = smsBox, Owner = this };
                 emailBox.IsCheckedChanged += toggles.OnEmailToggled;
                 smsBox.IsCheckedChanged += toggles.OnSmsToggled;
@@ -238,7 +238,7 @@ public partial class MainWindow
             IsChecked = true
         };
 
-        // Save, New and Delete are MessageEditor's (89.cs), on the page this list is read from. Loading
+        // Save, New and Delete are MessageEditor's (MainWindow.SettingsEditorForms.cs), on the page this list is read from. Loading
         // a row sets its id, so the next Save updates that message instead of adding one.
         var editor = new MessageEditor { Owner = this, page = page, slug = slug, title = title, subject = subject, body = body, slugBox = slugBox, cat = category, active = active };
         void LoadRow(JsonElement row) => editor.LoadRow(row);
@@ -344,7 +344,7 @@ public partial class MainWindow
             Content = "Active",
             IsChecked = true
         };
-        // Save, New and Remove are UserEditor's (89.cs, 90.cs), on the users page this list is read from.
+        // Save, New and Remove are UserEditor's (MainWindow.SettingsEditorForms.cs, MainWindow.SettingsLinksPortal.cs), on the users page this list is read from.
         var editor = new UserEditor { Owner = this, name = name, email = email, user = user, pass = pass, role = role, roles = roles, active = active };
         foreach (JsonElement snap in JsonFields.List(data, "rows"))
         {
@@ -384,7 +384,7 @@ public partial class MainWindow
     /// </summary>
     private Control LinkSettings(JsonElement data)
     {
-        // Each change goes to review_links, the page this list is read from (LinkFormState, LinkEditor, 90.cs).
+        // Each change goes to review_links, the page this list is read from (LinkFormState, LinkEditor, MainWindow.SettingsLinksPortal.cs).
         var form = new LinkFormState { OwnerWindow = this };
         StackPanel stackPanel = new StackPanel
         {
@@ -452,7 +452,7 @@ public partial class MainWindow
         // below then decides whether the contact card appears.
         JsonElement person = (data.TryGetProperty("person", out var value) ? value : default(JsonElement));
         TextBox client = SetBox("");
-        // The lookup and the email are ReviewAskState's (90.cs): the lookup reads this page again for
+        // The lookup and the email are ReviewAskState's (MainWindow.SettingsLinksPortal.cs): the lookup reads this page again for
         // the client and paints the reply; the email is written to the client it found.
         var ask = new ReviewAskState { OwnerWindow = this, client = client, person = person, picks = new List<(CheckBox, string, string)>() };
         StackPanel stackPanel = new StackPanel

@@ -42,7 +42,7 @@ public partial class MainWindow
         var cores = new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
         var procBody = new StackPanel();
         var infoHost = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*") };
-        // The board's live state and its actions are held by MaintenanceActions (MainWindow.75/76.cs).
+        // The board's live state and its actions are held by MaintenanceActions (MainWindow.SysmonMaintenance.cs, MainWindow.SysmonBackupHandlers.cs).
         var actions = new MaintenanceActions
         {
             Owner = this, token = token, ts = sysTs, stressMsg = sysStressMsg, loadText = loadText,

@@ -269,7 +269,7 @@ public partial class MainWindow
     }
 
     // The office's mark and name at the right of the bar: tenant logo, else the app logo, else
-    // initials, as the work-order badge does (MainWindow.9.cs).
+    // initials, as the work-order badge does (MainWindow.WorkOrderEditor.cs).
     private Control OfficeBrand()
     {
         var mark = _tenantLogo ?? _logo;

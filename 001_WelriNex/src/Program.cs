@@ -287,7 +287,7 @@ public partial class MainWindow : Window
     private void SalesQuickActions(JsonElement data, DockPanel page)
     {
         var bar = new WrapPanel { Margin = new Avalonia.Thickness(8, 0, 12, 8) };
-        // The tiles and their actions are LeadMenu's (MainWindow.149.cs, 20.axaml.cs), working on
+        // The tiles and their actions are LeadMenu's (MainWindow.WebsiteOfferCodes.cs, MainWindow.LoginTopBarHandlers.cs), working on
         // the sales screen's own data.
         var menu = new LeadMenu { Window = this, data = data };
 
@@ -326,7 +326,7 @@ public partial class MainWindow : Window
             };
             row.Content = new TextBlock { Text = JsonFields.S(snap, "name") + "  ·  " + JsonFields.S(stage, "stage"), Margin = new Avalonia.Thickness(4) };
             // The assess flag is passed through, so the same picker serves both "Schedule
-            // assessment" and a plain lead pick. LeadRowState (20.axaml.cs) closes the picker and
+            // assessment" and a plain lead pick. LeadRowState (MainWindow.LoginTopBarHandlers.cs) closes the picker and
             // starts BeginSchedule for the lead.
             row.Click += new LeadRowState { snap = snap, context = new LeadPickerState { owner = this, win = win, assess = assess } }.HandleClick;
             list.Children.Add(row);

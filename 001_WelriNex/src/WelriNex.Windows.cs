@@ -17,7 +17,7 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
-    // The desk helpers these tools share with RenderMoreDesk (MainWindow.54.cs).
+    // The desk helpers these tools share with RenderMoreDesk (MainWindow.DeskShellBookings.cs).
     // Picks a row and draws the desk again from the same data.
     void SetDesk(JsonElement data, int pick)
     {

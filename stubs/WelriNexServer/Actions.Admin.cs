@@ -54,7 +54,7 @@ public static partial class Actions
 
         public static readonly Dictionary<string, Func<Call, JsonObject>> RouteHandlers = new()
         {
-            // The backup card (MainWindow.61.cs OpenBackupDesk) reads its state and sets the schedule here.
+            // The backup card (MainWindow.SettingsBackupSqlPanels.cs OpenBackupDesk) reads its state and sets the schedule here.
             ["planedge/backup/state"] = BackupState,
             ["planedge/backup/auto"] = c =>
             {
@@ -77,11 +77,11 @@ public static partial class Actions
                 ["branches"] = new JsonArray(new JsonObject { ["name"] = S(c.Store.Company, "name"), ["phone"] = S(c.Store.Company, "phone"),
                     ["address"] = S(c.Store.Company, "address") + ", " + S(c.Store.Company, "city") + ", " + S(c.Store.Company, "state") + " " + S(c.Store.Company, "zip") }),
             },
-            // The email monitor's pull (MainWindow.31.cs PullEmailNow) and a message's card (OpenEmailDetail).
+            // The email monitor's pull (MainWindow.ApptConfirmEmailMonitor.cs PullEmailNow) and a message's card (OpenEmailDetail).
             ["email_pull"] = EmailPull,
             ["email_detail"] = c => Mail(c) is var m && S(m, "folder") == "sent"
                 ? MailCard(m, "out", S(m, "to")) : MailCard(m, "in", S(m, "from_name").Length > 0 ? S(m, "from_name") + " <" + S(m, "from") + ">" : S(m, "from")),
-            // The help menu's periodic probe (MainWindow.37.cs ProbeUpdate) names its own build: newer says
+            // The help menu's periodic probe (MainWindow.HelpUpdateAbout.cs ProbeUpdate) names its own build: newer says
             // whether the newest release is above it.
             ["api/update"] = c =>
             {
@@ -101,7 +101,7 @@ public static partial class Actions
 
         // ---------- settings ----------
 
-        // The company sheet's boxes (MainWindow.8.axaml.cs CompanySettings) by the company key each edits.
+        // The company sheet's boxes (MainWindow.SettingsPageForms.cs CompanySettings) by the company key each edits.
         static readonly (string Field, string Key)[] CompanyFields =
         [
             ("company_name", "name"), ("company_phone", "phone"), ("company_email", "email"),
@@ -140,7 +140,7 @@ public static partial class Actions
                 foreach (var f in fields.OfType<JsonObject>())
                     if (values.ContainsKey(S(f, "key"))) f["value"] = values[S(f, "key")]?.DeepClone();
             }
-            // The review request looks a client up by id (MainWindow.90.cs ReviewAskState): the page
+            // The review request looks a client up by id (MainWindow.SettingsLinksPortal.cs ReviewAskState): the page
             // comes back with that client's card.
             if (op == "get" && page == "review_request" && S(c.Obj("data"), "client_id") is { Length: > 0 } id)
             {
@@ -188,7 +188,7 @@ public static partial class Actions
             }
         }
 
-        // Users & roles (UserEditor, MainWindow.89.cs/90.cs): save (id 0 adds a user) and delete; a blank
+        // Users & roles (UserEditor, MainWindow.SettingsEditorForms.cs/MainWindow.SettingsLinksPortal.cs): save (id 0 adds a user) and delete; a blank
         // password keeps the one on file.
         static JsonObject SaveUser(Call c)
         {
@@ -211,7 +211,7 @@ public static partial class Actions
             return new JsonObject { ["slug"] = "" };
         }
 
-        // Service types (ServiceFormState, MainWindow.89.cs): add to the services sold, or delete one.
+        // Service types (ServiceFormState, MainWindow.SettingsEditorForms.cs): add to the services sold, or delete one.
         static JsonObject SaveService(Call c)
         {
             var data = c.Obj("data");
@@ -438,7 +438,7 @@ public static partial class Actions
 
         // ---------- website ----------
 
-        // The website screen's gallery, offer codes and rebuild (MainWindow.159.cs SiteAsync): photos are
+        // The website screen's gallery, offer codes and rebuild (MainWindow.WebsiteSiteTab.cs SiteAsync): photos are
         // rows of site_photos, codes of site_codes (one row a code), each rebuild a row of site_builds.
         static JsonObject Site(Call c)
         {
@@ -641,7 +641,7 @@ public static partial class Actions
             return new JsonObject { ["ok"] = true, ["message"] = "SPEAK:" + fresh.Count + (fresh.Count == 1 ? " new message." : " new messages.") };
         }
 
-        // The refund page's receipt (MainWindow.xaml.cs): a sent mail to the address typed.
+        // The refund page's receipt (MainWindow.BookingsDeskDetail.cs): a sent mail to the address typed.
         static JsonObject FinishEmails(Call c)
         {
             string to = c.Str("to");
@@ -659,8 +659,8 @@ public static partial class Actions
 
         // ---------- system monitor ----------
 
-        // The machine the stand-in runs on, as the monitor board reads it (MainWindow.75.cs ApplySystemInfo,
-        // MainWindow.52.cs PaintInfo). Linux facts come from /proc; elsewhere they are left out.
+        // The machine the stand-in runs on, as the monitor board reads it (MainWindow.SysmonMaintenance.cs ApplySystemInfo,
+        // MainWindow.SmsRowsSysmonInfo.cs PaintInfo). Linux facts come from /proc; elsewhere they are left out.
         static JsonObject Sysmon(Call c)
         {
             Owner(c);

@@ -32,8 +32,8 @@ public static partial class Actions
             ["appt_reschedule"] = Reschedule,
             ["appt_assign"] = Assign,
             ["appt_recur"] = Recur,
-            // The recurring list's bulk calls send their verb in "action" (MainWindow.83.cs,
-            // MainWindow.84.cs), which replaces the envelope's action name; they arrive as these.
+            // The recurring list's bulk calls send their verb in "action" (MainWindow.PaymentDialogRecurVisits.cs,
+            // MainWindow.BulkEditReportHandlers.cs), which replaces the envelope's action name; they arrive as these.
             ["cancel"] = c => Bulk(c, "cancel"),
             ["delete"] = c => Bulk(c, "delete"),
             ["edit"] = c => Bulk(c, "edit"),
@@ -42,7 +42,7 @@ public static partial class Actions
             ["appt_notify_send"] = NotifySend,
             ["appt_media"] = Media,
             ["appt_checklist"] = Checklist,
-            // The notes editor sends the appointment's id under "client_id" (MainWindow.170.cs).
+            // The notes editor sends the appointment's id under "client_id" (MainWindow.ClientDocsUploads.cs).
             ["appointment_update"] = c => Change(c, a => a["notes"] = c.Req.ContainsKey("notes") ? c.Str("notes") : throw new Refusal(400, "The notes are missing."), "client_id"),
             ["appt_rebuild"] = c => { var a = Appt(c, c.Long("id") > 0 ? "id" : "client_id"); a["note_text"] = string.Join("\n", WorkOrder(View(c.Store, a), F(a, "notes"))); c.Store.Wrote("appointments"); return new JsonObject { ["msg"] = "Appointment note rebuilt.", ["note"] = a["note_text"]!.DeepClone() }; },
             ["appt_pdf"] = ApptPdf,
@@ -970,7 +970,7 @@ public static partial class Routes
     {
         All["estimate_schedule_api.php"] = Actions.SendApptConfirm;
         All["schedule/stepdate"] = Actions.StepDate;
-        // The confirmation dialog posts to this route of the host (PcCall, MainWindow.31.cs) and reads ok and message itself.
+        // The confirmation dialog posts to this route of the host (PcCall, MainWindow.ApptConfirmEmailMonitor.cs) and reads ok and message itself.
         All["send_appt_confirmations"] = c =>
         {
             if (c.Session == null) throw new Refusal(401, "auth");

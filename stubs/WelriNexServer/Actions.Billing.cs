@@ -53,7 +53,7 @@ public static partial class Actions
             ["invoice_pay"] = Pay,
             ["client_invoice_paid"] = c => { var inv = Invoice(c, "invoice_id", "id"); PayRest(c.Store, inv, "other", "", "Marked paid from the client sheet"); return Reply(c.Store, inv); },
             ["collections"] = Collections,
-            // The call log sends its verb in "action" (MainWindow.137.cs), which replaces the
+            // The call log sends its verb in "action" (MainWindow.DownloadAndCollectionMenus.cs), which replaces the
             // envelope's action name; it arrives as this.
             ["called"] = c => { LogCall(c, Invoice(c, "invoice_id"), "called"); return new JsonObject(); },
             ["gift"] = c => c.Str("op") switch

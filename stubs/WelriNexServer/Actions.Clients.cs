@@ -576,7 +576,7 @@ public static partial class Actions
 
         // ---------- portal logins ----------
 
-        // The settings sheet's portal page (settings_page, page "portal", MainWindow.61.cs/90.cs/91.cs):
+        // The settings sheet's portal page (settings_page, page "portal", MainWindow.SettingsBackupSqlPanels.cs/MainWindow.SettingsLinksPortal.cs/MainWindow.PortalDocsStripeSaves.cs):
         // the page record with the logins as rows, and link (data: id, client_id) and toggle (data: id).
         internal static JsonObject PortalSettings(Call c, Func<Call, JsonObject> page)
         {
@@ -711,7 +711,7 @@ public static partial class Actions
                     p["reset_token"] = Token();
                     p["reset_expires"] = DateTime.Now.AddHours(24).ToString("yyyy-MM-dd HH:mm", IC);
                     string link = PortalUrl(s) + "reset?token=" + S(p, "reset_token");
-                    // Named by id, the office mails the link itself (MainWindow.110.cs); by email, the server sends it.
+                    // Named by id, the office mails the link itself (MainWindow.ClientFormActions.cs); by email, the server sends it.
                     bool sent = c.Long("id") <= 0;
                     if (sent) Mail(s, S(p, "email"), "Reset your customer portal password", $"Use this link to reset your portal password. It is valid for 24 hours:\n\n{link}\n");
                     var v = Done(p, sent ? "Reset link sent to " + S(p, "email") + "." : "Reset link created.");
@@ -810,7 +810,7 @@ public static partial class Actions
     }
 }
 
-/// <summary>The settings sheet's portal page buttons (MainWindow.61.cs), posted to the app host:
+/// <summary>The settings sheet's portal page buttons (MainWindow.SettingsBackupSqlPanels.cs), posted to the app host:
 /// find a customer for a login, unlink it, switch it on or off.</summary>
 public static partial class Routes
 {

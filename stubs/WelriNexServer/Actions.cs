@@ -186,7 +186,7 @@ public static partial class Actions
                 var added = data.DeepClone().AsObject();
                 added["id"] = rows.OfType<JsonObject>().Select(Store.Id).DefaultIfEmpty(0).Max() + 1;
                 added["active"] ??= true;
-                // A company document (DoUpload, MainWindow.91.cs) is listed by its type, file name and expiry.
+                // A company document (DoUpload, MainWindow.PortalDocsStripeSaves.cs) is listed by its type, file name and expiry.
                 if (op == "upload") (added["type"], added["name"], added["expires"]) = (data["doc_type"]?.DeepClone(), data["filename"]?.DeepClone(), data["expires_on"]?.DeepClone());
                 rows.Add(added);
                 break;
@@ -197,7 +197,7 @@ public static partial class Actions
                 rows.Remove(Row());
                 break;
             case "brand_colors_save":
-                // A colour page's items, by key (MainWindow.8.axaml.cs ColorSettings).
+                // A colour page's items, by key (MainWindow.SettingsPageForms.cs ColorSettings).
                 foreach (var item in (rec["items"] as JsonArray ?? []).OfType<JsonObject>())
                     if (c.Obj("colors")[(string?)item["key"] ?? ""] is JsonNode color) item["color"] = color.DeepClone();
                 break;
