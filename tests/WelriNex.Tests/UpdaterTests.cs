@@ -3,7 +3,7 @@ using Xunit;
 
 namespace WelriNex.Tests;
 
-// The updater (002_part) run as its own process, the way the app starts it.
+// The updater (Updater/) run as its own process, the way the app starts it.
 public class UpdaterTests
 {
     static (int Code, string Dir) Run(byte[] newBuild)
