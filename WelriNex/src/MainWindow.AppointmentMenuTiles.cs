@@ -66,34 +66,34 @@ namespace WelriNex
                 int id = JsonFieldReader.I(snap, "id");
                 if (id < 1)
                 {
-                    Host32.Toast("Save the appointment first.");
+                    Owner.Toast("Save the appointment first.");
                     return;
                 }
-                Host32.Guard(() => Host32.ShowStaffPicker(id, name));
+                Owner.Guard(() => Owner.ShowStaffPicker(id, name));
             }
-            internal void OpenMedia() => Host32.OpenApptMedia(snap, DateKey);
+            internal void OpenMedia() => Owner.OpenApptMedia(snap, DateKey);
 
-            internal void StartPayment() => Host32.Guard(OpenPayment);
+            internal void StartPayment() => Owner.Guard(OpenPayment);
 
-            internal Task OpenPayment() => Host32.OpenBillingInvoice(snap, paid);
+            internal Task OpenPayment() => Owner.OpenBillingInvoice(snap, paid);
 
-            internal void OpenMove2() => Host32.OpenMovePhone(snap, DateKey, JsonFieldReader.S(snap, "time"), JsonFieldReader.S(snap, "end"));
+            internal void OpenMove() => Owner.OpenMovePhone(snap, DateKey, JsonFieldReader.S(snap, "time"), JsonFieldReader.S(snap, "end"));
 
             internal void ScheduleRecurring()
             {
                 int id = JsonFieldReader.I(snap, "id");
                 if (id < 1)
                 {
-                    Host32.Toast("Save the appointment first.");
+                    Owner.Toast("Save the appointment first.");
                     return;
                 }
-                Host32.Guard(() => Host32.OpenRecurringVisits(id, _ => { }));
+                Owner.Guard(() => Owner.OpenRecurringVisits(id, _ => { }));
             }
             internal void CallClient()
             {
                 if (phone.Length == 0)
                 {
-                    Host32.Toast("No phone number on file.");
+                    Owner.Toast("No phone number on file.");
                     return;
                 }
                 // A failure to dial is shown as a toast and not rethrown. This handler runs from a
@@ -104,7 +104,7 @@ namespace WelriNex
                 }
                 catch (Exception e)
                 {
-                    Host32.Toast(e.Message);
+                    Owner.Toast(e.Message);
                 }
             }
 
@@ -112,7 +112,7 @@ namespace WelriNex
             {
                 if (addr.Length == 0)
                 {
-                    Host32.Toast("No address on file.");
+                    Owner.Toast("No address on file.");
                     return;
                 }
                 try
@@ -123,33 +123,33 @@ namespace WelriNex
                 }
                 catch (Exception e)
                 {
-                    Host32.Toast(e.Message);
+                    Owner.Toast(e.Message);
                 }
             }
 
-            internal void EstimateAppointment() => Host32.Guard(OpenEstimate);
+            internal void EstimateAppointment() => Owner.Guard(OpenEstimate);
 
-            internal Task OpenEstimate() => Host32.OpenEstimateForJob(snap);
+            internal Task OpenEstimate() => Owner.OpenEstimateForJob(snap);
 
-            internal void StartDayWorkOrders() => Host32.Guard(DayWorkOrdersTask);
+            internal void StartDayWorkOrders() => Owner.Guard(DayWorkOrdersTask);
 
-            internal Task DayWorkOrdersTask() => Host32.OpenDayWorkOrders(DateKey);
+            internal Task DayWorkOrdersTask() => Owner.OpenDayWorkOrders(DateKey);
 
-            internal void OpenWorkOrder2() => Host32.OpenWorkOrder(snap);
+            internal void OpenWorkOrder() => Owner.OpenWorkOrder(snap);
 
-            internal void MarkDayDone() => Host32.ConfirmApptMenu(
+            internal void MarkDayDone() => Owner.ConfirmApptMenu(
                 "Mark every job done",
                 "Mark every appointment on " + Pretty(DateKey) + " completed, and close their work orders?",
                 "Mark done",
                 CompleteDay);
 
-            internal Task CompleteDay() => Host32.ApptGenMaps("complete", DateKey);
+            internal Task CompleteDay() => Owner.ApptGenMaps("complete", DateKey);
 
             /// <summary>
             /// The cancel delegate is created on first use and stored in CancelAction. Later
             /// confirms reuse that stored delegate.
             /// </summary>
-            internal void ConfirmCancel() => Host32.ConfirmApptMenu(
+            internal void ConfirmCancel() => Owner.ConfirmApptMenu(
                 "Cancel this appointment",
                 "Cancel this appointment for " + name + "?",
                 "Cancel it",
@@ -159,15 +159,15 @@ namespace WelriNex
             {
                 // The list is refreshed only after the status call completes. If the call throws,
                 // the refresh is skipped.
-                await Host32._api.Call("appt_status", new Dictionary<string, object> { ["id"] = JsonFieldReader.I(snap, "id"), ["status"] = "Cancelled" });
-                await Host32.RefreshOpenAppts();
+                await Owner._api.Call("appt_status", new Dictionary<string, object> { ["id"] = JsonFieldReader.I(snap, "id"), ["status"] = "Cancelled" });
+                await Owner.RefreshOpenAppts();
             }
 
             /// <summary>
             /// The archive delegate is cached in ArchiveAction, the same way as the cancel
             /// delegate.
             /// </summary>
-            internal void ConfirmArchive() => Host32.ConfirmApptMenu(
+            internal void ConfirmArchive() => Owner.ConfirmApptMenu(
                 "Archive this appointment",
                 "Archive this appointment for " + name + "? It will be hidden from the calendar. Invoices, work orders and photos stay on the customer record.",
                 "Archive",
@@ -176,8 +176,8 @@ namespace WelriNex
             internal async Task ArchiveAppointmentAsync()
             {
                 // Archiving sends the "appt_delete" operation with only the appointment id.
-                await Host32._api.Call("appt_delete", new Dictionary<string, object> { ["id"] = JsonFieldReader.I(snap, "id") });
-                await Host32.RefreshOpenAppts();
+                await Owner._api.Call("appt_delete", new Dictionary<string, object> { ["id"] = JsonFieldReader.I(snap, "id") });
+                await Owner.RefreshOpenAppts();
             }
         }
 
@@ -187,7 +187,7 @@ namespace WelriNex
         {
             var menu = new AppointmentMenu
             {
-                Host32 = this, snap = snap.Clone(), DateKey = date,
+                Owner = this, snap = snap.Clone(), DateKey = date,
                 name = JsonFieldReader.S(snap, "name"), phone = JsonFieldReader.S(snap, "phone"),
                 addr = JsonFieldReader.S(snap, "address"), paid = JsonFieldReader.B(snap, "paid"),
                 stack = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*") },
@@ -195,12 +195,12 @@ namespace WelriNex
             menu.AddActionTile("Assign staff", 0xE716, "#6D28D9", menu.AssignStaff);
             menu.AddActionTile("Photos and videos", 0xE722, "#0F766E", menu.OpenMedia);
             menu.AddActionTile(menu.paid ? "View invoice" : "Take payment", 0xE8C7, "#047857", menu.StartPayment);
-            menu.AddActionTile("Move", 0xE8AB, "#2563EB", menu.OpenMove2);
+            menu.AddActionTile("Move", 0xE8AB, "#2563EB", menu.OpenMove);
             menu.AddActionTile("Repeat visits", 0xE8EE, "#7C3AED", menu.ScheduleRecurring);
             menu.AddActionTile("Call", 0xE717, "#0369A1", menu.CallClient);
             menu.AddActionTile("Directions", 0xE707, "#0E7490", menu.OpenDirections);
             menu.AddActionTile("Estimate", 0xE8EF, "#B45309", menu.EstimateAppointment);
-            menu.AddActionTile("Work order", 0xE8A5, "#334155", menu.OpenWorkOrder2);
+            menu.AddActionTile("Work order", 0xE8A5, "#334155", menu.OpenWorkOrder);
             menu.AddActionTile("Day's work orders", 0xE8A5, "#475569", menu.StartDayWorkOrders);
             menu.AddActionTile("Mark the day done", 0xE73E, "#15803D", menu.MarkDayDone, true);
             menu.AddActionTile("Cancel", 0xE711, "#BE123C", menu.ConfirmCancel);
@@ -223,7 +223,7 @@ namespace WelriNex
                 // The callback is read into a local before the menu is closed, and that local is
                 // the one posted.
                 Action b = Callback;
-                Menu.Host32.CloseApptMenu();
+                Menu.Owner.CloseApptMenu();
                 // The action runs later at Background priority, not inside the click. This lets
                 // the menu close first, before a dialog or toast from the action appears.
                 Avalonia.Threading.Dispatcher.UIThread.Post(b, Avalonia.Threading.DispatcherPriority.Background);
@@ -232,7 +232,7 @@ namespace WelriNex
 
         sealed class ClientActionPanel
         {
-            public MainWindow Host33;
+            public MainWindow Owner;
             public StackPanel stack;
             public int apptId;
             public JsonElement snap;
@@ -263,18 +263,18 @@ namespace WelriNex
                 stack.Children.Add(b);
             }
 
-            internal void UploadMedia() => Host33.Guard(UploadApptMediaTask);
+            internal void UploadMedia() => Owner.Guard(UploadApptMediaTask);
 
-            internal Task UploadApptMediaTask() => Host33.UploadApptMedia(apptId);
+            internal Task UploadApptMediaTask() => Owner.UploadApptMedia(apptId);
 
-            internal void OpenGallery() => Host33.Guard(OpenGalleryTask);
+            internal void OpenGallery() => Owner.Guard(OpenGalleryTask);
 
-            internal Task OpenGalleryTask() => Host33.GalleryOpenAsync(apptId, JsonFieldReader.S(snap, "client_id"), null, true, 0);
+            internal Task OpenGalleryTask() => Owner.GalleryOpenAsync(apptId, JsonFieldReader.S(snap, "client_id"), null, true, 0);
 
-            internal void OpenEmail() => Host33.OpenApptEmail(snap);
+            internal void OpenEmail() => Owner.OpenApptEmail(snap);
 
-            internal void ShowCustomerMedia() => Host33.OpenCustomerMedia(snap);
-            internal void OpenMenu() => Host33.OpenApptMenu(snap, Day);
+            internal void ShowCustomerMedia() => Owner.OpenCustomerMedia(snap);
+            internal void OpenMenu() => Owner.OpenApptMenu(snap, Day);
         }
 
         sealed class ButtonClickHandler
@@ -284,7 +284,7 @@ namespace WelriNex
             internal void OnClicked(object sender, RoutedEventArgs e)
             {
                 e.Handled = true;
-                Panel.Host33.CloseApptMenu();
+                Panel.Owner.CloseApptMenu();
                 // Unlike the menu handler, Callback is read when the post happens. The action
                 // still runs at Background priority after the menu close.
                 Avalonia.Threading.Dispatcher.UIThread.Post(Callback, Avalonia.Threading.DispatcherPriority.Background);
@@ -292,7 +292,7 @@ namespace WelriNex
         }
         sealed partial class PacketActions2
         {
-            public MainWindow Host34;
+            public MainWindow Owner;
             public string key;
             public TextBlock file;
             public TextBlock note;
@@ -302,7 +302,7 @@ namespace WelriNex
             public Window win;
             internal async Task PickPacketFileAsync()
             {
-                var picked = await Host34.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+                var picked = await Owner.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
                 {
                     Title = "Packet file",
                     AllowMultiple = false,
@@ -318,7 +318,7 @@ namespace WelriNex
                 using (var ms = new MemoryStream())
                 {
                     await src.CopyToAsync(ms);
-                    await Host34._api.CallSlow("packet", new Dictionary<string, object>
+                    await Owner._api.CallSlow("packet", new Dictionary<string, object>
                     {
                         ["op"] = "upload",
                         ["slot"] = key,
@@ -335,9 +335,9 @@ namespace WelriNex
 
             internal async Task StartAsyncOperationOne()
             {
-                Host34.Guard(async () =>
+                Owner.Guard(async () =>
                 {
-                    await Host34._api.Call("packet", new Dictionary<string, object>
+                    await Owner._api.Call("packet", new Dictionary<string, object>
                     {
                         ["op"] = "save",
                         ["welcome"] = welcome.IsChecked == true,
@@ -350,18 +350,18 @@ namespace WelriNex
             }
             internal async Task StartAsyncOperationTwo()
             {
-                Host34.Guard(async () =>
+                Owner.Guard(async () =>
                 {
                     // Removal targets only the slot named by key.
-                    await Host34._api.Call("packet", new Dictionary<string, object> { ["op"] = "remove", ["slot"] = key });
+                    await Owner._api.Call("packet", new Dictionary<string, object> { ["op"] = "remove", ["slot"] = key });
                     win.Close();
                 });
             }
             internal async Task StartAsyncOperationThree()
             {
-                Host34.Guard(async () =>
+                Owner.Guard(async () =>
                 {
-                    await Host34._api.Call("packet", new Dictionary<string, object> { ["op"] = "clear_history" });
+                    await Owner._api.Call("packet", new Dictionary<string, object> { ["op"] = "clear_history" });
                     win.Close();
                 });
             }
@@ -369,16 +369,16 @@ namespace WelriNex
             {
                 // The folder is chosen before any server call. If the picker is cancelled, nothing
                 // is requested.
-                var picked = await Host34.StorageProvider.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions { Title = "Folder for PDFs" });
+                var picked = await Owner.StorageProvider.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions { Title = "Folder for PDFs" });
                 if (picked.Count == 0)
                     return;
-                Host34.Guard(async () =>
+                Owner.Guard(async () =>
                 {
                     // The folder is sent as a local filesystem path.
-                    var r = JsonFieldReader.D(await Host34._api.CallSlow("packet", new Dictionary<string, object> { ["op"] = "save_pdfs", ["dir"] = picked[0].Path.LocalPath }));
+                    var r = JsonFieldReader.D(await Owner._api.CallSlow("packet", new Dictionary<string, object> { ["op"] = "save_pdfs", ["dir"] = picked[0].Path.LocalPath }));
                     // The count is pluralised, so n = 1 gives "1 PDF saved." and n = 3 gives "3
                     // PDFs saved."
-                    Host34.Toast(JsonFieldReader.I(r, "n") + " PDF" + (JsonFieldReader.I(r, "n") == 1 ? "" : "s") + " saved.");
+                    Owner.Toast(JsonFieldReader.I(r, "n") + " PDF" + (JsonFieldReader.I(r, "n") == 1 ? "" : "s") + " saved.");
                 });
             }
         }

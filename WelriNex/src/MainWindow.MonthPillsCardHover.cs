@@ -265,7 +265,7 @@ public partial class MainWindow : Window
 
     private sealed partial class AppointmentMenu
     {
-        public MainWindow Host32 = null!;
+        public MainWindow Owner = null!;
         public int Slot;
         public Grid stack = null!;
         public JsonElement snap;

@@ -23,31 +23,31 @@ public partial class MainWindow
     {
         internal async Task DownloadPacketAsync()
         {
-            var res = await Host34._api.CallSlow("packet", new() { ["op"] = "download", ["slot"] = key });
-            await Host34.OpenServerPdf(JsonFields.S(res, "pdf_base64"), JsonFields.S(res, "filename"));
+            var res = await Owner._api.CallSlow("packet", new() { ["op"] = "download", ["slot"] = key });
+            await Owner.OpenServerPdf(JsonFields.S(res, "pdf_base64"), JsonFields.S(res, "filename"));
         }
 
         internal async Task RemovePacketAsync()
         {
-            await Host34._api.Call("packet", new() { ["op"] = "remove", ["slot"] = key });
+            await Owner._api.Call("packet", new() { ["op"] = "remove", ["slot"] = key });
             file.Text = "No file yet";
             note.Text = "File removed.";
         }
 
         internal async Task SavePacketAsync()
         {
-            await Host34._api.Call("packet", new()
+            await Owner._api.Call("packet", new()
             {
                 ["op"] = "save", ["slot"] = key,
                 ["title"] = title.Text ?? "", ["blurb"] = blurb.Text ?? "", ["welcome"] = ((ToggleButton)welcome).IsChecked == true,
             });
             note.Text = "Saved."; note.Foreground = BrushOf("#047857");
-            await Host34.ReloadPackets();
+            await Owner.ReloadPackets();
         }
 
         internal async Task DeletePacketAsync()
         {
-            var choice = await Host34.AskChoice("Delete packet", "Hide " + (title.Text ?? "this packet") + " and remove its file?", new[]
+            var choice = await Owner.AskChoice("Delete packet", "Hide " + (title.Text ?? "this packet") + " and remove its file?", new[]
             {
                 ("yes", "Delete", "#B91C1C"),
                 ("no", "Cancel", "#64748B"),
@@ -55,9 +55,9 @@ public partial class MainWindow
             // Anything other than "yes", including a dismissed dialog, leaves the packet
             // untouched.
             if (choice != "yes") return;
-            await Host34._api.Call("packet", new() { ["op"] = "delete", ["slot"] = key });
+            await Owner._api.Call("packet", new() { ["op"] = "delete", ["slot"] = key });
             win.Close();
-            await Host34.ReloadPackets();
+            await Owner.ReloadPackets();
         }
     }
 
