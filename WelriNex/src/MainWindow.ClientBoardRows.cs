@@ -412,7 +412,7 @@ namespace WelriNex
 
         private sealed partial class ClientFormScope
         {
-            public MainWindow Host2;
+            public MainWindow Owner;
             public int id;
             public TextBox first;
             public TextBox last;
@@ -420,7 +420,7 @@ namespace WelriNex
             public TextBox clientId;
             public TextBox email;
             public TextBox pass;
-            public TextBox pass2;
+            public TextBox passAgain;
             public bool activeNow;
             public Button toggle;
             public TextBox confirm;
@@ -428,8 +428,8 @@ namespace WelriNex
             internal void OnMessagesClicked(object sender, RoutedEventArgs e)
             {
                 // The open popup is closed before the messages view opens.
-                Host2.ClosePop();
-                Host2.OpenMessages(null);
+                Owner.ClosePop();
+                Owner.OpenMessages(null);
             }
         }
     }

@@ -21,7 +21,7 @@ namespace WelriNex
             /// </summary>
             internal async void OnSaveClientClick(object? sender, RoutedEventArgs e)
             {
-                await Host2.Guard(SaveTask ?? (SaveTask = SavePortalProfile));
+                await Owner.Guard(SaveTask ?? (SaveTask = SavePortalProfile));
             }
 
             /// <summary>
@@ -30,20 +30,20 @@ namespace WelriNex
             /// </summary>
             internal async Task DeleteClient()
             {
-                await Host2._api.Call("portal", new Dictionary<string, object>
+                await Owner._api.Call("portal", new Dictionary<string, object>
                 {
                     ["op"] = "email",
                     ["id"] = id,
                     ["email"] = email.Text ?? ""
                 });
-                Host2.Toast("Portal email saved.");
+                Owner.Toast("Portal email saved.");
                 // Refreshes the client rows only after the server accepts the change.
-                await Host2.FillClientRows();
+                await Owner.FillClientRows();
             }
 
             internal async Task ActivateClient()
             {
-                JsonElement result = await Host2._api.Call("portal", new Dictionary<string, object>
+                JsonElement result = await Owner._api.Call("portal", new Dictionary<string, object>
                 {
                     ["op"] = "open",
                     ["id"] = id
@@ -66,11 +66,11 @@ namespace WelriNex
                 {
                     throw new InvalidOperationException("Password must be at least 8 characters.");
                 }
-                if (pass.Text != pass2.Text)
+                if (pass.Text != passAgain.Text)
                 {
                     throw new InvalidOperationException("Passwords do not match.");
                 }
-                await Host2._api.Call("portal", new Dictionary<string, object>
+                await Owner._api.Call("portal", new Dictionary<string, object>
                 {
                     ["op"] = "password",
                     ["id"] = id,
@@ -79,34 +79,34 @@ namespace WelriNex
                 // The boxes are cleared only after the call returns, so a failed call leaves what
                 // was typed in place.
                 pass.Text = "";
-                pass2.Text = "";
-                Host2.Toast("Portal password saved.");
+                passAgain.Text = "";
+                Owner.Toast("Portal password saved.");
             }
 
             internal async Task RetryLoad()
             {
-                JsonElement result = await Host2._api.Call("portal", new Dictionary<string, object>
+                JsonElement result = await Owner._api.Call("portal", new Dictionary<string, object>
                 {
                     ["op"] = "reset",
                     ["id"] = id
                 });
                 string text = JsonFields.S(result, "link");
-                string text2 = JsonFields.S(result, "email");
+                string resetEmail = JsonFields.S(result, "email");
                 // Mails the address returned with the reset link, not the text in the email box.
-                await Host2._api.Call("mail_send", new Dictionary<string, object>
+                await Owner._api.Call("mail_send", new Dictionary<string, object>
                 {
-                    ["to"] = text2,
+                    ["to"] = resetEmail,
                     ["subject"] = "Reset your customer portal password",
                     ["body"] = "Hello,\n\nUse this link to reset your portal password. It is valid for 24 hours:\n\n" + text + "\n\nIf you did not request this, ignore this email.\n"
                 });
-                Host2.Toast("Reset email sent.");
+                Owner.Toast("Reset email sent.");
             }
 
             internal async Task ConfirmClient()
             {
                 // Sends the flipped state and keeps it only once the call succeeds, so it then
                 // drives the button label and the toast.
-                await Host2._api.Call("portal", new Dictionary<string, object>
+                await Owner._api.Call("portal", new Dictionary<string, object>
                 {
                     ["op"] = "active",
                     ["id"] = id,
@@ -121,28 +121,28 @@ namespace WelriNex
                     FontSize = 11.0,
                     TextAlignment = TextAlignment.Center
                 };
-                Host2.Toast(activeNow ? "Portal login activated." : "Portal login deactivated.");
-                await Host2.FillClientRows();
+                Owner.Toast(activeNow ? "Portal login activated." : "Portal login deactivated.");
+                await Owner.FillClientRows();
             }
 
             internal async Task DeletePortalLogin()
             {
                 // The typed confirmation text goes to the server with the delete request.
-                await Host2._api.Call("portal", new Dictionary<string, object>
+                await Owner._api.Call("portal", new Dictionary<string, object>
                 {
                     ["op"] = "delete",
                     ["id"] = id,
                     ["confirm"] = (confirm.Text ?? "")
                 });
                 // The popup closes only after the delete call returns.
-                Host2.ClosePop();
-                Host2.Toast("Portal login deleted. The customer record is unchanged.");
-                await Host2.FillClientRows();
+                Owner.ClosePop();
+                Owner.Toast("Portal login deleted. The customer record is unchanged.");
+                await Owner.FillClientRows();
             }
 
             internal async void OnDeleteClientClick(object? sender, RoutedEventArgs e)
             {
-                await Host2.Guard(DeleteTask ?? (DeleteTask = DeleteClient));
+                await Owner.Guard(DeleteTask ?? (DeleteTask = DeleteClient));
             }
 
             internal async void OnLinkClientClick(object? sender, RoutedEventArgs e)
@@ -152,36 +152,36 @@ namespace WelriNex
                 // A non-number, or an id below 1, keeps the popup open so an id can be entered.
                 if (!int.TryParse(clientId.Text, out opener.ClientId) || opener.ClientId < 1)
                 {
-                    Host2.Toast("Link a client id first.");
+                    Owner.Toast("Link a client id first.");
                     return;
                 }
-                Host2.ClosePop();
-                await Host2.Guard(opener.OpenClientEditor2);
+                Owner.ClosePop();
+                await Owner.Guard(opener.OpenClientEditor);
             }
 
             internal async void OnActivateClientClick(object? sender, RoutedEventArgs e)
             {
-                await Host2.Guard(ResetTask ?? (ResetTask = ActivateClient));
+                await Owner.Guard(ResetTask ?? (ResetTask = ActivateClient));
             }
 
             internal async void OnCancelFormClick(object? sender, RoutedEventArgs e)
             {
-                await Host2.Guard(ActivateTask ?? (ActivateTask = CancelForm));
+                await Owner.Guard(ActivateTask ?? (ActivateTask = CancelForm));
             }
 
             internal async void OnRetryLoadClick(object? sender, RoutedEventArgs e)
             {
-                await Host2.Guard(CancelTask ?? (CancelTask = RetryLoad));
+                await Owner.Guard(CancelTask ?? (CancelTask = RetryLoad));
             }
 
             internal async void OnConfirmClientClick(object? sender, RoutedEventArgs e)
             {
-                await Host2.Guard(RetryTask ?? (RetryTask = ConfirmClient));
+                await Owner.Guard(RetryTask ?? (RetryTask = ConfirmClient));
             }
 
             internal async void OnDeletePortalLoginClick(object? sender, RoutedEventArgs e)
             {
-                await Host2.Guard(ConfirmTask ?? (ConfirmTask = DeletePortalLogin));
+                await Owner.Guard(ConfirmTask ?? (ConfirmTask = DeletePortalLogin));
             }
         }
     }

@@ -18,7 +18,7 @@ public partial class MainWindow : Window
     {
         internal async Task SavePortalProfile()
         {
-            await Host2._api.Call("portal", new()
+            await Owner._api.Call("portal", new()
             {
                 ["op"] = "save", ["id"] = id,
                 ["first_name"] = first.Text ?? "",
@@ -28,8 +28,8 @@ public partial class MainWindow : Window
             });
             // The toast and refresh happen only after the call completes. If the call throws,
             // neither runs.
-            Host2.Toast("Portal profile saved.");
-            await Host2.FillClientRows();
+            Owner.Toast("Portal profile saved.");
+            await Owner.FillClientRows();
         }
     }
 
@@ -38,9 +38,9 @@ public partial class MainWindow : Window
         public int ClientId;
         public ClientFormScope Owner;
 
-        internal Task OpenClientEditor2()
+        internal Task OpenClientEditor()
         {
-            return Owner.Host2.OpenClientEditor(ClientId, "");
+            return Owner.Owner.OpenClientEditor(ClientId, "");
         }
     }
 
@@ -304,12 +304,12 @@ public partial class MainWindow : Window
 
     private sealed class TabButtonContext
     {
-        public int Index2;
+        public int Index;
         public ClientSheetContext Owner;
 
         internal void OnTabClicked(object? sender, RoutedEventArgs e)
         {
-            Owner.SelectTab(Index2);
+            Owner.SelectTab(Index);
         }
     }
 
