@@ -147,7 +147,7 @@ public class LineChart : Control
             (ActualName, Color.Parse("#6D28D9"), false),    // violet
             ("Projected", Color.Parse("#F59E0B"), true)     // dashed amber
         };
-        double x = left2();
+        double x = left();
         double y = h - 12;
         foreach (var (name, col, dash) in items)
         {
@@ -163,7 +163,7 @@ public class LineChart : Control
             // items are dropped, not wrapped.
             if (x > w - 20) break;
         }
-        double left2() => 36;
+        double left() => 36;
     }
 
     protected override void OnPointerMoved(PointerEventArgs e)

@@ -170,26 +170,26 @@ public partial class MainWindow : Window
                 {
                     // "printto" takes the printer name as one argument. Any quotes inside the name
                     // are stripped so it stays inside the surrounding pair.
-                    ProcessStartInfo startInfo2 = new ProcessStartInfo(path)
+                    ProcessStartInfo printToInfo = new ProcessStartInfo(path)
                     {
                         UseShellExecute = true,
                         Verb = "printto",
                         Arguments = "\"" + text.Replace("\"", "") + "\""
                     };
-                    Process.Start(startInfo2);
+                    Process.Start(printToInfo);
                 }
                 MainWindow mainWindow = Owner;
-                string text2;
+                string toastText;
                 if (text.Length <= 0)
                 {
-                    text2 = "Sent to the printer.";
+                    toastText = "Sent to the printer.";
                 }
                 else
                 {
                     string[] strings = new string[3] { "Sent to ", text, "." };
-                    text2 = string.Concat(strings);
+                    toastText = string.Concat(strings);
                 }
-                mainWindow.Toast(text2);
+                mainWindow.Toast(toastText);
             }
             catch (Exception ex)
             {
@@ -198,11 +198,11 @@ public partial class MainWindow : Window
                 // appears.
                 try
                 {
-                    ProcessStartInfo startInfo3 = new ProcessStartInfo(path)
+                    ProcessStartInfo viewerInfo = new ProcessStartInfo(path)
                     {
                         UseShellExecute = true
                     };
-                    Process.Start(startInfo3);
+                    Process.Start(viewerInfo);
                 }
                 catch
                 {
@@ -362,7 +362,7 @@ public partial class MainWindow : Window
                 Foreground = BrushOf("#334155"),
                 FontSize = 13.0
             });
-            StackPanel stackPanel2 = new StackPanel
+            StackPanel buttonRow = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Spacing = 8.0,
@@ -383,9 +383,9 @@ public partial class MainWindow : Window
                     CornerRadius = new CornerRadius(8.0)
                 };
                 button.Click += new EventHandler<RoutedEventArgs>(dialog.OnCancel);
-                stackPanel2.Children.Add(button);
+                buttonRow.Children.Add(button);
             }
-            Button button2 = new Button
+            Button yesButton = new Button
             {
                 Content = yes,
                 Padding = new Thickness(14.0, 8.0),
@@ -395,16 +395,16 @@ public partial class MainWindow : Window
                 BorderThickness = new Thickness(0.0),
                 CornerRadius = new CornerRadius(8.0)
             };
-            button2.Click += new EventHandler<RoutedEventArgs>(dialog.OnConfirm);
-            stackPanel2.Children.Add(button2);
-            stackPanel.Children.Add(stackPanel2);
+            yesButton.Click += new EventHandler<RoutedEventArgs>(dialog.OnConfirm);
+            buttonRow.Children.Add(yesButton);
+            stackPanel.Children.Add(buttonRow);
             child.Child = stackPanel;
-            Border border2 = new Border
+            Border shadeBorder = new Border
             {
                 Background = new SolidColorBrush(Color.Parse("#99000000"))
             };
-            border2.Child = child;
-            dialog.shade = border2;
+            shadeBorder.Child = child;
+            dialog.shade = shadeBorder;
             // Marking presses on the shade as handled stops clicks from reaching the page
             // underneath. Clicking outside the card does not close the dialog.
             dialog.shade.PointerPressed += delegate (object? _, PointerPressedEventArgs e)
