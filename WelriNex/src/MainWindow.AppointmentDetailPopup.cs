@@ -93,7 +93,7 @@ namespace WelriNex
         {
             public MainWindow Owner;
             public JsonElement snap;
-            public string Day2;
+            public string Day;
             public StackPanel taskMenu;
             public TextBlock note;
             public int AppointmentId;
@@ -112,9 +112,9 @@ namespace WelriNex
             internal void OnEditClicked(object sender, RoutedEventArgs e)
             {
                 Owner.ClosePop();
-                // The popup closes before the editor opens. The date falls back to Day2 as in
+                // The popup closes before the editor opens. The date falls back to Day as in
                 // FillFacts.
-                Owner.OpenEditor(snap, JsonFields.S(snap, "date").Length > 0 ? JsonFields.S(snap, "date") : Day2, JsonFields.S(snap, "time"), JsonFields.S(snap, "end"));
+                Owner.OpenEditor(snap, JsonFields.S(snap, "date").Length > 0 ? JsonFields.S(snap, "date") : Day, JsonFields.S(snap, "time"), JsonFields.S(snap, "end"));
             }
 
             internal void AddTaskMenuItem(string label, Func<Task> act)
@@ -181,7 +181,7 @@ namespace WelriNex
             internal async Task OpenEditorAsync()
             {
                 Owner.ClosePop();
-                Owner.OpenEditor(snap, JsonFields.S(snap, "date").Length > 0 ? JsonFields.S(snap, "date") : Day2, JsonFields.S(snap, "time"), JsonFields.S(snap, "end"));
+                Owner.OpenEditor(snap, JsonFields.S(snap, "date").Length > 0 ? JsonFields.S(snap, "date") : Day, JsonFields.S(snap, "time"), JsonFields.S(snap, "end"));
                 await Task.CompletedTask;
             }
 
@@ -216,8 +216,8 @@ namespace WelriNex
                 string addr = string.Join(", ", new[] { JsonFields.S(src, "address"), JsonFields.S(src, "city"), JsonFields.S(src, "state"), JsonFields.S(src, "zip") }.Where(s => s.Length > 0));
                 AddFact("Address", addr);
                 AddFact("Service", JsonFields.S(src, "service"));
-                // The snapshot's own date wins, and Day2 is used only when it is empty.
-                AddFact("Date", Pretty(JsonFields.S(src, "date").Length > 0 ? JsonFields.S(src, "date") : Day2));
+                // The snapshot's own date wins, and Day is used only when it is empty.
+                AddFact("Date", Pretty(JsonFields.S(src, "date").Length > 0 ? JsonFields.S(src, "date") : Day));
                 string when = JsonFields.S(src, "time");
                 if (JsonFields.S(src, "end").Length > 0) when = when + "  –  " + JsonFields.S(src, "end");
                 AddFact("Time", when);
@@ -250,7 +250,7 @@ namespace WelriNex
             internal void OnEditOpenClicked(object sender, RoutedEventArgs e)
             {
                 Owner.ClosePop();
-                Owner.OpenEditor(snap, JsonFields.S(snap, "date").Length > 0 ? JsonFields.S(snap, "date") : Day2, JsonFields.S(snap, "time"), JsonFields.S(snap, "end"));
+                Owner.OpenEditor(snap, JsonFields.S(snap, "date").Length > 0 ? JsonFields.S(snap, "date") : Day, JsonFields.S(snap, "time"), JsonFields.S(snap, "end"));
             }
 
             internal async Task LoadAsync()

@@ -480,7 +480,7 @@ public partial class MainWindow : Window
     {
         var state = new AppointmentDetailState();
         state.Owner = this;
-        state.Day2 = ymd;
+        state.Day = ymd;
         // Cloned so the snapshot stays valid after the document the job came from is disposed.
         state.snap = job.Clone();
         // An id below 1 means the sheet never loads. It keeps showing only the facts from this
@@ -599,12 +599,12 @@ public partial class MainWindow : Window
         // With no addressable contact, one composer still opens with a blank address and the
         // fetched subject and body.
         if (mailbox.Count == 0) await Messenger.Compose(id, "", Loc.Text("gQHRBNi7HNK2hdyGu9Y8"), null, Array.Empty<string>(), null, null, null, null, 0, false, false, S(p, "mail_subject"), S(p, "mail_body"));
-        foreach (var c2 in mailbox)
+        foreach (var contact in mailbox)
         {
             // One composer opens per contact, one after another, and each lists every address.
             // contact_id must be present and numeric, or GetProperty and GetInt64 throw.
             // Convert.ToInt32 throws OverflowException for a value outside int range.
-            await Messenger.Compose(id, JsonFields.S(c2, "to"), JsonFields.S(c2, "bezeichnung"), null, mailbox.Select(x => JsonFields.S(x, "to")), null, null, null, null, Convert.ToInt32(c2.GetProperty("contact_id").GetInt64()), false, false, S(p, "mail_subject"), S(p, "mail_body"));
+            await Messenger.Compose(id, JsonFields.S(contact, "to"), JsonFields.S(contact, "bezeichnung"), null, mailbox.Select(x => JsonFields.S(x, "to")), null, null, null, null, Convert.ToInt32(contact.GetProperty("contact_id").GetInt64()), false, false, S(p, "mail_subject"), S(p, "mail_body"));
         }
     }
 
