@@ -99,7 +99,7 @@ public partial class MainWindow : Window
     private sealed class AppointmentClickScope
     {
         public JsonElement snap;
-        public string Date2;
+        public string Date;
         public MainWindow Owner;
 
         internal void OnPointerPressed(object? sender, PointerPressedEventArgs e)
@@ -107,7 +107,7 @@ public partial class MainWindow : Window
             // Marking the press handled stops it from bubbling to the parent calendar cell, so
             // only the appointment opens.
             e.Handled = true;
-            Owner.OpenAppt(snap, Date2);
+            Owner.OpenAppt(snap, Date);
         }
     }
 
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
         public string providerId;
         public string provider;
         public JsonElement snap;
-        public int Id3;
+        public int Id;
         public string name;
         public string oldWhen;
         public StackPanel teamHost;
@@ -207,21 +207,21 @@ public partial class MainWindow : Window
             Owner.ClosePop();
         }
 
-        internal void Save2()
+        internal void Save()
         {
             var confirm = new ConfirmScope { Owner = this };
-            confirm.Start2 = BuildClockTime(startH, startM, startAp);
+            confirm.Start = BuildClockTime(startH, startM, startAp);
             confirm.End = BuildClockTime(endH, endM, endAp);
             // The int part of each tuple is what gets compared, and the string part is what gets
             // saved. An end equal to the start is rejected too.
-            if (confirm.End.Item2 <= confirm.Start2.Item2)
+            if (confirm.End.Item2 <= confirm.Start.Item2)
             {
                 err.Text = "Pick a date, and make the end time after the start time.";
                 err.IsVisible = true;
                 return;
             }
             err.IsVisible = false;
-            confirm.Date3 = pickedDate.ToString("yyyy-MM-dd");
+            confirm.Date = pickedDate.ToString("yyyy-MM-dd");
             confirm.staffId = providerId;
             confirm.staffName = provider;
             confirm.statusPick = status;
@@ -286,8 +286,8 @@ public partial class MainWindow : Window
     /// </summary>
     private sealed class ConfirmScope
     {
-        public string Date3;
-        public (string, int) Start2;
+        public string Date;
+        public (string, int) Start;
         public (string, int) End;
         public string staffId;
         public string staffName;
@@ -296,7 +296,7 @@ public partial class MainWindow : Window
 
         internal void Confirm()
         {
-            Owner.Owner.ConfirmAdjust(Owner.snap, Owner.Id3, Owner.name, Owner.oldWhen, Date3, Start2.Item1, End.Item1, staffId, staffName, statusPick);
+            Owner.Owner.ConfirmAdjust(Owner.snap, Owner.Id, Owner.name, Owner.oldWhen, Date, Start.Item1, End.Item1, staffId, staffName, statusPick);
         }
     }
 
