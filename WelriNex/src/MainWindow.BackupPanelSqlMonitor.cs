@@ -18,7 +18,7 @@ namespace WelriNex
 	{
 	private sealed partial class BackupPanel
 	{
-		public MainWindow Host48;
+		public MainWindow Owner;
 
 		public TextBlock status;
 
@@ -46,7 +46,7 @@ namespace WelriNex
 
 		internal async Task RefreshBackupList()
 		{
-			JsonElement result = await Host48._api.Call("backup_list", null, default(CancellationToken));
+			JsonElement result = await Owner._api.Call("backup_list", null, default(CancellationToken));
 			// Clearing happens after the await, so the old rows stay visible while the call is
 			// pending and remain if it throws.
 			list.Children.Clear();
@@ -67,8 +67,8 @@ namespace WelriNex
 					TextWrapping = TextWrapping.Wrap,
 					MaxWidth = 360.0
 				});
-				stackPanel.Children.Add(Host48.DeskGhost("Download", item.Download));
-				stackPanel.Children.Add(Host48.DeskGhost("Restore", item.Restore2));
+				stackPanel.Children.Add(Owner.DeskGhost("Download", item.Download));
+				stackPanel.Children.Add(Owner.DeskGhost("Restore", item.Restore));
 				list.Children.Add(stackPanel);
 			}
 			if (list.Children.Count == 0)
@@ -83,17 +83,17 @@ namespace WelriNex
 
 		internal async Task RunFullBackup()
 		{
-			await Host48.StartBackup("full", gen, status, RefreshBackupList);
+			await Owner.StartBackup("full", gen, status, RefreshBackupList);
 		}
 
 		internal async Task RunQuickBackup()
 		{
-			await Host48.StartBackup("quick", gen, status, RefreshBackupList);
+			await Owner.StartBackup("quick", gen, status, RefreshBackupList);
 		}
 
 		internal async Task PollBackupStatus()
 		{
-			JsonElement result = await Host48._api.Call("backup_status", null, default(CancellationToken));
+			JsonElement result = await Owner._api.Call("backup_status", null, default(CancellationToken));
 			UpdateStatus(result);
 			await RefreshBackupList();
 		}
@@ -107,7 +107,7 @@ namespace WelriNex
 
 		internal async Task Download()
 		{
-			JsonElement result = await Owner.Host48._api.Call("backup_download", new Dictionary<string, object>
+			JsonElement result = await Owner.Owner._api.Call("backup_download", new Dictionary<string, object>
 			{
 				["file"] = file
 			}, default(CancellationToken));
@@ -124,12 +124,12 @@ namespace WelriNex
 				text = MvApi.BaseUrl + (text.StartsWith("/") ? text : ("/" + text));
 			}
 			OpenBrowser(text);
-			Owner.Host48.Toast("Download opened in the browser.");
+			Owner.Owner.Toast("Download opened in the browser.");
 		}
 
-		internal async Task Restore2()
+		internal async Task Restore()
 		{
-			await Owner.Host48.ConfirmRestore(file);
+			await Owner.Owner.ConfirmRestore(file);
 		}
 	}
 
