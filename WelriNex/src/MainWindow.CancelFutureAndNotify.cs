@@ -127,7 +127,7 @@ public partial class MainWindow : Avalonia.Controls.Window
                     ["email"] = JsonFieldReader.S(job, "email"), ["phone"] = JsonFieldReader.S(job, "phone") }); }
         catch { opts = default; }
         // The dialog's state and its toggles, clear and send live on NotifyDialog (MainWindow.RescheduleNotifyAndChecklists.cs).
-        var dlg = new NotifyDialog { Owner = this, opts = opts, Id4 = id, providerId = providerId, name = name, oldWhen = oldWhen, newWhen = newWhen };
+        var dlg = new NotifyDialog { Owner = this, opts = opts, Id = id, providerId = providerId, name = name, oldWhen = oldWhen, newWhen = newWhen };
         CheckBox custEmail = dlg.custEmail = dlg.CreateToggle("cust_email", "Email", out TextBlock ce);
         CheckBox custSms = dlg.custSms = dlg.CreateToggle("cust_sms", "Text", out TextBlock cs);
         CheckBox provEmail = dlg.provEmail = dlg.CreateToggle("prov_email", "Email", out TextBlock pe);

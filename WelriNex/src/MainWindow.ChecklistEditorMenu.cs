@@ -18,7 +18,7 @@ public partial class MainWindow
     {
         internal async Task DuplicateChecklist()
         {
-            JsonElement r = await Filter.Owner.Owner._api.Call("checklist", new Dictionary<string, object?> { ["op"] = "duplicate", ["id"] = Id5 });
+            JsonElement r = await Filter.Owner.Owner._api.Call("checklist", new Dictionary<string, object?> { ["op"] = "duplicate", ["id"] = Id });
             // The count decides the wording: 1 gives "Copied 1 item.", while 0 or 3 gives "Copied
             // 0 items." or "Copied 3 items."
             Filter.Owner.Owner.Toast("Copied " + JsonFields.I(r, "copied") + (JsonFields.I(r, "copied") == 1 ? " item." : " items."));
@@ -31,7 +31,7 @@ public partial class MainWindow
         {
             // If the user declines, nothing is sent and the board stays as it was.
             if (!await Filter.Owner.Owner.ClConfirm("Archive this custom list?")) return;
-            await Filter.Owner.Owner._api.Call("checklist", new Dictionary<string, object?> { ["op"] = "archive", ["id"] = Id5 });
+            await Filter.Owner.Owner._api.Call("checklist", new Dictionary<string, object?> { ["op"] = "archive", ["id"] = Id });
             Filter.Owner.Owner.Toast("Archived."); await Filter.Owner.Owner.RenderChecklistBoard();
         }
     }

@@ -78,7 +78,7 @@ namespace WelriNex
             public MainWindow Owner;
             public bool sending;
             public Button SubmitButton;
-            public int Id4;
+            public int Id;
             public string providerId;
             public string name;
             public string oldWhen;
@@ -151,7 +151,7 @@ namespace WelriNex
                     // both send 0.
                     JsonElement result = await Owner._api.Call("appt_notify_send", new Dictionary<string, object>
                     {
-                        ["id"] = Id4,
+                        ["id"] = Id,
                         ["provider_id"] = providerId,
                         ["customer"] = name,
                         ["old_when"] = oldWhen,
@@ -224,7 +224,7 @@ namespace WelriNex
                 await Owner.Guard(() => Owner.OpenChecklist(JsonFields.I(templates[0], "id")));
             }
 
-            internal void Render3()
+            internal void Render()
             {
                 // A new filter is built on every render, so it always holds the current search
                 // text. A null search box counts as an empty search.
@@ -251,7 +251,7 @@ namespace WelriNex
                     // The clone stays valid on its own, without depending on the document the list
                     // was parsed from.
                     JsonElement t = item.Clone();
-                    commands.Id5 = JsonFields.I(t, "id");
+                    commands.Id = JsonFields.I(t, "id");
                     commands.name = JsonFields.S(t, "name");
                     // Anything not marked "system", including a missing kind, is treated as custom
                     // and gets the Archive link.
@@ -298,7 +298,7 @@ namespace WelriNex
 
             internal void OnSearchChanged(object sender, TextChangedEventArgs e)
             {
-                Render3();
+                Render();
             }
         }
 
@@ -354,7 +354,7 @@ namespace WelriNex
         private sealed partial class ChecklistCommands
         {
             public WrapPanel links;
-            public int Id5;
+            public int Id;
             public string name;
             public SearchFilter Filter;
 
@@ -381,23 +381,23 @@ namespace WelriNex
 
             internal Task Edit()
             {
-                return Filter.Owner.Owner.OpenChecklist(Id5);
+                return Filter.Owner.Owner.OpenChecklist(Id);
             }
 
             internal Task Print()
             {
                 // The last argument picks the output: false prints, true produces the PDF.
-                return Filter.Owner.Owner.PrintChecklist(Id5, false);
+                return Filter.Owner.Owner.PrintChecklist(Id, false);
             }
 
             internal Task ExportPdf()
             {
-                return Filter.Owner.Owner.PrintChecklist(Id5, true);
+                return Filter.Owner.Owner.PrintChecklist(Id, true);
             }
 
             internal Task Rename()
             {
-                Filter.Owner.Owner.OpenChecklistEdit(Id5, name);
+                Filter.Owner.Owner.OpenChecklistEdit(Id, name);
                 return Task.CompletedTask;
             }
         }

@@ -241,7 +241,7 @@ public partial class MainWindow : Window
         panel.search = search;
         panel.list = list;
         search.TextChanged += panel.OnSearchChanged;
-        panel.Render3();
+        panel.Render();
         var mineHead = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 0, 0, 8) };
         var mineLbl = new TextBlock { Text = "YOUR CHECKLISTS", FontSize = 10, FontWeight = FontWeight.Black, Foreground = BrushOf("#6D28D9"), VerticalAlignment = VerticalAlignment.Center };
         mineHead.Children.Add(mineLbl);
