@@ -16,7 +16,7 @@ public partial class MainWindow
     /// </summary>
     async Task OpenChecklist(int id)
     {
-        var menu = new ActionMenu { host2 = this, id = id };
+        var menu = new ActionMenu { Owner = this, id = id };
         // Ids below 1 are rejected before any server call is made.
         if (menu.id < 1) throw new InvalidOperationException("This checklist has no id.");
         var d = await _api.Call("checklist", new Dictionary<string, object> { ["op"] = "get", ["id"] = menu.id });
@@ -141,8 +141,8 @@ public partial class MainWindow
     // The sheet's buttons reuse the editor's handlers in MainWindow.ChecklistSectionsItems.cs; the button captions say which.
     private sealed partial class ActionMenu
     {
-        internal async void OnAddSectionClicked(object? sender, RoutedEventArgs e) => await host2.Guard(AddItem);
-        internal async void OnAddLibraryClicked(object? sender, RoutedEventArgs e) => await host2.Guard(AddItemFromInput);
+        internal async void OnAddSectionClicked(object? sender, RoutedEventArgs e) => await Owner.Guard(AddItem);
+        internal async void OnAddLibraryClicked(object? sender, RoutedEventArgs e) => await Owner.Guard(AddItemFromInput);
         internal void OnCopyClicked(object? sender, RoutedEventArgs e) => AddSectionClick(sender!, e);
         internal void OnArchiveClicked(object? sender, RoutedEventArgs e) => ArchiveClick(sender!, e);
         internal void OnPrintClicked(object? sender, RoutedEventArgs e) => GuardedReload(sender!, e);

@@ -10,7 +10,7 @@ public partial class MainWindow : Window
         internal async void OnAddClick(object? sender, RoutedEventArgs e)
         {
             // ??= builds the delegate once and hands the same instance to Guard on every click.
-            await Filter.Owner.host2.Guard(GuardedAction ??= new Func<Task>(ClickAddAsync));
+            await Filter.Owner.Owner.Guard(GuardedAction ??= new Func<Task>(ClickAddAsync));
         }
 
         // Library items are dragged as "section<TAB>text".
@@ -47,7 +47,7 @@ public partial class MainWindow : Window
     {
         public ClGroup Group;
         public Border box;
-        public ActionMenu Service2;
+        public ActionMenu Menu;
 
         internal void OnDragOver(object? sender, DragEventArgs e)
         {
@@ -74,12 +74,12 @@ public partial class MainWindow : Window
             e.Handled = true;
             try
             {
-                await Service2.AddItemToSection(itemText, Group.Title);
+                await Menu.AddItemToSection(itemText, Group.Title);
             }
             catch (Exception ex)
             {
-                Service2.note.Text = ex.Message;
-                Service2.note.IsVisible = true;
+                Menu.note.Text = ex.Message;
+                Menu.note.IsVisible = true;
             }
         }
     }
@@ -94,7 +94,7 @@ public partial class MainWindow : Window
         // An emptied saved item is removed; any other change saves the checklist.
         internal async void OnEditCommitted(object? sender, RoutedEventArgs e)
         {
-            var menu = Owner.Service2;
+            var menu = Owner.Menu;
             // Guards against re-entry. Saving and reloading can commit edits again while a save is
             // still running; the flag is set before the first await and cleared in finally.
             if (menu.quiet) return;
@@ -108,7 +108,7 @@ public partial class MainWindow : Window
                 menu.quiet = true;
                 // Only items with a positive Id exist on the server and can be removed there.
                 if (value.Length == 0 && held.Id > 0)
-                    await menu.host2._api.Call("checklist", new() { ["op"] = "remove_item", ["item_id"] = held.Id });
+                    await menu.Owner._api.Call("checklist", new() { ["op"] = "remove_item", ["item_id"] = held.Id });
                 else
                     await menu.SaveChecklist();
                 await menu.ReloadChecklist();
@@ -126,16 +126,16 @@ public partial class MainWindow : Window
 
         internal async void OnRemoveClicked(object? sender, RoutedEventArgs e)
         {
-            await Owner.Service2.host2.Guard(GuardAction ??= new Func<Task>(RemoveEditedItem));
+            await Owner.Menu.Owner.Guard(GuardAction ??= new Func<Task>(RemoveEditedItem));
         }
 
         internal async Task RemoveEditedItem()
         {
             // Items not yet saved (Id of zero or less) are only dropped from the local group.
             if (held.Id > 0)
-                await Owner.Service2.host2._api.Call("checklist", new() { ["op"] = "remove_item", ["item_id"] = held.Id });
+                await Owner.Menu.Owner._api.Call("checklist", new() { ["op"] = "remove_item", ["item_id"] = held.Id });
             Owner.Group.Items.Remove(held);
-            await Owner.Service2.ReloadChecklist();
+            await Owner.Menu.ReloadChecklist();
         }
     }
 

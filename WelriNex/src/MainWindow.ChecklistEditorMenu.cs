@@ -55,7 +55,7 @@ public partial class MainWindow
     {
         public List<ClGroup> groups;
         public TextBlock meta;
-        public MainWindow host2;
+        public MainWindow Owner;
         public int id;
         public string name;
         public TextBlock title;
@@ -132,7 +132,7 @@ public partial class MainWindow
 
             foreach (ClGroup g in groups)
             {
-                DropZoneHandler zone = new() { Service2 = this, Group = g };
+                DropZoneHandler zone = new() { Menu = this, Group = g };
                 zone.box = new Border { BorderBrush = BrushOf("#4C1D95"), BorderThickness = new Thickness(2),
                     CornerRadius = new CornerRadius(14), ClipToBounds = true, Background = Brushes.White, Margin = new Thickness(0, 0, 0, 8) };
                 DragDrop.SetAllowDrop(zone.box, true);
@@ -182,11 +182,11 @@ public partial class MainWindow
         /// </summary>
         internal void OnLibraryFilterChanged(object? sender, TextChangedEventArgs e) => RenderLibrary();
 
-        internal Task PrintChecklistPlain() => host2.PrintChecklist(id, false);
+        internal Task PrintChecklistPlain() => Owner.PrintChecklist(id, false);
 
-        internal Task PrintChecklistDetailed() => host2.PrintChecklist(id, true);
+        internal Task PrintChecklistDetailed() => Owner.PrintChecklist(id, true);
 
         // The board behind the sheet is drawn again, so its item counts take the edits in.
-        internal async void OnCloseClicked(object? sender, RoutedEventArgs e) { host2.ClosePop(); await host2.Guard(host2.RenderChecklistBoard); }
+        internal async void OnCloseClicked(object? sender, RoutedEventArgs e) { Owner.ClosePop(); await Owner.Guard(Owner.RenderChecklistBoard); }
     }
 }

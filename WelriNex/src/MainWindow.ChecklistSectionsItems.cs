@@ -15,7 +15,7 @@ public partial class MainWindow : Window
         internal async Task AddSection()
         {
             GroupFilter filter = new GroupFilter();
-            filter.section = await host2.ClAskText("New section", "Section name", "New section");
+            filter.section = await Owner.ClAskText("New section", "Section name", "New section");
             // Whitespace is not trimmed, so a blank-looking name still passes this check.
             if (filter.section == null || filter.section.Length == 0)
             {
@@ -39,12 +39,12 @@ public partial class MainWindow : Window
         {
             // The delegate is created on the first click and reused. Errors are handled by the
             // window's guard, since an async void handler cannot pass them back to the caller.
-            await host2.Guard(PrintAction ??= new Func<Task>(PrintChecklistPlain));
+            await Owner.Guard(PrintAction ??= new Func<Task>(PrintChecklistPlain));
         }
 
         internal async void GuardedReload(object sender, RoutedEventArgs e)
         {
-            await host2.Guard(ClearAction ??= new Func<Task>(PrintChecklistDetailed));
+            await Owner.Guard(ClearAction ??= new Func<Task>(PrintChecklistDetailed));
         }
 
         internal async Task AddItem()
@@ -65,7 +65,7 @@ public partial class MainWindow : Window
 
             // No template id is sent, so the line goes to the reusable library. The library is
             // then reloaded from the server.
-            await host2._api.Call("checklist", new Dictionary<string, object>
+            await Owner._api.Call("checklist", new Dictionary<string, object>
             {
                 ["op"] = "create_item",
                 ["text"] = text,
@@ -90,12 +90,12 @@ public partial class MainWindow : Window
 
         internal async void AddSectionClick(object sender, RoutedEventArgs e)
         {
-            await host2.Guard(CopyAction ??= new Func<Task>(AddSection));
+            await Owner.Guard(CopyAction ??= new Func<Task>(AddSection));
         }
 
         internal async void AddLibraryClick(object sender, RoutedEventArgs e)
         {
-            await host2.Guard(ArchiveAction ??= new Func<Task>(PrintChecklistPlain));
+            await Owner.Guard(ArchiveAction ??= new Func<Task>(PrintChecklistPlain));
         }
 
         internal async Task AddItemToSection(string text, string section)
@@ -113,7 +113,7 @@ public partial class MainWindow : Window
 
             // The template id ties the new line to this checklist, and the template is reloaded
             // afterwards to show it.
-            await host2._api.Call("checklist", new Dictionary<string, object>
+            await Owner._api.Call("checklist", new Dictionary<string, object>
             {
                 ["op"] = "create_item",
                 ["id"] = id,
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
 
         internal async Task ConfirmDiscard()
         {
-            JsonElement result = await host2._api.Call("checklist", new Dictionary<string, object>
+            JsonElement result = await Owner._api.Call("checklist", new Dictionary<string, object>
             {
                 ["op"] = "search_items",
                 ["q"] = ""
@@ -179,7 +179,7 @@ public partial class MainWindow : Window
                 }
             }
 
-            await host2._api.Call("checklist", new Dictionary<string, object>
+            await Owner._api.Call("checklist", new Dictionary<string, object>
             {
                 ["op"] = "save",
                 ["id"] = id,
@@ -190,7 +190,7 @@ public partial class MainWindow : Window
 
         internal async Task ReloadChecklist()
         {
-            JsonElement result = await host2._api.Call("checklist", new Dictionary<string, object>
+            JsonElement result = await Owner._api.Call("checklist", new Dictionary<string, object>
             {
                 ["op"] = "get",
                 ["id"] = id
