@@ -62,8 +62,8 @@ internal static class ZipGeo
                 string cc = it.TryGetProperty("country_code", out var c) ? (c.GetString() ?? "") : "";
                 if (!cc.Equals("US", StringComparison.OrdinalIgnoreCase)) continue;
                 // A missing coordinate becomes 0, which the bounds check then rejects.
-                double la = it.TryGetProperty("latitude", out var l1) && l1.TryGetDouble(out var dl) ? dl : 0;
-                double lo = it.TryGetProperty("longitude", out var l2) && l2.TryGetDouble(out var dlo) ? dlo : 0;
+                double la = it.TryGetProperty("latitude", out var latProp) && latProp.TryGetDouble(out var dl) ? dl : 0;
+                double lo = it.TryGetProperty("longitude", out var lonProp) && lonProp.TryGetDouble(out var dlo) ? dlo : 0;
                 if (la is < 18 or > 72 || lo is > -66 and < 172) continue;
                 string name = it.TryGetProperty("name", out var nm) ? (nm.GetString() ?? z) : z;
                 return (la, lo, name);
