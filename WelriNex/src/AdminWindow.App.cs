@@ -48,7 +48,7 @@ public partial class MainWindow
                 Owner.Toast("Save the appointment first.");
                 return Task.CompletedTask;
             }
-            var recurring = new RecurringVisitsClosure2 { id = id, Row9 = this };
+            var recurring = new RecurringVisitsClosure2 { id = id, Card = this };
             return Owner.Guard(recurring.InvokeRecurring);
         }
 

@@ -14,25 +14,25 @@ public partial class MainWindow
     private sealed class MenuButtonContext
     {
         public Func<Task> act;
-        public AppointmentCard2 Row8;
+        public AppointmentCard2 Card;
 
         internal async void OnPopupClick(object? sender, RoutedEventArgs e)
         {
             e.Handled = true;
-            Row8.Owner.ClosePop();
+            Card.Owner.ClosePop();
             // Through Guard, so a step's thrown message reaches the screen as the other menus' do.
-            await Row8.Owner.Guard(act);
+            await Card.Owner.Guard(act);
         }
     }
 
     private sealed class RecurringVisitsClosure2
     {
         public int id;
-        public AppointmentCard2 Row9;
+        public AppointmentCard2 Card;
 
         internal Task InvokeRecurring()
         {
-            return Row9.Owner.OpenRecurringVisits(id, _ => { });
+            return Card.Owner.OpenRecurringVisits(id, _ => { });
         }
     }
 

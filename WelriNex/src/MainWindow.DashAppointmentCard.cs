@@ -327,7 +327,7 @@ public partial class MainWindow : Window
         {
             // Each menu button gets its own context that holds this card and its action.
             var context = new MenuButtonContext();
-            context.Row8 = this;
+            context.Card = this;
             context.act = act;
             // Labels starting with "Delete" get red styling. The match is ordinal, so it is
             // case-sensitive.
