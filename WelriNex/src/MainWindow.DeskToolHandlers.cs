@@ -191,7 +191,7 @@ public partial class MainWindow : Window
 
     private sealed class DeskContext
     {
-        public MainWindow Host42;
+        public MainWindow Owner;
         public JsonElement data;
         public TextBlock dayMeta;
         public int dayCount;
@@ -201,18 +201,18 @@ public partial class MainWindow : Window
         {
             // Each click widens the window by 60 payments, and then the screen is rebuilt with the
             // larger take. For example, 60 becomes 120.
-            Host42._payTake += 60;
-            await Host42.ShowScreen("payments");
+            Owner._payTake += 60;
+            await Owner.ShowScreen("payments");
         }
 
         internal void RevokeGiftAt(int idx)
         {
             var revoke = new GiftRevokeContext();
-            revoke.Host43 = this;
-            revoke.id = JsonFields.I(Host42.DeskAt(data, idx), "id");
+            revoke.Context = this;
+            revoke.id = JsonFields.I(Owner.DeskAt(data, idx), "id");
             // Only ids above zero start a revoke.
             if (revoke.id > 0)
-                Host42.Guard(revoke.RevokeGiftCardAsync);
+                Owner.Guard(revoke.RevokeGiftCardAsync);
         }
 
         internal void UpdateDayMeta()
@@ -228,14 +228,14 @@ public partial class MainWindow : Window
     private sealed partial class GiftRevokeContext
     {
         public int id;
-        public DeskContext Host43;
+        public DeskContext Context;
 
         // Same call and refresh as the gift desk's Revoke (RevokeSelectedGiftAsync above).
         internal async Task RevokeGiftCardAsync()
         {
-            await Host43.Host42._api.Call("gift_revoke", new Dictionary<string, object> { ["id"] = id });
-            Host43.Host42.Toast("Gift card revoked.");
-            await Host43.Host42.ShowScreen("giftcards");
+            await Context.Owner._api.Call("gift_revoke", new Dictionary<string, object> { ["id"] = id });
+            Context.Owner.Toast("Gift card revoked.");
+            await Context.Owner.ShowScreen("giftcards");
         }
     }
 }

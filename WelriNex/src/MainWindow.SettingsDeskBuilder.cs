@@ -203,9 +203,9 @@ public partial class MainWindow
     {
         internal async Task OpenInvoiceAsync()
         {
-            var invoice = await Host43.Host42._api.Call("invoice_open", new Dictionary<string, object?> { ["id"] = id });
+            var invoice = await Context.Owner._api.Call("invoice_open", new Dictionary<string, object?> { ["id"] = id });
             // Painting happens only after the open call returns.
-            Host43.Host42.PaintInvoice(invoice, false);
+            Context.Owner.PaintInvoice(invoice, false);
         }
     }
 
@@ -219,14 +219,14 @@ public partial class MainWindow
         {
             // Ids of zero or less ignore the click. The delegate is created on the first click and
             // reused on later ones.
-            if (openId > 0) Context.Host42.Guard(OpenCommand ??= OpenInvoiceAsync);
+            if (openId > 0) Context.Owner.Guard(OpenCommand ??= OpenInvoiceAsync);
         }
 
         internal async Task OpenInvoiceAsync()
         {
-            var invoice = await Context.Host42._api.Call("invoice_open", new Dictionary<string, object?> { ["id"] = openId });
+            var invoice = await Context.Owner._api.Call("invoice_open", new Dictionary<string, object?> { ["id"] = openId });
             // Painting happens only after the open call returns.
-            Context.Host42.PaintInvoice(invoice, false);
+            Context.Owner.PaintInvoice(invoice, false);
         }
     }
 
