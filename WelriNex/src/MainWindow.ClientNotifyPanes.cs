@@ -231,7 +231,7 @@ public partial class MainWindow : Window
     if (_cePortalStep == 0 && JsonFields.B(portal, "exists")) _cePortalEmail = JsonFields.S(portal, "email");
     // Steps 1 to 3 redraw the setup form and step 4 shows the created account. Only step 0 fetches
     // from the server, so a re-render keeps wizard progress.
-    if (_cePortalStep is >= 1 and <= 3) pane.Render5();
+    if (_cePortalStep is >= 1 and <= 3) pane.Render();
     else if (_cePortalStep == 4) pane.ShowAccountCreated();
     else pane.root.Children.Add(new TextBlock { Text = "Loading portal…", FontSize = 13, Foreground = BrushOf("#64748B") });
     if (_cePortalStep == 0) pane.RefreshAsync();

@@ -344,7 +344,7 @@ public partial class MainWindow : Window
                     Owner._cePortalPass = MainWindow.GenPw();
                 }
                 Owner._cePortalStep = 1;
-                Render5();
+                Render();
             };
             IAvaloniaList<Control> f = root.Children;
             StackPanel g = new StackPanel
@@ -378,7 +378,7 @@ public partial class MainWindow : Window
                 Owner._cePortalPass = MainWindow.GenPw();
             }
             Owner._cePortalStep = 1;
-            Render5();
+            Render();
         }
 
         internal void ShowRemoveDialog()

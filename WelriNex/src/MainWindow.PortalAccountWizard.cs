@@ -160,7 +160,7 @@ public partial class MainWindow : Window
 
         internal void ShowMessage(string text, bool ok)
         {
-            // msg is created only in Render5, so a message sent before the first render is
+            // msg is created only in Render, so a message sent before the first render is
             // dropped.
             if (msg == null) return;
             msg.IsVisible = true; msg.Text = text; msg.Foreground = BrushOf(ok ? "#059669" : "#BE123C");
@@ -173,7 +173,7 @@ public partial class MainWindow : Window
             return Owner._cePortalEmail.Length > 0 ? Owner._cePortalEmail : JsonFields.S(snap, "email");
         }
 
-        internal void Render5()
+        internal void Render()
         {
             // Each render rebuilds the whole panel, including a new msg block, so any message
             // shown earlier disappears.
@@ -262,7 +262,7 @@ public partial class MainWindow : Window
         internal void OnBackClicked(object? sender, RoutedEventArgs e)
         {
             Owner._cePortalStep = 2;
-            Render5();
+            Render();
         }
     }
 
@@ -278,7 +278,7 @@ public partial class MainWindow : Window
             if (!v.Contains('@')) { Portal.ShowMessage("Type the customer's email address.", false); return; }
             Portal.Owner._cePortalEmail = v;
             Portal.Owner._cePortalStep = 2;
-            Portal.Render5();
+            Portal.Render();
         }
     }
 
@@ -295,7 +295,7 @@ public partial class MainWindow : Window
             // What was typed is kept, so coming back to this step shows it again.
             Portal.Owner._cePortalPass = (pass.Text ?? "").Trim();
             Portal.Owner._cePortalStep = 1;
-            Portal.Render5();
+            Portal.Render();
         }
 
         internal void OnNextClicked(object? sender, RoutedEventArgs e)
@@ -304,7 +304,7 @@ public partial class MainWindow : Window
             if (pw.Length < 8) { Portal.ShowMessage("Password must be at least 8 characters.", false); return; }
             Portal.Owner._cePortalPass = pw;
             Portal.Owner._cePortalStep = 3;
-            Portal.Render5();
+            Portal.Render();
         }
     }
 
