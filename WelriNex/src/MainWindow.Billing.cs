@@ -87,7 +87,7 @@ namespace WelriNex
                 }
             }
 
-            internal void OpenPayWizard2()
+            internal void OpenPayWizard()
             {
                 Owner.OpenPayWizard(inv);
             }

@@ -91,7 +91,7 @@ public partial class MainWindow : Window
         }
 
         /// <summary>Saves the invoice unless it is paid, showing the progress in the save hint.</summary>
-        private async Task SaveInvoiceAsync3()
+        private async Task SaveUnlessPaidAsync()
         {
             // Stopped before the paid check, so a paid invoice also leaves saver stopped.
             saver.Stop();

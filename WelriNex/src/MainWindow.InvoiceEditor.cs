@@ -111,7 +111,7 @@ public partial class MainWindow
         // The Pay command opens with the take payment wallet already drawn.
         // Posted to the dispatcher so the wallet builds after the page is in
         // place; running it inline could draw it before the page exists.
-        if (openPay && !editor.paid) Dispatcher.UIThread.Post(editor.OpenPayWizard2, DispatcherPriority.Background);
+        if (openPay && !editor.paid) Dispatcher.UIThread.Post(editor.OpenPayWizard, DispatcherPriority.Background);
 
     // Fires once editing goes quiet.
     editor.saver.Tick += editor.OnSaveTickAsync;
@@ -292,7 +292,7 @@ public partial class MainWindow
 
     // Action buttons stay colored because each one means something.
     var actionRow = new WrapPanel { Orientation = Orientation.Horizontal };
-    actionRow.Children.Add(editor.CreateActionButton("Pay", "#059669", editor.SaveInvoiceAsync2, editor.canPay, 0xF788));
+    actionRow.Children.Add(editor.CreateActionButton("Pay", "#059669", editor.PayInvoiceAsync, editor.canPay, 0xF788));
     actionRow.Children.Add(editor.CreateActionButton("Edit", "#7C3AED", editor.SendReminderAsync, true, 0xF044));
     // A paid invoice offers Archive in this slot, and any other invoice offers Delete. The two are
     // never shown together.
@@ -705,16 +705,16 @@ public partial class MainWindow
     // the button's label says.
     private sealed partial class InvoiceCommands
     {
-        internal Task SaveInvoiceAsync2() => OpenPaymentAsync();          // Pay
+        internal Task PayInvoiceAsync() => OpenPaymentAsync();          // Pay
         internal Task SendReminderAsync() => FocusFirstRowAsync();        // Edit
         internal Task VoidInvoiceAsync() => ArchiveInvoiceAsync();        // Archive (paid)
         internal Task ExportInvoiceAsync() => ConfirmArchiveAsync();      // Delete (asks, then archives)
-        internal Task SaveInvoiceAsync() => SaveInvoiceAsync3();          // Save
+        internal Task SaveInvoiceAsync() => SaveUnlessPaidAsync();          // Save
         internal Task ShowHistoryAsync() => HistoryAsync();               // Email
         internal Task PromptPaymentAsync() => PaymentPromptAsync();       // Email tab
         private Task LoadPaymentsAsync() => RefreshAsync(true);           // save and repaint
 
-        internal async void OnSaveTickAsync(object? sender, System.EventArgs e) => await SaveInvoiceAsync3();
+        internal async void OnSaveTickAsync(object? sender, System.EventArgs e) => await SaveUnlessPaidAsync();
 
         // "Yes, archive" on the delete card.
         internal async void OnPaymentClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => await Owner.Guard(ArchiveAndClosePopAsync);
