@@ -97,10 +97,10 @@ namespace WelriNex
             });
             var n = JsonFields.S(d, "narrative");
             // A non-empty hourly narrative replaces the daily one.
-            if (_calWxHours.TryGetValue(slot.Ymd, out var ne0))
+            if (_calWxHours.TryGetValue(slot.Ymd, out var hourlyDay))
             {
-                var ne1 = JsonFields.S(ne0, "narrative");
-                if (ne1.Length > 0) n = ne1;
+                var hourlyNarrative = JsonFields.S(hourlyDay, "narrative");
+                if (hourlyNarrative.Length > 0) n = hourlyNarrative;
             }
             if (n.Length > 0)
                 _calWxTip.Children.Add(new TextBlock
@@ -514,7 +514,7 @@ namespace WelriNex
             var cell = new Border { Background = BrushOf(body), BorderBrush = today ? BrushOf("#6D28D9") : BrushOf("#94A3B8"),
                 BorderThickness = new Thickness(today ? 2 : 1), ClipToBounds = false,
                 Child = cellGrid, Cursor = new Cursor(StandardCursorType.Hand) };
-            cell.PointerPressed += new DayOpener { Host31 = this, openDay = ymd }.OnDayPressed;
+            cell.PointerPressed += new DayOpener { Owner = this, openDay = ymd }.OnDayPressed;
             // The branches below use the same bands as MonthRowHeight: under 5, 5 to 9, and 10 or
             // more.
             if (jobs.Count == 0) return cell;

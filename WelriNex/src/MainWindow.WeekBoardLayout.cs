@@ -390,7 +390,7 @@ public partial class MainWindow : Window
 
     private sealed class DayOpener
     {
-        public MainWindow Host31;
+        public MainWindow Owner;
         public string openDay;
         public Func<Task> RenderNextWeekHandler;
 
@@ -398,14 +398,14 @@ public partial class MainWindow : Window
         {
             // Skips presses a child control already handled.
             if (e.Handled) return;
-            Host31._calMode = "day";
-            Host31._listDate = openDay;
-            await Host31.Guard(RenderNextWeekHandler ??= RenderNextWeekAsync);
+            Owner._calMode = "day";
+            Owner._listDate = openDay;
+            await Owner.Guard(RenderNextWeekHandler ??= RenderNextWeekAsync);
         }
 
         internal async Task RenderNextWeekAsync()
         {
-            await Host31.RenderWeek(1);
+            await Owner.RenderWeek(1);
         }
     }
 
