@@ -199,17 +199,17 @@ namespace WelriNex
                 CornerRadius = new CornerRadius(12), Background = Brushes.Transparent,
                 IsHitTestVisible = false
             };
-            var inner2 = new Grid();
-            inner2.Children.Add(fill);
-            inner2.Children.Add(grip);
-            inner2.Children.Add(ring);
+            var layers = new Grid();
+            layers.Children.Add(fill);
+            layers.Children.Add(grip);
+            layers.Children.Add(ring);
             var chrome = new Border
             {
                 Width = width, Height = height, Background = Brushes.Transparent,
                 BorderThickness = new Avalonia.Thickness(0), CornerRadius = new CornerRadius(12),
                 ClipToBounds = false,
                 BoxShadow = Avalonia.Media.BoxShadows.Parse("0 18 40 0 #66000000"),
-                Child = inner2
+                Child = layers
             };
             // Known ids get a short pill label; any other id uses the full title.
             String winPill = id == "notes" ? "Notifications" : id == "messages" ? "Messages" : id == "radar" ? "Radar" : id == "smsphoto" ? "Photo" : title;
