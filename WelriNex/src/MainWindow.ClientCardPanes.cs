@@ -540,10 +540,10 @@ public partial class MainWindow : Window
             Foreground = BrushOf("#475569"),
             FontSize = 13
         });
-        var step2 = new StackPanel { Spacing = 6, IsVisible = false };
+        var confirmStep = new StackPanel { Spacing = 6, IsVisible = false };
         var confirm = Box("", "D");
-        step2.Children.Add(new TextBlock { Text = "Type D to confirm permanent delete", Foreground = BrushOf("#9F1239"), FontWeight = FontWeight.ExtraBold, FontSize = 13 });
-        step2.Children.Add(confirm);
+        confirmStep.Children.Add(new TextBlock { Text = "Type D to confirm permanent delete", Foreground = BrushOf("#9F1239"), FontWeight = FontWeight.ExtraBold, FontSize = 13 });
+        confirmStep.Children.Add(confirm);
         var cont = Solid("Continue", "#BE123C");
         var go = Solid("Delete permanently", "#9F1239");
         go.IsVisible = false;
@@ -551,7 +551,7 @@ public partial class MainWindow : Window
         cancel.Click += (_, _) => ClosePop();
         cont.Click += (_, _) =>
         {
-            step2.IsVisible = true;
+            confirmStep.IsVisible = true;
             // Trimmed exact match, so " D " passes but "d" or "Delete" does not; the delete button
             // stays hidden until it matches.
             var good = (confirm.Text ?? "").Trim() == "D";
@@ -590,7 +590,7 @@ public partial class MainWindow : Window
                 new TextBlock { Text = "Delete customer", FontSize = 16, FontWeight = FontWeight.ExtraBold, Foreground = BrushOf("#9F1239") },
                 new TextBlock { Text = "Delete " + name + "? This removes them from the customer list.", TextWrapping = TextWrapping.Wrap, FontSize = 14, Foreground = BrushOf("#0F172A") },
                 info,
-                step2,
+                confirmStep,
                 new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8, Children = { cancel, cont, go } }
             }
         };
