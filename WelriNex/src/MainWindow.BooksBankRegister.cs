@@ -264,22 +264,22 @@ public partial class MainWindow : Window
         // The bottom pager is drawn only when there is more than one page.
         if (pages > 1)
         {
-            StackPanel pg3 = new()
+            StackPanel bottomPager = new()
             {
                 Orientation = Orientation.Horizontal,
                 Spacing = 8,
             };
             if (state.pageNo > 1)
-                pg3.Children.Add(DeskGhost("Prev", state.ClampPreviousPage));
-            pg3.Children.Add(new TextBlock
+                bottomPager.Children.Add(DeskGhost("Prev", state.ClampPreviousPage));
+            bottomPager.Children.Add(new TextBlock
             {
                 Text = state.pageNo + " / " + pages,
                 VerticalAlignment = VerticalAlignment.Center,
                 Foreground = BrushOf("#44403C"),
             });
             if (state.pageNo < pages)
-                pg3.Children.Add(DeskGhost("Next", state.AdvancePage));
-            page.Children.Add(pg3);
+                bottomPager.Children.Add(DeskGhost("Next", state.AdvancePage));
+            page.Children.Add(bottomPager);
         }
         // Quick add: date, description, amount, category, class.
         Grid addRow = new()
