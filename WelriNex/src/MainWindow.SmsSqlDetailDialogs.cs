@@ -96,7 +96,7 @@ public partial class MainWindow : Window
         }
 
         box.Children.Add(new TextBlock { Text = "Message", FontSize = 11, Foreground = BrushOf("#f8fafc"), Margin = new Thickness(0, 8, 0, 4) });
-        var body2 = JsonFields.S(ctx.row, "body");
+        var messageText = JsonFields.S(ctx.row, "body");
         box.Children.Add(new Border
         {
             Background = BrushOf("#111827"),
@@ -104,7 +104,7 @@ public partial class MainWindow : Window
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(10),
-            Child = new TextBlock { Text = body2.Length > 0 ? body2 : "Message text was not stored.", Foreground = Brushes.White, FontSize = 14, TextWrapping = TextWrapping.Wrap }
+            Child = new TextBlock { Text = messageText.Length > 0 ? messageText : "Message text was not stored.", Foreground = Brushes.White, FontSize = 14, TextWrapping = TextWrapping.Wrap }
         });
     }
 
