@@ -189,7 +189,7 @@ public partial class MainWindow : Window
             foreach (var k in kpis)
             {
                 string tone = JsonFields.S(k, "tone");
-                var (chipBG, chipFG, chipFG2) = tone switch
+                var (chipBG, chipFG, chipBorder) = tone switch
                 {
                     "emerald" => ("#ECFDF5", "#047857", "#059669"),
                     "sky" => ("#F0F9FF", "#0369A1", "#0284C7"),
@@ -202,7 +202,7 @@ public partial class MainWindow : Window
                 statRow.Children.Add(new Border
                 {
                     Background = BrushOf(chipBG),
-                    BorderBrush = BrushOf(chipFG2),
+                    BorderBrush = BrushOf(chipBorder),
                     BorderThickness = new Thickness(1.5),
                     CornerRadius = new CornerRadius(10),
                     Padding = new Thickness(12, 6),
