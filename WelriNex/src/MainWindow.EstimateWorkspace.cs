@@ -234,8 +234,8 @@ namespace WelriNex
             var whoBody = new StackPanel { Spacing = 4 };
             whoBody.Children.Add(ed.billName); whoBody.Children.Add(ed.billAddr); whoBody.Children.Add(ed.billPhone); whoBody.Children.Add(ed.billEmail); whoBody.Children.Add(ed.who); whoBody.Children.Add(ed.hits);
             Border billBox = InfoCard(whoTitle, whoBody), jobBox = InfoCard("SERVICE LOCATION", ed.addr);
-            var grid2 = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*") };
-            grid2.Children.Add(billBox); Grid.SetColumn(jobBox, 1); jobBox.Margin = new Thickness(8, 0, 0, 0); grid2.Children.Add(jobBox);
+            var billJobRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*") };
+            billJobRow.Children.Add(billBox); Grid.SetColumn(jobBox, 1); jobBox.Margin = new Thickness(8, 0, 0, 0); billJobRow.Children.Add(jobBox);
 
             // ---- intro toolbar (bold/italic/underline) + tpl row ----
             var fmt = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
@@ -277,7 +277,7 @@ namespace WelriNex
             var kpiCol = new StackPanel();
             kpiCol.Children.Add(hero);
             var body = new StackPanel { Margin = new Thickness(14, 14, 14, 16), Spacing = 12 };
-            body.Children.Add(grid2);
+            body.Children.Add(billJobRow);
             body.Children.Add(ttl);
             body.Children.Add(ed.intro);
             body.Children.Add(ed.preview);
