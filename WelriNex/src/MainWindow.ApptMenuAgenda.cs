@@ -104,11 +104,11 @@ public partial class MainWindow : Window
         if (st != 200 || JsonFields.Arr(j, "operators") is not { } ops || ops.Count == 0)
         { await Notice("Phone", JsonFields.S(j, "message") is { Length: > 0 } m ? m : "Office not found."); return; }
         // Only the first operator returned is shown.
-        var op2 = ops[0];
+        var firstOperator = ops[0];
         var head = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         var titles = new StackPanel { Spacing = 1 };
-        titles.Children.Add(new TextBlock { Text = JsonFields.S(op2, "name"), FontSize = 16, FontWeight = FontWeight.Bold, Foreground = BrushOf("#0F172A") });
-        titles.Children.Add(new TextBlock { Text = Phone(JsonFields.S(op2, "phone")) + "  ·  " + Pretty(ymd), FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = BrushOf("#6D28D9") });
+        titles.Children.Add(new TextBlock { Text = JsonFields.S(firstOperator, "name"), FontSize = 16, FontWeight = FontWeight.Bold, Foreground = BrushOf("#0F172A") });
+        titles.Children.Add(new TextBlock { Text = Phone(JsonFields.S(firstOperator, "phone")) + "  ·  " + Pretty(ymd), FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = BrushOf("#6D28D9") });
         head.Children.Add(titles);
         var close = new Button { Classes = { "sheetx" }, Content = new TextBlock { Text = "×", FontSize = 18, FontWeight = FontWeight.Black, Foreground = BrushOf("#0F172A"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }, VerticalAlignment = VerticalAlignment.Top };
         close.Click += (_, __) => CloseApptMenu();
@@ -120,7 +120,7 @@ public partial class MainWindow : Window
         ShowApptMenu(card, true);
         // results must be an object keyed by appointment id, and any other shape counts as no
         // appointments.
-        var keys = op2.TryGetProperty("results", out var res) && res.ValueKind == JsonValueKind.Object ? res.EnumerateObject().Select(kv => kv.Name).ToList() : new List<string>();
+        var keys = firstOperator.TryGetProperty("results", out var res) && res.ValueKind == JsonValueKind.Object ? res.EnumerateObject().Select(kv => kv.Name).ToList() : new List<string>();
         if (keys.Count == 0) { list.Children.Add(new TextBlock { Text = "No appointments that day.", FontSize = 13, Foreground = BrushOf("#64748B"), Margin = new Thickness(0, 8, 0, 0) }); return; }
         // Ordinal string order, so key "10" sorts before "9".
         keys.Sort((a, b) => string.Compare(a, b, StringComparison.Ordinal));
