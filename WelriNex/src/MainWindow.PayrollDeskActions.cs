@@ -28,10 +28,10 @@ public partial class MainWindow : Window
             smsState.Text = "Sending the heartbeat…";
             JsonElement result = await window._api.Call("sms_check", new Dictionary<string, object?> { ["op"] = "ping" });
             string text = JsonFields.S(result, "state");
-            string text2 = JsonFields.S(result, "error");
+            string errorText = JsonFields.S(result, "error");
             // When the gateway is up, the label shows the reported state. Otherwise it shows the
             // error text, or falls back to the state when the error is empty.
-            smsState.Text = (JsonFields.B(result, "up") ? ("Gateway accepted the check (" + text + ").") : ("Gateway did not confirm. " + ((text2.Length > 0) ? text2 : text)));
+            smsState.Text = (JsonFields.B(result, "up") ? ("Gateway accepted the check (" + text + ").") : ("Gateway did not confirm. " + ((errorText.Length > 0) ? errorText : text)));
             // Green for up and red for not confirmed, using the same "up" flag as the text above.
             smsState.Foreground = (JsonFields.B(result, "up") ? MainWindow.BrushOf("#047857") : MainWindow.BrushOf("#BE123C"));
         }
