@@ -218,7 +218,7 @@ namespace WelriNex
                     }
                 }
             }
-            var miles = first.TryGetProperty("distance", out var dd2) ? Math.Round(dd2.GetDouble()/1609.34, 1) : 0;
+            var miles = first.TryGetProperty("distance", out var distanceProp) ? Math.Round(distanceProp.GetDouble()/1609.34, 1) : 0;
             // A present duration is floored at 1 minute, so 20 s shows as 1. A missing duration
             // gives 0.
             var mins = first.TryGetProperty("duration", out var dur) ? Math.Max(1, (int)Math.Round(dur.GetDouble()/60)) : 0;
