@@ -128,8 +128,8 @@ namespace WelriNex
                     string email = JsonFields.S(row, "email");
                     if (email.Length > 0) label = label + " - " + email;
                     string nm = JsonFields.S(row, "full_name");
-                    string email2 = JsonFields.S(row, "email");
-                    string name = nm.Length > 0 ? nm : email2;
+                    string nameFallback = JsonFields.S(row, "email");
+                    string name = nm.Length > 0 ? nm : nameFallback;
                     string value = name.Length > 0 ? name : "Customer #" + JsonFields.S(row, "qb_id");
                     Button btn = DeskGhost(label.Length > 0 ? label : value, async delegate
                    {
