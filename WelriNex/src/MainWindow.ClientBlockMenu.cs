@@ -91,7 +91,7 @@ public partial class MainWindow
         Grid.SetColumn(body, 1);
         row.Children.Add(body);
 
-        var open1 = new Button
+        var openButton = new Button
         {
             Classes = { "quiet" }, Background = Brushes.Transparent, BorderThickness = new Thickness(0),
             Padding = new Thickness(0), HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -99,12 +99,12 @@ public partial class MainWindow
             VerticalContentAlignment = VerticalAlignment.Center, Cursor = new Cursor(StandardCursorType.Hand),
             Content = row,
         };
-        open1.Click += (_, _) => open();
+        openButton.Click += (_, _) => open();
 
-        // The pin is a sibling laid over open1 rather than inside it, so pressing it does not also
+        // The pin is a sibling laid over openButton rather than inside it, so pressing it does not also
         // open the customer.
         var host = new Grid();
-        host.Children.Add(open1);
+        host.Children.Add(openButton);
         if (mapQuery.Length > 0)
         {
             var title = name;
