@@ -58,7 +58,7 @@ public partial class MainWindow : Window
         public Image img;
         public MainWindow Owner;
         public string caption;
-        public int Id8;
+        public int Id;
         public string side;
         public Func<Task> DeleteCallback;
 
@@ -101,7 +101,7 @@ public partial class MainWindow : Window
 
             var result = await Owner._api.Call("workorder_photo", new Dictionary<string, object>
             {
-                ["id"] = Id8,
+                ["id"] = Id,
                 ["side"] = side,
                 ["filename"] = files[0].Name,
                 ["data_base64"] = Convert.ToBase64String(bytes)
@@ -134,7 +134,7 @@ public partial class MainWindow : Window
         {
             var result = await Owner._api.Call("workorder_photo_delete", new Dictionary<string, object>
             {
-                ["id"] = Id8,
+                ["id"] = Id,
                 ["side"] = side
             });
             Owner.PaintWorkOrder(result);

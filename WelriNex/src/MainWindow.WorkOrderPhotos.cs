@@ -53,7 +53,7 @@ public partial class MainWindow
 
     private Control WoPhotoSlot(int id, string side, string caption, string url, TextBlock msg, bool thumb = false)
     {
-        var slot = new PhotoSlot { url = url, Owner = this, caption = caption, Id8 = id, side = side };
+        var slot = new PhotoSlot { url = url, Owner = this, caption = caption, Id = id, side = side };
         // An empty url gives a tile with only the placeholder, and a non-empty one gives the image
         // and remove button; these flags are set once, here.
         var img = new Image { Height = 128, Stretch = Stretch.UniformToFill, IsVisible = url.Length > 0 };
