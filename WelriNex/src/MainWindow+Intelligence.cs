@@ -112,7 +112,7 @@ public partial class MainWindow
             }
 
             Owner.ClosePop();
-            await Owner.Guard(opener.OpenEditor4);
+            await Owner.Guard(opener.OpenClientEditor);
         }
 
         internal async Task SendConfirmationGuardedAsync()

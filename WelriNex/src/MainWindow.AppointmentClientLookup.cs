@@ -285,7 +285,7 @@ public partial class MainWindow : Window
         public int ClientId;
         public AppointmentCommands owner;
 
-        internal Task OpenEditor4()
+        internal Task OpenClientEditor()
         {
             return owner.Owner.OpenClientEditor(ClientId, "");
         }

@@ -99,7 +99,7 @@ public partial class MainWindow : Window
     {
         public int ClientId;
         public ChargeContext Context;
-        internal Task OpenEditor6(){return Context.Owner.OpenClientEditor(ClientId,"");}
+        internal Task OpenClientEditor(){return Context.Owner.OpenClientEditor(ClientId,"");}
     }
 
     private sealed class MethodButtonHandler

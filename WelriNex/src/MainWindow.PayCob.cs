@@ -78,7 +78,7 @@ public partial class MainWindow
                 Owner.Toast(status.Text);
                 return;
             }
-            await Owner.Guard(opener.OpenEditor6);
+            await Owner.Guard(opener.OpenClientEditor);
         }
 
         // Mark unpaid: flips paid back off. Card charges, last 4, Stripe
