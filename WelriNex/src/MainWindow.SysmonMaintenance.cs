@@ -249,90 +249,90 @@ public partial class MainWindow : Window
         internal void ApplySystemInfo(JsonElement m)
         {
             ts.Text = JsonFields.S(m, "ts");
-            double num = JsonFields.D(m, "cpu_cores");
+            double coreCount = JsonFields.D(m, "cpu_cores");
             // The core count is at least 1, because it is used as a divisor below and in FillLoad.
-            if (num < 1.0)
+            if (coreCount < 1.0)
             {
-                num = 1.0;
+                coreCount = 1.0;
             }
 
-            if (m.TryGetProperty("load", out var value) && value.ValueKind == JsonValueKind.Object)
+            if (m.TryGetProperty("load", out var load) && load.ValueKind == JsonValueKind.Object)
             {
-                double num2 = JsonFields.D(value, "1");
-                double num3 = JsonFields.D(value, "5");
-                double num4 = JsonFields.D(value, "15");
-                loadText.Text = num2.ToString("0.00") + " / " + num3.ToString("0.00") + " / " + num4.ToString("0.00") + " · " + num.ToString("0") + " cores";
-                MainWindow.FillLoad(Load1Text, Load1Bar, num2, num);
-                MainWindow.FillLoad(Load5Text, Load5Bar, num3, num);
-                MainWindow.FillLoad(Load15Text, Load15Bar, num4, num);
-                double num5 = num2 / num;
+                double load1 = JsonFields.D(load, "1");
+                double load5 = JsonFields.D(load, "5");
+                double load15 = JsonFields.D(load, "15");
+                loadText.Text = load1.ToString("0.00") + " / " + load5.ToString("0.00") + " / " + load15.ToString("0.00") + " · " + coreCount.ToString("0") + " cores";
+                MainWindow.FillLoad(Load1Text, Load1Bar, load1, coreCount);
+                MainWindow.FillLoad(Load5Text, Load5Bar, load5, coreCount);
+                MainWindow.FillLoad(Load15Text, Load15Bar, load15, coreCount);
+                double loadPerCore = load1 / coreCount;
                 // The 1-minute load is divided by the core count. Below 0.7 is comfortable, below
                 // 1.2 is working hard, below 2.0 is sustained pressure, and anything higher is
                 // overloaded. For example, a load of 6.0 on 4 cores gives 1.5, which is sustained
                 // pressure.
-                string text = ((!(num5 < 0.7)) ? ((num5 < 1.2) ? "Right now: working hard but usually OK." : ((!(num5 < 2.0)) ? "Right now: overloaded — expect lag; investigate processes." : "Right now: sustained pressure — watch for slow pages.")) : "Right now: comfortable headroom.");
-                hint.Text = text + " Load = avg runnable processes over 1 / 5 / 15 minutes. Bars are scaled to your " + num.ToString("0") + " CPU cores (full bar ≈ 2× cores).";
+                string loadVerdict = ((!(loadPerCore < 0.7)) ? ((loadPerCore < 1.2) ? "Right now: working hard but usually OK." : ((!(loadPerCore < 2.0)) ? "Right now: overloaded — expect lag; investigate processes." : "Right now: sustained pressure — watch for slow pages.")) : "Right now: comfortable headroom.");
+                hint.Text = loadVerdict + " Load = avg runnable processes over 1 / 5 / 15 minutes. Bars are scaled to your " + coreCount.ToString("0") + " CPU cores (full bar ≈ 2× cores).";
             }
             else
             {
                 loadText.Text = "waiting for collector…";
             }
 
-            if (m.TryGetProperty("notes", out var value2) && value2.ValueKind == JsonValueKind.Array && value2.GetArrayLength() > 0)
+            if (m.TryGetProperty("notes", out var noteItems) && noteItems.ValueKind == JsonValueKind.Array && noteItems.GetArrayLength() > 0)
             {
                 notes.IsVisible = true;
-                notes.Text = string.Join("\n", value2.EnumerateArray().Select((JsonElement x) => "• " + x.GetString()));
+                notes.Text = string.Join("\n", noteItems.EnumerateArray().Select((JsonElement x) => "• " + x.GetString()));
             }
 
-            if (m.TryGetProperty("mem", out var value3) && value3.ValueKind == JsonValueKind.Object)
+            if (m.TryGetProperty("mem", out var mem) && mem.ValueKind == JsonValueKind.Object)
             {
                 // The swap part is added only when the server reports some swap.
-                string text2 = ((!(JsonFields.D(value3, "swap_total") > 0.0)) ? "" : (" · swap " + MainWindow.FmtBytes(JsonFields.D(value3, "swap_used")) + "/" + MainWindow.FmtBytes(JsonFields.D(value3, "swap_total"))));
-                memText.Text = MainWindow.FmtBytes(JsonFields.D(value3, "used")) + " / " + MainWindow.FmtBytes(JsonFields.D(value3, "total")) + " (" + JsonFields.D(value3, "pct").ToString("0.0") + "%)" + text2;
-                MainWindow.SetMeter(memBar, JsonFields.D(value3, "pct"));
+                string swapPart = ((!(JsonFields.D(mem, "swap_total") > 0.0)) ? "" : (" · swap " + MainWindow.FmtBytes(JsonFields.D(mem, "swap_used")) + "/" + MainWindow.FmtBytes(JsonFields.D(mem, "swap_total"))));
+                memText.Text = MainWindow.FmtBytes(JsonFields.D(mem, "used")) + " / " + MainWindow.FmtBytes(JsonFields.D(mem, "total")) + " (" + JsonFields.D(mem, "pct").ToString("0.0") + "%)" + swapPart;
+                MainWindow.SetMeter(memBar, JsonFields.D(mem, "pct"));
             }
 
-            if (m.TryGetProperty("disk", out var value4) && value4.ValueKind == JsonValueKind.Object)
+            if (m.TryGetProperty("disk", out var disk) && disk.ValueKind == JsonValueKind.Object)
             {
-                diskText.Text = MainWindow.FmtBytes(JsonFields.D(value4, "used")) + " / " + MainWindow.FmtBytes(JsonFields.D(value4, "total")) + " (" + JsonFields.D(value4, "pct").ToString("0.0") + "%) free " + MainWindow.FmtBytes(JsonFields.D(value4, "free"));
-                MainWindow.SetMeter(diskBar, JsonFields.D(value4, "pct"));
+                diskText.Text = MainWindow.FmtBytes(JsonFields.D(disk, "used")) + " / " + MainWindow.FmtBytes(JsonFields.D(disk, "total")) + " (" + JsonFields.D(disk, "pct").ToString("0.0") + "%) free " + MainWindow.FmtBytes(JsonFields.D(disk, "free"));
+                MainWindow.SetMeter(diskBar, JsonFields.D(disk, "pct"));
             }
 
-            if (m.TryGetProperty("php_mem", out var value5) && value5.ValueKind == JsonValueKind.Object)
+            if (m.TryGetProperty("php_mem", out var phpMem) && phpMem.ValueKind == JsonValueKind.Object)
             {
-                string text3 = ((!(JsonFields.D(m, "uptime_sec") > 0.0)) ? "" : (" · up " + MainWindow.FmtUptime(JsonFields.D(m, "uptime_sec"))));
-                phpText.Text = MainWindow.FmtBytes(JsonFields.D(value5, "usage")) + " peak " + MainWindow.FmtBytes(JsonFields.D(value5, "peak")) + " · lim " + JsonFields.S(value5, "limit") + text3;
+                string uptimePart = ((!(JsonFields.D(m, "uptime_sec") > 0.0)) ? "" : (" · up " + MainWindow.FmtUptime(JsonFields.D(m, "uptime_sec"))));
+                phpText.Text = MainWindow.FmtBytes(JsonFields.D(phpMem, "usage")) + " peak " + MainWindow.FmtBytes(JsonFields.D(phpMem, "peak")) + " · lim " + JsonFields.S(phpMem, "limit") + uptimePart;
             }
 
             // The tiles are rebuilt on every refresh. Their history is kept in _coreHist, which
             // outlives the tiles.
             cores.Children.Clear();
-            if (m.TryGetProperty("cores", out var value6) && value6.ValueKind == JsonValueKind.Array)
+            if (m.TryGetProperty("cores", out var coreArray) && coreArray.ValueKind == JsonValueKind.Array)
             {
-                foreach (JsonElement item in value6.EnumerateArray())
+                foreach (JsonElement core in coreArray.EnumerateArray())
                 {
                     // A core id may come as a string or as a number. The integer is used when the
                     // string form is empty.
-                    string text4 = JsonFields.S(item, "id");
-                    if (text4.Length == 0)
+                    string coreId = JsonFields.S(core, "id");
+                    if (coreId.Length == 0)
                     {
-                        text4 = JsonFields.I(item, "id").ToString();
+                        coreId = JsonFields.I(core, "id").ToString();
                     }
 
-                    if (!Owner._coreHist.TryGetValue(text4, out var value7))
+                    if (!Owner._coreHist.TryGetValue(coreId, out var history))
                     {
-                        Owner._coreHist[text4] = value7 = new List<double>();
+                        Owner._coreHist[coreId] = history = new List<double>();
                     }
 
-                    value7.Add(JsonFields.D(item, "pct"));
+                    history.Add(JsonFields.D(core, "pct"));
                     // Each core keeps at most 40 samples. Once a 41st sample is added, the oldest
                     // is dropped.
-                    if (value7.Count > 40)
+                    if (history.Count > 40)
                     {
-                        value7.RemoveAt(0);
+                        history.RemoveAt(0);
                     }
 
-                    cores.Children.Add(MainWindow.CoreTile(text4, JsonFields.D(item, "pct"), value7));
+                    cores.Children.Add(MainWindow.CoreTile(coreId, JsonFields.D(core, "pct"), history));
                 }
             }
 
@@ -340,35 +340,35 @@ public partial class MainWindow : Window
             // The header is added again after the clear and carries the sort callback. If no
             // process data comes back, the header is all that remains.
             procBody.Children.Add(Owner.ProcHead(SetProcessSort));
-            if (!m.TryGetProperty("processes", out var value8) || value8.ValueKind != JsonValueKind.Object)
+            if (!m.TryGetProperty("processes", out var processes) || processes.ValueKind != JsonValueKind.Object)
             {
                 return;
             }
 
-            if (value8.TryGetProperty("net", out var value9) && value9.ValueKind == JsonValueKind.Object)
+            if (processes.TryGetProperty("net", out var net) && net.ValueKind == JsonValueKind.Object)
             {
-                netLine.Text = "Net ↓ " + MainWindow.FmtRate(JsonFields.D(value9, "rx")) + "  ↑ " + MainWindow.FmtRate(JsonFields.D(value9, "tx"));
+                netLine.Text = "Net ↓ " + MainWindow.FmtRate(JsonFields.D(net, "rx")) + "  ↑ " + MainWindow.FmtRate(JsonFields.D(net, "tx"));
             }
 
-            List<JsonElement> list = JsonFields.List(value8, "rows");
+            List<JsonElement> rows = JsonFields.List(processes, "rows");
             // Shows the server's note, if there is one, in place of an empty table.
-            if (list.Count == 0)
+            if (rows.Count == 0)
             {
                 procBody.Children.Add(new TextBlock
                 {
-                    Text = ((JsonFields.S(value8, "note").Length <= 0) ? "No process data" : JsonFields.S(value8, "note")),
+                    Text = ((JsonFields.S(processes, "note").Length <= 0) ? "No process data" : JsonFields.S(processes, "note")),
                     Margin = new Thickness(8.0),
                     Foreground = MainWindow.BrushOf("#94a3b8"),
                     TextWrapping = TextWrapping.Wrap
                 });
             }
 
-            int num6 = 0;
-            foreach (JsonElement item2 in list)
+            int rowIndex = 0;
+            foreach (JsonElement row in rows)
             {
                 // Odd-numbered rows get the alternate shading.
-                procBody.Children.Add(Owner.ProcRow(item2, num6 % 2 == 1));
-                num6++;
+                procBody.Children.Add(Owner.ProcRow(row, rowIndex % 2 == 1));
+                rowIndex++;
             }
         }
 
