@@ -229,6 +229,6 @@ public partial class MainWindow : Window
     private Control GiftTools(JsonElement data)
     {
         if (!OfficeAdmin()) return new StackPanel();
-        return ToolRow(DeskBtn("Revoke card", "#BE123C", new GiftToolsContext { Host37 = this, data = data }.RevokeSelectedGiftAsync));
+        return ToolRow(DeskBtn("Revoke card", "#BE123C", new GiftToolsContext { Owner = this, data = data }.RevokeSelectedGiftAsync));
     }
 }

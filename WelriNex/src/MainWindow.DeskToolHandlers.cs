@@ -41,11 +41,11 @@ public partial class MainWindow : Window
     private sealed class ActionClickContext
     {
         public Func<Task> Action;
-        public RefundContext Host35;
+        public RefundContext Refund;
 
         /// <summary>
         /// This handler is async void, so any exception escaping it would not reach the caller.
-        /// Failures are caught here and shown in the status text instead, which needs Host35 to be
+        /// Failures are caught here and shown in the status text instead, which needs Refund to be
         /// set before the first click.
         /// </summary>
         internal async void OnActionClick(object sender, RoutedEventArgs e)
@@ -56,7 +56,7 @@ public partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                Host35.status.Text = ex.Message;
+                Refund.status.Text = ex.Message;
             }
         }
     }
@@ -66,87 +66,87 @@ public partial class MainWindow : Window
         public JsonElement res;
         public string method;
         public TextBox to;
-        public RefundContext Host36;
+        public RefundContext Refund;
 
         internal async Task SendReceiptAsync()
         {
             // If the response's refund is zero or negative, the receipt uses the invoice cap as
             // the amount.
             double refund = JsonFields.D(res, "refund");
-            var result = await Host36.Owner._api.Call("invoice_adjust", new Dictionary<string, object>
+            var result = await Refund.Owner._api.Call("invoice_adjust", new Dictionary<string, object>
             {
                 ["op"] = "email_receipt",
-                ["id"] = Host36.invoiceId,
-                ["amount"] = (refund > 0d ? refund : Host36.cap).ToString(CultureInfo.InvariantCulture),
+                ["id"] = Refund.invoiceId,
+                ["amount"] = (refund > 0d ? refund : Refund.cap).ToString(CultureInfo.InvariantCulture),
                 ["email"] = to.Text?.Trim() ?? "",
                 ["method"] = method
             });
-            Host36.status.Text = "Receipt sent to " + JsonFields.S(result, "emailed");
+            Refund.status.Text = "Receipt sent to " + JsonFields.S(result, "emailed");
         }
     }
 
     private sealed class GiftToolsContext
     {
-        public MainWindow Host37;
+        public MainWindow Owner;
         public JsonElement data;
 
         internal async Task RevokeSelectedGiftAsync()
         {
             // An id below 1 means no card is picked, and nothing is revoked.
-            int id = JsonFields.I(Host37.DeskAt(data, Host37._deskPick), "id");
+            int id = JsonFields.I(Owner.DeskAt(data, Owner._deskPick), "id");
             if (id < 1)
             {
-                Host37.Toast("Select a card.");
+                Owner.Toast("Select a card.");
                 return;
             }
-            await Host37._api.Call("gift_revoke", new Dictionary<string, object> { ["id"] = id });
-            Host37.Toast("Gift card revoked.");
-            await Host37.ShowScreen("giftcards");
+            await Owner._api.Call("gift_revoke", new Dictionary<string, object> { ["id"] = id });
+            Owner.Toast("Gift card revoked.");
+            await Owner.ShowScreen("giftcards");
         }
     }
 
     private sealed class ReviewRequestContext2
     {
-        public MainWindow Host38;
+        public MainWindow Owner;
         public JsonElement data;
 
         internal async Task SendReviewRequestAsync()
         {
-            JsonElement rec = Host38.DeskAt(data, Host38._deskPick);
+            JsonElement rec = Owner.DeskAt(data, Owner._deskPick);
             string email = JsonFields.S(rec, "email");
             // Without an email on the picked record, no compose window opens.
             if (email.Length == 0)
             {
-                Host38.Toast("Select a review with an email.");
+                Owner.Toast("Select a review with an email.");
                 return;
             }
-            Host38.OpenCompose(email, "A quick favor?",
-                "Hi " + JsonFields.S(rec, "name") + ",\n\nIf you have a minute, a public review helps other families find us.\n\nThank you,\n" + Host38._companyName + "\n",
+            Owner.OpenCompose(email, "A quick favor?",
+                "Hi " + JsonFields.S(rec, "name") + ",\n\nIf you have a minute, a public review helps other families find us.\n\nThank you,\n" + Owner._companyName + "\n",
                 0);
             await Task.CompletedTask;
         }
 
         internal async Task OpenWebsiteAsync()
         {
-            await Host38.OpenScreen("website", null, null);
+            await Owner.OpenScreen("website", null, null);
         }
     }
 
     private sealed class StaffContext
     {
-        public MainWindow Host39;
+        public MainWindow Owner;
         public JsonElement data;
 
         internal async Task OpenSelectedStaffAsync()
         {
-            Host39.OpenStaff(Host39.DeskAt(data, Host39._deskPick));
+            Owner.OpenStaff(Owner.DeskAt(data, Owner._deskPick));
             await Task.CompletedTask;
         }
     }
 
     private sealed class OpenStaffState
     {
-        public MainWindow Host40;
+        public MainWindow Owner;
         public int id;
         public TextBox name;
         public TextBox email;
@@ -155,7 +155,7 @@ public partial class MainWindow : Window
 
         internal async Task SaveStaffAsync()
         {
-            await Host40._api.Call("staff_save", new Dictionary<string, object>
+            await Owner._api.Call("staff_save", new Dictionary<string, object>
             {
                 ["id"] = id,
                 ["name"] = name.Text ?? "",
@@ -165,27 +165,27 @@ public partial class MainWindow : Window
             });
             // The popup closes only after the save call returns. If the call throws, the popup
             // stays open with the entered values.
-            Host40.ClosePop();
-            Host40.Toast("Staff saved.");
-            await Host40.ShowScreen("staff");
+            Owner.ClosePop();
+            Owner.Toast("Staff saved.");
+            await Owner.ShowScreen("staff");
         }
     }
 
     private sealed class SplitDeskState
     {
-        public MainWindow Host41;
+        public MainWindow Owner;
         public JsonElement rec;
         public JsonElement data;
 
         internal async Task OpenStaffRecordAsync()
         {
-            Host41.OpenStaff(rec);
+            Owner.OpenStaff(rec);
             await Task.CompletedTask;
         }
 
         internal void OnRenderMoreDesk(int _)
         {
-            Host41.RenderMoreDesk(data);
+            Owner.RenderMoreDesk(data);
         }
     }
 

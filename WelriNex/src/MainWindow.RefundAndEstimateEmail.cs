@@ -27,7 +27,7 @@ namespace WelriNex
             internal Button MakeButton(string text, string bg, Func<Task> go)
             {
                 var click = new ActionClickContext();
-                click.Host35 = this;
+                click.Refund = this;
                 click.Action = go;
                 var b = new Button
                 {
@@ -44,7 +44,7 @@ namespace WelriNex
             internal async Task RefundAsync()
             {
                 var receipt = new ReceiptContext();
-                receipt.Host36 = this;
+                receipt.Refund = this;
                 var res = await Owner._api.Call("invoice_adjust", new Dictionary<string, object?>
                 {
                     ["op"] = "refund", ["id"] = invoiceId, ["amount"] = amount.Text?.Trim() ?? "",
