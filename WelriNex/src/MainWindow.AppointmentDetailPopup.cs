@@ -21,7 +21,7 @@ namespace WelriNex
         // Every cell is the same fixed height, so the calendar card holds its place from month to month.
         private sealed partial class CalendarView
         {
-            internal void Render2()
+            internal void Render()
             {
                 // Each render rebuilds every control, dropping the old buttons and their handlers.
                 host.Children.Clear();
@@ -68,7 +68,7 @@ namespace WelriNex
                         var held = date;
                         // Chosen is set before pick runs. The whole calendar is then rebuilt so
                         // the highlight moves to the clicked day.
-                        b.Click += (_, _) => { chosen = held; pick(held); Render2(); };
+                        b.Click += (_, _) => { chosen = held; pick(held); Render(); };
                     }
                     Grid.SetColumn(b, cell % 7); Grid.SetRow(b, cell / 7);
                     body.Children.Add(b);
@@ -83,7 +83,7 @@ namespace WelriNex
                     Background = BrushOf("#F5F3FF"), BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(10), Width = 40, Height = 40, Padding = new Thickness(0) };
                 // AddMonths clamps the day to the target month's length, so the 31st moved one
                 // month on from January lands on the 28th or 29th. Paging never changes chosen.
-                b.Click += (_, _) => { shown = shown.AddMonths(months); Render2(); };
+                b.Click += (_, _) => { shown = shown.AddMonths(months); Render(); };
                 return b;
             }
         }

@@ -11,8 +11,8 @@ namespace WelriNex;
 public partial class MainWindow : Window
 {
     // Palette of these dialogs, as hex for BrushOf.
-    private const string Text = "#0F172A", Primary = "#6D28D9", White = "#FFFFFF", Panel2 = "#F8FAFC",
-        Border0 = "#CBD5E1", CardBg = "#FFFFFF", MutedInk = "#64748B";
+    private const string Text = "#0F172A", Primary = "#6D28D9", White = "#FFFFFF", PanelBg = "#F8FAFC",
+        BorderColor = "#CBD5E1", CardBg = "#FFFFFF", MutedInk = "#64748B";
 
     // A caption above its input.
     private static StackPanel Field(string label, Control input) => new()
@@ -27,7 +27,7 @@ public partial class MainWindow : Window
     // A plain dialog button in the palette above; the click handler is optional.
     private static Button Btn(string text, string bg, string fg, EventHandler<Avalonia.Interactivity.RoutedEventArgs>? click = null)
     {
-        var b = new Button { Content = text, Background = BrushOf(bg), Foreground = BrushOf(fg), BorderBrush = BrushOf(Border0),
+        var b = new Button { Content = text, Background = BrushOf(bg), Foreground = BrushOf(fg), BorderBrush = BrushOf(BorderColor),
                              BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 6) };
         if (click != null) b.Click += click;
         return b;
@@ -88,7 +88,7 @@ public partial class MainWindow : Window
         var close = new Button { Content = "\u2715", Foreground = BrushOf(MutedInk), Background = Brushes.Transparent, HorizontalAlignment = HorizontalAlignment.Right, Padding = new Thickness(6, 2) };
         close.Click += (_, _) => ClosePropDialog();
         var card = new Border { CornerRadius = new CornerRadius(12), Padding = new Thickness(22),
-                                Background = BrushOf(Panel2), BorderBrush = BrushOf(Border0), BorderThickness = new Thickness(1), Width = 560,
+                                Background = BrushOf(PanelBg), BorderBrush = BrushOf(BorderColor), BorderThickness = new Thickness(1), Width = 560,
                                 Child = new StackPanel { Spacing = 12, Children = {
                                     new Grid { Children = {
                                         new TextBlock { Text = editing ? "Edit property" : "Add property", FontSize = 16, FontWeight = FontWeight.SemiBold, Foreground = BrushOf(Text) },
@@ -138,7 +138,7 @@ public partial class MainWindow : Window
                 del } });
         }
         var card = new Border { CornerRadius = new CornerRadius(12), Padding = new Thickness(22),
-                                Background = BrushOf(Panel2), BorderBrush = BrushOf(Border0), BorderThickness = new Thickness(1), Width = 480,
+                                Background = BrushOf(PanelBg), BorderBrush = BrushOf(BorderColor), BorderThickness = new Thickness(1), Width = 480,
                                 Child = new StackPanel { Spacing = 12, Children = {
                                     new TextBlock { Text = "Add phone number", FontSize = 16, FontWeight = FontWeight.SemiBold, Foreground = BrushOf(Text) },
                                     list,
@@ -173,7 +173,7 @@ public partial class MainWindow : Window
             OpenCompose(JsonFields.S(client,"email"), "A quick favor?", $"Hi {JsonFields.S(client,"first")},\n\nIf you have a moment, a short review would mean a lot:\n{snap}\n\nThank you,\n{_companyName}");
         };
         var card = new Border { CornerRadius = new CornerRadius(12), Padding = new Thickness(22),
-                                Background = BrushOf(Panel2), BorderBrush = BrushOf(Border0), BorderThickness = new Thickness(1), Width = 540,
+                                Background = BrushOf(PanelBg), BorderBrush = BrushOf(BorderColor), BorderThickness = new Thickness(1), Width = 540,
                                 Child = new StackPanel { Spacing = 12, Children = {
                                     new TextBlock { Text = "Request a review", FontSize = 16, FontWeight = FontWeight.SemiBold, Foreground = BrushOf(Text) },
                                     openSnap, copy, email,
@@ -225,7 +225,7 @@ public partial class MainWindow : Window
             if (JsonFields.I(r, "id") > 0) await OpenClientEditor(JsonFields.I(r, "id"), "");
         });
         var card = new Border { CornerRadius = new CornerRadius(12), Padding = new Thickness(22),
-                                Background = BrushOf(Panel2), BorderBrush = BrushOf(Border0), BorderThickness = new Thickness(1), Width = 560,
+                                Background = BrushOf(PanelBg), BorderBrush = BrushOf(BorderColor), BorderThickness = new Thickness(1), Width = 560,
                                 Child = new StackPanel { Spacing = 12, Children = {
                                     new TextBlock { Text = "New customer", FontSize = 16, FontWeight = FontWeight.SemiBold, Foreground = BrushOf(Text) },
                                     new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 10, Children = { Wrap(first,0), Wrap(last,1) } },
