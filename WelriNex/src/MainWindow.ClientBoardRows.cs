@@ -303,10 +303,10 @@ namespace WelriNex
 
             internal void EditClient()
             {
-                Window.Guard(OpenEditor2);
+                Window.Guard(OpenClientEditor);
             }
 
-            internal Task OpenEditor2()
+            internal Task OpenClientEditor()
             {
                 return Window.OpenClientEditor(id, "");
             }
