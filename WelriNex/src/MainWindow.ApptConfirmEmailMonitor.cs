@@ -160,8 +160,8 @@ public partial class MainWindow : Window
             // at once.
             busy = false; send.IsEnabled = true; cancel.IsEnabled = true; send.Content = "Send";
             bool ok = r.ValueKind == JsonValueKind.Object
-                && r.TryGetProperty("ok", out var ok0)
-                && (ok0.ValueKind == JsonValueKind.True || (ok0.ValueKind == JsonValueKind.Number && ok0.GetDouble() != 0));
+                && r.TryGetProperty("ok", out var okValue)
+                && (okValue.ValueKind == JsonValueKind.True || (okValue.ValueKind == JsonValueKind.Number && okValue.GetDouble() != 0));
             // Any object with a "message" shows that text. Other replies show "Send failed."
             string msg = r.ValueKind == JsonValueKind.Object && r.TryGetProperty("message", out var m) ? m.ToString() : "Send failed.";
             results.Children.Add(new TextBlock { Text = msg, Foreground = BrushOf(ok ? "#166534" : "#991B1B"), FontSize = 14, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap });
@@ -211,19 +211,19 @@ public partial class MainWindow : Window
         bar.Children.Add(pull);
         h.Children.Add(bar);
 
-        var list2 = new StackPanel();
+        var mailList = new StackPanel();
         bool any = false;
         foreach (var row in rows)
         {
             any = true;
             // Only dir "in" counts as inbound. Any other value renders as sent mail.
-            list2.Children.Add(EmRow(row, S(row, "dir") == "in"));
+            mailList.Children.Add(EmRow(row, S(row, "dir") == "in"));
         }
-        if (!any) list2.Children.Add(new TextBlock { Text = "No mail from today in the monitor yet. Use Pull now.", Foreground = BrushOf("#64748B") });
+        if (!any) mailList.Children.Add(new TextBlock { Text = "No mail from today in the monitor yet. Use Pull now.", Foreground = BrushOf("#64748B") });
         var card = new Border
         {
             Background = Brushes.White, BorderBrush = BrushOf("#1E1B4B"), BorderThickness = new Thickness(2),
-            CornerRadius = new CornerRadius(16), Padding = new Thickness(0), Child = list2,
+            CornerRadius = new CornerRadius(16), Padding = new Thickness(0), Child = mailList,
         };
         var scroll = new ScrollViewer { Content = h, Background = BrushOf("#F5F3FF"),
             HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };

@@ -95,7 +95,7 @@ namespace WelriNex
             if (company.Length == 0) company = "your company";
             // The banner reads identity from this response alone, falling back to "company
             // mailbox" when it is empty.
-            var idn2 = JsonFields.S(data, "identity");
+            var identity = JsonFields.S(data, "identity");
 
             var root = new Grid { RowDefinitions = new RowDefinitions("Auto,*"), Background = BrushOf("#F1F5F9") };
 
@@ -105,7 +105,7 @@ namespace WelriNex
                 Foreground = BrushOf("#0F172A"), TextTrimming = TextTrimming.CharacterEllipsis });
             var who = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.NoWrap, TextTrimming = TextTrimming.CharacterEllipsis };
             who.Inlines!.Add(new Avalonia.Controls.Documents.Run("Inbox: ") { Foreground = BrushOf("#334155") });
-            who.Inlines.Add(new Avalonia.Controls.Documents.Run(idn2.Length > 0 ? idn2 : "company mailbox")
+            who.Inlines.Add(new Avalonia.Controls.Documents.Run(identity.Length > 0 ? identity : "company mailbox")
             { Foreground = BrushOf("#0F172A"), FontWeight = FontWeight.Bold,
               FontFamily = new FontFamily("Consolas, Cascadia Mono, monospace") });
             info.Children.Add(who);
@@ -211,15 +211,15 @@ namespace WelriNex
 
                 // File toolbar: select-all · selection count · bulk ops.
                 var fileBar = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*,Auto,Auto"), Margin = new Thickness(4,4,8,4) };
-                var msgList0 = JsonFields.List(data, "messages");
+                var messages = JsonFields.List(data, "messages");
                 // Counts as all picked when the number of picks equals the number of listed
                 // messages, e.g. 5 of 5 shows ☑. An empty folder is never all picked.
-                bool allPicked = msgList0.Count > 0 && _mailPick.Count == msgList0.Count;
+                bool allPicked = messages.Count > 0 && _mailPick.Count == messages.Count;
                 var selAll = DarkMini(allPicked ? "☑" : "☐");
                 // When all are picked, the click clears the picks. Otherwise it adds only the ids
                 // not already picked, so no id is added twice.
                 selAll.Click += (_, __) => { if (allPicked) _mailPick.Clear();
-                    else foreach (var m in msgList0) { int id0 = JsonFields.I(m, "id"); if (!_mailPick.Contains(id0)) _mailPick.Add(id0); }
+                    else foreach (var m in messages) { int msgId = JsonFields.I(m, "id"); if (!_mailPick.Contains(msgId)) _mailPick.Add(msgId); }
                     _ = RenderMail(); };
                 fileBar.Children.Add(selAll);
                 var selLbl = new TextBlock { Text = "Select all", FontSize = 11, FontWeight = FontWeight.Bold, Foreground = BrushOf("#0F172A"),

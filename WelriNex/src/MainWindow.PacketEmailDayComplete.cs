@@ -126,9 +126,9 @@ public partial class MainWindow
                 barIn.Width = full;
                 int n = JsonFields.I(res, "count");
                 // Falls back to the typed address when the reply has no "to".
-                string to2 = JsonFields.S(res, "to"); if (to2.Length == 0) to2 = addr;
+                string sentTo = JsonFields.S(res, "to"); if (sentTo.Length == 0) sentTo = addr;
                 status.Foreground = BrushOf("#047857");
-                status.Text = n > 0 ? "Sent " + n + " file" + (n == 1 ? "" : "s") + " to " + to2 + "." : "Sent to " + to2 + ".";
+                status.Text = n > 0 ? "Sent " + n + " file" + (n == 1 ? "" : "s") + " to " + sentTo + "." : "Sent to " + sentTo + ".";
                 Owner.Toast(status.Text);
                 // Leaves the success message on screen briefly before the menu closes.
                 await Task.Delay(700);

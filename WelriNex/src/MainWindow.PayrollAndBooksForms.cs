@@ -56,12 +56,12 @@ public partial class MainWindow : Window
 				&& !double.TryParse(net.Text, NumberStyles.Any, CultureInfo.CurrentCulture, out takeHome))
 				takeHome = g - wtax;
 			int eid;
-			var c0 = who.SelectedItem as ComboBoxItem;
-			if (c0 != null)
+			var pickedItem = who.SelectedItem as ComboBoxItem;
+			if (pickedItem != null)
 			{
-				var value0 = c0.Tag;
-				if (value0 is int j0) {
-					eid = j0;
+				var tag = pickedItem.Tag;
+				if (tag is int employeeId) {
+					eid = employeeId;
 				} else {
 					eid = 0;
 				}

@@ -196,11 +196,11 @@ namespace WelriNex
             var last = frames.Count > 0 ? frames[frames.Count - 1] : default;
             var framePath = J.S(last, "path");
             // The tile comes from the same host as the newest frame.
-            var base0 = "https://tilecache.rainviewer.com";
+            var tileHost = "https://tilecache.rainviewer.com";
             var url = J.S(last, "url");
             // Only an absolute http(s) URL overrides the host. GetLeftPart(Authority) keeps the
             // scheme, host and port and drops the path.
-            if (url.StartsWith("http", StringComparison.OrdinalIgnoreCase) && Uri.TryCreate(url, UriKind.Absolute, out var baseUri)) base0 = baseUri.GetLeftPart(UriPartial.Authority);
+            if (url.StartsWith("http", StringComparison.OrdinalIgnoreCase) && Uri.TryCreate(url, UriKind.Absolute, out var baseUri)) tileHost = baseUri.GetLeftPart(UriPartial.Authority);
             var lat = J.D(data, "lat"); var lon = J.D(data, "lon");
             // A latitude within 0.01 of zero counts as missing and the radar block's coordinates
             // are used instead, so places right on the equator fall back too.
@@ -208,7 +208,7 @@ namespace WelriNex
             if (framePath.Length == 0 || Math.Abs(lat) < 0.01) return J.S(radar, "thumb");
             var (tx, ty) = RadarTileOf(lon, lat, 6);
             // The zoom in the path must stay 6 to match the tile indices computed just above.
-            return base0 + framePath + "/256/6/" + tx + "/" + ty + "/4/1_1.png";
+            return tileHost + framePath + "/256/6/" + tx + "/" + ty + "/4/1_1.png";
         }
         static string BasemapFor(JsonElement data, int zoom)
         {
@@ -347,8 +347,8 @@ namespace WelriNex
                     VerticalContentAlignment = VerticalAlignment.Center, VerticalAlignment = VerticalAlignment.Stretch, Content = stack };
                 // A left margin on every cell but the first puts gaps only between cells.
                 cell.Margin = new Thickness(j == 0 ? 0 : 6, 0, 0, 0);
-                var dest = scr; var which2 = which;
-                var kpi = new KpiTarget { which = which2, dest = dest, Window = this };
+                var dest = scr; var kpiKey = which;
+                var kpi = new KpiTarget { which = kpiKey, dest = dest, Window = this };
                 // Turns off the dashboard flag for the figure's screen, if it names one, then
                 // starts the detail view without awaiting it.
                 cell.Click += (s, e) => { if (dest.Length > 0) _showDashboard[dest] = false; kpi.OnReportClicked(s, e); };

@@ -79,7 +79,7 @@ public partial class MainWindow : Window
                 // characters become 31. Names of 31 or 32 characters stay whole.
                 if (service.Length > 32) service = service.Substring(0, 30) + "…";
                 // a compact weekday, so it fits the narrow column
-                var when2 = new TextBlock { Text = MainWindow.ShortDay(date), FontSize = 14, FontWeight = FontWeight.ExtraBold,
+                var whenLabel = new TextBlock { Text = MainWindow.ShortDay(date), FontSize = 14, FontWeight = FontWeight.ExtraBold,
                     Foreground = cur ? MainWindow.BrushOf("#5B21B6") : MainWindow.BrushOf("#0F172A"), VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
                 // A visit with an empty provider is shown and stored as "Unassigned".
                 ed.provName = JsonFields.S(it, "provider"); if (ed.provName.Length == 0) ed.provName = "Unassigned";
@@ -122,12 +122,12 @@ public partial class MainWindow : Window
                 // headings.
                 ed.grid.ColumnDefinitions = new ColumnDefinitions("68,*,118,48");
                 ed.grid.RowDefinitions = new RowDefinitions("Auto,Auto");
-                ed.AddToGrid(when2, 0, 0); ed.AddToGrid(visit, 1, 0);
+                ed.AddToGrid(whenLabel, 0, 0); ed.AddToGrid(visit, 1, 0);
                 ed.AddToGrid(nbox, 2, 0); ed.AddToGrid(chip, 3, 0);
                 // The delete confirmation sits in the second grid row across all four columns. It
                 // stays hidden until the × is pressed.
                 Grid.SetColumnSpan(ed.ask, 4); ed.AddToGrid(ed.ask, 0, 1);
-                ed.line = new RecurLine { Id = ed.vid, Service = service, Current = cur, Row = ed.row, Date = ed.dateBox, When = when2, Visit = visit, DateFace = dateFace, StartMin = s1m, EndMin = e1m, ProvName = ed.provName, ProvId = JsonFields.S(it, "provider_id") };
+                ed.line = new RecurLine { Id = ed.vid, Service = service, Current = cur, Row = ed.row, Date = ed.dateBox, When = whenLabel, Visit = visit, DateFace = dateFace, StartMin = s1m, EndMin = e1m, ProvName = ed.provName, ProvId = JsonFields.S(it, "provider_id") };
                 lines.Add(ed.line);
                 nbox.Click += ed.RemoveLine;
                 chip.Click += ed.ShowAsk;

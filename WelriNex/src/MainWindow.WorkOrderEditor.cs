@@ -203,10 +203,10 @@ public partial class MainWindow : Window
             header.Children.Add(new TextBlock { Text = custAddress, FontSize = 13, Foreground = BrushOf("#1E293B"), TextWrapping = TextWrapping.Wrap });
         }
         var contact = new[] { PrettyPhone(JsonFields.S(cust, "phone")), JsonFields.S(cust, "email") };
-        var line2 = string.Join("   ·   ", contact.Where(s => s.Length > 0));
-        if (line2.Length > 0)
+        var contactLine = string.Join("   ·   ", contact.Where(s => s.Length > 0));
+        if (contactLine.Length > 0)
         {
-            header.Children.Add(new TextBlock { Text = line2, FontSize = 12, Foreground = BrushOf("#334155"), TextWrapping = TextWrapping.Wrap });
+            header.Children.Add(new TextBlock { Text = contactLine, FontSize = 12, Foreground = BrushOf("#334155"), TextWrapping = TextWrapping.Wrap });
         }
         var access = JsonFields.S(cust, "access");
         if (access.Length > 0)

@@ -205,15 +205,15 @@ public partial class MainWindow
             decimal paidRounded = decimal.Round((decimal)paidAmt, 2, MidpointRounding.AwayFromZero);
             // If paid is more than the total, the balance due shows 0 rather than a negative
             // amount.
-            decimal due2 = total - paidRounded; if (due2 < 0) due2 = 0;
+            decimal due = total - paidRounded; if (due < 0) due = 0;
             subAmt.Text = Money((double)sub);
             taxAmt.Text = Money((double)taxValue);
             ccAmt.Text = Money((double)ccFee);
             totalAmt.Text = Money((double)total);
-            dueValue.Text = Money((double)due2);
-            dueHead.Text = Money((double)due2);
+            dueValue.Text = Money((double)due);
+            dueHead.Text = Money((double)due);
             // The 0.009 margin hides the due block once the balance rounds to zero.
-            dueBlock.IsVisible = due2 > 0.009m;
+            dueBlock.IsVisible = due > 0.009m;
         }
 
         internal void Refresh()
