@@ -273,7 +273,7 @@ public partial class MainWindow : Window
         public Exception Error;
         public AppointmentCommands owner;
 
-        internal void Show2()
+        internal void Show()
         {
             owner.error.Text = Error.Message;
             owner.error.IsVisible = true;

@@ -159,7 +159,7 @@ public partial class MainWindow : Window
                 // The error is shown through the UI thread because this catch can run after an
                 // await.
                 var display = new ErrorDisplay { owner = this, Error = ex };
-                await Dispatcher.UIThread.InvokeAsync(() => display.Show2());
+                await Dispatcher.UIThread.InvokeAsync(() => display.Show());
             }
         }
 

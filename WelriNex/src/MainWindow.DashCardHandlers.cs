@@ -132,10 +132,10 @@ public partial class MainWindow : Window {
             e.Handled = true;
             // Reports opened from a chart always start at day 0.
             ChartOwner.Window._reportDay = 0;
-            await ChartOwner.Window.Guard(OpenReportAction ??= OpenReport2);
+            await ChartOwner.Window.Guard(OpenReportAction ??= OpenWebReport);
         }
 
-        internal Task OpenReport2() => ChartOwner.Window.OpenWebReport(slug, range, 0);
+        internal Task OpenWebReport() => ChartOwner.Window.OpenWebReport(slug, range, 0);
     }
 
     private sealed class InvoiceRowContext {
@@ -200,7 +200,7 @@ public partial class MainWindow : Window {
 
         internal Task AcceptBooking() => Window.DecideBooking(snap, true);
 
-        internal Task DeclineBooking2() => Window.DecideBooking(snap, false);
+        internal Task DeclineBooking() => Window.DecideBooking(snap, false);
 
         internal Task EmailBooking() => Window.MailBooking(snap);
 
@@ -244,7 +244,7 @@ public partial class MainWindow : Window {
             Parent.Window.OpenEditor(row.Clone(), date.Length > 0 ? date : Parent.Window._today, JsonFields.S(row, "time"), JsonFields.S(row, "end"));
         }
 
-        internal Task OpenClientEditor3() => Parent.Window.OpenClientEditor(cid, "");
+        internal Task OpenClientEditor() => Parent.Window.OpenClientEditor(cid, "");
     }
 
     private sealed class GuardedClickContext {
