@@ -236,14 +236,14 @@ namespace WelriNex
             _radius = Math.Clamp(per / 2, 2, 8);
             var (cx, cy) = TileAt(_lon, _lat, _zoom);
             _originX = cx - _radius; _originY = cy - _radius;
-            int per2 = _radius * 2 + 1;
-            _world.Width = per2 * Tile; _world.Height = per2 * Tile;
+            int tilesAcross = _radius * 2 + 1;
+            _world.Width = tilesAcross * Tile; _world.Height = tilesAcross * Tile;
             _world.Children.Clear();
             // Each reload takes a new generation number; tile loads still pending from an older
             // grid compare against it and drop their bitmap.
             int gen = ++_gen;
-            for (int dy = 0; dy < per2; dy++)
-                for (int dx = 0; dx < per2; dx++)
+            for (int dy = 0; dy < tilesAcross; dy++)
+                for (int dx = 0; dx < tilesAcross; dx++)
                 {
                     var img = new Image { Width = Tile, Height = Tile, Stretch = Stretch.Fill };
                     Canvas.SetLeft(img, dx * Tile); Canvas.SetTop(img, dy * Tile);

@@ -112,14 +112,14 @@ public partial class MainWindow
             // When parsing fails, dt is left at DateTime.MinValue, and that value is what reaches
             // DayTone.
             DateTime.TryParse(ymd, out var dt);
-            var (bg0, _) = DayTone(dt);
+            var (dayBg, _) = DayTone(dt);
             // This compares strings, so both must use the same date text format.
-            bool isToday0 = ymd == _today;
+            bool isToday = ymd == _today;
             var head = new Border
             {
-                Background = BrushOf(bg0),
-                BorderBrush = isToday0 ? BrushOf("#6D28D9") : BrushOf("#334155"),
-                BorderThickness = new Thickness(isToday0 ? 2 : 1), Margin = new Thickness(1, 0, 0, 0),
+                Background = BrushOf(dayBg),
+                BorderBrush = isToday ? BrushOf("#6D28D9") : BrushOf("#334155"),
+                BorderThickness = new Thickness(isToday ? 2 : 1), Margin = new Thickness(1, 0, 0, 0),
             };
             column.head = head;
             if (!stacked)

@@ -81,10 +81,10 @@ public partial class MainWindow
         {
             // The for variable is shared by every iteration; without this copy, each handler would
             // see names.Length when clicked.
-            var Index2 = t;
+            var tabIndex = t;
             var txt = new TextBlock { Text = names[t], FontSize = 13, FontWeight = FontWeight.SemiBold };
             var tabBtn = new Button { Classes = { "quiet" }, Content = txt, Padding = new Thickness(12, 8, 12, 7), CornerRadius = new CornerRadius(10, 10, 0, 0), Cursor = new Cursor(StandardCursorType.Hand), VerticalAlignment = VerticalAlignment.Bottom };
-            tabBtn.Click += (_, _) => ctx.SelectTab(Index2);
+            tabBtn.Click += (_, _) => ctx.SelectTab(tabIndex);
             winTabs[t] = tabBtn;
             tabRow.Children.Add(tabBtn);
         }

@@ -192,8 +192,8 @@ public partial class MainWindow : Window
         string today = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, Zone()).ToString("yyyy-MM-dd");
 
         // ROW 1 — TODAY (left), WEEK + shift chevrons, the place, the monthly forecast button.
-        var row1 = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*,Auto") };
-        row1.Children.Add(Halo("TODAY", 12, "#0F172A", FontWeight.Black, center: false));
+        var topRow = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*,Auto") };
+        topRow.Children.Add(Halo("TODAY", 12, "#0F172A", FontWeight.Black, center: false));
         var weekRow = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 4,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
         var weekPrev = DashChevron(false, false);
@@ -216,11 +216,11 @@ public partial class MainWindow : Window
         weekRow.Children.Add(Halo(WeekLabel(days), 12, "#0F172A", FontWeight.Black));
         weekRow.Children.Add(weekNext);
         Grid.SetColumn(weekRow, 1);
-        row1.Children.Add(weekRow);
+        topRow.Children.Add(weekRow);
         var place = Halo(JsonFields.S(data, "place"), 12, "#0F172A", FontWeight.Bold, center: false);
         place.Margin = new Thickness(8, 0, 8, 0);
         Grid.SetColumn(place, 2);
-        row1.Children.Add(place);
+        topRow.Children.Add(place);
         // MONTHLY FORECAST button — opens/closes the month card.
         var mdBtn = new Button { Classes = { "solid" }, Content = "Monthly forecast", FontSize = 11, Padding = new Thickness(8, 3) };
         mdBtn.Click += async (_, _) =>
@@ -260,7 +260,7 @@ public partial class MainWindow : Window
             RepaintMonthSel();
         };
         Grid.SetColumn(mdBtn, 3);
-        row1.Children.Add(mdBtn);
+        topRow.Children.Add(mdBtn);
 
         // ROWS 2-3 — the day tiles, spanning the full width, then the radar tile
         var rows = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,*,*,*,*,*,*") };
@@ -298,7 +298,7 @@ public partial class MainWindow : Window
         rows.Children.Add(radarCol);
 
         var head = new StackPanel { Margin = new Thickness(8, 6, 8, 6) };
-        head.Children.Add(row1);
+        head.Children.Add(topRow);
         head.Children.Add(rows);
         // The message shows only when the reply is not ok and carries no days. A not-ok reply that
         // still has days shows just the tiles.

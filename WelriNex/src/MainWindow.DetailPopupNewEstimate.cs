@@ -44,11 +44,11 @@ namespace WelriNex
             Grid titleRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
             titleRow.Children.Add(status);
             Grid.SetColumn(X, 1); titleRow.Children.Add(X);
-            StackPanel body2 = new StackPanel { Children = { titleRow, grid, bodyCard, missingPanel, purge } };
+            StackPanel popupBody = new StackPanel { Children = { titleRow, grid, bodyCard, missingPanel, purge } };
 
             Window win = new Window { Width = 920, Height = 640, WindowStartupLocation = WindowStartupLocation.CenterOwner, SystemDecorations = SystemDecorations.None, Background = BrushOf("#8C000000") };
             Border card = new Border { Background = BrushOf("#0b0b0b"), BorderBrush = BrushOf("#334155"), BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(16), Padding = new Thickness(18, 14), Margin = new Thickness(24) };
-            card.Child = new ScrollViewer { Content = body2 };
+            card.Child = new ScrollViewer { Content = popupBody };
             win.Content = card;
             X.Click += (_, __) => win.Close();
             missingNo.Click += (_, __) => win.Close();
@@ -86,7 +86,7 @@ namespace WelriNex
                     {
                         var delr = await _api.Call("emailmon", new Dictionary<string, object> { ["op"] = "purge", ["src"] = src, ["slug"] = slug, ["id"] = id });
                         if (JsonFields.B(delr, "ok")) { await RefreshEmailMonitorIfShown(); win.Close(); }
-                        else { missingText.Text = delr.TryGetProperty("error", out var err2) ? err2.GetString() ?? "Could not delete." : "Could not delete."; }
+                        else { missingText.Text = delr.TryGetProperty("error", out var error) ? error.GetString() ?? "Could not delete." : "Could not delete."; }
                     }
                     catch (Exception ex) { missingText.Text = ex.Message; }
                 };

@@ -306,10 +306,10 @@ public partial class MainWindow : Window
             var back = RevMini("Back");
             ToolTip.SetTip(back, "Move back to ready");
             var rid = JsonFields.I(r, "request_id");
-            var cid2 = JsonFields.S(r, "client_id");
+            var clientId = JsonFields.S(r, "client_id");
             // Request id and client id are sent as one key, for example request 12 of client "c7"
             // gives "12:c7".
-            back.Click += new ReviewActions { rid = rid, cid = cid2, Owner = this }.ConfirmMoveBack;
+            back.Click += new ReviewActions { rid = rid, cid = clientId, Owner = this }.ConfirmMoveBack;
             var one = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"),
