@@ -146,9 +146,9 @@ public partial class MainWindow : Window
             // An indeterminate box counts as unchecked. This only sets the row boxes; picked is
             // not edited here.
             var v = this.all.IsChecked.GetValueOrDefault();
-            foreach (var c2 in this.boxes)
+            foreach (var box in this.boxes)
             {
-                c2.IsChecked = v;
+                box.IsChecked = v;
             }
         }
 

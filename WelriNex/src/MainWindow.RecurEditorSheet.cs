@@ -83,8 +83,8 @@ public partial class MainWindow : Window
                     Foreground = cur ? MainWindow.BrushOf("#5B21B6") : MainWindow.BrushOf("#0F172A"), VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
                 // A visit with an empty provider is shown and stored as "Unassigned".
                 ed.provName = JsonFields.S(it, "provider"); if (ed.provName.Length == 0) ed.provName = "Unassigned";
-                var s1 = MainWindow.ClockParts(JsonFields.S(it, "start")); var e1 = MainWindow.ClockParts(JsonFields.S(it, "end"));
-                int s1m = MainWindow.ClockMinutes(s1.Item1, s1.Item2, s1.Item3), e1m = MainWindow.ClockMinutes(e1.Item1, e1.Item2, e1.Item3);
+                var startClock = MainWindow.ClockParts(JsonFields.S(it, "start")); var endClock = MainWindow.ClockParts(JsonFields.S(it, "end"));
+                int startMin = MainWindow.ClockMinutes(startClock.Item1, startClock.Item2, startClock.Item3), endMin = MainWindow.ClockMinutes(endClock.Item1, endClock.Item2, endClock.Item3);
                 // Adds at most one picker entry per provider that the rows match, however many
                 // visits that provider has.
                 if (!team.Any(ed.MatchesProvider))
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
                 var visit = new TextBlock { Text = service + (cur ? "  ·  this" : "") + "\n" + ed.provName,
                     FontSize = 13, FontWeight = FontWeight.SemiBold, Foreground = MainWindow.BrushOf("#334155"), VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
                 var dateFace = new TextBlock { Text = MainWindow.ShortDay(date), FontSize = 12, FontWeight = FontWeight.ExtraBold, Foreground = MainWindow.BrushOf("#5B21B6"), HorizontalAlignment = HorizontalAlignment.Center, TextAlignment = TextAlignment.Center };
-                var timeFace = new TextBlock { Text = MainWindow.FormatClockTime(s1m) + "–" + MainWindow.FormatClockTime(e1m), FontSize = 11, FontWeight = FontWeight.Bold, Foreground = MainWindow.BrushOf("#6D28D9"), HorizontalAlignment = HorizontalAlignment.Center, TextAlignment = TextAlignment.Center };
+                var timeFace = new TextBlock { Text = MainWindow.FormatClockTime(startMin) + "–" + MainWindow.FormatClockTime(endMin), FontSize = 11, FontWeight = FontWeight.Bold, Foreground = MainWindow.BrushOf("#6D28D9"), HorizontalAlignment = HorizontalAlignment.Center, TextAlignment = TextAlignment.Center };
                 var xKids = new StackPanel { Spacing = 1 };
                 xKids.Children.Add(dateFace); xKids.Children.Add(timeFace);
                 var nbox = new Button { Content = xKids, Classes = { "quiet" }, Background = Brushes.White, BorderBrush = MainWindow.BrushOf("#C4B5FD"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(12), MinHeight = 52, Padding = new Thickness(4,6), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center };
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
                 // The delete confirmation sits in the second grid row across all four columns. It
                 // stays hidden until the × is pressed.
                 Grid.SetColumnSpan(ed.ask, 4); ed.AddToGrid(ed.ask, 0, 1);
-                ed.line = new RecurLine { Id = ed.vid, Service = service, Current = cur, Row = ed.row, Date = ed.dateBox, When = whenLabel, Visit = visit, DateFace = dateFace, StartMin = s1m, EndMin = e1m, ProvName = ed.provName, ProvId = JsonFields.S(it, "provider_id") };
+                ed.line = new RecurLine { Id = ed.vid, Service = service, Current = cur, Row = ed.row, Date = ed.dateBox, When = whenLabel, Visit = visit, DateFace = dateFace, StartMin = startMin, EndMin = endMin, ProvName = ed.provName, ProvId = JsonFields.S(it, "provider_id") };
                 lines.Add(ed.line);
                 nbox.Click += ed.RemoveLine;
                 chip.Click += ed.ShowAsk;
