@@ -14,7 +14,7 @@ namespace WelriNex;
 
 public partial class MainWindow
 {
-    private sealed partial class AppointmentCard2
+    private sealed partial class DashAppointmentCard
     {
         internal async Task FlagAppointmentAsync()
         {
@@ -48,7 +48,7 @@ public partial class MainWindow
                 Owner.Toast("Save the appointment first.");
                 return Task.CompletedTask;
             }
-            var recurring = new RecurringVisitsClosure2 { id = id, Card = this };
+            var recurring = new RecurringVisitsOpener { id = id, Card = this };
             return Owner.Guard(recurring.InvokeRecurring);
         }
 

@@ -103,7 +103,7 @@ public partial class MainWindow
 
         private async Task OpenClientAsync()
         {
-            ClientEditorOpener2 opener = new ClientEditorOpener2();
+            ApptClientOpener opener = new ApptClientOpener();
             opener.owner = this;
             // A non-numeric, zero or negative client id leaves the editor open and does nothing.
             if (!int.TryParse(clientId, out opener.ClientId) || opener.ClientId <= 0)

@@ -14,7 +14,7 @@ public partial class MainWindow
     private sealed class MenuButtonContext
     {
         public Func<Task> act;
-        public AppointmentCard2 Card;
+        public DashAppointmentCard Card;
 
         internal async void OnPopupClick(object? sender, RoutedEventArgs e)
         {
@@ -25,10 +25,10 @@ public partial class MainWindow
         }
     }
 
-    private sealed class RecurringVisitsClosure2
+    private sealed class RecurringVisitsOpener
     {
         public int id;
-        public AppointmentCard2 Card;
+        public DashAppointmentCard Card;
 
         internal Task InvokeRecurring()
         {

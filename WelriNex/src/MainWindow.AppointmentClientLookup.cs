@@ -280,7 +280,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class ClientEditorOpener2
+    private sealed class ApptClientOpener
     {
         public int ClientId;
         public AppointmentCommands owner;

@@ -290,7 +290,7 @@ namespace WelriNex
                 Avalonia.Threading.Dispatcher.UIThread.Post(Callback, Avalonia.Threading.DispatcherPriority.Background);
             }
         }
-        sealed partial class PacketActions2
+        sealed partial class PacketSlotEditor
         {
             public MainWindow Owner;
             public string key;

@@ -169,11 +169,11 @@ namespace WelriNex
             /// <summary>
             /// Builds a bottom-bar action button. A disabled button (on false) is greyed and never
             /// gets a Click handler, so turning IsEnabled on later still does nothing. Clicks run
-            /// go through the guard in ActionButtonState2 rather than calling go directly.
+            /// go through the guard in InvoiceActionButtonHandler rather than calling go directly.
             /// </summary>
             internal Button CreateActionButton(string text, string bg, Func<Task> go, bool on = true, int icon = 0)
             {
-                var state = new ActionButtonState2 { owner = this, go = go };
+                var state = new InvoiceActionButtonHandler { owner = this, go = go };
                 var button = new Button
                 {
                     Content = text,

@@ -13,7 +13,7 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class MenuItemHandler2
+    private sealed partial class ScreenMenuItemHandler
     {
         internal async Task OpenScreenAsync()
         {

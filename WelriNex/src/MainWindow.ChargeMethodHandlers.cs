@@ -77,7 +77,7 @@ public partial class MainWindow : Window
         internal void OnConfirm(object a, Avalonia.Interactivity.RoutedEventArgs b){Close(true);}
     }
 
-    private sealed class ActionButtonContext3
+    private sealed class ChargeActionRunner
     {
         public Func<Task> Action;
         public ChargeContext Context;
@@ -95,7 +95,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class ClientEditorOpener4
+    private sealed class ChargeClientOpener
     {
         public int ClientId;
         public ChargeContext Context;

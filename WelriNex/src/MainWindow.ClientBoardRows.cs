@@ -35,7 +35,7 @@ namespace WelriNex
             public MainWindow FilterOwner;
         }
 
-        private sealed class StaffChip2
+        private sealed class StaffFilterChip
         {
             public string snap;
             public FilterBar Scope;

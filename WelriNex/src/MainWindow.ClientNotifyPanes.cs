@@ -204,7 +204,7 @@ public partial class MainWindow : Window
 
   static Control MvSwitch(bool start, string onColor, Func<bool, Task> changed, out Action<bool> setOn)
   {
-    var sw = new ToggleSwitch2 { onColor = onColor, changed = changed, state = start };
+    var sw = new MvSwitchState { onColor = onColor, changed = changed, state = start };
     // The knob is 18 wide on a 42-wide track, so the "on" margin is 42 - 18 - 3 = 21, mirroring
     // the 3 used when off.
     sw.Knob = new Border { Width = 18, Height = 18, CornerRadius = new CornerRadius(9), Background = Brushes.White, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(start ? 21 : 3, 3, 0, 0), BoxShadow = BoxShadows.Parse("0 1 2 0 #40000000") };

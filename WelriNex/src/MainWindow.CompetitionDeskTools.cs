@@ -205,7 +205,7 @@ public partial class MainWindow : Window
     private Control EstimateTools(JsonElement data)
     {
         return ToolRow(
-            DeskBtn("Email", "#0369A1", new EstimateActions3 { Owner = this, data = data }.EmailEstimateAsync),
+            DeskBtn("Email", "#0369A1", new EstimateEmailer { Owner = this, data = data }.EmailEstimateAsync),
             DeskGhost("Print", () => { var html = HtmlWrap($"{JsonFields.S(data, "title")} for {_companyName}", $"<p>{Cell(data, "summary")}</p>"); PrintHtml(html); return Task.CompletedTask; })
         );
     }

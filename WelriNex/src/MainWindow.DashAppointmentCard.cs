@@ -154,7 +154,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>An appointment card on the dashboard with its action buttons and menu.</summary>
-    private sealed partial class AppointmentCard2
+    private sealed partial class DashAppointmentCard
     {
         public MainWindow Owner;
         public JsonElement snap;

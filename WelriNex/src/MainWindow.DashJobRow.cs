@@ -110,8 +110,8 @@ public partial class MainWindow : Window
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         var actionLabels = new List<TextBlock>();
-        // The card's builders and its relayout live on the AppointmentCard2 closure, which holds this row's state.
-        var row = new AppointmentCard2 { Owner = this, snap = snap, job = job, name = name, time = time, end = end, phone = phone, email = email, status = status, actions = actions, actionLabels = actionLabels, text = text };
+        // The card's builders and its relayout live on the DashAppointmentCard closure, which holds this row's state.
+        var row = new DashAppointmentCard { Owner = this, snap = snap, job = job, name = name, time = time, end = end, phone = phone, email = email, status = status, actions = actions, actionLabels = actionLabels, text = text };
         // Each action is the closure's desktop_api handler: pressing the text or APPT opens the appointment editor.
         text.PointerPressed += row.OnCardPressed;
         actions.Children.Add(row.BuildActionButton(0xE70F, "APPT", "Edit appointment", "#EDE9FE", "#5B21B6", false, row.OpenAppointmentEditor));

@@ -105,7 +105,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class ReviewRequestContext2
+    private sealed class ReviewDeskActions
     {
         public MainWindow Owner;
         public JsonElement data;

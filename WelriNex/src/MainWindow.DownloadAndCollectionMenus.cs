@@ -271,12 +271,12 @@ namespace WelriNex
                     HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Cursor = new Cursor(StandardCursorType.Hand)
                 };
                 // Each button gets its own handler that holds its own action.
-                btn.Click += new ActionButtonHandler3 { Owner = this, Action = go }.OnClick;
+                btn.Click += new CollectionMenuItemHandler { Owner = this, Action = go }.OnClick;
                 menu.Children.Add(btn);
             }
         }
 
-        sealed class ActionButtonHandler3
+        sealed class CollectionMenuItemHandler
         {
             public Func<Task> Action;
             public CollectionMenuContext Owner;

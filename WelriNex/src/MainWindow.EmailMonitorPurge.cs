@@ -194,7 +194,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed partial class EstimateActions2
+    private sealed partial class EstimateTableRow
     {
         public Grid line;
         public JsonElement snap;

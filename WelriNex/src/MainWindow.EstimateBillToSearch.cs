@@ -235,7 +235,7 @@ public partial class MainWindow
 
         internal Button CreateActionButton(string text, string bg, string fg, bool border, Func<Task> go)
         {
-            ActionButtonHandler2 handler = new ActionButtonHandler2();
+            EstimateButtonHandler handler = new EstimateButtonHandler();
             handler.Owner = this;
             handler.GuardedAction = go;
             Button b = EstBtn(text, bg, fg, border);

@@ -172,7 +172,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class ActionButtonHandler2
+    private sealed class EstimateButtonHandler
     {
         public Func<Task> GuardedAction;
         public EstimateEditorState Owner;

@@ -174,7 +174,7 @@ private sealed class GiftRowButtonContext
   }
   internal Task RevokeGift2()=>CellClosure.Parent.Owner.RevokeGift(GiftId,code);
 }
-private sealed class DetailContext2
+private sealed class GiftDrawer
 {
   public StackPanel Body;
   public MainWindow Owner;
@@ -192,7 +192,7 @@ private sealed class DetailContext2
 private sealed class CustomerLink
 {
   public int clientId;
-  public DetailContext2 Parent;
+  public GiftDrawer Parent;
   internal async void OnEditClick(object? sender,RoutedEventArgs e)
   {
     await Parent.Owner.Guard(OpenEditor5);
@@ -203,7 +203,7 @@ private sealed class GiftRevokeHandler
 {
   public int id;
   public string code;
-  public DetailContext2 Parent;
+  public GiftDrawer Parent;
   internal async void OnRevokeClick(object? sender,RoutedEventArgs e)
   {
     await Parent.Owner.Guard(RevokeCode);

@@ -21,7 +21,7 @@ public partial class MainWindow
     // A card's detail drawer: its fields, the customer it credits and, for admins, Revoke.
     private void GiftOpenDrawer(JsonElement row)
     {
-        var d = new DetailContext2 { Owner = this, Body = new StackPanel { Spacing = 6, Width = 380 } };
+        var d = new GiftDrawer { Owner = this, Body = new StackPanel { Spacing = 6, Width = 380 } };
         d.Body.Children.Add(new TextBlock { Text = "Gift card " + JsonFields.S(row, "code"), FontSize = 18, FontWeight = FontWeight.Black, Foreground = BrushOf("#1E1B4B") });
         d.AddRow("Amount", Money0(JsonFields.D(row, "amount")));
         d.AddRow("Status", JsonFields.S(row, "status"));

@@ -375,7 +375,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class ActionButtonState2
+    private sealed class InvoiceActionButtonHandler
     {
         public Func<Task> go;
         public InvoiceCommands owner;

@@ -85,7 +85,7 @@ namespace WelriNex
             {
                 // Each button gets its own handler, so every click runs only the action it was
                 // built with.
-                ActionButtonHandler4 handler = new ActionButtonHandler4 { Owner = this, Action = go };
+                LeadActionButtonHandler handler = new LeadActionButtonHandler { Owner = this, Action = go };
                 Button b = new Button
                 {
                     Content = label,
@@ -155,7 +155,7 @@ namespace WelriNex
             }
         }
 
-        private sealed class ActionButtonHandler4
+        private sealed class LeadActionButtonHandler
         {
             public Func<Task> Action = null!;
             public LeadActions Owner = null!;

@@ -29,7 +29,7 @@ public partial class MainWindow : Window
         internal Task ShowCompetition() => Window.Navigate("competition");
     }
 
-    private sealed class ActionButtonContext2
+    private sealed class LeadMenuButtonHandler
     {
         public Func<Task> Action;
         public LeadMenu Actions;

@@ -152,7 +152,7 @@ public partial class MainWindow : Window {
         public StackPanel menu = null!;
 
         internal void AddMenuItem(string label, string screen, string? banner = null) {
-            var handler = new MenuItemHandler2 { Owner = this, screen = screen, banner = banner };
+            var handler = new ScreenMenuItemHandler { Owner = this, screen = screen, banner = banner };
             var b = new Button { Classes = { "menu" }, Content = label };
             // Marked current only for the active screen and only when the item has no banner.
             b.Classes.Set("on", Owner._screen == handler.screen && handler.banner == null);
@@ -163,7 +163,7 @@ public partial class MainWindow : Window {
         internal async void OnLogoutClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => await Owner.Guard(Owner.DoLogout);
     }
 
-    private sealed partial class MenuItemHandler2 {
+    private sealed partial class ScreenMenuItemHandler {
         public string screen = null!;
         public string? banner;
         public MenuBuilder Owner = null!;

@@ -19,7 +19,7 @@ namespace WelriNex;
 
 public partial class MainWindow
 {
-    private sealed partial class PacketActions2
+    private sealed partial class PacketSlotEditor
     {
         internal async Task DownloadPacketAsync()
         {

@@ -70,7 +70,7 @@ public partial class MainWindow
 
         internal async Task OpenCustomerAsync()
         {
-            var opener = new ClientEditorOpener4 { Context = this };
+            var opener = new ChargeClientOpener { Context = this };
             // A client id that is not numeric, or is below 1, is treated as no customer attached.
             if (!int.TryParse(clientId, out opener.ClientId) || opener.ClientId < 1)
             {

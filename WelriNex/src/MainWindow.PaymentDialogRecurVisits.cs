@@ -104,7 +104,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class MethodButtonHandler2
+    private sealed class PaymentMethodButtonHandler
     {
         public string MethodName;
 

@@ -423,7 +423,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal Button MakeActionButton(string text, string bg, string fg, Func<Task> go)
         {
-            ActionButtonContext3 runner = new ActionButtonContext3();
+            ChargeActionRunner runner = new ChargeActionRunner();
             runner.Context = this;
             runner.Action = go;
             Button button = new Button

@@ -116,7 +116,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class ToggleSwitch2
+    private sealed class MvSwitchState
     {
         public bool state;
         public Border track;

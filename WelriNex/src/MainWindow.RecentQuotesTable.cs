@@ -15,8 +15,8 @@ namespace WelriNex;
 
 public partial class MainWindow : Window
 {
-    // An estimate row's cell, as its row closure (EstimateActions2, MainWindow.EmailMonitorPurge.cs) draws it.
-    void AddCell(Grid line, string text, int col, bool bold = false) => new EstimateActions2 { line = line }.AddCell(text, col, bold);
+    // An estimate row's cell, as its row closure (EstimateTableRow, MainWindow.EmailMonitorPurge.cs) draws it.
+    void AddCell(Grid line, string text, int col, bool bold = false) => new EstimateTableRow { line = line }.AddCell(text, col, bold);
 
     /// <summary>
     /// Builds a header row and then one bordered row per estimate. withDelete adds a × button

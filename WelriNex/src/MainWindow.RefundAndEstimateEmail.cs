@@ -88,7 +88,7 @@ namespace WelriNex
             }
         }
 
-        private sealed class EstimateActions3
+        private sealed class EstimateEmailer
         {
             public MainWindow Owner;
             public JsonElement data;

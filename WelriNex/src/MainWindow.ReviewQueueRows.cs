@@ -108,7 +108,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class NameMatcher4
+    private sealed class LooseNameMatcher
     {
         public string needle;
 

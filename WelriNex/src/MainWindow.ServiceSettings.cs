@@ -357,7 +357,7 @@ public partial class MainWindow
                 HorizontalContentAlignment = HorizontalAlignment.Left
             };
             // Save and Remove act on the last row clicked; before any click the editor holds a new user.
-            button.Click += new RowClickHandler2 { snap = snap, Form = editor }.OnRowClick;
+            button.Click += new UserRowClickHandler { snap = snap, Form = editor }.OnRowClick;
             panel.Children.Add(button);
         }
 

@@ -35,7 +35,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class RowClickHandler2
+    private sealed class UserRowClickHandler
     {
         public JsonElement snap;
         public UserEditor Form = null!;

@@ -175,7 +175,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal Control CreateMenuButton(string title, string hint, string bg, Func<Task> go)
         {
-            ActionButtonContext2 actionButtonContext = new ActionButtonContext2();
+            LeadMenuButtonHandler actionButtonContext = new LeadMenuButtonHandler();
             actionButtonContext.Actions = this;
             actionButtonContext.Action = go;
             Button button = new Button
