@@ -56,9 +56,9 @@ public partial class MainWindow : Window
             {
                 Owner.AddSearchHit(item.Clone(), "client");
             }
-            foreach (JsonElement item2 in JsonFields.List(data, "leads").Take(6))
+            foreach (JsonElement lead in JsonFields.List(data, "leads").Take(6))
             {
-                Owner.AddSearchHit(item2.Clone(), "lead");
+                Owner.AddSearchHit(lead.Clone(), "lead");
             }
         }
 
@@ -74,7 +74,7 @@ public partial class MainWindow : Window
 
         public JsonElement snap;
 
-        public EstimateEditorState host3;
+        public EstimateEditorState editor;
 
         public RowOpenHandler()
         {
@@ -85,11 +85,11 @@ public partial class MainWindow : Window
             // Any kind other than "lead" opens as a customer.
             if (kind == "lead")
             {
-                host3.SelectLead(snap);
+                editor.SelectLead(snap);
             }
             else
             {
-                host3.SelectCustomer(snap);
+                editor.SelectCustomer(snap);
             }
         }
     }
@@ -142,9 +142,9 @@ public partial class MainWindow : Window
                 // content needs it.
                 sheet.Measure(new Size(816.0, 1400.0));
                 int num = 1056;
-                int num2 = Math.Max(num, (int)Math.Ceiling(sheet.DesiredSize.Height));
-                sheet.Arrange(new Rect(0.0, 0.0, 816.0, num2));
-                RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap(new PixelSize(816, num2), new Vector(96.0, 96.0));
+                int pageHeight = Math.Max(num, (int)Math.Ceiling(sheet.DesiredSize.Height));
+                sheet.Arrange(new Rect(0.0, 0.0, 816.0, pageHeight));
+                RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap(new PixelSize(816, pageHeight), new Vector(96.0, 96.0));
                 renderTargetBitmap.Render(sheet);
                 // Spaces in the title become hyphens in the temp file name. The same title
                 // overwrites the same file.
@@ -311,7 +311,7 @@ public partial class MainWindow : Window
             return JsonFields.D(Kpi, name);
         }
 
-        internal Button BuildKpiTile(string text, string title, string money, string note, string bg, string ink, string text2)
+        internal Button BuildKpiTile(string text, string title, string money, string note, string bg, string ink, string borderInk)
         {
             bool flag = ((text == "all") ? (owner._collBucket == "all") : (owner._collBucket == text));
             StackPanel stackPanel = new StackPanel
@@ -351,7 +351,7 @@ public partial class MainWindow : Window
                 Margin = new Thickness(0.0, 0.0, 6.0, 6.0),
                 Padding = new Thickness(8.0, 4.0),
                 Background = BrushOf(bg),
-                BorderBrush = BrushOf(flag ? "#6D28D9" : text2),
+                BorderBrush = BrushOf(flag ? "#6D28D9" : borderInk),
                 BorderThickness = new Thickness(flag ? 2.0 : 1.5),
                 CornerRadius = new CornerRadius(8.0),
                 HorizontalContentAlignment = HorizontalAlignment.Left,
@@ -381,21 +381,21 @@ public partial class MainWindow : Window
         internal void OnWheel(object a, PointerWheelEventArgs ev)
         {
             double num = ViewportHeight();
-            double num2 = Math.Max(0.0, TotalRowHeight() - num);
-            if (!(num2 < 1.0))
+            double maxOffset = Math.Max(0.0, TotalRowHeight() - num);
+            if (!(maxOffset < 1.0))
             {
-                double num3 = ev.Delta.Y;
-                if (!(Math.Abs(num3) < 0.01))
+                double delta = ev.Delta.Y;
+                if (!(Math.Abs(delta) < 0.01))
                 {
                     // Small deltas are taken as wheel notches and scaled to 56 px each. Larger
                     // ones are used as pixel amounts.
-                    if (Math.Abs(num3) < 8.0)
+                    if (Math.Abs(delta) < 8.0)
                     {
-                        num3 *= 56.0;
+                        delta *= 56.0;
                     }
-                    double num4 = Math.Clamp(scroller.Offset.Y - num3, 0.0, num2);
+                    double target = Math.Clamp(scroller.Offset.Y - delta, 0.0, maxOffset);
                     ev.Handled = true;
-                    double stuck = num4;
+                    double stuck = target;
                     scroller.Offset = new Vector(0.0, stuck);
                     // Runs after layout at Render priority. If a layout pass moved the offset, it
                     // is set back to the target, and rows for the new position are realized.
@@ -444,12 +444,12 @@ public partial class MainWindow : Window
                     return;
                 }
                 double num = Math.Max(0.0, scroller.Offset.Y);
-                double num2 = ViewportHeight();
+                double viewport = ViewportHeight();
                 int i = 0;
-                double num3 = 0.0;
-                // Skips every row whose bottom edge is at or above the offset. Afterwards num3 is
+                double topSpace = 0.0;
+                // Skips every row whose bottom edge is at or above the offset. Afterwards topSpace is
                 // the top of the first row that is at least partly visible.
-                for (; i < view.Count && num3 + MainWindow.RowHeight(view[i]) <= num; num3 += MainWindow.RowHeight(view[i]), i++)
+                for (; i < view.Count && topSpace + MainWindow.RowHeight(view[i]) <= num; topSpace += MainWindow.RowHeight(view[i]), i++)
                 {
                 }
                 // Steps back one row so a row is kept above the viewport. Example with 40 px rows,
@@ -458,20 +458,20 @@ public partial class MainWindow : Window
                 if (i > 0)
                 {
                     i--;
-                    num3 -= MainWindow.RowHeight(view[i]);
+                    topSpace -= MainWindow.RowHeight(view[i]);
                 }
                 int j = i;
-                double num4 = num3;
+                double bottomEdge = topSpace;
                 // Advances until rows cover offset + viewport. In the same example j stops at 8,
                 // because row 7 ends at 320, past 300.
-                for (; j < view.Count && num4 < num + num2; num4 += MainWindow.RowHeight(view[j]), j++)
+                for (; j < view.Count && bottomEdge < num + viewport; bottomEdge += MainWindow.RowHeight(view[j]), j++)
                 {
                 }
                 // Keeps one more row below the viewport, so j becomes 9 and rows 1 to 8 are
                 // realized.
                 if (j < view.Count)
                 {
-                    num4 += MainWindow.RowHeight(view[j]);
+                    bottomEdge += MainWindow.RowHeight(view[j]);
                     j++;
                 }
                 // Rebuilds only when the window of rows moved or the stack is empty. Setting
@@ -494,11 +494,11 @@ public partial class MainWindow : Window
                     // The spacers above and below stand in for the rows that are not realized.
                     // Total height stays the sum of all RowHeight values, so the scrollbar range
                     // stays right. They are not hit-testable, so clicks fall through.
-                    if (num3 > 0.0)
+                    if (topSpace > 0.0)
                     {
                         stack.Children.Add(new Border
                         {
-                            Height = num3,
+                            Height = topSpace,
                             Background = Brushes.White,
                             IsHitTestVisible = false
                         });
@@ -506,26 +506,26 @@ public partial class MainWindow : Window
                     for (int k = i; k < j; k++)
                     {
                         Control control = owner.CollectionRow(view[k]);
-                        double num5 = MainWindow.RowHeight(view[k]);
+                        double rowHeight = MainWindow.RowHeight(view[k]);
                         // Pins each row to the exact RowHeight the window math used. A row that
                         // measured taller or shorter would make the offsets drift.
-                        control.Height = num5;
-                        control.MinHeight = num5;
-                        control.MaxHeight = num5;
+                        control.Height = rowHeight;
+                        control.MinHeight = rowHeight;
+                        control.MaxHeight = rowHeight;
                         control.HorizontalAlignment = HorizontalAlignment.Stretch;
                         control.ClipToBounds = true;
                         stack.Children.Add(control);
                     }
-                    double num6 = 0.0;
+                    double bottomSpace = 0.0;
                     for (int l = j; l < view.Count; l++)
                     {
-                        num6 += MainWindow.RowHeight(view[l]);
+                        bottomSpace += MainWindow.RowHeight(view[l]);
                     }
-                    if (num6 > 0.0)
+                    if (bottomSpace > 0.0)
                     {
                         stack.Children.Add(new Border
                         {
-                            Height = num6,
+                            Height = bottomSpace,
                             Background = Brushes.White,
                             IsHitTestVisible = false
                         });
@@ -546,14 +546,14 @@ public partial class MainWindow : Window
         {
             view.Clear();
             string text = owner._query.Trim();
-            string text2 = text.ToLowerInvariant();
+            string queryLow = text.ToLowerInvariant();
             // Digits-only copy of the query, passed to CollMatch next to the lowercased text.
-            string text3 = new string((from c in text
+            string queryDigits = new string((from c in text
                 where char.IsDigit(c)
                 select c).ToArray());
             foreach (CollLine item in all)
             {
-                if ((owner._collBucket == "all" || item.Bucket == owner._collBucket) && (text2.Length <= 0 || MainWindow.CollMatch(item, text2, text3)))
+                if ((owner._collBucket == "all" || item.Bucket == owner._collBucket) && (queryLow.Length <= 0 || MainWindow.CollMatch(item, queryLow, queryDigits)))
                 {
                     view.Add(item);
                 }
@@ -566,16 +566,16 @@ public partial class MainWindow : Window
             }
             // For example "Showing 12 of 40  ·  " plus the bucket label. "of" appears only when
             // filtering hid lines.
-            string text4 = "Showing " + view.Count;
+            string showingText = "Showing " + view.Count;
             if (all.Count != view.Count)
             {
-                text4 = text4 + " of " + all.Count;
+                showingText = showingText + " of " + all.Count;
             }
             if (owner._collBucket != "all")
             {
-                text4 = text4 + "  ·  " + MainWindow.AgingBucketLabel(owner._collBucket);
+                showingText = showingText + "  ·  " + MainWindow.AgingBucketLabel(owner._collBucket);
             }
-            showing.Text = text4;
+            showing.Text = showingText;
             emptyMsg.IsVisible = view.Count == 0;
             emptyMsg.Text = "No outstanding balances" + ((text.Length > 0) ? " match your search." : ".");
             // -1 forces RealizeRows to rebuild even if the row range happens to match the old one.
@@ -788,11 +788,11 @@ public partial class MainWindow : Window
             Point point = e.GetPosition(Owner._floats);
             // Width never goes below 300 px. Any manual resize also leaves the maximized state.
             double num = Math.Max(300.0, resizeWidth + point.X - resizeStart.X);
-            double num2 = Math.Max(MiniW, resizeHeight + point.Y - resizeStart.Y);
+            double height = Math.Max(MiniW, resizeHeight + point.Y - resizeStart.Y);
             chrome.Width = num;
-            chrome.Height = num2;
+            chrome.Height = height;
             win.Width = num;
-            win.Height = num2;
+            win.Height = height;
             if (win.Max)
             {
                 win.Max = false;

@@ -30,10 +30,10 @@ public partial class MainWindow : Window
                 return;
             // The card is cleared as hot before relayout so LayoutCards places it back with the
             // others.
-            Stack2.hot = -1;
+            Stack.hot = -1;
             card.BoxShadow = restShadow;
-            Stack2.cell.ZIndex = 0;
-            Stack2.LayoutCards();
+            Stack.cell.ZIndex = 0;
+            Stack.LayoutCards();
         }
     }
 

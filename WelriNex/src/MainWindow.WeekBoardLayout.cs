@@ -376,15 +376,15 @@ public partial class MainWindow : Window
 
     private sealed class PacketLoader
     {
-        public MainWindow Host30;
+        public MainWindow Owner;
         public string token;
 
         internal async Task LoadPacketsAsync()
         {
-            JsonElement result = await Host30._api.Call("packet", new Dictionary<string, object> { ["op"] = "list" });
+            JsonElement result = await Owner._api.Call("packet", new Dictionary<string, object> { ["op"] = "list" });
             // The reply is dropped if the screen changed during the call or the host is gone.
-            if (Host30._deskScreen != token || Host30._host == null) return;
-            Host30.PaintPackets(result);
+            if (Owner._deskScreen != token || Owner._host == null) return;
+            Owner.PaintPackets(result);
         }
     }
 
@@ -475,7 +475,7 @@ public partial class MainWindow : Window
         public ScaleTransform scale;
         public TranslateTransform lift;
         public BoxShadows restShadow;
-        public CardStack Stack2;
+        public CardStack Stack;
         public Func<int> GenerationSource;
         public Func<int> GenerationReader;
 
@@ -484,10 +484,10 @@ public partial class MainWindow : Window
             // Each enter bumps gen; the ease receives this value together with a reader of the
             // current one.
             int myGen = ++gen;
-            Stack2.hot = index;
+            Stack.hot = index;
             // The cell is raised above neighbouring cells and the card above its siblings, whose
             // ZIndex is at most n.
-            Stack2.cell.ZIndex = 30;
+            Stack.cell.ZIndex = 30;
             card.ZIndex = 90;
             double size = Math.Max(48, card.Width) + 16;
             card.Width = size;
