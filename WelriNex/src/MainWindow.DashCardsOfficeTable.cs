@@ -40,15 +40,15 @@ public partial class MainWindow : Window
                 new[] { JsonFields.S(snap, "service"), JsonFields.S(snap, "when"), Phone(JsonFields.S(snap, "phone")) }.Where(s => s.Length > 0));
 
             var bar = new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 0) };
-            Control meta2;
+            Control bookingRow;
             if (!approved)
             {
-                void Add2(string label, Func<Task> go) => bar.Children.Add(DashLink(label, go));
-                Add2("Approve", () => DecideBooking(snap, approve: true));
-                Add2("Decline", () => DecideBooking(snap, approve: false));
-                Add2("Email", () => MailBooking(snap));
-                Add2("Call", () => Task.Run(() => DialPhone(JsonFields.S(snap, "phone"), name)));
-                Add2("Assessment", () => Task.Run(() => OpenBookingVisit(snap, assess: true)));
+                void AddLink(string label, Func<Task> go) => bar.Children.Add(DashLink(label, go));
+                AddLink("Approve", () => DecideBooking(snap, approve: true));
+                AddLink("Decline", () => DecideBooking(snap, approve: false));
+                AddLink("Email", () => MailBooking(snap));
+                AddLink("Call", () => Task.Run(() => DialPhone(JsonFields.S(snap, "phone"), name)));
+                AddLink("Assessment", () => Task.Run(() => OpenBookingVisit(snap, assess: true)));
             }
             else
             {
@@ -83,9 +83,9 @@ public partial class MainWindow : Window
             // Approved cards always show "Approved"; pending cards show whatever status the server
             // sent.
             var tag = approved ? "Approved" : JsonFields.S(snap, "status");
-            meta2 = InvoiceRow(name, meta, tag, "",
+            bookingRow = InvoiceRow(name, meta, tag, "",
                 approved ? "#047857" : "#0369A1", bar);
-            stack.Children.Add(meta2);
+            stack.Children.Add(bookingRow);
         }
         var container = new StackPanel();
         container.Children.Add(head);
@@ -427,7 +427,7 @@ public partial class MainWindow : Window
             both.Children.Add(links);
             container = both;
         }
-        var card2 = new Border
+        var card = new Border
         {
             Background = Brushes.White,
             BorderBrush = BrushOf("#1E293B"),
@@ -436,7 +436,7 @@ public partial class MainWindow : Window
             CornerRadius = new CornerRadius(8),
             Child = container,
         };
-        return card2;
+        return card;
     }
 
     private static TextBlock Empty(string t) => new()
@@ -450,7 +450,7 @@ public partial class MainWindow : Window
 
     private static Border Card(Control child, string bg = "#FFFFFF")
     {
-        var card2 = new Border
+        var card = new Border
         {
             Background = BrushOf(bg),
             BorderBrush = BrushOf("#4C1D95"),
@@ -460,7 +460,7 @@ public partial class MainWindow : Window
             BoxShadow = BoxShadows.Parse("0 10 22 0 #1A1E1B4B"),
             Child = child,
         };
-        return card2;
+        return card;
     }
 
     private static string Shift(string ymd, int days)
@@ -730,13 +730,13 @@ public partial class MainWindow : Window
             return;
         }
 
-        var item2 = await ApiJson($"get&table={table}&id={id}");
+        var record = await ApiJson($"get&table={table}&id={id}");
         // A truthy "error" or a non-object reply opens the record on the web instead of in the
         // desktop editor.
-        if (JsonFields.B(item2, "error") || JsonFields.O(item2) != JsonValueKind.Object)
+        if (JsonFields.B(record, "error") || JsonFields.O(record) != JsonValueKind.Object)
             await Task.Run(() => OpenEditorSafe($"{BaseUrl}/?api={table + "&id=" + id}"));
         else
-            OpenEditor(item2);
+            OpenEditor(record);
     }
 
     private static ColumnDefinitions Star(int n)

@@ -112,7 +112,7 @@ public partial class MainWindow : Window
         if (c is TextBlock txt) txt.FontSize = Math.Max(8, Math.Round(txt.FontSize * 0.85, 1));
         if (c is Border b) { if (b.Child is Control bc) ShrinkHeader(bc); return; }
         if (c is Panel p) { foreach (var ch in p.Children) if (ch is Control cc) ShrinkHeader(cc); return; }
-        if (c is ContentControl cc2 && cc2.Content is Control cctrl) ShrinkHeader(cctrl);
+        if (c is ContentControl contentControl && contentControl.Content is Control cctrl) ShrinkHeader(cctrl);
     }
 
     // one of the rail's or the top bar's little round icon buttons, with its own red notification bubble
