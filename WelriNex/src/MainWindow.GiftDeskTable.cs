@@ -234,7 +234,7 @@ public partial class MainWindow
                          && JsonFields.I(_giftRows[_giftPick], "id") == id;
             // Reset for every row, so each row lays out from column 0 the same way the header
             // does.
-            int col2 = 0;
+            int rowCol = 0;
 
             var gift_grid = new Grid { ColumnDefinitions = new ColumnDefinitions(widths) };
 
@@ -249,7 +249,7 @@ public partial class MainWindow
                 };
                 // Cells take the next free column, so the revoke button and the code box must be
                 // added before these calls.
-                Grid.SetColumn(cell, col2++);
+                Grid.SetColumn(cell, rowCol++);
                 gift_grid.Children.Add(cell);
             }
 
@@ -275,14 +275,14 @@ public partial class MainWindow
                     e.Handled = true;
                     await RevokeGift(id, ccode);
                 };
-                Grid.SetColumn(miss, col2++);
+                Grid.SetColumn(miss, rowCol++);
                 gift_grid.Children.Add(miss);
             }
 
             var code_box = new StackPanel { Margin = new Thickness(8, 0), VerticalAlignment = VerticalAlignment.Center };
             code_box.Children.Add(new TextBlock { Text = JsonFields.S(row, "code"), FontWeight = FontWeight.Black, FontSize = 12, Foreground = BrushOf("#1E1B4B") });
             code_box.Children.Add(new TextBlock { Text = Money0(JsonFields.D(row, "amount")), FontSize = 11, Foreground = BrushOf("#64748B") });
-            Grid.SetColumn(code_box, col2++); gift_grid.Children.Add(code_box);
+            Grid.SetColumn(code_box, rowCol++); gift_grid.Children.Add(code_box);
 
             AddCell(ShortDate(JsonFields.S(row, "purchased")), false);
             AddCell(ShortDate(JsonFields.S(row, "expires")), false);
@@ -292,8 +292,8 @@ public partial class MainWindow
             AddCell(JsonFields.S(row, "payer").Length > 0 ? JsonFields.S(row, "payer") : "—", false);
 
             var pill = GiftPill(JsonFields.S(row, "status"), JsonFields.I(row, "expired") == 1);
-            // Status is always the last column. Nothing follows it, so col2 is not advanced.
-            Grid.SetColumn(pill, col2); pill.Margin = new Thickness(8, 0); pill.VerticalAlignment = VerticalAlignment.Center;
+            // Status is always the last column. Nothing follows it, so rowCol is not advanced.
+            Grid.SetColumn(pill, rowCol); pill.Margin = new Thickness(8, 0); pill.VerticalAlignment = VerticalAlignment.Center;
             gift_grid.Children.Add(pill);
 
             // One real snapshot per row, handed straight to GiftOpenDrawer.

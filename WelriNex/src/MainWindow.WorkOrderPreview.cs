@@ -115,15 +115,15 @@ public partial class MainWindow
         left.Children.Add(Line("Email:", JsonFields.S(c, "email")));
         left.Children.Add(Line("Access:", JsonFields.S(c, "access")));
 
-        var right2 = new StackPanel { Spacing = 2 };
+        var jobLines = new StackPanel { Spacing = 2 };
         // Empty parts are skipped. If date, time in and time out are all empty, Line prints "—".
-        right2.Children.Add(Line("When:", string.Join(" · ", new[] { JsonFields.S(wo, "date"), timeIn, timeOut }.Where(s => s.Length > 0))));
-        right2.Children.Add(Line("Service:", service));
-        right2.Children.Add(Line("Status:", status));
-        right2.Children.Add(Line("Address:", addr));
+        jobLines.Children.Add(Line("When:", string.Join(" · ", new[] { JsonFields.S(wo, "date"), timeIn, timeOut }.Where(s => s.Length > 0))));
+        jobLines.Children.Add(Line("Service:", service));
+        jobLines.Children.Add(Line("Status:", status));
+        jobLines.Children.Add(Line("Address:", addr));
 
         var customerBox = Box("Customer", left);
-        var jobBox = Box("Job", right2);
+        var jobBox = Box("Job", jobLines);
         two.Children.Add(customerBox);
         Grid.SetColumn(jobBox, 2);
         two.Children.Add(jobBox);
@@ -160,16 +160,16 @@ public partial class MainWindow
         stack.Children.Add(Box("Tasks", tasks));
 
         // Time in and time out, side by side.
-        var two2 = new Grid { ColumnDefinitions = new ColumnDefinitions("*,16,*") };
+        var times = new Grid { ColumnDefinitions = new ColumnDefinitions("*,16,*") };
         // The fixed height keeps the box drawn at full size as a write-in field even when the time
         // is empty.
         var arr = new Border { Height = 28, BorderBrush = BrushOf("#94A3B8"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(0), Padding = new Thickness(6, 4), Child = new TextBlock { Text = timeIn } };
         var dep = new Border { Height = 28, BorderBrush = BrushOf("#94A3B8"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(0), Padding = new Thickness(6, 4), Child = new TextBlock { Text = timeOut } };
-        two2.Children.Add(new StackPanel { Children = { new TextBlock { Text = "Time in", FontSize = 10, Foreground = BrushOf("#64748B") }, arr } });
+        times.Children.Add(new StackPanel { Children = { new TextBlock { Text = "Time in", FontSize = 10, Foreground = BrushOf("#64748B") }, arr } });
         var depBox = new StackPanel { Children = { new TextBlock { Text = "Time out", FontSize = 10, Foreground = BrushOf("#64748B") }, dep } };
         Grid.SetColumn(depBox, 2);
-        two2.Children.Add(depBox);
-        stack.Children.Add(Box("On site", two2));
+        times.Children.Add(depBox);
+        stack.Children.Add(Box("On site", times));
 
         if (notes.Length > 0) stack.Children.Add(Box("Notes", new TextBlock { Text = notes, TextWrapping = TextWrapping.Wrap }));
 
