@@ -101,7 +101,7 @@ namespace WelriNex
                     {
                         Text = JsonFields.I(j, "custom_count") + " walkthrough notes on this customer (" + JsonFields.S(j, "custom_title") + ")",
                         FontSize = 12,
-                        Foreground = V(Mono2)
+                        Foreground = V(MutedGrey)
                     });
                 }
             }
@@ -137,7 +137,7 @@ namespace WelriNex
                     // The check runs after the row is added and idx increments afterwards, so rows
                     // for idx 0 through 40 (41 items) are shown before the note is added and the
                     // loop stops.
-                    if (idx++ >= 40) { stack.Children.Add(new TextBlock { Text = "…and more items in this checklist.", Foreground = V(Mono2), FontSize = 11 }); break; }
+                    if (idx++ >= 40) { stack.Children.Add(new TextBlock { Text = "…and more items in this checklist.", Foreground = V(MutedGrey), FontSize = 11 }); break; }
                 }
 
                 // actions
@@ -192,16 +192,16 @@ namespace WelriNex
                 }
                 stack.Children.Add(wrap);
             }
-            var email2 = new TextBox { Text = email, Watermark = "email these photos to…", Width = 220, Height = 32, Padding = new Thickness(8, 4, 8, 4), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
-            ToolTip.SetTip(email2, "Email address the photos get sent to");
+            var emailBox = new TextBox { Text = email, Watermark = "email these photos to…", Width = 220, Height = 32, Padding = new Thickness(8, 4, 8, 4), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+            ToolTip.SetTip(emailBox, "Email address the photos get sent to");
             var sendp = TextButton("Send photos by email", true);
             ToolTip.SetTip(sendp, "Email every photo on this appointment to the address shown (edit it as needed)");
             sendp.Click += async (_, _) =>
             {
-                var e = (email2.Text ?? "").Trim();
+                var e = (emailBox.Text ?? "").Trim();
                 // This is only a minimal shape check: at least 3 characters and an '@' after the
                 // first character. For example, "a@b" passes and "@ab" fails.
-                if (e.Length < 3 || e.IndexOf('@') < 1) { Toast("Enter a valid email address first"); email2.Focus(); return; }
+                if (e.Length < 3 || e.IndexOf('@') < 1) { Toast("Enter a valid email address first"); emailBox.Focus(); return; }
                 // The button stays disabled during the call so a second click cannot send the
                 // photos twice.
                 sendp.IsEnabled = false;
@@ -211,7 +211,7 @@ namespace WelriNex
                 // error.
                 sendp.IsEnabled = true;
             };
-            var row = Row(new TextBlock { Text = "Send to:", Foreground = V(Mono2), FontSize = 12, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }, email2, new Thickness(0), sendp);
+            var row = Row(new TextBlock { Text = "Send to:", Foreground = V(MutedGrey), FontSize = 12, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }, emailBox, new Thickness(0), sendp);
             row.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left;
             stack.Children.Add(row);
             host.Children.Add(card);
@@ -258,7 +258,7 @@ namespace WelriNex
 
         // The panels' palette, as hex for V (Green is the desk's save green, MainWindow.SettingsAndPayrollDesks.cs): muted text,
         // the delete red and the grey of an unticked check / a thumbnail's frame.
-        private const string Mono2 = "#64748B", Red = "#DC2626", BorderGrey = "#CBD5E1";
+        private const string MutedGrey = "#64748B", Red = "#DC2626", BorderGrey = "#CBD5E1";
 
         private static IBrush V(string hex) => BrushOf(hex);
 

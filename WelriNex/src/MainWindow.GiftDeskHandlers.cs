@@ -170,9 +170,9 @@ private sealed class GiftRowButtonContext
   {
     // Marking the click handled stops it from also reaching handlers further along the route.
     e.Handled=true;
-    await CellClosure.Parent.Owner.Guard(RevokeGift2);
+    await CellClosure.Parent.Owner.Guard(RevokeAsync);
   }
-  internal Task RevokeGift2()=>CellClosure.Parent.Owner.RevokeGift(GiftId,code);
+  internal Task RevokeAsync()=>CellClosure.Parent.Owner.RevokeGift(GiftId,code);
 }
 private sealed class GiftDrawer
 {
@@ -195,9 +195,9 @@ private sealed class CustomerLink
   public GiftDrawer Parent;
   internal async void OnEditClick(object? sender,RoutedEventArgs e)
   {
-    await Parent.Owner.Guard(OpenEditor5);
+    await Parent.Owner.Guard(OpenCustomer);
   }
-  internal Task OpenEditor5()=>Parent.Owner.OpenClientEditor(clientId,"Pay/Cred/Gift");
+  internal Task OpenCustomer()=>Parent.Owner.OpenClientEditor(clientId,"Pay/Cred/Gift");
 }
 private sealed class GiftRevokeHandler
 {

@@ -67,11 +67,11 @@ public partial class MainWindow : Window
         cards.Children.Add(mon);
         Grid.SetColumn(cards, 1);
         header.Children.Add(cards);
-        StackPanel meta0 = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Avalonia.Thickness(0, 0, 0, 4) };
-        meta0.Children.Add(new TextBlock { Text = "SMS log", FontSize = 12, FontWeight = FontWeight.Black, Foreground = BrushOf("#fbbf24"), VerticalAlignment = VerticalAlignment.Center });
-        meta0.Children.Add(meta);
-        meta0.Children.Add(heart);
-        Border metaCard = new Border { Background = Brushes.Black, BorderBrush = BrushOf("#334155"), BorderThickness = new Avalonia.Thickness(2), CornerRadius = new Avalonia.CornerRadius(16), Padding = new Avalonia.Thickness(10), Child = new StackPanel { Children = { meta0, surfaceCard } } };
+        StackPanel metaRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Avalonia.Thickness(0, 0, 0, 4) };
+        metaRow.Children.Add(new TextBlock { Text = "SMS log", FontSize = 12, FontWeight = FontWeight.Black, Foreground = BrushOf("#fbbf24"), VerticalAlignment = VerticalAlignment.Center });
+        metaRow.Children.Add(meta);
+        metaRow.Children.Add(heart);
+        Border metaCard = new Border { Background = Brushes.Black, BorderBrush = BrushOf("#334155"), BorderThickness = new Avalonia.Thickness(2), CornerRadius = new Avalonia.CornerRadius(16), Padding = new Avalonia.Thickness(10), Child = new StackPanel { Children = { metaRow, surfaceCard } } };
         Border docs = new Border { Background = BrushOf("#f0ecf9"), Padding = new Avalonia.Thickness(12), Child = new ScrollViewer { Content = new StackPanel { Spacing = 0, Children = { header, metaCard } } } };
         _host.Children.Clear();
         _host.Children.Add(docs);

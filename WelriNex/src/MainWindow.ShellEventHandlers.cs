@@ -230,7 +230,7 @@ public partial class MainWindow : Window
     // Closure state for the SMS detail rows: the reply's row and the label/value grid.
     private struct JsonRowContext { public JsonElement row; public Grid grid; }
     private struct ParkedWindowsState { public List<FloatWin> parked; }
-    private struct HostGridContext { public Grid host; public JsonElement info; public int Index3; }
+    private struct HostGridContext { public Grid host; public JsonElement info; public int Slot; }
     private struct GridContext { public Grid grid; }
     private struct LineContext { public Grid line; }
 
@@ -298,9 +298,9 @@ public partial class MainWindow : Window
     {
         // Two cells share each row, so slot 5 lands in row 2, column 1. A spanning cell starts at
         // column 0, covers both columns and uses two slots.
-        if (span && a.Index3 % 2 == 1) a.Index3++;
-        int row = a.Index3 / 2;
-        int col = span ? 0 : a.Index3 % 2;
+        if (span && a.Slot % 2 == 1) a.Slot++;
+        int row = a.Slot / 2;
+        int col = span ? 0 : a.Slot % 2;
         // Rows are added only when a cell needs them, so the grid grows to exactly the rows in
         // use.
         while (a.host.RowDefinitions.Count <= row)
@@ -312,7 +312,7 @@ public partial class MainWindow : Window
         // spanning cell has no side margins.
         c.Margin = new Thickness(col == 0 ? 0 : 6, 0, span || col == 1 ? 0 : 6, 8);
         a.host.Children.Add(c);
-        a.Index3 += span ? 2 : 1;
+        a.Slot += span ? 2 : 1;
     }
 
     private static string ReadInfoField(string k, ref HostGridContext a)
@@ -351,7 +351,7 @@ public partial class MainWindow : Window
         return ShowScreen("help");
     }
 
-    internal static Control CreateCard2(string title, string blurb, Control inner)
+    internal static Control CreateOutlinedCard(string title, string blurb, Control inner)
     {
         var border = new Border
         {

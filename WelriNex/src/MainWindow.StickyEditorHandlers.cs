@@ -163,18 +163,18 @@ public partial class MainWindow : Window
             // exactly on the last keyframe instead of overshooting.
             var p = Math.Clamp((DateTime.UtcNow - start).TotalMilliseconds / DurationMs, 0, 1);
             var (ta, sa, aa) = frames[0];
-            var (tb, sb, ab2) = frames[^1];
+            var (tb, sb, ab) = frames[^1];
             // Picks the first keyframe whose time is at or past p and interpolates from the one
             // before it. With frames (0,1,0), (0.5,1.1,3), (1,1.05,0) and p = 0.25, u = 0.5,
             // giving scale 1.05 and angle 1.5.
             for (var i = 1; i < frames.Length; i++)
-                if (p <= frames[i].Item1) { (ta, sa, aa) = frames[i - 1]; (tb, sb, ab2) = frames[i]; break; }
+                if (p <= frames[i].Item1) { (ta, sa, aa) = frames[i - 1]; (tb, sb, ab) = frames[i]; break; }
             // Two keyframes with the same time would divide by zero, so the span never drops below
             // 0.001.
             var seg = Math.Max(0.001, tb - ta);
             var u = (p - ta) / seg;
             var s = sa + (sb - sa) * u;
-            var a = aa + (ab2 - aa) * u;
+            var a = aa + (ab - aa) * u;
             scale.ScaleX = s; scale.ScaleY = s;
             if (spin != null) spin.Angle = a;
             // Hovering raises the note to -5 within the first quarter of the run. Leaving lowers
@@ -397,14 +397,14 @@ public partial class MainWindow : Window
     {
         public Func<bool> IsOn;
         public Button ToggleButton;
-        public TextBlock Label2;
+        public TextBlock ChipLabel;
         public Action toggle;
 
         internal void RefreshVisuals()
         {
             var active = IsOn();
             ToggleButton.Background = active ? BrushOf("#4C1D95") : Brushes.White;
-            Label2.Foreground = active ? Brushes.White : BrushOf("#111827");
+            ChipLabel.Foreground = active ? Brushes.White : BrushOf("#111827");
         }
 
         internal void OnChipClicked(object sender, RoutedEventArgs e)
