@@ -190,10 +190,10 @@ namespace WelriNex
                     HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom,
                     Margin = new Thickness(0, 0, 3, 1), IsHitTestVisible = false
                 });
-                var face2 = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("5,*") };
-                face2.Children.Add(new Border { Background = BrushOf(accent) });
-                face2.Children.Add(face);
-                inner = face2;
+                var accented = new Grid { ColumnDefinitions = ColumnDefinitions.Parse("5,*") };
+                accented.Children.Add(new Border { Background = BrushOf(accent) });
+                accented.Children.Add(face);
+                inner = accented;
                 Grid.SetColumn(face, 1);
             }
             else

@@ -44,12 +44,12 @@ namespace WelriNex
             // A default JsonElement has ValueKind Undefined, so a slug with no matching document
             // falls through to the placeholder below.
             var doc = default(JsonElement);
-            foreach (JsonElement doc2 in s.ScriptDocs)
+            foreach (JsonElement candidate in s.ScriptDocs)
             {
                 // The first document with the slug wins; later duplicates are ignored.
-                if (JsonFields.S(doc2, "slug") == slug)
+                if (JsonFields.S(candidate, "slug") == slug)
                 {
-                    doc = doc2;
+                    doc = candidate;
                     break;
                 }
             }

@@ -141,8 +141,8 @@ public partial class MainWindow : Window
                 add, prog, bar, msg, grid,
             },
         };
-        Border body2 = new() { Background = BrushOf("#F5F3FF"), BorderBrush = BrushOf("#DDD6FE"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(14), Padding = new Thickness(12), Margin = new Thickness(0, 14, 0, 2), Child = body };
-        return body2;
+        Border card = new() { Background = BrushOf("#F5F3FF"), BorderBrush = BrushOf("#DDD6FE"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(14), Padding = new Thickness(12), Margin = new Thickness(0, 14, 0, 2), Child = body };
+        return card;
     }
 
     /// <summary>

@@ -186,9 +186,9 @@ public partial class MainWindow : Window
     async Task RemoveStaff(int id, string name)
     {
         if (id < 1) throw new InvalidOperationException("This person has no id.");
-        var rm2 = DeskBtn("Remove", "#BE123C", () => DeleteStaffAsync(id, name));
+        var removeButton = DeskBtn("Remove", "#BE123C", () => DeleteStaffAsync(id, name));
         ShowCard("Remove " + name, new StackPanel { Spacing = 8,
-            Children = { new TextBlock { Text = "Remove " + name + " from staff? Their past jobs stay on the calendar.", TextWrapping = TextWrapping.Wrap }, rm2 } }, 420);
+            Children = { new TextBlock { Text = "Remove " + name + " from staff? Their past jobs stay on the calendar.", TextWrapping = TextWrapping.Wrap }, removeButton } }, 420);
         await Task.CompletedTask;
     }
 

@@ -185,8 +185,8 @@ public partial class MainWindow : Window
         var em = new TextBox { Text = JsonFields.S(row, "email"), Watermark = "Email" };
         var pass = new TextBox { Watermark = "New password (8+)", PasswordChar = '•' };
         StyleBox(first); StyleBox(last); StyleBox(phone); StyleBox(clientId); StyleBox(em); StyleBox(pass);
-        var pass2 = new TextBox { Watermark = "Confirm password", PasswordChar = '•' };
-        StyleBox(pass2);
+        var confirmBox = new TextBox { Watermark = "Confirm password", PasswordChar = '•' };
+        StyleBox(confirmBox);
         bool activeNow = JsonFields.B(row, "active");
 
         var save = Solid("Save profile", "#0B1F4B");
@@ -208,7 +208,7 @@ public partial class MainWindow : Window
         setPass.Click += (_, _) =>
         {
             // Only equality of the two boxes is checked before the request is sent.
-            if (pass.Text != pass2.Text) { RespBox(false, "The two passwords do not match."); return; }
+            if (pass.Text != confirmBox.Text) { RespBox(false, "The two passwords do not match."); return; }
             DoPortal("PORTAL_SET_PASSWORD", $"id='{id}'", $"password='{pass.Text}'");
         };
         var reset = Solid("Reset link", "#0369A1");
@@ -243,7 +243,7 @@ public partial class MainWindow : Window
         stack.Children.Add(Label("Linked client id")); stack.Children.Add(clientId);
         stack.Children.Add(PortalButtonLine(save, efb, client, jump, msgs)); // equal widths
         stack.Children.Add(Label("New password")); stack.Children.Add(pass);
-        stack.Children.Add(Label("Confirm password")); stack.Children.Add(pass2);
+        stack.Children.Add(Label("Confirm password")); stack.Children.Add(confirmBox);
         // same-size action line
         stack.Children.Add(PortalButtonLine(setPass, reset, toggle, confirm, del));
 

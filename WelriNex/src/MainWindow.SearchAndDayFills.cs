@@ -44,10 +44,10 @@ public partial class MainWindow
             {
                 var snap = r.Clone();                                      // copy for the closure
                 var row = new AppointmentRow { Owner = result, snap = snap };
-                string line1 = $"{Pretty(JsonFields.S(snap, "date"))}   {JsonFields.S(snap, "time")} – {JsonFields.S(snap, "end")}    {JsonFields.S(snap, "name")}";
+                string headline = $"{Pretty(JsonFields.S(snap, "date"))}   {JsonFields.S(snap, "time")} – {JsonFields.S(snap, "end")}    {JsonFields.S(snap, "name")}";
                 // Empty fields are left out so the separator never appears doubled or at either
                 // end.
-                string line2 = string.Join("   ·   ", new[] { JsonFields.S(snap, "service"), JsonFields.S(snap, "city"), JsonFields.S(snap, "provider"), JsonFields.S(snap, "status") }.Where(s => s.Length > 0));
+                string detailLine = string.Join("   ·   ", new[] { JsonFields.S(snap, "service"), JsonFields.S(snap, "city"), JsonFields.S(snap, "provider"), JsonFields.S(snap, "status") }.Where(s => s.Length > 0));
                 var btn = new Button
                 {
                     Background = Brushes.White, BorderBrush = BrushOf("#E5E7EB"), BorderThickness = new Thickness(0, 0, 0, 1),
@@ -55,8 +55,8 @@ public partial class MainWindow
                     Padding = new Thickness(10, 6),
                     Content = new StackPanel { Children =
                     {
-                        new TextBlock { Text = line1, Foreground = BrushOf("#111827"), FontWeight = FontWeight.SemiBold, FontSize = 12 },
-                        new TextBlock { Text = line2, Foreground = BrushOf("#475569"), FontSize = 11 }
+                        new TextBlock { Text = headline, Foreground = BrushOf("#111827"), FontWeight = FontWeight.SemiBold, FontSize = 12 },
+                        new TextBlock { Text = detailLine, Foreground = BrushOf("#475569"), FontSize = 11 }
                     }}
                 };
                 btn.Click += row.HandleOpen;

@@ -215,9 +215,9 @@ internal static class Spellbook
         // Nothing close at one edit; try two edits from the first few candidates.
         if (bag.Count < take)
         {
-            int f1 = 0;
-            foreach (var e1 in Edits(lower))
-            { if (++f1 > 40) break; Take_(Edits(e1)); if (bag.Count >= take * 3) break; }
+            int tried = 0;
+            foreach (var near in Edits(lower))
+            { if (++tried > 40) break; Take_(Edits(near)); if (bag.Count >= take * 3) break; }
         }
 
         return bag.OrderBy(w => Dist(lower, w)).ThenBy(w => Rank(w)).ThenBy(w => Math.Abs(w.Length - lower.Length))
