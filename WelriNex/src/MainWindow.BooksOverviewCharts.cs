@@ -202,11 +202,11 @@ public partial class MainWindow : Window
         foreach (var r in rows)
             chart.Rows.Add((JsonFields.S(r, "ym"), JsonFields.D(r, "inn"), JsonFields.D(r, "outt")));
 
-        var p4b = new StackPanel { Orientation = Orientation.Horizontal };
-        p4b.HorizontalAlignment = HorizontalAlignment.Center;
-        p4b.Spacing = 16; p4b.Margin = new Thickness(0, 4, 0, 0);
-        p4b.Children.Add(LegendDot("In", "#10B981")); p4b.Children.Add(LegendDot("Out", "#E11D48"));
-        var legend = p4b;
+        var legendRow = new StackPanel { Orientation = Orientation.Horizontal };
+        legendRow.HorizontalAlignment = HorizontalAlignment.Center;
+        legendRow.Spacing = 16; legendRow.Margin = new Thickness(0, 4, 0, 0);
+        legendRow.Children.Add(LegendDot("In", "#10B981")); legendRow.Children.Add(LegendDot("Out", "#E11D48"));
+        var legend = legendRow;
 
         var stack = new StackPanel { Spacing = 0 };
         stack.Children.Add(chart);
@@ -216,12 +216,12 @@ public partial class MainWindow : Window
 
     static StackPanel LegendDot(string text, string color)
     {
-        var p4d = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
-        var p4d_h = new Border { Width = 8, Height = 8, CornerRadius = new CornerRadius(2), Background = BrushOf(color), VerticalAlignment = VerticalAlignment.Center };
-        var p4d_t = new TextBlock { Text = text, FontSize = 10, FontWeight = FontWeight.Black, Foreground = BrushOf("#334155"), VerticalAlignment = VerticalAlignment.Center };
-        p4d.Children.Add(p4d_h);
-        p4d.Children.Add(p4d_t);
-        return p4d;
+        var item = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
+        var swatch = new Border { Width = 8, Height = 8, CornerRadius = new CornerRadius(2), Background = BrushOf(color), VerticalAlignment = VerticalAlignment.Center };
+        var label = new TextBlock { Text = text, FontSize = 10, FontWeight = FontWeight.Black, Foreground = BrushOf("#334155"), VerticalAlignment = VerticalAlignment.Center };
+        item.Children.Add(swatch);
+        item.Children.Add(label);
+        return item;
     }
 
     // Ring chart of the largest expense categories; the rest are grouped into "Other".
@@ -267,15 +267,15 @@ public partial class MainWindow : Window
 
     Control KeyChip(string name, string code, string color)
     {
-        var p4g = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
-        p4g.Margin = new Thickness(0, 0, 8, 4);
-        var p4g_h = new Border { Width = 8, Height = 8, CornerRadius = new CornerRadius(4), Background = BrushOf(color), VerticalAlignment = VerticalAlignment.Center };
+        var entry = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
+        entry.Margin = new Thickness(0, 0, 8, 4);
+        var swatch = new Border { Width = 8, Height = 8, CornerRadius = new CornerRadius(4), Background = BrushOf(color), VerticalAlignment = VerticalAlignment.Center };
         // Code "6900" gets a bold label and a refile hint to match the click behaviour added
         // below.
-        var p4g_t = new TextBlock { Text = name + (code == "6900" ? " · click to refile" : ""), FontSize = 11, FontWeight = code == "6900" ? FontWeight.Black : FontWeight.Normal, Foreground = BrushOf("#1E293B") };
-        p4g.Children.Add(p4g_h);
-        p4g.Children.Add(p4g_t);
-        var row = p4g;
+        var label = new TextBlock { Text = name + (code == "6900" ? " · click to refile" : ""), FontSize = 11, FontWeight = code == "6900" ? FontWeight.Black : FontWeight.Normal, Foreground = BrushOf("#1E293B") };
+        entry.Children.Add(swatch);
+        entry.Children.Add(label);
+        var row = entry;
         // Only code "6900" becomes a clickable button. Every other key chip stays a plain row.
         if (code != "6900") return row;
         var clickable = new Button
@@ -318,11 +318,11 @@ public partial class MainWindow : Window
             bool clickable = JsonFields.S(r, "code") == "6900";
             var chip = new StackPanel { Margin = new Thickness(0, 0, 8, 7) };
             var topRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-            var p4j = new TextBlock { Text = JsonFields.S(r, "name"), FontSize = BooksPhone() ? 13 : 11, FontWeight = FontWeight.Bold, Foreground = BrushOf("#1E293B"), TextWrapping = BooksPhone() ? TextWrapping.Wrap : TextWrapping.NoWrap, TextTrimming = TextTrimming.CharacterEllipsis };
-            var p4k = new TextBlock { Text = "$" + Math.Round(amt).ToString("N0"), FontSize = 11, FontWeight = FontWeight.Black, Foreground = BrushOf("#334155") };
-            Grid.SetColumn(p4k, 1);
-            topRow.Children.Add(p4j);
-            topRow.Children.Add(p4k);
+            var nameText = new TextBlock { Text = JsonFields.S(r, "name"), FontSize = BooksPhone() ? 13 : 11, FontWeight = FontWeight.Bold, Foreground = BrushOf("#1E293B"), TextWrapping = BooksPhone() ? TextWrapping.Wrap : TextWrapping.NoWrap, TextTrimming = TextTrimming.CharacterEllipsis };
+            var amountText = new TextBlock { Text = "$" + Math.Round(amt).ToString("N0"), FontSize = 11, FontWeight = FontWeight.Black, Foreground = BrushOf("#334155") };
+            Grid.SetColumn(amountText, 1);
+            topRow.Children.Add(nameText);
+            topRow.Children.Add(amountText);
             chip.Children.Add(topRow);
             // proportional bar under the name, colored per category
             var barTrack = new Grid { ColumnDefinitions = new ColumnDefinitions(barW.ToString("0.###", CultureInfo.InvariantCulture) + "*," + Math.Max(0.01, 1 - barW).ToString("0.###", CultureInfo.InvariantCulture) + "*"), Height = 6, Margin = new Thickness(0, 3, 0, 0) };
