@@ -58,7 +58,7 @@ public partial class MainWindow
             await Owner.ShowDashboard(Owner._dashDate);
         }
 
-        internal void OpenApptMenu2()
+        internal void OpenMenu()
         {
             Owner.OpenApptMenu(snap, Owner._dashDate);
         }

@@ -80,9 +80,9 @@ public partial class MainWindow : Window
         foreach (JsonElement mm in matches)
         {
             // Clone each match so the button's click handler keeps its own copy of the record.
-            var cm = mm.Clone(); string cid2 = JsonFields.S(cm, "id");
+            var cm = mm.Clone(); string matchId = JsonFields.S(cm, "id");
             Button b = new() { Content = new TextBlock { Text = JsonFields.S(cm, "name") + "   ·   " + JsonFields.S(cm, "why") + "   ·   " + JsonFields.S(cm, "phone"), TextWrapping = TextWrapping.Wrap }, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left, Background = Brushes.White, BorderBrush = BrushOf("#0F172A"), BorderThickness = new Thickness(1.5), CornerRadius = new CornerRadius(8), Padding = new Thickness(8, 6) };
-            b.Click += (_, _) => { ClosePop(); OpenBooked(full, cid2, assess); };
+            b.Click += (_, _) => { ClosePop(); OpenBooked(full, matchId, assess); };
             sp.Children.Add(b);
         }
         Button nw = new() { Content = "Add as new customer", Classes = { "solid" }, HorizontalAlignment = HorizontalAlignment.Left };

@@ -148,7 +148,7 @@ public partial class MainWindow : Window
         });
 
         // MORE drops the card's menu above; its last entry opens the appointment's action tiles.
-        row.AddMenuButton("More actions", () => { row.OpenApptMenu2(); return Task.CompletedTask; });
+        row.AddMenuButton("More actions", () => { row.OpenMenu(); return Task.CompletedTask; });
         Button more = null!;
         more = row.BuildActionButton(0xE70D, "MORE", "More actions", "#E0F2FE", "#075985", false, () =>
         {

@@ -355,12 +355,12 @@ public partial class MainWindow : Window
 
     private sealed class ButtonHandler
     {
-        public Func<Task> Action2;
+        public Func<Task> Action;
         public InvoiceCommands owner;
 
         internal async void OnGuardedClick(object sender, RoutedEventArgs e)
         {
-            await owner.Owner.Guard(Action2);
+            await owner.Owner.Guard(Action);
         }
     }
 

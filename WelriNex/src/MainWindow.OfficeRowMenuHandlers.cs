@@ -62,7 +62,7 @@ public partial class MainWindow : Window {
         public TextBlock note = null!;
 
         // renders the sheet to a PNG and hands it to the shell's print verb
-        internal void PrintSheet2(object? sender, Avalonia.Interactivity.RoutedEventArgs e) {
+        internal void OnPrintClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e) {
             // On any failure the message goes to the note, and the preview is shown again if it
             // had already been hidden.
             try {

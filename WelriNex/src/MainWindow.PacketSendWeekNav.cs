@@ -54,7 +54,7 @@ public partial class MainWindow : Window
 
     private sealed class DayContext
     {
-        public string Date4;
+        public string Date;
         public MainWindow Owner;
     }
 
@@ -67,7 +67,7 @@ public partial class MainWindow : Window
         {
             // Marking the press handled keeps parent controls from also reacting to it.
             e.Handled = true;
-            Context.Owner.OpenAppt(snap, Context.Date4);
+            Context.Owner.OpenAppt(snap, Context.Date);
         }
     }
 

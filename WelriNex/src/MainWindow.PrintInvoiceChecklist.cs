@@ -191,7 +191,7 @@ public partial class MainWindow : Window
         };
         // The handler lives on the model so it can reach the sheet, note and preview window built
         // here.
-        printButton.Click += model.PrintSheet2;
+        printButton.Click += model.OnPrintClick;
 
         var scroll = new ScrollViewer { Background = BrushOf("#E2E8F0") };
         var stack = new StackPanel { Spacing = 8, Margin = new Thickness(12) };

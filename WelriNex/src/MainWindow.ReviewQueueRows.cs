@@ -31,11 +31,11 @@ public partial class MainWindow : Window
     private sealed class ButtonClickContext
     {
         public Func<Task> GuardedAction;
-        public AppointmentEditor Host44;
+        public AppointmentEditor Editor;
 
         internal async void OnGuardedClick(object sender, RoutedEventArgs e)
         {
-            await Host44.Owner.Guard(GuardedAction);
+            await Editor.Owner.Guard(GuardedAction);
         }
     }
 

@@ -194,7 +194,7 @@ var chip = new Button { Content = label + ": " + n, Background = BrushOf(bg), Fo
 chip.Click += handler.OnChipClicked;
 Owner._ccChips.Children.Add(chip);
 }
-internal Task RenderColdCall2()
+internal Task RenderColdCallQuiet()
 {
 return Owner.RenderColdCall(true);
 }
@@ -207,7 +207,7 @@ internal async void OnChipClicked(object? sender, RoutedEventArgs e)
 {
 // Clicking the selected chip again goes back to "active".
 Owner.Owner._ccView = Owner.Owner._ccView == view ? "active" : view;
-await Owner.Owner.Guard(Owner.RenderColdCall2);
+await Owner.Owner.Guard(Owner.RenderColdCallQuiet);
 }
 }
 private sealed class ColdLeadOpenHandler

@@ -59,7 +59,7 @@ public partial class MainWindow
 
         internal Button MakeButton(string text, string bg, string fg, string border, Func<Task> go, bool on = true, int icon = 0)
         {
-            var handler = new ButtonHandler { owner = this, Action2 = go };
+            var handler = new ButtonHandler { owner = this, Action = go };
             var b = new Button { Content = text, Height = 40, MinHeight = 40, MinWidth = 78,
                 Padding = new Thickness(12, 0), Margin = new Thickness(0, 0, 8, 6),
                 Background = BrushOf(on ? bg : "#E2E8F0"), Foreground = BrushOf(on ? fg : "#64748B"),
@@ -70,7 +70,7 @@ public partial class MainWindow
             // and the glyph uses the same grey when the button is disabled.
             if (icon != 0) b.Content = Owner.GlyphLabel(icon, text, on ? fg : "#64748B");
             // Disabled buttons never get a click handler, so they cannot start the action.
-            if (on && handler.Action2 != null) b.Click += handler.OnGuardedClick;
+            if (on && handler.Action != null) b.Click += handler.OnGuardedClick;
             return b;
         }
 
