@@ -63,7 +63,7 @@ namespace WelriNex
             {
                 // An id below 1 is treated as an appointment that has not been saved yet. In that
                 // case only a toast is shown and no dialog opens.
-                int id = JsonFieldReader.I(snap, "id");
+                int id = JsonFields.I(snap, "id");
                 if (id < 1)
                 {
                     Owner.Toast("Save the appointment first.");
@@ -77,11 +77,11 @@ namespace WelriNex
 
             internal Task OpenPayment() => Owner.OpenBillingInvoice(snap, paid);
 
-            internal void OpenMove() => Owner.OpenMovePhone(snap, DateKey, JsonFieldReader.S(snap, "time"), JsonFieldReader.S(snap, "end"));
+            internal void OpenMove() => Owner.OpenMovePhone(snap, DateKey, JsonFields.S(snap, "time"), JsonFields.S(snap, "end"));
 
             internal void ScheduleRecurring()
             {
-                int id = JsonFieldReader.I(snap, "id");
+                int id = JsonFields.I(snap, "id");
                 if (id < 1)
                 {
                     Owner.Toast("Save the appointment first.");
@@ -159,7 +159,7 @@ namespace WelriNex
             {
                 // The list is refreshed only after the status call completes. If the call throws,
                 // the refresh is skipped.
-                await Owner._api.Call("appt_status", new Dictionary<string, object> { ["id"] = JsonFieldReader.I(snap, "id"), ["status"] = "Cancelled" });
+                await Owner._api.Call("appt_status", new Dictionary<string, object> { ["id"] = JsonFields.I(snap, "id"), ["status"] = "Cancelled" });
                 await Owner.RefreshOpenAppts();
             }
 
@@ -176,7 +176,7 @@ namespace WelriNex
             internal async Task ArchiveAppointmentAsync()
             {
                 // Archiving sends the "appt_delete" operation with only the appointment id.
-                await Owner._api.Call("appt_delete", new Dictionary<string, object> { ["id"] = JsonFieldReader.I(snap, "id") });
+                await Owner._api.Call("appt_delete", new Dictionary<string, object> { ["id"] = JsonFields.I(snap, "id") });
                 await Owner.RefreshOpenAppts();
             }
         }
@@ -188,8 +188,8 @@ namespace WelriNex
             var menu = new AppointmentMenu
             {
                 Owner = this, snap = snap.Clone(), DateKey = date,
-                name = JsonFieldReader.S(snap, "name"), phone = JsonFieldReader.S(snap, "phone"),
-                addr = JsonFieldReader.S(snap, "address"), paid = JsonFieldReader.B(snap, "paid"),
+                name = JsonFields.S(snap, "name"), phone = JsonFields.S(snap, "phone"),
+                addr = JsonFields.S(snap, "address"), paid = JsonFields.B(snap, "paid"),
                 stack = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*") },
             };
             menu.AddActionTile("Assign staff", 0xE716, "#6D28D9", menu.AssignStaff);
@@ -205,10 +205,10 @@ namespace WelriNex
             menu.AddActionTile("Mark the day done", 0xE73E, "#15803D", menu.MarkDayDone, true);
             menu.AddActionTile("Cancel", 0xE711, "#BE123C", menu.ConfirmCancel);
             menu.AddActionTile("Archive", 0xE7B8, "#64748B", menu.ConfirmArchive);
-            string service = JsonFieldReader.S(snap, "service");
+            string service = JsonFields.S(snap, "service");
             var head = new StackPanel { Spacing = 2, Margin = new Thickness(3, 0, 3, 8) };
             head.Children.Add(new TextBlock { Text = menu.name.Length > 0 ? menu.name : "Appointment", FontSize = 16, FontWeight = FontWeight.Black, Foreground = BrushOf("#0F172A"), TextWrapping = TextWrapping.Wrap });
-            head.Children.Add(new TextBlock { Text = Pretty(date) + "  " + JsonFieldReader.S(snap, "time") + (service.Length > 0 ? "  ·  " + service : ""), FontSize = 12, Foreground = BrushOf("#64748B"), TextWrapping = TextWrapping.Wrap });
+            head.Children.Add(new TextBlock { Text = Pretty(date) + "  " + JsonFields.S(snap, "time") + (service.Length > 0 ? "  ·  " + service : ""), FontSize = 12, Foreground = BrushOf("#64748B"), TextWrapping = TextWrapping.Wrap });
             ShowApptMenu(new StackPanel { Children = { head, menu.stack } });
         }
 
@@ -269,7 +269,7 @@ namespace WelriNex
 
             internal void OpenGallery() => Owner.Guard(OpenGalleryTask);
 
-            internal Task OpenGalleryTask() => Owner.GalleryOpenAsync(apptId, JsonFieldReader.S(snap, "client_id"), null, true, 0);
+            internal Task OpenGalleryTask() => Owner.GalleryOpenAsync(apptId, JsonFields.S(snap, "client_id"), null, true, 0);
 
             internal void OpenEmail() => Owner.OpenApptEmail(snap);
 
@@ -375,10 +375,10 @@ namespace WelriNex
                 Owner.Guard(async () =>
                 {
                     // The folder is sent as a local filesystem path.
-                    var r = JsonFieldReader.D(await Owner._api.CallSlow("packet", new Dictionary<string, object> { ["op"] = "save_pdfs", ["dir"] = picked[0].Path.LocalPath }));
+                    var r = JsonFields.D(await Owner._api.CallSlow("packet", new Dictionary<string, object> { ["op"] = "save_pdfs", ["dir"] = picked[0].Path.LocalPath }));
                     // The count is pluralised, so n = 1 gives "1 PDF saved." and n = 3 gives "3
                     // PDFs saved."
-                    Owner.Toast(JsonFieldReader.I(r, "n") + " PDF" + (JsonFieldReader.I(r, "n") == 1 ? "" : "s") + " saved.");
+                    Owner.Toast(JsonFields.I(r, "n") + " PDF" + (JsonFields.I(r, "n") == 1 ? "" : "s") + " saved.");
                 });
             }
         }

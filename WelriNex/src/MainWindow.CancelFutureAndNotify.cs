@@ -25,10 +25,10 @@ public partial class MainWindow : Avalonia.Controls.Window
             fr = await _api.Call("appt_future", new Dictionary<string, object?>
                 { ["op"] = "list", ["id"] = apptId });
         } catch { return; }
-        int count = JsonFieldReader.I(fr, "count");
+        int count = JsonFields.I(fr, "count");
         // The prompt depends on the server's count, not on the number of items.
         if (count < 1) return;
-        string cname = JsonFieldReader.S(fr, "client_name");
+        string cname = JsonFields.S(fr, "client_name");
         // For example, a client named Ann gives " (Ann)".
         string who = cname.Length > 0 ? " (" + cname + ")" : "";
         string pick = await AskChoice("Other future appointments",
@@ -37,20 +37,20 @@ public partial class MainWindow : Avalonia.Controls.Window
             count + (count == 1 ? " upcoming appointment found." : " upcoming appointments found."),
             ("yes", "Yes, show list", "#DC2626"), ("no", "No, just this one", "#64748B"));
         if (pick != "yes") return;
-        var items = JsonFieldReader.List(fr, "items");
+        var items = JsonFields.List(fr, "items");
         var boxes = new List<(string, CheckBox cb)>();
         var panel = new StackPanel { Spacing = 4 };
         foreach (var it in items)
         {
-            string when = Pretty(JsonFieldReader.S(it, "date"));
-            string t0 = JsonFieldReader.S(it, "start");
+            string when = Pretty(JsonFields.S(it, "date"));
+            string t0 = JsonFields.S(it, "start");
             // The end time, joined with a dash, is added only when present.
-            if (JsonFieldReader.S(it, "end").Length > 0) t0 += " – " + JsonFieldReader.S(it, "end");
-            string line = when + "   " + t0 + "   " + JsonFieldReader.S(it, "service") + "   " + JsonFieldReader.S(it, "status");
+            if (JsonFields.S(it, "end").Length > 0) t0 += " – " + JsonFields.S(it, "end");
+            string line = when + "   " + t0 + "   " + JsonFields.S(it, "service") + "   " + JsonFields.S(it, "status");
             // Every visit starts checked, so "Cancel selected" cancels them all unless some are
             // unticked.
             var cb = new CheckBox { Content = line, IsChecked = true, Foreground = BrushOf("#111827") };
-            boxes.Add((JsonFieldReader.S(it, "id"), cb));
+            boxes.Add((JsonFields.S(it, "id"), cb));
             panel.Children.Add(cb);
         }
         var note = new TextBlock { Foreground = BrushOf("#9F1239"), TextWrapping = TextWrapping.Wrap, IsVisible = false };
@@ -94,7 +94,7 @@ public partial class MainWindow : Avalonia.Controls.Window
             }
             win.Close();
             // This shows the count the server reports, which can differ from the number selected.
-            Toast("Cancelled " + JsonFieldReader.I(r, "count") + " visit(s).");
+            Toast("Cancelled " + JsonFields.I(r, "count") + " visit(s).");
         };
         var content = new DockPanel { LastChildFill = true, Margin = new Thickness(14) };
         win.Content = content;
@@ -124,7 +124,7 @@ public partial class MainWindow : Avalonia.Controls.Window
         JsonElement opts;
         try { opts = await _api.Call("appt_notify_opts",
                 new Dictionary<string, object?> { ["id"] = id, ["provider_id"] = providerId,
-                    ["email"] = JsonFieldReader.S(job, "email"), ["phone"] = JsonFieldReader.S(job, "phone") }); }
+                    ["email"] = JsonFields.S(job, "email"), ["phone"] = JsonFields.S(job, "phone") }); }
         catch { opts = default; }
         // The dialog's state and its toggles, clear and send live on NotifyDialog (MainWindow.RescheduleNotifyAndChecklists.cs).
         var dlg = new NotifyDialog { Owner = this, opts = opts, Id = id, providerId = providerId, name = name, oldWhen = oldWhen, newWhen = newWhen };
@@ -133,7 +133,7 @@ public partial class MainWindow : Avalonia.Controls.Window
         CheckBox provEmail = dlg.provEmail = dlg.CreateToggle("prov_email", "Email", out TextBlock pe);
         CheckBox provSms = dlg.provSms = dlg.CreateToggle("prov_sms", "Text", out TextBlock ps);
         // If no provider name is read, the card is labelled "Unassigned".
-        string provName = JsonFieldReader.S(opts, "provider").Length > 0 ? JsonFieldReader.S(opts, "provider") : "Unassigned";
+        string provName = JsonFields.S(opts, "provider").Length > 0 ? JsonFields.S(opts, "provider") : "Unassigned";
         var note = new TextBlock { Foreground = BrushOf("#9F1239"), TextWrapping = TextWrapping.Wrap, IsVisible = false };
         Button go = Btn("Continue", "solid");
         Button skip = Btn("Don't notify", "quiet");
@@ -180,8 +180,8 @@ public partial class MainWindow : Avalonia.Controls.Window
         if (name == "help" && row.Length > 1)
         {
             JsonElement h = await _api.Call("detail", new Dictionary<string, object?> { ["kind"] = "help", ["title"] = row[1] });
-            ShowCard(JsonFieldReader.S(h, "title").Length > 0 ? JsonFieldReader.S(h, "title") : row[1],
-                new TextBlock { Text = JsonFieldReader.S(h, "body"), TextWrapping = TextWrapping.Wrap, FontSize = 14 }, 480, false);
+            ShowCard(JsonFields.S(h, "title").Length > 0 ? JsonFields.S(h, "title") : row[1],
+                new TextBlock { Text = JsonFields.S(h, "body"), TextWrapping = TextWrapping.Wrap, FontSize = 14 }, 480, false);
             return;
         }
         if (name == "reviews")
@@ -233,7 +233,7 @@ public partial class MainWindow : Avalonia.Controls.Window
 
     private async Task OpenEstimateForJob(JsonElement job)
     {
-        string cid = JsonFieldReader.S(job, "client_id");
+        string cid = JsonFields.S(job, "client_id");
         // A client_id of "0" counts as no customer.
         if (cid.Length == 0 || cid == "0") { Toast("This appointment has no customer yet."); return; }
         // The screen to return to after the estimate is remembered, defaulting to appointments.
@@ -241,7 +241,7 @@ public partial class MainWindow : Avalonia.Controls.Window
         // Each value goes through JsonSerializer.Serialize so quotes or backslashes in the name
         // are escaped, and the id stays a JSON string. For example, client_id "42" and name Ann
         // give {"id":"42","name":"Ann"}.
-        string json = "{\"id\":" + JsonSerializer.Serialize(cid) + ",\"name\":" + JsonSerializer.Serialize(JsonFieldReader.S(job, "name")) + "}";
+        string json = "{\"id\":" + JsonSerializer.Serialize(cid) + ",\"name\":" + JsonSerializer.Serialize(JsonFields.S(job, "name")) + "}";
         using JsonDocument doc = JsonDocument.Parse(json);
         // Clone gives an element that no longer depends on doc, which the using declaration
         // disposes when this method ends.

@@ -131,16 +131,16 @@ public partial class MainWindow : Window
                 ["q"] = ""
             });
             library.Clear();
-            foreach (JsonElement item in JsonFieldReader.List(result, "items"))
+            foreach (JsonElement item in JsonFields.List(result, "items"))
             {
-                string text = JsonFieldReader.S(item, "text");
+                string text = JsonFields.S(item, "text");
                 // Items with no text are left out of the library.
                 if (text.Length == 0)
                 {
                     continue;
                 }
 
-                string sec = JsonFieldReader.S(item, "section");
+                string sec = JsonFields.S(item, "section");
                 if (sec.Length == 0)
                 {
                     sec = "General";
@@ -200,25 +200,25 @@ public partial class MainWindow : Window
                 return;
             }
 
-            name = JsonFieldReader.S(value, "name");
+            name = JsonFields.S(value, "name");
             title.Text = name;
             // Saved templates never contain sections without lines, so titles of empty sections
             // are kept here to survive the reload.
             List<string> titlesWithNoLines = groups.Where((ClGroup g) => g.Items.Count == 0).Select((ClGroup g) => g.Title).ToList();
             groups.Clear();
-            foreach (JsonElement current in JsonFieldReader.List(value, "sections"))
+            foreach (JsonElement current in JsonFields.List(value, "sections"))
             {
-                string text = JsonFieldReader.S(current, "title");
+                string text = JsonFields.S(current, "title");
                 ClGroup group = new ClGroup
                 {
-                    Title = ((text.Length > 0) ? JsonFieldReader.S(current, "title") : "General")
+                    Title = ((text.Length > 0) ? JsonFields.S(current, "title") : "General")
                 };
-                foreach (JsonElement line in JsonFieldReader.List(current, "items"))
+                foreach (JsonElement line in JsonFields.List(current, "items"))
                 {
                     group.Items.Add(new ClLine
                     {
-                        Id = JsonFieldReader.I(line, "id"),
-                        Text = JsonFieldReader.S(line, "text")
+                        Id = JsonFields.I(line, "id"),
+                        Text = JsonFields.S(line, "text")
                     });
                 }
 

@@ -22,8 +22,8 @@ namespace WelriNex
                 return;
             }
             JsonElement d = await _api.Call("cleaners", new Dictionary<string, object>() { ["month"] = month.ToString("yyyy-MM") });
-            _cleanLabels = JsonFieldReader.Strings(d, "labels").ToArray();
-            _cleanValues = JsonFieldReader.Doubles(d, "counts").ToArray();
+            _cleanLabels = JsonFields.Strings(d, "labels").ToArray();
+            _cleanValues = JsonFields.Doubles(d, "counts").ToArray();
             RenderDashboard(_lastDash);
         }
     }

@@ -58,7 +58,7 @@ public partial class MainWindow : Window
         _ceNotifyDirty = false;
         // The email toggle shows owner_email as returned; the SMS and retention toggles show
         // owner_phone through FormatPhone.
-        if (opts is not null && opts.Value.TryGetProperty("owner_email", out var o)) mod.Text = JsonFieldReader.S(o, "owner_email");
+        if (opts is not null && opts.Value.TryGetProperty("owner_email", out var o)) mod.Text = JsonFields.S(o, "owner_email");
       }
       catch (Exception ex) { if (t == _ceNotifyToken) status.Text = ex.Message; } };
     sms.Click += async (_, _) => { _ceNotifyDirty = true; _ceSms = sms.IsChecked == true; var t = ++_ceNotifyToken; try
@@ -66,7 +66,7 @@ public partial class MainWindow : Window
         var opts = await Api.PatchAsync($"https://app.example/api/clients/{id}", JsonSerializer.Serialize(new { notify_sms = _ceSms }));
         if (t != _ceNotifyToken) return;
         _ceNotifyDirty = false;
-        if (opts is not null && opts.Value.TryGetProperty("owner_phone", out var o)) mod.Text = Phone(JsonFieldReader.S(o, "owner_phone"));
+        if (opts is not null && opts.Value.TryGetProperty("owner_phone", out var o)) mod.Text = Phone(JsonFields.S(o, "owner_phone"));
       }
       catch (Exception ex) { if (t == _ceNotifyToken) status.Text = ex.Message; } };
     // Come back follow-up toggle (six-week winback texts/emails).
@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         var opts = await Api.PatchAsync($"https://app.example/api/clients/{id}", JsonSerializer.Serialize(new { notify_retention = on }));
         if (t != _ceNotifyToken) return;
         _ceNotifyDirty = false;
-        if (opts is not null && opts.Value.TryGetProperty("owner_phone", out var o)) mod.Text = Phone(JsonFieldReader.S(o, "owner_phone"));
+        if (opts is not null && opts.Value.TryGetProperty("owner_phone", out var o)) mod.Text = Phone(JsonFields.S(o, "owner_phone"));
       }
       catch (Exception ex) { if (t == _ceNotifyToken) status.Text = ex.Message; } }, out var setKeep);
     var keepText = new TextBlock { Text = "Come back / retention texts and emails", FontSize = 13, FontWeight = FontWeight.Bold, VerticalAlignment = VerticalAlignment.Center, Foreground = BrushOf("#0F172A") };
@@ -135,21 +135,21 @@ public partial class MainWindow : Window
   // The pane's "modified" label from a client_notify reply: set when the client's choices differ
   // from the company defaults (the reply's "modified" is 1 or true).
   static string SmsJson(JsonElement? reply) =>
-    reply is { } r && (JsonFieldReader.I(r, "modified") == 1 || JsonFieldReader.B(r, "modified")) ? "(modified from default)" : "";
+    reply is { } r && (JsonFields.I(r, "modified") == 1 || JsonFields.B(r, "modified")) ? "(modified from default)" : "";
 
   // The same label; with addressOnly, the contact the notices go to (owner_email, else owner_phone).
   static string ViewerModified(JsonElement? reply, bool addressOnly = false)
   {
     if (!addressOnly || reply is not { } r) return SmsJson(reply);
-    var mail = JsonFieldReader.S(r, "owner_email");
-    return mail.Length > 0 ? mail : Phone(JsonFieldReader.S(r, "owner_phone"));
+    var mail = JsonFields.S(r, "owner_email");
+    return mail.Length > 0 ? mail : Phone(JsonFields.S(r, "owner_phone"));
   }
 
   /// <summary>
   /// A missing, null or undefined key counts as on. Only a stored value can turn a channel off,
   /// which matches "on by default".
   /// </summary>
-  static bool MasterOn(JsonElement c, string key) => !c.TryGetProperty(key, out var v) || v.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null || JsonFieldReader.B(c, key);
+  static bool MasterOn(JsonElement c, string key) => !c.TryGetProperty(key, out var v) || v.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null || JsonFields.B(c, key);
 
   /// <summary>Custom per-client texting window.</summary>
   void OpenSmsCustom(int id, TextBlock mod)
@@ -275,12 +275,12 @@ public partial class MainWindow : Window
     // document, so the root must be cloned before it is returned.
     using var doc = JsonDocument.Parse(JsonSerializer.Serialize(new Dictionary<string, object?>
     {
-      ["id"] = 0, ["client_id"] = JsonFieldReader.I(c, "id").ToString(System.Globalization.CultureInfo.InvariantCulture),
-      ["name"] = JsonFieldReader.S(c, "name"), ["first"] = JsonFieldReader.S(c, "first"), ["last"] = JsonFieldReader.S(c, "last"),
-      ["phone"] = JsonFieldReader.S(c, "phone"), ["email"] = JsonFieldReader.S(c, "email"), ["address"] = JsonFieldReader.S(c, "address"),
-      ["city"] = JsonFieldReader.S(c, "city"), ["state"] = JsonFieldReader.S(c, "state"), ["zip"] = JsonFieldReader.S(c, "zip"),
-      ["bedrooms"] = JsonFieldReader.S(c, "bedrooms"), ["bathrooms"] = JsonFieldReader.S(c, "bathrooms"), ["beds"] = JsonFieldReader.S(c, "beds"),
-      ["sqft"] = JsonFieldReader.S(c, "sqft"), ["access"] = JsonFieldReader.S(c, "access")
+      ["id"] = 0, ["client_id"] = JsonFields.I(c, "id").ToString(System.Globalization.CultureInfo.InvariantCulture),
+      ["name"] = JsonFields.S(c, "name"), ["first"] = JsonFields.S(c, "first"), ["last"] = JsonFields.S(c, "last"),
+      ["phone"] = JsonFields.S(c, "phone"), ["email"] = JsonFields.S(c, "email"), ["address"] = JsonFields.S(c, "address"),
+      ["city"] = JsonFields.S(c, "city"), ["state"] = JsonFields.S(c, "state"), ["zip"] = JsonFields.S(c, "zip"),
+      ["bedrooms"] = JsonFields.S(c, "bedrooms"), ["bathrooms"] = JsonFields.S(c, "bathrooms"), ["beds"] = JsonFields.S(c, "beds"),
+      ["sqft"] = JsonFields.S(c, "sqft"), ["access"] = JsonFields.S(c, "access")
     }));
     return doc.RootElement.Clone();
   }
@@ -290,8 +290,8 @@ public partial class MainWindow : Window
   {
     // Shown in place of the client's sheet, as its other rows do.
     CloseClientSheet();
-    _billWo = JsonFieldReader.I(wo, "id");
-    _billAppt = JsonFieldReader.I(wo, "appointment_id");
+    _billWo = JsonFields.I(wo, "id");
+    _billAppt = JsonFields.I(wo, "appointment_id");
     _ = Guard(RenderWorkOrder);
   }
 
@@ -300,7 +300,7 @@ public partial class MainWindow : Window
     // Cells and click actions come from the same list in the same order, so row i opens work order
     // i. An empty list shows the placeholder text.
     return EditorTable(new[] { "NUMBER", "DATE", "SERVICE", "STATUS" },
-      rows.Select(w => new Control[] { CellText(JsonFieldReader.S(w, "number")), CellText(ShortDate(JsonFieldReader.S(w, "date"))), CellText(JsonFieldReader.S(w, "service")), CellText(JsonFieldReader.S(w, "status")) }),
+      rows.Select(w => new Control[] { CellText(JsonFields.S(w, "number")), CellText(ShortDate(JsonFields.S(w, "date"))), CellText(JsonFields.S(w, "service")), CellText(JsonFields.S(w, "status")) }),
       rows.Select(w => new Action(() => StageCenter(w))).ToList(), "No work orders.");
   }
 }

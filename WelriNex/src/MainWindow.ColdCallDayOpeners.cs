@@ -72,8 +72,8 @@ public partial class MainWindow : Window
         session.ResultMap = CcResultMap(res);
         // Cloned so each script element stays usable independently of the response document it
         // came from.
-        session.ScriptDocs = JsonFieldReader.List(res, "scripts").Select(x => x.Clone()).ToList();
-        session.Best = JsonFieldReader.S(res, "script");
+        session.ScriptDocs = JsonFields.List(res, "scripts").Select(x => x.Clone()).ToList();
+        session.Best = JsonFields.S(res, "script");
         FillScriptPicker(session);
         if (res.TryGetProperty("lead", out var lead) && lead.ValueKind == JsonValueKind.Object)
             ApplyColdLead(session, lead);
@@ -98,7 +98,7 @@ public partial class MainWindow : Window
     {
         var mail = new CollectionEmailContext();
         mail.Owner = this;
-        mail.id = JsonFieldReader.I(row, "id");
+        mail.id = JsonFields.I(row, "id");
         // Errors from this call are not caught here and reach the caller.
         mail.meta = await _api.Call("collections", new Dictionary<string, object?> { ["op"] = "meta", ["invoice_id"] = mail.id });
 
@@ -106,13 +106,13 @@ public partial class MainWindow : Window
         if (mail.meta.TryGetProperty("templates", out var tpls) && tpls.ValueKind == JsonValueKind.Object)
             templates.AddRange(tpls.EnumerateObject().Select(p => p.Name));
         mail.pick = new ComboBox { ItemsSource = templates, MinHeight = 32 };
-        var preferred = JsonFieldReader.S(mail.meta, "default_template");
+        var preferred = JsonFields.S(mail.meta, "default_template");
         // The preferred template is used only if it is one of the returned keys. Otherwise the
         // first is used, and with no templates nothing is selected.
         if (templates.Contains(preferred)) mail.pick.SelectedItem = preferred;
         else if (templates.Count > 0) mail.pick.SelectedIndex = 0;
 
-        mail.to = new TextBox { Text = JsonFieldReader.S(mail.meta, "to"), Watermark = "Email" };
+        mail.to = new TextBox { Text = JsonFields.S(mail.meta, "to"), Watermark = "Email" };
         mail.subject = new TextBox { Watermark = "Subject" };
         mail.body = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 140 };
         // The selection above was made before this subscription, so no SelectionChanged reached
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
 
         var summary = new TextBlock
         {
-            Text = JsonFieldReader.S(mail.meta, "client_name") + "  ·  " + Money(JsonFieldReader.D(mail.meta, "balance")) + "  ·  " + JsonFieldReader.I(mail.meta, "days_overdue").ToString() + " days",
+            Text = JsonFields.S(mail.meta, "client_name") + "  ·  " + Money(JsonFields.D(mail.meta, "balance")) + "  ·  " + JsonFields.I(mail.meta, "days_overdue").ToString() + " days",
             TextWrapping = TextWrapping.Wrap,
         };
         var card = new StackPanel { Spacing = 6 };
@@ -133,7 +133,7 @@ public partial class MainWindow : Window
         card.Children.Add(mail.subject);
         card.Children.Add(mail.body);
         card.Children.Add(send);
-        ShowCard("Email " + JsonFieldReader.S(row, "number"), card, 520, false);
+        ShowCard("Email " + JsonFields.S(row, "number"), card, 520, false);
     }
 
     private async System.Threading.Tasks.Task OpenCurrentReview()
@@ -175,7 +175,7 @@ public partial class MainWindow : Window
 
         // A client already asked advances the index, saves the queue and recurses. A run of such
         // clients recurses once per client until a fresh draft or the end of the queue.
-        if (JsonFieldReader.B(draft, "already"))
+        if (JsonFields.B(draft, "already"))
         {
             // Already asked: move on to the next client in the queue.
             queue.I++;
@@ -185,7 +185,7 @@ public partial class MainWindow : Window
             return;
         }
         // A missing address still shows the draft, with a hint to skip.
-        ShowReviewMail(queue, draft, JsonFieldReader.S(draft, "to").Length == 0 ? "No email on file — skip this one." : "");
+        ShowReviewMail(queue, draft, JsonFields.S(draft, "to").Length == 0 ? "No email on file — skip this one." : "");
     }
 
     private async System.Threading.Tasks.Task OpenDayWorkOrders(string ymd)

@@ -20,16 +20,16 @@ public partial class MainWindow
 {
     private void ApplyColdLead(CcOpen s, JsonElement lead)
     {
-        s.Status = JsonFieldReader.S(lead, "status");
+        s.Status = JsonFields.S(lead, "status");
         // An empty status is treated as "open", which the meta line shows as "Not called".
         if (s.Status.Length == 0) s.Status = "open";
 
-        s.Title.Text = JsonFieldReader.S(lead, "name");
-        s.Win.Title  = JsonFieldReader.S(lead, "name");
+        s.Title.Text = JsonFields.S(lead, "name");
+        s.Win.Title  = JsonFields.S(lead, "name");
 
         var parts = new List<string>();
-        if (JsonFieldReader.S(lead, "category_short").Length > 0) parts.Add(JsonFieldReader.S(lead, "category_short"));
-        if (JsonFieldReader.S(lead, "town").Length > 0) parts.Add(JsonFieldReader.S(lead, "town"));
+        if (JsonFields.S(lead, "category_short").Length > 0) parts.Add(JsonFields.S(lead, "category_short"));
+        if (JsonFields.S(lead, "town").Length > 0) parts.Add(JsonFields.S(lead, "town"));
         // Any status other than called, moved or deleted, including "open", reads "Not called".
         parts.Add(s.Status == "called" ? "Called" : s.Status == "moved" ? "Moved to Sales"
             : s.Status == "deleted" ? "Deleted" : "Not called");
@@ -38,33 +38,33 @@ public partial class MainWindow
         s.Warn.Children.Clear();
         // The warning needs "working" to be an object with a non-empty "by".
         if (lead.TryGetProperty("working", out var wk) && wk.ValueKind == JsonValueKind.Object
-            && JsonFieldReader.S(wk, "by").Length > 0)
+            && JsonFields.S(wk, "by").Length > 0)
         {
             // Under one minute reads "just now". For example, 0 gives "just now" and 5 gives "5
             // min ago".
-            int m = JsonFieldReader.I(wk, "minutes");
-            s.Warn.Children.Add(CcBanner(JsonFieldReader.S(wk, "by") + " opened this "
+            int m = JsonFields.I(wk, "minutes");
+            s.Warn.Children.Add(CcBanner(JsonFields.S(wk, "by") + " opened this "
                 + (m < 1 ? "just now" : m + " min ago") + ". Check with them before you call.", true));
         }
-        if (JsonFieldReader.S(lead, "caution").Length > 0)
-            s.Warn.Children.Add(CcBanner("Check first: " + JsonFieldReader.S(lead, "caution"), false));
+        if (JsonFields.S(lead, "caution").Length > 0)
+            s.Warn.Children.Add(CcBanner("Check first: " + JsonFields.S(lead, "caution"), false));
         if (s.Status == "moved")
-            s.Warn.Children.Add(CcBanner("Moved to Sales card #" + JsonFieldReader.I(lead, "moved_to_sales_id")
-                + " by " + JsonFieldReader.S(lead, "moved_by") + ".", true));
+            s.Warn.Children.Add(CcBanner("Moved to Sales card #" + JsonFields.I(lead, "moved_to_sales_id")
+                + " by " + JsonFields.S(lead, "moved_by") + ".", true));
         if (s.Status == "deleted")
-            s.Warn.Children.Add(CcBanner("Deleted by " + JsonFieldReader.S(lead, "deleted_by") + ", "
-                + CcWhen(JsonFieldReader.S(lead, "deleted_at")) + ". You can put it back.", false));
+            s.Warn.Children.Add(CcBanner("Deleted by " + JsonFields.S(lead, "deleted_by") + ", "
+                + CcWhen(JsonFields.S(lead, "deleted_at")) + ". You can put it back.", false));
 
         s.CallWrap.Children.Clear();
-        s.Tel = JsonFieldReader.S(lead, "tel");
+        s.Tel = JsonFields.S(lead, "tel");
         // Whether the button appears depends on "tel", but its label shows "phone". The two fields
         // can differ.
         if (s.Tel.Length > 0)
         {
-            var call = CcBtn((char)0xF095, "Call " + JsonFieldReader.S(lead, "phone"), "#16A34A", "#FFFFFF", "#14532D", true);
+            var call = CcBtn((char)0xF095, "Call " + JsonFields.S(lead, "phone"), "#16A34A", "#FFFFFF", "#14532D", true);
             call.HorizontalAlignment = HorizontalAlignment.Stretch;
             // Replaces the content CcBtn built so the label is drawn at size 16.
-            call.Content = CcLabel((char)0xF095, "Call " + JsonFieldReader.S(lead, "phone"), "#FFFFFF", 16);
+            call.Content = CcLabel((char)0xF095, "Call " + JsonFields.S(lead, "phone"), "#FFFFFF", 16);
             call.Click += (_, _) => _ = CallOut(s);
             s.CallWrap.Children.Add(call);
         }
@@ -72,20 +72,20 @@ public partial class MainWindow
 
         // ---- Info panel. ----
         s.Info.Children.Clear();
-        CcKv(s.Info, "Phone", JsonFieldReader.S(lead, "phone").Length > 0 ? JsonFieldReader.S(lead, "phone") : "—");
-        var site = JsonFieldReader.S(lead, "website");
+        CcKv(s.Info, "Phone", JsonFields.S(lead, "phone").Length > 0 ? JsonFields.S(lead, "phone") : "—");
+        var site = JsonFields.S(lead, "website");
         CcKvLink(s.Info, "Website", site, site.Length > 0 ? ColdHost(site) : "—", site);
-        CcKv(s.Info, "Town", JsonFieldReader.S(lead, "town").Length > 0 ? JsonFieldReader.S(lead, "town") : "—");
-        CcKv(s.Info, "What they do", JsonFieldReader.S(lead, "description").Length > 0 ? JsonFieldReader.S(lead, "description") : "—");
-        CcKv(s.Info, "What to offer", JsonFieldReader.S(lead, "pitch").Length > 0 ? JsonFieldReader.S(lead, "pitch") : "—", true);
+        CcKv(s.Info, "Town", JsonFields.S(lead, "town").Length > 0 ? JsonFields.S(lead, "town") : "—");
+        CcKv(s.Info, "What they do", JsonFields.S(lead, "description").Length > 0 ? JsonFields.S(lead, "description") : "—");
+        CcKv(s.Info, "What to offer", JsonFields.S(lead, "pitch").Length > 0 ? JsonFields.S(lead, "pitch") : "—", true);
         // The "Found on" row appears only with a source name. If source_url is empty, it falls
         // back to plain text.
-        if (JsonFieldReader.S(lead, "source").Length > 0)
-            CcKvLink(s.Info, "Found on", JsonFieldReader.S(lead, "source_url"), JsonFieldReader.S(lead, "source"), JsonFieldReader.S(lead, "source_url"));
-        if (JsonFieldReader.I(lead, "call_count") > 0)
-            CcKv(s.Info, "Calls", JsonFieldReader.I(lead, "call_count") + " · last by " + JsonFieldReader.S(lead, "last_called_by")
-                + ", " + CcWhen(JsonFieldReader.S(lead, "last_called_at"))
-                + (JsonFieldReader.S(lead, "last_result").Length > 0 ? " (" + JsonFieldReader.S(lead, "last_result") + ")" : ""));
+        if (JsonFields.S(lead, "source").Length > 0)
+            CcKvLink(s.Info, "Found on", JsonFields.S(lead, "source_url"), JsonFields.S(lead, "source"), JsonFields.S(lead, "source_url"));
+        if (JsonFields.I(lead, "call_count") > 0)
+            CcKv(s.Info, "Calls", JsonFields.I(lead, "call_count") + " · last by " + JsonFields.S(lead, "last_called_by")
+                + ", " + CcWhen(JsonFields.S(lead, "last_called_at"))
+                + (JsonFields.S(lead, "last_result").Length > 0 ? " (" + JsonFields.S(lead, "last_result") + ")" : ""));
 
         // ---- Results. Rendered live only. ----
         bool live = s.Live;
@@ -202,7 +202,7 @@ public partial class MainWindow
         }
         foreach (var n in items)
         {
-            string kind = JsonFieldReader.S(n, "kind");
+            string kind = JsonFields.S(n, "kind");
             // Unknown kinds fall back to slate colours. An empty kind is labelled "note".
             string bg = kind switch { "called" => "#DCFCE7", "moved" => "#EDE9FE", "deleted" => "#FFE4E6", _ => "#E2E8F0" };
             string fg = kind switch { "called" => "#166534", "moved" => "#5B21B6", "deleted" => "#9F1239", _ => "#334155" };
@@ -214,9 +214,9 @@ public partial class MainWindow
                 Child = new TextBlock { Text = kind.Length == 0 ? "note" : kind.ToUpperInvariant(), FontSize = 10,
                     FontWeight = FontWeight.Black, Foreground = BrushOf(fg) },
             });
-            string who = JsonFieldReader.S(n, "user_name");
+            string who = JsonFields.S(n, "user_name");
             // A note without a user name is shown as from "Office".
-            top.Children.Add(new TextBlock { Text = (who.Length > 0 ? who : "Office") + " · " + CcWhen(JsonFieldReader.S(n, "created_at")),
+            top.Children.Add(new TextBlock { Text = (who.Length > 0 ? who : "Office") + " · " + CcWhen(JsonFields.S(n, "created_at")),
                 FontSize = 11, FontWeight = FontWeight.Bold, Foreground = BrushOf("#64748B"),
                 VerticalAlignment = VerticalAlignment.Center });
             s.Notes.Children.Add(new Border
@@ -226,7 +226,7 @@ public partial class MainWindow
                 Child = new StackPanel { Spacing = 2, Children =
                 {
                     top,
-                    new TextBlock { Text = JsonFieldReader.S(n, "body"), FontSize = 13.5, TextWrapping = TextWrapping.Wrap,
+                    new TextBlock { Text = JsonFields.S(n, "body"), FontSize = 13.5, TextWrapping = TextWrapping.Wrap,
                         Foreground = BrushOf("#0F172A") },
                 }},
             });
@@ -247,22 +247,22 @@ public partial class MainWindow
 
         foreach (var doc in s.ScriptDocs)
         {
-            string slug = JsonFieldReader.S(doc, "slug");
+            string slug = JsonFields.S(doc, "slug");
 
             // Tips and the DNC rule are not things you read out, they live in their own
             // collapsed panel under the picker.
             if (slug == "tips" || slug == "dnc")
             {
-                string title = JsonFieldReader.S(doc, "title");
+                string title = JsonFields.S(doc, "title");
                 // A missing title falls back to "Do not call" for dnc and "Tips" for tips.
                 if (title.Length == 0) title = slug == "dnc" ? "Do not call" : "Tips";
                 var body = new StackPanel { Spacing = 3, Margin = new Thickness(0, 4, 0, 0), IsVisible = false };
-                foreach (var b in JsonFieldReader.List(doc, "blocks"))
+                foreach (var b in JsonFields.List(doc, "blocks"))
                 {
-                    string t = JsonFieldReader.S(b, "text");
+                    string t = JsonFields.S(b, "text");
                     // A block without "text" falls back to its "q". A block with neither is
                     // dropped.
-                    if (t.Length == 0) t = JsonFieldReader.S(b, "q");
+                    if (t.Length == 0) t = JsonFields.S(b, "q");
                     if (t.Length > 0)
                         body.Children.Add(new TextBlock { Text = "• " + t, FontSize = 13,
                             TextWrapping = TextWrapping.Wrap, Foreground = BrushOf("#334155") });
@@ -284,7 +284,7 @@ public partial class MainWindow
                 continue;
             }
 
-            string label = JsonFieldReader.S(doc, "title");
+            string label = JsonFields.S(doc, "title");
             if (slug == s.Best) label += "  (best for this one)";
             // ScriptSlugs and Scripts.Items are appended together, so picker index i always maps
             // to ScriptSlugs[i].

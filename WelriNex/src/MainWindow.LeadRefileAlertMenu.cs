@@ -21,20 +21,20 @@ public partial class MainWindow : Window
         // Loads a fresh copy of the lead. If the call throws or returns no "lead" object, the row
         // that was passed in is edited as it is. Clone keeps the element usable after the response
         // document is gone.
-        try { JsonElement d = await _api.Call("lead_get", new() { ["id"] = JsonFieldReader.I(lead, "id") }); if (d.TryGetProperty("lead", out var l) && l.ValueKind == JsonValueKind.Object) full = l.Clone(); } catch { }
-        int id = JsonFieldReader.I(full, "id");
+        try { JsonElement d = await _api.Call("lead_get", new() { ["id"] = JsonFields.I(lead, "id") }); if (d.TryGetProperty("lead", out var l) && l.ValueKind == JsonValueKind.Object) full = l.Clone(); } catch { }
+        int id = JsonFields.I(full, "id");
         // Falls back to the whole "name" when there is no separate first name.
-        var first = new TextBox { Text = JsonFieldReader.S(full, "first").Length > 0 ? JsonFieldReader.S(full, "first") : JsonFieldReader.S(full, "name"), Watermark = "First name", MinHeight = 32 };
-        var last = new TextBox { Text = JsonFieldReader.S(full, "last"), Watermark = "Last name", MinHeight = 32 };
-        var phone = new TextBox { Text = JsonFieldReader.S(full, "phone"), Watermark = "Phone", MinHeight = 32 };
-        var email = new TextBox { Text = JsonFieldReader.S(full, "email"), Watermark = "Email", MinHeight = 32 };
-        var source = new TextBox { Text = JsonFieldReader.S(full, "source"), Watermark = "Source", MinHeight = 32 };
+        var first = new TextBox { Text = JsonFields.S(full, "first").Length > 0 ? JsonFields.S(full, "first") : JsonFields.S(full, "name"), Watermark = "First name", MinHeight = 32 };
+        var last = new TextBox { Text = JsonFields.S(full, "last"), Watermark = "Last name", MinHeight = 32 };
+        var phone = new TextBox { Text = JsonFields.S(full, "phone"), Watermark = "Phone", MinHeight = 32 };
+        var email = new TextBox { Text = JsonFields.S(full, "email"), Watermark = "Email", MinHeight = 32 };
+        var source = new TextBox { Text = JsonFields.S(full, "source"), Watermark = "Source", MinHeight = 32 };
         // Invariant culture, so 1250.5 shows as "1250.5" whatever the desktop locale is.
-        var value = new TextBox { Text = JsonFieldReader.D(full, "value").ToString(System.Globalization.CultureInfo.InvariantCulture), Watermark = "Estimated value", MinHeight = 32 };
-        var address = new TextBox { Text = JsonFieldReader.S(full, "address"), Watermark = "Address", MinHeight = 32 };
-        var city = new TextBox { Text = JsonFieldReader.S(full, "city"), Watermark = "City", MinHeight = 32 };
-        var notes = new TextBox { Text = JsonFieldReader.S(full, "notes"), Watermark = "Sales notes", AcceptsReturn = true, MinHeight = 80, TextWrapping = TextWrapping.Wrap };
-        var stage = new ComboBox { ItemsSource = new[] { "New Inquiry", "Contacted", "Site Visit", "Quote Sent", "Won" }, SelectedItem = JsonFieldReader.S(full, "stage"), MinHeight = 32 };
+        var value = new TextBox { Text = JsonFields.D(full, "value").ToString(System.Globalization.CultureInfo.InvariantCulture), Watermark = "Estimated value", MinHeight = 32 };
+        var address = new TextBox { Text = JsonFields.S(full, "address"), Watermark = "Address", MinHeight = 32 };
+        var city = new TextBox { Text = JsonFields.S(full, "city"), Watermark = "City", MinHeight = 32 };
+        var notes = new TextBox { Text = JsonFields.S(full, "notes"), Watermark = "Sales notes", AcceptsReturn = true, MinHeight = 80, TextWrapping = TextWrapping.Wrap };
+        var stage = new ComboBox { ItemsSource = new[] { "New Inquiry", "Contacted", "Site Visit", "Quote Sent", "Won" }, SelectedItem = JsonFields.S(full, "stage"), MinHeight = 32 };
         var actions = new WrapPanel();
         // Save, convert, print and archive are the lead detail sheet's own (EstimateContext,
         // MainWindow.LeadSheetActions.cs): lead_update with every box, lead_convert, PrintLead, lead_archive.
@@ -50,7 +50,7 @@ public partial class MainWindow : Window
         actions.Children.Add(Btn("Print", "#334155", ec.PrintLeadAsync));
         actions.Children.Add(Btn("Archive", "#BE123C", ec.ArchiveLeadAsync));
         var panel = new StackPanel { Spacing = 6, Width = 560 };
-        panel.Children.Add(new TextBlock { Text = JsonFieldReader.S(full, "name"), FontSize = 18, FontWeight = FontWeight.Bold, Foreground = BrushOf("#111827") });
+        panel.Children.Add(new TextBlock { Text = JsonFields.S(full, "name"), FontSize = 18, FontWeight = FontWeight.Bold, Foreground = BrushOf("#111827") });
         panel.Children.Add(actions);
         panel.Children.Add(new TextBlock { Text = "Stage", FontSize = 11, FontWeight = FontWeight.Bold });
         panel.Children.Add(stage);
@@ -64,7 +64,7 @@ public partial class MainWindow : Window
 
     // What a lead stamp reports, in the foot strip.
     void MarkActivity(JsonElement r) =>
-        Toast(JsonFieldReader.S(r, "message").Length > 0 ? JsonFieldReader.S(r, "message") : "Saved on the lead.");
+        Toast(JsonFields.S(r, "message").Length > 0 ? JsonFields.S(r, "message") : "Saved on the lead.");
 
 
 }
@@ -79,22 +79,22 @@ public partial class MainWindow
     async Task OpenOtherRefile()
     {
         var data = await _api.Call("books", new() { ["op"] = "other", ["from"] = _booksShownFrom, ["to"] = _booksShownTo });
-        var accounts = JsonFieldReader.List(data, "accounts");
+        var accounts = JsonFields.List(data, "accounts");
         var list = new StackPanel { Spacing = 6 };
         var lines = new List<(System.Text.Json.JsonElement line, ComboBox pick)>();
-        foreach (var row in JsonFieldReader.List(data, "rows"))
+        foreach (var row in JsonFields.List(data, "rows"))
         {
             // Cloned because each line is kept in `lines` until Close saves it.
             var line = row.Clone();
             // The picker starts on the line's current account.
-            var pick = BookCategory(accounts, JsonFieldReader.I(line, "account_id"));
+            var pick = BookCategory(accounts, JsonFields.I(line, "account_id"));
             lines.Add((line, pick));
             // Columns are date 90, description filling the rest, amount 90 and picker 180.
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("90,*,90,180") };
-            grid.Children.Add(new TextBlock { Text = Pretty(JsonFieldReader.S(line, "date")), VerticalAlignment = VerticalAlignment.Center, FontSize = 12 });
-            var desc = new TextBlock { Text = JsonFieldReader.S(line, "description"), TextWrapping = TextWrapping.Wrap, FontSize = 12, Margin = new Avalonia.Thickness(6, 0) };
+            grid.Children.Add(new TextBlock { Text = Pretty(JsonFields.S(line, "date")), VerticalAlignment = VerticalAlignment.Center, FontSize = 12 });
+            var desc = new TextBlock { Text = JsonFields.S(line, "description"), TextWrapping = TextWrapping.Wrap, FontSize = 12, Margin = new Avalonia.Thickness(6, 0) };
             Grid.SetColumn(desc, 1);
-            var amt = new TextBlock { Text = Money(JsonFieldReader.D(line, "amount")), VerticalAlignment = VerticalAlignment.Center, FontSize = 12 };
+            var amt = new TextBlock { Text = Money(JsonFields.D(line, "amount")), VerticalAlignment = VerticalAlignment.Center, FontSize = 12 };
             Grid.SetColumn(amt, 2);
             Grid.SetColumn(pick, 3);
             grid.Children.Add(desc); grid.Children.Add(amt); grid.Children.Add(pick);
@@ -104,9 +104,9 @@ public partial class MainWindow
         var auto = DeskBtn("Categorize with Grok", "#047857", async () =>
         {
             var d = await _api.Call("books", new() { ["op"] = "autocat", ["from"] = _booksShownFrom, ["to"] = _booksShownTo });
-            Toast(JsonFieldReader.B(d, "ok") ? "Lucrum refiled what it could" : (JsonFieldReader.S(d, "message").Length > 0 ? JsonFieldReader.S(d, "message") : "Lucrum had nothing new to file"));
+            Toast(JsonFields.B(d, "ok") ? "Lucrum refiled what it could" : (JsonFields.S(d, "message").Length > 0 ? JsonFields.S(d, "message") : "Lucrum had nothing new to file"));
             // The status line is overwritten only when it already shows text.
-            if (!string.IsNullOrWhiteSpace(_booksFlash)) _booksFlash = JsonFieldReader.S(d, "message");
+            if (!string.IsNullOrWhiteSpace(_booksFlash)) _booksFlash = JsonFields.S(d, "message");
             // Reopening rebuilds every row from the server, so refiled lines drop out. Only Close
             // sends the picks made on this card.
             await OpenOtherRefile();
@@ -134,10 +134,10 @@ public partial class MainWindow
         foreach (var (line, pick) in lines)
         {
             int catId = pick.SelectedItem is ComboBoxItem ci && ci.Tag is int v ? v : 0;
-            if (catId < 1 || catId == JsonFieldReader.I(line, "account_id")) continue;
-            string payee = JsonFieldReader.S(line, "payee");
-            await _api.Call("books_save", new() { ["op"] = "categorize", ["id"] = JsonFieldReader.I(line, "id"), ["account_id"] = catId,
-                ["payee"] = payee.Length > 0 ? payee : JsonFieldReader.S(line, "description") });
+            if (catId < 1 || catId == JsonFields.I(line, "account_id")) continue;
+            string payee = JsonFields.S(line, "payee");
+            await _api.Call("books_save", new() { ["op"] = "categorize", ["id"] = JsonFields.I(line, "id"), ["account_id"] = catId,
+                ["payee"] = payee.Length > 0 ? payee : JsonFields.S(line, "description") });
         }
     }
 }
@@ -151,18 +151,18 @@ public partial class MainWindow
     async Task OpenAlertMenu(string screen, Avalonia.Controls.Control target)
     {
         var data = await _api.Call("screen", new() { ["screen"] = screen });
-        var rows = JsonFieldReader.Rows(data);
-        var cols = JsonFieldReader.Strings(data, "columns");
+        var rows = JsonFields.Rows(data);
+        var cols = JsonFields.Strings(data, "columns");
         var list = new StackPanel { Spacing = 4, Width = 360 };
-        list.Children.Add(new TextBlock { Text = JsonFieldReader.S(data, "title"), FontSize = 14, FontWeight = FontWeight.Bold, Margin = new Avalonia.Thickness(6, 4, 6, 2) });
+        list.Children.Add(new TextBlock { Text = JsonFields.S(data, "title"), FontSize = 14, FontWeight = FontWeight.Bold, Margin = new Avalonia.Thickness(6, 4, 6, 2) });
         if (screen == "notifications")
         {
             foreach (var note in _stickies)
             {
                 // Only pinned (nag) notes are listed here.
-                if (!JsonFieldReader.B(note, "is_nag")) continue;
+                if (!JsonFields.B(note, "is_nag")) continue;
                 // The preview is used when present, otherwise the full content.
-                var text = StickyPlain(JsonFieldReader.S(note, "preview").Length > 0 ? JsonFieldReader.S(note, "preview") : JsonFieldReader.S(note, "content"));
+                var text = StickyPlain(JsonFields.S(note, "preview").Length > 0 ? JsonFields.S(note, "preview") : JsonFields.S(note, "content"));
                 var item = new Button { Classes = { "menu" }, Content = new TextBlock { Text = "Pinned  ·  " + text, TextWrapping = TextWrapping.Wrap, FontSize = 11, MaxWidth = 330 } };
                 item.Click += async (_, _) => { ClosePop(); await ShowNightshiftNote(note); };
                 list.Children.Add(item);
@@ -172,7 +172,7 @@ public partial class MainWindow
             {
                 // The kind string selects which reminders the server clears.
                 var d = await _api.Call("clear_nightshift", new() { ["kind"] = "Nightshift reminder" });
-                Toast(JsonFieldReader.B(d, "ok") ? "Cleared" : JsonFieldReader.S(d, "message"));
+                Toast(JsonFields.B(d, "ok") ? "Cleared" : JsonFields.S(d, "message"));
                 await RefreshCurrent();
                 ClosePop();
             };
@@ -180,7 +180,7 @@ public partial class MainWindow
             var read = new Button { Classes = { "solid" }, Content = "Mark all read", HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left, Margin = new Avalonia.Thickness(6, 0, 6, 4), FontSize = 11 };
             // The unread count is zeroed only when the server confirms. The menu re-renders and
             // closes either way.
-            read.Click += async (_, _) => { var d = await _api.Call("nightshift_reminders_seen", new() { ["last_id"] = _nightLastId }); if (JsonFieldReader.B(d, "ok")) _nightUnread = 0; _ = RefreshChrome(); ClosePop(); };
+            read.Click += async (_, _) => { var d = await _api.Call("nightshift_reminders_seen", new() { ["last_id"] = _nightLastId }); if (JsonFields.B(d, "ok")) _nightUnread = 0; _ = RefreshChrome(); ClosePop(); };
             list.Children.Add(read);
         }
 
@@ -209,7 +209,7 @@ public partial class MainWindow
     // One pinned reminder in full.
     Task ShowNightshiftNote(System.Text.Json.JsonElement note)
     {
-        ShowCard("Nightshift reminder", new TextBlock { Text = StickyPlain(JsonFieldReader.S(note, "content")), TextWrapping = TextWrapping.Wrap, FontSize = 14 });
+        ShowCard("Nightshift reminder", new TextBlock { Text = StickyPlain(JsonFields.S(note, "content")), TextWrapping = TextWrapping.Wrap, FontSize = 14 });
         return Task.CompletedTask;
     }
 }

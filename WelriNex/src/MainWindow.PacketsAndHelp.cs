@@ -66,7 +66,7 @@ public partial class MainWindow : Window
     {
         // Without a host there is nowhere to paint, so the grid is skipped.
         if (_host == null) return;
-        var slots = JsonFieldReader.List(data, "slots");
+        var slots = JsonFields.List(data, "slots");
         var topbar = ToolRow(
             DeskGhost("Print all packets", ShowMarketingPrintDirect),
             DeskGhost("Save all PDFs", new PacketSlotEditor { Owner = this }.StartAsyncOperationFour),
@@ -89,9 +89,9 @@ public partial class MainWindow : Window
             };
             var p = new StackPanel { Spacing = 6 };
             p.Children.Add(PacketThumb(snap));
-            p.Children.Add(new TextBlock { Text = JsonFieldReader.S(snap, "title"), FontWeight = FontWeight.Bold, FontSize = 14, TextWrapping = TextWrapping.Wrap, Foreground = BrushOf("#0F172A") });
-            p.Children.Add(new TextBlock { Text = JsonFieldReader.S(snap, "blurb"), FontSize = 12, Foreground = BrushOf("#475569"), TextWrapping = TextWrapping.Wrap, MaxHeight = 48 });
-            p.Children.Add(new TextBlock { Text = JsonFieldReader.B(snap, "has_file") ? JsonFieldReader.S(snap, "file_name") : "No file yet", FontSize = 11, Foreground = BrushOf("#6D28D9"), TextWrapping = TextWrapping.Wrap });
+            p.Children.Add(new TextBlock { Text = JsonFields.S(snap, "title"), FontWeight = FontWeight.Bold, FontSize = 14, TextWrapping = TextWrapping.Wrap, Foreground = BrushOf("#0F172A") });
+            p.Children.Add(new TextBlock { Text = JsonFields.S(snap, "blurb"), FontSize = 12, Foreground = BrushOf("#475569"), TextWrapping = TextWrapping.Wrap, MaxHeight = 48 });
+            p.Children.Add(new TextBlock { Text = JsonFields.B(snap, "has_file") ? JsonFields.S(snap, "file_name") : "No file yet", FontSize = 11, Foreground = BrushOf("#6D28D9"), TextWrapping = TextWrapping.Wrap });
             p.Children.Add(ToolRow(
                 DeskBtn("Edit", "#334155", async () => { OpenPacketEditor(snap); await System.Threading.Tasks.Task.CompletedTask; }),
                 DeskBtn("Send", "#0369A1", async () => { OpenPacketSend(snap); await System.Threading.Tasks.Task.CompletedTask; })));
@@ -105,11 +105,11 @@ public partial class MainWindow : Window
 
     private void OpenPacketEditor(System.Text.Json.JsonElement slot)
     {
-        var key = JsonFieldReader.S(slot, "slot");
-        var title = new TextBox { Text = JsonFieldReader.S(slot, "title"), Watermark = "Name", MinHeight = 34 };
-        var blurb = new TextBox { Text = JsonFieldReader.S(slot, "blurb"), Watermark = "What this piece is", AcceptsReturn = true, MinHeight = 70, TextWrapping = TextWrapping.Wrap };
-        var welcome = new CheckBox { Content = "Include with a welcome email", IsChecked = JsonFieldReader.B(slot, "welcome") };
-        var file = new TextBlock { Text = JsonFieldReader.B(slot, "has_file") ? JsonFieldReader.S(slot, "file_name") : "No file yet", Foreground = BrushOf("#475569"), TextWrapping = TextWrapping.Wrap };
+        var key = JsonFields.S(slot, "slot");
+        var title = new TextBox { Text = JsonFields.S(slot, "title"), Watermark = "Name", MinHeight = 34 };
+        var blurb = new TextBox { Text = JsonFields.S(slot, "blurb"), Watermark = "What this piece is", AcceptsReturn = true, MinHeight = 70, TextWrapping = TextWrapping.Wrap };
+        var welcome = new CheckBox { Content = "Include with a welcome email", IsChecked = JsonFields.B(slot, "welcome") };
+        var file = new TextBlock { Text = JsonFields.B(slot, "has_file") ? JsonFields.S(slot, "file_name") : "No file yet", Foreground = BrushOf("#475569"), TextWrapping = TextWrapping.Wrap };
         var note = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = BrushOf("#047857") };
         var win = DeskWindow("Edit packet", 480, 520);
 
@@ -198,8 +198,8 @@ public partial class MainWindow : Window
         var win = DeskWindow("Send packet", 520, 560);
         var to = new TextBox { Watermark = "Email", MinHeight = 34 };
         var name = new TextBox { Watermark = "Their name", MinHeight = 34 };
-        var subject = new TextBox { Text = JsonFieldReader.S(slot, "title"), MinHeight = 34 };
-        var body = new TextBox { Text = $"Hi,\n\nPlease find our {JsonFieldReader.S(slot, "title")} attached.\n\nThank you,\n{_companyName}\n", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 140 };
+        var subject = new TextBox { Text = JsonFields.S(slot, "title"), MinHeight = 34 };
+        var body = new TextBox { Text = $"Hi,\n\nPlease find our {JsonFields.S(slot, "title")} attached.\n\nThank you,\n{_companyName}\n", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 140 };
         var picks = new StackPanel { Spacing = 4 };
         var boxes = new List<(string key, CheckBox box)>();
         // The slot list loads after the window opens. Until it arrives, boxes is empty and a send
@@ -208,11 +208,11 @@ public partial class MainWindow : Window
         {
             var (ok, _, data) = await RunJsonAsync(null, "--json", "project", "packets");
             if (!ok || !data.HasValue) return;
-            foreach (var s in JsonFieldReader.List(data.Value, "slots"))
+            foreach (var s in JsonFields.List(data.Value, "slots"))
             {
                 // Only the packet this window was opened for starts checked, matched by slot key.
-                var c = new CheckBox { Content = JsonFieldReader.S(s, "title") + (JsonFieldReader.B(s, "has_file") ? "" : "  (no file yet)"), IsChecked = JsonFieldReader.S(s, "slot") == JsonFieldReader.S(slot, "slot") };
-                boxes.Add((JsonFieldReader.S(s, "slot"), c));
+                var c = new CheckBox { Content = JsonFields.S(s, "title") + (JsonFields.B(s, "has_file") ? "" : "  (no file yet)"), IsChecked = JsonFields.S(s, "slot") == JsonFields.S(slot, "slot") };
+                boxes.Add((JsonFields.S(s, "slot"), c));
                 picks.Children.Add(c);
             }
         });

@@ -23,12 +23,12 @@ public partial class MainWindow
             try
             {
                 var data = await Owner._api.Call("pay_charge", new Dictionary<string, object> { { "id", id }, { "method", "ach" } });
-                var url = JsonFieldReader.S(data, "url");
+                var url = JsonFields.S(data, "url");
                 if (url.Length == 0) throw new InvalidOperationException("Could not start electronic check");
                 Owner.OpenPayLink(url);
                 // The fee shown comes from the server response. The dialog's rule gives 0.8% of
                 // $300 as $2.40, $1.00 on small invoices, and $5.00 above $625.
-                status.Text = $"ACH fee {Money(JsonFieldReader.D(data, "surcharge"))}. Finish the bank login in Stripe. Payment can take a few days to clear.";
+                status.Text = $"ACH fee {Money(JsonFields.D(data, "surcharge"))}. Finish the bank login in Stripe. Payment can take a few days to clear.";
                 _ = RecordCheckAsync();
             }
             finally { achBtn.IsEnabled = true; }
@@ -129,34 +129,34 @@ public partial class MainWindow
                     {
                         { "id", id }, { "method", "intent" }, { "pm", savedPm }, { "amount", amt },
                         { "client_id", clientId }, { "save_card", saveCard.IsChecked == true ? "1" : "0" },
-                        { "customer_name", cardName.Text ?? "" }, { "customer_email", JsonFieldReader.S(prep, "email") },
+                        { "customer_name", cardName.Text ?? "" }, { "customer_email", JsonFields.S(prep, "email") },
                         { "billing_name", billName.Text ?? "" }, { "billing_address", billAddr.Text ?? "" },
                         { "billing_city", billCity.Text ?? "" }, { "billing_state", billState.Text ?? "" }, { "billing_zip", billZip.Text ?? "" }
                     });
                     // A returned url means Stripe wants extra approval, so the status check below
                     // is skipped and the watcher records the payment instead.
-                    if (JsonFieldReader.S(data, "url").Length > 0)
+                    if (JsonFields.S(data, "url").Length > 0)
                     {
                         // Stripe wants an extra approval: hand it the hosted page and let
                         // the watcher record it if the customer taps through.
-                        Owner.OpenPayLink(JsonFieldReader.S(data, "url"));
+                        Owner.OpenPayLink(JsonFields.S(data, "url"));
                         status.Text = "Stripe needs an extra approval. Finish it in the browser. This window watches the invoice.";
                         _ = RecordCheckAsync();
                         return;
                     }
-                    var st = JsonFieldReader.S(data, "status");
+                    var st = JsonFields.S(data, "status");
                     // Either a "succeeded" status or a true paid flag counts as completed.
-                    if (!st.Equals("succeeded", StringComparison.OrdinalIgnoreCase) && !JsonFieldReader.B(data, "paid"))
+                    if (!st.Equals("succeeded", StringComparison.OrdinalIgnoreCase) && !JsonFields.B(data, "paid"))
                         throw new InvalidOperationException("Payment did not complete (" + (st.Length > 0 ? st : "unknown") + ")");
-                    double charged = JsonFieldReader.D(data, "amount");
+                    double charged = JsonFields.D(data, "amount");
                     // A missing or zero amount in the response falls back to the amount requested.
                     if (charged <= 0) charged = amt;
-                    string last4 = JsonFieldReader.S(data, "last4");
-                    string outcome = JsonFieldReader.S(data, "status");
-                    if (outcome.Length == 0) outcome = JsonFieldReader.B(data, "paid") ? "Paid" : "updated";
+                    string last4 = JsonFields.S(data, "last4");
+                    string outcome = JsonFields.S(data, "status");
+                    if (outcome.Length == 0) outcome = JsonFields.B(data, "paid") ? "Paid" : "updated";
                     status.Text = "Charged " + Money(charged) + (last4.Length > 0 ? " ending " + last4 : "") + ". Invoice is " + outcome + ".";
                     Owner.PaintInvoice(data, false);
-                    if (JsonFieldReader.B(data, "paid"))
+                    if (JsonFields.B(data, "paid"))
                     {
                         // This marks the context as returning, so the watcher leaves the button
                         // alone when it gives up.
@@ -176,7 +176,7 @@ public partial class MainWindow
                 // No saved card: the hosted checkout page.
                 status.Text = "Opening the secure card window…";
                 var drop = await Owner._api.Call("pay_charge", new Dictionary<string, object> { { "id", id }, { "method", "checkout" }, { "amount", amt } });
-                var durl = JsonFieldReader.S(drop, "url");
+                var durl = JsonFields.S(drop, "url");
                 if (durl.Length == 0) throw new InvalidOperationException("Stripe did not open a checkout page.");
                 Owner.OpenPayLink(durl);
                 status.Text = "Finish the card in the Stripe window. This window watches the invoice.";
@@ -213,7 +213,7 @@ public partial class MainWindow
                     data = await Owner._api.Call("pay_charge", new Dictionary<string, object> { { "id", id }, { "method", "status" } });
                 }
                 catch { continue; }
-                if (!JsonFieldReader.B(data, "paid")) continue;
+                if (!JsonFields.B(data, "paid")) continue;
                 await WaitForSave();
                 returning = true;
                 rec.IsEnabled = true;

@@ -21,7 +21,7 @@ namespace WelriNex
     {
         Control RadarTile(JsonElement data)
         {
-            string temp = J.S(data, "current_temp"), label = J.S(data, "current_label"), wind = WindLine(data);
+            string temp = JsonFields.S(data, "current_temp"), label = JsonFields.S(data, "current_label"), wind = WindLine(data);
             // The map, the badge and the weather stack are not hit-testable, so presses fall
             // through to the plate or the tile.
             var map = new RadarThumb { HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch, IsHitTestVisible = false };
@@ -192,28 +192,28 @@ namespace WelriNex
             // and yields an empty URL.
             var radar = data.TryGetProperty("radar", out var r) && r.ValueKind == JsonValueKind.Object ? r : default;
             if (radar.ValueKind != JsonValueKind.Object) return "";
-            var frames = J.List(radar, "frame_meta");
+            var frames = JsonFields.List(radar, "frame_meta");
             var last = frames.Count > 0 ? frames[frames.Count - 1] : default;
-            var framePath = J.S(last, "path");
+            var framePath = JsonFields.S(last, "path");
             // The tile comes from the same host as the newest frame.
             var tileHost = "https://tilecache.rainviewer.com";
-            var url = J.S(last, "url");
+            var url = JsonFields.S(last, "url");
             // Only an absolute http(s) URL overrides the host. GetLeftPart(Authority) keeps the
             // scheme, host and port and drops the path.
             if (url.StartsWith("http", StringComparison.OrdinalIgnoreCase) && Uri.TryCreate(url, UriKind.Absolute, out var baseUri)) tileHost = baseUri.GetLeftPart(UriPartial.Authority);
-            var lat = J.D(data, "lat"); var lon = J.D(data, "lon");
+            var lat = JsonFields.D(data, "lat"); var lon = JsonFields.D(data, "lon");
             // A latitude within 0.01 of zero counts as missing and the radar block's coordinates
             // are used instead, so places right on the equator fall back too.
-            if (Math.Abs(lat) < 0.01) { lat = J.D(radar, "lat"); lon = J.D(radar, "lon"); }
-            if (framePath.Length == 0 || Math.Abs(lat) < 0.01) return J.S(radar, "thumb");
+            if (Math.Abs(lat) < 0.01) { lat = JsonFields.D(radar, "lat"); lon = JsonFields.D(radar, "lon"); }
+            if (framePath.Length == 0 || Math.Abs(lat) < 0.01) return JsonFields.S(radar, "thumb");
             var (tx, ty) = RadarTileOf(lon, lat, 6);
             // The zoom in the path must stay 6 to match the tile indices computed just above.
             return tileHost + framePath + "/256/6/" + tx + "/" + ty + "/4/1_1.png";
         }
         static string BasemapFor(JsonElement data, int zoom)
         {
-            var lat = J.D(data, "lat"); var lon = J.D(data, "lon");
-            if (Math.Abs(lat) < 0.01 && data.TryGetProperty("radar", out var r)) { lat = J.D(r, "lat"); lon = J.D(r, "lon"); }
+            var lat = JsonFields.D(data, "lat"); var lon = JsonFields.D(data, "lon");
+            if (Math.Abs(lat) < 0.01 && data.TryGetProperty("radar", out var r)) { lat = JsonFields.D(r, "lat"); lon = JsonFields.D(r, "lon"); }
             // No usable latitude from either source gives an empty URL, which LoadRadarImages
             // skips.
             if (Math.Abs(lat) < 0.01) return "";
@@ -257,14 +257,14 @@ namespace WelriNex
             w.BodyHost.Child = board;
         }
 
-        static string SkyKind(JsonElement d) { var i = J.S(d, "icon"); return i.Length > 0 ? i : J.S(d, "label"); }
+        static string SkyKind(JsonElement d) { var i = JsonFields.S(d, "icon"); return i.Length > 0 ? i : JsonFields.S(d, "label"); }
         static string SkyKind(string label) => label;
 
         // ---------- Weather calendar: months -> week -> day detail -----------
         static string WeekLabel(List<JsonElement> days)
         {
             if (days.Count == 0) return "This week";
-            DateTime.TryParse(J.S(days[0], "date"), out var a); DateTime.TryParse(J.S(days[days.Count - 1], "date"), out var b);
+            DateTime.TryParse(JsonFields.S(days[0], "date"), out var a); DateTime.TryParse(JsonFields.S(days[days.Count - 1], "date"), out var b);
             // An unparseable first or last date gives the generic label.
             if (a == default || b == default) return "This week";
             // The first date carries its year only when the week spans two years.
@@ -305,7 +305,7 @@ namespace WelriNex
             {
                 var k = kpis[j];
                 // An unknown or missing tone falls back to the amber colours.
-                var (bg, fg, rim) = J.S(k, "tone") switch
+                var (bg, fg, rim) = JsonFields.S(k, "tone") switch
                 {
                     "emerald" => ("#ECFDF5", "#065F46", "#059669"),
                     "sky" => ("#F0F9FF", "#075985", "#0284C7"),
@@ -314,8 +314,8 @@ namespace WelriNex
                     "violet" => ("#F5F3FF", "#5B21B6", "#7C3AED"),
                     _ => ("#FFFBEB", "#92400E", "#D97706")
                 };
-                string scr = J.S(k, "screen"), which = J.S(k, "key");
-                string up = which == "quality" ? "QUALITY" : J.S(k, "label").ToUpperInvariant();
+                string scr = JsonFields.S(k, "screen"), which = JsonFields.S(k, "key");
+                string up = which == "quality" ? "QUALITY" : JsonFields.S(k, "label").ToUpperInvariant();
                 // The "quality" figure always shows this title, whatever its label.
                 if (which == "quality") up = "QUALITY REVIEWS";
                 // Big word on top; value underneath.
@@ -336,7 +336,7 @@ namespace WelriNex
                     }
                     line.Children.Add(starRow);
                 }
-                line.Children.Add(new TextBlock { Text = J.S(k, "value"), FontSize = 15, FontWeight = FontWeight.ExtraBold,
+                line.Children.Add(new TextBlock { Text = JsonFields.S(k, "value"), FontSize = 15, FontWeight = FontWeight.ExtraBold,
                     Foreground = BrushOf(fg), VerticalAlignment = VerticalAlignment.Center, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap });
                 // The whole KPI cell is a button to its detailed list.
                 line.Children.Add(new TextBlock { Text = "see more", FontSize = 9, Foreground = BrushOf(fg),

@@ -35,7 +35,7 @@ namespace WelriNex
             JsonElement w = await _api.Call("weather_range", new Dictionary<string, object>() { ["start"] = mon.ToString("yyyy-MM-dd"), ["end"] = sun.ToString("yyyy-MM-dd") });
             if (host != _wxHost) return;
             // Throws only when ok is false and no days came back; any days are still painted.
-            if (!JsonFieldReader.B(w, "ok") && JsonFieldReader.List(w, "days").Count == 0) { throw new InvalidOperationException(JsonFieldReader.S(w, "error_text").Length > 0 ? JsonFieldReader.S(w, "error_text") : "That week is not available."); }
+            if (!JsonFields.B(w, "ok") && JsonFields.List(w, "days").Count == 0) { throw new InvalidOperationException(JsonFields.S(w, "error_text").Length > 0 ? JsonFields.S(w, "error_text") : "That week is not available."); }
             PaintWeather(w);
         }
     }

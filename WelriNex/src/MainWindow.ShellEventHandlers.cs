@@ -317,7 +317,7 @@ public partial class MainWindow : Window
 
     private static string ReadInfoField(string k, ref HostGridContext a)
     {
-        return JsonFieldReader.S(a.info, k);
+        return JsonFields.S(a.info, k);
     }
 
     private static void AddGridText(string text, int col, bool right, string? color, bool bold, ref GridContext a)
@@ -385,7 +385,7 @@ public partial class MainWindow : Window
 
     private void AddReportCategory(string cat, ref PageBuildState a)
     {
-        var rows = a.items.Where(r => string.Equals(JsonFieldReader.S(r, "category"), cat, StringComparison.Ordinal)).ToList();
+        var rows = a.items.Where(r => string.Equals(JsonFields.S(r, "category"), cat, StringComparison.Ordinal)).ToList();
         // Only categories that have rows get a heading and are marked as seen. Matching is exact
         // and case-sensitive.
         if (rows.Count == 0) return;

@@ -19,11 +19,11 @@ public partial class MainWindow : Window
     /// <summary>Open the reviews screen focused on this job's customer.</summary>
     private async Task OpenReview(System.Text.Json.JsonElement job)
     {
-        var clientId = JsonFieldReader.S(job, "client_id");
+        var clientId = JsonFields.S(job, "client_id");
         // An empty client_id and "0" both mean the appointment has no customer. In either case no
         // reviews screen is opened.
         if (clientId.Length == 0 || clientId == "0") { Toast("This appointment has no customer yet."); return; }
-        ArmReviewFocus(clientId, JsonFieldReader.S(job, "name"));
+        ArmReviewFocus(clientId, JsonFields.S(job, "name"));
         await OpenScreen("reviews", null, null);
     }
 
@@ -39,8 +39,8 @@ public partial class MainWindow : Window
 
         var current = new HashSet<string>(StringComparer.Ordinal);
         // Empty ids are skipped. A roster entry with no id therefore always starts unchecked.
-        foreach (var id in JsonFieldReader.Strings(info, "assigned")) if (id.Length > 0) current.Add(id);
-        var staff = JsonFieldReader.List(info, "staff");
+        foreach (var id in JsonFields.Strings(info, "assigned")) if (id.Length > 0) current.Add(id);
+        var staff = JsonFields.List(info, "staff");
 
         var boxes = new List<(string id, string name, CheckBox box)>();
         var list = new StackPanel { Spacing = 0 };
@@ -51,8 +51,8 @@ public partial class MainWindow : Window
 
         foreach (var s in staff)
         {
-            var sid = JsonFieldReader.S(s, "id");
-            var sname = JsonFieldReader.S(s, "name"); if (sname.Length == 0) sname = "Staff";
+            var sid = JsonFields.S(s, "id");
+            var sname = JsonFields.S(s, "name"); if (sname.Length == 0) sname = "Staff";
             // Only an explicit JSON false marks someone inactive; a missing or any other value
             // counts as active. Inactive staff are still listed, so an existing assignment can be
             // seen and unchecked.
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
         // Access is granted if either the server reports can_backup or an earlier call already set
         // _canBackup. The flag is then set to true and nothing here clears it, so later openings
         // pass even if the server stops reporting can_backup.
-        if (!JsonFieldReader.B(r, "can_backup") && !_canBackup) { Toast("Only the owner can manage backups."); return; }
+        if (!JsonFields.B(r, "can_backup") && !_canBackup) { Toast("Only the owner can manage backups."); return; }
         _canBackup = true;
         // Each opening of this sheet takes a new generation number. Progress arriving for an older
         // sheet then fails the check in show and is dropped instead of writing to a status block
@@ -207,19 +207,19 @@ public partial class MainWindow : Window
             // The list is rebuilt from scratch on every refresh, so rows for deleted archives
             // disappear.
             list.Children.Clear();
-            foreach (var item in JsonFieldReader.List(b, "backups"))
+            foreach (var item in JsonFields.List(b, "backups"))
             {
                 var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 2, 0, 2) };
                 row.Children.Add(new TextBlock
                 {
-                    Text = JsonFieldReader.S(item, "name") + "  (" + FmtBytes(JsonFieldReader.L(item, "size")) + ")",
+                    Text = JsonFields.S(item, "name") + "  (" + FmtBytes(JsonFields.L(item, "size")) + ")",
                     FontSize = 12, TextWrapping = TextWrapping.Wrap, Foreground = BrushOf("#334155"),
                     TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center
                 });
                 var rm = new Button { Content = "\uf2ed", FontFamily = FaSolid, Classes = { "quiet", "danger" }, Padding = new Thickness(10, 4) };
                 // The name is captured for each row so that each delete button removes its own
                 // archive.
-                var fn = JsonFieldReader.S(item, "name");
+                var fn = JsonFields.S(item, "name");
                 rm.Click += async (_, _) =>
                 {
                     // The delete call runs only after confirmation. The list is reloaded only if
@@ -239,8 +239,8 @@ public partial class MainWindow : Window
         {
             // Stale update from a previous opening of the sheet; it is ignored.
             if (gen != _backupGen) return;
-            var lbl = JsonFieldReader.S(e, "label"); if (lbl.Length == 0) lbl = "Working";
-            status.Text = lbl + "...  " + FmtDuration(JsonFieldReader.L(e, "elapsed")) + (JsonFieldReader.S(e, "file").Length > 0 ? "   " + JsonFieldReader.S(e, "file") : "");
+            var lbl = JsonFields.S(e, "label"); if (lbl.Length == 0) lbl = "Working";
+            status.Text = lbl + "...  " + FmtDuration(JsonFields.L(e, "elapsed")) + (JsonFields.S(e, "file").Length > 0 ? "   " + JsonFields.S(e, "file") : "");
         }
         async Task start(System.Func<Task<System.Text.Json.JsonElement>> fn)
         {

@@ -152,7 +152,7 @@ public partial class MainWindow
             ["op"] = "day", ["date"] = _listDate }), "hash");
         for (int i = 0; i < jobs.Count; i++)
         {
-            if (J.I(jobs[i], "id") != appointmentId) continue;
+            if (JsonFields.I(jobs[i], "id") != appointmentId) continue;
             var team = DspTeam(jobs[i]).ToList();
             if (remove) team.RemoveAll(x => x == providerId);
             else if (!team.Contains(providerId)) team.Add(providerId);

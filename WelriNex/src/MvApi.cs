@@ -1,5 +1,3 @@
-global using JsonFields = WelriNex.J;
-global using JsonFieldReader = WelriNex.J;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
@@ -133,7 +131,7 @@ public sealed class MvApi
     public async Task<int> RunPayroll(string act)
     {
         var r = await PostApp("run_payroll", new() { ["act"] = act });
-        return r.TryGetProperty("count", out _) ? J.I(r, "count") : -1;
+        return r.TryGetProperty("count", out _) ? JsonFields.I(r, "count") : -1;
     }
 
     // Mail files are saved where the other server PDFs go (%TEMP%/WelriNexPdf), under a safe name.
@@ -152,9 +150,9 @@ public sealed class MvApi
     public async Task<string> DownloadMailAttachment(int id, string name)
     {
         var r = await Call("mail_file", new() { ["op"] = "get", ["id"] = id });
-        string file = J.S(r, "filename");
+        string file = JsonFields.S(r, "filename");
         string path = PdfPath(file.Length > 0 ? file : name.Length > 0 ? name : "attachment");
-        await File.WriteAllBytesAsync(path, Convert.FromBase64String(J.S(r, "pdf_base64")));
+        await File.WriteAllBytesAsync(path, Convert.FromBase64String(JsonFields.S(r, "pdf_base64")));
         return path;
     }
 
@@ -432,7 +430,7 @@ public static class Api
     public static string BaseUrl => MvApi.BaseUrl;
     public static string Stamp => DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
     public static string Enc(string? s) => Uri.EscapeDataString(s ?? "");
-    public static string Str(JsonElement e, string name) => J.S(e, name);
+    public static string Str(JsonElement e, string name) => JsonFields.S(e, name);
     /// <summary>A company-local date as the server draws it (yyyy/MM/dd), as opposed to a wire date.</summary>
     public static bool Local(string? date) => DateTime.TryParseExact(date, "yyyy/M/d", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _);
 
@@ -483,7 +481,7 @@ public static class Api
     public static Task<JsonElement> Client(int id) => M.Call("client_open", new() { ["id"] = id });
 
     /// <summary>A board flag; true when the host took it.</summary>
-    public static async Task<bool> Act(string name, object? body) => J.B(await M.PostApp(name, MvApi.Keys(body)), "ok");
+    public static async Task<bool> Act(string name, object? body) => JsonFields.B(await M.PostApp(name, MvApi.Keys(body)), "ok");
 
     /// <summary>"report.X" is the report action's slug X.</summary>
     public static Task<JsonElement> Data(string name, object? body)
@@ -521,7 +519,7 @@ public static class Api
         {
             using var doc = JsonDocument.Parse(await M.Http.GetStringAsync(MainWindow.UpdateFeed + "?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
             var r = doc.RootElement;
-            return (J.S(r, "channel"), J.S(r, "version"), J.S(r, "notes"), J.S(r, "url"));
+            return (JsonFields.S(r, "channel"), JsonFields.S(r, "version"), JsonFields.S(r, "notes"), JsonFields.S(r, "url"));
         }
         catch (Exception) { return ("", "", "", ""); }
     }
@@ -584,7 +582,7 @@ public sealed record ApiReply(JsonElement? data, int status)
         => new((HttpStatusCode)r.status) { Content = new StringContent(r.data?.GetRawText() ?? "") };
 }
 
-internal static class J
+internal static class JsonFields
 {
     // Lenient field readers over the loose JSON the server returns.
     public static string S(JsonElement e, string name) => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind != JsonValueKind.Null && v.ValueKind != JsonValueKind.Undefined

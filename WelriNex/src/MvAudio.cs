@@ -38,18 +38,18 @@ internal static class MvAudio
             fresh = new List<JsonElement>();
             foreach (var n in items)
             {
-                string key = J.S(n, "id");
+                string key = JsonFields.S(n, "id");
                 // An id may arrive as a string or a number, so the number is tried when the string
                 // is empty. A missing id and an id of 0 both count as no id and the item is
                 // skipped.
-                if (key.Length == 0) key = J.I(n, "id").ToString();
+                if (key.Length == 0) key = JsonFields.I(n, "id").ToString();
                 if (key.Length == 0 || key == "0") continue;
                 // The id is recorded even when the item is already read, so an item first seen as
                 // read is never announced later.
                 bool isNew = Seen.Add(key);
                 // is_read may be a number or a bool. An item is unread only when it is neither
                 // 1-like nor true.
-                bool unread = J.I(n, "is_read") == 0 && !J.B(n, "is_read");
+                bool unread = JsonFields.I(n, "is_read") == 0 && !JsonFields.B(n, "is_read");
                 if (isNew && unread && !primedNow) fresh.Add(n);
             }
             while (Seen.Count > 400) Seen.Remove(Seen.First());
@@ -118,9 +118,9 @@ internal static class MvAudio
 
     private static string Phrase(JsonElement n)
     {
-        string type = J.S(n, "type").ToLowerInvariant();
-        string title = J.S(n, "title");
-        string body = J.S(n, "body");
+        string type = JsonFields.S(n, "type").ToLowerInvariant();
+        string title = JsonFields.S(n, "title");
+        string body = JsonFields.S(n, "body");
         string blob = (type + " " + title + " " + body).ToLowerInvariant();
         string name = Nice(title, body);
         // Order matters: the generic booking match at the end would otherwise catch quote, portal

@@ -23,12 +23,12 @@ internal sealed class ReportChart : Control
 
     public static ReportChart From(JsonElement data)
     {
-        var labels = J.Strings(data, "labels").ToArray();
+        var labels = JsonFields.Strings(data, "labels").ToArray();
         var series = new List<ReportSeries>();
-        foreach (var ds in J.List(data, "datasets"))
+        foreach (var ds in JsonFields.List(data, "datasets"))
         {
-            var s = new ReportSeries { Label = J.S(ds, "label"), Data = Nums(ds), Dash = ds.TryGetProperty("borderDash", out var bd) && bd.ValueKind == JsonValueKind.Array && bd.GetArrayLength() > 0, FillUnder = J.B(ds, "fill") };
-            var border = CssColor(J.S(ds, "borderColor"), default);
+            var s = new ReportSeries { Label = JsonFields.S(ds, "label"), Data = Nums(ds), Dash = ds.TryGetProperty("borderDash", out var bd) && bd.ValueKind == JsonValueKind.Array && bd.GetArrayLength() > 0, FillUnder = JsonFields.B(ds, "fill") };
+            var border = CssColor(JsonFields.S(ds, "borderColor"), default);
             var bg = ds.TryGetProperty("backgroundColor", out var bgEl) ? bgEl : default;
             if (bg.ValueKind == JsonValueKind.Array) // pies/doughnuts: one colour per slice
             {
@@ -50,11 +50,11 @@ internal sealed class ReportChart : Control
             series.Add(s);
         }
         var breaks = new List<(int, string)>();
-        foreach (var b in J.List(data, "monthBreaks")) breaks.Add((J.I(b, "index"), J.S(b, "label")));
+        foreach (var b in JsonFields.List(data, "monthBreaks")) breaks.Add((JsonFields.I(b, "index"), JsonFields.S(b, "label")));
         return new ReportChart
         {
-            Kind = J.S(data, "chartType").Length == 0 ? "bar" : J.S(data, "chartType"),
-            Unit = J.S(data, "unit").Length == 0 ? "money" : J.S(data, "unit"),
+            Kind = JsonFields.S(data, "chartType").Length == 0 ? "bar" : JsonFields.S(data, "chartType"),
+            Unit = JsonFields.S(data, "unit").Length == 0 ? "money" : JsonFields.S(data, "unit"),
             Labels = labels, Series = series.ToArray(), Breaks = breaks.ToArray(),
         };
     }

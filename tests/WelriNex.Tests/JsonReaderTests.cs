@@ -5,7 +5,7 @@ using Xunit;
 
 namespace WelriNex.Tests;
 
-// The lenient readers over the server's loose JSON (J, also called JsonFields and JsonFieldReader):
+// The lenient readers over the server's loose JSON (JsonFields):
 // what each reads from a field that is missing, null, of the wrong kind, or a number given as text.
 // Rows write JSON with ' for " to stay readable; the field read is always "v".
 public class JsonReaderTests
@@ -22,7 +22,7 @@ public class JsonReaderTests
     [InlineData("{}", "")]
     [InlineData("['v']", "")]                   // not an object
     public void TextReadsAnyValueAndMissingOrNullAsEmpty(string json, string expected)
-        => Assert.Equal(expected.Replace('\'', '"'), J.S(E(json), "v"));
+        => Assert.Equal(expected.Replace('\'', '"'), JsonFields.S(E(json), "v"));
 
     [Theory]
     [InlineData("{'v':42}", 42)]
@@ -35,14 +35,14 @@ public class JsonReaderTests
     [InlineData("{'v':null}", 0)]
     [InlineData("{}", 0)]
     [InlineData("42", 0)]
-    public void WholeNumbersReadFromNumbersOrTextElseZero(string json, int expected) => Assert.Equal(expected, J.I(E(json), "v"));
+    public void WholeNumbersReadFromNumbersOrTextElseZero(string json, int expected) => Assert.Equal(expected, JsonFields.I(E(json), "v"));
 
     [Theory]
     [InlineData("{'v':9000000000}", 9000000000L)]
     [InlineData("{'v':'9000000000'}", 9000000000L)]
     [InlineData("{'v':1.5}", 0L)]
     [InlineData("{'v':'x'}", 0L)]
-    public void LongReadsPastIntTheSameWay(string json, long expected) => Assert.Equal(expected, J.L(E(json), "v"));
+    public void LongReadsPastIntTheSameWay(string json, long expected) => Assert.Equal(expected, JsonFields.L(E(json), "v"));
 
     [Theory]
     [InlineData("{'v':1.5}", 1.5)]
@@ -62,8 +62,8 @@ public class JsonReaderTests
         CultureInfo.CurrentCulture = comma;
         try
         {
-            Assert.Equal(expected, J.D(E(json), "v"));
-            Assert.Equal(expected, J.N(E(json), "v"));
+            Assert.Equal(expected, JsonFields.D(E(json), "v"));
+            Assert.Equal(expected, JsonFields.N(E(json), "v"));
         }
         finally { CultureInfo.CurrentCulture = was; }
     }
@@ -81,7 +81,7 @@ public class JsonReaderTests
     [InlineData("{'v':0}", false)]
     [InlineData("{'v':null}", false)]
     [InlineData("{}", false)]
-    public void OnlyTrueOneAndTheWordTrueReadAsTrue(string json, bool expected) => Assert.Equal(expected, J.B(E(json), "v"));
+    public void OnlyTrueOneAndTheWordTrueReadAsTrue(string json, bool expected) => Assert.Equal(expected, JsonFields.B(E(json), "v"));
 
     [Theory]
     [InlineData("{'v':'x'}", "fb", "x")]
@@ -90,7 +90,7 @@ public class JsonReaderTests
     [InlineData("{'v':null}", "fb", "fb")]
     [InlineData("{}", "fb", "fb")]
     public void TextFallbackStandsInForWhatReadsAsEmpty(string json, string fallback, string expected)
-        => Assert.Equal(expected, J.S(E(json), "v", fallback));
+        => Assert.Equal(expected, JsonFields.S(E(json), "v", fallback));
 
     [Theory]
     [InlineData("{'v':5}", 5)]
@@ -100,8 +100,8 @@ public class JsonReaderTests
     [InlineData("{}", 14)]
     public void NumberFallbackStandsInForWhatReadsAsZero(string json, int expected)
     {
-        Assert.Equal(expected, J.I(E(json), "v", 14));
-        Assert.Equal(expected, J.N(E(json), "v", 14));
+        Assert.Equal(expected, JsonFields.I(E(json), "v", 14));
+        Assert.Equal(expected, JsonFields.N(E(json), "v", 14));
     }
 
     [Theory]
@@ -110,7 +110,7 @@ public class JsonReaderTests
     [InlineData("{'id':'3'}", 3)]
     [InlineData("{}", 0)]
     public void SecondFieldIsReadWhenTheFirstReadsAsZero(string json, int expected)
-        => Assert.Equal(expected, J.I(E(json), "run_id", "id"));
+        => Assert.Equal(expected, JsonFields.I(E(json), "run_id", "id"));
 
     [Theory]
     [InlineData("{'v':true}", false, true)]
@@ -122,8 +122,8 @@ public class JsonReaderTests
     [InlineData("{}", false, false)]
     public void FlagFallbackStandsInOnlyForAMissingOrNullField(string json, bool fallback, bool expected)
     {
-        Assert.Equal(expected, J.B(E(json), "v", fallback));
-        Assert.Equal(expected, J.Bool(E(json), "v", fallback));
+        Assert.Equal(expected, JsonFields.B(E(json), "v", fallback));
+        Assert.Equal(expected, JsonFields.Bool(E(json), "v", fallback));
     }
 
     [Theory]
@@ -135,17 +135,17 @@ public class JsonReaderTests
     [InlineData("{}", "")]
     [InlineData("[[1]]", "")]
     public void ListsAreTheArraysItemsElseEmpty(string json, string expected)
-        => Assert.Equal(expected, string.Join("|", J.List(E(json), "v").Select(Show)));
+        => Assert.Equal(expected, string.Join("|", JsonFields.List(E(json), "v").Select(Show)));
 
     [Fact]
     public void ArrayReadersKeepOrDropItemsByTheirKind()
     {
         var e = E("{'v':['a',1,true,null,'2.5','x'],'rows':[['a',1],'skip',[null],{}]}");
         // Strings keep every item (null as ""); Doubles drops what is no number.
-        Assert.Equal(new[] { "a", "1", "True", "", "2.5", "x" }, J.Strings(e, "v"));
-        Assert.Equal(new[] { 1d, 2.5 }, J.Doubles(e, "v"));
+        Assert.Equal(new[] { "a", "1", "True", "", "2.5", "x" }, JsonFields.Strings(e, "v"));
+        Assert.Equal(new[] { 1d, 2.5 }, JsonFields.Doubles(e, "v"));
         // Rows skips non-array rows and keeps non-string cells as their text.
-        Assert.Equal(new[] { "a,1", "" }, J.Rows(e).Select(r => string.Join(",", r)));
+        Assert.Equal(new[] { "a,1", "" }, JsonFields.Rows(e).Select(r => string.Join(",", r)));
     }
 
     [Theory]
@@ -154,7 +154,7 @@ public class JsonReaderTests
     [InlineData("{}", "undefined")]
     [InlineData("[1]", "undefined")]
     public void FieldElementIsTheValueAsItIsElseUndefined(string json, string expected)
-        => Assert.Equal(expected, Show(J.O(E(json), "v")));
+        => Assert.Equal(expected, Show(JsonFields.O(E(json), "v")));
 
     [Theory]
     [InlineData("[1,2]", 1, "2")]
@@ -162,7 +162,7 @@ public class JsonReaderTests
     [InlineData("[1,2]", -1, "undefined")]
     [InlineData("{'a':1}", 0, "undefined")]
     public void ItemAtIndexIsUndefinedOutsideTheArray(string json, int index, string expected)
-        => Assert.Equal(expected, Show(J.EL(E(json), index)));
+        => Assert.Equal(expected, Show(JsonFields.EL(E(json), index)));
 
     [Theory]
     [InlineData("{'v':null}", "null", true)]
@@ -171,8 +171,8 @@ public class JsonReaderTests
     [InlineData("[1]", "absent", false)]
     public void FindAndHasTellAMissingFieldFromANullOne(string json, string expected, bool has)
     {
-        Assert.Equal(expected, J.Find(E(json), "v") is { } v ? v.GetRawText() : "absent");
-        Assert.Equal(has, J.Has(E(json), "v"));
+        Assert.Equal(expected, JsonFields.Find(E(json), "v") is { } v ? v.GetRawText() : "absent");
+        Assert.Equal(has, JsonFields.Has(E(json), "v"));
     }
 
     [Theory]
@@ -180,7 +180,7 @@ public class JsonReaderTests
     [InlineData(4, "c")]
     [InlineData(9, "")]
     public void FindByIdGivesTheFirstItemWhoseIdReadsAsIt(int id, string expected)
-        => Assert.Equal(expected, J.S(J.Find(E("[{'id':'3','n':'a'},{'id':3,'n':'b'},{'id':4,'n':'c'}]"), id), "n"));
+        => Assert.Equal(expected, JsonFields.S(JsonFields.Find(E("[{'id':'3','n':'a'},{'id':3,'n':'b'},{'id':4,'n':'c'}]"), id), "n"));
 
     [Theory]
     [InlineData("{'data':{'n':1},'n':2}", 1)]
@@ -188,7 +188,7 @@ public class JsonReaderTests
     [InlineData("{'data':null,'n':2}", 2)]
     [InlineData("{'n':2}", 2)]
     public void ReplyDataIsItsDataObjectElseTheReplyItself(string json, int expected)
-        => Assert.Equal(expected, J.I(J.D(E(json)), "n"));
+        => Assert.Equal(expected, JsonFields.I(JsonFields.D(E(json)), "n"));
 
     [Theory]
     [InlineData(12.5, "12.5")]
@@ -197,39 +197,39 @@ public class JsonReaderTests
     [InlineData(double.PositiveInfinity, "0")]
     [InlineData(1e30, "0")]
     public void MoneyAsDecimalReadsNonNumbersAndOverflowAsZero(double x, string expected)
-        => Assert.Equal(decimal.Parse(expected, CultureInfo.InvariantCulture), J.F(x));
+        => Assert.Equal(decimal.Parse(expected, CultureInfo.InvariantCulture), JsonFields.F(x));
 
     [Fact]
     public void AbsentReplyReadsAsAnEmptyOne()
     {
         JsonElement? none = null, some = E("{'v':'x','f':true,'l':[1]}");
-        Assert.Equal("", J.S(none, "v"));
-        Assert.False(J.Bool(none, "f"));
-        Assert.False(J.Has(none, "v"));
-        Assert.Empty(J.List(none, "l"));
-        Assert.Null(J.Labels(none));
-        Assert.Equal("x", J.S(some, "v"));
-        Assert.True(J.Bool(some, "f"));
-        Assert.True(J.Has(some, "v"));
-        Assert.Single(J.List(some, "l"));
+        Assert.Equal("", JsonFields.S(none, "v"));
+        Assert.False(JsonFields.Bool(none, "f"));
+        Assert.False(JsonFields.Has(none, "v"));
+        Assert.Empty(JsonFields.List(none, "l"));
+        Assert.Null(JsonFields.Labels(none));
+        Assert.Equal("x", JsonFields.S(some, "v"));
+        Assert.True(JsonFields.Bool(some, "f"));
+        Assert.True(JsonFields.Has(some, "v"));
+        Assert.Single(JsonFields.List(some, "l"));
     }
 
     [Fact]
     public void ParsedDocumentIsReadAtItsRoot()
     {
         using var doc = JsonDocument.Parse("{\"v\":\"x\",\"l\":[{\"a\":1}]}");
-        Assert.Equal("x", J.S(doc, "v"));
-        Assert.Single(J.List(doc, "l"));
-        Assert.Equal("[{\"a\":1}]", J.O(doc, "l").GetRawText());
-        Assert.Equal("undefined", Show(J.EL(doc, 0)));
+        Assert.Equal("x", JsonFields.S(doc, "v"));
+        Assert.Single(JsonFields.List(doc, "l"));
+        Assert.Equal("[{\"a\":1}]", JsonFields.O(doc, "l").GetRawText());
+        Assert.Equal("undefined", Show(JsonFields.EL(doc, 0)));
     }
 
     [Fact]
     public void ParsedTextOutlivesItsDocument()
     {
-        var e = J.Parse("{\"record\":{\"daily\":[1,2]}}");
+        var e = JsonFields.Parse("{\"record\":{\"daily\":[1,2]}}");
         GC.Collect();
-        Assert.Equal(2, J.List(J.P(e, "record"), "daily").Count);
+        Assert.Equal(2, JsonFields.List(JsonFields.P(e, "record"), "daily").Count);
     }
 
     [Theory]
@@ -240,17 +240,17 @@ public class JsonReaderTests
     [InlineData("fri", "0")]
     public void EditableObjectFieldsReadByTheSameRules(string day, string expected)
     {
-        var obj = J.Obj(E("{'availability':{'mon':'no','tue':null,'wed':'','fri':0}}"));
+        var obj = JsonFields.Obj(E("{'availability':{'mon':'no','tue':null,'wed':'','fri':0}}"));
         Assert.True(obj.TryGetValue("availability", out var av));
-        Assert.Equal(expected, J.S(av, day, "yes"));
+        Assert.Equal(expected, JsonFields.S(av, day, "yes"));
     }
 
     [Fact]
     public void NonObjectsGiveAnEmptyEditableObjectAndReadAsTheFallback()
     {
-        Assert.Empty(J.Obj(E("[1]")));
-        Assert.Equal("yes", J.S((JsonNode?)null, "mon", "yes"));
-        Assert.Equal("yes", J.S(new JsonArray(1), "mon", "yes"));
+        Assert.Empty(JsonFields.Obj(E("[1]")));
+        Assert.Equal("yes", JsonFields.S((JsonNode?)null, "mon", "yes"));
+        Assert.Equal("yes", JsonFields.S(new JsonArray(1), "mon", "yes"));
     }
 
     [Theory]
@@ -258,12 +258,12 @@ public class JsonReaderTests
     [InlineData("+1 555.123", "1555123")]
     [InlineData("abc", "")]
     [InlineData(null, "")]
-    public void DigitsKeepsOnlyTheDigits(string? raw, string expected) => Assert.Equal(expected, J.Digits(raw!));
+    public void DigitsKeepsOnlyTheDigits(string? raw, string expected) => Assert.Equal(expected, JsonFields.Digits(raw!));
 
     [Theory]
     [InlineData("", "a@b.com", "Hi & bye", "Line1\nLine2", "mailto:a@b.com?subject=Hi%20%26%20bye&body=Line1%0ALine2")]
     [InlineData("c@d.com", "a@b.com", "s", "", "mailto:a@b.com?cc=c@d.com&subject=s&body=")]
     [InlineData("", "x?y@b.com", "", "", "mailto:x%3Fy@b.com?subject=&body=")]
     public void MailLinkEncodesEveryPart(string cc, string to, string subject, string body, string expected)
-        => Assert.Equal(expected, J.DeepLink(cc, to, subject, body));
+        => Assert.Equal(expected, JsonFields.DeepLink(cc, to, subject, body));
 }
