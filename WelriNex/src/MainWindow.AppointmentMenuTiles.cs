@@ -333,7 +333,7 @@ namespace WelriNex
                 }
             }
 
-            internal async Task StartAsyncOperationOne()
+            internal async Task SaveSettings()
             {
                 Owner.Guard(async () =>
                 {
@@ -348,7 +348,7 @@ namespace WelriNex
                     win.Close();
                 });
             }
-            internal async Task StartAsyncOperationTwo()
+            internal async Task RemoveSlot()
             {
                 Owner.Guard(async () =>
                 {
@@ -357,7 +357,7 @@ namespace WelriNex
                     win.Close();
                 });
             }
-            internal async Task StartAsyncOperationThree()
+            internal async Task ClearHistory()
             {
                 Owner.Guard(async () =>
                 {
@@ -365,7 +365,7 @@ namespace WelriNex
                     win.Close();
                 });
             }
-            internal async Task StartAsyncOperationFour()
+            internal async Task SaveAllPdfs()
             {
                 // The folder is chosen before any server call. If the picker is cancelled, nothing
                 // is requested.

@@ -69,7 +69,7 @@ public partial class MainWindow : Window
         var slots = JsonFields.List(data, "slots");
         var topbar = ToolRow(
             DeskGhost("Print all packets", ShowMarketingPrintDirect),
-            DeskGhost("Save all PDFs", new PacketSlotEditor { Owner = this }.StartAsyncOperationFour),
+            DeskGhost("Save all PDFs", new PacketSlotEditor { Owner = this }.SaveAllPdfs),
             DeskBtn("Add packet", "#6D28D9", ShowAddPacketDialog));
         var grid = new WrapPanel();
         // An empty list shows a hint instead of a blank area. The header then reads "0 packets".
