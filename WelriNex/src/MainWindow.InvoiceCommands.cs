@@ -76,7 +76,7 @@ public partial class MainWindow : Window
             var yes = new Button();
             yes.Classes.Add("solid");
             yes.Content = "Yes, archive";
-            yes.Click += ClickHandler ??= new EventHandler<RoutedEventArgs>(OnPaymentClicked);
+            yes.Click += ClickHandler ??= new EventHandler<RoutedEventArgs>(OnArchiveConfirmed);
             var body = new StackPanel { Spacing = 8 };
             body.Children.Add(new TextBlock { Text = "It will be archived and hidden from active lists. You can still find it on the customer's Invoices tab.", TextWrapping = TextWrapping.Wrap });
             body.Children.Add(yes);
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
             await Task.CompletedTask;
         }
 
-        private async Task HistoryAsync()
+        private async Task OpenEmailDialogAsync()
         {
             ShowNotifyDialog();
             await Task.CompletedTask;

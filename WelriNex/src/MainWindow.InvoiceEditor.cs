@@ -293,15 +293,15 @@ public partial class MainWindow
     // Action buttons stay colored because each one means something.
     var actionRow = new WrapPanel { Orientation = Orientation.Horizontal };
     actionRow.Children.Add(editor.CreateActionButton("Pay", "#059669", editor.PayInvoiceAsync, editor.canPay, 0xF788));
-    actionRow.Children.Add(editor.CreateActionButton("Edit", "#7C3AED", editor.SendReminderAsync, true, 0xF044));
+    actionRow.Children.Add(editor.CreateActionButton("Edit", "#7C3AED", editor.EditAsync, true, 0xF044));
     // A paid invoice offers Archive in this slot, and any other invoice offers Delete. The two are
     // never shown together.
     actionRow.Children.Add(editor.paid
-        ? editor.CreateActionButton("Archive", "#D97706", editor.VoidInvoiceAsync, true, 0xF187)
-        : editor.CreateActionButton("Delete", "#E11D48", editor.ExportInvoiceAsync, true, 0xF1F8));
+        ? editor.CreateActionButton("Archive", "#D97706", editor.ArchiveAsync, true, 0xF187)
+        : editor.CreateActionButton("Delete", "#E11D48", editor.DeleteAsync, true, 0xF1F8));
     // Disabled on a paid invoice, matching the read-only fields.
     actionRow.Children.Add(editor.CreateActionButton("Save", "#059669", editor.SaveInvoiceAsync, !editor.paid, 0xF0C7));
-    actionRow.Children.Add(editor.CreateActionButton("Email", "#0284C7", editor.ShowHistoryAsync, true, 0xF1D8));
+    actionRow.Children.Add(editor.CreateActionButton("Email", "#0284C7", editor.EmailAsync, true, 0xF1D8));
 
     editor.savePill.Child = editor.saveHint;
     var pillInner = new StackPanel
@@ -706,18 +706,18 @@ public partial class MainWindow
     private sealed partial class InvoiceCommands
     {
         internal Task PayInvoiceAsync() => OpenPaymentAsync();          // Pay
-        internal Task SendReminderAsync() => FocusFirstRowAsync();        // Edit
-        internal Task VoidInvoiceAsync() => ArchiveInvoiceAsync();        // Archive (paid)
-        internal Task ExportInvoiceAsync() => ConfirmArchiveAsync();      // Delete (asks, then archives)
+        internal Task EditAsync() => FocusFirstRowAsync();        // Edit
+        internal Task ArchiveAsync() => ArchiveInvoiceAsync();        // Archive (paid)
+        internal Task DeleteAsync() => ConfirmArchiveAsync();      // Delete (asks, then archives)
         internal Task SaveInvoiceAsync() => SaveUnlessPaidAsync();          // Save
-        internal Task ShowHistoryAsync() => HistoryAsync();               // Email
+        internal Task EmailAsync() => OpenEmailDialogAsync();               // Email
         internal Task PromptPaymentAsync() => PaymentPromptAsync();       // Email tab
         private Task LoadPaymentsAsync() => RefreshAsync(true);           // save and repaint
 
         internal async void OnSaveTickAsync(object? sender, System.EventArgs e) => await SaveUnlessPaidAsync();
 
         // "Yes, archive" on the delete card.
-        internal async void OnPaymentClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => await Owner.Guard(ArchiveAndClosePopAsync);
+        internal async void OnArchiveConfirmed(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => await Owner.Guard(ArchiveAndClosePopAsync);
 
         // "Mark unpaid": asks, then removes the payment.
         internal async void OnActionClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => await Owner.Guard(GuardedActionAsync);
