@@ -257,8 +257,9 @@ public class ClientsTests
         Ui.Click(Ui.Btn(sheet, "Save marketing"));
         await Ui.Wait(w, () => (string?)noah["marketing_notes"] == "Met at home show" && SheetOf(w) != sheet, "the sheet read again after the marketing save");
         Ui.Click(Ui.Btn(SheetOf(w), "Details"));
-        Ui.Click(Ui.Btn(SheetOf(w), "Save"));
-        await Ui.Wait(w, () => Ui.Shows(w, "Customer saved."), "the details save");
+        sheet = SheetOf(w);
+        Ui.Click(Ui.Btn(sheet, "Save"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Customer saved.") && SheetOf(w) != sheet, "the details save and the sheet read again");
         Assert.Equal(("Residential", "Met at home show"), ((string?)noah["type"], (string?)noah["marketing_notes"]));
         Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it
         await Ui.StillTakesClicks(w);
