@@ -703,9 +703,7 @@ public class AppointmentsTests
     {
         Border? Line() => w.GetLogicalDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == name && t.IsEffectivelyVisible)?
             .GetLogicalAncestors().OfType<Border>().FirstOrDefault(b => b.Child is StackPanel { Orientation: Avalonia.Layout.Orientation.Horizontal });
-        await Ui.Wait(w, () => Line() != null, "the booking requests");
-        Ui.Press(Line()!);
-        await Ui.Wait(w, () => Ui.HasBtn(w, "Accept and add") && Ui.Shows(w, "REQUEST\n" + name), "the request's card");
+        await Ui.PressUntil(w, Line, () => Ui.HasBtn(w, "Accept and add") && Ui.Shows(w, "REQUEST\n" + name), "the request's card");
     }
 
     [AvaloniaFact]
