@@ -4,7 +4,6 @@ using Avalonia.VisualTree;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
-using System.Globalization;
 using Xunit;
 
 namespace WelriNex.Tests;
@@ -226,17 +225,11 @@ public class ClientsTests
         // Typed with a decimal comma, in a culture that writes one, the amount is 12.50, not 1250.
         await Ui.Wait(w, () => Ui.Shows(SheetOf(w), "Credit available: $25.00"), "the sheet read again with the first credit");
         Ui.Click(Ui.Btn(SheetOf(w), "Pay/Cred/Gift"));
-        var was = CultureInfo.CurrentCulture;
-        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
-        comma.NumberFormat.NumberDecimalSeparator = ",";
-        comma.NumberFormat.NumberGroupSeparator = ".";
-        CultureInfo.CurrentCulture = comma;
-        try
+        Ui.InCulture(Ui.DecimalComma, () =>
         {
             Box(SheetOf(w), "Amount").Text = "12,50";
             Ui.Click(Ui.Btn(SheetOf(w), "Add credit"));
-        }
-        finally { CultureInfo.CurrentCulture = was; }
+        });
         await Ui.Wait(w, () => server.Store.Rows("credits").Count(c => (long?)c["client_id"] == 3) == 2, "the second credit");
         Assert.Contains(server.Store.Rows("credits"), c => (double?)c["amount"] == 12.5);
         Ui.Tap(w, Ui.Rail(w, "Clients"));  // a press beside the card closes it

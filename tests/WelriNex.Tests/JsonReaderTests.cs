@@ -54,18 +54,11 @@ public class JsonReaderTests
     [InlineData("{}", 0)]
     public void DecimalsReadWithTheInvariantCultureWhateverTheUsersCulture(string json, double expected)
     {
-        var was = CultureInfo.CurrentCulture;
-        // A user culture with a decimal comma (as de-DE), built so it needs no culture data.
-        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
-        comma.NumberFormat.NumberDecimalSeparator = ",";
-        comma.NumberFormat.NumberGroupSeparator = ".";
-        CultureInfo.CurrentCulture = comma;
-        try
+        Ui.InCulture(Ui.DecimalComma, () =>
         {
             Assert.Equal(expected, JsonFields.D(E(json), "v"));
             Assert.Equal(expected, JsonFields.N(E(json), "v"));
-        }
-        finally { CultureInfo.CurrentCulture = was; }
+        });
     }
 
     [Theory]

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -525,20 +524,11 @@ public class StaffTests
     {
         using var server = new StandIn();
         var w = await BankTab();
-        var was = CultureInfo.CurrentCulture;
-        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
-        comma.NumberFormat.NumberDecimalSeparator = ",";
-        comma.NumberFormat.NumberGroupSeparator = ".";
-        CultureInfo.CurrentCulture = comma;
-        try
-        {
-            Type(w, "What was this?", "Window cleaner");
-            Type(w, "-45.20", "-12,75");
-            Ui.Click(Ui.Btn(w, "Add"));
-            await Ui.Until(() => server.Store.Rows("books_txns").Count() == 9, "the added line");
-            Assert.Equal(-12.75, (double)server.Store.Rows("books_txns").Last()["amount"]!);
-        }
-        finally { CultureInfo.CurrentCulture = was; }
+        Type(w, "What was this?", "Window cleaner");
+        Type(w, "-45.20", "-12,75");
+        Ui.InCulture(Ui.DecimalComma, () => Ui.Click(Ui.Btn(w, "Add")));
+        await Ui.Until(() => server.Store.Rows("books_txns").Count() == 9, "the added line");
+        Assert.Equal(-12.75, (double)server.Store.Rows("books_txns").Last()["amount"]!);
         w.Close();
     }
 
@@ -611,15 +601,10 @@ public class StaffTests
         Ui.Click(Ui.Btn(w, "Save"));
         await Ui.Wait(w, () => Ui.Shows(w, "Rosa Diaz   ·   hourly   ·   $18.00"), "the new person");
         // A rate typed with the dollar sign of a culture that writes one is that rate, not zero.
-        var was = CultureInfo.CurrentCulture;
-        var dollar = (CultureInfo)CultureInfo.InvariantCulture.Clone();
-        dollar.NumberFormat.CurrencySymbol = "$";
         Ui.Click(Ui.Btn(w, "Add person"));
         Type(w, "Name", "Sam Lee");
         Type(w, "Rate", "$22.50");
-        CultureInfo.CurrentCulture = dollar;
-        try { Ui.Click(Ui.Btn(w, "Save")); }
-        finally { CultureInfo.CurrentCulture = was; }
+        Ui.InCulture(n => n.CurrencySymbol = "$", () => Ui.Click(Ui.Btn(w, "Save")));
         await Ui.Wait(w, () => Ui.Shows(w, "Sam Lee   ·   hourly   ·   $22.50"), "the second person");
         Ui.Click(Ui.Btn(w, "Add pay run"));
         Pick(Ui.Find<ComboBox>(w, c => c.IsEffectivelyVisible && c.Items.OfType<ComboBoxItem>().Any(i => i.Content as string == "Pick a person")), "Rosa Diaz");

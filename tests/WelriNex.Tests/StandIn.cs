@@ -57,6 +57,21 @@ public sealed class StandIn : IDisposable
 /// <summary>Driving a window as a person would: find a control by what it shows, type, click, wait.</summary>
 public static class Ui
 {
+    /// <summary>Runs act under a user culture built from the invariant one (so it needs no culture
+    /// data) and changed by set; the culture before is put back.</summary>
+    public static void InCulture(Action<System.Globalization.NumberFormatInfo> set, Action act)
+    {
+        var was = System.Globalization.CultureInfo.CurrentCulture;
+        var culture = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+        set(culture.NumberFormat);
+        System.Globalization.CultureInfo.CurrentCulture = culture;
+        try { act(); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = was; }
+    }
+
+    /// <summary>A decimal comma and a dot between thousands, as de-DE writes numbers.</summary>
+    public static void DecimalComma(System.Globalization.NumberFormatInfo n) { n.NumberDecimalSeparator = ","; n.NumberGroupSeparator = "."; }
+
     /// <summary>A file a test waits for: its folder made, an old copy gone (a fresh machine has neither).</summary>
     public static void Fresh(string path)
     {
