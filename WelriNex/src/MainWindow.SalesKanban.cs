@@ -61,8 +61,9 @@ public partial class MainWindow : Window
                     }
                 },
             };
-            // Each closure captures its own loop variable, so every button opens its own screen.
-            button.Click += (_, _) => _ = Navigate(screen);
+            // Each closure captures its own loop variable, so every button opens its own screen;
+            // "Weekly budget" opens accounting on its budget tab, as the More menu does.
+            button.Click += (_, _) => _ = Navigate(screen, null, label == "Weekly budget" ? "budget" : null);
             grid.Children.Add(button);
         }
         var out_ = new Button { Classes = { "solid", "rose" }, Content = "Log out", HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };
