@@ -599,6 +599,13 @@ namespace WelriNex
                         if (picked || (!_dspPopulated && _dspAssign.Count == 0 && v is null))
                             combo.SelectedItem = item;
                     }
+                    // Choosing a provider adds it to the job's team. Attached after the preselection
+                    // above, so building the card adds no one.
+                    combo.SelectionChanged += (_, _) =>
+                    {
+                        if (combo.SelectedItem is ComboBoxItem { Tag: int tagged })
+                            _ = DspAssign(jobs, jid, tagged, remove: false, paint);
+                    };
 
                     Border remove = new()
                     {
@@ -622,7 +629,7 @@ namespace WelriNex
                     card.Children.Add(pickers);
 
                     StackPanel addRow = new();
-                    addRow.Children.Add(new Border
+                    Border plus = new()
                     {
                         Child = new Border
                         {
@@ -632,7 +639,15 @@ namespace WelriNex
                             Height = 14,
                             Child = new TextBlock { Text = "+", FontSize = 11, FontWeight = FontWeight.Bold, Foreground = Brush.Parse("#2563EB"), TextAlignment = Avalonia.Media.TextAlignment.Center }
                         }
-                    });
+                    };
+                    // The + adds whichever provider the combo shows, as the x removes it; with no
+                    // selection it adds no one.
+                    plus.PointerPressed += (_, _) =>
+                    {
+                        if (combo.SelectedItem is ComboBoxItem { Tag: int tagged })
+                            _ = DspAssign(jobs, jid, tagged, remove: false, paint);
+                    };
+                    addRow.Children.Add(plus);
 
                     Panel outerPanel = new();
                     outerPanel.Children.Add(new Border

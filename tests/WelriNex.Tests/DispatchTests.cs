@@ -151,6 +151,29 @@ public class DispatchTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public async Task PhoneDispatchBoardAddsTheProviderChosenForAJob()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        // The phone dispatch board (RenderDispatchBoard), on today's jobs; Emma's visit (appointment 1) has Maria.
+        await (Task)typeof(MainWindow).GetMethod("RenderDispatchBoard", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(w, null)!;
+        var job = Ui.Find<TextBlock>(w, t => t.Text?.StartsWith("#1 - Appt 1 ") == true).GetLogicalAncestors().OfType<StackPanel>().ElementAt(1);
+        // The board's team for the job, as it holds it (the stand-in does not answer the board's own save).
+        List<int> Team() => ((List<System.Text.Json.JsonElement>)typeof(MainWindow).GetField("_dspJobs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(w)!)
+            .First(j => j.GetProperty("appointment_id").GetInt32() == 1).GetProperty("cleaner_ids").EnumerateArray().Select(x => x.GetInt32()).ToList();
+        var pick = Ui.Find<ComboBox>(job, _ => true);
+        pick.SelectedItem = pick.Items.OfType<ComboBoxItem>().First(i => i.Tag is 3);
+        await Ui.Wait(w, () => Team().SequenceEqual([1, 3]), "Ana added to Emma's job by the picker");
+        Ui.Press(Ui.Find<Border>(job, b => b.Child is TextBlock { Text: "x" }));
+        await Ui.Wait(w, () => Team().SequenceEqual([1]), "Ana taken off by the x");
+        Ui.Press(Ui.Find<Border>(job, b => b.Child is Border { Child: TextBlock { Text: "+" } }));
+        await Ui.Wait(w, () => Team().SequenceEqual([1, 3]), "Ana added again by the +");
+        // The board reloads itself every minute; stopped here, it cannot tick into a later test.
+        typeof(MainWindow).GetMethod("StopDispatchWatch", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(w, null);
+        w.Close();
+    }
+
     // A window the office opened over itself, found by what it shows.
     static Window Dialog(MainWindow w, string text) =>
         w.OwnedWindows.LastOrDefault(d => Ui.Shows(d, text) || d.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Watermark as string == text))
