@@ -513,7 +513,8 @@ public partial class MainWindow : Window
                         // full ShrinkHeader revert (M22.4): ShrinkHeader(false) applies per-WIDTH working sizes
                         // that the 1280px+ breakpoint does not reassert, freezing the cells at their last drawer
                         // width until a relaunch.  The Height knob wins at every width - the seam's own model.
-                        if (h == CellH) foreach (var p in _squashCells) p.Height = double.NaN;
+                        // The shed shrank the cells (at the cell height); h here is the pill height.
+                        foreach (var p in _squashCells) p.Height = double.NaN;
                         _squashStart.Height = _sqStartHeight;
                         _squashStart.Margin = _sqStartMargin;
                         _squashStart.Padding = _sqStartPad;
