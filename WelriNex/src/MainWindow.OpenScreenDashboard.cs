@@ -382,8 +382,10 @@ public partial class MainWindow : Window
                     b.Height = h; b.MinHeight = h;
                     if (sheds) b.MaxHeight = CellH;
                 }
-                // v1.18: fixed-cell heights too (squashed time / Start Day cards)
-                foreach (var p in _squashCells) ShrinkHeader(p);
+                // v1.18: fixed-cell heights too (squashed time / Start Day cards) - once, as the bar sheds;
+                // a later shed open finds them shrunk already, and an open that does not shed puts their
+                // height back.
+                if (sheds && !_squashed) foreach (var p in _squashCells) ShrinkHeader(p);
                 // v1.19: the four grey bars (more / user / notes / intercom) sit tight beside the Start
                 // circle - a per-widget 4px right gap (_barSlots), for dashboard too (2026-01-31)
                 foreach (var p in _barSlots) p.Margin = new Thickness(p.Margin.Left, p.Margin.Top, 4, p.Margin.Bottom);
@@ -410,10 +412,10 @@ public partial class MainWindow : Window
                     // 55px; ShrinkHeader edits the CELLS (ActualHeight wins over Width/Height).
                     // Start Day's wrapper keeps its 6px sheds margin only (top shift 1px - v1.25-alpha):
                     _squashStart.IsVisible = h == BtnH;
-                    // On a shed open the cells already went through ShrinkHeader above, so this is
-                    // a second pass in the same open and leaves them near 0.72 of their size (0.85
-                    // × 0.85).
-                    if (h == CellH) foreach (var p in _squashCells) ShrinkHeader(p);
+                    // On the open that sheds the bar the cells already went through ShrinkHeader above,
+                    // so this is a second pass in the same open and leaves them near 0.72 of their size
+                    // (0.85 × 0.85); a later shed open shrinks them no further.
+                    if (h == CellH && !_squashed) foreach (var p in _squashCells) ShrinkHeader(p);
                     _squashStart.Height = h; _squashStart.MinHeight = h;
                     _squashStart.Padding = new Thickness(6, 2, 6, h == BtnH ? 0 : 2);
                     _squashStart.Margin = new Thickness(6, h == BtnH ? 2 : 5, 8, h == BtnH ? 4 : 3);
