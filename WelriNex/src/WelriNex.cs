@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using System.Net.Sockets;
 using System.Reflection;
@@ -275,7 +278,16 @@ internal sealed class UiPrefs
     public bool SaveCompany { get; set; } = true;
     public bool SaveUser { get; set; }
     public bool SavePassword { get; set; }
-    public string Password { get; set; } = "";
+    // The password as typed; the file holds it as StoredPassword, under the same "Password" key.
+    [JsonIgnore] public string Password { get; set; } = "";
+    // On Windows sealed with DPAPI to this Windows user; elsewhere as typed, in a file only the user
+    // can read (Save). A plain one from an older file reads as it is, and is sealed on the next save.
+    [JsonPropertyName("Password")]
+    public string StoredPassword
+    {
+        get => OperatingSystem.IsWindows() && Password.Length > 0 ? Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(Password), null, DataProtectionScope.CurrentUser)) : Password;
+        set { try { Password = OperatingSystem.IsWindows() && value.Length > 0 ? Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser)) : value; } catch { Password = value; } }
+    }
 
     // Whether the right panel is closed away to a slim rail; off by default, which
     // shows the right panel.
@@ -294,7 +306,13 @@ internal sealed class UiPrefs
 
     public void Save()
     {
-        try { Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!); File.WriteAllText(FilePath, JsonSerializer.Serialize(this)); }
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+            // Off Windows the password is kept as typed, so the file is made the user's own before it is written.
+            if (!OperatingSystem.IsWindows()) { File.AppendAllText(FilePath, ""); File.SetUnixFileMode(FilePath, UnixFileMode.UserRead | UnixFileMode.UserWrite); }
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(this));
+        }
         catch { }
     }
 }

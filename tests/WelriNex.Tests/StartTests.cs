@@ -30,6 +30,37 @@ public class StartTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public async Task SavedCredentialsSignInAgainAndStayTheUsersOwn()
+    {
+        using var server = new StandIn();
+        var prefs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WelriNex", "ui.json");
+        var before = File.Exists(prefs) ? File.ReadAllText(prefs) : null;
+        Ui.Fresh(prefs);
+        try
+        {
+            Ui.PlainFonts();
+            var w = new MainWindow();
+            w.Show();
+            Ui.Box(w, "Company code").Text = "sparkle";
+            Ui.Box(w, "Username").Text = "office";
+            Ui.Box(w, "Password").Text = "clean-2026";
+            Ui.Find<CheckBox>(w, c => c.Content as string == "Save credentials on this computer").IsChecked = true;
+            Ui.Click(Ui.Button(w, "Sign in"));
+            await Ui.Until(() => Ui.Shows(w, "Log out") && Ui.Shows(w, "Your executive overview"), "the office after sign-in");
+            w.Close();
+            // The saved password is for this user alone: no one else on the machine reads the file.
+            if (!OperatingSystem.IsWindows()) Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(prefs));
+            // The next start signs in with the remembered password as it stands in the box.
+            var again = new MainWindow();
+            again.Show();
+            Ui.Click(Ui.Button(again, "Sign in"));
+            await Ui.Until(() => Ui.Shows(again, "Log out") && Ui.Shows(again, "Your executive overview"), "the office with the saved password");
+            again.Close();
+        }
+        finally { if (before == null) File.Delete(prefs); else File.WriteAllText(prefs, before); }
+    }
+
     [Fact]
     public void TreeSelfTestPrintsTreeOk()
     {
