@@ -15,6 +15,9 @@ namespace WelriNex;
 internal static class MvAudio
 {
     private static readonly HashSet<string> Seen = new();
+    // The ids in Seen in the order they were first seen, so the oldest is the one let go (a HashSet
+    // reuses freed slots, so its own order is not the order of arrival).
+    private static readonly Queue<string> SeenOrder = new();
     private static bool _primed;
     private static byte[]? _ding;
     private static byte[]? _tick;
@@ -47,12 +50,13 @@ internal static class MvAudio
                 // The id is recorded even when the item is already read, so an item first seen as
                 // read is never announced later.
                 bool isNew = Seen.Add(key);
+                if (isNew) SeenOrder.Enqueue(key);
                 // is_read may be a number or a bool. An item is unread only when it is neither
                 // 1-like nor true.
                 bool unread = JsonFields.I(n, "is_read") == 0 && !JsonFields.B(n, "is_read");
                 if (isNew && unread && !primedNow) fresh.Add(n);
             }
-            while (Seen.Count > 400) Seen.Remove(Seen.First());
+            while (Seen.Count > 400) Seen.Remove(SeenOrder.Dequeue());
             _primed = true;
         }
 

@@ -275,6 +275,19 @@ public class MessagesTests
         w.Close();
     }
 
+    // The chime keeps the last 400 notice ids it has seen and lets the oldest go first, so a notice
+    // just seen is never taken for new (and announced again) on the next fetch.
+    [Fact]
+    public void TheChimeForgetsTheOldestNoticesFirst()
+    {
+        var seen = (HashSet<string>)typeof(MvAudio).GetField("Seen", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        for (int n = 0; n < 500; n++)
+        {
+            MvAudio.Consider(new[] { System.Text.Json.JsonDocument.Parse($"{{\"id\":\"chime-{n}\",\"is_read\":1}}").RootElement });
+            Assert.Contains($"chime-{n}", seen);
+        }
+    }
+
     [AvaloniaFact]
     public async Task TheBellBadgeCountsUnreadNoticesAndPinnedNotesUntilReadAndCleared()
     {
