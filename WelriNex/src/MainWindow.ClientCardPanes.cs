@@ -571,7 +571,13 @@ public partial class MainWindow : Window
                 { "id", id },
                 { "confirm", "D" }
             });
-            var msg = res.data is JsonElement el ? JsonFields.S(el, "message") : "";
+            // A refused or empty reply deleted nothing; the sheet stays open.
+            if (res.data is not JsonElement el)
+            {
+                Toast("Could not delete customer");
+                return;
+            }
+            var msg = JsonFields.S(el, "message");
             Toast(string.IsNullOrEmpty(msg) ? "Deleted" : msg);
             ClosePop();
             // The list is reloaded only when it is the visible screen; the board keeps its own

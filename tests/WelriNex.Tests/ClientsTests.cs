@@ -109,6 +109,24 @@ public class ClientsTests
         w.Close();
     }
 
+    // A delete the server refuses (the client was taken off from another desk meanwhile) is told as not done.
+    [AvaloniaFact]
+    public async Task ARefusedDeleteSaysTheClientWasNotDeleted()
+    {
+        using var server = new StandIn();
+        var w = await Board();
+        Ui.Click(w.GetLogicalDescendants().OfType<Button>().Where(b => ToolTip.GetTip(b) as string == "More").ElementAt(2));
+        Ui.Click(Btn(w, "Delete customer…"));
+        await Ui.Until(() => Ui.Shows(w, "will be archived"), "the delete preview");
+        Ui.Click(Btn(w, "Continue"));
+        Type(w, "D", "D");
+        Ui.Click(Btn(w, "Continue"));
+        server.Store.Delete("clients", WelriNexServer.Store.Id(server.Store.Rows("clients").Single(c => (string?)c["name"] == "Noah Davis")));
+        Ui.Click(Btn(w, "Delete permanently"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Could not delete customer"), "the delete told as not done");
+        w.Close();
+    }
+
     static async Task<MainWindow> Sheet(string name)
     {
         var w = await Board();
