@@ -133,9 +133,15 @@ public partial class MainWindow : Window
             // The epoch is rechecked after the dialog, so a panel replaced while it was open is
             // left untouched.
             if(!await Context.ShowConfirm("Remove this saved card?","Remove this saved card?","Remove","Cancel","#E11D48")||Context.epoch!=Context.Owner._payEpoch)return;
-            await Context.Owner._api.Call("pay_charge",new(){["id"]=Context.id,["method"]="detach",["client_id"]=Context.clientId,["card_id"]=CardId});
-            // After detaching, the whole pay panel is rebuilt so the removed card disappears.
-            await Context.Owner.RenderPayBodyAsync(Context.host,Context.page,Context.seed,Context.unpaidBanner);
+            // This is an async void handler, so a failed detach is caught here and shown in the
+            // status line and a toast, as ChargeActionRunner does.
+            try
+            {
+                await Context.Owner._api.Call("pay_charge",new(){["id"]=Context.id,["method"]="detach",["client_id"]=Context.clientId,["card_id"]=CardId});
+                // After detaching, the whole pay panel is rebuilt so the removed card disappears.
+                await Context.Owner.RenderPayBodyAsync(Context.host,Context.page,Context.seed,Context.unpaidBanner);
+            }
+            catch(Exception ex){Context.status.Text=ex.Message;Context.Owner.Toast(ex.Message);}
         }
     }
 

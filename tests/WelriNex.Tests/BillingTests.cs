@@ -156,6 +156,21 @@ public class BillingTests
         w.Close();
     }
 
+    // A card already taken off file from another desk: its remove is refused, and the pay panel says why.
+    [AvaloniaFact]
+    public async Task RemovingACardNoLongerOnFileSaysWhy()
+    {
+        using var server = new StandIn();
+        var w = await OpenInvoice(server, "INV-1004  ·  Noah Davis");
+        await OpenPay(w);
+        Ui.Click(Ui.Btn(w, "Card"));
+        server.Store.Delete("cards", 1);
+        Ui.Click(Ui.Find<Button>(w, b => b.Content is "×" && b.Parent is Grid g && g.Children.OfType<RadioButton>().Any(r => r.Content is "VISA  xxxx-xxxx-xxxx-4242  08/2028")));
+        Ui.Click(Ui.Btn(w, "Remove"));
+        await Ui.Wait(w, () => Ui.Shows(w, "That card is not on file."), "the refusal on the pay panel");
+        w.Close();
+    }
+
     [AvaloniaFact]
     public async Task CollectionsBoardFiltersSortsAndWorksEachRowFromItsMenu()
     {
