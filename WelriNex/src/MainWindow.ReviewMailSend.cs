@@ -48,7 +48,7 @@ namespace WelriNex
             string prog = q.Single ? "Review email"
                 : $"Email {q.I + 1} of {q.Ids.Count} · {q.Ids.Count - q.I - 1} left after this";
             var tpl = new ComboBox { MinHeight = CalSlot, HorizontalAlignment = HorizontalAlignment.Stretch, Background = Brushes.White, Foreground = BrushOf("#0F172A") };
-            // A default JsonElement, as passed when moving to the next email, has ValueKind
+            // A default JsonElement, as passed when the draft could not be loaded, has ValueKind
             // Undefined, so the template list starts empty.
             var choices = draft.ValueKind == JsonValueKind.Object ? JsonFields.List(draft, "templates") : new List<JsonElement>();
             string current = JsonFields.S(draft, "template");
@@ -179,7 +179,7 @@ namespace WelriNex
                 // The index advances only after a confirmed send, so after a failure Send retries
                 // the same customer.
                 q.I++;
-                if (q.I < q.Ids.Count) { ShowReviewMail(q, new JsonElement(), ""); return; }
+                if (q.I < q.Ids.Count) { await OpenCurrentReview(); return; }
                 done.IsVisible = true;
                 doneN.Inlines!.Clear();
                 // The totals come only from the response to the last send. With 3 sent and 2

@@ -412,6 +412,20 @@ public static partial class Actions
             }
         }
 
+        /// <summary>The review sheet's own route, api/reviews/{client id}/send with to, subject and text
+        /// (SendCurrentReview, MainWindow.ReviewMailSend.cs): mails it and records the request, as send_one
+        /// does, for the active review sites.</summary>
+        internal static JsonObject ReviewRoute(Call c)
+        {
+            var s = c.Store;
+            var cl = s.Find("clients", long.TryParse(c.Path.Split('/')[2], out var id) ? id : 0) ?? throw new Refusal(400, "That customer is no longer on the book.");
+            string to = c.Str("to");
+            if (!to.Contains('@')) throw new Refusal(400, "No email address to send to.");
+            s.Insert("mail", new JsonObject { ["folder"] = "sent", ["from"] = F(s.Company, "email"), ["to"] = to, ["subject"] = c.Str("subject"), ["body"] = (string?)c.Req["text"] ?? "", ["date"] = Now, ["is_read"] = 1 });
+            s.Insert("review_requests", new JsonObject { ["client_id"] = Store.Id(cl), ["to"] = to, ["sites"] = Arr(ReviewSites(s).Select(x => (JsonNode?)F(x as JsonObject, "name"))), ["date"] = Now });
+            return new JsonObject { ["ok"] = true, ["sent"] = new JsonArray(to), ["stored"] = new JsonArray() };
+        }
+
         // ---------- service quality ----------
 
         static JsonObject QualityBoard(Call c)
@@ -488,4 +502,9 @@ public static partial class Actions
             }
         }
     }
+}
+
+public static partial class Routes
+{
+    static void AddMessages() => All["api/reviews/"] = Actions.Messages.ReviewRoute;
 }

@@ -238,5 +238,6 @@ public static partial class Routes
         AddStaff();
         AddBooks();
         AddBilling();
+        AddMessages();
     }
 }

@@ -439,4 +439,28 @@ public class MessagesTests
         await Ui.StillTakesClicks(w);
         w.Close();
     }
+
+    // The review sheet's send through its own route (SendCurrentReview) opens the next customer's draft.
+    [AvaloniaFact]
+    public async Task AReviewSentThroughTheReviewRouteOpensTheNextDraft()
+    {
+        using var server = new StandIn();
+        Ui.Fresh(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "WelriNex", "review-queue-sparkle.json"));
+        var w = await Ui.Office();
+        Ui.Click(Ui.Rail(w, "Extras"));
+        await Ui.Until(() => Ui.HasBtn(w, "Reviews"), "the Extras menu");
+        Ui.Click(Ui.Btn(w, "Reviews"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Yelp") && Ui.Shows(w, "(4)"), "the ready list");
+        foreach (var n in new[] { "Emma Johnson", "Liam Brown" }) Ui.Find<CheckBox>(RevRow(w, n), _ => true).IsChecked = true;
+        Ui.Click(Ui.Btn(w, "Send selected"));
+        await Ui.Wait(w, () => Ui.Shows(w, "Review request  —  Emma Johnson"), "Emma's draft");
+        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        var q = typeof(MainWindow).GetField("_revQ", flags)!.GetValue(w);
+        var send = (Task)typeof(MainWindow).GetMethod("SendCurrentReview", flags)!.Invoke(w, [q, new TextBox { Text = "emma@example.test" }, new TextBox { Text = "A quick favor?" },
+            new TextBox { Text = "Hi Emma, a short review would mean a lot." }, new TextBlock(), new Border(), new TextBlock(), new TextBlock()])!;
+        await Ui.Until(() => send.IsCompleted, "the send");
+        await Ui.Wait(w, () => Ui.Shows(w, "Review request  —  Liam Brown") && w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == "liam@example.test"), "Liam's draft");
+        Assert.Contains(server.Store.Rows("mail"), m => (string?)m["to"] == "emma@example.test" && (string?)m["subject"] == "A quick favor?");
+        w.Close();
+    }
 }
