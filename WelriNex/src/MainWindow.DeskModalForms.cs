@@ -281,7 +281,8 @@ namespace WelriNex
                 var r = await _api.Call("invoice_adjust", new Dictionary<string, object>
                 {
                     { "op", "email_receipt" }, { "id", invoiceId }, { "amount", sentAmt.ToString(CultureInfo.InvariantCulture) },
-                    { "email", to.Text?.Trim() ?? "" }, { "method", method }
+                    { "email", to.Text?.Trim() ?? "" }, { "method", method },
+                    { "subject", subj.Text ?? "" }, { "body", body.Text ?? "" }
                 });
                 status.Text = "Receipt sent to " + JsonFields.S(r, "emailed");
                 page.Children.Add(status);

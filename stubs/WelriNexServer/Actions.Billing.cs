@@ -484,7 +484,10 @@ public static partial class Actions
                 case "email_receipt":
                 {
                     string to = Clients.NeedEmail(c.Str("email"));
-                    s.Insert("invoice_sends", new JsonObject { ["invoice_id"] = Store.Id(inv), ["channel"] = "email", ["to"] = to, ["subject"] = "Refund receipt " + S(inv, "number"), ["body"] = $"Refund of {D(c.Req, "amount"):0.00} by {c.Str("method")}.", ["date"] = Call.Today });
+                    // The desk's Email Receipt card sends its own subject and message; the refund page's receipt sends neither.
+                    s.Insert("invoice_sends", new JsonObject { ["invoice_id"] = Store.Id(inv), ["channel"] = "email", ["to"] = to,
+                        ["subject"] = c.Str("subject").Length > 0 ? c.Str("subject") : "Refund receipt " + S(inv, "number"),
+                        ["body"] = c.Str("body").Length > 0 ? (string?)c.Req["body"] : $"Refund of {D(c.Req, "amount"):0.00} by {c.Str("method")}.", ["date"] = Call.Today });
                     return new JsonObject { ["emailed"] = to };
                 }
                 case var kind when RefundKinds.ContainsKey(kind):

@@ -480,6 +480,25 @@ public class BillingTests
         w.Close();
     }
 
+    // The desk's Email Receipt card (reached by nothing yet) sends the subject and message it holds.
+    [AvaloniaFact]
+    public async Task TheEmailReceiptCardSendsItsSubjectAndMessage()
+    {
+        using var server = new StandIn();
+        var w = await Office();
+        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        // The sale on the desk is Noah's.
+        typeof(MainWindow).GetField("_data", flags)!.SetValue(w, System.Text.Json.JsonDocument.Parse("""{"clients":[{"id":3,"email":"noah@example.test","name":"Noah Davis"}]}""").RootElement);
+        typeof(MainWindow).GetField("_ticketClient", flags)!.SetValue(w, 3);
+        typeof(MainWindow).GetMethod("EmailReceipt", flags)!.Invoke(w, [3, new StackPanel(), new TextBlock()]);
+        Ui.Click(Ui.Btn(w, "Send Receipt"));
+        await Ui.Wait(w, () => server.Store.Rows("invoice_sends").Any(x => (string?)x["to"] == "noah@example.test"), "the receipt sent");
+        var sent = server.Store.Rows("invoice_sends").Last();
+        Assert.StartsWith("Hi Noah Davis,\n\nThank you for your payment of", (string?)sent["body"]);
+        Assert.EndsWith(" receipt from Sparkle Home Cleaning", (string?)sent["subject"]);
+        w.Close();
+    }
+
     [AvaloniaFact]
     public async Task ARefundByCheckSendsTheCheckNumberTyped()
     {
