@@ -157,7 +157,12 @@ public partial class MainWindow : Window
         var snap = "myMaid standing: " + JsonFields.I(client, "job_count") + " cleanings, "
                    + (JsonFields.S(client,"first_big") == "1" ? "an initial clean and recurring work" : "mostly recurring service");
         var openSnap = new Button { Content = "Open review page", Foreground = BrushOf(Primary), HorizontalAlignment = HorizontalAlignment.Left };
-        openSnap.Click += (_, _) => OpenBrowser(snap);
+        openSnap.Click += async (_, _) => await Guard(async () => {
+            // The review page is the first review link the business keeps (Settings, Review links),
+            // read as the review request sheet reads its sites; the summary is no address.
+            var r = await _api.Call("settings_page", new() { ["op"] = "get", ["page"] = "review_request" });
+            OpenBrowser(JsonFields.List(r, "sites").Select(s => JsonFields.S(s, "url")).FirstOrDefault(u => u.Length > 0) ?? "");
+        });
         var copy = Btn("Copy summary", CardBg, Primary);
         copy.Click += async (_, _) => {
             // There may be no top level or clipboard, in which case nothing is set.

@@ -535,4 +535,30 @@ public class ClientsTests
         Assert.Equal("olivia@example.test", (string?)server.Store.Find("portal_logins", 3)?["email"]);
         w.Close();
     }
+
+    // The client record's "Request a review" card (reached by nothing yet): Open review page hands the
+    // browser the business's review link.
+    [AvaloniaFact]
+    public async Task TheReviewRequestCardOpensTheReviewLink()
+    {
+        using var server = new StandIn();
+        // A browser on PATH that notes the address it is handed.
+        var bin = Directory.CreateTempSubdirectory().FullName;
+        var seen = Path.Combine(bin, "url");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > {seen}\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            var w = await Ui.Office();
+            var client = System.Text.Json.JsonDocument.Parse("""{"id":1,"first":"Emma","email":"emma@example.test","job_count":4}""").RootElement;
+            typeof(MainWindow).GetMethod("ReviewRequest", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(w, [client]);
+            Ui.Click(Ui.Btn(w, "Open review page"));
+            await Ui.Wait(w, () => File.Exists(seen) && File.ReadAllText(seen).Length > 0, "the review page opened");
+            Assert.Equal("https://g.page/r/sparkle-review", File.ReadAllText(seen).Trim());
+            w.Close();
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
 }
