@@ -200,7 +200,7 @@ namespace WelriNex
             // response has no such property, and the ?? "" covers a JSON null.
             var checkNo = Field("Check number", oldType == "check_refund" ? root.GetProperty("detail").GetString() ?? "" : "");
             var other = Field("Details", oldType == "other_refund" ? root.GetProperty("detail").GetString() ?? "" : "");
-            var note = Field("Note (optional)");
+            var note = Field("Note (optional)", "");
             var save = new Button { Content = "Save Refund", Classes = { "primary" }, HorizontalAlignment = HorizontalAlignment.Right };
             OnClickGuarded(save, status, async () =>
             {
@@ -235,6 +235,8 @@ namespace WelriNex
                 if (_screen == "dashboard") await ShowDashboard(_dashDate);
                 await Task.CompletedTask;
             });
+            // Field builds the boxes only; they go on the card here, under the type.
+            won.Stack.Children.Add(amount); won.Stack.Children.Add(checkNo); won.Stack.Children.Add(other); won.Stack.Children.Add(note);
             won.Stack.Children.Add(new StackPanel
             {
                 Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right,
@@ -287,6 +289,8 @@ namespace WelriNex
                 status.Text = "Receipt sent to " + JsonFields.S(r, "emailed");
                 page.Children.Add(status);
             });
+            // Field builds the boxes only; they go on the card here, above the button.
+            won.Stack.Children.Add(to); won.Stack.Children.Add(subj); won.Stack.Children.Add(body);
             won.Stack.Children.Add(send);
             featurePanel.Children.Add(new Border
             {

@@ -491,11 +491,27 @@ public class BillingTests
         typeof(MainWindow).GetField("_data", flags)!.SetValue(w, System.Text.Json.JsonDocument.Parse("""{"clients":[{"id":3,"email":"noah@example.test","name":"Noah Davis"}]}""").RootElement);
         typeof(MainWindow).GetField("_ticketClient", flags)!.SetValue(w, 3);
         typeof(MainWindow).GetMethod("EmailReceipt", flags)!.Invoke(w, [3, new StackPanel(), new TextBlock()]);
+        Ui.Box(w, "Subject").Text = "Your receipt, with thanks";
         Ui.Click(Ui.Btn(w, "Send Receipt"));
         await Ui.Wait(w, () => server.Store.Rows("invoice_sends").Any(x => (string?)x["to"] == "noah@example.test"), "the receipt sent");
         var sent = server.Store.Rows("invoice_sends").Last();
         Assert.StartsWith("Hi Noah Davis,\n\nThank you for your payment of", (string?)sent["body"]);
-        Assert.EndsWith(" receipt from Sparkle Home Cleaning", (string?)sent["subject"]);
+        Assert.Equal("Your receipt, with thanks", (string?)sent["subject"]);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task TheEditRefundCardSendsTheAmountAndNoteTyped()
+    {
+        using var server = new StandIn();
+        var w = await Office();
+        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        await (Task)typeof(MainWindow).GetMethod("EditRefund", flags)!.Invoke(w, [default(System.Text.Json.JsonElement), 4, new StackPanel(), 0, "", new TextBlock()])!;
+        Ui.Box(w, "Original amount refunded").Text = "10";
+        Ui.Box(w, "Note (optional)").Text = "moved to credit";
+        Ui.Click(Ui.Btn(w, "Save Refund"));
+        await Ui.Wait(w, () => (string?)server.Store.Rows("payments").Last()["method"] == "credit", "the refund recorded");
+        Assert.Equal("-10 moved to credit", $"{server.Store.Rows("payments").Last()["amount"]} {server.Store.Rows("payments").Last()["notes"]}");
         w.Close();
     }
 
