@@ -201,6 +201,7 @@ public partial class MainWindow
             empty.IsVisible = q.Length > 0 && !any;
         };
         var head = new StackPanel { Spacing = 8 };
+        head.Children.Add(box);
         head.Children.Add(new TextBlock { Text = "Search for a setting",
             FontSize = 11, FontWeight = FontWeight.Bold,
             Foreground = BrushOf("#5B21B6") });

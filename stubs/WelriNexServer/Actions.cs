@@ -111,6 +111,8 @@ public static partial class Actions
         var result = new JsonObject { ["screen"] = name, ["title"] = name.Length > 0 ? char.ToUpperInvariant(name[0]) + name[1..] : "" };
         // The website desk's offer bar and reviews link, as the company keeps them.
         if (name == "website") foreach (var key in CompanyKeys[^4..]) result[key] = c.Store.Company[key]?.DeepClone();
+        // The settings screen's company boxes (MainWindow.SettingsAndPayrollDesks.cs SettingsDesk), one record per box: its label and value.
+        if (name == "settings") result["records"] = new JsonArray(CompanyLabels.Zip(CompanyKeys).Select(p => (JsonNode)new JsonObject { ["name"] = p.First, ["note"] = c.Store.Company[p.Second]?.DeepClone() }).ToArray());
         if (!Screens.TryGetValue(name, out var s)) { result["columns"] = new JsonArray(); result["rows"] = new JsonArray(); return result; }
         result["title"] = s.Title;
         result["columns"] = new JsonArray(s.Keys.Select(k => (JsonNode)(char.ToUpperInvariant(k[0]) + k[1..])).ToArray());
@@ -123,11 +125,14 @@ public static partial class Actions
     }
 
     static readonly string[] CompanyKeys = ["name", "phone", "email", "address", "city", "state", "zip", "website", "timezone", "offer_on", "offer_text", "offer_href", "reviews_url"];
+    static readonly string[] CompanyLabels = ["Company", "Phone", "Email", "Address", "City", "State", "ZIP", "Website", "Timezone"];
 
     static JsonObject SettingsSave(Call c)
     {
         foreach (var key in CompanyKeys)
             if (c.Req.ContainsKey(key)) c.Store.Company[key] = c.Req[key]?.DeepClone();
+        // The settings screen sends the website as website_url.
+        if (c.Req.ContainsKey("website_url")) c.Store.Company["website"] = c.Req["website_url"]?.DeepClone();
         if ((string?)c.Store.Company["name"] is null or "") throw new Refusal(400, "The company needs a name.");
         c.Store.Wrote("settings");
         return new JsonObject();

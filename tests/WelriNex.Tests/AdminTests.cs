@@ -16,7 +16,10 @@ public class AdminTests
         Ui.Find<DockPanel>(w, d => d.Children.OfType<StackPanel>().Any(s => s.Children.OfType<TextBlock>().Any(t => t.Text == title)))
             .Children.OfType<Button>().First();
 
-    static TextBox Box(MainWindow w, string text) => Ui.Find<TextBox>(w, t => t.Text == text);
+    static TextBox Box(ILogical root, string text) => Ui.Find<TextBox>(root, t => t.Text == text);
+
+    // The open sheet (the settings page under it has boxes and a Save of its own); none open, an empty panel.
+    static ILogical Sheet(MainWindow w) => w.GetLogicalDescendants().OfType<Grid>().FirstOrDefault(g => g.Tag as string == "modal-sheet") ?? new Grid();
 
     static async Task<MainWindow> Settings()
     {
@@ -35,7 +38,7 @@ public class AdminTests
     {
         var w = await Settings();
         Ui.Click(RowButton(w, "Company info, branding and logo"));
-        await Ui.Until(() => Ui.Shows(w, "Company profile") && w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == "Sparkle Home Cleaning"), "the company profile sheet");
+        await Ui.Until(() => Ui.Shows(w, "Company profile") && Sheet(w).GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == "Sparkle Home Cleaning"), "the company profile sheet");
         return w;
     }
 
@@ -44,8 +47,8 @@ public class AdminTests
     {
         using var server = new StandIn();
         var w = await CompanySheet();
-        Box(w, "512-555-0100").Text = "512-555-0199";
-        Box(w, "Austin").Text = "Round Rock";
+        Box(Sheet(w), "512-555-0100").Text = "512-555-0199";
+        Box(Sheet(w), "Austin").Text = "Round Rock";
         Ui.Click(Ui.Button(w, "Save company"));
         await Ui.Until(() => (string?)server.Store.Company["city"] == "Round Rock", "the saved company");
         Assert.Equal("512-555-0199", (string?)server.Store.Company["phone"]);
@@ -62,7 +65,7 @@ public class AdminTests
     {
         using var server = new StandIn();
         var w = await CompanySheet();
-        Box(w, was).Text = typed;
+        Box(Sheet(w), was).Text = typed;
         Ui.Click(Ui.Button(w, "Save company"));
         await Ui.Until(() => Ui.Shows(w, message), "the refusal");
         Assert.Equal("Sparkle Home Cleaning", (string?)server.Store.Company["name"]);
@@ -87,6 +90,20 @@ public class AdminTests
         w.Close();
     }
 
+    // The settings page shows the company's boxes, and its Save sends them.
+    [AvaloniaFact]
+    public async Task SettingsPageSavesTheCompanyFields()
+    {
+        using var server = new StandIn();
+        var w = await Settings();
+        await Ui.Wait(w, () => Ui.Box(w, "Company").Text == "Sparkle Home Cleaning", "the company boxes");
+        Ui.Box(w, "Phone").Text = "512-555-0199";
+        Ui.Click(Ui.Btn(w, "Save"));
+        await Ui.Until(() => (string?)server.Store.Company["phone"] == "512-555-0199", "the saved company");
+        Assert.Equal("Sparkle Home Cleaning", (string?)server.Store.Company["name"]);
+        w.Close();
+    }
+
     [AvaloniaFact]
     public async Task FormPageShowsAndSavesItsValues()
     {
@@ -96,7 +113,7 @@ public class AdminTests
         await Ui.Until(() => w.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Text == "Cancel 24 hours ahead."), "the policy page");
         Box(w, "Cancel 24 hours ahead.").Text = "Cancel 48 hours ahead.";
         Ui.Find<CheckBox>(w, c => c.Content as string == "Print on invoices").IsChecked = false;
-        Ui.Click(Ui.Button(w, "Save"));
+        Ui.Click(Ui.Button(Sheet(w), "Save"));
         var values = server.Store.Rows("settings_pages").First(p => (string?)p["page"] == "cancel_policy")["values"]!;
         await Ui.Until(() => (string?)values["short"] == "Cancel 48 hours ahead.", "the saved policy");
         Assert.Equal("0", (string?)values["on_invoices"]);
@@ -209,11 +226,11 @@ public class AdminTests
         using var server = new StandIn();
         var w = await Settings();
         Ui.Click(RowButton(w, row));
-        await Ui.Wait(w, () => Ui.HasBtn(w, button), row);
+        await Ui.Wait(w, () => Ui.HasBtn(Sheet(w), button), row);
         TextBox Labeled(string text) => Ui.Find<StackPanel>(w, p => p.Children.OfType<TextBlock>().Any(t => t.Text == text)).Children.OfType<TextBox>().Single();
         Labeled(label).Text = typed;
         if (row == "Users") Labeled("Password (blank keeps the current one)").Text = "sparkle-2027";
-        Ui.Click(Ui.Btn(w, button));
+        Ui.Click(Ui.Btn(Sheet(w), button));
         await Ui.Wait(w, () => Ui.Shows(w, shown) || Ui.HasBtn(w, shown), "the page opened again");
         Ui.Click(Ui.Find<Button>(w, b => b.Classes.Contains("sheetx")));
         await Ui.StillTakesClicks(w);
@@ -232,7 +249,7 @@ public class AdminTests
         Ui.Find<CheckBox>(w, c => c.Content as string == "Show the offer bar").IsChecked = true;
         Ui.Find<TextBox>(w, t => t.AcceptsReturn).Text = "Spring clean: 20% off";
         Ui.Find<StackPanel>(w, p => p.Children.OfType<TextBlock>().Any(t => t.Text == "Offer link")).Children.OfType<TextBox>().Single().Text = link;
-        Ui.Click(Ui.Button(w, "Save"));
+        Ui.Click(Ui.Button(Sheet(w), "Save"));
         if (refusal != null)
         {
             await Ui.Until(() => Ui.Shows(w, refusal), "the refusal");
