@@ -60,7 +60,17 @@ public partial class MainWindow : Window
             var bar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
             // These locals are declared inside the loop, so each button captures this row's id and
             // search box, not the last row's.
-            bar.Children.Add(DeskGhost("Find customer", async () => await DoJson("POST", "/planedge/portals/clients", new { login = CustomerId, q = pick.Text ?? "" })));
+            bar.Children.Add(DeskGhost("Find customer", async () =>
+            {
+                var found = await DoJson("POST", "/planedge/portals/clients", new { login = CustomerId, q = pick.Text ?? "" });
+                // Each customer found is a button that links this login to that customer.
+                hits.Children.Clear();
+                foreach (var p in JsonFields.List(found, "people"))
+                {
+                    var ClientId = JsonFields.S(p, "id");
+                    hits.Children.Add(DeskGhost(JsonFields.S(p, "name") + " #" + ClientId, () => SetLinkedClient(CustomerId, ClientId)));
+                }
+            }));
             bar.Children.Add(DeskGhost("Unlink", async () => await DoJson("POST", "/planedge/portals/clear", new { login = CustomerId })));
             // The request carries no on/off value; only the label differs with the current state.
             bar.Children.Add(DeskGhost(JsonFields.B(row, "active") ? "Turn off" : "Turn on", async () => await DoJson("POST", "/planedge/portals/on", new { login = CustomerId })));

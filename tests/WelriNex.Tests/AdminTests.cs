@@ -237,6 +237,23 @@ public class AdminTests
         w.Close();
     }
 
+    // A portal login's Find customer lists the customers found, and one picked is linked to the login.
+    [AvaloniaFact]
+    public async Task PortalPageLinksALoginToAFoundCustomer()
+    {
+        using var server = new StandIn();
+        var w = await Settings();
+        Ui.Click(RowButton(w, "Link lost portal users"));
+        await Ui.Wait(w, () => Ui.Shows(Sheet(w), "Olivia Green  ·  not linked"), "the portal logins");
+        var login = Ui.Find<StackPanel>(Sheet(w), p => p.Children.OfType<TextBlock>().Any(t => t.Text == "Olivia Green  ·  not linked"));
+        login.Children.OfType<TextBox>().Single().Text = "Noah";
+        Ui.Click(Ui.Btn(login, "Find customer"));
+        await Ui.Wait(w, () => Ui.HasBtn(login, "Noah Davis #3"), "the customer found");
+        Ui.Click(Ui.Btn(login, "Noah Davis #3"));
+        await Ui.Wait(w, () => (string?)server.Store.Find("portal_logins", 3)!["client_id"] == "3", "the linked login");
+        w.Close();
+    }
+
     [AvaloniaTheory]
     [InlineData("https://sparkle.test/spring", null)]
     [InlineData("sparkle spring", "sparkle spring is not a web address.")]
