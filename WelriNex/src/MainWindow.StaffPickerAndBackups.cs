@@ -132,8 +132,9 @@ public partial class MainWindow : Window
             await RefreshOpenAppts();
         }
 
-        // Click handlers need the void signature, so the awaited save is wrapped here.
-        async void onApply(object? s, Avalonia.Interactivity.RoutedEventArgs ev) { await save(); }
+        // Click handlers need the void signature, so the awaited save is wrapped here, in Guard,
+        // which toasts a failed save instead of letting it escape the handler.
+        async void onApply(object? s, Avalonia.Interactivity.RoutedEventArgs ev) { await Guard(save); }
         void onCancel(object? s, Avalonia.Interactivity.RoutedEventArgs ev) { CloseSheet(); }
         cancel.Click += onCancel;
         apply.Click += onApply;

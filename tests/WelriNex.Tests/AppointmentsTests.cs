@@ -473,6 +473,29 @@ public class AppointmentsTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public async Task AssignStaffTellsASaveTheServerRefused()
+    {
+        using var server = new StandIn();
+        var w = await Tiles(server, "12 Oak Ave");
+        Ui.Click(Ui.Btn(w, "Assign staff"));
+        await Ui.Wait(w, () => Ui.Shows(w, "1 of 3 assigned"), "the staff picker");
+        Ui.Find<CheckBox>(w, c => c.Content as string == "Ana Silva").IsChecked = true;
+        // Another session deletes the visit while the picker is open.
+        server.Store.Delete("appointments", 1);
+        Exception? thrown = null;
+        DispatcherUnhandledExceptionEventHandler seen = (_, e) => { thrown ??= e.Exception; e.Handled = true; };
+        Dispatcher.UIThread.UnhandledException += seen;
+        try
+        {
+            Ui.Click(Ui.Btn(w, "Apply"));
+            await Ui.Wait(w, () => Ui.Shows(w, "That appointment is no longer on the book.") || thrown != null, "the refusal");
+        }
+        finally { Dispatcher.UIThread.UnhandledException -= seen; }
+        Assert.Null(thrown);
+        w.Close();
+    }
+
     static string ShortDay(StandIn server, long id) =>
         DateTime.Parse((string)server.Store.Find("appointments", id)!["date"]!).ToString("ddd M/d", System.Globalization.CultureInfo.InvariantCulture);
 
