@@ -109,9 +109,10 @@ public class AppointmentsTests
         var w = await Calendar();
         // The week's day headers carry the forecast (weather_range).
         await Ui.Wait(w, () => Ui.Shows(w, "Prec "), "the week's weather");
-        // Two weeks on only the every-two-weeks visit of Liam Brown is booked.
+        // Liam Brown comes every two weeks: not next week (whatever today's weekday brings into it),
+        // and two weeks on his is the only visit booked.
         Ui.Click(Ui.Btn(w, "›"));
-        await Ui.Wait(w, () => !Ui.Shows(w, "Noah Davis"), "the next week");
+        await Ui.Wait(w, () => !Ui.Shows(w, "Liam Brown"), "the next week");
         Ui.Click(Ui.Btn(w, "›"));
         await Ui.Wait(w, () => Ui.Shows(w, "Liam Brown") && !Ui.Shows(w, "Emma Johnson"), "the week after");
         Ui.Click(Ui.Btn(w, "Today"));
