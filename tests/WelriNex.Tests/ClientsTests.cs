@@ -241,7 +241,8 @@ public class ClientsTests
         await Ui.Wait(w, () => Ui.Shows(w, "Credit saved."), "the credit");
         Assert.Contains(server.Store.Rows("credits"), c => (long?)c["client_id"] == 3 && (double?)c["amount"] == 25);
         // Typed with a decimal comma, in a culture that writes one, the amount is 12.50, not 1250.
-        await Ui.Wait(w, () => Ui.Shows(SheetOf(w), "Credit available: $25.00"), "the sheet read again with the first credit");
+        // The sheet closes and opens again as it is read, so the wait looks over the whole window.
+        await Ui.Wait(w, () => Ui.Shows(w, "Credit available: $25.00"), "the sheet read again with the first credit");
         Ui.Click(Ui.Btn(SheetOf(w), "Pay/Cred/Gift"));
         Ui.InCulture(Ui.DecimalComma, () =>
         {
