@@ -600,12 +600,13 @@ namespace WelriNex
                             combo.SelectedItem = item;
                     }
                     // Choosing a provider adds it to the job's team. Attached after the preselection
-                    // above, so building the card adds no one.
-                    combo.SelectionChanged += (_, _) =>
+                    // above, so building the card adds no one. With no selection it adds no one.
+                    void AddPicked()
                     {
                         if (combo.SelectedItem is ComboBoxItem { Tag: int tagged })
                             _ = DspAssign(jobs, jid, tagged, remove: false, paint);
-                    };
+                    }
+                    combo.SelectionChanged += (_, _) => AddPicked();
 
                     Border remove = new()
                     {
@@ -640,13 +641,8 @@ namespace WelriNex
                             Child = new TextBlock { Text = "+", FontSize = 11, FontWeight = FontWeight.Bold, Foreground = Brush.Parse("#2563EB"), TextAlignment = Avalonia.Media.TextAlignment.Center }
                         }
                     };
-                    // The + adds whichever provider the combo shows, as the x removes it; with no
-                    // selection it adds no one.
-                    plus.PointerPressed += (_, _) =>
-                    {
-                        if (combo.SelectedItem is ComboBoxItem { Tag: int tagged })
-                            _ = DspAssign(jobs, jid, tagged, remove: false, paint);
-                    };
+                    // The + adds whichever provider the combo shows, as the x removes it.
+                    plus.PointerPressed += (_, _) => AddPicked();
                     addRow.Children.Add(plus);
 
                     Panel outerPanel = new();
