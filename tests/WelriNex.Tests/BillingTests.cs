@@ -610,25 +610,12 @@ public class BillingTests
     public async Task AnElectronicCheckOpensTheProcessorsPageOnTheServersOwnAddress()
     {
         using var server = new StandIn();
-        // A browser on PATH that notes the address it is handed.
-        var bin = Directory.CreateTempSubdirectory().FullName;
-        var seen = Path.Combine(bin, "url");
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > {seen}\n");
-        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        try
-        {
-            var w = await OpenInvoice(server, "INV-1003  ·  Noah Davis");
-            await OpenPay(w);
-            Ui.Click(Ui.Btn(w, "Electronic check (ACH)"));
-            await Ui.Wait(w, () => Ui.HasBtn(w, "Start"), "the electronic check question");
-            Ui.Click(Ui.Btn(w, "Start"));
-            await Ui.Wait(w, () => File.Exists(seen) && File.ReadAllText(seen).Length > 0, "the processor's page opened");
-            Assert.StartsWith(server.Store.BaseUrl + "pay/ach?invoice=3", File.ReadAllText(seen));
-            await Ui.StillTakesClicks(w);
-            w.Close();
-        }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        var w = await OpenInvoice(server, "INV-1003  ·  Noah Davis");
+        await OpenPay(w);
+        Ui.Click(Ui.Btn(w, "Electronic check (ACH)"));
+        await Ui.Wait(w, () => Ui.HasBtn(w, "Start"), "the electronic check question");
+        Assert.StartsWith(server.Store.BaseUrl + "pay/ach?invoice=3", await Ui.BrowserAddress(() => Ui.Click(Ui.Btn(w, "Start")), "the processor's page opened"));
+        await Ui.StillTakesClicks(w);
+        w.Close();
     }
 }

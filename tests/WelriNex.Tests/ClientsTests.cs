@@ -90,10 +90,9 @@ public class ClientsTests
         w.Close();
     }
 
-    [AvaloniaFact]
-    public async Task RowMenuDeletesAClientAfterItsPreview()
+    // Noah's delete from his row menu, through the preview and the typed D, up to "Delete permanently".
+    static async Task<MainWindow> DeleteConfirmed()
     {
-        using var server = new StandIn();
         var w = await Board();
         Ui.Click(w.GetLogicalDescendants().OfType<Button>().Where(b => ToolTip.GetTip(b) as string == "More").ElementAt(2));
         Ui.Click(Btn(w, "Delete customer…"));
@@ -102,6 +101,14 @@ public class ClientsTests
         Assert.False(Btn(w, "Continue").IsVisible && Ui.Find<Button>(w, b => b.Content is TextBlock t && t.Text == "Delete permanently").IsVisible);
         Type(w, "D", "D");
         Ui.Click(Btn(w, "Continue"));
+        return w;
+    }
+
+    [AvaloniaFact]
+    public async Task RowMenuDeletesAClientAfterItsPreview()
+    {
+        using var server = new StandIn();
+        var w = await DeleteConfirmed();
         Ui.Click(Btn(w, "Delete permanently"));
         await Ui.Until(() => Ui.Shows(w, "Showing 1–3 of 3"), "the board without the deleted client");
         Assert.DoesNotContain(server.Store.Rows("clients"), c => (string?)c["name"] == "Noah Davis");
@@ -114,13 +121,7 @@ public class ClientsTests
     public async Task ARefusedDeleteSaysTheClientWasNotDeleted()
     {
         using var server = new StandIn();
-        var w = await Board();
-        Ui.Click(w.GetLogicalDescendants().OfType<Button>().Where(b => ToolTip.GetTip(b) as string == "More").ElementAt(2));
-        Ui.Click(Btn(w, "Delete customer…"));
-        await Ui.Until(() => Ui.Shows(w, "will be archived"), "the delete preview");
-        Ui.Click(Btn(w, "Continue"));
-        Type(w, "D", "D");
-        Ui.Click(Btn(w, "Continue"));
+        var w = await DeleteConfirmed();
         server.Store.Delete("clients", WelriNexServer.Store.Id(server.Store.Rows("clients").Single(c => (string?)c["name"] == "Noah Davis")));
         Ui.Click(Btn(w, "Delete permanently"));
         await Ui.Wait(w, () => Ui.Shows(w, "Could not delete customer"), "the delete told as not done");
@@ -543,23 +544,10 @@ public class ClientsTests
     public async Task TheReviewRequestCardOpensTheReviewLink()
     {
         using var server = new StandIn();
-        // A browser on PATH that notes the address it is handed.
-        var bin = Directory.CreateTempSubdirectory().FullName;
-        var seen = Path.Combine(bin, "url");
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > {seen}\n");
-        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        try
-        {
-            var w = await Ui.Office();
-            var client = System.Text.Json.JsonDocument.Parse("""{"id":1,"first":"Emma","email":"emma@example.test","job_count":4}""").RootElement;
-            typeof(MainWindow).GetMethod("ReviewRequest", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(w, [client]);
-            Ui.Click(Ui.Btn(w, "Open review page"));
-            await Ui.Wait(w, () => File.Exists(seen) && File.ReadAllText(seen).Length > 0, "the review page opened");
-            Assert.Equal("https://g.page/r/sparkle-review", File.ReadAllText(seen).Trim());
-            w.Close();
-        }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        var w = await Ui.Office();
+        var client = System.Text.Json.JsonDocument.Parse("""{"id":1,"first":"Emma","email":"emma@example.test","job_count":4}""").RootElement;
+        typeof(MainWindow).GetMethod("ReviewRequest", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(w, [client]);
+        Assert.Equal("https://g.page/r/sparkle-review", await Ui.BrowserAddress(() => Ui.Click(Ui.Btn(w, "Open review page")), "the review page opened"));
+        w.Close();
     }
 }

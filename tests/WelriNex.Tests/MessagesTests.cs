@@ -393,10 +393,9 @@ public class MessagesTests
     static Grid RevRow(MainWindow w, string name) =>
         (Grid)Ui.Find<TextBlock>(w, t => t.IsEffectivelyVisible && t.Inlines?.OfType<Avalonia.Controls.Documents.Run>().FirstOrDefault()?.Text == name).Parent!;
 
-    [AvaloniaFact]
-    public async Task ReviewRequestsStepThroughTheQueueResumeAndMoveBackOrHide()
+    // The review list (Extras, Reviews) with no queue left from before.
+    static async Task<MainWindow> ReviewList()
     {
-        using var server = new StandIn();
         // The app keeps the queue under the user's settings folder, which a fresh machine may not have yet.
         Ui.Fresh(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "WelriNex", "review-queue-sparkle.json"));
         var w = await Ui.Office();
@@ -404,6 +403,14 @@ public class MessagesTests
         await Ui.Until(() => Ui.HasBtn(w, "Reviews"), "the Extras menu");
         Ui.Click(Ui.Btn(w, "Reviews"));
         await Ui.Wait(w, () => Ui.Shows(w, "Yelp") && Ui.Shows(w, "(4)"), "the ready list");
+        return w;
+    }
+
+    [AvaloniaFact]
+    public async Task ReviewRequestsStepThroughTheQueueResumeAndMoveBackOrHide()
+    {
+        using var server = new StandIn();
+        var w = await ReviewList();
         Ui.Click(Ui.Btn(w, "Send selected"));
         await Ui.Answer(w, "OK");
         foreach (var n in new[] { "Emma Johnson", "Liam Brown" }) Ui.Find<CheckBox>(RevRow(w, n), _ => true).IsChecked = true;
@@ -445,12 +452,7 @@ public class MessagesTests
     public async Task AReviewSentThroughTheReviewRouteOpensTheNextDraft()
     {
         using var server = new StandIn();
-        Ui.Fresh(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "WelriNex", "review-queue-sparkle.json"));
-        var w = await Ui.Office();
-        Ui.Click(Ui.Rail(w, "Extras"));
-        await Ui.Until(() => Ui.HasBtn(w, "Reviews"), "the Extras menu");
-        Ui.Click(Ui.Btn(w, "Reviews"));
-        await Ui.Wait(w, () => Ui.Shows(w, "Yelp") && Ui.Shows(w, "(4)"), "the ready list");
+        var w = await ReviewList();
         foreach (var n in new[] { "Emma Johnson", "Liam Brown" }) Ui.Find<CheckBox>(RevRow(w, n), _ => true).IsChecked = true;
         Ui.Click(Ui.Btn(w, "Send selected"));
         await Ui.Wait(w, () => Ui.Shows(w, "Review request  —  Emma Johnson"), "Emma's draft");

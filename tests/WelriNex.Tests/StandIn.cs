@@ -157,6 +157,24 @@ public static class Ui
         await Wait(w, () => !w.OwnedWindows.Contains(dlg), "the question window to close");
     }
 
+    /// <summary>The press, with a browser on PATH that notes the address it is handed; that address, once handed.</summary>
+    public static async Task<string> BrowserAddress(Action press, string what)
+    {
+        var bin = Directory.CreateTempSubdirectory().FullName;
+        var seen = Path.Combine(bin, "url");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > {seen}\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            press();
+            await Until(() => File.Exists(seen) && File.ReadAllText(seen).Length > 0, what);
+            return File.ReadAllText(seen).Trim();
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+
     /// <summary>Until, and on a time-out what the window shows, to tell why.</summary>
     public static async Task Wait(ILogical w, Func<bool> condition, string what, int ms = 15000)
     {
