@@ -391,6 +391,26 @@ public partial class MainWindow : Window
                 foreach (var p in _barSlots) p.Margin = new Thickness(p.Margin.Left, p.Margin.Top, 4, p.Margin.Bottom);
                 if (sheds)
                 {
+                    // Everything below is captured once, on the first shed after an unshed and before
+                    // this open writes its shed values, so a second shed open in a row keeps the first
+                    // snapshot and the unshed puts back the dashboard's own layout.
+                    if (!_squashed)
+                    {
+                        _sqCapName = _clockHour.FontSize; _sqCapCity = _dateText.FontSize;
+                        _sqServerFont = (_server != null ? _server.FontSize : 0, _city?.FontSize ?? 0);
+                        _sqSquash = true;
+                        _sqName = _squashName.Margin; _sqCity = _squashCity.Margin;
+                        _sqClockZone = _squashTime.Margin; _sqServerWidget = _squashServer.Margin;
+                        _sqDate = _dateMargin.Padding;
+                        _sqDateZone = _dateZone.Margin; _sqDateShape = _dateMargin.Margin;
+                        _sqBars = _barSlots.Select(p => p.Margin).ToArray();
+                        _sqStatus = _statusMargin.Margin;
+                        _sqSelectPad = _selectPad.Padding;
+                        // The four status widgets.
+                        _sqStartMargin = _squashStart.Margin; _sqStartPad = _squashStart.Padding;
+                        _sqStartHeight = _squashStart.Height; _sqStartShift = _squashShift.Margin;
+                        _sqShiftFont = _shiftText.FontSize;
+                    }
                     _status.IsVisible = false;
                     _dateText.IsVisible = false; _dayLabel.IsVisible = false;
                     _squashStart.IsVisible = _squashServer.IsVisible = _squashBreak.IsVisible = false;
@@ -436,24 +456,9 @@ public partial class MainWindow : Window
                     // survive while any change of screen sheds and unsheds cleanly.
                     if (!_squashed)
                     {
-                        // Everything below is captured once, on the first shed after an unshed, so
-                        // a second shed open in a row keeps the first snapshot.
+                        // ShrinkHeader's seam check keys off _squashed, so it is true here before the
+                        // conversion below.
                         _squashed = true;
-                        _sqCapName = _name.FontSize; _sqCapCity = _dateText.FontSize;
-                        _sqServerFont = (_server != null ? _server.FontSize : 0, _city?.FontSize ?? 0);
-                        _sqSquash = true;
-                        _sqName = _squashName.Margin; _sqCity = _squashCity.Margin;
-                        _sqClockZone = _squashTime.Margin; _sqServerWidget = _squashServer.Margin;
-                        _sqDate = _dateMargin.Padding;
-                        _sqDateZone = _dateZone.Margin; _sqDateShape = _dateMargin.Margin;
-                        _sqBars = _barSlots.Select(p => p.Margin).ToArray();
-                        _sqStatus = _statusMargin.Margin;
-                        _sqSelectPad = _selectPad.Padding;
-                        // The four status widgets: ShrinkHeader's seam check keys off _squashed, so it is true
-                        // here before the conversion below.
-                        _sqStartMargin = _squashStart.Margin; _sqStartPad = _squashStart.Padding;
-                        _sqStartHeight = _squashStart.Height; _sqStartShift = _squashShift.Margin;
-                        _sqShiftFont = _shiftText.FontSize;
                         // v1.25-alpha - the widget-height commit only changed the CELLS' heights; the slimmed time
                         // strip kept the dashboard margins/font, so the red ~20px plates sat crowded against the
                         // 30px-tall grey rgba(0,0,0,0.15) plates.  ServerStatus owns its ZonePending margin off
