@@ -533,10 +533,11 @@ public partial class MainWindow : Window
             }
 
             // The dashboard now carries its activity count in the More pill's badge (Fold, 2026-01-31),
-            // always a flat pill even while another screen is open (2026-01-31).
+            // shown even while another screen is open (2026-01-31). The pill keeps the look Mark gave
+            // it: lit only when no tab matched the screen.
             bool full = sheds;
-            var dashOn = name == "dashboard";
-            PaintTab(_moreBtn, dashOn, false);
+            var moreOn = _tabBtns.Values.All(t => t.FontWeight != FontWeight.Bold);
+            PaintTab(_moreBtn, moreOn, false);
             // Badge sizes: 15 × 15 with 9pt text and a 4 inset on shed screens; at least 18 wide
             // by 17 tall with 10pt text and a 6 inset elsewhere.
             _moreBadge.MinWidth = full ? 15 : 18;

@@ -616,6 +616,10 @@ public class StaffTests
         Ui.Click(Ui.Btn(w, "Record paycheck"));
         await Ui.Wait(w, () => Ui.Shows(w, "$440.00") && Ui.Shows(w, "Rosa Diaz"), "the pay run");
         Assert.Contains(server.Store.Rows("books_txns"), t => (double)t["amount"]! == -440 && (string?)t["payee"] == "Rosa Diaz");
+        // The visit payroll screen has no tab of its own, so the tab row lights More over it.
+        Ui.Click(Ui.Btn(w, "Open visit payroll"));
+        await Ui.Wait(w, () => Ui.Shows(w, "No payroll yet."), "the visit payroll");
+        Assert.Equal(Avalonia.Media.FontWeight.Bold, Ui.Find<Button>(w, b => b.Classes.Contains("tab") && b.Content is not string).FontWeight);
         w.Close();
     }
 
