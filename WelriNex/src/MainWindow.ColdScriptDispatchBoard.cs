@@ -468,12 +468,16 @@ namespace WelriNex
                     }
                 };
 
+                // Each button runs its step under Guard: View Map opens the day on the dispatch screen's
+                // route map, Open Routes the route links of the last route mail, Send Email that mail again,
+                // Send Provider Route Email a fresh one per cleaner, and Sync Now reloads the board.
+                Button Act(Button b, Func<Task> act) { b.Click += async (_, _) => await Guard(act); return b; }
                 StackPanel mapRow = new();
-                mapRow.Children.Add(CcBtn(0xF02D, "View Map", "#FFFFFF", "#111111", "#E5E7EB"));
-                mapRow.Children.Add(CcBtn(0xF56E, "Open Routes", "#FFFFFF", "#111111", "#E5E7EB"));
-                mapRow.Children.Add(CcBtn(0xF0E0, "Send Email", (_dspEmailUrl != "" ? "#FFFFFF" : "#F9FAFB"), "#111111", "#111111"));
-                mapRow.Children.Add(CcBtn(0xF2A1, "Send Provider Route Email", "#111111", "#FFFFFF", "#111111", big: true));
-                mapRow.Children.Add(CcBtn(0xF112, "Sync Now", "#FFFFFF", "#111111", "#E5E7EB"));
+                mapRow.Children.Add(Act(CcBtn(0xF02D, "View Map", "#FFFFFF", "#111111", "#E5E7EB"), () => Navigate("dispatch", apptDate)));
+                mapRow.Children.Add(Act(CcBtn(0xF56E, "Open Routes", "#FFFFFF", "#111111", "#E5E7EB"), () => { OpenBrowser(_dspEmailUrl); return Task.CompletedTask; }));
+                mapRow.Children.Add(Act(CcBtn(0xF0E0, "Send Email", (_dspEmailUrl != "" ? "#FFFFFF" : "#F9FAFB"), "#111111", "#111111"), () => { OpenBrowser(new MailtoLink { To = _dspEmailTo.ToArray(), Subject = _dspEmailSubject, Body = _dspEmailPlainBody }.ToString()); return Task.CompletedTask; }));
+                mapRow.Children.Add(Act(CcBtn(0xF2A1, "Send Provider Route Email", "#111111", "#FFFFFF", "#111111", big: true), () => DspEmail(apptDate, cleaners)));
+                mapRow.Children.Add(Act(CcBtn(0xF112, "Sync Now", "#FFFFFF", "#111111", "#E5E7EB"), RenderDispatchBoard));
 
                 dispatchBoard.Children.Add(new ScrollViewer
                 {
@@ -897,6 +901,8 @@ namespace WelriNex
             }
             if (picked is not null)
                 combo.SelectedItem = picked;
+            // A pick becomes the departure that the route e-mails are built from.
+            combo.SelectionChanged += (_, _) => { if (combo.SelectedItem is ComboBoxItem { Tag: string v }) _dspDepart = v; };
             return combo;
         }
 

@@ -174,6 +174,24 @@ public class DispatchTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public async Task PhoneDispatchBoardMailsTheRouteFromTheChosenDepartureAndOpensTheMap()
+    {
+        using var server = new StandIn();
+        var w = await Ui.Office();
+        await (Task)typeof(MainWindow).GetMethod("RenderDispatchBoard", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(w, null)!;
+        var depart = Ui.Find<ComboBox>(w, c => c.Items.OfType<ComboBoxItem>().Any(i => i.Tag is "9:30 AM"));
+        depart.SelectedItem = depart.Items.OfType<ComboBoxItem>().First(i => i.Tag is "9:30 AM");
+        // Maria's route mail (Emma's visit), leaving at the time picked on the board.
+        var mail = await Ui.BrowserAddress(() => Ui.Click(Ui.Btn(w, "Send Provider Route Email")), "the provider route e-mail");
+        Assert.Contains("maria", mail);
+        Assert.Contains(Uri.EscapeDataString("departing 9:30 AM"), mail);
+        Ui.Click(Ui.Btn(w, "View Map"));
+        await Ui.Wait(w, () => Ui.Shows(w, "ROUTE MAP") && Ui.Shows(w, "Emma Johnson"), "the day's route map");
+        typeof(MainWindow).GetMethod("StopDispatchWatch", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(w, null);
+        w.Close();
+    }
+
     // A window the office opened over itself, found by what it shows.
     static Window Dialog(MainWindow w, string text) =>
         w.OwnedWindows.LastOrDefault(d => Ui.Shows(d, text) || d.GetLogicalDescendants().OfType<TextBox>().Any(t => t.Watermark as string == text))
