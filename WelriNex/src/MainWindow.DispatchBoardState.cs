@@ -47,9 +47,8 @@ public partial class MainWindow : Window
         // Depart change — rebuild an open map with the new clock, like clicking Map again.
         internal async void OnDepartChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (depart.SelectedItem is ComboBoxItem sel && sel.Tag is string v) Owner._dspDepart = v;
-            // This rebuilds only when a route is already drawn and this board is still the current
-            // one.
+            // The box's own handler (DspDepartBox) has already set the departure. This rebuilds only
+            // when a route is already drawn and this board is still the current one.
             if (Owner._dspRouted && token == Owner._navToken) await Owner.Guard(RefreshAsync);
         }
 
