@@ -155,9 +155,8 @@ public class DispatchTests
     public async Task PhoneDispatchBoardAddsTheProviderChosenForAJob()
     {
         using var server = new StandIn();
-        var w = await Ui.Office();
-        // The phone dispatch board (RenderDispatchBoard), on today's jobs; Emma's visit (appointment 1) has Maria.
-        await (Task)typeof(MainWindow).GetMethod("RenderDispatchBoard", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(w, null)!;
+        // Emma's visit (appointment 1) has Maria.
+        var w = await PhoneBoard();
         var job = Ui.Find<TextBlock>(w, t => t.Text?.StartsWith("#1 - Appt 1 ") == true).GetLogicalAncestors().OfType<StackPanel>().ElementAt(1);
         // The board's team for the job, as it holds it (the stand-in does not answer the board's own save).
         List<int> Team() => ((List<System.Text.Json.JsonElement>)typeof(MainWindow).GetField("_dspJobs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(w)!)
@@ -169,17 +168,14 @@ public class DispatchTests
         await Ui.Wait(w, () => Team().SequenceEqual([1]), "Ana taken off by the x");
         Ui.Press(Ui.Find<Border>(job, b => b.Child is Border { Child: TextBlock { Text: "+" } }));
         await Ui.Wait(w, () => Team().SequenceEqual([1, 3]), "Ana added again by the +");
-        // The board reloads itself every minute; stopped here, it cannot tick into a later test.
-        typeof(MainWindow).GetMethod("StopDispatchWatch", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(w, null);
-        w.Close();
+        ClosePhoneBoard(w);
     }
 
     [AvaloniaFact]
     public async Task PhoneDispatchBoardMailsTheRouteFromTheChosenDepartureAndOpensTheMap()
     {
         using var server = new StandIn();
-        var w = await Ui.Office();
-        await (Task)typeof(MainWindow).GetMethod("RenderDispatchBoard", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(w, null)!;
+        var w = await PhoneBoard();
         var depart = Ui.Find<ComboBox>(w, c => c.Items.OfType<ComboBoxItem>().Any(i => i.Tag is "9:30 AM"));
         depart.SelectedItem = depart.Items.OfType<ComboBoxItem>().First(i => i.Tag is "9:30 AM");
         // Maria's route mail (Emma's visit), leaving at the time picked on the board.
@@ -188,6 +184,20 @@ public class DispatchTests
         Assert.Contains(Uri.EscapeDataString("departing 9:30 AM"), mail);
         Ui.Click(Ui.Btn(w, "View Map"));
         await Ui.Wait(w, () => Ui.Shows(w, "ROUTE MAP") && Ui.Shows(w, "Emma Johnson"), "the day's route map");
+        ClosePhoneBoard(w);
+    }
+
+    // The phone dispatch board (RenderDispatchBoard) on today's jobs. Nothing in the app opens it.
+    static async Task<MainWindow> PhoneBoard()
+    {
+        var w = await Ui.Office();
+        await (Task)typeof(MainWindow).GetMethod("RenderDispatchBoard", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(w, null)!;
+        return w;
+    }
+
+    // The board reloads itself every minute; stopped here, it cannot tick into a later test.
+    static void ClosePhoneBoard(MainWindow w)
+    {
         typeof(MainWindow).GetMethod("StopDispatchWatch", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(w, null);
         w.Close();
     }
